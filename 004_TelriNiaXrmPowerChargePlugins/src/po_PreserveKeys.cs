@@ -1,0 +1,157 @@
+namespace TelriNia.Xrm.PowerCharge.Plugins
+{
+    using Microsoft.Xrm.Sdk;
+    using Microsoft.Xrm.Sdk.Messages;
+    using Microsoft.Xrm.Sdk.Metadata.Query;
+    using Microsoft.Xrm.Sdk.Query;
+    using System;
+    using System.Diagnostics;
+
+    /// <summary>
+    /// Copies the API key of a po_charge_setting record into a new settings record when its mode is
+    /// one of three gateways.
+    /// </summary>
+    public class po_PreserveKeys: IPlugin
+    {
+        /// <summary>
+        /// One instance is shared across Execute calls, so values from an earlier run stay until
+        /// overwritten.
+        /// </summary>
+        private LocalSettings settings = new LocalSettings();
+
+        public po_PreserveKeys()
+        {
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            string str = string.Empty;
+            this.settings.debug = true;
+            this.settings.test = 0;
+            ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            StackFrame stackFrame = new StackFrame(1, true);
+            // Tracing is checked before any other service is read, so a missing tracer fails with
+            // this message alone.
+            if (tracingService == null)
+            {
+                throw new InvalidPluginExecutionException("An error occurred while loading the plugin");
+            }
+            IPluginExecutionContext executionContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            IOrganizationServiceFactory organizationServiceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService orgService = organizationServiceFactory.CreateOrganizationService(new Guid?(executionContext.UserId));
+            try
+            {
+                bool contains;
+                // Only an EntityReference target is handled; an Entity target or no target skips
+                // all work without error.
+                if (executionContext.InputParameters.Contains("Target"))
+                {
+                    contains = executionContext.InputParameters["Target"] is EntityReference;
+                }
+                else
+                {
+                    contains = false;
+                }
+
+                if (contains)
+                {
+                    EntityReference inputParameter = (EntityReference)executionContext.InputParameters["Target"];
+                    // Any other entity is logged to po_log and ignored rather than failing the
+                    // operation.
+                    if (inputParameter.LogicalName != "po_charge_setting")
+                    {
+                        this.ForcedLog("Calling Entity is not po_charge_setting", orgService);
+                        return;
+                    }
+
+                    string[] entityPropertiesArray = new string[] { "po_mode", "po_authorize_apikey" };
+                    // Only the two columns used below are fetched; a column with no value is
+                    // absent from the result, so the indexer throws.
+                    Entity e = orgService.Retrieve(inputParameter.LogicalName, inputParameter.Id, new ColumnSet(entityPropertiesArray));
+                    this.settings.Entity = e;
+                    // Exact, case-sensitive match; any other mode returns with no record or log
+                    // written.
+                    bool flag = this.settings.Entity["po_mode"].ToString() == "Authorize.net" || this.settings.Entity["po_mode"].ToString() == "NetBilling" || this.settings.Entity["po_mode"].ToString() == "USAePay";
+                    if (!flag)
+                    {
+                        return;
+                    }
+
+                    str = this.settings.Entity["po_mode"].ToString();
+                    string str1 = str;
+                    if (str1 == "Authorize.net")
+                    {
+                        this.PreserveAuthorizeNetKey(this.settings.Entity, orgService);
+                    }
+                    else if (str1 == "NetBilling")
+                    {
+                        this.PreserveNetBillingKey(this.settings.Entity, orgService);
+                    }
+                    else if (str1 == "USAePay")
+                    {
+                        this.PreserveUSAePayKey(this.settings.Entity, orgService);
+                    }
+                }
+                this.settings.debug = false;
+            }
+            catch (Exception exception)
+            {
+                // Guards against Entity being unset or lacking po_mode, so building the message
+                // cannot throw a second time.
+                string mode = this.settings.Entity != null && this.settings.Entity.Contains("po_mode") ? Convert.ToString(this.settings.Entity["po_mode"]) : string.Empty;
+                throw new Exception(exception.ToString() + "line number: " + mode);
+            }
+        }
+
+        /// <summary>
+        /// Writes a po_log row whatever the trace settings are, through the caller's service.
+        /// </summary>
+        public void ForcedLog(string message, IOrganizationService service)
+        {
+            Entity e = new Entity("po_log");
+            e["po_name"] = "po_SaveKeys";
+            // The message is stored in po_mode, not in a separate message field.
+            e["po_mode"] = message;
+            Guid guid = service.Create(e);
+        }
+
+        private void PreserveAuthorizeNetKey(Entity entity, IOrganizationService orgService)
+        {
+            string str = string.Empty;
+            // Throws if po_authorize_apikey is missing from the retrieved record.
+            this.settings.key = entity["po_authorize_apikey"].ToString();
+            Entity e = new Entity("po_charge_setting");
+            e["po_mode"] = "Authorize.net";
+            e["po_authorize_apikey"] = this.settings.key.ToString();
+            // Each run creates a new po_charge_setting record; existing ones are never updated.
+            Guid guid = orgService.Create(e);
+            // The log text ends with "is " but the key itself is not appended.
+            str = "Passkey retrieved from Charge Setting is ";
+            this.ForcedLog(str, orgService);
+        }
+
+        private void PreserveNetBillingKey(Entity entity, IOrganizationService orgService)
+        {
+            string str = string.Empty;
+            this.settings.rgb = entity["po_authorize_apikey"].ToString();
+            Entity e = new Entity("po_charge_setting");
+            e["po_mode"] = "NetBilling";
+            e["po_authorize_apikey"] = this.settings.rgb.ToString();
+            Guid guid = orgService.Create(e);
+            str = "Login_Secret retrieved from Charge Setting is ";
+            this.ForcedLog(str, orgService);
+        }
+
+        private void PreserveUSAePayKey(Entity entity, IOrganizationService orgService)
+        {
+            string str = string.Empty;
+            this.settings.transactionNumber = entity["po_authorize_apikey"].ToString();
+            Entity e = new Entity("po_charge_setting");
+            e["po_mode"] = "USAePay";
+            e["po_authorize_apikey"] = this.settings.transactionNumber.ToString();
+            Guid guid = orgService.Create(e);
+            str = "USAePayHash retrieved from Charge Setting is ";
+            this.ForcedLog(str, orgService);
+        }
+    }
+}

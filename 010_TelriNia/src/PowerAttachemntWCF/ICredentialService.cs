@@ -1,0 +1,9 @@
+namespace PowerAttachemntWCF
+{
+    [System.ServiceModel.ServiceContractAttribute()]
+    public interface ICredentialService
+    {
+        [System.ServiceModel.OperationContractAttribute()]
+        Result<string> TestCrmUsernameAndPassword(OrgInfo orgInfo);
+    }
+}

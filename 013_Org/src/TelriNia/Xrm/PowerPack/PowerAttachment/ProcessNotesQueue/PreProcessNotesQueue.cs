@@ -1,0 +1,582 @@
+using TelriNia.Xrm.Common.DiagnosticMode;
+using TelriNia.Xrm.PowerPack.Registration;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+
+namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
+{
+    public class PreProcessNotesQueue : PowerPackExceptionHelper, IPlugin
+    {
+        int _StatusReasonFailed = 253040000;
+        int _StatusReasonNew = 253040001;
+        int _StatusReasonProcessed = 253040004;
+        int _StatusReasonReinitialized = 253040005;
+        int _StatusReasonSkipped = 253040006;
+        private readonly bool Debug = true;
+
+        private const string PowerAttachmentExtensionField = "popat_name";
+        private const string PowerAttachmentExtensionValueField = "popat_value";
+        private const string PowerAttachmentConfigurationLookupField = "popat_powerattachmentconfigurationid";
+        private const string PowerAttachmentConfigurationEntityName = "popat_powerattachmentconfiguration";
+        private const string PowerAttachmentProcessNotesEntityName = "popat_powerattachmentprocessqueuenotes";
+        private const string PowerAttachmentStatusReason = "popat_statusreason";
+
+        int createState = 0;
+        static DateTime extensionsLastUpdated = DateTime.Now;
+        List<string> extensions = new List<string>();
+
+        public PreProcessNotesQueue(string unsecureConfiguration, string secureConfiguration)
+        {
+            // A non-empty secure configuration is passed on to toggle silent failure in the base
+            // helper.
+            if (!string.IsNullOrEmpty(secureConfiguration)) ToggleFailSilently(secureConfiguration);
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            // This forces TLS 1.2 for outbound calls in the whole process, not only in this
+            // plugin.
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ITracingService tracer = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            if (Debug) tracer.Trace("PreProcessNotes() Start");
+            IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+
+            IOrganizationService service;
+            IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+            service = factory.CreateOrganizationService(context.UserId);
+
+            if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
+            {
+                try
+                {
+                    // licensing
+                    LicenseKeyStatus _licenseStatus = RegisterClick(context.OrganizationId, context.OrganizationName, service);
+                    // Without a confirmed registration the plugin returns quietly and leaves the
+                    // record untouched.
+                    if (!_licenseStatus.CurrentRegistrationConfirmed)
+                    {
+                        if (Debug) tracer.Trace("!CurrentRegistrationConfirmed");
+                        return;
+                    }
+
+                    Entity preImageEntity = null;
+                    Entity entity = (Entity)context.InputParameters["Target"];
+                    if (entity.LogicalName != PowerAttachmentProcessNotesEntityName)
+                    {
+                        tracer.Trace("Wrong Entity!");
+                        return;
+                    }
+
+                    string Message = context.MessageName.ToUpper();
+                    // GetAttributeValue returns null when the Target lacks the status reason, and
+                    // .Value then throws; the outer catch turns that into an
+                    // InvalidPluginExecutionException.
+                    createState = entity.GetAttributeValue<OptionSetValue>(PowerAttachmentStatusReason).Value;
+                    if (Debug) tracer.Trace("statusReason: " + getStatusReason(createState) + string.Format("({0})", createState));
+
+                    // On Create, work continues only when the record arrives as Reinitialized; any
+                    // other status returns without changes.
+                    if (Message == "CREATE" && createState != _StatusReasonReinitialized)
+                    {
+                        if (Debug) tracer.Trace("Not New");
+                        return;
+                    }
+
+                    int catRetries = 0;
+                    int attRetries = 0;
+                    string powerAttachmentStatus = string.Empty;
+                    string powerAttachmentConfigurationField = string.Empty;
+                    string extensionValue = string.Empty;
+
+                    try
+                    {
+                        if (Message == "CREATE" && createState == _StatusReasonReinitialized)
+                        {
+                            // A Create is expected to be registered with an image named
+                            // "PreImage"; if it is missing, the inner catch only traces, and the
+                            // extension stays empty.
+                            preImageEntity = context.PreEntityImages["PreImage"];
+                            if (preImageEntity.Contains(PowerAttachmentExtensionField))
+                            {
+                                powerAttachmentConfigurationField = preImageEntity.GetAttributeValue<string>(PowerAttachmentExtensionField);
+                                tracer.Trace(Message + " Notes Extension found: " + powerAttachmentConfigurationField);
+                            }
+                        }
+                        else if (Message == "UPDATE")
+                        {
+                            powerAttachmentConfigurationField = entity.GetAttributeValue<string>(PowerAttachmentExtensionField);
+                            tracer.Trace(Message + " Notes Extension found: " + powerAttachmentConfigurationField);
+                        }
+                        //pull powerattachmentconfiguration record
+                        Tuple<int, string, int, string> t20 = getLookupAttrValues(service, tracer, powerAttachmentConfigurationField);
+                        catRetries = t20.Item1;
+                        if (catRetries > 0)
+                        {
+                            extensionValue = t20.Item2;
+                            attRetries = t20.Item3;
+                            powerAttachmentStatus = t20.Item4;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        tracer.Trace("Unable to retrieve Notes Extension");
+                    }
+
+                    bool done = false;
+                    string powerAttachmentNameField = "popat_name";
+
+                    // Filename extension
+                    string powerAttachmentField = PowerAttachmentExtensionField;
+
+                    string po = string.Empty;
+                    // On Update the name attribute must be in the Target; if it is absent the
+                    // indexer throws and the outer catch reports it.
+                    if (Message == "UPDATE") po = entity.Attributes[powerAttachmentNameField].ToString().Trim();
+                    else if (Message == "CREATE") po = extensionValue;
+
+                    if (!done)
+                    {
+                        // A non-empty name goes through the allow-list check; an empty name
+                        // deletes the queue record.
+                        if (po.Length > 0)
+                        {
+                            string result = "Notes Extension Allowed";
+                            string newAttachmentExtension = System.IO.Path.GetExtension(po);
+                            //pull extension whitelist from powerattachmentconfiguration record 
+
+                            string item3 = GetExtensionsWhiteList(service, tracer);
+                            if (!string.IsNullOrWhiteSpace(item3))
+                            {
+                                bool found = false;
+                                if (!string.IsNullOrEmpty(newAttachmentExtension))
+                                {
+                                    // GetExtension includes the leading dot, so "report.PDF"
+                                    // yields ".PDF", which becomes "PDF". The comparison string is
+                                    // lower-cased but this part is not, so upper-case extensions
+                                    // are not found.
+                                    newAttachmentExtension = newAttachmentExtension.Substring(1);
+                                    // This is a substring test on the whole configured string, not
+                                    // a match per entry: with the list "docx,pdf", the extension
+                                    // "doc" also counts as found. When found, the result text
+                                    // reads "not allowed" while the record goes on to be
+                                    // processed.
+                                    found = item3.Trim().ToLower().Contains(newAttachmentExtension);
+                                    if (found) result = "Notes Extension not allowed";
+                                }
+
+                                if (Debug) tracer.Trace(Message + " AttachmentExtensionAllowed: " + item3 + ", (" + newAttachmentExtension + "), result=" + result);
+                                // An extension missing from the configured value marks the record
+                                // New with a failure message and stops further checks. If the
+                                // configured value is empty or whitespace, this block is bypassed
+                                // and every extension passes.
+                                if (!found)
+                                {
+                                    string action = "Failed, Notes Extension not allowed (" + newAttachmentExtension + ")";
+                                    bool myResult = UpdatePowerAttachment(service, tracer, entity.Id, attRetries, _StatusReasonNew, action);
+                                    if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
+                                    done = true;
+                                }
+                            }
+                        }
+                        else if (string.IsNullOrEmpty(po))
+                        {
+                            // The record being processed is deleted from within its own pipeline,
+                            // and every later step is bypassed through done.
+                            service.Delete(entity.LogicalName, entity.Id);
+                            if (Debug) tracer.Trace(Message + " Notes Extension empty - deleted");
+                            done = true;
+                        }
+                    }
+
+                    // If the created/updated extension field contains an invalid file extension, set the status reason as skipped and don't do anything else
+                    if (!done)
+                    {
+                        // On Create the value is read from the pre-image, on Update from the
+                        // Target; only one of them has to hold the field.
+                        if (entity.Attributes.Contains(powerAttachmentField) || (preImageEntity != null && preImageEntity.Attributes.Contains(powerAttachmentField)))
+                        {
+                            string ExtValLwr = string.Empty;
+                            if (Message == "UPDATE")
+                            {
+                                ExtValLwr = entity.Attributes[powerAttachmentField].ToString().Trim().ToLower();
+                            }
+                            else if (Message == "CREATE")
+                            {
+                                ExtValLwr = preImageEntity.Attributes[powerAttachmentField].ToString().Trim().ToLower();
+                            }
+                            // The skip list is reloaded when it is empty or more than five minutes
+                            // old. The timestamp is static and shared by every instance in the
+                            // process, while the list belongs to this instance; a fresh instance
+                            // with an empty list always reloads.
+                            if (extensions.Count.Equals(0) || DateTime.Compare(extensionsLastUpdated.AddMinutes(5), System.DateTime.Now) < 0)
+                            {
+                                extensions = GetOffset(service);
+                                // The skip list joins both tables; entries keep any spaces around
+                                // the commas, so " tmp" does not match "tmp" even when case is
+                                // ignored.
+                                extensions.AddRange(GetOffsetChange(service));
+                                extensionsLastUpdated = DateTime.Now;
+                            }
+
+                            if (extensions.Contains(ExtValLwr, StringComparer.OrdinalIgnoreCase))
+                            {
+                                string action = "Skipped, Extension offest match (" + ExtValLwr + ")";
+                                bool myResult = UpdatePowerAttachment(service, tracer, entity.Id, attRetries, _StatusReasonSkipped, action);
+                                if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
+                                done = true;
+                            }
+                            else
+                            {
+                                if (Debug) tracer.Trace(Message + " " + ExtValLwr + " Notes Extension offest not found");
+                            }
+                        }
+                    }
+
+                    if (!done)
+                    {
+                        string action = "New";
+                        // A zero catRetries means no configuration row matched the name, so the
+                        // record is just marked New.
+                        if (catRetries == 0)
+                        {
+                            UpdatePowerAttachmentStatus(service, tracer, entity.Id, _StatusReasonNew, action);
+                            if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
+
+                            done = true;
+                        }
+                        else
+                        {
+                            // initialize count when association is updated
+                            if (Debug) tracer.Trace(string.Format("attRetries: {0}", catRetries));
+                            // The text "reinitialize" (case-insensitive) in the configuration's
+                            // value field marks the record Failed with a reset count; other values
+                            // reset it to New.
+                            if (attRetries == 0)
+                            {
+                                if (!string.IsNullOrEmpty(powerAttachmentStatus) && powerAttachmentStatus.ToLower() == "reinitialize")
+                                {
+                                    action = "Initiated";
+                                    bool r28 = UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonFailed, action);
+                                    if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
+                                }
+                                else
+                                {
+                                    UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonNew, action);
+                                    if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
+                                }
+                                done = true;
+                            }
+                        }
+                    }
+
+                    if (!done)
+                    {
+                        bool r28 = UpdatePowerAttachment(service, tracer, entity.Id, attRetries, _StatusReasonFailed, string.Empty);
+                        if (r28)
+                        {
+                            if (Debug) tracer.Trace(string.Format("Created {0}", entity.Id));
+                            done = true;
+                        }
+                        else
+                        {
+                            // Reached only when the previous update returned false, which under
+                            // the createState check means this call writes nothing either.
+                            UpdatePowerAttachmentStatus(service, tracer, entity.Id, _StatusReasonReinitialized, string.Empty);
+                            if (Debug) tracer.Trace(string.Format("Reinitialized {0}", entity.Id));
+                        }
+                    }
+                }
+                catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
+                {
+                    Throw(new InvalidPluginExecutionException("ErrorService", ex), "OrganizationServiceFault: " + ex.ToString(), tracer);
+                }
+                catch (TimeoutException ex)
+                {
+                    Throw(new InvalidPluginExecutionException("ErrorService", ex), "Exception: " + ex.ToString(), tracer);
+                }
+                catch (Exception ex)
+                {
+                    Throw(new InvalidPluginExecutionException("Error", ex), "Exception: " + ex.ToString(), tracer);
+                }
+            }
+        }
+
+        // returns var attachmentExtensionAllowList
+        private List<string> GetOffset(IOrganizationService service)
+        {
+            List<string> attachmentExtensionAllowList = new List<string>();
+            try
+            {
+                string attachmentExtensionAllowed = string.Empty;
+
+                string powerAttachmentExtensionOffestField = "popat_powerattachmentextensionoffestname";
+                string fetch = @"<fetch version='1.0' mapping='logical' no-lock='true'>
+			                  <entity name='" + powerAttachmentExtensionOffestField + @"'>
+			                    <attribute name='popat_name' />
+			                  </entity>
+			                </fetch>";
+
+                EntityCollection extensionOffsets = service.RetrieveMultiple(new FetchExpression(fetch));
+                if (extensionOffsets != null && extensionOffsets.Entities != null && extensionOffsets.Entities.Count > 0)
+                {
+                    // Each loop pass overwrites the previous value, so only the name of the last
+                    // returned record is split into the list. Order is whatever RetrieveMultiple
+                    // returns.
+                    foreach (var offset in extensionOffsets.Entities)
+                        attachmentExtensionAllowed = offset.Attributes.Contains("popat_name") ? offset.Attributes["popat_name"].ToString() : "";
+
+                    if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
+                    {
+                        string[] allowList = attachmentExtensionAllowed.Split(',');
+                        attachmentExtensionAllowList.AddRange(allowList.ToList());
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+            return attachmentExtensionAllowList;
+        }
+
+        private List<string> GetOffsetChange(IOrganizationService service)
+        {
+            List<string> attachmentExtensionChangeAllowList = new List<string>();
+            try
+            {
+                string attachmentExtensionAllowed = string.Empty;
+
+                string powerAttachmentExtensionOffestChangeField = "popat_powerattachmentextensionoffestpendingname";
+                string fetch = @"<fetch version='1.0' mapping='logical' no-lock='true'>
+			                  <entity name='" + powerAttachmentExtensionOffestChangeField + @"'>
+			                    <attribute name='popat_name' />
+			                  </entity>
+			                </fetch>";
+
+
+                EntityCollection extensionOffsets = service.RetrieveMultiple(new FetchExpression(fetch));
+                if (extensionOffsets != null && extensionOffsets.Entities != null && extensionOffsets.Entities.Count > 0)
+                {
+                    // Like GetOffset, only the last record's name survives the loop.
+                    foreach (var offset in extensionOffsets.Entities)
+                        attachmentExtensionAllowed = offset.Attributes.Contains("popat_name") ? offset.Attributes["popat_name"].ToString() : "";
+
+                    if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
+                    {
+                        string[] allowList = attachmentExtensionAllowed.Split(',');
+                        attachmentExtensionChangeAllowList.AddRange(allowList.ToList());
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+            return attachmentExtensionChangeAllowList;
+        }
+
+        private LicenseKeyStatus RegisterClick(Guid orgId, String orgName, IOrganizationService service)
+        {
+            ConfigEntityInfo config = new ConfigEntityInfo
+            {
+                EntityName = PowerAttachmentConfigurationEntityName,
+                NameField = PowerAttachmentExtensionField,
+                ValueField = PowerAttachmentExtensionValueField
+            };
+            config.NameFieldValue = "Notes_RegKey_v8";
+            return new LicenseKeyStatus(config, PowerAttachmentConfigurationEntityName, orgId, orgName, service);
+        }
+
+        #region Update Helper Methods
+        private bool UpdatePowerAttachmentStatus(IOrganizationService service, ITracingService tracer, Guid powerAttachmentId, int powerAttachmentStatus, string powerAttachmentErrorMessage)
+        {
+            // update the record
+            bool flag = false;
+            try
+            {
+                // Updates are only sent when the incoming status reason was Processed or
+                // Reinitialized; for any other value nothing is written and false is returned,
+                // which the caller at the end of Execute treats as a failure and follows with a
+                // status-only update that is gated by the same check.
+                if (createState == _StatusReasonProcessed || createState == _StatusReasonReinitialized)
+                {
+                    Entity retrievedEmail = new Entity(PowerAttachmentProcessNotesEntityName)
+                    {
+                        Id = powerAttachmentId
+                    };
+                    retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
+                    retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
+                    service.Update(retrievedEmail);
+                    flag = true;
+                }
+            }
+            catch (Exception eerr)
+            {
+                tracer.Trace("Update Email rolled back" + eerr.Message);
+            }
+            return flag;
+        }
+
+        //update attachment status, error message and retrieval count
+        private bool UpdatePowerAttachment(IOrganizationService service, ITracingService tracer, Guid powerAttachmentId, int powerAttachmentCount, int powerAttachmentStatus, string powerAttachmentErrorMessage)
+        {
+            // update the record
+            bool flag = false;
+            try
+            {
+                if (createState == _StatusReasonProcessed || createState == _StatusReasonReinitialized)
+                {
+                    Entity retrievedEmail = new Entity(PowerAttachmentProcessNotesEntityName)
+                    {
+                        Id = powerAttachmentId
+                    };
+                    retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
+                    retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
+                    // The count is written to the status-reason key, replacing the OptionSetValue
+                    // set two lines above, so the record receives the integer count rather than
+                    // the status option.
+                    retrievedEmail[PowerAttachmentStatusReason] = powerAttachmentCount;
+                    service.Update(retrievedEmail);
+                    flag = true;
+                }
+            }
+            catch (Exception eerr)
+            {
+                tracer.Trace("Update Email rolled back" + eerr.Message);
+            }
+            return flag;
+        }
+        //get attachment configuration settings and attachment extension whitelist
+        private string GetExtensionsWhiteList(IOrganizationService service, ITracingService tracer)
+        {
+            string retString = string.Empty;
+            try
+            {
+                string fetch = @"<fetch version='1.0' mapping='logical' no-lock='true'>
+				  <entity name='" + PowerAttachmentConfigurationEntityName + @"'>
+					<attribute name='popat_name' />
+					<attribute name='popat_value' />
+				  </entity>
+				</fetch>";
+                EntityCollection result = service.RetrieveMultiple(new FetchExpression(fetch));
+                // Only the first returned configuration row is used; a missing popat_value gives
+                // an empty string, while a query error gives null.
+                if (result != null && result.Entities.Count > 0 && result.Entities[0].Attributes.Contains("popat_value"))
+                {
+                    retString = result.Entities[0].Attributes["popat_value"].ToString();
+                }
+            }
+            catch (Exception)
+            {
+                tracer.Trace("PowerAttachmentConfiguration not found.");
+                retString = null;
+            }
+            return retString;
+        }
+
+        private Tuple<int, string, int, string> getLookupAttrValues(IOrganizationService service, ITracingService tracer, string cStr)
+        {
+            string configurationEntityName = PowerAttachmentConfigurationEntityName;
+
+            int attRetries = 0;
+            string value = string.Empty;
+            int count = 0;
+            string state = string.Empty;
+
+            string buildFetch = String.Format(@"
+							  <fetch version='1.0' mapping='logical' no-lock='true'>
+							  <entity name='" + configurationEntityName + @"'>
+								<attribute name='" + PowerAttachmentExtensionField + @"' />
+								<attribute name='" + PowerAttachmentExtensionValueField + @"' />
+								<filter>
+								<condition attribute='" + PowerAttachmentExtensionField + @"' operator='eq' value='{0}' />
+								</filter>
+							  </entity>
+							</fetch>", System.Security.SecurityElement.Escape(cStr));
+
+            RetrieveMultipleRequest fetchRequest1 = new RetrieveMultipleRequest { Query = new FetchExpression(buildFetch) };
+            EntityCollection collCategory = ((RetrieveMultipleResponse)service.Execute(fetchRequest1)).EntityCollection;
+
+            // collCategory is dereferenced here before the null check below, so a null collection
+            // throws at this point.
+            if (collCategory.Entities.Count == 0)
+            {
+                tracer.Trace("Category entity not found");
+                attRetries = 0;
+            }
+
+            if ((collCategory != null) && (collCategory.Entities.Count > 0))
+            {
+                foreach (Entity e in collCategory.Entities)
+                {
+                    // Item1 is the number of matching rows, not a retry count; the values taken
+                    // are those of the last row.
+                    attRetries = collCategory.Entities.Count;
+                    if (string.IsNullOrEmpty(e.GetAttributeValue<string>(PowerAttachmentExtensionField)))
+                    {
+                        value = string.Empty;
+                    }
+                    else
+                    {
+                        value = e.GetAttributeValue<string>(PowerAttachmentExtensionField);
+                        state = e.GetAttributeValue<string>(PowerAttachmentExtensionValueField);
+                    }
+
+                    // popat_value is read here as an int after being read as a string above;
+                    // whichever type the attribute really holds, one of these reads does not yield
+                    // that type.
+                    count = e.GetAttributeValue<int>(PowerAttachmentExtensionValueField);
+                }
+
+                collCategory.Entities.Clear();
+            }
+            if (Debug) tracer.Trace(attRetries + " retrieved Extension " + value + " value " + count);
+
+            Tuple<int, string, int, string> t1 = new Tuple<int, string, int, string>(attRetries, value, count, state);
+            return t1;
+        }
+
+        /// <summary>
+        /// Maps the status-reason option values, which must match the fields at the top of the
+        /// class, to names for tracing; unknown values give an empty string.
+        /// </summary>
+        private string getStatusReason(int createState)
+        {
+            string tone = string.Empty;
+
+            switch (createState)
+            {
+                case 253040000:
+                    tone = "Failed";
+                    break;
+                case 253040001:
+                    tone = "New";
+                    break;
+                case 253040002:
+                    tone = "Pending";
+                    break;
+                case 253040003:
+                    tone = "Processing";
+                    break;
+                case 253040004:
+                    tone = "Processed";
+                    break;
+                case 253040005:
+                    tone = "Reinitialized";
+                    break;
+                case 253040006:
+                    tone = "Skipped";
+                    break;
+            }
+
+            return tone;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,127 @@
+using System;
+using Microsoft.Xrm.Sdk;
+
+namespace AutoNumbering
+{
+    internal class AutoNumberPlugin
+    {
+         #region Methods
+        public static void Execute(IPluginExecutionContext PluginExecutionContext, IOrganizationService organizationService)
+        {
+            ApplyAutoNumber((Entity) PluginExecutionContext.InputParameters["Target"],
+                PluginExecutionContext.OrganizationId, PluginExecutionContext.OrganizationName, organizationService);
+        }
+
+        
+
+       public static void ApplyAutoNumber(Entity entity, Guid organizationId, string organizationName, IOrganizationService organizationService)
+        {
+            Guid processorId;
+            processorId = Guid.Empty;
+            processorId = Guid.NewGuid();
+            string fieldFormat = "";
+            string entityName = "";
+            int seed = 0;
+            string existingFormat = "";
+
+            if (entity.Contains("pow_seed"))
+                seed = entity.GetAttributeValue<int>("pow_seed");
+
+            if (entity.Contains("pow_existingformat"))
+                existingFormat = entity.GetAttributeValue<string>("pow_existingformat");
+
+            string currentFormat = entity.GetAttributeValue<string>("pow_format").ToString();
+
+            // The format must be "counter|format". For example, "5|INV-{0}" gives counter 5 and
+            // field format "INV-{0}". Any other number of parts, such as "5|A|B", leaves the
+            // method without a tag or registration.
+            string[] entAr = currentFormat.Split('|');
+            if (entAr.Length != 2)
+            {
+                return;
+
+            }
+            else
+                fieldFormat = entAr[1];
+
+            int autoNumberColId;
+            if (!Int32.TryParse(entAr[0], out autoNumberColId))
+                throw new InvalidPluginExecutionException("Unable to determine the autonumber counter. Format must be in 0|Format.");
+
+            entityName = entity.GetAttributeValue<string>("pow_name").ToString();
+
+            EntityCollection enAutoNumberCol = QueryHelper.RetrieveFirstMatchingEntries(organizationService);
+            // Unless exactly one entry matches, the save goes on untagged and no error is raised.
+            if (enAutoNumberCol.Entities.Count != 1)
+            {
+                return;
+
+            }
+            Guid key = enAutoNumberCol.Entities[0].Id;
+            enAutoNumberCol = QueryHelper.RetrieveByIdAndCount(organizationService, key, autoNumberColId);
+
+            if(enAutoNumberCol.Entities.Count != 1)
+                throw new InvalidPluginExecutionException("Too many or few auto number collections returned. TOO Few.");
+            var png = StringResolver.ResolveString(5300) + entityName;
+
+            // The name counts as taken when the existing format holds the resolved prefix plus the
+            // name, followed directly by "C|" or "T|".
+            if (existingFormat.Contains(png + "C|") || existingFormat.Contains(png + "T|" ))
+                throw new InvalidPluginExecutionException("Record with Same name found.");
+
+            enAutoNumberCol = QueryHelper.RetrieveByTwoKeys(organizationService, currentFormat, entityName);
+
+            if (enAutoNumberCol.Entities.Count > 0)
+                throw new InvalidPluginExecutionException("Record with same name found.");
+
+            // The processing id is set on the target before the service call. If the call fails,
+            // the exception aborts the save, so the tag is never stored alone.
+            entity["pow_proc"] = processorId;
+
+            try
+            {
+                // Errors the plugin raises itself, including the service's own failure message,
+                // pass through unchanged. Any other error becomes one generic message for the
+                // user.
+                try
+                {
+                    Boolean checkLicense;
+                    AutoNumberClient client = QueryHelper.CreateAutoNumberClient(organizationService, out checkLicense);
+                    var response =  client.Create(QueryHelper.CreateOperationId(organizationId, organizationName, ReadSingleSettingValue(organizationService)), processorId.ToString(), seed);
+                    if (!response.Success) { throw new InvalidPluginExecutionException(response.Message);}
+                }
+                catch (InvalidPluginExecutionException)
+                {
+                    throw;
+                }
+                catch
+                {
+                    throw new InvalidPluginExecutionException("Unable to reach the Auto Number Processing Service.");
+                }
+            }
+            catch(InvalidPluginExecutionException retEx)
+            {
+                throw new InvalidPluginExecutionException(retEx.Message);
+            }
+        }
+
+       /// <summary>
+       /// Exactly one settings record must exist. Its "pow_licenseserver" value is returned and
+       /// goes into the operation id.
+       /// </summary>
+       public static String ReadSingleSettingValue(IOrganizationService service)
+       {
+           EntityCollection col = QueryHelper.RetrieveConfigEntries(service);
+
+           if (col.Entities.Count != 1) { throw new InvalidPluginExecutionException("Too many or too few settings counters returned. TOO Few."); }
+
+           String crmUrl = col.Entities[0].Attributes["pow_licenseserver"].ToString();
+
+           return crmUrl;
+       }
+
+        #endregion
+    }
+
+
+}

@@ -1,0 +1,782 @@
+using TelriNia.Xrm.Common;
+using Hashing;
+using System;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
+{
+    using System.Collections.Generic;
+    using System.Runtime.Serialization;
+    using System.Runtime.Serialization.Json;
+    using Microsoft.Xrm.Sdk;
+    using Microsoft.Xrm.Sdk.Messages;
+    using Microsoft.Xrm.Sdk.Metadata;
+    using Microsoft.Xrm.Sdk.Metadata.Query;
+    using Microsoft.Xrm.Sdk.Query;
+
+    [DataContract]
+    public class ConfigExtension : DrariVan
+    {
+        private List<EntityMetadata> entityList;
+        private List<AttributeMetadata> attributeList;
+        private Settings settings;
+        private List<ConfigEntity> setupList;
+        private List<ValidatedEntityQuery> validatedEntities;
+        private bool success = false;
+        private string errorMessage = "";
+
+        [DataMember]
+        public bool Success
+        {
+            get { return success; }
+            set { }
+        }
+
+        [DataMember]
+        public List<EntityMetadata> Entities
+        {
+            get { return entityList; }
+            set { }
+        }
+
+        [DataMember]
+        public string ErrorMessage
+        {
+            get { return errorMessage; }
+            set { }
+        }
+
+        [DataMember]
+        public List<AttributeMetadata> Attributes
+        {
+            get { return attributeList; }
+            set { }
+        }
+
+        [DataMember]
+        public Settings Settings
+        {
+            get { return settings; }
+            set { }
+        }
+
+        [DataMember]
+        public List<ConfigEntity> Setup
+        {
+            get { return setupList; }
+            set { }
+        }
+
+        [DataMember]
+        public List<ValidatedEntityQuery> ValidateEntity
+        {
+            get { return validatedEntities; }
+            set { }
+        }
+
+        public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
+        {
+            try
+            {
+                if (strParams.StartsWith("<FullSetup"))
+                {
+                    settings = new Settings();
+                    setupList = new List<ConfigEntity>();
+                    GetEntities(pvdr);
+                    GetSetup(pvdr);
+                    GetSolutionDetails(pvdr);
+                }
+                else if (strParams.StartsWith("<Setup"))
+                {
+                    settings = new Settings();
+                    setupList = new List<ConfigEntity>();
+                    GetSetup(pvdr);
+                }
+                else if (strParams.StartsWith("<Solution"))
+                {
+                    GetEntities(pvdr);
+                }
+                else if (strParams.StartsWith("<Settings"))
+                {
+                    string entityName = strParams.Substring(11);
+                    if (entityName != "")
+                    {
+                        GetAttributes(pvdr, entityName);
+                    }
+                    else
+                        throw new ArgumentNullException("Empty <Setting> tag");
+                }
+                else if (strParams.StartsWith("<Entity"))
+                {
+                    string setupJson = strParams.Substring(11);
+                    if (setupJson != "")
+                    {
+                        UpdateEntity(pvdr, setupJson);
+                    }
+                    else
+                        throw new ArgumentNullException("Empty <Setup> tag");
+                }
+                else if (strParams.StartsWith("<EntityFromOrg"))
+                {
+                    string settingsJson = strParams.Substring(13);
+                    if (settingsJson != "")
+                    {
+                        UpdateSettings(pvdr, settingsJson);
+                    }
+                    else
+                        throw new ArgumentNullException("Empty <EntityFromOrg> tag");
+                }
+                else if (strParams.StartsWith("<ValidateEntity"))
+                {
+
+                    ValidateEntities(pvdr, svc);
+
+                }
+                else
+                {
+                    throw new ArgumentNullException("Invalid argument");
+                }
+
+                this.success = true;
+            }
+            catch (Exception error)
+            {
+                this.errorMessage = "Error: " + error.Message;
+            }
+
+            return this.ToJSONString();
+        }
+
+        private void ValidateEntities(IServiceProvider pvdr, IOrganizationService orgsvc)
+        {
+            //Get OrgSVC
+            IOrganizationServiceFactory orgsvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService orgSvc = orgsvcFact.CreateOrganizationService(null);
+
+            string org = "555-0100";
+            settings = new Settings();
+            setupList = new List<ConfigEntity>();
+            GetSetup(pvdr);
+            List<ConfigEntity> configEntityList = Setup;
+
+            if (Settings.StripPrefix != null && Settings.StripPrefix != "")
+            {
+                string[] prefixs = Settings.StripPrefix.Split(',');
+
+                foreach (string prefix in prefixs)
+                {
+                    if (org.StartsWith(prefix))
+                    {
+                        org = org.Substring(prefix.Length);
+                        break;
+                    }
+                }
+            }
+
+            org = Regex.Replace(org, "[^a-zA-Z0-9]", string.Empty);
+
+            validatedEntities = new List<ValidatedEntityQuery>();
+            foreach(ConfigEntity ce in configEntityList)
+            {
+                validatedEntities.Add(ValidateEntityQuery(ce, orgSvc, org));
+            }
+        }
+
+        private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string prefix)
+        {
+
+            ConditionBuilder pns = new ConditionBuilder();
+            string PndSearch = pns.PadText(prefix, settings.UseWildcard);
+            ValidatedEntityQuery returnEntity = new ValidatedEntityQuery();
+
+            returnEntity.LogicalName = config.EntityDisplay;
+            try
+            {
+                // Populate the query.
+                QueryExpression queryForAccount = new QueryExpression();
+                queryForAccount.EntityName = config.EntityName;
+                queryForAccount.Criteria.FilterOperator = LogicalOperator.And;
+
+                queryForAccount.Criteria.Conditions.AddRange(pns.BuildConditions(config, PndSearch, ref queryForAccount));
+                queryForAccount.ColumnSet.AddColumns(pns.GetAttributeNames(config));
+                queryForAccount.NoLock = true;
+                queryForAccount.TopCount = 50;
+
+                // perform the search action.
+                EntityCollection accounts = orgsvc.RetrieveMultiple(queryForAccount);
+                if (accounts == null)
+                {
+                    throw new Exception("Entity: " + config.EntityDisplay + " does not have a phone number field, please remove the entity from the config.");
+                }
+
+                returnEntity.Validate = true;
+            }
+            catch (Exception ex)
+            {
+                returnEntity.Validate = false;
+                 returnEntity.Error = ex.Message;
+            }
+
+          return  returnEntity;
+
+            
+        }
+
+        private void GetEntities(IServiceProvider pvdr)
+        {
+            //Get OrgSVC
+            IOrganizationServiceFactory orgsvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService orgSvc = orgsvcFact.CreateOrganizationService(null);
+            List<EntityMetadata> entities = new List<EntityMetadata>();
+            MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+            entityFilter.Conditions.Add(new MetadataConditionExpression("IsValidForAdvancedFind", MetadataConditionOperator.Equals, true));
+            MetadataPropertiesExpression properties = new MetadataPropertiesExpression
+            {
+                AllProperties = false
+            };
+
+            properties.PropertyNames.AddRange(new[] { "DisplayName", "LogicalName", "ObjectTypeCode", "IsCustomEntity", "IconSmallName", "Attributes" });
+            EntityQueryExpression entityQueryExpression = new EntityQueryExpression()
+            {
+                Criteria = entityFilter,
+                Properties = properties
+            };
+            RetrieveMetadataChangesRequest retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest()
+            {
+                Query = entityQueryExpression
+            };
+
+            RetrieveMetadataChangesResponse response = (RetrieveMetadataChangesResponse)orgSvc.Execute(retrieveMetadataChangesRequest);
+            foreach (var entity in response.EntityMetadata)
+            {
+                EntityMetadata entityObject = new EntityMetadata();
+               
+                if (entity.DisplayName.UserLocalizedLabel != null)
+                {
+                    entityObject.DisplayName = entity.DisplayName.UserLocalizedLabel.Label;
+                }
+
+                entityObject.LogicalName = entity.LogicalName;
+                if (!string.IsNullOrWhiteSpace(entity.IconSmallName))
+                {
+                    entityObject.IconUrl = "../../_Grid/cmds/img/16/" + entity.IconSmallName;
+                }
+                else if (entity.IsCustomEntity != null && entity.IsCustomEntity.Value == false && entity.ObjectTypeCode > 0)
+                {
+                    entityObject.IconUrl = "../../_imgs/svg_" + entity.ObjectTypeCode + ".svg";
+                }
+                else
+                    entityObject.IconUrl = "../../_imgs/customobject_16.gif";
+
+                entities.Add(entityObject);
+            }
+            this.entityList = entities;
+        }
+
+        private void GetAttributes(IServiceProvider pvdr, string entityName)
+        {
+            //Get OrgSVC
+            IOrganizationServiceFactory orgsvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService orgSvc = orgsvcFact.CreateOrganizationService(null);
+            MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
+            MetadataPropertiesExpression properties = new MetadataPropertiesExpression
+            {
+                AllProperties = false
+            };
+
+            properties.PropertyNames.AddRange(new[] { "LogicalName", "DisplayName", "AttributeType", "IsValidForAdvancedFind" });
+            AttributeQueryExpression attributeQueryExpression = new AttributeQueryExpression()
+            {
+                Properties = properties
+            };
+            EntityQueryExpression entityQueryExpression = new EntityQueryExpression()
+            {
+                Criteria = entityFilter,
+                AttributeQuery = attributeQueryExpression
+            };
+            RetrieveMetadataChangesRequest retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest()
+            {
+                Query = entityQueryExpression
+            };
+
+            RetrieveMetadataChangesResponse response = (RetrieveMetadataChangesResponse)orgSvc.Execute(retrieveMetadataChangesRequest);
+            List<AttributeMetadata> attributes = new List<AttributeMetadata>();
+            if (!(response.EntityMetadata.Count > 0))
+            {
+                this.errorMessage = "Entity: " + entityName + " was not found.";
+            }
+            else
+            {
+                foreach (var attribute in response.EntityMetadata[0].Attributes)
+                {
+                    if (!attribute.IsValidForAdvancedFind.Value)
+                        continue;
+
+                    AttributeMetadata attributeObject = new AttributeMetadata();
+                    if (attribute.DisplayName.UserLocalizedLabel != null)
+                        attributeObject.DisplayName = attribute.DisplayName.UserLocalizedLabel.Label;
+
+                    attributeObject.LogicalName = attribute.LogicalName;
+                    attributeObject.Type = (int)attribute.AttributeType.Value;
+                    attributeObject.TypeName = attribute.AttributeType.ToString();
+                    attributes.Add(attributeObject);
+                }
+                this.attributeList = attributes;
+            }
+        }
+
+
+        private void GetSetup(IServiceProvider pvdr)
+        {
+            //Retrieve setup entity, if not exist create basic setup
+            IOrganizationServiceFactory pvdOrgSvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService pvdOrgSvc = pvdOrgSvcFact.CreateOrganizationService(null);
+
+            QueryExpression query = new QueryExpression();
+            query.EntityName = "po_setup";
+           
+            query.Orders.Add(new OrderExpression
+            {
+                Order = OrderType.Descending
+            });
+            
+            query.ColumnSet.AddColumns("po_value", "po_key");
+
+            EntityCollection results = pvdOrgSvc.RetrieveMultiple(query);
+
+            if (results != null)
+            {
+                bool recordPageNull = false;
+                bool searchPageNull = false;
+                bool stripPrefixNull = false;
+                bool openNewPhoneNull = false;
+                bool useWildcardNull = false;
+                bool LogItemNull = false;
+                bool LogItemOpenCallNull = false;
+                bool searchResultParamNull = false;
+                bool queriesNull = false;
+
+                foreach (Entity e in results.Entities)
+                {
+                    string key = e.GetAttributeValue<string>("po_key");
+                    string val = e.GetAttributeValue<string>("po_value");
+
+                    switch (key)
+                    {
+                        case "RecordPage":
+                            if (!recordPageNull)
+                            {
+                                recordPageNull = true;
+                                this.Settings.RecordPage = val;
+                            }
+                            break;
+                        case "SearchPage":
+                            if (!searchPageNull)
+                            {
+                                searchPageNull = true;
+                                this.Settings.SearchPage = val;
+                            }
+                            break;
+                        case "StripPrefix":
+                            if (!stripPrefixNull)
+                            {
+                                stripPrefixNull = true;
+                                this.Settings.StripPrefix = val;
+                            }
+                            break;
+                        case "OpenNewPhone":
+                            if (!openNewPhoneNull)
+                            {
+                                openNewPhoneNull = true;
+                                this.Settings.OpenNewPhone = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
+                            }
+                            break;
+                        case "UseWildcard":
+                            if (!useWildcardNull)
+                            {
+                                useWildcardNull = true;
+                                this.Settings.UseWildcard = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
+                            }
+                            break;
+                        case "LogIncomingPhoneCall":
+                            if (!LogItemNull)
+                            {
+                                LogItemNull = true;
+                                this.Settings.LogIncomingPhoneCall = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
+                            }
+                            break;
+                        case "OpenIncomingPhoneCallLog":
+                            if (!LogItemOpenCallNull)
+                            {
+                                LogItemOpenCallNull = true;
+                                this.Settings.OpenIncomingPhoneCallLog = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
+                            }
+                            break;
+                        case "SearchResultParameters":
+                            if (!searchResultParamNull)
+                            {
+                                searchResultParamNull = true;
+                                this.Settings.SearchResultParameters = val;
+                            }
+                            break;
+                        case "Queries":
+                            if (!queriesNull && val != null && val != "")
+                            {
+                                queriesNull = true;
+                                this.setupList = FromJSON(val);
+                            }
+                            break;
+                    }
+                }
+
+                if (!recordPageNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "RecordPage";
+                    setup["po_value"] = "RecordPage.cshtml";
+                    this.Settings.RecordPage = "RecordPage.cshtml";
+                    Guid recordPage = pvdOrgSvc.Create(setup);
+                }
+                if (!searchPageNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "SearchPage";
+                    setup["po_value"] = "RecordPage.cshtml";
+                    this.Settings.SearchPage = "RecordPage.cshtml";
+                    Guid searchPage = pvdOrgSvc.Create(setup);
+                }
+                if (!stripPrefixNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "StripPrefix";
+                    setup["po_value"] = "";
+                    this.Settings.StripPrefix = "";
+                    Guid stripPrefix = pvdOrgSvc.Create(setup);
+                }
+                if (!openNewPhoneNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "OpenNewPhone";
+                    setup["po_value"] = "true";
+                    this.Settings.OpenNewPhone = true;
+                    Guid openNewphone = pvdOrgSvc.Create(setup);
+                }
+                if (!useWildcardNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "UseWildcard";
+                    setup["po_value"] = "true";
+                    this.Settings.UseWildcard = true;
+                    Guid userWildcard = pvdOrgSvc.Create(setup);
+                }
+                if (!searchResultParamNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "SearchResultParameters";
+                    setup["po_value"] = "";
+                    this.Settings.SearchResultParameters = "";
+                    Guid useWildcard = pvdOrgSvc.Create(setup);
+                }
+                if (!queriesNull)
+                {
+                    Entity setup = new Entity("po_setup");
+                    setup["po_key"] = "Queries";
+                    setup["po_value"] = GetDefaultSetup();
+                    this.setupList = FromJSON(GetDefaultSetup());
+                    Guid setups = pvdOrgSvc.Create(setup);
+                }
+            }
+            else
+                throw new Exception("No return results from po_setup on Config Extension");
+        }
+
+        private void UpdateSettings(IServiceProvider pvdr, string json)
+        {
+            //Update All Setting
+            //Retrieve all exisiting po_setup records and delete
+            //Then re-create using given values
+            IOrganizationServiceFactory pvdOrgSvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService pvdOrgSvc = pvdOrgSvcFact.CreateOrganizationService(null);
+
+            QueryExpression query = new QueryExpression();
+            query.EntityName = "po_setup";
+
+            query.Orders.Add(new OrderExpression
+            {
+                Order = OrderType.Descending
+            });
+            
+            query.ColumnSet.AddColumns("po_value", "po_key");
+            query.Criteria.FilterOperator = LogicalOperator.Or;
+            FilterExpression criteria = query.Criteria;
+
+            ConditionExpression condExp = new ConditionExpression();
+            condExp.AttributeName = "po_key";
+            condExp.Operator = ConditionOperator.Equal;
+            condExp.Values.Add("RecordPage");
+            criteria.AddCondition(condExp);
+
+            ConditionExpression condExp1 = new ConditionExpression();
+            condExp1.AttributeName = "po_key";
+            condExp1.Operator = ConditionOperator.Equal;
+            condExp1.Values.Add("SearchPage");
+            criteria.AddCondition(condExp1);
+
+            ConditionExpression condExp2 = new ConditionExpression();
+            condExp2.AttributeName = "po_key";
+            condExp2.Operator = ConditionOperator.Equal;
+            condExp2.Values.Add("StripPrefix");
+            criteria.AddCondition(condExp2);
+
+            ConditionExpression condExp3 = new ConditionExpression();
+            condExp3.AttributeName = "po_key";
+            condExp3.Operator = ConditionOperator.Equal;
+            condExp3.Values.Add("OpenNewPhone");
+            criteria.AddCondition(condExp3);
+
+            ConditionExpression condExp4 = new ConditionExpression();
+            condExp4.AttributeName = "po_key";
+            condExp4.Operator = ConditionOperator.Equal;
+            condExp4.Values.Add("UseWildcard");
+            criteria.AddCondition(condExp4);
+
+            ConditionExpression condExp5 = new ConditionExpression();
+            condExp5.AttributeName = "po_key";
+            condExp5.Operator = ConditionOperator.Equal;
+            condExp5.Values.Add("LogIncomingPhoneCall");
+            criteria.AddCondition(condExp5);
+
+            ConditionExpression condExp6 = new ConditionExpression();
+            condExp6.AttributeName = "po_key";
+            condExp6.Operator = ConditionOperator.Equal;
+            condExp6.Values.Add("OpenIncomingPhoneCallLog");
+            criteria.AddCondition(condExp6);
+
+            ConditionExpression condExp7 = new ConditionExpression();
+            condExp7.AttributeName = "po_key";
+            condExp7.Operator = ConditionOperator.Equal;
+            condExp7.Values.Add("SearchResultParameters");
+            criteria.AddCondition(condExp7);
+
+            EntityCollection results = pvdOrgSvc.RetrieveMultiple(query);
+
+            if (results != null)
+            {
+                Settings setting = FromJSONSettings(json);
+
+                foreach (Entity e in results.Entities)
+                {
+                    pvdOrgSvc.Delete(e.LogicalName, e.Id);
+                }
+
+                Entity setup = new Entity("po_setup");
+                setup["po_key"] = "RecordPage";
+                setup["po_value"] = setting.RecordPage;
+                Guid recordPage = pvdOrgSvc.Create(setup);
+
+                Entity setup2 = new Entity("po_setup");
+                setup2["po_key"] = "SearchPage";
+                setup2["po_value"] = setting.SearchPage;
+                Guid searchPage = pvdOrgSvc.Create(setup2);
+
+                Entity setup3 = new Entity("po_setup");
+                setup3["po_key"] = "StripPrefix";
+                setup3["po_value"] = setting.StripPrefix;
+                Guid stripPrefix = pvdOrgSvc.Create(setup3);
+
+                Entity setup4 = new Entity("po_setup");
+                setup4["po_key"] = "OpenNewPhone";
+                setup4["po_value"] = setting.OpenNewPhone ? "true" : "false";
+                Guid openNewphone = pvdOrgSvc.Create(setup4);
+
+                Entity setup5 = new Entity("po_setup");
+                setup5["po_key"] = "UseWildcard";
+                setup5["po_value"] = setting.UseWildcard ? "true" : "false";
+                Guid useWildcard = pvdOrgSvc.Create(setup5);
+
+                Entity setup6 = new Entity("po_setup");
+                setup6["po_key"] = "LogIncomingPhoneCall";
+                setup6["po_value"] = setting.LogIncomingPhoneCall ? "true" : "false";
+                pvdOrgSvc.Create(setup6);
+
+                Entity setup7 = new Entity("po_setup");
+                setup7["po_key"] = "OpenIncomingPhoneCallLog";
+                setup7["po_value"] = setting.OpenIncomingPhoneCallLog ? "true" : "false";
+                pvdOrgSvc.Create(setup7);
+
+                Entity setup8 = new Entity("po_setup");
+                setup8["po_key"] = "SearchResultParameters";
+                setup8["po_value"] = setting.SearchResultParameters;
+                Guid searchResult = pvdOrgSvc.Create(setup8);
+            }
+            else
+                throw new Exception("No return results from po_setup command / settings");
+        }
+
+        private void UpdateEntity(IServiceProvider pvdr, string json)
+        {
+            //Update PowerPhone setups
+            IOrganizationServiceFactory pvdOrgSvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService pvdOrgSvc = pvdOrgSvcFact.CreateOrganizationService(null);
+
+            //Retrieve all exisiting po_setup entity records and delete
+
+            QueryExpression query = new QueryExpression();
+            query.EntityName = "po_setup";
+
+            query.Orders.Add(new OrderExpression
+            {
+                Order = OrderType.Descending
+            });
+            
+            query.ColumnSet.AddColumns("po_value", "po_key");
+            query.Criteria.AddCondition(new ConditionExpression
+            {
+                AttributeName = "po_key",
+                Operator = ConditionOperator.Equal,
+                Values = { "Queries" }
+            });
+
+            EntityCollection results = pvdOrgSvc.RetrieveMultiple(query);
+
+            if (results != null)
+            {
+
+
+                foreach (Entity e in results.Entities)
+                {
+                    pvdOrgSvc.Delete(e.LogicalName, e.Id);
+                }
+
+                Entity setup = new Entity("po_setup");
+                setup["po_key"] = "Queries";
+                setup["po_value"] = json;
+                Guid configEntitys = pvdOrgSvc.Create(setup);
+
+
+            }
+            else
+                throw new Exception("No return results from po_setup command");
+        }
+
+        private Settings FromJSONSettings(string str)
+        {
+            Settings configItem = null;
+            using (MemoryStream responseStream = new MemoryStream(Encoding.Unicode.GetBytes(str)))
+            {
+                var serializer = new DataContractJsonSerializer(typeof(Settings));
+                configItem = serializer.ReadObject(responseStream) as Settings;
+            }
+            return configItem;
+        }
+
+        private List<ConfigEntity> FromJSON(string str)
+        {
+            List<ConfigEntity> configItem = null;
+            using (MemoryStream responseStream = new MemoryStream(Encoding.Unicode.GetBytes(str)))
+            {
+                var serializer = new DataContractJsonSerializer(typeof(List<ConfigEntity>));
+                configItem = serializer.ReadObject(responseStream) as List<ConfigEntity>;
+            }
+            return configItem;
+        }
+
+        private void GetSolutionDetails(IServiceProvider pvdr)
+        {
+            IOrganizationServiceFactory pvdOrgSvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService pvdOrgSvc = pvdOrgSvcFact.CreateOrganizationService(null);
+
+            QueryExpression query = new QueryExpression();
+            query.ColumnSet.AddColumn("uniquename");
+            query.EntityName = "solution";
+            query.Criteria.FilterOperator = LogicalOperator.Or;
+
+            FilterExpression criteria = query.Criteria;
+            ConditionExpression condExp = new ConditionExpression
+            {
+                AttributeName = "uniquename",
+                Operator = ConditionOperator.Equal,
+                Values = { "PowerPhone" }
+            };
+            criteria.AddCondition(condExp);
+
+            FilterExpression criteria1 = query.Criteria;
+            ConditionExpression condExp1 = new ConditionExpression
+            {
+                AttributeName = "uniquename",
+                Operator = ConditionOperator.Equal,
+                Values = { "PowerPhone2015Extension" }
+            };
+            criteria1.AddCondition(condExp1);
+
+            FilterExpression criteria3 = query.Criteria;
+            ConditionExpression condExp3 = new ConditionExpression
+            {
+                AttributeName = "uniquename",
+                Operator = ConditionOperator.Equal,
+                Values = { "PowerPhonePackage" }
+            };
+            criteria3.AddCondition(condExp3);
+
+            FilterExpression criteria4 = query.Criteria;
+            ConditionExpression condExp4 = new ConditionExpression
+            {
+                AttributeName = "uniquename",
+                Operator = ConditionOperator.Equal,
+                Values = { "PowerPhoneExtension" }
+            };
+            criteria4.AddCondition(condExp4);
+
+            try
+            {
+                EntityCollection results = pvdOrgSvc.RetrieveMultiple(query);
+
+                if (results != null && results.Entities != null)
+                {
+                    foreach (Entity e in results.Entities)
+                    {
+                        string name = e.GetAttributeValue<string>("uniquename");
+
+                        switch (name)
+                        {
+                            case "PowerPhone":
+                                if (Settings.GlobalInstalled == null)
+                                {
+                                    this.Settings.GlobalInstalled = "PowerPhone";
+                                }
+                                break;
+                            case "PowerPhoneExtension":
+                                if (Settings.FindInstalled == null)
+                                {
+                                    this.Settings.FindInstalled = "PowerPhone";
+                                }
+                                break;
+                            case "PowerPhonePackage":
+                                this.Settings.GlobalInstalled = "PowerPhonePackage";
+                                break;
+                            case "PowerPhone2015Extension":
+                                this.Settings.FindInstalled = "PowerPhonePackage";
+                                break;
+                        }
+
+                    }
+                }
+                else
+                    throw new Exception("No return results from solution");
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
+        private string GetDefaultSetup()
+        {
+           string org = "[{\"EntityName\":\"account\",\"EntityDisplay\":\"Account\",\"LookupType\":\"Account\",\"EntityIcon\":\"../../_imgs/ico_16_1.gif\",\"NameField\":\"name\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"telephone3, telephone1, telephone2, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"contact\",\"EntityDisplay\":\"Contact\",\"LookupType\":\"Contact\",\"EntityIcon\":\"../../_imgs/ico_16_2.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"lead\",\"EntityDisplay\":\"Lead\",\"LookupType\":\"Lead\",\"EntityIcon\":\"../../_imgs/ico_16_4.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"po_setup\",\"EntityDisplay\":\"PowerPhone Setup\",\"LookupType\":\"PowerPhone Setup\",\"EntityIcon\":\"../../_Grid/cmds/img/16/po_setup.gif\",\"NameField\":\"po_key\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"},{\"EntityName\":\"incident\",\"EntityDisplay\":\"Case\",\"LookupType\":\"Case\",\"EntityIcon\":\"../../_imgs/ico_16_112.gif\",\"NameField\":\"ticketnumber\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"}]";
+            return org;
+        }
+    }
+}

@@ -1,0 +1,340 @@
+using System;
+using System.Xml;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
+{
+    public class Email : IPlugin
+    {
+        private XmlDocument _secureConfig;
+
+        // configuration options
+        private int scoreValue; 
+        private int validationRule; 
+        private int rulesApplyTo;
+        private Guid publisherId; 
+        private string scoreReason = string.Empty;
+        private string contentSource = string.Empty;
+        private string uniqueCharacteristic = string.Empty;
+
+        public Email(string unsecureConfig, string secureConfig)
+        {
+            // With no secure configuration _secureConfig stays null, and Execute does nothing.
+            // LoadXml throws on malformed XML, which fails plug-in registration or instantiation.
+            if (String.IsNullOrEmpty(secureConfig)) return;
+
+            if (!string.IsNullOrEmpty(secureConfig))
+            {
+                _secureConfig = new XmlDocument();
+                _secureConfig.LoadXml(secureConfig);
+            }
+
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            // This makes the plug-in a no-op until scoring rules are configured.
+            if (_secureConfig == null || _secureConfig.DocumentElement == null) return;
+
+            var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            try
+            {
+                // Obtain the execution context service from the service provider.
+                var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+
+                // The InputParameters collection contains all the data passed in the message request.                
+                if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
+                {
+                    // Obtain the target entity from the input parameters.
+                    var entity = (Entity)context.InputParameters["Target"];
+
+                    // Obtain the organization service reference.
+                    var serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+                    // A null user id creates the service in the context of the system user.
+                    var organizationService = serviceFactory.CreateOrganizationService(null);
+
+                    // validate license
+                    if (!UtilFunctions.HadRecentPositiveResult())
+                    {
+                        UtilFunctions.ValidateLicense(serviceProvider);
+                        UtilFunctions.SetLastPositiveResult();
+                    }
+
+                    // code logic
+                    BeginCodeLogic(organizationService, entity, tracingService, context);
+                }
+            }
+            catch (Exception ex)
+            {
+                tracingService.Trace("PowerScoreEmail: {0}", new object[] { ex.ToString() });
+                // All failures, including configuration errors, surface to the caller as
+                // InvalidPluginExecutionException after the full exception is traced.
+                throw new InvalidPluginExecutionException(UtilFunctions.GetExceptionMessage(ex));
+            }
+        }
+
+        private void BeginCodeLogic(IOrganizationService organizationService, Entity entity, ITracingService tracingService, IPluginExecutionContext context)
+        {
+            tracingService.Trace("PowerScoreEmail: BeginCodeLogic", new object[] { });
+
+            var logicalCollectionName = string.Empty;
+            var targetEnitity = new Entity();
+            var regardingObject = new EntityReference();
+            int messageType = 0;
+            string memors = string.Empty;
+            bool from3 = false;
+
+            // get the message type information
+            string messageInfo = GetMessageInfo(organizationService);
+            tracingService.Trace("PowerScoreEmail: MessageInfo=" + messageInfo, new object[] { });
+
+            // Run on workflow
+            string[] messageTypeInfo = messageInfo.Split('.');
+            // messageInfo is split on '.', and only a fourth segment equal to "3" sets from3; an
+            // empty or short value leaves it false. When the first segment is "null", from3 stays
+            // false whatever follows.
+            if (messageTypeInfo[0] != "null" && messageTypeInfo.Length > 3 && messageTypeInfo[3] == "3") from3 = true;
+            if ((context.PrimaryEntityName == "email" || context.PrimaryEntityName == "appointment") && context.MessageName == "Create" && from3)
+            {
+                tracingService.Trace("PowerScoreEmail: run from workflow", new object[] { });
+                if (context.PrimaryEntityName == "appointment")
+                {
+                    tracingService.Trace("PowerScoreEmail: Calendar (appointment)", new object[] { });
+                    // The record is read back by id because the subject is taken from the stored
+                    // appointment, not from the Target.
+                    var result = GetAppointmentEntity(entity.Id.ToString(), organizationService);
+                    if (result == null) return;
+                    regardingObject = result.Contains("regardingobjectid") ? result.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+                    // messageType here comes from the Target, while the subject comes from the
+                    // retrieved record.
+                    messageType = entity.Contains("messagetypecode") ? entity.GetAttributeValue<int>("messagetypecode") : 0;
+                    memors = result.Contains("subject") ? result.GetAttributeValue<string>("subject") : string.Empty;
+                }
+                else
+                {
+                    tracingService.Trace("PowerScoreEmail: Outlook (Email)", new object[] { });
+                    if (context.PreEntityImages.Contains("emailsync"))
+                    {
+                        targetEnitity = context.PreEntityImages["emailsync"];
+                    }
+
+                    // targetEnitity starts as a new Entity and is null only if the registered
+                    // pre-image is null. Without an "emailsync" image the lookups below fall back
+                    // to an empty entity.
+                    if (targetEnitity == null) return;
+
+                    // The Target is preferred over the pre-image; if neither holds the attribute,
+                    // the method returns.
+                    EntityReference regardingobjectid = entity.Contains("email_activity_parties") ? entity.GetAttributeValue<EntityReference>("email_activity_parties") : targetEnitity.Contains("email_activity_parties") ? targetEnitity.GetAttributeValue<EntityReference>("email_activity_parties") : null;
+                    if (regardingobjectid == null)
+                    {
+                        tracingService.Trace("PowerScoreEmail: return no regardingobjectid", new object[] { });
+                        return;
+                    }
+
+                    // Retrieve throws rather than returning null when the record does not exist,
+                    // and that exception reaches the catch in Execute.
+                    Entity regardingobjectEntity = organizationService.Retrieve(regardingobjectid.LogicalName, regardingobjectid.Id, new ColumnSet(new string[] { "messagetypecode" }));
+                    if (regardingobjectEntity == null)
+                    {
+                        tracingService.Trace("PowerScoreEmail: return no regardingobjectEntity", new object[] { });
+                        return;
+                    }
+
+                    regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : targetEnitity.Contains("regardingobjectid") ? targetEnitity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+                    messageType = regardingobjectEntity.Contains("messagetypecode") ? regardingobjectEntity.GetAttributeValue<int>("messagetypecode") : 0;
+                    memors = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : string.Empty;
+                }
+            }
+            else if (context.PrimaryEntityName == "email" && context.MessageName == "Create" && !from3)
+            {
+                // email
+                if (context.PreEntityImages.Contains("emailsync"))
+                {
+                    targetEnitity = context.PreEntityImages["emailsync"];
+                }
+                if (targetEnitity == null) return;
+                regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : targetEnitity.Contains("regardingobjectid") ? targetEnitity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+                messageType = entity.Contains("messagetypecode") ? entity.GetAttributeValue<int>("messagetypecode") : 0;
+                memors = targetEnitity.Contains("subject") ? targetEnitity.GetAttributeValue<string>("subject") : string.Empty;
+
+            }
+            else if (context.PrimaryEntityName == "activitymimeattachment" && context.MessageName == "Create")
+            {
+                EntityReference to_activityid = entity.Contains("activityid") ? entity.GetAttributeValue<EntityReference>("activityid") : null;
+                if (to_activityid == null)
+                {
+                    return;
+                }
+                else
+                {
+                    // The attachment's activity is always retrieved as an email, whatever its
+                    // type.
+                    regardingObject = this.GetRegardingObject(to_activityid.Id, organizationService);
+                    // attachmentbody is the text matched by SpecificClickThrough rules.
+                    logicalCollectionName = entity.Contains("attachmentbody") ? entity.GetAttributeValue<string>("attachmentbody") : string.Empty;
+                }
+
+            }
+
+            // This covers a missing regardingobjectid on any path; for other messages and entities
+            // regardingObject stays an empty reference and the type check below returns.
+            if (regardingObject == null) return;
+
+            if (regardingObject.LogicalName != "contact" && regardingObject.LogicalName != "lead") return;
+
+            // scoreValue, publisherId, scoreReason and the other option fields are instance state
+            // written once per rule, and an optional attribute missing from a rule keeps the value
+            // left by the previous rule. Because these fields live on the plug-in instance,
+            // concurrent executions can interleave their writes.
+            foreach (XmlElement childnode in _secureConfig.DocumentElement.ChildNodes)
+            {
+                // A rule is skipped unless it has a parameter id, a rule code and a value; the
+                // null checks on these three attributes that follow therefore always pass.
+                if (childnode.Attributes["act_parameterdataid"] == null || childnode.Attributes["act_rule"] == null || childnode.Attributes["act_value"] == null) continue;
+
+                // Convert.ToInt32 throws on a non-numeric value, and the outer catch turns that
+                // into an InvalidPluginExecutionException, so one malformed rule aborts the whole
+                // operation.
+                if (childnode.Attributes["act_value"] != null) scoreValue = Convert.ToInt32(childnode.Attributes["act_value"].Value);
+
+                // new Guid throws FormatException on a malformed id, with the same effect as a bad
+                // number.
+                if (childnode.Attributes["act_parameterdataid"] != null) this.publisherId = new Guid(childnode.Attributes["act_parameterdataid"].Value);
+                if (childnode.Attributes["act_characteristic"] != null) this.scoreReason = childnode.Attributes["act_characteristic"].Value;
+                if (childnode.Attributes["appliestocode"] != null) this.rulesApplyTo = Convert.ToInt32(childnode.Attributes["appliestocode"].Value);
+                if (childnode.Attributes["act_rule"] != null) this.validationRule = Convert.ToInt32(childnode.Attributes["act_rule"].Value);
+                if (childnode.Attributes["act_messagetype"] != null) this.contentSource = childnode.Attributes["act_messagetype"].Value;
+                if (childnode.Attributes["act_subject"] != null) this.uniqueCharacteristic = childnode.Attributes["act_subject"].Value;
+
+                Rule rule;
+                // The integer is round-tripped through its string form. Enum.TryParse accepts any
+                // numeric string, including values with no defined member, so only a non-numeric
+                // string would fail here.
+                if (!Enum.TryParse(this.validationRule.ToString(), true, out rule)) throw new InvalidPluginExecutionException("Invalid validation rule.");
+
+                ApplyRuleTo applyRuleTo;
+                if (!Enum.TryParse(this.rulesApplyTo.ToString(), true, out applyRuleTo)) throw new InvalidPluginExecutionException("Invalid rule target.");
+
+                // A rule whose target matches the regarding record's type is skipped, so scoring
+                // only continues when the target does not match. For example, a Contact rule is
+                // not applied to a contact.
+                if (regardingObject.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                {
+                    continue;
+                }
+                if (regardingObject.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                {
+                    continue;
+                }
+                switch (rule)
+                {
+                    case Rule.EmailOpened:
+                        // In this branch, messageType is 0 whenever the email carries no
+                        // messagetypecode, and then no score is created.
+                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !from3)
+                        {
+                            UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                        }
+                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && from3)
+                        {
+                            UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                        }
+                        break;
+                    case Rule.SpecificEmailOpened:
+                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !from3)
+                        {
+                            // The match is a case-sensitive substring test of the subject against
+                            // act_messagetype. An empty contentSource matches any non-empty
+                            // subject.
+                            if (!string.IsNullOrEmpty(memors) && memors.Contains(contentSource))
+                            {
+                                UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                            }
+                        }
+                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && from3)
+                        {
+                            if (!string.IsNullOrEmpty(memors) && memors.Contains(contentSource))
+                            {
+                                UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                            }
+                        }
+                        break;
+                    case Rule.ClickThrough:
+                        if (context.MessageName == "Create" && context.PrimaryEntityName == "activitymimeattachment")
+                        {
+                            UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                        }
+                        break;
+                    case Rule.SpecificClickThrough:
+                        if (context.MessageName == "Create" && context.PrimaryEntityName == "activitymimeattachment")
+                        {
+                            // The match is a case-sensitive substring test of the attachment body
+                            // against act_subject, and an empty act_subject matches any non-empty
+                            // body.
+                            if (!string.IsNullOrEmpty(logicalCollectionName) && logicalCollectionName.Contains(uniqueCharacteristic))
+                            {
+                                UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
+                            }
+                        }
+                        break;
+                }
+            }
+        }
+
+        private EntityReference GetRegardingObject(Guid guid, IOrganizationService organizationService)
+        {
+            var retVal = default(EntityReference);
+            // Retrieve throws if no email with this id exists, so attachments on other activity
+            // types fail here.
+            var result = organizationService.Retrieve("email", guid, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "regardingobjectid" }));
+            retVal = result.Contains("regardingobjectid") ? result.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+            return retVal;
+        }
+
+        private string GetMessageInfo(IOrganizationService organizationService)
+        {
+            QueryExpression query = new QueryExpression();
+            query.EntityName = "powerscore_scoreinfo";
+            query.ColumnSet = new ColumnSet(new string[] { "powerscore_scoreminfo" });
+            query.Criteria = new FilterExpression();
+            // Only the first matching record is used; if it lacks the attribute, the indexer
+            // throws KeyNotFoundException.
+            query.Criteria.AddCondition("powerscore_scoreid", ConditionOperator.Equal, "777ED540-CEBE-E311-9A0F-00155DBA0718");
+            var result = organizationService.RetrieveMultiple(query);
+
+            if (result.Entities != null && result.Entities.Count > 0)
+                return result.Entities[0].Attributes["powerscore_scoreminfo"].ToString();
+            else
+                return "";
+        }
+        /// <summary>
+        /// Returns the first appointment whose activityid equals ParentID, or null when none is
+        /// found. ParentID is inserted into the FetchXML between braces.
+        /// </summary>
+        private Entity GetAppointmentEntity(string ParentID, IOrganizationService organizationService)
+        {
+           string FetchXMLString = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+              <entity name='appointment'>
+              <attribute name='subject' />
+              <attribute name='createdon' />
+              <attribute name='messagetypecode' />
+              <order attribute='subject' descending='false' />
+              <filter type='and'>
+                <condition attribute='activityid' operator='eq' uitype='appointment' value='{" + ParentID + "}' />" +
+               "</filter></entity></fetch>";
+           EntityCollection EntColl = organizationService.RetrieveMultiple(new FetchExpression(FetchXMLString));
+           if (EntColl != null)
+               if (EntColl.Entities != null)
+                   if (EntColl.Entities.Count > 0)
+                       return EntColl.Entities[0];
+                   else
+                       return null;
+               else
+                   return null;
+           else
+               return null;
+        }
+    }
+}

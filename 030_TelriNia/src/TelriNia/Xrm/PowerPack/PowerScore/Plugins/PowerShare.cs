@@ -1,0 +1,249 @@
+#region
+
+using System;
+using System.Xml;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using TelriNia.Xrm.PowerPack.PowerScore.Interface;
+                    
+#endregion
+
+namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
+{
+    /// <summary>
+    /// Scores the contact or lead behind a shared bundle when a PowerShare access record is
+    /// updated, using one rule per child element of the secure configuration.
+    /// </summary>
+    public class PowerShare : IPlugin
+    {
+        private readonly XmlDocument _xmlConfig;
+        private EntityReference _parentClonedDocument;
+        private EntityReference _parentClonedBundle;
+        private int _entityType;
+        private int _attributestoUserMap;
+        private int _uriMatchOption;
+        private int _entityTypeImage;
+        private int _entityTypeTarget;
+        private Guid _accessObjectId;
+        private string _attributeToUser;
+        private string _specificDocumentOrBundleNameNode;
+        private Entity _preImage = new Entity();
+
+        private string _specificDocumentName = string.Empty;
+        private string _specificDocumentOrBundleName = string.Empty;
+
+        public PowerShare(string unsecureConfig, string secureConfig)
+        {
+            // Without secure configuration no rules are loaded, and Execute returns before doing
+            // anything.
+            if (!string.IsNullOrEmpty(secureConfig))
+            {
+                _xmlConfig = new XmlDocument();
+                _xmlConfig.LoadXml(secureConfig);
+            }
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            // if config is not set then no point in proceeding the plug-in execution
+            if (_xmlConfig == null || _xmlConfig.DocumentElement == null) return;
+
+            var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            var trace = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            if (trace == null) 
+                throw new InvalidPluginExecutionException("Failed to get the ITracingService object");
+
+            // Only runs for an Entity target, so a request whose Target is a reference or missing
+            // is ignored.
+            if (!(context.InputParameters.Contains("Target")) || !(context.InputParameters["Target"] is Entity)) return;
+
+            var entity = (Entity)(context.InputParameters["Target"]);
+            if (entity.LogicalName != PluginConstants.PowerShareAccess) return;
+            
+            try
+            {
+                var factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+                // Passing null runs the service as the system user, so the bundle and score
+                // records are read and written regardless of the caller's rights.
+                var service = factory.CreateOrganizationService(null);
+
+                // The license is checked only when there is no recent positive result, which keeps
+                // the check off most executions.
+                if (!UtilFunctions.HadRecentPositiveResult())
+                {
+                    UtilFunctions.ValidateLicense(serviceProvider);
+                    UtilFunctions.SetLastPositiveResult();
+                }
+
+                trace.Trace("PowerShare plugin execution started.");
+
+                if (context.MessageName == PluginConstants.MessageUpdate)
+                {
+                    // Getting the pre-Image for checking the accessed flag.
+                    if (context.PreEntityImages.Contains(PluginConstants.PreImageKey))
+                        _preImage = context.PreEntityImages[PluginConstants.PreImageKey];
+
+                    if (_preImage == null)
+                        return;
+
+                    // GetAttributeValue returns 0 when the attribute is absent, so a pre-image
+                    // without an access state reads as 0.
+                    _entityTypeImage = _preImage.GetAttributeValue<int>(PluginConstants.AccessState);
+                    _specificDocumentOrBundleNameNode = _preImage.Contains(PluginConstants.Name) ? _preImage.GetAttributeValue<string>(PluginConstants.Name) : string.Empty;
+
+                    //Target resource
+                    _entityTypeTarget = entity.GetAttributeValue<int>(PluginConstants.AccessState);
+                    // Scoring needs the bundle reference, and its Name is what the rules compare
+                    // against.
+                    _parentClonedBundle = _preImage.Contains(PluginConstants.ParentClonedBundle) ? _preImage.GetAttributeValue<EntityReference>(PluginConstants.ParentClonedBundle) : null;
+
+                    if (_parentClonedBundle == null) 
+                        return;
+
+                    _parentClonedDocument = GetParentClonedDocument(service, _parentClonedBundle.Id);
+                    
+                    if(_parentClonedDocument == null)
+                        return;
+
+                    // Any other parent type ends the run without scores.
+                    if (_parentClonedDocument.LogicalName == EntityNames.Contact || _parentClonedDocument.LogicalName == EntityNames.Lead)
+                    {
+                        trace.Trace("The parent Bundle is assigned to either contact or lead and configuration settings is applied");
+                        SetConfiguration(service, entity);
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                trace.Trace("ERROR: {0}", exception.ToString());
+                // Rethrowing as InvalidPluginExecutionException lets the platform show the message
+                // to the user and roll back the operation.
+                throw new InvalidPluginExecutionException(UtilFunctions.GetExceptionMessage(exception));
+            }
+        }
+
+        private EntityReference GetParentClonedDocument(IOrganizationService service, Guid clonedBundleId)
+        {
+            EntityReference parentClonedDocument = null;
+            var clonedBundleColumnSet = new ColumnSet(PluginConstants.SourceBundle, PluginConstants.ParentContact);
+            var cloneDocumentBundle = service.Retrieve(PluginConstants.PowerShareDocumentBundle, clonedBundleId, clonedBundleColumnSet);
+
+            if (cloneDocumentBundle != null)
+            {
+                var contact = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.ParentContact);
+                var lead = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.SourceBundle);
+                // When both references are set the contact wins over the value read from the
+                // source bundle column.
+                parentClonedDocument = contact ?? lead;
+            }
+            return parentClonedDocument;
+        }
+
+        private void SetConfiguration(IOrganizationService service, Entity entity)
+        {
+            // Configuration Settings for setting the score record.
+
+            var setting = _xmlConfig.DocumentElement.ChildNodes.GetEnumerator();
+
+            while (setting.MoveNext())
+            {
+                // The cast throws for non-element children such as XML comments, and that error
+                // surfaces through the catch in Execute.
+                var childNode = (XmlElement)setting.Current;
+
+                // Nodes missing the access id, rule or entity type are skipped, so those three
+                // reads below always find their attribute.
+                if (childNode.Attributes[PluginConstants.ConfigurationAccessId] == null ||
+                    childNode.Attributes[PluginConstants.RuleName] == null ||
+                    childNode.Attributes[PluginConstants.EntityType] == null) continue;
+
+                if (childNode.Attributes[PluginConstants.EntityType] != null)
+                    _entityType = Convert.ToInt32(childNode.Attributes[PluginConstants.EntityType].Value);
+
+                if (childNode.Attributes[PluginConstants.ConfigurationAccessId] != null)
+                    _accessObjectId = new Guid(childNode.Attributes[PluginConstants.ConfigurationAccessId].Value);
+
+                if (childNode.Attributes[PluginConstants.AccessToAttribute] != null)
+                    _attributeToUser = childNode.Attributes[PluginConstants.AccessToAttribute].Value;
+
+                if (childNode.Attributes[PluginConstants.RuleName] != null)
+                    _uriMatchOption = Convert.ToInt32(childNode.Attributes[PluginConstants.RuleName].Value);
+
+                // These fields are not reset between nodes, so a node that leaves out an optional
+                // attribute keeps the value from an earlier node.
+                if (childNode.Attributes[PluginConstants.AttributestoUserMap] != null)
+                    _attributestoUserMap = Convert.ToInt32(childNode.Attributes[PluginConstants.AttributestoUserMap].Value);
+
+                if (childNode.Attributes["OpenBundleName"] != null)
+                    _specificDocumentOrBundleName = childNode.Attributes["OpenBundleName"].Value;
+
+                if (childNode.Attributes["OpenDocumentName"] != null)
+                    _specificDocumentName = childNode.Attributes["OpenDocumentName"].Value;
+
+                Rule rule;
+                // TryParse accepts any integer, including ones with no named member; such a rule
+                // matches no case below and creates no score.
+                if (!Enum.TryParse(_uriMatchOption.ToString(), true, out rule))
+                    throw new InvalidPluginExecutionException(PluginConstants.InvalidRule);
+
+                ApplyRuleTo applyRuleTo;
+                if (!Enum.TryParse(_attributestoUserMap.ToString(), true, out applyRuleTo))
+                    throw new InvalidPluginExecutionException(PluginConstants.InvalidAttributesToMap);
+
+                // A rule whose target type equals the parent record's type is skipped for that
+                // parent.
+                if (_parentClonedDocument.LogicalName == EntityNames.Contact && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                    continue;
+
+                if (_parentClonedDocument.LogicalName == EntityNames.Lead && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                    continue;
+                
+                switch (rule)
+                {
+
+                    // The access record counts as a bundle opening when its name equals the bundle
+                    // name.
+                    case Rule.OpenedBundle:
+
+                        //if open bundle
+                        if (_parentClonedBundle.Name == _specificDocumentOrBundleNameNode)
+                        {
+                            //Trigger score if any bundle is opened 
+                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                        }
+                        break;
+                    // A name different from the bundle name means a document inside the bundle was
+                    // opened.
+                    case Rule.OpenedDocument:
+                        if (_parentClonedBundle.Name != _specificDocumentOrBundleNameNode)
+                        {
+                            //Trigger score if any document is opened 
+                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                        }
+                        break;
+
+                    case Rule.OpenedSpecificBundle:
+                        // Both the configured bundle name and the access record name must equal
+                        // the bundle name.
+                        if (_specificDocumentOrBundleName == _parentClonedBundle.Name && _parentClonedBundle.Name == _specificDocumentOrBundleNameNode)
+                        {
+                            //Trigger score if the specific bundle is opened 
+                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                        }
+                        break;
+
+                    case Rule.OpenedSpecificDocument:
+                        // Only the access record name is compared with the configured document
+                        // name; the bundle name plays no part.
+                        if (_specificDocumentName == _specificDocumentOrBundleNameNode)
+                        {
+
+                            //Trigger score if the specific document is opened 
+                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                        }
+                        break;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,424 @@
+using System;
+using System.Xml;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using System.ServiceModel;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
+{
+    public class WebTraffic : IPlugin
+    {
+
+
+        #region Members
+        private XmlDocument _config = null;
+        private EntityReference _contact = null;
+        private EntityReference _lead = null;
+        private EntityReference _oldContact = null;
+        private EntityReference _oldLead = null;
+        private int _count;
+        private int _applyToEntity;
+        private int _durationInMilliseconds;
+        private int _heatLevel;
+        private int _oldTimeOnPage;
+        private int _timeOnPage;
+        private int _rule;
+        private int _visits;
+        private Guid _pageId;
+        private Guid _contextId;
+        private string _pageName;
+        private string _urlSubValue;
+        private string _utlAddress;
+        private string _currentSessionId;
+        private EntityCollection _visitRec;
+        private Entity postImage = new Entity();
+
+        #endregion
+
+        /// <summary>
+        /// Rules come from the secure configuration as XML. With no secure configuration, _config
+        /// stays null and Execute does nothing.
+        /// </summary>
+        public WebTraffic(string unsecureConfig, string secureConfig)
+        {
+            if (!string.IsNullOrEmpty(secureConfig))
+            {
+                _config = new XmlDocument();
+                _config.LoadXml(secureConfig);
+            }
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        {
+
+
+            // A missing or empty configuration disables scoring and does not fail the save.
+            if (_config == null || _config.DocumentElement == null)
+            {
+                return;
+            }
+
+
+
+            var contextHelper = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+
+            if (tracingService == null)
+                throw new InvalidPluginExecutionException("Tracing service not found.");
+
+            if (contextHelper.InputParameters.Contains(Constants.TargetEntity) && contextHelper.InputParameters[Constants.TargetEntity] is Entity)
+            {
+                var entity = (Entity)contextHelper.InputParameters[Constants.TargetEntity];
+                // Registered steps may pass other entities. Only visit records are scored.
+                if (entity.LogicalName != Constants.WebTraffic)
+                {
+                    return;
+                }
+                try
+                {
+                    var factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+                    var serviceHelper = factory.CreateOrganizationService(null);
+                    // The license is checked only when no recent positive result is recorded,
+                    // which avoids a check on every call.
+                    if (!UtilFunctions.HadRecentPositiveResult())
+                    {
+                        UtilFunctions.ValidateLicense(serviceProvider);
+                        UtilFunctions.SetLastPositiveResult();
+                    }
+
+                    DateTime effectiveDate = new DateTime();
+                    if (contextHelper.MessageName == Constants.Update)
+                    {
+                        if (contextHelper.PreEntityImages.Contains(Constants.Attribute_ImageType))
+                        {
+                            postImage = contextHelper.PreEntityImages[Constants.Attribute_ImageType];
+                        }
+
+                        if (postImage == null)
+                            return;
+
+                        // The earlier value is kept so HandleTimeOnPage can tell whether this save
+                        // crossed the threshold.
+                        _oldTimeOnPage = (postImage.Contains(Constants.Attribute_Visits)) ? postImage.GetAttributeValue<int>(Constants.Attribute_Visits) : 0;
+                        // Keeps the visit's original effective date on updates. The current time
+                        // is used only when the pre-image lacks it.
+                        effectiveDate = (postImage.Contains(Constants.Attribute_EffectiveDate)) ? postImage.GetAttributeValue<DateTime>(Constants.Attribute_EffectiveDate) : DateTime.UtcNow;
+                        _oldContact = (postImage.Contains(Constants.Attribute_Contact)) ? postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
+                        _oldLead = (postImage.Contains(Constants.Attribute_Lead)) ? postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
+                        // An Update target carries only changed attributes. Each value therefore
+                        // falls back to the pre-image, so unchanged links and values are still
+                        // known.
+                        _contact = (entity.Contains(Constants.Attribute_Contact)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : _oldContact;
+                        _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : _oldLead;
+                        _currentSessionId = (entity.Contains(Constants.Attribute_Name))
+                           ? entity.GetAttributeValue<string>(Constants.Attribute_Name)
+                           : ((postImage.Contains((Constants.Attribute_Name))) ? postImage.GetAttributeValue<string>(Constants.Attribute_Name) : string.Empty);
+                        _timeOnPage = (entity.Contains(Constants.Attribute_Visits)) ? entity.GetAttributeValue<int>(Constants.Attribute_Visits) : _oldTimeOnPage;
+                        _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress))
+                            ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
+                            : ((postImage.Contains(Constants.Attribute_UrlAddress))
+                                  ? postImage.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
+                                  : string.Empty);
+
+                        // Captured for the Update path. Rules use entity.Id directly.
+                        _contextId = entity.Id;
+
+                    }
+                    else if (contextHelper.MessageName == Constants.Create)
+                    {
+                        _contact = (entity.Contains(Constants.Attribute_Contact)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
+                        _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
+                        _currentSessionId = (entity.Contains(Constants.Attribute_Name)) ? entity.GetAttributeValue<string>(Constants.Attribute_Name) : string.Empty;
+                        _timeOnPage = (entity.Contains(Constants.Attribute_Visits)) ? entity.GetAttributeValue<int>(Constants.Attribute_Visits) : 0;
+                        _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress)) ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress) : string.Empty;
+                        // On Create there is no earlier date, so points are dated now.
+                        effectiveDate = DateTime.UtcNow;
+                    }
+
+
+                    // A visit linked to neither a contact nor a lead has no one to score.
+                    if (_contact == null && _lead == null)
+                        return;
+
+                    ProcessRules(serviceHelper, entity, contextHelper.MessageName, effectiveDate);
+
+                }
+                catch (Exception ex)
+                {
+
+
+
+                    // The full exception goes to the trace log. The user sees only the message
+                    // from GetExceptionMessage.
+                    tracingService.Trace("PowerScore: {0}", ex.ToString());
+                    // Throwing InvalidPluginExecutionException cancels the create or update that
+                    // triggered the plug-in.
+                    throw new InvalidPluginExecutionException(UtilFunctions.GetExceptionMessage(ex));
+                }
+            }
+        }
+
+        #region Rules
+
+        private void ProcessRules(IOrganizationService service, Entity entity, string messageName, DateTime effectiveDate)
+        {
+
+            // Each child of the root element is one scoring rule, applied in document order.
+            var rules = _config.DocumentElement.ChildNodes.GetEnumerator();
+
+            while (rules.MoveNext())
+            {
+                XmlElement element = (XmlElement)rules.Current;
+                {
+                    // Rules without an id, a target or a points value are skipped, not treated as
+                    // errors.
+                    if (element.Attributes[Constants.XmlAttribute_Id] == null || element.Attributes[Constants.XmlAttribute_ApplyRuleto] == null ||
+                             element.Attributes[Constants.XmlAttribute_PointsAwarded] == null)
+                        continue;
+
+                    if (element.Attributes[Constants.XmlAttribute_PointsAwarded] != null)
+                        _count = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_PointsAwarded].Value);
+                    if (element.Attributes[Constants.XmlAttribute_Id] != null)
+                        _pageId = new Guid(element.Attributes[Constants.XmlAttribute_Id].Value);
+                    if (element.Attributes[Constants.XmlAttribute_Name] != null)
+                        _pageName = element.Attributes[Constants.XmlAttribute_Name].Value;
+                    if (element.Attributes[Constants.XmlAttribute_ApplyRuleto] != null)
+                        _rule = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_ApplyRuleto].Value);
+                    if (element.Attributes[Constants.XmlAttribute_Duration] != null)
+                        _applyToEntity = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_Duration].Value);
+                    if (element.Attributes[Constants.XmlAttribute_PointsAwardedOptional] != null)
+                        _durationInMilliseconds = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_PointsAwardedOptional].Value);
+                    if (element.Attributes[Constants.XmlAttribute_DurationOptional] != null)
+                        _heatLevel = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_DurationOptional].Value);
+                    if (element.Attributes[Constants.XmlAttribute_PageView] != null)
+                        _urlSubValue = element.Attributes[Constants.XmlAttribute_PageView].Value;
+
+                    Rule rule;
+                    // A numeric string always parses, even when no member has that value. Such a
+                    // rule then matches no case in the switch and awards nothing.
+                    if (!Enum.TryParse(_rule.ToString(), true, out rule))
+                        throw new InvalidPluginExecutionException("Cannot parse the Rule");
+                    ApplyRuleTo applyRuleTo;
+                    if (!Enum.TryParse(_applyToEntity.ToString(), true, out applyRuleTo))
+                        throw new InvalidPluginExecutionException("Cannot parse ApplyRuleTo ");
+
+                    if (_contact != null && _lead == null && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                    {
+                        continue;
+                    }
+
+                    if (_lead != null && _contact == null && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                    {
+                        continue;
+                    }
+                    switch (rule)
+                    {
+                        case Rule.PageVisit:
+                            HandlePageVisit(service, messageName, effectiveDate);
+                            break;
+                        case Rule.SpecificPageVisit:
+                            HandleSpecificPageVisit(service, messageName, entity, effectiveDate);
+                            break;
+                        case Rule.TimeOnPage:
+                            HandleTimeOnPage(service, messageName, effectiveDate);
+                            break;
+                        case Rule.MultiplePagesInASession:
+                            HandleMultiplePagesInASession(service, messageName, entity.Id, effectiveDate);
+                            break;
+                    }
+                }
+            }
+
+
+
+        }
+
+
+
+        /// <summary>
+        /// Loads every visit in the given session for the current contact and/or lead. When both
+        /// are set, both conditions must match. _visits becomes the number of distinct URLs, for
+        /// example URLs a, a, b give 2. A record with no URL counts as one distinct value.
+        /// </summary>
+        private void GetHistory(IOrganizationService service, string sessionHistory)
+        {
+            _visitRec = new EntityCollection();
+            QueryExpression queryRecords = new QueryExpression(Constants.WebTraffic);
+            queryRecords.ColumnSet.AddColumns(Constants.Attribute_Name, Constants.Attribute_Contact, Constants.Attribute_Lead, Constants.Attribute_UrlAddress);
+            queryRecords.Criteria = new FilterExpression();
+            queryRecords.Criteria.AddCondition(Constants.Attribute_Name, ConditionOperator.Equal, sessionHistory);
+            if (_contact != null)
+            {
+                queryRecords.Criteria.AddCondition(Constants.Attribute_Contact, ConditionOperator.Equal, _contact.Id.ToString());
+            }
+            if (_lead != null)
+            {
+                queryRecords.Criteria.AddCondition(Constants.Attribute_Lead, ConditionOperator.Equal, _lead.Id.ToString());
+            }
+            _visitRec = service.RetrieveMultiple(queryRecords);
+            if (_visitRec != null && _visitRec.Entities.Count > 0)
+            {
+                _visits = _visitRec.Entities.Select(r => r.GetAttributeValue<string>(Constants.Attribute_UrlAddress)).Distinct().Count();
+            }
+
+
+        }
+
+
+
+        /// <summary>
+        /// On Create, every linked contact or lead scores. On Update, only a link that was empty
+        /// before scores, so re-saving a visit does not award the same points again.
+        /// </summary>
+        private void HandlePageVisit(IOrganizationService service, string messageName, DateTime effectiveDate)
+        {
+
+
+
+            switch (messageName)
+            {
+                case Constants.Create:
+                    if (_contact != null)
+                    {
+                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                    }
+
+                    if (_lead != null)
+                    {
+                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                    }
+                    break;
+                case Constants.Update:
+                    if (_contact != null && _oldContact == null)
+                    {
+                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                    }
+
+                    if (_lead != null && _oldLead == null)
+                    {
+                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                    }
+                    break;
+            }
+
+
+
+
+        }
+
+        private void HandleSpecificPageVisit(IOrganizationService service, string messageName, Entity entity, DateTime effectiveDate)
+        {
+
+            if (!String.IsNullOrEmpty(_utlAddress) && !String.IsNullOrEmpty(_urlSubValue))
+            {
+                if (_utlAddress.Contains(_urlSubValue))
+                {
+                    HandlePageVisit(service, messageName, effectiveDate);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Scores time on page only on Update, because the value grows on later saves of the same
+        /// visit. Points are given when the value crosses the threshold. For example, with a
+        /// threshold of 30000, going from 10000 to 45000 scores, and a later save at 60000 does
+        /// not. Points are also given when the contact or lead was empty in the pre-image.
+        /// </summary>
+        private void HandleTimeOnPage(IOrganizationService service, string messageName, DateTime effectiveDate)
+        {
+
+
+            if (messageName == Constants.Update)
+            {
+                // A value that stays under the threshold never scores.
+                if (_timeOnPage >= _durationInMilliseconds)
+                {
+                    if (_contact != null && ((_oldTimeOnPage < _durationInMilliseconds || postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) == null)))
+                    {
+                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                    }
+
+                    if (_lead != null && (_oldTimeOnPage < _durationInMilliseconds || postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) == null))
+                    {
+                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                    }
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// Awards points once the session reaches exactly _heatLevel distinct pages. With a level
+        /// of 3, the visit that brings the third distinct URL scores, and a fourth page does not.
+        /// </summary>
+        private void HandleMultiplePagesInASession(IOrganizationService service, string messageName, Guid guid, DateTime effectiveDate)
+        {
+            if (!String.IsNullOrEmpty(_currentSessionId))
+            {
+                if (_visitRec == null)
+                {
+                    // History is queried only while _visitRec is still null, so later rules in the
+                    // same run reuse the first result.
+                    GetHistory(service, _currentSessionId);
+                }
+
+                if (_visits == 0)
+                    return;
+                if (_visits == _heatLevel)
+                {
+
+                    bool recordExist = false;
+
+                    // If another visit in the session already has this URL, this record is a
+                    // revisit. Revisits do not trigger the award, which keeps one session from
+                    // scoring twice at the same level.
+                    foreach (Entity record in _visitRec.Entities)
+                    {
+                        string name = record.GetAttributeValue<string>(Constants.Attribute_UrlAddress);
+                        if (String.IsNullOrEmpty(name))
+                            continue;
+                        // The current record is excluded by id because the history query can
+                        // return it.
+                        if (name == _utlAddress && record.Id != guid)
+                        {
+                            recordExist = true;
+                            break;
+
+                        }
+                    }
+
+                    if (recordExist) return;
+                    HandlePageVisit(service, messageName, effectiveDate);
+                }
+            }
+
+        }
+
+        private static void CreateLogRecord(EntityReference contactRef, IOrganizationService service, string pageName, int count, DateTime effectiveDate)
+        {
+            if (contactRef != null)
+            {
+                var lpAttribute = new Entity(Constants.Attribute_Activities);
+                if (contactRef.LogicalName == Constants.Attribute_Contact)
+                {
+                    lpAttribute[Constants.Attribute_FromPartyContact] = contactRef;
+                }
+                else
+                {
+                    lpAttribute[Constants.Attribute_FromPartyLead] = contactRef;
+                }
+                // The same logical-name test picks the Contact or Lead label stored with the
+                // points.
+                lpAttribute[Constants.Attribute_CreatedOn] = (contactRef.LogicalName == Constants.Attribute_Contact) ? Constants.Contact : Constants.Lead;
+                lpAttribute[Constants.Attribute_EffectiveDate] = effectiveDate;
+                lpAttribute[Constants.Attribute_Name] = pageName;
+                lpAttribute[Constants.Attribute_PointsAwarded] = count;
+                var activityId = (service.Create(lpAttribute));
+
+            }
+        }
+
+        #endregion
+    }
+}

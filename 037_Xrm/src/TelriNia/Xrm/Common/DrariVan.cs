@@ -1,0 +1,54 @@
+#region Using directives
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Client;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+
+#endregion
+
+namespace TelriNia.Xrm.Common
+{
+    /// <summary>
+    /// Base for every extension the plugin can run; derived types may add a constructor taking a
+    /// string dictionary to receive configuration parameters.
+    /// </summary>
+    [DataContractAttribute]
+    public abstract class DrariVan
+    {
+        public abstract string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc);
+
+        protected static Dictionary<string, string> ParseInput(string strParams)
+        {
+            // Expects "a=1&b=2". A pair without "=" throws IndexOutOfRange, and a repeated key
+            // throws on ToDictionary; an "=" inside a value is cut off.
+            return (strParams.Split('&').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]));
+        }
+
+        public static string ReportError(string strMessage)
+        {
+            // Only newline, return and tab are escaped; quotes and backslashes in the message pass
+            // through unchanged into the JSON.
+            strMessage = strMessage.Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
+            return "{\"ErrorMessage\":\"" + strMessage + "\",\"Success\":false}";
+        }
+
+        protected string ToJSONString()
+        {
+            MemoryStream ms = new MemoryStream();
+            // Uses the runtime type, so the derived class's data members are written.
+            DataContractJsonSerializer ser = new DataContractJsonSerializer(this.GetType());
+            ser.WriteObject(ms, this);
+            ms.Position = 0;
+            StreamReader sr = new StreamReader(ms);
+            return sr.ReadToEnd();
+        }
+    }
+}

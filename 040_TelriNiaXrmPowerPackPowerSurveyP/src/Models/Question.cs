@@ -1,0 +1,413 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
+{
+    /// <summary>
+    /// Data contract for one survey question as exchanged with the client. Only members marked
+    /// DataMember are serialized, so a new property needs the attribute to travel over the wire.
+    /// </summary>
+    [DataContract]
+    public class Question
+    {
+        [DataMember]
+        public Guid Id { get; set; }
+
+        [DataMember]
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Holds a client-side type name such as "oneChoiceRadio"; getType and setType translate it
+        /// to and from the stored option code.
+        /// </summary>
+        [DataMember]
+        public string Type { get; set; }
+
+        /// <summary>
+        /// Id of the section record the question belongs to; GetQuestionsForSectionFetchString
+        /// filters on this same column.
+        /// </summary>
+        [DataMember]
+        public Guid Section { get; set; }
+
+        [DataMember]
+        public string SurveyQuestion { get; set; }
+
+        /// <summary>
+        /// Nullable so a question with no stored display order keeps null instead of defaulting to
+        /// zero.
+        /// </summary>
+        [DataMember]
+        public int? DisplayOrder { get; set; }
+
+        [DataMember]
+        public string DisplayChoice { get; set; }
+
+        [DataMember]
+        public string InputType { get; set; }
+
+        [DataMember]
+        public bool Template { get; set; }
+
+        [DataMember]
+        public string TagName { get; set; }
+
+        [DataMember]
+        public string Footnote { get; set; }
+
+        [DataMember]
+        public int? Rating { get; set; }
+
+        [DataMember]
+        public string ScoreOperator { get; set; }
+
+        [DataMember]
+        public string ScoreValue { get; set; }
+
+        [DataMember]
+        public int? Score { get; set; }
+
+        [DataMember]
+        public int? NumberRequiredCorrect { get; set; }
+
+        [DataMember]
+        public bool Required { get; set; }
+
+        [DataMember]
+        public string LinkToImage { get; set; }
+
+        [DataMember]
+        public bool Visible { get; set; }
+
+        [DataMember]
+        public bool IncludeNA { get; set; }
+
+        [DataMember]
+        public string HighDescription { get; set; }
+
+        [DataMember]
+        public string LowDescription { get; set; }
+
+        [DataMember]
+        public string RatingStyle { get; set; }
+
+        [DataMember]
+        public string CheckedValue { get; set; }
+
+        [DataMember]
+        public string UncheckedValue { get; set; }
+		
+		[DataMember]
+        public string MinValue { get; set; }
+
+        [DataMember]
+        public string MaxValue { get; set; }
+
+        [DataMember]
+        public string Action { get; set; }
+
+        /// <summary>
+        /// Child answers of the question. The property may be null, so readers check before
+        /// iterating.
+        /// </summary>
+        [DataMember]
+        public List<Answer> Answers { get; set; }
+
+        [DataMember]
+        public List<ActionExpression> ActionExpressions { get; set; }
+
+        [DataMember]
+        public bool isScored { get; set; }
+
+        [DataMember]
+        public ScoreExpression ScoreExpression { get; set; }
+
+        /// <summary>
+        /// Typed as System.Array, so DataContract serialization cannot infer an element type for
+        /// it; a concrete element type has to be known to both sides.
+        /// </summary>
+        [DataMember]
+        public Array Ids { get; set; }
+
+        [DataMember]
+        public DateTime? CreatedOn { get; set; }
+
+        [DataMember]
+        public DateTime? ModifiedOn { get; set; }
+
+        /// <summary>
+        /// Keys of answers the client asks to remove, carried as strings instead of Guid.
+        /// </summary>
+        [DataMember]
+        public List<string> DeleteAnswers { get; set; }
+
+        [DataMember]
+        public List<string> DeleteActions { get; set; }
+
+        /// <summary>
+        /// Builds a FetchXML query for every question mapped to the given survey. The Guid is
+        /// formatted straight into the value attribute; a Guid's string form holds no XML-special
+        /// characters, so no escaping is needed.
+        /// </summary>
+        public static string GetAllQuestionsFetchString(Guid surveyID)
+        {
+            // The or-filter has a single condition, so it matches only on sqs_questionsurveymap
+            // equal to surveyID. The uiname and uitype attributes are display hints and do not
+            // narrow the result.
+            return string.Format(@"<fetch>
+                                    <entity name=""sqs_question"">
+                                    <attribute name=""sqs_name"" />
+                                    <attribute name=""sqs_questiontype"" />
+                                    <attribute name=""sqs_displayorder"" />
+                                    <attribute name=""sqs_display"" />
+                                    <attribute name=""sqs_questionsection"" />
+                                    <attribute name=""sqs_template"" />
+                                    <attribute name=""sqs_tagname"" />
+                                    <attribute name=""sqs_footnote"" />
+                                    <attribute name=""sqs_ratingcount"" />
+                                    <attribute name=""sqs_scoreoperator"" />
+                                    <attribute name=""sqs_scorevalue"" />
+                                    <attribute name=""sqs_includeinscomputation"" />
+                                    <attribute name=""sqs_score"" />
+                                    <attribute name=""sqs_numberrequiredcorrect"" />
+                                    <attribute name=""sqs_required"" />
+                                    <attribute name=""sqs_linktoimage"" />
+                                    <attribute name=""sqs_visible"" />
+                                    <attribute name=""sqs_includena"" />
+                                    <attribute name=""sqs_highlabel"" />
+                                    <attribute name=""sqs_lowlabel"" />
+                                    <attribute name=""sqs_ratingstyle"" />
+                                    <attribute name=""sqs_checkedvalue"" />
+                                    <attribute name=""sqs_uncheckedvalue"" />
+                                    <attribute name=""sqs_minvalue"" />
+                                    <attribute name=""sqs_maxvalue"" />
+                                    <attribute name=""sqs_onclickevent"" />
+                                    <attribute name=""sqs_question_sqs_answer"" />
+                                    <attribute name=""sqs_question_sqs_actionexpression"" />
+                                    <attribute name=""sqs_question_sqs_scoreexpression"" />
+                                    <attribute name=""createdon"" />
+                                    <attribute name=""modifiedon"" />
+                                    <attribute name=""sqs_questionid"" />
+                                    <attribute name=""sqs_surveytext"" />
+                                    <filter type=""or"">
+                                      <condition attribute=""sqs_questionsurveymap"" operator=""eq"" value=""{0}"" uiname=""BulkSurveyTemplate Default Survey V20"" uitype=""sqs_survey"" />
+                                    </filter>
+                                  </entity>
+                                </fetch>", surveyID);
+        }
+
+        /// <summary>
+        /// Builds a FetchXML query for one question by primary key; at most one row can match.
+        /// Unlike the other two queries it does not list sqs_questionid, sqs_includeinscomputation
+        /// aside, or the answer, action and score relationship columns, so callers get fewer fields
+        /// here.
+        /// </summary>
+        public static string GetQuestionFetchString(Guid questionID)
+        {
+            return string.Format(@"<fetch>
+                                <entity name=""sqs_question"">
+                                <attribute name=""sqs_name"" />
+                                <attribute name=""sqs_questiontype"" />
+                                <attribute name=""sqs_displayorder"" />
+                                <attribute name=""sqs_display"" />
+                                <attribute name=""sqs_questionsection"" />
+                                <attribute name=""sqs_template"" />
+                                <attribute name=""sqs_tagname"" />
+                                <attribute name=""sqs_footnote"" />
+                                <attribute name=""sqs_ratingcount"" />
+                                <attribute name=""sqs_scoreoperator"" />
+                                <attribute name=""sqs_scorevalue"" />
+                                <attribute name=""sqs_includeinscomputation"" />
+                                <attribute name=""sqs_score"" />
+                                <attribute name=""sqs_numberrequiredcorrect"" />
+                                <attribute name=""sqs_required"" />
+                                <attribute name=""sqs_linktoimage"" />
+                                <attribute name=""sqs_visible"" />
+                                <attribute name=""sqs_includena"" />
+                                <attribute name=""sqs_highlabel"" />
+                                <attribute name=""sqs_lowlabel"" />
+                                <attribute name=""sqs_ratingstyle"" />
+                                <attribute name=""sqs_checkedvalue"" />
+                                <attribute name=""sqs_uncheckedvalue"" />
+                                <attribute name=""sqs_minvalue"" />
+                                <attribute name=""sqs_maxvalue"" />
+                                <attribute name=""sqs_onclickevent"" />
+                                <attribute name=""sqs_surveytext"" />
+                                <attribute name=""createdon"" />
+                                <attribute name=""modifiedon"" />
+                                <filter>
+                                    <condition attribute=""sqs_questionid"" operator=""eq"" value=""{0}"" />
+                                </filter>
+                              </entity>
+                            </fetch>", questionID);
+        }
+
+        /// <summary>
+        /// Builds a FetchXML query for every question whose sqs_questionsection equals sectionID.
+        /// It requests the same columns as GetAllQuestionsFetchString, so both results can be
+        /// mapped by the same code.
+        /// </summary>
+        public static string GetQuestionsForSectionFetchString(Guid sectionID)
+        {
+            return string.Format(@"<fetch>
+                                      <entity name=""sqs_question"">
+                                        <attribute name=""sqs_name"" />
+                                        <attribute name=""sqs_questiontype"" />
+                                        <attribute name=""sqs_displayorder"" />
+                                        <attribute name=""sqs_display"" />
+                                        <attribute name=""sqs_questionsection"" />
+                                        <attribute name=""sqs_template"" />
+                                        <attribute name=""sqs_tagname"" />
+                                        <attribute name=""sqs_footnote"" />
+                                        <attribute name=""sqs_ratingcount"" />
+                                        <attribute name=""sqs_scoreoperator"" />
+                                        <attribute name=""sqs_scorevalue"" />
+                                        <attribute name=""sqs_includeinscomputation"" />
+                                        <attribute name=""sqs_score"" />
+                                        <attribute name=""sqs_numberrequiredcorrect"" />
+                                        <attribute name=""sqs_required"" />
+                                        <attribute name=""sqs_linktoimage"" />
+                                        <attribute name=""sqs_visible"" />
+                                        <attribute name=""sqs_includena"" />
+                                        <attribute name=""sqs_highlabel"" />
+                                        <attribute name=""sqs_lowlabel"" />
+                                        <attribute name=""sqs_ratingstyle"" />
+                                        <attribute name=""sqs_checkedvalue"" />
+                                        <attribute name=""sqs_uncheckedvalue"" />
+                                        <attribute name=""sqs_minvalue"" />
+                                        <attribute name=""sqs_maxvalue"" />
+                                        <attribute name=""sqs_onclickevent"" />
+                                        <attribute name=""sqs_question_sqs_answer"" />
+                                        <attribute name=""sqs_question_sqs_actionexpression"" />
+                                        <attribute name=""sqs_question_sqs_scoreexpression"" />
+                                        <attribute name=""createdon"" />
+                                        <attribute name=""modifiedon"" />
+                                        <attribute name=""sqs_questionid"" />
+                                        <attribute name=""sqs_surveytext"" />
+
+                                          <filter type=""or"">
+                                            <condition attribute=""sqs_questionsection"" operator=""eq"" value=""{0}"" />
+                                          </filter>
+                                      </entity>
+                                    </fetch>",
+                          sectionID);
+        }
+
+        /// <summary>
+        /// Maps the Type name to the option value stored for sqs_questiontype. The match is exact
+        /// and case-sensitive. A null, empty or unknown name falls through to the initial value,
+        /// the same code as "mltlCheckbox"; for example "Text" gives 524080012, not 524080011.
+        /// </summary>
+        public int getType()
+        {
+            // Default when no case matches; it must stay a valid option code because it is
+            // returned as-is.
+            int CRMType = 524080012;
+            string Question = Type;
+            switch (Question)
+            {
+                case "oneChoiceDropdown":
+                    CRMType = 524080000;
+                    break;
+                case "oneChoiceRadio":
+                    CRMType = 524080001;
+                    break;
+                case "oneChoiceSlider":
+                    CRMType = 524080002;
+                    break;
+                case "oneChoiceSmileys":
+                    CRMType = 524080003;
+                    break;
+                case "multipleChoice":
+                    CRMType = 524080004;
+                    break;
+                case "image":
+                    CRMType = 524080005;
+                    break;
+                case "picture":
+                    CRMType = 524080006;
+                    break;
+                case "page":
+                    CRMType = 524080007;
+                    break;
+                case "mltlRadio":
+                    CRMType = 524080008;
+                    break;
+                case "mltlTextArea":
+                    CRMType = 524080009;
+                    break;
+                case "mltlTextBox":
+                    CRMType = 524080010;
+                    break;
+                case "text":
+                    CRMType = 524080011;
+                    break;
+                case "mltlCheckbox":
+                    CRMType = 524080012;
+                    break;
+            }
+            return CRMType;
+        }
+
+        /// <summary>
+        /// Inverse of getType: maps a stored option code to the client type name. Despite the name
+        /// it only returns the string and does not assign Type. Any unknown code, including zero,
+        /// yields "oneChoiceDropdown". The two defaults differ, so an unknown name round-trips to
+        /// "mltlCheckbox" while an unknown code round-trips to the dropdown code 524080000.
+        /// </summary>
+        public string setType(int CRMType)
+        {
+            // Every branch of the switch assigns, so the initial empty string is never returned.
+            string Question = string.Empty;
+            switch (CRMType)
+            {
+                case 524080000:
+                    Question = "oneChoiceDropdown";
+                    break;
+                case 524080001:
+                    Question = "oneChoiceRadio";
+                    break;
+                case 524080002:
+                    Question = "oneChoiceSlider";
+                    break;
+                case 524080003:
+                    Question = "oneChoiceSmileys";
+                    break;
+                case 524080004:
+                    Question = "multipleChoice";
+                    break;
+                case 524080005:
+                    Question = "image";
+                    break;
+                case 524080006:
+                    Question = "picture";
+                    break;
+                case 524080007:
+                    Question = "page";
+                    break;
+                case 524080008:
+                    Question = "mltlRadio";
+                    break;
+                case 524080009:
+                    Question = "mltlTextArea";
+                    break;
+                case 524080010:
+                    Question = "mltlTextBox";
+                    break;
+                case 524080011:
+                    Question = "text";
+                    break;
+                case 524080012:
+                    Question = "mltlCheckbox";
+                    break;
+                // Unknown codes map to the dropdown type rather than failing, so bad stored data
+                // still renders as a question.
+                default:
+                    Question = "oneChoiceDropdown";
+                    break;
+            }
+            return Question;
+        }
+    }
+}

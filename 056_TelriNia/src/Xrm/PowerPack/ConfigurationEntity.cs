@@ -1,0 +1,20 @@
+namespace TelriNia.Xrm.PowerPack
+{
+    /// <summary>
+    /// Plain settings holder; every property is a string and unset ones stay null.
+    /// </summary>
+    public class ConfigurationEntity
+    {
+        public string EntityName { get; set; }
+
+        public string PrimaryKey { get; set; }
+
+        public string POName { get; set; }
+
+        public string PONameValue { get; set; }
+
+        public string POValue { get; set; }
+
+        public string POValueValue { get; set; }
+    }
+}

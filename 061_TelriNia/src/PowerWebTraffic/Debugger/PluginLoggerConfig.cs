@@ -1,0 +1,23 @@
+namespace TelriNia.PowerWebTraffic.Debugger
+{
+    /// <summary>
+    /// Names the entities and attributes PluginLogger reads its switch from and writes log records
+    /// to.
+    /// </summary>
+    public class PluginLoggerConfig
+    {
+        public string ConfigEntityName { get; set; }
+
+        public string ConfigPrimaryAttributeName { get; set; }
+
+        public string ConfigValueAttributeName { get; set; }
+
+        public string LogEntityName { get; set; }
+
+        public string LogPrimaryAttributeName { get; set; }
+
+        public string LogLevelAttributeName { get; set; }
+
+        public string LogMessageAttributeName { get; set; }
+    }
+}
