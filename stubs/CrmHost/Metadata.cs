@@ -1,0 +1,107 @@
+// Stand-in for the CRM server's metadata: the entities, attributes and relationships that this program's jobs
+// use, read from the plain file metadata.xml beside this file, answered as the SDK's metadata classes.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
+
+namespace CrmHost
+{
+    public class Metadata
+    {
+        public class RelationshipInfo
+        {
+            public string Name, Referenced, Referencing, Attribute, Intersect, Entity1, Attribute1, Entity2, Attribute2;
+        }
+
+        readonly XElement root;
+
+        public Metadata(string file)
+        {
+            root = XElement.Load(file);
+        }
+
+        public IEnumerable<string> EntityNames => root.Elements("entity").Select(e => (string)e.Attribute("name"));
+
+        XElement EntityElement(string name) =>
+            root.Elements("entity").FirstOrDefault(e => string.Equals((string)e.Attribute("name"), name, StringComparison.OrdinalIgnoreCase))
+            ?? throw Organization.Fault("Could not find an entity with the name " + name + ".", -2147217150);
+
+        public RelationshipInfo Relationship(string name)
+        {
+            var r = root.Elements("relationship").FirstOrDefault(e => (string)e.Attribute("name") == name)
+                ?? throw Organization.Fault("Could not find a relationship with the name " + name + ".", -2147217150);
+            string A(string n) => (string)r.Attribute(n);
+            return new RelationshipInfo { Name = name, Referenced = A("referenced"), Referencing = A("referencing"), Attribute = A("attribute"),
+                Intersect = A("intersect"), Entity1 = A("entity1"), Attribute1 = A("attribute1"), Entity2 = A("entity2"), Attribute2 = A("attribute2") };
+        }
+
+        static void Set(object o, string property, object value)
+        {
+            o.GetType().GetProperty(property).SetValue(o, value);
+        }
+
+        static Label Label(string text) => new Label(text ?? "", 1033);
+
+        public EntityMetadata Entity(string name)
+        {
+            var x = EntityElement(name);
+            var m = new EntityMetadata { LogicalName = (string)x.Attribute("name"), DisplayName = Label((string)x.Attribute("display")),
+                DisplayCollectionName = Label((string)x.Attribute("plural")), SchemaName = (string)x.Attribute("name") };
+            Set(m, "ObjectTypeCode", (int?)x.Attribute("typecode"));
+            Set(m, "PrimaryIdAttribute", (string)x.Attribute("primaryid") ?? m.LogicalName + "id");
+            Set(m, "PrimaryNameAttribute", (string)x.Attribute("primaryname"));
+            Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());
+            return m;
+        }
+
+        public AttributeMetadata Attribute(string entity, string name)
+        {
+            var x = EntityElement(entity).Elements("attribute").FirstOrDefault(a => string.Equals((string)a.Attribute("name"), name, StringComparison.OrdinalIgnoreCase))
+                ?? throw Organization.Fault("Could not find an attribute with the name " + name + " on " + entity + ".", -2147217149);
+            return Attribute(entity, x);
+        }
+
+        static AttributeMetadata Attribute(string entity, XElement x)
+        {
+            AttributeMetadata a;
+            var options = new OptionSetMetadata(new OptionMetadataCollection(x.Elements("option")
+                .Select(o => new OptionMetadata(Label((string)o.Attribute("label")), (int)o.Attribute("value"))).ToList()));
+            switch ((string)x.Attribute("type"))
+            {
+                case "Picklist": a = new PicklistAttributeMetadata { OptionSet = options }; break;
+                case "State": a = new StateAttributeMetadata { OptionSet = options }; break;
+                case "Status": a = new StatusAttributeMetadata { OptionSet = options }; break;
+                case "Boolean": a = new BooleanAttributeMetadata(); break;
+                case "Lookup": a = new LookupAttributeMetadata { Targets = ((string)x.Attribute("targets") ?? "").Split(',') }; break;
+                case "Integer": a = new IntegerAttributeMetadata(); break;
+                case "Decimal": a = new DecimalAttributeMetadata(); break;
+                case "Money": a = new MoneyAttributeMetadata(); break;
+                case "DateTime": a = new DateTimeAttributeMetadata(); break;
+                case "Memo": a = new MemoAttributeMetadata(); break;
+                case "Uniqueidentifier": a = new AttributeMetadata(); Set(a, "AttributeType", AttributeTypeCode.Uniqueidentifier); break;
+                default: a = new StringAttributeMetadata(); break;
+            }
+            a.LogicalName = (string)x.Attribute("name");
+            a.SchemaName = a.LogicalName;
+            Set(a, "EntityLogicalName", entity);
+            a.DisplayName = Label((string)x.Attribute("display"));
+            return a;
+        }
+    }
+
+    public partial class Organization
+    {
+        OrganizationResponse OnRetrieveEntity(OrganizationRequest r, Guid userId) =>
+            Response<RetrieveEntityResponse>(("EntityMetadata", Metadata.Entity((string)r["LogicalName"])));
+
+        OrganizationResponse OnRetrieveAttribute(OrganizationRequest r, Guid userId) =>
+            Response<RetrieveAttributeResponse>(("AttributeMetadata", Metadata.Attribute((string)r["EntityLogicalName"], (string)r["LogicalName"])));
+
+        OrganizationResponse OnRetrieveAllEntities(OrganizationRequest r, Guid userId) =>
+            Response<RetrieveAllEntitiesResponse>(("EntityMetadata", Metadata.EntityNames.Select(Metadata.Entity).ToArray()));
+    }
+}

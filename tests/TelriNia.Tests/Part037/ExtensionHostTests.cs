@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using Xunit;
+
+namespace TelriNia.Tests.Part037
+{
+    public class ExtensionHostTests
+    {
+        const string Config = "pops_powershareconfiguration";
+
+        static string Validate(CrmHost.CrmServer host, string input) =>
+            host.Extension(Config, "pops_name", "pops_value", "ValidateEmailAddress", input);
+
+        [Fact]
+        public void ValidateEmailAddressListsTheRecordsWithoutAnAddress()
+        {
+            var host = Host.Start();
+            var ann = host.Service.Create(new Entity("contact") { ["fullname"] = "Ann Lee", ["emailaddress1"] = "ann@example.com" });
+            var bob = host.Service.Create(new Entity("contact") { ["fullname"] = "Bob Ray" });
+
+            var reply = Json.Parse(Validate(host, "{\"TypeName\":\"contact\",\"Guids\":\"" + ann + "," + bob + "\"}"));
+
+            Assert.Equal("contact", reply["EntityName"]);
+            Assert.Equal("-Bob Ray<br />", reply["Message"]);
+            Assert.Equal(new[] { "ann@example.com", "" }, ((object[])reply["Records"]).Cast<System.Collections.Generic.Dictionary<string, object>>().Select(r => r["EmailAddress"]));
+        }
+
+        [Fact]
+        public void AnExtensionThatThrowsAnswersWithAnError()
+        {
+            var reply = Json.Parse(Validate(Host.Start(), "{\"TypeName\":\"contact\",\"Guids\":\"not-a-guid\"}"));
+
+            Assert.Equal(false, reply["Success"]);
+            Assert.False(string.IsNullOrEmpty((string)reply["ErrorMessage"]));
+        }
+
+        [Fact]
+        public void TheExtensionRunsOnlyWhenTheQueryAsksForTheValueField()
+        {
+            var host = Host.Start();
+            var query = new QueryExpression(Config) { ColumnSet = new ColumnSet("pops_name") };
+            query.Criteria.AddCondition("pops_name", ConditionOperator.Equal, "ValidateEmailAddress");
+            query.Criteria.AddCondition("pops_value", ConditionOperator.Equal, "{}");
+
+            Assert.Empty(host.Service.RetrieveMultiple(query).Entities);
+        }
+    }
+}
