@@ -1,0 +1,40 @@
+using System;
+using System.ServiceModel;
+using Microsoft.Xrm.Sdk;
+using Xunit;
+
+namespace TelriNia.Tests.Part007
+{
+    public class RemoveSolutionTests
+    {
+        static (CrmHost.CrmServer, Guid) Solution(string uniqueName, string historyResult)
+        {
+            var host = Host.Start();
+            host.Organization.Insert(new Entity("solutionhistory") { ["msdyn_action"] = "0", ["comments"] = "1", ["msdyn_result"] = historyResult });
+            return (host, host.Service.Create(new Entity("solution") { ["uniquename"] = uniqueName, ["ismanaged"] = false }));
+        }
+
+        [Fact]
+        public void AnUnmanagedPaSolutionNeedsTheManagedVersion()
+        {
+            var (host, id) = Solution("PALastActivity", "1");
+
+            var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() => host.Service.Delete("solution", id));
+
+            Assert.Equal("PA Plugin Error:Managed version of solution is required for use.", fault.Detail.Message);
+            Assert.NotNull(host.Organization.Find("solution", id));
+        }
+
+        [Theory]
+        [InlineData("PALastActivity", "2")]
+        [InlineData("Other", "1")]
+        public void OtherSolutionsAreDeleted(string uniqueName, string historyResult)
+        {
+            var (host, id) = Solution(uniqueName, historyResult);
+
+            host.Service.Delete("solution", id);
+
+            Assert.Empty(host.Organization.Rows("solution"));
+        }
+    }
+}
