@@ -40,9 +40,7 @@ namespace TelriNia.Prirator.CRM.UserControls
             Stream readFileStream = file.OpenRead();
             string filename = file.Name;
 
-            // The upload address is fixed here, so UploadServiceURL has no effect on where the
-            // file goes.
-            UriBuilder builder = new UriBuilder("/TelriNia.Prirator.CRM.Web;component/NativeUpload.ashx");
+            UriBuilder builder = new UriBuilder(UploadServiceURL);
             // The file name goes into the query string as is, with no escaping.
             builder.Query = string.Format("filename={0}", filename);
 
@@ -65,15 +63,15 @@ namespace TelriNia.Prirator.CRM.UserControls
 
             Byte[] buffer = new Byte[4096];
             int bytesRead;
-            int cntWeight = 0;
+            long cntWeight = 0;
             // Copies the whole file synchronously in 4096-byte chunks; Read returning 0 marks the
             // end of the file.
             while ((bytesRead = fileToUpload.Read(buffer, 0, buffer.Length)) != 0)
             {
-                cntWeight++;
-                // Percentage counts whole 4096-byte buffers, so the last chunk can push it past
-                // 100; e.g. a 5000-byte file reads 2 chunks and shows 163 after the second.
-                UploadPercentageComplete = (((buffer.Length * cntWeight) * 100) / fileToUpload.Length);
+                cntWeight += bytesRead;
+                // Percentage of the bytes read so far; e.g. a 5000-byte file shows 81 after the
+                // first chunk and 100 after the second.
+                UploadPercentageComplete = ((cntWeight * 100) / fileToUpload.Length);
                 UploadPercentageText = @"Traitement " + (UploadPercentageComplete).ToString() + "%";
                 fileSteam.Write(buffer, 0, bytesRead);
             }
@@ -93,14 +91,12 @@ namespace TelriNia.Prirator.CRM.UserControls
 
         void PhotoControl_MouseLeave(object sender, MouseEventArgs e)
         {
-            // "NormalState" and "MouseOverState" differ from the declared "Normal" and
-            // "MouseOver", so these calls change state only if the template defines those names.
-            ChangeVisualState(this, "NormalState", true);
+            ChangeVisualState(this, "Normal", true);
         }
 
         void PhotoControl_MouseEnter(object sender, MouseEventArgs e)
         {
-            ChangeVisualState(this, "MouseOverState", true);
+            ChangeVisualState(this, "MouseOver", true);
         }
 
         void PhotoControl_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -172,11 +168,11 @@ namespace TelriNia.Prirator.CRM.UserControls
 
         void _imgBorder_DragLeave(object sender, DragEventArgs e)
         {
-            ChangeVisualState(this, "NormalState", true);
+            ChangeVisualState(this, "Normal", true);
         }
         void _imgBorder_DragEnter(object sender, DragEventArgs e)
         {
-            ChangeVisualState(this, "MouseOverState", true);
+            ChangeVisualState(this, "MouseOver", true);
         }
         #endregion
         #region Drop

@@ -69,14 +69,9 @@ namespace TelriNia.Prirator.CRM.UserControls
                 typeof(ReadingPane), 
                 new PropertyMetadata(null));
 
-        /// <summary>
-        /// The registered name "AttributeTemplateProperty" differs from the CLR property name
-        /// AttributeTemplate, so bindings and animations that look the property up by name must use
-        /// the registered string.
-        /// </summary>
         public static readonly DependencyProperty AttributeTemplateProperty =
             DependencyProperty.Register(
-                "AttributeTemplateProperty", 
+                "AttributeTemplate", 
                 typeof(DataTemplate), 
                 typeof(ReadingPane), 
                 new PropertyMetadata(null));
