@@ -22,7 +22,8 @@ namespace System.Windows.Data
             base.Filter = item => (_filter == null || _filter(item)) && (_page == null || _page.Contains(item));
         }
 
-        public override Predicate<object> Filter
+        /// <summary>The callers' own filter; the base class's filter adds the page to it.</summary>
+        public new Predicate<object> Filter
         {
             get { return _filter; }
             set
