@@ -100,7 +100,7 @@ namespace CrmHost
 
         public Entity Retrieve(string entity, Guid id, ColumnSet columns)
         {
-            return Project(Find(entity, id), columns);
+            return Named(Project(Find(entity, id), columns));
         }
 
         public static Entity Project(Entity e, ColumnSet columns)

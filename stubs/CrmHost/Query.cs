@@ -111,7 +111,7 @@ namespace CrmHost
         {
             var e = Project(r.Main, q.ColumnSet);
             AddLinked(e, r, q.LinkEntities);
-            return e;
+            return Named(e);
         }
 
         static void AddLinked(Entity e, Row r, IEnumerable<LinkEntity> links)

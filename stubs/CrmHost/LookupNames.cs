@@ -1,0 +1,25 @@
+// Part of the CRM server stand-in: the server answers each lookup of a record it reads back with the primary name
+// of the record the lookup points at (from metadata.xml), whatever name the caller stored with it.
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+
+namespace CrmHost
+{
+    public partial class Organization
+    {
+        Entity Named(Entity e)
+        {
+            foreach (var a in e.Attributes.ToList())
+                if (a.Value is EntityReference r) e[a.Key] = Named(r);
+                else if (a.Value is AliasedValue v && v.Value is EntityReference lookup)
+                    e[a.Key] = new AliasedValue(v.EntityLogicalName, v.AttributeLogicalName, Named(lookup));
+            return e;
+        }
+
+        EntityReference Named(EntityReference r)
+        {
+            if (r.LogicalName == null || !Metadata.EntityNames.Contains(r.LogicalName) || !Table(r.LogicalName).TryGetValue(r.Id, out var target)) return r;
+            return new EntityReference(r.LogicalName, r.Id) { Name = target.GetAttributeValue<string>(Metadata.Entity(r.LogicalName).PrimaryNameAttribute) };
+        }
+    }
+}
