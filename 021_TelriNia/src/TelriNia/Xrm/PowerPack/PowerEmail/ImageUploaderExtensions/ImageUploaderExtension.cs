@@ -2,7 +2,6 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.Common.Core;
 using System;
 using System.Collections.Generic;
 using System.IO;
