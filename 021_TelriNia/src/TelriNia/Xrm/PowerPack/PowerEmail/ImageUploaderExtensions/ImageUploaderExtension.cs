@@ -126,9 +126,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
             try
             {
-                // Prefixes are tested in this order and the first match wins, so a string starting
-                // with "save" always takes this branch.
-                if (strParams.StartsWith("save"))
+                // Prefixes are tested in this order and the first match wins; "savedb" takes its
+                // own branch below.
+                if (strParams.StartsWith("save") && !strParams.StartsWith("savedb"))
                 {
                     // Skips "save" plus one separator character. Field 0 is the id and field 1 is
                     // the photo JSON. A missing field throws and is reported below as RegError.
