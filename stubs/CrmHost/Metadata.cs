@@ -87,6 +87,7 @@ namespace CrmHost
             }
             a.LogicalName = (string)x.Attribute("name");
             a.SchemaName = a.LogicalName;
+            a.MetadataId = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(entity + "." + a.LogicalName)));
             Set(a, "EntityLogicalName", entity);
             a.DisplayName = Label((string)x.Attribute("display"));
             return a;

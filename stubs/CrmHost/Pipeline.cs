@@ -327,6 +327,7 @@ namespace CrmHost
             }
             catch (Exception e)
             {
+                if (e is System.Reflection.TargetInvocationException && e.InnerException != null) e = e.InnerException;
                 throw Organization.Fault("Unexpected exception from plug-in (Execute): " + step.GetAttributeValue<string>("name") + ": " + e.GetType().FullName + ": " + e.Message, -2147220956);
             }
             foreach (var p in context.OutputParameters) output[p.Key] = p.Value;
