@@ -5,6 +5,9 @@ using CrmHost;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
+// The plug-ins run one test at a time, as the server's sandbox runs them under Mono without crashes.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TelriNia.Tests
 {
     /// <summary>Starts the CRM stand-in on this repository (every part's register.xml) and reaches the jobs as
