@@ -41,7 +41,7 @@ namespace CrmHost
         {
             var e = Organization.Rows(entity).FirstOrDefault(r => string.Equals(r.GetAttributeValue<string>(attribute), value, StringComparison.OrdinalIgnoreCase));
             if (e == null) Organization.Insert(e = create());
-            return e.ToEntityReference();
+            return new EntityReference(entity, e.Id) { Name = e.GetAttributeValue<string>(attribute) };
         }
 
         /// <summary>Makes the step records of one register.xml: &lt;register&gt;&lt;step plugin message entity stage
