@@ -65,7 +65,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     {
 
                         EntityName = "telrinia_activity_detail",
-                        ColumnSet = new ColumnSet() { },
+                        ColumnSet = new ColumnSet("telrinia_optin"),
                         Distinct = true,
                         Criteria = new FilterExpression
                         {
@@ -73,17 +73,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                      {
                         new ConditionExpression
                         {
-                            // Only records whose statecode equals true are matched.
+                            // Only active records (statecode 0) are matched.
                             AttributeName = "statecode",
                             Operator = ConditionOperator.Equal,
-                            Values = { true }
+                            Values = { 0 }
                         }
                      }
                         },
                     };
                     // The join keeps only records whose linked opt-in uses the e-mail method and
                     // belongs to this customer.
-                    var link = query.AddLink("powerdx_optin", "powerdx_optinid", "telrinia_activity_detail");
+                    var link = query.AddLink("powerdx_optin", "telrinia_optin", "powerdx_optinid");
                     link.LinkCriteria.AddCondition("powerdx_optinmethod", ConditionOperator.Equal, 311060009); //email
                     link.LinkCriteria.AddCondition("powerdx_customerfield", ConditionOperator.Equal, customerRef.Id);
 
@@ -99,7 +99,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // than a silent skip.
                             if (entity.Contains("powerdx_email"))
                             {
-                                CreateNewActivityDetail(entity.GetAttributeValue<string>("powerdx_email"), optInArray[0].ToEntityReference(), serviceProxy);
+                                CreateNewActivityDetail(entity.GetAttributeValue<string>("powerdx_email"), optInArray[0].GetAttributeValue<EntityReference>("telrinia_optin"), serviceProxy);
                                 isRecordNew = false;
                             }
                             else
