@@ -79,16 +79,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.PopulateName
                                     // throws.
                                     String replaceIn = entity.Attributes["powerapp_webformname"].ToString();
 
-                                    // IndexOf must be at least 1, so a token at the very start of
-                                    // the name (index 0) is left unreplaced; only a token after
-                                    // the first character is swapped.
-                                    if (replaceIn.IndexOf("{"+_setupAttribute) >= 1)
+                                    if (replaceIn.IndexOf("{"+_setupAttribute) >= 0)
                                         replaceIn = replaceIn.Replace("{" + _setupAttribute, replaceWith);
 
                                     // Runs after the braced pass, so any bare token left over is
                                     // also replaced; note the closing brace of a braced token is
                                     // not removed by either pass.
-                                    if (replaceIn.IndexOf(_setupAttribute) >= 1)
+                                    if (replaceIn.IndexOf(_setupAttribute) >= 0)
                                         replaceIn = replaceIn.Replace(_setupAttribute, replaceWith);
 
                                     entity.Attributes["powerapp_webformname"] = replaceIn;
