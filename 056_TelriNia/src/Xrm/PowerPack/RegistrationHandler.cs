@@ -47,10 +47,9 @@ namespace TelriNia.Xrm.PowerPack
                     if (condition == null || condition.Values == null || condition.Values.Count <= 0) return;
 
                     var att = condition.Values[0].ToString();
-                    // The value starts with a three-character marker such as "{r}" or "{s}", yet
-                    // only two characters are cut here, so the Base64 text keeps the marker's
-                    // closing brace.
-                    var operationDataBase64Str = att.Substring(2);
+                    // The value starts with a three-character marker such as "{r}" or "{s}",
+                    // followed by the Base64 text.
+                    var operationDataBase64Str = att.Substring(3);
 
                     object[] operationData = null;
                     Data result = null;

@@ -75,7 +75,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                                 <entity name='cri_websession'>    
                                 <attribute name='cri_name' /> 
                                 <attribute name='cri_lastvisitstimestamp' /> 
-                                <order by='createdon' descending='true'/>    
+                                <order attribute='createdon' descending='true'/>    
                                 <filter type='and'>      
                                     <condition attribute='cri_name' operator='eq' value='{0}' />    
                                     </filter>  

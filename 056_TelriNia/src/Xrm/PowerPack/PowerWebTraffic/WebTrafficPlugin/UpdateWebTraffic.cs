@@ -37,16 +37,16 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                     if (dataEntity.GetAttributeValue<EntityReference>("ppds_pwt_pageviewid") != null)
                     {
                         pageGuid = ((EntityReference)dataEntity["ppds_pwt_pageviewid"]).Id;
-                        // These values end up in the fetch condition's attribute and value slots;
-                        // when only one reference is present, the other slot stays empty.
-                        attribPage = "attrib_ppds_pwt_pageview";
+                        // Rows still missing a reference that is present here are selected; with
+                        // only one reference present, the or-filter holds just its condition.
+                        attribPage = "<condition attribute='ppds_pwt_pageviewid' operator='null' />";
                     }
                     else pageGuid = System.Guid.Empty;
 
                     if (dataEntity.GetAttributeValue<EntityReference>("ppds_pwt_userid") != null)
                     {
                         userGuid = ((EntityReference)dataEntity["ppds_pwt_userid"]).Id;
-                        attribUser = "attrib_systemuser";
+                        attribUser = "<condition attribute='ppds_pwt_userid' operator='null' />";
                     }
                     else userGuid = System.Guid.Empty;
 
@@ -65,8 +65,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                                                             <filter type='and'>
                                                                 <condition attribute='ppds_pwt_name' operator='eq' value='{0}' />
                                                             </filter>
-                                                            <filter type='and'> 
-                                                                <condition attribute='{1}' operator='eq' value='{2}' /> 
+                                                            <filter type='or'>
+                                                                {1}
+                                                                {2}
                                                             </filter>
                                                         </entity>
                                                     </fetch>", System.Security.SecurityElement.Escape(cs), attribPage, attribUser);
