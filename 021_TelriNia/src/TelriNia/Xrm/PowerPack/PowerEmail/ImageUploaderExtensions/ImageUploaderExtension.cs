@@ -2,7 +2,6 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.Common.Core;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -127,9 +126,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
             try
             {
-                // Prefixes are tested in this order and the first match wins, so a string starting
-                // with "save" always takes this branch.
-                if (strParams.StartsWith("save"))
+                // Prefixes are tested in this order and the first match wins; "savedb" takes its
+                // own branch below.
+                if (strParams.StartsWith("save") && !strParams.StartsWith("savedb"))
                 {
                     // Skips "save" plus one separator character. Field 0 is the id and field 1 is
                     // the photo JSON. A missing field throws and is reported below as RegError.
