@@ -17,7 +17,8 @@ namespace CrmHost
             switch (query)
             {
                 case QueryExpression qe: return Run(qe, userId);
-                case FetchExpression fe: return Run(FetchXml.Parse(fe.Query), userId);
+                case FetchExpression fe:
+                    return (string)XElement.Parse(fe.Query).Attribute("aggregate") == "true" ? Aggregate(fe.Query, userId) : Run(FetchXml.Parse(fe.Query), userId);
                 case QueryByAttribute qa:
                     var q = new QueryExpression(qa.EntityName) { ColumnSet = qa.ColumnSet, TopCount = qa.TopCount, PageInfo = qa.PageInfo };
                     for (int i = 0; i < qa.Attributes.Count; i++) q.Criteria.AddCondition(qa.Attributes[i], ConditionOperator.Equal, qa.Values[i]);
@@ -25,6 +26,44 @@ namespace CrmHost
                     return Run(q, userId);
             }
             throw Fault("Unknown query type " + query?.GetType().Name);
+        }
+
+        /// <summary>An aggregate FetchXML query: the matching rows grouped by the groupby attributes (one group when
+        /// there are none), one row a group with each alias as an AliasedValue (count, countcolumn [distinct], avg).</summary>
+        EntityCollection Aggregate(string fetch, Guid userId)
+        {
+            var q = FetchXml.Parse(fetch);
+            q.ColumnSet = new ColumnSet(true);
+            var rows = Run(q, userId).Entities;
+            var attributes = XElement.Parse(fetch).Element("entity").Elements("attribute").ToList();
+            var keys = attributes.Where(a => (string)a.Attribute("groupby") == "true").Select(a => (string)a.Attribute("name")).ToList();
+            var groups = keys.Count == 0 ? new[] { rows.AsEnumerable() }
+                : rows.GroupBy(r => string.Join("|", keys.Select(k => Comparable(r.GetAttributeValue<object>(k))))).Select(g => g.AsEnumerable()).ToArray();
+            var result = new EntityCollection { EntityName = q.EntityName };
+            foreach (var g in groups)
+            {
+                var row = new Entity(q.EntityName);
+                foreach (var a in attributes)
+                {
+                    var name = (string)a.Attribute("name");
+                    var values = g.Select(r => r.GetAttributeValue<object>(name)).Where(v => v != null).ToList();
+                    object value;
+                    switch ((string)a.Attribute("aggregate"))
+                    {
+                        case null: value = (string)a.Attribute("groupby") == "true" ? values.FirstOrDefault() : null; break;
+                        case "count": value = g.Count(); break;
+                        case "countcolumn": value = (string)a.Attribute("distinct") == "true" ? values.Select(Comparable).Distinct().Count() : values.Count; break;
+                        case "avg":
+                            var avg = values.Count == 0 ? (decimal?)null : values.Average(v => (decimal)Comparable(v));
+                            value = avg == null ? null : values[0] is int ? (object)(int)avg.Value : avg.Value;
+                            break;
+                        default: throw Fault("The CRM stand-in does not answer the FetchXML aggregate " + (string)a.Attribute("aggregate") + ".");
+                    }
+                    if (value != null) row[(string)a.Attribute("alias") ?? name] = new AliasedValue(q.EntityName, name, value);
+                }
+                result.Entities.Add(row);
+            }
+            return result;
         }
 
         /// <summary>A row while joining: the main record and, per alias, the linked records.</summary>

@@ -49,6 +49,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
 
                 EntityCollection ec = service.RetrieveMultiple(new FetchExpression(Fetch));
                 int avgTime = 0;
+                int avgGroups = 0;
                 foreach (Entity entity in ec.Entities)
                 {
                     // Total hits is the sum of the counts over all groups, e.g. groups of 5, 3, 2
@@ -71,7 +72,10 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
                         if ((Boolean)(((AliasedValue)entity["bounced"]).Value) == false)
                         {
                             if (entity.Attributes.Contains("averagetime"))
+                            {
                                 avgTime = avgTime + (int)(((AliasedValue)entity["averagetime"]).Value);
+                                avgGroups++;
+                            }
                         }
                     }
 
@@ -86,7 +90,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
                         }
                     }
                 }
-                averageTime = avgTime / 2;
+                averageTime = avgGroups == 0 ? 0 : avgTime / avgGroups;
             }
             catch (Exception ex)
             {
