@@ -275,7 +275,9 @@ namespace CrmHost
 
         static bool Like(string text, string pattern)
         {
-            var regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$";
+            // % and _ are wildcards; [...] is a character class, as in the database's LIKE.
+            var parts = System.Text.RegularExpressions.Regex.Split(pattern, @"(\[[^\]]*\])");
+            var regex = "^" + string.Concat(parts.Select(p => p.StartsWith("[") ? p : System.Text.RegularExpressions.Regex.Escape(p).Replace("%", ".*").Replace("_", "."))) + "$";
             return System.Text.RegularExpressions.Regex.IsMatch(text, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
         }
     }
