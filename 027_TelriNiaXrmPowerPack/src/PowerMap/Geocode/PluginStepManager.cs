@@ -12,6 +12,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
     /// </summary>
     public class PluginStepManager
     {
+        // SDK names of the messages, the step entities and the step fields
+        public const string MESSAGE_CREATE = "Create";
+        public const string MESSAGE_UPDATE = "Update";
+        public const string MESSAGE_DELETE = "Delete";
+        public const string ENTITY_STEP = "sdkmessageprocessingstep";
+        public const string ENTITY_STEP_IMAGE = "sdkmessageprocessingstepimage";
+        public const string ATT_CONFIG = "configuration";
+        public const string ATT_FILTER = "filteringattributes";
+        public const string ATT_ATTS = "attributes";
+        public const string ATT_STEP = "sdkmessageprocessingstepid";
+
         // Enumerations
         public enum Stage
         {
