@@ -30,6 +30,10 @@ namespace CrmHost
         {
             Organization = new Organization(new Metadata(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "metadata.xml")));
             foreach (var m in Messages) Organization.Insert(new Entity("sdkmessage") { ["name"] = m });
+            // The Create, Update and Delete filters of the metadata's entities, as on the server (secondary entity "none").
+            foreach (var m in Organization.Rows("sdkmessage").Where(m => new[] { "Create", "Update", "Delete" }.Contains((string)m["name"])).ToList())
+                foreach (var e in Organization.Metadata.EntityNames)
+                    Organization.Insert(new Entity("sdkmessagefilter") { ["sdkmessageid"] = m.ToEntityReference(), ["primaryobjecttypecode"] = e, ["secondaryobjecttypecode"] = "none" });
             foreach (var file in Directory.GetDirectories(folder).OrderBy(d => d).Select(d => Path.Combine(d, "register.xml")).Where(File.Exists))
                 Register(XElement.Load(file), file);
         }
@@ -45,9 +49,16 @@ namespace CrmHost
         }
 
         /// <summary>Makes the step records of one register.xml: &lt;register&gt;&lt;step plugin message entity stage
-        /// [mode rank filteringattributes]&gt;&lt;unsecure/&gt;&lt;secure/&gt;&lt;image type name attributes/&gt;&lt;/step&gt;.</summary>
+        /// [mode rank filteringattributes]&gt;&lt;unsecure/&gt;&lt;secure/&gt;&lt;image type name attributes/&gt;&lt;/step&gt;,
+        /// and &lt;type plugin name/&gt; for a plug-in type registered under a name, whose steps the program makes.</summary>
         public void Register(XElement register, string source)
         {
+            foreach (var t in register.Elements("type"))
+            {
+                var typeName = (string)t.Attribute("plugin");
+                if (PluginType(typeName) == null) throw new InvalidOperationException(source + ": no plug-in type " + typeName + " in the program.");
+                Lookup("plugintype", "typename", typeName, () => new Entity("plugintype") { ["typename"] = typeName, ["name"] = (string)t.Attribute("name") });
+            }
             foreach (var s in register.Elements("step"))
             {
                 var typeName = (string)s.Attribute("plugin");

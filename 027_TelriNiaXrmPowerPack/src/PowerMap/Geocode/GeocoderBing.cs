@@ -114,12 +114,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
                         var loc = (BingMapsRESTToolkit.Location)deserialized.ResourceSets.First().Resources.First();
                         dOutLatitude = loc.Point.Coordinates[0];
                         dOutLongitude = loc.Point.Coordinates[1];
+                        return true;
                     }
                 }
             }
-            // Also reached when the HTTP status is not a success, so the outputs can be left
-            // unchanged while true is returned.
-            return true;
+            // A reply whose HTTP status is not a success leaves the outputs unchanged: no match.
+            return false;
         }
 
         /// <summary>

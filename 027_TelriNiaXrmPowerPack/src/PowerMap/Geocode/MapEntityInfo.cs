@@ -192,8 +192,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
 
         /// <summary>
         /// Builds settings from XML whose root element has child elements named Line1, Line2, City,
-        /// StateOrProvince, PostalCode, Country, Latitude and Longitude. Unknown child names are
-        /// ignored. This result is not cached.
+        /// StateOrProvince, PostalCode, Country, Latitude and Longitude, or whose root element carries
+        /// the attributes that GeocodePluginMgrPlugin writes into a step's configuration (see
+        /// s_attNames). Unknown names are ignored. This result is not cached.
         /// </summary>
         public static MapEntityInfo GetEntityInfo(string strLogicalName, string strConfig)
         {
@@ -249,8 +250,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
         }
 
         /// <summary>
-        /// Maps each child element name under the root to its inner text. Any failure, including a
-        /// repeated child name that makes Add throw, returns null for the whole document.
+        /// Maps each child element name under the root to its inner text, and each known attribute
+        /// of the root to its value under the element name. Any failure, including a repeated name
+        /// that makes Add throw, returns null for the whole document.
         /// </summary>
         protected static Dictionary<string, string> getInnerTexts(string strXML)
         {
@@ -271,6 +273,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
                 foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                 {
                     dicTexts.Add(node.Name, node.InnerText);
+                }
+                foreach (XmlAttribute att in doc.DocumentElement.Attributes)
+                {
+                    if (s_attNames.ContainsKey(att.Name))
+                    {
+                        dicTexts.Add(s_attNames[att.Name], att.Value);
+                    }
                 }
                 return dicTexts;
             }
@@ -294,5 +303,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
         /// every access.
         /// </summary>
         private static Dictionary<string, MapEntityInfo> m_infos = new Dictionary<string, MapEntityInfo>();
+        /// <summary>
+        /// The attribute names of GeocodePluginMgrPlugin's step configuration, with the element
+        /// name each one stands for.
+        /// </summary>
+        private static Dictionary<string, string> s_attNames = new Dictionary<string, string>
+        {
+            { "AddressLineFieldName", "Line1" }, { "SubMunicipalityFieldName", "Line2" }, { "MunicipalityFieldName", "City" },
+            { "CountrySubdivisionRegionFieldName", "StateOrProvince" }, { "PostalCodeFieldName", "PostalCode" },
+            { "CountryRegionFieldName", "Country" }, { "LatitudeFieldName", "Latitude" }, { "LongitudeFieldName", "Longitude" }
+        };
     }
 }
