@@ -17,7 +17,7 @@ namespace CrmHost
     {
         public Organization Organization { get; }
         public List<string> Trace { get; } = new List<string>();
-        readonly Dictionary<Guid, IPlugin> plugins = new Dictionary<Guid, IPlugin>();
+        readonly Dictionary<(Guid, string), IPlugin> plugins = new Dictionary<(Guid, string), IPlugin>();
         public static readonly string[] Messages =
         {
             "Create", "Update", "Delete", "Retrieve", "RetrieveMultiple", "Associate", "Disassociate", "SetState",
@@ -120,10 +120,12 @@ namespace CrmHost
             return string.Equals(code as string ?? code?.ToString(), entity, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>The plug-in object of a step, made once with its unsecure and secure configuration.</summary>
+        /// <summary>The plug-in object of a step, made once with its unsecure and secure configuration (again when
+        /// the step's configuration changes).</summary>
         public IPlugin Plugin(Entity step)
         {
-            if (plugins.TryGetValue(step.Id, out var p)) return p;
+            var key = (step.Id, step.GetAttributeValue<string>("configuration"));
+            if (plugins.TryGetValue(key, out var p)) return p;
             var typeRef = step.GetAttributeValue<EntityReference>("plugintypeid") ?? step.GetAttributeValue<EntityReference>("eventhandler");
             var typeName = Organization.Find("plugintype", typeRef.Id).GetAttributeValue<string>("typename");
             var type = PluginType(typeName) ?? throw Organization.Fault("The plug-in type " + typeName + " is not in the program.");
@@ -133,7 +135,7 @@ namespace CrmHost
             if (type.GetConstructor(new[] { typeof(string), typeof(string) }) != null) p = (IPlugin)Activator.CreateInstance(type, unsecure, secure);
             else if (type.GetConstructor(new[] { typeof(string) }) != null) p = (IPlugin)Activator.CreateInstance(type, unsecure);
             else p = (IPlugin)Activator.CreateInstance(type);
-            return plugins[step.Id] = p;
+            return plugins[key] = p;
         }
 
         public List<Entity> Images(Entity step) =>

@@ -34,14 +34,15 @@ namespace TelriNia.Tests.Part027
             return (host, host.Service.Create(config));
         }
 
-        /// <summary>The steps on the plug-in type that carries the manager's name, with their images.</summary>
+        /// <summary>The steps on the plug-in type that carries the manager's name, and their images with those left
+        /// without a step.</summary>
         static (Entity[], Entity[]) Steps(CrmServer host)
         {
             var type = host.Organization.Rows("plugintype").Single(t => (string)t["name"] == "PowerPack.PowerMap.Geocode - Plugin Manager");
             var steps = host.Organization.Rows("sdkmessageprocessingstep").Where(s => s.GetAttributeValue<EntityReference>("plugintypeid").Id == type.Id).ToArray();
+            var others = host.Organization.Rows("sdkmessageprocessingstep").Except(steps).Select(s => s.Id).ToList();
             return (steps, host.Organization.Rows("sdkmessageprocessingstepimage")
-                .Where(i => (string)i["entityalias"] == "PreImage" && !host.Organization.Rows("sdkmessageprocessingstep").Any(s => s.Id == i.GetAttributeValue<EntityReference>("sdkmessageprocessingstepid").Id)
-                    || steps.Any(s => s.Id == i.GetAttributeValue<EntityReference>("sdkmessageprocessingstepid").Id)).ToArray());
+                .Where(i => !others.Contains(i.GetAttributeValue<EntityReference>("sdkmessageprocessingstepid").Id)).ToArray());
         }
 
         static Entity Leeds() => new Entity("account")
@@ -111,12 +112,16 @@ namespace TelriNia.Tests.Part027
         {
             var (host, id) = Configure();
             var ids = Steps(host).Item1.Select(s => s.Id).OrderBy(g => g).ToArray();
+            WithBing("200 OK", Found, () => host.Service.Create(Leeds()));
 
             host.Service.Update(new Entity("new_pp_pm_geocodeplugin", id) { ["new_latitudefield"] = "address2_latitude" });
             var (steps, images) = Steps(host);
             Assert.Equal(ids, steps.Select(s => s.Id).OrderBy(g => g));
             Assert.All(steps, s => Assert.Contains("LatitudeFieldName=\"address2_latitude\"", (string)s["configuration"]));
             Assert.EndsWith(",address2_latitude,address1_longitude", (string)Assert.Single(images)["attributes"]);
+            var account = Guid.Empty;
+            WithBing("200 OK", Found, () => account = host.Service.Create(Leeds()));
+            Assert.Equal(53.7997, host.Organization.Find("account", account)["address2_latitude"]);
 
             host.Service.Update(new Entity("new_pp_pm_geocodeplugin", id) { ["new_registerpluginsteps"] = false });
             Assert.Equal((0, 0), (Steps(host).Item1.Length, Steps(host).Item2.Length));
