@@ -7,12 +7,9 @@ using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata.Query;
-using TelriNia.Xrm.Common.HelperClasses;
-using TelriNia.Xrm.Common.XrmToolBoxClasses;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
 using System.IO;
-using TelriNia.Xrm.Common.OrganizationService;
 using LastActivityPlugin;
 
 namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
