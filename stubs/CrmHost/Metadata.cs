@@ -54,6 +54,9 @@ namespace CrmHost
             Set(m, "ObjectTypeCode", (int?)x.Attribute("typecode"));
             Set(m, "PrimaryIdAttribute", (string)x.Attribute("primaryid") ?? m.LogicalName + "id");
             Set(m, "PrimaryNameAttribute", (string)x.Attribute("primaryname"));
+            Set(m, "IsActivity", (bool?)x.Attribute("activity") ?? false);
+            Set(m, "HasActivities", (bool?)x.Attribute("hasactivities") ?? false);
+            Set(m, "IsCustomEntity", m.LogicalName.Contains("_"));   // a custom entity's name carries its publisher's prefix
             Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());
             return m;
         }

@@ -167,7 +167,7 @@ namespace CrmHost
             string entity = null;
             if (parameters.TryGetValue("Target", out var t)) entity = (t as Entity)?.LogicalName ?? (t as EntityReference)?.LogicalName;
             else if (parameters.TryGetValue("EntityMoniker", out var em)) entity = (em as EntityReference)?.LogicalName;
-            else if (parameters.TryGetValue("Query", out var q)) entity = EntityOf((QueryBase)q);
+            else if (parameters.TryGetValue("Query", out var q)) entity = EntityOf(q as QueryBase);
             return Run(request.RequestName, entity, parameters);
         }
 

@@ -12,7 +12,9 @@ namespace TelriNia.Xrm.PowerPack.Configuration
     /// <summary>
     /// Base of the add-ons' uninstall-cleanup extensions. The first list names the add-on's own
     /// components, the second the data removed together with them. A name ending in ".dll" is a
-    /// plug-in assembly; any other name is an entity logical name ("entity.attribute" counts for its
+    /// plug-in assembly; a name with capitals is an SDK message (entity logical names are lower case) and
+    /// stands for the add-on's steps on it, those of the plug-in types whose assemblyname is the
+    /// extension's namespace; any other name is an entity logical name ("entity.attribute" counts for its
     /// entity; empty names are skipped). Without parameters it reports whether any component still
     /// exists (read by Common.SolutionCleanup.ComponentValidator); with "Delete" it first removes the
     /// records of both lists, the assemblies with their steps.
@@ -51,12 +53,15 @@ namespace TelriNia.Xrm.PowerPack.Configuration
                 {
                     if (IsAssembly(strName))
                         AssemblyManager(strName, svc).DeleteAll();
+                    else if (IsMessage(strName))
+                        foreach (Entity step in Steps(strName, svc).Entities) svc.Delete(step.LogicalName, step.Id);
                     else if (EntityOf(strName) != null)
                         DeleteRecords(EntityOf(strName), svc);
                 }
             }
 
             AnyExist = m_astrComponents.Any(strName => IsAssembly(strName) ? AssemblyManager(strName, svc).AnyExist()
+                                                                           : IsMessage(strName) ? Steps(strName, svc).Entities.Count > 0
                                                                            : EntityOf(strName) != null && RecordsExist(EntityOf(strName), svc));
             Success = true;
             return ToJSONString();
@@ -65,6 +70,19 @@ namespace TelriNia.Xrm.PowerPack.Configuration
         protected static bool IsAssembly(string strName)
         {
             return strName != null && strName.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        protected static bool IsMessage(string strName)
+        {
+            return strName != null && strName.Any(char.IsUpper);
+        }
+
+        protected EntityCollection Steps(string strMessage, IOrganizationService svc)
+        {
+            var query = new QueryExpression("sdkmessageprocessingstep") { ColumnSet = new ColumnSet(false) };
+            query.AddLink("sdkmessage", "sdkmessageid", "sdkmessageid").LinkCriteria.AddCondition("name", ConditionOperator.Equal, strMessage);
+            query.AddLink("plugintype", "plugintypeid", "plugintypeid").LinkCriteria.AddCondition("assemblyname", ConditionOperator.Equal, GetType().Namespace);
+            return svc.RetrieveMultiple(query);
         }
 
         protected static SolutionComponentManager AssemblyManager(string strFileName, IOrganizationService svc)

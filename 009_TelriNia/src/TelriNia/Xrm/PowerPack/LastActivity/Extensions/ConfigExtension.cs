@@ -88,7 +88,8 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             set { }
         }
         /// <summary>
-        /// Sends work by keyword prefix in strParams. Every path ends in the JSON of this object.
+        /// Sends work by keyword prefix in strParams. LASTBUSINESSACTIVITYRETRIEVE answers with its
+        /// OperationResponse; every other path ends in the JSON of this object.
         /// Exceptions are caught here and turned into ErrorMessage with Success left false, so
         /// callers never see a throw.
         /// </summary>
@@ -103,6 +104,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                 {
                     response.Data = LoadConfigurationPluginEntity(pvdr);
                     response.Success = true;
+                    return JsonSerializer(response);
                 }
                 else if (strParams.StartsWith("LOADEDITEMS"))
                 {
