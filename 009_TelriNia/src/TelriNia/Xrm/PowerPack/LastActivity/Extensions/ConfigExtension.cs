@@ -7,12 +7,9 @@ using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata.Query;
-using TelriNia.Xrm.Common.HelperClasses;
-using TelriNia.Xrm.Common.XrmToolBoxClasses;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
 using System.IO;
-using TelriNia.Xrm.Common.OrganizationService;
 using LastActivityPlugin;
 
 namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
@@ -91,7 +88,8 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             set { }
         }
         /// <summary>
-        /// Sends work by keyword prefix in strParams. Every path ends in the JSON of this object.
+        /// Sends work by keyword prefix in strParams. LASTBUSINESSACTIVITYRETRIEVE answers with its
+        /// OperationResponse; every other path ends in the JSON of this object.
         /// Exceptions are caught here and turned into ErrorMessage with Success left false, so
         /// callers never see a throw.
         /// </summary>
@@ -106,6 +104,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                 {
                     response.Data = LoadConfigurationPluginEntity(pvdr);
                     response.Success = true;
+                    return JsonSerializer(response);
                 }
                 else if (strParams.StartsWith("LOADEDITEMS"))
                 {
