@@ -34,5 +34,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Models
         public string postString { get; set; }
         public string resultString { get; set; }
         public string total { get; set; }
+        public string transactionType { get; set; }
+        public string transactionID { get; set; }
     }
 }

@@ -25,6 +25,10 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
 {
     public class Functions
     {
+        // The values of the "ServiceMode" parameter.
+        public const string ServiceMode_Live = "Live";
+        public const string ServiceMode_Test = "Test";
+
         public Functions()
         {
         }

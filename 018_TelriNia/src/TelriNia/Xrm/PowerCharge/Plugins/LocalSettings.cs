@@ -10,6 +10,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
     {
         public string accountNumber { get; set; }
 
+        public string gateway { get; set; }
+
         public string gatewayName { get; set; }
         public int gatewayValue { get; set; }
 
@@ -22,6 +24,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         public string transactionUserName { get; set; }
 
         public string transactionPassword { get; set; }
+
+        public string transactionNumber { get; set; }
 
         public string location = string.Empty;
         public string AccountID { get; set; }

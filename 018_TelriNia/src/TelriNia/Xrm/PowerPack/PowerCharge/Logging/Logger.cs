@@ -10,6 +10,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Logging
     /// </summary>
     public class Logger
     {
+        /// <summary>
+        /// Starts the message of an error the gateway answered, so that message is written to the record as it is.
+        /// </summary>
+        public const string ThirdPartyError = "ERROR -- ";
+
         private string logReferenceValue;
         private string processValue;
 

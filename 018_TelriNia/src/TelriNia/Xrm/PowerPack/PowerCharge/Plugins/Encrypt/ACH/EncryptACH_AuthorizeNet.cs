@@ -6,6 +6,7 @@ using TelriNia.Xrm.PowerPack.PowerCharge.ACH.Models;
 using TelriNia.Xrm.PowerPack.PowerCharge.Encrypt.ACH.Models;
 using TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models;
 using TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.ANET;
+using TelriNia.Xrm.PowerPack.PowerCharge.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

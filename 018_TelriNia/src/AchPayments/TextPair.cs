@@ -1,0 +1,16 @@
+namespace AchPayments
+{
+    /// <summary>
+    /// Two strings held together: the customer profile id and the payment profile id read from a stored token,
+    /// or a merchant login and transaction key.
+    /// </summary>
+    public class TextPair
+    {
+        public string first { get; set; }
+        public string second { get; set; }
+    }
+
+    public class TextTriple : TextPair
+    {
+    }
+}
