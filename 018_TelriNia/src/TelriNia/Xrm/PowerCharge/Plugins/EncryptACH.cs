@@ -120,7 +120,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 //by verifying the masked values, we prevent the bank information from double encrypting - we use a mark, or "X" on the field so when it comes back through
                 //from Create/Update we know we should not be trying to re-encrypt the field.
-                if (achForm.AccountNumber.StartsWith("X"))
+                // EncryptACH_AuthorizeNet masks with "*********" plus the last four, so that mark counts too.
+                if (achForm.AccountNumber.StartsWith("X") || achForm.AccountNumber.StartsWith("*"))
                 {
                     gbl.Logger.Log_Forced(@"AccountNumber is already Encrypted", logs, crmService);
                     // The routing and account fields are written back as "X" plus their last four
@@ -136,7 +137,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 }
                 //by verifying the masked values, we prevent the bank information from double encrypting - we use a mark, or "X" on the field so when it comes back through
                 //from Create/Update we know we should not be trying to re-encrypt the field.
-                else if (achForm.RoutingNumber.StartsWith("X"))
+                else if (achForm.RoutingNumber.StartsWith("X") || achForm.RoutingNumber.StartsWith("*"))
                 {
                     gbl.Logger.Log_Forced(@"RoutingNumber is already Encrypted", logs, crmService);
                     // Only the routing number was marked, but both fields are re-masked here so
@@ -440,10 +441,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 string exLog = @"Inbound Form Entity contained Un-Encrypted Bank Data - removing and setting encrypt transaction type to TRX Fail";
 
-                // The masking reads the achForm field set in Execute, not the Target's current
-                // attributes. For example, "021000021" becomes "X0021".
-                entity[Metadata.AchAttributes.routing_masked] = "X" + achForm.RoutingNumber.Substring(achForm.RoutingNumber.Length - 4);
-                entity[Metadata.AchAttributes.acct_masked] = "X" + achForm.AccountNumber.Substring(achForm.AccountNumber.Length - 4);
+                // The masking reads the Target's own numbers. For example, "021000021" becomes "X0021".
+                string routingNumber = (string)entity[Metadata.AchAttributes.routing_masked];
+                string accountNumber = (string)entity[Metadata.AchAttributes.acct_masked];
+                entity[Metadata.AchAttributes.routing_masked] = "X" + routingNumber.Substring(routingNumber.Length - 4);
+                entity[Metadata.AchAttributes.acct_masked] = "X" + accountNumber.Substring(accountNumber.Length - 4);
                 // DateTime.Now gives the server's local time, prefixed to the failure message
                 // stored on the record.
                 entity[Metadata.AchAttributes.encryptTransaction_log] = DateTime.Now.ToString() + " - " + exLog;

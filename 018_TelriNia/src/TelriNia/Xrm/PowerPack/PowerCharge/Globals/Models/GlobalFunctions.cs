@@ -229,7 +229,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
                     break;
                 case Gateways_ACH.Default:
                     var gatewaySetting = ResolveDefaultGateway(debug, logList, service);
-                    switch (gatewaySetting)
+                    switch (gatewaySetting.ToLower())
                     {
                         case "authorizenet":
                         case "auth.net":

@@ -163,14 +163,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
                 //send new customer payment profile request
                 response = (createCustomerProfileResponse)httpUtility.Send(request);
 
-                //SET profile ids for token
-                anetProfileIDs.CustomerID = response.customerProfileId;
-                // The ids are read before the result code is checked.
-                anetProfileIDs.PaymentProfileID = response.customerPaymentProfileIdList[0].ToString();
-
                 //anet transaction result
                 if (response.messages.message[0].code == "I00001")
                 {
+                    //SET profile ids for token
+                    anetProfileIDs.CustomerID = response.customerProfileId;
+                    anetProfileIDs.PaymentProfileID = response.customerPaymentProfileIdList[0].ToString();
+
                     transactionResult = "SUCCESS";
                     transactionResult = transactionResult + " ~ ResponseRefID: " + response.refId + "; ";
                     transactionResult = transactionResult + "ResultCode: " + response.messages.resultCode.ToString() + "; ";
