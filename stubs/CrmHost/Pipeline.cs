@@ -63,7 +63,7 @@ namespace CrmHost
                     ["rank"] = (int?)s.Attribute("rank") ?? 1,
                     ["configuration"] = s.Element("unsecure")?.Value.Trim(),
                     ["filteringattributes"] = (string)s.Attribute("filteringattributes"),
-                    ["statecode"] = new OptionSetValue(0),
+                    ["statecode"] = new OptionSetValue((int?)s.Attribute("state") ?? 0),
                 };
                 var entity = (string)s.Attribute("entity");
                 if (entity != null)

@@ -133,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
             var col = frame.GetFileColumnNumber();
             var methodname = frame.GetMethod().ToString();
 
-            return string.Format("ErrorLine:{0} ErrorColumn:{1}.\r\nStack:{2}", frame.GetMethod(), frame.GetFileLineNumber(), frame.GetFileColumnNumber(), et.Message);
+            return string.Format("ErrorLine:{1} ErrorColumn:{2}.\r\nStack:{0} -- {3}", frame.GetMethod(), frame.GetFileLineNumber(), frame.GetFileColumnNumber(), et.Message);
           
         }
         /// <summary>

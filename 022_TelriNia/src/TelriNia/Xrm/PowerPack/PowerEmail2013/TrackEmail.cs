@@ -419,20 +419,20 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     // "host" becomes "host/email/track/...".
                     foreach (Entity ent in configurationSettings.Entities)
                     {
-                        if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "Tag".ToLower()))
-                            trackingTag = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "AltText".ToLower()))
-                            altText = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "TrackMode".ToLower()))
-                            trackMode = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ReadMode".ToLower()))
-                            readMode = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ProfileText".ToLower()))
-                            profileText = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ProfileUrl".ToLower()))
-                            profileUrl = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "Url".ToLower()))
-                            serverUrl = ent.Attributes[subjectPrefix + "Value"].ToString() + "/";
+                        if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Tag".ToLower()))
+                            trackingTag = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "AltText".ToLower()))
+                            altText = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "TrackMode".ToLower()))
+                            trackMode = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ReadMode".ToLower()))
+                            readMode = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ProfileText".ToLower()))
+                            profileText = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ProfileUrl".ToLower()))
+                            profileUrl = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Url".ToLower()))
+                            serverUrl = ent.Attributes["pe_value"].ToString() + "/";
                     }
 
                     if (!isWorkFlowHasSubject)
@@ -555,20 +555,20 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
                     foreach (Entity ent in configurationSettings.Entities)
                     {
-                        if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "Tag".ToLower()))
-                            trackingTag = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "AltText".ToLower()))
-                            altText = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "TrackMode".ToLower()))
-                            trackMode = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ReadMode".ToLower()))
-                            readMode = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ProfileText".ToLower()))
-                            profileText = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "ProfileUrl".ToLower()))
-                            profileUrl = ent.Attributes[subjectPrefix + "Value"].ToString();
-                        else if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "Url".ToLower()))
-                            serverUrl = ent.Attributes[subjectPrefix + "Value"].ToString() + "/";
+                        if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Tag".ToLower()))
+                            trackingTag = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "AltText".ToLower()))
+                            altText = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "TrackMode".ToLower()))
+                            trackMode = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ReadMode".ToLower()))
+                            readMode = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ProfileText".ToLower()))
+                            profileText = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "ProfileUrl".ToLower()))
+                            profileUrl = ent.Attributes["pe_value"].ToString();
+                        else if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Url".ToLower()))
+                            serverUrl = ent.Attributes["pe_value"].ToString() + "/";
                     }
 
                     // With an empty tag, Contains("") is true, so this check alone does not stop
@@ -881,9 +881,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
             foreach (Entity ent in configurationSettings.Entities)
             {
-                if ((ent.Attributes[subjectPrefix + "Name"].ToString().ToLower() == shortName + "Url".ToLower()))
+                if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Url".ToLower()))
                 {
-                    name = ent.Attributes[subjectPrefix + "Value"].ToString();
+                    name = ent.Attributes["pe_value"].ToString();
                 }
 
             }
