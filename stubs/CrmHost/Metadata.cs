@@ -54,6 +54,9 @@ namespace CrmHost
             Set(m, "ObjectTypeCode", (int?)x.Attribute("typecode"));
             Set(m, "PrimaryIdAttribute", (string)x.Attribute("primaryid") ?? m.LogicalName + "id");
             Set(m, "PrimaryNameAttribute", (string)x.Attribute("primaryname"));
+            Set(m, "IsActivity", (bool?)x.Attribute("activity") ?? false);
+            Set(m, "HasActivities", (bool?)x.Attribute("hasactivities") ?? false);
+            Set(m, "IsCustomEntity", m.LogicalName.Contains("_"));   // a custom entity's name carries its publisher's prefix
             Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());
             return m;
         }
@@ -87,6 +90,7 @@ namespace CrmHost
             }
             a.LogicalName = (string)x.Attribute("name");
             a.SchemaName = a.LogicalName;
+            a.MetadataId = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(entity + "." + a.LogicalName)));
             Set(a, "EntityLogicalName", entity);
             a.DisplayName = Label((string)x.Attribute("display"));
             return a;

@@ -17,7 +17,7 @@ namespace CrmHost
     {
         public Organization Organization { get; }
         public List<string> Trace { get; } = new List<string>();
-        readonly Dictionary<Guid, IPlugin> plugins = new Dictionary<Guid, IPlugin>();
+        readonly Dictionary<(Guid, string), IPlugin> plugins = new Dictionary<(Guid, string), IPlugin>();
         public static readonly string[] Messages =
         {
             "Create", "Update", "Delete", "Retrieve", "RetrieveMultiple", "Associate", "Disassociate", "SetState",
@@ -30,6 +30,10 @@ namespace CrmHost
         {
             Organization = new Organization(new Metadata(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "metadata.xml")));
             foreach (var m in Messages) Organization.Insert(new Entity("sdkmessage") { ["name"] = m });
+            // The Create, Update and Delete filters of the metadata's entities, as on the server (secondary entity "none").
+            foreach (var m in Organization.Rows("sdkmessage").Where(m => new[] { "Create", "Update", "Delete" }.Contains((string)m["name"])).ToList())
+                foreach (var e in Organization.Metadata.EntityNames)
+                    Organization.Insert(new Entity("sdkmessagefilter") { ["sdkmessageid"] = m.ToEntityReference(), ["primaryobjecttypecode"] = e, ["secondaryobjecttypecode"] = "none" });
             foreach (var file in Directory.GetDirectories(folder).OrderBy(d => d).Select(d => Path.Combine(d, "register.xml")).Where(File.Exists))
                 Register(XElement.Load(file), file);
         }
@@ -41,13 +45,20 @@ namespace CrmHost
         {
             var e = Organization.Rows(entity).FirstOrDefault(r => string.Equals(r.GetAttributeValue<string>(attribute), value, StringComparison.OrdinalIgnoreCase));
             if (e == null) Organization.Insert(e = create());
-            return e.ToEntityReference();
+            return new EntityReference(entity, e.Id) { Name = e.GetAttributeValue<string>(attribute) };
         }
 
         /// <summary>Makes the step records of one register.xml: &lt;register&gt;&lt;step plugin message entity stage
-        /// [mode rank filteringattributes]&gt;&lt;unsecure/&gt;&lt;secure/&gt;&lt;image type name attributes/&gt;&lt;/step&gt;.</summary>
+        /// [mode rank filteringattributes]&gt;&lt;unsecure/&gt;&lt;secure/&gt;&lt;image type name attributes/&gt;&lt;/step&gt;,
+        /// and &lt;type plugin name/&gt; for a plug-in type registered under a name, whose steps the program makes.</summary>
         public void Register(XElement register, string source)
         {
+            foreach (var t in register.Elements("type"))
+            {
+                var typeName = (string)t.Attribute("plugin");
+                if (PluginType(typeName) == null) throw new InvalidOperationException(source + ": no plug-in type " + typeName + " in the program.");
+                Lookup("plugintype", "typename", typeName, () => new Entity("plugintype") { ["typename"] = typeName, ["name"] = (string)t.Attribute("name") });
+            }
             foreach (var s in register.Elements("step"))
             {
                 var typeName = (string)s.Attribute("plugin");
@@ -109,10 +120,12 @@ namespace CrmHost
             return string.Equals(code as string ?? code?.ToString(), entity, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>The plug-in object of a step, made once with its unsecure and secure configuration.</summary>
+        /// <summary>The plug-in object of a step, made once with its unsecure and secure configuration (again when
+        /// the step's configuration changes).</summary>
         public IPlugin Plugin(Entity step)
         {
-            if (plugins.TryGetValue(step.Id, out var p)) return p;
+            var key = (step.Id, step.GetAttributeValue<string>("configuration"));
+            if (plugins.TryGetValue(key, out var p)) return p;
             var typeRef = step.GetAttributeValue<EntityReference>("plugintypeid") ?? step.GetAttributeValue<EntityReference>("eventhandler");
             var typeName = Organization.Find("plugintype", typeRef.Id).GetAttributeValue<string>("typename");
             var type = PluginType(typeName) ?? throw Organization.Fault("The plug-in type " + typeName + " is not in the program.");
@@ -122,7 +135,7 @@ namespace CrmHost
             if (type.GetConstructor(new[] { typeof(string), typeof(string) }) != null) p = (IPlugin)Activator.CreateInstance(type, unsecure, secure);
             else if (type.GetConstructor(new[] { typeof(string) }) != null) p = (IPlugin)Activator.CreateInstance(type, unsecure);
             else p = (IPlugin)Activator.CreateInstance(type);
-            return plugins[step.Id] = p;
+            return plugins[key] = p;
         }
 
         public List<Entity> Images(Entity step) =>
@@ -167,7 +180,7 @@ namespace CrmHost
             string entity = null;
             if (parameters.TryGetValue("Target", out var t)) entity = (t as Entity)?.LogicalName ?? (t as EntityReference)?.LogicalName;
             else if (parameters.TryGetValue("EntityMoniker", out var em)) entity = (em as EntityReference)?.LogicalName;
-            else if (parameters.TryGetValue("Query", out var q)) entity = EntityOf((QueryBase)q);
+            else if (parameters.TryGetValue("Query", out var q)) entity = EntityOf(q as QueryBase);
             return Run(request.RequestName, entity, parameters);
         }
 
@@ -327,6 +340,7 @@ namespace CrmHost
             }
             catch (Exception e)
             {
+                if (e is System.Reflection.TargetInvocationException && e.InnerException != null) e = e.InnerException;
                 throw Organization.Fault("Unexpected exception from plug-in (Execute): " + step.GetAttributeValue<string>("name") + ": " + e.GetType().FullName + ": " + e.Message, -2147220956);
             }
             foreach (var p in context.OutputParameters) output[p.Key] = p.Value;
