@@ -10,6 +10,9 @@ namespace TelriNia.Xrm.OrganizationService
 {
 [DebuggerStepThrough]
 [DataContract(Namespace = "http://schemas.microsoft.com/xrm/2011/Contracts", Name = "Entity")]
+[KnownType(typeof(EntityReference))]
+[KnownType(typeof(OptionSetValue))]
+[KnownType(typeof(Money))]
 [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
 public class Entity : INotifyPropertyChanged
 {
@@ -153,7 +156,7 @@ public class KeyValuePair<TKey, TValue> : INotifyPropertyChanged
 
     private TValue valueField;
 
-    [DataMember]
+    [DataMember(Name = "key")]
     public TKey Key
     {
         get { return keyField; }
@@ -167,7 +170,7 @@ public class KeyValuePair<TKey, TValue> : INotifyPropertyChanged
         }
     }
 
-    [DataMember]
+    [DataMember(Name = "value")]
     public TValue Value
     {
         get { return valueField; }
