@@ -6,6 +6,7 @@ using System.Text;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using TelriNia.Xrm.PowerPack.PowerWebForm.Services;
 
 public class GoToWebinarApi
 {

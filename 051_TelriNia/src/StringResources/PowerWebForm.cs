@@ -17,7 +17,8 @@ namespace StringResources {
 namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
     /// <summary>
-    /// Holds the access token used for webinar registration.
+    /// Holds the access token used for webinar registration (and, for 045's WebinarExtensions, the
+    /// GoTo user name and organizer key).
     /// </summary>
     public class WebinarInfo
     {
@@ -29,6 +30,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             get { return m_OauthToken; }
             set { m_OauthToken = value; }
         }
+
+        public string UserName { get; set; }
+
+        public string OrganizerKey { get; set; }
     }
 
     /// <summary>
