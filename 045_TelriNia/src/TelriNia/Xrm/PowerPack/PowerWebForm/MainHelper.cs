@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         /// </summary>
         public static string GetWebFormWebServiceURL(IOrganizationService service)
         {
-            var results = service.RetrieveMultiple(new FetchExpression("<fetch><entity name='powerpackwebformserviceurl' /></fetch>"));
+            var results = service.RetrieveMultiple(new FetchExpression("<fetch><entity name='powerpackwebformserviceurl'><attribute name='powerwebforms_serviceurl' /></entity></fetch>"));
             if (results.Entities.Count == 0)
             {
                 return null;

@@ -226,7 +226,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     case "SAVING":
                     case "NEW":
                     {
-                        var data = strInput.Substring(7);
+                        var data = strInput.Substring(strAction.Length + 1);
                         var objApp = Deserialize<LandingPage>(data);
 
                         //Prepare the LandingPage Object
@@ -438,7 +438,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     {
                         try
                         {
-                            var data = strInput.Substring(9);
+                            var data = strInput.Substring(7);
                             var split = data.Split('|');
                             var dir = split[0];
                             var filter = split[1];
@@ -459,7 +459,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     {
                         try
                         {
-                            var data = strInput.Substring(5);
+                            var data = strInput.Substring(7);
                             var split = data.Split('|');
                             var dir = split[0];
                             var filter = split[1];
@@ -483,7 +483,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     {
                         try
                         {
-                            var data = strInput.Substring(7);
+                            var data = strInput.Substring(12);
                             var split = data.Split('|');
                             var dir = split[0];
                             var filter = split[1];

@@ -208,8 +208,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions {
 
 			DataCollection<ConditionExpression> conditions = null;
 			if (ctx.InputParameters.Contains("Query")) {
-				string fetchQuery = Convert.ToString(ctx.InputParameters["Query"]);
-				FetchExpression fetchExpr = new FetchExpression(fetchQuery);
+				FetchExpression fetchExpr = ctx.InputParameters["Query"] as FetchExpression;
 				if (fetchExpr != null) {
 					// This plain text check skips XML parsing for queries that never mention the
 					// value field.
@@ -225,10 +224,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions {
 								FilterExpression fltrExpression = new FilterExpression();
 								if (xn.InnerXml.Contains("attribute") && xn.ChildNodes.Count >= 1) {
 									for (int i = 0; i < xn.ChildNodes.Count; i++) {
-										// Every child of the filter must carry filter and value
+										// Every child of the filter must carry attribute and value
 										// attributes or this throws. The operator is always Equal
 										// whatever the query used.
-										fltrExpression.AddCondition(new ConditionExpression(xn.ChildNodes[i].Attributes["filter"].Value.ToString(), ConditionOperator.Equal, xn.ChildNodes[i].Attributes["value"].Value.ToString()));
+										fltrExpression.AddCondition(new ConditionExpression(xn.ChildNodes[i].Attributes["attribute"].Value.ToString(), ConditionOperator.Equal, xn.ChildNodes[i].Attributes["value"].Value.ToString()));
 										fltrExpression.Conditions[i].ExtensionData = fetchExpr.ExtensionData;
 										fltrExpression.Conditions[i].EntityName = m_strEntityName;
 									}
