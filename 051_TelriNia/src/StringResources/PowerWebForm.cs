@@ -17,21 +17,6 @@ namespace StringResources {
 namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
     /// <summary>
-    /// Holds the access token used for webinar registration.
-    /// </summary>
-    public class WebinarInfo
-    {
-        public WebinarInfo() { }
-
-        private string m_OauthToken;
-        public string OauthToken
-        {
-            get { return m_OauthToken; }
-            set { m_OauthToken = value; }
-        }
-    }
-
-    /// <summary>
     /// The lower-case property names must match the JSON members in the service's reply.
     /// DataContractJsonSerializer maps this unattributed type by public property name, so renaming
     /// a property stops that value from loading. A success reply fills registrantKey and joinUrl.
