@@ -50,11 +50,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     {                       
                         if (entity.Attributes.Contains("objecttypecode"))
                         {
-                            // Read as an EntityReference, so a plain type code value gives null
-                            // and the note is not queued.
-                            var objtypeCode = (entity.Attributes["objecttypecode"]) as EntityReference;
+                            // The note's regarding record type, an entity name.
+                            var objtypeCode = (entity.Attributes["objecttypecode"]) as string;
 
-                            if (objtypeCode != null && !string.IsNullOrWhiteSpace(objtypeCode.LogicalName))
+                            if (!string.IsNullOrWhiteSpace(objtypeCode))
                             {
                                 // With no exclusions configured, every note of a named type is
                                 // queued.
@@ -65,7 +64,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                     // Only the type name is lowercased; the configured entries are
                                     // kept as typed, so an entry with capitals or spaces around a
                                     // comma never matches.
-                                    if (!objAttNotesList.Contains(objtypeCode.LogicalName.ToLower()))
+                                    if (!objAttNotesList.Contains(objtypeCode.ToLower()))
                                         AssociateAttachment(entity.Id, objService);
                                 }
                            }
