@@ -6,7 +6,6 @@ using System.ServiceModel;
 using System.Text;
 using Microsoft.Xrm.Sdk;
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.PowerPack.Provider;
 using TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd;
 
 

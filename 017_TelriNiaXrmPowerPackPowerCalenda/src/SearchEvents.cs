@@ -556,7 +556,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 {
                     // For user and team filters EntityId is passed as the raw string, while the
                     // account filter converts it to a Guid first.
-                    var condition = new ConditionExpression
+                    condition = new ConditionExpression
                     {
                         AttributeName = "ownerid",
                         Operator = ConditionOperator.Equal,
@@ -567,7 +567,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 }
                 else if (this.parameters.Filter == "account")
                 {
-                    var condition = new ConditionExpression
+                    condition = new ConditionExpression
                     {
                         AttributeName = "regardingobjectid",
                         Operator = ConditionOperator.Equal,
