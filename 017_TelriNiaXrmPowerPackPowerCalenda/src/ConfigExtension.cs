@@ -77,6 +77,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 this.errorMessage = exception.Message;
             }
 
+            if (!result.Success)
+                result.ErrorMessage = this.errorMessage;
             var serializedResult = GetJson(result);
 
             return serializedResult;

@@ -276,8 +276,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
             {
                 // A record that no longer exists is reported as one item marked Deleted with an
                 // empty title, so the caller can drop it instead of receiving an error. The check
-                // relies on the exception message text.
-                if (e.Message.Contains("does not exist"))
+                // relies on the exception message text ("... With Id = ... Does Not Exist").
+                if (e.Message.IndexOf("does not exist", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Only Id, Title and Deleted are set; all other fields keep their defaults.
                     Results.Add(new ResultItem { Id = new Guid(parameters.EntityId.ToString()), Title = string.Empty, Deleted = true });
