@@ -1,6 +1,6 @@
 namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 {
-    using Common;
+    using TelriNia.Xrm.Common;
     using Helper;
     using Library;
     using Microsoft.Crm.Sdk.Messages;
