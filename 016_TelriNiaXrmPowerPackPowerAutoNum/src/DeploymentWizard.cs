@@ -191,7 +191,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                 }
 
                 #region Redirect Stage
-                else if (ParameterDetail.ActionName.Trim().ToLower() == "ÔÄÂÑÆ¥É")
+                else if (ParameterDetail.ActionName.Trim().ToLower() == "ÔÄÂÑÆ¥É".ToLower())
                 {
                     // This only counts the matching auto-number plugin steps. Nothing is changed.
                     RetrieveRequiredInformation(svc);
@@ -410,8 +410,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
         private void RetrieveRequiredInformation(IOrganizationService _service)
         {
             string fetchXml = string.Empty;
-            fetchXml = string.Format(@"<fetch distinct='true'>
+            fetchXml = string.Format(@"<fetch aggregate='true'>
                                      <entity name='sdkmessageprocessingstep'>
+                                         <attribute name='sdkmessageprocessingstepid' alias='numberinstances' aggregate='countcolumn' distinct='true'/>
                                          <filter type='and'>
                                               <condition attribute='name' operator='like' value='___________AUTONUMBER___________%'/>
                                            </filter>
@@ -420,13 +421,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                                               <filter type='and'>
                                                 <condition attribute='entityalias' operator='eq' value='PAN_Image_1' />
                                               </filter>
-                                              <link-entity name='sdkmessagefilter' from='sdkmessagefilterid' to='sdkmessagefilterid' link-type='inner' alias='av'>
-                                                <filter type='and'>
-                                                  <condition attribute='primaryobjecttypecode' operator='eq' value='jp_attachment' />
-                                                </filter>
-                                              </link-entity>
                                             </link-entity>
                                           </link-entity>
+                                        <link-entity name='sdkmessagefilter' from='sdkmessagefilterid' to='sdkmessagefilterid' link-type='inner' alias='av'>
+                                          <filter type='and'>
+                                            <condition attribute='primaryobjecttypecode' operator='eq' value='jp_attachment' />
+                                          </filter>
+                                        </link-entity>
                                          </entity>
                                        </fetch>");
 
@@ -566,9 +567,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                     requestWithResults.Requests.Add(createRequest);
 
                 // A batch is sent once it passes 900 requests, which keeps it under the platform's
-                // 1000-request limit for ExecuteMultiple. A batch is also sent when its size
-                // equals the total, as in a single batch of 12 for 12 definitions.
-                if ((requestWithResults.Requests.Count > 900) || (requestWithResults.Requests.Count == AutoNumberDefinition.Count))
+                // 1000-request limit for ExecuteMultiple. The last definition sends what is left.
+                if ((requestWithResults.Requests.Count > 900) || (item == AutoNumberDefinition.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)_service.Execute(requestWithResults);
 
@@ -600,9 +600,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
             Target["jp_fieldlength"] = recordContent.FieldLenght;
             Target["jp_placeholder"] = recordContent.PlaceHolder;
             Target["jp_onlygenerateonupdate"] = recordContent.OnlyGenerateOnUpdate;
-            // The value is assigned as a raw int, while the read side took it from an
-            // OptionSetValue.
-            Target["jp_attributetype"] = recordContent.AttributeType;
+            Target["jp_attributetype"] = new OptionSetValue(recordContent.AttributeType);
             Target["jp_name"] = recordContent.Name;
             // If the cloud call failed or was skipped for this definition, this is the default
             // value of LastNumber.
@@ -676,9 +674,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
                 requestWithResults.Requests.Add(deleteRequest);
 
-                // The batch is sent at more than 900 requests or when its size equals the row
-                // count, the same rule as in DisabledPluginAssembly.
-                if ((requestWithResults.Requests.Count > 900) || (requestWithResults.Requests.Count == entityCollection.Entities.Count))
+                // The batch is sent at more than 900 requests or at the last row, the same rule as
+                // in DisabledPluginAssembly.
+                if ((requestWithResults.Requests.Count > 900) || (entity == entityCollection.Entities.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)_service.Execute(requestWithResults);
 
@@ -777,13 +775,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                                               <filter type='and'>
                                                 <condition attribute='entityalias' operator='eq' value='PAN_Image_1' />
                                               </filter>
-                                              <link-entity name='sdkmessagefilter' from='sdkmessagefilterid' to='sdkmessagefilterid' link-type='inner' alias='av'>
-                                                <filter type='and'>
-                                                  <condition attribute='primaryobjecttypecode' operator='eq' value='jp_attachment' />
-                                                </filter>
-                                              </link-entity>
                                             </link-entity>
                                           </link-entity>
+                                        <link-entity name='sdkmessagefilter' from='sdkmessagefilterid' to='sdkmessagefilterid' link-type='inner' alias='av'>
+                                          <filter type='and'>
+                                            <condition attribute='primaryobjecttypecode' operator='eq' value='jp_attachment' />
+                                          </filter>
+                                        </link-entity>
                                          </entity>
                                        </fetch>", "___________AUTONUMBER___________");
 
@@ -802,9 +800,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
                 requestWithResults.Requests.Add(createRequest);
 
-                // The batch is sent at more than 900 requests or when its size equals the step
-                // count.
-                if ((requestWithResults.Requests.Count > 900) || (requestWithResults.Requests.Count == autoNumberStepsCollection.Entities.Count))
+                // The batch is sent at more than 900 requests or at the last step.
+                if ((requestWithResults.Requests.Count > 900) || (item == autoNumberStepsCollection.Entities.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)service.Execute(requestWithResults);
 
@@ -850,6 +847,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                 //Preparing the Entity
                 item.LogicalName = "jp_attribute"; ;
                 item.Id = Guid.Empty;
+                item.Attributes.Remove("jp_attributeid");
                 //Convert the Picklist Options into Integers
                 if (item.Contains("jp_attributetype"))
                 {
@@ -865,9 +863,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                     Target = item
                  });
 
-                // The batch is sent at more than 900 requests or when its size equals the row
-                // count.
-                if ((requestWithResults.Requests.Count > 900) || (requestWithResults.Requests.Count == entityCollection.Entities.Count))
+                // The batch is sent at more than 900 requests or at the last row.
+                if ((requestWithResults.Requests.Count > 900) || (item == entityCollection.Entities.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)_service.Execute(requestWithResults);
 
@@ -920,9 +917,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
                 requestWithResults.Requests.Add(createRequest);
 
-                // The batch is sent at more than 900 requests or when its size equals the row
-                // count.
-                if ((requestWithResults.Requests.Count > 900) || (requestWithResults.Requests.Count == entityCollection.Entities.Count))
+                // The batch is sent at more than 900 requests or at the last row.
+                if ((requestWithResults.Requests.Count > 900) || (item == entityCollection.Entities.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)_service.Execute(requestWithResults);
 
