@@ -9,6 +9,7 @@ namespace CreditCardEncryption
     using TelriNia.PowerCharge.EncryptCreditCard.Models;
 
     using Microsoft.Xrm.Sdk;
+    using Gateways_CC = TelriNia.Xrm.PowerCharge.Plugins.Gateways;
 
     /// <summary>
     /// Drives the gateway side of a credit card record: creates or updates a stored customer and

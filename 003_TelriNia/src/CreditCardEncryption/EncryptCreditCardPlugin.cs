@@ -3,6 +3,7 @@ using TelriNia.PowerCharge.EncryptCreditCard.Functions;
 using TelriNia.PowerCharge.EncryptCreditCard.Models;
 using TelriNia.Xrm.PowerCharge.Plugins;
 using System;
+using LocalSettings = TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings;
 
 namespace CreditCardEncryption {
 	internal class EncryptCreditCardPlugin : po_EncryptCC

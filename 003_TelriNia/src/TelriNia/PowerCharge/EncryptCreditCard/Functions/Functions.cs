@@ -10,8 +10,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.PowerCharge.EncryptCreditCard.Models;
 using System.Reflection;
-
-using TelriNia.PowerCharge.EncryptCreditCard.Interfaces;
+using Gateways_CC = TelriNia.Xrm.PowerCharge.Plugins.Gateways;
 namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 {
 

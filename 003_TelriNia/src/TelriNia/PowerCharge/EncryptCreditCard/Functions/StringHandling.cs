@@ -9,6 +9,9 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 {
     public class StringHandling
     {
+        /// <summary>What Functions.fncGetParameter returns for a setting that is not found.</summary>
+        public const string notFoundVal = "0";
+
         public StringHandling()
         {
 

@@ -6,6 +6,15 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Models
     /// </summary>
     public class CreditCard
     {
+        // The po_creditcard fields the plug-ins write, and the mask shown before a card's last four digits.
+        public const string card_number_schema_name = "po_cardnumber";
+        public const string card_security_code_schema_name = "po_cardcvv";
+        public const string modal_gateway_schema_name = "po_gateway";
+        public const string gateway_token_schema_name = "po_gatewaytoken";
+        public const string card_display_mask = "XXXXXXXXXXXX";
+        public const string card_display_mask_alpha = "x";
+        public const string LastFourOfCardNumber = card_display_mask;
+
         public string cardNum { get; set; }
         public string Last4 { get; set; }
         public string cardType { get; set; }

@@ -19,7 +19,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         public void Execute(IServiceProvider serviceProvider)
         {
             CreditCard crdtCard = new CreditCard();
-            LocalSettings locSettings = new LocalSettings();
+            TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings locSettings = new TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings();
             Functions fncs = new Functions();
             
             ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
@@ -107,7 +107,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         /// Returns the settings with gatewayValue resolved. The values 100000000 and 100000003 are
         /// further resolved through po_EncryptCC's default-gateway lookup.
         /// </summary>
-        private LocalSettings fncGetGateway(LocalSettings parameters, Functions fncs, ITracingService tracingService)
+        private TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetGateway(TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings parameters, Functions fncs, ITracingService tracingService)
         {
             tracingService.Trace("Entering into fncGetGateway plugin");
             parameters = fncs.fncDefineGateway(parameters);

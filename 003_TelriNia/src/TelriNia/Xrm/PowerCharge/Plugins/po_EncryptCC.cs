@@ -6,6 +6,7 @@ using TelriNia.PowerCharge.EncryptCreditCard.Models;
 using TelriNia.PowerCharge.EncryptCreditCard.Functions;
 using CreditCardEncryption;
 using System.Diagnostics;
+using Gateways_CC = TelriNia.Xrm.PowerCharge.Plugins.Gateways;
 
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
@@ -17,7 +18,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         }
         public void Execute(IServiceProvider serviceProvider)
         {
-            LocalSettings Settings = new LocalSettings();
+            TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings = new TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings();
             StringHandling objStringHandling = new StringHandling();
             Functions objFunctions = new Functions();
             CreditCard Card = new CreditCard();
@@ -224,7 +225,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
         }
 
-        private void fncChaseTokenization(CreditCard Card, Entity EntityTarget, LocalSettings Settings, IOrganizationService service, Functions objFunctions, ITracingService tracingService)
+        private void fncChaseTokenization(CreditCard Card, Entity EntityTarget, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, IOrganizationService service, Functions objFunctions, ITracingService tracingService)
         {
             tracingService.Trace("Begin Chase Token");
             try
@@ -271,7 +272,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
         }
 
-        public LocalSettings fncGetDefaultGateway(LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        public TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetDefaultGateway(TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             var gatewayID = objFunctions.fncGetParameter("po_gateway", Settings, tracingService);
             tracingService.Trace("fncGetDefaultGateway.. start the fetch called..");
@@ -372,7 +373,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             return Settings;
 
         }
-        private void fncLoadGatewaySettings(CreditCard Card, LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        private void fncLoadGatewaySettings(CreditCard Card, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             try
             {
@@ -444,7 +445,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 tracingService.Trace("Encryption error caught in gateway loader plugin, aborting tokenization");
             }
         }
-        private Entity fncGetSingleGatewayXRMParameter(string keyName, LocalSettings Settings, ITracingService tracingService)
+        private Entity fncGetSingleGatewayXRMParameter(string keyName, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, ITracingService tracingService)
         {
             EntityCollection xrmResults = new EntityCollection();
             Entity entityResult = new Entity();
@@ -502,7 +503,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
             return modifiedOn;
         }
-        private LocalSettings fncGetMoreSettings(string chosenGatewayFromModal, LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        private TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetMoreSettings(string chosenGatewayFromModal, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             tracingService.Trace("starting fncGetMoreSettings");
             // The match is case-insensitive. Note that "beanstream" maps to 100000001, which the

@@ -18,6 +18,7 @@ using System.Web.Configuration;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using TelriNia.Xrm.PowerCharge.Plugins;
+using LocalSettings = TelriNia.Xrm.PowerCharge.Plugins.LocalSettings;
 
 
 
