@@ -52,8 +52,8 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                 fncLog_Forced(strLog, Settings);
             }
 
-            //target record exists, and has a match of 0 or 1
-            if (strValue == "false" || strValue == "0")
+            //target record exists, and has a match of 1 (or true)
+            if (strValue == "true" || strValue == "1")
             {
                 blnReturn = true;
             }

@@ -8,7 +8,7 @@ using Microsoft.Xrm.Sdk.Query;
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
     /// <summary>
-    /// Links each record in the message's BusinessEntityCollection output to the po_creditcard
+    /// Links each record in the message's EntityRecord output (po_EncryptCC's logs) to the po_creditcard
     /// target and saves it; it does nothing for any other entity.
     /// </summary>
     public class CreateLogsCC : IPlugin
@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             try
             {
                 Entity target = (Entity)context.InputParameters["Target"];
-                EntityCollection result = (EntityCollection)context.OutputParameters["BusinessEntityCollection"];
+                EntityCollection result = (EntityCollection)context.OutputParameters["EntityRecord"];
                 foreach (Entity entity in result.Entities)
                 {
                     // This overwrites any po_creditcard lookup already set on the returned record,

@@ -49,7 +49,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 EntityCollection log = new EntityCollection();
                 // Each execution gets a fresh log collection. It is handed back through
                 // OutputParameters["EntityRecord"] on every exit after this point, except the
-                // early returns for a non-card entity and for invalid values on create.
+                // early return for a non-card entity.
                 Settings.logList = log;
                 Settings.logReference = Settings.Entity.Id.ToString();
                 if (Settings.Entity.LogicalName != "po_creditcard")
@@ -62,11 +62,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     tracingService.Trace("plugin executing to encrypt credit card");
                     Settings.isSuccessfulEncryption = false;
                     Settings.debug = objFunctions.fncGetDebugValue(Settings, tracingService);
-                    Settings.rgb = objFunctions.fncGetParameter("po_rgb", Settings, tracingService);
-                    Settings.key = objFunctions.fncGetParameter("po_key", Settings, tracingService);
+                    Settings.rgb = objFunctions.fncGetParameter("rgb", Settings, tracingService);
+                    Settings.key = objFunctions.fncGetParameter("key", Settings, tracingService);
                     //IF RGB & KEY SETTINGS -  ARE EMPTY THEN SET THEM TO THE DEFAULT VALUE
-                    if (Settings.rgb == "-999") Settings.rgb = objFunctions.fncBuildRGB(Settings);
-                    if (Settings.key == "-999") Settings.key = objFunctions.fncBuildKEY(Settings);
+                    if (Settings.rgb == StringHandling.notFoundVal) Settings.rgb = objFunctions.fncBuildRGB(Settings);
+                    if (Settings.key == StringHandling.notFoundVal) Settings.key = objFunctions.fncBuildKEY(Settings);
 
                     if (Settings.operation.ToLower() == "update") //CHECK TO SEE IF THIS IS A UPDATE - IF SO, CHECK TO SEE IF PLUGIN SHOULD BE FIRED.. IF NO UPDATE BY GATEWAY, THEN EXIT
                     {
@@ -96,11 +96,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 if (tokenStr.Contains(TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR))
                                 {
                                     int position = tokenStr.IndexOf('|');
-                                    // Keeps the text before the first '|' minus one more
-                                    // character, since the length passed is position - 1. A pipe
-                                    // at index 0 gives -1 and Substring throws, which lands in the
-                                    // outer catch.
-                                    tokenStr = tokenStr.Substring(0, position - 1);
+                                    // Keeps the text before the first '|'.
+                                    tokenStr = tokenStr.Substring(0, position);
                                 }
                                 //THIS IS AN UPDATE OCCURING OUTSIDE OF THE CREDIT CARD TOKENIZATION PLUGIN - SO AT THIS POINT, ALL WE DO IS THE FINALIZATION MARKER, THIS WAY WE KNOW THIS UPDATE OPERATION IS COMPLETE AND OTHER UPDATES CAN RUN
                                 Settings.Entity[TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard.gateway_token_schema_name] = tokenStr + TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR + DateTime.Now.ToString() + TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR_AS_NOTE;
@@ -185,6 +182,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                             message = "CARD TOKENIZATION PLUGIN ENCOUNTERED MISSING FIELDS - PROCEED TO MODAL NEW BUTTON - " + message;
                             objFunctions.fncLog_Forced(message, Settings);
                             tracingService.Trace(message);
+                            context.OutputParameters["EntityRecord"] = Settings.logList;
                             return;
                         }
                         //WE ARE HERE BECAUSE ALL VALUES...                      
@@ -277,7 +275,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             var gatewayID = objFunctions.fncGetParameter("po_gateway", Settings, tracingService);
             tracingService.Trace("fncGetDefaultGateway.. start the fetch called..");
             //IF THE RETURN PARMETER "PO_GATEWAY" IS EMPTY WE WILL LOAD THE DEFAULT MERCHANT GATEWAY FROM PARAMETERS, OTHERWISE, WE SET THE PROVIDED GATEWAY INTO SETTINGS
-            if (gatewayID == "-999")
+            if (gatewayID == StringHandling.notFoundVal)
             {
                 EntityCollection xrmResults = new EntityCollection();
 
