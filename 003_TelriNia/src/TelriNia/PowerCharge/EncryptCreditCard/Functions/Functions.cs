@@ -10,8 +10,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.PowerCharge.EncryptCreditCard.Models;
 using System.Reflection;
-
-using TelriNia.PowerCharge.EncryptCreditCard.Interfaces;
+using Gateways_CC = TelriNia.Xrm.PowerCharge.Plugins.Gateways;
 namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 {
 
@@ -53,8 +52,8 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                 fncLog_Forced(strLog, Settings);
             }
 
-            //target record exists, and has a match of 0 or 1
-            if (strValue == "false" || strValue == "0")
+            //target record exists, and has a match of 1 (or true)
+            if (strValue == "true" || strValue == "1")
             {
                 blnReturn = true;
             }

@@ -6,6 +6,7 @@ using TelriNia.PowerCharge.EncryptCreditCard.Models;
 using TelriNia.PowerCharge.EncryptCreditCard.Functions;
 using CreditCardEncryption;
 using System.Diagnostics;
+using Gateways_CC = TelriNia.Xrm.PowerCharge.Plugins.Gateways;
 
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
@@ -17,7 +18,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         }
         public void Execute(IServiceProvider serviceProvider)
         {
-            LocalSettings Settings = new LocalSettings();
+            TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings = new TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings();
             StringHandling objStringHandling = new StringHandling();
             Functions objFunctions = new Functions();
             CreditCard Card = new CreditCard();
@@ -48,7 +49,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 EntityCollection log = new EntityCollection();
                 // Each execution gets a fresh log collection. It is handed back through
                 // OutputParameters["EntityRecord"] on every exit after this point, except the
-                // early returns for a non-card entity and for invalid values on create.
+                // early return for a non-card entity.
                 Settings.logList = log;
                 Settings.logReference = Settings.Entity.Id.ToString();
                 if (Settings.Entity.LogicalName != "po_creditcard")
@@ -61,11 +62,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     tracingService.Trace("plugin executing to encrypt credit card");
                     Settings.isSuccessfulEncryption = false;
                     Settings.debug = objFunctions.fncGetDebugValue(Settings, tracingService);
-                    Settings.rgb = objFunctions.fncGetParameter("po_rgb", Settings, tracingService);
-                    Settings.key = objFunctions.fncGetParameter("po_key", Settings, tracingService);
+                    Settings.rgb = objFunctions.fncGetParameter("rgb", Settings, tracingService);
+                    Settings.key = objFunctions.fncGetParameter("key", Settings, tracingService);
                     //IF RGB & KEY SETTINGS -  ARE EMPTY THEN SET THEM TO THE DEFAULT VALUE
-                    if (Settings.rgb == "-999") Settings.rgb = objFunctions.fncBuildRGB(Settings);
-                    if (Settings.key == "-999") Settings.key = objFunctions.fncBuildKEY(Settings);
+                    if (Settings.rgb == StringHandling.notFoundVal) Settings.rgb = objFunctions.fncBuildRGB(Settings);
+                    if (Settings.key == StringHandling.notFoundVal) Settings.key = objFunctions.fncBuildKEY(Settings);
 
                     if (Settings.operation.ToLower() == "update") //CHECK TO SEE IF THIS IS A UPDATE - IF SO, CHECK TO SEE IF PLUGIN SHOULD BE FIRED.. IF NO UPDATE BY GATEWAY, THEN EXIT
                     {
@@ -95,11 +96,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 if (tokenStr.Contains(TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR))
                                 {
                                     int position = tokenStr.IndexOf('|');
-                                    // Keeps the text before the first '|' minus one more
-                                    // character, since the length passed is position - 1. A pipe
-                                    // at index 0 gives -1 and Substring throws, which lands in the
-                                    // outer catch.
-                                    tokenStr = tokenStr.Substring(0, position - 1);
+                                    // Keeps the text before the first '|'.
+                                    tokenStr = tokenStr.Substring(0, position);
                                 }
                                 //THIS IS AN UPDATE OCCURING OUTSIDE OF THE CREDIT CARD TOKENIZATION PLUGIN - SO AT THIS POINT, ALL WE DO IS THE FINALIZATION MARKER, THIS WAY WE KNOW THIS UPDATE OPERATION IS COMPLETE AND OTHER UPDATES CAN RUN
                                 Settings.Entity[TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard.gateway_token_schema_name] = tokenStr + TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR + DateTime.Now.ToString() + TelriNia.PowerCharge.EncryptCreditCard.Models.Common.HELCIM_EXTERNALIDENTIFIER_TOKEN_PIPE_OPERATOR_AS_NOTE;
@@ -184,6 +182,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                             message = "CARD TOKENIZATION PLUGIN ENCOUNTERED MISSING FIELDS - PROCEED TO MODAL NEW BUTTON - " + message;
                             objFunctions.fncLog_Forced(message, Settings);
                             tracingService.Trace(message);
+                            context.OutputParameters["EntityRecord"] = Settings.logList;
                             return;
                         }
                         //WE ARE HERE BECAUSE ALL VALUES...                      
@@ -224,7 +223,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
         }
 
-        private void fncChaseTokenization(CreditCard Card, Entity EntityTarget, LocalSettings Settings, IOrganizationService service, Functions objFunctions, ITracingService tracingService)
+        private void fncChaseTokenization(CreditCard Card, Entity EntityTarget, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, IOrganizationService service, Functions objFunctions, ITracingService tracingService)
         {
             tracingService.Trace("Begin Chase Token");
             try
@@ -271,12 +270,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
         }
 
-        public LocalSettings fncGetDefaultGateway(LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        public TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetDefaultGateway(TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             var gatewayID = objFunctions.fncGetParameter("po_gateway", Settings, tracingService);
             tracingService.Trace("fncGetDefaultGateway.. start the fetch called..");
             //IF THE RETURN PARMETER "PO_GATEWAY" IS EMPTY WE WILL LOAD THE DEFAULT MERCHANT GATEWAY FROM PARAMETERS, OTHERWISE, WE SET THE PROVIDED GATEWAY INTO SETTINGS
-            if (gatewayID == "-999")
+            if (gatewayID == StringHandling.notFoundVal)
             {
                 EntityCollection xrmResults = new EntityCollection();
 
@@ -372,7 +371,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             return Settings;
 
         }
-        private void fncLoadGatewaySettings(CreditCard Card, LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        private void fncLoadGatewaySettings(CreditCard Card, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             try
             {
@@ -444,7 +443,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 tracingService.Trace("Encryption error caught in gateway loader plugin, aborting tokenization");
             }
         }
-        private Entity fncGetSingleGatewayXRMParameter(string keyName, LocalSettings Settings, ITracingService tracingService)
+        private Entity fncGetSingleGatewayXRMParameter(string keyName, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, ITracingService tracingService)
         {
             EntityCollection xrmResults = new EntityCollection();
             Entity entityResult = new Entity();
@@ -502,7 +501,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             }
             return modifiedOn;
         }
-        private LocalSettings fncGetMoreSettings(string chosenGatewayFromModal, LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
+        private TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetMoreSettings(string chosenGatewayFromModal, TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
             tracingService.Trace("starting fncGetMoreSettings");
             // The match is case-insensitive. Note that "beanstream" maps to 100000001, which the
