@@ -192,5 +192,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             // The list is serialised as a JSON array in list order; an empty list gives "[]".
             return JsonSerializer(requests);
         }
+
+        /// <summary>
+        /// Function to call the Graph API (FacebookMethods.GetFacebookDataResponse)
+        /// </summary>
+        /// <param name="url">Request url or batch parameter</param>
+        /// <param name="accessToken">Access token</param>
+        /// <param name="dctParams">Parameters dictionary</param>
+        /// <param name="method">HTTP method</param>
+        /// <returns>Graph API response</returns>
+        public static string PerformSharepointSync(string url, string accessToken, Dictionary<string, string> dctParams, string method)
+        {
+            return FacebookMethods.GetFacebookDataResponse(url, accessToken, dctParams, method);
+        }
     }
 }
