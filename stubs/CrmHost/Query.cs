@@ -254,7 +254,7 @@ namespace CrmHost
                 case ConditionOperator.NotBetween: return v == null || Cmp(values[0]) < 0 || Cmp(values[1]) > 0;
                 case ConditionOperator.Like: return v != null && Like(text, (string)c.Values[0]);
                 case ConditionOperator.NotLike: return v == null || !Like(text, (string)c.Values[0]);
-                case ConditionOperator.BeginsWith: return v != null && text.StartsWith((string)c.Values[0], StringComparison.OrdinalIgnoreCase);
+                case ConditionOperator.BeginsWith: return v != null && Like(text, (string)c.Values[0] + "%"); // the database's LIKE 'value%'
                 case ConditionOperator.EndsWith: return v != null && text.EndsWith((string)c.Values[0], StringComparison.OrdinalIgnoreCase);
                 case ConditionOperator.Contains: return v != null && text.IndexOf((string)c.Values[0], StringComparison.OrdinalIgnoreCase) >= 0;
                 case ConditionOperator.EqualUserId: return v is Guid g && g == userId;

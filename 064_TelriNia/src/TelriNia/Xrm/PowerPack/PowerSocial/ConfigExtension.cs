@@ -85,8 +85,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             qryCheckMetadata.ColumnSet.AddColumns(new string[] { "msdyn_name" });
             qryCheckMetadata.Criteria = new FilterExpression();
             qryCheckMetadata.Criteria.FilterOperator = LogicalOperator.And;
-            // BeginsWith already adds a trailing wildcard, so the percent sign in the value is
-            // part of the prefix being searched for.
+            // BeginsWith adds a trailing wildcard, and the percent sign in the value is a
+            // wildcard too, as in the database's LIKE.
             qryCheckMetadata.Criteria.AddCondition("msdyn_name", ConditionOperator.BeginsWith, new object[] { "PPS%" });
             EntityCollection retrievedMetadata = service.RetrieveMultiple(qryCheckMetadata);
             if (retrievedMetadata != null && retrievedMetadata.Entities != null && retrievedMetadata.Entities.Count > 0)
