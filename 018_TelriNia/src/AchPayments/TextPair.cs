@@ -8,6 +8,9 @@ namespace AchPayments
     {
         public string first { get; set; }
         public string second { get; set; }
+        // 019's AuthorizeNetAchHelper names them First and Second.
+        public string First { get { return first; } set { first = value; } }
+        public string Second { get { return second; } set { second = value; } }
     }
 
     public class TextTriple : TextPair

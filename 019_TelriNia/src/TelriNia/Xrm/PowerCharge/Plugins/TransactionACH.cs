@@ -251,7 +251,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         // neither gateway matches no branch below, and the response is left as it was.
         ACHAccount.SelectedGateway = (ACHGatewaysEnum)gateway.gatewayValue;
 
-        if (gateway.gatewayValue == (int)ACHGatewaysEnum.USAePay)
+        if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
         {
           if (!string.IsNullOrEmpty(currency))
           {
@@ -292,7 +292,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         if (isValid)
         {
-          if (gateway.gatewayValue == (int)ACHGatewaysEnum.FirstAtlantic)
+          if (gateway.gatewayValue == (int)ACHGatewaysEnum.AuthorizeNet)
           {
             string appId = Utility.getParameter("pa_achfappid", service, logger);
             string appKey = Utility.getParameter("pa_achfappkey", service, logger);
@@ -306,7 +306,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
               response = new AuthorizeNetAchHelper(appId, appKey, merchantResponseURL, globalConfig).Sale(ACHAccount, transactionAmount, logger);
 
           }
-          else if (gateway.gatewayValue == (int)ACHGatewaysEnum.USAePay)
+          else if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
           {
             string guid = Utility.getParameter("pa_ach_usaepayguid", service, logger);
 
@@ -325,12 +325,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         //Successful transactions are saved as Complete, the rest as Error.
         if (response.isSuccessful)
         {
-          statecode.Value = (int)TransactionStatesEnum.Completed;
+          statecode.Value = (int)TransactionStatusCode.CompletedTransactionOK;
           logger.Trace("Transaction was a success. Setting it as Complete...");
         }
         else
         {
-          statecode.Value = (int)TransactionStatesEnum.Error;
+          statecode.Value = (int)TransactionStatusCode.CompletedTransactionFailed;
           logger.Trace("Transaction was DECLINED. Setting it as Error...");
         }
 
@@ -347,7 +347,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         // is set to Error, so the caller's Update still runs.
         transaction["paam_exceptionmessagefromgateway"] = (object)("Error parsing the response from the merchant/gateway. Message: " + e.Message);
         transaction["paam_verifiedstatus"] = (object)transactiontypeCode;
-        statecode.Value = (int)TransactionStatesEnum.Error;
+        statecode.Value = (int)TransactionStatusCode.CompletedOtherFailure;
         transaction["statuscode"] = (object)statecode;
         logger.Forced("Error parsing the response from the merchant/gateway. Message: " + e.Message);
         return transaction;

@@ -11,6 +11,8 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
 {
+    using Configuration = Models.Configuration;
+
     public class ACHHelper
     {
         /// <summary>
@@ -615,7 +617,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                         gateway.gatewayValue = (int)ACHGatewaysEnum.SelectGateway;
                         break;
 
-                    case (int)ACHGatewaysEnum.DefaultGateway:
+                    case (int)ACHGatewaysEnum.Default:
                         log.Trace("Querying for default gateway");
                         gateway = getDefaultGateway(entity, gateway, service, log);
                         break;

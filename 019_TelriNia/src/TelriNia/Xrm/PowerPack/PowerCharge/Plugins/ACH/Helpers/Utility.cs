@@ -17,6 +17,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
         private static Utility _Utility { get; set; }
 
         /// <summary>
+        /// Traced by DeleteACH after a token deletion; nothing in the part sets it.
+        /// </summary>
+        public static string rate;
+
+        /// <summary>
         /// Singleton.
         /// </summary>
         public static Utility Instance
