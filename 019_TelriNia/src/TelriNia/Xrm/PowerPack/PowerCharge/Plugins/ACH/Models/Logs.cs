@@ -44,15 +44,15 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Models
             tempCounter++;
             // Calling this before setTracer throws, because cservice starts out null.
             cservice.Trace(message);
-            // Each entry is a dictionary key built from the counter, name and message, and the
-            // counter keeps keys unique; the value holds only the level.
-            tempLogs.Add(tempCounter.ToString()+" >> "+ cname + " >> "+ message, "INFO");
+            // Each entry is a dictionary key "[counter] [name] message", the form the log writers
+            // split on ']', and the counter keeps keys unique; the value holds only the level.
+            tempLogs.Add("[" + tempCounter.ToString() + "] [" + cname + "] " + message, "INFO");
         }
         public void Forced(string message)
         {
             tempCounter++;
             cservice.Trace(message);
-            tempLogs.Add(tempCounter.ToString() + " >> " + cname + " >> " + message, "FORCED");
+            tempLogs.Add("[" + tempCounter.ToString() + "] [" + cname + "] " + message, "FORCED");
         }
         /// <summary>
         /// Sends the message only to the tracer and records nothing in the collected entries.

@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.Linq;
+using CrmHost;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Xunit;
+
+namespace TelriNia.Tests.Part019
+{
+    // Every ACH plug-in of 019 but CreateLogsACH runs the licence check first and catches its refusal, so the record
+    // is saved unprocessed; the plug-ins' own logs show the refusal.
+    public class AchAccountTests
+    {
+        static CrmServer Start(params (string name, string value)[] parameters)
+        {
+            var host = Host.Start();
+            foreach (var p in parameters)
+                host.Organization.Insert(new Entity("renvinor_systemparameter") { ["renvinor_name"] = p.name, ["renvinor_value"] = p.value });
+            return host;
+        }
+
+        static bool Refused(string text) => text.Contains("The type initializer for 'TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus' threw an exception.");
+
+        // Nothing behind the licence ran: the key rows that checkEncryptionKeys makes are missing.
+        static void NoKeyRows(CrmServer host) =>
+            Assert.DoesNotContain(host.Organization.Rows("renvinor_systemparameter"), r => ((string)r["renvinor_name"]).StartsWith("renvinor_token"));
+
+        [Fact]
+        public void CreatingAnAchAccountEndsAtTheLicence()
+        {
+            var host = Start();
+            var account = new Entity("pcharge_achaccount") { ["pcharge_accountnumber"] = "123456789", ["pcharge_gateway"] = new OptionSetValue(936710000) };
+
+            var response = host.Service.Execute(new CreateRequest { Target = account });
+
+            Assert.Contains(((Dictionary<string, string>)response.Results["Result"]).Keys, Refused);
+            Assert.Equal("123456789", host.Organization.Find("pcharge_achaccount", (System.Guid)response.Results["id"])["pcharge_accountnumber"]);
+            NoKeyRows(host);
+        }
+
+        [Fact]
+        public void UpdatingAnAchAccountEndsAtTheLicence()
+        {
+            var host = Start();
+            var id = host.Service.Create(new Entity("oc_achaccount") { ["renvinor_name"] = "Ann Lee", ["renvinor_accountnumber"] = "123456789" });
+
+            var response = host.Service.Execute(new UpdateRequest { Target = new Entity("oc_achaccount", id) { ["renvinor_accountnumber"] = "987654321" } });
+
+            Assert.Contains(((Dictionary<string, string>)response.Results["PluginLogs"]).Keys, k => k.Contains("RSA modulus is even"));
+            Assert.Equal("987654321", host.Organization.Find("oc_achaccount", id)["renvinor_accountnumber"]);
+            NoKeyRows(host);
+        }
+
+        [Theory]
+        [InlineData("verbose", 2)] // the refusal and "Getting logs from the Plugin"
+        [InlineData("error", 0)]
+        public void ATransactionEndsAtTheLicenceAndItsLogIsKeptAtTheVerboseLevel(string level, int logs)
+        {
+            var host = Start(("pa_plugintracinglevel", level));
+
+            var id = host.Service.Create(new Entity("pa_ach_transaction") { ["pa_description"] = "T-1", ["paam_transactionamount"] = 10m, ["pa_transactiontype"] = new OptionSetValue(1) });
+
+            var rows = host.Organization.Rows("paam_integrationlog");
+            Assert.Equal(logs, rows.Count());
+            Assert.All(rows, r => Assert.Equal("T-1", r["paam_name"]));
+            Assert.Equal(logs > 0, rows.Any(r => ((string)r["paam_loginformation"]).StartsWith("Fatal error during the plugin execution: ") && Refused((string)r["paam_loginformation"])));
+            Assert.False(host.Organization.Find("pa_ach_transaction", id).Contains("renvinor_status"));
+            NoKeyRows(host);
+        }
+
+        [Fact]
+        public void DeletingAnAchAccountEndsAtTheLicenceAndLogsIt()
+        {
+            var host = Start(("log-configuration", "all"));
+            var id = host.Organization.Insert(new Entity("new_achaccount") { ["new_name"] = "Ann Lee", ["new_encryptedtoken"] = "token" });
+
+            host.Service.Delete("new_achaccount", id);
+
+            Assert.Contains(host.Trace, t => t.StartsWith("Error on Plugin: ") && Refused(t));
+            Assert.Equal(new[] { "Creating Logs:" }, host.Organization.Rows("new_logs").Select(r => (string)r["new_name"]));
+            Assert.Empty(host.Organization.Rows("new_achaccount"));
+            NoKeyRows(host);
+        }
+
+        [Fact]
+        public void ANewAchAccountWritesNoLogsWithoutAnApiResponse()
+        {
+            var host = Start();
+            host.Organization.Insert(new Entity("new_configuration") { ["new_name"] = "log-configuration", ["new_parameters"] = "all" });
+
+            host.Service.Create(new Entity("new_achaccount") { ["new_name"] = "Ann Lee" });
+
+            Assert.Contains(host.Trace, t => t.StartsWith("Exception caught while logging ACHEntity: The given key") && t.Contains("not present"));
+            Assert.Empty(host.Organization.Rows("new_logs"));
+        }
+    }
+}
