@@ -235,7 +235,7 @@ namespace AchPayments
                         // Builds the verify URL for one source of one customer: the customer URL,
                         // the decrypted customer id, the sources segment, the decrypted
                         // bank-account id, then the verify suffix.
-                        requestCustomerId = Constants.CUSTOMER_URL + card.Token + Constants.PERIOD + Constants.SOURCES + Constants.FORWARD_SLASH + id + Constants.VERIFY_ACH;
+                        requestCustomerId = Constants.CUSTOMER_URL + card.Token + Constants.FORWARD_SLASH + Constants.SOURCES + Constants.FORWARD_SLASH + id + Constants.VERIFY_ACH;
                        
 
                         requestString = string.Empty;
@@ -378,7 +378,7 @@ namespace AchPayments
         }
 
         /// <summary>
-        /// Decrypts the stored customer id and sends a GET to that customer's URL. Success is read
+        /// Decrypts the stored customer id and sends a DELETE to that customer's URL. Success is read
         /// from the deleted flag in the reply. Without an encrypted token it fails before any
         /// request is made.
         /// </summary>
@@ -413,9 +413,9 @@ namespace AchPayments
 
                 requestString = Constants.CUSTOMER_URL + card.Token;
                     
-                // The "GET" literal is a sentinel in SendRequest. It selects the GET method with
-                // an empty body instead of posting it as form data.
-                response = SendRequest("GET", requestString, _secretKey, log);
+                // The "DELETE" literal is a sentinel in SendRequest. It selects the DELETE method
+                // with an empty body instead of posting it as form data.
+                response = SendRequest("DELETE", requestString, _secretKey, log);
                 
                 TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers.Stripe.StripeDelete deleteResponse = ParseResponse<TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers.Stripe.StripeDelete>(response);
                 // Any reply whose deleted flag is not true is reported as not approved.
@@ -984,9 +984,9 @@ namespace AchPayments
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl);
-                if (data == "GET")
+                if (data == "DELETE")
                 {
-                    request.Method = "GET";
+                    request.Method = "DELETE";
                     data = string.Empty;
                 }
                 else

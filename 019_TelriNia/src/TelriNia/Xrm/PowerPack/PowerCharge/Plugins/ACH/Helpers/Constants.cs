@@ -1,8 +1,7 @@
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
 {
     /// <summary>
-    /// The Stripe addresses, form fields and message texts of StripeAchHelper. Form fields carry their own separator
-    /// and "=", as Utility.appendPostURL expects. Every error text holds ERROR, which the helper looks for in replies.
+    /// The Stripe addresses, form fields and message texts of StripeAchHelper. Every error text holds ERROR, which the helper looks for in replies.
     /// </summary>
     public static class Constants
     {
@@ -16,11 +15,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
         public const string STRIPE_REFUND_URL = "/v1/refunds";
 
         // Form fields
-        public const string SOURCE = "&source=";
-        public const string DESCRIPTION = "&description=";
-        public const string EMAIL = "&email=";
-        public const string AMOUNTS = "&amounts[]=";
-        public const string CUSTOMER = "&customer=";
+        public const string SOURCE = "source";
+        public const string DESCRIPTION = "description";
+        public const string EMAIL = "email";
+        public const string AMOUNTS = "amounts[]";
+        public const string CUSTOMER = "customer";
 
         // Separators, codes and the placeholder of masked values
         public const string COMMA = ", ";

@@ -320,12 +320,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
         public static string appendPostURL(string strPostURL, string strPropertyName, string strValue)
         {
             // Skips both empty values and the "{NOTFOUND}" sentinel, so an unset parameter never
-            // reaches the URL. The property name must carry its own separator and "=". For
-            // example, ("a", "&k=", "v") gives "a&k=v".
+            // reaches the URL. For example, ("a", "k", "v") gives "a&k=v".
             if (!string.IsNullOrWhiteSpace(strValue)    &&
                 strValue != "{NOTFOUND}")
             {
-                strPostURL = strPostURL + strPropertyName + strValue;
+                strPostURL = strPostURL + "&" + strPropertyName + "=" + strValue;
             }
             return strPostURL;
         }
