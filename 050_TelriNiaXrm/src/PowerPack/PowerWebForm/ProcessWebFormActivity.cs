@@ -9,7 +9,6 @@ using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Crm.Sdk.Messages;
 using System.Net.Mail;
 using System.IO;
-using TelriNia.Xrm.PowerPack.PowerWebForm.PowerWebformReference;
 using TelriNia.Xrm.PowerPack.PowerWebForm.Staging;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm
@@ -294,7 +293,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             {
                 IPowerWebFormService channel = channelFactory.CreateChannel();
                 tracer.Trace("Querying service for attachment payload");
-                Result<string> response = channel.GetAttachmentPayload(operationId,webFormPostId, powfFormFieldId);
+                Staging.Result<string> response = channel.GetAttachmentPayload(operationId,webFormPostId, powfFormFieldId);
                 tracer.Trace("Done querying service for attachment payload");
 
                 ((IClientChannel)channel).Close();

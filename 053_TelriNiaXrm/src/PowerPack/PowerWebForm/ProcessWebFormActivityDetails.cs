@@ -2,7 +2,6 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
-using TelriNia.Xrm.Sdk;
 using TelriNia.Xrm.PowerPack.PowerWebForm.Processes.Entities;
 using System;
 using System.Collections.Generic;

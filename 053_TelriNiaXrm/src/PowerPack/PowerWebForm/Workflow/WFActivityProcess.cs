@@ -5,7 +5,6 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Workflow;
-using TelriNia.Xrm.PowerPack.PowerWebForm.PluginExtensions;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm.Workflow
 {
