@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using TelriNia.Xrm.PowerPack.Service;
-using TelriNia.Xrm.Rsa.SL;
 using System.Json;
 using System.ComponentModel.DataAnnotations;
 

@@ -24,10 +24,10 @@ namespace TelriNia.Xrm.PowerPack
 
                 string query = "<fetch distinct='false' mapping='logical'>";
                 query += "<entity name='" + this.powerPack.ConfigKey.EntityName + "'>";
-                query += "<attribute name='" + this.powerPack.ConfigKey.POName + "'";
-                query += "<attribute name='" + this.powerPack.ConfigKey.PONameValue + "'";
-                query += "<attribute name='" + this.powerPack.ConfigKey.POName + "'";
-                query += "<attribute name='" + this.powerPack.ConfigKey.POValue + "'";
+                query += "<attribute name='" + this.powerPack.ConfigKey.POName + "'/>";
+                query += "<attribute name='" + this.powerPack.ConfigKey.PONameValue + "'/>";
+                query += "<attribute name='" + this.powerPack.ConfigKey.POName + "'/>";
+                query += "<attribute name='" + this.powerPack.ConfigKey.POValue + "'/>";
                 query += "</entity>";
                 query += "</fetch>";
 
@@ -146,6 +146,15 @@ namespace TelriNia.Xrm.PowerPack
             powerPack.PowerPackConfig.Registered = available;
             powerPack.PowerPackLoaded(validated, strAlert);
             return validated;
+        }
+
+        /// <summary>
+        /// The licence record Load read: its licence value is validated against the organization, which sets the
+        /// config and reports the result.
+        /// </summary>
+        void HandleValidated(string valueType, bool expired, string licenseValue)
+        {
+            ValidateSerial(licenseValue);
         }
 
         void HandleValidated(bool validated, string strAlert)

@@ -9,6 +9,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
+using schemas.microsoft.com.xrm._2011.Contracts;
 using TelriNia.Xrm.PowerPack.Service;
 
 namespace TelriNia.Xrm.PowerPack
@@ -159,7 +160,7 @@ namespace TelriNia.Xrm.PowerPack
                 _yearList.Add(new PicklistItem
                 {
                     Label = year.ToString(),
-                    Value = month
+                    Value = year
                 });
             }
         }

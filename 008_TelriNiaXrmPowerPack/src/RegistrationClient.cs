@@ -177,7 +177,7 @@ namespace TelriNia.Xrm.PowerPack
                                                         {
                                                             // The request is encoded as two equality conditions
                                                             // instead of a real filter. The key column is
-                                                            // matched to the literal "id", and the value column
+                                                            // matched to the plug-in's token, and the value column
                                                             // carries a marker prefix followed by the Base64
                                                             // payload. The server-side plugin is expected to
                                                             // read these conditions and answer in the same
@@ -185,14 +185,14 @@ namespace TelriNia.Xrm.PowerPack
                                                             AttributeName = m_strKeyName,
                                                             Operator = ConditionOperator.Equal,
                                                             Values = new ObservableCollection<object>
-                                                                                { "id" }
+                                                                                { RegistrationHandler.PLUGIN_MESSAGE_TOKEN }
                                                         },
                                                         new ConditionExpression
                                                         {
                                                             AttributeName = m_strValueName,
                                                             Operator = ConditionOperator.Equal,
                                                             Values = new ObservableCollection<object>
-                                                                                            { "__configparams__" + configParams }
+                                                                                            { "{r}" + configParams }
                                                         }                                        
                                                     }
                     },
@@ -258,21 +258,21 @@ namespace TelriNia.Xrm.PowerPack
                                                     {
                                                         new ConditionExpression
                                                         {
-                                                            // The "__configset__" prefix marks this request as a
-                                                            // save, while "__configparams__" marks a retrieve.
+                                                            // The "{s}" prefix marks this request as a
+                                                            // save, while "{r}" marks a retrieve.
                                                             // The payload here holds both the operation id and
                                                             // the data, in that order.
                                                             AttributeName = m_strKeyName,
                                                             Operator = ConditionOperator.Equal,
                                                             Values = new ObservableCollection<object>
-                                                                                { "id" }
+                                                                                { RegistrationHandler.PLUGIN_MESSAGE_TOKEN }
                                                         },
                                                         new ConditionExpression
                                                         {
                                                             AttributeName = m_strValueName,
                                                             Operator = ConditionOperator.Equal,
                                                             Values = new ObservableCollection<object>
-                                                                                            { "__configset__" + configParams }
+                                                                                            { "{s}" + configParams }
                                                         }                                        
                                                     }
                     },

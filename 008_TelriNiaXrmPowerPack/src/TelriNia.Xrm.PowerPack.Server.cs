@@ -50,9 +50,9 @@ namespace TelriNia.Xrm.PowerPack
         {
             try
             {
-                // A non-empty string in the window's LANGUAGE_CODE property is returned before the
+                // A non-empty string in the window's SERVER_URL property is returned before the
                 // Xrm context is consulted; any other value falls through.
-                Object serverURL = ((ScriptObject)HtmlPage.Window).GetProperty("LANGUAGE_CODE");
+                Object serverURL = ((ScriptObject)HtmlPage.Window).GetProperty("SERVER_URL");
 
                 if (serverURL is string && !string.IsNullOrEmpty((string)serverURL))
                     return serverURL as string;

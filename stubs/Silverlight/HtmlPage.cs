@@ -1,7 +1,7 @@
 // Stand-in for Silverlight's System.Windows.Browser (HtmlPage, HtmlWindow, ScriptObject): the page that hosts the
 // screen and its script objects. There is no browser here, so the window starts with no properties; what the host
 // page would hold (Xrm.Page.context ...) is set with SetProperty, and a function is a property whose value is a
-// Func<object[], object>.
+// Func<object[], object>. The page's script engine is its "eval" function: Eval hands it the script.
 using System.Collections.Generic;
 
 namespace System.Windows.Browser
@@ -13,6 +13,10 @@ namespace System.Windows.Browser
 
     public class HtmlWindow : ScriptObject
     {
+        public object Eval(string code)
+        {
+            return Invoke("eval", code);
+        }
     }
 
     public class ScriptObject

@@ -16,5 +16,10 @@ namespace TelriNia.Xrm.PowerPack
         public string POValue { get; set; }
 
         public string POValueValue { get; set; }
+
+        /// <summary>
+        /// Whether the registration plug-in answers RegistrationClient in JSON; defaults to false.
+        /// </summary>
+        public bool JsonResponse { get; set; }
     }
 }
