@@ -9,6 +9,15 @@ namespace TelriNia.Xrm.PowerPack
 
         public string PrimaryKey { get; set; }
 
+        /// <summary>
+        /// The settings entity's id attribute: PrimaryKey where it is set, else the entity's name and "id", as CRM
+        /// names an entity's key (the reading pane's callers name no PrimaryKey).
+        /// </summary>
+        public string IdAttribute
+        {
+            get { return string.IsNullOrEmpty(PrimaryKey) ? EntityName + "id" : PrimaryKey; }
+        }
+
         public string POName { get; set; }
 
         public string PONameValue { get; set; }
