@@ -108,7 +108,13 @@ namespace CrmHost
             var r = new Entity(e.LogicalName, e.Id);
             foreach (var a in e.Attributes)
                 if (columns == null || columns.AllColumns || columns.Columns.Contains(a.Key, StringComparer.OrdinalIgnoreCase) || a.Key == e.LogicalName + "id")
-                    if (a.Value != null) r[a.Key] = a.Value;
+                    if (a.Value != null)
+                    {
+                        r[a.Key] = a.Value;
+                        // The server's display text of a date or a number (FormattedValues), here in the invariant culture.
+                        if (a.Value is DateTime || a.Value is int || a.Value is decimal || a.Value is double)
+                            r.FormattedValues[a.Key] = Convert.ToString(a.Value, System.Globalization.CultureInfo.InvariantCulture);
+                    }
             return r;
         }
 

@@ -8,13 +8,27 @@ namespace System.Windows
     public sealed class Deployment : DependencyObject
     {
         public static Deployment Current { get; } = new Deployment();
+
+        // Mono's DependencyObject holds no dispatcher: the stand-in keeps the one of the thread that made it.
+        public new DeploymentDispatcher Dispatcher { get; } = new DeploymentDispatcher(System.Windows.Threading.Dispatcher.CurrentDispatcher);
     }
 
-    public static class DispatcherExtensions
+    /// <summary>
+    /// Silverlight's Dispatcher.BeginInvoke(Action). WPF's BeginInvoke(Delegate, params object[]), which a lambda binds
+    /// to, is not implemented by Mono's WindowsBase; its BeginInvoke(DispatcherPriority, Delegate) is.
+    /// </summary>
+    public sealed class DeploymentDispatcher
     {
-        public static DispatcherOperation BeginInvoke(this Dispatcher dispatcher, Action action)
+        private readonly Dispatcher _dispatcher;
+
+        public DeploymentDispatcher(Dispatcher dispatcher)
         {
-            return dispatcher.BeginInvoke(action);
+            _dispatcher = dispatcher;
+        }
+
+        public DispatcherOperation BeginInvoke(Action action)
+        {
+            return _dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
         }
     }
 }

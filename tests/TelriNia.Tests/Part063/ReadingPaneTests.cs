@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using TelriNia.Xrm.PowerPack;
+using TelriNia.Xrm.PowerPack.ReadingPane;
+using Xunit;
+using Sdk = Microsoft.Xrm.Sdk;
+
+namespace TelriNia.Tests.Part063
+{
+    /// <summary>The reading pane's view models against the CRM stand-in, through 002's SOAP client as a screen reaches
+    /// the server (the settings row is 041's: powerpackconfiguration, po_name "Reading Pane", po_value).</summary>
+    public class ReadingPaneTests
+    {
+        static ConfigurationEntity Settings => new ConfigurationEntity { EntityName = "powerpackconfiguration", POName = "po_name", POValue = "po_value", PONameValue = "Reading Pane" };
+
+        const string TaskConfig = "<ReadingPaneConfiguration><task><subject>subject</subject><title>regardingobjectid</title><description>description</description>"
+            + "<appendNote>true</appendNote><attributes><attribute label=\"Priority\">prioritycode</attribute></attributes></task></ReadingPaneConfiguration>";
+
+        [Fact]
+        public void TheConfigurationIsSavedInOneSettingsRowAndReadBack()
+        {
+            var host = Host.Start();
+            using (new Screen(host))
+            {
+                var screen = new ReadingPaneConfigViewModel(Settings);
+                screen.LoadConfig(TaskConfig);
+                screen.SaveConfig();
+                Screen.Until(() => !screen.Processing);
+                screen.EntityReadingPaneConfig["task"].AppendNote = false;
+                screen.SaveConfig();
+                Screen.Until(() => !screen.Processing);
+
+                var row = host.Service.RetrieveMultiple(new Sdk.Query.QueryExpression("powerpackconfiguration") { ColumnSet = new Sdk.Query.ColumnSet(true) }).Entities.Single();
+                Assert.Equal("Reading Pane", row["po_name"]);
+                Assert.Equal(TaskConfig.Replace(">true<", ">false<"), row["po_value"]);
+
+                var reader = new ReadingPaneConfigViewModel(Settings);
+                var loaded = false;
+                reader.ConfigLoaded += sender => loaded = true;
+                reader.LoadConfig();
+                Screen.Until(() => loaded);
+                var task = reader.EntityReadingPaneConfig.Single();
+                Assert.Equal("task", task.Key);
+                Assert.Equal(new[] { "subject", "regardingobjectid", "description" }, new[] { task.Value.Subject, task.Value.RegardingTitle, task.Value.Description }.Select(a => a.Single().Name));
+                Assert.False(task.Value.AppendNote);
+                Assert.Equal("Priority prioritycode", task.Value.Attributes.Select(a => a.Label + " " + a.Name).Single());
+            }
+        }
+
+        [Fact]
+        public void TheReadingPaneShowsTheConfiguredFieldsOfARecordAndItsNotes()
+        {
+            var host = Host.Start();
+            host.Service.Create(new Sdk.Entity("powerpackconfiguration") { ["po_name"] = "Reading Pane", ["po_value"] = TaskConfig });
+            var account = host.Service.Create(new Sdk.Entity("account") { ["name"] = "Contoso" });
+            var task = host.Service.Create(new Sdk.Entity("task") { ["subject"] = "Call <back>", ["regardingobjectid"] = new Sdk.EntityReference("account", account), ["description"] = "Line 1" + Environment.NewLine + "A & B", ["prioritycode"] = new Sdk.OptionSetValue(2) });
+            var note = host.Service.Create(new Sdk.Entity("annotation") { ["objectid"] = new Sdk.EntityReference("task", task), ["subject"] = "Scan", ["notetext"] = "See 'file'", ["isdocument"] = true, ["filename"] = "scan.pdf", ["filesize"] = 1024 });
+            using (new Screen(host))
+            {
+                var pane = new ReadingPaneViewModel(Settings);
+                string message = null;
+                pane.ViewModelMessage += (sender, e) => message = e.Message;
+                pane.RetrieveConfig();
+                Screen.Until(() => pane.ConfigHasData);
+                pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = task });
+                Screen.Until(() => pane.CurrentRecord != null);
+
+                var record = pane.CurrentRecord;
+                Assert.Null(message);
+                Assert.Equal("Call <back>", record.Subject);
+                Assert.Equal(new object[] { account, "account", "Contoso" }, new object[] { record.Regarding.ID, record.Regarding.TypeName, record.Regarding.Name });
+                Assert.Equal("Priority 2", record.Labels.Select(l => l.Name + " " + l.Value).Single());
+                Assert.StartsWith("<html><body style='font-size: 12px; font-family:Segoe UI'>Line 1<br />A &amp; B</body></html>Notes:<br /><br />", record.Body);
+                Assert.Contains("Subject:&nbsp;<span style='font-weight: normal'>Scan</span>", record.Body);
+                Assert.Contains("/pdf.gif/" + note + "' target='_blank'>scan.pdf</a> 1024</div>", record.Body);
+                Assert.Contains(">See &apos;file&apos;</div>", record.Body);
+
+                pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = task });
+                Assert.Same(record, pane.CurrentRecord);
+                pane.RetrieveRecord(new Request { EntityName = "contact", ObjectId = account });
+                Screen.Until(() => message != null);
+                Assert.Equal("Unable to find configuration for contact.  Please check the configuration to ensure it is set up for this entity.", message);
+            }
+        }
+
+        [Fact]
+        public void TheEntityAndAttributeListsEndAtTheHiddenPropertyNamesOfTheExecuteRequest()
+        {
+            var host = Host.Start();
+            using (new Screen(host))
+            {
+                var screen = new ReadingPaneConfigViewModel(Settings);
+                string message = null;
+                screen.ViewModelMessage += (sender, e) => message = e.Message;
+                screen.LoadEntities();
+                Screen.Until(() => message != null);
+                Assert.Empty(screen.Entities);
+                Assert.Contains("not in the source", message);
+            }
+        }
+    }
+}
