@@ -1,3 +1,6 @@
+using TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web;
+using TelriNia.Xrm.PowerPack.PowerWebForm.Models;
+
 namespace PowerAttachemntWCF
 {
     [System.ServiceModel.ServiceContractAttribute()]

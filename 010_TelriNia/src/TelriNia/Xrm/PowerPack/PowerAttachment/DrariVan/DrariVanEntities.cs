@@ -8,6 +8,8 @@ using Microsoft.Xrm.Sdk.Query;
 using PowerAttachemntWCF;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.Registration;
+using TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web;
+using TelriNia.Xrm.PowerPack.PowerWebForm.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +24,7 @@ using System.Xml.Serialization;
 namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 {
     [DataContract]
-    public class DrariVanEntities : DrariVan
+    public class DrariVanEntities : TelriNia.Xrm.Common.DrariVan
     {
         private List<EntityMetadata> _entities = null;
         private List<EmailAttachments> _emailAttachments = null;

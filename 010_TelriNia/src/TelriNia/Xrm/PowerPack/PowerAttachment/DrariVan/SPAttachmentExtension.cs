@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 {
     #region Class SPAttachmentExtension
     [DataContract]
-    public class SPAttachmentExtension : DrariVan
+    public partial class SPAttachmentExtension : TelriNia.Xrm.Common.DrariVan
     {
         private const string DateTimeFormat = "MM/dd/yyyy h:mm tt";
         private readonly Dictionary<string, string> _parameters;

@@ -15,7 +15,7 @@ using Helpers;
 namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 {
     [DataContract]
-    public class SharePointExtension : DrariVan
+    public class SharePointExtension : TelriNia.Xrm.Common.DrariVan
     {
         bool _success = false;
         string _errMsg = "";
