@@ -44,7 +44,12 @@ namespace CrmHost
             o.GetType().GetProperty(property).SetValue(o, value);
         }
 
-        static Label Label(string text) => new Label(text ?? "", 1033);
+        // The user's language is the organization's (1033), so each label is also the user's label.
+        static Label Label(string text)
+        {
+            var label = new LocalizedLabel(text ?? "", 1033);
+            return new Label(label, new[] { label });
+        }
 
         public EntityMetadata Entity(string name)
         {
@@ -55,6 +60,7 @@ namespace CrmHost
             Set(m, "PrimaryIdAttribute", (string)x.Attribute("primaryid") ?? m.LogicalName + "id");
             Set(m, "PrimaryNameAttribute", (string)x.Attribute("primaryname"));
             Set(m, "IsActivity", (bool?)x.Attribute("activity") ?? false);
+            Set(m, "IsValidForAdvancedFind", (bool?)x.Attribute("advancedfind") ?? true);
             Set(m, "HasActivities", (bool?)x.Attribute("hasactivities") ?? false);
             Set(m, "IsCustomEntity", m.LogicalName.Contains("_"));   // a custom entity's name carries its publisher's prefix
             Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());

@@ -276,7 +276,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 //Retrieve the all entities metadata.
                 MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
                 entityFilter.Conditions.Add(new MetadataConditionExpression("IsValidForAdvancedFind", MetadataConditionOperator.Equals, true));
-                entityFilter.Conditions.Add(new MetadataConditionExpression("DisplayName", MetadataConditionOperator.Equals, true));
 
 
                 //Specify the required properties of the entity's metadata.
@@ -484,7 +483,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     _UserMailIds = _UserMailIds + "<condition attribute='cwp_createdbyemail' operator='eq' value='" + u.Id.ToString() + "' />";
                 }
                 _UserMailIds = _UserMailIds + "</filter >";
-                _UserMailIds = _UserMailIds + "</entity ></fetch>";
             }
 
             if (!string.IsNullOrEmpty(_UserMailIds))
