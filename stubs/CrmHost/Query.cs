@@ -254,7 +254,7 @@ namespace CrmHost
                 case ConditionOperator.NotBetween: return v == null || Cmp(values[0]) < 0 || Cmp(values[1]) > 0;
                 case ConditionOperator.Like: return v != null && Like(text, (string)c.Values[0]);
                 case ConditionOperator.NotLike: return v == null || !Like(text, (string)c.Values[0]);
-                case ConditionOperator.BeginsWith: return v != null && text.StartsWith((string)c.Values[0], StringComparison.OrdinalIgnoreCase);
+                case ConditionOperator.BeginsWith: return v != null && Like(text, (string)c.Values[0] + "%"); // the database's LIKE 'value%'
                 case ConditionOperator.EndsWith: return v != null && text.EndsWith((string)c.Values[0], StringComparison.OrdinalIgnoreCase);
                 case ConditionOperator.Contains: return v != null && text.IndexOf((string)c.Values[0], StringComparison.OrdinalIgnoreCase) >= 0;
                 case ConditionOperator.EqualUserId: return v is Guid g && g == userId;
@@ -302,9 +302,8 @@ namespace CrmHost
         {
             var root = XElement.Parse(fetch);
             var entity = root.Element("entity");
-            // A fetch whose entity names no attribute returns all of them, as the server's does.
-            var columns = entity.Element("attribute") == null ? new ColumnSet(true) : Columns(entity);
-            var q = new QueryExpression((string)entity.Attribute("name")) { ColumnSet = columns, Distinct = (string)root.Attribute("distinct") == "true" };
+            // A fetch that names none of the entity's attributes returns them all, as the server does.
+            var q = new QueryExpression((string)entity.Attribute("name")) { ColumnSet = entity.Elements("attribute").Any() ? Columns(entity) : new ColumnSet(true), Distinct = (string)root.Attribute("distinct") == "true" };
             if (root.Attribute("count") != null)
                 q.PageInfo = new PagingInfo { Count = (int)root.Attribute("count"), PageNumber = (int?)root.Attribute("page") ?? 1, ReturnTotalRecordCount = (string)root.Attribute("returntotalrecordcount") == "true" };
             if (root.Attribute("top") != null) q.TopCount = (int)root.Attribute("top");
