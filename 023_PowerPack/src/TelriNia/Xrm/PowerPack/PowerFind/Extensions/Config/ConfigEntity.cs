@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using ConfigAttribute = TelriNia.Xrm.PowerPack.ReadingPane.ConfigAttribute;
 
 namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
 {

@@ -13,6 +13,8 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
     using System.Runtime.Serialization.Json;
     using System.Text;
     using System.Xml.Linq;
+    using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
+    using ConfigAttribute = TelriNia.Xrm.PowerPack.ReadingPane.ConfigAttribute;
 
     /// <summary>
     /// Serialized to JSON by ToJSONString, so only the four DataMember properties below reach the
@@ -29,6 +31,20 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         private List<AttributeMetadata> _attributes;
         private bool _success = false;
         private string _message = "";
+
+        // The prefixes that pick an operation; the attribute list's is five characters long and
+        // the save's eleven, as Execute cuts them off.
+        private const string constIsSecuredParameterName = "attr:";
+        private const string constConfirmParameterName = "confirm";
+        private const string constExecuteParameterName = "load";
+        private const string constSaveParameterName = "saveConfig:";
+        // PowerFind's settings entity and the record there that holds the reading pane configuration.
+        private const string ExtensionConfiguration = "ptch_acqfindsetting";
+        private const string Attribute_Name = "ptch_name";
+        private const string Attribute_Value = "ptch_value";
+        private const string Config_AppId = "Reading Pane Configuration";
+        private const string ErrorInConfiguration = "The reading pane configuration could not be read.";
+        private const string constAppName = "TelriNia PowerFind Extensions - Registration";
 
         public ConfigExtension()
         { }

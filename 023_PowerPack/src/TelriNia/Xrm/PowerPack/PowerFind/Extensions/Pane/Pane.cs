@@ -13,6 +13,7 @@ using System.IO;
 using System.Xml.Linq;
 using TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config;
 using Microsoft.Xrm.Sdk.Messages;
+using ConfigAttribute = TelriNia.Xrm.PowerPack.ReadingPane.ConfigAttribute;
 
 namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Pane
 {
