@@ -44,7 +44,7 @@ namespace CrmHost
             o.GetType().GetProperty(property).SetValue(o, value);
         }
 
-        static Label Label(string text) => new Label(text ?? "", 1033);
+        static Label Label(string text) => new Label(new LocalizedLabel(text ?? "", 1033), new[] { new LocalizedLabel(text ?? "", 1033) });
 
         public EntityMetadata Entity(string name)
         {
@@ -93,6 +93,7 @@ namespace CrmHost
             a.MetadataId = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(entity + "." + a.LogicalName)));
             Set(a, "EntityLogicalName", entity);
             a.DisplayName = Label((string)x.Attribute("display"));
+            a.IsValidForAdvancedFind = new BooleanManagedProperty((bool?)x.Attribute("advancedfind") ?? true);
             return a;
         }
     }

@@ -95,7 +95,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
                 if (String.Compare(registrationKey, "") == 0)
                     throw new ArgumentNullException("License key cannot be empty.");
                 
-                SaveConfiguration(pvdr, registrationKey);
+                QueryApplicationSecurity(pvdr, registrationKey);
             }
             else if (strParams.StartsWith(constConfirmParameterName))
             {
@@ -123,10 +123,10 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
                 if (String.Compare(strData, "") == 0)
                     throw new ArgumentNullException("Data for save cannot be empty.");
 
-                if (String.Compare(strData, "SerializeConfig function has NOT been implemented yet.") != 0 && String.Compare(strData, "null") != 0 && String.Compare(strData, "") != 0 && String.Compare(strData, "[]") != 0)
+                if (String.Compare(strData, "SerializeConfig function has NOT been implemented yet.") == 0 || String.Compare(strData, "null") == 0 || String.Compare(strData, "") == 0 || String.Compare(strData, "[]") == 0)
                     throw new ArgumentException("Provided data is not ready for saving.");
 
-                QueryApplicationSecurity(pvdr, strData);
+                SaveConfiguration(pvdr, strData);
             }
             else
                 throw new ArgumentException("Parameter not defined.");
@@ -348,38 +348,24 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         }
 
         /// <summary>
-        /// Builds the stored text by string concatenation. Names and labels are inserted as they
-        /// are, without escaping.
+        /// Builds the stored XML that ReadConfig reads: one element per entity, named after it.
         /// </summary>
         private string SerializeConfigEntities(List<ConfigEntity> entities)
         {
-            string output = "";
-            output += "[";
+            XElement output = new XElement("configuration");
             foreach (ConfigEntity entity in entities)
             {
-                output += "{\"EntityName\":\"" + entity.EntityName + "\",";
-                output += "\"SubjectAttribute\":\"" + entity.SubjectAttribute + "\",";
-                output += "\"RegardingAttribute\":\"" + entity.RegardingAttribute + "\",";
-                output += "\"BodyAttribute\":\"" + entity.BodyAttribute + "\",";
-                if (entity.IncludeNotes)
-                    output += "\"IncludeNotes\":true,";
-                else
-                    output += "\"IncludeNotes\":false,";
-                if (entity.Attributes.Count > 0)
-                {
-                    output += "\"Attributes\":[";
-                    foreach (ConfigAttribute attribute in entity.Attributes)
-                    {
-                        output = output + "{\"Label\":\"" + attribute.Label + "\",\"Name\":\"" + attribute.Name + "\"},";
-                    }
-                    output += "]},";
-                }
-                else
-                    output += "},";
-                output = output + "\"" + entity.EntityName + "\",";
+                XElement attlist = new XElement("attlist");
+                foreach (ConfigAttribute attribute in entity.Attributes)
+                    attlist.Add(new XElement("attName", new XAttribute("displayName", attribute.Label ?? ""), attribute.Name));
+                output.Add(new XElement(entity.EntityName,
+                    new XElement("subject", entity.SubjectAttribute),
+                    new XElement("regardingobjectid", entity.RegardingAttribute),
+                    new XElement("body", entity.BodyAttribute),
+                    new XElement("includenotes", entity.IncludeNotes ? "true" : "false"),
+                    attlist));
             }
-            output += "{}]";
-            return output;
+            return output.ToString();
         }
 
         /// <summary>

@@ -239,15 +239,15 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Pane
 
                 // The attribute indexer throws for missing keys, so every GetFormattedValue call
                 // is guarded by Contains.
-                if (entity.Contains(config.SubjectAttribute))
+                if (entity.Contains(config.SubjectAttribute ?? ""))
                     pane.Title = GetFormattedValue(config.SubjectAttribute, entity);
-                if (entity.Contains(config.RegardingAttribute))
+                if (entity.Contains(config.RegardingAttribute ?? ""))
                 {
                     object regarding = entity[config.RegardingAttribute];
                     pane.Regarding = GetFormattedValue(config.RegardingAttribute, entity);
                     pane.RegardingReference = GetReference(regarding);
                 }
-                if (entity.Contains(config.BodyAttribute))
+                if (entity.Contains(config.BodyAttribute ?? ""))
                     pane.Description = GetFormattedValue(config.BodyAttribute, entity);
 
                 // Attributes stays null when none are configured, but is an empty list when they
