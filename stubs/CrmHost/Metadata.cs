@@ -99,6 +99,7 @@ namespace CrmHost
             a.MetadataId = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(entity + "." + a.LogicalName)));
             Set(a, "EntityLogicalName", entity);
             a.DisplayName = Label((string)x.Attribute("display"));
+            a.IsValidForAdvancedFind = new BooleanManagedProperty((bool?)x.Attribute("advancedfind") ?? true);
             return a;
         }
     }
