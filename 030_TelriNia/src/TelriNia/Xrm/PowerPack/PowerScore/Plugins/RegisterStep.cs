@@ -51,8 +51,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         else if (context.MessageName == "Update")
                         {
 
-                            UpdateHandler assm = new UpdateHandler();
-                            assm.ProcessUpdate(context, organizationService);
+                            RuleStepUpdater assm = new RuleStepUpdater(context, organizationService);
+                            assm.ApplyRuleChange();
 
                         }
                     }
