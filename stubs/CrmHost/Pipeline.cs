@@ -270,7 +270,7 @@ namespace CrmHost
                         RunStep(step, message, entity, id, 40, input, output, shared, pre);
                 foreach (var step in server.Steps(message, entity, 40, 1))
                     if (Filtered(step, message, input))
-                        try { RunStep(step, message, entity, id, 40, input, output, shared, pre, 2); }
+                        try { RunStep(step, message, entity, id, 40, input, output, shared, pre, 1); }
                         catch (Exception e) { server.Trace.Add("System job failed: " + e.Message); }
             }
             catch (Exception)

@@ -99,9 +99,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         {
                             preSolutionOptionSetValue = optionSet.Value;
                         }
-                        if (context.InputParameters.Contains("SetState") && context.InputParameters["SetState"] is OptionSetValue)
+                        if (context.InputParameters.Contains("State") && context.InputParameters["State"] is OptionSetValue)
                         {
-                            OptionSetValue optionSetValue = context.InputParameters["SetState"] as OptionSetValue;
+                            OptionSetValue optionSetValue = context.InputParameters["State"] as OptionSetValue;
                             if (optionSetValue != null)
                             {
                                 int stateCodeValue = optionSetValue.Value;

@@ -44,7 +44,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         return;
                     // A count of 0 allows the delete. An unknown name returns -1, which also
                     // allows it.
-                    if (DoesSolutionHasChildren(organizationService, nameOfSolution) > 0)
+                    if (DoesSolutionHasChildren(organizationService, nameOfSolution, context.PrimaryEntityId) > 0)
                     {
                         string messageToAppear = string.Empty;
                         messageToAppear += Resource.NameOfSolution + "' " + nameOfSolution + "' Prior to ";
@@ -76,7 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// Maps a known solution name to a step count and returns -1 for names not listed. The case
         /// labels must be constants, so these Resource members are const strings.
         /// </summary>
-        private int DoesSolutionHasChildren (IOrganizationService organizationService, string nameOfSolution)
+        private int DoesSolutionHasChildren (IOrganizationService organizationService, string nameOfSolution, Guid solutionId)
         {
             int sdkMessageProcessingStepCount = -1;
            var stringOfQuery = nameOfSolution;
@@ -116,7 +116,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // TelriNia counts its own wbs_powerscore_solution records rather than plugin steps.
                 case Resource.TelriNia:
                     //TelriNia
-                    sdkMessageProcessingStepCount = PluginStepCountForTelriNia(organizationService);
+                    sdkMessageProcessingStepCount = PluginStepCountForTelriNia(organizationService, solutionId);
 
                     break;
                  default:
@@ -127,12 +127,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         }
 
 
-        private int PluginStepCountForTelriNia (IOrganizationService organizationService)
+        private int PluginStepCountForTelriNia (IOrganizationService organizationService, Guid solutionId)
         {
-            // No filter is applied, so every solution record counts, including the one being
-            // deleted. That means the result is at least 1 while that record exists.
+            // Every other solution record counts; the one being deleted does not.
             QueryExpression queryForPluginStep = new QueryExpression("wbs_powerscore_solution");
             queryForPluginStep.ColumnSet.AddColumns("name");
+            queryForPluginStep.Criteria.AddCondition("wbs_powerscore_solutionid", ConditionOperator.NotEqual, solutionId);
             EntityCollection EntityCollection = organizationService.RetrieveMultiple(queryForPluginStep);
             return EntityCollection.Entities.Count;
         }

@@ -400,7 +400,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             if (contactRef != null)
             {
                 var lpAttribute = new Entity(Constants.Attribute_Activities);
-                if (contactRef.LogicalName == Constants.Attribute_Contact)
+                if (contactRef.LogicalName == Constants.Contact)
                 {
                     lpAttribute[Constants.Attribute_FromPartyContact] = contactRef;
                 }
@@ -410,7 +410,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 }
                 // The same logical-name test picks the Contact or Lead label stored with the
                 // points.
-                lpAttribute[Constants.Attribute_CreatedOn] = (contactRef.LogicalName == Constants.Attribute_Contact) ? Constants.Contact : Constants.Lead;
+                lpAttribute[Constants.Attribute_CreatedOn] = (contactRef.LogicalName == Constants.Contact) ? Constants.Contact : Constants.Lead;
                 lpAttribute[Constants.Attribute_EffectiveDate] = effectiveDate;
                 lpAttribute[Constants.Attribute_Name] = pageName;
                 lpAttribute[Constants.Attribute_PointsAwarded] = count;
