@@ -6,6 +6,7 @@ using System.Net;
 using System.IO;
 using TelriNia.Xrm.PowerCharge.Plugins;
 using fn = TelriNia.PowerCharge.ProcessCreditCard.Functions;
+using CreditCard = TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard;
 
 namespace CreditCardGateway
 {

@@ -16,7 +16,7 @@ namespace CreditCardGateway {
         /// the payment record. Every failure path logs and returns without throwing, so the caller
         /// never sees an exception from this method.
         /// </summary>
-        public void ProcessPayment(TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.Xrm.PowerCharge.Plugins.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
+        public void ProcessPayment(TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
         {
             tracingService.Trace(Messages2.GetString(44972));
             try
@@ -126,7 +126,7 @@ namespace CreditCardGateway {
         /// when the return order cannot be found, and an empty string when the line-item total
         /// disagrees with the card total or an exception is thrown.
         /// </summary>
-        string BuildPostString(string postString, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.Xrm.PowerCharge.Plugins.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
+        string BuildPostString(string postString, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
         {
             tracingService.Trace(Messages2.GetString(46800));
             try
@@ -392,7 +392,7 @@ namespace CreditCardGateway {
             }
         }
 
-        string ParseResponse(string maskedResponse, string response, bool responseFlag, TelriNia.Xrm.PowerCharge.Plugins.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, Microsoft.Xrm.Sdk.ITracingService tracingService)
+        string ParseResponse(string maskedResponse, string response, bool responseFlag, TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, Microsoft.Xrm.Sdk.ITracingService tracingService)
         {
             tracingService.Trace(Messages2.GetString(49240));
             Dictionary<string, string> values = new Dictionary<string, string>();
@@ -472,7 +472,7 @@ namespace CreditCardGateway {
         /// <summary>
         /// Sets fields on settings.Entity only. Saving the entity is left to the caller.
         /// </summary>
-        void UpdatePaymentRecord(TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.Xrm.PowerCharge.Plugins.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, string maskedResponse, string status, Microsoft.Xrm.Sdk.ITracingService tracingService)
+        void UpdatePaymentRecord(TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, string maskedResponse, string status, Microsoft.Xrm.Sdk.ITracingService tracingService)
         {
             tracingService.Trace(Messages2.GetString(50497));
             try
@@ -552,7 +552,7 @@ namespace CreditCardGateway {
             return result;
         }
 
-        string MaskSensitiveData(string text, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.Xrm.PowerCharge.Plugins.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
+        string MaskSensitiveData(string text, TelriNia.Xrm.PowerCharge.Plugins.LocalSettings settings, TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard creditCard, TelriNia.PowerCharge.ProcessCreditCard.Functions.Functions functions, Microsoft.Xrm.Sdk.ITracingService tracingService)
         {
             functions.fncLog(Messages2.GetString(50940), settings, tracingService);
             tracingService.Trace(Messages2.GetString(51029));

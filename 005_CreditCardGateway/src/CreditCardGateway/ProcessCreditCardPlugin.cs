@@ -16,6 +16,7 @@ namespace CreditCardGateway
 
     using TelriNia.PowerCharge.ProcessCreditCard.Functions;
     using TelriNia.Xrm.PowerCharge.Plugins;
+    using CreditCard = TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard;
 
     internal class ProcessCreditCardPlugin : po_ProcessCC
     {

@@ -45,5 +45,8 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Models
         public string total { get; set; }
         public string transactionType { get; set; }
         public string transactionID { get; set; }
+        // The payment method's passkey and the company charged, which 005's po_ProcessCC reads for its gateways.
+        public string f4l4 { get; set; }
+        public string companyName { get; set; }
     }
 }

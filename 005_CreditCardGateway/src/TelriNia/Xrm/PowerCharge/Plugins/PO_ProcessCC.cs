@@ -11,6 +11,7 @@ using Microsoft.Xrm.Sdk.Metadata;
 using CreditCardGateway;
 using TelriNia.PowerCharge.ProcessCreditCard.Functions;
 using TelriNia.Xrm.PowerPack.Registration;
+using CreditCard = TelriNia.PowerCharge.EncryptCreditCard.Models.CreditCard;
 
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
@@ -103,7 +104,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                             NameFieldValue = "licenseKey"
                         }, "LICENSE_CHECK_KEY_PLACEHOLDER", serviceProvider);
 
-                    if (!string.IsNullOrWhiteSpace(lks.Status) && lks.Status.Equals("valid", StringComparison.OrdinalIgnoreCase))
+                    if (!lks.CurrentRegistrationConfirmed)
 
                     {
                         string strLogUpdate = "License not found" +
@@ -291,8 +292,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     case 936710001:
                         tracingService.Trace("We must use Authorize.Net");
                         Settings.gatewayName = Gateways.AuthorizeNet.ToString();
-                        AuthorizeNetGateway objAuthorizeNet = new AuthorizeNetGateway();
-                        objAuthorizeNet.ProcessPayment(cc, Settings, objFunctions, tracingService);
+                        AchPayments.AuthorizeNetPaymentProcessor objAuthorizeNet = new AchPayments.AuthorizeNetPaymentProcessor();
+                        objAuthorizeNet.ProcessTransaction(cc, Settings, objFunctions, tracingService);
                         break;
 
                     case 936710011:
