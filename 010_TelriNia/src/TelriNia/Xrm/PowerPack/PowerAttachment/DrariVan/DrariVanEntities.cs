@@ -8,6 +8,8 @@ using Microsoft.Xrm.Sdk.Query;
 using PowerAttachemntWCF;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.Registration;
+using TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web;
+using TelriNia.Xrm.PowerPack.PowerWebForm.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +24,7 @@ using System.Xml.Serialization;
 namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 {
     [DataContract]
-    public class DrariVanEntities : DrariVan
+    public class DrariVanEntities : TelriNia.Xrm.Common.DrariVan
     {
         private List<EntityMetadata> _entities = null;
         private List<EmailAttachments> _emailAttachments = null;
@@ -274,7 +276,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 //Retrieve the all entities metadata.
                 MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
                 entityFilter.Conditions.Add(new MetadataConditionExpression("IsValidForAdvancedFind", MetadataConditionOperator.Equals, true));
-                entityFilter.Conditions.Add(new MetadataConditionExpression("DisplayName", MetadataConditionOperator.Equals, true));
 
 
                 //Specify the required properties of the entity's metadata.
@@ -482,7 +483,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     _UserMailIds = _UserMailIds + "<condition attribute='cwp_createdbyemail' operator='eq' value='" + u.Id.ToString() + "' />";
                 }
                 _UserMailIds = _UserMailIds + "</filter >";
-                _UserMailIds = _UserMailIds + "</entity ></fetch>";
             }
 
             if (!string.IsNullOrEmpty(_UserMailIds))
