@@ -11,6 +11,46 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
     [DataContract]
     public class Question
     {
+        /// <summary>
+        /// The question entity of the fetch strings below, and the attributes that 039's
+        /// CloudDBMigrationExtension reads by these names.
+        /// </summary>
+        public const string EntityLogicalName = "sqs_question";
+
+        public static class Fields
+        {
+            public const string ID = "sqs_questionid";
+            public const string Section = "sqs_questionsection";
+            public const string PatternName = "sqs_name";
+            public const string PatternType = "sqs_questiontype";
+            public const string PatternSurveyQuestion = "sqs_surveytext";
+            public const string DisplayOrder = "sqs_displayorder";
+            public const string PatternDisplayChoice = "sqs_display";
+            public const string InputType = "sqs_inputtype";
+            public const string HighDescription = "sqs_highlabel";
+            public const string LowDescription = "sqs_lowlabel";
+            public const string RatingStyle = "sqs_ratingstyle";
+            public const string PatternRequired = "sqs_required";
+            public const string TagName = "sqs_tagname";
+            public const string CheckedValue = "sqs_checkedvalue";
+            public const string UncheckedValue = "sqs_uncheckedvalue";
+            public const string Footnote = "sqs_footnote";
+            public const string Rating = "sqs_ratingcount";
+            public const string PatternAction = "sqs_onclickevent";
+            public const string PatternVisible = "sqs_visible";
+            public const string CreatedOn = "createdon";
+            public const string ModifiedOn = "modifiedon";
+            public const string MinValue = "sqs_minvalue";
+            public const string MaxValue = "sqs_maxvalue";
+            public const string PatternIncludeNA = "sqs_includena";
+            public const string LinkToImage = "sqs_linktoimage";
+            public const string Score = "sqs_score";
+            public const string IsScored = "sqs_includeinscomputation";
+            public const string Template = "sqs_template";
+            public const string ScoreValue = "sqs_scorevalue";
+            public const string ScoreOperator = "sqs_scoreoperator";
+            public const string NumberRequiredCorrect = "sqs_numberrequiredcorrect";
+        }
         [DataMember]
         public Guid Id { get; set; }
 

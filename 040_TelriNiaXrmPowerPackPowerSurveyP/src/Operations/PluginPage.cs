@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                 //Confirm Registration
                 TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(
-                    CommonMethods.GetConfigInfo(), new Guid("98dff7c1-287d-e311-8e07-00155dba0001"), serviceProvider);
+                    CommonMethods.GetConfigInfo(), new Guid("98dff7c1-287d-e311-8e07-00155dba0001").ToString(), serviceProvider);
 
                 //Prepare empty data objects to push entity data into
                 TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Page page = new TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Page();

@@ -11,7 +11,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models;
-using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Managers;
 using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations;
 using static TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.CommonMethods;
 

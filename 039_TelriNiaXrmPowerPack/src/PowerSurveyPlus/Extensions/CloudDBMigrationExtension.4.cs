@@ -73,7 +73,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             QueryExpression query = new QueryExpression
             {
                 EntityName = Survey.EntityLogicalName,
-                ColumnSet = new ColumnSet
+                ColumnSet = new ColumnSet(new[]
                 { 
                     "pps4crm_surveyid",
                     "pps4crm_survey_number",
@@ -93,7 +93,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     "pps4crm_survey_link_text",
                     "pps4crm_survey_take_text",
                     "pps4crm_name"
-                }
+                })
             };
 
             query.Orders.Add(new OrderExpression("pps4crm_name", OrderType.Ascending));
@@ -211,11 +211,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             
             Entity entity = new Entity("pps4crm_survey");
 
-            ColumnSet cols = new ColumnSet()
+            ColumnSet cols = new ColumnSet(new[]
                 {
                     "pps4crm_surveyid",
                     "pps4crm_name"
-                };
+                });
 
             try
             {
@@ -247,7 +247,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             QueryExpression query = new QueryExpression
             {
                 EntityName = Page.EntityLogicalName,
-                ColumnSet = new ColumnSet
+                ColumnSet = new ColumnSet(new[]
                 {
                     "pps4crm_pageid",
                     "pps4crm_survey",
@@ -263,7 +263,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     "pps4crm_visible",
                     "pps4crm_link_to_image",
                     "pps4crm_name"
-                }
+                })
             };
 
             // Pages are ordered by name, not by display order; the display order travels with each

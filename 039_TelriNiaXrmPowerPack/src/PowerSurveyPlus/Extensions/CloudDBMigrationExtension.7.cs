@@ -5,6 +5,7 @@ using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models;
 using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations;
+using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Xrm;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -125,7 +125,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// Structure for the actual survey page items.
         /// </summary>
         [DataContract]
-        internal class MyPage
+        internal partial class MyPage
         {
             /// <summary>
             /// Initializes a new instance of the <see cref="MyPage"/> class.
@@ -186,7 +186,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// Structure for the section items that get sent down as part of the migration
         /// </summary>
         [DataContract]
-        internal class MySection
+        internal partial class MySection
         {
             /// <summary>
             /// Initializes a new instance of the <see cref="MySection"/> class.
@@ -241,7 +241,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// Structure for the question items that get sent down as part of the migration
         /// </summary>
         [DataContract]
-        internal class MyQuestion
+        internal partial class MyQuestion
         {
             /// <summary>
             /// Initializes a new instance of the <see cref="MyQuestion"/> class.
@@ -297,7 +297,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// Structure for the answer items that get sent down as part of the migration
         /// </summary>
         [DataContract]
-        internal class MyAnswer
+        internal partial class MyAnswer
         {
             /// <summary>
             ///     Instantiation method for your MyAnswer object.
@@ -354,7 +354,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// Structure for the action expression items that get sent down as part of the migration
         /// </summary>
         [DataContract]
-        internal class MyActionExpression
+        internal partial class MyActionExpression
         {
             /// <summary>
             ///     Instantiation method for your Action Expression class objects.

@@ -1,5 +1,4 @@
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.PowerPack.PowerSurveyPlus.Service;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 

@@ -11,7 +11,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
     using Microsoft.Xrm.Sdk.Metadata;
     using Microsoft.Xrm.Sdk.Query;
 
-    internal class Helper
+    internal partial class Helper
     {
         /// <summary>
         ///     This variable stores a value from our Azure CRM HealthMonitor entity that dictates where

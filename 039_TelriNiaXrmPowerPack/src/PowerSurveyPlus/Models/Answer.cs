@@ -9,6 +9,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
     [DataContract]
     public class Answer: IComparable
     {
+        /// <summary>The answer entity of GetAllAnswersFetchString, and the attributes CloudDBMigrationExtension reads.</summary>
+        public const string EntityLogicalName = "new_answer";
+
+        public static class Fields
+        {
+            public const string ID = "new_answerid";
+            public const string Question = "new_question";
+            public const string CreatedOn = "createdon";
+        }
         #region Properties
 
         [DataMember]

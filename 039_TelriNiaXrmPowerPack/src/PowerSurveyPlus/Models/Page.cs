@@ -10,6 +10,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
 	[DataContract]
 	public class Page
 	{
+		/// <summary>The page entity of GetAllPagesFetchString and GetPageFetchString.</summary>
+		public const string EntityLogicalName = "pps_page";
 		/// <summary>
 		/// Unqiue identifier for the page.
 		/// </summary>

@@ -20,22 +20,6 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
         public T Data { get; set; }
     }
 
-    /// <summary>
-    /// Carries the entity name plus the ids to reorder, with Value applied by the caller.
-    /// </summary>
-    [DataContract]
-    public class ReorderRequest
-    {
-        [DataMember]
-        public string EntityName { get; set; }
-        [DataMember]
-        public int Value { get; set; }
-        [DataMember]
-        public List<Guid> Ids { get; set; }
-        [DataMember]
-        public List<string> DeleteActions { get; set; }
-    }
-
     [DataContract]
     public class ScoreExpression
     {

@@ -8,6 +8,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
     /// </summary>
     public class Survey
     {
+        /// <summary>The survey entity that CloudDBMigrationExtension reads (pps4crm_surveyid, pps4crm_name ...).</summary>
+        public const string EntityLogicalName = "pps4crm_survey";
         public Survey()
         {
         }

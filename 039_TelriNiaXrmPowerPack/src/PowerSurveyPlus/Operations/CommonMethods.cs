@@ -19,6 +19,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
         private static object _syncRoot = new object();
 
+        /// <summary>The message PushData is given for a question of a migration: it inserts the question.</summary>
+        public const string ArtifactType_Question = "Create";
+
         /// <summary>
         /// Describes where the service address is kept: the key field holds ServiceUrl and the
         /// value field holds the base address.

@@ -111,5 +111,23 @@ namespace TelriNia.Xrm.Common
 			return GetParm(ref text, item, "", false, out value);
 		}
 
+
+		/// <summary>
+		/// The base address of the product's web services: carbon_value2 of the SERVICE-URL row of
+		/// carbon_extensionconfig (the row ConfigExtension's refreshconfigs seeds), without a
+		/// trailing slash; null when there is no such row.
+		/// </summary>
+		public static string GetWebServiceUrl(Microsoft.Xrm.Sdk.IOrganizationService service)
+		{
+			var query = new Microsoft.Xrm.Sdk.Query.QueryByAttribute("carbon_extensionconfig") { ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet("carbon_value2") };
+			query.AddAttributeValue("carbon_name", "SERVICE-URL");
+			var rows = service.RetrieveMultiple(query).Entities;
+			return rows.Count == 0 ? null : rows[0].GetAttributeValue<string>("carbon_value2")?.TrimEnd('/');
+		}
+
+		public static System.ServiceModel.ChannelFactory<T> CreateChannelFactory<T>(string url)
+		{
+			return TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions.Helper.GetChannelFactory<T>(url);
+		}
 	}
 }

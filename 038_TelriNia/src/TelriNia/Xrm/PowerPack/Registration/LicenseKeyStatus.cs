@@ -63,6 +63,8 @@ namespace TelriNia.Xrm.PowerPack.Registration
         public static readonly string REGISTERED = "registered";
         public static readonly string NOTREGISTERED = "not registered";
         public static readonly string EXPIRED = "expired";
+        /// <summary>The survey product's feature code, which 040's PluginAnswer and PluginExpression confirm.</summary>
+        public static readonly string MallyNunaGinumi = "PowerSurveyPlus";
 
         #endregion
         #region Static variables
