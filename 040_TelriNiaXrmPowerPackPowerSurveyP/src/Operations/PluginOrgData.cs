@@ -58,9 +58,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 if (!string.IsNullOrWhiteSpace(url))
                                 {
                                     if (!url.EndsWith("/")) url = url + "/";
-                                    // The URL now ends in "SurveyDesignService.svc", and
-                                    // GetReplyChannel appends "/SurveyDesignService.svc" again.
-                                    url = url + "SurveyDesignService.svc";
+                                    // PushData appends "SurveyDesignService.svc" to this base address.
 
                                     var orgData = new OrgInfo();
                                     if (context.OrganizationId == Guid.Empty) throw new InvalidPluginExecutionException("organizationId paramter cannot be empty");

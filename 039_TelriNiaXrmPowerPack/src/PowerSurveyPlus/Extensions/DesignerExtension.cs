@@ -146,7 +146,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 // The JSON payload starts one character after the "/", so it begins with "%%set
                 // clause". Deserializing it therefore depends on that prefix being accepted or
                 // stripped upstream.
-                string json = strParams.Substring(strParams.IndexOf("/%%set clause") + 1);
+                string json = strParams.Substring(strParams.IndexOf("/%%set clause") + "/%%set clause".Length);
                 // The operation and entity are held as the error message until a step replaces it,
                 // so a call that does nothing still reports what was requested.
                 errorMessage = strOperation + "/" + strEntity;
@@ -163,11 +163,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 switch (strOperation)
                 {
                     case "getAll":
-                        // The survey id is read from a fixed offset of six characters into the
-                        // whole parameter string, so the operation prefix before it must be
-                        // exactly "getAll" with the id following directly; any other prefix length
-                        // yields a malformed Guid and a FormatException.
-                        Guid surveyId = new Guid(strParams.Substring(6));
+                        // The survey id stands where the object type does: "getAll/<survey id>/%%set clause".
+                        Guid surveyId = new Guid(strParams.Substring(7, 36));
                         templates = new Templates();
 
                         try

@@ -138,7 +138,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             else if (strParams.StartsWith("RETRIEVE_ALL:"))
             {
                 // RETRIEVE_ALL:1234Org|WebResourceName
-                string strPT = strParams.Substring(9);
+                string strPT = strParams.Substring(13);
                 string[] strArrParams = strPT.Split('|');
                 // Client ID or Org Name
                 string strFolderName = strArrParams[0];
@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             else if (strParams.StartsWith("RETRIEVE_SHOW:"))
             {
                 // RETRIEVE_SHOW:1234Org|WebResourceName|Image_Unique_Identifier
-                string strPT = strParams.Substring(20);
+                string strPT = strParams.Substring(14);
                 string[] strArrParams = strPT.Split('|');
                 // Client ID or Org Name
                 string strFolderName = strArrParams[0];
@@ -177,7 +177,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             }
             else if (strParams.StartsWith("GET_PAGE:"))
             {
-                string strPT = strParams.Substring(13);
+                string strPT = strParams.Substring(9);
                 string[] strArrParams = strPT.Split('|');
 
                 string strFolderName = strArrParams[0];

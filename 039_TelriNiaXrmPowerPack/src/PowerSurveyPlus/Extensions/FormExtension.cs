@@ -75,7 +75,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             {
                 if (strParams.StartsWith("ps_ImageFileUploadControlFn"))
                 {
-                    var argsArray = strParams.Substring(16);
+                    var argsArray = strParams.Substring(27);
                     var args = argsArray.Split('|');
                     var entityId = args[0];
                     var entityLogicalName = args[1];
