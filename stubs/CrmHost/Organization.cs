@@ -109,6 +109,7 @@ namespace CrmHost
             foreach (var a in e.Attributes)
                 if (columns == null || columns.AllColumns || columns.Columns.Contains(a.Key, StringComparer.OrdinalIgnoreCase) || a.Key == e.LogicalName + "id")
                     if (a.Value != null) r[a.Key] = a.Value;
+            foreach (var f in e.FormattedValues) if (r.Contains(f.Key)) r.FormattedValues[f.Key] = f.Value;
             return r;
         }
 

@@ -302,7 +302,7 @@ namespace CrmHost
         {
             var root = XElement.Parse(fetch);
             var entity = root.Element("entity");
-            var q = new QueryExpression((string)entity.Attribute("name")) { ColumnSet = Columns(entity), Distinct = (string)root.Attribute("distinct") == "true" };
+            var q = new QueryExpression((string)entity.Attribute("name")) { ColumnSet = entity.Element("attribute") == null ? new ColumnSet(true) : Columns(entity), Distinct = (string)root.Attribute("distinct") == "true" };
             if (root.Attribute("count") != null)
                 q.PageInfo = new PagingInfo { Count = (int)root.Attribute("count"), PageNumber = (int?)root.Attribute("page") ?? 1, ReturnTotalRecordCount = (string)root.Attribute("returntotalrecordcount") == "true" };
             if (root.Attribute("top") != null) q.TopCount = (int)root.Attribute("top");
