@@ -62,13 +62,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                 // This assumes a parent context exists. When the call is nested two levels deep,
                 // the grandparent's entity name is used instead.
-                if (context.ParentContext?.ParentContext != null)
+                if (context.ParentContext.ParentContext != null)
                 {
                     strRegarding = context.ParentContext.ParentContext.PrimaryEntityName;
                 }
                 else
                 {
-                    strRegarding = (context.ParentContext ?? context).PrimaryEntityName;
+                    strRegarding = context.ParentContext.PrimaryEntityName;
                 }
 
                 tracingService.Trace("Executing plugin for : " + strRegarding + " entity.");
