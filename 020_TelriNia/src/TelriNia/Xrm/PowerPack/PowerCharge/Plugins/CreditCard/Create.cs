@@ -12,6 +12,8 @@ using Microsoft.Xrm.Sdk.Client;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 {
+    using Configuration = Models.Configuration;
+
     public class Create : IPlugin
     {
         /// <summary>

@@ -11,6 +11,8 @@ using App.CreditCard;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 {
+    using Configuration = Models.Configuration;
+
     public class Delete : IPlugin
     {
         public void Execute(IServiceProvider serviceProvider)

@@ -13,6 +13,9 @@ using TelriNia.PowerCharge.EncryptCreditCard.CreditCards.Models;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 {
+    using Configuration = Models.Configuration;
+    using CurrenciesEnum = ACH.Enums.CurrenciesEnum;
+
     /// <summary>
     /// Plugin development guide: http://go.microsoft.com/fwlink/?LinkID=398753
     /// Best practices and guidance: http://go.microsoft.com/fwlink/?LinkId=609544

@@ -7,6 +7,8 @@ using System.Net;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 {
+    using Configuration = Models.Configuration;
+
     /// <summary>
     /// CRM plug-in for updates to a saved card record: validates, tokenizes through the configured
     /// gateway and writes the result back to the target.

@@ -13,6 +13,8 @@ using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Enums;
 
 namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
 {
+    using Models;
+
     public class CreditCardHelper
     {
         public CreditCardHelper() { }

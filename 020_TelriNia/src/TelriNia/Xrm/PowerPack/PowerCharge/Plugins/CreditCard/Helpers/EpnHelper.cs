@@ -19,6 +19,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         private Configuration _config { get; set; }
 
         private const string endPoint = "https://www.eprocessingnetwork.com/cgi-bin/tdbe/transact.pl";
+        private const string COMMA = ",";
+        private const string EPN_API_SUCCESS_CODE = "Y";
+        private const string EPN_STAR_VALUE = "****";
+        private const string COMMAS_STAR_VALUE = ",\"";
+        private const string STAR = "\"";
 
         public EpnHelper() { }
 
