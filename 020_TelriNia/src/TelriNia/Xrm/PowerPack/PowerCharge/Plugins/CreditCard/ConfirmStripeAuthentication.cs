@@ -93,7 +93,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     log.Trace("Start pulling transaction from database at " + DateTime.Now.ToString() + ".");
                     string encryptedTransactionID = payInfo.GetAttributeValue<string>("pwrcore_paymentperformedbycustomerdetail");
                     string decryptedTransactionID = helper.decryptString(encryptedTransactionID, config.Rgb, config.Key);
-                    string fullURL = url + @"/" + decryptedTransactionID;
+                    string fullURL = url + decryptedTransactionID;
                     // Posts an empty body to the payment intent URL. A null return from an unknown
                     // error makes JsonParser throw, and that exception is handled by the outer
                     // catch.

@@ -51,7 +51,7 @@ public class Logs
     /// <summary>
     /// setTracer must be called first, since this dereferences the tracing service and a null one
     /// throws before anything is stored. The counter is bumped before the key is built, so the
-    /// first entry reads "( 1 ) name --&gt; message".
+    /// first entry reads "[1] [name] message", the form the log writers split on ']'.
     /// </summary>
     public void Info(string message)
     {
@@ -59,18 +59,18 @@ public class Logs
         this.tracingService.Trace(message);
         // The entry text is the dictionary key and the level is the value. Add throws on a
         // duplicate key, which the counter prefix prevents within one instance.
-        this.logs.Add("( " + this.counter.ToString() + " ) " + this.name + " --> " + message, "Info");
+        this.logs.Add("[" + this.counter.ToString() + "] [" + this.name + "] " + message, "Info");
     }
 
     /// <summary>
-    /// Same numbering and storage as Info, but tags the entry as "Exception" so it can be told
-    /// apart in getLogs.
+    /// Same numbering and storage as Info, but tags the entry as "Forced", the level the log
+    /// writers always store.
     /// </summary>
     public void Forced(string message)
     {
         this.counter = this.counter + 1;
         this.tracingService.Trace(message);
-        this.logs.Add("( " + this.counter.ToString() + " ) " + this.name + " --> " + message, "Exception");
+        this.logs.Add("[" + this.counter.ToString() + "] [" + this.name + "] " + message, "Forced");
     }
 
     /// <summary>
