@@ -54,7 +54,12 @@ namespace TelriNia.Tests.Part063
             host.Service.Create(new Sdk.Entity("powerpackconfiguration") { ["po_name"] = "Reading Pane", ["po_value"] = TaskConfig });
             var account = host.Service.Create(new Sdk.Entity("account") { ["name"] = "Contoso" });
             var task = host.Service.Create(new Sdk.Entity("task") { ["subject"] = "Call <back>", ["regardingobjectid"] = new Sdk.EntityReference("account", account), ["description"] = "Line 1" + Environment.NewLine + "A & B", ["prioritycode"] = new Sdk.OptionSetValue(2) });
-            var note = host.Service.Create(new Sdk.Entity("annotation") { ["objectid"] = new Sdk.EntityReference("task", task), ["subject"] = "Scan", ["notetext"] = "See 'file'", ["isdocument"] = true, ["filename"] = "scan.pdf", ["filesize"] = 1024 });
+            var user = new Sdk.EntityReference("systemuser", host.Organization.UserId);
+            var attachment = new Sdk.Entity("annotation") { ["objectid"] = new Sdk.EntityReference("task", task), ["subject"] = "Scan", ["notetext"] = "See 'file'", ["isdocument"] = true, ["filename"] = "scan.pdf", ["filesize"] = 1024,
+                ["createdon"] = new DateTime(2024, 1, 31, 9, 0, 0), ["modifiedon"] = new DateTime(2024, 1, 31, 9, 0, 0), ["ownerid"] = user, ["modifiedby"] = user };
+            attachment.FormattedValues["createdon"] = attachment.FormattedValues["modifiedon"] = "1/31/2024 9:00 AM";
+            attachment.FormattedValues["filesize"] = "1 KB";
+            var note = host.Organization.Insert(attachment);
             using (new Screen(host))
             {
                 var pane = new ReadingPaneViewModel(Settings);
@@ -72,7 +77,8 @@ namespace TelriNia.Tests.Part063
                 Assert.Equal("Priority 2", record.Labels.Select(l => l.Name + " " + l.Value).Single());
                 Assert.StartsWith("<html><body style='font-size: 12px; font-family:Segoe UI'>Line 1<br />A &amp; B</body></html>Notes:<br /><br />", record.Body);
                 Assert.Contains("Subject:&nbsp;<span style='font-weight: normal'>Scan</span>", record.Body);
-                Assert.Contains("/pdf.gif/" + note + "' target='_blank'>scan.pdf</a> 1024</div>", record.Body);
+                Assert.Contains("Created on:&nbsp;<span style='font-weight: normal'>1/31/2024 9:00 AM</span></div><div style='font-weight: bold'>Created by:&nbsp;<span style='font-weight: normal'>Host User</span>", record.Body);
+                Assert.Contains("/pdf.gif/" + note + "' target='_blank'>scan.pdf</a> 1 KB</div>", record.Body);
                 Assert.Contains(">See &apos;file&apos;</div>", record.Body);
 
                 pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = task });

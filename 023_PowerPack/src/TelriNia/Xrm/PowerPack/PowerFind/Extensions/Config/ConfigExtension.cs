@@ -13,6 +13,8 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
     using System.Runtime.Serialization.Json;
     using System.Text;
     using System.Xml.Linq;
+    using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
+    using ConfigAttribute = TelriNia.Xrm.PowerPack.ReadingPane.ConfigAttribute;
 
     /// <summary>
     /// Serialized to JSON by ToJSONString, so only the four DataMember properties below reach the
@@ -29,6 +31,20 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         private List<AttributeMetadata> _attributes;
         private bool _success = false;
         private string _message = "";
+
+        // The prefixes that pick an operation; the attribute list's is five characters long and
+        // the save's eleven, as Execute cuts them off.
+        private const string constIsSecuredParameterName = "attr:";
+        private const string constConfirmParameterName = "confirm";
+        private const string constExecuteParameterName = "load";
+        private const string constSaveParameterName = "saveConfig:";
+        // PowerFind's settings entity and the record there that holds the reading pane configuration.
+        private const string ExtensionConfiguration = "ptch_acqfindsetting";
+        private const string Attribute_Name = "ptch_name";
+        private const string Attribute_Value = "ptch_value";
+        private const string Config_AppId = "Reading Pane Configuration";
+        private const string ErrorInConfiguration = "The reading pane configuration could not be read.";
+        private const string constAppName = "TelriNia PowerFind Extensions - Registration";
 
         public ConfigExtension()
         { }
@@ -79,7 +95,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
                 if (String.Compare(registrationKey, "") == 0)
                     throw new ArgumentNullException("License key cannot be empty.");
                 
-                SaveConfiguration(pvdr, registrationKey);
+                QueryApplicationSecurity(pvdr, registrationKey);
             }
             else if (strParams.StartsWith(constConfirmParameterName))
             {
@@ -107,10 +123,10 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
                 if (String.Compare(strData, "") == 0)
                     throw new ArgumentNullException("Data for save cannot be empty.");
 
-                if (String.Compare(strData, "SerializeConfig function has NOT been implemented yet.") != 0 && String.Compare(strData, "null") != 0 && String.Compare(strData, "") != 0 && String.Compare(strData, "[]") != 0)
+                if (String.Compare(strData, "SerializeConfig function has NOT been implemented yet.") == 0 || String.Compare(strData, "null") == 0 || String.Compare(strData, "") == 0 || String.Compare(strData, "[]") == 0)
                     throw new ArgumentException("Provided data is not ready for saving.");
 
-                QueryApplicationSecurity(pvdr, strData);
+                SaveConfiguration(pvdr, strData);
             }
             else
                 throw new ArgumentException("Parameter not defined.");
@@ -332,38 +348,24 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         }
 
         /// <summary>
-        /// Builds the stored text by string concatenation. Names and labels are inserted as they
-        /// are, without escaping.
+        /// Builds the stored XML that ReadConfig reads: one element per entity, named after it.
         /// </summary>
         private string SerializeConfigEntities(List<ConfigEntity> entities)
         {
-            string output = "";
-            output += "[";
+            XElement output = new XElement("configuration");
             foreach (ConfigEntity entity in entities)
             {
-                output += "{\"EntityName\":\"" + entity.EntityName + "\",";
-                output += "\"SubjectAttribute\":\"" + entity.SubjectAttribute + "\",";
-                output += "\"RegardingAttribute\":\"" + entity.RegardingAttribute + "\",";
-                output += "\"BodyAttribute\":\"" + entity.BodyAttribute + "\",";
-                if (entity.IncludeNotes)
-                    output += "\"IncludeNotes\":true,";
-                else
-                    output += "\"IncludeNotes\":false,";
-                if (entity.Attributes.Count > 0)
-                {
-                    output += "\"Attributes\":[";
-                    foreach (ConfigAttribute attribute in entity.Attributes)
-                    {
-                        output = output + "{\"Label\":\"" + attribute.Label + "\",\"Name\":\"" + attribute.Name + "\"},";
-                    }
-                    output += "]},";
-                }
-                else
-                    output += "},";
-                output = output + "\"" + entity.EntityName + "\",";
+                XElement attlist = new XElement("attlist");
+                foreach (ConfigAttribute attribute in entity.Attributes)
+                    attlist.Add(new XElement("attName", new XAttribute("displayName", attribute.Label ?? ""), attribute.Name));
+                output.Add(new XElement(entity.EntityName,
+                    new XElement("subject", entity.SubjectAttribute),
+                    new XElement("regardingobjectid", entity.RegardingAttribute),
+                    new XElement("body", entity.BodyAttribute),
+                    new XElement("includenotes", entity.IncludeNotes ? "true" : "false"),
+                    attlist));
             }
-            output += "{}]";
-            return output;
+            return output.ToString();
         }
 
         /// <summary>
