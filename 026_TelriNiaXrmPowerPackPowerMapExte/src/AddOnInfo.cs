@@ -36,5 +36,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 return licenseConfigEntityInfo;
             }
         }
+
+        /// <summary>
+        /// The licence code under which the add-on's settings (powerpac_licensecodeconfig) and mappable
+        /// entities are stored: the licence type of its licence row.
+        /// </summary>
+        public static string LicenseKey
+        {
+            get
+            {
+                return licenseConfigEntityInfo.NameFieldValue;
+            }
+        }
     }
 }

@@ -9,7 +9,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 
-using static TelriNia.Xrm.Common.CommonUtility;
 
 namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions {
     [DataContract()]

@@ -2,7 +2,6 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.Registration;
-using TelriNia.Xrm.PowerPack.SolutionInfo;
 using System;
 using System.Runtime.Serialization;
 

@@ -1,7 +1,6 @@
 using Microsoft.Xrm.Sdk;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.Registration;
-using TelriNia.Xrm.PowerPack.SolutionInfo;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             try
             {
                 // throws an exception if the specified license is not available within CRM associated with the specified service.
-                TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(this.AddOnInfo.LicenseConfigEntityInfo, this.AddOnInfo.FeatureCode, pvdr); 
+                TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(AddOnInfo.LicenseConfigEntityInfo, AddOnInfo.FeatureCode, pvdr); 
 
                 // get the individual pairs
                 string[] arrAttPairs = strInput.Split('&');
