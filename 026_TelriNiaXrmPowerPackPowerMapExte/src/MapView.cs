@@ -114,10 +114,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 
                 if (mapview_entity.FormattedValues.ContainsKey("powr_displaytype"))
                 {
-                    string value = mapview_entity.FormattedValues["powr_displaytype"];
+                    string value = mapview_entity.GetAttributeValue<OptionSetValue>("powr_displaytype").Value.ToString();
 
-                    // The formatted value is compared with "405370004"; every other value, and a
-                    // missing one, gives "polygon".
+                    // The option's value is compared with 405370004; every other value gives "polygon".
                     switch (value)
                     {
                         case "405370004":
