@@ -7,14 +7,14 @@ namespace TelriNia.Tests.Part036
 {
     public class SendNotifyMeEmailTests
     {
-        /// <summary>A bundle sent to Ann Lee, its tracking attachment opened once; returns the bundle and the e-mails.</summary>
+        /// <summary>A bundle sent to Ann Lee (seeded: creating one ends at 034's licence), its tracking attachment opened once; returns the bundle and the e-mails.</summary>
         static (Guid, Entity[]) Open(bool notifyMe, string version = null, string orgUrl = "http://localhost/TelriNiaOrg")
         {
             var host = Host.Start();
             if (version != null) host.Organization.Version = version;
             if (orgUrl != null) host.Service.Create(new Entity("pops_powershareconfiguration") { ["pops_name"] = "Client Org URL", ["pops_value"] = orgUrl });
             var ann = host.Service.Create(new Entity("contact") { ["fullname"] = "Ann Lee" });
-            var bundle = host.Service.Create(new Entity("pops_powersharebundle") { ["pops_subject"] = "Offer", ["pops_notifyme"] = notifyMe, ["pops_contactid"] = new EntityReference("contact", ann) });
+            var bundle = host.Organization.Create(new Entity("pops_powersharebundle") { ["pops_subject"] = "Offer", ["pops_notifyme"] = notifyMe, ["pops_contactid"] = new EntityReference("contact", ann) }, host.Organization.UserId);
             var attachment = host.Service.Create(new Entity("pops_powershareattachment") { ["pops_openedcount"] = 0, ["pops_parentbundleid"] = new EntityReference("pops_powersharebundle", bundle) });
             host.Service.Update(new Entity("pops_powershareattachment", attachment) { ["pops_openedcount"] = 1 });
             return (bundle, host.Organization.Rows("email").ToArray());
