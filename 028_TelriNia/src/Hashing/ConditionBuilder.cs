@@ -4,6 +4,7 @@ using TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
 
 namespace Hashing
 {
@@ -12,9 +13,9 @@ namespace Hashing
         #region 'Local' Methods
 
         /// <summary>
-        /// With charBased, every character is followed by a comma and a leading comma is added:
-        /// "ab" gives ",a,b,", and "" gives ",". Otherwise only a trailing comma is appended: "ab"
-        /// gives "ab,". A null val throws in the char branch.
+        /// Builds the LIKE pattern. With charBased, every character is followed by a wildcard and a
+        /// leading wildcard is added: "ab" gives "%a%b%", and "" gives "%". Otherwise only a trailing
+        /// wildcard is appended: "ab" gives "ab%". A null val throws in the char branch.
         /// </summary>
         public string PadText(string val, bool charBased)
         {
@@ -22,19 +23,19 @@ namespace Hashing
 
             if (charBased)
             {
-                stopWords = ",";
+                stopWords = "%";
 
                 char[] charArray = val.ToCharArray();
                 foreach (char c in charArray)
                 {
-                    stopWords += c.ToString() + ",";
+                    stopWords += c.ToString() + "%";
                 }
 
                 return stopWords;
             }
             else
             {
-                return val + ",";
+                return val + "%";
             }
         }
 

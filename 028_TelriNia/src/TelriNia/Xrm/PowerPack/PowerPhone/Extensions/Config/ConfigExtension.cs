@@ -15,6 +15,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
     using Microsoft.Xrm.Sdk.Metadata;
     using Microsoft.Xrm.Sdk.Metadata.Query;
     using Microsoft.Xrm.Sdk.Query;
+    using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
 
     [DataContract]
     public class ConfigExtension : DrariVan
@@ -108,7 +109,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     else
                         throw new ArgumentNullException("Empty <Setting> tag");
                 }
-                else if (strParams.StartsWith("<Entity"))
+                else if (strParams.StartsWith("<Entity") && !strParams.StartsWith("<EntityFromOrg"))
                 {
                     string setupJson = strParams.Substring(11);
                     if (setupJson != "")
@@ -120,7 +121,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 }
                 else if (strParams.StartsWith("<EntityFromOrg"))
                 {
-                    string settingsJson = strParams.Substring(13);
+                    string settingsJson = strParams.Substring(14);
                     if (settingsJson != "")
                     {
                         UpdateSettings(pvdr, settingsJson);
@@ -340,7 +341,8 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
            
             query.Orders.Add(new OrderExpression
             {
-                Order = OrderType.Descending
+                AttributeName = "createdon",
+                OrderType = OrderType.Descending
             });
             
             query.ColumnSet.AddColumns("po_value", "po_key");
@@ -506,7 +508,8 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
             query.Orders.Add(new OrderExpression
             {
-                Order = OrderType.Descending
+                AttributeName = "createdon",
+                OrderType = OrderType.Descending
             });
             
             query.ColumnSet.AddColumns("po_value", "po_key");
@@ -629,7 +632,8 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
             query.Orders.Add(new OrderExpression
             {
-                Order = OrderType.Descending
+                AttributeName = "createdon",
+                OrderType = OrderType.Descending
             });
             
             query.ColumnSet.AddColumns("po_value", "po_key");

@@ -1,5 +1,4 @@
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.Deployment.Common;
 using TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config;
 using TelriNia.Xrm.PowerPack.Registration;
 using Hashing;
@@ -9,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
+using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
 
 namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
 {
@@ -201,7 +201,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
     private List<ConfigEntity> GetConfigInfo(IServiceProvider pvdr, IOrganizationService svc)
     {
       ConfigExtension config = new ConfigExtension();
-      config.Execute("", pvdr, svc);
+      config.Execute("<Setup", pvdr, svc);
 
       _searchPage = config.Settings.SearchPage;
       _recordPage = config.Settings.RecordPage;
