@@ -6,6 +6,8 @@ using TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config;
 
 namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
 {
+    using ReadingPane = Config.ReadingPane;
+
     /// <summary>
     /// Grid search request sent from the client: the view, paging, sorting, the filter, and the
     /// subgrid context.

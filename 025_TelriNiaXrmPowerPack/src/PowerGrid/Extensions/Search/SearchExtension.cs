@@ -472,6 +472,109 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
             return null;
         }
 
+        /// <summary>
+        /// Reads the grid's columns from the view's layoutxml: display name, width, type, whether it is required, sortable
+        /// and editable by the user, and its choices (options, lookup targets) or numeric range.
+        /// A column of a linked entity is named "alias.attribute"; LinkAttribute is the view entity's attribute it links from.
+        /// </summary>
+        private void GetViewColumns(IOrganizationService serviceUserContext, IServiceProvider pvdr, ViewEntity view)
+        {
+            var serviceFactory = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+            var service = serviceFactory.CreateOrganizationService(null);
+
+            Entity query = service.Retrieve(view.Personal ? "userquery" : "savedquery", view.Id, new ColumnSet("fetchxml", "layoutxml"));
+            XDocument fetch = XDocument.Parse(query.GetAttributeValue<string>("fetchxml"));
+            XDocument layout = XDocument.Parse(query.GetAttributeValue<string>("layoutxml"));
+
+            _columns = new List<Column>();
+            foreach (XElement cell in layout.Descendants("cell"))
+            {
+                var column = new Column();
+                column.Name = (string)cell.Attribute("name");
+                column.Attribute = column.Name;
+                column.Width = (int?)cell.Attribute("width") ?? 100;
+                column.Sortable = (string)cell.Attribute("disableSorting") != "1";
+                column.Align = "left";
+
+                string entity = view.EntityName;
+                if (column.Name.Contains("."))
+                {
+                    string[] link = GetLinkEntity(column.Name.Split('.')[0], fetch);
+                    entity = link[0];
+                    column.Attribute = column.Name.Split('.')[1];
+                    column.LinkAttribute = link[1];
+                    column.Sortable = false;
+                }
+
+                var metadata = GetAttributeMetadata(service, entity, column.Attribute);
+                column.Display = metadata.DisplayName.UserLocalizedLabel.Label;
+                if (column.LinkAttribute != null)
+                    column.Display += " (" + GetDisplayName(service, view.EntityName, column.LinkAttribute) + ")";
+                column.Type = metadata.AttributeType.ToString();
+                column.TypeCode = (int)metadata.AttributeType.Value;
+                column.Required = metadata.RequiredLevel != null && (metadata.RequiredLevel.Value == AttributeRequiredLevel.ApplicationRequired
+                    || metadata.RequiredLevel.Value == AttributeRequiredLevel.SystemRequired);
+                column.Editable = column.LinkAttribute == null && metadata.IsValidForUpdate == true
+                    && (view.ReadOnlyFields == null || !IsFieldReadOnly(view.ReadOnlyFields, column.Attribute))
+                    && (metadata.IsSecured != true || AccessToField(pvdr, view.UserId, entity, column.Attribute));
+
+                if (metadata is EnumAttributeMetadata)
+                {
+                    var options = (EnumAttributeMetadata)metadata;
+                    column.Data = options.OptionSet.Options.Select(o => new Option()
+                    {
+                        Name = o.Label.UserLocalizedLabel.Label,
+                        Value = o.Value.Value,
+                        Default = o.Value == options.DefaultFormValue
+                    }).ToList();
+                }
+                else if (metadata is BooleanAttributeMetadata)
+                {
+                    var boolean = (BooleanAttributeMetadata)metadata;
+                    column.Data = new List<Option>()
+                    {
+                        new Option() { Name = boolean.OptionSet.FalseOption.Label.UserLocalizedLabel.Label, Value = 0, Default = boolean.DefaultValue == false },
+                        new Option() { Name = boolean.OptionSet.TrueOption.Label.UserLocalizedLabel.Label, Value = 1, Default = boolean.DefaultValue == true }
+                    };
+                }
+                else if (metadata is LookupAttributeMetadata)
+                {
+                    column.Data = ((LookupAttributeMetadata)metadata).Targets.Select(t => GetEntityTypeCode(service, t)).Where(o => o != null).ToList();
+                }
+                else
+                {
+                    Interval interval = null;
+                    if (metadata is IntegerAttributeMetadata)
+                        interval = new Interval() { Min = ((IntegerAttributeMetadata)metadata).MinValue.Value, Max = ((IntegerAttributeMetadata)metadata).MaxValue.Value };
+                    else if (metadata is BigIntAttributeMetadata)
+                        interval = new Interval() { Min = ((BigIntAttributeMetadata)metadata).MinValue.Value, Max = ((BigIntAttributeMetadata)metadata).MaxValue.Value };
+                    else if (metadata is DecimalAttributeMetadata)
+                    {
+                        var dec = (DecimalAttributeMetadata)metadata;
+                        interval = new Interval() { Min = dec.MinValue.Value, Max = dec.MaxValue.Value, Precision = dec.Precision.Value };
+                    }
+                    else if (metadata is DoubleAttributeMetadata)
+                    {
+                        var dub = (DoubleAttributeMetadata)metadata;
+                        interval = new Interval() { Min = (decimal)dub.MinValue.Value, Max = (decimal)dub.MaxValue.Value, Precision = dub.Precision.Value };
+                    }
+                    else if (metadata is MoneyAttributeMetadata)
+                    {
+                        var money = (MoneyAttributeMetadata)metadata;
+                        interval = new Interval() { Min = (decimal)money.MinValue.Value, Max = (decimal)money.MaxValue.Value, Precision = money.Precision.Value };
+                    }
+
+                    if (interval != null)
+                    {
+                        column.Data = new List<Interval>() { interval };
+                        column.Align = "right";
+                    }
+                }
+
+                _columns.Add(column);
+            }
+        }
+
         private void GetCustomCSSSettings(IOrganizationService serviceUserContext, IServiceProvider pvdr, Search search)
         {
             _customCSSSettings = new List<CustomCSSConfiguration> { };
