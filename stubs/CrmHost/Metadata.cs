@@ -56,7 +56,8 @@ namespace CrmHost
             var x = EntityElement(name);
             var m = new EntityMetadata { LogicalName = (string)x.Attribute("name"), DisplayName = Label((string)x.Attribute("display")),
                 DisplayCollectionName = Label((string)x.Attribute("plural")), SchemaName = (string)x.Attribute("name") };
-            Set(m, "ObjectTypeCode", (int?)x.Attribute("typecode"));
+            // Every entity has a type code on the server; one the file doesn't give is a custom entity's (10000 on).
+            Set(m, "ObjectTypeCode", (int?)x.Attribute("typecode") ?? 10000 + x.ElementsBeforeSelf("entity").Count());
             Set(m, "PrimaryIdAttribute", (string)x.Attribute("primaryid") ?? m.LogicalName + "id");
             Set(m, "PrimaryNameAttribute", (string)x.Attribute("primaryname"));
             Set(m, "IsActivity", (bool?)x.Attribute("activity") ?? false);
