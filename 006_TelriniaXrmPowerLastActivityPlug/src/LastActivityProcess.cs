@@ -232,7 +232,8 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
 
                 for (int i = 0; i < Details.Length; i++)
                 {
-                    if (entity.Attributes.Contains(Details[i]))
+                    // Lookups in the lists (regardingobjectid, incidentid ...) hold no parties.
+                    if (entity.Attributes.Contains(Details[i]) && entity.Attributes[Details[i]] is EntityCollection)
                     {
                         EntityCollection Regardings = (EntityCollection)entity.Attributes[Details[i]];
                         foreach (Entity RegardingEntity in Regardings.Entities)
@@ -321,7 +322,8 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                     {
                         if (retEntity.Attributes.Contains("activitytypecode") && retEntity.Attributes["activitytypecode"] != null)
                         {
-                            EntityReference ActivityType = (EntityReference)retEntity.Attributes["activitytypecode"];
+                            // activitytypecode holds the activity's entity name; the activity shares the pointer's id.
+                            EntityReference ActivityType = new EntityReference((string)retEntity.Attributes["activitytypecode"], retEntity.Id);
                             if (ActivityType != null)
                             {
                                 Entity ActivityTypeEntity = new Entity(ActivityType.LogicalName);

@@ -16,19 +16,20 @@ namespace TelriNia.Xrm.Common
         private static object _SyncRoot = new object();
 
         /// <summary>
-        /// Only the first call builds the instance, so the config passed on later calls is ignored.
+        /// The first call builds the instance, and so does a call whose config names another log
+        /// entity (another add-on's plug-in in this assembly); otherwise the config is ignored.
         /// Every call swaps in the current services and re-reads the log level on the shared
         /// instance.
         /// </summary>
         public static PluginLogger CreateInstance(PluginLoggerConfig config, IOrganizationService service, ITracingService tracingService)
         {
-            if (_Instance == null)
+            if (_Instance == null || _Instance._Config.LogEntityName != config.LogEntityName)
             {
-                // The second null check inside the lock keeps two threads that both saw null from
+                // The second check inside the lock keeps two threads that both saw it from
                 // each building an instance.
                 lock (_SyncRoot)
                 {
-                    if (_Instance == null)
+                    if (_Instance == null || _Instance._Config.LogEntityName != config.LogEntityName)
                         _Instance = new PluginLogger(config);
                 }
             }
