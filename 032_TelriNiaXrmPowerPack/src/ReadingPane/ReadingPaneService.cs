@@ -79,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 }
             }
 
-            var recordRetrieve = new RetrieveRequest()
+            var recordRetrieve = new Microsoft.Xrm.Sdk.Messages.RetrieveRequest()
             {
                 ColumnSet = columnSet,
                 Target = new EntityReference()
@@ -120,7 +120,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 return response;
             }
 
-            var entity = ((RetrieveResponse)retrieveResponse.Response).Entity;
+            var entity = ((Microsoft.Xrm.Sdk.Messages.RetrieveResponse)retrieveResponse.Response).Entity;
 
             // A column that comes back null is left out of the entity, so Contains also skips
             // empty values and leaves the record field null.

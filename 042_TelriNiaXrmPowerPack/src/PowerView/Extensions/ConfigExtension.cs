@@ -7,12 +7,19 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.IO;
 using TelriNia.Xrm.PowerPack.PowerView.Extensions;
+using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd.AttributeMetadata;
 
 namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 {
     [System.Runtime.Serialization.DataContractAttribute()]
     public class ConfigExtension : DrariVan
     {
+        private const string CONST_RequestAll = "all";
+        private const string CONST_RequestMappingAndEntities = "mappingandentities";
+        private const string CONST_RequestAttributes = "attributes|";
+        private const string CONST_RequestRelationships = "relationships|";
+        private const string CONST_Save = "save|";
+
         public ConfigExtension()
             : base()
         {

@@ -11,6 +11,7 @@ using System.Xml.Linq;
 using System;
 using System.Text;
 using TelriNia.Xrm.PowerPack.ReadingPane;
+using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd.AttributeMetadata;
 
 namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 {
@@ -26,6 +27,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         private const string ATTRIBUTE_KEY = "poov_key";
         private const string ATTRIBUTE_VALUE = "poov_value";
         private const string ATTRIBUTE_CREATEDON = "createdon";
+
+        public const string RELATIONSHIP_TYPE_ONETOMANY = "1:N";
+        public const string RELATIONSHIP_TYPE_MANYTOONE = "N:1";
+        public const string RELATIONSHIP_TYPE_MANYTOMANY = "N:N";
 
         /// <summary>
         /// Saves per-entity view setups and/or the single field-mapping record. One query loads

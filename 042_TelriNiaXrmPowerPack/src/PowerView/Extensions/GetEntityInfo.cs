@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 
         }
 
-        public EntityMetadata GetEntityMetadata(IOrganizationService svc, string entityName)
+        public Microsoft.Xrm.Sdk.Metadata.EntityMetadata GetEntityMetadata(IOrganizationService svc, string entityName)
         {
 
             // EntityFilters.All is needed because the relationship check reads

@@ -2,6 +2,7 @@ using Microsoft.Xrm.Sdk;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.ReadingPane;
 using TelriNia.Xrm.PowerPack.Registration;
+using ConfigEntity = TelriNia.Xrm.PowerPack.ReadingPane.ConfigEntity;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

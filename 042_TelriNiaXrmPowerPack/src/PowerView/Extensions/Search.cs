@@ -4,6 +4,7 @@ using System.Globalization;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
+using TelriNia.Xrm.PowerPack.PowerView.Models;
 
 namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 {

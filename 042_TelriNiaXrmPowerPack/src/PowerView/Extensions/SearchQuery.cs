@@ -1,4 +1,5 @@
 using Microsoft.Xrm.Sdk.Query;
+using TelriNia.Xrm.PowerPack.PowerView.Models;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

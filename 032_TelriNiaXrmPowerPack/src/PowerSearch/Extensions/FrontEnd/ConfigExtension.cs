@@ -26,6 +26,33 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
         {
         }
         private const string WebstratimgIcon = "/WebResources/po_/ico_16_4700_d.gif";
+        // The po_configuration rows' name field, the toolbar row's "No", the lists "save-search-or-pane|" names,
+        // and the element, attribute and value names of the Create row (<searchconfig><ENTITY isSuspended="..">
+        // <mapname name=".." type=".."/><mapdetail name=".." type=".."/><searchattributes><attribute name=".."
+        // type=".."/>...) and of the Empty row (the reading pane's, which ReadingPaneService.ParseConfig reads).
+        private const string PowerSearchConfigurationName = "po_name";
+        private const string PowerSearchConfigurationValueNo = "No";
+        private const string SearchEntityListParamName = "Search";
+        private const string PaneEntityListParamName = "Pane";
+        private const string PowerSearchConfigurationFieldSearchConfig = "searchconfig";
+        private const string PowerSearchConfigurationSearchEntityWithStateCodeField = "isSuspended";
+        private const string PowerSearchConfigurationMapNameName = "mapname";
+        private const string PowerSearchConfigurationMapDetailName = "mapdetail";
+        private const string PowerSearchConfigurationFieldNameName = "name";
+        private const string PowerSearchConfigurationNameMapNameField = PowerSearchConfigurationMapNameName + " " + PowerSearchConfigurationFieldNameName;
+        private const string PowerSearchConfigurationDetailMapEntityName = PowerSearchConfigurationMapDetailName + " " + PowerSearchConfigurationFieldNameName;
+        private const string PowerSearchConfigurationFieldTypeName = "type";
+        private const string PowerSearchConfigurationFieldSearchAttributes = "searchattributes";
+        private const string PowerSearchConfigurationAttributeName = PowerSearchConfigurationFieldSearchAttributes;
+        private const string PowerSearchConfigurationFieldAttribute = "attribute";
+        private const string PowerSearchConfigurationAttributesName = PowerSearchConfigurationFieldAttribute;
+        private const string PowerSearchConfigurationFieldSubject = "subject";
+        private const string PowerSearchConfigurationFieldRegarding = "regarding";
+        private const string PowerSearchConfigurationFieldBody = "body";
+        private const string PowerSearchConfigurationFieldIncludeNotes = "includenotes";
+        private const string PowerSearchConfigurationFieldAttributes = "attributes";
+        private const string PowerSearchConfigurationValueTrue = "true";
+        private const string PowerSearchConfigurationValueFalse = "false";
         private bool success = false;
         [DataMember]
         public bool Success
@@ -511,7 +538,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             xml += "<"+ PowerSearchConfigurationFieldSearchConfig + ">";
             foreach (ReadingPane.ConfigEntity item in lstReadingPaneEntityList)
             {
-                xml += "<"+ PowerSearchConfigurationFieldConfigEntity + " + " + "\"" + EscapeXml(item.EntityName) + "\">";
+                xml += "<" + EscapeXml(item.EntityName) + ">";
                 xml += "<" + PowerSearchConfigurationFieldSubject + ">" + EscapeXml(item.SubjectAttribute) + "</" + PowerSearchConfigurationFieldSubject + ">";
                 xml += "<" + PowerSearchConfigurationFieldRegarding + ">" + EscapeXml(item.RegardingAttribute) + "</" + PowerSearchConfigurationFieldRegarding + ">";
                 xml += "<" + PowerSearchConfigurationFieldBody + ">" + EscapeXml(item.BodyAttribute) + "</" + PowerSearchConfigurationFieldBody + ">";
@@ -526,13 +553,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     xml += "<" + PowerSearchConfigurationFieldAttributes + ">";
                     foreach (ReadingPane.ConfigAttribute sattr in item.Attributes)
                     {
-                        xml += "<" + PowerSearchConfigurationFieldAttribute + " label=\"" + EscapeXml(sattr.Label) + "\" name=\"" + EscapeXml(sattr.Name) + "\"/>";
+                        xml += "<" + PowerSearchConfigurationFieldAttribute + " label=\"" + EscapeXml(sattr.Label) + "\">" + EscapeXml(sattr.Name) + "</" + PowerSearchConfigurationFieldAttribute + ">";
                     }
                     xml += "</" + PowerSearchConfigurationFieldAttributes + ">";
                 }
                 else
                     xml += "<" + PowerSearchConfigurationFieldAttributes + "/>";
-                xml += "</" + PowerSearchConfigurationFieldConfigEntity + " + " + "\"" + EscapeXml(item.EntityName) + "\">";
+                xml += "</" + EscapeXml(item.EntityName) + ">";
             }
             xml += "</" + PowerSearchConfigurationFieldSearchConfig + ">";
             return xml;
@@ -544,7 +571,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             xml += "<" + PowerSearchConfigurationFieldSearchConfig + ">";
             foreach (SearchEntity item in lstSearchEntityList)
             {
-                xml += "<" + PowerSearchConfigurationFieldConfigEntity + " + " + "\"" + EscapeXml(item.EntityName) + "\"";
+                xml += "<" + EscapeXml(item.EntityName);
                 if (item.WithStateCode)
                     xml += " " + PowerSearchConfigurationSearchEntityWithStateCodeField + "=\"" + PowerSearchConfigurationValueTrue + "\">";
                 else
@@ -563,7 +590,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     }
                 }
                 xml += "</" + PowerSearchConfigurationFieldSearchAttributes + ">";
-                xml += "</" + PowerSearchConfigurationFieldConfigEntity + " + " + "\"" + EscapeXml(item.EntityName) + "\">";
+                xml += "</" + EscapeXml(item.EntityName) + ">";
             }
             xml += "</" + PowerSearchConfigurationFieldSearchConfig + ">";
             return xml;

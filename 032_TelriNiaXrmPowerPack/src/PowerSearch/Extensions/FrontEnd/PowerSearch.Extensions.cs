@@ -18,6 +18,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
     using TelriNia.Xrm.Common;
     using TelriNia.Xrm.PowerPack.ReadingPane;
     using TelriNia.Xrm.PowerPack.Registration;
+    using ConfigEntity = TelriNia.Xrm.PowerPack.ReadingPane.ConfigEntity;
 
     [DataContract]
     public class ConfigSave

@@ -65,6 +65,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
         public static readonly string EXPIRED = "expired";
         /// <summary>The survey product's feature code, which 040's PluginAnswer and PluginExpression confirm.</summary>
         public static readonly string MallyNunaGinumi = "PowerSurveyPlus";
+        /// <summary>The licence row and feature code that 032's SearchExtension and ReadingPaneExtension confirm
+        /// (the row of 032's ConfigExtension's "trial|" check).</summary>
+        public const string LicenseKeyEntityName = "po_configuration";
+        public const string LicenseKeyNameField = "po_name";
+        public const string LicenseKeyValueField = "po_value";
+        public const string PowerSearchLicenseKeyNameFieldValue = "LicenseKey";
+        public const string PowerPackName = "Power Pack";
 
         #endregion
         #region Static variables
