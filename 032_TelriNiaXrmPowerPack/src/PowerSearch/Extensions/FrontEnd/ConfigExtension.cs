@@ -150,15 +150,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 }
                 else if (strParams.StartsWith("create-configuration-entities"))
                 {
-                    LoadConfiguration(pvdr);
+                    CreateConfigurationEntities(pvdr);
                 }
                 else if (strParams.StartsWith("load-configuration"))
                 {
-                    CreateConfigurationEntities(pvdr);
+                    LoadConfiguration(pvdr);
                 }
                 else if (strParams.StartsWith("load-entity-metadata|"))
                 {
-                    var name = strParams.Substring(11);
+                    var name = strParams.Substring(21);
                     if (name == "")
                     {
                         throw new ArgumentNullException("Missing entity name");
@@ -167,7 +167,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 }
                 else if (strParams.StartsWith("load-attribute-metadata|"))
                 {
-                    var name = strParams.Substring(11);
+                    var name = strParams.Substring(24);
                     if (name == "")
                     {
                         throw new ArgumentNullException("Missing entity name");
@@ -176,7 +176,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 }
                 else if (strParams.StartsWith("save-search-or-pane|"))
                 {
-                    var snp = strParams.Substring(13);
+                    var snp = strParams.Substring(20);
                     var enableValue = "";
                     if (string.Compare(snp, SearchEntityListParamName) == 0) enableValue = "Yes";
                     else if (string.Compare(snp, PaneEntityListParamName) == 0) enableValue = PowerSearchConfigurationValueNo;
