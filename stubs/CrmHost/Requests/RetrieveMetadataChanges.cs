@@ -1,5 +1,5 @@
 // Stand-in for the CRM server's RetrieveMetadataChanges message: the entities of metadata.xml that meet the query's
-// criteria (property conditions, Equals and NotEquals), whole.
+// criteria (property conditions, Equals, NotEquals and In), whole.
 using System;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
@@ -19,6 +19,7 @@ namespace CrmHost
                 var value = typeof(EntityMetadata).GetProperty(c.PropertyName)?.GetValue(m) ?? throw Fault("No metadata property " + c.PropertyName + ".");
                 if (c.ConditionOperator == MetadataConditionOperator.Equals) return Equals(value, c.Value);
                 if (c.ConditionOperator == MetadataConditionOperator.NotEquals) return !Equals(value, c.Value);
+                if (c.ConditionOperator == MetadataConditionOperator.In) return ((System.Collections.IEnumerable)c.Value).Cast<object>().Contains(value);
                 throw Fault("The CRM stand-in does not answer the metadata condition operator " + c.ConditionOperator + ".");
             }
             var entities = Metadata.EntityNames.Select(Metadata.Entity).Where(m => criteria == null || criteria.Conditions.Count == 0
