@@ -64,8 +64,17 @@ namespace CrmHost
             Set(m, "HasActivities", (bool?)x.Attribute("hasactivities") ?? false);
             Set(m, "IsCustomEntity", m.LogicalName.Contains("_"));   // a custom entity's name carries its publisher's prefix
             Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());
+            var relationships = root.Elements("relationship").Select(r => Relationship((string)r.Attribute("name"))).ToList();
+            Set(m, "OneToManyRelationships", relationships.Where(r => r.Referenced == m.LogicalName).Select(OneToMany).ToArray());
+            Set(m, "ManyToOneRelationships", relationships.Where(r => r.Referencing == m.LogicalName).Select(OneToMany).ToArray());
+            Set(m, "ManyToManyRelationships", relationships.Where(r => r.Intersect != null && (r.Entity1 == m.LogicalName || r.Entity2 == m.LogicalName))
+                .Select(r => new ManyToManyRelationshipMetadata { SchemaName = r.Name, IntersectEntityName = r.Intersect, Entity1LogicalName = r.Entity1,
+                    Entity1IntersectAttribute = r.Attribute1, Entity2LogicalName = r.Entity2, Entity2IntersectAttribute = r.Attribute2 }).ToArray());
             return m;
         }
+
+        OneToManyRelationshipMetadata OneToMany(RelationshipInfo r) => new OneToManyRelationshipMetadata { SchemaName = r.Name,
+            ReferencedEntity = r.Referenced, ReferencedAttribute = r.Referenced + "id", ReferencingEntity = r.Referencing, ReferencingAttribute = r.Attribute };
 
         public AttributeMetadata Attribute(string entity, string name)
         {

@@ -64,6 +64,18 @@ namespace TelriNia.Tests.Part042
         }
 
         [Fact]
+        public void TheRelationshipsOfAnEntityAreListedWithTheOtherSidesNames()
+        {
+            var host = Host.Start();
+
+            var reply = Run(host, "ConfigExtension", "relationships|contact");
+
+            var relationship = (Dictionary<string, object>)((object[])reply["RelationshipList"]).Single();
+            Assert.Equal(new object[] { "N:1", "contact", "parentcustomerid", "account", "Account", "/_imgs/ico_16_1.gif" }, new[] { relationship["Type"],
+                relationship["Entity1"], relationship["Attribute1"], relationship["Entity2"], relationship["ChildDisplayName"], relationship["IconUrl"] });
+        }
+
+        [Fact]
         public void EntityInfoAnswersTheTypeCodeAndARecordsName()
         {
             var host = Host.Start();
@@ -71,6 +83,7 @@ namespace TelriNia.Tests.Part042
 
             Assert.Equal("1", Call(host, "GetEntityInfo", "Action=GetObjectTypeCode|Entity=account"));
             Assert.Equal("Contoso", Call(host, "GetEntityInfo", "Action=GetEntityDisplayName|Entity=account|Id=" + account));
+            Assert.Equal("False", Call(host, "GetEntityInfo", "Action=GetHasFormTemplates|Entity=account"));
             Assert.Equal("UnknownAction", Call(host, "GetEntityInfo", "Action=Publish|Entity=account"));
         }
 
