@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
+using ConfigEntity = TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config.ConfigEntity;
 
 namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
 {
