@@ -26,7 +26,9 @@ namespace TelriNia.Xrm.PowerPack
     public enum ViewModelMessageLevel
     {
         Error,
+        NonFatalError,
         Warning,
-        Information
+        Information,
+        Progress
     }
 }

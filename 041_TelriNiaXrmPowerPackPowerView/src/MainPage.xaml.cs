@@ -11,7 +11,6 @@ using TelriNia.Xrm.PowerPack.PowerView.Models;
 using TelriNia.Prirator.CRM.UserControls;
 using DevExpress.AgMenu;
 using Elite.Silverlight;
-using TelriNia.Xrm.PowerPack.UserControls;
 using TelriNia.Xrm.PowerPack.PowerView.UserControls;
 using ReadingPaneLogic = TelriNia.Xrm.PowerPack.ReadingPane;
 using System.Windows.Threading;

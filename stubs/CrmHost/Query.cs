@@ -265,6 +265,8 @@ namespace CrmHost
                 case ConditionOperator.OnOrAfter: return v is DateTime d2 && d2.Date >= ToDate(c.Values[0]).Date;
                 case ConditionOperator.OnOrBefore: return v is DateTime d3 && d3.Date <= ToDate(c.Values[0]).Date;
                 case ConditionOperator.LastXDays: return v is DateTime d4 && d4 >= today.AddDays(-Convert.ToInt32(c.Values[0])) && d4 <= DateTime.UtcNow;
+                case ConditionOperator.LastXMonths: return v is DateTime d8 && d8 >= today.AddMonths(-Convert.ToInt32(c.Values[0])) && d8 <= DateTime.UtcNow;
+                case ConditionOperator.Yesterday: return v is DateTime d9 && d9.Date == today.AddDays(-1);
                 case ConditionOperator.NextXDays: return v is DateTime d5 && d5 >= DateTime.UtcNow && d5 < today.AddDays(1 + Convert.ToInt32(c.Values[0]));
                 case ConditionOperator.OlderThanXDays: return v is DateTime d6 && d6 < today.AddDays(-Convert.ToInt32(c.Values[0]));
             }

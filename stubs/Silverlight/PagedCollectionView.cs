@@ -15,10 +15,13 @@ namespace System.Windows.Data
         private Predicate<object> _filter;
         private int _pageIndex;
         private int _pageSize;
+        private IEnumerable _source;
 
         public PagedCollectionView(IEnumerable source)
             : base(source as IList ?? source.Cast<object>().ToList())
         {
+            // A source that is not a list (a dictionary) is read again on each Refresh, as Silverlight's view reads it.
+            if (!(source is IList)) _source = source;
             base.Filter = item => (_filter == null || _filter(item)) && (_page == null || _page.Contains(item));
         }
 
@@ -73,6 +76,12 @@ namespace System.Windows.Data
         {
             // First the whole collection, filtered and sorted, then only the items of the current page.
             _page = null;
+            if (_source != null)
+            {
+                var copy = (List<object>)SourceCollection;
+                copy.Clear();
+                copy.AddRange(_source.Cast<object>());
+            }
             base.RefreshOverride();
             _sorted = this.Cast<object>().ToList();
             if (_pageSize > 0)

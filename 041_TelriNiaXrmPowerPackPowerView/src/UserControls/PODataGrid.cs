@@ -60,9 +60,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.UserControls
                 _moreRecordButton.Click += moreRecordsButton_Click;
             }
 
-            if (GetTemplateChild("jBar") != null)
+            if (GetTemplateChild("JumpBar") != null)
             {
-                _jumpBar = GetTemplateChild("jBar") as JumpLetterBar;
+                _jumpBar = GetTemplateChild("JumpBar") as JumpLetterBar;
             }
 
             // Subscribed again on every template application, so a re-templated grid runs this

@@ -84,7 +84,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             string type1 = "typename=" + type;
             // The quick-create form is opened with type code 5, and the same 5 is passed to
             // openWindow.
-            string formUrl = "/work/quickcreate.aspx?etc=5" + id1 + type1;
+            string formUrl = "/work/quickcreate.aspx?etc=5&" + id1 + type1;
 
             HtmlWindow window = HtmlPage.Window;
             object result = window.Invoke("openWindow", formUrl, 5);

@@ -495,6 +495,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             if (activated)
             {
                 this.RaiseViewModelMessage(ViewModelMessageLevel.Progress, "PowerView is ready! You can close this window now. If your web browser did not remain open, please refresh and select PowerView.");
+                // The page loads the reading pane's configuration and initializes this view model on this message.
+                this.RaiseViewModelMessage(ViewModelMessageLevel.Error, Constants.MESSAGE_INIT_FAILED);
             }
         }
 
