@@ -81,6 +81,7 @@ namespace CrmHost
 
         static void CheckIds(string entity, FilterExpression f)
         {
+            if (f == null) return; // a query without criteria (the server reads all rows)
             foreach (var c in f.Conditions.Where(c => string.Equals(c.AttributeName, entity + "id", StringComparison.OrdinalIgnoreCase)))
                 foreach (var v in c.Values)
                     if (v is string s && !Guid.TryParse(s, out _)) throw Fault("Guid should contain 32 digits with 4 dashes (xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx).");
