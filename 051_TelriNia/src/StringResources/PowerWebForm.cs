@@ -2,7 +2,9 @@ using System;
 using Microsoft.Xrm.Sdk;
 
 
-namespace StringResources {
+// The obfuscator's namespace StringResources stood here; in the one assembly it would hide 018's
+// AchPayments.StringResources class from its callers, so the attribute stands in the part's namespace.
+namespace TelriNia.Xrm.PowerPack.PowerWebForm {
 	/// <summary>
 	/// The constructor discards its argument, so the attribute only marks its target.
 	/// </summary>

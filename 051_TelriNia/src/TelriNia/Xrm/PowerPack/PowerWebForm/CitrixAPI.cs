@@ -7,10 +7,11 @@ using System.ServiceModel;
 
 using System.Runtime.Serialization.Json;
 
-using TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
+    // Inside the namespace, so that these types come before 045's global GoToWebinarApi and Registrant.
+    using TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo;
     public class CitrixAPI
     {
         public CitrixAPI() { }

@@ -6,11 +6,11 @@ using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
 using System.IO;
 using System.Security.Cryptography;
-using TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo;
-using StringResources;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
+    // Inside the namespace, so that these types come before 045's global GoToWebinarApi and Registrant.
+    using TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo;
     public class ProcessWebinarRegistration : IPlugin
 	{
         /// <summary>
