@@ -7,6 +7,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Staging
     /// </summary>
     public class LandingPageFooterLink
     {
+        public const string EntityLogicalName = "spf_landingpagefooterlink";
+        public const string EntityPluralName = "spf_landingpagefooterlinks";
         public Guid Id { get; set; }
         public Guid CrmLandingPageId { get; set; }
         public string FooterLinkText { get; set; }

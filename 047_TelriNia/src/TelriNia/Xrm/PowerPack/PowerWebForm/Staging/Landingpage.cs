@@ -9,6 +9,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Staging
     /// </summary>
     public class LandingPage
     {
+        public const string EntityLogicalName = "spf_landingpage";
+        public const string EntityPluralName = "spf_landingpages";
         public Guid Id { get; set; }
         public Guid WebFormId { get; set; }
         public string Name { get; set; }

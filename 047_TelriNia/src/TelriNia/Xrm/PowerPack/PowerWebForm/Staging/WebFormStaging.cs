@@ -10,6 +10,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Staging
         "aging", Name="WebForm")]
     public class WebForm : object, System.Runtime.Serialization.IExtensibleDataObject
     {
+        public const string EntityLogicalName = "spf_webform";
+        public const string EntityPluralName = "spf_webforms";
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
         
@@ -287,6 +289,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Staging
         "aging", Name="FormField")]
     public class FormField : object, System.Runtime.Serialization.IExtensibleDataObject
     {
+        public const string EntityLogicalName = "spf_formfield";
+        public const string EntityPluralName = "spf_formfields";
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
         
