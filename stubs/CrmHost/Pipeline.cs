@@ -314,6 +314,12 @@ namespace CrmHost
                 OrganizationName = Org.OrganizationName, ParentContext = parent, IsInTransaction = mode == 0, CorrelationId = Guid.NewGuid(),
                 RequestId = Guid.NewGuid(), OperationCreatedOn = DateTime.UtcNow,
             };
+            // As on the server, stages 20 and 40 of a Create, Update or Delete run in a child pipeline: their parent
+            // context is the outer pipeline's, of the same message.
+            if (stage != 10 && (message == "Create" || message == "Update" || message == "Delete"))
+                context.ParentContext = new RemoteExecutionContext { MessageName = message, PrimaryEntityName = context.PrimaryEntityName,
+                    PrimaryEntityId = id, Stage = 10, Depth = depth, UserId = userId, InitiatingUserId = userId, BusinessUnitId = Org.BusinessUnitId,
+                    OrganizationId = Org.OrganizationId, OrganizationName = Org.OrganizationName, ParentContext = parent, CorrelationId = context.CorrelationId };
             foreach (var p in input) context.InputParameters[p.Key] = p.Value;
             foreach (var p in output) context.OutputParameters[p.Key] = p.Value;
             foreach (var p in shared) context.SharedVariables[p.Key] = p.Value;
