@@ -26,6 +26,8 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
         List<PhotoRecord> _lstCustomImages;
         bool success = false;
         bool upgraded = false;
+        // The feature code of the licence, as PhotoExtension's "save" names it.
+        const string ComponentName = "PowerPhoto";
 
         public ConfigExtension()
         {
@@ -65,10 +67,9 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
         #region Public
 
         /// <summary>
-        /// The prefix picks the action; "Photos" and "Save" drop their first five characters before
-        /// passing the rest on, so "Photos" keeps its trailing "s" in the photo argument and "Save"
-        /// drops one extra character, such as a separator. An unknown prefix throws, so Success is
-        /// only set after a branch completes.
+        /// The prefix picks the action; "Photos" and "Save" drop the prefix and one separator character
+        /// before passing the rest on. An unknown prefix throws, so Success is only set after a branch
+        /// completes.
         /// </summary>
         public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
         {
@@ -78,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
                 // repair skip this check.
                 LicenseKeyStatus.ConfirmRegistration(new Registration.ConfigEntityInfo() { EntityName = "pw_poapplicationconfiguration", NameField = "pw_name", ValueField = "pw_value", NameFieldValue = "PowerPhoto" }, ComponentName, pvdr);
                 RefreshConfiguration(pvdr);
-                _lstCustomImages = new PhotoExtension().GetPhotos(pvdr, _cfgParams, strParams.Substring(5));
+                _lstCustomImages = new PhotoExtension().GetPhotos(pvdr, _cfgParams, strParams.Substring(7));
             }
             else if (strParams.StartsWith("Config"))
             {
