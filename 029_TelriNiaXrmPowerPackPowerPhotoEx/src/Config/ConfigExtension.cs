@@ -440,7 +440,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
                  ,"pw_porecord"
                  ,"pw_poselectedrecord"
             }, svc);
-            SolutionComponentManager smScripts_Old = new SolutionComponentManager(@"webresource", @"objecttypecode", new string[]
+            SolutionComponentManager smScripts_Old = new SolutionComponentManager(@"webresource", @"name", new string[]
             {
                  "pw_CPNPackageList.js"
             }, svc);

@@ -59,7 +59,17 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 
 		public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
 		{
-			if(strParams.StartsWith("save"))
+			// The longer "save..." prefixes are tested before "save"; each prefix is followed by one
+			// separator character.
+			if (strParams.StartsWith("saveuploadedphoto"))
+			{
+				SaveUploadedPhoto(pvdr, DeserializeRecord(strParams.Substring(18)));
+			}
+			else if (strParams.StartsWith("saveupdatedphotos"))
+			{
+				SaveUpdatedPhotos(pvdr, DeserializeRecords(strParams.Substring(18)));
+			}
+			else if(strParams.StartsWith("save"))
 			{
 				try
 				{
@@ -78,21 +88,13 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 			{
 				DeletePhoto(pvdr, new Guid(strParams.Substring(7)));
 			}
-			else if (strParams.StartsWith("saveuploadedphoto"))
-			{
-				SaveUploadedPhoto(pvdr, DeserializeRecord(strParams.Substring(15)));
-			}
-			else if (strParams.StartsWith("saveupdatedphotos"))
-			{
-				SaveUpdatedPhotos(pvdr, DeserializeRecords(strParams.Substring(11)));
-			}
 			else if (strParams.StartsWith("configwithmoneyrecord"))
 			{
 				_success = true;
 
 				try
 				{
-					var conf = GetPhotoConfigWithMoneyRecord(pvdr, new Guid(strParams.Substring(16)));
+					var conf = GetPhotoConfigWithMoneyRecord(pvdr, new Guid(strParams.Substring(22)));
 
 					if (conf == null) { return "Could not retrieve configuration record"; }
 
