@@ -71,7 +71,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
                 // For example, "ABC" becomes "ABC without its closing quote.
                 string tempStrParams = strParams.Replace('"', '^').Replace("D^", "D");
                 strParams = tempStrParams.Replace("C^", "C").Replace('^', '"');
-                tracer.Trace("cleaned strParams = " + strParams, "");
+                tracer.Trace("cleaned strParams = {0}", strParams);
 
                 // The input is expected as "type|id". Only the first two parts are read, and more
                 // parts are ignored.
@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
 
                     _success = true;
 
-                    tracer.Trace("Returning json = " + ToJSONString(), "");
+                    tracer.Trace("Returning json = {0}", ToJSONString());
 
                     return ToJSONString();
                 }

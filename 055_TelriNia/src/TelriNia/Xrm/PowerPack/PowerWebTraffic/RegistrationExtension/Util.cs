@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Json;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -10,6 +12,50 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
 {
     public class Util
     {
+        /// <summary>
+        /// Base address of the PowerPack cloud site, which hosts the services under their folders
+        /// (e.g. "_PowerPack_PowerWebTraffic"); the cloud is not rebuilt here, runs and tests point
+        /// this setting at 127.0.0.1.
+        /// </summary>
+        public static string PowerPackServiceUrl = "https://powerpack.vendor.example/";
+
+        /// <summary>
+        /// A factory for a PowerPack cloud service, given its path on the cloud site.
+        /// </summary>
+        public static ChannelFactory<T> CreatePowerPackChannelFactory<T>(string powerPackServicePath)
+        {
+            var httpsTransportBindingElement = new HttpsTransportBindingElement
+            {
+                KeepAliveEnabled = false,
+                MaxReceivedMessageSize = 2147483647,
+                MaxBufferPoolSize = 2147483647
+            };
+            var binding = new CustomBinding(httpsTransportBindingElement) { SendTimeout = TimeSpan.FromSeconds(30) };
+            var endpoint = new EndpointAddress(new Uri(new Uri(PowerPackServiceUrl), powerPackServicePath.Replace('\\', '/')));
+            return new ChannelFactory<T>(binding, endpoint);
+        }
+
+        public static OrgInfo GetOperationId(Guid orgId, string orgName)
+        {
+            return new OrgInfo { OrgId = orgId, OrgName = orgName };
+        }
+
+        /// <summary>
+        /// The message and stack trace, and the inner exception's message.
+        /// </summary>
+        public static string GetExceptionMessage(Exception exception)
+        {
+            var exceptionBuilder = new StringBuilder();
+            exceptionBuilder.AppendLine(exception.Message);
+            exceptionBuilder.AppendLine(exception.StackTrace);
+            if (exception.InnerException != null)
+            {
+                exceptionBuilder.Append("\n//--Inner exception---//\n");
+                exceptionBuilder.Append(exception.InnerException.Message);
+            }
+            return exceptionBuilder.ToString();
+        }
+
         public static string ToJSONString<T>(T value)
         {
             using (MemoryStream stream = new MemoryStream())
