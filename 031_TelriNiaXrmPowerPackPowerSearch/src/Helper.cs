@@ -24,7 +24,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         {
             // Opens the help page in a window named "Yaykithelp", so repeated calls reuse that
             // same window.
-            HtmlWindow x = HtmlPage.Window.Navigate(new Uri("_controlImagesBR/PowerSearch/Help.htm", UriKind.Absolute), "Yaykithelp");
+            HtmlWindow x = HtmlPage.Window.Navigate(new Uri("_controlImagesBR/PowerSearch/Help.htm", UriKind.Relative), "Yaykithelp");
         }
 
         public static void CreateActivity(string etn, int etc, Guid id, string name, int type, string extraqs)

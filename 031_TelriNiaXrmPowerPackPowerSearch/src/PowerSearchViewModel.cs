@@ -715,7 +715,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 {
                     if (!string.IsNullOrEmpty(regarding.TypeName))
                     {
-                        bool result = TelriNia.Xrm.PowerPack.Helper.OpenEntityFrom(regarding.TypeName, regarding.ID, null);
+                        bool result = TelriNia.Xrm.PowerPack.PowerSearch.Helper.OpenEntityFrom(regarding.TypeName, regarding.ID, null);
                         if (!result)
                         {
                             var entityName = regarding.TypeName.ToLower();
@@ -723,7 +723,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                             // For example, type "Account" with an ID gives
                             // "/main.aspx?etn=account&extraqs=?id=<guid>&pagetype=entityrecord".
                             var url = "/main.aspx?etn=" + entityName + "&extraqs=" + idValue + "&pagetype=entityrecord";
-                            TelriNia.Xrm.PowerPack.Helper.OpenWindow(url);
+                            TelriNia.Xrm.PowerPack.PowerSearch.Helper.OpenWindow(url);
                         }
                     }
                 }

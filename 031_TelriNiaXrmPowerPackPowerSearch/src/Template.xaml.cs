@@ -198,7 +198,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         {
         }
 
-        protected override void OnNavigatedTo(NavigationEventArgs e)
+        protected void OnNavigatedTo(NavigationEventArgs e)
         {
             
         }

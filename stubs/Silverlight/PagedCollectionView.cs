@@ -64,6 +64,12 @@ namespace System.Windows.Data
             return true;
         }
 
+        /// <summary>The item at the index on the current page.</summary>
+        public object this[int index]
+        {
+            get { return base.GetItemAt(index); }
+        }
+
         public new object GetItemAt(int index)
         {
             return _sorted[index];
