@@ -413,6 +413,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 else
                 {
                     DefaultLayout(true);
+                    Initialize();
                 }
             }
         }

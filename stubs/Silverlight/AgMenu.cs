@@ -1,14 +1,12 @@
-// Stand-in for DevExpress AgMenu for Silverlight (DevExpress.AgMenu; not served): a menu (WPF's Menu) of AgMenuItems
-// (WPF's MenuItem) that raises ItemClick with the clicked item; an item made for an entry of ItemsSource holds that
-// entry as Item. SubMenuOpened and SubMenuClosed are raised when the item's own submenu opens and closes.
+// Stand-in for DevExpress AgMenu (a Silverlight menu, not served): AgMenu is WPF's Menu and raises ItemClick with the
+// clicked AgMenuItem; an AgMenuItem is WPF's MenuItem, whose Item is the data item it shows, and it raises
+// SubMenuOpened and SubMenuClosed. A submenu reads its (plain list) ItemsSource again each time it opens.
 using System;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace DevExpress.AgMenu
 {
-    public delegate void AgMenuEventHandler(object sender, AgMenuEventEventArgs e);
-
     public class AgMenuEventEventArgs : EventArgs
     {
         public AgMenuEventEventArgs(AgMenuItem item)
@@ -21,21 +19,16 @@ namespace DevExpress.AgMenu
 
     public class AgMenu : Menu
     {
-        public event AgMenuEventHandler ItemClick;
-
-        public AgMenu()
-        {
-            AddHandler(MenuItem.ClickEvent, new RoutedEventHandler((sender, e) =>
-            {
-                AgMenuItem item = e.OriginalSource as AgMenuItem;
-                if (item != null && ItemClick != null)
-                    ItemClick(this, new AgMenuEventEventArgs(item));
-            }));
-        }
+        public event EventHandler<AgMenuEventEventArgs> ItemClick;
 
         protected override DependencyObject GetContainerForItemOverride()
         {
             return new AgMenuItem();
+        }
+
+        internal void RaiseItemClick(AgMenuItem item)
+        {
+            ItemClick?.Invoke(this, new AgMenuEventEventArgs(item));
         }
     }
 
@@ -44,25 +37,41 @@ namespace DevExpress.AgMenu
         public event EventHandler SubMenuOpened;
         public event EventHandler SubMenuClosed;
 
-        public AgMenuItem()
-        {
-            base.SubmenuOpened += (sender, e) => { if (e.OriginalSource == this && SubMenuOpened != null) SubMenuOpened(this, e); };
-            base.SubmenuClosed += (sender, e) => { if (e.OriginalSource == this && SubMenuClosed != null) SubMenuClosed(this, e); };
-        }
-
-        /// <summary>The entry of the parent's ItemsSource that this item stands for (the item itself when declared).</summary>
+        /// <summary>The data item this menu item shows (the item itself where it is declared as a menu item).</summary>
         public object Item
         {
-            get
-            {
-                ItemsControl parent = ItemsControl.ItemsControlFromItemContainer(this);
-                return parent == null ? this : parent.ItemContainerGenerator.ItemFromContainer(this);
-            }
+            get { return ItemsControl.ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this); }
         }
 
         protected override DependencyObject GetContainerForItemOverride()
         {
             return new AgMenuItem();
+        }
+
+        protected override void OnClick()
+        {
+            base.OnClick();
+            for (var parent = ItemsControl.ItemsControlFromItemContainer(this); parent != null; parent = ItemsControl.ItemsControlFromItemContainer(parent))
+            {
+                if (parent is AgMenu menu)
+                {
+                    menu.RaiseItemClick(this);
+                    break;
+                }
+            }
+        }
+
+        protected override void OnSubmenuOpened(RoutedEventArgs e)
+        {
+            base.OnSubmenuOpened(e);
+            Items.Refresh();
+            SubMenuOpened?.Invoke(this, e);
+        }
+
+        protected override void OnSubmenuClosed(RoutedEventArgs e)
+        {
+            base.OnSubmenuClosed(e);
+            SubMenuClosed?.Invoke(this, e);
         }
     }
 }

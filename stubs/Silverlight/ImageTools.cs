@@ -1,14 +1,20 @@
-// Stand-in for ImageTools for Silverlight (ImageTools, ImageTools.IO and its Bmp, Gif, Jpeg and Png decoders; not
-// served): an ExtendedImage loads the image at its UriSource when the address changes, and raises LoadingCompleted
-// when a registered decoder reads the file's format, LoadingFailed otherwise. An absolute address is downloaded; a
-// relative one needs the page that hosts the screen, which is not here, so it fails.
+// Stand-in for the ImageTools library for Silverlight (not served for WPF): ExtendedImage (an image known by its
+// address, loaded when it changes), the decoder registry, and AnimatedImage, a control that shows an ExtendedImage (through WPF's Image and
+// BitmapImage, which decode bmp, gif, jpeg and png themselves) and raises LoadingFailed when the image can't be loaded.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Net;
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 
 namespace ImageTools
 {
+    /// <summary>An image known by its address. A string or Uri converts to one (an address bound in XAML). A new address
+    /// is loaded: an absolute one is downloaded, then LoadingCompleted or LoadingFailed is raised; a relative one needs
+    /// the page that hosts the screen, which is not here, so it fails.</summary>
+    [TypeConverter(typeof(ExtendedImageConverter))]
     public class ExtendedImage
     {
         private Uri _uriSource;
@@ -29,17 +35,15 @@ namespace ImageTools
                     Failed(new InvalidOperationException("The relative address '" + value + "' needs the page that hosts the screen."));
                     return;
                 }
-                WebClient client = new WebClient();
+                var client = new System.Net.WebClient();
                 client.DownloadDataCompleted += (sender, e) =>
                 {
                     if (value != _uriSource)
                         return;
                     if (e.Error != null)
                         Failed(e.Error);
-                    else if (!IO.Decoders.CanDecode(e.Result))
-                        Failed(new NotSupportedException("No registered decoder reads the image at " + value + "."));
-                    else if (LoadingCompleted != null)
-                        LoadingCompleted(this, EventArgs.Empty);
+                    else
+                        LoadingCompleted?.Invoke(this, EventArgs.Empty);
                 };
                 client.DownloadDataAsync(value);
             }
@@ -47,72 +51,80 @@ namespace ImageTools
 
         private void Failed(Exception exception)
         {
-            if (LoadingFailed != null)
-                LoadingFailed(this, new UnhandledExceptionEventArgs(exception, false));
+            LoadingFailed?.Invoke(this, new UnhandledExceptionEventArgs(exception, false));
+        }
+    }
+
+    public class ExtendedImageConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string) || sourceType == typeof(Uri);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            return new ExtendedImage { UriSource = value as Uri ?? new Uri((string)value, UriKind.RelativeOrAbsolute) };
         }
     }
 }
 
 namespace ImageTools.IO
 {
-    /// <summary>A decoder knows its format by the first bytes of the file.</summary>
     public interface IImageDecoder
     {
-        bool IsSupportedFileFormat(byte[] header);
     }
 
+    /// <summary>The image formats the application reads.</summary>
     public static class Decoders
     {
-        private static readonly List<IImageDecoder> _decoders = new List<IImageDecoder>();
+        private static readonly List<Type> _decoders = new List<Type>();
 
-        public static void AddDecoder<TDecoder>() where TDecoder : IImageDecoder, new()
+        public static void AddDecoder<T>() where T : IImageDecoder, new()
         {
-            lock (_decoders)
-                if (!_decoders.OfType<TDecoder>().Any())
-                    _decoders.Add(new TDecoder());
-        }
-
-        internal static bool CanDecode(byte[] data)
-        {
-            lock (_decoders)
-                return _decoders.Any(d => d.IsSupportedFileFormat(data));
-        }
-
-        internal static bool StartsWith(byte[] data, params byte[] header)
-        {
-            return data.Length >= header.Length && data.Take(header.Length).SequenceEqual(header);
+            if (!_decoders.Contains(typeof(T)))
+            {
+                _decoders.Add(typeof(T));
+            }
         }
     }
 }
 
-namespace ImageTools.IO.Bmp
-{
-    public class BmpDecoder : IImageDecoder
-    {
-        public bool IsSupportedFileFormat(byte[] header) { return Decoders.StartsWith(header, 0x42, 0x4D); }
-    }
-}
+namespace ImageTools.IO.Bmp { public class BmpDecoder : ImageTools.IO.IImageDecoder { } }
+namespace ImageTools.IO.Gif { public class GifDecoder : ImageTools.IO.IImageDecoder { } }
+namespace ImageTools.IO.Jpeg { public class JpegDecoder : ImageTools.IO.IImageDecoder { } }
+namespace ImageTools.IO.Png { public class PngDecoder : ImageTools.IO.IImageDecoder { } }
 
-namespace ImageTools.IO.Gif
+namespace ImageTools.Controls
 {
-    public class GifDecoder : IImageDecoder
+    public class AnimatedImage : ContentControl
     {
-        public bool IsSupportedFileFormat(byte[] header) { return Decoders.StartsWith(header, 0x47, 0x49, 0x46, 0x38); }
-    }
-}
+        public static readonly DependencyProperty SourceProperty = DependencyProperty.Register("Source", typeof(ExtendedImage), typeof(AnimatedImage), new PropertyMetadata(null, OnSourceChanged));
 
-namespace ImageTools.IO.Jpeg
-{
-    public class JpegDecoder : IImageDecoder
-    {
-        public bool IsSupportedFileFormat(byte[] header) { return Decoders.StartsWith(header, 0xFF, 0xD8); }
-    }
-}
+        public ExtendedImage Source
+        {
+            get { return (ExtendedImage)GetValue(SourceProperty); }
+            set { SetValue(SourceProperty, value); }
+        }
 
-namespace ImageTools.IO.Png
-{
-    public class PngDecoder : IImageDecoder
-    {
-        public bool IsSupportedFileFormat(byte[] header) { return Decoders.StartsWith(header, 0x89, 0x50, 0x4E, 0x47); }
+        public event EventHandler<UnhandledExceptionEventArgs> LoadingFailed;
+
+        private static void OnSourceChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
+        {
+            var image = (AnimatedImage)o;
+            var old = e.OldValue as ExtendedImage;
+            var source = e.NewValue as ExtendedImage;
+            // The same address again (a failed image's fallback set once more) is not loaded again.
+            if (source == null || source.UriSource == null || (old != null && source.UriSource.Equals(old.UriSource)))
+                return;
+            try
+            {
+                image.Content = new Image { Source = new BitmapImage(source.UriSource) };
+            }
+            catch (Exception ex)
+            {
+                image.LoadingFailed?.Invoke(image, new UnhandledExceptionEventArgs(ex, false));
+            }
+        }
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for Elite.Silverlight's MouseClickManager (not served; Silverlight has no double-click event): the control's
-// handler hands each left-button release to HandleClick, which raises DoubleClick when it comes within the timeout
-// (milliseconds) of the click before.
+// Stand-in for Elite.Silverlight's MouseClickManager (Silverlight had no double-click event): the control hands it each
+// left-button click, and a second click within the timeout (milliseconds) raises DoubleClick.
 using System;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -9,11 +8,13 @@ namespace Elite.Silverlight
 {
     public class MouseClickManager
     {
+        private readonly Control _control;
         private readonly int _timeout;
         private DateTime _lastClick = DateTime.MinValue;
 
         public MouseClickManager(Control control, int timeout)
         {
+            _control = control;
             _timeout = timeout;
         }
 
@@ -21,11 +22,16 @@ namespace Elite.Silverlight
 
         public void HandleClick(object sender, MouseButtonEventArgs e)
         {
-            DateTime now = DateTime.Now;
-            bool second = (now - _lastClick).TotalMilliseconds <= _timeout;
-            _lastClick = second ? DateTime.MinValue : now;
-            if (second && DoubleClick != null)
-                DoubleClick(sender, e);
+            var now = DateTime.Now;
+            if ((now - _lastClick).TotalMilliseconds <= _timeout)
+            {
+                _lastClick = DateTime.MinValue;
+                DoubleClick?.Invoke(sender ?? _control, e);
+            }
+            else
+            {
+                _lastClick = now;
+            }
         }
     }
 }
