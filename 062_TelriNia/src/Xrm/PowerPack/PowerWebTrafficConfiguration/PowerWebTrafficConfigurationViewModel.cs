@@ -42,9 +42,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
         {
             get
             {
-                // The payment section is hidden for suspended or trial registrations, unless the
+                // The payment section is hidden for subscribed or trial registrations, unless the
                 // pending action is a buy, which always shows it.
-                return !(this.registration.Status == Service.RegistrationStatus.Suspended || this.registration.Trial) || this.registration.ActionIsBuy;
+                return !(this.registration.Status == Service.RegistrationStatus.Subscribed || this.registration.Trial) || this.registration.ActionIsBuy;
             }
         }
 
