@@ -34,139 +34,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
 		}
 	}
 }
-namespace TelriNia.Prirator.CRM.UserControls
-{
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Controls.Primitives;
-
-
-    public class ToolBar : ItemsControl
-    {
-        public ToolBar()
-        {
-            // The default style is keyed to this type, so the theme must hold a ToolBar style or
-            // the control renders without a template.
-            this.DefaultStyleKey = typeof(ToolBar);
-        }
-        protected override DependencyObject GetContainerForItemOverride()
-        {
-            // Each item gets wrapped in a ToolBarButton that keeps a reference back to this
-            // toolbar.
-            return new ToolBarButton(this);
-        }
-
-    }
-}
-namespace TelriNia.Prirator.CRM.UserControls
-{
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Controls.Primitives;
-
-
-    public class ToolBarButton : Button
-    {
-        ToolBar _toolBar;
-
-        public ToolBarButton()
-        {
-            this.DefaultStyleKey = typeof(ToolBarButton);
-        }
-        public ToolBarButton(ToolBar tb)
-        {
-            this.DefaultStyleKey = typeof(ToolBarButton);
-            _toolBar = tb;
-        }
-
-    }
-}
-namespace TelriNia.Prirator.CRM.UserControls
-{
-    using System.Windows;
-    using System.Windows.Controls;
-
-    public class VerticalToolBarSeparator : Control
-    {
-        public VerticalToolBarSeparator()
-        {
-            this.DefaultStyleKey = typeof(VerticalToolBarSeparator);
-            // The separator never takes mouse input, so clicks fall through to whatever lies
-            // beneath it.
-            this.IsHitTestVisible = false;
-        }
-
-    }
-}
-namespace TelriNia.Prirator.CRM.UserControls
-{
-    using System;
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Media;
-
-    public class SidewaysStackPanel : Panel
-    {
-        protected override Size MeasureOverride(Size availableSize)
-        {
-            double width = 0;
-            double height = 0;
-            foreach (var child in this.Children)
-            {
-                // Each child is measured with its axes swapped, because it is drawn turned a
-                // quarter turn, so the panel's available width becomes the child's height limit
-                // and its length is unbounded.
-                child.Measure(new Size(double.PositiveInfinity, availableSize.Width));
-                // A child's desired width becomes vertical extent once it is rotated, so the stack
-                // height is the sum of widths. For example, children 40 and 60 wide give a height
-                // of 100.
-                height += child.DesiredSize.Width;
-                // The panel width is the tallest child's height, since rotated heights lie across
-                // the panel.
-                width = Math.Max(width, child.DesiredSize.Height);
-            }
-            return new Size(width, height);
-        }
-
-        protected override Size ArrangeOverride(Size finalSize)
-        {
-            var offset = 0.0;
-            foreach (var child in this.Children)
-            {
-                // Children are laid out in unrotated coordinates at the running offset, with their
-                // height set to the panel width so that, once rotated, each one fills the panel
-                // across.
-                child.Arrange(new Rect()
-                {
-                    X = 0,
-                    Y = offset,
-                    Width = child.DesiredSize.Width,
-                    Height = finalSize.Width,
-                });
-                offset += child.DesiredSize.Width;
-                // A 90 degree turn about the top-left corner swings the child to negative X, and
-                // the translate by the panel width moves it back inside the panel. The rotation
-                // must be added to the group before the translate.
-                var transform = new RotateTransform()
-                {
-                    Angle = 90
-                };
-
-                var translateTransform = new TranslateTransform()
-                {
-                    X = finalSize.Width,
-                };
-
-                var transformGroup = new TransformGroup();
-                transformGroup.Children.Add(transform);
-                transformGroup.Children.Add(translateTransform);
-                child.RenderTransform = transformGroup;
-            }
-
-            return finalSize;
-        }
-    }
-}
 namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
 {
 	using System.ComponentModel;
@@ -263,7 +130,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
 			{
 				// The payment section is hidden only when the status is registered or on trial,
 				// and the user has not picked the buy action. ActionIsBuy forces it visible again.
-				return (!((this.powerPackRegistration.Status == RegistrationStatus.Registered) || this.powerPackRegistration.Trial) || this.powerPackRegistration.ActionIsBuy);
+				return (!((this.powerPackRegistration.Status == RegistrationStatus.Subscribed) || this.powerPackRegistration.Trial) || this.powerPackRegistration.ActionIsBuy);
 			}
 		}
 		
