@@ -172,6 +172,11 @@ public class ConditionExpression : INotifyPropertyChanged
 
     private ObservableCollection<object> valuesField;
 
+    public ConditionExpression()
+    {
+        valuesField = new ObservableCollection<object>();
+    }
+
     [DataMember]
     public string AttributeName
     {

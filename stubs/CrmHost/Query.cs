@@ -89,6 +89,7 @@ namespace CrmHost
 
         EntityCollection Run(QueryExpression q, Guid userId)
         {
+            if (q.Criteria == null) q.Criteria = new FilterExpression(); // a query sent without criteria (over SOAP) filters nothing
             CheckIds(q.EntityName, q.Criteria);
             var rows = Rows(q.EntityName).Select(e => new Row { Main = e }).ToList();
             int n = 0;
