@@ -81,6 +81,7 @@ namespace CrmHost
 
         static void CheckIds(string entity, FilterExpression f)
         {
+            if (f == null) return; // a query without criteria (the server reads all rows)
             foreach (var c in f.Conditions.Where(c => string.Equals(c.AttributeName, entity + "id", StringComparison.OrdinalIgnoreCase)))
                 foreach (var v in c.Values)
                     if (v is string s && !Guid.TryParse(s, out _)) throw Fault("Guid should contain 32 digits with 4 dashes (xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx).");
@@ -89,7 +90,6 @@ namespace CrmHost
 
         EntityCollection Run(QueryExpression q, Guid userId)
         {
-            if (q.Criteria == null) q.Criteria = new FilterExpression(); // a query sent without criteria (over SOAP) filters nothing
             CheckIds(q.EntityName, q.Criteria);
             var rows = Rows(q.EntityName).Select(e => new Row { Main = e }).ToList();
             int n = 0;
