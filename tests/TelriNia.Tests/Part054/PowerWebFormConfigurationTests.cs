@@ -15,7 +15,7 @@ namespace TelriNia.Tests.Part054
 {
     /// <summary>The web-form configuration screen's view model and its upgrade task against the CRM stand-in, as the
     /// screen reaches the server: the SOAP organization service (063's Screen) and the page's OData proxy.</summary>
-    public class PowerWebFormConfigurationTests
+    public class PowerWebFormConfigurationTests : IDisposable
     {
         static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
 
@@ -53,6 +53,12 @@ namespace TelriNia.Tests.Part054
                 host.Service.Update(entity);
                 return Reply(null);
             }));
+        }
+
+        public void Dispose()
+        {
+            HtmlPage.Window.SetProperty("eval", null);
+            HtmlPage.Window.SetProperty("TelriNia_Soap_Proxy", null);
         }
 
         static Sdk.Entity Entity(string set, string json)
