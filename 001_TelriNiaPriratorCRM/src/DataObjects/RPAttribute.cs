@@ -12,6 +12,7 @@ namespace DynamixCRM.DataObjects.ReadingPane
         private string _schemaName;
         private string _displayName;
         private string _label;
+        private string _image;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -37,6 +38,15 @@ namespace DynamixCRM.DataObjects.ReadingPane
         {
             get { return _label; }
             set { _label = value; OnPropertyChanged("Label"); }
+        }
+
+        /// <summary>
+        /// The address of the icon shown beside the attribute in a list of attributes.
+        /// </summary>
+        public string Image
+        {
+            get { return _image; }
+            set { _image = value; OnPropertyChanged("Image"); }
         }
 
         private void OnPropertyChanged(string propertyName)

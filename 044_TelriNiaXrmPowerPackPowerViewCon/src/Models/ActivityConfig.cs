@@ -1,7 +1,5 @@
 namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
 {
-  using TelriNia.Xrm.DataObjects;
-
   /// <summary>
   /// Pairs an activity entity configuration with whether it is picked for display.
   /// </summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
@@ -7,11 +6,13 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Xml.Linq;
 using System.Xml;
-using TelriNia.Prirator.CRM.DataTransfer;
 using TelriNia.Xrm.OrganizationService;
 
 namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
 {
+    // Inside the namespace, so that KeyValuePair is the framework's and not the SOAP proxy's.
+    using System.Collections.Generic;
+
     public class DataHandler : INotifyPropertyChanged
     {
         #region Events

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using TelriNia.Xrm.OrganizationService;
@@ -7,6 +6,9 @@ using System.Windows;
 
 namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
 {
+    // Inside the namespace, so that KeyValuePair is the framework's and not the SOAP proxy's.
+    using System.Collections.Generic;
+
     /// <summary>
     /// Loads all entity descriptions in two stages: a single list call, then one detail call per
     /// entity, run strictly in sequence. Failures are collected in Errors and do not stop the run.

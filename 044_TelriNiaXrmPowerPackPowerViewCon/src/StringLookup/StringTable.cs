@@ -1,0 +1,13 @@
+// The obfuscator's string lookup that MainPageViewModel calls (StringLookup.StringTable.GetString). Its string table
+// (an embedded data resource) is not in the source, so this class has the called signature only and no decoder: every
+// call stops here.
+namespace StringLookup
+{
+    internal static class StringTable
+    {
+        internal static string GetString(int offset)
+        {
+            throw new System.NotSupportedException("Hidden string " + offset + ": the obfuscator's string table is not in the source.");
+        }
+    }
+}
