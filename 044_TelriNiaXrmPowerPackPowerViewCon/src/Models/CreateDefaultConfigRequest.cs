@@ -64,17 +64,17 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                 IOrganizationService service = ServiceUtility.GetSoapService();
                 service.BeginCreate(new Entity
                 {
-                    LogicalName = "pa_powerviewconfiguration",
+                    LogicalName = "configuration",
                     Attributes = new AttributeCollection
                     {
                         new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                         {
-                            Key = "pa_entitylogicalname",
-                            Value = m_CreateConfigurations[m_Index].Key
+                            Key = "name",
+                            Value = "view_" + m_CreateConfigurations[m_Index].Key
                         },
                         new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                         {
-                            Key = "pa_xmltohtml",
+                            Key = "value",
                             Value = m_CreateConfigurations[m_Index].Value
                         }
                     }

@@ -174,11 +174,11 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
         {
             List<KeyValuePair<string, string>> defaultConfig = new List<KeyValuePair<string, string>>();
 
-            defaultConfig.Add(new KeyValuePair<string, string>("account", "<SiteMap><Area Id=\"Sales\" Title=\"Sales\"><Group Id=\"Sales\" Title=\"Sales\" IsProfile=\"false\"><SubArea Id=\"nav_accts\" Title=\"Accounts\" AvailableOffline=\"true\" Url=\"/_entityList/account?type=preview&amp;template=0\" /></Group></Area></SiteMap>"));
-            defaultConfig.Add(new KeyValuePair<string, string>("contact", "<SiteMap><Area Id=\"Sales\" Title=\"Sales\"><Group Id=\"Sales\" Title=\"Sales\" IsProfile=\"false\"><SubArea Id=\"nav_conts\" Title=\"Contacts\" AvailableOffline=\"true\" Url=\"/_entityList/contact?type=preview\" /></Group></Area></SiteMap>"));
-            defaultConfig.Add(new KeyValuePair<string, string>("lead", "<SiteMap><Area Id=\"Sales\" Title=\"Sales\"><Group Id=\"Sales\" Title=\"Sales\" IsProfile=\"false\"><SubArea Id=\"nav_leads\" Title=\"Leads\" AvailableOffline=\"true\" Url=\"/_entityList/lead?type=preview\" AvailableOffline=\"true\" PassParams=\"false\" /></Group></Area></SiteMap>"));
-            defaultConfig.Add(new KeyValuePair<string, string>("opportunity", "<SiteMap><Area Id=\"Sales\" Title=\"Sales\"><Group Id=\"Sales\" Title=\"Sales\" IsProfile=\"false\"><SubArea Id=\"nav_opps\" Title=\"Opportunities\" AvailableOffline=\"true\" Url=\"/_entityList/opportunity?type=preview\" /></Group></Area></SiteMap>"));
-            defaultConfig.Add(new KeyValuePair<string, string>("incident", "<SiteMap><Area Id=\"Sales\" Title=\"Sales\"><Group Id=\"Sales\" Title=\"Sales\" IsProfile=\"false\"><SubArea Id=\"nav_cases\" Title=\"Cases\" AvailableOffline=\"true\" Url=\"/_entityList/incident?type=preview\" /></Group></Area></SiteMap>"));
+            defaultConfig.Add(new KeyValuePair<string, string>("account", "<layout name=\"account\" rollupactivities=\"0\" includenotes=\"0\" />"));
+            defaultConfig.Add(new KeyValuePair<string, string>("contact", "<layout name=\"contact\" rollupactivities=\"0\" includenotes=\"0\" />"));
+            defaultConfig.Add(new KeyValuePair<string, string>("lead", "<layout name=\"lead\" rollupactivities=\"0\" includenotes=\"0\" />"));
+            defaultConfig.Add(new KeyValuePair<string, string>("opportunity", "<layout name=\"opportunity\" rollupactivities=\"0\" includenotes=\"0\" />"));
+            defaultConfig.Add(new KeyValuePair<string, string>("incident", "<layout name=\"incident\" rollupactivities=\"0\" includenotes=\"0\" />"));
 
             return defaultConfig;
         } 
@@ -621,7 +621,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                                                 // children are parsed. If parsing throws, the parent
                                                 // stays in the list even though its record is
                                                 // flagged Delete.
-                                                AddChildItems(parentItem,doc.Root.Element("children"));
+                                                AddChildItems(parentItem,doc.Root.Element("Items"));
 
                                                 // Entity configs are matched by EntityMeta
                                                 // reference, so the same metadata object must be
@@ -747,10 +747,11 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
         {
             if (children != null)
             {
-                foreach (XElement child in children.Elements("child"))
+                // The tree as ParentItem.ToXmlChildren and ChildItem.ToXml write it.
+                foreach (XElement child in children.Elements("oneToMany"))
                 {
-                    string childName = child.Attribute("name").Value;
-                    string refAttrib = child.Attribute("otmattribute").Value;
+                    string childName = child.Attribute("entityName").Value;
+                    string refAttrib = child.Attribute("lookupName").Value;
 
                     var childEntity = _metadata.Entities.Where(c => c.LogicalName == childName).FirstOrDefault();
 
@@ -774,7 +775,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
 
                             // The recursion follows the nesting of the XML, so the depth is
                             // bounded only by the saved document.
-                            AddChildItems(childItem, child.Element("children"));         
+                            AddChildItems(childItem, child.Element("displayConfigurations"));         
                         }
                     }
                 }

@@ -61,21 +61,21 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                         case RecordConfigFlag.Create:
                             var entity = new Entity()
                                          {
-                                             LogicalName = "cmbk_configuration",
+                                             LogicalName = "configuration",
                                              Attributes = new AttributeCollection()
                                                           {
                                                               new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                                                                   {
-                                                                      // On create, the name is stored with a
-                                                                      // "RecordControl." prefix. For example, Name
-                                                                      // "Account" is saved as "RecordControl.Account".
-                                                                      // Updates do not send the name.
-                                                                      Key = "cmbk_name",
-                                                                      Value = "RecordControl." + _list[index].Name
+                                                                      // On create, the name is stored with the
+                                                                      // "view_" prefix that the load looks for. For
+                                                                      // example, Name "account" is saved as
+                                                                      // "view_account". Updates do not send the name.
+                                                                      Key = "name",
+                                                                      Value = "view_" + _list[index].Name
                                                                   },
                                                               new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                                                                   {
-                                                                      Key = "cmbk_json",
+                                                                      Key = "value",
                                                                       Value = _list[index].Value
                                                                   }
                                                           }
@@ -86,19 +86,19 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
 
                             entity = new Entity()
                                          {
-                                             LogicalName = "cmbk_configuration",
+                                             LogicalName = "configuration",
                                              Attributes = new AttributeCollection()
                                                           {
                                                               new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                                                                   {
                                                                       // Updates identify the record by this id attribute
-                                                                      // on the entity. Only the JSON value is written.
-                                                                      Key = "cmbk_configurationid",
+                                                                      // on the entity. Only the value is written.
+                                                                      Key = "configurationid",
                                                                       Value = _list[index].Id
                                                                   },
                                                               new TelriNia.Xrm.OrganizationService.KeyValuePair<string, object>
                                                                   {
-                                                                      Key = "cmbk_json",
+                                                                      Key = "value",
                                                                       Value = _list[index].Value
                                                                   }
                                                           }
@@ -106,7 +106,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                             proxy.BeginUpdate(entity, client_onUpdateRecordCompleted, proxy);
                             break;
                         case RecordConfigFlag.Delete:
-                            proxy.BeginDelete("cmbk_configuration", _list[index].Id, client_onDeleteRecordCompleted,
+                            proxy.BeginDelete("configuration", _list[index].Id, client_onDeleteRecordCompleted,
                                               proxy);
                             break;
                     }
