@@ -81,6 +81,7 @@ namespace CrmHost
 
         static void CheckIds(string entity, FilterExpression f)
         {
+            if (f == null) return; // a query without criteria (the server reads all rows)
             foreach (var c in f.Conditions.Where(c => string.Equals(c.AttributeName, entity + "id", StringComparison.OrdinalIgnoreCase)))
                 foreach (var v in c.Values)
                     if (v is string s && !Guid.TryParse(s, out _)) throw Fault("Guid should contain 32 digits with 4 dashes (xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx).");
@@ -265,6 +266,8 @@ namespace CrmHost
                 case ConditionOperator.OnOrAfter: return v is DateTime d2 && d2.Date >= ToDate(c.Values[0]).Date;
                 case ConditionOperator.OnOrBefore: return v is DateTime d3 && d3.Date <= ToDate(c.Values[0]).Date;
                 case ConditionOperator.LastXDays: return v is DateTime d4 && d4 >= today.AddDays(-Convert.ToInt32(c.Values[0])) && d4 <= DateTime.UtcNow;
+                case ConditionOperator.LastXMonths: return v is DateTime d8 && d8 >= today.AddMonths(-Convert.ToInt32(c.Values[0])) && d8 <= DateTime.UtcNow;
+                case ConditionOperator.Yesterday: return v is DateTime d9 && d9.Date == today.AddDays(-1);
                 case ConditionOperator.NextXDays: return v is DateTime d5 && d5 >= DateTime.UtcNow && d5 < today.AddDays(1 + Convert.ToInt32(c.Values[0]));
                 case ConditionOperator.OlderThanXDays: return v is DateTime d6 && d6 < today.AddDays(-Convert.ToInt32(c.Values[0]));
             }
