@@ -35,7 +35,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         private string progress = string.Empty;
         private SetupViewModel setupViewModel;
         private bool isInitialized;
-        private TelriNia.Xrm.PowerPack.Service.PowerPackRegistration registration;
+        private TelriNia.Xrm.PowerPack.PowerPackRegistration registration;
         private TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel readingPane;
         private System.Collections.ObjectModel.ObservableCollection<ConfigAttribute> selectedSearchForAttributes = new System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>();
         private System.Collections.Generic.Dictionary<string, System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>> entityAttributes = new System.Collections.Generic.Dictionary<string, System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>>();
@@ -44,12 +44,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         private bool isNewConfiguration;
         public PowerSearchConfigurationViewModel()
         {
-            this.registration = new TelriNia.Xrm.PowerPack.Service.PowerPackRegistration(this);
+            this.registration = new TelriNia.Xrm.PowerPack.PowerPackRegistration(this);
             this.registration.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnRegistrationPropertyChanged);
-            this.registration.RetrieveCompleted += new System.EventHandler<TelriNia.Xrm.PowerPack.Service.PowerPackRegistrationEventArgs>(this.OnRegistrationRetrieveCompleted);
+            this.registration.RetrieveCompleted += new System.EventHandler<TelriNia.Xrm.PowerPack.PowerPackRegistrationEventArgs>(this.OnRegistrationRetrieveCompleted);
             // The reading pane settings live in the same cps_configuration entity, in the record
             // whose cps_type is "ReadingPane".
-            this.readingPane = new TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel(new DynamixCRM.DataObjects.ConfigurationEntity() {
+            this.readingPane = new TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel(new TelriNia.Xrm.PowerPack.ConfigurationEntity() {
                 EntityName = "cps_configuration",
                 POName = "cps_type",
                 POValue = "cps_powersearchconfiguration",
@@ -98,9 +98,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         {
             get
             {
-                // For an expired or trial registration, the payment section follows ActionIsBuy;
+                // For an unsubscribed (expired) or trial registration, the payment section follows ActionIsBuy;
                 // for any other status it is always shown.
-                if (registration.Status == RegistrationStatus.Expired || registration.Trial)
+                if (registration.Status == RegistrationStatus.Unsubscribed || registration.Trial)
                 {
                     return registration.ActionIsBuy;
                 }
@@ -133,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        public TelriNia.Xrm.PowerPack.Service.PowerPackRegistration Registration
+        public TelriNia.Xrm.PowerPack.PowerPackRegistration Registration
         {
             get
             {
@@ -201,11 +201,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        public DynamixCRM.DataObjects.ConfigurationEntity ConfigKey
+        public TelriNia.Xrm.PowerPack.ConfigurationEntity ConfigKey
         {
             get
             {
-                return new DynamixCRM.DataObjects.ConfigurationEntity() {
+                return new TelriNia.Xrm.PowerPack.ConfigurationEntity() {
                     EntityName = "cps_configuration",
                     PrimaryKey = "cps_configurationid",
                     POName = "cps_type",
@@ -511,7 +511,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        private void OnRegistrationRetrieveCompleted(object sender, TelriNia.Xrm.PowerPack.Service.PowerPackRegistrationEventArgs e)
+        private void OnRegistrationRetrieveCompleted(object sender, TelriNia.Xrm.PowerPack.PowerPackRegistrationEventArgs e)
         {
             this.VerifyConfigurationRecords();
         }
