@@ -785,7 +785,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 XDocument rootNode = XDocument.Parse(dataEntitiesConfig);
                 // Each child element of the root is one searchable entity, named by its logical
                 // name; for example <configuration><account>...</account></configuration> yields
-                // one entry for "account". Display name, image and type code come from
+                // one entry for "account", with the name, detail and searchattributes elements that
+                // ConfigSearch.ToXml writes. Display name, image and type code come from
                 // availableEntities, so that list must be filled first.
                 foreach (System.Xml.Linq.XElement aConfig in rootNode.Root.Elements()) {
                     string configName = aConfig.Name.LocalName;
@@ -799,27 +800,27 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                         },
                         SearchAttributes = new ObservableCollection<ConfigAttribute>()
                     };
-                    XElement mappingElement = aConfig.Element("Mapping");
+                    XElement mappingElement = aConfig.Element("name");
                     if (mappingElement != null) {
                         configSearch.MappingName = new ConfigAttribute() {
-                            Name = mappingElement.Attribute("name").Value,
-                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("type").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("type").Value)
+                            Name = mappingElement.Attribute("value").Value,
+                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("valuetype").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("valuetype").Value)
                         };
                     }
-                    mappingElement = aConfig.Element("Mapping2");
+                    mappingElement = aConfig.Element("detail");
                     if (mappingElement != null) {
                         configSearch.MappingDetail = new ConfigAttribute() {
-                            Name = mappingElement.Attribute("name").Value,
-                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("type").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("type").Value)
+                            Name = mappingElement.Attribute("value").Value,
+                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("valuetype").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("valuetype").Value)
                         };
                     }
-                    XElement displayElement = aConfig.Element("Display");
+                    XElement displayElement = aConfig.Element("searchattributes");
                     if (displayElement != null) {
-                        foreach (XElement attributeElement in displayElement.Descendants("Attribute")) {
+                        foreach (XElement attributeElement in displayElement.Descendants("attribute")) {
                             configSearch.SearchAttributes.Add(new ConfigAttribute() {
-                                Name = attributeElement.Attribute("name").Value,
-                                TypeCode = (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("type").Value),
-                                TypeName = GetTypeName((TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("type").Value))
+                                Name = attributeElement.Attribute("value").Value,
+                                TypeCode = (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("valuetype").Value),
+                                TypeName = GetTypeName((TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("valuetype").Value))
                             });
                         }
                     }
