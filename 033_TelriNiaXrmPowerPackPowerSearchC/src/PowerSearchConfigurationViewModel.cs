@@ -35,7 +35,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         private string progress = string.Empty;
         private SetupViewModel setupViewModel;
         private bool isInitialized;
-        private TelriNia.Xrm.PowerPack.Service.PowerPackRegistration registration;
+        private TelriNia.Xrm.PowerPack.PowerPackRegistration registration;
         private TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel readingPane;
         private System.Collections.ObjectModel.ObservableCollection<ConfigAttribute> selectedSearchForAttributes = new System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>();
         private System.Collections.Generic.Dictionary<string, System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>> entityAttributes = new System.Collections.Generic.Dictionary<string, System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>>();
@@ -44,12 +44,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         private bool isNewConfiguration;
         public PowerSearchConfigurationViewModel()
         {
-            this.registration = new TelriNia.Xrm.PowerPack.Service.PowerPackRegistration(this);
+            this.registration = new TelriNia.Xrm.PowerPack.PowerPackRegistration(this);
             this.registration.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnRegistrationPropertyChanged);
-            this.registration.RetrieveCompleted += new System.EventHandler<TelriNia.Xrm.PowerPack.Service.PowerPackRegistrationEventArgs>(this.OnRegistrationRetrieveCompleted);
+            this.registration.RetrieveCompleted += new System.EventHandler<TelriNia.Xrm.PowerPack.PowerPackRegistrationEventArgs>(this.OnRegistrationRetrieveCompleted);
             // The reading pane settings live in the same cps_configuration entity, in the record
             // whose cps_type is "ReadingPane".
-            this.readingPane = new TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel(new DynamixCRM.DataObjects.ConfigurationEntity() {
+            this.readingPane = new TelriNia.Xrm.PowerPack.ReadingPane.ReadingPaneConfigViewModel(new TelriNia.Xrm.PowerPack.ConfigurationEntity() {
                 EntityName = "cps_configuration",
                 POName = "cps_type",
                 POValue = "cps_powersearchconfiguration",
@@ -98,9 +98,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         {
             get
             {
-                // For an expired or trial registration, the payment section follows ActionIsBuy;
+                // For an unsubscribed (expired) or trial registration, the payment section follows ActionIsBuy;
                 // for any other status it is always shown.
-                if (registration.Status == RegistrationStatus.Expired || registration.Trial)
+                if (registration.Status == RegistrationStatus.Unsubscribed || registration.Trial)
                 {
                     return registration.ActionIsBuy;
                 }
@@ -133,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        public TelriNia.Xrm.PowerPack.Service.PowerPackRegistration Registration
+        public TelriNia.Xrm.PowerPack.PowerPackRegistration Registration
         {
             get
             {
@@ -201,11 +201,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        public DynamixCRM.DataObjects.ConfigurationEntity ConfigKey
+        public TelriNia.Xrm.PowerPack.ConfigurationEntity ConfigKey
         {
             get
             {
-                return new DynamixCRM.DataObjects.ConfigurationEntity() {
+                return new TelriNia.Xrm.PowerPack.ConfigurationEntity() {
                     EntityName = "cps_configuration",
                     PrimaryKey = "cps_configurationid",
                     POName = "cps_type",
@@ -511,7 +511,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        private void OnRegistrationRetrieveCompleted(object sender, TelriNia.Xrm.PowerPack.Service.PowerPackRegistrationEventArgs e)
+        private void OnRegistrationRetrieveCompleted(object sender, TelriNia.Xrm.PowerPack.PowerPackRegistrationEventArgs e)
         {
             this.VerifyConfigurationRecords();
         }
@@ -785,7 +785,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 XDocument rootNode = XDocument.Parse(dataEntitiesConfig);
                 // Each child element of the root is one searchable entity, named by its logical
                 // name; for example <configuration><account>...</account></configuration> yields
-                // one entry for "account". Display name, image and type code come from
+                // one entry for "account", with the name, detail and searchattributes elements that
+                // ConfigSearch.ToXml writes. Display name, image and type code come from
                 // availableEntities, so that list must be filled first.
                 foreach (System.Xml.Linq.XElement aConfig in rootNode.Root.Elements()) {
                     string configName = aConfig.Name.LocalName;
@@ -799,27 +800,27 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                         },
                         SearchAttributes = new ObservableCollection<ConfigAttribute>()
                     };
-                    XElement mappingElement = aConfig.Element("Mapping");
+                    XElement mappingElement = aConfig.Element("name");
                     if (mappingElement != null) {
                         configSearch.MappingName = new ConfigAttribute() {
-                            Name = mappingElement.Attribute("name").Value,
-                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("type").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("type").Value)
+                            Name = mappingElement.Attribute("value").Value,
+                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("valuetype").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("valuetype").Value)
                         };
                     }
-                    mappingElement = aConfig.Element("Mapping2");
+                    mappingElement = aConfig.Element("detail");
                     if (mappingElement != null) {
                         configSearch.MappingDetail = new ConfigAttribute() {
-                            Name = mappingElement.Attribute("name").Value,
-                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("type").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("type").Value)
+                            Name = mappingElement.Attribute("value").Value,
+                            TypeCode = string.IsNullOrWhiteSpace(mappingElement.Attribute("valuetype").Value) ? TelriNia.Xrm.OrganizationService.AttributeTypeCode.String : (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(mappingElement.Attribute("valuetype").Value)
                         };
                     }
-                    XElement displayElement = aConfig.Element("Display");
+                    XElement displayElement = aConfig.Element("searchattributes");
                     if (displayElement != null) {
-                        foreach (XElement attributeElement in displayElement.Descendants("Attribute")) {
+                        foreach (XElement attributeElement in displayElement.Descendants("attribute")) {
                             configSearch.SearchAttributes.Add(new ConfigAttribute() {
-                                Name = attributeElement.Attribute("name").Value,
-                                TypeCode = (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("type").Value),
-                                TypeName = GetTypeName((TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("type").Value))
+                                Name = attributeElement.Attribute("value").Value,
+                                TypeCode = (TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("valuetype").Value),
+                                TypeName = GetTypeName((TelriNia.Xrm.OrganizationService.AttributeTypeCode)int.Parse(attributeElement.Attribute("valuetype").Value))
                             });
                         }
                     }
