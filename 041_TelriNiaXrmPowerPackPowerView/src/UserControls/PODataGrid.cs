@@ -60,9 +60,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.UserControls
                 _moreRecordButton.Click += moreRecordsButton_Click;
             }
 
-            if (GetTemplateChild("JumpBar") != null)
+            if (GetTemplateChild("jBar") != null)
             {
-                _jumpBar = GetTemplateChild("JumpBar") as JumpLetterBar;
+                _jumpBar = GetTemplateChild("jBar") as JumpLetterBar;
             }
 
             // Subscribed again on every template application, so a re-templated grid runs this

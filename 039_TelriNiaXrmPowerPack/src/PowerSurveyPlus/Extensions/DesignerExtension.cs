@@ -143,9 +143,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 string strEntity = strParams.Substring(strParams.IndexOf("/") + 1, strParams.IndexOf("/%%set clause") - (strParams.IndexOf("/") + 1));
                 strEntity = GetObjectType(strEntity);
 
-                // The JSON payload starts one character after the "/", so it begins with "%%set
-                // clause". Deserializing it therefore depends on that prefix being accepted or
-                // stripped upstream.
+                // The JSON payload follows the "/%%set clause" marker.
                 string json = strParams.Substring(strParams.IndexOf("/%%set clause") + "/%%set clause".Length);
                 // The operation and entity are held as the error message until a step replaces it,
                 // so a call that does nothing still reports what was requested.
