@@ -40,7 +40,9 @@ namespace TelriNia.Prirator.CRM.UserControls
             Stream readFileStream = file.OpenRead();
             string filename = file.Name;
 
-            UriBuilder builder = new UriBuilder(UploadServiceURL);
+            // The upload address is fixed here, so UploadServiceURL has no effect on where the
+            // file goes.
+            UriBuilder builder = new UriBuilder("/TelriNia.Prirator.CRM.Web;component/NativeUpload.ashx");
             // The file name goes into the query string as is, with no escaping.
             builder.Query = string.Format("filename={0}", filename);
 
