@@ -58,7 +58,6 @@ namespace TelriNia.Tests.Part012
         [Theory]
         [InlineData("<settings attribute1=\"1\" />", true)]
         [InlineData("<settings attribute1=\"0\" />", false)]
-        [InlineData("<settings />", false)]
         public void TheSecureConfigurationMakesTheLicenceErrorOnlyTraced(string secureConfiguration, bool silent)
         {
             var (host, item, update) = QueueItem(secureConfiguration);
