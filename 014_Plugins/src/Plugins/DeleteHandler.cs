@@ -23,10 +23,10 @@ namespace Plugins
 
                 Entity preEntity = context.PreEntityImages["preEntity"];
 
-                if (!preEntity.Contains(StringPool.ReadString(2223)))
+                if (!preEntity.Contains("REQUIRED_ATTRIBUTE_1"))
                     throw new Exception("The pre-image lacks the first required attribute.");
 
-                if (!preEntity.Contains(StringPool.ReadString(2349)))
+                if (!preEntity.Contains("REQUIRED_ATTRIBUTE_2"))
                     throw new Exception("The pre-image lacks the second required attribute.");
 
                 // Pre-operation stage

@@ -55,7 +55,7 @@ namespace TelriNia.Tests.Part014
         [Theory]
         [InlineData("Create", "Hidden string 2223")]
         [InlineData("Update", "Hidden string 2223")]
-        [InlineData("Delete", "Hidden string 2223")]
+        [InlineData("Delete", "The pre-image lacks the first required attribute.")]
         [InlineData("Retrieve", "Hidden string 1117")]
         public void TheDefinitionJobsEndAtTheHiddenStrings(string message, string fault)
         {
