@@ -16,7 +16,6 @@ namespace TelriNia.Tests.Part022
             var host = Host.Start();
             foreach (var step in host.Organization.Rows("sdkmessageprocessingstep").Where(s => ((string)s["name"]).StartsWith(typeof(TrackEmail).FullName)))
                 step["statecode"] = new OptionSetValue(0);
-            host.Organization.Insert(new Entity("pe_powerpackemaillicensing") { ["pe_name"] = "PowerPackEmailLicenseKey", ["pe_value"] = "a2V5LTE=" });
             host.Organization.Insert(new Entity("pe_powerpackemailconfiguration") { ["pe_name"] = "ShortNameTag", ["pe_value"] = "[track]" });
             var to = new EntityCollection { Entities = { new Entity("activityparty") { ["partyid"] = new EntityReference("contact", host.Organization.Insert(new Entity("contact"))) } } };
             var sent = host.Organization.Insert(new Entity("email") { ["description"] = "http://legacy-tracking.example/track/a", ["pe_sendemail"] = new OptionSetValue(0) });
@@ -35,7 +34,6 @@ namespace TelriNia.Tests.Part022
         public void TheOpenCounterEndsAtTheLicence()
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("ta_configuration") { ["ta_name"] = "Product", ["ta_value"] = "a2V5LTE=" });
             var detail = host.Organization.Insert(new Entity("ta_poweremaildetail") { ["ta_openedcounter"] = 5 });
 
             var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() =>

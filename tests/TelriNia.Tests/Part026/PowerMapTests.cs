@@ -21,7 +21,6 @@ namespace TelriNia.Tests.Part026
         {
             var host = Host.Start();
             var owner = new EntityReference("systemuser", host.Organization.UserId);
-            host.Organization.Insert(new Entity("new_license") { ["new_licensetype"] = "PowerMap", ["new_licensecode"] = "any key" });
             host.Organization.Insert(new Entity("powerpac_licensecodeconfig") { ["powerpac_licensecode"] = "PowerMap", ["powerpac_name"] = "Bing Key", ["powerpac_value"] = "bing" });
             host.Organization.Insert(new Entity("powr_map") { ["powr_name"] = "Sales", ["ownerid"] = owner, ["powr_isactive"] = true });
             host.Organization.Insert(new Entity("powr_filteredmylocation") { ["powr_name"] = "Home", ["ownerid"] = owner });
