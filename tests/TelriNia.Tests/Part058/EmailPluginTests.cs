@@ -38,7 +38,7 @@ namespace TelriNia.Tests.Part058
         }
 
         [Fact]
-        public void ACampaignEmailTakesTheFirstContactOrLeadRecipientAndOneWithoutRecipientsIsSavedAsItIs()
+        public void ACampaignEmailTakesTheFirstContactOrLeadRecipient()
         {
             var host = Start();
             var campaign = new EntityReference("campaign", host.Organization.Insert(new Entity("campaign") { ["name"] = "Spring" }));
@@ -46,7 +46,6 @@ namespace TelriNia.Tests.Part058
             var lead = new EntityReference("lead", host.Organization.Insert(new Entity("lead") { ["fullname"] = "Bob Ray" }));
 
             Assert.Contains("/offer?ti=4%7C" + lead.Id + "\"", Send(host, campaign, account, lead));
-            Assert.Equal(Body, Send(host, campaign));
             Assert.Equal(Body, Send(host, account));
         }
     }

@@ -117,14 +117,14 @@ namespace TelriNia.Xrm.PowerPack.Registration
             finally
             {
                 // A faulted channel cannot be closed cleanly, so it is aborted, and every other
-                // state goes through Close (no channel when CreateRegisterClient threw).
-                if (proxy?.State == CommunicationState.Faulted)
+                // state goes through Close.
+                if (proxy.State == CommunicationState.Faulted)
                 {
                     proxy.Abort();
                 }
                 else
                 {
-                    proxy?.Close();
+                    proxy.Close();
                 }
             }
 
@@ -173,13 +173,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (proxy?.State == CommunicationState.Faulted)
+                if (proxy.State == CommunicationState.Faulted)
                 {
                     proxy.Abort();
                 }
                 else
                 {
-                    proxy?.Close();
+                    proxy.Close();
                 }
             }
 
@@ -211,13 +211,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (proxy?.State == CommunicationState.Faulted)
+                if (proxy.State == CommunicationState.Faulted)
                 {
                     proxy.Abort();
                 }
                 else
                 {
-                    proxy?.Close();
+                    proxy.Close();
                 }
             }
 
@@ -244,13 +244,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
             finally
             {
-                if (proxy?.State == CommunicationState.Faulted)
+                if (proxy.State == CommunicationState.Faulted)
                 {
                     proxy.Abort();
                 }
                 else
                 {
-                    proxy?.Close();
+                    proxy.Close();
                 }
             }
 
