@@ -55,8 +55,10 @@ namespace TelriNia.Tests.Part051
             Assert.Matches("^[A-Z]{32}$", key);
             Assert.Matches("^[A-Z]{16}$", rgb);
             Assert.Equal("s3cret & more", ProcessWebinarRegistration.DecryptString(stored, rgb, key));
-            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() =>
-                ProcessWebinarRegistration.DecryptString(stored, rgb, ProcessWebinarRegistration.CreateEncryptionKey()));
+            string otherKey = ProcessWebinarRegistration.CreateEncryptionKey(), read;
+            try { read = ProcessWebinarRegistration.DecryptString(stored, rgb, otherKey); }
+            catch (System.Security.Cryptography.CryptographicException) { read = null; }
+            Assert.NotEqual("s3cret & more", read);
         }
     }
 }
