@@ -31,6 +31,7 @@ namespace TelriNia.Tests.Part010
             var setting = Settings(host, "Galvivia-Attachment-Download").Single();
             Assert.Equal(setting.Id.ToString(), first["RecordID"]);
             Assert.Equal(true, second["Success"]);
+            Assert.Equal(first["RecordID"], second["RecordID"]);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -16,6 +17,8 @@ namespace TelriNia.Tests.Part015
         public void EachJobEndsAtAHiddenString(string job, string fault)
         {
             var host = Host.Start();
+            foreach (var step in host.Organization.Rows("sdkmessageprocessingstep").Where(s => ((string)s["name"]).EndsWith(" of salesorder")))
+                step["statecode"] = new OptionSetValue(0);
             var id = host.Organization.Insert(new Entity("new_autonumber") { ["new_format"] = "1|ordernumber" });
 
             var e = Assert.Throws<FaultException<OrganizationServiceFault>>(() =>

@@ -47,6 +47,18 @@ namespace TelriNia.Tests.Part032
         }
 
         [Fact]
+        public void TheDefaultPaneRowReadsBackWithNoPaneEntity()
+        {
+            var host = Host.Start();
+
+            Run(host, "ConfigExtension", "create-configuration-entities");
+            var reply = Run(host, "ConfigExtension", "registration|");
+
+            Assert.Equal(true, reply["Success"]);
+            Assert.Empty((object[])reply["ReadingPaneEntityList"]);
+        }
+
+        [Fact]
         public void ASavedConfigurationLoadsBackAtRegistration()
         {
             var host = Host.Start();

@@ -330,7 +330,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
         }
         private string GetConfigPaneEmptyValue()
         {
-            return "<configentity entityname=\"\" subject=\"\" regarding=\"\" body=\"\" includenotes=\"\"><attributes /><includes /></configentity>";
+            return "<searchconfig></searchconfig>";
         }
         private string GetConfigCreate()
         {

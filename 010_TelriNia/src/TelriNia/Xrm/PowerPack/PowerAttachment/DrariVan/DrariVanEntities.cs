@@ -355,7 +355,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                         {
                             settingFound = true;
                             _excludedEntities = settingEntity.Attributes.Contains("cwp_value") ? StripPrefix(settingEntity.Attributes["cwp_value"].ToString()) : "";
-                            _recordId = settingEntity.Attributes.Contains("Galvivia-Attachament-ID") ? StripPrefix(settingEntity.Attributes["Galvivia-Attachament-ID"].ToString()) : "";
+                            _recordId = settingEntity.Attributes.Contains("cwp_settingid") ? StripPrefix(settingEntity.Attributes["cwp_settingid"].ToString()) : "";
                         }
                     }
                 }
