@@ -1,5 +1,6 @@
 // Part of the CRM server stand-in: the server answers each lookup of a record it reads back with the primary name
-// of the record the lookup points at (from metadata.xml), whatever name the caller stored with it.
+// of the record the lookup points at (from metadata.xml), whatever name the caller stored with it, and each option-set
+// or two-option value with its label from metadata.xml as a formatted value.
 using System.Linq;
 using Microsoft.Xrm.Sdk;
 
@@ -11,6 +12,7 @@ namespace CrmHost
         {
             foreach (var a in e.Attributes.ToList())
                 if (a.Value is EntityReference r) e[a.Key] = Named(r);
+                else if ((a.Value is OptionSetValue || a.Value is bool) && Metadata.Label(e.LogicalName, a.Key, a.Value) is string label) e.FormattedValues[a.Key] = label;
                 else if (a.Value is AliasedValue v && v.Value is EntityReference lookup)
                     e[a.Key] = new AliasedValue(v.EntityLogicalName, v.AttributeLogicalName, Named(lookup));
             return e;

@@ -64,6 +64,7 @@ namespace CrmHost
             Set(m, "IsValidForAdvancedFind", (bool?)x.Attribute("advancedfind") ?? true);
             Set(m, "HasActivities", (bool?)x.Attribute("hasactivities") ?? false);
             Set(m, "IsCustomEntity", m.LogicalName.Contains("_"));   // a custom entity's name carries its publisher's prefix
+            m.IsCustomizable = new BooleanManagedProperty(true);
             Set(m, "Attributes", x.Elements("attribute").Select(a => Attribute(m.LogicalName, a)).ToArray());
             var relationships = root.Elements("relationship").Select(r => Relationship((string)r.Attribute("name"))).ToList();
             Set(m, "OneToManyRelationships", relationships.Where(r => r.Referenced == m.LogicalName).Select(OneToMany).ToArray());
@@ -83,6 +84,12 @@ namespace CrmHost
                 ?? throw Organization.Fault("Could not find an attribute with the name " + name + " on " + entity + ".", -2147217149);
             return Attribute(entity, x);
         }
+
+        /// <summary>The label of an option-set or two-option value (two options: 0 and 1), or null.</summary>
+        public string Label(string entity, string attribute, object value) =>
+            (string)root.Elements("entity").Where(e => string.Equals((string)e.Attribute("name"), entity, StringComparison.OrdinalIgnoreCase)).Elements("attribute")
+                .Where(a => string.Equals((string)a.Attribute("name"), attribute, StringComparison.OrdinalIgnoreCase)).Elements("option")
+                .FirstOrDefault(o => (int)o.Attribute("value") == (value is bool b ? (b ? 1 : 0) : ((OptionSetValue)value).Value))?.Attribute("label");
 
         static AttributeMetadata Attribute(string entity, XElement x)
         {

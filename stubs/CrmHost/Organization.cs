@@ -31,6 +31,9 @@ namespace CrmHost
                 ["domainname"] = "host\\user", ["internalemailaddress"] = "user@example.com",
                 ["businessunitid"] = new EntityReference("businessunit", BusinessUnitId),
             });
+            // The user's settings (their id is the user's, as on the server) and the time zone they name: UTC.
+            Insert(new Entity("usersettings", UserId) { ["systemuserid"] = UserId, ["timezonecode"] = 92 });
+            Insert(new Entity("timezonedefinition") { ["timezonecode"] = 92, ["standardname"] = "UTC", ["bias"] = 0 });
         }
 
         public static FaultException<OrganizationServiceFault> Fault(string message, int code = -2147220891)

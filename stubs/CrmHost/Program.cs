@@ -29,9 +29,9 @@ namespace CrmHost
         }
     }
 
-    /// <summary>The script: one action a line (create, update, delete, retrieve, query, associate, disassociate,
-    /// execute); values are typed by a prefix (int: dec: money: bool: opt: date: guid: ref:entity:id), $name is
-    /// the id a create saved "as name".</summary>
+    /// <summary>The script: one action a line (create, update, delete, retrieve, query, fetch, associate, disassociate,
+    /// execute); values are typed by a prefix (int: dec: money: bool: opt: date: guid: ref:entity:id party: entity:), $name is
+    /// the id a create saved "as name", $user the calling user's and $organization the organization's.</summary>
     public class Script
     {
         readonly CrmServer server;
@@ -43,6 +43,8 @@ namespace CrmHost
         {
             this.server = server;
             this.output = output;
+            names["user"] = server.Organization.UserId;
+            names["organization"] = server.Organization.OrganizationId;
         }
 
         static List<string> Words(string line) =>
@@ -68,6 +70,11 @@ namespace CrmHost
                 case "date": return DateTime.Parse(rest, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
                 case "guid": return Guid.Parse(rest);
                 case "ref": var p = rest.Split(':'); return new EntityReference(p[0], Guid.Parse(p[1]));
+                // An activity party list: records by ENTITY:ID, a bare address as the party's addressused.
+                case "party": return new EntityCollection(rest.Split(',').Select(a => a.Contains(":")
+                    ? new Entity("activityparty") { ["partyid"] = Value("ref:" + a) } : new Entity("activityparty") { ["addressused"] = a }).ToList());
+                // An Entity argument: entity:ENTITY:attr=value;attr=value
+                case "entity": var e = rest.Split(new[] { ':' }, 2); return Record(e[0], Guid.Empty, e.Skip(1).SelectMany(x => x.Split(';')));
                 case "null": return null;
             }
             return text;
@@ -134,6 +141,7 @@ namespace CrmHost
                     case "retrieve":
                         Print(svc.Retrieve(w[1], Id(w[2]), w.Count > 3 ? new ColumnSet(w[3].Split(',')) : new ColumnSet(true)));
                         break;
+                    case "fetch":
                     case "query":
                         var q = new QueryExpression(w[1]) { ColumnSet = new ColumnSet(true) };
                         foreach (var c in w.Skip(2))
@@ -143,7 +151,7 @@ namespace CrmHost
                             else if (m.Groups[3].Value == "null") q.Criteria.AddCondition(m.Groups[1].Value, m.Groups[2].Value == "=" ? ConditionOperator.Null : ConditionOperator.NotNull);
                             else q.Criteria.AddCondition(m.Groups[1].Value, m.Groups[2].Value == "=" ? ConditionOperator.Equal : m.Groups[2].Value == "~" ? ConditionOperator.Like : ConditionOperator.NotEqual, Value(m.Groups[3].Value));
                         }
-                        var rows = svc.RetrieveMultiple(q);
+                        var rows = svc.RetrieveMultiple(w[0] == "fetch" ? new FetchExpression(Names(w[1])) : (QueryBase)q);
                         output.WriteLine("  " + rows.Entities.Count + " row(s)");
                         foreach (var e in rows.Entities) Print(e);
                         break;
@@ -168,10 +176,10 @@ namespace CrmHost
                         throw new InvalidOperationException("unknown action " + w[0]);
                 }
             }
-            catch (FaultException<OrganizationServiceFault> f)
+            catch (Exception e)
             {
                 Faults++;
-                output.WriteLine("  FAULT: " + f.Detail.Message);
+                output.WriteLine("  FAULT: " + ((e as FaultException<OrganizationServiceFault>)?.Detail.Message ?? e.Message));
             }
             foreach (var t in server.Trace) output.WriteLine("  trace: " + t);
             server.Trace.Clear();

@@ -219,7 +219,6 @@ namespace CrmHost
                 if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
                 if (a.GetType() != b.GetType())
                 {
-                    if (a is Guid || b is Guid) throw Fault("Guid should contain 32 digits with 4 dashes (xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx).");
                     if (a is decimal && b is string bs && decimal.TryParse(bs, NumberStyles.Any, CultureInfo.InvariantCulture, out var bd)) b = bd;
                     else if (b is decimal && a is string s && decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var ad)) a = ad;
                     else if (a is DateTime && b is string ds && DateTime.TryParse(ds, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var dd)) b = dd;

@@ -1,5 +1,6 @@
 // Stand-in for the CRM server's RetrieveMetadataChanges message: the entities of metadata.xml that meet the query's
-// criteria (property conditions, Equals, NotEquals and In), whole.
+// criteria (property conditions, Equals, NotEquals and In, on a property named in any case; a managed property by its
+// Value), whole.
 using System;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
@@ -16,7 +17,9 @@ namespace CrmHost
             var criteria = ((EntityQueryExpression)r["Query"]).Criteria;
             bool Meets(EntityMetadata m, MetadataConditionExpression c)
             {
-                var value = typeof(EntityMetadata).GetProperty(c.PropertyName)?.GetValue(m) ?? throw Fault("No metadata property " + c.PropertyName + ".");
+                var value = typeof(EntityMetadata).GetProperty(c.PropertyName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase)?.GetValue(m)
+                    ?? throw Fault("No metadata property " + c.PropertyName + ".");
+                if (value is BooleanManagedProperty managed) value = managed.Value;
                 if (c.ConditionOperator == MetadataConditionOperator.Equals) return Equals(value, c.Value);
                 if (c.ConditionOperator == MetadataConditionOperator.NotEquals) return !Equals(value, c.Value);
                 if (c.ConditionOperator == MetadataConditionOperator.In) return ((System.Collections.IEnumerable)c.Value).Cast<object>().Contains(value);

@@ -86,7 +86,6 @@ namespace TelriNia.Tests.Part010
         public void MailsenderGeneratePassAndTheSharePointDownloadEndAtTheHiddenSiteAddress()
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("usersettings") { ["systemuserid"] = host.Organization.UserId, ["timezonecode"] = 85 });
 
             var reply = Run(host, "DrariVanEntities", "MailsenderGeneratePass=1");
             var download = Run(host, "SPAttachmentExtension", "SPURL=https://sp/lib/a.pdf");
@@ -102,7 +101,7 @@ namespace TelriNia.Tests.Part010
         public void SPAttachmentListsTheRecordsNoteAttachmentsInTheUsersTimeZone()
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("usersettings") { ["systemuserid"] = host.Organization.UserId, ["timezonecode"] = 35 });
+            host.Organization.Find("usersettings", host.Organization.UserId)["timezonecode"] = 35;
             host.Organization.Insert(new Entity("timezonedefinition") { ["timezonecode"] = 35, ["bias"] = 300 });
             var account = host.Organization.Insert(new Entity("account") { ["name"] = "Contoso" });
             var note = host.Organization.Insert(new Entity("annotation")

@@ -77,7 +77,6 @@ namespace TelriNia.Tests.Part040
                     ["pps_questionid"] = question, ["pps_variablename"] = "v", ["pps_questionscore"] = score, ["pps_questiontype"] = new OptionSetValue(1),
                     ["pps_requiredcorrect"] = 0, ["pps_scoreoperator"] = "equals", ["pps_scorevalue"] = value,
                 };
-                rule.FormattedValues["pps_questiontype"] = "Choice";
                 host.Organization.Insert(rule);
             }
             var right = Answer(colour, "Blue");
