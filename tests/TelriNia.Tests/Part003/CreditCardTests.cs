@@ -52,11 +52,25 @@ namespace TelriNia.Tests.Part003
             var host = Start();
             host.Organization.Insert(new Entity("po_parameter") { ["po_key"] = "_notional_HELCIM", ["value"] = "helcim live" });
             var id = host.Service.Create(Card(100000000));
+            var next = host.Service.Create(Card(100000000));
 
             Assert.Equal(936710011, host.Organization.Find("po_creditcard", id).GetAttributeValue<OptionSetValue>("po_gateway").Value);
-            Assert.Contains(host.Organization.Rows("po_parameter"), p => (string)p["po_key"] == "po_gateway" && (string)p["value"] == "helcim");
+            // The next card takes the stored gateway and stores no other.
+            Assert.Equal(936710011, host.Organization.Find("po_creditcard", next).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+            Assert.Single(host.Organization.Rows("po_parameter"), p => (string)p["po_key"] == "po_gateway" && (string)p["value"] == "helcim");
             // The Helcim tokenizer goes on only for its SND gateway.
             Assert.Equal("XXXXXXXXXXXX1111", host.Organization.Find("po_creditcard", id)["po_cardnumber"]);
+        }
+
+        [Fact]
+        public void ACardNamingItsGatewayKeepsItWhileADefaultIsSet()
+        {
+            var host = Start();
+            host.Organization.Insert(new Entity("po_parameter") { ["po_key"] = "_notional_HELCIM", ["value"] = "helcim live" });
+            var id = host.Service.Create(Card(936710000));
+
+            Assert.Equal(936710000, host.Organization.Find("po_creditcard", id).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+            Assert.DoesNotContain(host.Organization.Rows("po_parameter"), p => (string)p["po_key"] == "po_gateway");
         }
 
         [Theory]

@@ -18,7 +18,7 @@ namespace TelriNia.Tests.Part018
         {
             var host = Host.Start();
             foreach (var p in new[] { ("AuthorizeNet_ApiLogin", login), ("AuthorizeNet_TransactionKey", "key"), ("AuthorizeNet_ServiceMode", "test") }.Concat(more))
-                host.Organization.Insert(new Entity("po_parameter") { ["po_key"] = p.Item1, ["po_value"] = p.Item2 });
+                host.Service.Create(new Entity("po_parameter") { ["po_key"] = p.Item1, ["po_value"] = p.Item2 });
             return host;
         }
 
@@ -109,6 +109,16 @@ namespace TelriNia.Tests.Part018
             var record = host.Organization.Find("ach_ach", host.Service.Create(Form(936710001)));
 
             Assert.Equal(936710000, record.GetAttributeValue<OptionSetValue>("po_aba_gateway").Value);
+            Assert.Equal("6789", AtGateway(Token(host, record)[0]).Description);
+        }
+
+        [Fact]
+        public void WithoutDefaultProccessTheDefaultGatewayIsTheOneWhoseLoginIsStored()
+        {
+            var host = Start();
+            var record = host.Organization.Find("ach_ach", host.Service.Create(Form(936710001)));
+
+            Assert.Equal("authorizenet", host.Organization.Rows("po_parameter").Single(r => (string)r["po_key"] == "DefaultProccess")["po_value"]);
             Assert.Equal("6789", AtGateway(Token(host, record)[0]).Description);
         }
 

@@ -136,11 +136,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         //GET GATEWAY --- IF IT COMES IN EMPTY WE WILL LOAD THE DEFAULT MERCHANT GATEWAY FROM PARAMETERS DEFINITION
                         var default_gateway_value = Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name).Value;
                         tracingService.Trace("Gateway provided from form");
-                        // This also happens on the validation path, and it can write a new
-                        // po_parameter record and overwrite the entity's gateway option set before
-                        // any field check has failed.
-                        var defaultGateway = fncGetDefaultGateway(Settings, objFunctions, tracingService);
-                        var creditCardGateway = defaultGateway.gatewayValue;
+                        // Only a card set to the default gateway (100000000) takes it; a card naming its gateway keeps it.
+                        var creditCardGateway = default_gateway_value == 100000000 ? fncGetDefaultGateway(Settings, objFunctions, tracingService).gatewayValue : default_gateway_value;
                         if (string.IsNullOrEmpty(Card.address1))
                         {
                             // The address rule applies only when the card's own gateway is
@@ -272,7 +269,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         public TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings fncGetDefaultGateway(TelriNia.PowerCharge.EncryptCreditCard.Models.LocalSettings Settings, Functions objFunctions, ITracingService tracingService)
         {
-            var gatewayID = objFunctions.fncGetParameter("po_gateway", Settings, tracingService);
+            var gatewayID = fncGetSingleGatewayXRMParameter("po_gateway", Settings, tracingService)?["value"].ToString() ?? StringHandling.notFoundVal;
             tracingService.Trace("fncGetDefaultGateway.. start the fetch called..");
             //IF THE RETURN PARMETER "PO_GATEWAY" IS EMPTY WE WILL LOAD THE DEFAULT MERCHANT GATEWAY FROM PARAMETERS, OTHERWISE, WE SET THE PROVIDED GATEWAY INTO SETTINGS
             if (gatewayID == StringHandling.notFoundVal)
@@ -509,6 +506,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             switch (chosenGatewayFromModal.ToLower())
             {
                 case "authorize.net":
+                case "authorizenet": // the name the po_gateway marker stores
                     Settings.gatewayName = Gateways_CC.AuthorizeNet.ToString();
                     Settings.gatewayValue = 936710001;
                     break;

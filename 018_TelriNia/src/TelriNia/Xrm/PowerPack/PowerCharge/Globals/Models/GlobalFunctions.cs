@@ -107,6 +107,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
             var oldestEntity = new Entity();
             var strFetch = string.Format("<fetch version=\"1.0\" output-format=\"xml-platform\" mapping=\"logical\" distinct=\"false\"> " +
                            "<entity name=\"po_parameter\"> " +
+                           "<attribute name=\"po_key\" /> " +
                            "<attribute name=\"po_value\" /> " +
                            "<attribute name=\"createdon\" /> " +
                            "<filter type=\"and\"> " +
@@ -153,7 +154,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
                 else
                     netestCred = ecCred.Entities[0];
 
-                var dtSplit = ((string)netestCred["po_key"]).Split(' ');
+                var dtSplit = ((string)netestCred["po_key"]).Split('_');
 
                 strDefaultProccess = dtSplit[0].ToLower();
 
