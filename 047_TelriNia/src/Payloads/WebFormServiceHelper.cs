@@ -51,8 +51,7 @@ namespace Payloads
         }
 
         /// <summary>
-        /// Both factories append "PowerWebFormService.svc" to the given uri, so the uri must be the
-        /// base address ending in "/".
+        /// Both factories take the service's full address, its service file name included.
         /// </summary>
         public static PowerWebFormServiceClient CreateServiceClient(string uri)
         {
@@ -70,7 +69,7 @@ namespace Payloads
             {
                 SendTimeout = System.TimeSpan.FromSeconds(30)
             };
-            var endpointAddressService = new EndpointAddress(uri + @"PowerWebFormService.svc");
+            var endpointAddressService = new EndpointAddress(uri);
 
             var client = new PowerWebFormServiceClient(bindingService, endpointAddressService);
 
@@ -90,7 +89,7 @@ namespace Payloads
             {
                 SendTimeout = System.TimeSpan.FromSeconds(30)
             };
-            var endpointAddress = new EndpointAddress(uri + @"PowerWebFormService.svc");
+            var endpointAddress = new EndpointAddress(uri);
 
             var channelFactory = new ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService>(binding, endpointAddress);
 

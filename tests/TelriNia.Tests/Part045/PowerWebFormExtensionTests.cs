@@ -114,18 +114,20 @@ namespace TelriNia.Tests.Part045
         }
 
         [Fact]
-        public void GoogleCaptchaSendsTheKeysToTheWebFormService()
+        public void GoogleCaptchaSendsTheKeysToTheWebFormServiceAndReportsItsRefusal()
         {
-            var host = Start();
-            host.Organization.Insert(new Entity("powerpackwebformserviceurl") { ["powerwebforms_serviceurl"] = Service });
+            using (var service = new WebFormService { Success = false, Message = "Invalid keys" })
+            {
+                var host = Start();
+                host.Organization.Insert(new Entity("powerpackwebformserviceurl") { ["powerwebforms_serviceurl"] = service.Url });
 
-            var reply = Json.Parse(Run(host, "GoogleCaptchaExtensions", "siteKey=site1, secretKey=secret1"));
+                var reply = Json.Parse(Run(host, "GoogleCaptchaExtensions", "siteKey=site1, secretKey=secret1"));
 
-            Assert.Equal(false, reply["Success"]);
-            Assert.Contains("Extension.googleCaptchaSiteKey.strParams value = site1", host.Trace);
-            Assert.Contains(host.Trace, t => t.StartsWith("Step 5 "));
-            Assert.Contains(host.Trace, t => t.StartsWith("Extension Failed"));
-            Assert.Equal("Arguments must be provided.", Json.Parse(Run(host, "GoogleCaptchaExtensions", " "))["ErrorMessage"]);
+                Assert.Equal(false, reply["Success"]);
+                Assert.Matches("^/webforminternalservice.svc CreateAndUpdateCaptchaKeys .*>site1<.*>secret1<", Assert.Single(service.Requests));
+                Assert.Contains(host.Trace, t => t.StartsWith("Dynamics WebFormService Key Update Failed. StackTrace : Invalid keys"));
+                Assert.Equal("Arguments must be provided.", Json.Parse(Run(host, "GoogleCaptchaExtensions", " "))["ErrorMessage"]);
+            }
         }
 
         [Fact]

@@ -57,15 +57,36 @@ namespace TelriNia.Tests.Part047
         }
 
         [Fact]
-        public void ALandingPageWithWebTrafficCarriesTheVisibilityToken()
+        public void ALandingPageWithWebTrafficCarriesTheActiveVisibilityToken()
         {
-            var host = Start();
+            using (var service = new WebFormService())
+            {
+                var host = Start(service.Url);
+                host.Organization.Insert(new Entity("spf_webtrafficvisibilitytoken") { ["spf_token"] = "old", ["statecode"] = new OptionSetValue(1) });
+                host.Organization.Insert(new Entity("spf_webtrafficvisibilitytoken") { ["spf_token"] = "current", ["statecode"] = new OptionSetValue(0) });
 
-            Refused(() => host.Service.Create(new Entity("spf_landingpage") { ["spf_name"] = "Spring", ["spf_webtraffic"] = true }));
+                host.Service.Create(new Entity("spf_landingpage") { ["spf_name"] = "Spring", ["spf_webtraffic"] = true });
 
-            Assert.Contains(host.Trace, t => t.StartsWith("GetVisibilityToken"));
-            Assert.Contains(host.Trace, t => t.StartsWith("Start Create WebForm Service"));
-            Assert.Empty(host.Organization.Rows("spf_landingpage"));
+                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:WebTrafficToken>current</d4p1:WebTrafficToken>", Assert.Single(service.Requests));
+                Assert.Single(host.Organization.Rows("spf_landingpage"));
+            }
+        }
+
+        [Fact]
+        public void ALandingPageUpdateIsSavedThroughTheServiceWithItsSyncFlag()
+        {
+            using (var service = new WebFormService())
+            {
+                var host = Start(service.Url);
+                var page = host.Organization.Insert(new Entity("spf_landingpage") { ["spf_name"] = "Spring" });
+
+                host.Service.Update(new Entity("spf_landingpage", page) { ["spf_title"] = "Join us" });
+
+                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:Name>Spring</d4p1:Name>.*<d4p1:Title>Join us</d4p1:Title>", Assert.Single(service.Requests));
+                var saved = host.Organization.Find("spf_landingpage", page);
+                Assert.Equal("Join us", saved["spf_title"]);
+                Assert.StartsWith("sync ", (string)saved["spf_syncflag"]);
+            }
         }
 
         [Fact]
@@ -81,18 +102,22 @@ namespace TelriNia.Tests.Part047
         }
 
         [Fact]
-        public void RemovingTheSolutionRemovesTheOrganizationFromTheServiceFirst()
+        public void RemovingASolutionRemovesTheOrganizationFromTheServiceFirst()
         {
-            var host = Start();
-            var solution = host.Organization.Insert(new Entity("solution") { ["uniquename"] = "PowerWebForm", ["logicalname"] = "solution" });
-            var other = host.Organization.Insert(new Entity("solution") { ["uniquename"] = "Other" });
+            using (var service = new WebFormService { Success = false, Message = "Unknown organization" })
+            {
+                var host = Start(service.Url);
+                var solution = host.Organization.Insert(new Entity("solution") { ["uniquename"] = "PowerWebForm", ["logicalname"] = "solution" });
 
-            Assert.Equal("There was a problem deleting your org. Please contact TelriNia support regarding this error.",
-                Refused(() => host.Service.Delete("solution", solution)));
-            Assert.Contains(host.Trace, t => t.StartsWith("Call stack:  System.ServiceModel.EndpointNotFoundException"));
-            Assert.NotNull(host.Organization.Find("solution", solution));
-            host.Service.Delete("solution", other);
-            Assert.Single(host.Organization.Rows("solution"));
+                Assert.Equal("There was a problem deleting your org. Please contact TelriNia support regarding this error.",
+                    Refused(() => host.Service.Delete("solution", solution)));
+                Assert.Contains(host.Trace, t => t.StartsWith("Call stack:  Microsoft.Xrm.Sdk.InvalidPluginExecutionException: Unknown organization"));
+                Assert.NotNull(host.Organization.Find("solution", solution));
+                service.Success = true;
+                host.Service.Delete("solution", solution);
+                Assert.Empty(host.Organization.Rows("solution"));
+                Assert.All(service.Requests, r => Assert.StartsWith("/web-form-service/powerwebformservice.svc/basic DeleteOrg ", r));
+            }
         }
     }
 }

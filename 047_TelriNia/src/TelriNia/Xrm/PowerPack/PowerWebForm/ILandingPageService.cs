@@ -14,28 +14,28 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
     {
 
         [OperationContract]
-        Result<int> SaveLandingPage(OperationId id, LandingPage landingPage);
+        Staging.Result<int> SaveLandingPage(OperationId id, LandingPage landingPage);
 
         /// <summary>
         /// Parameter names become message element names, so renaming one breaks existing callers.
         /// </summary>
         [OperationContract]
-        Result<int> DeleteLandingPage(OperationId id, Guid CrmWebFormId, Guid CrmLandingPageId);
+        Staging.Result<int> DeleteLandingPage(OperationId id, Guid CrmWebFormId, Guid CrmLandingPageId);
 
         [OperationContract]
-        Result<int> SaveLandingPageBullet(OperationId id, LandingPageBullet landingPagebullet);
+        Staging.Result<int> SaveLandingPageBullet(OperationId id, LandingPageBullet landingPagebullet);
 
         /// <summary>
         /// Takes both the bullet id and its owning landing page id.
         /// </summary>
         [OperationContract]
-        Result<int> DeleteLandingPageBullet(OperationId id, Guid CrmLandingPageBulletId, Guid CRMLandingPageId);
+        Staging.Result<int> DeleteLandingPageBullet(OperationId id, Guid CrmLandingPageBulletId, Guid CRMLandingPageId);
 
         [OperationContract]
-        Result<int> SaveLandingPageFooter(OperationId id, LandingPageFooterLink landingPageFooterLink);
+        Staging.Result<int> SaveLandingPageFooter(OperationId id, LandingPageFooterLink landingPageFooterLink);
 
         [OperationContract]
-        Result<int> DeleteLandingPageFooter(OperationId id, Guid CrmLandingPageFooterLinkId, Guid CRMLandingPageId);
+        Staging.Result<int> DeleteLandingPageFooter(OperationId id, Guid CrmLandingPageFooterLinkId, Guid CRMLandingPageId);
 
     }
 }

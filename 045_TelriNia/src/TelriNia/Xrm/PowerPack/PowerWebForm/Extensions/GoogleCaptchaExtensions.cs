@@ -66,7 +66,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
 						googleCaptchaSecretKey = argumentSet["secretKey"].Trim();
 						tracingService.Trace("Extensions siteKey: " + googleCaptchaSiteKey);
 						CreateAndUpdateCaptchaKeys(executionContext, tracingService, orgService, googleCaptchaSiteKey, googleCaptchaSecretKey);
-						success = true;
 					}
 				}
 			}

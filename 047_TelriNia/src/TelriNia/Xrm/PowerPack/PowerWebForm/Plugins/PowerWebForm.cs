@@ -1287,7 +1287,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             query.ColumnSet = new ColumnSet();
             query.ColumnSet.Columns.Add("spf_token");
             query.Criteria = new FilterExpression();
-            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, new object[]{"Active"});
+            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, new object[]{0});
             
             EntityCollection records = service.RetrieveMultiple(query);
 
