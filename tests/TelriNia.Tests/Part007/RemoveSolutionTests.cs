@@ -30,11 +30,16 @@ namespace TelriNia.Tests.Part007
         [InlineData("Other", "1")]
         public void OtherSolutionsAreDeleted(string uniqueName, string historyResult)
         {
-            var (host, id) = Solution(uniqueName, historyResult);
+            // 047's RemoveSolution also runs on a solution's removal; its web-form service answers here.
+            using (var webForms = new WebFormService())
+            {
+                var (host, id) = Solution(uniqueName, historyResult);
+                host.Organization.Insert(new Entity("powerpackwebformserviceurl") { ["powerwebforms_serviceurl"] = webForms.Url });
 
-            host.Service.Delete("solution", id);
+                host.Service.Delete("solution", id);
 
-            Assert.Empty(host.Organization.Rows("solution"));
+                Assert.Empty(host.Organization.Rows("solution"));
+            }
         }
     }
 }

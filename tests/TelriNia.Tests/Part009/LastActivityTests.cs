@@ -48,14 +48,19 @@ namespace TelriNia.Tests.Part009
         [Fact]
         public void PublishReplacesTheSetAndItsSteps()
         {
-            var host = Start("lead", "account", "contact", "opportunity");
-            Run(host, "ConfigExtension", "LOADEDITEMS");
+            // The set is a solution record: replacing it also runs 047's RemoveSolution, whose web-form service answers here.
+            using (var webForms = new WebFormService())
+            {
+                var host = Start("lead", "account", "contact", "opportunity");
+                host.Organization.Insert(new Entity("powerpackwebformserviceurl") { ["powerwebforms_serviceurl"] = webForms.Url });
+                Run(host, "ConfigExtension", "LOADEDITEMS");
 
-            var reply = Run(host, "ConfigExtension", "DOPUBLISH::{\"ActivitySetup\":[{\"LogicalName\":\"account\"},{\"LogicalName\":\"opportunity\"}]}");
+                var reply = Run(host, "ConfigExtension", "DOPUBLISH::{\"ActivitySetup\":[{\"LogicalName\":\"account\"},{\"LogicalName\":\"opportunity\"}]}");
 
-            Assert.Equal(true, reply["Success"]);
-            Assert.Equal(new[] { "account", "opportunity" }.Select(e => Track + ": RetrieveMultiple of " + e), Tracked(host));
-            Assert.Equal(new[] { "account", "opportunity" }, Names(Json.Parse("{\"a\":" + host.Organization.Rows("solution").Single()["friendlyname"] + "}")["a"]));
+                Assert.Equal(true, reply["Success"]);
+                Assert.Equal(new[] { "account", "opportunity" }.Select(e => Track + ": RetrieveMultiple of " + e), Tracked(host));
+                Assert.Equal(new[] { "account", "opportunity" }, Names(Json.Parse("{\"a\":" + host.Organization.Rows("solution").Single()["friendlyname"] + "}")["a"]));
+            }
         }
 
         [Fact]

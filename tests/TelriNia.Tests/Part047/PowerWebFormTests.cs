@@ -107,7 +107,7 @@ namespace TelriNia.Tests.Part047
             using (var service = new WebFormService { Success = false, Message = "Unknown organization" })
             {
                 var host = Start(service.Url);
-                var solution = host.Organization.Insert(new Entity("solution") { ["uniquename"] = "PowerWebForm", ["logicalname"] = "solution" });
+                var solution = host.Organization.Insert(new Entity("solution") { ["uniquename"] = "PowerWebForm" });
 
                 Assert.Equal("There was a problem deleting your org. Please contact TelriNia support regarding this error.",
                     Refused(() => host.Service.Delete("solution", solution)));

@@ -25,14 +25,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             }
 
             var entity = context.PreEntityImages["PreEntityImage"];
-            if (!entity.Contains("logicalname"))
-            {
-                return;
-            }
 
             // Only the removal of a solution record triggers deletion; any other entity in the
             // image is ignored.
-            if (entity["logicalname"].ToString() != "solution")
+            if (entity.LogicalName != "solution")
             {
                 return;
             }
