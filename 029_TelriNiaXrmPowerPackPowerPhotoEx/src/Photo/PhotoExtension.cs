@@ -59,17 +59,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 
 		public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
 		{
-			// The longer "save..." prefixes are tested before "save"; each prefix is followed by one
-			// separator character.
-			if (strParams.StartsWith("saveuploadedphoto"))
-			{
-				SaveUploadedPhoto(pvdr, DeserializeRecord(strParams.Substring(18)));
-			}
-			else if (strParams.StartsWith("saveupdatedphotos"))
-			{
-				SaveUpdatedPhotos(pvdr, DeserializeRecords(strParams.Substring(18)));
-			}
-			else if(strParams.StartsWith("save"))
+			if(strParams.StartsWith("save"))
 			{
 				try
 				{
@@ -81,8 +71,21 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 					return ToJSONString();
 				}
 
-				SavePhoto savePhoto = Serialize(strParams.Substring(5));
-				SavePhoto(pvdr, savePhoto.Record, savePhoto.Config);
+				// The longer "save..." prefixes are tested before "save"; each prefix is followed by one
+				// separator character.
+				if (strParams.StartsWith("saveuploadedphoto"))
+				{
+					SaveUploadedPhoto(pvdr, DeserializeRecord(strParams.Substring(18)));
+				}
+				else if (strParams.StartsWith("saveupdatedphotos"))
+				{
+					SaveUpdatedPhotos(pvdr, DeserializeRecords(strParams.Substring(18)));
+				}
+				else
+				{
+					SavePhoto savePhoto = Serialize(strParams.Substring(5));
+					SavePhoto(pvdr, savePhoto.Record, savePhoto.Config);
+				}
 			}
 			else if (strParams.StartsWith("delete"))
 			{

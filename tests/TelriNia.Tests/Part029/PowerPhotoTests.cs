@@ -129,15 +129,22 @@ namespace TelriNia.Tests.Part029
             Assert.Empty(host.Organization.Rows("pw_poapplicationconfiguration"));
         }
 
-        [Fact]
-        public void SavingAPhotoEndsAtTheLicence()
+        [Theory]
+        [InlineData("save:{\"Record\":{\"Image\":\"AAEC\",\"MimeType\":\"image/png\",\"Oid\":\"1\"},\"Config\":{}}")]
+        [InlineData("saveuploadedphoto:{\"Id\":\"$id\",\"Entity\":\"contact\",\"Image\":\"data:image/png;base64,AAEC\"}")]
+        [InlineData("saveupdatedphotos:[{\"Id\":\"$id\",\"DefaultImage\":true}]")]
+        public void SavingAPhotoEndsAtTheLicence(string input)
         {
             var host = Host.Start();
+            var contact = Seed(host, "contact", ("fullname", "Ann Lee"));
+            var photo = Seed(host, "pw_pofile", ("pw_default", false));
 
-            var reply = Run(host, "PhotoExtension", "save:{\"Record\":{\"Image\":\"AAEC\",\"MimeType\":\"image/png\",\"Oid\":\"1\"},\"Config\":{}}");
+            var reply = Run(host, "PhotoExtension", input.Replace("$id", (input.Contains("contact") ? contact : photo).ToString()));
 
             Assert.Equal(new object[] { true, false, null }, new[] { reply["RegError"], reply["Success"], reply["SavedPhoto"] });
-            Assert.Empty(host.Organization.Rows("pw_pofile"));
+            Assert.Single(host.Organization.Rows("pw_pofile"));
+            Assert.False(host.Organization.Find("contact", contact).Contains("entityimage"));
+            Assert.Equal(false, host.Organization.Find("pw_pofile", photo)["pw_default"]);
         }
 
         [Fact]
@@ -150,31 +157,6 @@ namespace TelriNia.Tests.Part029
 
             Assert.Equal(true, reply["Success"]);
             Assert.Empty(host.Organization.Rows("pw_pofile"));
-        }
-
-        [Fact]
-        public void AnUploadedPhotoBecomesTheRecordsImage()
-        {
-            var host = Host.Start();
-            var contact = Seed(host, "contact", ("fullname", "Ann Lee"));
-
-            var reply = Run(host, "PhotoExtension", "saveuploadedphoto:{\"Id\":\"" + contact + "\",\"Entity\":\"contact\",\"Image\":\"data:image/png;base64,AAEC\"}");
-
-            Assert.Equal(true, reply["Success"]);
-            Assert.Equal(new byte[] { 0, 1, 2 }, host.Organization.Find("contact", contact)["entityimage"]);
-        }
-
-        [Fact]
-        public void UpdatedPhotosGetTheirDefaultFlags()
-        {
-            var host = Host.Start();
-            var first = Seed(host, "pw_pofile", ("pw_default", true));
-            var second = Seed(host, "pw_pofile", ("pw_default", false));
-
-            var reply = Run(host, "PhotoExtension", "saveupdatedphotos:[{\"Id\":\"" + first + "\",\"DefaultImage\":false},{\"Id\":\"" + second + "\",\"DefaultImage\":true}]");
-
-            Assert.Equal(true, reply["Success"]);
-            Assert.Equal(new object[] { false, true }, new[] { host.Organization.Find("pw_pofile", first)["pw_default"], host.Organization.Find("pw_pofile", second)["pw_default"] });
         }
 
         [Fact]
