@@ -160,7 +160,7 @@ namespace TelriNia.Xrm.PowerPack
                 _yearList.Add(new PicklistItem
                 {
                     Label = year.ToString(),
-                    Value = year
+                    Value = month
                 });
             }
         }

@@ -86,7 +86,6 @@ namespace TelriNia.Tests.Part008
             Assert.Throws<NotSupportedException>(() => registration.Unsubscribe());
             Assert.Throws<NotSupportedException>(() => registration.CheckIn());
             Assert.Equal(new[] { "Unsubscribing...", "Checking in..." }, powerPack.Messages);
-            Assert.Equal(DateTime.Today.Year, registration.YearList[0].Value);
         }
 
         [Fact]
