@@ -12,7 +12,6 @@ namespace TelriNia.Tests.Part034
         public void SendingABundleEndsAtTheLicenceAndNothingIsSent()
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("pops_powershareconfiguration") { ["pops_name"] = "License", ["pops_value"] = "key" });
             var ann = host.Service.Create(new Entity("contact") { ["fullname"] = "Ann Lee" });
 
             var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() => host.Service.Create(new Entity("pops_powersharebundle")
