@@ -143,6 +143,8 @@ namespace CrmHost
                         break;
                     case "fetch":
                     case "query":
+                        var first = w.Count > 3 && w[w.Count - 2] == "as" ? w[w.Count - 1] : null;
+                        if (first != null) w.RemoveRange(w.Count - 2, 2);
                         var q = new QueryExpression(w[1]) { ColumnSet = new ColumnSet(true) };
                         foreach (var c in w.Skip(2))
                         {
@@ -154,6 +156,7 @@ namespace CrmHost
                         var rows = svc.RetrieveMultiple(w[0] == "fetch" ? new FetchExpression(Names(w[1])) : (QueryBase)q);
                         output.WriteLine("  " + rows.Entities.Count + " row(s)");
                         foreach (var e in rows.Entities) Print(e);
+                        if (first != null && rows.Entities.Count > 0) names[first] = rows.Entities[0].Id;
                         break;
                     case "associate":
                     case "disassociate":
