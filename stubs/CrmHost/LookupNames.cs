@@ -1,6 +1,6 @@
 // Part of the CRM server stand-in: the server answers each lookup of a record it reads back with the primary name
 // of the record the lookup points at (from metadata.xml), whatever name the caller stored with it, and each option-set
-// or two-option value with its label from metadata.xml as a formatted value.
+// or two-option value with its label from metadata.xml as a formatted value; so are a plug-in step's images.
 using System.Linq;
 using Microsoft.Xrm.Sdk;
 
@@ -8,7 +8,7 @@ namespace CrmHost
 {
     public partial class Organization
     {
-        Entity Named(Entity e)
+        internal Entity Named(Entity e)
         {
             foreach (var a in e.Attributes.ToList())
                 if (a.Value is EntityReference r) e[a.Key] = Named(r);

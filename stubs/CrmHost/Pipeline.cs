@@ -301,8 +301,8 @@ namespace CrmHost
             return images;
         }
 
-        static Entity Image(Entity record, string attributes) =>
-            Organization.Project(record, string.IsNullOrWhiteSpace(attributes) ? new ColumnSet(true) : new ColumnSet(attributes.Split(',').Select(a => a.Trim()).ToArray()));
+        Entity Image(Entity record, string attributes) =>
+            Org.Named(Organization.Project(record, string.IsNullOrWhiteSpace(attributes) ? new ColumnSet(true) : new ColumnSet(attributes.Split(',').Select(a => a.Trim()).ToArray())));
 
         void RunStep(Entity step, string message, string entity, Guid id, int stage, ParameterCollection input, ParameterCollection output,
             ParameterCollection shared, Dictionary<string, Entity> pre, int mode = 0)

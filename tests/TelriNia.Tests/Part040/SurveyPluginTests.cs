@@ -139,5 +139,30 @@ namespace TelriNia.Tests.Part040
             Assert.Equal("An e-mail must have at least one recipient before it can be sent.", send.Detail.Message);
             Assert.Empty(host.Organization.Rows("email"));
         }
+
+        [Fact]
+        public void ACompletedSurveyEmailWithACampaignNamesItInTheLogAndRecordsACampaignResponse()
+        {
+            var host = Host.Start();
+            var owner = host.Organization.Insert(new Entity("systemuser") { ["fullname"] = "Sam" });
+            var contact = host.Organization.Insert(new Entity("contact") { ["fullname"] = "Sol Tate", ["emailaddress1"] = "sol@example.com" });
+            var response = host.Organization.Insert(new Entity("pps_response")
+            {
+                ["pps_log"] = "a@example.com", ["ownerid"] = new EntityReference("systemuser", owner), ["pps_sendcopyto"] = new EntityReference("contact", contact),
+            });
+            var mail = host.Organization.Insert(new Entity("pps_surveyemail")
+            {
+                ["regardingobjectid"] = new EntityReference("pps_response", response), ["pps_campaignid"] = new EntityReference("contact", contact),
+                ["pps_subject"] = "Done", ["pps_message"] = "Thanks", ["ownerid"] = new EntityReference("systemuser", owner),
+            });
+            host.Service.Update(new Entity("organization", host.Organization.OrganizationId) { ["allowunresolvedpartiesonemailsend"] = true });
+
+            host.Service.Update(new Entity("pps_surveyemail", mail) { ["pps_sentemailstatus"] = true });
+
+            Assert.Contains("Email send to: Sol Tate", host.Organization.Rows("email").Single().GetAttributeValue<string>("description"));
+            var campaignResponse = host.Organization.Rows("campaignresponse").Single();
+            Assert.Equal(contact, ((EntityReference)campaignResponse["pps_campaignid"]).Id);
+            Assert.Equal("Select Account: Thanks", campaignResponse["pps_message"]);
+        }
     }
 }
