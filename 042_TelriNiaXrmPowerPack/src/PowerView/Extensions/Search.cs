@@ -195,18 +195,15 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         if (!inRange)
                             continue;
 
-                        // AttributeMapping is dereferenced here without a null check, unlike in
-                        // GetColumnSet and GetOrderQuery. Date is read as DateTime, which gives
-                        // DateTime.MinValue when the attribute is absent.
                         Results.Add(new ResultItem()
                         {
                             // Set the result values
                             Id = k.Id,
 
-                            Name = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Name) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, k),
-                            Detail = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Detail) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, k),
-                            DateText = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Date) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, k),
-                            Date = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Date) ? (DateTime?)null : k.GetAttributeValue<DateTime>(searchQuery.SearchEntity.AttributeMapping.Date),
+                            Name = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Name) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, k),
+                            Detail = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Detail) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, k),
+                            DateText = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, k),
+                            Date = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? (DateTime?)null : k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date) as DateTime?,
                             Status = GetFormattedValue(k.GetAttributeValue<object>("statuscode"), "statuscode", k),
                             ModifiedOn = modifiedOn,
                             ModifiedOnDate = modifiedDT,

@@ -192,10 +192,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     Results.Add(new ResultItem
                     {
                         Id = entity.Id,
-                        Name = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Name) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, entity),
-                        Detail = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Detail) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, entity),
-                        DateText = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Date) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, entity),
-                        Date = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping.Date) ? null : (DateTime?)entity.GetAttributeValue<DateTime>(searchQuery.SearchEntity.AttributeMapping.Date),
+                        Name = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Name) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, entity),
+                        Detail = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Detail) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, entity),
+                        DateText = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? null : ExtractValue(entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, entity),
+                        Date = String.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? null : entity.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date) as DateTime?,
                         Status = ExtractValue(entity.GetAttributeValue<object>("statuscode"), "statuscode", entity),
                         ModifiedOn = ExtractValue(entity.GetAttributeValue<DateTime>("modifiedon"), "modifiedon", entity),
                         ModifiedOnDate = entity.GetAttributeValue<DateTime>("modifiedon"),
