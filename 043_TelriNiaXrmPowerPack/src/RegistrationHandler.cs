@@ -23,12 +23,12 @@ namespace TelriNia.Xrm.PowerPack
             try
             {
                 //intercept the call for the configuration entity at the postoperation stage
-                if (pluginExecutionContext.Stage == 40 && pluginExecutionContext.MessageName.Equals("Retrieve", StringComparison.InvariantCultureIgnoreCase) 
+                if (pluginExecutionContext.Stage == 40 && pluginExecutionContext.MessageName.Equals("RetrieveMultiple", StringComparison.InvariantCultureIgnoreCase) 
                         && pluginExecutionContext.PrimaryEntityName.Equals(configurationEntity.EntityName, StringComparison.InvariantCultureIgnoreCase)
-                        && pluginExecutionContext.InputParameters.Contains("Target"))
+                        && pluginExecutionContext.InputParameters.Contains("Query"))
                 {
                     //is the request containing the token?
-                    QueryExpression qe = pluginExecutionContext.InputParameters["Target"] as QueryExpression;
+                    QueryExpression qe = pluginExecutionContext.InputParameters["Query"] as QueryExpression;
                     if (qe != null && qe.Criteria != null && qe.Criteria.Conditions != null)
                     {
                         // Only queries that carry the marker token as the first value of the
