@@ -38,6 +38,13 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
                     RaisePropertyChanged("SelectedNameAttribute");
                     RaisePropertyChanged("SelectedDetailAttribute");
                 }
+                else
+                {
+                    SelectedNameAttribute = null;
+                    SelectedDetailAttribute = null;
+                    RaisePropertyChanged("SelectedNameAttribute");
+                    RaisePropertyChanged("SelectedDetailAttribute");
+                }
             }
         }
 
