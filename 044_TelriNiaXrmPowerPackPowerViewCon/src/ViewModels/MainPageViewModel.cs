@@ -1072,9 +1072,14 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             }
             catch (Exception ex)
             {
-                // After an error the busy flag is not reset, so the screen stays busy until
-                // something else clears it.
-                RaiseCrmServiceError(ex);
+                // After an error the busy flag is reset and the error is reported on the UI
+                // thread.
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    IsBusy = false;
+                    Progress = "";
+                    RaiseCrmServiceError(ex);
+                });
             }
         }
 
@@ -1124,7 +1129,12 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             }
             catch (Exception ex)
             {
-                RaiseCrmServiceError(ex);
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    IsBusy = false;
+                    Progress = "";
+                    RaiseCrmServiceError(ex);
+                });
             }
         }
 
