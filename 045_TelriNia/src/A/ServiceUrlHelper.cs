@@ -58,7 +58,7 @@ namespace A
         {
             // Raising the size limits to Int32.MaxValue lets large replies through instead of
             // failing with the default quota.
-            System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding(System.ServiceModel.BasicHttpSecurityMode.Transport) { MaxReceivedMessageSize = Int32.MaxValue, MaxBufferPoolSize = Int32.MaxValue, SendTimeout = TimeSpan.FromMinutes(2), }; 
+            System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding(System.ServiceModel.BasicHttpSecurityMode.Transport) { MaxReceivedMessageSize = Int32.MaxValue, MaxBufferSize = Int32.MaxValue, MaxBufferPoolSize = Int32.MaxValue, SendTimeout = TimeSpan.FromMinutes(2), }; 
 
             System.ServiceModel.EndpointAddress address = new System.ServiceModel.EndpointAddress(endpointUrl); 
 
