@@ -67,7 +67,7 @@ public class GoToWebinarApi
         {
             // Any exception, including a non-success status, is reported as false rather than
             // thrown.
-            b = this.GetWebinars(organizerKey).Success;
+            b = new GoToWebinarApi(accessToken).GetWebinars(organizerKey).Success;
         }
         catch (Exception ex) { return b; }
         return b;
@@ -187,7 +187,7 @@ public class GoToWebinarApi
 
             string data = ToJSONString(registrant);
 
-            HttpResponseMessage response = http.PostAsync(response_url, new StringContent(data)).Result;//response with a 401 or 500 will not throw an exception
+            HttpResponseMessage response = http.PostAsync(response_url, new StringContent(data, Encoding.UTF8, "application/json")).Result;//response with a 401 or 500 will not throw an exception
             var ensureSuccess = response.EnsureSuccessStatusCode();//will throw an exception unless 200
             string membersJson = response.Content.ReadAsStringAsync().Result;
         }
