@@ -444,6 +444,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         else
                         {
                             eAccessToken["mp_name"] = "AccessTokenKey";
+                            eAccessToken["mp_value"] = objTokenResponse.accessToken;
                             Guid accessTokenGuid = service.Create(eAccessToken);
                             tracer.Trace("Successfully Created the Acces Token record.");
                         }
