@@ -53,6 +53,9 @@ namespace TelriNia.Tests.Part047
             Assert.Equal("Generic Exception", Refused(() => host.Service.Delete("spf_landingpagebullet", orphan)));
             Assert.Contains(host.Trace, t => t.StartsWith("crmLandingPageId is null"));
             Assert.Equal(string.Format(Down, "PowerWebForm.svc"), Refused(() => host.Service.Delete("spf_webform", form)));
+            // A web form without a label position is sent to the service all the same.
+            var bare = host.Organization.Insert(new Entity("spf_webform"));
+            Assert.Equal(string.Format(Down, "spf_webforms"), Refused(() => host.Service.Update(new Entity("spf_webform", bare) { ["spf_name"] = "Contact" })));
             Assert.NotNull(host.Organization.Find("spf_webform", form));
         }
 

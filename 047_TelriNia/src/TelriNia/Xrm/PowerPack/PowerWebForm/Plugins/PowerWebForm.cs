@@ -828,12 +828,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             else
             {
 
-                // Unlike RedirectMode below, there is no null check here. When spf_labelposition
-                // is missing from both Target and the pre-image, preLp.Value throws a
-                // NullReferenceException, and the user sees "Generic Exception".
+                // As with RedirectMode below, when spf_labelposition is missing from both Target
+                // and the pre-image, LabelPosition keeps the WebForm default.
                 OptionSetValue preLp = preEntity.GetAttributeValue<OptionSetValue>("spf_labelposition");
-                LabelPosition preLablePos;
-                wf.LabelPosition = (Enum.TryParse<LabelPosition>(preLp.Value.ToString(), true, out preLablePos)) ? (LabelPosition)preLablePos : default(LabelPosition);
+                if (preLp != null)
+                {
+                    LabelPosition preLablePos;
+                    wf.LabelPosition = (Enum.TryParse<LabelPosition>(preLp.Value.ToString(), true, out preLablePos)) ? (LabelPosition)preLablePos : default(LabelPosition);
+                }
             }
 
             OptionSetValue rm = target.GetAttributeValue<OptionSetValue>("spf_redirectmode");
