@@ -34,8 +34,11 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
 
             var entities = service.RetrieveMultiple(fetch);
 
-            var result = entities.Entities.FirstOrDefault()
-                            .GetAttributeValue<string>(m_ValueField);
+            var record = entities.Entities.FirstOrDefault();
+            if (record == null)
+                return false;
+
+            var result = record.GetAttributeValue<string>(m_ValueField);
 
             return FromJSONString<ComponentValidationResponse>(result).AnyExist;
         }
