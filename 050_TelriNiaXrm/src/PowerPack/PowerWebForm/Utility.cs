@@ -88,7 +88,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     }
                 };
 
-                result = service.RetrieveMultiple(queryOrgURL).Entities[0].Attributes["sdkmessageprocessingstepsecureconfigid"].ToString();
+                var configRef = service.RetrieveMultiple(queryOrgURL).Entities[0].GetAttributeValue<EntityReference>("sdkmessageprocessingstepsecureconfigid");
+                if (configRef != null)
+                    result = service.Retrieve(configRef.LogicalName, configRef.Id, new ColumnSet("secureconfig")).GetAttributeValue<string>("secureconfig") ?? string.Empty;
             }
             catch (Exception ex)
             {
