@@ -59,13 +59,22 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 System.IO.StreamReader sr;
                 String sResponseData;
 
-                // An HTTP error status still carries a JSON body. It is read into the same
+                // An HTTP error status usually carries a JSON body. It is read into the same
                 // Response shape, so members the error omits stay null and print as empty.
                 using (sr = new System.IO.StreamReader(exc.Response.GetResponseStream()))
                 {
                     sResponseData = sr.ReadToEnd();
 
-                    Response response = this.Deserialize<Response>(sResponseData);
+                    Response response;
+                    try
+                    {
+                        response = this.Deserialize<Response>(sResponseData);
+                    }
+                    catch (Exception)
+                    {
+                        sbResult.Append(exc.Message);
+                        return sbResult.ToString();
+                    }
 
                     sbResult.AppendFormat("<h2>Edit the registrant's @ GoToWebinar</h2>", new object[] { });
                     sbResult.AppendFormat(String.Format("<p>{0}</p>", response.description), new object[] { });
