@@ -23,8 +23,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
         }
 
         /// <summary>
-        /// Validity is judged by whether listing webinars succeeds; the accessToken argument is not
-        /// used, the stored token is what gets sent.
+        /// Validity is judged by whether listing webinars with the given accessToken succeeds.
         /// </summary>
         public bool IsAccessTokenValid(string accessToken, string organizerKey)
         {
@@ -33,7 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
             // token is treated as invalid and false is returned.
             try
             {
-                retVal = GetWebinars(organizerKey).Success; //There might be a better way to check is AccessToken has expired
+                retVal = new GoToWebinarApi(accessToken).GetWebinars(organizerKey).Success; //There might be a better way to check is AccessToken has expired
             }
             catch (Exception e)
             {
@@ -59,9 +58,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
             {
                 try
                 {
-                    // Credentials go into the query string unescaped, so a value containing & or =
-                    // changes the parameters sent.
-                    string url = string.Format(_baseUrl + _authString, userName, password, consumerKey);
+                    // Credentials are escaped before going into the query string, so a value
+                    // containing & or = does not change the parameters sent.
+                    string url = string.Format(_baseUrl + _authString, Uri.EscapeDataString(userName), Uri.EscapeDataString(password), Uri.EscapeDataString(consumerKey));
 
                     var response = client.GetAsync(url).Result;
 
@@ -90,7 +89,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
             {
                 try
                 {
-                    string url = string.Format(_baseUrl + _authString, userName, password, consumerKey);
+                    string url = string.Format(_baseUrl + _authString, Uri.EscapeDataString(userName), Uri.EscapeDataString(password), Uri.EscapeDataString(consumerKey));
 
                     var response = client.GetAsync(url).Result;
 
@@ -153,9 +152,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
             {
                 string url = string.Format(_baseUrl + _webinarPath + @"/organizers/{0}/webinars/{1}/registrants", organizerKey, webinarKey);
                 string content = ToJSONString(registrant);
-                // StringContent defaults to text/plain, so no JSON content type is declared on the
-                // body.
-                var response = client.PostAsync(url, new StringContent(content)).Result;
+                // The body is declared as UTF-8 JSON.
+                var response = client.PostAsync(url, new StringContent(content, Encoding.UTF8, "application/json")).Result;
                 response.EnsureSuccessStatusCode();
                 var result = response.Content.ReadAsStringAsync().Result;
             }
