@@ -11,11 +11,11 @@ namespace TelriNia.Tests.Part050
         internal const int New = 311060000, Processing = 311060001, DetailsSelected = 311060002, Denied = 311060005, Failed = 311060006;
 
         /// <summary>A web form with one field, and the details JSON of a post of it: a value of that field and an attachment;
-        /// the processor's cleanup setting (053) holds the given flag.</summary>
-        internal static (CrmServer, Guid, string) WebForm(bool cleanupFlag = false)
+        /// the processor's cleanup setting (053) holds the given flag, or is absent.</summary>
+        internal static (CrmServer, Guid, string) WebForm(bool? cleanupFlag = false)
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("powr_setting") { ["powr_name"] = "2.0.19.3 Solution Cleanup - Core (managed)", ["powr_value"] = "{\"AnyExist\":" + cleanupFlag.ToString().ToLower() + "}" });
+            if (cleanupFlag != null) host.Organization.Insert(new Entity("powr_setting") { ["powr_name"] = "2.0.19.3 Solution Cleanup - Core (managed)", ["powr_value"] = "{\"AnyExist\":" + cleanupFlag.ToString().ToLower() + "}" });
             var form = host.Organization.Insert(new Entity("ppfm_webform") { ["ppfm_name"] = "Contact us" });
             var field = host.Organization.Insert(new Entity("powerf_webformfield") { ["ppfm_webform"] = new EntityReference("ppfm_webform", form) });
             var json = "{\"WebFormId\":\"" + form + "\",\"Subject\":\"Contact us 2024\",\"OverriddenCreatedOn\":\"\\/Date(1704067200000)\\/\",\"ActivityDetails\":["

@@ -32,6 +32,8 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
             query.Criteria.AddCondition(_nameField, ConditionOperator.Equal, _cleanupExtensionMessage);
             query.NoLock = true;
             Entity first = service.RetrieveMultiple(query).Entities.FirstOrDefault();
+            if (first == null)
+                return false;
             string response = first.GetAttributeValue<string>(_valueField);
             var responseObject = DeserializeResponse<ComponentValidationResponse>(response);
             return responseObject.AnyExist;
