@@ -360,9 +360,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             {
                                 if (webform.RelatedEntityName == "campaignresponse" && webform.CampaignId != null)
                                 {
-                                    // Only the Id is set here. LogicalName stays as it was, which
-                                    // is unset unless an earlier match filled it.
-                                    updateRegarding.Id = webform.CampaignId.Id;
+                                    // The submission regards the form's campaign, logical name included.
+                                    updateRegarding = SetRegardingObject(webform.CampaignId.Id, webform.CampaignId.LogicalName, tracer);
                                 }
                                 else
                                 {
@@ -472,7 +471,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                     {
                                         if (((OptionSetValue)webFormActivityDetail.Attributes["powr_matchcriteria"]).Value.Equals(311060009))
                                         {
-                                            if (!string.IsNullOrWhiteSpace(formField.Attributes["powr_value"].ToString()))
+                                            if (!string.IsNullOrWhiteSpace(formField.GetAttributeValue<string>("powr_value")))
                                             {
                                                 tracer.Trace("Found matching record with the OptIn criteria setting to optIsSet to true..");
                                                 PowerPack_OptInHandling(formField.Attributes["powr_value"].ToString(), webFormActivity.GetAttributeValue<EntityReference>("powr_webform"), service, tracer);
@@ -1185,7 +1184,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                 ConditionExpression campaignCondition = new ConditionExpression();
                                 campaignCondition.AttributeName = "campaignid";
                                 campaignCondition.Operator = ConditionOperator.Equal;
-                                campaignCondition.Values.Add(webform.CampaignId);
+                                campaignCondition.Values.Add(webform.CampaignId.Id);
                                 filter.Conditions.Add(campaignCondition);
                             }
                         }
@@ -1305,7 +1304,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             var firstInstanceFormField = new List<Guid>();
             try
             {
-                if (!(primary.Entities.Count == 0 || secondary.Entities.Count == 0))
+                if (secondary != null && !(primary.Entities.Count == 0 || secondary.Entities.Count == 0))
                 {
                     foreach (var secondaryResult in primary.Entities)
                     {
@@ -1361,7 +1360,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
             try
             {
-                if (formFields.Entities.Count != 0 && webFormActivityDetails.Entities.Count != 0)
+                if (webFormActivityDetails != null && formFields.Entities.Count != 0 && webFormActivityDetails.Entities.Count != 0)
                 {
                     foreach (var formField in formFields.Entities)
                     {
