@@ -1,7 +1,6 @@
 // Stand-in for Silverlight's System.Windows.Data.PagedCollectionView (not in WPF): a view of its source that shows one
 // page of PageSize items (all of them while PageSize is 0) after filtering and sorting, which WPF's ListCollectionView
-// does. GetItemAt takes the index over the whole filtered, sorted collection, as its callers use it (PageIndex * PageSize
-// is the first item of the page); the list that WPF shows uses the base class's page positions.
+// does. GetItemAt, as its indexer, takes the index on the current page.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,11 +70,6 @@ namespace System.Windows.Data
         public object this[int index]
         {
             get { return base.GetItemAt(index); }
-        }
-
-        public new object GetItemAt(int index)
-        {
-            return _sorted[index];
         }
 
         protected override void RefreshOverride()

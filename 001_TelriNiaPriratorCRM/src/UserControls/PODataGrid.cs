@@ -78,10 +78,9 @@ namespace TelriNia.Prirator.CRM.UserControls{
 					}
 					try{
 						for (int i = 0; i < Columns.Count; i++){
-							// Walks the item indexes of the current page, e.g. PageIndex 2 with
-							// PageSize 10 covers 20 to 29.
-							int counter = ((PagedCollectionView)ItemsSource).PageIndex * ((PagedCollectionView)ItemsSource).PageSize;
-							for (; counter < (((PagedCollectionView)ItemsSource).PageIndex + 1) * ((PagedCollectionView)ItemsSource).PageSize; counter++){
+							// Walks the item indexes of the current page, which the paged view counts from 0.
+							int counter = 0;
+							for (; counter < ((PagedCollectionView)ItemsSource).PageSize; counter++){
 								Style myColor = Application.Current.Resources["PODataGridCellStyle"] as Style;
 								#region Highlights cells of sorted columns
 								for (int k = 0; k < ((PagedCollectionView)ItemsSource).SortDescriptions.Count; k++){

@@ -100,7 +100,7 @@ namespace TelriNia.Prirator.CRM.UserControls
 		{
 			if (sender != null)
 			{
-				if (ShowPages)
+				if (ShowPages && ItemsSource != null)
 				{
 					//Update Ordered Cell Style
 					PagedCollectionView source;
@@ -122,7 +122,7 @@ namespace TelriNia.Prirator.CRM.UserControls
 							// Only rows on the current page are styled. Rows past the end of the
 							// last page make GetItemAt fail, and the empty catch swallows that,
 							// ending styling for the pass.
-							for (int row = source.PageIndex * source.PageSize; row < (source.PageIndex + 1) * source.PageSize; row++)
+							for (int row = 0; row < source.PageSize; row++)
 							{
 								//Set the default Style
 								var style = Application.Current.Resources["CellDefaultStyle"] as Style;

@@ -95,10 +95,10 @@ namespace TelriNia.Prirator.CRM.UserControls
                         {
 
 
-                            //resolve row highlighting by resolving to list indexers = to page size times current page index;
-                            int index = pcv.PageIndex * pcv.PageSize;
+                            //resolve row highlighting by the paged view's indexers, which count from 0 on the current page;
+                            int index = 0;
 
-                            while (index < (pcv.PageIndex + 1) * pcv.PageSize)
+                            while (index < pcv.PageSize)
                             {
                                 Style passedStyle = Application.Current.Resources["oddEntityRow"] as Style;
 
