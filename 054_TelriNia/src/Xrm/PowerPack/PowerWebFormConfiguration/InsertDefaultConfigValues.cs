@@ -115,6 +115,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
             {
                 pstrMessage = pstrMessage + "\n\nHTTP Response: " + pstrJson;
             }
+            RaiseErrorMessage(pstrMessage);
         }
 
         /// <summary>
