@@ -81,15 +81,16 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
             Result<string> result;
             try
             {
-                // Both channel and factory are closed even when the call throws, so a failed call
-                // leaves no open connection.
+                // Both channel and factory are closed, or aborted when faulted, even when the call
+                // throws, so a failed call leaves no open connection.
                 result = clientChannel.TestCrmUsernameAndPassword(info);
                 tracer.Trace("TestCRMCredentials complete");
             }
             finally
             {
-                ((ICommunicationObject)clientChannel).Close();
-                cf.Close();
+                ICommunicationObject channelObject = (ICommunicationObject)clientChannel;
+                if (channelObject.State == CommunicationState.Faulted) channelObject.Abort(); else channelObject.Close();
+                if (cf.State == CommunicationState.Faulted) cf.Abort(); else cf.Close();
             }
             if (result.Success)
             {
