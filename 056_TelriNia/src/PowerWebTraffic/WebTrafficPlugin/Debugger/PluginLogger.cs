@@ -17,8 +17,10 @@ namespace TelriNia.PowerWebTraffic.WebTrafficPlugin.Debugger
     public class PluginLogger
     {
         private static volatile PluginLogger instance;
-        private IOrganizationService Service;
-        private ITracingService tracingService;
+        [ThreadStatic]
+        private static IOrganizationService Service;
+        [ThreadStatic]
+        private static ITracingService tracingService;
         private PluginLoggerConfig config;
         private bool logInfo;
         private bool logWarn;
@@ -53,10 +55,10 @@ namespace TelriNia.PowerWebTraffic.WebTrafficPlugin.Debugger
                     }
                 }
             }
-            // These assignments are not locked, so concurrent callers can overwrite each other's
-            // service and tracing service on the shared instance.
-            instance.Service = service;
-            instance.tracingService = tracingService;
+            // The service and tracing service are held per thread, so concurrent callers each
+            // keep their own.
+            Service = service;
+            PluginLogger.tracingService = tracingService;
             // Reads the level from the settings record on every CreateInstance call, so level
             // changes apply without a reload.
             instance.setLogLevel();
