@@ -24,6 +24,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
         private static int pluginminutes = 0;
         private static DateTime pluginexecutiontime;
         private static List<string> pluginaccounts = new List<string>();
+        private static readonly object pluginlock = new object();
         private FetchData fetchrecord = new FetchData();
 
         #endregion
@@ -78,9 +79,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                 // when fired should check whether how long it is since last webtracking plugin
                 int entityCount = 0;
                 bool checkdate;
+                DateTime runtime;
                 EntityCollection pageAccessCollection;
 
                 // get configuration records from powerwebtraffic setting entity
+                lock (pluginlock)
+                {
                 if (pluginminutes == 0)
                 {
                     pluginminutes = 10;
@@ -107,6 +111,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                 // Set before the summaries are built, so a failure below still holds off further
                 // runs for a full interval.
                 pluginexecutiontime = DateTime.Now;
+                runtime = pluginexecutiontime;
+                }
 
                 pageAccessCollection = new EntityCollection();
 
@@ -117,13 +123,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                         if (checkdate)
                         {
                             // Yesterday is rebuilt before today for each account.
-                            fetchrecord.CalculateSummaryByDate(pluginaccount, pluginexecutiontime.AddDays(-1), service);
+                            fetchrecord.CalculateSummaryByDate(pluginaccount, runtime.AddDays(-1), service);
                         }
-                        fetchrecord.CalculateSummaryByDate(pluginaccount, pluginexecutiontime, service);
+                        fetchrecord.CalculateSummaryByDate(pluginaccount, runtime, service);
                     }
 
                     // Stores the run time only after every account has been summarised.
-                    fetchrecord.UpdateConfigurationSetting(service, pluginexecutiontime);
+                    fetchrecord.UpdateConfigurationSetting(service, runtime);
 
                 }
                 catch (Exception ex)
