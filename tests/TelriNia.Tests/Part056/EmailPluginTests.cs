@@ -8,9 +8,9 @@ namespace TelriNia.Tests.Part056
     {
         static string Send(CrmHost.CrmServer host, EntityReference tracking, EntityReference recipient, string body)
         {
-            var to = new EntityCollection();
-            to.Entities.Add(new Entity("activityparty") { ["partyid"] = recipient });
-            var id = host.Service.Create(new Entity("email") { ["poc_emailtrackingurl"] = tracking, ["to"] = to, ["poc_customfield"] = body });
+            var email = new Entity("email") { ["poc_emailtrackingurl"] = tracking, ["poc_customfield"] = body };
+            if (recipient != null) email["to"] = new EntityCollection { Entities = { new Entity("activityparty") { ["partyid"] = recipient } } };
+            var id = host.Service.Create(email);
             return host.Organization.Find("email", id).GetAttributeValue<string>("poc_customfield");
         }
 
@@ -39,6 +39,7 @@ namespace TelriNia.Tests.Part056
 
             Assert.Equal("<a href='http://example.com/?utm_campaign=l" + lead.Id + "'>", Send(host, account, lead, "<a href='http://example.com/'>"));
             Assert.Equal("<a href='http://example.com/'>", Send(host, account, account, "<a href='http://example.com/'>"));
+            Assert.Equal("<a href='http://example.com/'>", Send(host, account, null, "<a href='http://example.com/'>"));
         }
     }
 }

@@ -80,7 +80,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                     // recipient type.
                     if ((target.LogicalName == "contact") || (target.LogicalName == "lead") || (target.LogicalName == "account"))
                     {
-                        EntityCollection recipients = (EntityCollection)ent.Attributes["to"];
+                        EntityCollection recipients = ent.GetAttributeValue<EntityCollection>("to") ?? new EntityCollection();
 
                         // Recipients that are not contact or lead, such as system users, are
                         // skipped.
