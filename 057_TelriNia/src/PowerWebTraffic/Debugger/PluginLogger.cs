@@ -58,16 +58,17 @@ namespace TelriNia.PowerWebTraffic.Debugger
                 }
             }
 
-            // Service, tracing service and switches are replaced on every call, even when the
-            // instance already existed, so the last caller's services are the ones used by all
-            // holders of the instance.
-            _instance.service = service;
-            _instance.tracingService = tracingService;
+            // Each call gets its own logger holding that caller's service, tracing service and
+            // switches; Instance returns the most recently created one.
+            var logger = new PluginLogger(_instance.config);
+            logger.service = service;
+            logger.tracingService = tracingService;
             // Re-reads the level on every CreateInstance, so a changed settings record takes
             // effect at the next creation call.
-            _instance.InitSwitch();
+            logger.InitSwitch();
+            _instance = logger;
 
-            return _instance;
+            return logger;
         }
         /// <summary>
         /// 单件实例
