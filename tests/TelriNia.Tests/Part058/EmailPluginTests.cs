@@ -47,6 +47,7 @@ namespace TelriNia.Tests.Part058
 
             Assert.Contains("/offer?ti=4%7C" + lead.Id + "\"", Send(host, campaign, account, lead));
             Assert.Equal(Body, Send(host, account));
+            Assert.Equal(Body, Send(host, campaign));
         }
     }
 }

@@ -83,7 +83,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                     // the first contact or lead recipient in "to"; other recipients are skipped.
                     if (regardingObjectEntity.LogicalName == "campaign" || regardingObjectEntity.LogicalName == "bulkoperation" || regardingObjectEntity.LogicalName == "campaignactivity")
                     {
-                        EntityCollection emailRecipientCollection = (EntityCollection)pTargetEntity.Attributes["to"];
+                        EntityCollection emailRecipientCollection = pTargetEntity.GetAttributeValue<EntityCollection>("to") ?? new EntityCollection();
                         foreach (var entity in emailRecipientCollection.Entities)
                         {
                             if (entity.Contains("partyid"))
