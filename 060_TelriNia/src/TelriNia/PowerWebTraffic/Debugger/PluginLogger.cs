@@ -11,10 +11,11 @@ namespace TelriNia.PowerWebTraffic.Debugger
     public class PluginLogger
     {
         /// <summary>
-        /// A single logger shared by every plug-in instance in the process; volatile makes
-        /// double-checked creation see a fully built object.
+        /// One logger per thread, so concurrent plug-in executions in the process do not share
+        /// service, tracer or levels.
         /// </summary>
-        private static volatile PluginLogger _instance;
+        [ThreadStatic]
+        private static PluginLogger _instance;
         private IOrganizationService _service;
         private ITracingService _tracer;
         private PluginLoggerConfig _config;
@@ -25,7 +26,7 @@ namespace TelriNia.PowerWebTraffic.Debugger
 
         /// <summary>
         /// The config given on first creation is kept; configs passed to later CreateInstance calls
-        /// are ignored.
+        /// on the same thread are ignored.
         /// </summary>
         private PluginLogger(PluginLoggerConfig config)
         {
@@ -52,8 +53,7 @@ namespace TelriNia.PowerWebTraffic.Debugger
                 }
             }   
 
-            // Service, tracer and levels are replaced on every call on the shared instance, so
-            // concurrent executions can overwrite each other's service.
+            // Service, tracer and levels are replaced on every call on this thread's instance.
             _instance._service = service;
             _instance._tracer = tracingService;
             _instance.ReadConfigSetting();
