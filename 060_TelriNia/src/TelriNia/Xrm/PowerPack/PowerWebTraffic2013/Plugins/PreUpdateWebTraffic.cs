@@ -79,8 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
 
                             DateTime utcpageTimestamp = DateTime.UtcNow;
                             // Without a timestamp in the update, the current time is used here,
-                            // yet updateTimeSpanOnMessages reads the attribute directly and throws
-                            // if it is missing.
+                            // and updateTimeSpanOnMessages falls back to the current time as well.
                             if (entity.Contains(StringTable.GetString(66)))
                             {
                                 utcpageTimestamp = (DateTime)entity[StringTable.GetString(66)];
@@ -122,9 +121,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             EntityCollection externalidMessages = service.RetrieveMultiple(new FetchExpression(fetchXml));
             bool last = false;
 
-            // The current record's timestamp is required; a missing attribute throws here and is
-            // reported by Execute as a plug-in failure.
-            DateTime currentpageTimyestamp = (DateTime)currentTraffic[StringTable.GetString(66)];
+            // Without a timestamp on the current record, the current time is used instead.
+            DateTime currentpageTimyestamp = currentTraffic.Contains(StringTable.GetString(66)) ? (DateTime)currentTraffic[StringTable.GetString(66)] : DateTime.UtcNow;
             // Starts equal to the current timestamp, so a first match gives zero seconds since the
             // last record and the current record is left unchanged.
             DateTime lastpageTimestamp = currentpageTimyestamp;
