@@ -28,8 +28,8 @@ namespace TelriNia.PowerWebTraffic.Debugger
         }
 
         /// <summary>
-        /// Only the first config is kept. Later calls replace service and tracing service and
-        /// reread the switch, so concurrent callers share whichever was set last.
+        /// Only the first config is kept. Each call returns its own logger with the given service
+        /// and tracing service and a freshly read switch; Instance returns the one created last.
         /// </summary>
         public static PluginLogger CreateInstance(PluginLoggerConfig config, IOrganizationService service, ITracingService tracingService)
         {
@@ -44,11 +44,13 @@ namespace TelriNia.PowerWebTraffic.Debugger
                 }
             }
 
-            _instance.service = service;
-            _instance.tracingService = tracingService;
-            _instance.InitSwitch();
+            PluginLogger logger = new PluginLogger(_instance.config);
+            logger.service = service;
+            logger.tracingService = tracingService;
+            logger.InitSwitch();
+            _instance = logger;
 
-            return _instance;
+            return logger;
         }
 
         /// <summary>
