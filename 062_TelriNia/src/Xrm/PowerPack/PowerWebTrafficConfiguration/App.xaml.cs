@@ -47,7 +47,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
             try
             {
                 string error = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-                error = error.Replace('"', '\'').Replace(@"\", @"\\");
+                error = error.Replace('"', '\'').Replace(@"\", @"\\").Replace("\r\n", @"\n").Replace("\r", @"\n").Replace("\n", @"\n");
 
                 HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " +  error + "\");");
             }
