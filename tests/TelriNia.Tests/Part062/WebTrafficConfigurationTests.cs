@@ -70,7 +70,7 @@ namespace TelriNia.Tests.Part062
         public void ThePropertyLinesAreReadAddedAndSavedAsSetupRecords()
         {
             var host = Host.Start();
-            var key = host.Organization.Insert(new Sdk.Entity("setup_") { ["poname"] = "name eq 'Key", ["povalue"] = "UA-1" });
+            var key = host.Organization.Insert(new Sdk.Entity("setup_") { ["poname"] = "Key", ["povalue"] = "UA-1" });
             host.Organization.Insert(new Sdk.Entity("setup_") { ["poname"] = "", ["povalue"] = "unnamed" });
             using (new Screen(host))
             {
@@ -88,7 +88,7 @@ namespace TelriNia.Tests.Part062
                 var added = screen.SetupProperties.Last();
                 Assert.Equal(new object[] { "Key", "", "" }, new object[] { added.Name, added.Value, added.OValue });
                 var rows = host.Service.RetrieveMultiple(new Sdk.Query.QueryExpression("setup_") { ColumnSet = new Sdk.Query.ColumnSet(true) }).Entities;
-                Assert.Equal(new[] { "name eq 'Key=UA-2", "=unnamed", "name eq 'Key=" }, rows.Select(r => r["poname"] + "=" + r["povalue"]));
+                Assert.Equal(new[] { "Key=UA-2", "=unnamed", "Key=" }, rows.Select(r => r["poname"] + "=" + r["povalue"]));
                 Assert.Equal(added.Id, rows.Last().Id);
                 Assert.Equal("UA-2", line.OValue);
                 Assert.False(screen.IsBusy);

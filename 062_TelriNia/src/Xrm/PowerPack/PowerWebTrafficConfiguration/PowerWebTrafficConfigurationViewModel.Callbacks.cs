@@ -5,9 +5,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
 {
     public partial class PowerWebTrafficConfigurationViewModel
     {
-        // The prefix AddPropertyItem stores before a property's name; a line read back keeps the bare name.
-        private const string storedNamePrefix = "name eq '";
-
         /// <summary>
         /// The setup rows that RetrieveSetup asked for: each becomes a line of the grid, its stored value also kept
         /// as OValue, so that SaveSetup sends only the lines changed since.
@@ -28,7 +25,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
                     SetupProperties.Add(new PropertyItem
                     {
                         Id = new Guid(retrieveValue(result[ConfigKey.PrimaryKey])),
-                        Name = name.StartsWith(storedNamePrefix) ? name.Substring(storedNamePrefix.Length) : name,
+                        Name = name,
                         Value = value,
                         OValue = value
                     });

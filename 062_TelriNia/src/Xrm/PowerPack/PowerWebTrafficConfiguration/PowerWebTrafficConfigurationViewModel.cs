@@ -138,9 +138,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
             ScriptObject scriptSync = null;
 
             JsonObject json = new JsonObject();
-            // The filter-style prefix is stored as part of the name, so the stored POName begins
-            // with "name eq '" followed by the property name and no closing quote.
-            json["POName"] = "name eq '" + propertyname;
+            // The property name is stored as-is in POName.
+            json["POName"] = propertyname;
             json["POValue"] = propertyValue;
 
             String request = json.ToString();
