@@ -433,14 +433,16 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
+                    RPEntity target = _selectedEntity != null && _selectedEntity.LogicalName == entityMetadata.LogicalName ? _selectedEntity : Entities.FirstOrDefault(e => e.LogicalName == entityMetadata.LogicalName);
+                    bool shown = target != null && target == _selectedEntity;
                     foreach (RPAttribute att in attributes)
                     {
-                        _attributes.Add(att);
+                        if (shown) _attributes.Add(att);
                         // The fetched attributes are cached on the entity, so selecting it again
                         // is served from that list by LoadAttributes without another request.
-                        _selectedEntity.Attributes.Add(att);
+                        if (target != null) target.Attributes.Add(att);
                     }
-                    RaisePropertyChanged("Attributes");
+                    if (shown) RaisePropertyChanged("Attributes");
                     Processing = false;
                 });
             }
@@ -465,6 +467,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                     entity = results.Entities[0];
                     configXml = entity[_configuration.POValue].ToString();
                     TransformConfigFromXml(configXml);
+                    Deployment.Current.Dispatcher.BeginInvoke(() => SetCurrentConfig());
                 }
 
                 if (ConfigLoaded != null)
@@ -601,11 +604,10 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                             config.Attributes.Add(new RPAttribute() { DisplayName = att.Value, Name = att.Value, Label = att.Attribute("label").Value });
                         }
                     }
-                    // Add throws on a logical name already in the dictionary, so loading a second
-                    // time into the same instance, or XML with a repeated element name, fails and
-                    // lands in ExceptionHandler. Any entries parsed before the repeat stay in the
-                    // dictionary.
-                    _entityToConfigDict.Add(entityLogicalName, config);
+                    // An entry already in the dictionary under this logical name, such as one
+                    // created by SetCurrentConfig before the load or a repeated element name, is
+                    // replaced by the parsed config.
+                    _entityToConfigDict[entityLogicalName] = config;
                 }
             }
         }
