@@ -179,8 +179,11 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                            }
                                            finally
                                            {
-                                               Progress = "";
-                                               Processing = false;
+                                               Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                                   {
+                                                       Progress = "";
+                                                       Processing = false;
+                                                   });
                                            }
                                        };
                 vm.LoadConfig();
@@ -331,6 +334,11 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                    catch (Exception exception)
                                    {
                                        Handle(exception);
+                                       Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                           {
+                                               Progress = "";
+                                               Processing = false;
+                                           });
                                    }
                                }, new object[] { request, soapService });
             }

@@ -83,6 +83,10 @@ namespace TelriNia.Tests.Part063
 
                 pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = task });
                 Assert.Same(record, pane.CurrentRecord);
+                // A record that is gone is reported, and the pane is no longer busy.
+                pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = Guid.NewGuid() });
+                Screen.Until(() => message != null && !pane.Processing);
+                message = null;
                 pane.RetrieveRecord(new Request { EntityName = "contact", ObjectId = account });
                 Screen.Until(() => message != null);
                 Assert.Equal("Unable to find configuration for contact.  Please check the configuration to ensure it is set up for this entity.", message);
