@@ -60,9 +60,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             QueryExpression qryCheckMetadata = new QueryExpression("msdyn_metadata");
             qryCheckMetadata.ColumnSet.AddColumns(new string[] { "msdyn_metadataid", "msdyn_name", "msdyn_schemaname", "createdon", "modifiedon" });
             qryCheckMetadata.Criteria = new FilterExpression();
-            // Equal compares literally, so the percent signs are matched as characters, not
-            // treated as wildcards.
-            qryCheckMetadata.Criteria.AddCondition("msdyn_schemaname", ConditionOperator.Equal, new object[] { "%PPS%" });
+            // Like treats the percent signs as wildcards, so any schema name containing the text
+            // matches.
+            qryCheckMetadata.Criteria.AddCondition("msdyn_schemaname", ConditionOperator.Like, new object[] { "%PPS%" });
             // Ascending by creation date, so index 0 is the older of the two matches and is the
             // one removed.
             qryCheckMetadata.Orders.Add(new OrderExpression("createdon", OrderType.Ascending));
@@ -105,7 +105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         private void UpdateAttrForMediaMapping(IOrganizationService service)
         {
             Dictionary<int, string> retDictionary = new Dictionary<int, string>();
-            string strFetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'><entity name='msdyn_socialprofiletype'><attribute name='msdyn_name' /><attribute name='msdyn_socialprofiletypeid' />" +
+            string strFetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'><entity name='msdyn_socialprofiletype'><attribute name='msdyn_name' /><attribute name='msdyn_socialprofiletypeid' /><attribute name='msdyn_socialprofiletype' />" +
                                 "<attribute name='createdon' /><attribute name='solutionid' /><attribute name='resourcename' /><attribute name='displayname' /><attribute name='iconsmallname' /><attribute name='iconmediumname' />"
                                 + "<attribute name='iconlargename' /><attribute name='importsequencenumber' /><attribute name='overwritetime' /><attribute name='versionnumber' /><filter type='and'><condition attribute='solutionid' operator='eq' value='fd140aaf-4df4-11dd-bd17-0019b9312238' />"
                                 + "</filter></entity></fetch>"
@@ -116,8 +116,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             {
                 foreach (Entity entity in responseEntityCollection.Entities)
                 {
-                    // The column set does not request msdyn_socialprofiletype, so when the
-                    // attribute is absent the code falls back to 0 and the row is skipped.
+                    // When msdyn_socialprofiletype is absent from a row, the code falls back
+                    // to 0 and the row is skipped.
                     int mediaCode = entity.Attributes.Contains("msdyn_socialprofiletype") ? ((OptionSetValue)entity["msdyn_socialprofiletype"]).Value : 0;
                     string label = entity.Attributes.Contains("msdyn_name") ? entity["msdyn_name"].ToString() : "";
                     // Add throws on a duplicate key, so two rows with the same code would abort
