@@ -56,10 +56,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
                 if (string.IsNullOrWhiteSpace(strParams))
                     throw new DrariVanException("Invalid input parameters.");
                 string[] strKeyValues = strParams.Split(new string[] { "&" }, StringSplitOptions.None);
-                // Each pair is split on '=' and only the first two pieces are kept, so a value
-                // that itself contains '=' is cut short. A pair with no '=' throws, and a repeated
-                // key makes ToDictionary throw.
-                dict = strKeyValues.Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]);
+                // Each pair is split on its first '=' only, so a value may itself contain '='.
+                // A pair with no '=' gets an empty value, and a repeated key makes ToDictionary
+                // throw.
+                dict = strKeyValues.Select(value => value.Split(new char[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : string.Empty);
                 
                 Guid userId = context.UserId;
                 // RequestType defaults to 1. Only 2 (look up) and 3 (create) have branches, so any
@@ -93,8 +93,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
                     {
                         // For "contact_<guid>" this gives "contact" and the guid. The guid text
                         // itself contains no underscores.
-                        mediaPrefix = retval.Split('_')[0];
-                        mediaContactId = retval.Split('_')[1];
+                        mediaPrefix = retval.Substring(0, retval.LastIndexOf('_'));
+                        mediaContactId = retval.Substring(retval.LastIndexOf('_') + 1);
                         if (mediaPrefix == "contact")
                         {
                             string mediaRecordId = "";
@@ -243,9 +243,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       }
       catch (Exception ex)
       {
-        // Query errors come back as text rather than being thrown. Callers only test whether the
-        // string is empty.
-        return "Error Retrieving the Social Entity record with " + socialHandler + " :" + ex.Message;
+        // Query errors are thrown with the social handler in the message.
+        throw new DrariVanException("Error Retrieving the Social Entity record with " + socialHandler + " :" + ex.Message);
       }
       return retVal;
     }
@@ -269,7 +268,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       }
       catch (Exception ex)
       {
-        return "Error Retrieving the Social Entity record with " + socialHandler + " :" + ex.Message;
+        throw new DrariVanException("Error Retrieving the Social Entity record with " + socialHandler + " :" + ex.Message);
       }
       return retVal;
     }
@@ -341,13 +340,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         // match.
         switch (strVal)
         {
-          case "hss_linkedin_":
+          case "linkedin_":
             strFieldNames = new string[] { strVal + "firstname", strVal + "lastname", strVal + "location", strVal + "handler", strVal + "jobtitle", strVal + "country", strVal + "title" };
             break;
-          case "hss_twitter_":
+          case "twitter_":
             strFieldNames = new string[] { strVal + "name", strVal + "description", strVal + "handler", strVal + "location", strVal + "url" };
             break;
-          case "hss_facebook_":
+          case "facebook_":
             strFieldNames = new string[] { strVal + "handler", strVal + "name", strVal + "link", strVal + "about", strVal + "profilepicture"};
             break;
           default:
@@ -358,7 +357,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         // time.
         queryScMonitoringRule.ColumnSet = new ColumnSet(true);
         queryScMonitoringRule.Criteria = new FilterExpression();
-        queryScMonitoringRule.Criteria.AddCondition("attributetypename", ConditionOperator.In, strFieldNames);
+        queryScMonitoringRule.Criteria.AddCondition("attributetypename", ConditionOperator.In, strFieldNames.Select(name => (object)(int)Enum.Parse(typeof(MediaFields), name)).ToArray());
         EntityCollection entityCollectionScMonitoringRules = service.RetrieveMultiple(queryScMonitoringRule);
         return entityCollectionScMonitoringRules;
       }
