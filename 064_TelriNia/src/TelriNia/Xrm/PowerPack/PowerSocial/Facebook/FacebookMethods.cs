@@ -51,13 +51,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
 				request.ContentType = A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(14167);
 			}
 			
-			response = (System.Net.HttpWebResponse) request.GetResponse();
-			
-			responseStream = response.GetResponseStream();
-			
-			reader = new System.IO.StreamReader(responseStream);
-			
-			return reader.ReadToEnd();
+			using (response = (System.Net.HttpWebResponse) request.GetResponse())
+			using (responseStream = response.GetResponseStream())
+			using (reader = new System.IO.StreamReader(responseStream))
+			{
+				return reader.ReadToEnd();
+			}
 		}
 
 		public static string GetFacebookObjectResponse(
@@ -89,13 +88,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
 			request.Timeout = 20000;
 			request.ContentType = A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(14167);
 			
-			response = (System.Net.HttpWebResponse) request.GetResponse();
-			
-			responseStream = response.GetResponseStream();
-			
-			reader = new System.IO.StreamReader(responseStream);
-			
-			return reader.ReadToEnd();
+			using (response = (System.Net.HttpWebResponse) request.GetResponse())
+			using (responseStream = response.GetResponseStream())
+			using (reader = new System.IO.StreamReader(responseStream))
+			{
+				return reader.ReadToEnd();
+			}
 		}
 
 	}
