@@ -58,11 +58,12 @@ namespace AutoNumbering
                         string valueString = "";
                         int tokenIndex = -1;
                         tokenIndex = numberingPattern.IndexOf(t.Value);
-                        // A one-character string is read by DateTime.ToString as a standard format
-                        // specifier, not a custom one, and the result is trimmed.
+                        // A one-character string would be read by DateTime.ToString as a standard
+                        // format specifier, so a space is appended to make it a custom one, and the
+                        // trim removes it.
                         if (tokenLocation.Length == 1)
                         {
-                            tokenLocation = tokenLocation.Insert(1, "");
+                            tokenLocation = tokenLocation.Insert(1, " ");
                             valueString = DateTime.Now.ToString(tokenLocation);
                             valueString = valueString.Trim();
                         }
@@ -96,12 +97,12 @@ namespace AutoNumbering
                         tokenIndex = numberingPattern.IndexOf(t.Value);
                         if (tokenLocation.Length == 1)
                         {
-                            tokenLocation = tokenLocation.Insert(1, "");
-                            valueString = DateTime.Now.ToString(tokenLocation);
+                            tokenLocation = tokenLocation.Insert(1, " ");
+                            valueString = DateTime.UtcNow.ToString(tokenLocation);
                             valueString = valueString.Trim();
                         }
                         else
-                            valueString = DateTime.Now.ToString(tokenLocation);
+                            valueString = DateTime.UtcNow.ToString(tokenLocation);
                         if (tokenIndex != -1)
                         {
                             numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, valueString);
@@ -179,9 +180,7 @@ namespace AutoNumbering
 
         /// <summary>
         /// Looks in the current record first, then the related one. With no current record the
-        /// marker is returned. If the field is missing from both and a related record exists, the
-        /// field name itself is returned. If there is no related record, an empty string is
-        /// returned.
+        /// marker is returned. If the field is missing from both, an empty string is returned.
         /// </summary>
         private static string ConvertTokenWithEntity(string tokenValue, Entity curEntity, Entity refEntity)
         {
@@ -192,16 +191,10 @@ namespace AutoNumbering
 
             if (curEntity.Contains(token))
                 token = token.Replace(token, LoadTokenValue(curEntity[token], token, curEntity));
+            else if (refEntity != null && refEntity.Contains(token))
+                token = token.Replace(token, LoadTokenValue(refEntity[token], token, refEntity));
             else
-            {
-                if (refEntity != null)
-                {
-                    if (refEntity.Contains(token))
-                        token = token.Replace(token, LoadTokenValue(refEntity[token], token, refEntity));
-                }
-                else
-                    token = "";
-            }            
+                token = "";
 
             return token;
         }
