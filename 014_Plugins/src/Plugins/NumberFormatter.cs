@@ -101,10 +101,10 @@ namespace Plugins
                         if (rawData.Length == 1)
                         {
                             rawData += StringPool.ReadString(5646);
-                            dateStr = DateTime.Now.ToString(rawData);
+                            dateStr = DateTime.UtcNow.ToString(rawData);
                             dateStr = dateStr.Trim();
                         }
-                        else dateStr = DateTime.Now.ToString(rawData);
+                        else dateStr = DateTime.UtcNow.ToString(rawData);
 
                         if (i != -1)
                         {
@@ -218,8 +218,7 @@ namespace Plugins
 
         /// <summary>
         /// The incoming record is checked first and the stored record second. If the attribute is
-        /// on neither but the stored record exists, the attribute name itself is returned. If there
-        /// is no stored record, the result is empty.
+        /// on neither, the result is empty.
         /// </summary>
         static string GetValueString(string property, Entity entity, Entity entityCRM)
         {
@@ -229,11 +228,8 @@ namespace Plugins
 
             if (entity.Contains(value))
                 value = value.Replace(value, GetPropertyValue(entity[value], value, entity));
-            else if (entityCRM != null)
-            {
-                if (entityCRM.Contains(value))
-                    value = value.Replace(value, GetPropertyValue(entityCRM[value], value, entityCRM));
-            }
+            else if (entityCRM != null && entityCRM.Contains(value))
+                value = value.Replace(value, GetPropertyValue(entityCRM[value], value, entityCRM));
             else value = "";
 
             return value;
