@@ -30,7 +30,7 @@ namespace AutoNumbering
             if (entity.Contains("pow_existingformat"))
                 existingFormat = entity.GetAttributeValue<string>("pow_existingformat");
 
-            string currentFormat = entity.GetAttributeValue<string>("pow_format").ToString();
+            string currentFormat = entity.GetAttributeValue<string>("new_format").ToString();
 
             // The format must be "counter|format". For example, "5|INV-{0}" gives counter 5 and
             // field format "INV-{0}". Any other number of parts, such as "5|A|B", leaves the
@@ -48,7 +48,7 @@ namespace AutoNumbering
             if (!Int32.TryParse(entAr[0], out autoNumberColId))
                 throw new InvalidPluginExecutionException("Unable to determine the autonumber counter. Format must be in 0|Format.");
 
-            entityName = entity.GetAttributeValue<string>("pow_name").ToString();
+            entityName = entity.GetAttributeValue<string>("new_entity").ToString();
 
             EntityCollection enAutoNumberCol = QueryHelper.RetrieveFirstMatchingEntries(organizationService);
             // Unless exactly one entry matches, the save goes on untagged and no error is raised.
@@ -74,9 +74,9 @@ namespace AutoNumbering
             if (enAutoNumberCol.Entities.Count > 0)
                 throw new InvalidPluginExecutionException("Record with same name found.");
 
-            // The processing id is set on the target before the service call. If the call fails,
-            // the exception aborts the save, so the tag is never stored alone.
-            entity["pow_proc"] = processorId;
+            // The processing id is set as the target's own id before the service call. If the call
+            // fails, the exception aborts the save, so the id is never stored alone.
+            entity["new_autonumberid"] = processorId;
 
             try
             {
@@ -106,8 +106,8 @@ namespace AutoNumbering
         }
 
        /// <summary>
-       /// Exactly one settings record must exist. Its "pow_licenseserver" value is returned and
-       /// goes into the operation id.
+       /// Exactly one settings record must exist. Its value is returned and goes into the
+       /// operation id.
        /// </summary>
        public static String ReadSingleSettingValue(IOrganizationService service)
        {
@@ -115,7 +115,7 @@ namespace AutoNumbering
 
            if (col.Entities.Count != 1) { throw new InvalidPluginExecutionException("Too many or too few settings counters returned. TOO Few."); }
 
-           String crmUrl = col.Entities[0].Attributes["pow_licenseserver"].ToString();
+           String crmUrl = col.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
 
            return crmUrl;
        }
