@@ -44,7 +44,7 @@ namespace AutoNumbering
         {
             EntityCollection ResultCollection = QueryHelper.RetrieveConfigEntries(service);
             if (ResultCollection.Entities.Count != 1) throw new Exception("Autonumber Service setting are not correct");
-            string ConnectionString = ResultCollection.Entities[0].Attributes["pa_databaseserver"].ToString();
+            string ConnectionString = ResultCollection.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
             return ConnectionString;
         }
     }
