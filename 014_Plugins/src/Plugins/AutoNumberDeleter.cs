@@ -39,12 +39,12 @@ namespace Plugins
                 code = preEntity.GetAttributeValue<string>(StringPool.ReadString(2349)).ToString();
                 seqId = (Guid)preEntity[StringPool.ReadString(1340)];
                 OperationId op = new OperationId();                
-                op.Code = "";
+                op.Code = StringPool.ReadString(683);
                 op.OrgId = context.OrganizationId.ToString();
                 op.OrgName = context.OrganizationName;
                 op.Token = GetToken(service);
-                // Any failure here, including a service reply that is not successful, is reported
-                // as the number being in use, so the service's own message never reaches the user.
+                // A service reply that is not successful passes its own message on; any other
+                // failure is reported as the number being in use.
                 try
                 {
                     AutoNumberClient svc = EntityQueries.CreateAutoNumberClient();
@@ -53,6 +53,10 @@ namespace Plugins
                     {
                         throw new InvalidPluginExecutionException(ret.Message);
                     }
+                }
+                catch (InvalidPluginExecutionException)
+                {
+                    throw;
                 }
                 catch
                 {
