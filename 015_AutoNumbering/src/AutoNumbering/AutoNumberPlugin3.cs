@@ -65,6 +65,9 @@ namespace AutoNumbering
             else
             {
                 doAutoNumber = true;
+                // At stage 20 of a create the target has no id yet, so the definition is given
+                // one here, and the XML and the remote counter use it.
+                entity.Id = Guid.NewGuid();
 
                 string logical_name = String.Empty;
                 string index = String.Empty;
@@ -113,6 +116,7 @@ namespace AutoNumbering
                         anInt = entity.GetAttributeValue<int>(StringResolver.ResolveString(6633));
                     }
                     ResultOfint created = client.Create(operationid, entity.Id.ToString(), anInt);
+                    if (!created.Success) throw new InvalidPluginExecutionException(created.Message);
                 }
             }
         }
@@ -168,10 +172,10 @@ namespace AutoNumbering
                 if (exist.Entities.Count > 0) throw new InvalidPluginExecutionException(StringResolver.ResolveString(7286));
 
                 bool appendYearAndPeriod = false;
-                // The flag is taken only from the target, so an update that does not touch this
-                // field sends false and clears any earlier setting.
-                if (member.Contains(StringResolver.ResolveString(3431))
-                    && member.GetAttributeValue<OptionSetValue>(StringResolver.ResolveString(3431)).Value == 1) appendYearAndPeriod = true;
+                OptionSetValue yearAndPeriod;
+                if (member.Contains(StringResolver.ResolveString(3431))) yearAndPeriod = member.GetAttributeValue<OptionSetValue>(StringResolver.ResolveString(3431));
+                else yearAndPeriod = pre.GetAttributeValue<OptionSetValue>(StringResolver.ResolveString(3431));
+                if (yearAndPeriod != null && yearAndPeriod.Value == 1) appendYearAndPeriod = true;
 
                 EntityCollection organization = Find_Organization(service);
                 // Unlike create, an update never creates the shared record. Without the link
@@ -229,6 +233,7 @@ namespace AutoNumbering
                         Boolean exists = false;
                         AutoNumberClient client = QueryHelper.CreateAutoNumberClient(service, out exists);
                         ResultOfint created = client.Delete(operationid, autonumberId.ToString());
+                        if (!created.Success) throw new InvalidPluginExecutionException(created.Message);
                     }
                 }
             }
