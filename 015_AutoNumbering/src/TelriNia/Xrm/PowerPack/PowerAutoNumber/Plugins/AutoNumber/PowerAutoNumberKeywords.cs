@@ -81,13 +81,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
                 string attributeType = context.InputParameters[StringResolver.ResolveString(717)].ToString();
 
-                // An empty type sets failure outputs but does not stop; the loop still runs and
-                // may overwrite them.
+                // An empty type sets the failure outputs and stops there.
                 if (string.IsNullOrEmpty(attributeType))
                 {
                     context.OutputParameters[StringResolver.ResolveString(732)] = false;
                     context.OutputParameters[StringResolver.ResolveString(747)] = StringResolver.ResolveString(762);
                     context.OutputParameters[StringResolver.ResolveString(817)] = null;
+                    return;
                 }
 
                 string attributeKey = string.Empty;
