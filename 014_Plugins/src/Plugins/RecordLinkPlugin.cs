@@ -52,7 +52,7 @@ namespace Plugins {
                 if (postImage.Contains(StringPool.ReadString(4064))) numericalprint = postImage.GetAttributeValue<bool>(StringPool.ReadString(4064)); else numericalprint = false;
             }
             OptionSetValue tmpOption;
-            if (parameters.Contains(StringPool.ReadString(4115))) tmpOption = parameters.GetAttributeValue<OptionSetValue>(StringPool.ReadString(4115)); else tmpOption = postImage.GetAttributeValue<OptionSetValue>(StringPool.ReadString(4132));
+            if (parameters.Contains(StringPool.ReadString(4115))) tmpOption = parameters.GetAttributeValue<OptionSetValue>(StringPool.ReadString(4115)); else tmpOption = postImage.GetAttributeValue<OptionSetValue>(StringPool.ReadString(4115));
             if((tmpOption != null)) {
                 // Only option values 0 and 1 are mapped. A null option or any other value leaves
                 // the flag false.
