@@ -226,17 +226,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                             if (configRecord.Value != "¯ñóï")
                             {
                                 token = configRecord.Value;
+                                ParameterDetail.CofigurationId = configRecord.ConfigurationId.ToString();
                                 pluginlog += "Primary Token to use: ";
                             }
                             else
                             {
                                 token = cloudConfig.Value;
+                                ParameterDetail.CofigurationId = cloudConfig.ConfigurationId.ToString();
                                 pluginlog += "¯ñóï";
                             }
-                            // Unlike the registration stage, the configuration id always comes
-                            // from the primary setting, even when the token came from the second
-                            // setting.
-                            ParameterDetail.CofigurationId = configRecord.ConfigurationId.ToString();
                         }
                         offlineTraceService.Trace("Deployment wizard log : " + pluginlog);
                     }

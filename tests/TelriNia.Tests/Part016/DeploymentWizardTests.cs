@@ -143,6 +143,13 @@ namespace TelriNia.Tests.Part016
             Assert.Equal(new object[] { "Account number", "AC-{0}", 6, "account", "accountnumber" },
                 new[] { "jp_name", "jp_fieldformat", "jp_fieldlength", "jp_entitylogicalname", "jp_attributelogicalname" }.Select(a => copy[a]));
             Assert.Null(reply["Message"]);
+
+            // The marker in the primary setting: the configuration id is the second setting's, as in registration.
+            host = Host.Start();
+            Setting(host, Primary, Marker);
+            var second = Setting(host, Second, Cloud(41, new List<string>()));
+            Definition(host);
+            Assert.Equal(second.ToString(), Detail(Wizard(host, Recreate))["CofigurationId"]);
         }
 
         [Fact]
