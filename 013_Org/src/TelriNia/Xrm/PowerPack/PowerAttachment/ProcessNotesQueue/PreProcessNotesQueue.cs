@@ -74,10 +74,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     }
 
                     string Message = context.MessageName.ToUpper();
-                    // GetAttributeValue returns null when the Target lacks the status reason, and
-                    // .Value then throws; the outer catch turns that into an
-                    // InvalidPluginExecutionException.
-                    createState = entity.GetAttributeValue<OptionSetValue>(PowerAttachmentStatusReason).Value;
+                    // When the Target lacks the status reason (a rename), the stored record's value
+                    // is used.
+                    createState = (entity.GetAttributeValue<OptionSetValue>(PowerAttachmentStatusReason) ?? service.Retrieve(entity.LogicalName, entity.Id, new ColumnSet(PowerAttachmentStatusReason)).GetAttributeValue<OptionSetValue>(PowerAttachmentStatusReason)).Value;
                     if (Debug) tracer.Trace("statusReason: " + getStatusReason(createState) + string.Format("({0})", createState));
 
                     // On Create, work continues only when the record arrives as Reinitialized; any
@@ -98,10 +97,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     {
                         if (Message == "CREATE" && createState == _StatusReasonReinitialized)
                         {
-                            // A Create is expected to be registered with an image named
-                            // "PreImage"; if it is missing, the inner catch only traces, and the
-                            // extension stays empty.
-                            preImageEntity = context.PreEntityImages["PreImage"];
+                            // A Create has no pre-image: the values are taken from the Target.
+                            preImageEntity = entity;
                             if (preImageEntity.Contains(PowerAttachmentExtensionField))
                             {
                                 powerAttachmentConfigurationField = preImageEntity.GetAttributeValue<string>(PowerAttachmentExtensionField);
@@ -157,16 +154,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                 if (!string.IsNullOrEmpty(newAttachmentExtension))
                                 {
                                     // GetExtension includes the leading dot, so "report.PDF"
-                                    // yields ".PDF", which becomes "PDF". The comparison string is
-                                    // lower-cased but this part is not, so upper-case extensions
-                                    // are not found.
+                                    // yields ".PDF", which becomes "PDF". Both sides are
+                                    // lower-cased for the comparison.
                                     newAttachmentExtension = newAttachmentExtension.Substring(1);
                                     // This is a substring test on the whole configured string, not
                                     // a match per entry: with the list "docx,pdf", the extension
                                     // "doc" also counts as found. When found, the result text
                                     // reads "not allowed" while the record goes on to be
                                     // processed.
-                                    found = item3.Trim().ToLower().Contains(newAttachmentExtension);
+                                    found = item3.Trim().ToLower().Contains(newAttachmentExtension.ToLower());
                                     if (found) result = "Notes Extension not allowed";
                                 }
 
@@ -197,8 +193,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     // If the created/updated extension field contains an invalid file extension, set the status reason as skipped and don't do anything else
                     if (!done)
                     {
-                        // On Create the value is read from the pre-image, on Update from the
-                        // Target; only one of them has to hold the field.
+                        // On Create the value is read from preImageEntity, which holds the Target, on
+                        // Update from the Target.
                         if (entity.Attributes.Contains(powerAttachmentField) || (preImageEntity != null && preImageEntity.Attributes.Contains(powerAttachmentField)))
                         {
                             string ExtValLwr = string.Empty;
@@ -325,16 +321,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                 EntityCollection extensionOffsets = service.RetrieveMultiple(new FetchExpression(fetch));
                 if (extensionOffsets != null && extensionOffsets.Entities != null && extensionOffsets.Entities.Count > 0)
                 {
-                    // Each loop pass overwrites the previous value, so only the name of the last
-                    // returned record is split into the list. Order is whatever RetrieveMultiple
-                    // returns.
+                    // Each record's name is split into the list.
                     foreach (var offset in extensionOffsets.Entities)
+                    {
                         attachmentExtensionAllowed = offset.Attributes.Contains("popat_name") ? offset.Attributes["popat_name"].ToString() : "";
 
-                    if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
-                    {
-                        string[] allowList = attachmentExtensionAllowed.Split(',');
-                        attachmentExtensionAllowList.AddRange(allowList.ToList());
+                        if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
+                        {
+                            string[] allowList = attachmentExtensionAllowed.Split(',');
+                            attachmentExtensionAllowList.AddRange(allowList.ToList());
+                        }
                     }
                 }
             }
@@ -363,14 +359,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                 EntityCollection extensionOffsets = service.RetrieveMultiple(new FetchExpression(fetch));
                 if (extensionOffsets != null && extensionOffsets.Entities != null && extensionOffsets.Entities.Count > 0)
                 {
-                    // Like GetOffset, only the last record's name survives the loop.
+                    // Each record's name is split into the list.
                     foreach (var offset in extensionOffsets.Entities)
+                    {
                         attachmentExtensionAllowed = offset.Attributes.Contains("popat_name") ? offset.Attributes["popat_name"].ToString() : "";
 
-                    if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
-                    {
-                        string[] allowList = attachmentExtensionAllowed.Split(',');
-                        attachmentExtensionChangeAllowList.AddRange(allowList.ToList());
+                        if (!string.IsNullOrWhiteSpace(attachmentExtensionAllowed))
+                        {
+                            string[] allowList = attachmentExtensionAllowed.Split(',');
+                            attachmentExtensionChangeAllowList.AddRange(allowList.ToList());
+                        }
                     }
                 }
             }
@@ -438,10 +436,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     };
                     retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
                     retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
-                    // The count is written to the status-reason key, replacing the OptionSetValue
-                    // set two lines above, so the record receives the integer count rather than
-                    // the status option.
-                    retrievedEmail[PowerAttachmentStatusReason] = powerAttachmentCount;
                     service.Update(retrievedEmail);
                     flag = true;
                 }
@@ -461,15 +455,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                 string fetch = @"<fetch version='1.0' mapping='logical' no-lock='true'>
 				  <entity name='" + PowerAttachmentConfigurationEntityName + @"'>
 					<attribute name='popat_name' />
-					<attribute name='popat_value' />
+					<attribute name='popat_supportedextensions' />
 				  </entity>
 				</fetch>";
                 EntityCollection result = service.RetrieveMultiple(new FetchExpression(fetch));
-                // Only the first returned configuration row is used; a missing popat_value gives
-                // an empty string, while a query error gives null.
-                if (result != null && result.Entities.Count > 0 && result.Entities[0].Attributes.Contains("popat_value"))
+                // Only the first returned configuration row is used; a missing
+                // popat_supportedextensions gives an empty string, while a query error gives null.
+                if (result != null && result.Entities.Count > 0 && result.Entities[0].Attributes.Contains("popat_supportedextensions"))
                 {
-                    retString = result.Entities[0].Attributes["popat_value"].ToString();
+                    retString = result.Entities[0].Attributes["popat_supportedextensions"].ToString();
                 }
             }
             catch (Exception)
@@ -528,10 +522,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                         state = e.GetAttributeValue<string>(PowerAttachmentExtensionValueField);
                     }
 
-                    // popat_value is read here as an int after being read as a string above;
-                    // whichever type the attribute really holds, one of these reads does not yield
-                    // that type.
-                    count = e.GetAttributeValue<int>(PowerAttachmentExtensionValueField);
+                    // popat_value is text; a number in it is the count.
+                    int.TryParse(e.GetAttributeValue<string>(PowerAttachmentExtensionValueField), out count);
                 }
 
                 collCategory.Entities.Clear();
