@@ -61,10 +61,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                     AssociateAttachment(entity.Id, objService);
                                 else
                                 {
-                                    // Only the type name is lowercased; the configured entries are
-                                    // kept as typed, so an entry with capitals or spaces around a
-                                    // comma never matches.
-                                    if (!objAttNotesList.Contains(objtypeCode.ToLower()))
+                                    // Entries are trimmed when loaded and compared ignoring case.
+                                    if (!objAttNotesList.Contains(objtypeCode, StringComparer.OrdinalIgnoreCase))
                                         AssociateAttachment(entity.Id, objService);
                                 }
                            }
@@ -93,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                 Entity objNewProcessAttachmentEntity = new Entity("pa_attachmentnotesqueue");
 
                 objNewProcessAttachmentEntity["pa_name"] = noteId.ToString();
-                objNewProcessAttachmentEntity["statecode"] = new OptionSetValue(253040000);
+                objNewProcessAttachmentEntity["statuscode"] = new OptionSetValue(253040000);
 
                 Guid processAttachmentId = objService.Create(objNewProcessAttachmentEntity);
 
@@ -123,7 +121,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
             try
             {
                 string strConfigurationDescription = string.Empty;
-                string strFetchXML = @"<fetch> <entity name='pa_attachmentnotesconfiguration'> <attribute name='pa_configurationdescription' /> </entity> </fetch>";
+                string strFetchXML = @"<fetch> <entity name='pa_attachmentnotesconfiguration'> <attribute name='pa_configurationdescription' /> <filter> <condition attribute='pa_name' operator='ne' value='PowerAttachment' /> </filter> </entity> </fetch>";
                 EntityCollection objConfigurationEntityCollection = objService.RetrieveMultiple(new FetchExpression(strFetchXML));
 
                 if (objConfigurationEntityCollection != null && objConfigurationEntityCollection.Entities != null && objConfigurationEntityCollection.Entities.Count > 0)
@@ -132,8 +130,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     // previous list stays in use.
                     objAttNotesList = new List<string>();
 
-                    // When several configuration rows exist, only the last row's description is
-                    // kept.
+                    // The licence row (PowerAttachment) is left out of the fetch; when several
+                    // configuration rows exist, only the last row's description is kept.
                     foreach (var obj in objConfigurationEntityCollection.Entities)
                     {
                         strConfigurationDescription = obj.Attributes.Contains("pa_configurationdescription") ? obj.Attributes["pa_configurationdescription"].ToString() : "";
@@ -142,10 +140,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     if (!string.IsNullOrWhiteSpace(strConfigurationDescription))
                     {
                         string[] strArr = null;                       
-                        // Entries are split on commas with no trimming, so "account, contact"
-                        // yields " contact".
+                        // Entries are split on commas and trimmed, so "account, contact" yields
+                        // "contact".
                         strArr = strConfigurationDescription.Split(',');
-                        objAttNotesList.AddRange(strArr.ToList());
+                        objAttNotesList.AddRange(strArr.Select(s => s.Trim()));
                     }
                 }
 
