@@ -34,9 +34,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         #region Private Variables
         private static readonly bool _doTrace = true;
         /// <summary>
-        /// These static fields are shared by every call in the same process.
-        /// GetAttachmentsDetailforEmail fills them and Chanakya reads them, so that call must come
-        /// first.
+        /// These static fields are shared by every call in the same process and are only traced;
+        /// Chanakya takes the sizes as parameters.
         /// </summary>
         private static int _minFileSizeInEmail = 0;
         private static int _maxFileSizeInEmail = 0;
@@ -160,24 +159,25 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
 
 
         /// <summary>
-        /// Uses the static sizes from the last GetAttachmentsDetailforEmail call. Nothing is
-        /// written when the largest attachment size is zero.
+        /// Nothing is written when the largest attachment size is zero.
         /// </summary>
         public static string Chanakya(
             IOrganizationService service,
             ITracingService tracer,
             Entity TheEntity,
-            string ParentLogicalName)
+            string ParentLogicalName,
+            int MaxFileSize,
+            int TotalFileSize)
         {
-            tracer.Trace(string.Format("Max {0} - Total {1}", _maxFileSizeInEmail, _totalFileSizeInEmail));
+            tracer.Trace(string.Format("Max {0} - Total {1}", MaxFileSize, TotalFileSize));
             string emailProcessQueueID = string.Empty;
-            if (EmailQueueHelper._maxFileSizeInEmail > 0)
+            if (MaxFileSize > 0)
             {
                 // Tries to update first, assuming a queue record with the email's id already
                 // exists. A failed update falls back to creating a new record.
                 bool isUpdated = EmailQueueHelper.UpdateProcessQueueNew(service, tracer, TheEntity.Id,
-                           EmailQueueHelper._maxFileSizeInEmail,
-                           EmailQueueHelper._totalFileSizeInEmail,
+                           MaxFileSize,
+                           TotalFileSize,
                            EmailQueueHelper.WAITING_PROCESS,
                            ParentLogicalName, string.Empty);
 
@@ -196,8 +196,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     // The fallback record is created with RETRY status, and the return value stays
                     // empty even if the create succeeds.
                     string tempID = EmailQueueHelper.AddEmailToQueue(TheEntity,
-                           service, tracer, string.Empty, EmailQueueHelper._maxFileSizeInEmail,
-                           EmailQueueHelper._totalFileSizeInEmail,
+                           service, tracer, string.Empty, MaxFileSize,
+                           TotalFileSize,
                            EmailQueueHelper.RETRY);
                     if (_doTrace)
                         tracer.Trace("=>ENTITY CREATE SUCCESSFULL RECORDID=>" + emailProcessQueueID + "SET POPAT_READYTOPROCESS => TRUE");
@@ -259,12 +259,14 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 entity["statuscode"] = new OptionSetValue(Status);
                 entity["popat_maxattachmentsize"] = MaxFileSize;
                 entity["popat_totalattachmentsize"] = TotalFileSize;
-                // An email without regardingobjectid causes a null dereference here. That lands in
-                // the catch, so no record is created.
-                entity["popat_regardingid"] = email.GetAttributeValue<EntityReference>("regardingobjectid")
-                   .Id.ToString();
-                entity["popat_regardingname"] = email.GetAttributeValue<EntityReference>("regardingobjectid")
-                   .LogicalName;
+                // The regarding fields are set only for an email with a regardingobjectid.
+                if (email.GetAttributeValue<EntityReference>("regardingobjectid") != null)
+                {
+                    entity["popat_regardingid"] = email.GetAttributeValue<EntityReference>("regardingobjectid")
+                       .Id.ToString();
+                    entity["popat_regardingname"] = email.GetAttributeValue<EntityReference>("regardingobjectid")
+                       .LogicalName;
+                }
                 entity["popat_errorstatus"] = Message;
                 Guid guid = Guid.Empty;
                 guid = service.Create(entity);

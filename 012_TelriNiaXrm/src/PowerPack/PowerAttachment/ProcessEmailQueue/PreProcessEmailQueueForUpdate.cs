@@ -191,7 +191,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 if (!isSucessfull)
                 {
                     _currentEmailRecord.RowID = EmailQueueHelper.Chanakya(currentUserService, tracermodule,
-                        oldQueueRecord, _currentEmailRecord.ParentLogicalName);
+                        oldQueueRecord, _currentEmailRecord.ParentLogicalName, priority, setStatus);
                     isSucessfull = !String.IsNullOrEmpty(_currentEmailRecord.RowID);
                 }
                 
