@@ -10,7 +10,10 @@ namespace TelriNia.Tests.Part007
         static (CrmHost.CrmServer, Guid) Solution(string uniqueName, string historyResult)
         {
             var host = Host.Start();
-            host.Organization.Insert(new Entity("solutionhistory") { ["msdyn_action"] = "0", ["comments"] = "1", ["msdyn_result"] = historyResult });
+            // Another solution's history, with the other result, and a row of this one without comments or result, do not decide.
+            host.Organization.Insert(new Entity("solutionhistory") { ["msdyn_name"] = "PAOther", ["msdyn_action"] = "0", ["comments"] = "1", ["msdyn_result"] = historyResult == "2" ? "1" : "2" });
+            host.Organization.Insert(new Entity("solutionhistory") { ["msdyn_name"] = uniqueName, ["msdyn_action"] = "0" });
+            host.Organization.Insert(new Entity("solutionhistory") { ["msdyn_name"] = uniqueName, ["msdyn_action"] = "0", ["comments"] = "1", ["msdyn_result"] = historyResult });
             return (host, host.Service.Create(new Entity("solution") { ["uniquename"] = uniqueName, ["ismanaged"] = false }));
         }
 

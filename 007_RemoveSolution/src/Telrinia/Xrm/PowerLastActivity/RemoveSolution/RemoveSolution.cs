@@ -43,17 +43,17 @@ namespace Telrinia.Xrm.PowerLastActivity.RemoveSolution
 							"comments",
 							"msdyn_result"
 						});
-						// The query has no filter or ordering, so the first history row with
-						// comments "1" decides, in whatever order the server returns.
+						// Only the history rows of the solution being deleted are read; the first
+						// with comments "1" decides, in whatever order the server returns.
+						queryExpression.Criteria.AddCondition("msdyn_name", ConditionOperator.Equal, (entity["uniquename"]).ToString());
 						EntityCollection entityCollection = organizationService.RetrieveMultiple(queryExpression);
 						if (entityCollection.Entities.Count > 0)
 						{
 							foreach (Entity current in entityCollection.Entities)
 							{
-								// A row without comments or msdyn_result throws here and ends in
-								// the catch below.
-								string value = current.Attributes["comments"].ToString();
-								string text = current.Attributes["msdyn_result"].ToString();
+								// A row without comments or msdyn_result reads them as "".
+								string value = current.Contains("comments") ? current.Attributes["comments"].ToString() : "";
+								string text = current.Contains("msdyn_result") ? current.Attributes["msdyn_result"].ToString() : "";
 								if (value == "1")
 								{
 									if (text != "2")
