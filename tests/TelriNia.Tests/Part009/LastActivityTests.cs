@@ -41,6 +41,7 @@ namespace TelriNia.Tests.Part009
 
             Assert.Equal(true, reply["Success"]);
             Assert.Equal(new[] { "lead", "account", "contact" }, Names(reply["ActivitySetup"]));
+            Assert.Equal(new[] { "account", "contact", "lead" }, Names(reply["Activities"]));
             Assert.Equal(new[] { "account", "contact", "lead" }.Select(e => Track + ": RetrieveMultiple of " + e), Tracked(host));
             Assert.Equal("lastbusinessactivitylab", host.Organization.Rows("solution").Single()["uniquename"]);
         }
@@ -60,6 +61,10 @@ namespace TelriNia.Tests.Part009
                 Assert.Equal(true, reply["Success"]);
                 Assert.Equal(new[] { "account", "opportunity" }.Select(e => Track + ": RetrieveMultiple of " + e), Tracked(host));
                 Assert.Equal(new[] { "account", "opportunity" }, Names(Json.Parse("{\"a\":" + host.Organization.Rows("solution").Single()["friendlyname"] + "}")["a"]));
+                // Without a stored set, the set rebuilt from the steps is the one stored.
+                host.Organization.Delete("solution", host.Organization.Rows("solution").Single().Id);
+                Run(host, "ConfigExtension", "LOADEDITEMS");
+                Assert.Equal(new[] { "account" }, Names(Json.Parse("{\"a\":" + host.Organization.Rows("solution").Single()["friendlyname"] + "}")["a"]));
             }
         }
 

@@ -188,15 +188,9 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             IOrganizationService service = factory.CreateOrganizationService(null);
             List<EntityMetadata> metadataList = new List<EntityMetadata>();
             var qe = new MetadataFilterExpression();
-            // Both conditions must hold, so only activity-type entities that also allow activities
-            // are listed.
+            // Only entities that can have activities are listed.
             qe.Conditions.Add(new MetadataConditionExpression(
                         "HasActivities",
-                        MetadataConditionOperator.Equals,
-                        true
-                        ));
-            qe.Conditions.Add(new MetadataConditionExpression(
-                        "IsActivity",
                         MetadataConditionOperator.Equals,
                         true
                         ));
@@ -365,9 +359,8 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                     
                     newSolution = new Entity("solution");
                     newSolution["uniquename"] = "lastbusinessactivitylab";
-                    // The stored record always holds the default JSON, even when the set was
-                    // rebuilt from existing steps just above.
-                    newSolution["friendlyname"] = GetSolutionFriendlyName();
+                    // The stored record holds the set built just above.
+                    newSolution["friendlyname"] = JsonSerializer<List<EntityMetadata>>(_activitySetup);
                     Guid solutionId = service.Create(newSolution);
                 }
                 else
