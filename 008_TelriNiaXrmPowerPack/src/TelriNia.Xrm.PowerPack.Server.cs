@@ -182,12 +182,9 @@ namespace TelriNia.Xrm.PowerPack
 
         public static int GetPageSize()
         {
-            // The value 25 is returned only if evaluation succeeds; any failure throws instead of
-            // falling back to it.
+            // The value 25 is returned when evaluation fails.
             int maxRecords = 25;
-            string userId = GetUserId();
-            string errorText = "";
-            string expr = "this.window.parent.Xrm.Page.app.entityViewSelector._gridControl._data._view.get_UserSelfDefinedSettings().maxrecords;" + userId + "";
+            string expr = "this.window.parent.Xrm.Page.app.entityViewSelector._gridControl._data._view.get_UserSelfDefinedSettings().maxrecords;";
             try
             {
                 
@@ -196,10 +193,9 @@ namespace TelriNia.Xrm.PowerPack
 
                 maxRecords = System.Convert.ToInt32(value);
             }
-            catch (Exception e)
+            catch (Exception)
             {                
-                errorText = "Error Getting Page Size:" + e.Message;
-                throw new Exception(errorText);
+                maxRecords = 25;
             }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Browser;
 using System.Xml.Linq;
 using TelriNia.Xrm.PowerPack;
@@ -19,6 +20,7 @@ namespace TelriNia.Tests.Part008
             var context = new ScriptObject();
             context.SetProperty("getOrgUniqueName", new Func<object[], object>(args => "org1"));
             context.SetProperty("getClientUrl", new Func<object[], object>(args => "http://127.0.0.1/org1"));
+            context.SetProperty("getUserId", new Func<object[], object>(args => "{6a1b0000-0000-4000-8000-000000000002}"));
             var page = new ScriptObject();
             page.SetProperty("context", context);
             var xrm = new ScriptObject();
@@ -100,8 +102,12 @@ namespace TelriNia.Tests.Part008
             Assert.Equal("http://127.0.0.1/org1", ServerUtility.GetServerUrl());
             HtmlPage.Window.SetProperty("SERVER_URL", "http://127.0.0.1:5555");
             Assert.Equal("http://127.0.0.1:5555", ServerUtility.GetServerUrl());
+            _answers["maxrecords"] = 50.0;
+            Assert.Equal(50, ServerUtility.GetPageSize());
+            Assert.EndsWith("maxrecords;", _scripts.Last());
             _answers.Clear();
             Assert.Null(ServerUtility.GetOrganizationData(true));
+            Assert.Equal(25, ServerUtility.GetPageSize());
         }
 
         [Fact]
