@@ -71,6 +71,13 @@ namespace TelriNia.Xrm.PowerPack
             // Organisation data must be loaded before the operation id is built, because the id
             // needs the organisation's Id and UniqueName.
             _eCrmOrg = ServerUtility.GetOrganizationData(true);
+            // Without organisation data the registration is told, as PowerPackLoader does, and the
+            // operation id carries an empty organisation.
+            if (_eCrmOrg == null)
+            {
+                _iRegistration.RegistrationResponse(false, "Issue with registration: could not retrieve the organization unique name and Id");
+                _eCrmOrg = new OrganizationData();
+            }
 
             // Starts as Unregistered with an empty attribute map until Retrieve replaces it. The
             // typed properties therefore read as null, and ShowSubmitOption is true.

@@ -88,6 +88,10 @@ namespace TelriNia.Tests.Part008
             Assert.Throws<NotSupportedException>(() => registration.Unsubscribe());
             Assert.Throws<NotSupportedException>(() => registration.CheckIn());
             Assert.Equal(new[] { "Unsubscribing...", "Checking in..." }, powerPack.Messages);
+            // Without the page's organization data the registration says so, and still opens.
+            _answers.Clear();
+            new PowerPackRegistration(powerPack);
+            Assert.Equal("False: Issue with registration: could not retrieve the organization unique name and Id", powerPack.Messages.Last());
         }
 
         [Fact]
