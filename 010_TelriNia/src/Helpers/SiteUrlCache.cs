@@ -70,9 +70,10 @@ namespace Helpers
             // Transport security requires an https address; the caller owns and must close the
             // returned factory.
             BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            // Both limits are set to the Int32 maximum so large attachment payloads are not
+            // The limits are set to the Int32 maximum so large attachment payloads are not
             // rejected by the default size caps.
             binding.MaxReceivedMessageSize = 2147483647L;
+            binding.MaxBufferSize = 2147483647;
             binding.MaxBufferPoolSize = 2147483647L;
             binding.SendTimeout = TimeSpan.FromMinutes(2);
             var endpoint = new EndpointAddress(address);
