@@ -250,9 +250,18 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 OrgId = context.OrganizationId,
                 OrgName = context.OrganizationName
             };
-            Result<string> result = credentialService.TestCrmUsernameAndPassword(orgInfo);
-            ((IClientChannel)credentialService).Close();
-            channelFactory.Close();
+            Result<string> result;
+            try
+            {
+                result = credentialService.TestCrmUsernameAndPassword(orgInfo);
+            }
+            finally
+            {
+                // Both are closed, or aborted when faulted, even when the call throws.
+                IClientChannel channel = (IClientChannel)credentialService;
+                if (channel.State == CommunicationState.Faulted) channel.Abort(); else channel.Close();
+                if (channelFactory.State == CommunicationState.Faulted) channelFactory.Abort(); else channelFactory.Close();
+            }
 
             if (result.Success)
             {
