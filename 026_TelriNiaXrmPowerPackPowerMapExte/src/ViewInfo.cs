@@ -25,19 +25,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 
         /// <summary>
         /// Rewrites the four placeholder value attributes inside the shared document and returns
-        /// its text, so every call changes the state seen by the next. The document is not locked
-        /// here, so concurrent callers on the same view can interleave. Bounds are inclusive
-        /// (ge/le). svc is not used.
+        /// its text, so every call changes the state seen by the next. The document is locked
+        /// while it is written and read, so concurrent callers on the same view do not
+        /// interleave. Bounds are inclusive (ge/le). svc is not used.
         /// </summary>
         public string GetFetchXml(double dLatMin, double dLatMax, double dLongMin, double dLongMax, IOrganizationService svc)
         {
-            // Set the filter values
-            m_xattLatMin.Value = dLatMin.ToString(NumberFormatInfo.InvariantInfo);
-            m_xattLatMax.Value = dLatMax.ToString(NumberFormatInfo.InvariantInfo);
-            m_xattLongMin.Value = dLongMin.ToString(NumberFormatInfo.InvariantInfo);
-            m_xattLongMax.Value = dLongMax.ToString(NumberFormatInfo.InvariantInfo);
+            lock (m_xdocFetch)
+            {
+                // Set the filter values
+                m_xattLatMin.Value = dLatMin.ToString(NumberFormatInfo.InvariantInfo);
+                m_xattLatMax.Value = dLatMax.ToString(NumberFormatInfo.InvariantInfo);
+                m_xattLongMin.Value = dLongMin.ToString(NumberFormatInfo.InvariantInfo);
+                m_xattLongMax.Value = dLongMax.ToString(NumberFormatInfo.InvariantInfo);
 
-            return m_xdocFetch.OuterXml;
+                return m_xdocFetch.OuterXml;
+            }
         }
         /// <summary>
         /// Returns the cached list itself, so changes made by a caller are seen by every later
@@ -190,7 +193,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             {
                 // Only a "does not exist" fault leads to trying personal views. Any other fault is
                 // thrown again. Rethrowing with "throw e" resets the stack trace.
-                if (e.Message.EndsWith("does not exist"))
+                if (e.Message.EndsWith("does not exist", StringComparison.OrdinalIgnoreCase))
                 {
                     // Do nothing
                 }
@@ -417,9 +420,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                         string strLinkEntSchemaName = arrName[0];
                         string strLinkAttribSchemaName = arrName[1];
 
-                        // The prefix is matched against the link-entity's name attribute. When no
-                        // link-entity has that name, nodeLink is null and the next line throws.
-                        XmlNode nodeLink = xdocFetch.SelectSingleNode("//fetch/entity/link-entity[@name = '" + strLinkEntSchemaName + "']");
+                        // The prefix is matched against the link-entity's alias, which is how the
+                        // layout names a linked column.
+                        XmlNode nodeLink = xdocFetch.SelectSingleNode("//fetch/entity/link-entity[@alias = '" + strLinkEntSchemaName + "']");
 
                         // eg: if I'm displaying account.industry,
                         // the "to" is industry, and the "from" is the account's GUID
