@@ -68,7 +68,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions {
             fltr.AddCondition( new ConditionExpression("statecode", ConditionOperator.Equal, 0));
             fltr.AddCondition(new ConditionExpression("name", ConditionOperator.NotNull));
             fltr.AddCondition(new ConditionExpression("returnedtypecode", ConditionOperator.NotNull));
-            fltr.AddCondition(new ConditionExpression("returnedtypecode", ConditionOperator.Equal, "4712"));
             fltr.AddCondition(new ConditionExpression("returnedtypecode", ConditionOperator.Equal, strEntity));
             query.Criteria = fltr;
 
