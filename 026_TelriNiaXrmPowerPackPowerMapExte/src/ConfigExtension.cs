@@ -110,18 +110,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                         BingKey = strValue;
                         break;
                     case "MaxPlotRadius":
-                        // The parse writes straight into the backing field, so the parsed text
-                        // replaces the default.
-                        double.TryParse(strValue, out m_dMaxPlotRadius);
+                        // Only a value that parses replaces the default.
+                        if (double.TryParse(strValue, out double dMaxPlotRadius)) m_dMaxPlotRadius = dMaxPlotRadius;
                         break;
                     case "DefaultLatitude":
-                        double.TryParse(strValue, out m_dInitialLatitude);
+                        if (double.TryParse(strValue, out double dInitialLatitude)) m_dInitialLatitude = dInitialLatitude;
                         break;
                     case "DefaultLongitude":
-                        double.TryParse(strValue, out m_dInitialLongitude);
+                        if (double.TryParse(strValue, out double dInitialLongitude)) m_dInitialLongitude = dInitialLongitude;
                         break;
                     case "DefaultZoom":
-                        int.TryParse(strValue, out m_nInitialZoom);
+                        if (int.TryParse(strValue, out int nInitialZoom)) m_nInitialZoom = nInitialZoom;
                         break;
                 }
 
