@@ -328,12 +328,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                     {
                         bool bIsPrimary = false;
                         // The primary address has a different attribute name per record type:
-                        // emailaddress1 on lead, contact and systemuser, and emailaddress on
-                        // account and queue.
-                        if(((entinfoVal.LogicalName == "lead") || (entinfoVal.LogicalName == "contact") || (entinfoVal.LogicalName == "systemuser")) && (amdVal.LogicalName == "emailaddress1"))
+                        // emailaddress1 on lead, contact, systemuser and account, and
+                        // emailaddress on queue.
+                        if(((entinfoVal.LogicalName == "lead") || (entinfoVal.LogicalName == "contact") || (entinfoVal.LogicalName == "systemuser") || (entinfoVal.LogicalName == "account")) && (amdVal.LogicalName == "emailaddress1"))
                         {
                             bIsPrimary = true;
-                        }else if(((entinfoVal.LogicalName == "account") || (entinfoVal.LogicalName == "queue")) && (amdVal.LogicalName == "emailaddress"))
+                        }else if((entinfoVal.LogicalName == "queue") && (amdVal.LogicalName == "emailaddress"))
                         {
                             bIsPrimary = true;
                         }else if((entinfoVal.LogicalName == "primaryemail_entity") && (amdVal.LogicalName == "primaryemail_attribute"))
