@@ -95,6 +95,7 @@ namespace TelriNia.Tests.Part027
             Assert.All(steps, s => Assert.Equal(20, s.GetAttributeValue<OptionSetValue>("stage").Value));
             Assert.Equal("address1_country,address1_line1,address1_city,address1_stateorprovince,address1_postalcode", steps.Single(s => s.Contains("filteringattributes"))["filteringattributes"]);
             Assert.Equal("address1_country,address1_line1,address1_city,address1_stateorprovince,address1_postalcode,address1_latitude,address1_longitude", Assert.Single(images)["attributes"]);
+            Assert.Equal("Target", images[0]["messagepropertyname"]);
 
             var id = Guid.Empty;
             var request = WithBing("200 OK", Found, () => id = host.Service.Create(Leeds()));
@@ -122,6 +123,11 @@ namespace TelriNia.Tests.Part027
             var account = Guid.Empty;
             WithBing("200 OK", Found, () => account = host.Service.Create(Leeds()));
             Assert.Equal(53.7997, host.Organization.Find("account", account)["address2_latitude"]);
+
+            // Steps whose image is gone are made again.
+            host.Service.Delete("sdkmessageprocessingstepimage", images[0].Id);
+            host.Service.Update(new Entity("new_pp_pm_geocodeplugin", id) { ["new_latitudefield"] = "address2_latitude" });
+            Assert.Equal((2, 1), (Steps(host).Item1.Length, Steps(host).Item2.Length));
 
             host.Service.Update(new Entity("new_pp_pm_geocodeplugin", id) { ["new_registerpluginsteps"] = false });
             Assert.Equal((0, 0), (Steps(host).Item1.Length, Steps(host).Item2.Length));

@@ -132,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
 
 			// Pre-Update image
 			Guid gidStepPreUpdateImage = mgr.CreateStepImage(gidStepPreUpdate, @"PreImage", null, strAttsLatLong,
-				PluginStepManager.ImageType.Preimage, @"PreImage", @"PostImage", svc);
+				PluginStepManager.ImageType.Preimage, @"PreImage", @"Target", svc);
 		}
 
 		protected void ModifySteps(PluginStepManager mgr, Entity entPostImage, IOrganizationService svc)
@@ -149,9 +149,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Geocode
 			{
 				entsStepImages = mgr.GetStepImages(entStepPreUpdate.Id, svc);
 				// The steps count as intact only when both exist and the Pre-Update step has
-				// exactly one image. Any other image count sends control to the rebuild branch
-				// below.
-				bValidSteps = entsStepImages.Length == 1;
+				// exactly one image. Any other image count, or none (null), sends control to the
+				// rebuild branch below.
+				bValidSteps = entsStepImages != null && entsStepImages.Length == 1;
 			}
 
 			if (bValidSteps)
