@@ -140,10 +140,8 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
             if (!phoneSearch.StartsWith("%")) phoneSearch = "%" + phoneSearch;
             if (!phoneSearch.EndsWith("%")) phoneSearch += "%";
 
-            // Keeps only digits and hyphens, so "(555) 123-4567" becomes "555123-4567" (11
-            // characters). The length test below counts hyphens too, so that input gets no phone
-            // pattern.
-            var formattedPhoneSearch = Regex.Replace(Search, @"[^-\d]", "");
+            // Keeps only digits, so "(555) 123-4567" becomes "5551234567" (10 characters).
+            var formattedPhoneSearch = Regex.Replace(Search, @"\D", "");
 
             // Only 7- or 10-character results get a phone pattern. Wildcards go between the digit
             // groups so stored numbers with any separators still match, e.g. "5551234567" becomes
