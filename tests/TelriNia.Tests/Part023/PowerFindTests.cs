@@ -71,6 +71,12 @@ namespace TelriNia.Tests.Part023
                 new[] { entity["EntityName"], entity["SubjectAttribute"], entity["RegardingAttribute"], entity["BodyAttribute"], entity["IncludeNotes"] });
             Assert.Equal(new object[] { "prioritycode", "Priority & \"Rank\"" }, Members(entity["Attributes"], "Name").Concat(Members(entity["Attributes"], "Label")));
             Assert.Single(Settings(host));
+
+            // An entity saved without attributes loads back with none.
+            saved = Run(host, "ConfigExtension", "saveConfig:[{\"EntityName\":\"contact\",\"SubjectAttribute\":\"fullname\"}]");
+            reply = Run(host, "ConfigExtension", "load");
+            entity = (Dictionary<string, object>)((object[])reply["ReadingPaneEntityList"]).Single();
+            Assert.Equal(new object[] { true, "contact", 0 }, new[] { saved["Success"], entity["EntityName"], ((object[])entity["Attributes"]).Length });
         }
 
         [Fact]

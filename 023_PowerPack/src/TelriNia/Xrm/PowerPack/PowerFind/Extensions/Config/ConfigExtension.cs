@@ -356,7 +356,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
             foreach (ConfigEntity entity in entities)
             {
                 XElement attlist = new XElement("attlist");
-                foreach (ConfigAttribute attribute in entity.Attributes)
+                foreach (ConfigAttribute attribute in entity.Attributes ?? new List<ConfigAttribute>())
                     attlist.Add(new XElement("attName", new XAttribute("displayName", attribute.Label ?? ""), attribute.Name));
                 output.Add(new XElement(entity.EntityName,
                     new XElement("subject", entity.SubjectAttribute),
