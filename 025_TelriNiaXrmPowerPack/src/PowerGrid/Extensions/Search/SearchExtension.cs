@@ -323,9 +323,11 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
                 string jumpAttr = null;
                 Type attrType = null;
 
-                if (search.Sort.Count != 0)
+                //Without a sort in the search, the view's order is used
+                var sorts = search.Sort ?? _sort;
+                if (sorts.Count != 0)
                 {
-                    attrType = GetAttributeType(service, search.Entity, search.Sort[0].Name);
+                    attrType = GetAttributeType(service, search.Entity, sorts[0].Name);
 
                     //See if this is one of the types the jump bar can't filter on
                     if (attrType == typeof(DecimalAttributeMetadata) || attrType == typeof(MoneyAttributeMetadata) ||
@@ -337,7 +339,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
                     }
                     else
                     {
-                        jumpAttr = search.Sort[0].Name;
+                        jumpAttr = sorts[0].Name;
                     }
                 }
 
@@ -949,7 +951,8 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
                         foreach (Entity result in results.Entities)
                         {
                             //Party list
-                            value.Data = new List<Reference>();
+                            if (!(value.Data is List<Reference>))
+                                value.Data = new List<Reference>();
                             var partyId = result.GetAttributeValue<EntityReference>("partyid");
                             if (partyId != null)
                             {
