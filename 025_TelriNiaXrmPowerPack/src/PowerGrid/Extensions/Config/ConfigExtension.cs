@@ -153,7 +153,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
                     GetUserSettings(pvdr, userId);
 
                     //Everything after the user id is the selected entity.
-                    string entityList = strParams.Substring(45);
+                    string entityList = strParams.Length > 45 ? strParams.Substring(45) : "";
 
                     if (entityList != "" && entityList != null)
                     {
