@@ -146,14 +146,14 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
         }
 
         /// <summary>
-        /// TopCount 1 and no ordering, because only existence matters. The target must carry the
-        /// date-time attribute, or the indexer throws KeyNotFoundException.
+        /// TopCount 1 and no ordering, because only existence matters. Without the date-time
+        /// attribute on the target, the current time is used.
         /// </summary>
         public EntityCollection ExecutePreviousLogsQuery(IOrganizationService service, Entity geoLogEntity, Guid userId)
         {
             QueryExpression qe = new QueryExpression(Constants.GeoLogEntityName);
             qe.TopCount = 1;
-            qe.Criteria.AddCondition(Constants.TelriNiaLogDateTime, ConditionOperator.OnOrBefore, geoLogEntity.Attributes[Constants.TelriNiaLogDateTime]);
+            qe.Criteria.AddCondition(Constants.TelriNiaLogDateTime, ConditionOperator.OnOrBefore, geoLogEntity.Contains(Constants.TelriNiaLogDateTime) ? geoLogEntity[Constants.TelriNiaLogDateTime] : DateTime.UtcNow);
             qe.Criteria.AddCondition(Constants.GeoLogEntityIDField, ConditionOperator.NotEqual, geoLogEntity.Id);
             qe.Criteria.AddCondition(Constants.TelriNiaLogSessionID, ConditionOperator.Equal, geoLogEntity.Attributes[Constants.TelriNiaLogSessionID] as string);
             qe.Criteria.AddCondition(Constants.TelriNiaLogUser, ConditionOperator.Equal, userId);
@@ -173,7 +173,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
             // Without this ordering an arbitrary earlier log could be returned instead of the
             // latest one.
             qe.AddOrder(Constants.TelriNiaLogDateTime, OrderType.Descending);
-            qe.Criteria.AddCondition(Constants.TelriNiaLogDateTime, ConditionOperator.OnOrBefore, geoLogEntity.Attributes[Constants.TelriNiaLogDateTime]);
+            qe.Criteria.AddCondition(Constants.TelriNiaLogDateTime, ConditionOperator.OnOrBefore, geoLogEntity.Contains(Constants.TelriNiaLogDateTime) ? geoLogEntity[Constants.TelriNiaLogDateTime] : DateTime.UtcNow);
             qe.Criteria.AddCondition(Constants.GeoLogEntityIDField, ConditionOperator.NotEqual, geoLogEntity.Id);
             qe.Criteria.AddCondition(Constants.TelriNiaLogSessionID, ConditionOperator.NotEqual, geoLogEntity.Attributes[Constants.TelriNiaLogSessionID] as string);
             qe.Criteria.AddCondition(Constants.TelriNiaLogUser, ConditionOperator.Equal, userId);
