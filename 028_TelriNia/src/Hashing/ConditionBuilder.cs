@@ -40,14 +40,14 @@ namespace Hashing
         }
 
         /// <summary>
-        /// Lists the columns to retrieve. "activitypartyid" always comes first, then the optional
+        /// Lists the columns to retrieve. "createdon" always comes first, then the optional
         /// mapped fields that are set, then every entry of Fields and Attributes. Duplicates are
         /// not removed.
         /// </summary>
         public string[] GetAttributeNames(ConfigEntity newConfig)
         {
             List<string> configured = new List<string>();
-            configured.Add("activitypartyid");
+            configured.Add("createdon");
 
             if (newConfig.MapName != null)
                 configured.Add(newConfig.MapName.LogicalName);
@@ -63,13 +63,15 @@ namespace Hashing
             if (newConfig.PopRelated != null)
                 configured.Add(newConfig.PopRelated.LogicalName);
 
-            // Fields and Attributes are enumerated without a null check, so both must be non-null
-            // here.
-            foreach (AttributeMetadata metadata in newConfig.Fields)
-                configured.Add(metadata.LogicalName);
+            // Fields and Attributes may be null, as BuildConditions allows; a null list adds
+            // nothing.
+            if (newConfig.Fields != null)
+                foreach (AttributeMetadata metadata in newConfig.Fields)
+                    configured.Add(metadata.LogicalName);
 
-            foreach (AttributeMetadata metadata in newConfig.Attributes)
-                configured.Add(metadata.LogicalName);
+            if (newConfig.Attributes != null)
+                foreach (AttributeMetadata metadata in newConfig.Attributes)
+                    configured.Add(metadata.LogicalName);
 
             return configured.ToArray();
         }

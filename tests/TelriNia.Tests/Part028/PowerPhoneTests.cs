@@ -155,7 +155,8 @@ namespace TelriNia.Tests.Part028
 
             Assert.Equal(true, reply["Success"]);
             Assert.Equal(new object[] { "Contact", "Lead" }, Members(reply["ValidateEntity"], "LogicalName"));
-            Assert.Equal(new object[] { true, false }, Members(reply["ValidateEntity"], "Validate"));
+            // The lead names no phone fields or pane attributes; its query runs all the same.
+            Assert.Equal(new object[] { true, true }, Members(reply["ValidateEntity"], "Validate"));
         }
 
         [Theory]
