@@ -342,7 +342,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
 
       // Pane attributes follow the configured order; missing values appear with a null Value.
       pane.Attributes = new List<PaneAttribute>();
-      foreach (AttributeMetadata attribute in entityInfo.Attributes)
+      foreach (AttributeMetadata attribute in entityInfo.Attributes ?? new List<AttributeMetadata>())
       {
         pane.Attributes.Add(new PaneAttribute() { Display = attribute.UserDisplay, Value = GetRecordAttribute(entity.GetAttributeValue<object>(attribute.LogicalName), attribute.LogicalName, entity) });
       }
