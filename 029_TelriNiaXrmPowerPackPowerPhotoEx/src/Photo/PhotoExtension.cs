@@ -152,7 +152,9 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 
 			query.Criteria.AddCondition(new ConditionExpression { AttributeName = PhotoProperties.Oid, Operator = ConditionOperator.Equal, Values={guidParentCRMRecordId}});
 			query.Criteria.AddCondition(new ConditionExpression { AttributeName = PhotoProperties.ParentCRMRecordId, Operator = ConditionOperator.Equal, Values = { guidEntityId } });
-			query.Criteria.AddCondition(new ConditionExpression { AttributeName = PhotoProperties.EntityId, Operator = ConditionOperator.In, Values = { strParentCRMEntityName, (strParentCRMEntityName + PhotoParameters.Delimiter + "%") } });
+			FilterExpression entityFilter = query.Criteria.AddFilter(LogicalOperator.Or);
+			entityFilter.AddCondition(new ConditionExpression { AttributeName = PhotoProperties.EntityId, Operator = ConditionOperator.Equal, Values = { strParentCRMEntityName } });
+			entityFilter.AddCondition(new ConditionExpression { AttributeName = PhotoProperties.EntityId, Operator = ConditionOperator.Like, Values = { (strParentCRMEntityName + PhotoParameters.Delimiter + "%") } });
 
 			EntityCollection entities = orgSvc.RetrieveMultiple(query);
 
