@@ -405,8 +405,10 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
             qry.EntityName = "pw_poapplicationconfiguration";
             qry.ColumnSet = new ColumnSet(new string[] { "pw_name", "pw_value" });
 
-            // Like without wildcards only matches the exact name.
-            qry.Criteria.AddCondition(new ConditionExpression("pw_name", ConditionOperator.Like, "photosmigrated"));
+            // Every name that still holds "picklist" or "&#59;" is rewritten below.
+            qry.Criteria.FilterOperator = LogicalOperator.Or;
+            qry.Criteria.AddCondition(new ConditionExpression("pw_name", ConditionOperator.Like, "%picklist%"));
+            qry.Criteria.AddCondition(new ConditionExpression("pw_name", ConditionOperator.Like, "%&#59;%"));
             EntityCollection entities = svc.RetrieveMultiple(qry);
             if (entities != null && entities.Entities != null && entities.Entities.Count != 0)
             {

@@ -92,7 +92,7 @@ namespace TelriNia.Tests.Part029
         public void FixDeletesTheOldVersionsEntitiesAndScript()
         {
             var host = Host.Start();
-            Seed(host, "pw_poapplicationconfiguration", ("pw_name", "photosmigrated"), ("pw_value", "1"));
+            Seed(host, "pw_poapplicationconfiguration", ("pw_name", "picklist&#59;view_text"), ("pw_value", "1"));
             foreach (var name in new[] { "pw_popackage", "pw_pofield", "pw_porecord", "pw_poselectedrecord", "pw_pofile" })
                 Seed(host, "customentity", ("objecttypecode", name));
             Seed(host, "webresource", ("name", "pw_CPNPackageList.js"));
@@ -100,6 +100,7 @@ namespace TelriNia.Tests.Part029
             var reply = Run(host, "ConfigExtension", "Fix");
 
             Assert.Equal(new object[] { true, true }, new[] { reply["Success"], reply["Upgraded"] });
+            Assert.Equal(new[] { "osv;view_text" }, Settings(host).Keys);
             Assert.Equal(new[] { "pw_pofile" }, host.Organization.Rows("customentity").Select(e => (string)e["objecttypecode"]));
             Assert.Empty(host.Organization.Rows("webresource"));
         }
