@@ -114,7 +114,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             if (patientEntity == null) return;
 
             activityTypeCode = entity.Contains("activitytypecode") ? entity.GetAttributeValue<OptionSetValue>("activitytypecode").Value : 0;
-            statusCode = entity.Contains("activitytypecode") ? entity.GetAttributeValue<int>("activitytypecode") : 0;
+            statusCode = entity.Contains("statuscode") ? entity.GetAttributeValue<OptionSetValue>("statuscode").Value : 0;
             patientEntityId = entity.Contains("actualdurationminutes") ? entity.GetAttributeValue<int>("actualdurationminutes") : 0;
             subject = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : string.Empty;
             extendedDataHtml = entity.Contains("descriptionhtml") ? entity.GetAttributeValue<string>("descriptionhtml") : string.Empty;
@@ -206,10 +206,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                         if (activityTypeCode == (int)ActivityTypeCode.Click)
                         {
-                            tracer.Trace("extendedDataHtml: " + subject);
+                            tracer.Trace("extendedDataHtml: " + extendedDataHtml);
                             tracer.Trace("_linkNameHiddenAttribute: " + _linkNameHiddenAttribute);
-                            // The link filter is matched against the subject, not the HTML body.
-                            if (!string.IsNullOrEmpty(subject) && subject.Contains(_linkNameHiddenAttribute))
+                            // The link filter is matched against the HTML body.
+                            if (!string.IsNullOrEmpty(extendedDataHtml) && extendedDataHtml.Contains(_linkNameHiddenAttribute))
                             {
                                 UtilFunctions.CreateScoreEntity(patientEntity, service, _associateField, _pointValue);
                             }
