@@ -87,6 +87,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         UtilFunctions.SetLastPositiveResult();
                     }
 
+                    // The plugin instance can be reused across executions, so the visit history
+                    // and the pre-image are reset before every visit.
+                    _visitRec = null;
+                    _visits = 0;
+                    postImage = new Entity();
+
                     DateTime effectiveDate = new DateTime();
                     if (contextHelper.MessageName == Constants.Update)
                     {
