@@ -277,9 +277,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 Entity entity = service.Retrieve(StringDecoder.ReadEncodedString(17814), stepConfigurationID,
                     new ColumnSet(StringDecoder.ReadEncodedString(18150)));
                 if (entity == null) return false;
-                // The Attributes indexer throws when the service omits the column. The catch turns
-                // that into a false return.
-                object data = entity.Attributes[StringDecoder.ReadEncodedString(18150)];
+                // A column the service omits reads as null.
+                object data = entity.GetAttributeValue<string>(StringDecoder.ReadEncodedString(18150));
                 if (data == null)
                 {
                     // With no stored configuration, a new XML string is built from the same pairs
@@ -668,9 +667,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     string returnVal = GetBaseCrmVersion(service);
                     string[] values = returnVal.Split('.');
                     // Split must yield at least four dot-separated parts for values[3]. An empty
-                    // version string yields a single part, and indexing it throws
-                    // IndexOutOfRangeException.
-                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                    // version string yields a single part, and the version check fails.
+                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         stepfilteringattributes = StringDecoder.ReadEncodedString(2506);
                     else
                         stepfilteringattributes = StringDecoder.ReadEncodedString(2404);
@@ -721,7 +719,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case Plugin.Email:
                     string returnVal = GetBaseCrmVersion(service);
                     string[] values = returnVal.Split('.');
-                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         imageattributes = StringDecoder.ReadEncodedString(21304);
                     else
                         imageattributes = StringDecoder.ReadEncodedString(21438);
@@ -1002,7 +1000,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // The entity for opened-email rules depends on the platform version check.
                     string returnVal = GetBaseCrmVersion(service);
                     string[] values = returnVal.Split('.');
-                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         entityname = StringDecoder.ReadEncodedString(2234);
                     else
                         entityname = StringDecoder.ReadEncodedString(2223);
@@ -1031,7 +1029,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             Entity entity = service.Retrieve(StringDecoder.ReadEncodedString(17814), stepConfigurationID,
                 new ColumnSet(StringDecoder.ReadEncodedString(18150)));
             if (entity == null) { return StringDecoder.ReadEncodedString(21918); }
-            object data = entity.Attributes[StringDecoder.ReadEncodedString(18150)];
+            object data = entity.GetAttributeValue<string>(StringDecoder.ReadEncodedString(18150));
             if (data == null) { return StringDecoder.ReadEncodedString(21918); }
             string tempXMLString = entity.Attributes[StringDecoder.ReadEncodedString(18150)].ToString();
             XmlDocument xmlDoc = new XmlDocument();
@@ -1382,7 +1380,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             Entity entity = service.Retrieve(StringDecoder.ReadEncodedString(17814), stepConfigurationID,
                 new ColumnSet(StringDecoder.ReadEncodedString(18150)));
             if (entity == null) return false;
-            string tempXMLString = entity.Attributes[StringDecoder.ReadEncodedString(18150)].ToString();
+            string tempXMLString = entity.GetAttributeValue<string>(StringDecoder.ReadEncodedString(18150));
+            if (tempXMLString == null) return false;
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(tempXMLString);
             if (xmlDoc != null && xmlDoc.DocumentElement != null)
@@ -1398,18 +1397,18 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             // applyRuleTo back to 0.
                             if (applyRuleTo != 0)
                             {
-                                e.Attributes[StringDecoder.ReadEncodedString(1188)].Value = applyRuleTo.ToString();
+                                e.SetAttribute(StringDecoder.ReadEncodedString(1188), applyRuleTo.ToString());
                             }
                             // An empty or null name keeps the stored name.
                             if (!string.IsNullOrEmpty(scoreRuleName))
                             {
-                                e.Attributes[StringDecoder.ReadEncodedString(1151)].Value = scoreRuleName;
+                                e.SetAttribute(StringDecoder.ReadEncodedString(1151), scoreRuleName);
                             }
                             // A score of 0 keeps the stored score. Setting a score to zero needs
                             // another path.
                             if (score != 0)
                             {
-                                e.Attributes[StringDecoder.ReadEncodedString(1130)].Value = score.ToString();
+                                e.SetAttribute(StringDecoder.ReadEncodedString(1130), score.ToString());
                             }
                         }
                     }
@@ -1586,7 +1585,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 string[] values = returnVal.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
-                if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                     RemoveStepsForOneEntity(service, pluginName, StringDecoder.ReadEncodedString(2234),
                           new List<string>{
                              StringDecoder.ReadEncodedString(204)});
@@ -1695,9 +1694,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 EntityCollection collection = getSdkMessageProcessingStep(service, pluginName, entityLogicalName, message);
                 if (collection != null && collection.Entities != null && collection.Entities.Count == 1)
                 {
-                    // "as" gives null for a missing or non-reference value, and then nothing is
-                    // removed for this step.
-                    EntityReference refer = collection.Entities[0].Attributes[StringDecoder.ReadEncodedString(14905)] as EntityReference;
+                    // A missing value gives null, and then nothing is removed for this step.
+                    EntityReference refer = collection.Entities[0].GetAttributeValue<EntityReference>(StringDecoder.ReadEncodedString(14905));
                     if (refer != null)
                     {
                         // The status string returned is not inspected.
@@ -1764,7 +1762,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 string[] values = returnVal.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
-                if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                     RemoveAttributeFromSecureConfigAsEntityDeleted(service, ruleId
                     , pluginName, StringDecoder.ReadEncodedString(2234),
                           new List<string>{
@@ -1861,7 +1859,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             List<KeyValuePair<string, string>> attributeCollection = GetAttributeNameValueCollection(entity, pluginEntity);
             foreach (KeyValuePair<string, string> kvp in attributeCollection)
             {
-                attributevalue += kvp.Key + StringDecoder.ReadEncodedString(23145) + kvp.Value + StringDecoder.ReadEncodedString(23150);
+                attributevalue += kvp.Key + StringDecoder.ReadEncodedString(23145) + SecurityElement.Escape(kvp.Value) + StringDecoder.ReadEncodedString(23150);
             }
             // The root element is named from the entity's logical name, unlike the collection
             // overload below, which uses a fixed prefix.
@@ -2022,7 +2020,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // For Email rules a second set of steps may be registered under
                     // PowerEmailDetail. objectTypeCode is replaced for that second registration
                     // only.
-                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                    if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                     {
                         objectTypeCode = StringDecoder.ReadEncodedString(2234);
                         CheckForEmailEntityExistenceAndCreateSteps(service, pluginId, Plugin.PowerEmailDetail, applyRuleTo,
@@ -2339,7 +2337,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 string[] values = returnVal.Split('.');
                 // The first add depends on the version check. The add below it always runs for
                 // opened-email rules.
-                if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                     AddAttributeFromSecureConfigAsEntityCreated(service, plugInName, attributeNameValueCollection,
                        StringDecoder.ReadEncodedString(2234), new List<string> { StringDecoder.ReadEncodedString(204) });
                 AddAttributeFromSecureConfigAsEntityCreated(service, plugInName, attributeNameValueCollection,
@@ -2377,8 +2375,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 if (collection != null && collection.Entities != null && collection.Entities.Count == 1)
                 {
                     Entity entity = collection.Entities[0];
-                    EntityReference refer = (EntityReference)entity.Attributes[StringDecoder.ReadEncodedString(14905)];
-                    bool AttributeAddSucceeded = AddAttributeToStepConfiguration(service, refer.Id,
+                    // A step without a secure configuration is left unchanged.
+                    EntityReference refer = entity.GetAttributeValue<EntityReference>(StringDecoder.ReadEncodedString(14905));
+                    bool AttributeAddSucceeded = refer != null && AddAttributeToStepConfiguration(service, refer.Id,
                         attributeNameValueCollection);
                     if (AttributeAddSucceeded)
                     {
@@ -2718,7 +2717,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 string[] values = returnVal.Split('.');
                 // The first update depends on the version check. The update below it always runs
                 // for opened-email rules.
-                if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                     UpdateStepSecureConfiguration(service, pluginEntity,
                         new List<string> { StringDecoder.ReadEncodedString(204) }, atrributeNameValueCollection, applyRuleTo, rule, pluginname, StringDecoder.ReadEncodedString(2234));
                 UpdateStepSecureConfiguration(service, pluginEntity,
@@ -2778,7 +2777,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     case Plugin.Email:
                         string returnVal = GetBaseCrmVersion(service);
                         string[] values = returnVal.Split('.');
-                        if (values[0] != StringDecoder.ReadEncodedString(2211) && values[3] == StringDecoder.ReadEncodedString(2214))
+                        if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                             stepfilteringattributes = StringDecoder.ReadEncodedString(2506);
                         else
                             stepfilteringattributes = StringDecoder.ReadEncodedString(2404);
@@ -2832,7 +2831,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             string attributevalue = string.Empty;
             foreach (KeyValuePair<string, string> kvp in attributeNameValueCollection)
             {
-                attributevalue += kvp.Key + StringDecoder.ReadEncodedString(23145) + kvp.Value + StringDecoder.ReadEncodedString(23150);
+                attributevalue += kvp.Key + StringDecoder.ReadEncodedString(23145) + SecurityElement.Escape(kvp.Value) + StringDecoder.ReadEncodedString(23150);
             }
             // The root uses a fixed prefix rather than an entity name, unlike the Entity overload
             // above.
