@@ -9,15 +9,6 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
     {
         private XmlDocument _secureConfig;
 
-        // configuration options
-        private int scoreValue; 
-        private int validationRule; 
-        private int rulesApplyTo;
-        private Guid publisherId; 
-        private string scoreReason = string.Empty;
-        private string contentSource = string.Empty;
-        private string uniqueCharacteristic = string.Empty;
-
         public Email(string unsecureConfig, string secureConfig)
         {
             // With no secure configuration _secureConfig stays null, and Execute does nothing.
@@ -82,6 +73,15 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             var targetEnitity = new Entity();
             var regardingObject = new EntityReference();
             int messageType = 0;
+
+            // configuration options
+            int scoreValue = 0;
+            int validationRule = 0;
+            int rulesApplyTo = 0;
+            Guid publisherId;
+            string scoreReason = string.Empty;
+            string contentSource = string.Empty;
+            string uniqueCharacteristic = string.Empty;
             string memors = string.Empty;
             bool from3 = false;
 
@@ -169,9 +169,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 }
                 else
                 {
-                    // The attachment's activity is always retrieved as an email, whatever its
-                    // type.
-                    regardingObject = this.GetRegardingObject(to_activityid.Id, organizationService);
+                    // The attachment's activity is retrieved as the entity its reference names.
+                    regardingObject = this.GetRegardingObject(to_activityid, organizationService);
                     // attachmentbody is the text matched by SpecificClickThrough rules.
                     logicalCollectionName = entity.Contains("attachmentbody") ? entity.GetAttributeValue<string>("attachmentbody") : string.Empty;
                 }
@@ -184,10 +183,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
             if (regardingObject.LogicalName != "contact" && regardingObject.LogicalName != "lead") return;
 
-            // scoreValue, publisherId, scoreReason and the other option fields are instance state
-            // written once per rule, and an optional attribute missing from a rule keeps the value
-            // left by the previous rule. Because these fields live on the plug-in instance,
-            // concurrent executions can interleave their writes.
+            // scoreValue, publisherId, scoreReason and the other options are written once per
+            // rule, and an optional attribute missing from a rule keeps the value left by the
+            // previous rule.
             foreach (XmlElement childnode in _secureConfig.DocumentElement.ChildNodes)
             {
                 // A rule is skipped unless it has a parameter id, a rule code and a value; the
@@ -201,21 +199,21 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                 // new Guid throws FormatException on a malformed id, with the same effect as a bad
                 // number.
-                if (childnode.Attributes["act_parameterdataid"] != null) this.publisherId = new Guid(childnode.Attributes["act_parameterdataid"].Value);
-                if (childnode.Attributes["act_characteristic"] != null) this.scoreReason = childnode.Attributes["act_characteristic"].Value;
-                if (childnode.Attributes["appliestocode"] != null) this.rulesApplyTo = Convert.ToInt32(childnode.Attributes["appliestocode"].Value);
-                if (childnode.Attributes["act_rule"] != null) this.validationRule = Convert.ToInt32(childnode.Attributes["act_rule"].Value);
-                if (childnode.Attributes["act_messagetype"] != null) this.contentSource = childnode.Attributes["act_messagetype"].Value;
-                if (childnode.Attributes["act_subject"] != null) this.uniqueCharacteristic = childnode.Attributes["act_subject"].Value;
+                if (childnode.Attributes["act_parameterdataid"] != null) publisherId = new Guid(childnode.Attributes["act_parameterdataid"].Value);
+                if (childnode.Attributes["act_characteristic"] != null) scoreReason = childnode.Attributes["act_characteristic"].Value;
+                if (childnode.Attributes["appliestocode"] != null) rulesApplyTo = Convert.ToInt32(childnode.Attributes["appliestocode"].Value);
+                if (childnode.Attributes["act_rule"] != null) validationRule = Convert.ToInt32(childnode.Attributes["act_rule"].Value);
+                if (childnode.Attributes["act_messagetype"] != null) contentSource = childnode.Attributes["act_messagetype"].Value;
+                if (childnode.Attributes["act_subject"] != null) uniqueCharacteristic = childnode.Attributes["act_subject"].Value;
 
                 Rule rule;
                 // The integer is round-tripped through its string form. Enum.TryParse accepts any
                 // numeric string, including values with no defined member, so only a non-numeric
                 // string would fail here.
-                if (!Enum.TryParse(this.validationRule.ToString(), true, out rule)) throw new InvalidPluginExecutionException("Invalid validation rule.");
+                if (!Enum.TryParse(validationRule.ToString(), true, out rule)) throw new InvalidPluginExecutionException("Invalid validation rule.");
 
                 ApplyRuleTo applyRuleTo;
-                if (!Enum.TryParse(this.rulesApplyTo.ToString(), true, out applyRuleTo)) throw new InvalidPluginExecutionException("Invalid rule target.");
+                if (!Enum.TryParse(rulesApplyTo.ToString(), true, out applyRuleTo)) throw new InvalidPluginExecutionException("Invalid rule target.");
 
                 // A rule whose target matches the regarding record's type is skipped, so scoring
                 // only continues when the target does not match. For example, a Contact rule is
@@ -283,12 +281,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             }
         }
 
-        private EntityReference GetRegardingObject(Guid guid, IOrganizationService organizationService)
+        private EntityReference GetRegardingObject(EntityReference activity, IOrganizationService organizationService)
         {
             var retVal = default(EntityReference);
-            // Retrieve throws if no email with this id exists, so attachments on other activity
-            // types fail here.
-            var result = organizationService.Retrieve("email", guid, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "regardingobjectid" }));
+            // Retrieve throws if the activity does not exist.
+            var result = organizationService.Retrieve(activity.LogicalName, activity.Id, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "regardingobjectid" }));
             retVal = result.Contains("regardingobjectid") ? result.GetAttributeValue<EntityReference>("regardingobjectid") : null;
             return retVal;
         }
@@ -299,13 +296,13 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.EntityName = "powerscore_scoreinfo";
             query.ColumnSet = new ColumnSet(new string[] { "powerscore_scoreminfo" });
             query.Criteria = new FilterExpression();
-            // Only the first matching record is used; if it lacks the attribute, the indexer
-            // throws KeyNotFoundException.
+            // Only the first matching record is used; if it lacks the attribute, the result is
+            // empty.
             query.Criteria.AddCondition("powerscore_scoreid", ConditionOperator.Equal, "777ED540-CEBE-E311-9A0F-00155DBA0718");
             var result = organizationService.RetrieveMultiple(query);
 
             if (result.Entities != null && result.Entities.Count > 0)
-                return result.Entities[0].Attributes["powerscore_scoreminfo"].ToString();
+                return result.Entities[0].GetAttributeValue<string>("powerscore_scoreminfo") ?? "";
             else
                 return "";
         }
