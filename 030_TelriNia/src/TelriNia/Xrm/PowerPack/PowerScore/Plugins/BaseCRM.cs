@@ -235,12 +235,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 {
                     return;
                 }
-                // A case or opportunity scores its parent account, but only when parentaccountid
-                // is part of the target. Otherwise regardingTo stays null and the account and
-                // contact filters further down do not apply.
+                // A case or opportunity scores its customer, but only when customerid is part of
+                // the target. Otherwise regardingTo stays null and the account and contact
+                // filters further down do not apply.
                 if (targetedEntity.LogicalName == "incident" || targetedEntity.LogicalName == "opportunity")
                 {
-                    regardingTo = targetedEntity.Contains("parentaccountid") ? targetedEntity.GetAttributeValue<EntityReference>("parentaccountid") : null;
+                    regardingTo = targetedEntity.Contains("customerid") ? targetedEntity.GetAttributeValue<EntityReference>("customerid") : null;
                 }
                 else
                 {
@@ -468,7 +468,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         fieldW4Pass = true;
                     }
                 }
-                else if ((!preEntity.Contains(passToScore) || !targetedEntity.Contains(passToScore)) && passTextTo == 3)
+                else if ((!preEntity.Contains(passToScore) && !targetedEntity.Contains(passToScore)) && passTextTo == 3)
                 {
                     UtilFunctions.CreateScoreEntity(regardingToRecord, service, customRuleName, applyRuleTo);
                     fieldW4Pass = true;
@@ -495,8 +495,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             if (retrieveAttributeResponse.AttributeMetadata.AttributeType.Value.ToString() == "Boolean")
             {
                 // The attribute's ToString gives "True" or "False", and this choice picks the
-                // matching option label. A null value here throws NullReferenceException.
-                string booleanColumnValue = targetEntity.Attributes[attributeName].ToString();
+                // matching option label. A cleared value finds no label.
+                bool? booleanValue = targetEntity.GetAttributeValue<bool?>(attributeName);
+                if (booleanValue == null) return passColumnsValue;
+                string booleanColumnValue = booleanValue.ToString();
                 BooleanAttributeMetadata publisherAddress1StateCodeAttributeMetadata = (BooleanAttributeMetadata)
                 retrieveAttributeResponse.AttributeMetadata;
                 if (booleanColumnValue == "False")
@@ -516,9 +518,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // The first response result is the attribute metadata, and it is cast to
                 // EnumAttributeMetadata to reach its options.
                 ICollection<object> AttributeMetaObj = retrieveAttributeResponse.Results.Values;
-                // The cast throws when the field is present with a null value, because clearing a
-                // picklist sends null.
-                int state = ((OptionSetValue)targetEntity.Attributes[attributeName]).Value;
+                // Clearing a picklist sends null, and a cleared value finds no label.
+                OptionSetValue state = targetEntity.GetAttributeValue<OptionSetValue>(attributeName);
+                if (state == null) return passColumnsValue;
 
                 if (AttributeMetaObj != null)
                 {
@@ -529,7 +531,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         for (int i = 0; i < publisherAddress1CityAttributeMetadata.OptionSet.Options.Count; i++)
                         {
 
-                            if (publisherAddress1CityAttributeMetadata.OptionSet.Options[i].Value == state)
+                            if (publisherAddress1CityAttributeMetadata.OptionSet.Options[i].Value == state.Value)
                             {
                                 // This uses the calling user's localized label. The comparison
                                 // text in the rule must match it exactly, since string Equals is
@@ -657,9 +659,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case "uniqueidentifier":
                     if (targetedEntity.Contains(passToScore))
                     {
-                        // This takes the record's own Id, not the value of the named field. The
-                        // field only has to be present in the target.
-                        entityValues.GuidType = targetedEntity.Id;
+                        // The value of the named field; a null value gives an empty Guid.
+                        entityValues.GuidType = targetedEntity.GetAttributeValue<Guid>(passToScore);
                         valueFound = true;
                     }
                     break;
@@ -692,9 +693,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        // A null string throws here. That happens for a string or memo field that
-                        // was cleared, because its value was left unset above.
-                        if (entityValues.sStringType.Equals(passComparisonType))
+                        // A string or memo field that was cleared holds null here, which equals
+                        // no rule text.
+                        if (string.Equals(entityValues.sStringType, passComparisonType))
                         { flagForResult = true; }
                     }
 
@@ -761,7 +762,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.doesnotequal:
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        if (!entityValues.sStringType.Equals(passComparisonType))
+                        if (!string.Equals(entityValues.sStringType, passComparisonType))
                         { flagForResult = true; }
                     }
 
@@ -813,7 +814,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.contains:
                     if (passFieldType == "Picklist" || passFieldType == "string" || passFieldType == "memo")
                     {
-                        if (entityValues.sStringType.Contains(passComparisonType))
+                        if ((entityValues.sStringType ?? "").Contains(passComparisonType))
                         {  flagForResult = true; }
                     }
 
@@ -846,7 +847,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.doesnotcontain:
                     if (passFieldType == "Picklist" || passFieldType == "string" || passFieldType == "memo")
                     {
-                        if (!entityValues.sStringType.Contains(passComparisonType))
+                        if (!(entityValues.sStringType ?? "").Contains(passComparisonType))
                         {
                         flagForResult = true;
                         }
@@ -1151,7 +1152,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.beginswith:
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        if (entityValues.sStringType.StartsWith(passComparisonType))
+                        if ((entityValues.sStringType ?? "").StartsWith(passComparisonType))
                         {
                       
                                   flagForResult = true;    
@@ -1187,7 +1188,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.endswith:
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        if (entityValues.sStringType.EndsWith(passComparisonType))
+                        if ((entityValues.sStringType ?? "").EndsWith(passComparisonType))
                         {
                        
                                   flagForResult = true;    
@@ -1224,7 +1225,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.doesnotbeginwith:
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        if (!entityValues.sStringType.StartsWith(passComparisonType))
+                        if (!(entityValues.sStringType ?? "").StartsWith(passComparisonType))
                         {
                         
                                   flagForResult = true;    
@@ -1261,7 +1262,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.doesnotendwith:
                     if (passFieldType == "string" || passFieldType == "Picklist" || passFieldType == "memo")
                     {
-                        if (!entityValues.sStringType.EndsWith(passComparisonType))
+                        if (!(entityValues.sStringType ?? "").EndsWith(passComparisonType))
                         {
                      
                                     flagForResult = true; 
@@ -1297,11 +1298,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.onorafter:
                     if (passFieldType == "datetime")
                     {
-                        // Both dates are turned into short-date strings and compared as strings
-                        // with the current culture, not as DateTime values. The rule text must
-                        // also parse with Convert.ToDateTime, or a FormatException fails the
-                        // operation.
-                        int onorafterCondition = entityValues.dtDateTimeType.ToShortDateString().CompareTo(Convert.ToDateTime(passComparisonType.ToString()).ToShortDateString());
+                        // Both dates are compared as calendar dates. The rule text must parse
+                        // with Convert.ToDateTime, or a FormatException fails the operation.
+                        int onorafterCondition = entityValues.dtDateTimeType.Date.CompareTo(Convert.ToDateTime(passComparisonType.ToString()).Date);
                         if (!(onorafterCondition < 0))
                         {
                       
@@ -1313,10 +1312,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case ConditionOperatorLocal.onorbefore:
                     if (passFieldType == "datetime")
                     {
-                        // This uses the same string comparison as onorafter. The condition holds
-                        // when the field's date text sorts before or equal to the rule's date
-                        // text.
-                        int onorbeforeCondition = entityValues.dtDateTimeType.ToShortDateString().CompareTo(Convert.ToDateTime(passComparisonType.ToString()).ToShortDateString());
+                        // This uses the same date comparison as onorafter. The condition holds
+                        // when the field's date is on or before the rule's date.
+                        int onorbeforeCondition = entityValues.dtDateTimeType.Date.CompareTo(Convert.ToDateTime(passComparisonType.ToString()).Date);
                         if (!(onorbeforeCondition > 0))
                         {
                        
