@@ -38,7 +38,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
             strValue = fncGetParameter("debug", Settings, tracingService);
 
             //target record doesn't exist, so create it with 0/false value as default
-            if (strValue == "0")
+            if (strValue == StringHandling.notFoundVal)
             {
                 Entity entNew = new Entity("po_systemlogconfiguration");
                 entNew["po_systemlogkey"] = "debug";
@@ -437,7 +437,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 
           if (entsSysParameters.Entities.Count() == 0)
           {
-            strValue = "0";
+            strValue = StringHandling.notFoundVal;
             fncLog("Debug - No Result Found for Parameter Name - " + strParameter, Settings, tracingService);
           }
           else if (entsSysParameters.Entities.Count() > 1)
