@@ -47,6 +47,16 @@ namespace TelriNia.Tests.Part003
         }
 
         [Fact]
+        public void TheDebugSettingIsMadeOnceAndLeftOff()
+        {
+            var host = Host.Start();
+            host.Service.Create(Card(936710001));
+            host.Service.Create(Card(936710001));
+
+            Assert.Equal("0", Setting(host, "debug"));
+        }
+
+        [Fact]
         public void ADefaultGatewayCardTakesTheGatewayOfTheParametersAndStoresIt()
         {
             var host = Start();

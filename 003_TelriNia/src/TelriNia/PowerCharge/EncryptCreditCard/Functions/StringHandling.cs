@@ -9,8 +9,8 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 {
     public class StringHandling
     {
-        /// <summary>What Functions.fncGetParameter returns for a setting that is not found.</summary>
-        public const string notFoundVal = "0";
+        /// <summary>What Functions.fncGetParameter returns for a setting that is not found (no stored value uses it).</summary>
+        public const string notFoundVal = "-999";
 
         public StringHandling()
         {
