@@ -70,6 +70,21 @@ namespace TelriNia.Tests.Part003
             Assert.Single(host.Organization.Rows("po_parameter"), p => (string)p["po_key"] == "po_gateway" && (string)p["value"] == "helcim");
             // The Helcim tokenizer goes on only for its SND gateway.
             Assert.Equal("XXXXXXXXXXXX1111", host.Organization.Find("po_creditcard", id)["po_cardnumber"]);
+            // A card without a gateway takes the default too.
+            var form = Card(100000000);
+            form.Attributes.Remove("po_gateway");
+            Assert.Equal(936710011, host.Organization.Find("po_creditcard", host.Service.Create(form)).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+        }
+
+        [Fact]
+        public void ADefaultGatewayCardWhoseStoredGatewayIsAuthorizeDotNetGoesToAuthorizeNet()
+        {
+            var host = Start();
+            host.Organization.Insert(new Entity("po_parameter") { ["po_key"] = "po_gateway", ["value"] = "AUTHORIZEDOTNET" });
+            var id = host.Service.Create(Card(100000000));
+
+            Assert.Equal(936710001, host.Organization.Find("po_creditcard", id).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+            Assert.Contains("Hidden string 18235", Logs(host, id));
         }
 
         [Fact]

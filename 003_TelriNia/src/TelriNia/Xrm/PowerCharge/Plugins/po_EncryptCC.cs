@@ -130,6 +130,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     }
                     else //IF THIS IS NOT AN UPDATE, ITS A CREATE SO WE CARRY LOGIC ON..
                     {
+                        if (!Settings.Entity.Contains(CreditCard.modal_gateway_schema_name)) Settings.Entity[CreditCard.modal_gateway_schema_name] = new OptionSetValue(100000000);
                         //CHECK FORM FIELDS
                         bool validValues = objFunctions.fncGetCCFormValues(Card, Settings, objFunctions, Settings.service, tracingService); //NOTE: Log entries relative to MISSING FIELDS are set in this function..
 
@@ -348,9 +349,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 tracingService.Trace("fncGetDefaultGateway - matched AUTHORIZEDOTNET using gatewayID in string sent from Modal..");
 
-                Entity moreSettingsEntity = fncGetSingleGatewayXRMParameter("po_gateway", Settings, tracingService);
-                string gateway = moreSettingsEntity["value"].ToString();
-                Settings = fncGetMoreSettings(gateway, Settings, objFunctions, tracingService);
+                Settings = fncGetMoreSettings("authorize.net", Settings, objFunctions, tracingService);
             }
             else
             {
