@@ -130,15 +130,19 @@ namespace TelriNia.Tests.Part003
             Assert.Contains("Hidden string 44529", Logs(host, id));
         }
 
-        [Fact]
-        public void DeletingAnAuthorizeNetCardEndsAtAHiddenStringAndStillDeletesIt()
+        [Theory]
+        [InlineData("Ann's card")]
+        [InlineData(null)]
+        public void DeletingAnAuthorizeNetCardEndsAtAHiddenStringAndStillDeletesIt(string name)
         {
             var host = Start();
-            var id = host.Organization.Insert(new Entity("po_creditcard") { ["po_name"] = "Ann's card", ["po_gateway"] = new OptionSetValue(936710001) });
+            var form = new Entity("po_creditcard") { ["po_gateway"] = new OptionSetValue(936710001) };
+            if (name != null) form["po_name"] = name;
+            var id = host.Organization.Insert(form);
             host.Service.Delete("po_creditcard", id);
 
             Assert.Empty(host.Organization.Rows("po_creditcard"));
-            Assert.Contains("Starting to Undo Encryption for Log Reference: Ann's card.", Logs(host));
+            Assert.Contains("Starting to Undo Encryption for Log Reference: " + (name ?? id.ToString()) + ".", Logs(host));
             Assert.Contains("Hidden string 19094", Logs(host));
         }
     }

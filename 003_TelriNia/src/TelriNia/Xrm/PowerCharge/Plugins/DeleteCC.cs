@@ -58,9 +58,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 #endregion
                 locSettings.debug = fncs.fncGetDebugValue(locSettings, tracingService);
-                // ToString on a missing po_name throws a KeyNotFoundException, which the catch
-                // below logs.
-                locSettings.logReference = locSettings.Entity["po_name"].ToString();
+                // A card without a name keeps the record id as its log reference.
+                locSettings.logReference = locSettings.Entity.GetAttributeValue<string>("po_name") ?? locSettings.logReference;
                 crdtCard.nameOnCard = locSettings.logReference;
 
                 locSettings = fncGetGateway(locSettings, fncs, tracingService);
