@@ -48,7 +48,13 @@ namespace CreditCardEncryption
                 }
 
                 // A null result throws a NullReferenceException here, and the catch below handles
-                // it. An empty or message result falls through to updateCSVBasic.
+                // it. A failed parse aborts with its text. An empty or other message result falls
+                // through to updateCSVBasic.
+                if (card.resultString.StartsWith("Parse Token Method Failed"))
+                {
+                    Functions.fncEncryptionAborted(card.resultString, localSettings.Entity);
+                    return;
+                }
                 if (card.resultString.Contains("<xml>"))
                 {
                     updateXMLBasic(card, localSettings, Functions, service, tracingService);
@@ -105,8 +111,8 @@ namespace CreditCardEncryption
                 //The following section takes gateway settings that were sent in and places them into variables. Also, collect the account password.
                 localSettings.accountNumber = Functions.fncGetParameter("po_clientid", localSettings, tracingService);
 
-                // The code treats the literal "(empty)" as meaning the setting is not configured.
-                if (localSettings.accountNumber == "(empty)")
+                // The not-found value means the setting is not configured.
+                if (localSettings.accountNumber == StringHandling.notFoundVal)
                 {
                     // This creates placeholder settings records and returns placeholder values.
                     // The password and restrict key are read again just below, but accountNumber
@@ -119,14 +125,14 @@ namespace CreditCardEncryption
                 localSettings.restrictKey = Functions.fncGetParameter("po_portalkey", localSettings, tracingService);
 
                 // These checks run after the config fallback, so they only fail when a value is
-                // still "(empty)".
-                if (localSettings.accountNumber == "(empty)")
+                // still not found.
+                if (localSettings.accountNumber == StringHandling.notFoundVal)
                     return "Gateway Account Number not configured. Please set up the gateway under Advanced Credit Card > Encryption Gateway Fields.";
 
-                if (localSettings.restrictKey == "(empty)")
+                if (localSettings.restrictKey == StringHandling.notFoundVal)
                     return "Gateway Restrict Key needed. Set up key in gateway settings in Advanced Credit Card > Encryption Gateway Fields. Shared Key needed.";
 
-                if (localSettings.password == "(empty)")
+                if (localSettings.password == StringHandling.notFoundVal)
                     return "Gateway Password needed. Set up password in gateway settings under Advanced Credit Card > Encryption Gateway Fields. API Password needed.";
 
                 card.postString = fncSetNameValuePairs(card.postString, localSettings, card, Functions, tracingService);
@@ -468,7 +474,7 @@ namespace CreditCardEncryption
 
 
                 //This section will update the Switch Parent with the information.
-                localSettings.Entity["po_cardnumberus"] = card.cardNum;
+                localSettings.Entity["po_cardnumberus"] = "XXXXXXXXXXXX" + lstFour;
                 localSettings.Entity["po_name"] = string.Empty;
                 localSettings.Entity["po_transactionresult"] = card.resultString;
                 // The XML path always marks the record as having no valid token.
