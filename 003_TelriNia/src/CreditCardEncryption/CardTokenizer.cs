@@ -104,12 +104,12 @@ during Create and also submit the transaction to the gateway.
 
                 //Get Local Settings/get account/password
                 locals.AccountID = functions.fncGetParameter("GatewayAccountID", locals, tracingService);
-                if (String.IsNullOrEmpty(locals.AccountID)){
+                if (locals.AccountID == StringHandling.notFoundVal){
                     //Unable to find settings, probably not set yet. Automatically set some defaults.
                     locals = fncSetupLocalSettings(locals, service, functions, tracingService);
                 }
                 locals.GatewayToken = functions.fncGetParameter("GatewayToken", locals, tracingService);
-                if (String.IsNullOrEmpty(locals.GatewayToken)){
+                if (locals.GatewayToken == StringHandling.notFoundVal){
                     //Unable to find settings, probably not set yet. Automatically set some defaults.
                     locals = fncSetupLocalSettings(locals, service, functions, tracingService);
                 }
