@@ -555,8 +555,8 @@ namespace CreditCardEncryption
                 }
 
                 // Only the payment profile whose id equals the stored second id is updated, then
-                // the loop stops. If none matches, paymentResponse stays null, the check below is
-                // skipped, and the result is still saved as successful.
+                // the loop stops. If none matches, no payment result code is set and the check
+                // below fails the update.
                 var paymentProfiles = customer.PaymentProfiles.ToList();
 
                 foreach (PaymentProfile paymentProfile in paymentProfiles)
@@ -591,7 +591,7 @@ namespace CreditCardEncryption
                     }
                 }
 
-                if (paymentResponse != null && paymentResultCode != ResourceLookup.GetString(21062))
+                if (paymentResultCode != ResourceLookup.GetString(21062))
                 {
                     var paymentErrorMessage = ResourceLookup.GetString(20628);
                     paymentErrorMessage += ResourceLookup.GetString(22389);
