@@ -160,10 +160,7 @@ namespace CreditCardEncryption
             if (isValid)
             {
                 cardStr = GetQueryStringSubString("ACCT=", resultParts, tracer);
-                // The leading '&' stops a match on other keys that end in BILLINGVALUE1. A part
-                // that starts the response carries no '&' after Split, so it is not found, and the
-                // token becomes the whole empty string.
-                tokenStr = GetQueryStringSubString("&BILLINGVALUE1=", resultParts, tracer);
+                tokenStr = GetQueryStringSubString("BILLINGVALUE1=", resultParts, tracer);
                 detailStrTwo = GetQueryStringSubString("PNREF=", resultParts, tracer);
                 detailStrOne = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
                 sensitiveStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
@@ -211,7 +208,7 @@ namespace CreditCardEncryption
             }
             else
             {
-                tokenStr = GetQueryStringSubString("&BILLINGVALUE1=", resultParts, tracer);
+                tokenStr = GetQueryStringSubString("BILLINGVALUE1=", resultParts, tracer);
                 detailStrTwo = GetQueryStringSubString("PNREF=", resultParts, tracer);
                 detailStrOne = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
                 sensitiveStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
