@@ -8,8 +8,8 @@ using Microsoft.Xrm.Sdk.Query;
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
     /// <summary>
-    /// Links each record in the message's BusinessEntityCollection output to the po_ach target and
-    /// saves it; it does nothing for any other entity.
+    /// Links each record in the message's EntityRecord output (the plug-in's logs) to the po_ach target
+    /// and saves it; it does nothing for any other entity or when there is no such output.
     /// </summary>
     public class CreateLogsACH : IPlugin
     {
@@ -31,7 +31,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             try
             {
                 Entity target = (Entity)context.InputParameters["Target"];
-                EntityCollection result = (EntityCollection)context.OutputParameters["BusinessEntityCollection"];
+                if (!context.OutputParameters.Contains("EntityRecord")) { return; }
+                EntityCollection result = (EntityCollection)context.OutputParameters["EntityRecord"];
                 foreach (Entity entity in result.Entities)
                 {
                     // This overwrites any po_ach lookup already set on the returned record, so
