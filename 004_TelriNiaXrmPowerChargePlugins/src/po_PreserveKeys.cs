@@ -13,12 +13,6 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
     /// </summary>
     public class po_PreserveKeys: IPlugin
     {
-        /// <summary>
-        /// One instance is shared across Execute calls, so values from an earlier run stay until
-        /// overwritten.
-        /// </summary>
-        private LocalSettings settings = new LocalSettings();
-
         public po_PreserveKeys()
         {
         }
@@ -26,8 +20,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         public void Execute(IServiceProvider serviceProvider)
         {
             string str = string.Empty;
-            this.settings.debug = true;
-            this.settings.test = 0;
+            // Each run keeps its own settings, as one instance serves concurrent Execute calls.
+            LocalSettings settings = new LocalSettings();
+            settings.debug = true;
+            settings.test = 0;
             ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
             StackFrame stackFrame = new StackFrame(1, true);
             // Tracing is checked before any other service is read, so a missing tracer fails with
@@ -66,39 +62,40 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                     string[] entityPropertiesArray = new string[] { "po_mode", "po_authorize_apikey" };
                     // Only the two columns used below are fetched; a column with no value is
-                    // absent from the result, so the indexer throws.
+                    // absent from the result.
                     Entity e = orgService.Retrieve(inputParameter.LogicalName, inputParameter.Id, new ColumnSet(entityPropertiesArray));
-                    this.settings.Entity = e;
+                    settings.Entity = e;
                     // Exact, case-sensitive match; any other mode returns with no record or log
                     // written.
-                    bool flag = this.settings.Entity["po_mode"].ToString() == "Authorize.net" || this.settings.Entity["po_mode"].ToString() == "NetBilling" || this.settings.Entity["po_mode"].ToString() == "USAePay";
+                    string mode = settings.Entity.GetAttributeValue<string>("po_mode");
+                    bool flag = mode == "Authorize.net" || mode == "NetBilling" || mode == "USAePay";
                     if (!flag)
                     {
                         return;
                     }
 
-                    str = this.settings.Entity["po_mode"].ToString();
+                    str = settings.Entity["po_mode"].ToString();
                     string str1 = str;
                     if (str1 == "Authorize.net")
                     {
-                        this.PreserveAuthorizeNetKey(this.settings.Entity, orgService);
+                        this.PreserveAuthorizeNetKey(settings, orgService);
                     }
                     else if (str1 == "NetBilling")
                     {
-                        this.PreserveNetBillingKey(this.settings.Entity, orgService);
+                        this.PreserveNetBillingKey(settings, orgService);
                     }
                     else if (str1 == "USAePay")
                     {
-                        this.PreserveUSAePayKey(this.settings.Entity, orgService);
+                        this.PreserveUSAePayKey(settings, orgService);
                     }
                 }
-                this.settings.debug = false;
+                settings.debug = false;
             }
             catch (Exception exception)
             {
                 // Guards against Entity being unset or lacking po_mode, so building the message
                 // cannot throw a second time.
-                string mode = this.settings.Entity != null && this.settings.Entity.Contains("po_mode") ? Convert.ToString(this.settings.Entity["po_mode"]) : string.Empty;
+                string mode = settings.Entity != null && settings.Entity.Contains("po_mode") ? Convert.ToString(settings.Entity["po_mode"]) : string.Empty;
                 throw new Exception(exception.ToString() + "line number: " + mode);
             }
         }
@@ -115,14 +112,15 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             Guid guid = service.Create(e);
         }
 
-        private void PreserveAuthorizeNetKey(Entity entity, IOrganizationService orgService)
+        private void PreserveAuthorizeNetKey(LocalSettings settings, IOrganizationService orgService)
         {
             string str = string.Empty;
-            // Throws if po_authorize_apikey is missing from the retrieved record.
-            this.settings.key = entity["po_authorize_apikey"].ToString();
+            // Nothing is kept when the record holds no key.
+            settings.key = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
+            if (string.IsNullOrEmpty(settings.key)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "Authorize.net";
-            e["po_authorize_apikey"] = this.settings.key.ToString();
+            e["po_authorize_apikey"] = settings.key.ToString();
             // Each run creates a new po_charge_setting record; existing ones are never updated.
             Guid guid = orgService.Create(e);
             // The log text ends with "is " but the key itself is not appended.
@@ -130,25 +128,27 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             this.ForcedLog(str, orgService);
         }
 
-        private void PreserveNetBillingKey(Entity entity, IOrganizationService orgService)
+        private void PreserveNetBillingKey(LocalSettings settings, IOrganizationService orgService)
         {
             string str = string.Empty;
-            this.settings.rgb = entity["po_authorize_apikey"].ToString();
+            settings.rgb = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
+            if (string.IsNullOrEmpty(settings.rgb)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "NetBilling";
-            e["po_authorize_apikey"] = this.settings.rgb.ToString();
+            e["po_authorize_apikey"] = settings.rgb.ToString();
             Guid guid = orgService.Create(e);
             str = "Login_Secret retrieved from Charge Setting is ";
             this.ForcedLog(str, orgService);
         }
 
-        private void PreserveUSAePayKey(Entity entity, IOrganizationService orgService)
+        private void PreserveUSAePayKey(LocalSettings settings, IOrganizationService orgService)
         {
             string str = string.Empty;
-            this.settings.transactionNumber = entity["po_authorize_apikey"].ToString();
+            settings.transactionNumber = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
+            if (string.IsNullOrEmpty(settings.transactionNumber)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "USAePay";
-            e["po_authorize_apikey"] = this.settings.transactionNumber.ToString();
+            e["po_authorize_apikey"] = settings.transactionNumber.ToString();
             Guid guid = orgService.Create(e);
             str = "USAePayHash retrieved from Charge Setting is ";
             this.ForcedLog(str, orgService);

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
 using Xunit;
 
@@ -22,26 +21,23 @@ namespace TelriNia.Tests.Part004
             Assert.Equal("USAePayHash retrieved from Charge Setting is ", host.Organization.Rows("po_log").Single()["po_mode"]);
         }
 
-        [Fact]
-        public void OtherModesAreDeletedWithNothingKept()
+        // Another mode, or a setting without a mode or a key, has nothing to keep.
+        [Theory]
+        [InlineData("authorize.net", "k")]
+        [InlineData("NetBilling", null)]
+        [InlineData(null, null)]
+        public void OtherModesAreDeletedWithNothingKept(string mode, string key)
         {
             var host = Host.Start();
-            var id = host.Service.Create(new Entity("po_charge_setting") { ["po_mode"] = "authorize.net", ["po_authorize_apikey"] = "k" });
+            var setting = new Entity("po_charge_setting");
+            if (mode != null) setting["po_mode"] = mode;
+            if (key != null) setting["po_authorize_apikey"] = key;
+            var id = host.Service.Create(setting);
 
             host.Service.Delete("po_charge_setting", id);
 
             Assert.Empty(host.Organization.Rows("po_charge_setting"));
             Assert.Empty(host.Organization.Rows("po_log"));
-        }
-
-        [Fact]
-        public void AGatewaySettingWithoutAKeyCannotBeDeleted()
-        {
-            var host = Host.Start();
-            var id = host.Service.Create(new Entity("po_charge_setting") { ["po_mode"] = "NetBilling" });
-
-            Assert.Throws<FaultException<OrganizationServiceFault>>(() => host.Service.Delete("po_charge_setting", id));
-            Assert.Equal(id, host.Organization.Rows("po_charge_setting").Single().Id);
         }
     }
 }
