@@ -140,7 +140,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 if (Settings.Entity.Contains("po_total"))
                 {
-                    cc.total = Settings.Entity["po_total"].ToString();
+                    cc.total = ((Money)Settings.Entity["po_total"]).Value.ToString();
                     tracingService.Trace("cc.total: " + cc.total);
                 }
                 else
@@ -256,7 +256,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             tracingService.Trace("ConfigurationError");
             try
             {
-                if (quantityFound == "NOTFOUND")
+                if (string.IsNullOrEmpty(quantityFound))
                 {
                     string strFailMsg = "Error: You must create a Gateway Setting named \"" + settingName + "\".";
                     objFunctions.fncFailThisTransaction(strFailMsg, Settings, objFunctions, tracingService);
@@ -430,7 +430,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             string strErrorMsg = objFunctions.fncGetParameter("loginIdVerificationCode", Settings, tracingService);
 
-            if (strErrorMsg == "NOTFOUND")
+            if (string.IsNullOrEmpty(strErrorMsg))
             {
                 EntityCollection credentials = new EntityCollection();
                 Entity TargetCredentials = fnc_retrieveTargetCredentials("po_name", Settings, tracingService);
