@@ -172,16 +172,17 @@ namespace CreditCardGateway
 
                 if (localSettings.IsReturn)
                 {
-                    localSettings = objF.fncGetOrderToReturn(localSettings, objF, tracingService);
+                    LocalSettings returnSettings = objF.fncGetOrderToReturn(localSettings, objF, tracingService);
                     tracingService.Trace("po_ProcessCC.fncCreatePostString(2)");
 
-                    if (localSettings == null)
+                    if (returnSettings == null)
                     {
                         string strError = "Unable to locate any transactions to return";
                         objF.fncFailThisTransaction(strError, localSettings, objF, tracingService);
                         tracingService.Trace("end po_ProcessCC.fncCreatePostString(3)");
                         return null;
                     }
+                    localSettings = returnSettings;
 
                     strPostString = objF.fncAppendPostURL(strPostString, "operationType", "R");
                     strPostString = objF.fncAppendPostURL(strPostString, "trnId", localSettings.returnTransID);
@@ -490,11 +491,11 @@ namespace CreditCardGateway
                 // If Decline (true)
                 if (creditCard.cardStatus.Contains("DECLINE"))
                 {
-                    localSettings.objStatusCode.Value = 936710000;
+                    localSettings.objStatusCode.Value = 936710001;
                 }
                 else
                 {
-                    localSettings.objStatusCode.Value = 936710001;
+                    localSettings.objStatusCode.Value = 936710000;
                 }
 
                 if (localSettings.IsReturn) // Returns
