@@ -53,14 +53,15 @@ namespace CreditCardGateway
                 {
                     // For a return, the order to return is looked up before the total is read. A
                     // null result fails the transaction and returns early, so nothing is posted.
-                    vCreditCard.transactionType = Messages2.GetString(8737); vObjLocalSettings = fc.fncGetOrderToReturn(vObjLocalSettings, fc, objTracingService);
-                    objTracingService.Trace(Messages2.GetString(35636)); if (vObjLocalSettings == null)
+                    vCreditCard.transactionType = Messages2.GetString(8737); var returnSettings = fc.fncGetOrderToReturn(vObjLocalSettings, fc, objTracingService);
+                    objTracingService.Trace(Messages2.GetString(35636)); if (returnSettings == null)
                     {
                         string failMessage = Messages2.GetString(35713);
                         fc.fncFailThisTransaction(failMessage, vObjLocalSettings, fc, objTracingService);
                         objTracingService.Trace(Messages2.GetString(35949));
                         return;
                     }
+                    vObjLocalSettings = returnSettings;
                 }
                 else { vCreditCard.transactionType = Messages2.GetString(36026); objTracingService.Trace(Messages2.GetString(36035)); };
                 // The total is taken from the entity's own field, not from the card object. A
