@@ -142,13 +142,14 @@ namespace CreditCardGateway {
                 {
                     // For a return, the settings are swapped for the ones loaded for the original
                     // order. Every later settings.Entity lookup reads from that swapped object.
-                    settings = functions.fncGetOrderToReturn(settings, functions, tracingService);
-                    if (settings == null)
+                    var returnSettings = functions.fncGetOrderToReturn(settings, functions, tracingService);
+                    if (returnSettings == null)
                     {
                         var _reason = Messages2.GetString(46974);
                         functions.fncFailThisTransaction(_reason, settings, functions, tracingService);
                         return null;
                     }
+                    settings = returnSettings;
                     postString = functions.fncAppendPostURL_Helcim(postString, Messages2.GetString(47216), Messages2.GetString(47229));
                 }
                 else
