@@ -43,8 +43,8 @@ namespace TelriNia.Prirator.CRM.UserControls
             // The upload address is fixed here, so UploadServiceURL has no effect on where the
             // file goes.
             UriBuilder builder = new UriBuilder("/TelriNia.Prirator.CRM.Web;component/NativeUpload.ashx");
-            // The file name goes into the query string as is, with no escaping.
-            builder.Query = string.Format("filename={0}", filename);
+            // The file name is escaped, so "&" or "#" in it stays part of the name.
+            builder.Query = string.Format("filename={0}", Uri.EscapeDataString(filename));
 
             // Any template must define these state names; GoToState returns false and changes
             // nothing for a name the template lacks.
