@@ -339,7 +339,7 @@ namespace TelriNia.Prirator.CRM.UserControls
 
     /// <summary>
     /// Binds each slot to a whole sequence through ItemsSource. The label width is then recomputed
-    /// from the Attributes property, not from the attributes argument.
+    /// from the attributes argument (and the Attributes property).
     /// </summary>
     public void PopulatePane(IEnumerable subject,IEnumerable attributes,IEnumerable regardinItem,IEnumerable description, bool appendNote)
     {
@@ -348,7 +348,7 @@ namespace TelriNia.Prirator.CRM.UserControls
       if (this.__lstAttributes != null)
       {
         this.__lstAttributes.ItemsSource = attributes;
-        MaxLabelWidthFromControls(this.Attributes);
+        MaxLabelWidthFromControls(attributes as ObservableCollection<RPAttribute> ?? this.Attributes);
       }
       if (this.__lstRegardingTitle != null)
         this.__lstRegardingTitle.ItemsSource = regardinItem;
@@ -379,7 +379,7 @@ namespace TelriNia.Prirator.CRM.UserControls
       if (this.__lstAttributes != null)
       {
         this.__lstAttributes.ItemsSource = attributes;
-        MaxLabelWidthFromControls(this.Attributes);
+        MaxLabelWidthFromControls(attributes as ObservableCollection<RPAttribute> ?? this.Attributes);
       }
       if (this.__lstRegardingTitle != null)
       {
