@@ -47,6 +47,16 @@ namespace TelriNia.Tests.Part003
         }
 
         [Fact]
+        public void TheDebugSettingIsMadeOnceAndLeftOff()
+        {
+            var host = Host.Start();
+            host.Service.Create(Card(936710001));
+            host.Service.Create(Card(936710001));
+
+            Assert.Equal("0", Setting(host, "debug"));
+        }
+
+        [Fact]
         public void ADefaultGatewayCardTakesTheGatewayOfTheParametersAndStoresIt()
         {
             var host = Start();
@@ -60,6 +70,21 @@ namespace TelriNia.Tests.Part003
             Assert.Single(host.Organization.Rows("po_parameter"), p => (string)p["po_key"] == "po_gateway" && (string)p["value"] == "helcim");
             // The Helcim tokenizer goes on only for its SND gateway.
             Assert.Equal("XXXXXXXXXXXX1111", host.Organization.Find("po_creditcard", id)["po_cardnumber"]);
+            // A card without a gateway takes the default too.
+            var form = Card(100000000);
+            form.Attributes.Remove("po_gateway");
+            Assert.Equal(936710011, host.Organization.Find("po_creditcard", host.Service.Create(form)).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+        }
+
+        [Fact]
+        public void ADefaultGatewayCardWhoseStoredGatewayIsAuthorizeDotNetGoesToAuthorizeNet()
+        {
+            var host = Start();
+            host.Organization.Insert(new Entity("po_parameter") { ["po_key"] = "po_gateway", ["value"] = "AUTHORIZEDOTNET" });
+            var id = host.Service.Create(Card(100000000));
+
+            Assert.Equal(936710001, host.Organization.Find("po_creditcard", id).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+            Assert.Contains("Hidden string 18235", Logs(host, id));
         }
 
         [Fact]
@@ -105,15 +130,19 @@ namespace TelriNia.Tests.Part003
             Assert.Contains("Hidden string 44529", Logs(host, id));
         }
 
-        [Fact]
-        public void DeletingAnAuthorizeNetCardEndsAtAHiddenStringAndStillDeletesIt()
+        [Theory]
+        [InlineData("Ann's card")]
+        [InlineData(null)]
+        public void DeletingAnAuthorizeNetCardEndsAtAHiddenStringAndStillDeletesIt(string name)
         {
             var host = Start();
-            var id = host.Organization.Insert(new Entity("po_creditcard") { ["po_name"] = "Ann's card", ["po_gateway"] = new OptionSetValue(936710001) });
+            var form = new Entity("po_creditcard") { ["po_gateway"] = new OptionSetValue(936710001) };
+            if (name != null) form["po_name"] = name;
+            var id = host.Organization.Insert(form);
             host.Service.Delete("po_creditcard", id);
 
             Assert.Empty(host.Organization.Rows("po_creditcard"));
-            Assert.Contains("Starting to Undo Encryption for Log Reference: Ann's card.", Logs(host));
+            Assert.Contains("Starting to Undo Encryption for Log Reference: " + (name ?? id.ToString()) + ".", Logs(host));
             Assert.Contains("Hidden string 19094", Logs(host));
         }
     }
