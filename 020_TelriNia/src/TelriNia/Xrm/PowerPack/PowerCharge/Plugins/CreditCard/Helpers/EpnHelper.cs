@@ -112,8 +112,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
 
             try
             {
-                // A sale passes no previous order or transaction ID, so the token field ends up
-                // null.
+                // A sale passes no previous order or transaction ID; the card's token is sent.
                 tr = runTransaction(card, total, Constants.EPN_SALE, null, null, log);
                 return tr;
             }
@@ -333,6 +332,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     return er;
                 }
 
+                // A declined or malformed reply fails the encryption.
+                if (strResponse.StartsWith("respArr count is unexpected in getToken response"))
+                    return Utility.failEncryption(strResponse, log);
+
                 // Field 4 holds the gateway token. It is unquoted and trimmed, then encrypted with
                 // the configured Rgb and Key before being stored, so only the encrypted form is
                 // kept on the response.
@@ -418,7 +421,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 if (response == null)
                 {
                     string message = "Error calling sendPOST function";
-                    if (operation.ToLower() == "refund") message += ", this usually means that you're voiding a transaction that " +
+                    if (operation.ToLower() == Constants.EPN_REFUND) message += ", this usually means that you're voiding a transaction that " +
                         "has been batched and cannot be voided. Try again with operation set to refund.";
                     return Utility.failTransaction(message, log);
                 }
@@ -460,13 +463,12 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 post = Utility.appendPostURL(post, Constants.EPN_TRANSACTION_TYPE_CODE, operation);
                 log.Trace("Setting Previous Order ID: " + operation);
 
-                // For a refund the stored card token is sent. For anything else
-                // previousTransactionId is sent in the token field, which means a sale passes null
-                // there.
+                // For a refund previousTransactionId is sent in the token field. For anything else
+                // the stored card token is sent.
                 if (operation.ToLower() == Constants.EPN_REFUND)
-                    token = card.Token;
-                else
                     token = previousTransactionId;
+                else
+                    token = card.Token;
 
                 post = Utility.appendPostURL(post, Constants.EPN_USERID, _accountID);
                 post = Utility.appendPostURL(post, Constants.EPN_TOKEN, token);
@@ -519,7 +521,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 var responseArray = response.Split(new[] { COMMA },StringSplitOptions.None);
 
                 //Null response from Server
-                if (operation.ToLower() == "refund" && response.Contains("Unable to obtain response from Payment Gateway."))
+                if (operation.ToLower() == Constants.EPN_REFUND && response.Contains("Unable to obtain response from Payment Gateway."))
                 {
                     return Utility.failTransaction("Unable to call REFUND function this means you should reIssue the function an additional time with the same data, because the refund was unable to be communicated to the gateway.", log);
                 }
@@ -529,7 +531,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 // For a refund, field 1 is left out of the message. For other operations the
                 // message reads "field0 : field1 : orderNumber", and for a refund "field0 :
                 // orderNumber".
-                if (operation.ToLower() != "refund")
+                if (operation.ToLower() != Constants.EPN_REFUND)
                 {
                     returnField += " : ";
                     returnField += Utility.removeQuotes(responseArray[1]).Trim();
@@ -563,7 +565,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 if (_accountID == "imail" || _accountID == "PC_TEST") tr.message = "Token transaction response: " + returnValue;
                 else tr.message = returnValue;
 
-                if (operation.ToLower() == "refund") tr.returnOrderNumber = previousOrderNumber;
+                if (operation.ToLower() == Constants.EPN_REFUND) tr.returnOrderNumber = previousOrderNumber;
 
                 if (!string.IsNullOrWhiteSpace(transactionID)) tr.transactionID = transactionID;
                 tr.orderNumber = orderNumber;
@@ -586,8 +588,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
 
             arrResponse = cardResponse.Split(new[] { COMMA },StringSplitOptions.None);
             // The token reply must split into exactly five comma-separated fields. Any other count
-            // returns a non-empty error text rather than null, so the caller's null-or-blank check
-            // does not catch it.
+            // returns a non-empty error text rather than null, which the caller tests for.
             if (arrResponse.Count() != 5)
             {
                 log.Forced("respArr count is unexpected in getToken response" + cardResponse.ToString());
