@@ -45,7 +45,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         /// </summary>
         /// <param name="context"></param>
         /// <returns></returns>
-        public Entity getPreImage(IExecutionContext context, bool abortPlugin, Logs log)
+        public Entity getPreImage(IExecutionContext context, ref bool abortPlugin, Logs log)
         {
             Entity returnEntity = new Entity();
             
@@ -289,7 +289,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     EntityReference contact = (EntityReference)objCreditCard["powercharge_contactid"];
                     ColumnSet attributes = new ColumnSet("adx_identity_username");
                     Entity contactDetail = service.Retrieve("contact", contact.Id, attributes);
-                    card.Contact = (String)contactDetail["adx_identity_username"];
+                    card.Contact = contactDetail.GetAttributeValue<string>("adx_identity_username");
                 }
                 
                 log.Info("COMPLETE: Card info gathered");
@@ -636,7 +636,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     "powercharge_phonenumber", 
                     "powercharge_email"
                 });
-                objCreditCard = service.Retrieve("powercharge_creditcard", referencedCard.Id, attributes);
+                objCreditCard = service.Retrieve(referencedCard.LogicalName, referencedCard.Id, attributes);
 
                 log.Info("INFO: Credit Card Retrieved.");
                 
