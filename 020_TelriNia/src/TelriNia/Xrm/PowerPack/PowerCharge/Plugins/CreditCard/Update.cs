@@ -114,9 +114,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
             var encryptionResponse = new EncryptionResponse();
 
             //Check the preimage for the values
-            var preImage = ccHelper.getPreImage(context, hasErrors, logging);
-            // hasErrors is passed by value, so getPreImage cannot set it and this branch is
-            // reached only if that changes.
+            var preImage = ccHelper.getPreImage(context, ref hasErrors, logging);
+            // getPreImage sets hasErrors when the pre-image is missing.
             if (hasErrors)
             {
                 Utility.writeToEntity(target, Utility.failEncryption(Resource.getEntityError, logging), logging);
@@ -140,17 +139,15 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                 //required information to check if it is ePN else set it for specific gateway
                 gatewayInformation = ccHelper.DefineGateway(target, service, logging);
-                // The raw option value is cast without a check; values outside the enum fall
-                // through to the default branch.
-                cardRecords.SelectedGateway = (Enums.CreditCardGatewaysEnum)gatewayInformation.gatewayValue;
-
-                // Nothing between the check above and this one changes hasErrors, so this repeats
-                // that check.
-                if (hasErrors)
+                // No gateway comes back when none is configured.
+                if (gatewayInformation == null)
                 {
                     Utility.writeToEntity(target, Utility.failEncryption(Resource.definedGateway, logging), logging);
                     return target;
                 }
+                // The raw option value is cast without a check; values outside the enum fall
+                // through to the default branch.
+                cardRecords.SelectedGateway = (Enums.CreditCardGatewaysEnum)gatewayInformation.gatewayValue;
 
                 //Always check if the configuration values are set in CRM 
                 Configuration configurationValues = ccHelper.getConfig(service, logging);
