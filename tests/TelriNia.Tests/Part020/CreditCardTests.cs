@@ -98,17 +98,20 @@ namespace TelriNia.Tests.Part020
         }
 
         [Theory]
-        [InlineData("forced", 2)] // "Writing Log..." too
-        [InlineData("none", 1)]
-        public void ATransactionEndsAtTheLicenceAndItsForcedLogsAreStored(string state, int logs)
+        [InlineData("forced", 2, "T-1")] // "Writing Log..." too
+        [InlineData("none", 1, "T-1")]
+        [InlineData("none", 1, null)] // the description is not required
+        public void ATransactionEndsAtTheLicenceAndItsForcedLogsAreStored(string state, int logs, string description)
         {
             var host = Start(("powercharge_logstate", state));
+            var history = new Entity("powercharge_creditcardhistory") { ["powercharge_total"] = 10m, ["powercharge_transactionstatus"] = new OptionSetValue(1) };
+            if (description != null) history["powercharge_description"] = description;
 
-            var id = host.Service.Create(new Entity("powercharge_creditcardhistory") { ["powercharge_description"] = "T-1", ["powercharge_total"] = 10m, ["powercharge_transactionstatus"] = new OptionSetValue(1) });
+            var id = host.Service.Create(history);
 
             var rows = host.Organization.Rows("powercharge_ppcclog").ToList();
             Assert.Equal(logs, rows.Count);
-            Assert.All(rows, r => Assert.Equal("T-1", r["powercharge_eventtime"]));
+            Assert.All(rows, r => Assert.Equal(description, r.GetAttributeValue<string>("powercharge_eventtime")));
             Assert.All(rows, r => Assert.Equal(id, r.GetAttributeValue<EntityReference>("powercharge_creditcardhistoryid").Id));
             Assert.Contains(rows, r => ((string)r["powercharge_message"]).StartsWith("Error occured when updating Credit Card History:System.TypeInitializationException: " + Refusal));
             Assert.Equal(1, host.Organization.Find("powercharge_creditcardhistory", id).GetAttributeValue<OptionSetValue>("powercharge_transactionstatus").Value);
