@@ -153,6 +153,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 copyPropertyFromPreOrDefault(ref preImage, ref entity, Constants.FIELD_CreditCardCountry, ref log);
                 copyPropertyFromPreOrDefault(ref preImage, ref entity, Constants.FIELD_CreditCardPhoneNumber, ref log);
                 copyPropertyFromPreOrDefault(ref preImage, ref entity, Constants.FIELD_CreditCardEmail, ref log);
+                copyPropertyFromPreOrDefault(ref preImage, ref entity, "powercharge_gateway", ref log);
                 
                 
                 if (preImage.Contains(Constants.FIELD_CreditCardEncryptedToken))
@@ -374,8 +375,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 tokenizationResponse.cardNumber = Constants.cc_Mask;
 
             // Any message over 250 characters is cut to its first 249. For example, a
-            // 300-character message keeps characters 0 through 248.
-            if (tokenizationResponse.message.Length > 250)
+            // 300-character message keeps characters 0 through 248. A response from no gateway
+            // has no message.
+            if (tokenizationResponse.message != null && tokenizationResponse.message.Length > 250)
                 tokenizationResponse.message = tokenizationResponse.message.Substring(0, 249);
 
             entity[Constants.Field_Last4] = tokenizationResponse.MaskedCardDigits;
