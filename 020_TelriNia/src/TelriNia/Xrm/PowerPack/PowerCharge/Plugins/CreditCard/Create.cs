@@ -106,10 +106,6 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
             // GET THE FORM VALUES
             errorEncountered = !helper.getFormValues(request, crmEntity, logs);
 
-            // Read before the error check. If the record has no processing type, GetAttributeValue
-            // returns null and .Value throws.
-            int messageType = crmEntity.GetAttributeValue<OptionSetValue>("pc_processing_type").Value;
-
             if (errorEncountered)
             {
                 // RETURN AN ERROR 
