@@ -60,7 +60,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 target = service.Retrieve(_targetTemp.LogicalName, _targetTemp.Id,
                     new ColumnSet(Resources.ENTITY_CREDITCARD_NAMEONCARD, Resources.ENTITY_CREDITCARD_LASTFOURDIGITS, Resources.ENTITY_CREDITCARD_ENCRYPTED_TOKEN, Resources.ENTITY_CREDITCARD_CARD_NUMBER,
                                 Resources.ENTITY_CREDITCARD_EXPIRATION_MONTH, Resources.ENTITY_CREDITCARD_EXPIRATION_YEAR, Resources.ENTITY_CREDITCARD_CCV,
-                                Resources.ENTITY_CREDITCARD_WASSUCCESSFUL, Resources.ENTITY_CREDITCARD_CARDSTATUS));
+                                Resources.ENTITY_CREDITCARD_WASSUCCESSFUL, Resources.ENTITY_CREDITCARD_CARDSTATUS, "powercharge_gateway"));
             }
             else
             {
