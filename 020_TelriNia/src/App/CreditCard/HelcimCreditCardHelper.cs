@@ -13,8 +13,8 @@ namespace App.CreditCard
 {
     /// <summary>
     /// Card-processor helper with two wire formats. Under the legacy flag it posts query strings to
-    /// a URL chosen by mode and reads query-string replies. Otherwise it posts with a fixed content
-    /// type and reads XML replies. Every public method returns a failed response object instead of
+    /// a URL chosen by mode and reads query-string replies. Otherwise it posts to the same URL and
+    /// reads XML replies. Every public method returns a failed response object instead of
     /// throwing.
     /// </summary>
     internal class HelcimCreditCardHelper : CreditCardHelper, ICreditCardHelper
@@ -208,7 +208,7 @@ namespace App.CreditCard
                     return Utility.failEncryption(TelriNiaXrmHelperCreditCardResx.Error_Gateway_Not_Supported, log);
                 }
 
-                var contentType = TelriNiaXrmHelperCreditCardResx.REQ_CONTENT_TYPE;
+                var server = _mode.ToLower() == TelriNiaXrmHelperCreditCardResx.XRM_TXSTAGE ? TelriNiaXrmHelperCreditCardResx.URL_TESTING : TelriNiaXrmHelperCreditCardResx.URL_PRODUCTION;
 
                 //Step 2: Lookup Customer Record/ Add Customer
                 if (string.IsNullOrWhiteSpace(card.CustomerToken))
@@ -220,9 +220,8 @@ namespace App.CreditCard
                         return Utility.failEncryption(TelriNiaXrmHelperCreditCardResx.Error_Invalid_URL, log);
                     }
 
-                    // On this path sendPOST gets the content type as its second argument. On the
-                    // legacy path the same slot carries the server URL.
-                    response = sendPOST(customerPostString, contentType, log);
+                    // As on the legacy path, sendPOST gets the server URL chosen by mode.
+                    response = sendPOST(customerPostString, server, log);
                     if (response == null)
                     {
                         return Utility.failEncryption(TelriNiaXrmHelperCreditCardResx.Error_Authentication_Required, log);
@@ -261,7 +260,7 @@ namespace App.CreditCard
 
                 //Step 4: Send Post for CreateToken
                 log.Info(TelriNiaXrmHelperCreditCardResx.Info_Begin_Transaction);
-                responseFromServer = sendPOST(postString, contentType, log); 
+                responseFromServer = sendPOST(postString, server, log); 
                 // Only a null reply counts as a send failure here. An empty reply is passed on and
                 // rejected by ParseGatewayResponse.
                 if (responseFromServer == null)            
@@ -706,9 +705,9 @@ namespace App.CreditCard
                     string[] parameterPairList = queryTokenParams.Split('&');
                     foreach (string parameterPair in parameterPairList)
                     {
-                        // Split on '=' keeps only the text between the first and second '=', so a
-                        // value containing '=' is cut short. Pairs without '=' are skipped.
-                        string[] namevalue = parameterPair.Split('=');
+                        // Split on the first '=' only, so a value may itself contain '='. Pairs
+                        // without '=' are skipped.
+                        string[] namevalue = parameterPair.Split(new[] { '=' }, 2);
                         if (namevalue.Length > 1)
                         {
                             // A key repeated in the reply makes Add throw, and the whole parse
@@ -793,7 +792,7 @@ namespace App.CreditCard
                 string postString = string.Empty;
                 string gatewayResponse = string.Empty;
                 string orderNumber = string.Empty;
-                string contentType = string.Empty;
+                string server = string.Empty;
 
                 if (card.SelectedGateway == CreditCardGatewaysEnum.Helcim)
                 {
@@ -826,8 +825,8 @@ namespace App.CreditCard
                 }
 
                 log.Info(TelriNiaXrmHelperCreditCardResx.Info_Begin_Transaction);
-                contentType = TelriNiaXrmHelperCreditCardResx.REQ_CONTENT_TYPE;
-                gatewayResponse = sendPOST(postString, contentType, log);
+                server = _mode.ToLower() == TelriNiaXrmHelperCreditCardResx.XRM_TXSTAGE ? TelriNiaXrmHelperCreditCardResx.URL_TESTING : TelriNiaXrmHelperCreditCardResx.URL_PRODUCTION;
+                gatewayResponse = sendPOST(postString, server, log);
                 if (gatewayResponse == null)
                 {
                     return Utility.failTransaction(TelriNiaXrmHelperCreditCardResx.Error_Send_Response, log);
@@ -1111,7 +1110,7 @@ namespace App.CreditCard
                     string[] parameterPairList = queryParams.Split('&');
                     foreach (string parameterPair in parameterPairList)
                     {
-                        string[] namevalue = parameterPair.Split('=');
+                        string[] namevalue = parameterPair.Split(new[] { '=' }, 2);
                         if (namevalue.Length > 1)
                         {
                             parameters.Add(namevalue[0], namevalue[1]);
