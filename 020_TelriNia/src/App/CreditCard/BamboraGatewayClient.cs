@@ -316,6 +316,10 @@ namespace App.CreditCard
                     { // need to update the token only if it has changed
                         transaction.encryptedToken = encryptString(responseToken, this._config.Rgb, this._config.Key);
                     }
+                    else
+                    { // the stored token is unchanged, keep it
+                        transaction.encryptedToken = CreditCard.EncryptedToken;
+                    }
                     encryptionResponse = DateTime.Now.ToString() + @" Payment Success. " + responseUnknownErrorResult;
                     Log.Forced(encryptionResponse);
                     transaction.isSuccessful = true;
