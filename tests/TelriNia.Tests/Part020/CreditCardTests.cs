@@ -3,12 +3,23 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
+using System.Text;
 using System.Threading.Tasks;
 using CrmHost;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers;
 using Xunit;
 
@@ -124,13 +135,34 @@ namespace TelriNia.Tests.Part020
             new OrganizationRequest("pwrcore_ConfirmStripeAuthentication") { ["PaymentInformation"] = new EntityReference(entity, id) };
 
         /// <summary>Runs the action while web requests go through a proxy on this machine (the default web proxy) that
-        /// refuses every tunnel; returns the request line it received.</summary>
-        static string WithRefusingProxy(Action action)
+        /// refuses every tunnel or, given a payment intent, opens it and answers as Stripe with that intent over TLS
+        /// (a certificate made for the run); returns the request line it received.</summary>
+        static string WithProxy(Action action, string paymentIntent = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var proxy = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            X509Certificate2 certificate = null;
+            if (paymentIntent != null)
+            {
+                var keys = new RsaKeyPairGenerator();
+                keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+                var pair = keys.GenerateKeyPair();
+                var builder = new X509V3CertificateGenerator();
+                builder.SetSerialNumber(BigInteger.One);
+                builder.SetIssuerDN(new X509Name("CN=api.stripe.com"));
+                builder.SetSubjectDN(new X509Name("CN=api.stripe.com"));
+                builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+                builder.SetNotAfter(DateTime.UtcNow.AddDays(1));
+                builder.SetPublicKey(pair.Public);
+                var store = new Pkcs12StoreBuilder().Build();
+                store.SetKeyEntry("stripe", new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(builder.Generate(new Asn1SignatureFactory("SHA256WithRSA", pair.Private))) });
+                var pfx = new MemoryStream();
+                store.Save(pfx, "stripe".ToCharArray(), new SecureRandom());
+                certificate = new X509Certificate2(pfx.ToArray(), "stripe");
+                ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => presented.GetCertHashString() == certificate.GetCertHashString();
+            }
             var served = Task.Run(() =>
             {
                 using (var client = listener.AcceptTcpClient())
@@ -139,8 +171,17 @@ namespace TelriNia.Tests.Part020
                     var reader = new StreamReader(stream);
                     var request = reader.ReadLine();
                     while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                    var reply = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    var reply = Encoding.ASCII.GetBytes(paymentIntent == null ? "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n" : "HTTP/1.1 200 Connection established\r\n\r\n");
                     stream.Write(reply, 0, reply.Length);
+                    if (paymentIntent != null)
+                        using (var tls = new SslStream(stream))
+                        {
+                            tls.AuthenticateAsServer(certificate);
+                            var head = "";
+                            while (!head.EndsWith("\r\n\r\n")) head += (char)tls.ReadByte();
+                            reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + paymentIntent.Length + "\r\nConnection: close\r\n\r\n" + paymentIntent);
+                            tls.Write(reply, 0, reply.Length);
+                        }
                     return request;
                 }
             });
@@ -152,6 +193,7 @@ namespace TelriNia.Tests.Part020
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+                ServicePointManager.ServerCertificateValidationCallback = null;
                 listener.Stop();
             }
         }
@@ -167,11 +209,33 @@ namespace TelriNia.Tests.Part020
             };
             var id = host.Organization.Insert(row);
 
-            var request = WithRefusingProxy(() => host.Service.Execute(Confirm("pwrcore_paymentinformation", id)));
+            var request = WithProxy(() => host.Service.Execute(Confirm("pwrcore_paymentinformation", id)));
 
             Assert.Equal("CONNECT api.stripe.com:443 HTTP/1.1", request);
             Assert.Equal(936710003, host.Organization.Find("pwrcore_paymentinformation", id).GetAttributeValue<OptionSetValue>("pwrcore_paymentstage").Value);
             Assert.Empty(host.Organization.Rows("pwrcore_transactionlogentry"));
+        }
+
+        [Theory]
+        [InlineData("{\"id\":\"pi_123\",\"status\":\"requires_action\"}", 936710003, "Payment Information Row did not need to be updated. (no change to internal status)", null)]
+        [InlineData("{\"id\":\"pi_123\",\"status\":\"succeeded\",\"created\":86400,\"charges\":{\"data\":[{\"id\":\"ch_1\"}]}}", 936710000, "Payment Information Row updated.", "ch_1")]
+        public void ConfirmingAStripePaymentWritesStripesAnswerAndLogsItUnderTheTransaction(string paymentIntent, int stage, string report, string transaction)
+        {
+            var host = Start(("powercharge_rgb", Rgb), ("powercharge_key", Key), ("Stripe_Secret_Key", "sk_test"));
+            var id = host.Organization.Insert(new Entity("pwrcore_paymentinformation")
+            {
+                ["pwrcore_paymentstage"] = new OptionSetValue(936710003),
+                ["pwrcore_paymentperformedbycustomerdetail"] = new CreditCardHelper().encryptString("pi_123", Rgb, Key),
+            });
+
+            WithProxy(() => host.Service.Execute(Confirm("pwrcore_paymentinformation", id)), paymentIntent);
+
+            var row = host.Organization.Find("pwrcore_paymentinformation", id);
+            Assert.Equal(stage, row.GetAttributeValue<OptionSetValue>("pwrcore_paymentstage").Value);
+            Assert.EndsWith(" - " + report, row.GetAttributeValue<string>("pwrcore_lastcompletionreport"));
+            var logs = host.Organization.Rows("pwrcore_transactionlogentry").ToList();
+            Assert.NotEmpty(logs);
+            Assert.All(logs, l => Assert.Equal(transaction, l.GetAttributeValue<string>("pwrcore_transactionid")));
         }
 
         [Fact]

@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         payInfo["pwrcore_actualstatusupdated"] = tr.transactionDate;
                         payInfo["pwrcore_updateinternaldetails"] = tr.actualEnd;
                     }
-                    else if (tr.message.Contains("Payment Information Row did not need to be updated. (no change to .status)"))
+                    else if (tr.message.Contains("Payment Information Row did not need to be updated. (no change to internal status)"))
                     {
                         //This should cause no update to the row - which makes sense, since we shouldn't repoll the transaction details in rapid succession
                         payInfo["pwrcore_lastcompletionreport"] = tr.message;
@@ -320,7 +320,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     message = message.Substring(0, 450);
                 newEntry.LogicalName = "pwrcore_transactionlogentry";
                 newEntry["pwrcore_description"] = message;
-                newEntry["pwrcore_transactionid"] = paymentInformation["pwrcore_paymentreceivedamount"] as string;
+                newEntry["pwrcore_transactionid"] = paymentInformation.GetAttributeValue<string>("pwrcore_transactionid");
                 newEntry["pwrcore_paymentinformationentry"] = new EntityReference("pwrcore_paymentinformation", paymentInformation.Id);
                 // An entry is created only when the line was logged as forced or the configured
                 // level is "forced"; otherwise nothing is written for it.
