@@ -44,11 +44,14 @@ namespace TelriNia.Tests.Part021
             Assert.Contains("error deserializing the object of type " + typeof(TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions.SavePhoto).FullName, (string)bad["ErrorMsg"]);
             Assert.Contains("Method 'Save Photo' start.", host.Trace);
 
-            // "savedb" takes its own branch (the organization's record), not the photo save.
+            // "savedb" takes its own branch (the organization's record), not the photo save; a source row without a
+            // value is sent as an empty source.
             host = Start();
+            host.Organization.Insert(new Entity("source_entity") { ["source_filter_attribute"] = "source_filter_value" });
             var savedb = Json.Parse(Upload(host, "savedb|orgid|type"));
             Assert.Equal(true, savedb["RegError"]);
             Assert.DoesNotContain("deserializing", (string)savedb["ErrorMsg"]);
+            Assert.DoesNotContain("source_value", (string)savedb["ErrorMsg"]);
             Assert.DoesNotContain("Method 'Save Photo' start.", host.Trace);
         }
     }

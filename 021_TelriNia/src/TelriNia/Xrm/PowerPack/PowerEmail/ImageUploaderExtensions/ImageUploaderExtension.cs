@@ -250,6 +250,13 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
                 trace.Trace(_errorMsg);
             }
+            finally
+            {
+                // The channel and its factory are closed, or aborted when faulted.
+                var channel = (ICommunicationObject)pp;
+                if (channel.State == CommunicationState.Faulted) channel.Abort(); else channel.Close();
+                if (cf.State == CommunicationState.Faulted) cf.Abort(); else cf.Close();
+            }
 
             return ToJSONString();
         }
@@ -527,9 +534,8 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
             if (retrieved.Entities != null && retrieved.Entities.Count > 0)
             {
-                // A matching row whose value is empty comes back without the key, and the indexer
-                // then throws. In Execute that surfaces as RegError.
-                return retrieved.Entities[0].Attributes["source_value"].ToString();
+                // A matching row whose value is empty comes back without the key and gives "".
+                return retrieved.Entities[0].GetAttributeValue<string>("source_value") ?? "";
             }
 
             return "";
