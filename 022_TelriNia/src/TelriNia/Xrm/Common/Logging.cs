@@ -18,8 +18,8 @@ namespace TelriNia.Xrm.Common
         /// <summary>
         /// The first call builds the instance, and so does a call whose config names another log
         /// entity (another add-on's plug-in in this assembly); otherwise the config is ignored.
-        /// Every call swaps in the current services and re-reads the log level on the shared
-        /// instance.
+        /// Every call gets its own copy of that logger with the current services and a freshly
+        /// read log level; Instance returns the one created last.
         /// </summary>
         public static PluginLogger CreateInstance(PluginLoggerConfig config, IOrganizationService service, ITracingService tracingService)
         {
@@ -33,10 +33,13 @@ namespace TelriNia.Xrm.Common
                         _Instance = new PluginLogger(config);
                 }
             }
-            _Instance._OrgService = service;
-            _Instance._TracingService = tracingService;
-            _Instance.InitializeLogLevelInfo();
-            return _Instance;
+            // A copy, not a new logger, so the config's name is not suffixed again.
+            PluginLogger logger = (PluginLogger)_Instance.MemberwiseClone();
+            logger._OrgService = service;
+            logger._TracingService = tracingService;
+            logger.InitializeLogLevelInfo();
+            _Instance = logger;
+            return logger;
         }
 
         public static PluginLogger Instance
@@ -64,19 +67,19 @@ namespace TelriNia.Xrm.Common
         public void Info(string message)
         {
             if (_IsInfoEnabled)
-                WriteLog("Info", message);
+                WriteLog("Info", "{0}", message);
         }
 
         public void Warn(string message)
         {
             if (_IsWarnEnabled)
-               WriteLog("Warn", message);
+               WriteLog("Warn", "{0}", message);
         }
 
         public void Error(string message)
         {
             if (_IsErrorEnabled)
-                WriteLog("Error", message);
+                WriteLog("Error", "{0}", message);
         }
 
         public void Info(string message, Exception ex)
@@ -161,9 +164,7 @@ namespace TelriNia.Xrm.Common
                 // not unique when two entries fall in the same millisecond.
                 log[_Config.LogPrimaryAttributeName] = _Config.LogPluginName + DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 log[_Config.LogLevelAttributeName] = logLevel;
-                // The message is used as a format string, so the single-argument overloads need
-                // balanced braces. Otherwise Format throws and the entry is dropped by the catch
-                // below.
+                // Every overload passes its message as an argument, so braces in it are kept.
                 log[_Config.LogMessageAttributeName] = string.Format(messageFormat, args);
 
                 // The trace is written only after Create succeeds. If Create fails, the catch
