@@ -127,11 +127,11 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                                 if (executionContext.MessageName.ToLower() == "update")
                                 {
                                     // On Update, the stored body from the "Pre_Email" image
-                                    // replaces any body in Target. The step must register that
-                                    // image with "description", or the indexer throws.
+                                    // replaces any body in Target, when the e-mail has one.
                                     preImage = executionContext.PreEntityImages["Pre_Email"];
 
-                                    body = preImage.Attributes["description"].ToString();
+                                    if (preImage.Contains("description"))
+                                        body = preImage.Attributes["description"].ToString();
 
 
                                 }
@@ -739,29 +739,28 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     start = body.IndexOf(separator, start + 1);
                     if (start < 0)
                         break;
-                    // Only occurrences where the character at offset 5 is "m" or "I" are
-                    // rewritten. The value ends at the next occurrence of that same character
-                    // after offset 6.
-                    string secondCharacter = body.Substring(start + 5, 1);
+                    // Only occurrences whose src value is quoted at offset 9 are rewritten. The
+                    // value ends at the next occurrence of that same quote after offset 10.
+                    string secondCharacter = body.Substring(start + 9, 1);
 
-                    if (secondCharacter != "m" && secondCharacter != "I")
+                    if (secondCharacter != "\"")
                     {
 
                         continue;
                     }
                     tracingService.Trace(secondCharacter);
-                    int end = body.IndexOf(secondCharacter, start + 6);
-                    tracingService.Trace((start + 6).ToString() + ", " + (end - start - 6).ToString());
+                    int end = body.IndexOf(secondCharacter, start + 10);
+                    tracingService.Trace((start + 10).ToString() + ", " + (end - start - 10).ToString());
                     // The source is HTML-decoded before being encoded into the query string. The
                     // whole new URL is then HTML-encoded again, because it sits inside an
                     // attribute.
-                    var subject = System.Net.WebUtility.HtmlDecode(body.Substring(start + 6, end - start - 6));
+                    var subject = System.Net.WebUtility.HtmlDecode(body.Substring(start + 10, end - start - 10));
                     tracingService.Trace("subject is " + subject);
                     if (!subject.ToLower().Contains("pageread") &&
                         !subject.ToLower().Contains("recipientread".ToLower()))
                     {
 
-                        string mBody = body.Remove(start + 6, end - start - 6);
+                        string mBody = body.Remove(start + 10, end - start - 10);
                         string secureToken = String.Empty;
                         secureToken = Uri.EscapeDataString(organizationToken);
                         tracingService.Trace("Esacaped readurl is " + Uri.EscapeDataString(subject));
@@ -769,7 +768,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                         tracingService.Trace("readurl is " + trackedUrl);
                         // The replacement is inserted where the old value was removed, so start
                         // still points at this tag for the next search.
-                        mBody = mBody.Insert(start + 6, trackedUrl);
+                        mBody = mBody.Insert(start + 10, trackedUrl);
                         body = mBody;
                     }
                 }
