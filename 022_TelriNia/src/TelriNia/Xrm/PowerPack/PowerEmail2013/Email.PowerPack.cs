@@ -71,9 +71,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     // Needs a pre-image registered under the name "PreImage" on the step; without
                     // it this lookup throws.
                     var PreImgEntity = executionContext.PreEntityImages["PreImage"];
-                    // With no counter on the pre-image the start value is 1, so the first counted
-                    // open stores 2, not 1.
-                    int nOpenedCounter = 1;
+                    // With no counter on the pre-image the start value is 0, so the first counted
+                    // open stores 1.
+                    int nOpenedCounter = 0;
                     if (PreImgEntity.Contains("ta_openedcounter")) nOpenedCounter = (int)PreImgEntity.Attributes["ta_openedcounter"];
 
                     // Example: a pre-image counter of 5 stores 6.
