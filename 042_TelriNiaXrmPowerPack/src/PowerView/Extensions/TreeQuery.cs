@@ -113,7 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 // group link; a Type matching no case sends the query without any link or filter.
                 switch (Related.Type)
                 {
-                    case "Many2Many":
+                    case ConfigHandler.RELATIONSHIP_TYPE_MANYTOMANY:
                         var lnkMtm = new LinkEntity();
                         var rootMtm = lnkMtm;
                         LinkEntity mnLnk;
@@ -162,7 +162,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         mnLnk = rootMtm.LinkEntities[0];
                         query.LinkEntities.Add(mnLnk);
                         break;
-                    case "OneToMany":
+                    case ConfigHandler.RELATIONSHIP_TYPE_ONETOMANY:
                         var link = new LinkEntity(Related.Entity2, Related.Entity1,
                             Related.Attribute2, Related.Attribute1, JoinOperator.Inner);
                         var filter = new FilterExpression();
@@ -171,7 +171,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         link.LinkCriteria = filter;
                         query.LinkEntities.Add(link);
                         break;
-                    case "ManyToOne":
+                    case ConfigHandler.RELATIONSHIP_TYPE_MANYTOONE:
                         // Many-to-one swaps the queried entity for Entity2 and filters it
                         // directly, so the query keeps the columns built for the search entity.
                         query.EntityName = Related.Entity2;
@@ -214,8 +214,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         }
 
         /// <summary>
-        /// statuscode is never added here, so Status is only filled if the server returns it
-        /// without being asked.
+        /// statuscode is added when the entity has state codes, so Status can be filled.
         /// </summary>
         private ColumnSet CreateColumnSet(SearchQuery searchQuery)
         {
@@ -241,6 +240,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 {
                     columnSet.AddColumn(searchQuery.SearchEntity.AttributeMapping.Date);
                 }
+            }
+            if (searchQuery.SearchEntity.StateCodes?.Count > 0)
+            {
+                columnSet.AddColumn("statuscode");
             }
             return columnSet;
         }
