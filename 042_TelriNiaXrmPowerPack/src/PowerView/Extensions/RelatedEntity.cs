@@ -14,8 +14,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         [DataMember]
         public string SchemaName { get; set; }
         /// <summary>
-        /// Compared against "Many2Many", "OneToMany" and "ManyToOne" exactly; any other value gets
-        /// no link.
+        /// Compared against "N:N", "1:N" and "N:1" exactly; any other value gets no link.
         /// </summary>
         [DataMember]
         public string Type { get; set; }
