@@ -187,11 +187,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                 inRange = InRange(createdDT, searchQuery.DateRange);
                             else if (searchQuery.DateFilter == "modifiedon") //we're searching for modified on
                                 inRange = InRange(modifiedDT, searchQuery.DateRange);
+                            else
+                                inRange = InRange(k.GetAttributeValue<DateTime>(searchQuery.DateFilter), searchQuery.DateRange);
                         }
 
-                        // For activities, a DateFilter other than createdon or modifiedon leaves
-                        // inRange at its value from the previous row. On the first row that value
-                        // is false.
                         if (!inRange)
                             continue;
 
@@ -325,10 +324,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 if (searchQuery.SearchEntity.AttributeMapping != null) // And mapping exists
                 {
                     string text = searchQuery.Text;
-                    // A literal % is doubled and * is treated as the user's wildcard. A trailing %
+                    // A literal % is bracketed and * is treated as the user's wildcard. A trailing %
                     // is always ensured, giving a starts-with match. Example: "ab*c" becomes
-                    // "ab%c%", and "50%" becomes "50%%".
-                    string wildcardsText = searchQuery.Text.Replace("%", "%%").Replace("*", "%");
+                    // "ab%c%", and "50%" becomes "50[%]%".
+                    string wildcardsText = searchQuery.Text.Replace("%", "[%]").Replace("*", "%");
                     if (!wildcardsText.EndsWith("%"))
                     {
                         wildcardsText += "%";
@@ -459,7 +458,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     }
                     if (options.Count > 0) // If there are valid options
                     {
-                        filter.AddCondition(new ConditionExpression("statuscode", ConditionOperator.In, options));
+                        filter.AddCondition(new ConditionExpression("statecode", ConditionOperator.In, options));
                     }
                     else
                     {
@@ -667,11 +666,11 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 case AttributeTypeCode.Picklist:
                 case AttributeTypeCode.State:
                 case AttributeTypeCode.Status:
-                    // Lookup-like and option types are matched on the attribute name with "Name"
+                    // Lookup-like and option types are matched on the attribute name with "name"
                     // appended, using the wildcard text.
                     c = new ConditionExpression()
                     {
-                        AttributeName = attribute.Name + "Name",
+                        AttributeName = attribute.Name + "name",
                         Operator = ConditionOperator.Like,
                         Values =
                         {
