@@ -39,15 +39,38 @@ namespace TelriNia.Tests.Part042
             var host = Host.Start();
 
             var saved = Run(host, "ConfigExtension", "save|{\"SaveMappingConfig\":true,\"MappingConfigList\":[{\"Attribute\":{\"EntityName\":\"account\","
-                + "\"Name\":\"name\",\"NameType\":14},\"ReadingPane\":{\"EntityName\":\"account\",\"SubjectAttribute\":\"name\"}}]}");
+                + "\"Name\":\"name\",\"NameType\":14},\"ReadingPane\":{\"EntityName\":\"account\",\"SubjectAttribute\":\"name\"}},{\"ReadingPane\":{\"EntityName\":\"contact\"}}]}");
             var reply = Run(host, "ConfigExtension", "mappingandentities");
 
             Assert.Equal(new object[] { true, true }, new[] { saved["Success"], reply["Success"] });
-            var mapping = (Dictionary<string, object>)((object[])reply["MappingList"]).Single();
+            Assert.Equal(2, ((object[])reply["MappingList"]).Length);
+            var mapping = (Dictionary<string, object>)((object[])reply["MappingList"]).First();
             Assert.Equal(new object[] { "account", "name", "name" }, new[] { ((Dictionary<string, object>)mapping["Attribute"])["EntityName"],
                 ((Dictionary<string, object>)mapping["Attribute"])["Name"], ((Dictionary<string, object>)mapping["ReadingPane"])["SubjectAttribute"] });
             Assert.Equal(new object[] { "Account" }, Members(reply["EntityList"], "DisplayName"));
             Assert.Equal("FieldMapping", host.Organization.Rows("poov_config").Single()["poov_key"]);
+        }
+
+        [Fact]
+        public void OldSettingsAreMigratedWithTheirFieldMappingsAndAViewWithoutRelationsLoads()
+        {
+            var host = Host.Start();
+            host.Organization.Insert(new Entity("poov_config") { ["poov_key"] = "conf-unknown", ["poov_value"] = "<config entity=\"unknown\" fieldMapped=\"false\" "
+                + "markComplete=\"false\"><relations><relation entity=\"contact\" primaryAttribute=\"parentcustomerid\" /></relations></config>" });
+            host.Organization.Insert(new Entity("poov_config") { ["poov_key"] = "conf-account", ["poov_value"] = "<config entity=\"account\" fieldMapped=\"false\" "
+                + "markComplete=\"false\"><relations><relation entity=\"contact\" primaryAttribute=\"parentcustomerid\" /></relations><fieldMappings>"
+                + "<relation entity=\"contact\" navigation=\"fullname\" primaryAttribute=\"emailaddress1\" fieldMapped=\"false\" /></fieldMappings></config>" });
+
+            var migrated = Run(host, "ConfigExtension", "all");
+            Run(host, "ConfigExtension", "save|{\"SaveOneViewConfig\":true,\"OneViewConfigList\":[{\"EntityName\":\"lead\"}]}");
+            var reply = Run(host, "ConfigExtension", "all");
+
+            Assert.Equal(new object[] { true, true }, new[] { migrated["Success"], reply["Success"] });
+            Assert.Equal(new object[] { "account" }, Members(migrated["EntityOneViewConfigList"], "EntityName"));
+            var attribute = (Dictionary<string, object>)((Dictionary<string, object>)((object[])migrated["MappingList"]).Single())["Attribute"];
+            Assert.Equal(new object[] { "contact", "fullname", "emailaddress1" }, new[] { attribute["EntityName"], attribute["Name"], attribute["Detail"] });
+            Assert.Equal(new object[] { "lead" }, Members(reply["EntityOneViewConfigList"], "EntityName"));
+            Assert.Contains("FieldMapping", host.Organization.Rows("poov_config").Select(r => r["poov_key"]));
         }
 
         [Fact]

@@ -299,7 +299,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var metadataList = new Dictionary<string, RelationshipMetadata>();
             // Every configured node, nested ones included, is flattened into a dictionary keyed by
             // schema name and type, so each relationship is resolved only once.
-            foreach (var one in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList))
+            foreach (var one in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList ?? new List<RelatedEntity>()))
             {
                 RetrieveMetadata(one, metadataList);
             }
@@ -432,7 +432,6 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         }
         /// <summary>
         /// Returns the stored field mappings and the display names of the entities they refer to.
-        /// Every mapping must have a non-null Attribute.
         /// </summary>
         public static void RetrieveMapping(IOrganizationService adminService, 
             out List<ConfigMapping> mappingList, 
@@ -449,7 +448,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var entityNameHash = new Dictionary<string, string>();
             foreach (var mapping in mappingList)
             {
-                if (!entityNameHash.ContainsKey(mapping.Attribute.EntityName))
+                if (mapping.Attribute != null && !entityNameHash.ContainsKey(mapping.Attribute.EntityName))
                 {
                     entityNameHash.Add(mapping.Attribute.EntityName, null);
                 }
@@ -595,9 +594,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         }
                         }
                         }
-                // Mappings are written only when a ReadingPane record existed. Without one, the
-                // collected attribute mappings are dropped.
-                if (!string.IsNullOrWhiteSpace(readingPaneConfig))
+                // Mappings are written whenever any were collected, with their ReadingPane entry
+                // when an old ReadingPane record exists.
+                if (attributeDictionary.Count > 0)
                 {
                     var list = ReadingPaneService.ParseConfig(readingPaneConfig);
                     foreach (var attribute in attributeDictionary.Values.ToList())
@@ -836,7 +835,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     relationshipMetadataDictionary[entityName] = list;
                 }
             }
-            // Returns null when no relationship matches both the child entity and the attribute.
+            // Returns null when the entity is not found or no relationship matches both the child
+            // entity and the attribute.
+            if (list == null)
+                return null;
             return list.Where(c => c.Entity2 == navigation && c.Attribute2 == attribute).FirstOrDefault();
                     }
         /// <summary>
@@ -1350,7 +1352,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             {
                 AllProperties = false
             };
-            globalAttributeProperties.PropertyNames.Add("IsIntersect");
+            globalAttributeProperties.PropertyNames.AddRange("IsIntersect", "AttributeType", "OptionSet");
             var globalAttributeQuery = new AttributeQueryExpression
             {
                 Criteria = globalAttributeFilter,
