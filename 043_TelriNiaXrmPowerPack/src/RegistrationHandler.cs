@@ -45,17 +45,19 @@ namespace TelriNia.Xrm.PowerPack
                             {
                                 string request = filterCriteria.Values[0].ToString();
 
-                                // Two leading characters are a prefix matched below against
-                                // RETRIEVE_TERM or SAVE_TERM; the rest is Base64. A value shorter
-                                // than two characters throws here and the catch block reports it
-                                // as an error record.
-                                var serializedValue = request.Substring(2);
+                                // Three leading characters are a marker such as "{r}" or "{s}",
+                                // matched below against RETRIEVE_TERM or SAVE_TERM; the rest is
+                                // Base64. A value shorter than three characters throws here and
+                                // the catch block reports it as an error record.
+                                var serializedValue = request.Substring(3);
 
                                 object[] result = null;
                                 Data rqResult = null;
-                                // The client is never closed or disposed in this method, so each
-                                // intercepted query creates a new channel.
+                                // The client is closed, or aborted when faulted, once the call is
+                                // done.
                                 var proxy = CreateWcfClient();
+                                try
+                                {
                                 using (var stream = new MemoryStream(Convert.FromBase64String(serializedValue)))
                                 {
                                     // A prefix that matches neither term leaves rqResult null, so
@@ -80,6 +82,14 @@ namespace TelriNia.Xrm.PowerPack
                                         // the serializer can read them out of an object array.
                                         rqResult = proxy.Save((OperationId)result[0], (Data)result[1]);
                                     }                                    
+                                }
+                                }
+                                finally
+                                {
+                                    if (proxy.State == CommunicationState.Faulted)
+                                        proxy.Abort();
+                                    else
+                                        proxy.Close();
                                 }
 
                                 if (rqResult != null)
@@ -170,6 +180,7 @@ namespace TelriNia.Xrm.PowerPack
             // Set to the maximum so that large serialized Data replies are not rejected by the
             // default WCF quota.
             binding.MaxReceivedMessageSize = Int32.MaxValue;
+            binding.MaxBufferSize = Int32.MaxValue;
             binding.MaxBufferPoolSize = Int32.MaxValue;
             binding.SendTimeout = TimeSpan.FromMinutes(2.0);
             var serviceBaseAddress = new EndpointAddress("https://powerpack.vendor.example/XRMServices/2011/RegistrationService.svc");
