@@ -351,14 +351,14 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                         entity.HasActivities = c.OneToManyRelationships.Count(c2 => c2.ReferencingEntity == "activitypointer") > 0;
                         entity.HasNotes = c.OneToManyRelationships.Count(c2 => c2.ReferencingEntity == "annotation") > 0;
                         entity.WithStateCode = c.Attributes.Count(c2 => c2.LogicalName == "statecode") > 0;
-                        // Icon choice: a custom icon name is used as is. A system entity with a
+                        // Icon choice: a custom icon is its web resource. A system entity with a
                         // positive type code uses the stock icon, for example code 1 gives
                         // "/_imgs/ico_16_1.gif". Anything else uses the default image.
                         entity.ImageUrl = string.IsNullOrWhiteSpace(c.IconSmallName) ?
                             ((c.IsCustomEntity.HasValue && !c.IsCustomEntity.Value && c.ObjectTypeCode.HasValue && c.ObjectTypeCode.Value > 0) ?
                             string.Format("/_imgs/ico_16_{0}.gif", c.ObjectTypeCode) 
                             : DEFAULT_IMAGE_URL)
-                            : "/_imgs/" + c.IconSmallName;
+                            : "/WebResources/" + c.IconSmallName;
                         entity.PrivilegeReadId = c.LogicalName == "placeholder_entity"
                             ? new Guid("00000000-0000-0000-0000-000000000000")
                             : c.Privileges.Where(cd => cd.PrivilegeType == PrivilegeType.Read).Select(cd => cd.PrivilegeId).FirstOrDefault();
@@ -399,7 +399,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                         ((c.IsCustomEntity.HasValue && !c.IsCustomEntity.Value && c.ObjectTypeCode.HasValue && c.ObjectTypeCode.Value > 0) ?
                         string.Format("/_imgs/ico_16_{0}.gif", c.ObjectTypeCode)
                         : DEFAULT_IMAGE_URL)
-                        : "/_imgs/" + c.IconSmallName;
+                        : "/WebResources/" + c.IconSmallName;
                     entity.PrivilegeReadId = c.Privileges.Where(cd => cd.PrivilegeType == PrivilegeType.Read).Select(cd => cd.PrivilegeId).FirstOrDefault();
                     entity.Attributes = c.Attributes.Where(c2 => c2.IsValidForAdvancedFind != null && c2.IsValidForAdvancedFind.Value).OrderBy(c2 => (c2.DisplayName == null || c2.DisplayName.UserLocalizedLabel == null) ? "" : c2.DisplayName.UserLocalizedLabel.Label).Select(ca => new AttributeMeta()
                     {
