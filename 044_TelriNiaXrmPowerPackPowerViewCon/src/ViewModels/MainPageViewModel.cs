@@ -611,11 +611,11 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
         private void Add_Closed(object sender, EventArgs e)
         {
             Edit edit = (Edit)sender;
+            if (edit.DialogResult != true) return;
             bool isNew = edit.EditViewModel.IsNew;
 
             if (isNew == true)
             {
-                // Cancelling the dialog leaves no selected entity, so nothing is added.
                 bool isEntity = edit.EditViewModel.SelectedEntity != null;
                 if (isEntity)
                 {
@@ -656,6 +656,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
         private void Edit_Closed(object sender, EventArgs e)
         {
             Edit edit = (Edit)sender;
+            if (edit.DialogResult != true) return;
 
             if (edit.SelectedNode != null)
             {
@@ -693,6 +694,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
         private void Attribute_Edit_Closed(object sender, EventArgs e)
         {
             Edit edit = (Edit)sender;
+            if (edit.DialogResult != true) return;
 
             if (edit.SelectedNode != null)
             {
@@ -986,6 +988,8 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             }
             catch (Exception ex)
             {
+                IsBusy = false;
+                Progress = "";
                 RaiseCrmServiceError(ex);
             }
         }
@@ -1104,6 +1108,8 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             }
             catch (Exception ex)
             {
+                IsBusy = false;
+                Progress = "";
                 RaiseCrmServiceError(ex);
             }
         }
