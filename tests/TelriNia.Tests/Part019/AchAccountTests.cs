@@ -52,17 +52,20 @@ namespace TelriNia.Tests.Part019
         }
 
         [Theory]
-        [InlineData("verbose", 2)] // the refusal and "Getting logs from the Plugin"
-        [InlineData("error", 0)]
-        public void ATransactionEndsAtTheLicenceAndItsLogIsKeptAtTheVerboseLevel(string level, int logs)
+        [InlineData("verbose", "T-1", 2)] // the refusal and "Getting logs from the Plugin"
+        [InlineData("error", "T-1", 0)]
+        [InlineData("verbose", null, 2)] // a transaction without a description is logged without a name
+        public void ATransactionEndsAtTheLicenceAndItsLogIsKeptAtTheVerboseLevel(string level, string description, int logs)
         {
             var host = Start(("pa_plugintracinglevel", level));
+            var transaction = new Entity("pa_ach_transaction") { ["paam_transactionamount"] = 10m, ["pa_transactiontype"] = new OptionSetValue(1) };
+            if (description != null) transaction["pa_description"] = description;
 
-            var id = host.Service.Create(new Entity("pa_ach_transaction") { ["pa_description"] = "T-1", ["paam_transactionamount"] = 10m, ["pa_transactiontype"] = new OptionSetValue(1) });
+            var id = host.Service.Create(transaction);
 
             var rows = host.Organization.Rows("paam_integrationlog");
             Assert.Equal(logs, rows.Count());
-            Assert.All(rows, r => Assert.Equal("T-1", r["paam_name"]));
+            Assert.All(rows, r => Assert.Equal(description, r["paam_name"]));
             Assert.Equal(logs > 0, rows.Any(r => ((string)r["paam_loginformation"]).StartsWith("Fatal error during the plugin execution: ") && Refused((string)r["paam_loginformation"])));
             Assert.False(host.Organization.Find("pa_ach_transaction", id).Contains("renvinor_status"));
             NoKeyRows(host);

@@ -87,8 +87,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           logger.Info("Getting logs from the Plugin");
 
           string PluginTracingLevel = Utility.getParameter("pa_plugintracinglevel", service, logger);
-          // The Target read here is the same entity that was checked earlier. It must carry
-          // pa_description, or the indexer throws and no log records are created.
+          // The Target read here is the same entity that was checked earlier. Without
+          // pa_description the log records are created without a name.
           Entity currentAccount = (Entity)executionContext.InputParameters["Target"];
 
           foreach (KeyValuePair<string, string> pair in logger.getLogs())
@@ -114,7 +114,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             newLogEnt.LogicalName = "paam_integrationlog";
             newLogEnt["paam_loginformation"] = dateTimeLog;
-            newLogEnt["paam_name"] = currentAccount["pa_description"] as string;
+            newLogEnt["paam_name"] = currentAccount.GetAttributeValue<string>("pa_description");
             newLogEnt["paam_transaction"] = new EntityReference("pa_transactions", currentAccount.Id);
 
             //Save the log if either its type or the PluginTracingLevel is Verbose
@@ -176,7 +176,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         if (transaction.Contains("paam_ishistoricrecord") && transaction.GetAttributeValue<bool>("paam_ishistoricrecord"))
         {
           //Historical Record found, retriving the response object
-          TransactionResponse retrievedResponse = helper.checkHistoricalRecord(logger);
+          response = helper.checkHistoricalRecord(logger);
           isValid = false;
         }
 
@@ -212,9 +212,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           isValid = false;
         }
 
-        if (transaction.Contains("pa_currency"))
+        if (transaction.Contains("pa_description"))
         {
-          ACHAccount.Description = transaction.GetAttributeValue<string>("pa_currency");
+          ACHAccount.Description = transaction.GetAttributeValue<string>("pa_description");
         }
 
         //Enumerator doesn't map to the attribute in CRM. Doing it manually to avoid using language dependant CRM labels.
@@ -236,7 +236,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           isValid = false;
         }
 
-        // This runs even when account is null, so the helper receives the null account.
+        // With no account the helper finds no values and gives null.
         ACHAccount = helper.getAccountValues(ACHAccount, globalConfig, account, service, logger);
         if(ACHAccount == null)
         {
@@ -246,10 +246,14 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         }
 
 
-        gateway = helper.DefineGateway(account, service, logger);
-        // The gateway value is cast to the enum without checking the range. A value that is
-        // neither gateway matches no branch below, and the response is left as it was.
-        ACHAccount.SelectedGateway = (ACHGatewaysEnum)gateway.gatewayValue;
+        // The gateway is looked up only for valid input, so a missing account keeps its error.
+        if (isValid)
+        {
+          gateway = helper.DefineGateway(account, service, logger);
+          // The gateway value is cast to the enum without checking the range. A value that is
+          // neither gateway matches no branch below, and the response is left as it was.
+          ACHAccount.SelectedGateway = (ACHGatewaysEnum)gateway.gatewayValue;
+        }
 
         if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
         {
