@@ -55,6 +55,7 @@ namespace TelriNia.Tests.Part019
         [InlineData("verbose", "T-1", 2)] // the refusal and "Getting logs from the Plugin"
         [InlineData("error", "T-1", 0)]
         [InlineData("verbose", null, 2)] // a transaction without a description is logged without a name
+        [InlineData(null, "T-1", 0)] // a level row without a value sets no level
         public void ATransactionEndsAtTheLicenceAndItsLogIsKeptAtTheVerboseLevel(string level, string description, int logs)
         {
             var host = Start(("pa_plugintracinglevel", level));
@@ -67,6 +68,7 @@ namespace TelriNia.Tests.Part019
             Assert.Equal(logs, rows.Count());
             Assert.All(rows, r => Assert.Equal(description, r["paam_name"]));
             Assert.Equal(logs > 0, rows.Any(r => ((string)r["paam_loginformation"]).StartsWith("Fatal error during the plugin execution: ") && Refused((string)r["paam_loginformation"])));
+            Assert.DoesNotContain(host.Trace, t => t.StartsWith("Unable to get the Plugin Logs"));
             Assert.False(host.Organization.Find("pa_ach_transaction", id).Contains("renvinor_status"));
             NoKeyRows(host);
         }

@@ -182,12 +182,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
 
                 // setData puts an empty string, not a null, into missing text fields, so these
                 // casts see "" rather than throwing. An option-set field missing from both records
-                // becomes a string, and its GetAttributeValue<OptionSetValue> call then fails.
+                // becomes a string, so the account type is set only when it holds an option and
+                // otherwise keeps its default.
                 achAccount.AccountName = ((string)entity["renvinor_name"]).ToString();
                 achAccount.AccountNumber = ((string)entity["renvinor_accountnumber"]).ToString();
                 achAccount.RoutingNumber = ((string)entity["renvinor_routingnumber"]).ToString();
                 achAccount.CustomerToken= ((string)entity["renvinor_datalion_ach_customertoken"]).ToString();
-                achAccount.AccountType = (ACHType)entity.GetAttributeValue<OptionSetValue>(("renvinor_accounttype")).Value;
+                if (entity["renvinor_accounttype"] is OptionSetValue)
+                    achAccount.AccountType = (ACHType)entity.GetAttributeValue<OptionSetValue>(("renvinor_accounttype")).Value;
 
                 // The check is made on the pre-image, but the value is read from the target, which
                 // setData has already filled from the pre-image.
@@ -246,7 +248,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                     if (strText.Contains("Message Date"))
                     {
                         int iPos = strText.IndexOf('|');
-                        strText = strText.Substring(0, iPos - 1);
+                        strText = strText.Substring(0, iPos);
                     }
                     entity["renvinor_achreturn"] = strText + "| Message Date: " + DateTime.Now.ToString() + "| CRM Transaction: ";
                 }
@@ -301,9 +303,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
             }
             else
             {
-                // The value is read by indexer, so a matching row with no renvinor_value throws
-                // here.
-                strReturn = ecEncSettingPublic.Entities[0].Attributes["renvinor_value"].ToString();
+                // A matching row with no renvinor_value reads as not found.
+                strReturn = ecEncSettingPublic.Entities[0].GetAttributeValue<string>("renvinor_value") ?? "{NOTFOUND}";
             }
             #endregion
 
@@ -320,11 +321,12 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
         public static string appendPostURL(string strPostURL, string strPropertyName, string strValue)
         {
             // Skips both empty values and the "{NOTFOUND}" sentinel, so an unset parameter never
-            // reaches the URL. For example, ("a", "k", "v") gives "a&k=v".
+            // reaches the URL. For example, ("a", "k", "v") gives "a&k=v". The value is escaped,
+            // so "Smith & Sons" stays one field.
             if (!string.IsNullOrWhiteSpace(strValue)    &&
                 strValue != "{NOTFOUND}")
             {
-                strPostURL = strPostURL + "&" + strPropertyName + "=" + strValue;
+                strPostURL = strPostURL + "&" + strPropertyName + "=" + Uri.EscapeDataString(strValue);
             }
             return strPostURL;
         }
