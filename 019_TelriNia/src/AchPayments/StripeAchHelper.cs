@@ -315,10 +315,6 @@ namespace AchPayments
                     }
                     customer = ParseResponse<Stripe.StripeCustomer>(responseCustomerId);
 
-                    // The customer's default source is captured before the update. It is this
-                    // earlier value that populateUpdateSuccess encrypts into verify.
-                    bankAccount = customer.default_source;
-                    
                     requestString = string.Empty;
                     requestCustomerId = Constants.CUSTOMER_URL + customerId;
                     requestString = appendCustomerPost(requestString, card, bankAccountId, log);
@@ -343,7 +339,7 @@ namespace AchPayments
                else
                {
                     // No stored customer id, so a new customer is created with the token as its
-                    // source. In this path, bankAccount stays empty when it is passed on.
+                    // source.
                     log.Forced(Constants.CUSTOMER_NOT_FOUND);
                    requestCustomerId = Constants.STRIPE_CREATE_CUSTOMER_URL;
                    requestString = string.Empty;
@@ -368,8 +364,8 @@ namespace AchPayments
                    log.Forced(Constants.NEW_CUSTOMER_CREATED);
 
                }            
-                //return updated customer
-                return populateUpdateSuccess(customer, card, log, bankAccount);
+                //return updated customer; its default source, the new bank account, is the one to verify
+                return populateUpdateSuccess(customer, card, log, customer.default_source);
             }
             catch (Exception ec)
             {
