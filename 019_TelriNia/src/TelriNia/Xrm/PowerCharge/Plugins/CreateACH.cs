@@ -83,8 +83,6 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             //checking for fields.
             encryptionFailed = !helper.getFormValues(achRecordItem, linkedEntity, logs);
 
-            var OldBillingInfo = linkedEntity.GetAttributeValue<OptionSetValue>("pcharge_billinginfo").Value;
-
             if (encryptionFailed)
             {
                 Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: Missing data fields", logs), logs);
@@ -93,6 +91,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             logs.Info("Checking Gateway");
             gateway = helper.DefineGateway(linkedEntity, service, logs);
+            // Only Authorize.Net and Stripe are handled below; any other gateway fails the encryption.
+            encryptionFailed = gateway == null || (gateway.gatewayValue != 936710000 && gateway.gatewayValue != 936710002);
+            if (encryptionFailed)
+            {
+                Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: No supported gateway", logs), logs);
+                return linkedEntity;
+            }
             achRecordItem.SelectedGateway = (PowerPack.PowerCharge.Plugins.ACH.Enums.ACHGatewaysEnum)gateway.gatewayValue;
             path = "";
             certPassword = "";
