@@ -117,11 +117,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             Utility utilInstance = Utility.Instance;
             ACHRecordItem entityItem = new ACHRecordItem();
             EncryptionResponse encryption = new EncryptionResponse();
-            // isFailed is passed by value, so getPreImage cannot change it and the check below
-            // only sees the false set above.
             Entity preImage = helper.getPreImage(context, isFailed, Logger);
 
-            if (isFailed)
+            // getPreImage gives an empty entity when no pre-image was passed in.
+            if (preImage.Attributes.Count == 0)
             {
                 // The failure is written onto the target itself, so the failure result is stored
                 // with the update.
@@ -162,17 +161,18 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 // get selected gateway
                 gatewayEntity = helper.DefineGateway(target, service, Logger);
-                // The gateway found from configuration replaces whatever getEntityValues set, so
-                // the branches below follow the configured gateway.
-                entityItem.SelectedGateway = (Enums.ACHGatewaysEnum)gatewayEntity.gatewayValue;
+                // Only Authorize.Net and Stripe are handled below; any other gateway fails.
+                isFailed = gatewayEntity == null || (gatewayEntity.gatewayValue != (int)Enums.ACHGatewaysEnum.AuthorizeNet && gatewayEntity.gatewayValue != 936710002);
 
-                // isFailed is still false here because nothing after getFormValues sets it, so
-                // DefineGateway problems never reach this branch.
                 if (isFailed)
                 {
                     Entity configEntity = Utility.writeToEntity(target, Utility.failEncryption("Error occured while defining selected gateway. Check logs.", Logger), Logger);
                     return target;
                 }
+
+                // The gateway found from configuration replaces whatever getEntityValues set, so
+                // the branches below follow the configured gateway.
+                entityItem.SelectedGateway = (Enums.ACHGatewaysEnum)gatewayEntity.gatewayValue;
 
                 // get configuration entity
                 Configuration connectionInfo = helper.getConfig(service, Logger);
