@@ -824,9 +824,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
 
             bool bReturn = false;
 
-            string achType = Enum.GetName(typeof(ACHAction), ((OptionSetValue)entity["pcharge_type"]).Value);
+            OptionSetValue type = entity.GetAttributeValue<OptionSetValue>("pcharge_type");
+            string achType = type != null ? Enum.GetName(typeof(ACHAction), type.Value) : null;
 
-            if (achType.ToLower() == "void" || achType == "VOID" || achType == "Void")
+            if (achType == ACHAction.Refund.ToString())
             {
                 log.Trace("We'll apply the reverse to the Account: " + achType );
                 achType = "Return";
