@@ -607,7 +607,7 @@ namespace AchPayments
 
                 // Only the payment profile whose id matches the second token part is updated. If
                 // none matches, no payment update is sent, the response stays null, and the check
-                // below does not fail the update.
+                // below fails the update.
                 foreach (PaymentProfile ppl in paymentProfileList) 
                 {
                     if (ppl.ProfileID == customerProfile.Second)
@@ -629,9 +629,7 @@ namespace AchPayments
                     }
                 }
 
-                // The null check means this failure applies only when a payment update was
-                // actually sent.
-                if (paymentProfileUpdateWithCustomerDetailsWithResponse != null && paymentProfileVal != "I00001")
+                if (paymentProfileUpdateWithCustomerDetailsWithResponse == null || paymentProfileVal != "I00001")
                 {
                     logMessage = "Unable to update token. ";
                     logMessage += "An error has occurred on processing the Authorize.Net payment profile. Integration Error - ERROR";
@@ -640,6 +638,8 @@ namespace AchPayments
                     token.isValidToken = false;
                     token.code = paymentProfileVal;
                     token.message = logMessage;
+                    token.accountNumber = achAccount.AccountNumber;
+                    token.routingNumber = achAccount.RoutingNumber;
                     return token;
                 }
 
