@@ -59,7 +59,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     "new_routingnumber",
                     "new_achtype",
                     "new_achentity",
-                    "new_bankname"));
+                    "new_bankname",
+                    "pcharge_gateway"));
 
             }
             else
