@@ -8,7 +8,7 @@ using Microsoft.Xrm.Sdk.Query;
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
     /// <summary>
-    /// Turns the collected "CAPIresponse" output into log records tied to the ACH account; only
+    /// Turns the collected "Result" output into log records tied to the ACH account; only
     /// records with logical name new_achaccount are handled.
     /// </summary>
     public class CreateLogsACH: IPlugin
@@ -57,7 +57,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     // below then clears the response.
                     logLevel = config.Entities[0].Attributes["new_parameters"].ToString();
                     Entity postImage = (Entity)context.InputParameters["Target"];
-                    Dictionary<string, string> oMessage = (Dictionary<string, string>)context.OutputParameters["CAPIresponse"];
+                    Dictionary<string, string> oMessage = (Dictionary<string, string>)context.OutputParameters["Result"];
                     foreach (KeyValuePair<string, string> requestMessage in oMessage)
                     {
 
@@ -101,12 +101,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 }
                 // Cleared on success and on failure so the collected response is never passed on
                 // to later steps.
-                context.OutputParameters["CAPIresponse"] = null;
+                context.OutputParameters["Result"] = null;
             }
             catch (Exception ex)
             {
                 tracer.Trace("Exception caught while logging ACHEntity: " + ex.Message);
-                context.OutputParameters["CAPIresponse"] = null;
+                context.OutputParameters["Result"] = null;
             }
         }
         #endregion
