@@ -94,6 +94,8 @@ namespace TelriNia.Tests.Part018
 
             var saved = host.Organization.Find("ach_ach", host.Service.Create(shortAccount));
             Assert.Equal("AccountNumber cannot be less than 5 characters", saved["po_aba_status"]);
+            Assert.Equal("X0021", saved["po_aba_routingnumber"]);
+            Assert.Equal("X1234", saved["po_aba_accountnumber"]);
             Assert.False(saved.Contains("po_aba_token"));
 
             saved = host.Organization.Find("ach_ach", host.Service.Create(noLastName));

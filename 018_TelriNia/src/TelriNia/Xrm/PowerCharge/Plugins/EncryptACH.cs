@@ -340,8 +340,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                     gbl.Logger.Log_Forced(exLog, logs, crmService);
                     // The reason is written onto the Target itself, so it is saved with the record
-                    // rather than only to the logs.
+                    // rather than only to the logs, and both numbers are masked as ResolveException
+                    // does (a value of four characters or fewer keeps all of them after the "X").
                     entity[Metadata.AchAttributes.encryptTransaction_log] = exLog;
+                    entity[Metadata.AchAttributes.routing_masked] = "X" + AchForm.RoutingNumber.Substring(Math.Max(0, AchForm.RoutingNumber.Length - 4));
+                    entity[Metadata.AchAttributes.acct_masked] = "X" + AchForm.AccountNumber.Substring(Math.Max(0, AchForm.AccountNumber.Length - 4));
                     AchForm.IsValidForm = false;
                     tracer.Trace(@"Rounting Number not Valid - Returning False.");
                     return AchForm;
@@ -353,6 +356,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                     gbl.Logger.Log_Forced(exLog, logs, crmService);
                     entity[Metadata.AchAttributes.encryptTransaction_log] = exLog;
+                    entity[Metadata.AchAttributes.routing_masked] = "X" + AchForm.RoutingNumber.Substring(Math.Max(0, AchForm.RoutingNumber.Length - 4));
+                    entity[Metadata.AchAttributes.acct_masked] = "X" + AchForm.AccountNumber.Substring(Math.Max(0, AchForm.AccountNumber.Length - 4));
                     AchForm.IsValidForm = false;
                     tracer.Trace(@"AccountNumber not valid - Returning False.");
                     return AchForm;
@@ -364,6 +369,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                     gbl.Logger.Log_Forced(exLog, logs, crmService);
                     entity[Metadata.AchAttributes.encryptTransaction_log] = exLog;
+                    entity[Metadata.AchAttributes.routing_masked] = "X" + AchForm.RoutingNumber.Substring(Math.Max(0, AchForm.RoutingNumber.Length - 4));
+                    entity[Metadata.AchAttributes.acct_masked] = "X" + AchForm.AccountNumber.Substring(Math.Max(0, AchForm.AccountNumber.Length - 4));
                     AchForm.IsValidForm = false;
                     tracer.Trace(@"Name on Account not valid - Returning False.");
                     return AchForm;
