@@ -128,12 +128,20 @@ namespace TelriNia.Tests.Part018
         public void AGatewayErrorIsWrittenOnTheForm()
         {
             var host = Start();
-            host.Service.Create(Form());
+            var first = host.Service.Create(Form());
             var record = host.Organization.Find("ach_ach", host.Service.Create(Form()));
 
             Assert.EndsWith("ERROR -- MessageCode: E00039; Message: A duplicate record with ID Ann Lee already exists.", (string)record["po_aba_status"]);
             Assert.Equal("*********6789", record["po_aba_accountnumber"]);
             Assert.False(record.Contains("po_aba_token"));
+
+            // An update whose token names no payment profile of its customer is an error, not a success.
+            string Key(string key) => (string)host.Organization.Rows("po_parameter").Single(r => (string)r["po_key"] == key)["po_value"];
+            var token = new GlobalFunctions("", "").EncryptString(Token(host, host.Organization.Find("ach_ach", first))[0] + "|0|", Key("EncryptionRGB"), Key("EncryptionKey"));
+            host.Service.Update(new Entity("ach_ach", first) { ["po_aba_routingnumber"] = "011000015", ["po_aba_accountnumber"] = "987654321", ["po_aba_token"] = token });
+            record = host.Organization.Find("ach_ach", first);
+            Assert.EndsWith(" | Error with payment update - MessageCode:  - ", (string)record["po_aba_status"]);
+            Assert.Equal("*********4321", record["po_aba_accountnumber"]);
         }
 
         [Fact]

@@ -326,7 +326,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
                 {
                     string profileError = "Error with customer update - ";
                     profileError = profileError + "MessageCode: " + resultCode + " - " + resultMessage;
-                    _GF.Logger.Log_Forced(profileError, logList, service);
+                    WriteError(false, entity, _Form, _GF, string.Empty, string.Empty, profileError, logList, service);
 
                     isError = true;
                     return;
@@ -336,8 +336,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
                 //List to IEnumerable, needs conversion
                 List<PaymentProfile> paymentList = customerProfile.PaymentProfiles.ToList();
                 // Only the payment profile whose id matches the token is updated. If none matches,
-                // paymentResponse stays null, the check below passes, and success is written using
-                // the customer update codes.
+                // paymentResponse stays null and the check below writes the error.
                 foreach (PaymentProfile profile in paymentList)
                 {
                     if (profile.ProfileID == (anetProfileIDs.PaymentProfileID))
@@ -363,11 +362,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
                 }
 
                 //when message code != I00001; do not continue
-                if (paymentResponse != null && paymentResult != "I00001")
+                if (paymentResponse == null || paymentResult != "I00001")
                 {
                     string profileError = "Error with payment update - ";
                     profileError = profileError + "MessageCode: " + paymentResult + " - " + paymentMessage;
-                    _GF.Logger.Log_Forced(profileError, logList, service);
+                    WriteError(false, entity, _Form, _GF, string.Empty, string.Empty, profileError, logList, service);
 
                     isError = true;
                     return;
