@@ -114,13 +114,15 @@ namespace TelriNia.Tests.Part018
             Assert.Equal("6789", AtGateway(Token(host, record)[0]).Description);
         }
 
-        [Fact]
-        public void WithoutDefaultProccessTheDefaultGatewayIsTheOneWhoseLoginIsStored()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // a DefaultProccess row without a value counts as none
+        public void WithoutDefaultProccessTheDefaultGatewayIsTheOneWhoseLoginIsStored(bool blankRow)
         {
-            var host = Start();
+            var host = blankRow ? Start(("DefaultProccess", null)) : Start();
             var record = host.Organization.Find("ach_ach", host.Service.Create(Form(936710001)));
 
-            Assert.Equal("authorizenet", host.Organization.Rows("po_parameter").Single(r => (string)r["po_key"] == "DefaultProccess")["po_value"]);
+            Assert.Equal("authorizenet", host.Organization.Rows("po_parameter").Last(r => (string)r["po_key"] == "DefaultProccess")["po_value"]);
             Assert.Equal("6789", AtGateway(Token(host, record)[0]).Description);
         }
 

@@ -72,7 +72,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
             }
             else
             {
-                strReturn = results.Entities[0].Attributes["po_value"].ToString();
+                // A row without a value reads as not found.
+                strReturn = results.Entities[0].GetAttributeValue<string>("po_value") ?? "Error";
             }
 
             return strReturn;
