@@ -42,10 +42,13 @@ namespace TelriNia.Tests.Part005
             AssertNothingProcessed(host, id);
         }
 
-        [Fact]
-        public void ATransactionWithoutALicenceKeyFailsBeforeTheLicenceIsChecked()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // a key row without a value is no key
+        public void ATransactionWithoutALicenceKeyFailsBeforeTheLicenceIsChecked(bool blankKeyRow)
         {
             var host = Host.Start();
+            if (blankKeyRow) host.Organization.Insert(new Entity("powobj_powercharge_configuration") { ["powobj_name"] = "licensekey" });
             var id = Charge(host);
 
             Assert.Contains("To fail this CC and stop processing: License key not found, inactive or not valid.", Logs(host, id));

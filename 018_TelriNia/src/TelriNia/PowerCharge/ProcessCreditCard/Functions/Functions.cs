@@ -190,7 +190,7 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
                 DateTime now = DateTime.Now;
                 
                 Settings.objStatusCode.Value = 936710001;
-                if (Settings.IsReturn) Settings.Entity["powobj_transactiontype"] = Settings.returnOrderNum.ToString();
+                if (Settings.IsReturn) Settings.Entity["powobj_transactiontype"] = Convert.ToString(Settings.returnOrderNum);
 
                 Settings.Entity["powobj_result"] = message;
                 Settings.Entity["powobj_crmordernumber"] = Settings.CRMOrderNumber.ToString();
@@ -202,7 +202,8 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
             }
             catch (Exception ex)
             {
-                objFunctions.fncLog_Exception(ex, Settings, objFunctions, tracingService);
+                // Logged directly: fncLog_Exception would call back into this method.
+                fncLog_Forced("Exception in fncAssignFailedStatus Method: " + ex.Message, Settings, tracingService);
                 return;
             }
 
@@ -282,7 +283,7 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
             }
             else
             {
-                value = enColl.Entities[0]["powobj_value"].ToString();
+                value = enColl.Entities[0].GetAttributeValue<string>("powobj_value") ?? ""; // a row without a value reads as no rows
             }
 
             tracingService.Trace("Function fncGetParameter Finished Execution");
