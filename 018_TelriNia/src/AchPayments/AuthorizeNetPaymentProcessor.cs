@@ -90,6 +90,8 @@ namespace AchPayments
                 {
                     try { response = ChargeCustomerProfileWithProfile_Return(paymentProfile, creditCard, settings, functions, tracingService); tracingService.Trace(this.GetType() + ".Execute - ChargeCustomerProfileWithProfile_AuthCaptureReturn Executed."); }
                     catch (Exception ex) { functions.fncLog_Forced(this.GetType() + ".Execute - Exception attempting to charge card.", settings, tracingService); tracingService.Trace(this.GetType() + ".Execute - Failure to perform request."); throw ex; }
+                    // No response: the order to return was refused and already has its failed status.
+                    if (response == null) return;
                 }
                 else
                 {
@@ -177,6 +179,7 @@ namespace AchPayments
             // description and invoice number from the returned settings. The caller's settings
             // variable, which is later used to write the response, is not rebound.
             settings = functions.fncGetOrderToReturn(settings, functions, tracingService);
+            if (settings == null) return null;
 
             Order order = new Order(paymentProfile.first, paymentProfile.second, string.Empty);
             order.InvoiceNumber = settings.CRMOrderNumber;
