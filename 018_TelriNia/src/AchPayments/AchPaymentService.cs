@@ -109,9 +109,9 @@ namespace AchPayments
             // lookup throws KeyNotFoundException, which is not caught here.
             EntityReference accountER = (EntityReference)liveEntity["zusam_dynamicsacceptreference"];
 
-            ColumnSet cs = new ColumnSet("zusam_dynamicsacceptreference", "zusam_hostedpaymentpageform", "zusam_email", "zusam_password", "zusam_echoid", "zusam_echopassword_text", "zusam_authorize_storenumber", "zusam_authorize_secretkey_encrypt", "zusam_echo_equivalent", "zusam_accept_processor_id");
-            // The column set limits the retrieve to the gateway credential fields. Any other field
-            // read from acctEntity will be absent.
+            ColumnSet cs = new ColumnSet("zusam_dynamicsacceptreference", "zusam_hostedpaymentpageform", "zusam_email", "zusam_password", "zusam_echoid", "zusam_echopassword_text", "zusam_authorize_storenumber", "zusam_authorize_secretkey_encrypt", "zusam_echo_equivalent", "zusam_accept_processor_id", "nerdery_bankinformation", "nerdery_name");
+            // The column set limits the retrieve to the gateway credential fields and the bank
+            // information that the payment processor reads. Any other field will be absent.
             Entity acctEntity = service.Retrieve("zusam_acceptcredentials", accountER.Id, cs);
 
             Globals.Logger.Log("Attempting to Change the Zuora Live Lock...", doLock, perimeterCollection, service);
