@@ -10,7 +10,7 @@ using System.Net;
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
     /// <summary>
-    /// Plugin that runs on Update of a pmcrm_ach record, resolves its gateway and deletes the
+    /// Plugin that runs on Delete of a pmcrm_ach record, resolves its gateway and deletes the
     /// customer profile at that gateway.
     /// </summary>
     public class DeleteACH : IPlugin
@@ -35,8 +35,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
 
-            // Any message other than update ends the plugin with no work done.
-            if (context.MessageName.ToLower() != "update")
+            // Any message other than delete ends the plugin with no work done.
+            if (context.MessageName.ToLower() != "delete")
             {
                 return;
             }
@@ -60,7 +60,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 // Fetches only the columns the gateway and profile-deletion steps read.
                 acct = service.Retrieve(entity.LogicalName, entity.Id, new ColumnSet("pmcrm_arbsubscriptionid", "pmcrm_gateway", "pmcrm_authorizenetprofileid", "pmcrm_authorizenetbankprofileid", "pmcrm_expirationdate", "statuscode",
-                    "statecode"));
+                    "statecode", "rsip_datastoragefield"));
                 gf = new TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.GlobalFunctions(acct.Id.ToString(), "ACH");
             }
             else
