@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -151,9 +152,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 					throw new Exception(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3355));
 				}
 
-				// Duplicates in the list are not removed. Existence is checked before any record
-				// is created, so a link that appears twice is expanded twice and saved twice.
-				foreach (string shortUrl in urls)
+				// A link that appears more than once is expanded and saved once.
+				foreach (string shortUrl in urls.Distinct())
 				{
 					bool exists = this.UrlRecordExists(service, shortUrl);
 					if (!exists)
@@ -241,9 +241,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				shortUrl
 			});
 			EntityCollection results = service.RetrieveMultiple(query);
-            // Only exactly one hit counts. Zero hits, or duplicates already stored, both report
-            // "not found", so the link is processed again.
-            bool foundOne = results != null && results.Entities != null && results.Entities.Count == 1;
+            // Any hit counts, so a link stored more than once is not processed again.
+            bool foundOne = results != null && results.Entities != null && results.Entities.Count > 0;
 			if (foundOne)
 			{
 				exists = true;
@@ -292,6 +291,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				Entity entity = new Entity(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3512));
 				entity[A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3531)] = keyValuePair.Key;
 				entity[A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3702)] = keyValuePair.Value;
+				entity[BitlyURL.SocialPostIdAttribute] = new EntityReference(BitlyURL.SocialPostEntityName, postId);
 				service.Create(entity);
 			}
 		}
