@@ -12,8 +12,8 @@ namespace TelriNia.Tests.Part038
     {
         const int Scheduled = 363980000, Completed = 363980001;
 
-        /// <summary>The stand-in with the user in a field security profile that may set send-now, or in none.</summary>
-        static CrmServer Start(bool approver)
+        /// <summary>The stand-in with the user in a field security profile that may set send-now (or only read it), or in none.</summary>
+        static CrmServer Start(bool approver, int canUpdate = 4)
         {
             var host = Host.Start();
             if (approver)
@@ -23,7 +23,7 @@ namespace TelriNia.Tests.Part038
                 host.Organization.Insert(new Entity("fieldpermission")
                 {
                     ["fieldsecurityprofileid"] = new EntityReference("fieldsecurityprofile", profile), ["entityname"] = "posoc_socialpost",
-                    ["attributelogicalname"] = "posoc_sendmessagenow", ["cancreate"] = new OptionSetValue(4), ["canupdate"] = new OptionSetValue(4),
+                    ["attributelogicalname"] = "posoc_sendmessagenow", ["cancreate"] = new OptionSetValue(4), ["canupdate"] = new OptionSetValue(canUpdate),
                 });
             }
             return host;
@@ -45,9 +45,10 @@ namespace TelriNia.Tests.Part038
         [InlineData(true, null, true, Completed)]
         [InlineData(false, true, false, Scheduled)]
         [InlineData(false, null, null, null)]
-        public void ANewPostsStatusFollowsTheSendNowPermission(bool approver, bool? sendNow, bool? storedSendNow, int? status)
+        [InlineData(true, true, false, Scheduled, 0)]
+        public void ANewPostsStatusFollowsTheSendNowPermission(bool approver, bool? sendNow, bool? storedSendNow, int? status, int canUpdate = 4)
         {
-            var host = Start(approver);
+            var host = Start(approver, canUpdate);
             var post = new Entity("posoc_socialpost") { ["posoc_message"] = "Hello" };
             if (sendNow != null) post["posoc_sendmessagenow"] = sendNow.Value;
 

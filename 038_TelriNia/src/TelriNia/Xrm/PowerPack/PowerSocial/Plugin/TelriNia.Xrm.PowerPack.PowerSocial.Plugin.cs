@@ -253,7 +253,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 
             foreach(Microsoft.Xrm.Sdk.AttributePrivilege privilege in privileges)
             {
-                if (privilege.AttributeId == attributeId)
+                if (privilege.AttributeId == attributeId && privilege.CanUpdate != 0)
                     permission = true;
             }
 
