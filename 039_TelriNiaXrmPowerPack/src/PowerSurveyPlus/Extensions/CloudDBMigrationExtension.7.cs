@@ -102,7 +102,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // totals as a real run.
                             if (REAL_PUSH)
                             {
-                                CommonMethods.PushData(PUSH_URL, "api/SyncCLDNAnswer", push_answer, orgInfo);
+                                CommonMethods.PushData(PUSH_URL, "Create", push_answer, orgInfo);
                             }
                             Result = "Success";
                             ResponseCounter++;
@@ -160,6 +160,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     pow_expression.Fields.pow_Page,
                     pow_expression.Fields.pow_Question,
                     pow_expression.Fields.pow_Operator,
+                    pow_expression.Fields.pow_ExpOperator,
                     pow_expression.Fields.pow_Tag,
                     pow_expression.Fields.pow_QuestionDataType,
                     pow_expression.Fields.pow_Value,
@@ -231,7 +232,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     {
                         if (REAL_PUSH)
                         {
-                            CommonMethods.PushData(PUSH_URL, "api/SyncCLDNAnswer", push_exp, orgInfo);
+                            CommonMethods.PushData(PUSH_URL, "Create", push_exp, orgInfo);
                         }
                         Result = "Success";
                         ResponseCounter++;
