@@ -317,10 +317,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 // the stored value.
                                 string strParseUrl = ProcessOrgStr(serverCode);
                                 tracer.Trace("strParseUrl -> " + ValueOrDefault(strParseUrl, "Nothing Found") + " (server code: " + serverCode + ")");
-                                // A blank stored value aborts the update. The thrown exception is
-                                // caught by the general catch below, which overwrites the message
-                                // with that exception's text.
-                                if (string.IsNullOrWhiteSpace(strReadConfigValue))
+                                // A server code that gives no URL aborts the update. The thrown
+                                // exception is caught by the general catch below, which overwrites
+                                // the message with that exception's text.
+                                if (string.IsNullOrWhiteSpace(strParseUrl))
                                 {
                                     CloudResponseSuccess = false;
                                     CloudResponseMessage = "";
@@ -334,7 +334,6 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 // existing record ID. The Entity built on the line above is
                                 // discarded.
                                 ent = results.Entities[0];
-                                // An empty string is written when the server code gives no URL.
                                 ent["po_value"] = ValueOrDefault(strParseUrl, "");
                                 service.Update(ent);
 
