@@ -132,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 // true.
                 if (REAL_PUSH)
                 {
-                    CommonMethods.PushData<OrgFeature>(uri, "/Feature/", feature, orgInfo);
+                    CommonMethods.PushData<OrgFeature>(uri, "Create", feature, orgInfo);
                 }
                 msg = "Success";
                 retValue = true;
@@ -190,6 +190,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var page in collectionPages.Entities)
             {
                 EntityReference erSurvey = page.GetAttributeValue<EntityReference>("ccs_survey");
+                if (erSurvey == null) continue;
                 string SurveyId = erSurvey.Id.ToString();
                 // Ordinal match against Guid.ToString(), which gives the lowercase hyphenated
                 // form, so SurveyID must be passed in that exact form to match anything.
@@ -232,6 +233,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var section in collectionSection.Entities)
             {
                 EntityReference erPage = section.GetAttributeValue<EntityReference>("ccs_page");
+                if (erPage == null) continue;
                 string PageId = erPage.Id.ToString();
                 if (erPage.Id != Guid.Empty)
                 {
@@ -274,6 +276,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var question in collectionQuestion.Entities)
             {
                 EntityReference erSection = question.GetAttributeValue<EntityReference>("ccs_section");
+                if (erSection == null) continue;
                 string SectionId = erSection.Id.ToString();
                 if (erSection.Id != Guid.Empty)
                 {
@@ -311,6 +314,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var answer in collectionAnswer.Entities)
             {
                 EntityReference erQ = answer.GetAttributeValue<EntityReference>("ccs_question");
+                if (erQ == null) continue;
                 string questionId = erQ.Id.ToString();
                 if (erQ.Id != Guid.Empty)
                 {
