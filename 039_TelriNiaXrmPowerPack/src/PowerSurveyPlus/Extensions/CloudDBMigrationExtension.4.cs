@@ -154,7 +154,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         // "OK" and counted, which gives a dry run of the report.
                         if (CloudDBMigrationExtension.REAL_PUSH == true)
                         {
-                            CommonMethods.PushData<Survey>(response, "SurveyDataMigration", survey, orgInfo);
+                            CommonMethods.PushData<Survey>(response, "Create", survey, orgInfo);
                         }
                         //--------------------------------
                         resultado = @"OK";
@@ -166,23 +166,22 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         resultado = @"Falla";
                     }
 
-                    // The text is already formatted by string.Format, and AppendFormat then parses
-                    // it again as a format string, so a brace in a name, link or text throws
-                    // FormatException and stops the report.
-                    mensaje.AppendFormat(string.Format("Survey:   {0}" + Environment.NewLine, survey.CRMSurveyId));
+                    // The text is formatted once by string.Format and appended as it is, so a
+                    // brace in a name, link or text is written unchanged.
+                    mensaje.Append(string.Format("Survey:   {0}" + Environment.NewLine, survey.CRMSurveyId));
 
                     // The widths passed to FormatString differ per field, apparently so each value
                     // lines up after its label.
-                    mensaje.AppendFormat(string.Format("Name:     {0}" + Environment.NewLine, FormatString(survey.Name, 35)));
-                    mensaje.AppendFormat(string.Format("Link:     {0}" + Environment.NewLine, FormatString(survey.LinkToText, 31)));
-                    mensaje.AppendFormat(string.Format("Link:     {0}" + Environment.NewLine, FormatString(survey.LinkToUrl, 33)));
+                    mensaje.Append(string.Format("Name:     {0}" + Environment.NewLine, FormatString(survey.Name, 35)));
+                    mensaje.Append(string.Format("Link:     {0}" + Environment.NewLine, FormatString(survey.LinkToText, 31)));
+                    mensaje.Append(string.Format("Link:     {0}" + Environment.NewLine, FormatString(survey.LinkToUrl, 33)));
 
-                    mensaje.AppendFormat(string.Format("Next:     {0}" + Environment.NewLine, survey.NextText));
-                    mensaje.AppendFormat(string.Format("Submit:   {0}" + Environment.NewLine, survey.SubmitText));
+                    mensaje.Append(string.Format("Next:     {0}" + Environment.NewLine, survey.NextText));
+                    mensaje.Append(string.Format("Submit:   {0}" + Environment.NewLine, survey.SubmitText));
 
-                    mensaje.AppendFormat(string.Format("Expires:  {0}" + Environment.NewLine, survey.ExpirationDate));
+                    mensaje.Append(string.Format("Expires:  {0}" + Environment.NewLine, survey.ExpirationDate));
 
-                    mensaje.AppendFormat(string.Format("-->  Response: {0}" + Environment.NewLine, resultado));
+                    mensaje.Append(string.Format("-->  Response: {0}" + Environment.NewLine, resultado));
                     mensaje.Append(Environment.NewLine);
                 }
             }
@@ -324,7 +323,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // PushData
                             if (CloudDBMigrationExtension.REAL_PUSH == true)
                             {
-                                CommonMethods.PushData<Page>(test, "PageDataMigration", page, orgInfo);
+                                CommonMethods.PushData<Page>(test, "Create", page, orgInfo);
                             }
                             //--------------------------------
                             resultado = @"OK";
@@ -337,13 +336,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         }
                         //----------------
 
-                        mensaje.AppendFormat(string.Format("Page:     {0}" + Environment.NewLine, page.Id));
-                        mensaje.AppendFormat(string.Format("Survey:   {0}" + Environment.NewLine, page.Survey));
-                        mensaje.AppendFormat(string.Format("Name:     {0}" + Environment.NewLine, FormatString(page.Name, 31)));
-                        mensaje.AppendFormat(string.Format("Header:   {0}" + Environment.NewLine, FormatString(page.Header, 31)));
-                        mensaje.AppendFormat(string.Format("Subheader:{0}" + Environment.NewLine, FormatString(page.Subheader,32)));
-                        mensaje.AppendFormat(string.Format("Paragraph:{0}" + Environment.NewLine, FormatString(page.Paragraph, 34)));
-                        mensaje.AppendFormat(string.Format("-->  Response: {0}" + Environment.NewLine, resultado));
+                        mensaje.Append(string.Format("Page:     {0}" + Environment.NewLine, page.Id));
+                        mensaje.Append(string.Format("Survey:   {0}" + Environment.NewLine, page.Survey));
+                        mensaje.Append(string.Format("Name:     {0}" + Environment.NewLine, FormatString(page.Name, 31)));
+                        mensaje.Append(string.Format("Header:   {0}" + Environment.NewLine, FormatString(page.Header, 31)));
+                        mensaje.Append(string.Format("Subheader:{0}" + Environment.NewLine, FormatString(page.Subheader,32)));
+                        mensaje.Append(string.Format("Paragraph:{0}" + Environment.NewLine, FormatString(page.Paragraph, 34)));
+                        mensaje.Append(string.Format("-->  Response: {0}" + Environment.NewLine, resultado));
                         mensaje.Append(Environment.NewLine);
 
                     }
