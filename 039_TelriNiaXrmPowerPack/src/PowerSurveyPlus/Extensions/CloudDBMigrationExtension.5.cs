@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
                                 // When REAL_PUSH is false nothing is sent, yet the row is still
                                 // logged as <Success> and counted in the total.
                                 if (REAL_PUSH) {
-                                    CommonMethods.PushData<Section>(dbUrl, "createrecord", section, orgInfo);
+                                    CommonMethods.PushData<Section>(dbUrl, "Create", section, orgInfo);
                                 }
                             
                                 apiResult = "<Success>";
