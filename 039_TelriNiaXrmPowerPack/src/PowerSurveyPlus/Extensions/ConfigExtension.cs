@@ -189,12 +189,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 OrgId = executionContext.OrganizationId,
                 OrgName = executionContext.OrganizationName,
             };
-            // If this call throws, the channel and factory below are never closed. The exception
-            // is reported through Execute.
-            Result<string> result = proxy.TestCrmUsernameAndPassword(user);
-
-            ((IClientChannel)proxy).Close();
-            cnlFactory.Close();
+            // The channel and factory are closed, or aborted when faulted, even when this call
+            // throws. The exception is reported through Execute.
+            Result<string> result;
+            try
+            {
+                result = proxy.TestCrmUsernameAndPassword(user);
+            }
+            finally
+            {
+                if (((IClientChannel)proxy).State == CommunicationState.Faulted) ((IClientChannel)proxy).Abort(); else ((IClientChannel)proxy).Close();
+                if (cnlFactory.State == CommunicationState.Faulted) cnlFactory.Abort(); else cnlFactory.Close();
+            }
 
             // On success, Data carries the service's returned string; on failure, only the
             // service's message is surfaced.
