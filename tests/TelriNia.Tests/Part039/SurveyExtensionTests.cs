@@ -20,7 +20,7 @@ namespace TelriNia.Tests.Part039
         {
             var host = Host.Start();
             var survey = Guid.NewGuid();
-            host.Organization.Insert(new Entity("pps_page") { ["pps_survey"] = new EntityReference("pps_survey", survey), ["statuscode"] = new OptionSetValue(1) });
+            host.Organization.Insert(new Entity("pps_page") { ["pps_survey"] = new EntityReference("pps_survey", survey), ["statuscode"] = new OptionSetValue(1), ["powersurvey_name"] = "Intro" });
             host.Organization.Insert(new Entity("pps_page") { ["pps_survey"] = new EntityReference("pps_survey", Guid.NewGuid()), ["statuscode"] = new OptionSetValue(1) });
 
             var created = Run(host, "DesignerExtension", "create/powersurvey_page/%%set clause{\"Name\":\"Welcome\",\"Header\":\"Hi\"}");
@@ -31,6 +31,7 @@ namespace TelriNia.Tests.Part039
             Assert.Contains("\"Success\":true", all);
             Assert.Single(all.Split(new[] { "\"Survey\":" }, StringSplitOptions.None).Skip(1));
             Assert.Contains("\"Survey\":\"" + survey + "\"", all);
+            Assert.Contains("\"Name\":\"Intro\"", all);
         }
 
         [Fact]

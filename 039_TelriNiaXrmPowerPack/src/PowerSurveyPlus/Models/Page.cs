@@ -110,11 +110,22 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
 		public static string GetAllPagesFetchString(Guid parent)
 		{
 			// Pages come back oldest-modified first, and only records with statuscode 1 that
-			// belong to the given survey are included. Only pps_page2, createdon and modifiedon
-			// are requested, so other Page properties need a second query.
+			// belong to the given survey are included. The columns the designer builds each Page
+			// from are requested with them.
 			var fetch = string.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='false'>
 	<entity name='pps_page'>
 		<attribute name='pps_page2' />
+		<attribute name='powersurvey_pageid' />
+		<attribute name='powersurvey_name' />
+		<attribute name='powersurvey_action' />
+		<attribute name='powersurvey_header' />
+		<attribute name='powersurvey_subheader' />
+		<attribute name='powersurvey_paragraph' />
+		<attribute name='powersurvey_footer' />
+		<attribute name='powersurvey_template' />
+		<attribute name='powersurvey_visible' />
+		<attribute name='powersurvey_displayorder' />
+		<attribute name='powersurvey_linktoimage' />
 		<attribute name='createdon' />
 		<attribute name='modifiedon' />
 		<order attribute='modifiedon' descending='false' />
