@@ -35,6 +35,27 @@ namespace TelriNia.Tests.Part039
         }
 
         [Fact]
+        public void DesignerReportsAFailedReorderOrSaveAndDeletesAnswers()
+        {
+            var host = Host.Start();
+            var question = host.Organization.Insert(new Entity("pps_question"));
+            var expression = host.Organization.Insert(new Entity("pps_actionexpression"));
+            var answer = host.Organization.Insert(new Entity("pps_answer"));
+
+            // One of the ids is gone, and so is the question saved after its expression is deleted.
+            var reorder = Json.Parse(Run(host, "DesignerExtension", "reorder/pps_dt/%%set clause{\"EntityName\":\"question\",\"Ids\":[\"" + question + "\",\"" + Guid.NewGuid() + "\"]}"));
+            var save = Json.Parse(Run(host, "DesignerExtension", "delete2/pps_dt/%%set clause{\"Id\":\"" + Guid.NewGuid() + "\",\"DeleteActions\":[\"" + expression + "\"]}"));
+            var delete = Json.Parse(Run(host, "DesignerExtension", "delete/pps_dt/%%set clause{\"EntityName\":\"answers\",\"Id\":\"" + answer + "\"}"));
+
+            Assert.Equal(false, reorder["Success"]);
+            Assert.Equal(0, host.Organization.Find("pps_question", question)["powersurvey_displayorder"]);
+            Assert.Equal(false, save["Success"]);
+            Assert.Empty(host.Organization.Rows("pps_actionexpression"));
+            Assert.Equal(true, delete["Success"]);
+            Assert.Empty(host.Organization.Rows("pps_answer"));
+        }
+
+        [Fact]
         public void ConfigExtensionSeedsItsRowsOnceAndValidatesTheKeyAtTheService()
         {
             var host = Host.Start();

@@ -758,6 +758,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 catch (FaultException<OrganizationServiceFault> ex)
                 {
                     errorMessage = ex.Message;
+                    success = false;
                     if (ex.Detail != null && !string.IsNullOrWhiteSpace(ex.Detail.Message))
                     {
                         errorMessage = errorMessage + Environment.NewLine + ex.Detail.Message;
@@ -1337,10 +1338,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             success = false;
                         }
                     }
-                    // This runs for every response, faulted or not, so after at least one response
-                    // the method returns true even when some updates failed. Only failedAttempts
-                    // and errorMessage record the failures.
-                    success = true;
+                    // This runs for every response, so after at least one response the method
+                    // returns true only when no update failed.
+                    success = p == 0;
 
                 }
 
@@ -1415,7 +1415,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     inputSub = "pps_question";
                     break;
                 case "answers":
-                    inputSub = "powersurvey_answer";
+                    inputSub = "pps_answer";
                     break;
                 case "expression":
                     inputSub = "pps_actionexpression";
