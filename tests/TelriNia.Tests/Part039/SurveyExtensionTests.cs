@@ -103,14 +103,20 @@ namespace TelriNia.Tests.Part039
             host.Organization.Insert(new Entity("ps_entityconfiguration") { ["ps_entitylogicalname"] = "contact", ["ps_nameattribute"] = "fullname", ["ps_emailaddressattribute"] = "emailaddress1" });
             var ann = host.Organization.Insert(new Entity("contact") { ["fullname"] = "Ann Lee", ["emailaddress1"] = "ann@example.com" });
             var acme = host.Organization.Insert(new Entity("account") { ["name"] = "Acme", ["emailaddress1"] = "info@acme.example" });
+            host.Organization.Insert(new Entity("ps_entityconfiguration") { ["ps_entitylogicalname"] = "lead", ["ps_nameattribute"] = "fullname" });
+            var bo = host.Organization.Insert(new Entity("lead") { ["fullname"] = "Bo Ray", ["emailaddress1"] = "bo@example.com" });
 
             var contact = Json.Parse(Run(host, "FormExtension", "ps_ImageFileUploadControlFn" + ann + "|contact"));
             var account = Json.Parse(Run(host, "FormExtension", "ps_ImageFileUploadControlFn" + acme + "|account"));
+            var lead = Json.Parse(Run(host, "FormExtension", "ps_ImageFileUploadControlFn" + bo + "|lead"));
 
             Assert.Equal("Ann Lee", contact["RecordName"]);
             Assert.Equal("ann@example.com", contact["RecordEmailAddress"]);
             Assert.Equal(true, account["Success"]);
             Assert.Equal("", account["RecordName"]);
+            // With no e-mail column configured, only the name is returned.
+            Assert.Equal("Bo Ray", lead["RecordName"]);
+            Assert.Equal("", lead["RecordEmailAddress"]);
         }
 
         [Fact]

@@ -144,8 +144,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     for (int i = 0; i < entityConfigResults.Entities.Count; i++)
                     {
                         Entity entity = entityConfigResults.Entities.ElementAt(i);
-                        nameAttribute = entity.Attributes["ps_nameattribute"].ToString();
-                        emailAddressAttribute = entity.Attributes["ps_emailaddressattribute"].ToString();
+                        nameAttribute = entity.GetAttributeValue<string>("ps_nameattribute");
+                        emailAddressAttribute = entity.GetAttributeValue<string>("ps_emailaddressattribute");
                         break;
                     }
                 }
@@ -156,12 +156,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     return; // if we can't get this entity's config, just exit, leaving the email address blank
                 }
                 // A missing name attribute is treated as an error, but a missing email attribute
-                // is not checked here.
+                // only leaves the email address blank.
                 if (string.IsNullOrEmpty(nameAttribute)) throw new Exception("No Name Attribute configured for entity " + entityLogicalName);
 
                 #endregion
 
-                ColumnSet cols = new ColumnSet(nameAttribute, emailAddressAttribute);
+                ColumnSet cols = new ColumnSet(nameAttribute);
+                if (!string.IsNullOrEmpty(emailAddressAttribute)) cols.AddColumn(emailAddressAttribute);
                 // An id that is not a valid Guid throws a FormatException at this point. Execute
                 // catches it and returns that message with the success flag false.
                 Entity thisEntity = service.Retrieve(entityLogicalName, new Guid(idString), cols);
@@ -171,7 +172,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     // with a null value is not returned, so the matching output keeps its
                     // empty-string default.
                     if (thisEntity.Contains(nameAttribute)) _recordName = thisEntity.Attributes[nameAttribute].ToString();
-                    if (thisEntity.Contains(emailAddressAttribute)) _recordEmailAddress = thisEntity.Attributes[emailAddressAttribute].ToString();
+                    if (!string.IsNullOrEmpty(emailAddressAttribute) && thisEntity.Contains(emailAddressAttribute)) _recordEmailAddress = thisEntity.Attributes[emailAddressAttribute].ToString();
                 }
 
             }
