@@ -85,15 +85,21 @@ namespace TelriNia.Tests.Part039
             host.Organization.Insert(new Entity("bsp_license") { ["bsp_url"] = Service });
 
             var page = Json.Parse(Run(host, "ImageUploaderExtension", "GET_PAGE:org|web"));
+            var signIn = Json.Parse(Run(host, "ImageUploaderExtension", "GET_PAGE:org|web|ann&co|p=1"));
             var photos = Json.Parse(Run(host, "ImageUploaderExtension", "RETRIEVE_ALL:org|web"));
 
             var url = (string)page["Base64URL"];
             Assert.StartsWith(Service + "/Uploader?p=", url);
             Assert.Equal("OrgId=" + host.Organization.OrganizationId + "&Context=org&Web=web",
                 Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(url.Substring(url.IndexOf("p=") + 2)))));
+            url = (string)signIn["Base64URL"];
+            Assert.EndsWith("&Usr=ann%26co&Pwd=p%3D1",
+                Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(url.Substring(url.IndexOf("p=") + 2)))));
             Assert.Equal(true, photos["RegError"]);
             Assert.Contains("ConnectFailure", (string)photos["ErrorMsg"]);
             Assert.Equal("N", Run(Host.Start(), "ImageUploaderExtension", "GET_PAGE:org|web"));
+            host.Organization.Rows("bsp_license").Single().Attributes.Remove("bsp_url");
+            Assert.Equal("N", Run(host, "ImageUploaderExtension", "GET_PAGE:org|web"));
         }
 
         [Fact]

@@ -195,7 +195,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 string OrgId = whoResp.OrganizationId.ToString();
                 string sParameters = "OrgId=" + OrgId + "&Context=" + strFolderName + "&Web=" + strRecordType;
                 if (!(strArrParams.Length < 4))
-                    sParameters += "&Usr=" + strExact + "&Pwd=" + strDomain;
+                    sParameters += "&Usr=" + Uri.EscapeDataString(strExact) + "&Pwd=" + Uri.EscapeDataString(strDomain);
 
                 byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(sParameters);
 
@@ -210,6 +210,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             _regError = true;
             _errorMsg = ExMsg(ex, "Error returned from the server.");
 			return ToJSONString();
+        }
+        finally
+        {
+            if (client.State == CommunicationState.Faulted) client.Abort(); else client.Close();
         }
     }
 
@@ -226,6 +230,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         string RetErrorMsg = string.Empty;
 
         ImageItem[] images = client.Retrieve(out RetErrorMsg, strLicenseURL, strCID, strWebresource, true);
+        if (!string.IsNullOrEmpty(RetErrorMsg)) throw new Exception(RetErrorMsg);
 
         List<PhotoRecord> ptrRecords = new List<PhotoRecord>();
         foreach (ImageItem i in images)
@@ -286,7 +291,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             image
         };
 
-        return client.Save(out RetErrorMsg, strLicenseURL, strCID, strWebresource, images);
+        string imageURL = client.Save(out RetErrorMsg, strLicenseURL, strCID, strWebresource, images);
+        if (!string.IsNullOrEmpty(RetErrorMsg)) throw new Exception(RetErrorMsg);
+        return imageURL;
     }
 
     private void DeletePhotoImageServer(string strCID, string strWebresource, string strImageID, ImageClient.ImageClient client, string strLicenseURL)
@@ -302,7 +309,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             image
         };
 
-        client.Delete(strLicenseURL, strCID, strWebresource, images);
+        string RetErrorMsg = client.Delete(strLicenseURL, strCID, strWebresource, images);
+        if (!string.IsNullOrEmpty(RetErrorMsg)) throw new Exception(RetErrorMsg);
     }
 
     private string ExMsg(Exception ex, string strMethodName)
@@ -342,7 +350,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             {
                 Entity license = licenses.Entities[0];
 
-                return license.Attributes["bsp_url"].ToString();
+                return license.GetAttributeValue<string>("bsp_url") ?? "";
             }
             else
                 return "";
