@@ -27,13 +27,14 @@ namespace TelriNia.Tests.Part045
         {
             var host = Host.Start();
 
-            var encrypted = Json.Parse(Run(host, "Action=GetWebinarsDetail;WebinarType=s3cret"));
+            // A value keeps its own '=', and a segment without one is read as empty.
+            var encrypted = Json.Parse(Run(host, "Action=GetWebinarsDetail;WebinarType=s3=cret;Remember"));
             host.Organization.Insert(new Entity("mp_webinarconfiguration") { ["mp_name"] = "UserName", ["mp_value"] = "organizer@example.com" });
             host.Organization.Insert(new Entity("mp_webinarconfiguration") { ["mp_name"] = "Password", ["mp_value"] = encrypted["EncryptedWebinarPassword"] });
             var login = Json.Parse(Run(host, "Action=ModuleInline"));
 
             Assert.Equal(true, encrypted["Success"]);
-            Assert.Equal("s3cret", WebinarExtensions.DecryptString((string)encrypted["EncryptedWebinarPassword"], Config(host, "EncryptionRGB"), Config(host, "EncryptionKey"), new NoTrace()));
+            Assert.Equal("s3=cret", WebinarExtensions.DecryptString((string)encrypted["EncryptedWebinarPassword"], Config(host, "EncryptionRGB"), Config(host, "EncryptionKey"), new NoTrace()));
             Assert.Equal(true, login["Success"]);
             Assert.Equal("organizer@example.com", ((IDictionary)login["WebinarInfo"])["UserName"]);
         }

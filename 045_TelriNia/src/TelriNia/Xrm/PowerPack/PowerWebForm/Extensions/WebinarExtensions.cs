@@ -89,8 +89,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                 //Prepare the dictionary object
                 Dictionary<string, string> objParams = strParams
                                  .Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries)
-                                 .Select(Seg => { return Seg.Split(new char[] { '=' }); })
-                                 .ToDictionary(Seg => Seg[0], Seg => Seg[1]);
+                                 .Select(Seg => { return Seg.Split(new char[] { '=' }, 2); })
+                                 .ToDictionary(Seg => Seg[0], Seg => Seg.Length > 1 ? Seg[1] : "");
 
                 // These checks search the whole raw string, not the dictionary keys, so the text
                 // can match inside a value too. Several actions can run in one call, and they
