@@ -50,14 +50,24 @@ namespace TelriNia.Tests.Part045
             Assert.Equal(webForm.ToString(), landingPage["WebFormId"]);
             Assert.Equal(new[] { "Fast", "Free" }, ((object[])read["LandingPageBullet"]).Cast<IDictionary>().Select(b => (string)b["Bullet"]).OrderBy(b => b));
             Assert.Equal("https://example.com", ((IDictionary)((object[])read["LandingPageFooter"])[0])["FooterLinkUrl"]);
+
+            // A page without a web form is saved unlinked and read back with an empty web form id.
+            var bare = (string)Json.Parse(Run(host, "DesignerExtension", "NEW|{\"Name\":\"Bare\",\"BulletList\":[],\"FooterList\":[]}"))["PageId"];
+            Assert.Null(host.Organization.Find("pp_landingpage", new Guid(bare)).GetAttributeValue<EntityReference>("pp_webformid"));
+            read = Json.Parse(Run(host, "DesignerExtension", "READ|" + bare));
+            Assert.Equal(true, read["Success"]);
+            Assert.Equal(Guid.Empty.ToString(), ((IDictionary)((object[])read["LandingPage"])[0])["WebFormId"]);
         }
 
         [Fact]
         public void DesignerSavesDeletesOrphansAndNeedsItsTheme()
         {
             Assert.Equal("You need to setup the configuration settings", Run(Start(theme: false), "DesignerExtension", "READ|" + Guid.NewGuid()));
+            var host = Start(theme: false);
+            host.Organization.Insert(new Entity("pp_portalsetting") { ["pp_name"] = "BUILDER:THEME:DEFAULT" });
+            Assert.Equal("You need to setup the configuration settings", Run(host, "DesignerExtension", "READ|" + Guid.NewGuid()));
 
-            var host = Start();
+            host = Start();
             var pageId = host.Organization.Insert(new Entity("pp_landingpage") { ["pp_name"] = "Old", ["pp_webformid"] = new EntityReference("pp_webform", Guid.NewGuid()) });
             var kept = host.Organization.Insert(new Entity("pp_landingpagebullet") { ["pp_name"] = "Kept", ["pp_landingpageid"] = new EntityReference("pp_landingpage", pageId) });
             host.Organization.Insert(new Entity("pp_landingpagebullet") { ["pp_name"] = "Dropped", ["pp_landingpageid"] = new EntityReference("pp_landingpage", pageId) });
@@ -75,6 +85,19 @@ namespace TelriNia.Tests.Part045
             var upload = Json.Parse(Run(host, "DesignerExtension", "UPLOAD|photos|*.png|{\"Record\":{\"FileName\":\"a.png\",\"Image\":\"AA==\"}}"));
             Assert.Equal(false, upload["Success"]);
             Assert.DoesNotContain("deserializ", (string)upload["ErrorMessage"]);
+
+            // The image service's error log fails the gallery, the upload and the delete.
+            using (var images = new WebFormService { Parts = "<Errorlog>Refused</Errorlog>" })
+            {
+                host = Start(theme: false);
+                host.Organization.Insert(new Entity("pp_portalsetting") { ["pp_name"] = "BUILDER:THEME:DEFAULT", ["pp_value"] = images.Url });
+                foreach (var input in new[] { "PHOTOS|photos|*.png", "UPLOAD|photos|*.png|{\"Record\":{\"FileName\":\"a.png\",\"Image\":\"AA==\"}}", "DELETEPHOTO|photos|*.png|a.png" })
+                {
+                    var reply = Json.Parse(Run(host, "DesignerExtension", input));
+                    Assert.Equal(new object[] { false, "Refused" }, new[] { reply["Success"], reply["ErrorMessage"] });
+                }
+                Assert.Equal(new[] { "Retrieve", "Save", "Delete" }, images.Requests.Select(r => r.Split(' ')[1]));
+            }
         }
 
         [Fact]

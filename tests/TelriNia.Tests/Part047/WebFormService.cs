@@ -21,13 +21,14 @@ namespace TelriNia.Tests
 {
     /// <summary>The web-form service (the product's cloud service, not rebuilt) answered over HTTPS on this machine, with a
     /// certificate made for the run: each SOAP request ("path operation body") is added to Requests, and every operation
-    /// answers Success with Message.</summary>
+    /// answers Success with Message, or the reply parts in Parts when they are set.</summary>
     sealed class WebFormService : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Requests = new List<string>();
         public bool Success = true;
         public string Message = "done";
+        public string Parts;
         public readonly string Url;
 
         public WebFormService()
@@ -67,9 +68,9 @@ namespace TelriNia.Tests
                         var soap = Regex.Match(request, "xmlns:s=\"([^\"]+)\"").Groups[1].Value;
                         var operation = Regex.Match(request, "<s:Body[^>]*><(\\w+)").Groups[1].Value;
                         lock (Requests) Requests.Add(head.ToString().Split(' ')[1] + " " + operation + " " + request);
-                        var reply = "<s:Envelope xmlns:s=\"" + soap + "\"><s:Body><" + operation + "Response xmlns=\"http://tempuri.org/\"><" + operation
+                        var reply = "<s:Envelope xmlns:s=\"" + soap + "\"><s:Body><" + operation + "Response xmlns=\"http://tempuri.org/\">" + (Parts ?? "<" + operation
                             + "Result xmlns:a=\"http://schemas.datacontract.org/2004/07/TelriNia.Xrm.PowerPack.PowerWebForm.Staging\"><a:Message>" + Message
-                            + "</a:Message><a:Success>" + (Success ? "true" : "false") + "</a:Success></" + operation + "Result></" + operation + "Response></s:Body></s:Envelope>";
+                            + "</a:Message><a:Success>" + (Success ? "true" : "false") + "</a:Success></" + operation + "Result>") + "</" + operation + "Response></s:Body></s:Envelope>";
                         Write(tls, "HTTP/1.1 200 OK\r\nContent-Type: " + (soap.Contains("2003") ? "application/soap+xml" : "text/xml") + "; charset=utf-8\r\nContent-Length: "
                             + Encoding.UTF8.GetByteCount(reply) + "\r\nConnection: close\r\n\r\n" + reply);
                     }

@@ -220,7 +220,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                             _errorMessage = "Error in Retrieving Landing Page Footer:<br/>" + ex.Message;
                         }
 
-                        _success = true;
+                        _success = _errorMessage == null;
                         break;
                     }
                     case "SAVING":
@@ -555,7 +555,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                 ActionDisplay = item.GetAttributeValue<bool>("pp_actiondisplay"),
                 WebTraffic = item.GetAttributeValue<bool>("pp_webtraffic"),
                 LogoImage = item.GetAttributeValue<string>("pp_logoimage"),
-                WebFormId = webform.Id
+                WebFormId = webform?.Id ?? Guid.Empty
             };
 
             return objApp;
@@ -616,7 +616,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             entLandingPage["pp_actiondisplay"] = objLandingPage.ActionDisplay;
             entLandingPage["pp_webtraffic"] = objLandingPage.WebTraffic;
             entLandingPage["pp_logoimage"] = objLandingPage.LogoImage;
-            entLandingPage["pp_webformid"] = new EntityReference
+            entLandingPage["pp_webformid"] = objLandingPage.WebFormId == Guid.Empty ? null : new EntityReference
                 {Id = objLandingPage.WebFormId, LogicalName = "pp_webform"};
 
             return entLandingPage;
@@ -690,6 +690,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             var channel = channelFactory.CreateChannel();
             var strError = string.Empty;
             var lstImages = channel.Retrieve(strSubDir, strDir, strFilter, true, out strError);
+            if (!string.IsNullOrEmpty(strError)) throw new DrariVanException(strError);
 
             var lstPhotos = new List<LandingPageExtension.PhotoRecord>();
             foreach (var image in lstImages)
@@ -725,7 +726,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             if (ec.Entities.Count > 0)
             {
                 var ent = ec.Entities[0];
-                return ent.Attributes["pp_value"].ToString();
+                return ent.GetAttributeValue<string>("pp_value") ?? "";
             }
 
             return "";
@@ -762,7 +763,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             };
             lstImages.Add(item);
 
-            return channel.Save(strSubDir, strDir, strFilter, lstImages, out strError);
+            var strImageUrl = channel.Save(strSubDir, strDir, strFilter, lstImages, out strError);
+
+            //Close the Service
+            ((ICommunicationObject)channel).Close();
+            channelFactory.Close();
+
+            if (!string.IsNullOrEmpty(strError)) throw new DrariVanException(strError);
+            return strImageUrl;
         }
 
         private void DeletePhoto(string strDir, string strFilter, string strPhotoName, string strSubDir)
@@ -787,6 +795,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             ((ICommunicationObject)channel).Close();
 
             channelFactory.Close();
+            if (!string.IsNullOrEmpty(strError)) throw new DrariVanException(strError);
         }
 
         private ChannelFactory<IImage> BuildImageServiceWcf(string strUriSubDirectory)
