@@ -121,18 +121,23 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
 
             // Sends only the organization's id and name; the service uses its own stored login for
             // that organization.
-            var result = credWS.TestCrmUsernameAndPassword(orgInfo);
-
-
-
-            ((System.ServiceModel.ICommunicationObject)credWS).Close();
-            credChannelFactory.Close();
+            Result<string> result;
+            try
+            {
+                result = credWS.TestCrmUsernameAndPassword(orgInfo);
+            }
+            finally
+            {
+                var channelObject = (System.ServiceModel.ICommunicationObject)credWS;
+                if (channelObject.State == CommunicationState.Faulted) channelObject.Abort(); else channelObject.Close();
+                if (credChannelFactory.State == CommunicationState.Faulted) credChannelFactory.Abort(); else credChannelFactory.Close();
+            }
 
             if (result != null) tracer.Trace($"Was Success: {  result.Success } Message: {result.Message} Data: { result.Data }");
 
             // Success copies the returned payload into Data; failure leaves Data empty and reports
             // the service's message.
-            if (result.Success)
+            if (result != null && result.Success)
             {
                 this.isSuccess = true;
                 this.strSerializedData = result.Data;
@@ -140,7 +145,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             }
             else
             {
-                this.strErrorMessage = result.Message;
+                this.strErrorMessage = result?.Message;
 
             }
 
