@@ -78,8 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                     Filters = {
                                                 new FilterExpression()
                                                 {
-                                                    // Inactive contacts are not excluded, because
-                                                    // statecode only has to be set.
+                                                    // Only active contacts are linked.
                                                     FilterOperator = LogicalOperator.And,
                                                     Conditions = {
                                                                     new ConditionExpression(
@@ -88,7 +87,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                                       emailAddress),
                                                                     new ConditionExpression(
                                                                       "statecode",
-                                                                      ConditionOperator.NotNull)
+                                                                      ConditionOperator.Equal,
+                                                                      0)
                                                                  }
                                                 }
                              }

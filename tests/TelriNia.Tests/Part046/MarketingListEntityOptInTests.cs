@@ -23,6 +23,9 @@ namespace TelriNia.Tests.Part046
             var profile = host.Service.Create(new Entity("gic_profile") { ["gic_formentityemail"] = "ann@example.com" });
 
             Assert.Equal(ann, LinkedContact(host, "gic_profile", profile).Id);
+            // A deactivated contact is not linked.
+            host.Service.Create(new Entity("contact") { ["emailaddress1"] = "old@example.com", ["statecode"] = new OptionSetValue(1) });
+            Assert.Null(LinkedContact(host, "gic_profile", host.Service.Create(new Entity("gic_profile") { ["gic_formentityemail"] = "old@example.com" })));
         }
 
         [Fact]
