@@ -68,9 +68,10 @@ namespace TelriNia.Tests.Part047
                 host.Organization.Insert(new Entity("spf_webtrafficvisibilitytoken") { ["spf_token"] = "old", ["statecode"] = new OptionSetValue(1) });
                 host.Organization.Insert(new Entity("spf_webtrafficvisibilitytoken") { ["spf_token"] = "current", ["statecode"] = new OptionSetValue(0) });
 
-                host.Service.Create(new Entity("spf_landingpage") { ["spf_name"] = "Spring", ["spf_webtraffic"] = true });
+                host.Service.Create(new Entity("spf_landingpage") { ["spf_subtitle"] = "Spring", ["spf_timerenddate"] = null, ["spf_webtraffic"] = true });
 
-                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:WebTrafficToken>current</d4p1:WebTrafficToken>", Assert.Single(service.Requests));
+                // A cleared timer is sent as none, and the subtitle is sent without a name.
+                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:ClockTimer i:nil=\"true\".*<d4p1:Subtitle>Spring</d4p1:Subtitle>.*<d4p1:WebTrafficToken>current</d4p1:WebTrafficToken>", Assert.Single(service.Requests));
                 Assert.Single(host.Organization.Rows("spf_landingpage"));
             }
         }
@@ -83,9 +84,9 @@ namespace TelriNia.Tests.Part047
                 var host = Start(service.Url);
                 var page = host.Organization.Insert(new Entity("spf_landingpage") { ["spf_name"] = "Spring" });
 
-                host.Service.Update(new Entity("spf_landingpage", page) { ["spf_title"] = "Join us" });
+                host.Service.Update(new Entity("spf_landingpage", page) { ["spf_title"] = "Join us", ["spf_timerenddate"] = null });
 
-                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:Name>Spring</d4p1:Name>.*<d4p1:Title>Join us</d4p1:Title>", Assert.Single(service.Requests));
+                Assert.Matches("^/PowerWebForm.svc SaveLandingPage .*<d4p1:ClockTimer i:nil=\"true\".*<d4p1:Name>Spring</d4p1:Name>.*<d4p1:Title>Join us</d4p1:Title>", Assert.Single(service.Requests));
                 var saved = host.Organization.Find("spf_landingpage", page);
                 Assert.Equal("Join us", saved["spf_title"]);
                 Assert.StartsWith("sync ", (string)saved["spf_syncflag"]);

@@ -35,9 +35,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             // an entity plural name further down, after fullUrl has been composed, so the new
             // value only shows up in the error messages of the catch blocks.
             string webFormServiceUrl = "PowerWebForm.svc";
-            // Only the PowerWebFormServiceClient branches (web form and form field) set this. The
-            // landing page branches use their own channels, which the catch blocks do not abort.
+            // The web form and form field branches set proxy; the landing page branches set channel.
+            // The catch blocks abort whichever is set.
             PowerWebFormServiceClient proxy = null;
+            ChannelFactory<ILandingPageService> channel = null;
 
             try
             {
@@ -278,7 +279,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
                             // Each call builds and closes its own ChannelFactory. The ending
                             // "PowerWebForm.svc" is written out here and does not use fullUrl.
-                            ChannelFactory<ILandingPageService> channel =
+                            channel =
                                 WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                             var client = channel.CreateChannel();
@@ -316,7 +317,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                                     service, tracer);
                                 tracer.Trace("End Update : " + DateTime.Now);
 
-                                ChannelFactory<ILandingPageService> channel =
+                                channel =
                                     WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
                                 
                                 var client = channel.CreateChannel();
@@ -357,7 +358,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                             entityLandingPageBullet = updateLandingPageBulletPropertiesCreate(target, tracer);
                             tracer.Trace("Start Create WebForm : " + DateTime.Now);
 
-                            ChannelFactory<ILandingPageService> channel =
+                            channel =
                                 WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                             var client = channel.CreateChannel();
@@ -393,7 +394,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
                                 tracer.Trace("Start Create WebForm : " + DateTime.Now);
 
-                                ChannelFactory<ILandingPageService> channel =
+                                channel =
                                     WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
                                 
                                 var client = channel.CreateChannel();
@@ -433,7 +434,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
                             tracer.Trace("Start Create WebForm : " + DateTime.Now);
 
-                            ChannelFactory<ILandingPageService> channel =
+                            channel =
                                 WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                             var client = channel.CreateChannel();
@@ -469,7 +470,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
                                 tracer.Trace("Start Create WebForm : " + DateTime.Now);
 
-                                ChannelFactory<ILandingPageService> channel =
+                                channel =
                                     WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                                 var client = channel.CreateChannel();
@@ -586,7 +587,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                                 {
                                     tracer.Trace("Start Create WebService : " + DateTime.Now + Environment.NewLine);
 
-                                    ChannelFactory<ILandingPageService> channel =
+                                    channel =
                                         WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                                     var client = channel.CreateChannel();
@@ -633,7 +634,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                                 {
                                     tracer.Trace("Start Create WebService : " + DateTime.Now + Environment.NewLine);
 
-                                    ChannelFactory<ILandingPageService> channel =
+                                    channel =
                                         WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                                     var client = channel.CreateChannel();
@@ -673,7 +674,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                                 {
                                     tracer.Trace("Start Create WebService : " + DateTime.Now + Environment.NewLine);
 
-                                    ChannelFactory<ILandingPageService> channel =
+                                    channel =
                                         WebFormServiceHelper.CreateLandingPageChannelFactory(baseUrl + "PowerWebForm.svc");
 
                                     var client = channel.CreateChannel();
@@ -709,6 +710,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 // Abort rather than Close, because Close on a faulted client throws again.
                 if (proxy != null) 
                     proxy.Abort();
+                if (channel != null)
+                    channel.Abort();
 
                 tracer.Trace("CommunicationException : {0}", fex.ToString() + Environment.NewLine); 
                 tracer.Trace("WebServices at URL : " + webFormServiceUrl + baseUrl.Replace("http://", "") + Environment.NewLine);
@@ -718,6 +721,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             {
                 if (proxy != null) 
                     proxy.Abort();
+                if (channel != null)
+                    channel.Abort();
 
                 tracer.Trace("TimeoutException : {0}", tex.ToString() + Environment.NewLine); 
                 tracer.Trace(string.Format("Portal => \t {0} or {1} web service(s) may not be operational.", webFormServiceUrl, baseUrl.Replace("http://", "")) + Environment.NewLine);
@@ -727,6 +732,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             {
                 if (proxy != null) 
                     proxy.Abort();
+                if (channel != null)
+                    channel.Abort();
 
                 tracer.Trace("Generic Exception : {0}", ex.ToString() + Environment.NewLine);
                 throw new InvalidPluginExecutionException("Generic Exception " + Environment.NewLine);
@@ -1076,9 +1083,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             {
                 lp.Title = target.GetAttributeValue<string>("spf_title");
             }
-            // The test is on spf_name while the value read is spf_subtitle. When spf_subtitle is
-            // absent, GetAttributeValue gives null.
-            if (target.Contains("spf_name"))
+            if (target.Contains("spf_subtitle"))
             {
                 lp.Subtitle = target.GetAttributeValue<string>("spf_subtitle");
             }
@@ -1089,9 +1094,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
             if (target.Contains("spf_timerenddate"))
             { 
-                // GetAttributeValue<DateTime> returns DateTime.MinValue when the attribute is
-                // present with a null value.
-                lp.ClockTimer = target.GetAttributeValue<DateTime>("spf_timerenddate");
+                // A null value stays null, so the service keeps no countdown.
+                lp.ClockTimer = target.GetAttributeValue<DateTime?>("spf_timerenddate");
             }
             if (target.Contains("spf_actiondisplay"))
             {
@@ -1168,8 +1172,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 (preEntity.Contains("spf_paragraph")) ? preEntity.GetAttributeValue<string>("spf_paragraph") : null;
             // The missing case is a null DateTime?, not MinValue, so the service can tell that no
             // timer end date is set.
-            lp.ClockTimer = (target.Contains("spf_timerenddate")) ? target.GetAttributeValue<DateTime>("spf_timerenddate") :
-                (preEntity.Contains("spf_timerenddate")) ? preEntity.GetAttributeValue<DateTime>("spf_timerenddate") : (DateTime?)null;
+            lp.ClockTimer = (target.Contains("spf_timerenddate")) ? target.GetAttributeValue<DateTime?>("spf_timerenddate") :
+                (preEntity.Contains("spf_timerenddate")) ? preEntity.GetAttributeValue<DateTime?>("spf_timerenddate") : (DateTime?)null;
             lp.FormTitle = (target.Contains("spf_formtitle")) ? target.GetAttributeValue<string>("spf_formtitle") :
                 (preEntity.Contains("spf_formtitle")) ? preEntity.GetAttributeValue<string>("spf_formtitle") : null;
             lp.FormSubTitle = (target.Contains("spf_formsubtitle")) ? target.GetAttributeValue<string>("spf_formsubtitle") :
