@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
 using Payloads;
 
@@ -67,6 +68,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 // Throwing blocks the uninstall, so the organization's registration and the CRM
                 // stay in step.
                 throw new InvalidPluginExecutionException("There was a problem deleting your org. Please contact TelriNia support regarding this error.");
+            }
+            finally
+            {
+                if (client.State == CommunicationState.Faulted) client.Abort(); else client.Close();
             }
         }
     }
