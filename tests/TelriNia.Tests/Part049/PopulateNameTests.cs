@@ -34,6 +34,8 @@ namespace TelriNia.Tests.Part049
 
             Assert.Equal("Search Setup", form["powerapp_name"]);
             Assert.Equal("SiteSearchResults", form["powerapp_webformname"]);
+            // A form without a web form name takes the setup name all the same.
+            Assert.Equal("Search Setup", WebForm(host, setup, null)["powerapp_name"]);
         }
 
         [Fact]

@@ -71,13 +71,11 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.PopulateName
                                 // not fixed by this code.
                                 Entity searchSetupEntity = setups.Entities[0];
 
-                                if ((searchSetupEntity.Attributes.Contains("powerapp_webformname")) && (searchSetupEntity.Attributes["powerapp_webformname"] != null))
+                                // A form without a web form name is left without one.
+                                if ((searchSetupEntity.Attributes.Contains("powerapp_webformname")) && (searchSetupEntity.Attributes["powerapp_webformname"] != null) && (entity.GetAttributeValue<string>("powerapp_webformname") != null))
                                 {
                                     String replaceWith = searchSetupEntity.Attributes["powerapp_webformname"].ToString();
-                                    // Assumes the incoming form carries powerapp_webformname; if
-                                    // it is absent the indexer throws, and if it is null ToString
-                                    // throws.
-                                    String replaceIn = entity.Attributes["powerapp_webformname"].ToString();
+                                    String replaceIn = entity.GetAttributeValue<string>("powerapp_webformname");
 
                                     if (replaceIn.IndexOf("{"+_setupAttribute) >= 0)
                                         replaceIn = replaceIn.Replace("{" + _setupAttribute, replaceWith);
