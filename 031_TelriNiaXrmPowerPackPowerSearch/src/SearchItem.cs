@@ -309,8 +309,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     request.RequestName = "RetrieveEntity";
                     request["LogicalName"] = metaDataTableName;
                     request["MetadataId"] = Guid.Empty;
-                    request["RetrieveAsIfPublished"] = EntityFilters.Entity;
-                    request["ReturnDependentComponents"] = false;
+                    request["EntityFilters"] = EntityFilters.Entity;
+                    request["RetrieveAsIfPublished"] = false;
 
                     IOrganizationService service = ServiceUtility.GetSoapService();
                     service.BeginExecute(request, ExecuteCompleted, service);
@@ -576,10 +576,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             bool result = false;
 
             string originalText = searchText;
-            // '%' is doubled before '*' becomes '%', so a typed '%' is not taken as a wildcard and
-            // a user's '*' still is. For example "ab%c*" becomes "ab%%c%" and then gets no second
+            // '%' is bracketed before '*' becomes '%', so a typed '%' is not taken as a wildcard and
+            // a user's '*' still is. For example "ab%c*" becomes "ab[%]c%" and then gets no second
             // trailing '%'.
-            searchText = searchText.Replace("%", "%%").Replace("*", "%");
+            searchText = searchText.Replace("%", "[%]").Replace("*", "%");
             // Every text search is a prefix match: "john" is sent as "john%", so any value
             // starting with "john" matches.
             if (!searchText.EndsWith("%"))

@@ -58,6 +58,8 @@ namespace TelriNia.Tests.Part031
             Account(host.Organization, "12 Monkeys", 0);
             Account(host.Organization, "Acme", 1, 12);
             Account(host.Organization, "Acme Open", 0, 5);
+            Account(host.Organization, "50% Off", 0);
+            Account(host.Organization, "500 Club", 0);
             using (new Screen(host))
             {
                 var rows = new ObservableCollection<ResultItem>();
@@ -78,6 +80,8 @@ namespace TelriNia.Tests.Part031
                 Assert.Equal(new[] { "12 Monkeys", "Acme" }, search("12", -1));
                 Assert.Equal(new[] { "Acme" }, search("acme", 1));
                 Assert.Equal(new[] { "Acme Open" }, search("a*n", 0));
+                // A typed % is taken as itself, not as a wildcard.
+                Assert.Equal(new[] { "50% Off" }, search("50%", -1));
                 Assert.Null(message);
 
                 // A text no field can take sends nothing, nor does a type left out of the search.
