@@ -30,8 +30,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         public static void CreateActivity(string etn, int etc, Guid id, string name, int type, string extraqs)
         {
             // For id 1 and type 2 this gives "&customer=1&customeridname=...&customeridtype=2";
-            // name is added unencoded here.
-            string parameters = "&customer=" + id + "&customeridname=" + name + "" + "&customeridtype=" + type;
+            // name is encoded here, so an "&" in it stays part of the name.
+            string parameters = "&customer=" + id + "&customeridname=" + HttpUtility.UrlEncode(name) + "" + "&customeridtype=" + type;
             // Makes extra query text begin with "&" so it joins the customer parameters; empty or
             // whitespace input adds nothing.
             if (string.IsNullOrWhiteSpace(extraqs))

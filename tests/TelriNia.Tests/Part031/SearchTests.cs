@@ -119,7 +119,7 @@ namespace TelriNia.Tests.Part031
                 HtmlPage.Window.SetProperty("Xrm", null);
                 Assert.False(Helper.OpenEntityFrom("phonecall", null, null));
                 Helper.CreateActivity("phonecall", 4210, id, "A&B", 1, "subject=Hi");
-                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall.aspx&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A&B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
+                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall.aspx&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A%26B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
             }
             finally
             {
