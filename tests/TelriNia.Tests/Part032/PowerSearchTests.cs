@@ -79,6 +79,11 @@ namespace TelriNia.Tests.Part032
             Assert.Equal(new object[] { "task", "subject", true }, new[] { pane["EntityName"], pane["SubjectAttribute"], pane["IncludeNotes"] });
             Assert.Equal(new object[] { "prioritycode", "Priority & Rank" }, Members(pane["Attributes"], "Name").Concat(Members(pane["Attributes"], "Label")));
             Assert.Equal(new object[] { "task" }, Members(reply["Entities"], "LogicalName"));
+
+            // Asked for other entities only, the saved search entity is left out.
+            var other = Run(host, "ConfigExtension", "registration|getOneEntity|contact,lead");
+            Assert.Equal(true, other["Success"]);
+            Assert.Empty((object[])other["SearchEntityMetadataList"]);
         }
 
         [Fact]

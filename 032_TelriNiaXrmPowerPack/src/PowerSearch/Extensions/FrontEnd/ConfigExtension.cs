@@ -378,9 +378,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
             MetadataPropertiesExpression entityProperties = new MetadataPropertiesExpression { AllProperties = false };
             entityProperties.PropertyNames.AddRange(new string[] { "LogicalName", "ObjectTypeCode", "DisplayName", "IsActivity" });
+            MetadataPropertiesExpression attributeProperties = new MetadataPropertiesExpression { AllProperties = false };
+            attributeProperties.PropertyNames.AddRange(new string[] { "LogicalName", "DisplayName", "IsValidForAdvancedFind", "AttributeType" });
             AttributeQueryExpression attributeQuery = new AttributeQueryExpression
             {
-                Properties = entityProperties
+                Properties = attributeProperties
             };
             EntityQueryExpression entityQueryExpression = new EntityQueryExpression()
             {
@@ -662,10 +664,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 }
                 if (strParams.Contains("getOneEntity|"))
                 {
-                    var ucientities = strParams.Contains("getOneEntity|") ? strParams.Split('|')[1].Split('=') : null;
-                    var valuesEntities =
-                        Array.IndexOf(ucientities, "getOneEntity|") > -1 ?
-                            ucientities[Array.IndexOf(ucientities, "getOneEntity|") + 1].Split(',') : null;
+                    var valuesEntities = strParams.Substring(strParams.IndexOf("getOneEntity|") + "getOneEntity|".Length).Split('|')[0].Split(',');
                     List<ReadingPane.ConfigEntity> filterReadingPaneEntities = new List<ReadingPane.ConfigEntity>();
                     foreach (string item in valuesEntities)
                     {
@@ -708,7 +707,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                         {
                             configEntity.EntityMetadata = new EntityMetadata
                             {
-                                DisplayName = metadataEntity.DisplayName.UserLocalizedLabel.Label,
+                                DisplayName = metadataEntity.DisplayName.UserLocalizedLabel != null ? metadataEntity.DisplayName.UserLocalizedLabel.Label : metadataEntity.LogicalName,
                                 IsActivity = metadataEntity.IsActivity ?? false,
                                 LogicalName = metadataEntity.LogicalName,
                                 ObjectTypeCode = metadataEntity.ObjectTypeCode ?? 0,
