@@ -1,6 +1,6 @@
 // Stand-in for the CRM server's RetrieveMetadataChanges message: the entities of metadata.xml that meet the query's
 // criteria (property conditions, Equals, NotEquals and In, on a property named in any case; a managed property by its
-// Value), whole.
+// Value), whole but for the attribute properties an attribute query does not name.
 using System;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
@@ -29,6 +29,13 @@ namespace CrmHost
                 || (criteria.FilterOperator == Microsoft.Xrm.Sdk.Query.LogicalOperator.And ? criteria.Conditions.All(c => Meets(m, c)) : criteria.Conditions.Any(c => Meets(m, c))));
             var collection = new EntityMetadataCollection();
             collection.AddRange(entities);
+            // Of each attribute only its id, its name and the properties the attribute query names come back, unless it asks for all.
+            var names = ((EntityQueryExpression)r["Query"]).AttributeQuery?.Properties;
+            if (names != null && !names.AllProperties)
+                foreach (var a in collection.SelectMany(m => m.Attributes ?? new AttributeMetadata[0]))
+                    foreach (var p in a.GetType().GetProperties().Where(p => p.CanWrite && p.Name != "MetadataId" && p.Name != "LogicalName" && !names.PropertyNames.Contains(p.Name, StringComparer.OrdinalIgnoreCase)
+                        && (!p.PropertyType.IsValueType || Nullable.GetUnderlyingType(p.PropertyType) != null)))
+                        p.SetValue(a, null);
             return Response<RetrieveMetadataChangesResponse>(("EntityMetadata", collection), ("ServerVersionStamp", DateTime.UtcNow.Ticks.ToString()));
         }
     }
