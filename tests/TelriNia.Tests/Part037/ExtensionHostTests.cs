@@ -27,13 +27,16 @@ namespace TelriNia.Tests.Part037
             Assert.Equal(new[] { "ann@example.com", "" }, ((object[])reply["Records"]).Cast<System.Collections.Generic.Dictionary<string, object>>().Select(r => r["EmailAddress"]));
         }
 
-        [Fact]
-        public void AnExtensionThatThrowsAnswersWithAnError()
+        /// <summary>An error that quotes the input keeps its quotes and backslashes in the JSON answer.</summary>
+        [Theory]
+        [InlineData("{\"TypeName\":\"contact\",\"Guids\":\"not-a-guid\"}", "Guid should contain 32 digits")]
+        [InlineData("nu\"\\", "found 'nu\"\\'")]
+        public void AnExtensionThatThrowsAnswersWithAnError(string input, string message)
         {
-            var reply = Json.Parse(Validate(Host.Start(), "{\"TypeName\":\"contact\",\"Guids\":\"not-a-guid\"}"));
+            var reply = Json.Parse(Validate(Host.Start(), input));
 
             Assert.Equal(false, reply["Success"]);
-            Assert.False(string.IsNullOrEmpty((string)reply["ErrorMessage"]));
+            Assert.Contains(message, (string)reply["ErrorMessage"]);
         }
 
         [Fact]

@@ -38,10 +38,13 @@ namespace TelriNia.Tests.Part055
             Assert.Empty(host.Organization.Rows("popg_powergridconfiguration"));
         }
 
-        [Fact]
-        public void AnUnknownActionIsRefused()
+        [Theory]
+        [InlineData("Action=CheckStatus")]
+        [InlineData("Action=Check=Status")]
+        [InlineData("Action=CheckStatus&Debug")]
+        public void AnUnknownActionIsRefused(string input)
         {
-            var reply = Json.Parse(Run(Host.Start(), "Action=CheckStatus"));
+            var reply = Json.Parse(Run(Host.Start(), input));
 
             Assert.Equal("Invalid action supplied to RegistrationExtension.", reply["ErrorMessage"]);
         }

@@ -27,16 +27,16 @@ namespace TelriNia.Xrm.Common
 
         protected static Dictionary<string, string> ParseInput(string strParams)
         {
-            // Expects "a=1&b=2". A pair without "=" throws IndexOutOfRange, and a repeated key
-            // throws on ToDictionary; an "=" inside a value is cut off.
-            return (strParams.Split('&').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]));
+            // Expects "a=1&b=2". Each pair is split on its first "=" only, so a value may contain
+            // "="; a pair without "=" gets an empty value, and a repeated key throws on ToDictionary.
+            return (strParams.Split('&').Select(value => value.Split(new char[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : string.Empty));
         }
 
         public static string ReportError(string strMessage)
         {
-            // Only newline, return and tab are escaped; quotes and backslashes in the message pass
-            // through unchanged into the JSON.
-            strMessage = strMessage.Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
+            // Backslashes are escaped first so the backslashes added for quotes and control
+            // characters are not doubled.
+            strMessage = strMessage.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
             return "{\"ErrorMessage\":\"" + strMessage + "\",\"Success\":false}";
         }
 
