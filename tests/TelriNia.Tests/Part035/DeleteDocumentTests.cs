@@ -36,11 +36,13 @@ namespace TelriNia.Tests.Part035
         public void ADocumentWithNotesIsNotDeletedAndTheFaultNamesTheNotes()
         {
             var (host, document, _) = Document();
+            host.Service.Create(new Entity("annotation") { ["filename"] = "terms.pdf", ["objectid"] = new EntityReference("pops_powersharedocument", document) });
 
             var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() => host.Service.Delete("pops_powersharedocument", document));
 
             Assert.Contains("remove the following notes from the PowerShare Document named 'Offer'", fault.Message);
             Assert.Contains("Price list", fault.Message);
+            Assert.Contains("terms.pdf", fault.Message);
             Assert.Single(host.Organization.Rows("pops_powersharedocument"));
         }
 

@@ -169,15 +169,13 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
             {
                 StringBuilder lstDocs = new StringBuilder();
                 lstDocs.AppendLine();
-                // Assumes pops_name is present; without it the indexer throws before the message
-                // is built.
                 lstDocs.AppendLine("Please remove the following notes from the PowerShare Document named " +
-                    "'" + (string)entity["pops_name"] + "' before proceeding:");
+                    "'" + entity.GetAttributeValue<string>("pops_name") + "' before proceeding:");
 
                 foreach (Entity supportDoc in supportDocs.Entities)
                 {
-                    // A note with no subject makes this indexer throw instead of listing it.
-                    lstDocs.AppendLine((string)supportDoc["subject"]);
+                    // A note with no subject is listed by its file name.
+                    lstDocs.AppendLine(supportDoc.GetAttributeValue<string>("subject") ?? supportDoc.GetAttributeValue<string>("filename"));
                 }
 
                 lstDocs.AppendLine();
