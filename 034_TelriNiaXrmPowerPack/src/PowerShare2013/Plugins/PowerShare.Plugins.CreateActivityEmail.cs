@@ -92,7 +92,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
             try
             {
                 Entity attachmentEntity = new Entity("pops_powershareattachment");
-                attachmentEntity["pops_name"] = (string)entity["pops_subject"];
+                attachmentEntity["pops_name"] = entity.GetAttributeValue<string>("pops_subject");
                 attachmentEntity["pops_documentguid"] = entity.Id.ToString();
                 attachmentEntity["pops_openedcount"] = 0;
                 attachmentEntity["pops_parentbundleid"] = new EntityReference(entity.LogicalName, entity.Id);
