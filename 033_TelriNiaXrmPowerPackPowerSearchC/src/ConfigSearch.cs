@@ -169,8 +169,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
         {
         }
         /// <summary>
-        /// DisplayName, TypeCode and SchemaName raise no change notification, so bound screens keep
-        /// showing old values after a set.
+        /// TypeCode and SchemaName raise no change notification, so bound screens keep showing old
+        /// values after a set.
         /// </summary>
         public string DisplayName
         {
@@ -178,20 +178,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             set
             {
                 _displayName = value;
+                RaisePropertyChanged("DisplayName");
             }
         }
 
-        /// <summary>
-        /// The change notification is raised under "Value", not "Name", so bindings on Name are not
-        /// told of changes.
-        /// </summary>
         public string Name
         {
             get { return _value; }
             set
             {
                 _value = value;
-                RaisePropertyChanged("Value");
+                RaisePropertyChanged("Name");
             }
         }
         private string _typeName;
