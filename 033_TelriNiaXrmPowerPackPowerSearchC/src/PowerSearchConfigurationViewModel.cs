@@ -495,7 +495,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 this.RaiseAttributeListChanged();
                 return;
             }
-            if (e.PropertyName == "IsBusy") {
+            if (e.PropertyName == "Processing") {
                 this.IsBusy = readingPane.Processing;
             }
         }
@@ -738,6 +738,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                     },
                     Values = new System.Collections.ObjectModel.ObservableCollection<System.Object>() {
                         "PowerSearchConfiguration"
+                    },
+                    Orders = new System.Collections.ObjectModel.ObservableCollection<TelriNia.Xrm.OrganizationService.OrderExpression>() {
+                        new OrderExpression() {
+                            // Newest first, the record SaveConfig updates.
+                            AttributeName = "createdon",
+                            OrderType = OrderType.Descending
+                        }
                     }
                 };
                 TelriNia.Xrm.OrganizationService.IOrganizationService xrmService = ServiceUtility.GetSoapService();
@@ -997,10 +1004,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 } else {
                     selectedSearchFor.SearchEntity.WithStateCode = false;
                 }
-                string entityName = selectedSearchFor.SearchEntity.Name;
-                // Keyed by the entity selected when the callback runs; if the selection changed
-                // while the request was pending, these attributes would be stored under the other
-                // entity.
+                // Keyed by the entity answered, even if the selection changed while the request
+                // was pending.
+                string entityName = entityMetadata.LogicalName;
                 entityAttributes.Add(entityName, attributes);
                 Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                     if (this.selectedSearchFor.SearchAttributes.Count == 0) {
@@ -1090,7 +1096,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
 
         private void HandleError(System.Exception ex)
         {
-            RaiseViewModelMessage(ViewModelMessageLevel.Error, ServiceUtility.ConvertToString(ex));
+            // Reported on the UI thread, where the busy state and progress are cleared as well.
+            Deployment.Current.Dispatcher.BeginInvoke(delegate() {
+                this.IsBusy = false;
+                this.Progress = "";
+                RaiseViewModelMessage(ViewModelMessageLevel.Error, ServiceUtility.ConvertToString(ex));
+            });
         }
 
         /// <summary>

@@ -65,9 +65,14 @@ namespace TelriNia.Tests.Part033
                 screen.SaveConfig();
                 Screen.Until(() => Settings(host).Single().EndsWith("<configuration />"));
 
-                // The attributes of an entity come from its metadata (RetrieveEntity), which ends at 002's hidden property names.
+                // The attributes of an entity come from its metadata (RetrieveEntity), which ends at 002's hidden property names;
+                // the error leaves the screen no longer busy, and the reading pane's save keeps it busy until it is done.
                 Assert.Equal(new[] { "Warning: Main Phone is already added in the list." }, messages.Where(m => m.StartsWith("Warning")));
-                Assert.Contains("not in the source", messages.First());
+                Assert.Contains(messages, m => m.Contains("not in the source"));
+                Assert.False(screen.IsBusy);
+                screen.ReadingPane.SaveConfig();
+                Assert.True(screen.IsBusy);
+                Screen.Until(() => !screen.IsBusy && Settings(host).Length == 2);
             }
             HtmlPage.Window.SetProperty("eval", null);
         }
@@ -81,6 +86,7 @@ namespace TelriNia.Tests.Part033
             {
                 var screen = Open(host, messages);
                 screen.Initialize();
+                Screen.Until(() => messages.Count == 1 && !screen.IsBusy);
                 Assert.Contains("not in the source", messages.Single());
                 Assert.Empty(screen.AvailableEntities);
                 Assert.Empty(Settings(host));
