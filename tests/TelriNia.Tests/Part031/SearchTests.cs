@@ -58,6 +58,8 @@ namespace TelriNia.Tests.Part031
             Account(host.Organization, "12 Monkeys", 0);
             Account(host.Organization, "Acme", 1, 12);
             Account(host.Organization, "Acme Open", 0, 5);
+            Account(host.Organization, "50% Off", 0);
+            Account(host.Organization, "500 Club", 0);
             using (new Screen(host))
             {
                 var rows = new ObservableCollection<ResultItem>();
@@ -78,6 +80,8 @@ namespace TelriNia.Tests.Part031
                 Assert.Equal(new[] { "12 Monkeys", "Acme" }, search("12", -1));
                 Assert.Equal(new[] { "Acme" }, search("acme", 1));
                 Assert.Equal(new[] { "Acme Open" }, search("a*n", 0));
+                // A typed % is taken as itself, not as a wildcard.
+                Assert.Equal(new[] { "50% Off" }, search("50%", -1));
                 Assert.Null(message);
 
                 // A text no field can take sends nothing, nor does a type left out of the search.
@@ -115,7 +119,7 @@ namespace TelriNia.Tests.Part031
                 HtmlPage.Window.SetProperty("Xrm", null);
                 Assert.False(Helper.OpenEntityFrom("phonecall", null, null));
                 Helper.CreateActivity("phonecall", 4210, id, "A&B", 1, "subject=Hi");
-                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall.aspx&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A&B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
+                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall.aspx&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A%26B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
             }
             finally
             {
