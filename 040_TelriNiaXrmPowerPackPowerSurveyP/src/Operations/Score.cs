@@ -151,15 +151,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                         List<ScoredQuestion> scoredResponses = new List<ScoredQuestion>();
                         List<Guid> scoredIds = new List<Guid>();
-                        // Here pps_questionid is cast straight to Guid, while on answer and option
-                        // records it is read as an EntityReference.
+                        // pps_questionid is read as an EntityReference, as on answer and option
+                        // records.
                         for (int i = 0; i < scoredResult.Entities.Count; i++)
                         {
                             ScoredQuestion sq = new ScoredQuestion
                             {
                                 Data = new List<string>(),
                                 CorrectAnswer = new List<bool>(),
-                                Id = (Guid)scoredResult.Entities[i].Attributes["pps_questionid"],
+                                Id = ((EntityReference)scoredResult.Entities[i].Attributes["pps_questionid"]).Id,
                             };
                             // scoredIds later decides which answer records get a score written at
                             // all.
@@ -199,10 +199,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                         </condition>
                                     </filter>
                                     </entity>
-                                </fetch>", autonumberId);
+                                </fetch>", string.Join("</value><value>", scoredIds));
 
-                        // The option query reuses autonumberId as the value of its "in" condition
-                        // on pps_questionid.
+                        // The option query's "in" condition on pps_questionid lists the scored
+                        // question ids.
                         EntityCollection finalScoredResponse = service.RetrieveMultiple(new FetchExpression(finalScoredQuery));
 
                         // Only options flagged correct are kept. Data and CorrectAnswer are

@@ -63,18 +63,18 @@ namespace TelriNia.Tests.Part040
         public void ScoreGradesTheAnswersOfAResponse()
         {
             var host = Host.Start();
-            Guid response = Guid.NewGuid(), profile = Guid.NewGuid(), colour = Guid.NewGuid(), size = Guid.NewGuid(), comment = Guid.NewGuid();
-            Guid Answer(Guid question, string text) => host.Organization.Insert(new Entity("pps_userresponse")
+            Guid response = Guid.NewGuid(), profile = Guid.NewGuid(), colour = Guid.NewGuid(), size = Guid.NewGuid(), comment = Guid.NewGuid(), photo = Guid.NewGuid();
+            Guid Answer(Guid question, string text, string type = "Choice") => host.Organization.Insert(new Entity("pps_userresponse")
             {
                 ["pps_autonumberid"] = new EntityReference("pps_publishedquestionnaire", response), ["pps_questionid"] = new EntityReference("pps_question", question),
-                ["pps_questionname"] = "Q", ["pps_questiontype"] = "Choice", ["pps_sectionindex"] = 0, ["pps_responsespacetext"] = text,
+                ["pps_questionname"] = "Q", ["pps_questiontype"] = type, ["pps_sectionindex"] = 0, ["pps_responsespacetext"] = text,
             });
-            void Rule(Guid question, string value, int score)
+            void Rule(Guid question, string value, int score, int type = 1)
             {
                 var rule = new Entity("pps_surveyquestionpair")
                 {
                     ["pps_compositesurveycompositepublishedquestionnaire"] = new EntityReference("pps_surveycompositepublishedquestionnaire", profile),
-                    ["pps_questionid"] = question, ["pps_variablename"] = "v", ["pps_questionscore"] = score, ["pps_questiontype"] = new OptionSetValue(1),
+                    ["pps_questionid"] = new EntityReference("pps_question", question), ["pps_variablename"] = "v", ["pps_questionscore"] = score, ["pps_questiontype"] = new OptionSetValue(type),
                     ["pps_requiredcorrect"] = 0, ["pps_scoreoperator"] = "equals", ["pps_scorevalue"] = value,
                 };
                 host.Organization.Insert(rule);
@@ -84,6 +84,11 @@ namespace TelriNia.Tests.Part040
             var unscored = Answer(comment, "Nice");
             Rule(colour, "Blue", 5);
             Rule(size, "Large", 3);
+            // An image question scores by its correct options.
+            var picked = Answer(photo, "cat.png", "Image");
+            Rule(photo, null, 4, 10);
+            host.Organization.Insert(new Entity("pps_questionoption") { ["pps_questionid"] = new EntityReference("pps_question", photo), ["pps_iscorrectanswer"] = true, ["pps_data"] = "cat.png" });
+            host.Organization.Insert(new Entity("pps_questionoption") { ["pps_questionid"] = new EntityReference("pps_question", photo), ["pps_iscorrectanswer"] = false, ["pps_data"] = "dog.png" });
 
             host.Service.Create(new Entity("pps_publishedquestionnaire", response)
             {
@@ -92,8 +97,9 @@ namespace TelriNia.Tests.Part040
 
             var scored = host.Organization.Find("pps_publishedquestionnaire", response);
             Assert.Equal(true, scored["pps_scored"]);
-            Assert.Equal(5, scored["pps_questionscore"]);
+            Assert.Equal(9, scored["pps_questionscore"]);
             Assert.Equal(5, host.Organization.Find("pps_userresponse", right)["pps_questionscore"]);
+            Assert.Equal(4, host.Organization.Find("pps_userresponse", picked)["pps_questionscore"]);
             Assert.Equal(0, host.Organization.Find("pps_userresponse", wrong)["pps_questionscore"]);
             Assert.False(host.Organization.Find("pps_userresponse", unscored).Contains("pps_questionscore"));
 
