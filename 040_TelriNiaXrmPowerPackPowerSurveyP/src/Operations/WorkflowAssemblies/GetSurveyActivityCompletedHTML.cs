@@ -197,13 +197,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                         if (regardingEnt.LogicalName == "contact")
                         {
                             // For this entity the name is stored in a different attribute
-                            regardingName = regardingEnt.Contains("fullname") ? ((EntityReference)regardingEnt.Attributes["fullname"]).Name.ToString() : "";
+                            regardingName = regardingEnt.Contains("fullname") ? regardingEnt.GetAttributeValue<string>("fullname") : "";
 
                         }
                         else if (regardingEnt.LogicalName == "lead")
                         {
                             // For this entity the name is stored in a different attribute
-                            regardingName = regardingEnt.Contains("topic") ? ((EntityReference)regardingEnt.Attributes["topic"]).Name.ToString() : "";
+                            regardingName = regardingEnt.Contains("topic") ? regardingEnt.GetAttributeValue<string>("topic") : "";
                         }
                     }
                 }
@@ -241,11 +241,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                 htmlBuilder.AppendLine("  <div class=\"survey-container\">"); 
 
                     // The following Fetch query is to get the answered questions and their answers
-                    EntityCollection answerCompletedCollection = this.GetAnsweredQuestions(entRecipientCompleted.Id, service);
+                    EntityCollection answerCompletedCollection = this.GetAnsweredQuestions(entAnswerCompleted.Id, service);
 
-                    // The answer-completed record id is passed in, and the fetch compares it with
-                    // powerpack_recipientcompleted.
-                    EntityCollection surveySectionCollection = this.RetrieveSurveySectionsByCompleted(entAnswerCompleted.Id.ToString(), service);
+                    // The recipient-completed record id is passed in, and the fetch compares it
+                    // with powerpack_recipientcompleted.
+                    EntityCollection surveySectionCollection = this.RetrieveSurveySectionsByCompleted(entRecipientCompleted.Id.ToString(), service);
 
                     var guidCurrentSurveySectionCompleted = Guid.Empty;
                     var guidCurrentSurveySection = Guid.Empty;
