@@ -555,11 +555,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
         /// <summary>
         /// Creates a campaign response only when the Regarding argument points to a contact,
-        /// account or lead. Any other type returns without doing anything.
+        /// account or lead. No Regarding, or any other type, returns without doing anything.
         /// </summary>
         public void GenerateCampaignResponse(IOrganizationService service, PluginLogger _log, EntityReference Campaign, EntityReference Regarding, string Name, EntityReference Owner, EntityReference originatingActivity)
         {
-            if (Regarding.LogicalName == "contact" || Regarding.LogicalName == "account" || Regarding.LogicalName == "lead")
+            if (Regarding != null && (Regarding.LogicalName == "contact" || Regarding.LogicalName == "account" || Regarding.LogicalName == "lead"))
             {
                 try
                 {

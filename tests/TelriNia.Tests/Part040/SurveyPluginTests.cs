@@ -169,6 +169,15 @@ namespace TelriNia.Tests.Part040
             var campaignResponse = host.Organization.Rows("campaignresponse").Single();
             Assert.Equal(contact, ((EntityReference)campaignResponse["pps_campaignid"]).Id);
             Assert.Equal("Select Account: Thanks", campaignResponse["pps_message"]);
+
+            // Without a campaign the e-mail is sent all the same, and no campaign response is recorded.
+            var plain = host.Organization.Insert(new Entity("pps_surveyemail")
+            {
+                ["regardingobjectid"] = new EntityReference("pps_response", response), ["pps_subject"] = "Done", ["pps_message"] = "Thanks", ["ownerid"] = new EntityReference("systemuser", owner),
+            });
+            host.Service.Update(new Entity("pps_surveyemail", plain) { ["pps_sentemailstatus"] = true });
+            Assert.Equal(2, host.Organization.Rows("email").Count());
+            Assert.Single(host.Organization.Rows("campaignresponse"));
         }
     }
 }
