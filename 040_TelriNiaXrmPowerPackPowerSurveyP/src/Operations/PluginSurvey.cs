@@ -62,9 +62,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                         if (context.MessageName == "Create")
                         {
                             // On Create, Target holds every field that was submitted.
-                            // ExpirationDate is checked with Contains because
-                            // GetAttributeValue<DateTime> returns DateTime.MinValue, not null,
-                            // when the attribute is absent.
+                            // ExpirationDate is read as DateTime?, so no expiry gives null, not
+                            // DateTime.MinValue.
                             newSurvey = new Survey
                             {
                                 CRMSurveyId = entity.GetAttributeValue<Guid>("pc_surveyplusid"),
@@ -72,7 +71,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 BannerImage = entity.GetAttributeValue<string>("pc_bannerimage"),
                                 CssText = entity.GetAttributeValue<string>("pc_csstext"),
                                 EmailSubmittedSurvey = entity.GetAttributeValue<string>("pc_emailsubmittedsurvey"),
-                                ExpirationDate = entity.Contains("pc_expirationdate") ? entity.GetAttributeValue<DateTime>("pc_expirationdate") : (DateTime?)null,
+                                ExpirationDate = entity.GetAttributeValue<DateTime?>("pc_expirationdate"),
                                 ExpiredSurveyMessage = entity.GetAttributeValue<string>("pc_expiredsurveymessage"),
                                 Greeting = entity.GetAttributeValue<string>("pc_greeting"),
                                 LinkToText = entity.GetAttributeValue<string>("pc_linktotext"),
@@ -106,7 +105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 BannerImage = entity.Contains("pc_bannerimage") ? entity.GetAttributeValue<string>("pc_bannerimage") : Pre.GetAttributeValue<string>("pc_bannerimage"),
                                 CssText = entity.Contains("pc_csstext") ? entity.GetAttributeValue<string>("pc_csstext") : Pre.GetAttributeValue<string>("pc_csstext"),
                                 EmailSubmittedSurvey = entity.Contains("pc_emailsubmittedsurvey") ? entity.GetAttributeValue<string>("pc_emailsubmittedsurvey") : Pre.GetAttributeValue<string>("pc_emailsubmittedsurvey"),
-                                ExpirationDate = entity.Contains("pc_expirationdate") ? entity.GetAttributeValue<DateTime>("pc_expirationdate") : Pre.GetAttributeValue<DateTime>("pc_expirationdate"),
+                                ExpirationDate = entity.Contains("pc_expirationdate") ? entity.GetAttributeValue<DateTime?>("pc_expirationdate") : Pre.GetAttributeValue<DateTime?>("pc_expirationdate"),
                                 ExpiredSurveyMessage = entity.Contains("pc_expiredsurveymessage") ? entity.GetAttributeValue<string>("pc_expiredsurveymessage") : Pre.GetAttributeValue<string>("pc_expiredsurveymessage"),
                                 Greeting = entity.Contains("pc_greeting") ? entity.GetAttributeValue<string>("pc_greeting") : Pre.GetAttributeValue<string>("pc_greeting"),
                                 LinkToText = entity.Contains("pc_linktotext") ? entity.GetAttributeValue<string>("pc_linktotext") : Pre.GetAttributeValue<string>("pc_linktotext"),
