@@ -282,6 +282,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     }
                 }
 
+                if (er == null)
+                    return;
+
                 string strFormId = "";
                 string DeviceNumber = "";
                 DeviceNumber = er.Id.ToString();
@@ -516,9 +519,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 {
                     strMsg = strMsg.Insert(ItemPos, strURL);
                 }
-                else if (strMsg.ToLower().IndexOf(PRIMARY_CONTAINER, ItemPos) > 0)
+                else if (strMsg.IndexOf(PRIMARY_CONTAINER, StringComparison.OrdinalIgnoreCase) > 0)
                 {
-                    ItemPos = strMsg.ToLower().IndexOf(PRIMARY_CONTAINER);
+                    ItemPos = strMsg.IndexOf(PRIMARY_CONTAINER, StringComparison.OrdinalIgnoreCase);
                     strMsg = strMsg.Remove(ItemPos, PRIMARY_CONTAINER.Length).Insert(ItemPos, strURL);
                 }
                 else
@@ -635,8 +638,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 }
 
                 tracingService.Trace("For each from email.");
-                // This cast requires a "to" list on the email.
-                EntityCollection recipients = (EntityCollection)entity.Attributes["to"];
+                // An email without a "to" list has no recipients.
+                EntityCollection recipients = entity.GetAttributeValue<EntityCollection>("to") ?? new EntityCollection();
                 if (recipients.TotalRecordCount > 1)
                 {
                     strOPerations = "Error! ";
@@ -692,7 +695,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                         return "";
                     }
 
-                    if (!(strMsg.ToLower().Contains(PRIMARY_CONTAINER) || strMsg.ToLower().Contains("contact=")))
+                    if (!(strMsg.IndexOf(PRIMARY_CONTAINER, StringComparison.OrdinalIgnoreCase) >= 0 || strMsg.ToLower().Contains("contact=")))
                     {
                         return "";
                     }
@@ -713,14 +716,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 break;
                             }
                         }
-
-                        if (sso.Contains(strPrefix + "formid"))
-                        {
-                            er = new EntityReference(strPrefix + "contact_email", sso.Id);
-                            break;
-                        }
                     }
                 }
+
+                if (er == null)
+                    return "";
 
                 tracingService.Trace("Getting Subject Name " + er.Name);
                 string strName = er.Name;
