@@ -178,6 +178,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
                             }
                             catch (Exception ex)
                             {
+                                OnLoadCompleted();
                                 HandleException(ex);
                             }
                         }
@@ -200,10 +201,11 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
         }
         void ParseConfiguration(string configurationXml, List<Guid> privilegeIds)
         {
-            // An empty configuration returns without raising LoadCompleted, unlike the no-record
-            // case in RetrieveConfigurationCallback.
+            // An empty configuration raises LoadCompleted, as the no-record case in
+            // RetrieveConfigurationCallback does.
             if (string.IsNullOrWhiteSpace(configurationXml))
             {
+                OnLoadCompleted();
                 RaiseViewModelMessage(ViewModelMessageLevel.NonFatalError, "Current entity has no relationships so no configuration xml exists for that entity.");
                 return;
             }
@@ -307,7 +309,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
                     }
 
             // LoadCompleted is raised only after every query has been added and wired, so
-            // listeners see the full list; on a parse failure it is never raised.
+            // listeners see the full list; on a parse failure the caller raises it.
             OnLoadCompleted();
         }
 

@@ -128,6 +128,20 @@ namespace TelriNia.Tests.Part041
                 unread.Data.Load("account", new List<Guid> { ReadLead });
                 Screen.Until(() => unread.Loaded);
                 Assert.Equal("lead", unread.Tree(unread.Queries));
+
+                // An empty or unreadable configuration is reported, and the load completes with no query.
+                host.Organization.Insert(new Sdk.Entity("entity") { ["name"] = "power_settingslead", ["configurationxml"] = "" });
+                host.Organization.Insert(new Sdk.Entity("entity") { ["name"] = "power_settingsincident", ["configurationxml"] = "<powerview/>" });
+                var empty = new View();
+                empty.Data.Load("lead", new List<Guid> { ReadContact });
+                Screen.Until(() => empty.Loaded && empty.Messages.Count == 2);
+                Assert.Empty(empty.Queries);
+                Assert.Equal("NonFatalError: Current entity has no relationships so no configuration xml exists for that entity.", empty.Messages[1]);
+                var unreadable = new View();
+                unreadable.Data.Load("incident", new List<Guid> { ReadContact });
+                Screen.Until(() => unreadable.Loaded && unreadable.Messages.Count == 2);
+                Assert.Empty(unreadable.Queries);
+                Assert.StartsWith("Error: ", unreadable.Messages[1]);
             }
         }
 
