@@ -12,7 +12,7 @@ namespace TelriNia.Xrm.Common
 
 
     /// <summary>
-    /// Serves Retrieve queries on the configured entity by running a named DrariVan and
+    /// Serves RetrieveMultiple queries on the configured entity by running a named DrariVan and
     /// returning its result as the record's value field, so the entity needs no stored rows.
     /// </summary>
     public class DrariVanPlugin : IPlugin
@@ -231,7 +231,7 @@ namespace TelriNia.Xrm.Common
                     }
 
                 // make sure we are Retrieving the correct Entity
-                if (pec.Stage != 40 || !pec.MessageName.Equals("Retrieve", StringComparison.InvariantCultureIgnoreCase) || !pec.PrimaryEntityName.Equals(m_strEntityName, StringComparison.InvariantCultureIgnoreCase))
+                if (pec.Stage != 40 || !pec.MessageName.Equals("RetrieveMultiple", StringComparison.InvariantCultureIgnoreCase) || !pec.PrimaryEntityName.Equals(m_strEntityName, StringComparison.InvariantCultureIgnoreCase))
                     {
                     return;
                     }
@@ -306,7 +306,7 @@ namespace TelriNia.Xrm.Common
             catch (Exception e)
                 {
                 // Every other failure is returned as the value instead of being thrown, so the
-                // Retrieve still succeeds; strName may still be null here.
+                // RetrieveMultiple still succeeds; strName may still be null here.
                 Respond(pec, strName, DrariVan.ReportError(e.Message));
                 }
             }
