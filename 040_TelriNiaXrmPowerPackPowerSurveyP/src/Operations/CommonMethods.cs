@@ -204,12 +204,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                             if (string.IsNullOrWhiteSpace(resturl))
                                 throw new InvalidPluginExecutionException("Default Configuration record value, URL of the web application for POWER-SURVEY+, is required.");
 
-                            if (!resturl.EndsWith("/"))
-                                resturl = resturl + "/";
-
-                            // The value already ends in "SurveyDesignService.svc", and
-                            // GetReplyChannel appends "/SurveyDesignService.svc" again.
-                            webAppLocation = resturl + "SurveyDesignService.svc";
+                            // GetReplyChannel appends "/SurveyDesignService.svc" to this base
+                            // address.
+                            webAppLocation = resturl.TrimEnd('/');
                         }
                     }
                 }
