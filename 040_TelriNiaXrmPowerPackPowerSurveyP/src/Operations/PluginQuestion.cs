@@ -95,7 +95,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 }
                                 // On Create, a column missing from the target comes back as its
                                 // type default: null for strings, 0 for ints, false for bools and
-                                // DateTime.MinValue for dates.
+                                // DateTime.MinValue for dates. The target has no formatted values,
+                                // so the type's label is read from the post-image "Image".
                                 question = new Models.Question()
                                 {
                                     Id = entity.GetAttributeValue<Guid>("pss_questionid"),
@@ -123,7 +124,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                     TagName = entity.GetAttributeValue<string>("pss_tagname"),
                                     Template = entity.GetAttributeValue<bool>("pss_template"),
                                     Action = entity.GetAttributeValue<string>("pss_action"),
-                                    Type = entity.FormattedValues["pss_type"],
+                                    Type = context.PostEntityImages["Image"].FormattedValues["pss_type"],
                                     UncheckedValue = entity.GetAttributeValue<string>("pss_uncheckedvalue"),
                                     MinValue = entity.GetAttributeValue<string>("pss_minvalue"),
                                     MaxValue = entity.GetAttributeValue<string>("pss_maxvalue"),
@@ -180,7 +181,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                     ScoreValue = entity.Contains("pss_scorevalue") ? entity.GetAttributeValue<string>("pss_scorevalue") : preImage.GetAttributeValue<string>("pss_scorevalue"),
                                     TagName = entity.Contains("pss_tagname") ? entity.GetAttributeValue<string>("pss_tagname") : preImage.GetAttributeValue<string>("pss_tagname"),
                                     Template = entity.Contains("pss_template") ? entity.GetAttributeValue<bool>("pss_template") : preImage.GetAttributeValue<bool>("pss_template"),
-                                    Type = preImage.FormattedValues["pss_type"],
+                                    Type = context.PostEntityImages["Image"].FormattedValues["pss_type"],
                                     UncheckedValue = entity.Contains("pss_uncheckedvalue") ? entity.GetAttributeValue<string>("pss_uncheckedvalue") : preImage.GetAttributeValue<string>("pss_uncheckedvalue"),
                                     MinValue = entity.Contains("pss_minvalue") ? entity.GetAttributeValue<string>("pss_minvalue") : preImage.GetAttributeValue<string>("pss_minvalue"),
                                     MaxValue = entity.Contains("pss_maxvalue") ? entity.GetAttributeValue<string>("pss_maxvalue") : preImage.GetAttributeValue<string>("pss_maxvalue"),
