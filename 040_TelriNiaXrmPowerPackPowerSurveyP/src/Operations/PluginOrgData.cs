@@ -36,9 +36,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                             {
                                 string url = null;
 
-                                // Read from the target only: on an Update that leaves pows_name
-                                // unchanged, this is null and nothing is pushed.
-                                var nameValue = et.GetAttributeValue<string>("pows_name");
+                                // Read from the target, or on an Update that leaves pows_name
+                                // unchanged, from the step's pre-image.
+                                var nameValue = et.Contains("pows_name") || !context.PreEntityImages.Contains("PreImage") ? et.GetAttributeValue<string>("pows_name") : context.PreEntityImages["PreImage"].GetAttributeValue<string>("pows_name");
 
                                 if (!string.IsNullOrWhiteSpace(nameValue))
                                 {

@@ -53,10 +53,15 @@ namespace TelriNia.Tests.Part040
             var create = Assert.Throws<FaultException<OrganizationServiceFault>>(() =>
                 host.Service.Create(new Entity("pows_config") { ["pows_name"] = "applicationurl", ["pows_value"] = "https://127.0.0.1:1" }));
             host.Service.Create(new Entity("pows_config") { ["pows_name"] = "other", ["pows_value"] = "https://127.0.0.1:1" });
+            // An update of the address alone takes the name from the step's pre-image.
+            var saved = host.Organization.Insert(new Entity("pows_config") { ["pows_name"] = "applicationurl", ["pows_value"] = "https://127.0.0.1:1" });
+            var update = Assert.Throws<FaultException<OrganizationServiceFault>>(() => host.Service.Update(new Entity("pows_config", saved) { ["pows_value"] = "https://127.0.0.1:2" }));
 
             Assert.Contains("ISurveyDesignService.InsertOrgFeatureData", create.Detail.Message);
             Assert.Contains("ConnectFailure", create.Detail.Message);
-            Assert.Equal(new[] { "other" }, host.Organization.Rows("pows_config").Select(r => (string)r["pows_name"]));
+            Assert.Contains("ISurveyDesignService.UpdateOrgFeatureData", update.Detail.Message);
+            Assert.Equal(new[] { "other", "applicationurl" }, host.Organization.Rows("pows_config").Select(r => (string)r["pows_name"]));
+            Assert.Equal("https://127.0.0.1:1", host.Organization.Find("pows_config", saved)["pows_value"]);
         }
 
         [Fact]
