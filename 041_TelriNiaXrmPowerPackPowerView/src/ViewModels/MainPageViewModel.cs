@@ -65,7 +65,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             this.resultSet.Filter = new Predicate<object>(this.FilterItem);
             // Rows are sorted newest modified first. The path runs through Value because the items
             // are KeyValuePairs.
-            this.resultSet.SortDescriptions.Add(new System.ComponentModel.SortDescription("Value.ModifiedOn", System.ComponentModel.ListSortDirection.Descending));
+            this.resultSet.SortDescriptions.Add(new System.ComponentModel.SortDescription("Value.ModifiedOnDate", System.ComponentModel.ListSortDirection.Descending));
             List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> list = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>>();
             list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 12 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last12Months));
             list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 6 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months));
@@ -547,7 +547,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 this.IsBusy = true;
                 this.Progress = "Assigning user privileges...";
                 this.userId = currentUserId;
-                this.dataHandler.RetrieveUserPrivileges(this.GetBusinessUnitId());
+                this.dataHandler.RetrieveUserPrivileges(currentUserId);
             }
         }
 
@@ -664,6 +664,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 this.filterTypeList.Sort((x, y) => string.Compare(x.EntityMeta.DisplayName, y.EntityMeta.DisplayName));
                 this.filterStatusList.Sort((x, y) => string.Compare(x.Status, y.Status));
                 this.resultSet.Refresh();
+                this.RaisePropertyChanged("ResultSet");
                 // IsBusy turns the filter controls back on through UpdateEnabledState.
                 this.IsBusy = false;
                 this.Progress = "";
@@ -778,9 +779,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 {
                     string str = regarding.TypeName.ToLower();
                     string str2 = "Id%3d%7b" + regarding.ID.ToString() + "%7d";
-                    // This fallback url is built from the type name in lower case and the id in
-                    // braces, encoded inside extraqs.
-                    TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.OpenWindow("http://CRM/main.aspx?etn=" + str + "&pagetype=entityrecord&extraqs=" + str2 + "&newWindow=true");
+                    // This fallback url on the organization's server is built from the type name
+                    // in lower case and the id in braces, encoded inside extraqs.
+                    TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.OpenWindow(TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.GetFullUrl("main.aspx?etn=" + str + "&pagetype=entityrecord&extraqs=" + str2 + "&newWindow=true").ToString());
                 }
             }
         }
