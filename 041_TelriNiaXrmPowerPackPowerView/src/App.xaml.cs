@@ -60,7 +60,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView
                 errorMsg = errorMsg.Replace(@"\", @"\\");
                 // Double quotes would end the JavaScript string literal and raw line breaks would
                 // split it, so both are rewritten.
-                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", @"\n");
+                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", @"\n").Replace("\r", @"\n").Replace("\n", @"\n");
 
 				HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " +  errorMsg + "\");");
 			}
