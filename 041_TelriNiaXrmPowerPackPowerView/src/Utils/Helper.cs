@@ -51,9 +51,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
         /// </summary>
         public static void CreateActivity(string etn, int etc, Guid id, string name, int type, string extraqs)
         {
-            // Links the new activity to the record through the regarding id, the regarding type
-            // name and the type code.
-            string formqs = "?regardingobjectid=" + id + "&regardingobjecttypecode=" + name + "&regardingobjecttype=" + type;
+            // Links the new activity to the record through the regarding id, name and type
+            // code.
+            string formqs = "?regardingobjectid=" + id + "&regardingobjectidname=" + name + "&regardingobjecttypecode=" + type;
             // Empty or whitespace-only extra parameters are dropped. Anything else gets a leading
             // '&', so "subject=Hi" becomes "&subject=Hi".
             if (string.IsNullOrWhiteSpace(extraqs))

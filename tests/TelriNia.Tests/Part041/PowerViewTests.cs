@@ -182,7 +182,7 @@ namespace TelriNia.Tests.Part041
                 HtmlPage.Window.SetProperty("resourcePath", resourcePath);
                 Assert.True(Helper.OpenEntityFrom("task", null, new Dictionary<string, object> { ["regardingid"] = id, ["regardingtypecode"] = 2 }));
 
-                Assert.Equal(new object[] { "/task/edit.aspx?extraqs=%3Fregardingobjectid%3D11111111-2222-3333-4444-555555555555%26regardingobjecttypecode%3DAnn+Lee%26regardingobjecttype%3D2%26subject%3DHi&userdefaultchart=0", 4212 }, calls[0]);
+                Assert.Equal(new object[] { "/task/edit.aspx?extraqs=%3Fregardingobjectid%3D11111111-2222-3333-4444-555555555555%26regardingobjectidname%3DAnn+Lee%26regardingobjecttypecode%3D2%26subject%3DHi&userdefaultchart=0", 4212 }, calls[0]);
                 Assert.Equal(new object[] { "/work/quickcreate.aspx?etc=5&id=" + id + "&typename=2", 5 }, calls[1]);
                 Assert.Equal(new object[] { "task", null }, calls[2].Take(2));
                 var feature = (ScriptObject)calls[2][2];
