@@ -103,10 +103,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                                                                             Stage = 20");
                                 }
                                 Entity preImage = context.PreEntityImages["PreImage"];
+                                EntityReference question = preImage.GetAttributeValue<EntityReference>("ppds_question");
+                                if (question == null || question.Id == Guid.Empty)
+                                {
+                                    throw new InvalidPluginExecutionException(@"OperationSource = Plugin<br />
+                                                                                            MessageName = Get Question Id <br />
+                                                                                            Stage = 20");
+                                }
                                 ans = new Answer
                                 {
                                     Id = preImage.GetAttributeValue<Guid>("ppds_surveypluskeyname"),
-                                    Question = preImage.GetAttributeValue<EntityReference>("ppds_question").Id,
+                                    Question = question.Id,
                                     Data = entity.Contains("ppds_data") ? entity.GetAttributeValue<string>("ppds_data") : preImage.GetAttributeValue<string>("ppds_data"),
                                     DisplayOrder = entity.Contains("displayorder") ? entity.GetAttributeValue<int>("displayorder") : preImage.GetAttributeValue<int>("displayorder"),
                                     Display = entity.Contains("ppds_display") ? entity.GetAttributeValue<string>("ppds_display") : preImage.GetAttributeValue<string>("ppds_display"),
