@@ -128,6 +128,20 @@ namespace TelriNia.Tests.Part041
                 unread.Data.Load("account", new List<Guid> { ReadLead });
                 Screen.Until(() => unread.Loaded);
                 Assert.Equal("lead", unread.Tree(unread.Queries));
+
+                // An empty or unreadable configuration is reported, and the load completes with no query.
+                host.Organization.Insert(new Sdk.Entity("entity") { ["name"] = "power_settingslead", ["configurationxml"] = "" });
+                host.Organization.Insert(new Sdk.Entity("entity") { ["name"] = "power_settingsincident", ["configurationxml"] = "<powerview/>" });
+                var empty = new View();
+                empty.Data.Load("lead", new List<Guid> { ReadContact });
+                Screen.Until(() => empty.Loaded && empty.Messages.Count == 2);
+                Assert.Empty(empty.Queries);
+                Assert.Equal("NonFatalError: Current entity has no relationships so no configuration xml exists for that entity.", empty.Messages[1]);
+                var unreadable = new View();
+                unreadable.Data.Load("incident", new List<Guid> { ReadContact });
+                Screen.Until(() => unreadable.Loaded && unreadable.Messages.Count == 2);
+                Assert.Empty(unreadable.Queries);
+                Assert.StartsWith("Error: ", unreadable.Messages[1]);
             }
         }
 
@@ -168,7 +182,7 @@ namespace TelriNia.Tests.Part041
                 HtmlPage.Window.SetProperty("resourcePath", resourcePath);
                 Assert.True(Helper.OpenEntityFrom("task", null, new Dictionary<string, object> { ["regardingid"] = id, ["regardingtypecode"] = 2 }));
 
-                Assert.Equal(new object[] { "/task/edit.aspx?extraqs=%3Fregardingobjectid%3D11111111-2222-3333-4444-555555555555%26regardingobjecttypecode%3DAnn+Lee%26regardingobjecttype%3D2%26subject%3DHi&userdefaultchart=0", 4212 }, calls[0]);
+                Assert.Equal(new object[] { "/task/edit.aspx?extraqs=%3Fregardingobjectid%3D11111111-2222-3333-4444-555555555555%26regardingobjectidname%3DAnn+Lee%26regardingobjecttypecode%3D2%26subject%3DHi&userdefaultchart=0", 4212 }, calls[0]);
                 Assert.Equal(new object[] { "/work/quickcreate.aspx?etc=5&id=" + id + "&typename=2", 5 }, calls[1]);
                 Assert.Equal(new object[] { "task", null }, calls[2].Take(2));
                 var feature = (ScriptObject)calls[2][2];
