@@ -65,6 +65,22 @@ namespace TelriNia.Tests.Part050
         }
 
         [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void APostWithoutDetailsOrOfAFormWithoutFieldsIsStillHandedToTheProcessor(bool withoutDetails)
+        {
+            var (host, field, json) = WebForm();
+            if (withoutDetails) json = json.Substring(0, json.IndexOf(",\"ActivityDetails\"")) + "}";
+            else host.Organization.Delete("powerf_webformfield", field);
+
+            var post = host.Service.Create(new Entity("ppfm_webformpost") { ["ppfm_state"] = new OptionSetValue(New), ["ppfm_name"] = json });
+
+            Assert.Equal(withoutDetails ? new string[0] : new[] { "_Attachment", "_Attachment" }, host.Organization.Rows("ppfm_webformpostdetail").Select(d => (string)d["ppfm_name"]));
+            Assert.Equal("Contact us 2024", host.Organization.Find("ppfm_webformpost", post)["subject"]);
+            Assert.Equal(Failed, State(host, post));
+        }
+
+        [Theory]
         [InlineData(New, true)]
         [InlineData(DetailsSelected, false)]
         public void ANewPostWhoseDetailsCanNotBeLinkedIsDenied(int state, bool unknownWebForm)

@@ -61,13 +61,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 _tracer.Trace(Resource.retreiveingajsonobject);
 
                 WebFormActivity activityDetails = Utility.ToObjectFromJSON<WebFormActivity>(dataJsonString);
-                List<WebFormActivityDetail> retrivedObjects = activityDetails.ActivityDetails;
+                List<WebFormActivityDetail> retrivedObjects = activityDetails.ActivityDetails ?? new List<WebFormActivityDetail>();
 
                 _tracer.Trace(string.Format(Resource.webformid_associateactivitydetails, activityDetails.WebFormId));
                 // Loads the form fields that belong to the submitted web form so each entry can be
-                // matched by id.
+                // matched by id. A form without fields gives an empty collection.
                 EntityCollection collection = Utility.GetCollectionOfEntities(_service, new ColumnSet(null), Processes.Entities.FormField.EntityLogicalName,
-                    new ConditionExpression(Processes.Entities.FormField.Fields.PowerWebForm, ConditionOperator.Equal, activityDetails.WebFormId), _tracer);
+                    new ConditionExpression(Processes.Entities.FormField.Fields.PowerWebForm, ConditionOperator.Equal, activityDetails.WebFormId), _tracer) ?? new EntityCollection();
 
                 // Builds every detail record before any is created, so a mapping error leaves no
                 // partial records.
