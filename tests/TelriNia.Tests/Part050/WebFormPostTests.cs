@@ -91,6 +91,8 @@ namespace TelriNia.Tests.Part050
             var post = host.Service.Create(new Entity("ppfm_webformpost") { ["ppfm_state"] = new OptionSetValue(state), ["ppfm_name"] = json });
 
             Assert.Equal(Denied, State(host, post));
+            // Only the state is written: no lookup to an unknown web form, which the server refuses.
+            Assert.False(host.Organization.Find("ppfm_webformpost", post).Contains("ppfm_webform"));
         }
 
         [Fact]

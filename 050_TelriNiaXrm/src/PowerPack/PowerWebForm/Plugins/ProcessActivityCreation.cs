@@ -43,8 +43,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 
                 if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
                 {
-                    // webFormPost stays null if a failure happens before this line, which the
-                    // catch relies on only in the activity-not-found branch.
                     webFormPost = (Entity)context.InputParameters["Target"];
                 }
                 else
@@ -76,10 +74,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                     trace.Trace($"Business process error: {ex.InnerException.Message}");
                     trace.Trace($"BusinessProcessError: no webformActivity found for {context.PrimaryEntityName} {context.PrimaryEntityId} setting record to denied");
 
-                    // The Target entity itself is changed and updated, so the update sends every
-                    // attribute the Target holds, with ppfm_state overwritten.
-                    webFormPost["ppfm_state"] = new OptionSetValue(311060005);
-                    service.Update(webFormPost);
+                    // A fresh record with the post's id is updated, so the update writes only
+                    // ppfm_state, not what the Target was given before the failure.
+                    service.Update(new Entity("ppfm_webformpost", context.PrimaryEntityId) { ["ppfm_state"] = new OptionSetValue(311060005) });
                 }
                 else
                 {
