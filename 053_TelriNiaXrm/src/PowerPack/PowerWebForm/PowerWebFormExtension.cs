@@ -1584,13 +1584,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                     break;
                                                 }
 
-                                                // Over-long text is cut to one character below the
-                                                // limit. With MaxLength 100, a 150-character value
-                                                // becomes 99 characters.
+                                                // Over-long text is cut to the limit. With
+                                                // MaxLength 100, a 150-character value becomes 100
+                                                // characters.
                                                 var maxLength = ((StringAttributeMetadata)attribute).MaxLength.Value;
                                                 if (fieldsToRemove[i].FieldValue.Length > maxLength)
                                                 {
-                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength - 1);
+                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength);
                                                 }
 
                                                 break;
@@ -1606,7 +1606,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                 var maxLength = ((MemoAttributeMetadata)attribute).MaxLength.Value;
                                                 if (fieldsToRemove[i].FieldValue.Length > maxLength)
                                                 {
-                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength - 1);
+                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength);
                                                 }
 
                                                 break;
@@ -1877,7 +1877,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
         /// <summary>
         /// The name and subject are overwritten with the form name, which is null when the form has
-        /// none. The regarding reference is stored in campaignid.
+        /// none. The regarding reference is stored in regardingobjectid.
         /// </summary>
         public void UpdateWebFormActivity(Entity webFormActivity, string webFormName, EntityReference webFormActivityRegarding, IOrganizationService service, ITracingService tracer)
         {
@@ -1890,7 +1890,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 webFormActivity.Attributes["scheduledstart"] = DateTime.UtcNow;
                 if (webFormActivityRegarding.Id != Guid.Empty)
                 {
-                    webFormActivity.Attributes["campaignid"] = webFormActivityRegarding;
+                    webFormActivity.Attributes["regardingobjectid"] = webFormActivityRegarding;
                 }
                 service.Update(webFormActivity);
             }
