@@ -33,11 +33,12 @@ namespace TelriNia.Tests.Part055
             var known = host.Organization.Insert(new Entity("powerpack_domain") { ["powerpack_name"] = "old", ["powerpack_value"] = "0" });
 
             var reply = Json.Parse(Run(host, "SetupTabExtension",
-                "CREATE|[{\"Id\":\"" + Guid.Empty + "\",\"Name\":\"example.org\",\"Value\":\"1\"},{\"Id\":\"" + known + "\",\"Name\":\"example.net\",\"Value\":\"2\"}]"));
+                "CREATE|[{\"Id\":\"" + Guid.Empty + "\",\"Name\":\"example.org\",\"Value\":\"1|2\"},{\"Id\":\"" + known + "\",\"Name\":\"example.net\",\"Value\":\"2\"}]"));
 
             var rows = ((object[])reply["ResponseData"]).Cast<Dictionary<string, object>>().ToList();
             Assert.Equal(new object[] { "example.org", "example.net" }, rows.Select(r => r["Name"]));
             Assert.Equal(known.ToString(), rows[1]["Id"]);
+            Assert.Equal("1|2", rows[0]["Value"]);
             Assert.Equal(new[] { "example.net", "example.org" }, host.Organization.Rows("powerpack_domain").Select(e => (string)e["powerpack_name"]).OrderBy(n => n));
         }
 
@@ -46,11 +47,14 @@ namespace TelriNia.Tests.Part055
         [InlineData("CREATE")]
         [InlineData("DELETE|[]")]
         [InlineData("CREATE|not json")]
-        public void SetupTabAnswersNothingForRefusedInput(string input)
+        public void SetupTabAnswersAFailureForRefusedInput(string input)
         {
             var host = Host.Start();
 
-            Assert.Equal("", Run(host, "SetupTabExtension", input));
+            var reply = Json.Parse(Run(host, "SetupTabExtension", input));
+
+            Assert.Equal(false, reply["Success"]);
+            Assert.StartsWith("Exception = ", (string)reply["Message"]);
             Assert.Empty(host.Organization.Rows("powerpack_domain"));
         }
 

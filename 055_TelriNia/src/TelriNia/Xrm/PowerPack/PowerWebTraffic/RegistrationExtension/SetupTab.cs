@@ -73,8 +73,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
                 strParams = tempStrParams.Replace("C^", "C").Replace('^', '"');
                 tracer.Trace("cleaned strParams = {0}", strParams);
 
-                // The input is expected as "type|id". Only the first two parts are read, and more
-                // parts are ignored.
+                // The input is expected as "type|id". It is split at the first "|" only, so the
+                // second part keeps any further "|".
                 if (ValidateParams(strParams, out var entityType, out var entityID, out var exception))
                 {
                     //param validated, now invoke the extension
@@ -104,11 +104,11 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
             }
             catch (Exception e)
             {
-                // Every failure leads to an empty string, with the details held only in Message
+                // Every failure is answered with Success false, the details held in Message
                 // and the trace.
                 tracer.Trace("Exception = {0}", new[] { e });
                 this._message = "Exception = " + e.ToString();
-                return "";
+                return ToJSONString();
             }
         }
 
@@ -133,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
 
             try
             {
-                string[] pms = Regex.Split(strParams, "\\|");
+                string[] pms = strParams.Split(new[] { '|' }, 2);
 
                 entityType = pms[0];
                 // If the input has no "|", this index is out of range, and the exception is
