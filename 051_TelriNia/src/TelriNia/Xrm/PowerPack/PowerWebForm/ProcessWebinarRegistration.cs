@@ -130,7 +130,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     // activity detail. It may also be null.
                     EntityCollection Activitylist = GetEntityRecords(objActivityDetail.Id, "poc_activitydetail", val2, service);
 
-                    logger.Info(Generic + "Webinar Registration - Count" + Activitylist.Entities.Count);
+                    logger.Info(Generic + "Webinar Registration - Count" + (Activitylist != null ? Activitylist.Entities.Count : 0));
 
                     // Registration goes ahead only when this field is present and not blank.
                     // Otherwise the method ends without logging anything further.
@@ -231,9 +231,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                 if (strRGB != string.Empty)
                                                 {
                                                     tracingService.Trace("Getting the NewAccessToken");
-                                                    // Failures during the refresh or the send are only
-                                                    // traced, not logged through logger.Error, unlike
-                                                    // failures in the valid-token branch.
+                                                    // Failures during the refresh or the send are logged
+                                                    // through logger.Error, as in the valid-token branch.
                                                     try
                                                     {
                                                         string newAccessToken = GoToWebinarApi.GetNewAccessToken(ConfigurationKeyConsumerKey,strPwdEncryptionKey, strRGB);
@@ -258,7 +257,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        tracingService.Trace(ex.ToString());
+                                                        logger.Error(Generic + " - Exception:", ex);
                                                     }
                                                     
                                                 }
