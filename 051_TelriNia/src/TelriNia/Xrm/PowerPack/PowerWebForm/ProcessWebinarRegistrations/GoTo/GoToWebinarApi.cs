@@ -146,8 +146,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ProcessWebinarRegistrations.GoTo
 
         public void CreateRegistrant(string organizerKey, string webinarKey, Registrant registrant)
         {
-            // This client is not disposed, unlike the ones in the other calls.
-            var client = MakeHttpClient(_accessToken);
+            using (var client = MakeHttpClient(_accessToken))
             try
             {
                 string url = string.Format(_baseUrl + _webinarPath + @"/organizers/{0}/webinars/{1}/registrants", organizerKey, webinarKey);
