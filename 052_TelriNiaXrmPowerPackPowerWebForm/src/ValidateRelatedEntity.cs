@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ValidateRelatedEntity
                     {
                         tracer.Trace("context.MessageName = Create");
 
-                        if (!primaryEntity.Contains("new_entityname"))
+                        if (!primaryEntity.Contains("new_entityname") || string.IsNullOrEmpty(primaryEntity.GetAttributeValue<string>("new_entityname")))
                         {
                             tracer.Trace("Notecreated without id to check. Abort");
                             return;

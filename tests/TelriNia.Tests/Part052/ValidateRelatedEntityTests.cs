@@ -31,6 +31,10 @@ namespace TelriNia.Tests.Part052
 
             Assert.EndsWith(Refused, fault.Detail.Message);
             Assert.Empty(host.Organization.Rows("contact"));
+            // A contact naming no entity is saved.
+            host.Service.Create(new Entity("contact") { ["fullname"] = "Ann Lee", ["new_entityname"] = null });
+            host.Service.Create(new Entity("contact") { ["fullname"] = "Bob Lee", ["new_entityname"] = "" });
+            Assert.Equal(2, host.Organization.Rows("contact").Count());
         }
 
         [Theory]
