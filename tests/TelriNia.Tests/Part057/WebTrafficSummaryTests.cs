@@ -66,6 +66,7 @@ namespace TelriNia.Tests.Part057
             var host = Host.Start();
             Setting(host, "setup_Domain", "example.com");
             var force = Setting(host, "setup_Force_Summaries", "0");
+            Setting(host, "Last_Summary_Update", null);
             Visit(host, 2, "u1", "s1", true, true, 0);
             Visit(host, 1, "u1", "s2", false, false, 10);
             Visit(host, 0, "u2", "s3", false, true, 10);
@@ -79,6 +80,7 @@ namespace TelriNia.Tests.Part057
             Assert.Empty(Summaries(host, 0));
             Assert.Equal("0", Value(host, "setup_Force_Summaries"));
             Assert.Equal("10", Value(host, "setup_Summary_Interval"));
+            Assert.Equal(DateTime.Now.Date, DateTime.Parse(Value(host, "Last_Summary_Update")).Date);
         }
 
         [Fact]

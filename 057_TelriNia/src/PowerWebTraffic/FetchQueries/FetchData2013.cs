@@ -192,7 +192,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
                 _summaryInternvalEntry = entityDataSummaryInterval.FirstOrDefault();
                 // A value that does not parse as an integer is replaced by 10 minutes and written
                 // back.
-                if (!int.TryParse(_summaryInternvalEntry.Attributes["po_value"].ToString(), out AggregateEveryXMinutes))
+                if (!int.TryParse(_summaryInternvalEntry.GetAttributeValue<string>("po_value"), out AggregateEveryXMinutes))
                 {
                     AggregateEveryXMinutes = 10;
                     _summaryInternvalEntry["po_name"] = summaryInterval;
@@ -224,7 +224,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
                 _lastSummaryEntry = _entityDataSummary.FirstOrDefault();
                 // On a failed parse TryParse leaves DateTime.MinValue, so the value is set to now
                 // and saved.
-                if (!DateTime.TryParse(_lastSummaryEntry.Attributes["po_value"].ToString(), out AggregateLastDate))
+                if (!DateTime.TryParse(_lastSummaryEntry.GetAttributeValue<string>("po_value"), out AggregateLastDate))
                 {
                     AggregateLastDate = DateTime.Now;
                     _lastSummaryEntry["po_name"] = lastSummaryUpdate;
@@ -268,7 +268,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
             {
                 _forcePriorEntry = entityData_CHECK3.FirstOrDefault();
                 // An unparsable value is reset to 10. Only po_value is rewritten here.
-                if (!int.TryParse(_forcePriorEntry.Attributes["po_value"].ToString(), out ForceSummaries))
+                if (!int.TryParse(_forcePriorEntry.GetAttributeValue<string>("po_value"), out ForceSummaries))
                 {
                     ForceSummaries = 10;
                     _forcePriorEntry["po_value"] = ForceSummaries.ToString();
