@@ -16,12 +16,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
         FetchData2013 fetchValues = new FetchData2013();
 
         /// <summary>
-        /// These static fields are shared by every execution in the same process. Settings are
-        /// loaded once, and the last-run time is kept in memory afterwards.
+        /// These static fields are shared by every execution in the same process and are read and
+        /// set under SettingsLock. Settings are loaded once, and the last-run time is kept in
+        /// memory afterwards.
         /// </summary>
         private static DateTime _AggregateLastDate;
         private static int _AggregateEveryXMinutes = 0;
         private static List<string> DomainList = new List<string>();
+        private static readonly object SettingsLock = new object();
 
         public void Execute(IServiceProvider serviceProvider)
         {
@@ -48,6 +50,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             try
             {
                 int ForceSummaries = 0;
+                DateTime runTime;
+                Boolean runPreviousDay = false;
+                lock (SettingsLock)
+                {
                 // Zero means the settings have not been loaded in this process yet. The loader
                 // then assigns the interval, last date and domain list.
                 if (_AggregateEveryXMinutes == 0)
@@ -62,7 +68,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                 {
                     return;
                 }
-                Boolean runPreviousDay = false;
                 // Only the day of the month is compared. When it changes, yesterday is
                 // recalculated once more so its late records are included.
                 if (_AggregateLastDate.Day != DateTime.Now.Day)
@@ -74,6 +79,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                 // Set before the loop, so the in-memory time moves forward even if a recalculation
                 // below throws. Yesterday is then taken as this moment minus one day.
                 _AggregateLastDate = DateTime.Now;
+                runTime = _AggregateLastDate;
+                }
                 EntityCollection webSummaries = new EntityCollection();
                 //Do Recalculations
                 try
@@ -82,13 +89,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                 {
                     if (runPreviousDay)
                     {
-                        fetchValues.CalculateSummaryByDate(domainName, _AggregateLastDate.AddDays(-1), userService);                   
+                        fetchValues.CalculateSummaryByDate(domainName, runTime.AddDays(-1), userService);                   
                     }
-                    fetchValues.CalculateSummaryByDate(domainName, _AggregateLastDate, userService);
+                    fetchValues.CalculateSummaryByDate(domainName, runTime, userService);
                 }
                 // The stored last-update time is written only after every domain has been
                 // recalculated without an exception.
-                fetchValues.UpdateConfigurationSetting(adminService, _AggregateLastDate);
+                fetchValues.UpdateConfigurationSetting(adminService, runTime);
                 }
                 catch (Exception ex)
                 {
