@@ -83,17 +83,19 @@ namespace TelriNia.Tests.Part057
             Assert.Equal(DateTime.Now.Date, DateTime.Parse(Value(host, "Last_Summary_Update")).Date);
         }
 
-        [Fact]
-        public void AForceValueOutsideOneToTenDaysDoesNothing()
+        [Theory]
+        [InlineData("11")]
+        [InlineData(null)]
+        public void AForceValueOutsideOneToTenDaysDoesNothing(string value)
         {
             var host = Host.Start();
             Setting(host, "setup_Domain", "example.com");
             Visit(host, 1, "u1", "s1", false, false, 10);
 
-            host.Service.Update(new Entity(Config, Setting(host, "setup_Force_Summaries", "0")) { ["po_value"] = "11" });
+            host.Service.Update(new Entity(Config, Setting(host, "setup_Force_Summaries", "0")) { ["po_value"] = value });
 
             Assert.Empty(host.Organization.Rows("po_webtrafficsummary"));
-            Assert.Equal("11", Value(host, "setup_Force_Summaries"));
+            Assert.Equal(value, Value(host, "setup_Force_Summaries"));
         }
     }
 }

@@ -41,7 +41,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                 {
                     return;
                 }
-                if (!int.TryParse(webTrafficSummary.Attributes["po_value"].ToString(), out newSummaryValue))
+                if (!int.TryParse(webTrafficSummary.GetAttributeValue<string>("po_value"), out newSummaryValue))
                 {
                     return;
                 }
