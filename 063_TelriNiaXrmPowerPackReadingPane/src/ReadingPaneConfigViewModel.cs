@@ -428,8 +428,9 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 var response = ((IOrganizationService)result.AsyncState).EndExecute(result);
                 EntityMetadata entityMetadata = (EntityMetadata)response["EntityMetadata"];
                 // The query is deferred, so filtering, sorting and conversion run inside the
-                // dispatcher lambda on the UI thread. An error there happens outside this try.
-                var attributes = from att in entityMetadata.Attributes where att.IsValidForAdvancedFind != null && att.IsValidForAdvancedFind.Value orderby att.DisplayName.UserLocalizedLabel.Label select attAsRPAttribute(att);
+                // dispatcher lambda on the UI thread. An attribute without a label is shown and
+                // sorted under its logical name.
+                var attributes = from att in entityMetadata.Attributes where att.IsValidForAdvancedFind != null && att.IsValidForAdvancedFind.Value select attAsRPAttribute(att) into rpAtt orderby rpAtt.DisplayName select rpAtt;
 
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
@@ -465,7 +466,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 if (results.Entities.Count > 0)
                 {
                     entity = results.Entities[0];
-                    configXml = entity[_configuration.POValue].ToString();
+                    configXml = entity.GetAttributeValue<string>(_configuration.POValue);
                     TransformConfigFromXml(configXml);
                     Deployment.Current.Dispatcher.BeginInvoke(() => SetCurrentConfig());
                 }
@@ -482,6 +483,8 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
             catch (Exception ex)
             {
                 ExceptionHandler(ex);
+                // Raised on a failed load as well, so listeners are not left waiting.
+                if (ConfigLoaded != null) Deployment.Current.Dispatcher.BeginInvoke(() => ConfigLoaded(this));
             }
         }
 
@@ -613,12 +616,12 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
         }
 
         /// <summary>
-        /// Errors are reported on the UI thread as an Error message. Processing is not reset here,
-        /// so a failed request leaves it true.
+        /// Errors are reported on the UI thread as an Error message, and Processing is cleared, so
+        /// a failed request no longer shows as busy.
         /// </summary>
         private void ExceptionHandler(Exception x)
         {
-            Deployment.Current.Dispatcher.BeginInvoke(() => ViewModelMessageFire(ViewModelMessageLevel.Error, ServiceUtility.ConvertToString(x)));
+            Deployment.Current.Dispatcher.BeginInvoke(() => { Processing = false; ViewModelMessageFire(ViewModelMessageLevel.Error, ServiceUtility.ConvertToString(x)); });
         }
 
         public event ViewModelMessageEventHandler ViewModelMessage;
@@ -632,7 +635,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
         private static RPAttribute attAsRPAttribute(AttributeMetadata attMd)
         {
             RPAttribute att = new RPAttribute();
-            att.DisplayName = attMd.DisplayName.UserLocalizedLabel.Label;
+            att.DisplayName = attMd.DisplayName != null && attMd.DisplayName.UserLocalizedLabel != null ? attMd.DisplayName.UserLocalizedLabel.Label : attMd.LogicalName;
             att.Label = "";
             att.Name = attMd.LogicalName;
             att.SchemaName = attMd.SchemaName;

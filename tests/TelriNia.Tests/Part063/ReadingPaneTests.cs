@@ -44,6 +44,23 @@ namespace TelriNia.Tests.Part063
                 Assert.Equal(new[] { "subject", "regardingobjectid", "description" }, new[] { task.Value.Subject, task.Value.RegardingTitle, task.Value.Description }.Select(a => a.Single().Name));
                 Assert.False(task.Value.AppendNote);
                 Assert.Equal("Priority prioritycode", task.Value.Attributes.Select(a => a.Label + " " + a.Name).Single());
+
+                // A cleared row loads as no configuration; a row that does not parse ends the load, and the pane is no longer busy.
+                host.Service.Update(new Sdk.Entity("powerpackconfiguration", row.Id) { ["po_value"] = null });
+                var cleared = new ReadingPaneConfigViewModel(Settings);
+                string message = null;
+                cleared.ViewModelMessage += (sender, e) => message = e.Message;
+                loaded = false;
+                cleared.ConfigLoaded += sender => loaded = true;
+                cleared.LoadConfig();
+                Screen.Until(() => loaded);
+                Assert.Null(message);
+                Assert.Empty(cleared.EntityReadingPaneConfig);
+                host.Service.Update(new Sdk.Entity("powerpackconfiguration", row.Id) { ["po_value"] = "<ReadingPaneConfiguration>" });
+                var pane = new ReadingPaneViewModel(Settings);
+                pane.RetrieveConfig();
+                Screen.Until(() => !pane.Processing);
+                Assert.False(pane.ConfigHasData);
             }
         }
 
@@ -103,7 +120,7 @@ namespace TelriNia.Tests.Part063
                 string message = null;
                 screen.ViewModelMessage += (sender, e) => message = e.Message;
                 screen.LoadEntities();
-                Screen.Until(() => message != null);
+                Screen.Until(() => message != null && !screen.Processing);
                 Assert.Empty(screen.Entities);
                 Assert.Contains("not in the source", message);
             }
