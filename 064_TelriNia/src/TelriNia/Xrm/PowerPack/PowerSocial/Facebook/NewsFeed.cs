@@ -45,10 +45,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
             }
 
             // Parameters arrive as "key=value" pairs joined by "|^|". A pair without "=" throws
-            // when c[1] is read, and a repeated key makes ToDictionary throw. Only the first "="
-            // part is kept as the value, so a value that itself contains "=" is cut short.
+            // when c[1] is read, and a repeated key makes ToDictionary throw. Each pair is split
+            // on its first "=" only, so a value may itself contain "=".
             var config = (from param in strParams.Split(new[] { "|^|" }, StringSplitOptions.None) 
-                          select param.Split('=')).ToDictionary(c => c[0], c => c[1]);
+                          select param.Split(new[] { '=' }, 2)).ToDictionary(c => c[0], c => c[1]);
             var userid = context.UserId;
 
             var requestTypes = 0;
@@ -98,11 +98,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
                     var sharerelativeUrl = string.Format("{0}/likes?limit={1}", config["PostId"], 500);
                     return UtilFunctions.PerformSharepointSync(sharerelativeUrl, accessToken, config, "GET");
                 case (int)RequestTypes.LikeUnlike:
-                    // Like and comment calls are given the config id and a social post type code
-                    // and do not use the access token read above.
-                    return UtilFunctions.LikeUnlikePost(config, socialpostconfigid, (int)SocialPostType.FacebookPostLike, svc);
+                    // Like and comment calls are given the calling user's id as the post's owner and
+                    // a social post type code, and do not use the access token read above.
+                    return UtilFunctions.LikeUnlikePost(config, userid, (int)SocialPostType.FacebookPostLike, svc);
                 case (int)RequestTypes.PostComment:
-                    return UtilFunctions.PostComment(config, socialpostconfigid, (int)SocialPostType.FacebookPostComment, svc);
+                    return UtilFunctions.PostComment(config, userid, (int)SocialPostType.FacebookPostComment, svc);
                 default:
                     // This is also reached for RetrieveNewUpdates (4), which has no case here.
                     throw new DrariVanException("Some unhandled error");
