@@ -50,7 +50,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
             // Same "|^|" and "=" parsing as NewsFeed. Malformed or duplicate pairs throw before
             // any checks run.
             var config = (from param in strParams.Split(new[] { "|^|" }, StringSplitOptions.None)
-                          select param.Split('=')).ToDictionary(c => c[0], c => c[1]);
+                          select param.Split(new[] { '=' }, 2)).ToDictionary(c => c[0], c => c[1]);
             var userid = context.UserId;
 
             var requestTypes = 0;
