@@ -54,6 +54,8 @@ namespace TelriNia.Xrm.PowerPack
                     object[] operationData = null;
                     Data result = null;
                     var cli = BuildClient(cloudUri);
+                    try
+                    {
                     using (var ms = new MemoryStream(Convert.FromBase64String(operationDataBase64Str)))
                     {
                         // "{r}" carries one OperationId and calls Retrieve; "{s}" carries an
@@ -73,6 +75,12 @@ namespace TelriNia.Xrm.PowerPack
                             operationData = (object[])requestSrl.ReadObject(ms);
                             result = cli.Save((OperationId)operationData[0], (Data)operationData[1]);
                         }
+                    }
+                    }
+                    finally
+                    {
+                        // The client is closed after the call, or aborted when the call faulted it.
+                        if (cli.State == CommunicationState.Faulted) cli.Abort(); else cli.Close();
                     }
 
                     if (result != null)
@@ -159,6 +167,7 @@ namespace TelriNia.Xrm.PowerPack
             var buildClient = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
             {
                 MaxReceivedMessageSize = Int32.MaxValue,
+                MaxBufferSize = Int32.MaxValue,
                 MaxBufferPoolSize = Int32.MaxValue,
                 SendTimeout = TimeSpan.FromMinutes(2)
             };
