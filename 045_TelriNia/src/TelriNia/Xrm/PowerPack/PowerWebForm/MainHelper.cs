@@ -37,6 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             var binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
             {
                 MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
                 MaxBufferPoolSize = int.MaxValue,
                 SendTimeout = TimeSpan.FromMinutes(2)
             };
