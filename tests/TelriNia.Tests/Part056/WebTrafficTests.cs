@@ -29,17 +29,19 @@ namespace TelriNia.Tests.Part056
             Assert.False(Row(elsewhere).Contains("ppds_pwt_userid"));
         }
 
-        [Fact]
-        public void AWebTrafficUpdateSetsTheSessionsLastVisitDuration()
+        [Theory]
+        [InlineData(true, 95)]
+        [InlineData(false, 0)]
+        public void AWebTrafficUpdateSetsTheSessionsLastVisitDuration(bool stored, int seconds)
         {
             var host = Host.Start();
             var start = new DateTime(2024, 3, 7, 10, 0, 0, DateTimeKind.Utc);
-            var session = host.Organization.Insert(new Entity("cri_websession") { ["cri_name"] = "S-1", ["cri_lastvisitstimestamp"] = start });
+            var session = host.Organization.Insert(new Entity("cri_websession") { ["cri_name"] = "S-1", ["cri_lastvisitstimestamp"] = stored ? start : (object)null });
             var traffic = host.Organization.Insert(new Entity("webtraffic"));
 
             host.Service.Update(new Entity("webtraffic", traffic) { ["sessionid"] = "S-1", ["cri_lastvisitstimestamp"] = start.AddSeconds(95) });
 
-            Assert.Equal(95, host.Organization.Find("cri_websession", session)["cri_lastvisitduration"]);
+            Assert.Equal(seconds, host.Organization.Find("cri_websession", session)["cri_lastvisitduration"]);
             Assert.Equal(false, host.Organization.Find("cri_websession", session)["cri_updatecontactprofile"]);
             Assert.Equal(false, host.Organization.Find("webtraffic", traffic)["cri_updatecontactprofile"]);
         }

@@ -89,7 +89,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                 // in the Last Visit Duration field of the Web Session record
                 Entity ent = results.Entities[0]; // webSession
 
-                DateTime startDateTime = (DateTime)ent["cri_lastvisitstimestamp"];
+                // Without a stored timestamp on the session, the end time is used, giving no duration.
+                DateTime startDateTime = ent.Contains("cri_lastvisitstimestamp") ? (DateTime)ent["cri_lastvisitstimestamp"] : endDateTime;
                 TimeSpan lastDuration = (endDateTime).Subtract(startDateTime);
                 ent["cri_lastvisitduration"] = (int)(lastDuration.TotalMilliseconds / 1000);
 
