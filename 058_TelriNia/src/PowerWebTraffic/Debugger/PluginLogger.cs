@@ -6,8 +6,8 @@ using Microsoft.Xrm.Sdk.Client;
 namespace TelriNia.PowerWebTraffic.Debugger
 {
     /// <summary>
-    /// Process-wide singleton. Every CreateInstance call swaps in the caller's service and tracing
-    /// service and rereads the level switch, so the last caller's services are the ones used.
+    /// Every CreateInstance call returns its own logger with the caller's service and tracing
+    /// service and a freshly read level switch; Instance returns the one created last.
     /// </summary>
     public class PluginLogger
     {
@@ -45,11 +45,13 @@ namespace TelriNia.PowerWebTraffic.Debugger
                 }
             }
 
-            _instance.service = service;
-            _instance.tracingService = tracingService;
-            _instance.InitSwitch();
+            PluginLogger logger = new PluginLogger(_instance.config);
+            logger.service = service;
+            logger.tracingService = tracingService;
+            logger.InitSwitch();
+            _instance = logger;
 
-            return _instance;
+            return logger;
         }
 
         /// <summary>
