@@ -133,15 +133,15 @@ namespace TelriNia.Xrm.Common
         } // GetParams ()
 
         /// <summary>
-        /// Adds the plugin's field settings to the stored dictionary itself, so a second call for
-        /// the same extension throws on the duplicate keys.
+        /// Adds the plugin's field settings to a copy of the stored dictionary, so the stored
+        /// parameters stay as configured for later calls.
         /// </summary>
         protected Dictionary<string, string> ConfigParams(string strExtensionName)
         {
             Dictionary<string, string> dctParams = null;
 
             if (m_dctParams.ContainsKey(strExtensionName))
-                dctParams = m_dctParams[strExtensionName];
+                dctParams = new Dictionary<string, string>(m_dctParams[strExtensionName]);
             else
                 dctParams = new Dictionary<string, string>();
 
