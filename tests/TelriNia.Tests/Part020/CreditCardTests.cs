@@ -12,14 +12,6 @@ using System.Threading.Tasks;
 using CrmHost;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers;
 using Xunit;
 
@@ -146,22 +138,7 @@ namespace TelriNia.Tests.Part020
             X509Certificate2 certificate = null;
             if (paymentIntent != null)
             {
-                var keys = new RsaKeyPairGenerator();
-                keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-                var pair = keys.GenerateKeyPair();
-                var builder = new X509V3CertificateGenerator();
-                builder.SetSerialNumber(BigInteger.One);
-                builder.SetIssuerDN(new X509Name("CN=api.stripe.com"));
-                builder.SetSubjectDN(new X509Name("CN=api.stripe.com"));
-                builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                builder.SetNotAfter(DateTime.UtcNow.AddDays(1));
-                builder.SetPublicKey(pair.Public);
-                var store = new Pkcs12StoreBuilder().Build();
-                store.SetKeyEntry("stripe", new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(builder.Generate(new Asn1SignatureFactory("SHA256WithRSA", pair.Private))) });
-                var pfx = new MemoryStream();
-                store.Save(pfx, "stripe".ToCharArray(), new SecureRandom());
-                certificate = new X509Certificate2(pfx.ToArray(), "stripe");
-                ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => presented.GetCertHashString() == certificate.GetCertHashString();
+                certificate = WebFormService.Certificate("api.stripe.com");
             }
             var served = Task.Run(() =>
             {

@@ -31,24 +31,31 @@ namespace TelriNia.Tests
         public string Parts;
         public readonly string Url;
 
-        public WebFormService()
+        /// <summary>A certificate made for the run for HOST, the only one this process then accepts.</summary>
+        internal static X509Certificate2 Certificate(string host)
         {
             var keys = new RsaKeyPairGenerator();
             keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
             var pair = keys.GenerateKeyPair();
             var builder = new X509V3CertificateGenerator();
             builder.SetSerialNumber(BigInteger.One);
-            builder.SetIssuerDN(new X509Name("CN=127.0.0.1"));
-            builder.SetSubjectDN(new X509Name("CN=127.0.0.1"));
+            builder.SetIssuerDN(new X509Name("CN=" + host));
+            builder.SetSubjectDN(new X509Name("CN=" + host));
             builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             builder.SetNotAfter(DateTime.UtcNow.AddDays(1));
             builder.SetPublicKey(pair.Public);
             var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("service", new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(builder.Generate(new Asn1SignatureFactory("SHA256WithRSA", pair.Private))) });
+            store.SetKeyEntry(host, new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(builder.Generate(new Asn1SignatureFactory("SHA256WithRSA", pair.Private))) });
             var pfx = new MemoryStream();
-            store.Save(pfx, "service".ToCharArray(), new SecureRandom());
-            var certificate = new X509Certificate2(pfx.ToArray(), "service");
+            store.Save(pfx, host.ToCharArray(), new SecureRandom());
+            var certificate = new X509Certificate2(pfx.ToArray(), host);
             ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => presented.GetCertHashString() == certificate.GetCertHashString();
+            return certificate;
+        }
+
+        public WebFormService()
+        {
+            var certificate = Certificate("127.0.0.1");
 
             listener.Start();
             Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
