@@ -96,6 +96,12 @@ namespace TelriNia.Prirator.CRM.UserControls
         }
         #endregion
 
+        protected override void OnUnselected(RoutedEventArgs e)
+        {
+            base.OnUnselected(e);
+            _AlreadyClicked = false;
+        }
+
         /// <summary>
         /// Every second click and release on the item deselects it
         /// </summary>
@@ -103,7 +109,7 @@ namespace TelriNia.Prirator.CRM.UserControls
         {
             base.OnMouseLeftButtonUp(e);
             // Clicks alternate: odd clicks leave the selection to the base class, even clicks
-            // deselect. The count is per item and is not reset when another item is clicked.
+            // deselect. The count is per item and is reset whenever the item is deselected.
             if (!_AlreadyClicked)
             {
                 _AlreadyClicked = !_AlreadyClicked;
