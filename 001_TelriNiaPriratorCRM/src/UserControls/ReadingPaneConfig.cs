@@ -36,9 +36,12 @@ namespace TelriNia.Prirator.CRM.UserControls
       this.ExpandDirection = ExpandDirection.Left;
       this.AllowDrop = true;
 
-      // This hooks the collection Attributes holds at construction time.
-      // OnAttributesChangedChanged hooks any collection assigned later.
-      this.Attributes.CollectionChanged += new NotifyCollectionChangedEventHandler(Attributes_CollectionChanged);
+      // Each instance gets its own collections. OnAttributesChangedChanged hooks the Attributes
+      // collection assigned here and any collection assigned later.
+      this.Subject = new ObservableCollection<RPAttribute>();
+      this.RegardingTitle = new ObservableCollection<RPAttribute>();
+      this.Description = new ObservableCollection<RPAttribute>();
+      this.Attributes = new ObservableCollection<RPAttribute>();
     }
 
     /// <summary>
@@ -55,9 +58,9 @@ namespace TelriNia.Prirator.CRM.UserControls
     public static readonly DependencyProperty AppendNoteProperty = DependencyProperty.Register("AppendNote", typeof(bool), typeof(ReadingPaneConfig), new PropertyMetadata(false,new PropertyChangedCallback(ChangedValueAppendNote)));
 
     /// <summary>
-    /// The default collection is created once, when the property is registered, and serves as the
-    /// default value for every ReadingPaneConfig that doesn't assign its own. The same holds for
-    /// the other three collection properties.
+    /// The default collection is created once, when the property is registered; the constructor
+    /// gives each ReadingPaneConfig its own. The same holds for the other three collection
+    /// properties.
     /// </summary>
     public static readonly DependencyProperty SubjectProperty = DependencyProperty.Register("Subject", typeof(ObservableCollection<RPAttribute>), typeof(ReadingPaneConfig), new PropertyMetadata(new ObservableCollection<RPAttribute>()));
 
@@ -156,6 +159,7 @@ namespace TelriNia.Prirator.CRM.UserControls
       if (this.GetTemplateChild("_cbxAppendNote") != null)
       {
         __cbxAppendNote = this.GetTemplateChild("_cbxAppendNote") as CheckBox;
+        __cbxAppendNote.IsChecked = this.AppendNote;
         // With Checked and Unchecked pushing into AppendNote, and ChangedValueAppendNote pushing
         // back into IsChecked, the checkbox and the property stay in step. The round trip ends
         // because setting a dependency property to its current value does not invoke its changed
