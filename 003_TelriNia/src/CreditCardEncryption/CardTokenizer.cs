@@ -44,6 +44,7 @@ during Create and also submit the transaction to the gateway.
                     //No gateway result: data encryption only.
                     string message = "Data Encryption only:";
                     functions.fncLog_Forced(message, locals);    
+                    return;
                 }
                 tracingService.Trace("Result String: ");
 
@@ -188,7 +189,7 @@ during Create and also submit the transaction to the gateway.
                 } else {
                     postString = functions.fncAppendPostURL(postString, "CCNum", cardData.cardNum);                    
                     cardData.total = "0.00";
-                    postString = functions.fncAppendPostURL(postString,"CVVNum",defaultZip);
+                    postString = functions.fncAppendPostURL(postString,"Zip",defaultZip);
                     postString = functions.fncAppendPostURL(postString, "CVVNum", cardData.ccv);
                     string expirationDate = Convert.ToInt32(cardData.expMonth).ToString("00") + cardData.expYear;
                     postString = functions.fncAppendPostURL(postString, "Exp", expirationDate);
@@ -491,7 +492,7 @@ during Create and also submit the transaction to the gateway.
                         var cardHolderNumberEncrypted = populateResponseDictionary["card"];
                         var cardHolderDisplayNumber = cardHolderNumberEncrypted.Substring(0, 4) + cardHolderNumberEncrypted.Substring(cardHolderNumberEncrypted.Length - 4);
                         locals.Entity["telrinia_fl_cardnumber"] = cardHolderDisplayNumber;
-                        cardHolderNo = DateTime.Now + " - CARD NO: " + cardHolderNo + populateResponseDictionary["card"];
+                        cardHolderNo = DateTime.Now + " - CARD NO: " + cardHolderNo + cardHolderDisplayNumber;
 
                         if (cardHolderNo.Length > 250)
                             cardHolderNo = cardHolderNo.Substring(0, 249);
