@@ -180,6 +180,7 @@ namespace CreditCardEncryption
                                                  credentials,
                                                  tracingService);
                 tracingService.Trace(ResourceLookup.GetString(19471));
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 if (gateway == null)
                 {
