@@ -127,7 +127,8 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 
                       string strCurrentFullYear = DateTime.Now.Year.ToString();
                       string strChkMonth = Card.expYear.ToString();
-                      strChkMonth = strCurrentFullYear.Substring(0, 2) + strChkMonth;
+                      if (strChkMonth.Length <= 2)
+                        strChkMonth = strCurrentFullYear.Substring(0, 2) + strChkMonth;
                       if (Convert.ToInt32(strCurrentFullYear) > Convert.ToInt32(strChkMonth) ||
                           Convert.ToInt32(strChkMonth) > DateTime.Now.AddYears(50).Year)
                       {
