@@ -16,18 +16,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
     /// </summary>
     public class DeleteACH : IPlugin
     {
-
-        /// <summary>
-        /// These fields live on the plugin instance, so a value set by one run can still be there
-        /// on the next.
-        /// </summary>
-        string strMessageName;
-        GlobalFunctions objGlobalFunctions;
-        CRMSettings objCrmSettings;
-
         public void Execute(IServiceProvider serviceProvider)
         {
             Entity crmAchEntity;
+            string strMessageName;
+            GlobalFunctions objGlobalFunctions = null;
+            CRMSettings objCrmSettings = null;
 
             EntityCollection logsCollection = new EntityCollection();
 
@@ -53,11 +47,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 EntityReference target = (EntityReference)context.InputParameters["Target"];
                 if (target.LogicalName != "po_ach")
                 {
-                    // On the first run objGlobalFunctions is still null, so a wrong entity returns
+                    // objGlobalFunctions is not yet created at this point, so a wrong entity returns
                     // without logging anything.
-                    if (this.objGlobalFunctions != null)
+                    if (objGlobalFunctions != null)
                     {
-                        this.objGlobalFunctions.Logger.Log_Forced(this.GetType().ToString() + " context.InputParameters.Contains Target. This is not my entity so we are leaving.", logsCollection, service);
+                        objGlobalFunctions.Logger.Log_Forced(this.GetType().ToString() + " context.InputParameters.Contains Target. This is not my entity so we are leaving.", logsCollection, service);
                     }
                     return;
                 }
@@ -65,7 +59,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // The record is read before the try block, so a failed Retrieve is not caught by
                 // the handler below.
                 crmAchEntity = service.Retrieve(target.LogicalName, target.Id, new ColumnSet("po_name", "po_gateway", "po_cim_customer_profile_id", "po_cim_payment_profile_id", "po_response_code", "po_subscriptionid", "po_cim_customer_payment_profile_id"));
-                this.objGlobalFunctions = new GlobalFunctions(crmAchEntity.Id.ToString(), this.GetType().ToString());
+                objGlobalFunctions = new GlobalFunctions(crmAchEntity.Id.ToString(), this.GetType().ToString());
             }
             else
             {
@@ -79,11 +73,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 #region Validate The Debug Flag On The CRM Settings Entity
 
-                this.objCrmSettings = this.objGlobalFunctions.GetCrmSettings(logsCollection, service);
+                objCrmSettings = objGlobalFunctions.GetCrmSettings(logsCollection, service);
                 // This cast throws when po_name is empty, because the attribute is then absent
                 // from the retrieved record.
-                this.objGlobalFunctions.Logger.LogReference = (string)crmAchEntity["po_name"];
-                this.objGlobalFunctions.Logger.Log_Forced("Finished Gathering tha CRMSettings and ACHEntity. Starting to delete Gateway Profiles for Log Reference: " + this.objGlobalFunctions.Logger.LogReference, logsCollection, service);
+                objGlobalFunctions.Logger.LogReference = (string)crmAchEntity["po_name"];
+                objGlobalFunctions.Logger.Log_Forced("Finished Gathering tha CRMSettings and ACHEntity. Starting to delete Gateway Profiles for Log Reference: " + objGlobalFunctions.Logger.LogReference, logsCollection, service);
 
                 #endregion
 
@@ -110,7 +104,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 // Only AuthorizeNet gets past this point. Any other resolved gateway is rejected,
                 // so a new gateway has to be added to both switches.
-                Gateways_ACH enumFormGateway = this.objGlobalFunctions.ResolveFormGateway(crmAchEntity, enumGateway, this.objCrmSettings.Debug, ProcessName.DeleteACH, logsCollection, service);
+                Gateways_ACH enumFormGateway = objGlobalFunctions.ResolveFormGateway(crmAchEntity, enumGateway, objCrmSettings.Debug, ProcessName.DeleteACH, logsCollection, service);
                 switch (enumFormGateway)
                 {
                     case Gateways_ACH.AuthorizeNet:
@@ -124,7 +118,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 if (enumFormGateway == Gateways_ACH.AuthorizeNet)
                 {
-                    this.objGlobalFunctions.DeleteCustomerProfile_AuthorizeNet(crmAchEntity, logsCollection, service);
+                    objGlobalFunctions.DeleteCustomerProfile_AuthorizeNet(crmAchEntity, logsCollection, service);
                 }
                 #endregion
 
@@ -133,7 +127,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 // The exception is logged and the method returns normally, so the delete goes on
                 // even though the profile was not removed.
-                this.objGlobalFunctions.Logger.Log_Exception(exception, null, logsCollection, service);
+                objGlobalFunctions.Logger.Log_Exception(exception, null, logsCollection, service);
                 tracingService.Trace("Exiting DeleteACH plugin due to exception");
                 return;
             }
