@@ -130,7 +130,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     }
                     else //IF THIS IS NOT AN UPDATE, ITS A CREATE SO WE CARRY LOGIC ON..
                     {
-                        if (!Settings.Entity.Contains(CreditCard.modal_gateway_schema_name)) Settings.Entity[CreditCard.modal_gateway_schema_name] = new OptionSetValue(100000000);
+                        if (Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name) == null) Settings.Entity[CreditCard.modal_gateway_schema_name] = new OptionSetValue(100000000);
                         //CHECK FORM FIELDS
                         bool validValues = objFunctions.fncGetCCFormValues(Card, Settings, objFunctions, Settings.service, tracingService); //NOTE: Log entries relative to MISSING FIELDS are set in this function..
 
