@@ -464,7 +464,10 @@ namespace CreditCardGateway
 
                 intChar = strTransID.IndexOf('=');
                 creditCard.transactionID = strTransID.Substring(intChar + 1);
-                localSettings.CRMOrderNumber = strOrder.Split('=')[1];
+                if (strOrder.Contains('='))
+                {
+                    localSettings.CRMOrderNumber = strOrder.Split('=')[1];
+                }
 
                 tracingService.Trace("end po_ProcessCC.fncCreditCardError()");
 
