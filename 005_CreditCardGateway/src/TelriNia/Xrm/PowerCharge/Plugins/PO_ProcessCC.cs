@@ -171,7 +171,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 tracingService.Trace("Finished checking register");
 
-                if (!Settings.Entity.Contains("po_IsReturn"))
+                if (!Settings.Entity.Contains("po_isreturn"))
                 {
                     string strProcessFail = "No credit card transaction determination included as part of the transaction.";
                     Functions.fncFailThisTransaction(strProcessFail, Settings, Functions, tracingService);
@@ -468,6 +468,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     Settings = fncSetGateway(TempArray[0], Settings, objFunctions, tracingService);
                 }
 
+                if (Settings.abortPlugin)
+                    return Settings;
+
                 Entity credentialEntity = new Entity("po_configsettings");
                 credentialEntity["po_name"] = "loginIdVerificationCode";
                 credentialEntity["po_value"] = Settings.gatewayName.ToLower();
@@ -695,7 +698,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             objFunctions.fncLog("!!!Entering fnc_retrieveCredentialEntity!!!", Settings, tracingService);
 
-            EntityReference erCredential = (EntityReference)Settings.Entity["po_IsReturn"];
+            EntityReference erCredential = (EntityReference)Settings.Entity["po_isreturn"];
             ColumnSet credentialColumns = new ColumnSet(
                 "po_name",
                 "po_value",
@@ -734,6 +737,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             switch (strGatewayName.ToLower())
             {
                 case "bp:reference":
+                case "beanstream":
                     Settings.gatewayName = Gateways.BeanStream.ToString();
                     Settings.gatewayValue = 100000001;
                     tracingService.Trace("We are using BeanStream");
@@ -746,6 +750,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     break;
                 
                 case "epn biller reference":
+                case "epn":
                     Settings.gatewayName = Gateways.ePN.ToString();
                     Settings.gatewayValue = 936710000;
                     tracingService.Trace("We are using ePN");
