@@ -10,7 +10,7 @@ namespace TelriNia.Xrm.PowerPack
     public class CrmODataService
     {
         /// <summary>
-        /// Signature the script passes results back through: on status 200 json is the parsed "d"
+        /// Signature the script passes results back through: on status 200 or 201 json is the parsed "d"
         /// payload and message is null; on any other status json is empty, success is false and
         /// message holds the error text.
         /// </summary>
@@ -58,8 +58,8 @@ namespace TelriNia.Xrm.PowerPack
         }
 
         /// <summary>
-        /// The script reports status 204 by calling callback with true, and readResponse may then
-        /// call the same callback again with the failure arguments.
+        /// The script reports status 204 by calling callback with true; for any other status
+        /// readResponse reports the outcome through the same callback.
         /// </summary>
         public static void Update(string id, string odataSetName, string entityJson, RestQueryCallback callback)
         {
@@ -68,8 +68,8 @@ namespace TelriNia.Xrm.PowerPack
         }
 
         /// <summary>
-        /// Parses the whole response body rather than its "d" member, so an empty body such as a
-        /// 204 makes the script throw.
+        /// Parses the whole response body rather than its "d" member; an empty body such as a
+        /// 204 yields null.
         /// </summary>
         public static ScriptObject UpdateSync(string id, string odataSetName, string entityJson)
         {
@@ -88,7 +88,7 @@ namespace TelriNia.Xrm.PowerPack
         }
 
         /// <summary>
-        /// Parses the raw response body, so an empty body makes the script throw.
+        /// Parses the raw response body; an empty body yields null.
         /// </summary>
         public static ScriptObject DeleteSync(string id, string odataSetName)
         {
@@ -174,11 +174,11 @@ namespace TelriNia.Xrm.PowerPack
         };
 
         TelriNia_Soap_Proxy.Retrieve = function (id, odataSetName, properties, callback) {
-            var verb = this.odataVerb;
+            var verb = ""GET"";
             var async = this.async;
             var propertyFilter = """";
             if (properties != null) {
-                propertyFilter = ""$select="" + properties;
+                propertyFilter = ""?$select="" + properties;
             }
 
             var req = new XMLHttpRequest();
@@ -193,11 +193,11 @@ namespace TelriNia.Xrm.PowerPack
         };
 
         TelriNia_Soap_Proxy.RetrieveSync = function (id, odataSetName, properties) {
-            var verb = this.odataVerb;
+            var verb = ""GET"";
             var async = false;
             var propertyFilter = """";
             if (properties != null) {
-                propertyFilter = ""$select="" + properties;
+                propertyFilter = ""?$select="" + properties;
             }
             var req = new XMLHttpRequest();
             req.open(verb, encodeURI(this.getServiceUrl() + odataSetName +
@@ -210,7 +210,7 @@ namespace TelriNia.Xrm.PowerPack
         };
 
         TelriNia_Soap_Proxy.RetrieveMultiple = function (query, callback) {
-            var verb = this.odataVerb;
+            var verb = ""GET"";
             var async = this.async;
             var paginationSize = this.paginationSize;
 
@@ -225,7 +225,7 @@ namespace TelriNia.Xrm.PowerPack
         };
 
         TelriNia_Soap_Proxy.RetrieveMultipleSync = function (query) {
-            var verb = this.odataVerb;
+            var verb = ""GET"";
             var async = false;
             var paginationSize = this.paginationSize;
 
@@ -246,13 +246,16 @@ namespace TelriNia.Xrm.PowerPack
                 ""("" + id + "")""), async);
             req.setRequestHeader(""Accept"", ""application/json"");
             req.setRequestHeader(""Content-Type"", ""application/json; charset=utf-8"");
+            req.setRequestHeader(""X-HTTP-Method"", ""MERGE"");
             req.onreadystatechange = function () {
                 if (req.readyState == 4 && req.status == 204) {
                     if (callback) {
                         callback(true);
                     }
                 }
-                TelriNia_Soap_Proxy.readResponse(req, callback);
+                else {
+                    TelriNia_Soap_Proxy.readResponse(req, callback);
+                }
             };
             req.send(entityJson);
             if (!async && callback) {
@@ -269,8 +272,9 @@ namespace TelriNia.Xrm.PowerPack
                 ""("" + id + "")""), async);
             req.setRequestHeader(""Accept"", ""application/json"");
             req.setRequestHeader(""Content-Type"", ""application/json; charset=utf-8"");
+            req.setRequestHeader(""X-HTTP-Method"", ""MERGE"");
             req.send(entityJson);
-            var responseData = JSON.parse(req.responseText);
+            var responseData = req.responseText ? JSON.parse(req.responseText) : null;
             return responseData;
         };
 
@@ -301,7 +305,7 @@ namespace TelriNia.Xrm.PowerPack
             req.send();
             var responseData = req.responseText;
 
-            return JSON.parse(responseData);
+            return responseData ? JSON.parse(responseData) : null;
         };
 
         TelriNia_Soap_Proxy.getReadDataLink = function (odataSetName, id, relationshipName) {
@@ -400,7 +404,7 @@ namespace TelriNia.Xrm.PowerPack
                 serverUrl = globalContext.getServerUrl();
             }
             else {
-                if (typeof (Xrm.Page.context) == ""undefined"") {
+                if (typeof (Xrm) == ""undefined"" || typeof (Xrm.Page.context) == ""undefined"") {
                     serverUrl = configuration.serverUrl;
                 }
                 else {
@@ -419,7 +423,7 @@ namespace TelriNia.Xrm.PowerPack
             var message;
             var jsonResponse;
             if (request.readyState == 4) {
-                if (request.status == 200) {     // Success: Retrieve result
+                if (request.status == 200 || request.status == 201) {     // Success: Retrieve result
                     jsonResponse = JSON.parse(request.responseText);
                     message = null;
                 } else {            // Failure: Set error message
