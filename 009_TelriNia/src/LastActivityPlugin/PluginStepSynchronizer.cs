@@ -165,11 +165,11 @@ namespace LastActivityPlugin
 
 				_PluginType = entityLogicalName;
 
-				tracingService.Trace("_PluginType: " + _PluginType.ToString());
+				tracingService.Trace("_PluginType: " + _PluginType);
 
 				// An empty logical name, such as a JSON item with no matching key, registers
 				// nothing.
-				if (_PluginType == string.Empty)
+				if (string.IsNullOrEmpty(_PluginType))
 				{
 					return;
 				}
