@@ -248,7 +248,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessCloudData
                             // The old server is called with "0" before the new one with "1". If
                             // the first call throws, the new server is never registered. The first
                             // result is overwritten by the second.
-                            powerAttach = CallPAService(oldValue, "0", context.OrganizationId.ToString(), context.OrganizationName);
+                            if (!string.IsNullOrWhiteSpace(oldValue))
+                                powerAttach = CallPAService(oldValue, "0", context.OrganizationId.ToString(), context.OrganizationName);
 
                             powerAttach = CallPAService(newValue, "1", context.OrganizationId.ToString(), context.OrganizationName);
                         }
