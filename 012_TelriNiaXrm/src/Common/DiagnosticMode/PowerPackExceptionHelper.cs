@@ -20,23 +20,23 @@ namespace TelriNia.Xrm.Common.DiagnosticMode
             // loading.
             doc.XmlResolver = null;
             doc.LoadXml(failSilentlyXml);
-            // DocumentElement.ParentNode is the document itself, so this reads attribute1 on the
-            // document's first child node. Only the exact value "1" turns silent mode on; a
-            // missing attribute or any other value turns it off.
-            _failSilently = doc.DocumentElement.ParentNode.FirstChild.Attributes["attribute1"] != null && doc.DocumentElement.ParentNode.FirstChild.Attributes["attribute1"].Value == "1";
+            // This reads attribute1 on the document's root element. Only the exact value "1"
+            // turns silent mode on; a missing attribute or any other value turns it off.
+            _failSilently = doc.DocumentElement.Attributes["attribute1"] != null && doc.DocumentElement.Attributes["attribute1"].Value == "1";
         }
 
         public void ToggleFailSilently(Guid sdkmessageprocessingstepid, IOrganizationService service)
         {
-            string fetchxml = string.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'><entity name='popat_powerattachmentconfiguration' ><all-attributes /><link-entity name='popat_powerattachmentexceptionhandling' visible='false' from='popat_powerattachmentconfigurationid' to='popat_powerattachmentconfigurationid' link-type='outer' alias='es1' ><all-attributes /><link-entity name='sdkmessageprocessingstep' from='sdkmessageprocessingstepid' to='es1.popat_sdkmessageprocessingstep' link-type='outer' alias='ab1' ><all-attributes /><filter type='and' ><condition attribute='sdkmessageprocessingstepid' operator='eq' value='{0}' /></filter></link-entity></link-entity></entity></fetch>", sdkmessageprocessingstepid);
+            string fetchxml = string.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'><entity name='popat_powerattachmentconfiguration' ><all-attributes /><link-entity name='popat_powerattachmentexceptionhandling' visible='false' from='popat_powerattachmentconfigurationid' to='popat_powerattachmentconfigurationid' link-type='inner' alias='es1' ><all-attributes /><link-entity name='sdkmessageprocessingstep' from='sdkmessageprocessingstepid' to='es1.popat_sdkmessageprocessingstep' link-type='inner' alias='ab1' ><all-attributes /><filter type='and' ><condition attribute='sdkmessageprocessingstepid' operator='eq' value='{0}' /></filter></link-entity></link-entity></entity></fetch>", sdkmessageprocessingstepid);
             var results = service.RetrieveMultiple(new FetchExpression(fetchxml));
             // Exactly one row must come back; zero or several rows leave the current setting
             // unchanged.
-            if (results != null && results.Entities.Count == 1 && results[0].Contains("popat_value"))
+            if (results != null && results.Entities.Count == 1 && (results[0].Contains("popat_value") || results[0].Contains("es1.popat_value")))
             {
-                // Columns from a linked entity come back wrapped in AliasedValue, so the string
-                // has to be unwrapped before parsing.
-                string failSilentlyXml = (string)((AliasedValue)results[0].Attributes["popat_value"]).Value;
+                // Columns from a linked entity come back under the alias and wrapped in AliasedValue,
+                // so the string has to be unwrapped before parsing.
+                object value = results[0].Contains("popat_value") ? results[0]["popat_value"] : results[0]["es1.popat_value"];
+                string failSilentlyXml = value is AliasedValue ? (string)((AliasedValue)value).Value : (string)value;
                 if (!string.IsNullOrEmpty(failSilentlyXml))
                     ToggleFailSilently(failSilentlyXml);
             }
