@@ -17,10 +17,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         private const int QueueTypeNew = 253040006;
 
         private readonly bool _traceEnabled = true;
-        private int _incomingQueueType = 0;
-        private EmailQueueNew _currentEmailRecord = new EmailQueueNew();
         private List<string> _exclusionList = new List<string>();
-        private List<ActivityAttachment> _attachmentList=new List<ActivityAttachment>();
 
         public PreProcessEmailQueueForUpdate(string unsecureConfiguration, string secureConfiguration)
         {
@@ -48,6 +45,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
 
             var pluginContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             var currentUserService = ((IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory))).CreateOrganizationService(pluginContext.UserId);
+            int _incomingQueueType = 0;
+            EmailQueueNew _currentEmailRecord = new EmailQueueNew();
+            List<ActivityAttachment> _attachmentList = new List<ActivityAttachment>();
             try
             {
                 // The licence is checked before the message name, so an unregistered organisation
