@@ -37,6 +37,7 @@ namespace Plugins
                 
                 attribute = splitCode[1];
                 code = preEntity.GetAttributeValue<string>(StringPool.ReadString(2349)).ToString();
+                if (!preEntity.Contains(StringPool.ReadString(1340))) return;
                 seqId = (Guid)preEntity[StringPool.ReadString(1340)];
                 OperationId op = new OperationId();                
                 op.Code = StringPool.ReadString(683);
