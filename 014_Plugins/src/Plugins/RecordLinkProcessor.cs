@@ -25,7 +25,7 @@ namespace Plugins
 
             // get the number from the Target field
 
-            string lastAutoNumberUsed = targetEntity.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
+            string lastAutoNumberUsed = targetEntity.GetAttributeValue<string>(StringPool.ReadString(2223)) ?? string.Empty;
 
             // The stored value is expected as "number|prefix", for example "1042|INV" splits into
             // 1042 and "INV". Any other shape ends processing without changes.
@@ -103,9 +103,15 @@ namespace Plugins
                         return;
                     }
 
-                    firstRecordId = (Guid)firstLinks.Entities[0].Attributes[StringPool.ReadString(2893)];
-                    EntityReference linkReference = (EntityReference)firstLinks.Entities[0].Attributes[StringPool.ReadString(2500)];
-                    firstLinkId = linkReference.Id;
+                    firstRecordId = Guid.Empty;
+                    firstLinkId = Guid.Empty;
+                    EntityReference linkReference;
+                    if (firstLinks.Entities.Count == 1)
+                    {
+                        firstRecordId = (Guid)firstLinks.Entities[0].Attributes[StringPool.ReadString(2893)];
+                        linkReference = (EntityReference)firstLinks.Entities[0].Attributes[StringPool.ReadString(2500)];
+                        firstLinkId = linkReference.Id;
+                    }
 
                     if (secondLinks.Entities.Count == 1)
                     {
@@ -137,17 +143,19 @@ namespace Plugins
                             throw new Exception(StringPool.ReadString(3126) + deleteResult);
                     }
 
-                    // The first pair is deleted after the optional second pair, whether or not a
-                    // second match was found.
-                    deleteResult = DeleteRelatedRecord(crmService, firstRecordId);
+                    // The first pair, when found, is deleted after the optional second pair.
+                    if (firstLinks.Entities.Count == 1)
+                    {
+                        deleteResult = DeleteRelatedRecord(crmService, firstRecordId);
 
-                    if (deleteResult != StringPool.ReadString(2577))
-                        throw new Exception(StringPool.ReadString(3274) + deleteResult);
+                        if (deleteResult != StringPool.ReadString(2577))
+                            throw new Exception(StringPool.ReadString(3274) + deleteResult);
 
-                    deleteResult = DeleteLinkedRecord(crmService, firstLinkId);
+                        deleteResult = DeleteLinkedRecord(crmService, firstLinkId);
 
-                    if (deleteResult != StringPool.ReadString(2577))
-                        throw new Exception(StringPool.ReadString(3395) + deleteResult);
+                        if (deleteResult != StringPool.ReadString(2577))
+                            throw new Exception(StringPool.ReadString(3395) + deleteResult);
+                    }
                 }
                 else
                 {
