@@ -5,6 +5,7 @@ using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
+using System.Security;
 using System.Xml;
 namespace Plugins
 {
@@ -53,9 +54,9 @@ namespace Plugins
                 // is "Account".
                 targetNumber = int.Parse(parts[0]);
                 targetName = parts[1];
-                if (target.Contains(StringPool.ReadString(3969))) descriptionText = target.GetAttributeValue<string>(StringPool.ReadString(3969)).ToString();
+                if (target.Contains(StringPool.ReadString(3969))) descriptionText = target.GetAttributeValue<string>(StringPool.ReadString(3969)) ?? "";
                 if (target.Contains(StringPool.ReadString(4002))) lengthValue = target.GetAttributeValue<int>(StringPool.ReadString(4002));
-                if (target.Contains(StringPool.ReadString(4031))) formatText = target.GetAttributeValue<string>(StringPool.ReadString(4031)).ToString();
+                if (target.Contains(StringPool.ReadString(4031))) formatText = target.GetAttributeValue<string>(StringPool.ReadString(4031)) ?? "";
                 // A flag that is not present counts as false.
                 if (target.Contains(StringPool.ReadString(4064))) flagValue = target.GetAttributeValue<bool>(StringPool.ReadString(4064));
                 else flagValue = false;
@@ -233,8 +234,7 @@ namespace Plugins
         }
         /// <summary>
         /// Builds the definition XML by plain string concatenation and creates the record. The text
-        /// values are not escaped, so a name or description containing '&lt;' or '&amp;' produces
-        /// XML that the later LoadXml call cannot parse.
+        /// values are escaped for XML before they are joined in.
         /// </summary>
         private static Guid CreateAttribute(Entity source, IOrganizationService service,
             string targetName, string displayName,
@@ -253,14 +253,14 @@ namespace Plugins
             fixedValue = results.Entities[0].Attributes[StringPool.ReadString(1203)].ToString();
             Entity attribute = new Entity(StringPool.ReadString(3746));
             attribute[StringPool.ReadString(3819)] =
-                StringPool.ReadString(4654) + targetName
+                StringPool.ReadString(4654) + SecurityElement.Escape(targetName)
                                         + StringPool.ReadString(4699) + fixedValue
-                                        + StringPool.ReadString(4718) + displayName
+                                        + StringPool.ReadString(4718) + SecurityElement.Escape(displayName)
                                         + StringPool.ReadString(4763) + defaultFlag.ToString()
                                         + StringPool.ReadString(6871) + flagValue
-                                        + StringPool.ReadString(4792) + descriptionText
+                                        + StringPool.ReadString(4792) + SecurityElement.Escape(descriptionText)
                                         + StringPool.ReadString(4823) + lengthValue.ToString()
-                                        + StringPool.ReadString(4854) + formatText
+                                        + StringPool.ReadString(4854) + SecurityElement.Escape(formatText)
                                         + StringPool.ReadString(4885) + recordId.ToString()
                                         + StringPool.ReadString(4920);
             return service.Create(attribute);
