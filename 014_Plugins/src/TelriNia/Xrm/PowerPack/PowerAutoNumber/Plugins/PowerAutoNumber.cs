@@ -62,8 +62,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
             // Retrieve necessary settings from config
             string  filter  = "";
-            // filter, length and padding keep their values across fields, so a field without these
-            // attributes reuses the previous field's settings.
+            // filter, length and padding are reset for each field, so a field without these
+            // attributes uses the default value.
             int     length  = 0;
             string  padding = "";
 
@@ -94,7 +94,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                 AutoNumberClient AutoNumber = GetClient();
 
                 // Iterate through all autonumber fields
-                foreach (XmlElement field in RuleDoc.DocumentElement.ChildNodes)
+                foreach (XmlElement field in RuleDoc.DocumentElement.SelectNodes("*"))
                 {
                     // Child elements lacking "entity" or "field" are ignored; "entity" here names
                     // the counter passed to the service.
@@ -111,6 +111,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                     string children_entity = field.Attributes["entity"].Value;
                     string children_field  = field.Attributes["field"].Value;
 
+                    filter  = "";
+                    length  = 0;
+                    padding = "";
+
                     if (field.Attributes["filter"] != null)
                         filter = field.Attributes["filter"].Value;
 
@@ -119,8 +123,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
                     if (field.Attributes["length"] != null)
                     {
-                        // An unparsable length becomes 0, which later truncates both the default
-                        // and the generated text to empty.
+                        // An unparsable length becomes 0, which leaves the default and the
+                        // generated text uncut.
                         bool result = Int32.TryParse(field.Attributes["length"].Value, out length);
                         if (!result)
                             length = 0;
@@ -128,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
                     // The default is cut to the configured length, e.g. default "PENDING" with
                     // length 4 becomes "PEND".
-                    if (padding.Length > length)
+                    if (length > 0 && padding.Length > length)
                         padding = padding.Substring(0, length);
 
 
@@ -203,7 +207,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                                 return;
 
                             // Check the length
-                            if (text.Length > length)
+                            if (length > 0 && text.Length > length)
                                 text = text.Substring(0, length);
 
                             // After that set Attribute
