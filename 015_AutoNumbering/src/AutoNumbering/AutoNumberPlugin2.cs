@@ -54,7 +54,7 @@ namespace AutoNumbering
             }
             catch (Exception e)
             {
-                throw new Exception(e.Message);
+                throw new InvalidPluginExecutionException(e.Message, e);
             }
         }
 
