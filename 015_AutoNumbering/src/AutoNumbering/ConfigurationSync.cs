@@ -7,6 +7,7 @@ namespace AutoNumbering {
     using Microsoft.Xrm.Sdk.Messages;
     using Microsoft.Xrm.Sdk.Query;
     using System.Xml.XPath;
+    using System.Security;
 
     internal class ConfigurationSync {
 
@@ -63,7 +64,7 @@ namespace AutoNumbering {
             entityName = parts[1];
 
             //Get the setting from the target
-            if (target.Contains(StringResolver.ResolveString(3268))) settingText = target.GetAttributeValue<string>(StringResolver.ResolveString(3268)).ToString(); else settingText = existingEntity.GetAttributeValue<string>(StringResolver.ResolveString(3268)).ToString();
+            if (target.Contains(StringResolver.ResolveString(3268))) settingText = target.GetAttributeValue<string>(StringResolver.ResolveString(3268)); else settingText = existingEntity.GetAttributeValue<string>(StringResolver.ResolveString(3268));
             if (target.Contains(StringResolver.ResolveString(3301))) settingNumber = target.GetAttributeValue<int>(StringResolver.ResolveString(3301)); else settingNumber = existingEntity.GetAttributeValue<int>(StringResolver.ResolveString(3301));
             if (target.Contains(StringResolver.ResolveString(3330))) settingFormat = target.GetAttributeValue<string>(StringResolver.ResolveString(3330)); else settingFormat = existingEntity.GetAttributeValue<string>(StringResolver.ResolveString(3330));
             if (target.Contains(StringResolver.ResolveString(1648))) settingName = target.GetAttributeValue<string>(StringResolver.ResolveString(1648)); else settingName = existingEntity.GetAttributeValue<string>(StringResolver.ResolveString(1648));
@@ -323,8 +324,8 @@ namespace AutoNumbering {
 
         /// <summary>
         /// Builds a new configuration XML record by text concatenation from the single global
-        /// config entry. It throws unless exactly one such entry exists. The values are not
-        /// escaped, so XML special characters in the settings end up in the markup as written.
+        /// config entry. It throws unless exactly one such entry exists. The text values are
+        /// escaped, so XML special characters in the settings are stored as character entities.
         /// </summary>
         private static Guid CreateConfigurationRecord(Entity target, IOrganizationService service, string entityName, bool settingOption, string settingName, string settingText, int settingNumber, string settingFormat, Guid recordId)
         {
@@ -339,7 +340,7 @@ namespace AutoNumbering {
 
             var record = new Entity(StringResolver.ResolveString(3045));
 
-            record[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(4127) + entityName + StringResolver.ResolveString(4172) + value + StringResolver.ResolveString(4191) + settingName + StringResolver.ResolveString(4236) + settingOption + StringResolver.ResolveString(4265) + settingText + StringResolver.ResolveString(4296) + settingNumber + StringResolver.ResolveString(4327) + settingFormat + StringResolver.ResolveString(4358) + recordId + StringResolver.ResolveString(4393);
+            record[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(4127) + SecurityElement.Escape(entityName) + StringResolver.ResolveString(4172) + SecurityElement.Escape(value) + StringResolver.ResolveString(4191) + SecurityElement.Escape(settingName) + StringResolver.ResolveString(4236) + settingOption + StringResolver.ResolveString(4265) + SecurityElement.Escape(settingText) + StringResolver.ResolveString(4296) + settingNumber + StringResolver.ResolveString(4327) + SecurityElement.Escape(settingFormat) + StringResolver.ResolveString(4358) + recordId + StringResolver.ResolveString(4393);
 
             return service.Create(record);
         }
@@ -487,9 +488,7 @@ namespace AutoNumbering {
                     document.DocumentElement.AppendChild(element);
 
                     attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(420), null);
-                    // This throws a NullReferenceException when settingFormat is null, and that
-                    // surfaces as a plugin exception.
-                    attribute.Value = settingFormat.ToString();
+                    attribute.Value = settingFormat;
                     element.Attributes.SetNamedItem(attribute);
                     document.DocumentElement.AppendChild(element);
 
