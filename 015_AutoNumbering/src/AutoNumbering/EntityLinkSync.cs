@@ -72,9 +72,15 @@ namespace AutoNumbering
                         QueryHelper.SetFallbackRecordState(service);
                         return;
                     }
-                    firstRecordId = (Guid)firstMatches.Entities[0].Attributes[StringResolver.ResolveString(2192)];
-                    EntityReference linkReference = (EntityReference)firstMatches.Entities[0].Attributes[StringResolver.ResolveString(1799)];
-                    Guid firstConfigId = linkReference.Id;
+                    firstRecordId = Guid.Empty;
+                    Guid firstConfigId = Guid.Empty;
+                    EntityReference linkReference;
+                    if (firstMatches.Entities.Count == 1)
+                    {
+                        firstRecordId = (Guid)firstMatches.Entities[0].Attributes[StringResolver.ResolveString(2192)];
+                        linkReference = (EntityReference)firstMatches.Entities[0].Attributes[StringResolver.ResolveString(1799)];
+                        firstConfigId = linkReference.Id;
+                    }
                     // The second side is removed before the first. Within it, the related record
                     // goes first, then the link record, then the settings record.
                     if (secondMatches.Entities.Count == 1)
@@ -95,12 +101,15 @@ namespace AutoNumbering
                         if (status != StringResolver.ResolveString(1876))
                             throw new Exception(StringResolver.ResolveString(2425) + status);
                     }
-                    status = DeleteLinkRecord(service, firstRecordId);
-                    if (status != StringResolver.ResolveString(1876))
-                        throw new Exception(StringResolver.ResolveString(2573) + status);
-                    status = DeleteConfigRecord(service, firstConfigId);
-                    if (status != StringResolver.ResolveString(1876))
-                        throw new Exception(StringResolver.ResolveString(2694) + status);
+                    if (firstMatches.Entities.Count == 1)
+                    {
+                        status = DeleteLinkRecord(service, firstRecordId);
+                        if (status != StringResolver.ResolveString(1876))
+                            throw new Exception(StringResolver.ResolveString(2573) + status);
+                        status = DeleteConfigRecord(service, firstConfigId);
+                        if (status != StringResolver.ResolveString(1876))
+                            throw new Exception(StringResolver.ResolveString(2694) + status);
+                    }
                 }
                 else
                     throw new Exception(StringResolver.ResolveString(2842) + combinedValue + StringResolver.ResolveString(3030) + targetId);
