@@ -84,9 +84,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
             #endregion Licensing
 
-            // These three values are declared outside the loop, so an element that omits prefix,
-            // suffix or autoNumberLength inherits the value set by an earlier element in the same
-            // run.
+            // These three values are declared outside the loop and reset for each element, so an
+            // element that omits prefix, suffix or autoNumberLength uses the default value.
             var prefix = "";
             var length = 0;
             string suffix = "";
@@ -111,9 +110,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
                 foreach (var element in _secureXmlNode.DocumentElement.ChildNodes)
                     {
-                        // Every child node is cast to XmlElement, so comments or text nodes under
-                        // the root raise an error that fails the operation.
-                        var xmlElement = (XmlElement) element;
+                        // Child nodes that are not elements, such as comments or text nodes, are
+                        // skipped.
+                        var xmlElement = element as XmlElement;
+                        if (xmlElement == null)
+                            continue;
+
+                        prefix = "";
+                        length = 0;
+                        suffix = "";
 
                         // Elements without a name or a target column are ignored rather than
                         // rejected.
@@ -140,10 +145,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
                                 length = 0;
                         }
 
-                        // With no autoNumberLength the length stays 0 (or keeps a value read for
-                        // an earlier element), so the fallback value is cut to an empty string;
+                        // The fallback value is cut to the configured length when one is set;
                         // with length 5, "PENDING" becomes "PENDI".
-                        if (suffix.Length > length)
+                        if (length > 0 && suffix.Length > length)
                             suffix = suffix.Substring(0, length);
 
                         /******************************************************************/
@@ -240,9 +244,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
                             // A null result from the formatter ends the whole run, so elements
                             // after this one are not processed.
                             if (number == null) return;
-                            // The formatted number is cut to the configured length, so with length
-                            // 0 the field is set to an empty string.
-                            if (number.Length > length)
+                            // The formatted number is cut to the configured length when one is set.
+                            if (length > 0 && number.Length > length)
                                 number = number.Substring(0, length);
 
                             entity[autoNumberColumn] = number;
