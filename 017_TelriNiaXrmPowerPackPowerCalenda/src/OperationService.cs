@@ -267,10 +267,18 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
         /// <returns></returns>
         public OperationResponse<List<TeamMember>> RetrieveTeamMemebers(ReadingDataQuery readingQuery)
         {
-            // GetTeamMembers returns null on error, so this loop relies on the query succeeding.
+            // GetTeamMembers returns null on error, which is reported as a failure.
             EntityCollection resultSet = GetTeamMembers(readingQuery.EntityId);
 
             var userTeamslist = new List<TeamMember>();
+
+            if (resultSet == null)
+                return new OperationResponse<List<TeamMember>>()
+                {
+                    Success = false,
+                    ErrorMessage = string.Empty,
+                    Data = userTeamslist
+                };
 
             foreach (Entity teamMember in resultSet.Entities)
             {
