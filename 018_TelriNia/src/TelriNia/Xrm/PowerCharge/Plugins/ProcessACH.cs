@@ -29,10 +29,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         private const int GatewayTypeDefault = 936710001;
 
         // Private global variables for this class
-        private CRMSettings CRMSettings = null;
-        private AchTransactionRequest ACH_Response = null;
+        [ThreadStatic]
+        private static CRMSettings CRMSettings = null;
+        [ThreadStatic]
+        private static AchTransactionRequest ACH_Response = null;
 
-        private AchPaymentService CRM_Functions = null;
+        [ThreadStatic]
+        private static AchPaymentService CRM_Functions = null;
 
 
         #endregion
@@ -41,6 +44,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         public void Execute(IServiceProvider serviceProvider)
         {
             Entity formEntity = null; // CRM Entity
+
+            CRMSettings = null;
+            ACH_Response = null;
+            CRM_Functions = null;
 
             EntityCollection log_collection = new EntityCollection();
 
