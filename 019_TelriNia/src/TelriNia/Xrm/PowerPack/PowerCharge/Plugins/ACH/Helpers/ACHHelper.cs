@@ -900,6 +900,27 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                     
                     break;
 
+                case "bambora":
+                    gateway.gatewayName = ACHGatewaysEnum.Bambora.ToString();
+                    gateway.gatewayValue = (int)ACHGatewaysEnum.Bambora;
+                    break;
+
+                case "helcim":
+                    gateway.gatewayName = ACHGatewaysEnum.Helcim.ToString();
+                    gateway.gatewayValue = (int)ACHGatewaysEnum.Helcim;
+                    break;
+
+                case "braintree":
+                    gateway.gatewayName = ACHGatewaysEnum.BrainTree.ToString();
+                    gateway.gatewayValue = (int)ACHGatewaysEnum.BrainTree;
+                    break;
+
+                case "echeck":
+                case "epn":
+                    gateway.gatewayName = ACHGatewaysEnum.ePN.ToString();
+                    gateway.gatewayValue = (int)ACHGatewaysEnum.ePN;
+                    break;
+
                 default:
 
                     string debug = "Could not find " + strGateway.ToLower() + " in the settings.  Please check if you have the correct gateway Config object installed.";
