@@ -110,7 +110,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Helpers
         public bool RetrieveConfigurationDebugValue(IOrganizationService service)
         {
             bool retVal;
-            bool.TryParse(RetrieveConfigurationValue("cr5c7_disabledebug", service), out retVal);
+            if (bool.TryParse(RetrieveConfigurationValue("cr5c7_disabledebug", service), out retVal))
+                retVal = !retVal;
 
             return retVal;
         }
@@ -203,7 +204,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Helpers
             }
 
             //Get first created gateway.  Users can always update configured value.  
-            gateway = GetGatewayValue(configRecords.First().GetAttributeValue<string>("cr5c7_name"));
+            gateway = GetGatewayValue(configRecords.First().GetAttributeValue<string>("cr5c7_name").Replace("cr5c7_payment_gateway_", ""));
 
             // The resolved gateway is stored as a lowercase enum name, for example "authorizenet".
             // GetGatewayValue accepts that spelling on later reads.
