@@ -267,8 +267,8 @@ namespace App.CreditCard
                 responseUnknownErrorResult = UrlDecode(@"%", responseUnknownErrorResult);
                 if (responseUnknownErrorResult.Contains(@"+")) // something weird with a + and space pluses or equal symbols '=3D' is in the string
                     responseUnknownErrorResult = responseUnknownErrorResult.Replace(@"+", @" ");
-                if (responseUnknownErrorResult.Contains(@"3D"))
-                    responseUnknownErrorResult = responseUnknownErrorResult.Replace(@"3D", @" ");
+                if (responseUnknownErrorResult.Contains(@"=3D"))
+                    responseUnknownErrorResult = responseUnknownErrorResult.Replace(@"=3D", @"=");
                 if (responseUnknownErrorResult.Contains(@"%3D"))
                     responseUnknownErrorResult = responseUnknownErrorResult.Replace(@"%3D", @" ");
 
@@ -485,9 +485,8 @@ namespace App.CreditCard
                 postStringToReturn = Utility.appendPostURL(postStringToReturn, Constants.BAMBORA_CAN_TRANSACTION_USERNAME, _transactionUserName);
                 postStringToReturn = Utility.appendPostURL(postStringToReturn, Constants.BAMBORA_CAN_TRANSACTION_PASSWORD, _transactionPassword);
                 postStringToReturn = Utility.appendPostURL(postStringToReturn, @"trnOrderNumber", transactionOrderNumber);
-                // Convert.ToString uses the current culture, so the decimal separator depends on
-                // the server's culture.
-                postStringToReturn = Utility.appendPostURL(postStringToReturn, @"trnAmount", Convert.ToString(transactionAmount));
+                // The invariant culture keeps the decimal separator a period on every server.
+                postStringToReturn = Utility.appendPostURL(postStringToReturn, @"trnAmount", Convert.ToString(transactionAmount, System.Globalization.CultureInfo.InvariantCulture));
                 if (transactionType.ToLower() == Constants.CreditCardTransactionType.Refund)
                 { // a referenced transaction needs the previous order number
                     postStringToReturn = Utility.appendPostURL(postStringToReturn, @"trnType", Constants.HostedProfileActions.REFUND);
@@ -738,7 +737,7 @@ namespace App.CreditCard
                 // Only the "customerCode=<token>" text is removed. Its separating '&' stays in the
                 // string.
                 transactionPostString = transactionPostString.Replace(@"customerCode=" + SelectedCreditCard.Token, "");
-                transactionPostString = transactionPostString.Replace(@"&operationType=trnUpdate&status=False", @"&operationType=trnNew&status=False");
+                transactionPostString = transactionPostString.Replace(@"operationType=trnUpdate", @"operationType=trnNew");
                 SelectedCreditCard.IsValidToken = false;
                 encryptionResponse = sendPOST(transactionPostString, gateway, Log);
             }
