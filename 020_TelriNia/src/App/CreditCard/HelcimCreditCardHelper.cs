@@ -6,6 +6,7 @@ using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Models;
 using System.Collections.Generic;
 using System.Xml;
+using System.Globalization;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Resx;
 #endregion
 
@@ -925,9 +926,9 @@ namespace App.CreditCard
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_AccountID, _accountID);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_ApiToken, _apiToken);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_OrderNumber, orderNumber);
-                // The total is formatted with the currency format resource using the current
-                // culture. A culture that uses a comma decimal separator changes the amount text.
-                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Amount, string.Format(TelriNiaXrmHelperCreditCardResx.Param_Format_Currency, total));
+                // The total is formatted with the currency format resource using the invariant
+                // culture, so the amount text does not depend on the server culture.
+                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Amount, string.Format(CultureInfo.InvariantCulture, TelriNiaXrmHelperCreditCardResx.Param_Format_Currency, total));
                 if (action.ToLower() == TelriNiaXrmHelperCreditCardResx.ACTION_REFUND)
                 {
                     if (previousTransactionId == null)
@@ -981,7 +982,7 @@ namespace App.CreditCard
                 }
                 else
                     post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Command, TelriNiaXrmHelperCreditCardResx.REQ_PAYMENT_PROFILE);
-                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Amount, string.Format(TelriNiaXrmHelperCreditCardResx.Param_Format_Currency, total));
+                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Amount, string.Format(CultureInfo.InvariantCulture, TelriNiaXrmHelperCreditCardResx.Param_Format_Currency, total));
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_CardRefId, card.Token);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Card_Last4Digits, card.MaskedCardDigits);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_PaymentMethod, TelriNiaXrmHelperCreditCardResx.VALUE_BLANK);
