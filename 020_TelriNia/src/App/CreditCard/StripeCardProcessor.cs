@@ -68,7 +68,7 @@ namespace App.CreditCard
 
                 log.Info("PowerCharge Credit Card Helper: Stripe Charges postBody");
                 var resp = SendHttpRequest(postBody, endPointURL, _secretKey, log);
-                if (resp.Contains("Exception: "))
+                if (resp != null && resp.Contains("Exception: "))
                 {
                     return Utility.failTransaction(resp, log);
                 }
@@ -123,7 +123,7 @@ namespace App.CreditCard
                 postBody = StripeChargeRefund(postBody, total, previousTransactionId, card, log);
 
                 var resp = SendHttpRequest(postBody, endPointURL, _secretKey, log);
-                if (resp.Contains("Exception: "))
+                if (resp != null && resp.Contains("Exception: "))
                 {
                     return Utility.failTransaction(resp, log);
                 }
@@ -186,7 +186,7 @@ namespace App.CreditCard
                 // first create initial stripe token
                 endPointURL = STRIPE_URL + "/v1/tokens";
                 responseText = SendHttpRequest(postBody, endPointURL, _secretKey, log);
-                if (responseText.Contains("Exception: "))
+                if (responseText != null && responseText.Contains("Exception: "))
                 {
                     return Utility.failEncryption(responseText, log);
                 }
@@ -210,7 +210,7 @@ namespace App.CreditCard
                 }
                 endPointURL = STRIPE_URL + "/v1/customers";
                 customerResults = SendHttpRequest(customerPosBody, endPointURL, _secretKey, log);
-                if (customerResults.Contains("Exception: "))
+                if (customerResults != null && customerResults.Contains("Exception: "))
                 {
                     return Utility.failEncryption(customerResults, log);
                 }
@@ -284,7 +284,7 @@ namespace App.CreditCard
                 // first create initial stripe token
                 endPointURL = STRIPE_URL + "/v1/tokens";
                 tokenHttpResponse = SendHttpRequest(postBody, endPointURL, _secretKey, log);
-                if (tokenHttpResponse.Contains("Exception: "))
+                if (tokenHttpResponse != null && tokenHttpResponse.Contains("Exception: "))
                 {
                     return Utility.failEncryption(tokenHttpResponse, log);
                 }
@@ -304,7 +304,7 @@ namespace App.CreditCard
                     customerID = card.Token;
                     endPointURL = STRIPE_URL + "/v1/customers/" + customerID;
                     tempPost = SendHttpRequest("", endPointURL, _secretKey, log);
-                    if (tempPost.Contains("Exception: "))
+                    if (tempPost != null && tempPost.Contains("Exception: "))
                     {
                         return Utility.failEncryption(tempPost, log);
                     }
@@ -319,7 +319,7 @@ namespace App.CreditCard
                     customerPostBody = postData(customerPostBody, card, tokenID, log);
                     maskedPostBody = MaskData(customerPostBody, tokenID, customerID, card, log);
                     tempPost = SendHttpRequest(customerPostBody, endPointURL, _secretKey, log);
-                    if (tempPost.Contains("Exception: "))
+                    if (tempPost != null && tempPost.Contains("Exception: "))
                     {
                         return Utility.failEncryption(tempPost, log);
                     }
@@ -341,7 +341,7 @@ namespace App.CreditCard
                     log.Info("PowerCharge Credit Card Helper: createTokenCustomerPostBody");
 
                     tempPost = SendHttpRequest(customerPostBody, endPointURL, _secretKey, log);
-                    if (tempPost.Contains("Exception: "))
+                    if (tempPost != null && tempPost.Contains("Exception: "))
                     {
                         return Utility.failEncryption(tempPost, log);
                     }
@@ -576,7 +576,7 @@ namespace App.CreditCard
         {
             try
             {
-                var amnt = (int)(total * 100);
+                var amnt = IsZeroDecimalCurrency(card.Currency) ? (int)total : (int)(total * 100);
                 postBody = Utility.appendPostURL(postBody, "amount=", amnt.ToString());
                 postBody = Utility.appendPostURL(postBody, "charge=", previousTransactionId);
                 return postBody;
@@ -585,6 +585,33 @@ namespace App.CreditCard
             {
                 log.Forced("StripeCharge Error: " + e.ToString());
                 return null;
+            }
+        }
+
+        // currencies with no decimals
+        private static bool IsZeroDecimalCurrency(string currency)
+        {
+            switch ((currency ?? string.Empty).ToUpper())
+            {
+                case "BIF":
+                case "CLP":
+                case "DJF":
+                case "GNF":
+                case "JPY":
+                case "KMF":
+                case "KRW":
+                case "MGA":
+                case "PYG":
+                case "RWF":
+                case "UGX":
+                case "VND":
+                case "VUV":
+                case "XAF":
+                case "XOF":
+                case "XPF":
+                    return true;
+                default:
+                    return false;
             }
         }
 
