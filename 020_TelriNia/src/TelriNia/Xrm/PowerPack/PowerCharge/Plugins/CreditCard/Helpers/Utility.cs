@@ -166,12 +166,12 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 else
                     card.IsValidToken = false;
                 // These fields are indexed directly because the copy step above has already set
-                // them, either from the pre-image or to an empty string. Month and year are cast
-                // to int, so a copied empty string would fail the cast here.
+                // them, either from the pre-image or to an empty string. Month and year are read
+                // as int, so a copied empty string gives the Int32.MinValue sentinel.
                 card.NameOnCard = entity[Constants.FIELD_CreditCardNameOnCard].ToString();//NameOnCard
                 card.CardNumber = entity[Constants.FIELD_CreditCardNumber].ToString();//CardNumber
-                card.ExpirationMonth = (int)entity[Constants.FIELD_CreditCardExpirationMonth];//ExpirationMonth
-                card.ExpirationYear = (int)entity[Constants.FIELD_CreditCardYear];//ExpirationYear
+                card.ExpirationMonth = GetAttributeValue_Int(Constants.FIELD_CreditCardExpirationMonth, entity);//ExpirationMonth
+                card.ExpirationYear = GetAttributeValue_Int(Constants.FIELD_CreditCardYear, entity);//ExpirationYear
                 card.CustomerToken = entity[Constants.FIELD_CreditCardCustomerToken].ToString();//CustomerToken
                 card.FirstName = entity[Constants.FIELD_CreditCardFirstName].ToString();//FirstName
                 card.LastName = entity[Constants.FIELD_CreditCardLastName].ToString();//LastName
