@@ -47,6 +47,11 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
 
                 Guid initiatingUser = context.InitiatingUserId;
 
+                if (context.Depth > 1)
+                {
+                    return;
+                }
+
                 // Depth <= 1 skips runs triggered by other plug-in calls. A log without a session
                 // id is rejected with the "Must contain a Target!" exception rather than ignored.
                 if (context.Depth <= 1 &&
