@@ -247,7 +247,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
         {
             // This is set before the try block so the value is defined even when the query finds
             // no row or no attribute.
-            PowerPackVersion = null;
+            SupportPageUrl = null;
             try
             {
                 tracer.Trace(EntityNames.GetFeatures);
@@ -256,7 +256,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 // null or blank values pass this check.
                 if (!(extensionParams.TryGetValue("FeatureCode", out FeatureCode)
                     && extensionParams.TryGetValue("PowerPackName", out PowerPackName)
-                    && extensionParams.TryGetValue("PowerPackVersion", out SupportPageUrl)
+                    && extensionParams.TryGetValue("PowerPackVersion", out PowerPackVersion)
                     && extensionParams.TryGetValue("FeaturePortalUrl", out FeaturePortalUrl)))
                 {
                     throw new ArgumentException(EntityNames.ParamsNotPassed); 
@@ -282,7 +282,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                     // a value leaves the output at null.
                     if (obj.Contains("hntr_supporturl")) 
                     {
-                        PowerPackVersion = obj.GetAttributeValue<string>("hntr_supporturl"); 
+                        SupportPageUrl = obj.GetAttributeValue<string>("hntr_supporturl"); 
                     }
                 }
             }
