@@ -90,14 +90,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
         #region Methods
 
         /// <summary>
-        /// Locations without a name sort after named ones; a null or unnamed other also sorts after
-        /// this one.
+        /// Locations without a name sort after named ones and equal to each other; a null other, or
+        /// an unnamed other when this one is named, sorts after this one.
         /// </summary>
         public int CompareTo(MapLocation mlOther)
         {
             if (this.Name == null)
 			{
-                return 1;
+                return (mlOther != null && mlOther.Name == null) ? 0 : 1;
             }
 
             if (mlOther != null && mlOther.Name != null)
