@@ -33,9 +33,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             }
             // Only rows joined to systemuserprincipals carry the aliased "access" value. Rows from
             // the creator query leave CanDelete false here and set it afterwards.
-            if (entTerr.Contains("access"))
+            if (entTerr.Contains("access.accessrightsmask"))
             {
-                Microsoft.Xrm.Sdk.AliasedValue alCanDel = ((Microsoft.Xrm.Sdk.AliasedValue)(entTerr.GetAttributeValue<Microsoft.Xrm.Sdk.AliasedValue>("access")));
+                Microsoft.Xrm.Sdk.AliasedValue alCanDel = ((Microsoft.Xrm.Sdk.AliasedValue)(entTerr.GetAttributeValue<Microsoft.Xrm.Sdk.AliasedValue>("access.accessrightsmask")));
                 // Flags the territory as deletable when the access mask returned through the
                 // "access" alias has the DELETE bit set.
                 CanDelete = ((((int)(alCanDel.Value))
@@ -119,10 +119,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             // add link-entity systemuserprincipals
             LinkEntity lkLinkMyAccess = new LinkEntity("poc_mapterritory", "systemuserprincipals", "poc_mapterritoryid", "objectid", JoinOperator.Inner);
             lkLinkMyAccess.EntityAlias = "access";
-            lkLinkMyAccess.Columns = new ColumnSet(new string[] { "principalid" });
+            lkLinkMyAccess.Columns = new ColumnSet(new string[] { "accessrightsmask" });
             lkLinkMyAccess.LinkCriteria.AddCondition(new ConditionExpression("systemuserid", ConditionOperator.EqualUserId));
-            // principalid > 0 keeps only principal rows that carry a positive access value.
-            lkLinkMyAccess.LinkCriteria.AddCondition(new ConditionExpression("principalid", ConditionOperator.GreaterThan, 0));
+            // accessrightsmask > 0 keeps only principal rows that carry a positive access value.
+            lkLinkMyAccess.LinkCriteria.AddCondition(new ConditionExpression("accessrightsmask", ConditionOperator.GreaterThan, 0));
             qryTerr.LinkEntities.Add(lkLinkMyAccess);
 
             EntityCollection entsAllTeamTerrs = svc.RetrieveMultiple(qryTerr);
@@ -140,7 +140,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 else
                 {
                     // Reads the aliased access value that the link entity returned for this row.
-                    AliasedValue alCanDel = entTerr.GetAttributeValue<AliasedValue>("access");
+                    AliasedValue alCanDel = entTerr.GetAttributeValue<AliasedValue>("access.accessrightsmask");
                     if (0 != ((int)alCanDel.Value & AccessRights.DELETE))
                     {
                         dictTerr[mt.Id].CanDelete = true;
@@ -160,8 +160,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             // add link-entity systemuserprincipals
             LinkEntity lkLinkMyAccess = new LinkEntity("poc_mapterritory", "systemuserprincipals", "poc_mapterritoryid", "objectid", JoinOperator.Inner);
             lkLinkMyAccess.EntityAlias = "access";
-            lkLinkMyAccess.Columns = new ColumnSet(new string[] { "principalid" });
-            lkLinkMyAccess.LinkCriteria.AddCondition(new ConditionExpression("principalid", ConditionOperator.GreaterThan, 0));
+            lkLinkMyAccess.Columns = new ColumnSet(new string[] { "accessrightsmask" });
+            lkLinkMyAccess.LinkCriteria.AddCondition(new ConditionExpression("accessrightsmask", ConditionOperator.GreaterThan, 0));
             qryTerr.LinkEntities.Add(lkLinkMyAccess);
 
             // add link-entity systemuser
@@ -184,7 +184,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 }
                 else
                 {
-                    AliasedValue alCanDel = entTerr.GetAttributeValue<AliasedValue>("access");
+                    AliasedValue alCanDel = entTerr.GetAttributeValue<AliasedValue>("access.accessrightsmask");
                     if (0 != ((int)alCanDel.Value & AccessRights.DELETE))
                     {
                         dictTerr[mt.Id].CanDelete = true;
