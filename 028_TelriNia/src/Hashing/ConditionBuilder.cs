@@ -154,18 +154,16 @@ namespace Hashing
                             stype = stype.Replace("<", "").Replace(">", "").Replace("'", "").Trim();
 
                             // Only the exact, case-sensitive field names "objectid" and "ownerid"
-                            // have their value mapped through ApplyWildcard; every other field
-                            // keeps its parsed value.
+                            // have their name mapped through ApplyWildcard; every other field
+                            // keeps its parsed name.
                             if (sfield.Equals("objectid"))
                             {
-                                // ApplyWildcard returns an empty string unless the value is
-                                // exactly "objectid" and the entity name is one it lists, so the
-                                // condition value may become "".
-                                stype = ApplyWildcard(newConfig.EntityName, stype, "");
+                                // ApplyWildcard keeps the name for an entity it does not list.
+                                sfield = ApplyWildcard(newConfig.EntityName, sfield, "");
                             }
                             else if (sfield.Equals("ownerid"))
                             {
-                                stype = ApplyWildcard(newConfig.EntityName, "", stype);
+                                sfield = ApplyWildcard(newConfig.EntityName, "", sfield);
                             }
 
 
@@ -325,10 +323,10 @@ namespace Hashing
         }
 
         /// <summary>
-        /// Maps a condition value to a lookup column name for the given activity entity. For
+        /// Maps a rule's attribute name to a lookup column name for the given activity entity. For
         /// "phonecall", "objectid" becomes "_regardingobjectid_value" and "ownerid" becomes
-        /// "_ownerid_value". For "activitypointer" the input is returned as given. An unlisted
-        /// entity, or any other input, gives "".
+        /// "_ownerid_value". For "activitypointer" or an unlisted entity the name is returned as
+        /// given. Any other input gives "".
         /// </summary>
         public string ApplyWildcard(string entityname, string objectIdField, string ownerIdField)
         {
@@ -357,6 +355,9 @@ namespace Hashing
                     case "email":
                         xrefValue = "_regardingobjectid_value";
                         break;
+                    default:
+                        xrefValue = objectIdField;
+                        break;
                 };
             }
             else if (ownerIdField.Equals("ownerid") || ownerIdField.Equals("_ownerid_value"))
@@ -380,6 +381,9 @@ namespace Hashing
                         break;
                     case "appointment":
                         xrefValue = "_ownerid_value";
+                        break;
+                    default:
+                        xrefValue = ownerIdField;
                         break;
                 };
             }
