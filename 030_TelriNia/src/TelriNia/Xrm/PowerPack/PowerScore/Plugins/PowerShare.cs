@@ -77,11 +77,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                 trace.Trace("PowerShare plugin execution started.");
 
-                if (context.MessageName == PluginConstants.MessageUpdate)
+                if (context.MessageName == PluginConstants.MessageUpdate) lock (_xmlConfig)
                 {
                     // Getting the pre-Image for checking the accessed flag.
-                    if (context.PreEntityImages.Contains(PluginConstants.PreImageKey))
-                        _preImage = context.PreEntityImages[PluginConstants.PreImageKey];
+                    _preImage = context.PreEntityImages.Contains(PluginConstants.PreImageKey)
+                        ? context.PreEntityImages[PluginConstants.PreImageKey]
+                        : null;
 
                     if (_preImage == null)
                         return;
@@ -93,6 +94,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                     //Target resource
                     _entityTypeTarget = entity.GetAttributeValue<int>(PluginConstants.AccessState);
+                    if (!entity.Contains(PluginConstants.AccessState) || _entityTypeTarget == _entityTypeImage)
+                        return;
                     // Scoring needs the bundle reference, and its Name is what the rules compare
                     // against.
                     _parentClonedBundle = _preImage.Contains(PluginConstants.ParentClonedBundle) ? _preImage.GetAttributeValue<EntityReference>(PluginConstants.ParentClonedBundle) : null;
@@ -190,12 +193,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 if (!Enum.TryParse(_attributestoUserMap.ToString(), true, out applyRuleTo))
                     throw new InvalidPluginExecutionException(PluginConstants.InvalidAttributesToMap);
 
-                // A rule whose target type equals the parent record's type is skipped for that
-                // parent.
-                if (_parentClonedDocument.LogicalName == EntityNames.Contact && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                // A rule whose target type is the other record type is skipped for that parent.
+                if (_parentClonedDocument.LogicalName == EntityNames.Contact && applyRuleTo.Equals(ApplyRuleTo.Lead))
                     continue;
 
-                if (_parentClonedDocument.LogicalName == EntityNames.Lead && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                if (_parentClonedDocument.LogicalName == EntityNames.Lead && applyRuleTo.Equals(ApplyRuleTo.Contact))
                     continue;
                 
                 switch (rule)
