@@ -141,7 +141,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                           </entity>
                         </fetch>
                         ";
-            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, contactid, limit)));
+            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, contactid, limit.ToString("s"))));
             if (info != null && info.Entities != null && info.Entities.Count > 0)
             {
                 // The sum is cast to Int32, so dnc_score values are expected to be whole numbers.
@@ -171,7 +171,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                           </entity>
                         </fetch>
                         ";
-            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, accountId, limit)));
+            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, accountId, limit.ToString("s"))));
             if (info != null && info.Entities != null && info.Entities.Count > 0)
             {
 
@@ -232,9 +232,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             // gets the current date as its last reported date, so it falls out of the on-or-before
             // filter on the next run, and later runs move through the rest.
             const string fetch = @"
-<fetch top='{0}' >
+<fetch top='{0}' aggregate='true' >
   <entity name='contact' >
-    <attribute name='contactid' />
+    <attribute name='contactid' groupby='true' alias='contactid' />
+    <attribute name='dnc_lastreportedscorecard' aggregate='max' alias='lastreported' />
     <filter type='and' >
       <filter type='or' >
         <condition attribute='dnc_lastreportedscorecard' operator='on-or-before' value='{1}' />
@@ -242,7 +243,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
       </filter>
       <condition attribute='statecode' operator='eq' value='0' />
     </filter>
-    <order attribute='dnc_lastreportedscorecard' />
+    <order alias='lastreported' />
     <link-entity name='dnc_scorecardresult' from='dnc_regardingcontactid' to='contactid' link-type='outer' alias='sc' >
       <attribute name='dnc_score'  aggregate='sum' alias='scorecard'/>
       <filter type='and' >
@@ -256,7 +257,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             // order. For example, with a run on 10 June, Period 30 days and Freshness 7 days,
             // contacts last reported on or before 3 June are picked, and only results reported on
             // or after 11 May are summed.
-            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, config.ProcessTop, freshnessDate, holdDate)));
+            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, config.ProcessTop, freshnessDate.ToString("s"), holdDate.ToString("s"))));
             _tracing.Trace("Retrieved Multiple");
             if (info != null)
             {
@@ -317,9 +318,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
 
             const string fetch = @"
-<fetch top='{0}' >
+<fetch top='{0}' aggregate='true' >
   <entity name='account' >
-    <attribute name='accountid' />
+    <attribute name='accountid' groupby='true' alias='accountid' />
+    <attribute name='dnc_lastreportedscorecard' aggregate='max' alias='lastreported' />
     <filter type='and' >
       <filter type='or' >
         <condition attribute='dnc_lastreportedscorecard' operator='on-or-before' value='{1}' />
@@ -327,7 +329,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
       </filter>
       <condition attribute='statecode' operator='eq' value='0' />
     </filter>
-    <order attribute='dnc_lastreportedscorecard' />
+    <order alias='lastreported' />
     <link-entity name='dnc_scorecardresult' from='dnc_regardingaccountid' to='accountid' link-type='outer' alias='sc' >
       <attribute name='dnc_score'  aggregate='sum' alias='scorecard'/>
       <filter type='and' >
@@ -337,7 +339,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
   </entity>
 </fetch>
 ";
-            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, config.ProcessTop, freshnessDate, holdDate)));
+            var info = service.RetrieveMultiple(new FetchExpression(string.Format(fetch, config.ProcessTop, freshnessDate.ToString("s"), holdDate.ToString("s"))));
             if (info != null)
             {
                 foreach (var e in info.Entities)
