@@ -105,27 +105,30 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         // state is reset before every Create. Without this, the cached form fields
                         // and the once-only submit flag would carry over from an earlier
                         // submission.
-                        isSubmitRuleProcessed = false;
-                        allFields.Clear();
-                        preImage = new Entity();
-
-                        if (context.PreEntityImages.Contains(PowerScore.PowerScoreSetting.Schema.LogicalName))
+                        lock (allFields)
                         {
-                            preImage = context.PreEntityImages[PowerScore.PowerScoreSetting.Schema.LogicalName];
+                            isSubmitRuleProcessed = false;
+                            allFields.Clear();
+                            preImage = new Entity();
+
+                            if (context.PreEntityImages.Contains(PowerScore.PowerScoreSetting.Schema.LogicalName))
+                            {
+                                preImage = context.PreEntityImages[PowerScore.PowerScoreSetting.Schema.LogicalName];
+                            }
+
+                            var existingLeadRef = preImage.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
+                                ? preImage.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
+
+                            // The campaign is read from the pre-image, not from the target, and is
+                            // kept in a member field for ExecutePowerScoreWebFormRule.
+                            campaignRef = preImage.Contains(Campaign.Schema.Attributes.name)
+                                ? preImage.GetAttributeValue<EntityReference>(Campaign.Schema.Attributes.name) : null;
+
+                            // If the pre-image already has a regarding lead or contact, the submission
+                            // is treated as already attributed and no rules run.
+                            if (existingLeadRef != null) return;
+                            ExecutePowerScoreWebFormRule(service, entityView);
                         }
-
-                        var existingLeadRef = preImage.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
-                            ? preImage.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
-
-                        // The campaign is read from the pre-image, not from the target, and is
-                        // kept in a member field for ExecutePowerScoreWebFormRule.
-                        campaignRef = preImage.Contains(Campaign.Schema.Attributes.name)
-                            ? preImage.GetAttributeValue<EntityReference>(Campaign.Schema.Attributes.name) : null;
-
-                        // If the pre-image already has a regarding lead or contact, the submission
-                        // is treated as already attributed and no rules run.
-                        if (existingLeadRef != null) return;
-                        ExecutePowerScoreWebFormRule(service, entityView);
                     }
                 }
                 catch (Exception em)
