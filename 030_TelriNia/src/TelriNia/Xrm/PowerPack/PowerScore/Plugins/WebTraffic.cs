@@ -33,6 +33,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private string _currentSessionId;
         private EntityCollection _visitRec;
         private Entity postImage = new Entity();
+        private readonly object _syncRoot = new object();
 
         #endregion
 
@@ -67,6 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             if (tracingService == null)
                 throw new InvalidPluginExecutionException("Tracing service not found.");
 
+            lock (_syncRoot)
             if (contextHelper.InputParameters.Contains(Constants.TargetEntity) && contextHelper.InputParameters[Constants.TargetEntity] is Entity)
             {
                 var entity = (Entity)contextHelper.InputParameters[Constants.TargetEntity];
@@ -209,12 +211,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     if (!Enum.TryParse(_applyToEntity.ToString(), true, out applyRuleTo))
                         throw new InvalidPluginExecutionException("Cannot parse ApplyRuleTo ");
 
-                    if (_contact != null && _lead == null && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                    if (_contact != null && _lead == null && applyRuleTo.Equals(ApplyRuleTo.Lead))
                     {
                         continue;
                     }
 
-                    if (_lead != null && _contact == null && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                    if (_lead != null && _contact == null && applyRuleTo.Equals(ApplyRuleTo.Contact))
                     {
                         continue;
                     }
