@@ -47,6 +47,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         private void Template_Loaded(object sender, RoutedEventArgs e)
         {
             _templateViewModel.Initialize();
+            _pagedCollectionView = new PagedCollectionView(_templateViewModel.Results);
             MainSearchBox.OnSearch += _searchBox_OnSearch;
         }
 
