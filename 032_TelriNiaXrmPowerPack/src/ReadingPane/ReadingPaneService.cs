@@ -198,7 +198,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                             FileSizeText = note.FormattedValues.Where(kvp => kvp.Key == "filesize").FirstOrDefault().Value,
                             Id = note.Id,
                             IsAttachment = note.GetAttributeValue<bool>("isdocument"),
-                            Note = note.GetAttributeValue<string>("documentbody"),
+                            Note = note.GetAttributeValue<string>("notetext"),
                             Title = note.GetAttributeValue<string>("subject")
                         };
 
@@ -226,7 +226,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                     AllColumns = false,
                     Columns = {
                         "subject",
-                        "documentbody",
+                        "notetext",
                         "isdocument",
                         "filename",
                         "filesize",
