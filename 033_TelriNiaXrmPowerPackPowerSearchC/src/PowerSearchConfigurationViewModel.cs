@@ -917,11 +917,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                     try {
                         ConfigAttribute mName = this.ConfigSearchList[searchIndex].MappingName;
-                        if (!string.IsNullOrWhiteSpace(mName.Name)) {
+                        if (mName != null && !string.IsNullOrWhiteSpace(mName.Name)) {
                             mName.DisplayName = GetAttributeDisplayName(entityName, mName.Name);
                         }
                         ConfigAttribute mDetail = this.ConfigSearchList[searchIndex].MappingDetail;
-                        if (!string.IsNullOrWhiteSpace(mDetail.Name)) {
+                        if (mDetail != null && !string.IsNullOrWhiteSpace(mDetail.Name)) {
                             mDetail.DisplayName = GetAttributeDisplayName(entityName, mDetail.Name);
                         }
                         foreach (ConfigAttribute sAttribute in this.ConfigSearchList[searchIndex].SearchAttributes) {
