@@ -59,6 +59,10 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                             return;
                     }
                 }
+                catch (InvalidPluginExecutionException)
+                {
+                    throw;
+                }
                 catch (System.Exception ex)
                 {
                     // Wrapping in a plain exception rather than InvalidPluginExecutionException
@@ -184,10 +188,13 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
             }
 
             }
+            catch (InvalidPluginExecutionException)
+            {
+                throw;
+            }
             catch (System.Exception ex)
             {
-                // Rewraps with the full exception text, including stack trace, so the blocking
-                // message reaches the outer handler inside that text.
+                // Rewraps other failures with the full exception text, including stack trace.
                 throw new System.Exception(ex.ToString());
             }
         }
