@@ -271,7 +271,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             };
             OrderExpression questionOrderExpression = new OrderExpression("createon", OrderType.Ascending);
             questionQuery.Orders.Add(questionOrderExpression);
-            EntityCollection collectionQuestion = _service.RetrieveMultiple(questionQuery);
+            EntityCollection collectionQuestion = RetrieveAllPages(_service, questionQuery);
 
             foreach (var question in collectionQuestion.Entities)
             {
@@ -309,7 +309,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             };
             OrderExpression answerOrderExpression = new OrderExpression("createon", OrderType.Ascending);
             answerQuery.Orders.Add(answerOrderExpression);
+            answerQuery.PageInfo = new PagingInfo() { PageNumber = 1 };
             EntityCollection collectionAnswer = _service.RetrieveMultiple(answerQuery);
+            while (collectionAnswer.MoreRecords)
+            {
+                answerQuery.PageInfo.PageNumber++;
+                answerQuery.PageInfo.PagingCookie = collectionAnswer.PagingCookie;
+                EntityCollection nextAnswers = _service.RetrieveMultiple(answerQuery);
+                collectionAnswer.Entities.AddRange(nextAnswers.Entities);
+                collectionAnswer.MoreRecords = nextAnswers.MoreRecords;
+                collectionAnswer.PagingCookie = nextAnswers.PagingCookie;
+            }
 
             foreach (var answer in collectionAnswer.Entities)
             {
