@@ -23,9 +23,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
                 "sw_Paragraph", "sw_Footer", "sw_Template", "sw_Repeatable", "sw_Visible", "sw_LinkToImage", "sw_SectionDescription")
             };
             querySections.Orders.Add(new OrderExpression("sw_SectionDescription", OrderType.Ascending));
-            // This is a single RetrieveMultiple with no paging, so only the first page of results
-            // is processed.
-            EntityCollection sections = _service.RetrieveMultiple(querySections);
+            // Every page of results is retrieved and processed.
+            EntityCollection sections = RetrieveAllPages(_service, querySections);
             Section section = new Section();
             StringBuilder sLog = new StringBuilder();
             sLog.Append(Environment.NewLine);
@@ -109,6 +108,20 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
             return arrayList;
         }
     
+        private static EntityCollection RetrieveAllPages(IOrganizationService service, QueryExpression query) {
+            EntityCollection result = service.RetrieveMultiple(query);
+            EntityCollection page = result;
+            int pageNumber = 1;
+            int pageSize = result.Entities.Count;
+            while (page.MoreRecords) {
+                pageNumber++;
+                query.PageInfo = new PagingInfo { PageNumber = pageNumber, Count = pageSize, PagingCookie = page.PagingCookie };
+                page = service.RetrieveMultiple(query);
+                result.Entities.AddRange(page.Entities);
+            }
+            return result;
+        }
+    
         /// <summary>
         /// Returns the string IDs of questions whose section is in validSectionIDs, which is
         /// usually the list from ProcessSection. Nothing is pushed or logged.
@@ -120,7 +133,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
                 ColumnSet = new ColumnSet("sw_dequestionid", "sw_desection", "sw_name", "sw_SectionDescription")
             };
             queryQuestions.Orders.Add(new OrderExpression("sw_SectionDescription", OrderType.Ascending));
-            EntityCollection questions = _service.RetrieveMultiple(queryQuestions);
+            EntityCollection questions = RetrieveAllPages(_service, queryQuestions);
             using (var enumerator = questions.Entities.GetEnumerator()) {
                 while (enumerator.MoveNext()) {
                     Entity questRecord = enumerator.Current;
