@@ -72,9 +72,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             // Start/End ranges cover each valid question once. Without an order the ranges could
             // overlap or leave gaps between calls.
             effQuery.Orders.Add(new OrderExpression(Question.Fields.CreatedOn, OrderType.Ascending));
-            // A single RetrieveMultiple call with no paging returns only the first page of
-            // results. Questions past that page are never counted or pushed.
-            EntityCollection questionColl = _service.RetrieveMultiple(effQuery);
+            // Results are retrieved page by page so that every question is counted and pushed.
+            EntityCollection questionColl = RetrieveAllPages(_service, effQuery);
             #endregion Query the question
 
             // This is reassigned for every pushed question. The initial instance is never sent.
@@ -247,10 +246,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             };            
 
             effQuery.Orders.Add(new OrderExpression(Answer.Fields.CreatedOn, OrderType.Ascending));
-            // Every answer is retrieved, with no paging and no filter, and then matched in memory.
+            // Every answer is retrieved page by page, with no filter, and then matched in memory.
             // The cost grows with the total number of answers, not with the number of questions
             // passed in.
-            EntityCollection answerColl = _service.RetrieveMultiple(effQuery);
+            EntityCollection answerColl = RetrieveAllPages(_service, effQuery);
             #endregion Query the answer
 
             foreach (var answer in answerColl.Entities)
