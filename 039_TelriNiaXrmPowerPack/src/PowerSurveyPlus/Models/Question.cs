@@ -156,7 +156,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
                                                 <filter type='and'>
                                                     <condition attribute='rfq_section' operator='eq' value='{0}' />
                                                 </filter>
-                                                <order attribute='createdon' />..
+                                                <order attribute='createdon' />
                                             </entity>
                                             </fetch>", sectionID);
             return sFetch;
