@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
                     <filter type='and'>
                         <condition attribute='poll_pageid' operator='eq' value='{PageID}' />
                     </filter>
-                      <entity name='poll_section'>
+                      <link-entity name='poll_section' from='poll_pageid' to='poll_pageid' alias='section'>
                         <all-attributes />
                         <filter type='and'>
                           <condition attribute='poll_questionid' operator='not-null' value='' />
@@ -98,7 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
                         <link-entity name='poll_answer' link-type='outer' alias='answer' to='poll_answerid' from='poll_answerid' visible='false'>
                           <all-attributes />
                         </link-entity>
-                      </entity>
+                      </link-entity>
                   </entity>
                 </fetch>";
         }
