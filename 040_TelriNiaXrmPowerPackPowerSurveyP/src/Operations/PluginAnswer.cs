@@ -53,9 +53,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                         tracer.Trace(entity.LogicalName);
                         if (entity.LogicalName == "ppds_answer")
                         {
-                            // A missing ppds_surveypluskeyname reads as Guid.Empty, so an Update
-                            // whose target omits it is rejected even when the pre-image has one.
-                            if (entity.GetAttributeValue<Guid>("ppds_surveypluskeyname") == Guid.Empty)
+                            // A missing ppds_surveypluskeyname reads as Guid.Empty; an Update whose
+                            // target omits it is checked against the pre-image value instead.
+                            if (entity.GetAttributeValue<Guid>("ppds_surveypluskeyname") == Guid.Empty
+                                && !(context.MessageName == "Update" && !entity.Contains("ppds_surveypluskeyname")
+                                     && context.PreEntityImages.Contains("PreImage") && context.PreEntityImages["PreImage"] != null
+                                     && context.PreEntityImages["PreImage"].GetAttributeValue<Guid>("ppds_surveypluskeyname") != Guid.Empty))
                             {
                                 throw new InvalidPluginExecutionException(@"OperationSource = Plugin<br />
                                                                 MessageName = Check Survey Id <br />
@@ -103,7 +106,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                                                                             Stage = 20");
                                 }
                                 Entity preImage = context.PreEntityImages["PreImage"];
-                                EntityReference question = preImage.GetAttributeValue<EntityReference>("ppds_question");
+                                EntityReference question = entity.Contains("ppds_question") ? entity.GetAttributeValue<EntityReference>("ppds_question") : preImage.GetAttributeValue<EntityReference>("ppds_question");
                                 if (question == null || question.Id == Guid.Empty)
                                 {
                                     throw new InvalidPluginExecutionException(@"OperationSource = Plugin<br />
