@@ -58,9 +58,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                         if (entity.LogicalName == "ppds_expression")
                         {
                             // GetAttributeValue returns Guid.Empty when the attribute is absent
-                            // from the target, so on Update this also rejects a change that does
-                            // not include ppds_surveypluskeyname.
-                            if (entity.GetAttributeValue<Guid>("ppds_surveypluskeyname") == Guid.Empty)
+                            // from the target, so on Update the check applies only when the change
+                            // includes ppds_surveypluskeyname.
+                            if ((context.MessageName != "Update" || entity.Contains("ppds_surveypluskeyname")) && entity.GetAttributeValue<Guid>("ppds_surveypluskeyname") == Guid.Empty)
                             {
                                 throw new InvalidPluginExecutionException(@"OperationSource = Plugin<br />
                                                                 MessageName = Check Survey Id <br />
@@ -142,22 +142,25 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                     DisplayOrder = entity.Contains("displayorder") ? entity.GetAttributeValue<int>("displayorder") : preImage.GetAttributeValue<int>("displayorder"),
                                 };
 
-                                // The parent is read only from the pre-image, so a change of
-                                // question, page or section in this update is not reflected in
-                                // what is pushed.
-                                if (preImage.Contains("ppds_question") && preImage.GetAttributeValue<EntityReference>("ppds_question") != null)
+                                // Each parent takes the new value when the target contains it,
+                                // otherwise the pre-image value, so a change of question, page or
+                                // section in this update is reflected in what is pushed.
+                                EntityReference question = entity.Contains("ppds_question") ? entity.GetAttributeValue<EntityReference>("ppds_question") : preImage.GetAttributeValue<EntityReference>("ppds_question");
+                                EntityReference page = entity.Contains("ppds_page") ? entity.GetAttributeValue<EntityReference>("ppds_page") : preImage.GetAttributeValue<EntityReference>("ppds_page");
+                                EntityReference section = entity.Contains("ppds_section") ? entity.GetAttributeValue<EntityReference>("ppds_section") : preImage.GetAttributeValue<EntityReference>("ppds_section");
+                                if (question != null)
                                 {
-                                    EntityReference temp = preImage.GetAttributeValue<EntityReference>("ppds_question");
+                                    EntityReference temp = question;
                                     exp.Question = temp.Id;
                                 }
-                                else if (preImage.Contains("ppds_page") && preImage.GetAttributeValue<EntityReference>("ppds_page") != null)
+                                else if (page != null)
                                 {
-                                    EntityReference temp = preImage.GetAttributeValue<EntityReference>("ppds_page");
+                                    EntityReference temp = page;
                                     exp.Page = temp.Id;
                                 }
-                                else if (preImage.Contains("ppds_section") && preImage.GetAttributeValue<EntityReference>("ppds_section") != null)
+                                else if (section != null)
                                 {
-                                    EntityReference temp = preImage.GetAttributeValue<EntityReference>("ppds_section");
+                                    EntityReference temp = section;
                                     exp.Section = temp.Id;
                                 }
                                 else
