@@ -127,14 +127,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 Entity entityImage = context.PreEntityImages["Image"];
 
                                 //Ensuring we have required info
-                                EntityReference survey = entityImage.GetAttributeValue<EntityReference>(TelriNia.Xrm.PowerPack.PowerSurveyPlus.Xrm.pps_page.Fields.pps_Survey);
-                                // On Update the survey is read only from the pre-image, so the id
-                                // sent is the survey the page had before this update, even if the
-                                // Target changes it.
+                                EntityReference survey = entity.Contains(TelriNia.Xrm.PowerPack.PowerSurveyPlus.Xrm.pps_page.Fields.pps_Survey) ? entity.GetAttributeValue<EntityReference>(TelriNia.Xrm.PowerPack.PowerSurveyPlus.Xrm.pps_page.Fields.pps_Survey) : entityImage.GetAttributeValue<EntityReference>(TelriNia.Xrm.PowerPack.PowerSurveyPlus.Xrm.pps_page.Fields.pps_Survey);
+                                // On Update the survey is read from the Target when it is supplied,
+                                // and from the pre-image otherwise.
                                 if (survey == null || survey.Id == Guid.Empty)
                                 {
                                     // A page whose stored survey lookup is empty fails on every
-                                    // Update, whatever fields are being changed.
+                                    // Update unless the Target supplies a survey.
                                     throw new InvalidPluginExecutionException("The survey GUID is invalid");
                                 }
 
