@@ -105,9 +105,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                     throw new InvalidPluginExecutionException("Sorry, could not fetch pre-image sections.");
                                 }
                                 Entity PreEntity = context.PreEntityImages["PreImage"];
-                                // The page is always read from the pre-image, even when the
-                                // update's target carries the page lookup.
-                                EntityReference page = PreEntity.GetAttributeValue<EntityReference>("pp_pagesectionid");
+                                // The page is read from the target when the update carries the
+                                // page lookup, and from the pre-image otherwise.
+                                EntityReference page = Entity.Contains("pp_pagesectionid") ? Entity.GetAttributeValue<EntityReference>("pp_pagesectionid") : PreEntity.GetAttributeValue<EntityReference>("pp_pagesectionid");
                                 if (page == null || page.Id == Guid.Empty)
                                 {
                                     throw new InvalidPluginExecutionException("Page Id cannot be empty.");
