@@ -123,7 +123,11 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
             }
             catch (Exception ex)
             {
-                HandleException(ex);
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    HandleException(ex);
+                    OnRetrieveUserPrivilegesCompleted(new List<Guid>());
+                });
             }
         }
         void LoadConfiguration(string entityName, List<Guid> privilegeIds)
