@@ -78,9 +78,10 @@ namespace TelriNia.Prirator.CRM.UserControls{
 					}
 					try{
 						for (int i = 0; i < Columns.Count; i++){
-							// Walks the item indexes of the current page, which the paged view counts from 0.
+							// Walks the items of the current page, which the paged view counts from 0; the last
+							// page may hold fewer than PageSize.
 							int counter = 0;
-							for (; counter < ((PagedCollectionView)ItemsSource).PageSize; counter++){
+							for (; counter < ((PagedCollectionView)ItemsSource).Count; counter++){
 								Style myColor = Application.Current.Resources["PODataGridCellStyle"] as Style;
 								#region Highlights cells of sorted columns
 								for (int k = 0; k < ((PagedCollectionView)ItemsSource).SortDescriptions.Count; k++){
