@@ -40,9 +40,8 @@ namespace TelriNia.Prirator.CRM.UserControls
             Stream readFileStream = file.OpenRead();
             string filename = file.Name;
 
-            // The upload address is fixed here, so UploadServiceURL has no effect on where the
-            // file goes.
-            UriBuilder builder = new UriBuilder("/TelriNia.Prirator.CRM.Web;component/NativeUpload.ashx");
+            // The upload address comes from UploadServiceURL.
+            UriBuilder builder = new UriBuilder(UploadServiceURL);
             // The file name is escaped, so "&" or "#" in it stays part of the name.
             builder.Query = string.Format("filename={0}", Uri.EscapeDataString(filename));
 
@@ -181,9 +180,10 @@ namespace TelriNia.Prirator.CRM.UserControls
 
         void _imgBorder_Drop(object sender, DragEventArgs e)
         {
-            // The as-cast gives null if the drop is not a file list, and the Length check that
-            // follows then throws.
+            // The as-cast gives null if the drop is not a file list; such a drop is ignored.
             FileInfo[] droppedData = e.Data.GetData(DataFormats.FileDrop) as FileInfo[];
+            if (droppedData == null)
+                return;
             if (droppedData.Length == 1)
             {
                 FileInfo fi = droppedData[0];
