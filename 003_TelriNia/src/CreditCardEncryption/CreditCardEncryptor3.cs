@@ -44,12 +44,11 @@ namespace CreditCardEncryption
                 { 
                     var msg = "Processing was aborted for an unhandled exception, and no encryption was performed. The gateway request returned an empty string which indicates no processing occurred.";
                     Functions.fncLog_Forced(msg, localSettings);
-
+                    return;
                 }
 
-                // A null result throws a NullReferenceException here, and the catch below handles
-                // it. A failed parse aborts with its text. An empty or other message result falls
-                // through to updateCSVBasic.
+                // A failed parse aborts with its text. Any other message result falls through to
+                // updateCSVBasic.
                 if (card.resultString.StartsWith("Parse Token Method Failed"))
                 {
                     Functions.fncEncryptionAborted(card.resultString, localSettings.Entity);
