@@ -33,7 +33,10 @@ namespace TelriNia.Tests.Part003
         {
             var host = Start();
             var id = host.Service.Create(Card(936710001));
-            host.Service.Create(Card(936710001));
+            // The next card gives its year in four digits, as the year check asks.
+            var next = Card(936710001);
+            next["po_cardexpyear"] = DateTime.Now.AddYears(2).Year;
+            Assert.Contains("Hidden string 18235", Logs(host, host.Service.Create(next)));
 
             var card = host.Organization.Find("po_creditcard", id);
             Assert.Equal("XXXXXXXXXXXX1111", card["po_cardnumber"]);
@@ -74,6 +77,9 @@ namespace TelriNia.Tests.Part003
             var form = Card(100000000);
             form.Attributes.Remove("po_gateway");
             Assert.Equal(936710011, host.Organization.Find("po_creditcard", host.Service.Create(form)).GetAttributeValue<OptionSetValue>("po_gateway").Value);
+            var blank = Card(100000000);
+            blank["po_gateway"] = null;
+            Assert.Equal(936710011, host.Organization.Find("po_creditcard", host.Service.Create(blank)).GetAttributeValue<OptionSetValue>("po_gateway").Value);
         }
 
         [Fact]
