@@ -120,7 +120,7 @@ namespace CreditCardGateway
                         // fields throws IndexOutOfRangeException, and the catch below then keeps
                         // only field 0 as the result text.
                         cStrRetDx = vReslts[4]; cStrRetDx = strHandling.RemoveQuotes(cStrRetDx); cStrRetDx = Messages2.GetString(11881) +
-                        cStrRetDx.Substring(cStrRetDx.Length - 4); cStrLogz = vReslts[0] + Messages2.GetString(37385) + vReslts[1] + Messages2.GetString(37385) + vReslts[2] +
+                        cStrRetDx.Substring(Math.Max(0, cStrRetDx.Length - 4)); cStrLogz = vReslts[0] + Messages2.GetString(37385) + vReslts[1] + Messages2.GetString(37385) + vReslts[2] +
                         Messages2.GetString(37385) + vReslts[3] + Messages2.GetString(37388) + cStrRetDx + Messages2.GetString(37393); vCreditCard.transactionID =
                         strHandling.RemoveQuotes(vReslts[4]).Trim();
                     }
