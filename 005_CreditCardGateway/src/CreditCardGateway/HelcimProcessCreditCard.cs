@@ -371,11 +371,10 @@ namespace CreditCardGateway {
                 postString = functions.fncAppendPostURL_Helcim(postString, Messages2.GetString(48966), creditCard.phoneNumber);
                 postString = functions.fncAppendPostURL_Helcim(postString, Messages2.GetString(49007), string.Empty);
                 // The check only runs when at least one summed amount is present. The comparison
-                // is done on strings, so the decimal's ToString text must match creditCard.total
-                // character for character. For example, 10.50 versus "10.5" counts as a mismatch.
+                // is done on decimal values, so 10.50 and "10.5" count as equal.
                 if (lineItemTotal > decimal.Zero)
                 {
-                    if (lineItemTotal.ToString() != creditCard.total)
+                    if (lineItemTotal != Convert.ToDecimal(creditCard.total))
                     {
                         // A mismatch is written as a status on the payment record, and the request
                         // is abandoned without contacting the gateway.
