@@ -569,6 +569,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             }
             catch (Exception e)
             {
+              _success = false;
               throw e;
             }
         }
