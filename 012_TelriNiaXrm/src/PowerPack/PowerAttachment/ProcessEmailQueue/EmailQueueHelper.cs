@@ -104,13 +104,12 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 // invalid.
                 if (!string.IsNullOrWhiteSpace(supportedExtensions))
                 {
-                    // This is a substring test against the whole list, so "doc" also matches a
-                    // list that contains "docx". The comparison ignores case.
-                    bool isValidExtension = supportedExtensions.Trim().ToLower().Contains((extension ?? string.Empty).ToLower());
+                    // Each entry of the list, without a leading dot, must match the extension
+                    // whole, so "doc" does not match "docx". The comparison ignores case.
+                    bool isValidExtension = supportedExtensions.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Any(x => x.TrimStart('.').Equals(extension ?? string.Empty, StringComparison.OrdinalIgnoreCase));
                     string msg = "=> is Valid Extenstion";
 
-                    // An empty extension would match any list as a substring, so it is forced to
-                    // invalid here.
+                    // An empty extension is forced to invalid here.
                     if (string.IsNullOrEmpty(extension))
                         isValidExtension = false;
 
