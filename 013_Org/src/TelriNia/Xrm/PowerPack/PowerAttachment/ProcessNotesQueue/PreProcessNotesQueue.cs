@@ -27,7 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
         private const string PowerAttachmentProcessNotesEntityName = "popat_powerattachmentprocessqueuenotes";
         private const string PowerAttachmentStatusReason = "popat_statusreason";
 
-        int createState = 0;
+        [ThreadStatic] static int createState;
         static DateTime extensionsLastUpdated = DateTime.Now;
         List<string> extensions = new List<string>();
 
@@ -123,6 +123,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     catch (Exception)
                     {
                         tracer.Trace("Unable to retrieve Notes Extension");
+                        throw;
                     }
 
                     bool done = false;
@@ -154,16 +155,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                 if (!string.IsNullOrEmpty(newAttachmentExtension))
                                 {
                                     // GetExtension includes the leading dot, so "report.PDF"
-                                    // yields ".PDF", which becomes "PDF". Both sides are
-                                    // lower-cased for the comparison.
+                                    // yields ".PDF", which becomes "PDF". The comparison ignores
+                                    // case.
                                     newAttachmentExtension = newAttachmentExtension.Substring(1);
-                                    // This is a substring test on the whole configured string, not
-                                    // a match per entry: with the list "docx,pdf", the extension
-                                    // "doc" also counts as found. When found, the result text
-                                    // reads "not allowed" while the record goes on to be
-                                    // processed.
-                                    found = item3.Trim().ToLower().Contains(newAttachmentExtension.ToLower());
-                                    if (found) result = "Notes Extension not allowed";
+                                    // Each configured entry, without a leading dot, must match the
+                                    // extension whole: with the list "docx,pdf", "doc" is not found.
+                                    found = item3.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Any(x => x.TrimStart('.').Equals(newAttachmentExtension, StringComparison.OrdinalIgnoreCase));
+                                    if (!found) result = "Notes Extension not allowed";
                                 }
 
                                 if (Debug) tracer.Trace(Message + " AttachmentExtensionAllowed: " + item3 + ", (" + newAttachmentExtension + "), result=" + result);
