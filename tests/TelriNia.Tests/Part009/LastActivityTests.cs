@@ -114,7 +114,7 @@ namespace TelriNia.Tests.Part009
         public void UnknownKeywordsAndEmptyPayloadsAnswerWithAnError()
         {
             var host = Start();
-            foreach (var input in new[] { "SOMETHINGELSE", "DOPUBLISH::", "DOPUBLISH" })
+            foreach (var input in new[] { "SOMETHINGELSE", "DOPUBLISH::", "DOPUBLISH", "DOPUBLISH::{}" })
             {
                 var reply = Run(host, "ConfigExtension", input);
                 Assert.Equal(false, reply["Success"]);
