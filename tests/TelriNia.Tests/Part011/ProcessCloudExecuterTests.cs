@@ -111,6 +111,11 @@ namespace TelriNia.Tests.Part011
 
                 var org = "/" + host.Organization.OrganizationId + "/TelriNiaOrg/";
                 Assert.Equal(new[] { "GET /old/po_projectrequest/api/userright/UpdateEventHandlers/" + org + "0 ", "GET /new/po_projectrequest/api/userright/UpdateEventHandlers/" + org + "1 " }, cloud.Requests);
+
+                // A key tip without a previous server only registers the new one.
+                var blank = host.Organization.Insert(new Entity("pa_configuration") { ["pa_name"] = "PAKeyTip" });
+                host.Service.Update(new Entity("pa_configuration", blank) { ["pa_value"] = cloud.Url + "new/" });
+                Assert.Equal("GET /new/po_projectrequest/api/userright/UpdateEventHandlers/" + org + "1 ", cloud.Requests.Skip(2).Single());
             }
         }
 
