@@ -58,6 +58,7 @@ namespace TelriNia.Tests.Part012
         [Theory]
         [InlineData("<settings attribute1=\"1\" />", true)]
         [InlineData("<settings attribute1=\"0\" />", false)]
+        [InlineData("<?xml version=\"1.0\"?><settings attribute1=\"1\" />", true)]
         public void TheSecureConfigurationMakesTheLicenceErrorOnlyTraced(string secureConfiguration, bool silent)
         {
             var (host, item, update) = QueueItem(secureConfiguration);
