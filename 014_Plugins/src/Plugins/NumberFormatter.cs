@@ -192,7 +192,8 @@ namespace Plugins
                 string res = "";
                 for (int j = 0; j < numberOfDigits; j++)
                 {
-                    res = res + (((char)(_random.Next(65, 91)))).ToString();
+                    lock (_random)
+                        res = res + (((char)(_random.Next(65, 91)))).ToString();
                 }
                 return res;
             }
