@@ -32,7 +32,7 @@ namespace AutoNumbering
             foreach (Match t in m)
             {
                 string prefix = "";
-                string tokenLocation = StripTokenDelimiters(t.Value);
+                string tokenLocation = StripTokenDelimiters(StripTokenDelimiters(t.Value));
                 // A body shorter than two characters leaves the prefix empty, and the token stays
                 // in the output unchanged.
                 if(tokenLocation.Length > 1)
@@ -220,7 +220,8 @@ namespace AutoNumbering
 
                 for (int i = 0; i < count; i++)
                 {
-                    retValue += ((char)rnd.Next(65, 91)).ToString();
+                    lock (rnd)
+                        retValue += ((char)rnd.Next(65, 91)).ToString();
                 }
                 
                 return retValue;
