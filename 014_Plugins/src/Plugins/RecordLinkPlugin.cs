@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Security;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 namespace Plugins {
@@ -43,7 +44,7 @@ namespace Plugins {
             // Each setting below takes the value from the incoming change when present, else the
             // saved value from the post-image. A partial update therefore keeps the untouched
             // settings.
-            if (parameters.Contains(StringPool.ReadString(3969))) presuffix = parameters.GetAttributeValue<string>(StringPool.ReadString(3969)).ToString(); else presuffix = postImage.GetAttributeValue<string>(StringPool.ReadString(3969)).ToString();
+            if (parameters.Contains(StringPool.ReadString(3969))) presuffix = parameters.GetAttributeValue<string>(StringPool.ReadString(3969)); else presuffix = postImage.GetAttributeValue<string>(StringPool.ReadString(3969));
             if (parameters.Contains(StringPool.ReadString(4002))) step = parameters.GetAttributeValue<int>(StringPool.ReadString(4002)); else step = postImage.GetAttributeValue<int>(StringPool.ReadString(4002));
             if (parameters.Contains(StringPool.ReadString(4031))) suffix = parameters.GetAttributeValue<string>(StringPool.ReadString(4031)); else suffix = postImage.GetAttributeValue<string>(StringPool.ReadString(4031));
             if (parameters.Contains(StringPool.ReadString(2349))) format = parameters.GetAttributeValue<string>(StringPool.ReadString(2349)); else format = postImage.GetAttributeValue<string>(StringPool.ReadString(2349));
@@ -163,11 +164,11 @@ namespace Plugins {
             xmlRecord[StringPool.ReadString(3819)] = string.Concat(new object[] {
                 StringPool.ReadString(4654), recordname,
                 StringPool.ReadString(4699), xmlvar,
-                StringPool.ReadString(4718), format,
+                StringPool.ReadString(4718), SecurityElement.Escape(format),
                 StringPool.ReadString(4763), forceWorkflowCompatibility,
-                StringPool.ReadString(4792), prefix,
+                StringPool.ReadString(4792), SecurityElement.Escape(prefix),
                 StringPool.ReadString(4823), step,
-                StringPool.ReadString(4854), suffix,
+                StringPool.ReadString(4854), SecurityElement.Escape(suffix),
                 StringPool.ReadString(4885), autonumberid.ToString(),
                 StringPool.ReadString(4920)});
             return organizationService.Create(xmlRecord);
@@ -264,9 +265,7 @@ namespace Plugins {
                     eleSource.Attributes.SetNamedItem(attributeNode);
                     xmlDoc.DocumentElement.AppendChild(eleSource);
                     attributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, StringPool.ReadString(745), null);
-                    // A null suffix throws here, and the catch turns that into a plug-in
-                    // exception.
-                    attributeNode.Value = suffix.ToString();
+                    attributeNode.Value = suffix;
                     eleSource.Attributes.SetNamedItem(attributeNode);
                     xmlDoc.DocumentElement.AppendChild(eleSource);
                     attributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, StringPool.ReadString(688), null);
