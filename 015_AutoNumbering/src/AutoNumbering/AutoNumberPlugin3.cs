@@ -4,6 +4,7 @@ namespace AutoNumbering
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Security;
     using System.ServiceModel;
     using System.Xml;
     using System.Xml.Linq;
@@ -84,6 +85,9 @@ namespace AutoNumbering
                 EntityCollection exist = QueryHelper.RetrieveActiveByKeyAndId(service, attribute, entity.Id);
                 if (exist.Entities.Count > 0) throw new InvalidPluginExecutionException(StringResolver.ResolveString(7197));
 
+                OptionSetValue yearAndPeriod = entity.GetAttributeValue<OptionSetValue>(StringResolver.ResolveString(3431));
+                bool appendYearAndPeriod = yearAndPeriod != null && yearAndPeriod.Value == 1;
+
                 // Only the first settings record found is used. If none exists, nothing is
                 // recorded and the remote counter is not created either.
                 EntityCollection organization = Find_Organization(service);
@@ -97,10 +101,11 @@ namespace AutoNumbering
                     {
                         EntityReference user = (EntityReference)organizationrecord.Attributes[StringResolver.ResolveString(1799)];
                         string updateattributevalues = this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, entity.Id);
+                        this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, entity.Id, appendYearAndPeriod);
                     }
                     else
                     {
-                        Guid createuser = this.Create_User(service, attribute, logical_name, index, entity.Id);
+                        Guid createuser = this.Create_User(service, attribute, logical_name, index, entity.Id, appendYearAndPeriod);
                         organizationrecord.Attributes[StringResolver.ResolveString(1799)] = new EntityReference(StringResolver.ResolveString(3045), createuser);
                         service.Update(organizationrecord);
                     }
@@ -162,11 +167,11 @@ namespace AutoNumbering
                 string attribute = String.Empty;
 
                 if (member.Contains(StringResolver.ResolveString(3268))) logical_name = member.GetAttributeValue<string>(StringResolver.ResolveString(3268)).ToString();
-                else logical_name = pre.GetAttributeValue<string>(StringResolver.ResolveString(3268)).ToString();
+                else logical_name = pre.GetAttributeValue<string>(StringResolver.ResolveString(3268)) ?? String.Empty;
                 if (member.Contains(StringResolver.ResolveString(3330))) index = member.GetAttributeValue<string>(StringResolver.ResolveString(3330)).ToString();
-                else index = pre.GetAttributeValue<string>(StringResolver.ResolveString(3330)).ToString();
+                else index = pre.GetAttributeValue<string>(StringResolver.ResolveString(3330)) ?? String.Empty;
                 if (member.Contains(StringResolver.ResolveString(7172))) attribute = member.GetAttributeValue<string>(StringResolver.ResolveString(7172)).ToString();
-                else attribute = pre.GetAttributeValue<string>(StringResolver.ResolveString(7172)).ToString();
+                else attribute = pre.GetAttributeValue<string>(StringResolver.ResolveString(7172)) ?? String.Empty;
 
                 EntityCollection exist = QueryHelper.RetrieveActiveByKeyAndId(service, attribute, member.Id);
                 if (exist.Entities.Count > 0) throw new InvalidPluginExecutionException(StringResolver.ResolveString(7286));
@@ -312,10 +317,8 @@ namespace AutoNumbering
             return StringResolver.ResolveString(1876);
         }
 
-        private Guid Create_User(IOrganizationService service, string attribute, string logical_name, string index, Guid autonumberId)
+        private Guid Create_User(IOrganizationService service, string attribute, string logical_name, string index, Guid autonumberId, bool appendyearandperiod)
         {
-            bool appendyearandperiod = false;
-
             EntityCollection users = QueryHelper.RetrieveConfigEntries(service);
             // Exactly one configuration entry is required. Zero or several entries are treated as
             // a misconfiguration, and nothing is created.
@@ -323,12 +326,11 @@ namespace AutoNumbering
 
             string domainname = users.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
             Entity entityuser = new Entity(StringResolver.ResolveString(3045));
-            // The XML is built by concatenation without escaping, so values are inserted exactly
-            // as given. The flag is always written as "False" here.
-            entityuser[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(7648) + domainname + StringResolver.ResolveString(7707) + attribute
+            // The XML is built by concatenation, with the text values escaped.
+            entityuser[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(7648) + SecurityElement.Escape(domainname) + StringResolver.ResolveString(7707) + SecurityElement.Escape(attribute)
                 + StringResolver.ResolveString(4236) + appendyearandperiod.ToString()
-                + StringResolver.ResolveString(4265) + logical_name
-                + StringResolver.ResolveString(4327) + index
+                + StringResolver.ResolveString(4265) + SecurityElement.Escape(logical_name)
+                + StringResolver.ResolveString(4327) + SecurityElement.Escape(index)
                 + StringResolver.ResolveString(4358) + autonumberId.ToString()
                 + StringResolver.ResolveString(7748);
             return service.Create(entityuser);
@@ -356,9 +358,8 @@ namespace AutoNumbering
                     // reports as a plugin error.
                     if (row.Attributes[StringResolver.ResolveString(363)].Value == autonumberId.ToString())
                     {
-                        // An empty or null value keeps the stored attribute as it is, but the
-                        // year-and-period flag is always overwritten, so an update that does not
-                        // set it resets it to false.
+                        // An empty or null value keeps the stored attribute as it is; the
+                        // year-and-period flag is always overwritten with the value passed in.
                         if (!String.IsNullOrEmpty(attribute)) row.Attributes[StringResolver.ResolveString(388)].Value = attribute;
                         if (!String.IsNullOrEmpty(logical_name)) row.Attributes[StringResolver.ResolveString(397)].Value = logical_name;
                         if (!String.IsNullOrEmpty(index)) row.Attributes[StringResolver.ResolveString(420)].Value = index;
