@@ -96,7 +96,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
                 // Every child is checked, so when several definitions match, the last successful
                 // one decides the outputs and each match draws its own number.
-                foreach (XmlElement childNode in this.unsecureConfigDoc.DocumentElement.ChildNodes)
+                foreach (XmlElement childNode in this.unsecureConfigDoc.DocumentElement.SelectNodes("*"))
                 {
                     // Definitions lacking either of the two required attributes are skipped
                     // silently.
@@ -119,7 +119,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
                     string field = childNode.Attributes[StringResolver.ResolveString(388)].Value;
 
                     // Read before the match test so a request naming this alternate value also
-                    // matches; the value carries over to later children that lack the attribute.
+                    // matches; children that lack the attribute get an empty value.
+                    attributeValue = string.Empty;
                     if (childNode.Attributes[StringResolver.ResolveString(420)] != null)
                     {
                         attributeValue = childNode.Attributes[StringResolver.ResolveString(420)].Value;
