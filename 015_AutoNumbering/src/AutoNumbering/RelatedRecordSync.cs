@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security;
 using System.Xml;
 
 using Microsoft.Xrm.Sdk;
@@ -50,13 +51,13 @@ return;
 typeCode = Int32.Parse(parts[0]);
 entityName = parts[1];
 if (target.Contains(StringResolver.ResolveString(3268))) {
-seed = target.GetAttributeValue<string>(StringResolver.ResolveString(3268)).ToString();
+seed = target.GetAttributeValue<string>(StringResolver.ResolveString(3268)) ?? "";
 }
 if (target.Contains(StringResolver.ResolveString(3301))) {
 counterLength = target.GetAttributeValue<int>(StringResolver.ResolveString(3301));
 }
 if (target.Contains(StringResolver.ResolveString(3330))) {
-counterFill = target.GetAttributeValue<string>(StringResolver.ResolveString(3330)).ToString();
+counterFill = target.GetAttributeValue<string>(StringResolver.ResolveString(3330)) ?? "";
 }
 // When the flag is absent, rollover stays false. The optional seed and fill stay empty, and the
 // counter length stays 0.
@@ -249,16 +250,16 @@ throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
 }
 string nextValue = ((DataCollection<string, object>)(configEntries.Entities[0].Attributes))[StringResolver.ResolveString(1355)].ToString();
 Entity series = new Entity(StringResolver.ResolveString(3045));
-// bool.ToString writes "True" or "False", and counterLength is written in decimal. Values are
-// inserted without escaping, so the fields must not contain XML markup characters.
-series[StringResolver.ResolveString(3118)] = (StringResolver.ResolveString(4127) + seriesName
-            + StringResolver.ResolveString(4172) + nextValue
-            + StringResolver.ResolveString(4191) + fieldName
+// bool.ToString writes "True" or "False", and counterLength is written in decimal. The text
+// values are escaped for XML.
+series[StringResolver.ResolveString(3118)] = (StringResolver.ResolveString(4127) + SecurityElement.Escape(seriesName)
+            + StringResolver.ResolveString(4172) + SecurityElement.Escape(nextValue)
+            + StringResolver.ResolveString(4191) + SecurityElement.Escape(fieldName)
             + StringResolver.ResolveString(4236) + isStatic.ToString()
             + StringResolver.ResolveString(6584) + rollover.ToString()
-            + StringResolver.ResolveString(4265) + seed
+            + StringResolver.ResolveString(4265) + SecurityElement.Escape(seed)
             + StringResolver.ResolveString(4296) + counterLength
-            + StringResolver.ResolveString(4327) + counterFill
+            + StringResolver.ResolveString(4327) + SecurityElement.Escape(counterFill)
             + StringResolver.ResolveString(4358) + ownerId.ToString() + StringResolver.ResolveString(4393));
 return service.Create(series);
 }
