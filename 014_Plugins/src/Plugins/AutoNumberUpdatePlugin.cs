@@ -86,7 +86,7 @@ namespace Plugins
             }
             catch (Exception e)
             {
-                throw new Exception(e.Message);
+                throw new InvalidPluginExecutionException(e.Message, e);
             }
         }
     }
