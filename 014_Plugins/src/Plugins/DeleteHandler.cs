@@ -44,8 +44,7 @@ namespace Plugins
             }
             catch (Exception ex)
             {
-                // Only the message is kept; the original exception type and stack are lost.
-                throw new Exception(ex.Message);
+                throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }
     }
