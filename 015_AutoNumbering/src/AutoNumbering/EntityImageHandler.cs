@@ -49,8 +49,7 @@ namespace AutoNumbering
             }
             catch (Exception ex)
             {
-                // Rewrapping keeps only the message and drops the inner exception and stack trace.
-                throw new Exception(ex.Message);
+                throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }
     }
