@@ -42,13 +42,14 @@ namespace TelriNia.Tests.Part014
         {
             var host = Host.Start();
             host.Register(XElement.Parse("<register><step plugin='TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.PowerAutoNumber' message='Create' entity='quote' stage='20'><secure>"
-                + "&lt;autonumber entity='quote' token=''&gt;&lt;field entity='N' field='name' default='PENDING' length='4' /&gt;"
+                + "&lt;autonumber entity='quote' token=''&gt;&lt;!-- quote numbers --&gt;&lt;field entity='N' field='name' default='PENDING' length='4' /&gt;&lt;field entity='T' field='title' default='PENDING' /&gt;"
                 + "&lt;field entity='D' field='description' default='X' length='5' skipmodify='true' /&gt;&lt;field entity='R' field='revisionnumber' default='X' length='5' condition='true' /&gt;&lt;/autonumber&gt;"
                 + "</secure></step></register>"), "test");
 
             var quote = host.Organization.Find("quote", host.Service.Create(new Entity("quote")));
 
             Assert.Equal("PEND", quote["name"]);
+            Assert.Equal("PENDING", quote["title"]);
             Assert.False(quote.Contains("description") || quote.Contains("revisionnumber"));
         }
 
