@@ -434,7 +434,7 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
             Entity logEntity = new Entity("powobj_processcreditcardlog");
             logEntity["powobj_referenceid"] = strReference;
             logEntity["powobj_name"] = message;
-            logEntity["powobj_ParentID"] = new EntityReference("powobj_processccacheddata", Settings.Entity.Id);
+            logEntity["powobj_parentid"] = new EntityReference("powobj_processccacheddata", Settings.Entity.Id);
 
             tracingService.Trace("Function fncLog_Forced Start Insert");
             Guid logID = Settings.service.Create(logEntity);
@@ -459,7 +459,7 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
             Entity logEntity = new Entity("powobj_processcreditcardlog");
             logEntity["powobj_referenceid"] = strReference;
             logEntity["powobj_name"] = message;
-            logEntity["powobj_ParentID"] = new EntityReference("powobj_processccacheddata", Settings.Entity.Id);
+            logEntity["powobj_parentid"] = new EntityReference("powobj_processccacheddata", Settings.Entity.Id);
 
             tracingService.Trace("Function fncLog Start Insert");
             Guid logID = Settings.service.Create(logEntity);
