@@ -604,7 +604,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
             catch (Exception ex)
             {
                 isError = true;
-                WriteError(false, entity, _Form, _GF, string.Empty, string.Empty, _GF.Logger.Log_Exception(ex, null, logList, service), logList, service);
+                // The status is written directly: calling WriteError again would fail the same way.
+                string errorResult = DateTime.Now.ToString() + " | " + _GF.Logger.Log_Exception(ex, null, logList, service);
+                if (errorResult.Length > 450)
+                    errorResult = errorResult.Substring(0, 449);
+                entity[ConstantsEncrypt.RegistrationForm.status] = errorResult;
             }
         }
     }
