@@ -702,6 +702,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                 // account data by itself.
                 if (strAccountNumber.StartsWith("xxxx"))
                 {
+                    dataChanged = false;
                     if (preImage.Contains("renvinor_verify") && entity.Contains("renvinor_verifyamount1") && entity.Contains("renvinor_verifyamount2"))
                     {
                         dataChanged = true;
