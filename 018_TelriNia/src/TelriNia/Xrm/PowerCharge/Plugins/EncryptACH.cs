@@ -18,10 +18,14 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
     //****************************
     public class EncryptACH : IPlugin
     {
-        private ACHForm achForm;
-        private CRMSettings crmSettings;
-        private GlobalFunctions gbl;
-        private string MessageName;
+        [ThreadStatic]
+        private static ACHForm achForm;
+        [ThreadStatic]
+        private static CRMSettings crmSettings;
+        [ThreadStatic]
+        private static GlobalFunctions gbl;
+        [ThreadStatic]
+        private static string MessageName;
 
         public void Execute(IServiceProvider serviceProvider)
         {
