@@ -16,12 +16,15 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
     public class DeleteACH : IPlugin
     {
         /// <summary>
-        /// Fields persist on the plugin instance between executions, so gf may still hold a
+        /// Fields are kept per thread, so concurrent runs don't share them; gf may still hold a
         /// previous run's object.
         /// </summary>
-        private string CurrentMessage;
-        TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.GlobalFunctions gf;
-        TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.CRMSettings settings;
+        [ThreadStatic]
+        private static string CurrentMessage;
+        [ThreadStatic]
+        static TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.GlobalFunctions gf;
+        [ThreadStatic]
+        static TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models.CRMSettings settings;
 
         public void Execute(IServiceProvider serviceProvider)
         {
