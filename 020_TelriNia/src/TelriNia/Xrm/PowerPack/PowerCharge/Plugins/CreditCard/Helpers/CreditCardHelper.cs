@@ -673,14 +673,12 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 Entity config3 = Utility.getConfigRecord("Auth.net Configuration", service, log);
                 Entity config4 = Utility.getConfigRecord("Helcim Configuration", service, log);
                 Entity config5 = Utility.getConfigRecord("Stripe Configuration", service, log);
-                Entity config6 = Utility.getConfigRecord("Advanced Options", service, log);
 
 
                 if (config1 != null) retrieveConfig.Entities.Add(config1);
                 if (config3 != null) retrieveConfig.Entities.Add(config3);
                 if (config2 != null) retrieveConfig.Entities.Add(config2);
                 if (config4 != null) retrieveConfig.Entities.Add(config4);
-                if (config6 != null) retrieveConfig.Entities.Add(config6);
                 if (config5 != null) retrieveConfig.Entities.Add(config5);
 
                 if (retrieveConfig.Entities.Count == 1)
@@ -798,6 +796,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             switch (str.ToLower())
             {
                 case "authorizenet":
+                case "auth.net":
                     gateway.gatewayName = CreditCardGatewaysEnum.AuthorizeNet.ToString();
                     gateway.gatewayValue = 936710001;
                     break;
