@@ -449,7 +449,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             try
             {
                 var full_street_address = string.Empty;
-                var strTotal = total.ToString();
+                var strTotal = total.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 var transtype = "D1";
 
                 if (!string.IsNullOrWhiteSpace(card.Address2))
