@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                         entLog.LogicalName = STR_Entity_PPCC_Log;
                         entLog[STR_Attribute_Log_Message] = logMessage;
-                        entLog[STR_Attribute_Log_EventTime] = entHistory.GetAttributeValue<string>(STR_Attribute_CHistory_Description);
+                        entLog[STR_Attribute_Log_EventTime] = eventTime;
                         entLog[STR_Attribute_Log_CHistory] = new EntityReference(STR_Entity_CreditCardHistory, entHistory.Id);
 
                         // A row is created only when the entry itself is forced or the state
