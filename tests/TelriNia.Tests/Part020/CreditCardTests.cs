@@ -114,7 +114,7 @@ namespace TelriNia.Tests.Part020
 
             var rows = host.Organization.Rows("powercharge_ppcclog").ToList();
             Assert.Equal(logs, rows.Count);
-            Assert.All(rows, r => Assert.Equal(description, r.GetAttributeValue<string>("powercharge_eventtime")));
+            Assert.All(rows, r => Assert.Equal("", r.GetAttributeValue<string>("powercharge_eventtime"))); // the key's second segment, not the description
             Assert.All(rows, r => Assert.Equal(id, r.GetAttributeValue<EntityReference>("powercharge_creditcardhistoryid").Id));
             Assert.Contains(rows, r => ((string)r["powercharge_message"]).StartsWith("Error occured when updating Credit Card History:System.TypeInitializationException: " + Refusal));
             Assert.Equal(1, host.Organization.Find("powercharge_creditcardhistory", id).GetAttributeValue<OptionSetValue>("powercharge_transactionstatus").Value);
