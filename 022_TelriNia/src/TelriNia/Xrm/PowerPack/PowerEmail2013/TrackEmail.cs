@@ -127,10 +127,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                                 if (executionContext.MessageName.ToLower() == "update")
                                 {
                                     // On Update, the stored body from the "Pre_Email" image
-                                    // replaces any body in Target, when the e-mail has one.
+                                    // is used only when the e-mail has no body.
                                     preImage = executionContext.PreEntityImages["Pre_Email"];
 
-                                    if (preImage.Contains("description"))
+                                    if (!email.Contains("description") && preImage.Contains("description"))
                                         body = preImage.Attributes["description"].ToString();
 
 
@@ -403,7 +403,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
                     tracingService.Trace("Settings Found: " + configurationSettings.Entities.Count.ToString());
 
-                    string shortName = "ShortName";
+                    string shortName = "shortname";
                     string trackingTag = "";
                     string serverUrl = "";
                     string trackPath = "track/";
@@ -540,7 +540,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
                     tracingService.Trace("Settings Found: " + configurationSettings.Entities.Count.ToString());
 
-                    string shortName = "ShortName";
+                    string shortName = "shortname";
                     string trackingTag = "";
                     string serverUrl = "";
                     string trackPath = "track/";
@@ -594,7 +594,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     // by ";".
                     foreach (Entity emails in recipients.Entities)
                     {
-                        if (emails.Contains("addressused"))
+                        if (emails.Contains("addressused") && emails.Attributes["addressused"] is EntityReference)
                         {
                             fromName += ((EntityReference)emails.Attributes["addressused"]).LogicalName + ";";
                             orgShortReplyVia += ((EntityReference)emails.Attributes["addressused"]).Name + ";";
