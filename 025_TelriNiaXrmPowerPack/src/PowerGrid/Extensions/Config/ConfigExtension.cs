@@ -365,7 +365,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
             {
                 foreach (var em in resp.EntityMetadata)
                 {
-                    if (rel.ReferencingEntity == em.LogicalName)
+                    if (rel.ReferencingEntity == em.LogicalName && em.DisplayCollectionName.UserLocalizedLabel != null)
                     {
                         rel.EntityPluralName = em.DisplayCollectionName.UserLocalizedLabel.Label;
                     }
@@ -1013,7 +1013,8 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
             if (res != null)
             {
                 //Grab display name here so we don't have to do another service call to get it later.
-                entity.EntityDisplay = res.EntityMetadata.DisplayName.UserLocalizedLabel.Label;
+                if (res.EntityMetadata.DisplayName.UserLocalizedLabel != null)
+                    entity.EntityDisplay = res.EntityMetadata.DisplayName.UserLocalizedLabel.Label;
                 return res.EntityMetadata.Privileges;
             }
             else throw new Exception("Failed to get metadata privileges for entity: " + entity.ToString());
