@@ -259,6 +259,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }
