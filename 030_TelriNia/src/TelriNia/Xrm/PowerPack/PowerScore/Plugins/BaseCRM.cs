@@ -72,6 +72,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
         private List<KeyValuePair<string, string>> _componentOutputs = new List<KeyValuePair<string, string>>();
 
+        private readonly object executeLock = new object();
+
         #endregion
 
         /// <summary>
@@ -96,6 +98,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// </remarks>
         public void Execute(IServiceProvider serviceProvider)
         {
+            lock (executeLock)
+            {
             try
             {
                 // With no secure configuration there are no rules, so the plug-in does nothing.
@@ -210,6 +214,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // surfaces to the user as a plug-in error, and the platform operation is rolled
                 // back.
                 throw new InvalidPluginExecutionException(UtilFunctions.GetExceptionMessage(ex));
+            }
             }
         }
 
@@ -954,8 +959,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         }
                     }
                     break;
-                // For number, date and Guid types ToString is never empty, so these hold whenever
-                // the field is in the target, including a null value read as its default.
+                // For number and date types a value equal to its default (zero or year 1) counts
+                // as no data, as in doesNotContainData. Guid ToString is never empty, so that
+                // check holds whenever the field is in the target.
                 case ConditionOperatorLocal.containsData:
                     if (passFieldType == "Picklist" || passFieldType == "string" || passFieldType == "memo")
                     {
@@ -978,7 +984,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     else if (passFieldType == "money" || passFieldType == "decimal")
                     {
                         decimal attributevalueDecimal = entityValues.dDecimalType;
-                        if (!string.IsNullOrEmpty(attributevalueDecimal.ToString()))
+                        if (!string.IsNullOrEmpty(attributevalueDecimal.ToString()) && entityValues.dDecimalType != 0.0m)
                         {
                             flagForResult = true;
                         }
@@ -986,7 +992,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     else if (passFieldType == "int")
                     {
                         Int32 attributevalueInt = entityValues.iIntegerType;
-                        if (!string.IsNullOrEmpty(attributevalueInt.ToString()))
+                        if (!string.IsNullOrEmpty(attributevalueInt.ToString()) && entityValues.iIntegerType != 0)
                         {
                             flagForResult = true;
                         }
@@ -994,14 +1000,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     else if (passFieldType == "double")
                     {
                         double attributevalueDouble = entityValues.dDoubleType;
-                        if (!string.IsNullOrEmpty(attributevalueDouble.ToString()))
+                        if (!string.IsNullOrEmpty(attributevalueDouble.ToString()) && entityValues.dDoubleType != 0.0d)
                         {
                             flagForResult = true;
                         }
                     }
                     else if (passFieldType == "datetime")
                     {
-                        if (!string.IsNullOrEmpty(entityValues.dtDateTimeType.ToString()))
+                        if (!string.IsNullOrEmpty(entityValues.dtDateTimeType.ToString()) && entityValues.dtDateTimeType.Year != 1)
                         {
                             flagForResult = true;
                         }
