@@ -157,7 +157,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 if (targetEnitity == null) return;
                 regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : targetEnitity.Contains("regardingobjectid") ? targetEnitity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
                 messageType = entity.Contains("messagetypecode") ? entity.GetAttributeValue<int>("messagetypecode") : 0;
-                memors = targetEnitity.Contains("subject") ? targetEnitity.GetAttributeValue<string>("subject") : string.Empty;
+                memors = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : targetEnitity.Contains("subject") ? targetEnitity.GetAttributeValue<string>("subject") : string.Empty;
 
             }
             else if (context.PrimaryEntityName == "activitymimeattachment" && context.MessageName == "Create")
@@ -215,14 +215,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 ApplyRuleTo applyRuleTo;
                 if (!Enum.TryParse(rulesApplyTo.ToString(), true, out applyRuleTo)) throw new InvalidPluginExecutionException("Invalid rule target.");
 
-                // A rule whose target matches the regarding record's type is skipped, so scoring
-                // only continues when the target does not match. For example, a Contact rule is
+                // A rule whose target is the other record type is skipped, so scoring only
+                // continues when the target matches. For example, a Lead rule is
                 // not applied to a contact.
-                if (regardingObject.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                if (regardingObject.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Lead))
                 {
                     continue;
                 }
-                if (regardingObject.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                if (regardingObject.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Contact))
                 {
                     continue;
                 }
