@@ -16,16 +16,6 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
         readonly XmlDocument _secureConfiguration;
 
-        string _associateField;
-        string _emailNameAttribute = string.Empty;
-        string _linkNameHiddenAttribute = string.Empty;
-
-        int _pointValue;
-        int _activityOpenedClicked;
-        int _rule;
-
-        Guid _mapping;
-
         #endregion
 
         /// <summary>
@@ -133,6 +123,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             // rules that match the same open both score.
             foreach (XmlElement scoreElement in _secureConfiguration.DocumentElement.ChildNodes)
             {
+                // Per-rule values are kept local so rules and concurrent executions do not share them.
+                int _pointValue = 0, _activityOpenedClicked = 0, _rule = 0;
+                string _associateField = null, _emailNameAttribute = string.Empty, _linkNameHiddenAttribute = string.Empty;
+                Guid _mapping;
+
                 // Mapping, RuleEntityLookupFieldName and Points are required. An element missing
                 // any of them is skipped. A value that is present but malformed throws, which
                 // fails the whole update.
@@ -166,8 +161,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 var rule = (Rule)_rule;
                 var applyRuleTo = (ApplyRuleTo)_activityOpenedClicked;
 
-                if (patientEntity.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Contact)) continue;
-                if (patientEntity.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Lead)) continue;
+                if (patientEntity.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Lead)) continue;
+                if (patientEntity.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Contact)) continue;
 
                 switch (rule)
                 {
