@@ -49,10 +49,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 		public void Execute(IServiceProvider serviceProvider)
 		{
 			IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-			// Any one of these three checks is enough to continue. All three do not have to hold.
+			// All three of these checks must hold to continue.
 			bool shouldRun = context.PrimaryEntityName == A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(2994) 
-				|| context.MessageName == A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3027) 
-				|| context.Stage == BitlyURL.PostOperationStage;
+				&& context.MessageName == A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3027) 
+				&& context.Stage == BitlyURL.PostOperationStage;
 			if (!shouldRun)
 			{
 				return;
