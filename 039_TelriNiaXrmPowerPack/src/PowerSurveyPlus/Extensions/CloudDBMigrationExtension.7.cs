@@ -45,7 +45,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             // selects the same records on repeated calls.
             query_rsp_answer.Orders.Add(new OrderExpression(pow_answer.Fields.CreatedOn, OrderType.Ascending));
 
-            EntityCollection query_rsp_answer_result = _service.RetrieveMultiple(query_rsp_answer);
+            EntityCollection query_rsp_answer_result = RetrieveAllPages(_service, query_rsp_answer);
 
             //Build Answer model
             Answer push_answer = new Answer();
