@@ -43,6 +43,7 @@ namespace TelriNia.Tests.Part035
             Assert.Contains("remove the following notes from the PowerShare Document named 'Offer'", fault.Message);
             Assert.Contains("Price list", fault.Message);
             Assert.Contains("terms.pdf", fault.Message);
+            Assert.DoesNotContain("unknown error", fault.Message);
             Assert.Single(host.Organization.Rows("pops_powersharedocument"));
         }
 
