@@ -143,10 +143,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                     throw new InvalidPluginExecutionException("No Pre-Image - Exiting");
                                 }
                                 var preImage = context.PreEntityImages["Image"];
-                                // The section is read from the pre-image, not the target, so a
-                                // section change made in this update is not pushed; the pre-image
-                                // must include pss_section.
-                                var parent = preImage.GetAttributeValue<EntityReference>("pss_section");
+                                // The section is read from the target when this update changes it,
+                                // and from the pre-image otherwise, which must then include
+                                // pss_section.
+                                var parent = entity.Contains("pss_section") ? entity.GetAttributeValue<EntityReference>("pss_section") : preImage.GetAttributeValue<EntityReference>("pss_section");
                                 if (parent == null || parent.Id == Guid.Empty)
                                 {
                                     throw new InvalidPluginExecutionException("No section - Exiting");
