@@ -363,6 +363,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     {
                         tracingService.Trace("No email address could be found for " + regarding.LogicalName + ".");
                         entity["description"] = "No email address could be found for " + regarding.LogicalName + ".";
+                        return;
                     }
                 }
 
