@@ -203,7 +203,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                         else if (regardingEnt.LogicalName == "lead")
                         {
                             // For this entity the name is stored in a different attribute
-                            regardingName = regardingEnt.Contains("topic") ? regardingEnt.GetAttributeValue<string>("topic") : "";
+                            regardingName = regardingEnt.Contains("subject") ? regardingEnt.GetAttributeValue<string>("subject") : "";
                         }
                     }
                 }
@@ -217,9 +217,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
             htmlBuilder.Append("    </div> ");
             htmlBuilder.Append("    <div class=\"panel - body\"> ");
 
-            // The reference Name is turned into a string even when it is not empty. An empty value
-            // gives an empty description paragraph.
-            string regarding = erRegardingID != null ? string.IsNullOrEmpty(erRegardingID.Name.ToString()) ? "" : erRegardingID.Name.ToString() : "";
+            // A missing or empty reference Name gives an empty description paragraph.
+            string regarding = erRegardingID != null ? string.IsNullOrEmpty(erRegardingID.Name) ? "" : erRegardingID.Name : "";
             htmlBuilder.AppendLine("<div class=\"circle\">");
             htmlBuilder.AppendLine("  <div class=\"circleSVG\">");
             htmlBuilder.AppendLine("<img src=\"\" alt=\"Logo\" style=\"width:30px;height:30px\"></img></div>");
@@ -255,7 +254,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                     // deferred, so the exception surfaces inside the foreach below.
                     var collAnswerCompleted = answerCompletedCollection.Entities.Select(e => new
                     {
-                        AnswerCompletedId = (Guid)((AliasedValue)e.Attributes["answerCompletedId"]).Value,
+                        AnswerCompletedId = (Guid)((AliasedValue)e.Attributes["answerId"]).Value,
                         SurveySectionCompletedId = ((AliasedValue)e.Attributes["surveysectioncompleted.powerpack_surveysectioncompletedid"]).Value.ToString(),
                         SurveyQuestionID = (Guid)((AliasedValue)e.Attributes["surveyquestion.powerpack_surveyquestionid"]).Value,
                         SurveyQuestionText = ((AliasedValue)e.Attributes["surveyquestion.powerpack_questiontext"]).Value.ToString(),
@@ -362,13 +361,6 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                                 htmlBuilder.Append("<label>" + WebUtility.HtmlEncode(answerName) + "</b></label>");
                             }
                         }
-                    }
-                    else
-                    {
-                        // With no matching section records, this closes a div here and on every
-                        // such row. The counts of open and closed tags then depend on how many
-                        // rows had no match.
-                        htmlBuilder.AppendLine(" </div>");
                     }
                     htmlBuilder.AppendLine("<br/>");
                 }
