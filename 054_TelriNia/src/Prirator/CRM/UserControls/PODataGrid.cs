@@ -119,10 +119,9 @@ namespace TelriNia.Prirator.CRM.UserControls
 					{
 						for (int col = 0; col < Columns.Count; col++)
 						{
-							// Only rows on the current page are styled. Rows past the end of the
-							// last page make GetItemAt fail, and the empty catch swallows that,
-							// ending styling for the pass.
-							for (int row = 0; row < source.PageSize; row++)
+							// Only rows on the current page are styled; the last page may hold
+							// fewer than PageSize.
+							for (int row = 0; row < source.Count; row++)
 							{
 								//Set the default Style
 								var style = Application.Current.Resources["CellDefaultStyle"] as Style;
