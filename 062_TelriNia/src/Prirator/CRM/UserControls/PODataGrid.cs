@@ -98,7 +98,7 @@ namespace TelriNia.Prirator.CRM.UserControls
                             //resolve row highlighting by the paged view's indexers, which count from 0 on the current page;
                             int index = 0;
 
-                            while (index < pcv.PageSize)
+                            while (index < pcv.Count)
                             {
                                 Style passedStyle = Application.Current.Resources["oddEntityRow"] as Style;
 
