@@ -687,7 +687,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             }
             else
             {
-                bool flag = false;
+                bool recordCanBeParty = false;
                 string etypeargs = null;
                 if (etn != null)
                 {
@@ -695,37 +695,37 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                     switch (etn)
                     {
                         case "phonecall":
-                            flag = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "account") || (logicalName == "systemuser");
+                            recordCanBeParty = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "account") || (logicalName == "systemuser");
                             break;
 
                         case "task":
                         case "fax":
-                            flag = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "account");
+                            recordCanBeParty = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "account");
                             break;
 
                         case "appointment":
-                            flag = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "systemuser") || (logicalName == "account");
+                            recordCanBeParty = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "systemuser") || (logicalName == "account");
                             break;
 
                         case "email":
-                            flag = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "systemuser");
+                            recordCanBeParty = (logicalName == "contact") || (logicalName == "lead") || (logicalName == "systemuser");
                             break;
 
                         case "letter":
                         case "serviceappointment":
-                            flag = (logicalName == "contact") || (logicalName == "lead");
+                            recordCanBeParty = (logicalName == "contact") || (logicalName == "lead");
                             break;
                     }
                     // The extra query string is URL-encoded once in its own right, since it is
                     // nested inside the outer extraqs parameter. %3d is '=', %26 is '&' and %7b
                     // and %7d are the braces.
-                    etypeargs = flag ? ("?extraqs=%3f_gridType%3d" + this.selectedItem.Key.ToString() + "%26regardingobjectid%3d%7b" + this.selectedItem.Key + "%7d%26regardingobjectidname%3d" + HttpUtility.UrlEncode(this.selectedItem.Value.Name) + "%26regardingobjectidtypecode%3d" + this.selectedItem.Value.EntityMeta.ObjectTypeCode.ToString()) : "";
+                    etypeargs = recordCanBeParty ? ("?extraqs=%3f_gridType%3d" + this.selectedItem.Key.ToString() + "%26regardingobjectid%3d%7b" + this.selectedItem.Key + "%7d%26regardingobjectidname%3d" + HttpUtility.UrlEncode(this.selectedItem.Value.Name) + "%26regardingobjectidtypecode%3d" + this.selectedItem.Value.EntityMeta.ObjectTypeCode.ToString()) : "";
                 }
                 Dictionary<string, object> etypedata = new Dictionary<string, object>();
                 etypedata["regardingid"] = this.selectedItem.Key;
                 etypedata["regardingname"] = this.selectedItem.Value.Name;
                 etypedata["regardingtypecode"] = this.selectedItem.Value.EntityMeta.ObjectTypeCode;
-                if (flag)
+                if (recordCanBeParty)
                 {
                     etypedata["entityname"] = "";
                     etypedata["id"] = this.selectedItem.Key;
@@ -777,11 +777,11 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             {
                 if (!TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.OpenEntityFrom(regarding.TypeName, regarding.ID, null))
                 {
-                    string str = regarding.TypeName.ToLower();
-                    string str2 = "Id%3d%7b" + regarding.ID.ToString() + "%7d";
+                    string typeName = regarding.TypeName.ToLower();
+                    string extraQuery = "Id%3d%7b" + regarding.ID.ToString() + "%7d";
                     // This fallback url on the organization's server is built from the type name
                     // in lower case and the id in braces, encoded inside extraqs.
-                    TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.OpenWindow(TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.GetFullUrl("main.aspx?etn=" + str + "&pagetype=entityrecord&extraqs=" + str2 + "&newWindow=true").ToString());
+                    TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.OpenWindow(TelriNia.Xrm.PowerPack.PowerView.Utils.Helper.GetFullUrl("main.aspx?etn=" + typeName + "&pagetype=entityrecord&extraqs=" + extraQuery + "&newWindow=true").ToString());
                 }
             }
         }
@@ -846,23 +846,23 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
         /// </summary>
         private Guid GetUserId()
         {
-            Guid empty = Guid.Empty;
-            ScriptObject property = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
-            if (property != null)
+            Guid userId = Guid.Empty;
+            ScriptObject currentUser = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
+            if (currentUser != null)
             {
-                ScriptObject obj3 = (ScriptObject) property.GetProperty("userSettings");
-                if (obj3 != null)
+                ScriptObject userSettings = (ScriptObject) currentUser.GetProperty("userSettings");
+                if (userSettings != null)
                 {
-                    ScriptObject obj4 = (ScriptObject) obj3.GetProperty("systemUserId");
-                    if (obj4 != null)
+                    ScriptObject systemUserId = (ScriptObject) userSettings.GetProperty("systemUserId");
+                    if (systemUserId != null)
                     {
-                        ScriptObject obj5 = (ScriptObject) obj4.GetProperty("guidValue");
-                        if (obj5 != null)
+                        ScriptObject guidValue = (ScriptObject) systemUserId.GetProperty("guidValue");
+                        if (guidValue != null)
                         {
                             try
                             {
-                                string input = (string) obj5.Invoke("getValue", new object[0]);
-                                Guid.TryParse(input, out empty);
+                                string input = (string) guidValue.Invoke("getValue", new object[0]);
+                                Guid.TryParse(input, out userId);
                             }
                             catch
                             {
@@ -871,7 +871,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                     }
                 }
             }
-            return empty;
+            return userId;
         }
 
         /// <summary>
@@ -880,22 +880,22 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
         /// </summary>
         private string GetUserIdString()
         {
-            string str = "";
-            ScriptObject property = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
-            if (property != null)
+            string userId = "";
+            ScriptObject currentUser = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
+            if (currentUser != null)
             {
-                ScriptObject obj3 = (ScriptObject) property.GetProperty("userSettings");
-                if (obj3 != null)
+                ScriptObject userSettings = (ScriptObject) currentUser.GetProperty("userSettings");
+                if (userSettings != null)
                 {
-                    ScriptObject obj4 = (ScriptObject) obj3.GetProperty("systemUserId");
-                    if (obj4 != null)
+                    ScriptObject systemUserId = (ScriptObject) userSettings.GetProperty("systemUserId");
+                    if (systemUserId != null)
                     {
-                        ScriptObject obj5 = (ScriptObject) obj4.GetProperty("guidValue");
-                        if (obj5 != null)
+                        ScriptObject guidValue = (ScriptObject) systemUserId.GetProperty("guidValue");
+                        if (guidValue != null)
                         {
                             try
                             {
-                                str = (string) obj5.Invoke("getDashedString", new object[0]);
+                                userId = (string) guidValue.Invoke("getDashedString", new object[0]);
                             }
                             catch
                             {
@@ -904,25 +904,25 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                     }
                 }
             }
-            return str;
+            return userId;
         }
 
         private Guid GetBusinessUnitId()
         {
-            Guid empty = Guid.Empty;
-            ScriptObject property = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
-            if (property != null)
+            Guid businessUnitId = Guid.Empty;
+            ScriptObject currentUser = (ScriptObject) HtmlPage.Window.GetProperty("currentUser");
+            if (currentUser != null)
             {
-                ScriptObject obj3 = (ScriptObject) property.GetProperty("userSettings");
-                if (obj3 != null)
+                ScriptObject userSettings = (ScriptObject) currentUser.GetProperty("userSettings");
+                if (userSettings != null)
                 {
-                    ScriptObject obj4 = (ScriptObject) obj3.GetProperty("businessUnitId");
-                    if (obj4 != null)
+                    ScriptObject businessUnitIdValue = (ScriptObject) userSettings.GetProperty("businessUnitId");
+                    if (businessUnitIdValue != null)
                     {
                         try
                         {
-                            string input = (string) obj4.Invoke("getValue", new object[0]);
-                            Guid.TryParse(input, out empty);
+                            string input = (string) businessUnitIdValue.Invoke("getValue", new object[0]);
+                            Guid.TryParse(input, out businessUnitId);
                         }
                         catch
                         {
@@ -930,70 +930,70 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                     }
                 }
             }
-            return empty;
+            return businessUnitId;
         }
 
         private bool FilterItem(object item)
         {
-            bool flag = true;
-            bool flag2 = true;
-            bool flag3 = true;
-            bool flag4 = true;
+            bool matchesText = true;
+            bool typeSelected = true;
+            bool statusSelected = true;
+            bool matchesLetter = true;
             // The result set wraps the dictionary, so every item handed to the filter is a
             // KeyValuePair keyed by record id.
             KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem> selectedEntry = (KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem>) item;
             if (!string.IsNullOrWhiteSpace(this.filterText))
             {
-                bool flag5 = true;
-                bool flag6 = true;
-                bool flag7 = true;
+                bool nameHasText = true;
+                bool detailHasText = true;
+                bool regardingHasText = true;
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || (selectedEntry.Value.Name.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
-                    flag5 = false;
+                    nameHasText = false;
                 }
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || (selectedEntry.Value.Detail.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
-                    flag6 = false;
+                    detailHasText = false;
                 }
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || (selectedEntry.Value.Regarding.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
-                    flag7 = false;
+                    regardingHasText = false;
                 }
                 // The text filter matches if any of Name, Detail or Regarding contains the text,
                 // ignoring case. A blank or whitespace filter text skips this test, so every item
                 // passes it.
-                flag = ((flag5 || flag6) ? true : flag7);
+                matchesText = ((nameHasText || detailHasText) ? true : regardingHasText);
             }
             // The jump bar letter "all", in any case, and a blank letter both turn the prefix test
             // off. Otherwise an item passes when any of Name, Detail or Regarding starts with the
             // letter.
             if (!string.IsNullOrWhiteSpace(this.jumpBarLetter) && (this.jumpBarLetter.ToLower() != "all"))
             {
-                bool flag8 = true;
-                bool flag9 = true;
-                bool flag10 = true;
+                bool nameStartsWithLetter = true;
+                bool detailStartsWithLetter = true;
+                bool regardingStartsWithLetter = true;
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || !selectedEntry.Value.Name.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    flag8 = false;
+                    nameStartsWithLetter = false;
                 }
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || !selectedEntry.Value.Detail.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    flag9 = false;
+                    detailStartsWithLetter = false;
                 }
                 if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || !selectedEntry.Value.Regarding.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    flag10 = false;
+                    regardingStartsWithLetter = false;
                 }
-                flag4 = ((flag8 || flag9) ? true : flag10);
+                matchesLetter = ((nameStartsWithLetter || detailStartsWithLetter) ? true : regardingStartsWithLetter);
             }
             // Type matching uses EntityMeta.Equals, so the filter list must hold the same
             // EntityMeta instances the view items carry, or equality that compares them by value.
-            flag2 = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(selectedEntry.Value.EntityMeta)) > 0;
-            flag3 = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(selectedEntry.Value.Status)) > 0;
+            typeSelected = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(selectedEntry.Value.EntityMeta)) > 0;
+            statusSelected = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(selectedEntry.Value.Status)) > 0;
             // An item shows only if its type and its status are both ticked in the filter lists
             // and it passes the text and jump bar tests. With nothing ticked in either list, no
             // item passes, so an empty type or status list hides every row.
-            return ((flag2 && flag3) ? (flag && flag4) : false);
+            return ((typeSelected && statusSelected) ? (matchesText && matchesLetter) : false);
         }
 
         /// <summary>
