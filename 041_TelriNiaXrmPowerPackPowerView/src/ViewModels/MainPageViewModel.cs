@@ -75,11 +75,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Yesterday", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Yesterday));
             list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Today", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Today));
             list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("All", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.All));
-            List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> list2 = list;
-            this.createdOnList = list2;
+            this.createdOnList = list;
             this.selectedCreatedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             // Both date pickers share one list instance, so a change to one list shows in both.
-            this.modifiedOnList = list2;
+            this.modifiedOnList = list;
             this.selectedModifiedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             this.includeList = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>> { new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("This Record Only", TelriNia.Xrm.PowerPack.PowerView.Models.Include.ThisRecordOnly), new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("Related (Child) Records", TelriNia.Xrm.PowerPack.PowerView.Models.Include.RelatedChildRecords) };
             this.selectedInclude = Include.RelatedChildRecords;
@@ -265,15 +264,14 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 // ItemCount counts items after filtering and viewItems.Count counts all loaded
                 // items. For example, 12 shown of 40 loaded with more on the server gives "Showing
                 // '12' items of '40+".
-                string[] textArray1 = new string[] { 
+                return string.Concat(new string[] { 
                     (this.resultSet.Count <= 0) ? "No items" : "Showing ", 
                     "'", 
                     this.resultSet.ItemCount.ToString(), 
                     "' items of '", 
                     this.viewItems.Count.ToString(), 
                     (this.hasMoreRecords ? "+" : "")
-                 };
-                return string.Concat(textArray1);
+                 });
             }
         }
 
