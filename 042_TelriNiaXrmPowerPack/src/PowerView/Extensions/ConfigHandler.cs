@@ -1380,8 +1380,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 Query = entityQuerySearch
             };
 
-            var retrieveMetadataChangesResponse = adminService.Execute(retrieveMetadataChangesRequest) as RetrieveMetadataChangesResponse;
-            return retrieveMetadataChangesResponse;
+            return adminService.Execute(retrieveMetadataChangesRequest) as RetrieveMetadataChangesResponse;
         }
         /// <summary>
         /// Loads attributes and relationships of every customizable entity in a single request.
@@ -1435,8 +1434,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 Query = entityQuerySearch
             };
 
-            var retrieveMetadataChangesResponse = adminService.Execute(retrieveMetadataChangesRequest) as RetrieveMetadataChangesResponse;
-            return retrieveMetadataChangesResponse;
+            return adminService.Execute(retrieveMetadataChangesRequest) as RetrieveMetadataChangesResponse;
         }
         /// <summary>
         /// Returns "" rather than null when there is no label in the user's language.
