@@ -826,8 +826,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
 
             var endpointAddress = new EndpointAddress(new Uri(strImageServices));
 
-            var channelFactory = new ChannelFactory<IImage>(basicHttpBinding, endpointAddress);
-            return channelFactory;
+            return new ChannelFactory<IImage>(basicHttpBinding, endpointAddress);
         }
     }
 }

@@ -137,8 +137,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions {
 			}
 			// Extension types with a constructor taking Dictionary<string,string> get the merged
 			// settings from ConfigParams; any other type must have a parameterless constructor.
-			DrariVan ext = (typ.GetConstructor(s_atypDictionary) != null) ? (DrariVan)Activator.CreateInstance(typ,ConfigParams(strName)) : (DrariVan)Activator.CreateInstance(typ);
-			return ext;
+			return (typ.GetConstructor(s_atypDictionary) != null) ? (DrariVan)Activator.CreateInstance(typ,ConfigParams(strName)) : (DrariVan)Activator.CreateInstance(typ);
 		}
 
 		#region IPlugin interface

@@ -753,14 +753,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
         /// </summary>
         public static string CreateEncryptionRGB()
         {
-            string RGB_key = fncRandomString(16, false).ToUpper();
-            return RGB_key;
+            return fncRandomString(16, false).ToUpper();
         }
         public static string CreateEncryptionKey()
         {
             //Get a 32 byte encryption key
-            string enck_key = fncRandomString(32, false).ToUpper();
-            return enck_key;
+            return fncRandomString(32, false).ToUpper();
         }
         /// <summary>
         /// Each character comes from four random bytes taken modulo 26 and offset from 'A'. For
