@@ -71,9 +71,7 @@ namespace Payloads
             };
             var endpointAddressService = new EndpointAddress(uri);
 
-            var client = new PowerWebFormServiceClient(bindingService, endpointAddressService);
-
-            return client;
+            return new PowerWebFormServiceClient(bindingService, endpointAddressService);
         }
 
         public static ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService> CreateLandingPageChannelFactory(string uri)
@@ -91,9 +89,7 @@ namespace Payloads
             };
             var endpointAddress = new EndpointAddress(uri);
 
-            var channelFactory = new ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService>(binding, endpointAddress);
-
-            return channelFactory;
+            return new ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService>(binding, endpointAddress);
         }
     }
 }
