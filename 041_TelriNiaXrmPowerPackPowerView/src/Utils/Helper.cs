@@ -80,11 +80,11 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
         /// </summary>
         public static void CreateNote(Guid id, int type)
         {
-            string id1 = "id=" + id + "&";
-            string type1 = "typename=" + type;
+            string idQuery = "id=" + id + "&";
+            string typeQuery = "typename=" + type;
             // The quick-create form is opened with type code 5, and the same 5 is passed to
             // openWindow.
-            string formUrl = "/work/quickcreate.aspx?etc=5&" + id1 + type1;
+            string formUrl = "/work/quickcreate.aspx?etc=5&" + idQuery + typeQuery;
 
             HtmlWindow window = HtmlPage.Window;
             object result = window.Invoke("openWindow", formUrl, 5);
@@ -158,18 +158,18 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
                     var result = (ScriptObject)sessionitem.Invoke("getItem", type);
                     if (result != null)
                     {
-                        object height1 = result.GetProperty("height");
+                        object dimension = result.GetProperty("height");
 
-                        if (height1 != null)
+                        if (dimension != null)
                         {
-                            height = Convert.ToInt32(height1);
+                            height = Convert.ToInt32(dimension);
                         }
 
-                        height1 = result.GetProperty("width");
+                        dimension = result.GetProperty("width");
 
-                        if (height1 != null)
+                        if (dimension != null)
                         {
-                            width = Convert.ToInt32(height1);
+                            width = Convert.ToInt32(dimension);
                         }
                     }
                 }
