@@ -256,12 +256,12 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         {
                         // The string is handed over as UTF-16 bytes. DataContractJsonSerializer
                         // detects UTF-8 and UTF-16 input by itself when reading.
-                        using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(value)))
+                        using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(value)))
                         {
                             var serializer = new DataContractJsonSerializer(typeof(List<ConfigMapping>));
                             // If several mapping records exist, each one overwrites the previous
                             // result, so the newest by createdon is kept.
-                            configMappingList = (serializer.ReadObject(stream1) as List<ConfigMapping>);
+                            configMappingList = (serializer.ReadObject(stream) as List<ConfigMapping>);
                         }
                         }
                     }
@@ -270,10 +270,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         var value = entity.GetAttributeValue<string>(ATTRIBUTE_VALUE);
                         if (!string.IsNullOrWhiteSpace(value))
                         {
-                        using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(value)))
+                        using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(value)))
                         {
                             var serializer = new DataContractJsonSerializer(typeof(EntityOneViewConfig));
-                            var oneViewConfig = serializer.ReadObject(stream1) as EntityOneViewConfig;
+                            var oneViewConfig = serializer.ReadObject(stream) as EntityOneViewConfig;
                             if (oneViewConfig != null)
                             {
                                 entityOneViewConfigList.Add(oneViewConfig);
@@ -875,18 +875,18 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     // Entities that already have a mapping are skipped, so the first source wins.
                     if (!attributeDictionary.ContainsKey(entityName))
                     {
-                        var attribute1 = GetOldAttributeMetadata(entityName, node.Attribute("navigation").Value, attributeMetadataDictionary, adminService);
-                        var attribute2 = GetOldAttributeMetadata(entityName, node.Attribute("primaryAttribute").Value, attributeMetadataDictionary, adminService);
+                        var nameAttribute = GetOldAttributeMetadata(entityName, node.Attribute("navigation").Value, attributeMetadataDictionary, adminService);
+                        var detailAttribute = GetOldAttributeMetadata(entityName, node.Attribute("primaryAttribute").Value, attributeMetadataDictionary, adminService);
                         // The mapping is stored even if only one of the two attributes resolved.
-                        if (attribute1 != null || attribute2 != null)
+                        if (nameAttribute != null || detailAttribute != null)
                         {
                             var attributeMapping = new AttributeMapping
                             {
-                                Detail = attribute2 == null ? null : attribute2.LogicalName,
-                                DetailType = (AttributeTypeCode)(attribute2 == null ? (int)AttributeTypeCode.String : attribute2.Type),
+                                Detail = detailAttribute == null ? null : detailAttribute.LogicalName,
+                                DetailType = (AttributeTypeCode)(detailAttribute == null ? (int)AttributeTypeCode.String : detailAttribute.Type),
                                 EntityName = entityName,
-                                Name = attribute1 == null ? null : attribute1.LogicalName,
-                                NameType = (AttributeTypeCode)(attribute1 == null ? (int)AttributeTypeCode.String : attribute1.Type)
+                                Name = nameAttribute == null ? null : nameAttribute.LogicalName,
+                                NameType = (AttributeTypeCode)(nameAttribute == null ? (int)AttributeTypeCode.String : nameAttribute.Type)
                             };
                             attributeDictionary.Add(entityName, attributeMapping);
                         }
@@ -911,10 +911,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             {
                 // Each value goes through the same JSON reader as stored setups, and only the
                 // entries that yield an object are added and saved.
-                using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(kvp.Value)))
+                using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(kvp.Value)))
                 {
                     var serializer = new DataContractJsonSerializer(typeof(EntityOneViewConfig));
-                    var oneViewConfig = serializer.ReadObject(stream1) as EntityOneViewConfig;
+                    var oneViewConfig = serializer.ReadObject(stream) as EntityOneViewConfig;
                     if (oneViewConfig != null)
                     {
                         entityOneViewConfigList.Add(oneViewConfig);
@@ -936,10 +936,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 [{""Attribute"":{""Detail"":""firstname"",""DetailType"":7,""EntityName"":""contact"",""Name"":""fullname"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""fullname"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""firstname"",""AttributeType"":7,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""emailaddress1"",""AttributeType"":15,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""telephone1"",""AttributeType"":15,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""contactid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""contact"",""Rows"":[{""ColumnId"":""fullname"",""Header"":""Full Name"",""Type"":14},{""ColumnId"":""firstname"",""Header"":""First Name"",""Type"":7},{""ColumnId"":""emailaddress1"",""Header"":""Email"",""Type"":15},{""ColumnId"":""telephone1"",""Header"":""Business Phone"",""Type"":15}],""Sort"":""\""contact\"".fullname"",""Type"":3,""View"":""Potential Customer View""}},{""Attribute"":{""Detail"":""emailaddress1"",""DetailType"":15,""EntityName"":""account"",""Name"":""name"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""name"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""emailaddress1"",""AttributeType"":15,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""telephone1"",""AttributeType"":15,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""accountid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""account"",""Rows"":[{""ColumnId"":""name"",""Header"":""Account Name"",""Type"":14},{""ColumnId"":""emailaddress1"",""Header"":""Email"",""Type"":15},{""ColumnId"":""telephone1"",""Header"":""Business Phone"",""Type"":15}],""Sort"":""\""account\"".name"",""Type"":3,""View"":""Potential Customer View""}},{""Attribute"":{""Detail"":""subjecttitle"",""DetailType"":15,""EntityName"":""subject"",""Name"":""title"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""title"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""subjecttitle"",""AttributeType"":15,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""subjectid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""subject"",""Rows"":[{""ColumnId"":""title"",""Header"":""Article Title"",""Type"":14},{""ColumnId"":""subjecttitle"",""Header"":""Subject"",""Type"":15}],""Sort"":""\""subject\"".title"",""Type"":3,""View"":""Knowledge Base Subject Articles""}},{""Attribute"":{""Detail"":""contact.fullname"",""DetailType"":14,""EntityName"":""incident"",""Name"":""title"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""title"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""fullname"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":""primarycontactid"",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""createdon"",""AttributeType"":21,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""incidentid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""incident"",""Rows"":[{""ColumnId"":""title"",""Header"":""Title"",""Type"":14},{""ColumnId"":""fullname"",""Header"":""Primary Contact"",""Type"":14},{""ColumnId"":""createdon"",""Header"":""Created On"",""Type"":21}],""Sort"":""\""incident\"".title"",""Type"":3,""View"":""Active Cases""}},{""Attribute"":{""Detail"":""a_f63ee206d2e9e5118019005056aa6b25.fullname"",""DetailType"":14,""EntityName"":""opportunity"",""Name"":""name"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""name"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""fullname"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""estimatedclosedate"",""AttributeType"":21,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""opportunityid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""opportunity"",""Rows"":[{""ColumnId"":""name"",""Header"":""Topic"",""Type"":14},{""ColumnId"":""fullname"",""Header"":""Contact"",""Type"":14},{""ColumnId"":""estimatedclosedate"",""Header"":""Est. Close Date"",""Type"":21}],""Sort"":""\""opportunity\"".name"",""Type"":3,""View"":""Closed Opportunities View""}},{""Attribute"":{""Detail"":""contact.fullname"",""DetailType"":14,""EntityName"":""opportunity"",""Name"":""name"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""name"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""fullname"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""estimatedclosedate"",""AttributeType"":21,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""opportunityid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""opportunity"",""Rows"":[{""ColumnId"":""name"",""Header"":""Topic"",""Type"":14},{""ColumnId"":""fullname"",""Header"":""Contact"",""Type"":14},{""ColumnId"":""estimatedclosedate"",""Header"":""Est. Close Date"",""Type"":21}],""Sort"":""\""opportunity\"".name"",""Type"":3,""View"":""Open Opportunities""}},{""Attribute"":{""Detail"":""contact.modifiedon"",""DetailType"":17,""EntityName"":""task"",""Name"":""subject"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""subject"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""modifiedon"",""AttributeType"":17,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":""modifiedonbehalfby"",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""description"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""targethistoryid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""task"",""Rows"":[{""ColumnId"":""subject"",""Header"":""Subject"",""Type"":14},{""ColumnId"":""modifiedon"",""Header"":""Last Updated By"",""Type"":17},{""ColumnId"":""description"",""Header"":""Description"",""Type"":14}],""Sort"":""\""task\"".modifiedon"",""Type"":3,""View"":""Marketing List Activities""}},{""Attribute"":{""Detail"":""subjecttitle"",""DetailType"":14,""EntityName"":""knowledgearticle"",""Name"":""title"",""NameType"":14},""ReadingPane"":{""Columns"":[{""Attribute"":""title"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":true,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""subjecttitle"",""AttributeType"":14,""Display"":true,""PageOffset"":-1,""Primary"":false,""RelationshipName"":""subject_knowledgearticles"",""Type"":null,""UsePSName"":false,""year"":null},{""Attribute"":""knowledgearticleid"",""AttributeType"":0,""Display"":false,""PageOffset"":-1,""Primary"":false,""RelationshipName"":"""",""Type"":null,""UsePSName"":false,""year"":null}],""EntityName"":""knowledgearticle"",""Rows"":[{""ColumnId"":""title"",""Header"":""Article Title"",""Type"":14},{""ColumnId"":""subjecttitle"",""Header"":""Subject"",""Type"":14}],""Sort"":""\""knowledgearticle\"".modifiedon"",""Type"":3,""View"":""Active Articles""}}]
 ";
             List<ConfigMapping> defaultMappingList = null;
-            using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(mappingString)))
+            using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(mappingString)))
             {
                 var serializer = new DataContractJsonSerializer(typeof(List<ConfigMapping>));
-                defaultMappingList = serializer.ReadObject(stream1) as List<ConfigMapping>;
+                defaultMappingList = serializer.ReadObject(stream) as List<ConfigMapping>;
             }
             if (defaultMappingList != null)
             {
@@ -1244,10 +1244,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     jsonString = entities.Entities[0].GetAttributeValue<string>(ATTRIBUTE_VALUE);
                     if (!string.IsNullOrWhiteSpace(jsonString))
                     {
-                        using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
+                        using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
                         {
                             var serializer = new DataContractJsonSerializer(typeof(List<ConfigMapping>));
-                            configMappingList = serializer.ReadObject(stream1) as List<ConfigMapping>;
+                            configMappingList = serializer.ReadObject(stream) as List<ConfigMapping>;
                         }
                     }
                 }
@@ -1309,19 +1309,19 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 }
                 if (!string.IsNullOrWhiteSpace(configJson))
                 {
-                    using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(configJson)))
+                    using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(configJson)))
                     {
                         var serializer = new DataContractJsonSerializer(typeof(EntityOneViewConfig));
-                        entityOneViewConfig = serializer.ReadObject(stream1) as EntityOneViewConfig;
+                        entityOneViewConfig = serializer.ReadObject(stream) as EntityOneViewConfig;
                     }
                 }
                 if (!string.IsNullOrWhiteSpace(mappingJson))
                 {
                     List<ConfigMapping> mappingList = null;
-                    using (var stream1 = new MemoryStream(Encoding.Unicode.GetBytes(mappingJson)))
+                    using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(mappingJson)))
                     {
                         var serializer = new DataContractJsonSerializer(typeof(List<ConfigMapping>));
-                        mappingList = serializer.ReadObject(stream1) as List<ConfigMapping>;
+                        mappingList = serializer.ReadObject(stream) as List<ConfigMapping>;
                     }
                     if (mappingList != null)
                     {
