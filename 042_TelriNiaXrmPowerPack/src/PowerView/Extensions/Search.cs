@@ -507,7 +507,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 {
                     var r = entityList[i];
 
-                    if (r.Type == "1:N" || r.Type == "N:1")
+                    if (r.Type == ConfigHandler.RELATIONSHIP_TYPE_ONETOMANY || r.Type == ConfigHandler.RELATIONSHIP_TYPE_MANYTOONE)
                     {
                         // For 1:N and N:1 the arguments read as: from Entity2.Attribute2 to
                         // Entity1.Attribute1.
