@@ -108,7 +108,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
         public Boolean Save()
         {
 
-            bool flag = false;
+            bool saveNeeded = false;
             try
             {
                 foreach (RecordConfig rc in _recordsConfig)
@@ -117,12 +117,12 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                     // they are; their presence alone is enough to trigger a save.
                     if (rc.Flag == RecordConfigFlag.Delete)
                     {
-                        flag = true;
+                        saveNeeded = true;
                         continue;
                     }
                     if (rc.Flag == RecordConfigFlag.Create)
                     {
-                        flag = true;
+                        saveNeeded = true;
                         // A record marked Create gets its XML regenerated from the current tree
                         // without comparing, because it has no saved value to compare against.
                         rc.Value = GenerateXml(rc.ParentItem);
@@ -139,7 +139,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                             rc.Flag = RecordConfigFlag.Ignore;
                             continue;
                         }
-                        flag = true;
+                        saveNeeded = true;
                         rc.Value = xml;
                         rc.Flag = RecordConfigFlag.Update;
                     }
@@ -147,7 +147,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                 // The save request runs only when at least one record needs a write or a delete.
                 // The return value tells the caller whether one was started, not whether it
                 // succeeded.
-                if (flag)
+                if (saveNeeded)
                 {
                     IsBusy = true;
                     Progress = "Saving Configurations";
@@ -163,7 +163,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
             }
             // If GenerateXml throws partway through the loop, the flag may already be true and
             // earlier records already changed, yet no save has been sent.
-            return flag;
+            return saveNeeded;
         } 
 
         /// <summary>
