@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
-using Payloads;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 {

@@ -4,7 +4,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
 
-namespace Payloads
+namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
     internal static class WebFormServiceHelper
     {
