@@ -384,7 +384,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             dataHandler.PropertyChanged += this.OnDataHandlerPropertyChanged;
 
             // Save record configurations.
-            bool success = dataHandler.Save();
+            dataHandler.Save();
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
                         ParentItem parent = (ParentItem)selectedItem;
                         // Children of a removed parent go with it in the tree. Only the parent's
                         // record configuration is updated below.
-                        bool removed = this._parentList.Remove(parent);
+                        this._parentList.Remove(parent);
 
                         // Update the records configs
                         DeleteParentRecordConfig(parent);
@@ -513,7 +513,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
                         ChildItem child = (ChildItem)selectedItem;
                         // Deleting a child only changes the tree. Record configurations are kept
                         // per parent.
-                        bool removed = child.Parent.Children.Remove(child);
+                        child.Parent.Children.Remove(child);
                     }
                 }
             }
