@@ -205,9 +205,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             ConfigSaveRequest objReturn = null;
             using (MemoryStream ms = new MemoryStream(System.Text.UnicodeEncoding.Unicode.GetBytes(strConfigJson)))
             {
-                DataContractJsonSerializer obj = new DataContractJsonSerializer(typeof(ConfigSaveRequest));
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ConfigSaveRequest));
 
-                objReturn = obj.ReadObject(ms) as ConfigSaveRequest;
+                objReturn = serializer.ReadObject(ms) as ConfigSaveRequest;
             }
             return objReturn;
         }
