@@ -62,15 +62,15 @@ public class GoToWebinarApi
     /// <param name="organizerKey">GoToWebinar client organizerKey</param>
     public bool IsAccessTokenValid(string accessToken, string organizerKey)
     {
-        bool b = false;
+        bool isValid = false;
         try
         {
             // Any exception, including a non-success status, is reported as false rather than
             // thrown.
-            b = new GoToWebinarApi(accessToken).GetWebinars(organizerKey).Success;
+            isValid = new GoToWebinarApi(accessToken).GetWebinars(organizerKey).Success;
         }
-        catch (Exception ex) { return b; }
-        return b;
+        catch (Exception ex) { return isValid; }
+        return isValid;
     }
     /// <summary>
     /// Sets the access token of the API class

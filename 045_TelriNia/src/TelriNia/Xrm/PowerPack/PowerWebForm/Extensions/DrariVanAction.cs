@@ -190,13 +190,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions {
 				string strReturnValue = ext.Execute(strParameter,pvdr,svc);
 				SetReturnValue(ctx,strExtensionName,strReturnValue);
 			} catch (FaultException<OrganizationServiceFault> ex) {
-				string str = ex.Message;
+				string message = ex.Message;
 				if (ex.Detail != null && !string.IsNullOrWhiteSpace(ex.Detail.Message)) {
-					str += " " + ex.Detail.Message;
+					message += " " + ex.Detail.Message;
 				}
 				// Errors come back as the fake record's value instead of failing the query.
 				// strExtensionName is null if the failure came before a name was matched.
-				SetReturnValue(ctx,strExtensionName,DrariVan.ReportError(str));
+				SetReturnValue(ctx,strExtensionName,DrariVan.ReportError(message));
 			} catch (Exception ex) {
 				SetReturnValue(ctx,strExtensionName,DrariVan.ReportError(ex.Message));
 			}
