@@ -4,7 +4,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
 
-namespace Payloads
+namespace TelriNia.Xrm.PowerPack.PowerWebForm
 {
     internal static class WebFormServiceHelper
     {
@@ -71,9 +71,7 @@ namespace Payloads
             };
             var endpointAddressService = new EndpointAddress(uri);
 
-            var client = new PowerWebFormServiceClient(bindingService, endpointAddressService);
-
-            return client;
+            return new PowerWebFormServiceClient(bindingService, endpointAddressService);
         }
 
         public static ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService> CreateLandingPageChannelFactory(string uri)
@@ -91,9 +89,7 @@ namespace Payloads
             };
             var endpointAddress = new EndpointAddress(uri);
 
-            var channelFactory = new ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService>(binding, endpointAddress);
-
-            return channelFactory;
+            return new ChannelFactory<TelriNia.Xrm.PowerPack.PowerWebForm.ILandingPageService>(binding, endpointAddress);
         }
     }
 }
