@@ -7,6 +7,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Query;
     using TelriNia.Xrm.PowerPack.PowerWebForm.Staging;
+    using Payloads;
 
     public class PowerWebForm : IPlugin
     {

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
+using Payloads;
 
 namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
 {

@@ -4,7 +4,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
 
-namespace TelriNia.Xrm.PowerPack.PowerWebForm
+namespace Payloads
 {
     internal static class WebFormServiceHelper
     {
