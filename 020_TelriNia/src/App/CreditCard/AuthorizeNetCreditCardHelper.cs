@@ -118,7 +118,7 @@ namespace App.CreditCard
 				card.Token = decryptString(card.EncryptedToken, _config.Rgb, _config.Key);
 				// The decrypted token is the customer profile id and payment profile id separated
 				// by '|'. Only the first part is needed to delete the whole customer profile.
-				string[] array = card.Token.Split('|');
+				string[] tokenParts = card.Token.Split('|');
 				CustomerGateway customerGateway;
 				// Mode is compared lower-cased, so the configured value matches regardless of
 				// case.
@@ -130,15 +130,15 @@ namespace App.CreditCard
 				{
 					if (!(_mode.ToLower() == StringTable.Get(17203)))
 					{
-						string item2 = StringTable.Get(17212);
-						log.Forced(item2);
-						throw new InvalidPluginExecutionException(item2);
+						string unknownModeMessage = StringTable.Get(17212);
+						log.Forced(unknownModeMessage);
+						throw new InvalidPluginExecutionException(unknownModeMessage);
 					}
 					customerGateway = CreateGateway(_accountNumber, _transactionKey, ServiceMode.Test, log);
 				}
 				log.Info(StringTable.Get(17352));
 				log.Trace(StringTable.Get(17413));
-				if (customerGateway.DeleteCustomer(array[0]))
+				if (customerGateway.DeleteCustomer(tokenParts[0]))
 				{
 					encryptionResponse.message = StringTable.Get(17494);
 					encryptionResponse.isSuccessful = true;
@@ -148,15 +148,15 @@ namespace App.CreditCard
 					log.Forced(StringTable.Get(17557));
 					return encryptionResponse;
 				}
-				string item3 = StringTable.Get(17638);
-				log.Forced(item3);
-				throw new InvalidPluginExecutionException(item3);
+				string deleteRefusedMessage = StringTable.Get(17638);
+				log.Forced(deleteRefusedMessage);
+				throw new InvalidPluginExecutionException(deleteRefusedMessage);
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				string text = StringTable.Get(17842) + arg;
-				log.Forced(text);
-				throw new InvalidPluginExecutionException(text);
+				string message = StringTable.Get(17842) + ex;
+				log.Forced(message);
+				throw new InvalidPluginExecutionException(message);
 			}
 		}
 
@@ -313,13 +313,13 @@ namespace App.CreditCard
 				// card.Token must already hold the decrypted "profileId|paymentProfileId" form.
 				// Fewer than two parts throws IndexOutOfRangeException, which is caught below as a
 				// failed transaction.
-				var array = card.Token.Split(new char[]
+				var tokenParts = card.Token.Split(new char[]
 				{
 					'|'
 				});
 				var profileIds = new TripleRecord();
-				profileIds.FirstText = array[0];
-				profileIds.SecondText = array[1];
+				profileIds.FirstText = tokenParts[0];
+				profileIds.SecondText = tokenParts[1];
 				IGatewayResponse gatewayResponse = null;
 				// Any operation other than the refund value is treated as a sale.
 				if (operation.ToLower() == StringTable.Get(15754))
@@ -340,9 +340,9 @@ namespace App.CreditCard
 						gatewayResponse = AuthorizeAndCaptureOrder(card, invoiceNumber, total, profileIds, log);
 						log.Trace(StringTable.Get(19381));
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						return Utility.failTransaction(StringTable.Get(19462) + ex2.Message, log);
+						return Utility.failTransaction(StringTable.Get(19462) + ex.Message, log);
 					}
 				}
 				// A null gateway response still produces a response carrying the invoice number,
@@ -372,7 +372,7 @@ namespace App.CreditCard
 			log.Info(StringTable.Get(19693));
 			var profileIds = new TripleRecord();
 			var response = new createCustomerProfileResponse();
-			var input = string.Empty;
+			var message = string.Empty;
 			var encryptionResponse = new EncryptionResponse();
 			encryptionResponse.isSuccessful = false;
 			try
@@ -388,10 +388,10 @@ namespace App.CreditCard
 				if (card.NameOnCard.Length > 20)
 				{
 					merchantCustomerId = card.NameOnCard.Substring(0, 19);
-					input = StringTable.Get(19772);
-					input += StringTable.Get(19803);
-					input = input + StringTable.Get(19935) + merchantCustomerId + StringTable.Get(19992);
-					log.Forced(input);
+					message = StringTable.Get(19772);
+					message += StringTable.Get(19803);
+					message = message + StringTable.Get(19935) + merchantCustomerId + StringTable.Get(19992);
+					log.Forced(message);
 				}
 				else
 				{
@@ -416,9 +416,9 @@ namespace App.CreditCard
 				profile.email = card.Email;
 				profile.merchantCustomerId = merchantCustomerId;
 				profile.paymentProfiles = paymentProfiles;
-				input = StringTable.Get(19772);
-				input += StringTable.Get(20095);
-				log.Trace(input);
+				message = StringTable.Get(19772);
+				message += StringTable.Get(20095);
+				log.Trace(message);
 				var request = new createCustomerProfileRequest();
 				request.profile = profile;
 				// The response may carry a customer profile id even when creation failed, so the
@@ -436,19 +436,19 @@ namespace App.CreditCard
 					token = token + profileIds.FirstText + StringTable.Get(2811);
 					token = token + profileIds.SecondText + StringTable.Get(2811);
 					encryptionResponse.encryptedToken = encryptString(token, _config.Rgb, _config.Key);
-					input = StringTable.Get(20203);
-					input = input + StringTable.Get(20268) + response.messages.message[0].code + StringTable.Get(20092);
-					input = input + StringTable.Get(20279) + response.messages.message[0].text;
-					input = DateTime.Now + StringTable.Get(20085) + input;
+					message = StringTable.Get(20203);
+					message = message + StringTable.Get(20268) + response.messages.message[0].code + StringTable.Get(20092);
+					message = message + StringTable.Get(20279) + response.messages.message[0].text;
+					message = DateTime.Now + StringTable.Get(20085) + message;
 					// Caps the message at 249 characters once it exceeds 250. For example, a
 					// 300-character message keeps its first 249.
-					if (input.Length > 250)
+					if (message.Length > 250)
 					{
-						input = input.Substring(0, 249);
+						message = message.Substring(0, 249);
 					}
-					log.Forced(input);
+					log.Forced(message);
 					encryptionResponse.isSuccessful = true;
-					encryptionResponse.message = input;
+					encryptionResponse.message = message;
 					encryptionResponse.code = response.messages.message[0].code;
 					encryptionResponse.isValidToken = true;
 					encryptionResponse.refId = response.refId;
@@ -457,10 +457,10 @@ namespace App.CreditCard
 				}
 				else
 				{
-					input = StringTable.Get(20290);
-					input = input + StringTable.Get(20422) + response.messages.message[0].code;
-					input = input + StringTable.Get(20437) + response.messages.message[0].text;
-					log.Forced(input);
+					message = StringTable.Get(20290);
+					message = message + StringTable.Get(20422) + response.messages.message[0].code;
+					message = message + StringTable.Get(20437) + response.messages.message[0].text;
+					log.Forced(message);
 					encryptionResponse.cardNumber = card.CardNumber;
 					encryptionResponse.isSuccessful = false;
 					encryptionResponse.message = DateTime.Now + StringTable.Get(20085) + response.messages.message[0].code + StringTable.Get(20466) + response.messages.message[0].text;
@@ -488,7 +488,7 @@ namespace App.CreditCard
 			log.Info(StringTable.Get(20687));
 			var encryptionResponse = new EncryptionResponse();
 			encryptionResponse.isSuccessful = false;
-			var input = string.Empty;
+			var message = string.Empty;
 			var paymentText = string.Empty;
 			var profileText = string.Empty;
 			var profileCode = string.Empty;
@@ -502,18 +502,18 @@ namespace App.CreditCard
 			{
 				if (!string.IsNullOrWhiteSpace(card.Token))
 				{
-					var array = card.Token.Split(new char[]
+					var tokenParts = card.Token.Split(new char[]
 					{
 						'|'
 					});
-					profileIds.FirstText = array[0];
-					profileIds.SecondText = array[1];
+					profileIds.FirstText = tokenParts[0];
+					profileIds.SecondText = tokenParts[1];
 				}
 				else
 				{
-					input = StringTable.Get(20766) + card.NameOnCard + StringTable.Get(20813);
-					input += StringTable.Get(20902);
-					log.Forced(input);
+					message = StringTable.Get(20766) + card.NameOnCard + StringTable.Get(20813);
+					message += StringTable.Get(20902);
+					log.Forced(message);
 					// This path returns a token built from new ids, replacing whatever the caller
 					// held.
 					return CreateCustomerProfile(card, log);
@@ -553,12 +553,12 @@ namespace App.CreditCard
 				// leaves isSuccessful false and clears the token.
 				if (profileResponse != null && profileCode != StringTable.Get(20190))
 				{
-					var arg = StringTable.Get(21112);
-					arg += StringTable.Get(21145);
-					arg = arg + StringTable.Get(20422) + profileCode + StringTable.Get(21248) + profileText;
+					var profileError = StringTable.Get(21112);
+					profileError += StringTable.Get(21145);
+					profileError = profileError + StringTable.Get(20422) + profileCode + StringTable.Get(21248) + profileText;
 					encryptionResponse.isValidToken = false;
 					encryptionResponse.code = profileCode;
-					encryptionResponse.message = arg;
+					encryptionResponse.message = profileError;
 					encryptionResponse.encryptedToken = string.Empty;
 					encryptionResponse.cardNumber = card.CardNumber;
 					return encryptionResponse;
@@ -596,21 +596,21 @@ namespace App.CreditCard
 				}
 				if (paymentResponse != null && paymentCode != StringTable.Get(20190))
 				{
-					var arg2 = StringTable.Get(21112);
-					arg2 += StringTable.Get(21273);
-					arg2 = arg2 + StringTable.Get(20422) + paymentCode + StringTable.Get(21248) + paymentText;
-					log.Forced(arg2);
+					var paymentError = StringTable.Get(21112);
+					paymentError += StringTable.Get(21273);
+					paymentError = paymentError + StringTable.Get(20422) + paymentCode + StringTable.Get(21248) + paymentText;
+					log.Forced(paymentError);
 					encryptionResponse.isValidToken = false;
 					encryptionResponse.code = paymentCode;
-					encryptionResponse.message = arg2;
+					encryptionResponse.message = paymentError;
 					return encryptionResponse;
 				}
-				var input3 = string.Empty;
-				input3 = StringTable.Get(21392);
-				input3 = input3 + StringTable.Get(20268) + profileCode + StringTable.Get(20092);
-				input3 = input3 + StringTable.Get(20279) + profileText;
-				input3 = DateTime.Now + StringTable.Get(20085) + input3;
-				log.Forced(input3);
+				var resultMessage = string.Empty;
+				resultMessage = StringTable.Get(21392);
+				resultMessage = resultMessage + StringTable.Get(20268) + profileCode + StringTable.Get(20092);
+				resultMessage = resultMessage + StringTable.Get(20279) + profileText;
+				resultMessage = DateTime.Now + StringTable.Get(20085) + resultMessage;
+				log.Forced(resultMessage);
 				var token = string.Empty;
 				token = token + profileIds.FirstText + StringTable.Get(2811);
 				token = token + profileIds.SecondText + StringTable.Get(2811);
@@ -619,15 +619,15 @@ namespace App.CreditCard
 				encryptionResponse.encryptedToken = encryptString(token, _config.Rgb, _config.Key);
 				encryptionResponse.isSuccessful = true;
 				encryptionResponse.isValidToken = true;
-				encryptionResponse.message = input3;
+				encryptionResponse.message = resultMessage;
 				encryptionResponse.code = profileCode;
 				encryptionResponse.cardNumber = card.CardNumber;
 				// The 249-character cap is applied after the message has been assigned, so the
 				// response field is overwritten with the shortened text.
-				if (input3.Length > 250)
+				if (resultMessage.Length > 250)
 				{
-					input3 = input3.Substring(0, 249);
-					encryptionResponse.message = input3;
+					resultMessage = resultMessage.Substring(0, 249);
+					encryptionResponse.message = resultMessage;
 				}
 				return encryptionResponse;
 			}
@@ -788,14 +788,14 @@ namespace App.CreditCard
 			transactionResponse.isSuccessful = false;
 			try
 			{
-				var text = string.Empty;
+				var message = string.Empty;
 				// orderNumber and transactionID are filled only for the approved response code. A
 				// decline returns isSuccessful false without them.
 				if (gatewayResponse.ResponseCode == StringTable.Get(4542))
 				{
 					log.Forced(StringTable.Get(22076) + gatewayResponse.TransactionID);
 					transactionResponse.isSuccessful = true;
-					text = StringTable.Get(22195);
+					message = StringTable.Get(22195);
 					transactionResponse.orderNumber = invoiceNumber;
 					transactionResponse.transactionID = gatewayResponse.TransactionID;
 				}
@@ -803,13 +803,13 @@ namespace App.CreditCard
 				{
 					log.Forced(StringTable.Get(22218));
 					transactionResponse.isSuccessful = false;
-					text = StringTable.Get(22303);
+					message = StringTable.Get(22303);
 				}
-				text = text + StringTable.Get(22322) + gatewayResponse.ResponseCode;
-				text = text + StringTable.Get(21248) + gatewayResponse.Message;
-				log.Forced(text);
+				message = message + StringTable.Get(22322) + gatewayResponse.ResponseCode;
+				message = message + StringTable.Get(21248) + gatewayResponse.Message;
+				log.Forced(message);
 				var now = DateTime.Now;
-				transactionResponse.message = text;
+				transactionResponse.message = message;
 				// Refunds also record the order number they reverse.
 				if (operation.ToLower() == StringTable.Get(15754))
 				{
@@ -817,9 +817,9 @@ namespace App.CreditCard
 				}
 				transactionResponse.transactionDate = now;
 				transactionResponse.actualEnd = now;
-				text = StringTable.Get(22357) + text;
-				text += StringTable.Get(22460);
-				log.Info(text);
+				message = StringTable.Get(22357) + message;
+				message += StringTable.Get(22460);
+				log.Info(message);
 				return transactionResponse;
 			}
 			catch (Exception ex)
@@ -837,8 +837,8 @@ namespace App.CreditCard
 			try
 			{
 				var now = DateTime.Now;
-				var text = StringTable.Get(22713);
-				transactionResponse.message = text;
+				var message = StringTable.Get(22713);
+				transactionResponse.message = message;
 				if (operation.ToLower() == StringTable.Get(15754))
 				{
 					transactionResponse.returnOrderNumber = previousOrderNumber;
@@ -846,9 +846,9 @@ namespace App.CreditCard
 				transactionResponse.orderNumber = invoiceNumber;
 				transactionResponse.transactionDate = now;
 				transactionResponse.actualEnd = now;
-				text = StringTable.Get(22857);
-				text += StringTable.Get(22976);
-				log.Forced(text);
+				message = StringTable.Get(22857);
+				message += StringTable.Get(22976);
+				log.Forced(message);
 				return transactionResponse;
 			}
 			catch (Exception ex)
@@ -895,13 +895,13 @@ namespace App.CreditCard
 			}
 			creditCardType.cardNumber = card.CardNumber;
 			creditCardType.expirationDate = expirationDate;
-			var array = new customerPaymentProfileType[1];
-			array[0] = new customerPaymentProfileType();
-			array[0].payment = new paymentType();
-			array[0].payment.Item = creditCardType;
-			array[0].billTo = address.ToAPIType();
+			var paymentProfiles = new customerPaymentProfileType[1];
+			paymentProfiles[0] = new customerPaymentProfileType();
+			paymentProfiles[0].payment = new paymentType();
+			paymentProfiles[0].payment.Item = creditCardType;
+			paymentProfiles[0].billTo = address.ToAPIType();
 			log.Trace(StringTable.Get(23217));
-			return array;
+			return paymentProfiles;
 		}
 
 		/// <summary>
@@ -910,16 +910,16 @@ namespace App.CreditCard
 		/// </summary>
 		private string GenerateInvoiceNumber()
 		{
-			var text = string.Empty;
-			var text2 = string.Empty;
+			var invoiceNumber = string.Empty;
+			var timestamp = string.Empty;
 			var utcNow = DateTime.UtcNow;
-			text2 += utcNow.ToString(StringTable.Get(23276));
-			if (text2.Length < 20)
+			timestamp += utcNow.ToString(StringTable.Get(23276));
+			if (timestamp.Length < 20)
 			{
-				text2 = text2 + GetRandomCharacters(20 - text2.Length);
-				text = text2;
+				timestamp = timestamp + GetRandomCharacters(20 - timestamp.Length);
+				invoiceNumber = timestamp;
 			}
-			return text;
+			return invoiceNumber;
 		}
 
 		/// <summary>
@@ -942,21 +942,21 @@ namespace App.CreditCard
 		private static string GetRandomCharacters(int length)
 		{
 			var result = string.Empty;
-			var list = new List<char>();
+			var collected = new List<char>();
 			var pattern = StringTable.Get(23315);
 			do
 			{
 				var guid = Guid.NewGuid();
 				var characters = new Regex(pattern).Replace(guid.ToString(), "").ToCharArray().ToList<char>();
-				foreach (char item in characters)
+				foreach (char character in characters)
 				{
-					list.Add(item);
+					collected.Add(character);
 				}
-			} while (list.Count < length);
+			} while (collected.Count < length);
 			var i = 0;
 			do
 			{
-				result += list[i].ToString();
+				result += collected[i].ToString();
 				i++;
 			} while (result.Length < length);
 			return result;
