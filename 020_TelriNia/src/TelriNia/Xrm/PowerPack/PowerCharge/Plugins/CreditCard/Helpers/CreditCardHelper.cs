@@ -31,8 +31,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             config.Key = Utility.getParameter("powercharge_key",service, log);
 
             // Debug option to Log to trace table 
-            string log1 = Utility.getParameter("powercharge_logtype", service, log);
-            if (log1 == "Debug" || log1 == "Quit on Error")
+            string logType = Utility.getParameter("powercharge_logtype", service, log);
+            if (logType == "Debug" || logType == "Quit on Error")
             {
                 config.debug = true;
             }
@@ -54,9 +54,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 returnEntity = context.PreEntityImages["CardPreImage"];
             else
             {
-                string log0 = "EXCEPTION: The plugin requires a Pre-Image that was not provided by the calling entity.";
+                string message = "EXCEPTION: The plugin requires a Pre-Image that was not provided by the calling entity.";
                 abortPlugin = true;
-                log.Forced(log0);
+                log.Forced(message);
             }
             return returnEntity;
         }
@@ -106,11 +106,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                             expyear = yearnow.Substring(0, 2) + expyear;
                             if (Convert.ToInt32(yearnow) > Convert.ToInt32(expyear) || Convert.ToInt32(expyear) > DateTime.Now.AddYears(50).Year)
                             {
-                                string log2 = "INVALID: Expiration Year ";
-                                log2 += "must be between '";
-                                log2 = log2 + DateTime.Now.Year.ToString() + "' and '" + DateTime.Now.AddYears(50).Year.ToString();
-                                log2 += "'.";
-                                log.Forced(log2);
+                                string message = "INVALID: Expiration Year ";
+                                message += "must be between '";
+                                message = message + DateTime.Now.Year.ToString() + "' and '" + DateTime.Now.AddYears(50).Year.ToString();
+                                message += "'.";
+                                log.Forced(message);
                                 isValid = false; 
                                 return isValid; 
                             }
@@ -684,8 +684,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 if (retrieveConfig.Entities.Count == 1)
                 {
                     string strgatway = retrieveConfig.Entities[0]["powercharge_name"].ToString();
-                    string[] array0 = strgatway.Split(' ');
-                    gateway = GetPaymentGateway(array0[0], log);
+                    string[] nameWords = strgatway.Split(' ');
+                    gateway = GetPaymentGateway(nameWords[0], log);
                 }
                 else if (retrieveConfig.Entities.Count == 0)
                 {
@@ -699,8 +699,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 {
                     Entity AuthConfig = Utility.getOldestRecord(retrieveConfig);
                     string strgatway = AuthConfig["powercharge_name"].ToString();
-                    string[] array0 = strgatway.Split(' ');
-                    gateway = GetPaymentGateway(array0[0], log);
+                    string[] nameWords = strgatway.Split(' ');
+                    gateway = GetPaymentGateway(nameWords[0], log);
                 }
 
                 log.Info("GATEWAY : Setting gateway for the default configuration check.");
@@ -787,13 +787,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         /// <summary>
         /// Returns the Payment Gateway identifier values
         /// </summary>
-        /// <param name="str"></param>
+        /// <param name="gatewayName"></param>
         /// <returns></returns>
-        private PaymentGateway GetPaymentGateway(string str, Logs log)
+        private PaymentGateway GetPaymentGateway(string gatewayName, Logs log)
         {
             PaymentGateway gateway = new PaymentGateway();
             log.Info("setting gateway enumerations based on configuration item Mode settings.");
-            switch (str.ToLower())
+            switch (gatewayName.ToLower())
             {
                 case "authorizenet":
                 case "auth.net":
@@ -817,7 +817,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     gateway.gatewayValue = 936710002;
                     break;
                 default:
-                    string log0 = "WARNING: " + str.ToLower() + " is not a valid gateway";
+                    string log0 = "WARNING: " + gatewayName.ToLower() + " is not a valid gateway";
                     log.Forced(log0);
                     return null;
             }
