@@ -280,8 +280,7 @@ namespace App.CreditCard
 			{
 				if (card.SelectedGateway != CreditCardGatewaysEnum.AuthorizeNet)
 				{
-					string item = StringTable.Get(18960);
-					return Utility.failTransaction(item, log);
+					return Utility.failTransaction(StringTable.Get(18960), log);
 				}
 				// The invoice number is generated before any validation, so a failed call still
 				// consumes one.
@@ -303,8 +302,7 @@ namespace App.CreditCard
 				}
 				else
 				{
-					string item2 = StringTable.Get(19110);
-					return Utility.failTransaction(item2, log);
+					return Utility.failTransaction(StringTable.Get(19110), log);
 				}
 				// The returned gateway is not kept. The call is made only for its side effect of
 				// creating _httpXmlUtility in the chosen mode, which RefundOrder and

@@ -338,8 +338,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
         private DateTime UnixTimeStampToDateTime(int unixTimeStamp)
         {
             DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            DateTime time = dateTime.AddSeconds(unixTimeStamp);
-            return time;
+            return dateTime.AddSeconds(unixTimeStamp);
         }
 
         private T JsonParser<T>(string json)

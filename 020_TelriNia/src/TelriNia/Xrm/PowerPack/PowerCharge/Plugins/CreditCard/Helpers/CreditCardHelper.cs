@@ -233,16 +233,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 }
                 else
                 {
-                    string log5 = "INVALID: '" + card.NameOnCard + "' Security Token attribute not found.";
-                    log.Forced(log5);
+                    log.Forced("INVALID: '" + card.NameOnCard + "' Security Token attribute not found.");
                     return null;
                 }
 
                 card.IsValidToken = Convert.ToBoolean(objCreditCard["powercharge_validtoken"]);
                 if (!card.IsValidToken)
                 {
-                    string log6 = "INVALID: '" + card.NameOnCard + "' invalid_token == false.";
-                    log.Forced(log6);
+                    log.Forced("INVALID: '" + card.NameOnCard + "' invalid_token == false.");
                     return null;
                 }
 
@@ -605,8 +603,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             {
                 if (!entity.Contains("powercharge_cardreferenceid"))
                 {
-                    string log1 = "EXCEPTION : Doesn't have card reference attribute.";
-                    log.Forced(log1);
+                    log.Forced("EXCEPTION : Doesn't have card reference attribute.");
                     return null;
                 }
 
@@ -817,8 +814,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     gateway.gatewayValue = 936710002;
                     break;
                 default:
-                    string log0 = "WARNING: " + gatewayName.ToLower() + " is not a valid gateway";
-                    log.Forced(log0);
+                    log.Forced("WARNING: " + gatewayName.ToLower() + " is not a valid gateway");
                     return null;
             }
 
