@@ -319,7 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 CardItem.SelectedGateway = (CreditCardGatewaysEnum)Gateway.gatewayValue;
 
                 //Check if currency is required and apply if so.
-                if (Gateway.gatewayValue == 936710002)
+                if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.Stripe)
                 {
                     // Only the gateway with this value needs a currency. For the others, a blank
                     // currency is ignored.
@@ -369,7 +369,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 // the branches makes no call, and the prepared response is written unchanged.
                 if (discardTransaction)
                 {
-                    if (Gateway.gatewayValue == 936710000) //ePN Gateway
+                    if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.ePN) //ePN Gateway
                     {
                         String accountId = Utility.getParameter(PPCCGatewayEPNParams.STR_Param_EpnAccount, service, Log);
                         String restrictKey = Utility.getParameter(PPCCGatewayEPNParams.STR_Param_EpnAccountHash, service, Log);
@@ -380,7 +380,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         if (tndr == MessageType_Authorize) transactionResponse = new EpnHelper(accountId, restrictKey, profileId, config).Sale(CardItem, tot,  Log);
                         else transactionResponse = new EpnHelper(accountId, restrictKey, profileId, config).Refund(CardItem, tot, origOrderNum, origTransId, Log);
                     }
-                    else if (Gateway.gatewayValue == 936710011) //Helcim Gateway
+                    else if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.Helcim) //Helcim Gateway
                     {
                         String accountId = Utility.getParameter(PPCCGatewayHelcimParams.STR_Param_Helcim_AccountId, service, Log);
                         String token = Utility.getParameter(PPCCGatewayHelcimParams.STR_Param_Helcim_Token, service, Log);
@@ -393,7 +393,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                             accountId, token, terminalId, url, config).Refund(CardItem, tot, origOrderNum, origTransId, Log);
 
                     }
-                    else if (Gateway.gatewayValue == 100000001) //Bambora Gateway
+                    else if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.Bambora) //Bambora Gateway
                     {
                         String merchantId = Utility.getParameter(PPCCGatewayBamboraParams.STR_Param_Bambora_MerchantId, service, Log);
                         String paymentsPasscode = Utility.getParameter(PPCCGatewayBamboraParams.STR_Param_Bambora_PaymentsPasscode, service, Log);
@@ -403,7 +403,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         if (tndr == MessageType_Authorize) transactionResponse = new BamboraGatewayClient(merchantId, paymentsPasscode, profilesPasscode, url, config).ProcessSale(CardItem, tot, Log);
                         else transactionResponse = new BamboraGatewayClient(merchantId, paymentsPasscode, profilesPasscode, url, config).ProcessSaleWithOrder(CardItem, tot, origOrderNum, origTransId, Log);
                     }
-                    else if (Gateway.gatewayValue == 936710001) //Authorize.Net Gateway
+                    else if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.AuthorizeNet) //Authorize.Net Gateway
                     {
                         String login = Utility.getParameter(PPCCGatewayAuthorizeParams.STR_Param_Authorize_login, service, Log);
                         String trankey = Utility.getParameter(PPCCGatewayAuthorizeParams.STR_Param_Authorize_trankey, service, Log);
@@ -412,7 +412,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         if (tndr == MessageType_Authorize) transactionResponse = new AuthorizeNetCreditCardHelper(login, trankey, url, config).Sale(CardItem, tot, Log);
                         else transactionResponse = new AuthorizeNetCreditCardHelper(login, trankey, url, config).Refund(CardItem, tot, origOrderNum, origTransId, Log);
                     }
-                    else if (Gateway.gatewayValue == 936710002) //Stripe Gateway
+                    else if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.Stripe) //Stripe Gateway
                     {
                         String secretKey = Utility.getParameter(PPCCGatewayStripeParams.STR_Param_Stripe_SecretKey, service, Log);
 

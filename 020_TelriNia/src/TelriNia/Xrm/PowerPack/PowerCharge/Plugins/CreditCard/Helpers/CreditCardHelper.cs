@@ -306,10 +306,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         {
             String[] remove;
             switch (gatewayValue) {
-                case 100000002:
+                case (int)CreditCardGatewaysEnum.BrainTree:
                     remove = new string[] { " ", "'"};
                     break;
-                case 936710000:
+                case (int)CreditCardGatewaysEnum.ePN:
                     remove = new string[] { " ", "'"};
                     break;
                 default:
@@ -545,41 +545,41 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 log.Trace("GATEWAY: Incoming Gateway Value found.");
                 switch (option_gateway.Value)
                 {
-                    case 100000003:
+                    case (int)CreditCardGatewaysEnum.SelectGateway:
                         gateway.gatewayName = CreditCardGatewaysEnum.SelectGateway.ToString();
-                        gateway.gatewayValue = 100000003;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.SelectGateway;
                         break;
                     case 100000000:
                         log.Trace("No defined gateway has been found on the Credit Card form. Searching PowerCharge Configurations for Gateways.");
                         gateway = getDefaultGateway(entity, gateway, service, log);
                         break;
-                    case 936710001:
+                    case (int)CreditCardGatewaysEnum.AuthorizeNet:
                         gateway.gatewayName = CreditCardGatewaysEnum.AuthorizeNet.ToString();
-                        gateway.gatewayValue = 936710001;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.AuthorizeNet;
                         log.Trace("GATEWAY: gateway = AuthorizeNet");
                         break;
-                    case 936710011:
+                    case (int)CreditCardGatewaysEnum.Helcim:
                         gateway.gatewayName = CreditCardGatewaysEnum.Helcim.ToString();
-                        gateway.gatewayValue = 936710011;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Helcim;
                         log.Trace("GATEWAY: gateway = Helcim");
                         break;
-                    case 100000001:
+                    case (int)CreditCardGatewaysEnum.Bambora:
                         gateway.gatewayName = CreditCardGatewaysEnum.Bambora.ToString();
-                        gateway.gatewayValue = 100000001;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Bambora;
                         log.Trace("GATEWAY: gateway = Bambora");
                         break;
-                    case 100000002:
+                    case (int)CreditCardGatewaysEnum.BrainTree:
                         gateway.gatewayName = CreditCardGatewaysEnum.BrainTree.ToString();
-                        gateway.gatewayValue = 100000002; 
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.BrainTree; 
                         break;
-                    case 936710000:
+                    case (int)CreditCardGatewaysEnum.ePN:
                         gateway.gatewayName = CreditCardGatewaysEnum.ePN.ToString();
-                        gateway.gatewayValue = 936710000;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.ePN;
                          log.Trace("GATEWAY: gateway = ePN");
                         break;
-                    case 936710002:
+                    case (int)CreditCardGatewaysEnum.Stripe:
                         gateway.gatewayName = CreditCardGatewaysEnum.Stripe.ToString();
-                        gateway.gatewayValue = 936710002;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Stripe;
                         log.Trace("GATEWAY: gateway = Stripe");
                         break;
                 }
@@ -795,23 +795,23 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 case "authorizenet":
                 case "auth.net":
                     gateway.gatewayName = CreditCardGatewaysEnum.AuthorizeNet.ToString();
-                    gateway.gatewayValue = 936710001;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.AuthorizeNet;
                     break;
                 case "helcim":
                     gateway.gatewayName = CreditCardGatewaysEnum.Helcim.ToString();
-                    gateway.gatewayValue = 936710011;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Helcim;
                     break;
                 case "bambora":
                     gateway.gatewayName = CreditCardGatewaysEnum.Bambora.ToString();
-                    gateway.gatewayValue = 100000001;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Bambora;
                     break;
                 case "epn":
                     gateway.gatewayName = CreditCardGatewaysEnum.ePN.ToString();
-                    gateway.gatewayValue = 936710000;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.ePN;
                     break;
                 case "stripe":
                     gateway.gatewayName = CreditCardGatewaysEnum.Stripe.ToString();
-                    gateway.gatewayValue = 936710002;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Stripe;
                     break;
                 default:
                     log.Forced("WARNING: " + gatewayName.ToLower() + " is not a valid gateway");

@@ -416,9 +416,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
 
             OptionSetValue transactionStatus = new OptionSetValue();
             if (transactionResponse.isSuccessful)
-                transactionStatus.Value = 936710000;
+                transactionStatus.Value = (int)Enums.TransactionStatusEnum.Responded;
             else
-                transactionStatus.Value = 936710001;
+                transactionStatus.Value = (int)Enums.TransactionStatusEnum.Rejected;
 
 
             if (transactionResponse.message.Length > 250)
