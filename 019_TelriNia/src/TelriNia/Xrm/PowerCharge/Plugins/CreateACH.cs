@@ -76,8 +76,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             var helper = new ACHHelper();
             var _utility = Utility.Instance;
             var achRecordItem = new ACHRecordItem();
-            var path = string.Empty;
-            var certPassword = string.Empty;
+            var currency = string.Empty;
+            var accountCountry = string.Empty;
             EncryptionResponse tokenResponse = new EncryptionResponse();
 
             //checking for fields.
@@ -99,22 +99,22 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 return linkedEntity;
             }
             achRecordItem.SelectedGateway = (PowerPack.PowerCharge.Plugins.ACH.Enums.ACHGatewaysEnum)gateway.gatewayValue;
-            path = "";
-            certPassword = "";
+            currency = "";
+            accountCountry = "";
             achRecordItem.IsVerified = false;
             if (gateway.gatewayValue == 936710002)
             {
-                if (!string.IsNullOrEmpty(path))
+                if (!string.IsNullOrEmpty(currency))
                 {
-                    achRecordItem.Currency = path;
+                    achRecordItem.Currency = currency;
                 }
                 else
                 {
                     Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: No currency supplied", logs), logs);
                 }
-                if (!string.IsNullOrEmpty(certPassword))
+                if (!string.IsNullOrEmpty(accountCountry))
                 {
-                    achRecordItem.AccountCountry = certPassword;
+                    achRecordItem.AccountCountry = accountCountry;
                 }
                 else
                 {
