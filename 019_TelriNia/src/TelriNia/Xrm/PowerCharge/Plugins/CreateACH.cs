@@ -3,6 +3,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Models;
+using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Enums;
 
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
@@ -92,7 +93,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             logs.Info("Checking Gateway");
             gateway = helper.DefineGateway(linkedEntity, service, logs);
             // Only Authorize.Net and Stripe are handled below; any other gateway fails the encryption.
-            encryptionFailed = gateway == null || (gateway.gatewayValue != 936710000 && gateway.gatewayValue != 936710002);
+            encryptionFailed = gateway == null || (gateway.gatewayValue != (int)ACHGatewaysEnum.AuthorizeNet && gateway.gatewayValue != (int)ACHGatewaysEnum.Stripe);
             if (encryptionFailed)
             {
                 Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: No supported gateway", logs), logs);
@@ -102,7 +103,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             currency = "";
             accountCountry = "";
             achRecordItem.IsVerified = false;
-            if (gateway.gatewayValue == 936710002)
+            if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
             {
                 if (!string.IsNullOrEmpty(currency))
                 {
@@ -127,14 +128,14 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
 
 
-            if (gateway.gatewayValue == 936710000)
+            if (gateway.gatewayValue == (int)ACHGatewaysEnum.AuthorizeNet)
             {
                 var publicKey = Utility.getParameter("pubkey", service, logs);
                 var apiKey = Utility.getParameter("apiKey", service, logs);
                 var apiSecret = Utility.getParameter("apiSecret", service, logs);
                 tokenResponse = new AchPayments.AuthorizeNetAchHelper(publicKey, apiKey, apiSecret, configuration).CreateToken(achRecordItem, logs);
             }
-            else if (gateway.gatewayValue == 936710002)
+            else if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
             {
                 var transactionKey = Utility.getParameter("transkey", service, logs);
                 tokenResponse = new AchPayments.StripeAchHelper(transactionKey, configuration).CreateToken(achRecordItem, logs);

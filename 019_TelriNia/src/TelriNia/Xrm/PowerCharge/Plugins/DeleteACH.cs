@@ -179,7 +179,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 Configuration _achConfig = achHelper.getConfig(_service, _tracing);
 
                 // :::: if payment gateway is BluePay
-                if (_paymentGateway.gatewayValue == 936710000)
+                if (_paymentGateway.gatewayValue == (int)ACHGatewaysEnum.AuthorizeNet)
                 {
                     //:::: Delete Transaction for BluePay
                     #region ::::Variables
@@ -197,7 +197,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 }
 
-                else if (_paymentGateway.gatewayValue == 936710002)
+                else if (_paymentGateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
                 {
                     //:::: Delete Transaction for FluidPay
                     #region ::::Variables

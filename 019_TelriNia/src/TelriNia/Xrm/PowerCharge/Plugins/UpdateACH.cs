@@ -162,7 +162,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // get selected gateway
                 gatewayEntity = helper.DefineGateway(target, service, Logger);
                 // Only Authorize.Net and Stripe are handled below; any other gateway fails.
-                isFailed = gatewayEntity == null || (gatewayEntity.gatewayValue != (int)Enums.ACHGatewaysEnum.AuthorizeNet && gatewayEntity.gatewayValue != 936710002);
+                isFailed = gatewayEntity == null || (gatewayEntity.gatewayValue != (int)Enums.ACHGatewaysEnum.AuthorizeNet && gatewayEntity.gatewayValue != (int)Enums.ACHGatewaysEnum.Stripe);
 
                 if (isFailed)
                 {
@@ -189,7 +189,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     AuthorizeNetAchHelper authNet = new AuthorizeNetAchHelper(apiLoginID, transactionKey, refID, connectionInfo);
                     encryption = authNet.UpdateTokenDetails(entityItem, Logger);
                 }
-                else if(gatewayEntity.gatewayValue == 936710002)
+                else if(gatewayEntity.gatewayValue == (int)Enums.ACHGatewaysEnum.Stripe)
                 {
                     // The currency and country are forced to USD and US for this gateway,
                     // overriding any values read from the record.

@@ -345,11 +345,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
             string[] arrRemoveThese;
             switch (gatewayValue)
             {
-                case 100000001:
-                case 100000002:
+                case (int)ACHGatewaysEnum.Bambora:
+                case (int)ACHGatewaysEnum.BrainTree:
                     arrRemoveThese = new string[] { @"\r", @"\n" };
                     break;
-                case 936710003:
+                case (int)ACHGatewaysEnum.ePN:
                     arrRemoveThese = new string[] { @"\r", @"\n" };
                     break;
                 default:
