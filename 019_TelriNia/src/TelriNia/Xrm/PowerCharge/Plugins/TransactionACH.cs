@@ -338,8 +338,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           logger.Trace("Transaction was DECLINED. Setting it as Error...");
         }
 
-        transaction["paam_verifiedstatus"] = (object)transactiontypeCode;
-        transaction["statuscode"] = (object)statecode;
+        transaction["paam_verifiedstatus"] = transactiontypeCode;
+        transaction["statuscode"] = statecode;
 
         logger.Trace("Updating record...");
 
@@ -349,10 +349,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
       {
         // Any exception inside Verify ends here. The message is stored on the record and the state
         // is set to Error, so the caller's Update still runs.
-        transaction["paam_exceptionmessagefromgateway"] = (object)("Error parsing the response from the merchant/gateway. Message: " + e.Message);
-        transaction["paam_verifiedstatus"] = (object)transactiontypeCode;
+        transaction["paam_exceptionmessagefromgateway"] = "Error parsing the response from the merchant/gateway. Message: " + e.Message;
+        transaction["paam_verifiedstatus"] = transactiontypeCode;
         statecode.Value = (int)TransactionStatusCode.CompletedOtherFailure;
-        transaction["statuscode"] = (object)statecode;
+        transaction["statuscode"] = statecode;
         logger.Forced("Error parsing the response from the merchant/gateway. Message: " + e.Message);
         return transaction;
       }
