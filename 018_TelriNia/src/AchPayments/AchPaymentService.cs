@@ -61,10 +61,10 @@ namespace AchPayments
                 OptionSetValue achType = liveEntity.GetAttributeValue<OptionSetValue>("zusam_achtype");
                 switch (achType.Value)
                 {
-                    case 936710000:
+                    case (int)TransactionType_ACH.Charge:
                         formParameters.TransactionType = TransactionType_ACH.Charge;
                         break;
-                    case 936710001:
+                    case (int)TransactionType_ACH.Refund:
                         formParameters.TransactionType = TransactionType_ACH.Refund;
                         break;
                     default:
@@ -154,7 +154,7 @@ namespace AchPayments
             // Only a record whose ACH type is the charge option (936710000, the same value
             // BuildTransaction maps to Charge) can be refunded. The transaction ID is checked
             // here, before any gateway call is built.
-            if (originalType.Value != 936710000)
+            if (originalType.Value != (int)TransactionType_ACH.Charge)
                 throw new Exception("Only a charge transaction can be refunded!");
             if (!originalOrderEntity.Contains("zusam_authorizetransactionid"))
                 throw new Exception("Could not locate the transaction ID for the order you're attempting to refund!");

@@ -189,7 +189,7 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
 
                 DateTime now = DateTime.Now;
                 
-                Settings.objStatusCode.Value = 936710001;
+                Settings.objStatusCode.Value = (int)Order_StatusCode.Cancelled;
                 if (Settings.IsReturn) Settings.Entity["powobj_transactiontype"] = Convert.ToString(Settings.returnOrderNum);
 
                 Settings.Entity["powobj_result"] = message;

@@ -243,14 +243,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
                             Logger.Log_Forced(strLog, logList, service);
                             if (process == ProcessName.EncryptACH || process == ProcessName.UpdateACH)
                             {
-                                var optionsetValue = new OptionSetValue(936710000);
+                                var optionsetValue = new OptionSetValue((int)Gateways_ACH.AuthorizeNet);
                                 entity["po_aba_gateway"] = optionsetValue;
                             }
                             return Gateways_ACH.AuthorizeNet;
                         case "embedded":
                             if (process == ProcessName.EncryptACH || process == ProcessName.UpdateACH)
                             {
-                                var optionsetValue = new OptionSetValue(936710000);
+                                var optionsetValue = new OptionSetValue((int)Gateways_ACH.AuthorizeNet);
                                 entity["po_aba_gateway"] = optionsetValue;
                             }
                             return Gateways_ACH.AuthorizeNet;
