@@ -1042,8 +1042,8 @@ namespace AchPayments
             // from the bytes. A null reply makes GetBytes throw.
             using (var ms = new MemoryStream(Encoding.Unicode.GetBytes(jsonresponse)))
             {
-                var obj = new DataContractJsonSerializer(typeof(T));
-                return (T)obj.ReadObject(ms);
+                var serializer = new DataContractJsonSerializer(typeof(T));
+                return (T)serializer.ReadObject(ms);
             }
 
         }

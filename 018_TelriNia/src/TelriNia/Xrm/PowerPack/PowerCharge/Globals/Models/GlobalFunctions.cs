@@ -209,8 +209,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
 
                 //Get CustomerProfileId
                 var strEncryptedText = (string)entity["rsip_datastoragefield"];
-                var str = DecryptString(strEncryptedText, crmSettings.EncryptionRGB, crmSettings.EncryptionKey);
-                var strSplit = str.Split('|');
+                var strDecryptedText = DecryptString(strEncryptedText, crmSettings.EncryptionRGB, crmSettings.EncryptionKey);
+                var strSplit = strDecryptedText.Split('|');
 
                 if (cgw.DeleteCustomer(strSplit[0]))
                     Logger.Log_Forced("Customer Profile has been Deleted", logList, service);
