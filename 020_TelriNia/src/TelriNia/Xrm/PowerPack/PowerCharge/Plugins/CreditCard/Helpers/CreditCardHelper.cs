@@ -665,18 +665,18 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 EntityCollection retrieveConfig = new EntityCollection();
                 log.Trace("GATEWAY: No defined gateway has been found in the form - AS NATIVE. Searching TelriNia Configurations for Gateways.");
 
-                Entity config1 = Utility.getConfigRecord("ePN Configuration", service, log);
-                Entity config2 = Utility.getConfigRecord("Bambora Configuration", service, log);
-                Entity config3 = Utility.getConfigRecord("Auth.net Configuration", service, log);
-                Entity config4 = Utility.getConfigRecord("Helcim Configuration", service, log);
-                Entity config5 = Utility.getConfigRecord("Stripe Configuration", service, log);
+                Entity epnConfig = Utility.getConfigRecord("ePN Configuration", service, log);
+                Entity bamboraConfig = Utility.getConfigRecord("Bambora Configuration", service, log);
+                Entity authorizeNetConfig = Utility.getConfigRecord("Auth.net Configuration", service, log);
+                Entity helcimConfig = Utility.getConfigRecord("Helcim Configuration", service, log);
+                Entity stripeConfig = Utility.getConfigRecord("Stripe Configuration", service, log);
 
 
-                if (config1 != null) retrieveConfig.Entities.Add(config1);
-                if (config3 != null) retrieveConfig.Entities.Add(config3);
-                if (config2 != null) retrieveConfig.Entities.Add(config2);
-                if (config4 != null) retrieveConfig.Entities.Add(config4);
-                if (config5 != null) retrieveConfig.Entities.Add(config5);
+                if (epnConfig != null) retrieveConfig.Entities.Add(epnConfig);
+                if (authorizeNetConfig != null) retrieveConfig.Entities.Add(authorizeNetConfig);
+                if (bamboraConfig != null) retrieveConfig.Entities.Add(bamboraConfig);
+                if (helcimConfig != null) retrieveConfig.Entities.Add(helcimConfig);
+                if (stripeConfig != null) retrieveConfig.Entities.Add(stripeConfig);
 
                 if (retrieveConfig.Entities.Count == 1)
                 {
