@@ -144,12 +144,12 @@ namespace AchPayments
         private static string GenerateRandomString(int length)
         {
             string strReturn = string.Empty;
-            List<char> c = new List<char>();
+            List<char> collected = new List<char>();
             string pattern = "[^a-zA-Z0-9_]+"; int i = 0, len = 0;
-            do { Guid g = Guid.NewGuid(); List<char> g2 = new System.Text.RegularExpressions.Regex(pattern).Replace(g.ToString(), "").ToCharArray().ToList(); foreach (char gc in g2) { c.Add(gc); } len = c.Count; } while (len < length);
+            do { Guid guid = Guid.NewGuid(); List<char> characters = new System.Text.RegularExpressions.Regex(pattern).Replace(guid.ToString(), "").ToCharArray().ToList(); foreach (char character in characters) { collected.Add(character); } len = collected.Count; } while (len < length);
             // The loop stops once the result reaches length. This relies on the first loop having
             // collected at least that many characters.
-            i = 0; do { strReturn = strReturn + c[i].ToString(); i++; } while (strReturn.Length < length);
+            i = 0; do { strReturn = strReturn + collected[i].ToString(); i++; } while (strReturn.Length < length);
             return strReturn;
         }
 
