@@ -1000,8 +1000,8 @@ namespace AchPayments
                 {
                     // The form is written as ASCII bytes, so any non-ASCII character in a field
                     // reaches the gateway as '?'.
-                    Byte[] data2 = System.Text.Encoding.ASCII.GetBytes(data);
-                    stream.Write(data2, 0, data2.Length);
+                    Byte[] bytes = System.Text.Encoding.ASCII.GetBytes(data);
+                    stream.Write(bytes, 0, bytes.Length);
                     stream.Close();
                 }
                 using (WebResponse response = request.GetResponse())

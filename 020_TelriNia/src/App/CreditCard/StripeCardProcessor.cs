@@ -437,9 +437,9 @@ namespace App.CreditCard
                 using (var streamWriter = request.GetRequestStream())
                 {
 
-                    byte[] data2;
-                    data2 = Encoding.ASCII.GetBytes(data);
-                    streamWriter.Write(data2, 0, data2.Length);
+                    byte[] bytes;
+                    bytes = Encoding.ASCII.GetBytes(data);
+                    streamWriter.Write(bytes, 0, bytes.Length);
                     streamWriter.Close();
                 }
 

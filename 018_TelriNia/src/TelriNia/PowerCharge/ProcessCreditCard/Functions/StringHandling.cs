@@ -18,12 +18,12 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
                 if (originalString.Contains('='))
                 {
                     string[] originalstringarray;
-                    string stringToMask2 = "";
+                    string maskedString = "";
 
                     originalstringarray = originalString.Split('=');
                     originalstringarray[1] = StringResources.GetString(16352) + originalstringarray[1].Substring(originalstringarray[1].Length - 4);
-                    stringToMask2 = originalstringarray[0] + StringResources.GetString(2749) + originalstringarray[1];
-                    originalString = stringToMask2;
+                    maskedString = originalstringarray[0] + StringResources.GetString(2749) + originalstringarray[1];
+                    originalString = maskedString;
                 }
                 else
                     if (!maskAll)

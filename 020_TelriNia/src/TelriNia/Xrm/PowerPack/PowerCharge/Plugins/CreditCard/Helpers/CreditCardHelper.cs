@@ -347,10 +347,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 }
                 using (WebResponse webResponse = objRequest.GetResponse())
                 {
-                    Stream stream2 = webResponse.GetResponseStream();
+                    Stream responseStream = webResponse.GetResponseStream();
                     Encoding encode = System.Text.Encoding.UTF8;
-                    StreamReader reader2 = new StreamReader(stream2, encode);
-                    results = reader2.ReadToEnd();
+                    StreamReader reader = new StreamReader(responseStream, encode);
+                    results = reader.ReadToEnd();
                 }
                 return results;
             }
