@@ -321,15 +321,15 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
                 fncLog_Forced(message, Settings, tracingService);
                 tracingService.Trace("Function fncLog_Exception Finished");
             }
-            catch (Exception ex2)//something bad happened in the logger itself
+            catch (Exception loggerEx)//something bad happened in the logger itself
             {
                 // Get Method throwing the Exception
-                MethodBase s = ex2.GetBaseException().TargetSite;
+                MethodBase failingMethod = loggerEx.GetBaseException().TargetSite;
 
                 string message = "Exception in fncLog_Exception Method: ";
-                message = message + "Type: " + ex2.GetType().ToString();
-                message = message + " | Source: " + ex2.Source.ToString();
-                message = message + " | Message: " + ex2.Message.ToString();
+                message = message + "Type: " + loggerEx.GetType().ToString();
+                message = message + " | Source: " + loggerEx.Source.ToString();
+                message = message + " | Message: " + loggerEx.Message.ToString();
                 fncLog_Forced(message, Settings, tracingService);
                 tracingService.Trace("Function fncLog_Exception Finished with exception");
             }

@@ -199,13 +199,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Logging
                 this.Log_Forced(mesgError, logReference, process, logList, service);
                 return retError;
             }
-            catch (Exception ex1)
+            catch (Exception loggerEx)
             {
-                string mesgError2 = process + " - ";
-                mesgError2 = mesgError2 + "Exception Type: " + ex1.GetType().ToString();
-                mesgError2 = mesgError2 + " - Method: " + ex1.Source.ToString();
-                mesgError2 = mesgError2 + " - Message: " + ex1.Message.ToString();
-                this.Log_Forced(mesgError2, logReference, process, logList, service);
+                string loggerError = process + " - ";
+                loggerError = loggerError + "Exception Type: " + loggerEx.GetType().ToString();
+                loggerError = loggerError + " - Method: " + loggerEx.Source.ToString();
+                loggerError = loggerError + " - Message: " + loggerEx.Message.ToString();
+                this.Log_Forced(loggerError, logReference, process, logList, service);
                 return "Failed to Write messages to Log";
             }
         }

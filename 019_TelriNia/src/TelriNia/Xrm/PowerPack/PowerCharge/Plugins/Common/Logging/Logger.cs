@@ -229,10 +229,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Logging
                 // log.
                 return strInnerMessage;
             }
-            catch (Exception ex2)
+            catch (Exception loggerEx)
             {
                 string strError = process + " - Error Logging Exception - Exception Type: ";
-                strError += ex2.GetType().ToString() + ", Source: " + ex2.Source.ToString() + ", Exception Message: " + ex2.Message.ToString();
+                strError += loggerEx.GetType().ToString() + ", Source: " + loggerEx.Source.ToString() + ", Exception Message: " + loggerEx.Message.ToString();
                 // If this call throws, the exception escapes to the caller, because nothing
                 // catches it here.
                 Log_Forced(strError, logReference, process, service);
