@@ -126,14 +126,14 @@ namespace AchPayments
         /// </summary>
         private string GenerateOrderNumber()
         {
-            string r = string.Empty, rv = string.Empty;
+            string orderNumber = string.Empty, timestamp = string.Empty;
             DateTime dtn = DateTime.UtcNow;
-            rv = rv + dtn.ToString("yyyyMMddHHmmss");
-            if (rv.Length < 20)
+            timestamp = timestamp + dtn.ToString("yyyyMMddHHmmss");
+            if (timestamp.Length < 20)
             {
-                r = rv = rv + GenerateRandomString(20 - rv.Length);
+                orderNumber = timestamp = timestamp + GenerateRandomString(20 - timestamp.Length);
             }
-            return r;
+            return orderNumber;
         }
 
         /// <summary>

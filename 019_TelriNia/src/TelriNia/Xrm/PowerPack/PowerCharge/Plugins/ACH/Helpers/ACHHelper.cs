@@ -757,8 +757,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                 if (colRecords.Entities.Count == 1)
                 {
                     string name = colRecords.Entities[0]["pcharge_name"].ToString();
-                    string[] gw = name.Split(' ');
-                    gateway = DefaultGatewayAssignment(gw[0], log);
+                    string[] nameWords = name.Split(' ');
+                    gateway = DefaultGatewayAssignment(nameWords[0], log);
 
                 }
                 else if (colRecords.Entities.Count == 0)
@@ -775,8 +775,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
                 {
                     Entity oldest = Utility.getOldestRecord(colRecords);
                     string name = oldest["pcharge_name"].ToString();
-                    string[] gw = name.Split(' ');
-                    gateway = DefaultGatewayAssignment(gw[0], log);
+                    string[] nameWords = name.Split(' ');
+                    gateway = DefaultGatewayAssignment(nameWords[0], log);
                 }
 
                 log.Info("Not using another gateway; therefore, set account record to gateway specified in parameter.");
