@@ -3,6 +3,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers;
 using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Models;
+using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Enums;
 
 namespace TelriNia.Xrm.PowerCharge.Plugins
 {
@@ -76,8 +77,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             var helper = new ACHHelper();
             var _utility = Utility.Instance;
             var achRecordItem = new ACHRecordItem();
-            var path = string.Empty;
-            var certPassword = string.Empty;
+            var currency = string.Empty;
+            var accountCountry = string.Empty;
             EncryptionResponse tokenResponse = new EncryptionResponse();
 
             //checking for fields.
@@ -92,29 +93,29 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             logs.Info("Checking Gateway");
             gateway = helper.DefineGateway(linkedEntity, service, logs);
             // Only Authorize.Net and Stripe are handled below; any other gateway fails the encryption.
-            encryptionFailed = gateway == null || (gateway.gatewayValue != 936710000 && gateway.gatewayValue != 936710002);
+            encryptionFailed = gateway == null || (gateway.gatewayValue != (int)ACHGatewaysEnum.AuthorizeNet && gateway.gatewayValue != (int)ACHGatewaysEnum.Stripe);
             if (encryptionFailed)
             {
                 Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: No supported gateway", logs), logs);
                 return linkedEntity;
             }
             achRecordItem.SelectedGateway = (PowerPack.PowerCharge.Plugins.ACH.Enums.ACHGatewaysEnum)gateway.gatewayValue;
-            path = "";
-            certPassword = "";
+            currency = "";
+            accountCountry = "";
             achRecordItem.IsVerified = false;
-            if (gateway.gatewayValue == 936710002)
+            if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
             {
-                if (!string.IsNullOrEmpty(path))
+                if (!string.IsNullOrEmpty(currency))
                 {
-                    achRecordItem.Currency = path;
+                    achRecordItem.Currency = currency;
                 }
                 else
                 {
                     Utility.writeToEntity(linkedEntity, Utility.failEncryption("Fail: No currency supplied", logs), logs);
                 }
-                if (!string.IsNullOrEmpty(certPassword))
+                if (!string.IsNullOrEmpty(accountCountry))
                 {
-                    achRecordItem.AccountCountry = certPassword;
+                    achRecordItem.AccountCountry = accountCountry;
                 }
                 else
                 {
@@ -127,14 +128,14 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
 
 
-            if (gateway.gatewayValue == 936710000)
+            if (gateway.gatewayValue == (int)ACHGatewaysEnum.AuthorizeNet)
             {
                 var publicKey = Utility.getParameter("pubkey", service, logs);
                 var apiKey = Utility.getParameter("apiKey", service, logs);
                 var apiSecret = Utility.getParameter("apiSecret", service, logs);
                 tokenResponse = new AchPayments.AuthorizeNetAchHelper(publicKey, apiKey, apiSecret, configuration).CreateToken(achRecordItem, logs);
             }
-            else if (gateway.gatewayValue == 936710002)
+            else if (gateway.gatewayValue == (int)ACHGatewaysEnum.Stripe)
             {
                 var transactionKey = Utility.getParameter("transkey", service, logs);
                 tokenResponse = new AchPayments.StripeAchHelper(transactionKey, configuration).CreateToken(achRecordItem, logs);

@@ -209,8 +209,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
 
                 //Get CustomerProfileId
                 var strEncryptedText = (string)entity["rsip_datastoragefield"];
-                var str = DecryptString(strEncryptedText, crmSettings.EncryptionRGB, crmSettings.EncryptionKey);
-                var strSplit = str.Split('|');
+                var strDecryptedText = DecryptString(strEncryptedText, crmSettings.EncryptionRGB, crmSettings.EncryptionKey);
+                var strSplit = strDecryptedText.Split('|');
 
                 if (cgw.DeleteCustomer(strSplit[0]))
                     Logger.Log_Forced("Customer Profile has been Deleted", logList, service);
@@ -243,14 +243,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
                             Logger.Log_Forced(strLog, logList, service);
                             if (process == ProcessName.EncryptACH || process == ProcessName.UpdateACH)
                             {
-                                var optionsetValue = new OptionSetValue(936710000);
+                                var optionsetValue = new OptionSetValue((int)Gateways_ACH.AuthorizeNet);
                                 entity["po_aba_gateway"] = optionsetValue;
                             }
                             return Gateways_ACH.AuthorizeNet;
                         case "embedded":
                             if (process == ProcessName.EncryptACH || process == ProcessName.UpdateACH)
                             {
-                                var optionsetValue = new OptionSetValue(936710000);
+                                var optionsetValue = new OptionSetValue((int)Gateways_ACH.AuthorizeNet);
                                 entity["po_aba_gateway"] = optionsetValue;
                             }
                             return Gateways_ACH.AuthorizeNet;

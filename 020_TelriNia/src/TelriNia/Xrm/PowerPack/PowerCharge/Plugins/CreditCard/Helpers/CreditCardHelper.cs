@@ -31,8 +31,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             config.Key = Utility.getParameter("powercharge_key",service, log);
 
             // Debug option to Log to trace table 
-            string log1 = Utility.getParameter("powercharge_logtype", service, log);
-            if (log1 == "Debug" || log1 == "Quit on Error")
+            string logType = Utility.getParameter("powercharge_logtype", service, log);
+            if (logType == "Debug" || logType == "Quit on Error")
             {
                 config.debug = true;
             }
@@ -54,9 +54,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 returnEntity = context.PreEntityImages["CardPreImage"];
             else
             {
-                string log0 = "EXCEPTION: The plugin requires a Pre-Image that was not provided by the calling entity.";
+                string message = "EXCEPTION: The plugin requires a Pre-Image that was not provided by the calling entity.";
                 abortPlugin = true;
-                log.Forced(log0);
+                log.Forced(message);
             }
             return returnEntity;
         }
@@ -106,11 +106,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                             expyear = yearnow.Substring(0, 2) + expyear;
                             if (Convert.ToInt32(yearnow) > Convert.ToInt32(expyear) || Convert.ToInt32(expyear) > DateTime.Now.AddYears(50).Year)
                             {
-                                string log2 = "INVALID: Expiration Year ";
-                                log2 += "must be between '";
-                                log2 = log2 + DateTime.Now.Year.ToString() + "' and '" + DateTime.Now.AddYears(50).Year.ToString();
-                                log2 += "'.";
-                                log.Forced(log2);
+                                string message = "INVALID: Expiration Year ";
+                                message += "must be between '";
+                                message = message + DateTime.Now.Year.ToString() + "' and '" + DateTime.Now.AddYears(50).Year.ToString();
+                                message += "'.";
+                                log.Forced(message);
                                 isValid = false; 
                                 return isValid; 
                             }
@@ -233,16 +233,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 }
                 else
                 {
-                    string log5 = "INVALID: '" + card.NameOnCard + "' Security Token attribute not found.";
-                    log.Forced(log5);
+                    log.Forced("INVALID: '" + card.NameOnCard + "' Security Token attribute not found.");
                     return null;
                 }
 
                 card.IsValidToken = Convert.ToBoolean(objCreditCard["powercharge_validtoken"]);
                 if (!card.IsValidToken)
                 {
-                    string log6 = "INVALID: '" + card.NameOnCard + "' invalid_token == false.";
-                    log.Forced(log6);
+                    log.Forced("INVALID: '" + card.NameOnCard + "' invalid_token == false.");
                     return null;
                 }
 
@@ -308,10 +306,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         {
             String[] remove;
             switch (gatewayValue) {
-                case 100000002:
+                case (int)CreditCardGatewaysEnum.BrainTree:
                     remove = new string[] { " ", "'"};
                     break;
-                case 936710000:
+                case (int)CreditCardGatewaysEnum.ePN:
                     remove = new string[] { " ", "'"};
                     break;
                 default:
@@ -349,10 +347,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 }
                 using (WebResponse webResponse = objRequest.GetResponse())
                 {
-                    Stream stream2 = webResponse.GetResponseStream();
+                    Stream responseStream = webResponse.GetResponseStream();
                     Encoding encode = System.Text.Encoding.UTF8;
-                    StreamReader reader2 = new StreamReader(stream2, encode);
-                    results = reader2.ReadToEnd();
+                    StreamReader reader = new StreamReader(responseStream, encode);
+                    results = reader.ReadToEnd();
                 }
                 return results;
             }
@@ -547,41 +545,41 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 log.Trace("GATEWAY: Incoming Gateway Value found.");
                 switch (option_gateway.Value)
                 {
-                    case 100000003:
+                    case (int)CreditCardGatewaysEnum.SelectGateway:
                         gateway.gatewayName = CreditCardGatewaysEnum.SelectGateway.ToString();
-                        gateway.gatewayValue = 100000003;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.SelectGateway;
                         break;
                     case 100000000:
                         log.Trace("No defined gateway has been found on the Credit Card form. Searching PowerCharge Configurations for Gateways.");
                         gateway = getDefaultGateway(entity, gateway, service, log);
                         break;
-                    case 936710001:
+                    case (int)CreditCardGatewaysEnum.AuthorizeNet:
                         gateway.gatewayName = CreditCardGatewaysEnum.AuthorizeNet.ToString();
-                        gateway.gatewayValue = 936710001;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.AuthorizeNet;
                         log.Trace("GATEWAY: gateway = AuthorizeNet");
                         break;
-                    case 936710011:
+                    case (int)CreditCardGatewaysEnum.Helcim:
                         gateway.gatewayName = CreditCardGatewaysEnum.Helcim.ToString();
-                        gateway.gatewayValue = 936710011;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Helcim;
                         log.Trace("GATEWAY: gateway = Helcim");
                         break;
-                    case 100000001:
+                    case (int)CreditCardGatewaysEnum.Bambora:
                         gateway.gatewayName = CreditCardGatewaysEnum.Bambora.ToString();
-                        gateway.gatewayValue = 100000001;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Bambora;
                         log.Trace("GATEWAY: gateway = Bambora");
                         break;
-                    case 100000002:
+                    case (int)CreditCardGatewaysEnum.BrainTree:
                         gateway.gatewayName = CreditCardGatewaysEnum.BrainTree.ToString();
-                        gateway.gatewayValue = 100000002; 
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.BrainTree; 
                         break;
-                    case 936710000:
+                    case (int)CreditCardGatewaysEnum.ePN:
                         gateway.gatewayName = CreditCardGatewaysEnum.ePN.ToString();
-                        gateway.gatewayValue = 936710000;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.ePN;
                          log.Trace("GATEWAY: gateway = ePN");
                         break;
-                    case 936710002:
+                    case (int)CreditCardGatewaysEnum.Stripe:
                         gateway.gatewayName = CreditCardGatewaysEnum.Stripe.ToString();
-                        gateway.gatewayValue = 936710002;
+                        gateway.gatewayValue = (int)CreditCardGatewaysEnum.Stripe;
                         log.Trace("GATEWAY: gateway = Stripe");
                         break;
                 }
@@ -605,8 +603,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
             {
                 if (!entity.Contains("powercharge_cardreferenceid"))
                 {
-                    string log1 = "EXCEPTION : Doesn't have card reference attribute.";
-                    log.Forced(log1);
+                    log.Forced("EXCEPTION : Doesn't have card reference attribute.");
                     return null;
                 }
 
@@ -668,24 +665,24 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 EntityCollection retrieveConfig = new EntityCollection();
                 log.Trace("GATEWAY: No defined gateway has been found in the form - AS NATIVE. Searching TelriNia Configurations for Gateways.");
 
-                Entity config1 = Utility.getConfigRecord("ePN Configuration", service, log);
-                Entity config2 = Utility.getConfigRecord("Bambora Configuration", service, log);
-                Entity config3 = Utility.getConfigRecord("Auth.net Configuration", service, log);
-                Entity config4 = Utility.getConfigRecord("Helcim Configuration", service, log);
-                Entity config5 = Utility.getConfigRecord("Stripe Configuration", service, log);
+                Entity epnConfig = Utility.getConfigRecord("ePN Configuration", service, log);
+                Entity bamboraConfig = Utility.getConfigRecord("Bambora Configuration", service, log);
+                Entity authorizeNetConfig = Utility.getConfigRecord("Auth.net Configuration", service, log);
+                Entity helcimConfig = Utility.getConfigRecord("Helcim Configuration", service, log);
+                Entity stripeConfig = Utility.getConfigRecord("Stripe Configuration", service, log);
 
 
-                if (config1 != null) retrieveConfig.Entities.Add(config1);
-                if (config3 != null) retrieveConfig.Entities.Add(config3);
-                if (config2 != null) retrieveConfig.Entities.Add(config2);
-                if (config4 != null) retrieveConfig.Entities.Add(config4);
-                if (config5 != null) retrieveConfig.Entities.Add(config5);
+                if (epnConfig != null) retrieveConfig.Entities.Add(epnConfig);
+                if (authorizeNetConfig != null) retrieveConfig.Entities.Add(authorizeNetConfig);
+                if (bamboraConfig != null) retrieveConfig.Entities.Add(bamboraConfig);
+                if (helcimConfig != null) retrieveConfig.Entities.Add(helcimConfig);
+                if (stripeConfig != null) retrieveConfig.Entities.Add(stripeConfig);
 
                 if (retrieveConfig.Entities.Count == 1)
                 {
                     string strgatway = retrieveConfig.Entities[0]["powercharge_name"].ToString();
-                    string[] array0 = strgatway.Split(' ');
-                    gateway = GetPaymentGateway(array0[0], log);
+                    string[] nameWords = strgatway.Split(' ');
+                    gateway = GetPaymentGateway(nameWords[0], log);
                 }
                 else if (retrieveConfig.Entities.Count == 0)
                 {
@@ -699,8 +696,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                 {
                     Entity AuthConfig = Utility.getOldestRecord(retrieveConfig);
                     string strgatway = AuthConfig["powercharge_name"].ToString();
-                    string[] array0 = strgatway.Split(' ');
-                    gateway = GetPaymentGateway(array0[0], log);
+                    string[] nameWords = strgatway.Split(' ');
+                    gateway = GetPaymentGateway(nameWords[0], log);
                 }
 
                 log.Info("GATEWAY : Setting gateway for the default configuration check.");
@@ -787,38 +784,37 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
         /// <summary>
         /// Returns the Payment Gateway identifier values
         /// </summary>
-        /// <param name="str"></param>
+        /// <param name="gatewayName"></param>
         /// <returns></returns>
-        private PaymentGateway GetPaymentGateway(string str, Logs log)
+        private PaymentGateway GetPaymentGateway(string gatewayName, Logs log)
         {
             PaymentGateway gateway = new PaymentGateway();
             log.Info("setting gateway enumerations based on configuration item Mode settings.");
-            switch (str.ToLower())
+            switch (gatewayName.ToLower())
             {
                 case "authorizenet":
                 case "auth.net":
                     gateway.gatewayName = CreditCardGatewaysEnum.AuthorizeNet.ToString();
-                    gateway.gatewayValue = 936710001;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.AuthorizeNet;
                     break;
                 case "helcim":
                     gateway.gatewayName = CreditCardGatewaysEnum.Helcim.ToString();
-                    gateway.gatewayValue = 936710011;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Helcim;
                     break;
                 case "bambora":
                     gateway.gatewayName = CreditCardGatewaysEnum.Bambora.ToString();
-                    gateway.gatewayValue = 100000001;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Bambora;
                     break;
                 case "epn":
                     gateway.gatewayName = CreditCardGatewaysEnum.ePN.ToString();
-                    gateway.gatewayValue = 936710000;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.ePN;
                     break;
                 case "stripe":
                     gateway.gatewayName = CreditCardGatewaysEnum.Stripe.ToString();
-                    gateway.gatewayValue = 936710002;
+                    gateway.gatewayValue = (int)CreditCardGatewaysEnum.Stripe;
                     break;
                 default:
-                    string log0 = "WARNING: " + str.ToLower() + " is not a valid gateway";
-                    log.Forced(log0);
+                    log.Forced("WARNING: " + gatewayName.ToLower() + " is not a valid gateway");
                     return null;
             }
 
