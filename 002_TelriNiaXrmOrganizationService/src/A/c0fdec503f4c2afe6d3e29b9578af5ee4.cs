@@ -1,4 +1,4 @@
-// The obfuscator's string lookup that OrganizationService.cs and OrganizationService.2.cs call for the property names
+// The obfuscator's string lookup that OrganizationService.cs and RelationshipMetadata.cs call for the property names
 // they raise. Its string table (an embedded data resource) is not in the source, so this class has the called
 // signature only and no decoder: every call stops here.
 namespace A
