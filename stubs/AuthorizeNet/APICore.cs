@@ -1,5 +1,5 @@
 // Stand-in for the Authorize.Net SDK (no registry serves it): the XML API types of AuthorizeNet.APICore that 018's
-// plug-ins and 003's CreditCardEncryptor2 build and read, called members only. The SDK's enums are built from 019 (src/AuthorizeNet).
+// plug-ins and 003's AuthorizeNetCardEncryptor build and read, called members only. The SDK's enums are built from 019 (src/AuthorizeNet).
 namespace AuthorizeNet.APICore
 {
     public abstract class ANetApiRequest

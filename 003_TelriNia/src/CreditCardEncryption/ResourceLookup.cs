@@ -1,4 +1,4 @@
-// The obfuscator's string lookup that CreditCardEncryptor2 calls. Its string table (an embedded data resource) is not
+// The obfuscator's string lookup that AuthorizeNetCardEncryptor calls. Its string table (an embedded data resource) is not
 // in the source, so this class has the called signature only and no decoder: every call stops here.
 namespace CreditCardEncryption
 {

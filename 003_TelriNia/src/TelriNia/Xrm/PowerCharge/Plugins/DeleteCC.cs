@@ -74,7 +74,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 switch (locSettings.gatewayValue)
                 {
                     case 936710001:
-                        CreditCardEncryptor2 objAn = new CreditCardEncryptor2();
+                        AuthorizeNetCardEncryptor objAn = new AuthorizeNetCardEncryptor();
                         objAn.DeleteCustomerProfile(locSettings, fncs, tracingService);
                         break;
                     case 100000001:

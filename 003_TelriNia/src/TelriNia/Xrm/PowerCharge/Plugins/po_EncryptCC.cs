@@ -399,9 +399,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         fncLoadGatewaySettings(Card, Settings, objFunctions, tracingService);
                         break;
                     case 936710001: //authorize.net
-                        CreditCardEncryptor2 objCreditCardEncryptor2 = new CreditCardEncryptor2();
+                        AuthorizeNetCardEncryptor objAuthorizeNetCardEncryptor = new AuthorizeNetCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - Create Authorize.net object from class Gateway_AuthorizeDotNet_CC..");
-                        objCreditCardEncryptor2.Execute(Card, Settings, objFunctions, tracingService);
+                        objAuthorizeNetCardEncryptor.Execute(Card, Settings, objFunctions, tracingService);
                         break;
 
                     case 936710011:
@@ -420,9 +420,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         // the caller then records an encryption abort.
                         return;
                     case 936710000: //ePN
-                        CreditCardEncryptor3 objCreditCardEncryptor3 = new CreditCardEncryptor3();
+                        EpnCardEncryptor objEpnCardEncryptor = new EpnCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - gatewayValue = ePN, moving on to run ePN tokenization");
-                        objCreditCardEncryptor3.EncryptCard(Card, Settings, objFunctions, Settings.service, tracingService);
+                        objEpnCardEncryptor.EncryptCard(Card, Settings, objFunctions, Settings.service, tracingService);
                         break;
                     default:
                         Settings.isSuccessfulEncryption = false;

@@ -16,7 +16,7 @@ namespace CreditCardEncryption
     /// payment profile, or deletes it, and writes the outcome back onto settings.Entity. It keeps
     /// state in httpUtility, so one instance should serve one record at a time.
     /// </summary>
-    internal class CreditCardEncryptor2
+    internal class AuthorizeNetCardEncryptor
     {
         /// <summary>
         /// Set only by CreateGateway. CreateCustomerProfile and UpdateCustomerProfile call Send on
@@ -24,7 +24,7 @@ namespace CreditCardEncryption
         /// </summary>
         private HttpXmlUtility httpUtility;
 
-        public CreditCardEncryptor2()
+        public AuthorizeNetCardEncryptor()
         {
         }
 

@@ -20,11 +20,11 @@ namespace CreditCardEncryption
     /// localSettings.Entity. Every stage catches its own exceptions and records an abort instead of
     /// throwing to the caller.
     /// </summary>
-    class CreditCardEncryptor3
+    class EpnCardEncryptor
     {
         StringHandling StringHandling = new StringHandling();
 
-        public CreditCardEncryptor3()
+        public EpnCardEncryptor()
         {
         }
 
