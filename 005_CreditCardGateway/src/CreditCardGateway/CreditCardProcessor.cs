@@ -48,7 +48,7 @@ namespace CreditCardGateway
 
                 // The decrypted token is trimmed because a trailing space left after decryption
                 // would be sent inside the request body.
-                vCreditCard.token = fc.DecryptString(vCreditCard.tokenEncrypted, vObjLocalSettings.rgb, vObjLocalSettings.key, objTracingService).Trim(); //Issue 70: Space in token at end of string
+                vCreditCard.token = fc.DecryptString(vCreditCard.tokenEncrypted, vObjLocalSettings.rgb, vObjLocalSettings.key, objTracingService).Trim(); //Space in token at end of string
                 if (vObjLocalSettings.IsReturn)
                 {
                     // For a return, the order to return is looked up before the total is read. A
