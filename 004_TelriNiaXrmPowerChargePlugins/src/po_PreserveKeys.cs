@@ -68,23 +68,21 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     // Exact, case-sensitive match; any other mode returns with no record or log
                     // written.
                     string mode = settings.Entity.GetAttributeValue<string>("po_mode");
-                    bool flag = mode == "Authorize.net" || mode == "NetBilling" || mode == "USAePay";
-                    if (!flag)
+                    if (!(mode == "Authorize.net" || mode == "NetBilling" || mode == "USAePay"))
                     {
                         return;
                     }
 
                     str = settings.Entity["po_mode"].ToString();
-                    string str1 = str;
-                    if (str1 == "Authorize.net")
+                    if (str == "Authorize.net")
                     {
                         this.PreserveAuthorizeNetKey(settings, orgService);
                     }
-                    else if (str1 == "NetBilling")
+                    else if (str == "NetBilling")
                     {
                         this.PreserveNetBillingKey(settings, orgService);
                     }
-                    else if (str1 == "USAePay")
+                    else if (str == "USAePay")
                     {
                         this.PreserveUSAePayKey(settings, orgService);
                     }
@@ -109,7 +107,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             e["po_name"] = "po_SaveKeys";
             // The message is stored in po_mode, not in a separate message field.
             e["po_mode"] = message;
-            Guid guid = service.Create(e);
+            service.Create(e);
         }
 
         private void PreserveAuthorizeNetKey(LocalSettings settings, IOrganizationService orgService)
@@ -122,7 +120,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             e["po_mode"] = "Authorize.net";
             e["po_authorize_apikey"] = settings.key.ToString();
             // Each run creates a new po_charge_setting record; existing ones are never updated.
-            Guid guid = orgService.Create(e);
+            orgService.Create(e);
             // The log text ends with "is " but the key itself is not appended.
             str = "Passkey retrieved from Charge Setting is ";
             this.ForcedLog(str, orgService);
@@ -136,7 +134,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "NetBilling";
             e["po_authorize_apikey"] = settings.rgb.ToString();
-            Guid guid = orgService.Create(e);
+            orgService.Create(e);
             str = "Login_Secret retrieved from Charge Setting is ";
             this.ForcedLog(str, orgService);
         }
@@ -149,7 +147,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "USAePay";
             e["po_authorize_apikey"] = settings.transactionNumber.ToString();
-            Guid guid = orgService.Create(e);
+            orgService.Create(e);
             str = "USAePayHash retrieved from Charge Setting is ";
             this.ForcedLog(str, orgService);
         }

@@ -240,8 +240,7 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                         {
                             if (RegardingEntity.Contains("partyid"))
                             {
-                                EntityReference EntityToAdd = new EntityReference();
-                                EntityToAdd = (EntityReference)RegardingEntity.Attributes["partyid"];
+                                EntityReference EntityToAdd = (EntityReference)RegardingEntity.Attributes["partyid"];
 
                                 if (ValidLogicalNames(EntityToAdd.LogicalName))
                                 {

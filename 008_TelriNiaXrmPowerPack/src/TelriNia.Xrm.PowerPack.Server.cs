@@ -212,8 +212,7 @@ namespace TelriNia.Xrm.PowerPack
             {
                 ScriptObject context = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
                 ScriptObject page = (ScriptObject)context.GetProperty("context");
-                string organizationName = (string)page.Invoke("getUserId");
-                return organizationName;
+                return (string)page.Invoke("getUserId");
             }
             catch
             {

@@ -102,8 +102,7 @@ namespace TelriNia.Prirator.CRM.UserControls
             byte G = Convert.ToByte(hex.Substring(3, 2), 16);
             byte B = Convert.ToByte(hex.Substring(5, 2), 16);
 
-            SolidColorBrush color = new SolidColorBrush(Color.FromArgb(A, R, G, B));
-            return color;
+            return new SolidColorBrush(Color.FromArgb(A, R, G, B));
         }
     }
 }

@@ -413,14 +413,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         private static string GetTruncatedFront(string str, int LengthToReturn)
         {
-            string strResult = str.Substring(str.Length - LengthToReturn, LengthToReturn);
-            return strResult;
+            return str.Substring(str.Length - LengthToReturn, LengthToReturn);
         }
 
         private static string GetTruncatedBack(string str, int LengthToReturn)
         {
-            string strResult = str.Substring(0, LengthToReturn);
-            return strResult;
+            return str.Substring(0, LengthToReturn);
         }
 
         private LocalSettings fnc_match_CREDENTIALS_to_GATEWAY_credentials(LocalSettings Settings,

@@ -58,9 +58,7 @@ namespace Telrinia.Xrm.PowerLastActivity.RemoveSolution
 								{
 									if (text != "2")
 									{
-										string text2 = string.Empty;
-										text2 += "Managed version of solution is required for use.";
-										throw new InvalidPluginExecutionException(text2);
+										throw new InvalidPluginExecutionException("Managed version of solution is required for use.");
 									}
 									// A matching row with result "2" allows the delete; with no
 									// matching row the delete also goes ahead.
