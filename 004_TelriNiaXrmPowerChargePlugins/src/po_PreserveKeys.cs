@@ -19,7 +19,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         public void Execute(IServiceProvider serviceProvider)
         {
-            string str = string.Empty;
+            string savedMode = string.Empty;
             // Each run keeps its own settings, as one instance serves concurrent Execute calls.
             LocalSettings settings = new LocalSettings();
             settings.debug = true;
@@ -37,19 +37,19 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             IOrganizationService orgService = organizationServiceFactory.CreateOrganizationService(new Guid?(executionContext.UserId));
             try
             {
-                bool contains;
+                bool hasReferenceTarget;
                 // Only an EntityReference target is handled; an Entity target or no target skips
                 // all work without error.
                 if (executionContext.InputParameters.Contains("Target"))
                 {
-                    contains = executionContext.InputParameters["Target"] is EntityReference;
+                    hasReferenceTarget = executionContext.InputParameters["Target"] is EntityReference;
                 }
                 else
                 {
-                    contains = false;
+                    hasReferenceTarget = false;
                 }
 
-                if (contains)
+                if (hasReferenceTarget)
                 {
                     EntityReference inputParameter = (EntityReference)executionContext.InputParameters["Target"];
                     // Any other entity is logged to po_log and ignored rather than failing the
@@ -73,16 +73,16 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         return;
                     }
 
-                    str = settings.Entity["po_mode"].ToString();
-                    if (str == "Authorize.net")
+                    savedMode = settings.Entity["po_mode"].ToString();
+                    if (savedMode == "Authorize.net")
                     {
                         this.PreserveAuthorizeNetKey(settings, orgService);
                     }
-                    else if (str == "NetBilling")
+                    else if (savedMode == "NetBilling")
                     {
                         this.PreserveNetBillingKey(settings, orgService);
                     }
-                    else if (str == "USAePay")
+                    else if (savedMode == "USAePay")
                     {
                         this.PreserveUSAePayKey(settings, orgService);
                     }
@@ -112,7 +112,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         private void PreserveAuthorizeNetKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             // Nothing is kept when the record holds no key.
             settings.key = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.key)) return;
@@ -122,34 +122,34 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             // Each run creates a new po_charge_setting record; existing ones are never updated.
             orgService.Create(e);
             // The log text ends with "is " but the key itself is not appended.
-            str = "Passkey retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            logMessage = "Passkey retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
 
         private void PreserveNetBillingKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             settings.rgb = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.rgb)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "NetBilling";
             e["po_authorize_apikey"] = settings.rgb.ToString();
             orgService.Create(e);
-            str = "Login_Secret retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            logMessage = "Login_Secret retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
 
         private void PreserveUSAePayKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             settings.transactionNumber = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.transactionNumber)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "USAePay";
             e["po_authorize_apikey"] = settings.transactionNumber.ToString();
             orgService.Create(e);
-            str = "USAePayHash retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            logMessage = "USAePayHash retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
     }
 }
