@@ -186,12 +186,12 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
 
         /// <summary>
         /// Returns the regarding record plus every party found in the listed attributes, in the
-        /// order found. The LogicalName ref parameter receives the value to write into
+        /// order found. The LastActivityValue ref parameter receives the value to write into
         /// pwr_lastactivity. It is the activity's logical name with its first letter upper-cased,
         /// an underscore, then the activityid. For example, a task gives "Task_" followed by the
         /// activity GUID. EntityTimeUpdated receives createdon.
         /// </summary>
-        private List<EntityReference> GetTargets(Entity entity, ref string LogicalName, ref DateTime EntityTimeUpdated, string[] Details, IOrganizationService Service)
+        private List<EntityReference> GetTargets(Entity entity, ref string LastActivityValue, ref DateTime EntityTimeUpdated, string[] Details, IOrganizationService Service)
         {
             List<EntityReference> Targets = new List<EntityReference>();
 
@@ -208,12 +208,12 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                 }
 
                 //Get Activity Logical_Name
-                LogicalName = entity.LogicalName + "_";
+                LastActivityValue = entity.LogicalName + "_";
 
                 //Make First Character Logical Name UpperCase
-                if (LogicalName.Length > 1)
+                if (LastActivityValue.Length > 1)
                 {
-                    LogicalName = char.ToUpper(LogicalName[0]) + LogicalName.Substring(1);
+                    LastActivityValue = char.ToUpper(LastActivityValue[0]) + LastActivityValue.Substring(1);
                 }
 
                 //Date Time
@@ -227,7 +227,7 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                 //Build Unique String value
                 if (entity.Attributes.Contains("activityid") && entity.Attributes["activityid"] != null)
                 {
-                    LogicalName = LogicalName + entity.Attributes["activityid"].ToString();
+                    LastActivityValue = LastActivityValue + entity.Attributes["activityid"].ToString();
                 }
 
                 for (int i = 0; i < Details.Length; i++)
@@ -272,7 +272,7 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
             {
                 //If the Target is an activity set needed values
                 string[] neededValues = null;
-                string EntLogicalName = "";
+                string existLastActivity = "";
                 DateTime? existEntityTime = null;
                 // Only activitypointer needs activitytypecode, to locate the concrete activity
                 // record updated later.
@@ -287,18 +287,18 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                 }
 
 
-                int activityTypeCode = 0;
+                int isLastActivityValue = 0;
                 Entity retEntity = Service.Retrieve(RegardingEntity.LogicalName, RegardingEntity.Id, new ColumnSet(neededValues));
                 if (retEntity.Attributes.Contains("pwr_islastactivity"))
                 {
-                    activityTypeCode = retEntity.GetAttributeValue<OptionSetValue>("pwr_islastactivity").Value;
+                    isLastActivityValue = retEntity.GetAttributeValue<OptionSetValue>("pwr_islastactivity").Value;
                 }
-                EntLogicalName = retEntity.Contains("pwr_lastactivity") ? retEntity.GetAttributeValue<string>("pwr_lastactivity") : "";
+                existLastActivity = retEntity.Contains("pwr_lastactivity") ? retEntity.GetAttributeValue<string>("pwr_lastactivity") : "";
                 existEntityTime = retEntity.Contains("pwr_lastactivitytime") ? retEntity.GetAttributeValue<DateTime?>("pwr_lastactivitytime") : (DateTime?)null;
 
                 // Records whose own pwr_islastactivity is set to a non-zero value are left alone.
                 // A missing attribute counts as 0 and is updated.
-                if (activityTypeCode == 0)
+                if (isLastActivityValue == 0)
                 {
                     Entity NewEntity = new Entity(retEntity.LogicalName);
                     NewEntity.Id = retEntity.Id;
@@ -312,7 +312,7 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
                         if (EntityTimeUpdated < existEntityTime) return;
 
                     Service.Update(NewEntity);
-                    if (logger.IsInfoEnabled) logger.Info(string.Format("PowerLastActivity: {0} (ID:{1}) recently had {2} at ({3}) now has last activity of {4} at ({5})", RegardingEntity.LogicalName, RegardingEntity.Id, EntLogicalName, existEntityTime, NewValue, EntityTimeUpdated));
+                    if (logger.IsInfoEnabled) logger.Info(string.Format("PowerLastActivity: {0} (ID:{1}) recently had {2} at ({3}) now has last activity of {4} at ({5})", RegardingEntity.LogicalName, RegardingEntity.Id, existLastActivity, existEntityTime, NewValue, EntityTimeUpdated));
 
                     // An activitypointer target also has its concrete activity record, taken from
                     // activitytypecode, given the same two values. That second write has no time
