@@ -17,7 +17,7 @@ namespace Telrinia.Xrm.PowerLastActivity.RemoveSolution
 		public void Execute(IServiceProvider serviceProvider)
 		{
 			IPluginExecutionContext pluginExecutionContext = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-			ITracingService service = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+			ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 			IOrganizationServiceFactory organizationServiceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
 			IOrganizationService organizationService = organizationServiceFactory.CreateOrganizationService(new Guid?(pluginExecutionContext.UserId));
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -49,14 +49,14 @@ namespace Telrinia.Xrm.PowerLastActivity.RemoveSolution
 						EntityCollection entityCollection = organizationService.RetrieveMultiple(queryExpression);
 						if (entityCollection.Entities.Count > 0)
 						{
-							foreach (Entity current in entityCollection.Entities)
+							foreach (Entity historyRow in entityCollection.Entities)
 							{
 								// A row without comments or msdyn_result reads them as "".
-								string value = current.Contains("comments") ? current.Attributes["comments"].ToString() : "";
-								string text = current.Contains("msdyn_result") ? current.Attributes["msdyn_result"].ToString() : "";
-								if (value == "1")
+								string comments = historyRow.Contains("comments") ? historyRow.Attributes["comments"].ToString() : "";
+								string result = historyRow.Contains("msdyn_result") ? historyRow.Attributes["msdyn_result"].ToString() : "";
+								if (comments == "1")
 								{
-									if (text != "2")
+									if (result != "2")
 									{
 										throw new InvalidPluginExecutionException("Managed version of solution is required for use.");
 									}
@@ -69,7 +69,7 @@ namespace Telrinia.Xrm.PowerLastActivity.RemoveSolution
 					}
 					catch (Exception ex)
 					{
-						service.Trace(string.Format("PA Plugin Error:{0}", ex.ToString()), new object[0]);
+						tracingService.Trace(string.Format("PA Plugin Error:{0}", ex.ToString()), new object[0]);
 						// Every failure, including the block above, reaches the user with the "PA
 						// Plugin Error:" prefix.
 						throw new InvalidPluginExecutionException("PA Plugin Error:" + ex.Message);
