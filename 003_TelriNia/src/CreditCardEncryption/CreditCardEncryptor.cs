@@ -134,9 +134,9 @@ namespace CreditCardEncryption
             var cardStr = "";
             var displayStr = "";
             var logStr = "";
-            var detailStrTwo = "";
-            var detailStrOne = "";
-            var sensitiveStr = "";
+            var pnrefStr = "";
+            var hostCodeStr = "";
+            var authCodeStr = "";
             var resultCodeStr = "";
             var resultMsgStr = "";
 
@@ -161,9 +161,9 @@ namespace CreditCardEncryption
             {
                 cardStr = GetQueryStringSubString("ACCT=", resultParts, tracer);
                 tokenStr = GetQueryStringSubString("BILLINGVALUE1=", resultParts, tracer);
-                detailStrTwo = GetQueryStringSubString("PNREF=", resultParts, tracer);
-                detailStrOne = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
-                sensitiveStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
+                pnrefStr = GetQueryStringSubString("PNREF=", resultParts, tracer);
+                hostCodeStr = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
+                authCodeStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
                 resultCodeStr = GetQueryStringSubString("RESULT=", resultParts, tracer);
                 resultMsgStr = GetQueryStringSubString("RESPMSG=", resultParts, tracer);
 
@@ -181,9 +181,9 @@ namespace CreditCardEncryption
 
                 if (logStr.Contains("AUTHCODE="))
                 {
-                    index = sensitiveStr.IndexOf('=');
-                    sensitiveStr = sensitiveStr.Substring(index + 1);
-                    logStr = strHandling.MaskData(sensitiveStr, logStr, true, true);
+                    index = authCodeStr.IndexOf('=');
+                    authCodeStr = authCodeStr.Substring(index + 1);
+                    logStr = strHandling.MaskData(authCodeStr, logStr, true, true);
                 }
 
                 // A payment always replaces the stored token. A validation stores one only when no
@@ -209,13 +209,13 @@ namespace CreditCardEncryption
             else
             {
                 tokenStr = GetQueryStringSubString("BILLINGVALUE1=", resultParts, tracer);
-                detailStrTwo = GetQueryStringSubString("PNREF=", resultParts, tracer);
-                detailStrOne = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
-                sensitiveStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
+                pnrefStr = GetQueryStringSubString("PNREF=", resultParts, tracer);
+                hostCodeStr = GetQueryStringSubString("HOSTCODE=", resultParts, tracer);
+                authCodeStr = GetQueryStringSubString("AUTHCODE=", resultParts, tracer);
                 resultCodeStr = GetQueryStringSubString("RESULT=", resultParts, tracer);
                 resultMsgStr = GetQueryStringSubString("RESPMSG=", resultParts, tracer);
 
-                displayStr = resultCodeStr + " " + resultMsgStr + " " + detailStrOne + " " + detailStrTwo;
+                displayStr = resultCodeStr + " " + resultMsgStr + " " + hostCodeStr + " " + pnrefStr;
 
                 index = tokenStr.IndexOf('=');
                 ccard.token = tokenStr.Substring(index + 1);
@@ -227,9 +227,9 @@ namespace CreditCardEncryption
 
                 if (displayStr.Contains("AUTHCODE="))
                 {
-                    index = sensitiveStr.IndexOf('=');
-                    sensitiveStr = sensitiveStr.Substring(index + 1);
-                    displayStr = strHandling.MaskData(sensitiveStr, displayStr, true, true);
+                    index = authCodeStr.IndexOf('=');
+                    authCodeStr = authCodeStr.Substring(index + 1);
+                    displayStr = strHandling.MaskData(authCodeStr, displayStr, true, true);
                 }
 
                 if (logStr.Contains(tokenStr))
@@ -237,9 +237,9 @@ namespace CreditCardEncryption
 
                 if (logStr.Contains("AUTHCODE="))
                 {
-                    index = sensitiveStr.IndexOf('=');
-                    sensitiveStr = sensitiveStr.Substring(index + 1);
-                    logStr = strHandling.MaskData(sensitiveStr, logStr, true, true);
+                    index = authCodeStr.IndexOf('=');
+                    authCodeStr = authCodeStr.Substring(index + 1);
+                    logStr = strHandling.MaskData(authCodeStr, logStr, true, true);
                 }
 
                 // Masks the token again unconditionally, since the earlier check masked the raw
@@ -372,15 +372,15 @@ namespace CreditCardEncryption
         /// "PNREF=V1". It returns "" when nothing matches. Contains also matches the key inside
         /// longer keys.
         /// </summary>
-        private string GetQueryStringSubString(string search, string[] p4, ITracingService tracer)
+        private string GetQueryStringSubString(string search, string[] resultParts, ITracingService tracer)
         {
             tracer.Trace("Starting GetQueryStringSubString", new object[0]);
             var outstring = "";
 
-            foreach (var p4Str in p4)
-                if (p4Str.Contains(search))
+            foreach (var resultPart in resultParts)
+                if (resultPart.Contains(search))
                 {
-                    return p4Str;
+                    return resultPart;
                 }
 
             tracer.Trace("Finishing GetQueryStringSubString", new object[0]);

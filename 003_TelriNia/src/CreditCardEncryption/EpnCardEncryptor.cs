@@ -269,20 +269,20 @@ namespace CreditCardEncryption
             localSettings.accountNumber = "xxxxLOGINxxxx";
             localSettings.password = "xxxxPASSWORDxxxx";
             localSettings.restrictKey = "xxxxKEYxxxx";
-            Entity e = new Entity("po_advancedsetting");
-            e["po_name"] = "po_clientid";
-            e["po_stringvalue"] = localSettings.accountNumber;
-            service.Create(e);
+            Entity clientIdSetting = new Entity("po_advancedsetting");
+            clientIdSetting["po_name"] = "po_clientid";
+            clientIdSetting["po_stringvalue"] = localSettings.accountNumber;
+            service.Create(clientIdSetting);
 
-            Entity e1 = new Entity("po_advancedsetting");
-            e1["po_name"] = "po_passwordapikey";
-            e1["po_stringvalue"] = localSettings.password;
-            service.Create(e1);
+            Entity passwordSetting = new Entity("po_advancedsetting");
+            passwordSetting["po_name"] = "po_passwordapikey";
+            passwordSetting["po_stringvalue"] = localSettings.password;
+            service.Create(passwordSetting);
 
-            Entity e2 = new Entity("po_advancedsetting");
-            e2["po_name"] = "po_portalkey";
-            e2["po_stringvalue"] = localSettings.restrictKey;
-            Guid id = service.Create(e2);
+            Entity portalKeySetting = new Entity("po_advancedsetting");
+            portalKeySetting["po_name"] = "po_portalkey";
+            portalKeySetting["po_stringvalue"] = localSettings.restrictKey;
+            Guid id = service.Create(portalKeySetting);
             tracingService.Trace("RETURN READ GATEWAY FIELDS FROM CONFIG", new object[0]);
 
             return localSettings;

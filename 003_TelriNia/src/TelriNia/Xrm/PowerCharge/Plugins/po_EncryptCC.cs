@@ -523,11 +523,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     break;
                 default:
                     //The plugin aborts              
-                    string str = "Gateway Plugin aborting - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
-                    objFunctions.fncEncryptionAborted(str, Settings.Entity);
+                    string message = "Gateway Plugin aborting - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
+                    objFunctions.fncEncryptionAborted(message, Settings.Entity);
 
-                    str = "Gateway not available - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
-                    objFunctions.fncLog_Forced(str, Settings);
+                    message = "Gateway not available - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
+                    objFunctions.fncLog_Forced(message, Settings);
                     Settings.abortPlugin = true;
                     return Settings;
             }
