@@ -289,17 +289,17 @@ namespace TelriNia.Prirator.CRM.UserControls
         {
            
             byte[] imgByte = System.Convert.FromBase64String(imgBinary);
-            MemoryStream data2 = new MemoryStream(imgByte);
-            BitmapImage logoSource2 = new BitmapImage();
-            logoSource2.SetSource(data2);
+            MemoryStream imageStream = new MemoryStream(imgByte);
+            BitmapImage imageSource = new BitmapImage();
+            imageSource.SetSource(imageStream);
             _img = new Image();
-            _img.Source = logoSource2;
+            _img.Source = imageSource;
             _img.Width = _imgBorder.ActualWidth - 2;
             _img.Margin = new Thickness(1);
             _imgBorder.Child =_img;
             DragAndDropTextVisibility = System.Windows.Visibility.Collapsed;
             // The bitmap is decoded by SetSource, so the stream can be closed after it.
-            data2.Close();
+            imageStream.Close();
         }
         
     }

@@ -485,9 +485,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 Settings = fncSetGateway(strErrorMsg, Settings, objFunctions, tracingService);
             }
-            string strLogMessage1 = "Gateway Credentials should be found using: " + Settings.gatewayName.ToLower();
+            string strCredentialsLogMessage = "Gateway Credentials should be found using: " + Settings.gatewayName.ToLower();
 
-            objFunctions.fncLog(strLogMessage1, Settings, tracingService);
+            objFunctions.fncLog(strCredentialsLogMessage, Settings, tracingService);
 
             tracingService.Trace("We are now checking the Credentials entity");
             return Settings;
