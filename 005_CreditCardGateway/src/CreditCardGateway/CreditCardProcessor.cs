@@ -33,8 +33,8 @@ namespace CreditCardGateway
             }
 
             string[] vCleanup ={ Messages2.GetString(35321), Messages2.GetString(35324) };
-            string cStrScreT = string.Empty; string cStrLogz = string.Empty; string cStrReslt = string.Empty;
-            string cStrSetng = string.Empty; string cStrRetDx = string.Empty; objTracingService.Trace(Messages2.GetString(35327));
+            string cStrPostData = string.Empty; string cStrLogText = string.Empty; string cStrResult = string.Empty;
+            string cStrResultSummary = string.Empty; string cStrRetDx = string.Empty; objTracingService.Trace(Messages2.GetString(35327));
 
             try
             {
@@ -67,39 +67,39 @@ namespace CreditCardGateway
                 // The total is taken from the entity's own field, not from the card object. A
                 // missing attribute throws and is handled by the outer catch.
                 vCreditCard.total = vObjLocalSettings.Entity[Messages2.GetString(11290)].ToString(); objTracingService.Trace(Messages2.GetString(36108));
-                cStrScreT = fncGenerateURL(cStrScreT, fc, vCreditCard, vObjLocalSettings, objTracingService);
+                cStrPostData = fncGenerateURL(cStrPostData, fc, vCreditCard, vObjLocalSettings, objTracingService);
                 // A blank body means fncGenerateURL caught an exception, because that method
                 // returns string.Empty on failure. Nothing is posted in that case.
-                if (string.IsNullOrWhiteSpace(cStrScreT)) { fc.fncLog_Forced(Messages2.GetString(36183), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36302)); return; }
+                if (string.IsNullOrWhiteSpace(cStrPostData)) { fc.fncLog_Forced(Messages2.GetString(36183), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36302)); return; }
                 // Cleanup runs on the request body after it is built and checked for blank, so the
                 // masked log copy below and the posted body hold the same characters.
-                foreach (string cStrCln in vCleanup) { cStrScreT = strHandling.RemoveCharacters(cStrScreT, cStrCln, string.Empty); }
+                foreach (string cStrCln in vCleanup) { cStrPostData = strHandling.RemoveCharacters(cStrPostData, cStrCln, string.Empty); }
 
-                // Masking works on a separate copy. The unmasked cStrScreT is still needed for the
+                // Masking works on a separate copy. The unmasked cStrPostData is still needed for the
                 // POST on line 75, so the masked value must never be assigned back to it.
-                string cStrScreTStriped = cStrScreT;
+                string cStrPostDataMasked = cStrPostData;
                 // The card token is masked before the password, account number and restrict key.
                 // The last two flags differ between the token and the credentials, so keep each
                 // flag pair with its own value when reordering.
-                cStrScreTStriped = strHandling.MaskData(vCreditCard.token, cStrScreTStriped, true, false);
-                cStrScreTStriped = strHandling.MaskData(vObjLocalSettings.password, cStrScreTStriped, true, true);
-                cStrScreTStriped = strHandling.MaskData(vObjLocalSettings.accountNumber, cStrScreTStriped, true, true);
-                cStrScreTStriped = strHandling.MaskData(vObjLocalSettings.restrictKey, cStrScreTStriped, true, true);
+                cStrPostDataMasked = strHandling.MaskData(vCreditCard.token, cStrPostDataMasked, true, false);
+                cStrPostDataMasked = strHandling.MaskData(vObjLocalSettings.password, cStrPostDataMasked, true, true);
+                cStrPostDataMasked = strHandling.MaskData(vObjLocalSettings.accountNumber, cStrPostDataMasked, true, true);
+                cStrPostDataMasked = strHandling.MaskData(vObjLocalSettings.restrictKey, cStrPostDataMasked, true, true);
 
-                fc.fncLog(Messages2.GetString(36407) + cStrScreTStriped.ToString(), vObjLocalSettings, objTracingService);
-                cStrReslt = fncPOST(cStrScreT, fc, vObjLocalSettings, objTracingService);
+                fc.fncLog(Messages2.GetString(36407) + cStrPostDataMasked.ToString(), vObjLocalSettings, objTracingService);
+                cStrResult = fncPOST(cStrPostData, fc, vObjLocalSettings, objTracingService);
                 // fncPOST also returns string.Empty after an exception, so an empty reply means
                 // the transaction failed in transport, not that the gateway declined it.
-                if (string.IsNullOrWhiteSpace(cStrReslt)) { fc.fncLog_Forced(Messages2.GetString(36476), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36630)); return; }
-                fc.fncLog(Messages2.GetString(36733), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36848)); vCreditCard.cardStatus = cStrReslt;
-                string[] vReslts = cStrReslt.Split(',');
+                if (string.IsNullOrWhiteSpace(cStrResult)) { fc.fncLog_Forced(Messages2.GetString(36476), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36630)); return; }
+                fc.fncLog(Messages2.GetString(36733), vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(36848)); vCreditCard.cardStatus = cStrResult;
+                string[] vReslts = cStrResult.Split(',');
 
-                cStrSetng = string.Empty;
+                cStrResultSummary = string.Empty;
                 // For this transaction type, a reply containing the marker is recorded as that
                 // marker alone and is not split into fields.
-                if (vCreditCard.transactionType.ToLower() == Messages2.GetString(36945) && cStrReslt.Contains(Messages2.GetString(36958)))
+                if (vCreditCard.transactionType.ToLower() == Messages2.GetString(36945) && cStrResult.Contains(Messages2.GetString(36958)))
                 {
-                    cStrSetng = Messages2.GetString(36958);
+                    cStrResultSummary = Messages2.GetString(36958);
                     fc.fncLog_Forced(Messages2.GetString(37043), vObjLocalSettings, objTracingService);
                     objTracingService.Trace(Messages2.GetString(37269));
                 }
@@ -110,34 +110,34 @@ namespace CreditCardGateway
                         // The field 1 part is added only for the other transaction type. For the
                         // matching type, the result is field 0 followed by the company value.
                         string cStrPriord = string.Empty; if (vCreditCard.transactionType.ToLower() != Messages2.GetString(36945))
-                        { cStrPriord += Messages2.GetString(37378); cStrPriord += strHandling.RemoveQuotes(vReslts[1]).Trim(); } cStrSetng +=
+                        { cStrPriord += Messages2.GetString(37378); cStrPriord += strHandling.RemoveQuotes(vReslts[1]).Trim(); } cStrResultSummary +=
                             strHandling.RemoveQuotes(vReslts[0]).Trim();
-                        cStrSetng += cStrPriord; cStrSetng += Messages2.GetString(37378);
+                        cStrResultSummary += cStrPriord; cStrResultSummary += Messages2.GetString(37378);
                         string cStrCompanyValue = strHandling.RemoveQuotes(vReslts[3]).Trim();
                         vObjLocalSettings.CRMOrderNumber = cStrCompanyValue;
-                        cStrSetng += cStrCompanyValue;
+                        cStrResultSummary += cStrCompanyValue;
                         // Reply fields 0, 1, 3 and 4 are read by position. A reply with too few
                         // fields throws IndexOutOfRangeException, and the catch below then keeps
                         // only field 0 as the result text.
                         cStrRetDx = vReslts[4]; cStrRetDx = strHandling.RemoveQuotes(cStrRetDx); cStrRetDx = Messages2.GetString(11881) +
-                        cStrRetDx.Substring(Math.Max(0, cStrRetDx.Length - 4)); cStrLogz = vReslts[0] + Messages2.GetString(37385) + vReslts[1] + Messages2.GetString(37385) + vReslts[2] +
+                        cStrRetDx.Substring(Math.Max(0, cStrRetDx.Length - 4)); cStrLogText = vReslts[0] + Messages2.GetString(37385) + vReslts[1] + Messages2.GetString(37385) + vReslts[2] +
                         Messages2.GetString(37385) + vReslts[3] + Messages2.GetString(37388) + cStrRetDx + Messages2.GetString(37393); vCreditCard.transactionID =
                         strHandling.RemoveQuotes(vReslts[4]).Trim();
                     }
                     catch (IndexOutOfRangeException)
                     {
-                        cStrSetng = strHandling.RemoveQuotes(vReslts[0]).Trim(); cStrLogz = string.Empty;
+                        cStrResultSummary = strHandling.RemoveQuotes(vReslts[0]).Trim(); cStrLogText = string.Empty;
                     }
-                } if (string.IsNullOrWhiteSpace(cStrLogz))
-                { fc.fncLog(Messages2.GetString(37396) + cStrSetng, vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(37479) + cStrSetng); }
+                } if (string.IsNullOrWhiteSpace(cStrLogText))
+                { fc.fncLog(Messages2.GetString(37396) + cStrResultSummary, vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(37479) + cStrResultSummary); }
                 else
                 {
-                    fc.fncLog(Messages2.GetString(37396) + cStrLogz, vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(37524) +
-                    cStrLogz);
+                    fc.fncLog(Messages2.GetString(37396) + cStrLogText, vObjLocalSettings, objTracingService); objTracingService.Trace(Messages2.GetString(37524) +
+                    cStrLogText);
                 }
                 // The status update always runs, whether the detailed parse succeeded or fell back
                 // to field 0 only.
-                cStrStatusUpd(vObjLocalSettings, vCreditCard, fc, cStrSetng, objTracingService);
+                fncStatusUpdate(vObjLocalSettings, vCreditCard, fc, cStrResultSummary, objTracingService);
 
             }
             catch (Exception ex)
@@ -145,49 +145,49 @@ namespace CreditCardGateway
             objTracingService.Trace(Messages2.GetString(37650));
         }
 
-        private string fncGenerateURL(string cStrScreT, fn.Functions fc, CreditCard vCreditCard, LocalSettings vObjLocalSettings, ITracingService objTracingService)
+        private string fncGenerateURL(string cStrPostData, fn.Functions fc, CreditCard vCreditCard, LocalSettings vObjLocalSettings, ITracingService objTracingService)
         {
             objTracingService.Trace(Messages2.GetString(37689));
             try
             {
-                string cStrAdDec = string.Empty;
+                string cStrAddress = string.Empty;
                 string cStrKount = Messages2.GetString(37770);
                 if (!string.IsNullOrWhiteSpace(vCreditCard.address2))
                 {
                     // Address line 2 is appended to line 1 with a separator only when line 2 is
                     // present, so a single address field is always sent.
-                    cStrAdDec = vCreditCard.address1 + Messages2.GetString(31371) + vCreditCard.address2;
+                    cStrAddress = vCreditCard.address1 + Messages2.GetString(31371) + vCreditCard.address2;
                 }
-                else { cStrAdDec = vCreditCard.address1; }
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37783), Messages2.GetString(37794)); cStrScreT = fc.fncAppendPostURL(cStrScreT,
+                else { cStrAddress = vCreditCard.address1; }
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37783), Messages2.GetString(37794)); cStrPostData = fc.fncAppendPostURL(cStrPostData,
                 Messages2.GetString(37799), vCreditCard.transactionType);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37820), vObjLocalSettings.accountNumber); cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37845),
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37820), vObjLocalSettings.accountNumber); cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37845),
                 vCreditCard.token);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37864), cStrKount); cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37875),
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37864), cStrKount); cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37875),
                 vObjLocalSettings.password);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37896), vObjLocalSettings.restrictKey); cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37923), vCreditCard.total);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37938), vCreditCard.companyName); cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37957), vCreditCard.expMonth);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37978), vCreditCard.expYear); cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(37997), cStrAdDec);
-                cStrScreT = fc.fncAppendPostURL(cStrScreT, Messages2.GetString(38016), vCreditCard.zip); objTracingService.Trace(Messages2.GetString(38027));
-                return cStrScreT;
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37896), vObjLocalSettings.restrictKey); cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37923), vCreditCard.total);
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37938), vCreditCard.companyName); cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37957), vCreditCard.expMonth);
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37978), vCreditCard.expYear); cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(37997), cStrAddress);
+                cStrPostData = fc.fncAppendPostURL(cStrPostData, Messages2.GetString(38016), vCreditCard.zip); objTracingService.Trace(Messages2.GetString(38027));
+                return cStrPostData;
             }
             catch (Exception ex) { fc.fncLog_Exception(ex, vObjLocalSettings, fc, objTracingService); objTracingService.Trace(Messages2.GetString(38062)); return string.Empty; }
         }
-        private void cStrStatusUpd(LocalSettings vObjLocalSettings, CreditCard vCreditCard, fn.Functions fc, string cStrAcct, ITracingService objTracingService)
+        private void fncStatusUpdate(LocalSettings vObjLocalSettings, CreditCard vCreditCard, fn.Functions fc, string cStrResultSummary, ITracingService objTracingService)
         {
             objTracingService.Trace(Messages2.GetString(38127));
             try
             {
                 fc.fncLog(Messages2.GetString(38222), vObjLocalSettings, objTracingService);
-                DateTime objDteN = DateTime.Now; string cStrStts = vCreditCard.cardStatus.ToString();
+                DateTime objDteN = DateTime.Now; string cStrStatusChar = vCreditCard.cardStatus.ToString();
                 // Reads the first character of the reply, skipping one leading double quote, so a
                 // quoted or unquoted reply gives the same status character. An empty reply would
                 // throw here, but ProcessPayment never calls this method with a blank reply.
-                if (cStrStts.Substring(0, 1) == "\"") cStrStts = cStrStts.Substring(1, 1);
-                else cStrStts = cStrStts.Substring(0, 1); objTracingService.Trace(Messages2.GetString(38321));
+                if (cStrStatusChar.Substring(0, 1) == "\"") cStrStatusChar = cStrStatusChar.Substring(1, 1);
+                else cStrStatusChar = cStrStatusChar.Substring(0, 1); objTracingService.Trace(Messages2.GetString(38321));
                 if (vCreditCard.cardStatus.Contains(Messages2.GetString(38404)) ||
                 vCreditCard.cardStatus.Contains(Messages2.GetString(26832)) || vCreditCard.cardStatus.Contains(Messages2.GetString(38423)
-                ) || cStrStts.ToLower() == Messages2.GetString(38434))
+                ) || cStrStatusChar.ToLower() == Messages2.GetString(38434))
                 {
                     // A reply that matches any of these markers, or whose first character matches,
                     // gets option value 936710000. Every other reply gets 936710001, so a
@@ -199,8 +199,8 @@ namespace CreditCardGateway
                     vObjLocalSettings.objStatusCode.Value = 936710001;
                 } objTracingService.Trace(Messages2.GetString(38437)); if (vObjLocalSettings.accountNumber == Messages2.GetString(38512) ||
                 vObjLocalSettings.accountNumber ==
-                Messages2.GetString(38525)) vObjLocalSettings.Entity[Messages2.GetString(9193)] = (Messages2.GetString(38536) + cStrAcct); else
-                vObjLocalSettings.Entity[Messages2.GetString(9193)] = cStrAcct; if (vObjLocalSettings.IsReturn)
+                Messages2.GetString(38525)) vObjLocalSettings.Entity[Messages2.GetString(9193)] = (Messages2.GetString(38536) + cStrResultSummary); else
+                vObjLocalSettings.Entity[Messages2.GetString(9193)] = cStrResultSummary; if (vObjLocalSettings.IsReturn)
                     vObjLocalSettings.Entity[Messages2.GetString(9154)] =
                     vObjLocalSettings.returnOrderNum; if (!string.IsNullOrWhiteSpace(vCreditCard.transactionID)) vObjLocalSettings.Entity[Messages2.GetString(11309)] = vCreditCard
                     .transactionID; vObjLocalSettings.Entity[Messages2.GetString(9234)] = vObjLocalSettings.CRMOrderNumber; vObjLocalSettings.Entity[Messages2.GetString(9263)] = objDteN;
@@ -243,7 +243,7 @@ namespace CreditCardGateway
             objTracingService.Trace(Messages2.GetString(38787));
             return vObjLocalSettings;
         }
-        private string fncPOST(string cStrAcct, fn.Functions fc, LocalSettings vObjLocalSettings, ITracingService objTracingService)
+        private string fncPOST(string cStrPostData, fn.Functions fc, LocalSettings vObjLocalSettings, ITracingService objTracingService)
         {
             objTracingService.Trace(Messages2.GetString(38838));
             try
@@ -265,7 +265,7 @@ namespace CreditCardGateway
                     objTracingService.Trace(Messages2.GetString(39036));
                     // The body is encoded as ASCII, so any non-ASCII character in a name or
                     // address is sent as '?'.
-                    cbtPost = Encoding.ASCII.GetBytes(cStrAcct);
+                    cbtPost = Encoding.ASCII.GetBytes(cStrPostData);
                     objHttpStrm.Write(cbtPost, 0, cbtPost.Length);
                     objHttpStrm.Close();
                 }
