@@ -224,16 +224,16 @@ during Create and also submit the transaction to the gateway.
                 locals.GatewayToken = "testfakehash09ljasdf";
 
                 //Primary Account ID
-                Entity gatewayEntity_1 = new Entity("telrinia_et_local");
-                gatewayEntity_1["telrinia_nm_local"] = "GatewayAccountID";
-                gatewayEntity_1["telrinia_vl_local"] = "teststore";
-                Guid gatewayAccountID = service.Create(gatewayEntity_1);
+                Entity accountIdSetting = new Entity("telrinia_et_local");
+                accountIdSetting["telrinia_nm_local"] = "GatewayAccountID";
+                accountIdSetting["telrinia_vl_local"] = "teststore";
+                Guid gatewayAccountID = service.Create(accountIdSetting);
 
                 //Primary Gateway Token
-                Entity gatewayEntity_2 = new Entity("telrinia_et_local");
-                gatewayEntity_2["telrinia_nm_local"] = "GatewayToken";
-                gatewayEntity_2["telrinia_vl_local"] = "testfakehash09ljasdf";
-                Guid gatewayPasswordID = service.Create(gatewayEntity_2);
+                Entity gatewayTokenSetting = new Entity("telrinia_et_local");
+                gatewayTokenSetting["telrinia_nm_local"] = "GatewayToken";
+                gatewayTokenSetting["telrinia_vl_local"] = "testfakehash09ljasdf";
+                Guid gatewayPasswordID = service.Create(gatewayTokenSetting);
              /** END: ADD LOCAL DEFAULTS **/
 
             tracingService.Trace("Exiting fncSetupLocalSettings");
