@@ -227,13 +227,13 @@ during Create and also submit the transaction to the gateway.
                 Entity accountIdSetting = new Entity("telrinia_et_local");
                 accountIdSetting["telrinia_nm_local"] = "GatewayAccountID";
                 accountIdSetting["telrinia_vl_local"] = "teststore";
-                Guid gatewayAccountID = service.Create(accountIdSetting);
+                service.Create(accountIdSetting);
 
                 //Primary Gateway Token
                 Entity gatewayTokenSetting = new Entity("telrinia_et_local");
                 gatewayTokenSetting["telrinia_nm_local"] = "GatewayToken";
                 gatewayTokenSetting["telrinia_vl_local"] = "testfakehash09ljasdf";
-                Guid gatewayPasswordID = service.Create(gatewayTokenSetting);
+                service.Create(gatewayTokenSetting);
              /** END: ADD LOCAL DEFAULTS **/
 
             tracingService.Trace("Exiting fncSetupLocalSettings");

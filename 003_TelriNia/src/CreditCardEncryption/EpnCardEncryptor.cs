@@ -282,7 +282,7 @@ namespace CreditCardEncryption
             Entity portalKeySetting = new Entity("po_advancedsetting");
             portalKeySetting["po_name"] = "po_portalkey";
             portalKeySetting["po_stringvalue"] = localSettings.restrictKey;
-            Guid id = service.Create(portalKeySetting);
+            service.Create(portalKeySetting);
             tracingService.Trace("RETURN READ GATEWAY FIELDS FROM CONFIG", new object[0]);
 
             return localSettings;

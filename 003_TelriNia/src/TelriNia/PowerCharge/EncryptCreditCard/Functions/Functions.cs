@@ -47,7 +47,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                 strValue = "0";
                 blnReturn = true;
 
-                Guid gu = Settings.service.Create(entNew);
+                Settings.service.Create(entNew);
                 strLog = "System Log Configuration keyed on debug created.  Please assign value of '1' to start logging.";
                 fncLog_Forced(strLog, Settings);
             }
@@ -259,7 +259,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
               entRGB["po_systemlogkey"] = "rgb";
               myStr = RandomString(16, false).ToUpper();
               entRGB["po_systemlogvalue"] = myStr.ToString();
-              Guid gu = Settings.service.Create(entRGB);
+              Settings.service.Create(entRGB);
 
             returnValue = "RGB Created- ";
 
@@ -683,7 +683,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         {
             foreach (Entity entLog in Settings.logList.Entities)
             {
-                Guid gu = Settings.service.Create(entLog);
+                Settings.service.Create(entLog);
             }
         }
 
