@@ -163,7 +163,7 @@ namespace TelriNia.Prirator.CRM.UserControls
 
         public object Regarding
         {
-            get { return (object)GetValue(RegardingProperty); }
+            get { return GetValue(RegardingProperty); }
             set { SetValue(RegardingProperty, value); }
         }
 
