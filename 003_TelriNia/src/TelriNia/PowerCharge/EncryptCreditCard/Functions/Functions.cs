@@ -327,39 +327,39 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 
                     switch (gateway.Value)
                     {
-                        case 100000003:
+                        case (int)Gateways_CC.SelectGateway:
                             Settings.gatewayName = Gateways_CC.SelectGateway.ToString();
-                            Settings.gatewayValue = 100000003;
+                            Settings.gatewayValue = (int)Gateways_CC.SelectGateway;
                             break;
 
-                        case 100000000:
+                        case (int)Gateways_CC.Default:
                             Settings.gatewayName = Gateways_CC.Default.ToString();
-                            Settings.gatewayValue = 100000000;
+                            Settings.gatewayValue = (int)Gateways_CC.Default;
                             break;
 
-                        case 936710001:
+                        case (int)Gateways_CC.AuthorizeNet:
                             Settings.gatewayName = Gateways_CC.AuthorizeNet.ToString();
-                            Settings.gatewayValue = 936710001;
+                            Settings.gatewayValue = (int)Gateways_CC.AuthorizeNet;
                             break;
 
-                    case 936710011:
+                    case (int)Gateways_CC.Helcim:
                       Settings.gatewayName = Gateways_CC.Helcim.ToString();
-                      Settings.gatewayValue = 936710011;
+                      Settings.gatewayValue = (int)Gateways_CC.Helcim;
                       break;
 
-                    case 100000001:
+                    case (int)Gateways_CC.BeanStream:
                         Settings.gatewayName = Gateways_CC.BeanStream.ToString();
-                        Settings.gatewayValue = 100000001;
+                        Settings.gatewayValue = (int)Gateways_CC.BeanStream;
                         break;
 
-                        case 100000002:
+                        case (int)Gateways_CC.BrainTree:
                             Settings.gatewayName = Gateways_CC.BrainTree.ToString();
-                            Settings.gatewayValue = 100000002;
+                            Settings.gatewayValue = (int)Gateways_CC.BrainTree;
                             break;
 
-                    case 936710000:
+                    case (int)Gateways_CC.ePN:
                       Settings.gatewayName = Gateways_CC.ePN.ToString();
-                      Settings.gatewayValue = 936710000;
+                      Settings.gatewayValue = (int)Gateways_CC.ePN;
                       break;
 
                   }

@@ -507,19 +507,19 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 case "authorize.net":
                 case "authorizenet": // the name the po_gateway marker stores
                     Settings.gatewayName = Gateways_CC.AuthorizeNet.ToString();
-                    Settings.gatewayValue = 936710001;
+                    Settings.gatewayValue = (int)Gateways_CC.AuthorizeNet;
                     break;
                 case "helcim":
                     Settings.gatewayName = Gateways_CC.Helcim.ToString();
-                    Settings.gatewayValue = 936710011;
+                    Settings.gatewayValue = (int)Gateways_CC.Helcim;
                     break;
                 case "beanstream":
                     Settings.gatewayName = Gateways_CC.BeanStream.ToString();
-                    Settings.gatewayValue = 100000001;
+                    Settings.gatewayValue = (int)Gateways_CC.BeanStream;
                     break;
                 case "epn":
                     Settings.gatewayName = Gateways_CC.ePN.ToString();
-                    Settings.gatewayValue = 936710000;
+                    Settings.gatewayValue = (int)Gateways_CC.ePN;
                     break;
                 default:
                     //The plugin aborts              

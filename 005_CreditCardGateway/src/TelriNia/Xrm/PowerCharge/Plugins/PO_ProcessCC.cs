@@ -289,35 +289,35 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 tracingService.Trace("Checking the value of Settings.gatewayValue");
                 switch (Settings.gatewayValue)
                 {
-                    case 936710001:
+                    case (int)Gateways.AuthorizeNet:
                         tracingService.Trace("We must use Authorize.Net");
                         Settings.gatewayName = Gateways.AuthorizeNet.ToString();
                         AchPayments.AuthorizeNetPaymentProcessor objAuthorizeNet = new AchPayments.AuthorizeNetPaymentProcessor();
                         objAuthorizeNet.ProcessTransaction(cc, Settings, objFunctions, tracingService);
                         break;
 
-                    case 936710011:
+                    case (int)Gateways.Helcim:
                         tracingService.Trace("We must use Helcim");
                         Settings.gatewayName = Gateways.Helcim.ToString();
                         HelcimProcessCreditCard objHelcim = new HelcimProcessCreditCard();
                         objHelcim.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 936710000:
+                    case (int)Gateways.ePN:
                         tracingService.Trace("We must use ePN");
                         Settings.gatewayName = Gateways.ePN.ToString();
                         CreditCardProcessor objepn = new CreditCardProcessor();
                         objepn.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 100000001:
+                    case (int)Gateways.BeanStream:
                         tracingService.Trace("We must use BeanStream");
                         Settings.gatewayName = Gateways.BeanStream.ToString();
                         ProcessCreditCardPlugin objBeanstream = new ProcessCreditCardPlugin();
                         objBeanstream.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 100000002:
+                    case (int)Gateways.BrainTree:
                         tracingService.Trace("We must use BrainTree");
                         Settings.gatewayName = Gateways.BrainTree.ToString();
 
