@@ -253,18 +253,18 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         /// <returns>16 char string rgb</returns>
         public string fncBuildRGB(LocalSettings Settings)
         {
-            string returnValue = "";
-            string myStr = "";
+            string strLog = "";
+            string strRGB = "";
               Entity entRGB = new Entity("po_systemlogconfiguration");
               entRGB["po_systemlogkey"] = "rgb";
-              myStr = RandomString(16, false).ToUpper();
-              entRGB["po_systemlogvalue"] = myStr.ToString();
+              strRGB = RandomString(16, false).ToUpper();
+              entRGB["po_systemlogvalue"] = strRGB.ToString();
               Settings.service.Create(entRGB);
 
-            returnValue = "RGB Created- ";
+            strLog = "RGB Created- ";
 
-            fncLog_Forced(returnValue, Settings);
-          return myStr;
+            fncLog_Forced(strLog, Settings);
+          return strRGB;
         }
         #region credit card encrypt/decrypt utility functions
         #region non-utility
@@ -275,18 +275,18 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         /// <returns>32 char string key</returns>
         public string fncBuildKEY(LocalSettings Settings)
         {
-          string returnValue = "";
-          string myStr = "";
-          Entity entRGB = new Entity("po_systemlogconfiguration");
-          entRGB["po_systemlogkey"] = "key";
-          myStr = RandomString(32, false).ToUpper();
-          entRGB["po_systemlogvalue"] = myStr.ToString();
-          Settings.service.Create(entRGB);
+          string strLog = "";
+          string strKey = "";
+          Entity entKey = new Entity("po_systemlogconfiguration");
+          entKey["po_systemlogkey"] = "key";
+          strKey = RandomString(32, false).ToUpper();
+          entKey["po_systemlogvalue"] = strKey.ToString();
+          Settings.service.Create(entKey);
 
-          returnValue = "Key Created- ";
+          strLog = "Key Created- ";
 
-          fncLog_Forced(returnValue, Settings);
-          return myStr;
+          fncLog_Forced(strLog, Settings);
+          return strKey;
         }
         #endregion
 

@@ -63,18 +63,18 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
             {
                 int hexLocation = 0;
                 string tempResult = "";
-                string getHex = "";
+                string hexCode = "";
                 string charToReplace = "";
 
                 hexLocation = hexString.IndexOf(beginHex);
                 // Assumes the marker is one character long and is followed by two hex digits; a
                 // marker at the end of the string or a non-hex pair throws.
-                getHex = hexString.Substring((hexLocation + 1), 2);
-                charToReplace = (Convert.ToChar(Int32.Parse(getHex, System.Globalization.NumberStyles.HexNumber))).ToString();
+                hexCode = hexString.Substring((hexLocation + 1), 2);
+                charToReplace = (Convert.ToChar(Int32.Parse(hexCode, System.Globalization.NumberStyles.HexNumber))).ToString();
 
                 // Replace removes every copy of this same escape at once, so each recursion
                 // handles one distinct hex code, e.g. "%41%41" to "AA".
-                tempResult = hexString.Replace(beginHex + getHex, charToReplace);
+                tempResult = hexString.Replace(beginHex + hexCode, charToReplace);
 
                 //check if there are more & HEX 
                 if (tempResult.Contains(beginHex))
@@ -111,14 +111,14 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
             {
                 if (originalString.Contains('='))
                 {
-                    string[] newArray;
+                    string[] nameValue;
                     string maskComplete = "";
-                    newArray = originalString.Split('=');
+                    nameValue = originalString.Split('=');
                     // Only the text between the first and second '=' is kept and masked; anything
                     // after a second '=' is dropped. The value must hold at least 4 characters,
                     // e.g. "card=4111111111111111" becomes "card=" + MASKED + "1111".
-                    newArray[1] = CommonStrings.MASKED + newArray[1].Substring(newArray[1].Length - 4, 4);
-                    maskComplete = newArray[0] + "=" + newArray[1];
+                    nameValue[1] = CommonStrings.MASKED + nameValue[1].Substring(nameValue[1].Length - 4, 4);
+                    maskComplete = nameValue[0] + "=" + nameValue[1];
 
                     originalString = maskComplete;
                 }
