@@ -19,7 +19,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         public void Execute(IServiceProvider serviceProvider)
         {
-            string str = string.Empty;
+            string savedMode = string.Empty;
             // Each run keeps its own settings, as one instance serves concurrent Execute calls.
             LocalSettings settings = new LocalSettings();
             settings.debug = true;
@@ -37,19 +37,19 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             IOrganizationService orgService = organizationServiceFactory.CreateOrganizationService(new Guid?(executionContext.UserId));
             try
             {
-                bool contains;
+                bool hasReferenceTarget;
                 // Only an EntityReference target is handled; an Entity target or no target skips
                 // all work without error.
                 if (executionContext.InputParameters.Contains("Target"))
                 {
-                    contains = executionContext.InputParameters["Target"] is EntityReference;
+                    hasReferenceTarget = executionContext.InputParameters["Target"] is EntityReference;
                 }
                 else
                 {
-                    contains = false;
+                    hasReferenceTarget = false;
                 }
 
-                if (contains)
+                if (hasReferenceTarget)
                 {
                     EntityReference inputParameter = (EntityReference)executionContext.InputParameters["Target"];
                     // Any other entity is logged to po_log and ignored rather than failing the
@@ -68,23 +68,21 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     // Exact, case-sensitive match; any other mode returns with no record or log
                     // written.
                     string mode = settings.Entity.GetAttributeValue<string>("po_mode");
-                    bool flag = mode == "Authorize.net" || mode == "NetBilling" || mode == "USAePay";
-                    if (!flag)
+                    if (!(mode == "Authorize.net" || mode == "NetBilling" || mode == "USAePay"))
                     {
                         return;
                     }
 
-                    str = settings.Entity["po_mode"].ToString();
-                    string str1 = str;
-                    if (str1 == "Authorize.net")
+                    savedMode = settings.Entity["po_mode"].ToString();
+                    if (savedMode == "Authorize.net")
                     {
                         this.PreserveAuthorizeNetKey(settings, orgService);
                     }
-                    else if (str1 == "NetBilling")
+                    else if (savedMode == "NetBilling")
                     {
                         this.PreserveNetBillingKey(settings, orgService);
                     }
-                    else if (str1 == "USAePay")
+                    else if (savedMode == "USAePay")
                     {
                         this.PreserveUSAePayKey(settings, orgService);
                     }
@@ -109,12 +107,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             e["po_name"] = "po_SaveKeys";
             // The message is stored in po_mode, not in a separate message field.
             e["po_mode"] = message;
-            Guid guid = service.Create(e);
+            service.Create(e);
         }
 
         private void PreserveAuthorizeNetKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             // Nothing is kept when the record holds no key.
             settings.key = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.key)) return;
@@ -122,36 +120,36 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             e["po_mode"] = "Authorize.net";
             e["po_authorize_apikey"] = settings.key.ToString();
             // Each run creates a new po_charge_setting record; existing ones are never updated.
-            Guid guid = orgService.Create(e);
+            orgService.Create(e);
             // The log text ends with "is " but the key itself is not appended.
-            str = "Passkey retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            logMessage = "Passkey retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
 
         private void PreserveNetBillingKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             settings.rgb = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.rgb)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "NetBilling";
             e["po_authorize_apikey"] = settings.rgb.ToString();
-            Guid guid = orgService.Create(e);
-            str = "Login_Secret retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            orgService.Create(e);
+            logMessage = "Login_Secret retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
 
         private void PreserveUSAePayKey(LocalSettings settings, IOrganizationService orgService)
         {
-            string str = string.Empty;
+            string logMessage = string.Empty;
             settings.transactionNumber = settings.Entity.GetAttributeValue<string>("po_authorize_apikey");
             if (string.IsNullOrEmpty(settings.transactionNumber)) return;
             Entity e = new Entity("po_charge_setting");
             e["po_mode"] = "USAePay";
             e["po_authorize_apikey"] = settings.transactionNumber.ToString();
-            Guid guid = orgService.Create(e);
-            str = "USAePayHash retrieved from Charge Setting is ";
-            this.ForcedLog(str, orgService);
+            orgService.Create(e);
+            logMessage = "USAePayHash retrieved from Charge Setting is ";
+            this.ForcedLog(logMessage, orgService);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                 strValue = "0";
                 blnReturn = true;
 
-                Guid gu = Settings.service.Create(entNew);
+                Settings.service.Create(entNew);
                 strLog = "System Log Configuration keyed on debug created.  Please assign value of '1' to start logging.";
                 fncLog_Forced(strLog, Settings);
             }
@@ -253,18 +253,18 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         /// <returns>16 char string rgb</returns>
         public string fncBuildRGB(LocalSettings Settings)
         {
-            string returnValue = "";
-            string myStr = "";
+            string strLog = "";
+            string strRGB = "";
               Entity entRGB = new Entity("po_systemlogconfiguration");
               entRGB["po_systemlogkey"] = "rgb";
-              myStr = RandomString(16, false).ToUpper();
-              entRGB["po_systemlogvalue"] = myStr.ToString();
-              Guid gu = Settings.service.Create(entRGB);
+              strRGB = RandomString(16, false).ToUpper();
+              entRGB["po_systemlogvalue"] = strRGB.ToString();
+              Settings.service.Create(entRGB);
 
-            returnValue = "RGB Created- ";
+            strLog = "RGB Created- ";
 
-            fncLog_Forced(returnValue, Settings);
-          return myStr;
+            fncLog_Forced(strLog, Settings);
+          return strRGB;
         }
         #region credit card encrypt/decrypt utility functions
         #region non-utility
@@ -275,18 +275,18 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         /// <returns>32 char string key</returns>
         public string fncBuildKEY(LocalSettings Settings)
         {
-          string returnValue = "";
-          string myStr = "";
-          Entity entRGB = new Entity("po_systemlogconfiguration");
-          entRGB["po_systemlogkey"] = "key";
-          myStr = RandomString(32, false).ToUpper();
-          entRGB["po_systemlogvalue"] = myStr.ToString();
-          Settings.service.Create(entRGB);
+          string strLog = "";
+          string strKey = "";
+          Entity entKey = new Entity("po_systemlogconfiguration");
+          entKey["po_systemlogkey"] = "key";
+          strKey = RandomString(32, false).ToUpper();
+          entKey["po_systemlogvalue"] = strKey.ToString();
+          Settings.service.Create(entKey);
 
-          returnValue = "Key Created- ";
+          strLog = "Key Created- ";
 
-          fncLog_Forced(returnValue, Settings);
-          return myStr;
+          fncLog_Forced(strLog, Settings);
+          return strKey;
         }
         #endregion
 
@@ -327,39 +327,39 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 
                     switch (gateway.Value)
                     {
-                        case 100000003:
+                        case (int)Gateways_CC.SelectGateway:
                             Settings.gatewayName = Gateways_CC.SelectGateway.ToString();
-                            Settings.gatewayValue = 100000003;
+                            Settings.gatewayValue = (int)Gateways_CC.SelectGateway;
                             break;
 
-                        case 100000000:
+                        case (int)Gateways_CC.Default:
                             Settings.gatewayName = Gateways_CC.Default.ToString();
-                            Settings.gatewayValue = 100000000;
+                            Settings.gatewayValue = (int)Gateways_CC.Default;
                             break;
 
-                        case 936710001:
+                        case (int)Gateways_CC.AuthorizeNet:
                             Settings.gatewayName = Gateways_CC.AuthorizeNet.ToString();
-                            Settings.gatewayValue = 936710001;
+                            Settings.gatewayValue = (int)Gateways_CC.AuthorizeNet;
                             break;
 
-                    case 936710011:
+                    case (int)Gateways_CC.Helcim:
                       Settings.gatewayName = Gateways_CC.Helcim.ToString();
-                      Settings.gatewayValue = 936710011;
+                      Settings.gatewayValue = (int)Gateways_CC.Helcim;
                       break;
 
-                    case 100000001:
+                    case (int)Gateways_CC.BeanStream:
                         Settings.gatewayName = Gateways_CC.BeanStream.ToString();
-                        Settings.gatewayValue = 100000001;
+                        Settings.gatewayValue = (int)Gateways_CC.BeanStream;
                         break;
 
-                        case 100000002:
+                        case (int)Gateways_CC.BrainTree:
                             Settings.gatewayName = Gateways_CC.BrainTree.ToString();
-                            Settings.gatewayValue = 100000002;
+                            Settings.gatewayValue = (int)Gateways_CC.BrainTree;
                             break;
 
-                    case 936710000:
+                    case (int)Gateways_CC.ePN:
                       Settings.gatewayName = Gateways_CC.ePN.ToString();
-                      Settings.gatewayValue = 936710000;
+                      Settings.gatewayValue = (int)Gateways_CC.ePN;
                       break;
 
                   }
@@ -683,7 +683,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         {
             foreach (Entity entLog in Settings.logList.Entities)
             {
-                Guid gu = Settings.service.Create(entLog);
+                Settings.service.Create(entLog);
             }
         }
 

@@ -399,9 +399,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         fncLoadGatewaySettings(Card, Settings, objFunctions, tracingService);
                         break;
                     case 936710001: //authorize.net
-                        CreditCardEncryptor2 objCreditCardEncryptor2 = new CreditCardEncryptor2();
+                        AuthorizeNetCardEncryptor objAuthorizeNetCardEncryptor = new AuthorizeNetCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - Create Authorize.net object from class Gateway_AuthorizeDotNet_CC..");
-                        objCreditCardEncryptor2.Execute(Card, Settings, objFunctions, tracingService);
+                        objAuthorizeNetCardEncryptor.Execute(Card, Settings, objFunctions, tracingService);
                         break;
 
                     case 936710011:
@@ -420,9 +420,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         // the caller then records an encryption abort.
                         return;
                     case 936710000: //ePN
-                        CreditCardEncryptor3 objCreditCardEncryptor3 = new CreditCardEncryptor3();
+                        EpnCardEncryptor objEpnCardEncryptor = new EpnCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - gatewayValue = ePN, moving on to run ePN tokenization");
-                        objCreditCardEncryptor3.EncryptCard(Card, Settings, objFunctions, Settings.service, tracingService);
+                        objEpnCardEncryptor.EncryptCard(Card, Settings, objFunctions, Settings.service, tracingService);
                         break;
                     default:
                         Settings.isSuccessfulEncryption = false;
@@ -507,27 +507,27 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 case "authorize.net":
                 case "authorizenet": // the name the po_gateway marker stores
                     Settings.gatewayName = Gateways_CC.AuthorizeNet.ToString();
-                    Settings.gatewayValue = 936710001;
+                    Settings.gatewayValue = (int)Gateways_CC.AuthorizeNet;
                     break;
                 case "helcim":
                     Settings.gatewayName = Gateways_CC.Helcim.ToString();
-                    Settings.gatewayValue = 936710011;
+                    Settings.gatewayValue = (int)Gateways_CC.Helcim;
                     break;
                 case "beanstream":
                     Settings.gatewayName = Gateways_CC.BeanStream.ToString();
-                    Settings.gatewayValue = 100000001;
+                    Settings.gatewayValue = (int)Gateways_CC.BeanStream;
                     break;
                 case "epn":
                     Settings.gatewayName = Gateways_CC.ePN.ToString();
-                    Settings.gatewayValue = 936710000;
+                    Settings.gatewayValue = (int)Gateways_CC.ePN;
                     break;
                 default:
                     //The plugin aborts              
-                    string str = "Gateway Plugin aborting - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
-                    objFunctions.fncEncryptionAborted(str, Settings.Entity);
+                    string message = "Gateway Plugin aborting - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
+                    objFunctions.fncEncryptionAborted(message, Settings.Entity);
 
-                    str = "Gateway not available - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
-                    objFunctions.fncLog_Forced(str, Settings);
+                    message = "Gateway not available - This gateway provider - " + chosenGatewayFromModal.ToLower() + " - is not available in the plugin";
+                    objFunctions.fncLog_Forced(message, Settings);
                     Settings.abortPlugin = true;
                     return Settings;
             }

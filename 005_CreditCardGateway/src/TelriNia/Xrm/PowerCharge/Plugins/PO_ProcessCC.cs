@@ -289,35 +289,35 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 tracingService.Trace("Checking the value of Settings.gatewayValue");
                 switch (Settings.gatewayValue)
                 {
-                    case 936710001:
+                    case (int)Gateways.AuthorizeNet:
                         tracingService.Trace("We must use Authorize.Net");
                         Settings.gatewayName = Gateways.AuthorizeNet.ToString();
                         AchPayments.AuthorizeNetPaymentProcessor objAuthorizeNet = new AchPayments.AuthorizeNetPaymentProcessor();
                         objAuthorizeNet.ProcessTransaction(cc, Settings, objFunctions, tracingService);
                         break;
 
-                    case 936710011:
+                    case (int)Gateways.Helcim:
                         tracingService.Trace("We must use Helcim");
                         Settings.gatewayName = Gateways.Helcim.ToString();
                         HelcimProcessCreditCard objHelcim = new HelcimProcessCreditCard();
                         objHelcim.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 936710000:
+                    case (int)Gateways.ePN:
                         tracingService.Trace("We must use ePN");
                         Settings.gatewayName = Gateways.ePN.ToString();
                         CreditCardProcessor objepn = new CreditCardProcessor();
                         objepn.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 100000001:
+                    case (int)Gateways.BeanStream:
                         tracingService.Trace("We must use BeanStream");
                         Settings.gatewayName = Gateways.BeanStream.ToString();
                         ProcessCreditCardPlugin objBeanstream = new ProcessCreditCardPlugin();
                         objBeanstream.ProcessPayment(Settings, cc, objFunctions, tracingService);
                         break;
 
-                    case 100000002:
+                    case (int)Gateways.BrainTree:
                         tracingService.Trace("We must use BrainTree");
                         Settings.gatewayName = Gateways.BrainTree.ToString();
 
@@ -413,14 +413,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         private static string GetTruncatedFront(string str, int LengthToReturn)
         {
-            string strResult = str.Substring(str.Length - LengthToReturn, LengthToReturn);
-            return strResult;
+            return str.Substring(str.Length - LengthToReturn, LengthToReturn);
         }
 
         private static string GetTruncatedBack(string str, int LengthToReturn)
         {
-            string strResult = str.Substring(0, LengthToReturn);
-            return strResult;
+            return str.Substring(0, LengthToReturn);
         }
 
         private LocalSettings fnc_match_CREDENTIALS_to_GATEWAY_credentials(LocalSettings Settings,
@@ -487,9 +485,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             {
                 Settings = fncSetGateway(strErrorMsg, Settings, objFunctions, tracingService);
             }
-            string strLogMessage1 = "Gateway Credentials should be found using: " + Settings.gatewayName.ToLower();
+            string strCredentialsLogMessage = "Gateway Credentials should be found using: " + Settings.gatewayName.ToLower();
 
-            objFunctions.fncLog(strLogMessage1, Settings, tracingService);
+            objFunctions.fncLog(strCredentialsLogMessage, Settings, tracingService);
 
             tracingService.Trace("We are now checking the Credentials entity");
             return Settings;
