@@ -5,21 +5,6 @@ using System.Runtime.Serialization;
 
 namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
 {
-    /// <summary>
-    /// Wraps any reply with a flag and message; Data may be left at its default when Success is
-    /// false.
-    /// </summary>
-    [DataContract]
-    public class Result<T>
-    {
-        [DataMember]
-        public bool Success { get; set; }
-        [DataMember]
-        public string Message { get; set; }
-        [DataMember]
-        public T Data { get; set; }
-    }
-
     [DataContract]
     public class ScoreExpression
     {
@@ -42,5 +27,4 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
         public DateTime? CreatedOn { get; set; }
         public DateTime? ModifiedOn { get; set; }
     }
-
 }
