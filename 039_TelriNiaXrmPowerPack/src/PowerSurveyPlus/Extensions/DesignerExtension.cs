@@ -1111,20 +1111,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
 
                 foreach (Entity ae in ec)
                 {
-                    // The local names do not match their targets: qr holds the page, pr holds the
-                    // question and sr holds the section.
-                    EntityReference qr = new EntityReference() { Id = Guid.Empty, LogicalName = "powersurvey_page" };
-                    EntityReference sr = new EntityReference() { Id = Guid.Empty, LogicalName = "pps_section" };
-                    EntityReference pr = new EntityReference() { Id = Guid.Empty, LogicalName = "pps_question" };
+                    EntityReference pageRef = new EntityReference() { Id = Guid.Empty, LogicalName = "powersurvey_page" };
+                    EntityReference sectionRef = new EntityReference() { Id = Guid.Empty, LogicalName = "pps_section" };
+                    EntityReference questionRef = new EntityReference() { Id = Guid.Empty, LogicalName = "pps_question" };
                     // Each of the three references defaults to an empty id, so an expression that
                     // is not attached to a page, section or question reports Guid.Empty for it
                     // rather than null.
                     if (ae.Contains("powersurvey_surveyquestion") && ae.GetAttributeValue<EntityReference>("powersurvey_surveyquestion") != null)
-                            pr = ae.GetAttributeValue<EntityReference>("powersurvey_surveyquestion");
+                            questionRef = ae.GetAttributeValue<EntityReference>("powersurvey_surveyquestion");
                     if (ae.Contains("powersurvey_page") && ae.GetAttributeValue<EntityReference>("powersurvey_page") != null)
-                        qr = ae.GetAttributeValue<EntityReference>("powersurvey_page");
+                        pageRef = ae.GetAttributeValue<EntityReference>("powersurvey_page");
                     if (ae.Contains("pps_section") && ae.GetAttributeValue<EntityReference>("pps_section") != null)
-                        sr = ae.GetAttributeValue<EntityReference>("pps_section");
+                        sectionRef = ae.GetAttributeValue<EntityReference>("pps_section");
                     Models.ActionExpression expr = new Models.ActionExpression()
                     {
                         Id = ae.GetAttributeValue<Guid>("pps_actionexpressionid"),
@@ -1134,9 +1132,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         Tag = ae.GetAttributeValue<string>("powersurvey_tag"),
                         RefQuestionType = ae.GetAttributeValue<string>("powersurvey_refquestiontype"),
                         DisplayOrder = ae.GetAttributeValue<int>("powersurvey_displayorder"),
-                        Question = pr.Id,
-                        Section = sr.Id,
-                        Page = qr.Id
+                        Question = questionRef.Id,
+                        Section = sectionRef.Id,
+                        Page = pageRef.Id
                     };
                     // This adds to the actionExpressions field, not to the parameter a, and
                     // returns the field. Callers that pass the field and assign the result back
@@ -1314,16 +1312,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 // appear only as faulted responses.
                 var responses = (ExecuteMultipleResponse)svc.Execute(multipleRequest);
                 var failedAttempts = new List<Guid>();
-                // z counts successful responses and p counts faulted ones, so z is the number of
-                // updates that passed.
-                int z = 0, p = 0;
+                int passedCount = 0, faultedCount = 0;
                 foreach (var resp in responses.Responses)
                 {
-                    z = z + 1;
+                    passedCount = passedCount + 1;
                     if (resp.Fault != null)
                     {
-                        p = p + 1;
-                        z = z - 1;
+                        faultedCount = faultedCount + 1;
+                        passedCount = passedCount - 1;
                         // The failing request index is stored in newItemSeq, which GetPageEntity,
                         // GetSectionEntity and GetQuestionEntity later copy into DisplayOrder. A
                         // reorder that runs inside the same call can therefore change the order
@@ -1333,14 +1329,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         if (failedId != Guid.Empty)
                         {
                             failedAttempts.Add(failedId);
-                            errorMessage = "Request " + failedId.ToString() + " passed " + p.ToString() + " times and failed " + z.ToString() + errorMessage;
+                            errorMessage = "Request " + failedId.ToString() + " passed " + faultedCount.ToString() + " times and failed " + passedCount.ToString() + errorMessage;
 
                             success = false;
                         }
                     }
                     // This runs for every response, so after at least one response the method
                     // returns true only when no update failed.
-                    success = p == 0;
+                    success = faultedCount == 0;
 
                 }
 
