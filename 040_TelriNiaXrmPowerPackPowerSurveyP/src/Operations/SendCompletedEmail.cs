@@ -131,16 +131,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     {
                         // Builds the log before the recipient check, so the fetch queries in
                         // CreateLogEntry run on every qualifying update.
-                        string txt = CreateLogEntry(postImage, rs, campaign, body, subject, result, service);
+                        string logText = CreateLogEntry(postImage, rs, campaign, body, subject, result, service);
                         string logfield = rs.Contains("pps_log") ? rs.Attributes["pps_log"].ToString() : "";
                         // Falls back to the user who triggered the update when the response has no
                         // owner.
-                        Guid innitals = rs.Contains("ownerid") ? ((EntityReference)rs.Attributes["ownerid"]).Id : context.UserId;
+                        Guid ownerId = rs.Contains("ownerid") ? ((EntityReference)rs.Attributes["ownerid"]).Id : context.UserId;
                         // No e-mail is created when the response's pps_log field holds no
                         // recipients. The log text is still built above.
                         if (!string.IsNullOrEmpty(logfield))
                         {
-                            SendEmailTo(service, logfield, campaign, txt, body, innitals);
+                            SendEmailTo(service, logfield, campaign, logText, body, ownerId);
                         }
                     }
 
@@ -360,8 +360,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
             // These track the previous user and business unit so headers are written only when the
             // value changes. Guid.Empty means no group has started yet.
-            Guid txt = Guid.Empty;
-            Guid txt2 = Guid.Empty;
+            Guid previousUserId = Guid.Empty;
+            Guid previousBusinessUnitId = Guid.Empty;
 
             foreach (var su in systemUsers.Entities)
             {
@@ -383,29 +383,29 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 // Headers depend on rows arriving grouped by user, which the fetch supports by
                 // ordering on fullname. A user who appears again later after another user gets a
                 // second header.
-                if (txt != user_id)
+                if (previousUserId != user_id)
                 {
-                    if (txt != Guid.Empty)
+                    if (previousUserId != Guid.Empty)
                     {
                         logheader = true;
                         sb.AppendLine("");
                         sb.AppendLine("   ---------------------------------------------------");
                     }
 
-                    txt = user_id;
+                    previousUserId = user_id;
                     sb.AppendLine("   " + userName + ":");
                 }
 
-                if (txt2 != bu_id)
+                if (previousBusinessUnitId != bu_id)
                 {
                     // A blank line goes between business unit groups, but not right after a user
                     // separator, which already ends with a blank line.
-                    if (txt2 != Guid.Empty && !logheader)
+                    if (previousBusinessUnitId != Guid.Empty && !logheader)
                     {
                         sb.AppendLine("");
                     }
 
-                    txt2 = bu_id;
+                    previousBusinessUnitId = bu_id;
                     sb.AppendLine("   (" + bu_name + ")");
                     sb.AppendLine("");
                 }
