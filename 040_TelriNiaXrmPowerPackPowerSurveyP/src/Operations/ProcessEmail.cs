@@ -262,14 +262,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                         TelriNia.Xrm.Common.Utility.GetParm(ref strOrigDescription, "contact=", "", false, out ParmValue);
 
-                        EntityCollection ss = GetPowerSurveySantaForm(strPrefix, serviceUser, tracingService);
-                        foreach (var sso in ss.Entities)
+                        EntityCollection forms = GetPowerSurveySantaForm(strPrefix, serviceUser, tracingService);
+                        foreach (var form in forms.Entities)
                         {
-                            if (sso.Contains(strPrefix + "formid"))
+                            if (form.Contains(strPrefix + "formid"))
                             {
-                                if (sso.Attributes[strPrefix + "formid"].ToString().ToLower() == ParmValue.ToLower())
+                                if (form.Attributes[strPrefix + "formid"].ToString().ToLower() == ParmValue.ToLower())
                                 {
-                                    er = new EntityReference(strPrefix + "contact_email", sso.Id);
+                                    er = new EntityReference(strPrefix + "contact_email", form.Id);
                                     break;
                                 }
                             }
@@ -295,12 +295,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     rt.AllColumns = true;
                     // Every column is loaded. When reportid is absent, the form id is used as the
                     // link text.
-                    Entity so = serviceUser.Retrieve("powersurveyplus_contact_email", new Guid(DeviceNumber), rt);
-                    if (so != null && so.Contains(strPrefix + "formid"))
-                        strFormId = so.Attributes[strPrefix + "formid"].ToString();
+                    Entity formRecord = serviceUser.Retrieve("powersurveyplus_contact_email", new Guid(DeviceNumber), rt);
+                    if (formRecord != null && formRecord.Contains(strPrefix + "formid"))
+                        strFormId = formRecord.Attributes[strPrefix + "formid"].ToString();
 
-                    if (so != null && so.Contains(strPrefix + "reportid"))
-                        AddressId = so.Attributes[strPrefix + "reportid"].ToString();
+                    if (formRecord != null && formRecord.Contains(strPrefix + "reportid"))
+                        AddressId = formRecord.Attributes[strPrefix + "reportid"].ToString();
                     else
                         AddressId = strFormId;
 
@@ -704,16 +704,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     TelriNia.Xrm.Common.Utility.GetParm(ref strMsg, "contact=", "", false, out ParmValue);
                     tracingService.Trace("Contact got:" + ParmValue);
 
-                    EntityCollection ss = GetPowerSurveySantaForm(strPrefix, serviceUser, tracingService);
-                    tracingService.Trace("GetPowerSurveySantaForm:" + ss.Entities.Count.ToString());
-                    foreach (var sso in ss.Entities)
+                    EntityCollection forms = GetPowerSurveySantaForm(strPrefix, serviceUser, tracingService);
+                    tracingService.Trace("GetPowerSurveySantaForm:" + forms.Entities.Count.ToString());
+                    foreach (var form in forms.Entities)
                     {
-                        if (sso.Contains(strPrefix + "formid"))
+                        if (form.Contains(strPrefix + "formid"))
                         {
-                            if (sso.Attributes[strPrefix + "formid"].ToString().ToLower() == ParmValue.ToLower())
+                            if (form.Attributes[strPrefix + "formid"].ToString().ToLower() == ParmValue.ToLower())
                             {
-                                s = sso;
-                                er = new EntityReference(strPrefix + "contact_email", sso.Id);
+                                s = form;
+                                er = new EntityReference(strPrefix + "contact_email", form.Id);
                                 break;
                             }
                         }
