@@ -236,24 +236,24 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         break;
                     case "ccp":
                         tracer.Trace("Inside case ccp");
-                        string ix = string.Empty;
+                        string processOrgServerCode = string.Empty;
                         // The "ref=cc.d" marker means no server code should reach ProcessOrg, so
                         // an empty string is passed in its place.
                         if (strParamsTrimed.Contains("ref=cc.d"))
                         {
                             tracer.Trace("ref=cc.d found, no URL passed to ProcessOrg");
-                            ix = string.Empty;
+                            processOrgServerCode = string.Empty;
                         }
                         else
                         {
                             tracer.Trace("ref=cc.d not found, server code passed to ProcessOrg");
-                            ix = serverCode;
+                            processOrgServerCode = serverCode;
                         }
                         try
                         {
                             // A false result without an exception gives failure with empty message
                             // and status.
-                            bool processOrgStatus = ProcessOrg(service, entOrgInfo, tracer, ix);
+                            bool processOrgStatus = ProcessOrg(service, entOrgInfo, tracer, processOrgServerCode);
                             tracer.Trace("process_org -> ");
                             if (processOrgStatus)
                             {

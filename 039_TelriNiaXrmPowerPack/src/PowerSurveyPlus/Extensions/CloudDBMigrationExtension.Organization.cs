@@ -43,15 +43,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var setting in collection.Entities)
             {
                 string url = null;
-                string flag = setting.GetAttributeValue<string>("ccs_name");
-                if (!string.IsNullOrWhiteSpace(flag) &&
-                    flag.ToLower() == "yes")
+                string liveMarker = setting.GetAttributeValue<string>("ccs_name");
+                if (!string.IsNullOrWhiteSpace(liveMarker) &&
+                    liveMarker.ToLower() == "yes")
                 {
                     url = setting.GetAttributeValue<string>("ccs_url");
                 }
                 // retValue and cloudURL are set together here, so a flagged row always replaces
                 // both, even when its URL is null.
-                if (!string.IsNullOrWhiteSpace(flag) && flag.ToLower() == "yes")
+                if (!string.IsNullOrWhiteSpace(liveMarker) && liveMarker.ToLower() == "yes")
                 {
                     retValue = 1;
                     cloudURL = url;
@@ -86,9 +86,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             foreach (var setting in collection.Entities)
             {
                 string url = null;
-                string flag = setting.GetAttributeValue<string>("ccs_name");
-                if (!string.IsNullOrWhiteSpace(flag) &&
-                    flag.ToLower() == "yes")
+                string liveMarker = setting.GetAttributeValue<string>("ccs_name");
+                if (!string.IsNullOrWhiteSpace(liveMarker) &&
+                    liveMarker.ToLower() == "yes")
                 {
                     url = setting.GetAttributeValue<string>("ccs_url");
                 }
@@ -101,7 +101,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     url += "Service/POCloudService.svc";
                 }
 
-                if (!string.IsNullOrWhiteSpace(flag) && flag.ToLower() == "yes")
+                if (!string.IsNullOrWhiteSpace(liveMarker) && liveMarker.ToLower() == "yes")
                 {
                     // Only a masked form of the URL goes to the trace.
                     tracer.Trace("**** LIVE: " + mask(url), new object[0]);

@@ -31,8 +31,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             // Empty pieces are dropped, so runs of separators collapse and leading or trailing
             // separators vanish; "a  b " split on ' ' and joined with "" gives "ab". A null input
             // throws.
-            var sArr = strInput.Split(splitChar, StringSplitOptions.RemoveEmptyEntries);
-            return string.Join(appendString, sArr);
+            var parts = strInput.Split(splitChar, StringSplitOptions.RemoveEmptyEntries);
+            return string.Join(appendString, parts);
         }
 
         /// <summary>
@@ -114,10 +114,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         {
             // Only the exact token " -E " with a space on each side splits the string; if it is
             // absent the whole string comes back as the single element, so index 0 always exists.
-            var sArr = queryString.Split(new[] { " -E " }, StringSplitOptions.None);
+            var parts = queryString.Split(new[] { " -E " }, StringSplitOptions.None);
 
             // Clean up URI by trimming and lower case.
-            return sArr[0].ToLower().Trim();
+            return parts[0].ToLower().Trim();
         }
 
 

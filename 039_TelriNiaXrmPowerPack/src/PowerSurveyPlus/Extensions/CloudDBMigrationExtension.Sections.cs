@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
         public static ArrayList ProcessSection(IOrganizationService _service, OrgInfo orgInfo, ArrayList validPageIDs, string serverCode, ITracingService tracer) {
             string dbUrl = GetDbUrl(serverCode);
             int numOfSecs = 0;
-            ArrayList arrayList = new ArrayList();
+            ArrayList sectionIDs = new ArrayList();
             QueryExpression querySections = new QueryExpression {
                 EntityName = "sw_desection",
                 ColumnSet = new ColumnSet("sw_desectionid", "sw_Page", "sw_name", "sw_DisplayOrder", "sw_Action", "sw_Header", 
@@ -61,7 +61,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
                             // The ID is accepted before the push runs, so it is returned even when
                             // the push fails or REAL_PUSH is off. Only the log line shows the
                             // failure.
-                            int index = arrayList.Add(secRecord.GetAttributeValue<Guid>("sw_desectionid").ToString());
+                            int index = sectionIDs.Add(secRecord.GetAttributeValue<Guid>("sw_desectionid").ToString());
                             string apiResult = String.Empty;
                             try {
                                 // When REAL_PUSH is false nothing is sent, yet the row is still
@@ -105,7 +105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
             // Rows are gathered and traced in one call, so the summary follows the rows. The <br>
             // marker is turned into <br/> here.
             tracer.Trace(sLog.ToString().Replace("<br>", "<br/>"));
-            return arrayList;
+            return sectionIDs;
         }
     
         private static EntityCollection RetrieveAllPages(IOrganizationService service, QueryExpression query) {
@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
         /// usually the list from ProcessSection. Nothing is pushed or logged.
         /// </summary>
         public static ArrayList GetTotalQuestion(IOrganizationService _service, OrgInfo orgInfo, ArrayList validSectionIDs) {
-            ArrayList arrayList = new ArrayList();
+            ArrayList questionIDs = new ArrayList();
             QueryExpression queryQuestions = new QueryExpression {
                 EntityName = "sw_dequestion",
                 ColumnSet = new ColumnSet("sw_dequestionid", "sw_desection", "sw_name", "sw_SectionDescription")
@@ -142,7 +142,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
                         // As in ProcessSection, matching uses Guid.ToString() strings. Questions
                         // with no section or an empty section are dropped.
                         if (validSectionIDs.Contains(secRef.Id.ToString())) {
-                            int index = arrayList.Add(questRecord.GetAttributeValue<Guid>("sw_dequestionid").ToString());
+                            int index = questionIDs.Add(questRecord.GetAttributeValue<Guid>("sw_dequestionid").ToString());
                         }
                     
                     }
@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions {
             
             }
         
-            return arrayList;
+            return questionIDs;
         }
     
     }

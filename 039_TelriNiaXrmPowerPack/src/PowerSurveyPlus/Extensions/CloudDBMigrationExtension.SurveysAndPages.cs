@@ -238,7 +238,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         public static ArrayList ProcessPage(IOrganizationService _service, OrgInfo orgInfo, string SurveyID, string serverCode, ITracingService tracer)
         {
             // The URL is resolved once before the loop and reused for every page.
-            string test = GetCorrectURL(serverCode);
+            string serviceUrl = GetCorrectURL(serverCode);
 
             int numeroPaginas = 0;
             ArrayList paginas = new ArrayList();
@@ -275,7 +275,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             Page page = new Page();
             StringBuilder mensaje = new StringBuilder();
             mensaje.Append(Environment.NewLine);
-            mensaje.Append(@"--URL: " + EncryptDecrypt(test, "desencriptar") + Environment.NewLine);
+            mensaje.Append(@"--URL: " + EncryptDecrypt(serviceUrl, "desencriptar") + Environment.NewLine);
             mensaje.Append(@"Page data migration" + Environment.NewLine);
             mensaje.Append(@"=========================================================================================================" + Environment.NewLine);
 
@@ -323,7 +323,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // PushData
                             if (CloudDBMigrationExtension.REAL_PUSH == true)
                             {
-                                CommonMethods.PushData<Page>(test, "Create", page, orgInfo);
+                                CommonMethods.PushData<Page>(serviceUrl, "Create", page, orgInfo);
                             }
                             //--------------------------------
                             resultado = @"OK";
