@@ -309,7 +309,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // nothing is created.
                             if (results != null && results.Entities.Count > 0)
                             {
-                                strReadConfigValue = (string)results.Entities[0].GetAttributeValue<string>("po_value");
+                                strReadConfigValue = results.Entities[0].GetAttributeValue<string>("po_value");
 
                                 tracer.Trace("strReadConfigValue -> " + ValueOrDefault(strReadConfigValue, "Nothing Found"));
 

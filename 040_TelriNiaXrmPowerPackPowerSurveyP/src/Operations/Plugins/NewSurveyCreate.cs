@@ -28,12 +28,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.Plugins
 
 
                 // Only Entity targets are handled; any other message shape throws.
-                if (((IPluginExecutionContext)context).InputParameters.Contains("Target")
-                        && ((IPluginExecutionContext)context).InputParameters["Target"] is Entity)
+                if (context.InputParameters.Contains("Target")
+                        && context.InputParameters["Target"] is Entity)
                 {
-                    var entity = ((IPluginExecutionContext)context).PrimaryEntityName;
+                    var entity = context.PrimaryEntityName;
 
-                    Entity targetEntity = (Entity)((IPluginExecutionContext)context).InputParameters["Target"];
+                    Entity targetEntity = (Entity)context.InputParameters["Target"];
 
                     tracingService.Trace("BEFORE GETTING TARGET ATTRIBUTES" + targetEntity.ToString());
 
