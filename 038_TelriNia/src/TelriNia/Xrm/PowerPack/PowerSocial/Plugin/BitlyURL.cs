@@ -63,15 +63,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
 				IOrganizationService service = serviceFactory.CreateOrganizationService(context.InitiatingUserId);
 				// Only an Entity target is handled. Other target types end the run quietly.
-				bool hasTarget = context.InputParameters.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3040)) && context.InputParameters[A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3040)] is Entity;
-				if (!hasTarget)
+				if (!(context.InputParameters.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3040)) && context.InputParameters[A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3040)] is Entity))
 				{
 					return;
 				}
 				Entity target = (Entity)context.InputParameters[A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3040)];
 				
-				bool containsAttribute = target.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3053));
-				if (!containsAttribute)
+				if (!target.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3053)))
 				{
 					return;
 				}
@@ -86,8 +84,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				}
 				// A missing post image throws here. The catch below traces it and rethrows it as a
 				// plugin exception.
-				bool hasPostImage = context.PostEntityImages.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3105));
-				if (!hasPostImage)
+				if (!context.PostEntityImages.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3105)))
 				{
 					throw new Exception(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3156));
 				}
@@ -108,14 +105,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				if (isContentPost)
 				{
 					string firstText = postImage.GetAttributeValue<string>(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3260));
-					bool hasFirstText = !string.IsNullOrWhiteSpace(firstText);
-					if (hasFirstText)
+					if (!string.IsNullOrWhiteSpace(firstText))
 					{
 						urls = this.ExtractUrls(firstText);
 					}
 					string secondText = postImage.GetAttributeValue<string>(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3293));
-					bool hasSecondText = !string.IsNullOrWhiteSpace(secondText);
-					if (hasSecondText)
+					if (!string.IsNullOrWhiteSpace(secondText))
 					{
 						urls.AddRange(this.ExtractUrls(secondText));
 					}
@@ -123,8 +118,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				else
 				{
 					string message = postImage.GetAttributeValue<string>(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3328));
-					bool isMessageEmpty = string.IsNullOrWhiteSpace(message);
-					if (isMessageEmpty)
+					if (string.IsNullOrWhiteSpace(message))
 					{
 						return;
 					}
@@ -133,8 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 
 				// With no links there is nothing to store, so the configuration query and web
 				// calls are skipped.
-				bool noUrls = urls.Count == 0;
-				if (noUrls)
+				if (urls.Count == 0)
 				{
 					return;
 				}
@@ -146,8 +139,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				// The key is read once per run, and only after links are found. A blank key aborts
 				// the whole run before any request is sent.
 				string accessKey = this.GetBitlyConfigurationValue(service);
-				bool isAccessKeyMissing = string.IsNullOrWhiteSpace(accessKey);
-				if (isAccessKeyMissing)
+				if (string.IsNullOrWhiteSpace(accessKey))
 				{
 					throw new Exception(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3355));
 				}
@@ -155,21 +147,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				// A link that appears more than once is expanded and saved once.
 				foreach (string shortUrl in urls.Distinct())
 				{
-					bool exists = this.UrlRecordExists(service, shortUrl);
-					if (!exists)
+					if (!this.UrlRecordExists(service, shortUrl))
 					{
 						// A blank result, meaning no match or a non-success status, is skipped and
 						// no record is made for it.
 						string longUrl = this.ExpandShortUrl(accessKey, shortUrl);
-						bool hasLongUrl = !string.IsNullOrWhiteSpace(longUrl);
-						if (hasLongUrl)
+						if (!string.IsNullOrWhiteSpace(longUrl))
 						{
 							expandedUrls.Add(new KeyValuePair<string, string>(shortUrl, longUrl));
 						}
 					}
 				}
-				bool hasExpandedUrls = expandedUrls.Count > 0;
-				if (hasExpandedUrls)
+				if (expandedUrls.Count > 0)
 				{
 					// Records are created only after every link has been expanded. A failed
 					// request aborts the run before any record is saved.
@@ -207,8 +196,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 				// The end marker is searched for from the match start, so a match may be empty if
 				// the end marker sits at that same position.
 				end = text.IndexOf(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3509), start);
-				bool hasEnd = end != -1;
-				if (hasEnd)
+				if (end != -1)
 				{
 					url = text.Substring(start, end - start);
 					urls.Add(url);
@@ -242,8 +230,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 			});
 			EntityCollection results = service.RetrieveMultiple(query);
             // Any hit counts, so a link stored more than once is not processed again.
-            bool foundOne = results != null && results.Entities != null && results.Entities.Count > 0;
-			if (foundOne)
+			if (results != null && results.Entities != null && results.Entities.Count > 0)
 			{
 				exists = true;
 			}
@@ -267,12 +254,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 			EntityCollection results = service.RetrieveMultiple(query);
 			// The configuration must be unique. If zero or several records match, the method
 			// returns an empty string, which the caller treats as a missing key.
-			bool foundOne = results != null && results.Entities != null && results.Entities.Count == 1;
-			if (foundOne)
+			if (results != null && results.Entities != null && results.Entities.Count == 1)
 			{
 				Entity configuration = results.Entities[0];
-				bool hasValue = configuration.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3642));
-				if (hasValue)
+				if (configuration.Contains(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3642)))
 				{
 					value = configuration.GetAttributeValue<string>(A.c1752fc948e3d282524473654028d916a.c261e00b3b08424e22af9618e5cb9838f(3642));
 				}
@@ -333,8 +318,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 					BitlyURL.Expand expand = body.Data.Expand[0];
 					// Only the first expand entry is used. Its short link must equal the requested
 					// one exactly, with the same case and form, or the result is discarded.
-					bool isMatch = shortUrl == expand.ShortUrl && expand.LongUrl != null;
-					if (isMatch)
+					if (shortUrl == expand.ShortUrl && expand.LongUrl != null)
 					{
 						longUrl = expand.LongUrl;
 					}
@@ -351,8 +335,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Plugin
 		{
 			DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(T));
 			MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json));
-			T result = (T)dataContractJsonSerializer.ReadObject(stream);
-			return result;
+			return (T)dataContractJsonSerializer.ReadObject(stream);
 		}
 
 		/// <summary>
