@@ -33,7 +33,6 @@ public class JsonHelper
         // Input is read as UTF-8; malformed JSON makes ReadObject throw a SerializationException.
         DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
         MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-        T obj = (T)ser.ReadObject(stream);
-        return obj;
+        return (T)ser.ReadObject(stream);
     }
 }

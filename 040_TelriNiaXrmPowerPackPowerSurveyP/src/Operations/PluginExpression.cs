@@ -150,18 +150,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 EntityReference section = entity.Contains("ppds_section") ? entity.GetAttributeValue<EntityReference>("ppds_section") : preImage.GetAttributeValue<EntityReference>("ppds_section");
                                 if (question != null)
                                 {
-                                    EntityReference temp = question;
-                                    exp.Question = temp.Id;
+                                    exp.Question = question.Id;
                                 }
                                 else if (page != null)
                                 {
-                                    EntityReference temp = page;
-                                    exp.Page = temp.Id;
+                                    exp.Page = page.Id;
                                 }
                                 else if (section != null)
                                 {
-                                    EntityReference temp = section;
-                                    exp.Section = temp.Id;
+                                    exp.Section = section.Id;
                                 }
                                 else
                                 {

@@ -1039,8 +1039,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
             {
                 string strFetchId = "<fetch version=\"1.0\" output-format=\"xml-platform\" mapping=\"logical\"><entity name=\"" + QUERYSTRING_PARM + "contact_email\"><attribute name=\"" + QUERYSTRING_PARM + "contact_emailid\" /><attribute name=\"" + QUERYSTRING_PARM + "formid\" /><attribute name=\"" + QUERYSTRING_PARM + "reportid\" /><attribute name=\"" + QUERYSTRING_PARM + "contact_email\" /><order attribute=\"" + QUERYSTRING_PARM + "contact_email\" descending=\"false\" /></entity></fetch>";
 
-                EntityCollection es = service.RetrieveMultiple(new FetchExpression(strFetchId));
-                return es;
+                return service.RetrieveMultiple(new FetchExpression(strFetchId));
             }
             catch (System.Web.Services.Protocols.SoapException err)
             {

@@ -47,9 +47,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             var deCookie = Convert.FromBase64String(cookie);
             // The decoded bytes are read as UTF-8; bytes that are not valid UTF-8 become
             // replacement characters instead of throwing.
-            var ckStr = System.Text.Encoding.UTF8.GetString(deCookie);
-
-            return ckStr;
+            return System.Text.Encoding.UTF8.GetString(deCookie);
         }
 
         /// <summary>
