@@ -169,16 +169,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = string.Empty;
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
                             // The service fault detail often holds the real cause, so it is added
                             // after the " ::*|*:: " separator for the caller to split off.
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -217,14 +217,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -268,14 +268,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = "";
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -342,14 +342,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = "";
                             }
                             tracer.Trace("if ()");
-                        } catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        } catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                                 CloudResponseSuccess = false;
                                 CloudResponseMessage = "Error updating the cloudDBAccessingurl setting";
                                 CloudResponseStatus = string.Empty;
-                                if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                                if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                                 {
-                                    CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                    CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                                 }
                          }
                          catch (Exception ex)
@@ -380,14 +380,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = string.Join(",", surveyIDList.ToArray());
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -428,14 +428,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -476,14 +476,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -534,14 +534,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -570,16 +570,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -622,16 +622,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -660,16 +660,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -708,16 +708,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -752,16 +752,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
