@@ -195,9 +195,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            errorMessage = "Exception processing Page templates: " + ex1.Message;
+                            errorMessage = "Exception processing Page templates: " + ex.Message;
                         }
 
                         try
@@ -224,9 +224,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            errorMessage = "Exception processing Section templates: " + ex1.Message;
+                            errorMessage = "Exception processing Section templates: " + ex.Message;
                         }
                         try
                         {
@@ -253,9 +253,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            errorMessage = "Exception processing Questioin templates: " + ex1.Message;
+                            errorMessage = "Exception processing Questioin templates: " + ex.Message;
                         }
 
                         string fetch = Page.GetAllPagesFetchString(surveyId);
