@@ -109,22 +109,22 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                         if (regardingRecord.Contains("regardingobjectid"))
                         {
                             tracingService.Trace("EntityCreatedHandler.cs - Step 7.2: Pull Regarding logicalname");
-                            var concern = regardingRecord.Attributes["regardingobjectid"] as EntityReference;
+                            var regarding = regardingRecord.Attributes["regardingobjectid"] as EntityReference;
                             // A fresh entity carrying only the converted field is sent, so Update
                             // touches no other attribute of the regarding record.
-                            var concerned = new Entity();
-                             concerned.LogicalName = concern.LogicalName;
-                             concerned.Id = concern.Id;
+                            var regardingUpdate = new Entity();
+                             regardingUpdate.LogicalName = regarding.LogicalName;
+                             regardingUpdate.Id = regarding.Id;
 
                             tracingService.Trace("EntityCreatedHandler.cs - Step 8: Convert");
                             // The field name is the schema name supplied to the step; conversion
                             // fails if that attribute does not exist on the regarding entity.
-                            concerned.Attributes[fieldSchemaName] = ConversionHelper.convertToAttributeType(concern.LogicalName, fieldSchemaName,val,service);
+                            regardingUpdate.Attributes[fieldSchemaName] = ConversionHelper.convertToAttributeType(regarding.LogicalName, fieldSchemaName,val,service);
                             
                             tracingService.Trace("EntityCreatedHandler.cs - Step 09: converted.");
 
                             tracingService.Trace("EntityCreatedHandler.cs - Step 9.2: Call Update");
-                            service.Update(concerned);
+                            service.Update(regardingUpdate);
                             tracingService.Trace("EntityCreatedHandler.cs - Step 9.3: Exit Function -  Entity updated successfully");
                         }
                         else
