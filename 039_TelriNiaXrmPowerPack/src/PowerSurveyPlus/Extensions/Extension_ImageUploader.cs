@@ -122,8 +122,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             if (strParams.StartsWith("SAVE:"))
             {
                 // SAVE:1234Org|WebResourceName|{photo - JSON Serialized}
-                string strPT = strParams.Substring(5);
-                string[] strArrParams = strPT.Split('|');
+                string strArgs = strParams.Substring(5);
+                string[] strArrParams = strArgs.Split('|');
                 // Client ID or Org Name
                 string strFolderName = strArrParams[0];
                 // Type of Record
@@ -138,8 +138,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             else if (strParams.StartsWith("RETRIEVE_ALL:"))
             {
                 // RETRIEVE_ALL:1234Org|WebResourceName
-                string strPT = strParams.Substring(13);
-                string[] strArrParams = strPT.Split('|');
+                string strArgs = strParams.Substring(13);
+                string[] strArrParams = strArgs.Split('|');
                 // Client ID or Org Name
                 string strFolderName = strArrParams[0];
                 // Type of Record
@@ -151,8 +151,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             else if (strParams.StartsWith("RETRIEVE_SHOW:"))
             {
                 // RETRIEVE_SHOW:1234Org|WebResourceName|Image_Unique_Identifier
-                string strPT = strParams.Substring(14);
-                string[] strArrParams = strPT.Split('|');
+                string strArgs = strParams.Substring(14);
+                string[] strArrParams = strArgs.Split('|');
                 // Client ID or Org Name
                 string strFolderName = strArrParams[0];
                 // Type of Record
@@ -165,8 +165,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             else if (strParams.StartsWith("DELETE:"))
             {
                 // DELETE:1234Org|Webresource|Unique_ID
-                string strPT = strParams.Substring(7);
-                string[] strArrParams = strPT.Split('|');
+                string strArgs = strParams.Substring(7);
+                string[] strArrParams = strArgs.Split('|');
                 string strFolderName = strArrParams[0];
                 string strRecordType = strArrParams[1];
                 string strImageId = strArrParams[2];
@@ -177,8 +177,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             }
             else if (strParams.StartsWith("GET_PAGE:"))
             {
-                string strPT = strParams.Substring(9);
-                string[] strArrParams = strPT.Split('|');
+                string strArgs = strParams.Substring(9);
+                string[] strArrParams = strArgs.Split('|');
 
                 string strFolderName = strArrParams[0];
                 string strRecordType = strArrParams[1];
