@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.Plugins
                 if (context.InputParameters.Contains("Target")
                         && context.InputParameters["Target"] is Entity)
                 {
-                    var entity = context.PrimaryEntityName;
+                    var entityName = context.PrimaryEntityName;
 
                     Entity targetEntity = (Entity)context.InputParameters["Target"];
 
