@@ -44,13 +44,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     {
                         if (context.MessageName == "Delete")
                         {
-                            EntityReference et = (EntityReference)context.InputParameters["Target"];
+                            EntityReference target = (EntityReference)context.InputParameters["Target"];
                             // Without an ID the remote service would not know which record to
                             // remove.
-                            if (et.Id == Guid.Empty) throw new InvalidPluginExecutionException("Target ID is missing.");
+                            if (target.Id == Guid.Empty) throw new InvalidPluginExecutionException("Target ID is missing.");
                             var serviceUrl = CommonMethods.RetrieveServiceUrl(
                                 ((IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory))).CreateOrganizationService(null));
-                            CommonMethods.DeleteData(serviceUrl, orgInfo, et.LogicalName, et.Id);
+                            CommonMethods.DeleteData(serviceUrl, orgInfo, target.LogicalName, target.Id);
 
                             TracingService.Trace("Completed the Delete Op");
                         }

@@ -30,15 +30,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     {
                         if (context.InputParameters["Target"] is Entity)
                         {
-                            Entity et = (Entity) context.InputParameters["Target"];
-                            TracingService.Trace("target entity name: " + et.LogicalName);
-                            if (et.LogicalName == "pows_config")
+                            Entity target = (Entity) context.InputParameters["Target"];
+                            TracingService.Trace("target entity name: " + target.LogicalName);
+                            if (target.LogicalName == "pows_config")
                             {
                                 string url = null;
 
                                 // Read from the target, or on an Update that leaves pows_name
                                 // unchanged, from the step's pre-image.
-                                var nameValue = et.Contains("pows_name") || !context.PreEntityImages.Contains("PreImage") ? et.GetAttributeValue<string>("pows_name") : context.PreEntityImages["PreImage"].GetAttributeValue<string>("pows_name");
+                                var nameValue = target.Contains("pows_name") || !context.PreEntityImages.Contains("PreImage") ? target.GetAttributeValue<string>("pows_name") : context.PreEntityImages["PreImage"].GetAttributeValue<string>("pows_name");
 
                                 if (!string.IsNullOrWhiteSpace(nameValue))
                                 {
@@ -49,7 +49,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                         // Taken from the incoming record, not the cached
                                         // CommonMethods URL, so a newly saved address is used
                                         // straight away.
-                                        url = et.GetAttributeValue<string>("pows_value");
+                                        url = target.GetAttributeValue<string>("pows_value");
                                         
                                         TracingService.Trace("webresource url retrieved: " + url);
                                     }
