@@ -1105,7 +1105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             return answer;
         }
 
-        private List<Models.ActionExpression> DeserializeExpressions(List<Models.ActionExpression> a, DataCollection<Entity> ec)
+        private List<Models.ActionExpression> DeserializeExpressions(List<Models.ActionExpression> expressions, DataCollection<Entity> ec)
         {
             if (ec.Count > 0)
 
@@ -1136,7 +1136,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         Section = sectionRef.Id,
                         Page = pageRef.Id
                     };
-                    // This adds to the actionExpressions field, not to the parameter a, and
+                    // This adds to the actionExpressions field, not to the parameter expressions, and
                     // returns the field. Callers that pass the field and assign the result back
                     // rely on this to accumulate question, section and page expressions into one
                     // list.
@@ -1144,14 +1144,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 }
             return actionExpressions;
         }
-        private List<Models.ActionExpression> SaveExpressions(List<Models.ActionExpression> a, IOrganizationService svc, ref bool success, ref string errorMessage, string entity)
+        private List<Models.ActionExpression> SaveExpressions(List<Models.ActionExpression> expressions, IOrganizationService svc, ref bool success, ref string errorMessage, string entity)
         {
-            if (a != null && a.Count > 0)
+            if (expressions != null && expressions.Count > 0)
             {
                 try
                 {
                     actionExpressions = new List<Models.ActionExpression>();
-                    foreach (Models.ActionExpression expr in a)
+                    foreach (Models.ActionExpression expr in expressions)
                     {
 
                         Entity exprEnt = new Entity("pps_actionexpression");
@@ -1164,9 +1164,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         // The position in the incoming list becomes the stored display order, so
                         // the client decides the order by how it sorts the list. IndexOf returns
                         // the first match, so the same object appearing twice gets the same order.
-                        exprEnt["powersurvey_displayorder"] = a.IndexOf(expr);
+                        exprEnt["powersurvey_displayorder"] = expressions.IndexOf(expr);
                         // Sets the display order. Then updates the cache with the new order
-                        expr.DisplayOrder = a.IndexOf(expr);
+                        expr.DisplayOrder = expressions.IndexOf(expr);
 
                         switch (entity)
                         {
