@@ -169,16 +169,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = string.Empty;
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
                             // The service fault detail often holds the real cause, so it is added
                             // after the " ::*|*:: " separator for the caller to split off.
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -217,14 +217,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -236,24 +236,24 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         break;
                     case "ccp":
                         tracer.Trace("Inside case ccp");
-                        string ix = string.Empty;
+                        string processOrgServerCode = string.Empty;
                         // The "ref=cc.d" marker means no server code should reach ProcessOrg, so
                         // an empty string is passed in its place.
                         if (strParamsTrimed.Contains("ref=cc.d"))
                         {
                             tracer.Trace("ref=cc.d found, no URL passed to ProcessOrg");
-                            ix = string.Empty;
+                            processOrgServerCode = string.Empty;
                         }
                         else
                         {
                             tracer.Trace("ref=cc.d not found, server code passed to ProcessOrg");
-                            ix = serverCode;
+                            processOrgServerCode = serverCode;
                         }
                         try
                         {
                             // A false result without an exception gives failure with empty message
                             // and status.
-                            bool processOrgStatus = ProcessOrg(service, entOrgInfo, tracer, ix);
+                            bool processOrgStatus = ProcessOrg(service, entOrgInfo, tracer, processOrgServerCode);
                             tracer.Trace("process_org -> ");
                             if (processOrgStatus)
                             {
@@ -268,14 +268,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = "";
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -309,7 +309,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // nothing is created.
                             if (results != null && results.Entities.Count > 0)
                             {
-                                strReadConfigValue = (string)results.Entities[0].GetAttributeValue<string>("po_value");
+                                strReadConfigValue = results.Entities[0].GetAttributeValue<string>("po_value");
 
                                 tracer.Trace("strReadConfigValue -> " + ValueOrDefault(strReadConfigValue, "Nothing Found"));
 
@@ -342,14 +342,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = "";
                             }
                             tracer.Trace("if ()");
-                        } catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        } catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                                 CloudResponseSuccess = false;
                                 CloudResponseMessage = "Error updating the cloudDBAccessingurl setting";
                                 CloudResponseStatus = string.Empty;
-                                if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                                if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                                 {
-                                    CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                    CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                                 }
                          }
                          catch (Exception ex)
@@ -380,14 +380,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 CloudResponseStatus = string.Join(",", surveyIDList.ToArray());
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -428,14 +428,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -476,14 +476,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -534,14 +534,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -570,16 +570,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -622,16 +622,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -660,16 +660,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -708,16 +708,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
@@ -752,16 +752,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                                 }
                             }
                         }
-                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex1)
+                        catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> fault)
                         {
                             CloudResponseSuccess = false;
-                            CloudResponseMessage = ex1.Message;
+                            CloudResponseMessage = fault.Message;
                             CloudResponseStatus = string.Empty;
 
 
-                            if (ex1.Detail != null && (!string.IsNullOrWhiteSpace(ex1.Detail.Message)))
+                            if (fault.Detail != null && (!string.IsNullOrWhiteSpace(fault.Detail.Message)))
                             {
-                                CloudResponseMessage += " ::*|*:: " + ex1.Detail.Message;
+                                CloudResponseMessage += " ::*|*:: " + fault.Detail.Message;
                             }
                         }
                         catch (Exception ex)
