@@ -277,10 +277,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
               
             };
 
-            var binding1 = new System.ServiceModel.Channels.CustomBinding(httpBindingElement);
-            binding1.SendTimeout= TimeSpan.FromSeconds(30);
+            var binding = new System.ServiceModel.Channels.CustomBinding(httpBindingElement);
+            binding.SendTimeout= TimeSpan.FromSeconds(30);
             var endpointAddress = new EndpointAddress(powerPackServiceUri);
-            var channelFactory = new ChannelFactory<T>(binding1, endpointAddress);
+            var channelFactory = new ChannelFactory<T>(binding, endpointAddress);
 
             return channelFactory;
         }
