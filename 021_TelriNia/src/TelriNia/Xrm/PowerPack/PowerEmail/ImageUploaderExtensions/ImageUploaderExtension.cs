@@ -280,9 +280,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
             var binding = new System.ServiceModel.Channels.CustomBinding(httpBindingElement);
             binding.SendTimeout= TimeSpan.FromSeconds(30);
             var endpointAddress = new EndpointAddress(powerPackServiceUri);
-            var channelFactory = new ChannelFactory<T>(binding, endpointAddress);
-
-            return channelFactory;
+            return new ChannelFactory<T>(binding, endpointAddress);
         }
 
         #region Private Methods
@@ -290,7 +288,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
         private void MoveImageFTPtoBlob(string sOldPath, string sNewPath, string sFolder, PowerEmail_WebSite.WCF.IImage pp)
         {
             var emailGuids = string.Empty;
-            var prm = pp.MovingImageFromFTPtoBlob(sOldPath, sNewPath, sFolder);
+            pp.MovingImageFromFTPtoBlob(sOldPath, sNewPath, sFolder);
         }
 
         private void CreateInteropMigrationRecord(string sOrgID, string sOrgName, string sUrl, string sSource, PowerEmail_WebSite.WCF.IImage pp)
