@@ -182,25 +182,25 @@ namespace TelriNia.Xrm.Common
             // general branch.
             if (ex.GetType().Equals(typeof(FaultException<OrganizationServiceFault>)))
             {
-                var ex1 = (FaultException<OrganizationServiceFault>)ex;
+                var fault = (FaultException<OrganizationServiceFault>)ex;
                 message += "Unexpected Exception";
-                message += "\nTimestamp: " + ex1.Detail.Timestamp;
-                message += "\nFault Code: " + ex1.Detail.ErrorCode;
-                message += "\nMessage: " + ex1.Detail.Message;
-                message += "\nTrace: " + ex1.Detail.TraceText;
+                message += "\nTimestamp: " + fault.Detail.Timestamp;
+                message += "\nFault Code: " + fault.Detail.ErrorCode;
+                message += "\nMessage: " + fault.Detail.Message;
+                message += "\nTrace: " + fault.Detail.TraceText;
                 // Only the inner fault's message is added. The trace shown again here is the outer
                 // fault's, and deeper inner faults are not walked.
-                message += "\nInner Fault: " + (null == ex1.Detail.InnerFault ? "No Inner Fault" : ex1.Detail.InnerFault.Message + "\nTrace: " + ex1.Detail.TraceText);
+                message += "\nInner Fault: " + (null == fault.Detail.InnerFault ? "No Inner Fault" : fault.Detail.InnerFault.Message + "\nTrace: " + fault.Detail.TraceText);
             }
             else if (ex.GetType().Equals(typeof(TimeoutException)))
             {
-                var ex1 = (TimeoutException)ex;
+                var timeout = (TimeoutException)ex;
                 message += "Unexpected Exception";
-                message += "\nMessage: " + ex1.Message;
-                message += "\nStack Trace: " + ex1.StackTrace;
+                message += "\nMessage: " + timeout.Message;
+                message += "\nStack Trace: " + timeout.StackTrace;
                 // Inner exceptions are formatted by recursion, so each level adds its own
                 // "Unexpected Exception" block.
-                message += "\nInner Fault: " + (null == ex1.InnerException ? "No Inner Fault" : GenerateExceptionMessage(ex1.InnerException));
+                message += "\nInner Fault: " + (null == timeout.InnerException ? "No Inner Fault" : GenerateExceptionMessage(timeout.InnerException));
             }
             else
             {
