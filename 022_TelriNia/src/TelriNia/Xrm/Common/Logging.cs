@@ -204,13 +204,12 @@ namespace TelriNia.Xrm.Common
             }
             else
             {
-                var ex1 = ex;
                 message += "Unexpected Exception";
-                message += "\nMessage: " + ex1.Message;
-                message += "\nStack Trace: " + ex1.StackTrace;
-                if (ex1.InnerException != null)
+                message += "\nMessage: " + ex.Message;
+                message += "\nStack Trace: " + ex.StackTrace;
+                if (ex.InnerException != null)
                 {
-                    message += "\nInner Exception Message: " + GenerateExceptionMessage(ex1.InnerException);
+                    message += "\nInner Exception Message: " + GenerateExceptionMessage(ex.InnerException);
                 }
             }
             return message;
