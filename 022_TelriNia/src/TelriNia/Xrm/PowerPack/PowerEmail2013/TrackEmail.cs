@@ -354,10 +354,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                             // Step three restores the flags to 1 and 3. This marks the record
                             // again for whatever runs when the e-mail is sent. The order of these
                             // three updates must be kept.
-                            Entity email1 = new Entity("email", postImage.Id);
-                            email1["pe_sendemail"] = new OptionSetValue(1);
-                            email1["pe_sentfromplugin"] = new OptionSetValue(3);
-                            service.Update(email1);
+                            Entity restoreFlags = new Entity("email", postImage.Id);
+                            restoreFlags["pe_sendemail"] = new OptionSetValue(1);
+                            restoreFlags["pe_sentfromplugin"] = new OptionSetValue(3);
+                            service.Update(restoreFlags);
 
                             tracingService.Trace(
                                 "Updated is_SendEmail to Yes. This is for whensending email happens this is put to decide what to do " + emailId.ToString());
@@ -592,13 +592,13 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
                     // The three strings collect the addressused reference of each party, separated
                     // by ";".
-                    foreach (Entity emails in recipients.Entities)
+                    foreach (Entity party in recipients.Entities)
                     {
-                        if (emails.Contains("addressused") && emails.Attributes["addressused"] is EntityReference)
+                        if (party.Contains("addressused") && party.Attributes["addressused"] is EntityReference)
                         {
-                            fromName += ((EntityReference)emails.Attributes["addressused"]).LogicalName + ";";
-                            orgShortReplyVia += ((EntityReference)emails.Attributes["addressused"]).Name + ";";
-                            orgFullReplyVia += ((EntityReference)emails.Attributes["addressused"]).Id.ToString() + ";";
+                            fromName += ((EntityReference)party.Attributes["addressused"]).LogicalName + ";";
+                            orgShortReplyVia += ((EntityReference)party.Attributes["addressused"]).Name + ";";
+                            orgFullReplyVia += ((EntityReference)party.Attributes["addressused"]).Id.ToString() + ";";
                         }
 
                     }
@@ -659,16 +659,16 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
 
                         tracingService.Trace("body after Read : " + body);
 
-                        bool tempBool;
+                        bool isProfileParent;
 
                         // parent is created non-null at the start, so with no regardingobjectid
                         // its LogicalName is null and no profile link is added.
                         if (parent != null)
-                            tempBool = parent.LogicalName == "account" || parent.LogicalName == "lead" || parent.LogicalName == "contact";
+                            isProfileParent = parent.LogicalName == "account" || parent.LogicalName == "lead" || parent.LogicalName == "contact";
                         else
-                            tempBool = false;
+                            isProfileParent = false;
 
-                        if (tempBool)
+                        if (isProfileParent)
                         {
                             bool userAcceptProfile = (profilePath != "" && serverUrl != "" && profileUrl != "");
 
@@ -754,17 +754,17 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     // The source is HTML-decoded before being encoded into the query string. The
                     // whole new URL is then HTML-encoded again, because it sits inside an
                     // attribute.
-                    var subject = System.Net.WebUtility.HtmlDecode(body.Substring(start + 10, end - start - 10));
-                    tracingService.Trace("subject is " + subject);
-                    if (!subject.ToLower().Contains("pageread") &&
-                        !subject.ToLower().Contains("recipientread".ToLower()))
+                    var imageSource = System.Net.WebUtility.HtmlDecode(body.Substring(start + 10, end - start - 10));
+                    tracingService.Trace("subject is " + imageSource);
+                    if (!imageSource.ToLower().Contains("pageread") &&
+                        !imageSource.ToLower().Contains("recipientread".ToLower()))
                     {
 
                         string mBody = body.Remove(start + 10, end - start - 10);
                         string secureToken = String.Empty;
                         secureToken = Uri.EscapeDataString(organizationToken);
-                        tracingService.Trace("Esacaped readurl is " + Uri.EscapeDataString(subject));
-                        string trackedUrl = System.Net.WebUtility.HtmlEncode(readUrl + "Org_TrackUrl" + secureToken + "/" + parentEmailTrackingId + "?url=" + UrlHelper.Encode(subject));
+                        tracingService.Trace("Esacaped readurl is " + Uri.EscapeDataString(imageSource));
+                        string trackedUrl = System.Net.WebUtility.HtmlEncode(readUrl + "Org_TrackUrl" + secureToken + "/" + parentEmailTrackingId + "?url=" + UrlHelper.Encode(imageSource));
                         tracingService.Trace("readurl is " + trackedUrl);
                         // The replacement is inserted where the old value was removed, so start
                         // still points at this tag for the next search.
@@ -909,7 +909,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
         /// which the caller passes as the alt text. With an empty string it is true as soon as one
         /// tag is found after index 0.
         /// </summary>
-        private bool IsAddressApperaredBefore(string body, string orgReadUrlPixel)
+        private bool IsAddressApperaredBefore(string body, string altText)
         {
             try
             {
@@ -922,7 +922,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     if (start < 0)
                         break;
                     string substringBody = body.Substring(start + 5);
-                    if (substringBody.Contains(orgReadUrlPixel))
+                    if (substringBody.Contains(altText))
                     {
                         return true;
                     }
