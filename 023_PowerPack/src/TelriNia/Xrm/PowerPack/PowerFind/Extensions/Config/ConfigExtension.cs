@@ -34,7 +34,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
 
         // The prefixes that pick an operation; the attribute list's is five characters long and
         // the save's eleven, as Execute cuts them off.
-        private const string constIsSecuredParameterName = "attr:";
+        private const string constAttributesParameterName = "attr:";
         private const string constConfirmParameterName = "confirm";
         private const string constExecuteParameterName = "load";
         private const string constSaveParameterName = "saveConfig:";
@@ -87,15 +87,15 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         /// </summary>
         public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
         {
-            if (strParams.StartsWith(constIsSecuredParameterName))
+            if (strParams.StartsWith(constAttributesParameterName))
             {
                 // Everything after the first five characters is taken as the key. This assumes the
                 // matched prefix is five characters long.
-                string registrationKey = strParams.Substring(5);
-                if (String.Compare(registrationKey, "") == 0)
+                string entityName = strParams.Substring(5);
+                if (String.Compare(entityName, "") == 0)
                     throw new ArgumentNullException("License key cannot be empty.");
                 
-                QueryApplicationSecurity(pvdr, registrationKey);
+                RetrieveAttributes(pvdr, entityName);
             }
             else if (strParams.StartsWith(constConfirmParameterName))
             {
@@ -262,17 +262,17 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         }
 
         /// <summary>
-        /// Despite the parameter name, serialNumber is used as an entity logical name. The method
+        /// entityName is an entity logical name. The method
         /// fills _attributes with that entity's attributes that are valid for Advanced Find.
         /// </summary>
-        private void QueryApplicationSecurity(IServiceProvider pvdr, string serialNumber)
+        private void RetrieveAttributes(IServiceProvider pvdr, string entityName)
         {
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService service = factory.CreateOrganizationService(null);
 
             MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
             // Exact match on the logical name, so at most one entity comes back.
-            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, serialNumber));
+            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
 
             MetadataPropertiesExpression attributeProperties = new MetadataPropertiesExpression()
             { 
@@ -287,7 +287,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
                 Properties = attributeProperties
             };
 
-            EntityQueryExpression entityQueryBlogs = new EntityQueryExpression()
+            EntityQueryExpression entityQuery = new EntityQueryExpression()
             {
                 Criteria = entityFilter,
                 AttributeQuery = attributeQuery
@@ -295,7 +295,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
 
             RetrieveMetadataChangesRequest retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest()
             {
-                Query = entityQueryBlogs
+                Query = entityQuery
             };
 
             RetrieveMetadataChangesResponse response = (RetrieveMetadataChangesResponse)service.Execute(retrieveMetadataChangesRequest);
@@ -305,7 +305,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
             // throwing.
             if (response.EntityMetadata.Count <= 0)
             {
-                _message = "Not a valid exchange mailbox id [" + serialNumber + "]. There is an issue with your subscription, please contact TelriNia support for more information.";
+                _message = "Not a valid exchange mailbox id [" + entityName + "]. There is an issue with your subscription, please contact TelriNia support for more information.";
                 return;
             }
             else
