@@ -253,8 +253,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
             foreach(Entity ent in results.Entities)
             {
                 configurationString = ent.GetAttributeValue<string>(Attribute_Value);
-                Guid guid = ent.Id;
-                if (!guid.Equals(resultId))
+                if (!ent.Id.Equals(resultId))
                     service.Delete(ExtensionConfiguration, ent.Id);
             }
 
