@@ -827,39 +827,39 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
                 }
 
                 //Get System Views
-                QueryExpression q2 = new QueryExpression()
+                QueryExpression systemViewQuery = new QueryExpression()
                 {
                     EntityName = "savedquery",
                     ColumnSet = new ColumnSet("name", "fetchxml", "isdefault"),
                 };
 
                 //Get only saved (not as a duplicate or deleted)
-                q2.Criteria.FilterOperator = LogicalOperator.And;
-                q2.Criteria.AddCondition(new ConditionExpression()
+                systemViewQuery.Criteria.FilterOperator = LogicalOperator.And;
+                systemViewQuery.Criteria.AddCondition(new ConditionExpression()
                 {
                     AttributeName = "returnedtypecode",
                     Operator = ConditionOperator.Equal,
                     Values = { ce.EntityName }
                 });
-                q2.Criteria.AddCondition(new ConditionExpression()
+                systemViewQuery.Criteria.AddCondition(new ConditionExpression()
                 {
                     AttributeName = "statecode",
                     Operator = ConditionOperator.Equal,
                     Values = { 0 }
                 });
                 //Only return Public Search Views.
-                q2.Criteria.AddCondition(new ConditionExpression()
+                systemViewQuery.Criteria.AddCondition(new ConditionExpression()
                 {
                     AttributeName = "querytype",
                     Operator = ConditionOperator.Equal,
                     Values = { 0 }
                 });
 
-                EntityCollection results2 = service.RetrieveMultiple(q2);
+                EntityCollection systemViews = service.RetrieveMultiple(systemViewQuery);
 
-                if (results2 != null)
+                if (systemViews != null)
                 {
-                    foreach (Entity e in results2.Entities)
+                    foreach (Entity e in systemViews.Entities)
                     {
                         //Exlude advanced find queries (fetch value is null)
                         if (e.GetAttributeValue<string>("fetchxml") == null) continue;

@@ -588,27 +588,27 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
             string viewId = search.ViewId.ToString();
             string userId = search.UserId.ToString();
 
-            QueryExpression query2 = new QueryExpression();
-            query2.EntityName = "popg_powergridcustomcssconfiguration";
-            query2.ColumnSet = new ColumnSet();
-            query2.ColumnSet.Columns.Add("popg_name");
-            query2.ColumnSet.Columns.Add("popg_value");
-            query2.Criteria = new FilterExpression();
+            QueryExpression query = new QueryExpression();
+            query.EntityName = "popg_powergridcustomcssconfiguration";
+            query.ColumnSet = new ColumnSet();
+            query.ColumnSet.Columns.Add("popg_name");
+            query.ColumnSet.Columns.Add("popg_value");
+            query.Criteria = new FilterExpression();
 
-            FilterExpression filterExpression2 = query2.Criteria.AddFilter(LogicalOperator.Or);
-            filterExpression2.AddCondition("popg_name", ConditionOperator.Equal, new object[] { ("{" + userId + "}_" + viewId) });
-            filterExpression2.AddCondition("popg_name", ConditionOperator.Equal, new object[] { ("default_" + viewId) });
+            FilterExpression filterExpression = query.Criteria.AddFilter(LogicalOperator.Or);
+            filterExpression.AddCondition("popg_name", ConditionOperator.Equal, new object[] { ("{" + userId + "}_" + viewId) });
+            filterExpression.AddCondition("popg_name", ConditionOperator.Equal, new object[] { ("default_" + viewId) });
 
-            EntityCollection powergridcustomcssconfigurations = service.RetrieveMultiple(query2);
+            EntityCollection powergridcustomcssconfigurations = service.RetrieveMultiple(query);
 
             if (powergridcustomcssconfigurations != null)
             {
-                foreach (var product in powergridcustomcssconfigurations.Entities)
+                foreach (var cssRecord in powergridcustomcssconfigurations.Entities)
                 {
                     CustomCSSConfiguration cssConfig = new CustomCSSConfiguration();
-                    cssConfig.name = product.GetAttributeValue<string>("popg_name");
-                    cssConfig.value = product.GetAttributeValue<string>("popg_value");
-                    cssConfig.id = product.GetAttributeValue<Guid>("popg_powergridcustomcssconfigurationid").ToString();
+                    cssConfig.name = cssRecord.GetAttributeValue<string>("popg_name");
+                    cssConfig.value = cssRecord.GetAttributeValue<string>("popg_value");
+                    cssConfig.id = cssRecord.GetAttributeValue<Guid>("popg_powergridcustomcssconfigurationid").ToString();
 
                     _customCSSSettings.Add(cssConfig);
                 }
