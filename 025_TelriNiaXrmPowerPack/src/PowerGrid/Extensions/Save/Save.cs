@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using System;
 using TelriNia.Xrm.Common;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPack.Registration;
 using System.IO;
@@ -128,12 +129,12 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Save
                 // An empty or absent value clears the attribute, whatever its type.
                 if (field.Count() < 3 || field[2] == null || field[2] == "")
                     entity[name] = null;
-                else if (type == 14 || type == 7)
+                else if (type == (int)AttributeTypeCode.String || type == (int)AttributeTypeCode.Memo)
                 {
                     // Stored as the raw string with no conversion.
                     entity[name] = field[2];
                 }
-                else if (type == 1 || type == 6 || type == 9)//Reference,Owner,Customer
+                else if (type == (int)AttributeTypeCode.Customer || type == (int)AttributeTypeCode.Lookup || type == (int)AttributeTypeCode.Owner)//Reference,Owner,Customer
                 {
                     // field[2] is the target entity name and field[3] its id; a missing or bad id
                     // throws rather than being listed as a format error.
