@@ -1,5 +1,4 @@
 using TelriNia.Xrm.Common;
-using Hashing;
 using System;
 using System.IO;
 using System.Text;

@@ -1,7 +1,6 @@
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config;
 using TelriNia.Xrm.PowerPack.Registration;
-using Hashing;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System;
