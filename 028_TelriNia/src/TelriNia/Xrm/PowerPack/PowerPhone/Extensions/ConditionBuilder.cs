@@ -19,19 +19,19 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
         /// </summary>
         public string PadText(string val, bool charBased)
         {
-            string stopWords = string.Empty;
+            string pattern = string.Empty;
 
             if (charBased)
             {
-                stopWords = "%";
+                pattern = "%";
 
                 char[] charArray = val.ToCharArray();
                 foreach (char c in charArray)
                 {
-                    stopWords += c.ToString() + "%";
+                    pattern += c.ToString() + "%";
                 }
 
-                return stopWords;
+                return pattern;
             }
             else
             {
@@ -113,9 +113,9 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
 
                 // Rules are separated by a double semicolon; empty pieces, such as the one after a
                 // trailing ";;", are skipped by the check below.
-                string[] strArray = Regex.Split(newConfig.SearchRules, ";;"); ;
+                string[] rules = Regex.Split(newConfig.SearchRules, ";;"); ;
 
-                foreach (string line in strArray)
+                foreach (string line in rules)
                 {
                     // Guards against the empty pieces Regex.Split produces for leading, trailing
                     // or doubled separators.

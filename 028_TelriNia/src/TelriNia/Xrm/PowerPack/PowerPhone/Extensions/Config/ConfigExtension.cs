@@ -187,26 +187,26 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
         private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string prefix)
         {
 
-            ConditionBuilder pns = new ConditionBuilder();
-            string PndSearch = pns.PadText(prefix, settings.UseWildcard);
+            ConditionBuilder conditionBuilder = new ConditionBuilder();
+            string paddedSearch = conditionBuilder.PadText(prefix, settings.UseWildcard);
             ValidatedEntityQuery returnEntity = new ValidatedEntityQuery();
 
             returnEntity.LogicalName = config.EntityDisplay;
             try
             {
                 // Populate the query.
-                QueryExpression queryForAccount = new QueryExpression();
-                queryForAccount.EntityName = config.EntityName;
-                queryForAccount.Criteria.FilterOperator = LogicalOperator.And;
+                QueryExpression query = new QueryExpression();
+                query.EntityName = config.EntityName;
+                query.Criteria.FilterOperator = LogicalOperator.And;
 
-                queryForAccount.Criteria.Conditions.AddRange(pns.BuildConditions(config, PndSearch, ref queryForAccount));
-                queryForAccount.ColumnSet.AddColumns(pns.GetAttributeNames(config));
-                queryForAccount.NoLock = true;
-                queryForAccount.TopCount = 50;
+                query.Criteria.Conditions.AddRange(conditionBuilder.BuildConditions(config, paddedSearch, ref query));
+                query.ColumnSet.AddColumns(conditionBuilder.GetAttributeNames(config));
+                query.NoLock = true;
+                query.TopCount = 50;
 
                 // perform the search action.
-                EntityCollection accounts = orgsvc.RetrieveMultiple(queryForAccount);
-                if (accounts == null)
+                EntityCollection results = orgsvc.RetrieveMultiple(query);
+                if (results == null)
                 {
                     throw new Exception("Entity: " + config.EntityDisplay + " does not have a phone number field, please remove the entity from the config.");
                 }

@@ -216,16 +216,16 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
     /// </summary>
     private void SearchEntity(ConfigEntity entity, IOrganizationService svc, string search)
     {
-      ConditionBuilder parser = new ConditionBuilder();
-      string searchRules = parser.PadText(search, _useWildcard);
+      ConditionBuilder conditionBuilder = new ConditionBuilder();
+      string paddedSearch = conditionBuilder.PadText(search, _useWildcard);
 
       QueryExpression query = new QueryExpression();
       query.EntityName = entity.EntityName;
       query.Criteria.FilterOperator = LogicalOperator.And;
       // All conditions are combined with And, so a record must satisfy every rule built for the
       // entity.
-      query.Criteria.Conditions.AddRange(parser.BuildConditions(entity, searchRules, ref query));
-      query.ColumnSet.AddColumns(parser.GetAttributeNames(entity));
+      query.Criteria.Conditions.AddRange(conditionBuilder.BuildConditions(entity, paddedSearch, ref query));
+      query.ColumnSet.AddColumns(conditionBuilder.GetAttributeNames(entity));
       query.NoLock = true;
       // Caps each entity at 50 rows; further matches are silently left out.
       query.TopCount = 50;
