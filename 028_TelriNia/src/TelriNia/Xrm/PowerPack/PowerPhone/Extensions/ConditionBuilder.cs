@@ -154,16 +154,16 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
                             stype = stype.Replace("<", "").Replace(">", "").Replace("'", "").Trim();
 
                             // Only the exact, case-sensitive field names "objectid" and "ownerid"
-                            // have their name mapped through ApplyWildcard; every other field
+                            // have their name mapped through MapActivityField; every other field
                             // keeps its parsed name.
                             if (sfield.Equals("objectid"))
                             {
-                                // ApplyWildcard keeps the name for an entity it does not list.
-                                sfield = ApplyWildcard(newConfig.EntityName, sfield, "");
+                                // MapActivityField keeps the name for an entity it does not list.
+                                sfield = MapActivityField(newConfig.EntityName, sfield, "");
                             }
                             else if (sfield.Equals("ownerid"))
                             {
-                                sfield = ApplyWildcard(newConfig.EntityName, "", sfield);
+                                sfield = MapActivityField(newConfig.EntityName, "", sfield);
                             }
 
 
@@ -328,7 +328,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
         /// "_ownerid_value". For "activitypointer" or an unlisted entity the name is returned as
         /// given. Any other input gives "".
         /// </summary>
-        public string ApplyWildcard(string entityname, string objectIdField, string ownerIdField)
+        public string MapActivityField(string entityname, string objectIdField, string ownerIdField)
         {
             String xrefValue = "";
             // The objectid branch is tried first. The owner branch accepts both "ownerid" and
