@@ -515,53 +515,53 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
             query.Criteria.FilterOperator = LogicalOperator.Or;
             FilterExpression criteria = query.Criteria;
 
-            ConditionExpression condExp = new ConditionExpression();
-            condExp.AttributeName = "po_key";
-            condExp.Operator = ConditionOperator.Equal;
-            condExp.Values.Add("RecordPage");
-            criteria.AddCondition(condExp);
+            ConditionExpression recordPageCondition = new ConditionExpression();
+            recordPageCondition.AttributeName = "po_key";
+            recordPageCondition.Operator = ConditionOperator.Equal;
+            recordPageCondition.Values.Add("RecordPage");
+            criteria.AddCondition(recordPageCondition);
 
-            ConditionExpression condExp1 = new ConditionExpression();
-            condExp1.AttributeName = "po_key";
-            condExp1.Operator = ConditionOperator.Equal;
-            condExp1.Values.Add("SearchPage");
-            criteria.AddCondition(condExp1);
+            ConditionExpression searchPageCondition = new ConditionExpression();
+            searchPageCondition.AttributeName = "po_key";
+            searchPageCondition.Operator = ConditionOperator.Equal;
+            searchPageCondition.Values.Add("SearchPage");
+            criteria.AddCondition(searchPageCondition);
 
-            ConditionExpression condExp2 = new ConditionExpression();
-            condExp2.AttributeName = "po_key";
-            condExp2.Operator = ConditionOperator.Equal;
-            condExp2.Values.Add("StripPrefix");
-            criteria.AddCondition(condExp2);
+            ConditionExpression stripPrefixCondition = new ConditionExpression();
+            stripPrefixCondition.AttributeName = "po_key";
+            stripPrefixCondition.Operator = ConditionOperator.Equal;
+            stripPrefixCondition.Values.Add("StripPrefix");
+            criteria.AddCondition(stripPrefixCondition);
 
-            ConditionExpression condExp3 = new ConditionExpression();
-            condExp3.AttributeName = "po_key";
-            condExp3.Operator = ConditionOperator.Equal;
-            condExp3.Values.Add("OpenNewPhone");
-            criteria.AddCondition(condExp3);
+            ConditionExpression openNewPhoneCondition = new ConditionExpression();
+            openNewPhoneCondition.AttributeName = "po_key";
+            openNewPhoneCondition.Operator = ConditionOperator.Equal;
+            openNewPhoneCondition.Values.Add("OpenNewPhone");
+            criteria.AddCondition(openNewPhoneCondition);
 
-            ConditionExpression condExp4 = new ConditionExpression();
-            condExp4.AttributeName = "po_key";
-            condExp4.Operator = ConditionOperator.Equal;
-            condExp4.Values.Add("UseWildcard");
-            criteria.AddCondition(condExp4);
+            ConditionExpression useWildcardCondition = new ConditionExpression();
+            useWildcardCondition.AttributeName = "po_key";
+            useWildcardCondition.Operator = ConditionOperator.Equal;
+            useWildcardCondition.Values.Add("UseWildcard");
+            criteria.AddCondition(useWildcardCondition);
 
-            ConditionExpression condExp5 = new ConditionExpression();
-            condExp5.AttributeName = "po_key";
-            condExp5.Operator = ConditionOperator.Equal;
-            condExp5.Values.Add("LogIncomingPhoneCall");
-            criteria.AddCondition(condExp5);
+            ConditionExpression logIncomingPhoneCallCondition = new ConditionExpression();
+            logIncomingPhoneCallCondition.AttributeName = "po_key";
+            logIncomingPhoneCallCondition.Operator = ConditionOperator.Equal;
+            logIncomingPhoneCallCondition.Values.Add("LogIncomingPhoneCall");
+            criteria.AddCondition(logIncomingPhoneCallCondition);
 
-            ConditionExpression condExp6 = new ConditionExpression();
-            condExp6.AttributeName = "po_key";
-            condExp6.Operator = ConditionOperator.Equal;
-            condExp6.Values.Add("OpenIncomingPhoneCallLog");
-            criteria.AddCondition(condExp6);
+            ConditionExpression openIncomingPhoneCallLogCondition = new ConditionExpression();
+            openIncomingPhoneCallLogCondition.AttributeName = "po_key";
+            openIncomingPhoneCallLogCondition.Operator = ConditionOperator.Equal;
+            openIncomingPhoneCallLogCondition.Values.Add("OpenIncomingPhoneCallLog");
+            criteria.AddCondition(openIncomingPhoneCallLogCondition);
 
-            ConditionExpression condExp7 = new ConditionExpression();
-            condExp7.AttributeName = "po_key";
-            condExp7.Operator = ConditionOperator.Equal;
-            condExp7.Values.Add("SearchResultParameters");
-            criteria.AddCondition(condExp7);
+            ConditionExpression searchResultParametersCondition = new ConditionExpression();
+            searchResultParametersCondition.AttributeName = "po_key";
+            searchResultParametersCondition.Operator = ConditionOperator.Equal;
+            searchResultParametersCondition.Values.Add("SearchResultParameters");
+            criteria.AddCondition(searchResultParametersCondition);
 
             EntityCollection results = pvdOrgSvc.RetrieveMultiple(query);
 
@@ -574,45 +574,45 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     pvdOrgSvc.Delete(e.LogicalName, e.Id);
                 }
 
-                Entity setup = new Entity("po_setup");
-                setup["po_key"] = "RecordPage";
-                setup["po_value"] = setting.RecordPage;
-                Guid recordPage = pvdOrgSvc.Create(setup);
+                Entity recordPageSetup = new Entity("po_setup");
+                recordPageSetup["po_key"] = "RecordPage";
+                recordPageSetup["po_value"] = setting.RecordPage;
+                Guid recordPage = pvdOrgSvc.Create(recordPageSetup);
 
-                Entity setup2 = new Entity("po_setup");
-                setup2["po_key"] = "SearchPage";
-                setup2["po_value"] = setting.SearchPage;
-                Guid searchPage = pvdOrgSvc.Create(setup2);
+                Entity searchPageSetup = new Entity("po_setup");
+                searchPageSetup["po_key"] = "SearchPage";
+                searchPageSetup["po_value"] = setting.SearchPage;
+                Guid searchPage = pvdOrgSvc.Create(searchPageSetup);
 
-                Entity setup3 = new Entity("po_setup");
-                setup3["po_key"] = "StripPrefix";
-                setup3["po_value"] = setting.StripPrefix;
-                Guid stripPrefix = pvdOrgSvc.Create(setup3);
+                Entity stripPrefixSetup = new Entity("po_setup");
+                stripPrefixSetup["po_key"] = "StripPrefix";
+                stripPrefixSetup["po_value"] = setting.StripPrefix;
+                Guid stripPrefix = pvdOrgSvc.Create(stripPrefixSetup);
 
-                Entity setup4 = new Entity("po_setup");
-                setup4["po_key"] = "OpenNewPhone";
-                setup4["po_value"] = setting.OpenNewPhone ? "true" : "false";
-                Guid openNewphone = pvdOrgSvc.Create(setup4);
+                Entity openNewPhoneSetup = new Entity("po_setup");
+                openNewPhoneSetup["po_key"] = "OpenNewPhone";
+                openNewPhoneSetup["po_value"] = setting.OpenNewPhone ? "true" : "false";
+                Guid openNewphone = pvdOrgSvc.Create(openNewPhoneSetup);
 
-                Entity setup5 = new Entity("po_setup");
-                setup5["po_key"] = "UseWildcard";
-                setup5["po_value"] = setting.UseWildcard ? "true" : "false";
-                Guid useWildcard = pvdOrgSvc.Create(setup5);
+                Entity useWildcardSetup = new Entity("po_setup");
+                useWildcardSetup["po_key"] = "UseWildcard";
+                useWildcardSetup["po_value"] = setting.UseWildcard ? "true" : "false";
+                Guid useWildcard = pvdOrgSvc.Create(useWildcardSetup);
 
-                Entity setup6 = new Entity("po_setup");
-                setup6["po_key"] = "LogIncomingPhoneCall";
-                setup6["po_value"] = setting.LogIncomingPhoneCall ? "true" : "false";
-                pvdOrgSvc.Create(setup6);
+                Entity logIncomingPhoneCallSetup = new Entity("po_setup");
+                logIncomingPhoneCallSetup["po_key"] = "LogIncomingPhoneCall";
+                logIncomingPhoneCallSetup["po_value"] = setting.LogIncomingPhoneCall ? "true" : "false";
+                pvdOrgSvc.Create(logIncomingPhoneCallSetup);
 
-                Entity setup7 = new Entity("po_setup");
-                setup7["po_key"] = "OpenIncomingPhoneCallLog";
-                setup7["po_value"] = setting.OpenIncomingPhoneCallLog ? "true" : "false";
-                pvdOrgSvc.Create(setup7);
+                Entity openIncomingPhoneCallLogSetup = new Entity("po_setup");
+                openIncomingPhoneCallLogSetup["po_key"] = "OpenIncomingPhoneCallLog";
+                openIncomingPhoneCallLogSetup["po_value"] = setting.OpenIncomingPhoneCallLog ? "true" : "false";
+                pvdOrgSvc.Create(openIncomingPhoneCallLogSetup);
 
-                Entity setup8 = new Entity("po_setup");
-                setup8["po_key"] = "SearchResultParameters";
-                setup8["po_value"] = setting.SearchResultParameters;
-                Guid searchResult = pvdOrgSvc.Create(setup8);
+                Entity searchResultParametersSetup = new Entity("po_setup");
+                searchResultParametersSetup["po_key"] = "SearchResultParameters";
+                searchResultParametersSetup["po_value"] = setting.SearchResultParameters;
+                Guid searchResult = pvdOrgSvc.Create(searchResultParametersSetup);
             }
             else
                 throw new Exception("No return results from po_setup command / settings");
