@@ -698,40 +698,40 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
             query.Criteria.FilterOperator = LogicalOperator.Or;
 
             FilterExpression criteria = query.Criteria;
-            ConditionExpression condExp = new ConditionExpression
+            ConditionExpression powerPhoneCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhone" }
             };
-            criteria.AddCondition(condExp);
+            criteria.AddCondition(powerPhoneCondition);
 
             FilterExpression criteria1 = query.Criteria;
-            ConditionExpression condExp1 = new ConditionExpression
+            ConditionExpression powerPhone2015ExtensionCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhone2015Extension" }
             };
-            criteria1.AddCondition(condExp1);
+            criteria1.AddCondition(powerPhone2015ExtensionCondition);
 
             FilterExpression criteria3 = query.Criteria;
-            ConditionExpression condExp3 = new ConditionExpression
+            ConditionExpression powerPhonePackageCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhonePackage" }
             };
-            criteria3.AddCondition(condExp3);
+            criteria3.AddCondition(powerPhonePackageCondition);
 
             FilterExpression criteria4 = query.Criteria;
-            ConditionExpression condExp4 = new ConditionExpression
+            ConditionExpression powerPhoneExtensionCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhoneExtension" }
             };
-            criteria4.AddCondition(condExp4);
+            criteria4.AddCondition(powerPhoneExtensionCondition);
 
             try
             {
