@@ -706,32 +706,29 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
             };
             criteria.AddCondition(powerPhoneCondition);
 
-            FilterExpression criteria1 = query.Criteria;
             ConditionExpression powerPhone2015ExtensionCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhone2015Extension" }
             };
-            criteria1.AddCondition(powerPhone2015ExtensionCondition);
+            criteria.AddCondition(powerPhone2015ExtensionCondition);
 
-            FilterExpression criteria3 = query.Criteria;
             ConditionExpression powerPhonePackageCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhonePackage" }
             };
-            criteria3.AddCondition(powerPhonePackageCondition);
+            criteria.AddCondition(powerPhonePackageCondition);
 
-            FilterExpression criteria4 = query.Criteria;
             ConditionExpression powerPhoneExtensionCondition = new ConditionExpression
             {
                 AttributeName = "uniquename",
                 Operator = ConditionOperator.Equal,
                 Values = { "PowerPhoneExtension" }
             };
-            criteria4.AddCondition(powerPhoneExtensionCondition);
+            criteria.AddCondition(powerPhoneExtensionCondition);
 
             try
             {
