@@ -83,7 +83,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 				}
 				else
 				{
-					SavePhoto savePhoto = Serialize(strParams.Substring(5));
+					SavePhoto savePhoto = DeserializeSavePhoto(strParams.Substring(5));
 					SavePhoto(pvdr, savePhoto.Record, savePhoto.Config);
 				}
 			}
@@ -188,7 +188,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 		}
 		
 		// Converts the json string 'Config' and 'Record' into objects
-		private SavePhoto Serialize(string json)
+		private SavePhoto DeserializeSavePhoto(string json)
 		{
 			SavePhoto savePhoto = null;
 
