@@ -37,17 +37,17 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
                 if (entities != null && entities.Entities != null && entities.Entities.Count != 0)
                 {
                     //Entity workaround
-                    QueryExpression qry2 = new QueryExpression();
-                    qry2.EntityName = "pw_pofile";
-                    qry2.ColumnSet = new ColumnSet(new string[] { "pw_blobdata" });
-                    qry2.Criteria.AddCondition(new ConditionExpression() { AttributeName = "pw_pofileid", Operator = ConditionOperator.Equal, Values = { localcontext.PluginExecutionContext.PrimaryEntityId } });
-                    EntityCollection entities2 = svc.RetrieveMultiple(qry2);
+                    QueryExpression fileQuery = new QueryExpression();
+                    fileQuery.EntityName = "pw_pofile";
+                    fileQuery.ColumnSet = new ColumnSet(new string[] { "pw_blobdata" });
+                    fileQuery.Criteria.AddCondition(new ConditionExpression() { AttributeName = "pw_pofileid", Operator = ConditionOperator.Equal, Values = { localcontext.PluginExecutionContext.PrimaryEntityId } });
+                    EntityCollection files = svc.RetrieveMultiple(fileQuery);
 
                     // The update sends back only the retrieved blob column, which re-saves that
                     // data.
-                    if (entities2 != null && entities2.Entities != null && entities2.Entities.Count == 1) // Should always be the case
+                    if (files != null && files.Entities != null && files.Entities.Count == 1) // Should always be the case
                     {
-                        Entity eState = entities2.Entities[0];
+                        Entity eState = files.Entities[0];
                         svc.Update(eState);
                     }
 

@@ -103,18 +103,18 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 
 					if (conf.Entities != null && conf.Entities.Count > 0)
 					{
-						var str = "";
-		                var type = "";
+						var image = "";
+		                var mimeType = "";
 		                
 		                if (conf.Entities[0].Attributes.ContainsKey(PhotoEntity.Body))
-		                    str = conf.Entities[0].GetAttributeValue<string>(PhotoEntity.Body).ToString();
+		                    image = conf.Entities[0].GetAttributeValue<string>(PhotoEntity.Body).ToString();
 
 		                if (conf.Entities[0].Attributes.ContainsKey(PhotoEntity.MimeType))
-		                    type = conf.Entities[0].GetAttributeValue<string>(PhotoEntity.MimeType).ToString();
+		                    mimeType = conf.Entities[0].GetAttributeValue<string>(PhotoEntity.MimeType).ToString();
 		             
 
 		                var data = new List<PhotoRecord>();
-		                data.Add(new PhotoRecord { Id = Guid.NewGuid(), Image =str, MimeType = type, DefaultImage = true });
+		                data.Add(new PhotoRecord { Id = Guid.NewGuid(), Image =image, MimeType = mimeType, DefaultImage = true });
 		                _savedPhoto = data[0];
 					}
                     else { return "MoneyPack not installed"; }
