@@ -21,21 +21,21 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             // missing from the output.
             if (entTerr.Contains("name"))
             {
-                Name = ((string)entTerr.GetAttributeValue<string>("name"));
+                Name = entTerr.GetAttributeValue<string>("name");
             }
             if (entTerr.Contains("poc_color"))
             {
-                Color = ((string)entTerr.GetAttributeValue<string>("poc_color"));
+                Color = entTerr.GetAttributeValue<string>("poc_color");
             }
             if (entTerr.Contains("poc_zipcodes"))
             {
-                Zipcodes = ((string)entTerr.GetAttributeValue<string>("poc_zipcodes"));
+                Zipcodes = entTerr.GetAttributeValue<string>("poc_zipcodes");
             }
             // Only rows joined to systemuserprincipals carry the aliased "access" value. Rows from
             // the creator query leave CanDelete false here and set it afterwards.
             if (entTerr.Contains("access.accessrightsmask"))
             {
-                Microsoft.Xrm.Sdk.AliasedValue alCanDel = ((Microsoft.Xrm.Sdk.AliasedValue)(entTerr.GetAttributeValue<Microsoft.Xrm.Sdk.AliasedValue>("access.accessrightsmask")));
+                Microsoft.Xrm.Sdk.AliasedValue alCanDel = entTerr.GetAttributeValue<Microsoft.Xrm.Sdk.AliasedValue>("access.accessrightsmask");
                 // Flags the territory as deletable when the access mask returned through the
                 // "access" alias has the DELETE bit set.
                 CanDelete = ((((int)(alCanDel.Value))
