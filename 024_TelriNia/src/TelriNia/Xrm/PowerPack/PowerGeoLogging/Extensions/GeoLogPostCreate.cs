@@ -7,6 +7,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
     using Microsoft.Xrm.Sdk.Query;
     using Microsoft.Xrm.Sdk.Discovery;
     using TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions.Helper;
+    using TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions.Model;
 
     /// <summary>
     /// Plugin development guide: https://docs.microsoft.com/powerapps/developer/common-data-service/plug-ins
@@ -86,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
                         {
                             Entity entityToUpdate = new Entity(Constants.GeoLogEntityName);
                             entityToUpdate.Id = targetEntity.Id;
-                            entityToUpdate.Attributes[Constants.TelriNiaLogStatus] = new OptionSetValue(771520001);
+                            entityToUpdate.Attributes[Constants.TelriNiaLogStatus] = new OptionSetValue((int)GeoLogLevel.Warn);
 
                             service.Update(entityToUpdate);
 
@@ -121,7 +122,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGeoLogging.Extensions
                                     {
                                         Entity entityToUpdate = new Entity(Constants.GeoLogEntityName);
                                         entityToUpdate.Id = targetEntity.Id;
-                                        entityToUpdate.Attributes[Constants.TelriNiaLogStatus] = new OptionSetValue(771520001); //Signed in far away
+                                        entityToUpdate.Attributes[Constants.TelriNiaLogStatus] = new OptionSetValue((int)GeoLogLevel.Warn); //Signed in far away
 
                                         service.Update(entityToUpdate);
 
