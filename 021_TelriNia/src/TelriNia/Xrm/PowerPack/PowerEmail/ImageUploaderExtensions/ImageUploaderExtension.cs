@@ -341,7 +341,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
         private SavePhoto DecodeJSON(string photoJson)
         {
-            SavePhoto iu = null;
+            SavePhoto savePhoto = null;
 
             //Read the JSON text into an object
             using (var ms = new MemoryStream(Encoding.Unicode.GetBytes(photoJson)))
@@ -349,10 +349,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
                 // The JSON reader detects UTF-16 from the bytes, so Unicode-encoded input is read
                 // correctly.
                 var serializer = new DataContractJsonSerializer(typeof(SavePhoto));
-                iu = serializer.ReadObject(ms) as SavePhoto;
+                savePhoto = serializer.ReadObject(ms) as SavePhoto;
             }
 
-            return iu;
+            return savePhoto;
         }
 
         private void SavePhoto(string id, PowerEmail_WebSite.WCF.IImage pp, PhotoRecord record, ConfigParams param)
