@@ -470,10 +470,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                             if (body.Contains(trackingTag))
                             {
                                 tracingService.Trace("Process in bodyWithTO");
-                                string bodyTemp = body;
                                 // The body is left as is once it already contains "track/" in any
                                 // case, so repeated updates do not stack pixels.
-                                if (!bodyTemp.ToLower().Contains(trackPath.ToLower()))
+                                if (!body.ToLower().Contains(trackPath.ToLower()))
                                     body = body.Replace(trackingTag, "<img src=\"" + serverUrl + "email/" + trackPath + orgTrackUrlPixel + "\" alt=\"" + altText + "\" width=\"1\" height=\"1\">");
                             }
                             else if (isWorkFlowHasSubject)
