@@ -277,12 +277,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
               
             };
 
-            var binding1 = new System.ServiceModel.Channels.CustomBinding(httpBindingElement);
-            binding1.SendTimeout= TimeSpan.FromSeconds(30);
+            var binding = new System.ServiceModel.Channels.CustomBinding(httpBindingElement);
+            binding.SendTimeout= TimeSpan.FromSeconds(30);
             var endpointAddress = new EndpointAddress(powerPackServiceUri);
-            var channelFactory = new ChannelFactory<T>(binding1, endpointAddress);
-
-            return channelFactory;
+            return new ChannelFactory<T>(binding, endpointAddress);
         }
 
         #region Private Methods
@@ -290,7 +288,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
         private void MoveImageFTPtoBlob(string sOldPath, string sNewPath, string sFolder, PowerEmail_WebSite.WCF.IImage pp)
         {
             var emailGuids = string.Empty;
-            var prm = pp.MovingImageFromFTPtoBlob(sOldPath, sNewPath, sFolder);
+            pp.MovingImageFromFTPtoBlob(sOldPath, sNewPath, sFolder);
         }
 
         private void CreateInteropMigrationRecord(string sOrgID, string sOrgName, string sUrl, string sSource, PowerEmail_WebSite.WCF.IImage pp)
@@ -343,7 +341,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
 
         private SavePhoto DecodeJSON(string photoJson)
         {
-            SavePhoto iu = null;
+            SavePhoto savePhoto = null;
 
             //Read the JSON text into an object
             using (var ms = new MemoryStream(Encoding.Unicode.GetBytes(photoJson)))
@@ -351,10 +349,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
                 // The JSON reader detects UTF-16 from the bytes, so Unicode-encoded input is read
                 // correctly.
                 var serializer = new DataContractJsonSerializer(typeof(SavePhoto));
-                iu = serializer.ReadObject(ms) as SavePhoto;
+                savePhoto = serializer.ReadObject(ms) as SavePhoto;
             }
 
-            return iu;
+            return savePhoto;
         }
 
         private void SavePhoto(string id, PowerEmail_WebSite.WCF.IImage pp, PhotoRecord record, ConfigParams param)

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
 
-namespace Hashing
+namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
 {
     internal class ConditionBuilder
     {
@@ -19,19 +19,19 @@ namespace Hashing
         /// </summary>
         public string PadText(string val, bool charBased)
         {
-            string stopWords = string.Empty;
+            string pattern = string.Empty;
 
             if (charBased)
             {
-                stopWords = "%";
+                pattern = "%";
 
                 char[] charArray = val.ToCharArray();
                 foreach (char c in charArray)
                 {
-                    stopWords += c.ToString() + "%";
+                    pattern += c.ToString() + "%";
                 }
 
-                return stopWords;
+                return pattern;
             }
             else
             {
@@ -113,9 +113,9 @@ namespace Hashing
 
                 // Rules are separated by a double semicolon; empty pieces, such as the one after a
                 // trailing ";;", are skipped by the check below.
-                string[] strArray = Regex.Split(newConfig.SearchRules, ";;"); ;
+                string[] rules = Regex.Split(newConfig.SearchRules, ";;"); ;
 
-                foreach (string line in strArray)
+                foreach (string line in rules)
                 {
                     // Guards against the empty pieces Regex.Split produces for leading, trailing
                     // or doubled separators.
@@ -154,16 +154,16 @@ namespace Hashing
                             stype = stype.Replace("<", "").Replace(">", "").Replace("'", "").Trim();
 
                             // Only the exact, case-sensitive field names "objectid" and "ownerid"
-                            // have their name mapped through ApplyWildcard; every other field
+                            // have their name mapped through MapActivityField; every other field
                             // keeps its parsed name.
                             if (sfield.Equals("objectid"))
                             {
-                                // ApplyWildcard keeps the name for an entity it does not list.
-                                sfield = ApplyWildcard(newConfig.EntityName, sfield, "");
+                                // MapActivityField keeps the name for an entity it does not list.
+                                sfield = MapActivityField(newConfig.EntityName, sfield, "");
                             }
                             else if (sfield.Equals("ownerid"))
                             {
-                                sfield = ApplyWildcard(newConfig.EntityName, "", sfield);
+                                sfield = MapActivityField(newConfig.EntityName, "", sfield);
                             }
 
 
@@ -328,7 +328,7 @@ namespace Hashing
         /// "_ownerid_value". For "activitypointer" or an unlisted entity the name is returned as
         /// given. Any other input gives "".
         /// </summary>
-        public string ApplyWildcard(string entityname, string objectIdField, string ownerIdField)
+        public string MapActivityField(string entityname, string objectIdField, string ownerIdField)
         {
             String xrefValue = "";
             // The objectid branch is tried first. The owner branch accepts both "ownerid" and
