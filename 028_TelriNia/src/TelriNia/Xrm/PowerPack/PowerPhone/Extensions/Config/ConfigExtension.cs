@@ -1,4 +1,5 @@
 using TelriNia.Xrm.Common;
+using Hashing;
 using System;
 using System.IO;
 using System.Text;

@@ -1,6 +1,7 @@
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config;
 using TelriNia.Xrm.PowerPack.Registration;
+using Hashing;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using AttributeMetadata = TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config.AttributeMetadata;
 
-namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions
+namespace Hashing
 {
     internal class ConditionBuilder
     {
