@@ -58,8 +58,7 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
         {
             using (var ms = new MemoryStream(Encoding.Unicode.GetBytes(JSON)))
             {
-                var obj = (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
-                return obj;
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
             }
         }
     }

@@ -27,8 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         {
             using (var ms = new MemoryStream(Encoding.Unicode.GetBytes(json)))
             {
-                var obj = (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
-                return obj;
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
             }
         }
 

@@ -55,8 +55,7 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
             var stream = new MemoryStream(Encoding.Unicode.GetBytes(response));
             try
             {
-                var obj = (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-                return obj;
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
             }
             finally
             {

@@ -186,9 +186,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             }
             catch (Exception ex)
             {
-                string str = "Unable to get the time zone name of this user. " + ex.Message;
                 // The inner exception is not kept, only its message text.
-                throw new Exception(str);
+                throw new Exception("Unable to get the time zone name of this user. " + ex.Message);
             }
 
             return standardTimeName;

@@ -20,8 +20,7 @@ namespace TelriNia.Prirator.CRM.UserControls
         protected override DependencyObject GetContainerForItemOverride()
         {
             // Create the button to host the data.
-            ToolBarButton tbb = new ToolBarButton(this);
-            return tbb;
+            return new ToolBarButton(this);
         }
 
     }

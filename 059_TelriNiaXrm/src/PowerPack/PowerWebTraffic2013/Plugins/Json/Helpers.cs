@@ -29,8 +29,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins.Json
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
             MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-            T obj = (T)ser.ReadObject(stream1);
-            return obj;
+            return (T)ser.ReadObject(stream1);
         }
     }
 

@@ -288,8 +288,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         // An empty ColumnSet returns only record ids, which is all the callers read.
         queryByHandler.ColumnSet = new ColumnSet();
         queryByHandler.Criteria.AddFilter(filterByHandler);
-        EntityCollection entColl = service.RetrieveMultiple(queryByHandler);
-        return entColl;
+        return service.RetrieveMultiple(queryByHandler);
       }
       catch (Exception ex)
       {
@@ -502,8 +501,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
     {
       var deserializer = new DataContractJsonSerializer(typeof(T));
       var ms_input = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
-      T ret = (T)deserializer.ReadObject(ms_input);
-      return ret;
+      return (T)deserializer.ReadObject(ms_input);
     }
 
     protected enum CrmRequestTypes

@@ -167,8 +167,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             string strDate = String.Format("{0} {1}, {2} {3}.0000 UTC", dateofweek, month, year, time);
             // Because of the "UTC" suffix, DateTime.Parse returns the moment converted to local
             // time with Kind Local, not the UTC clock value.
-            DateTime dt = DateTime.Parse(strDate);
-            return dt;
+            return DateTime.Parse(strDate);
         }
     }
 

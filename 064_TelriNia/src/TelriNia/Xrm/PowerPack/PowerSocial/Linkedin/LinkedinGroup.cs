@@ -35,8 +35,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Linkedin
 		}
 		public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
 		{
-			string result = string.Empty;
-			return result;
+			return string.Empty;
 		}
 	}
 }

@@ -44,8 +44,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension.GetToken
                 mems.Position = 0;
                 using (StreamReader sr = new StreamReader(mems))
                 {
-                    string ret = sr.ReadToEnd();
-                    return ret;
+                    return sr.ReadToEnd();
                 }
             }
         }
