@@ -504,7 +504,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 if (forms != null && webform.NotifyEmail != null)
                 {
                     tracer.Trace("Sending notification to: {0}", webform.NotifyEmail);
-                    string notificationEmail = (string)webform.NotifyEmail;
+                    string notificationEmail = webform.NotifyEmail;
                     // Errors while sending are caught and traced inside SendMessageEmail, so a
                     // mail failure never stops the status update below.
                     SendMessageEmail(notificationEmail, webFormActivity, forms, webform.Name, service, webform, tracer);
