@@ -85,7 +85,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             pagingDetail.TotalRecords = resultCollection.TotalRecordCount;
             foreach (Entity bookedObjectResult in resultCollection.Entities)
             {
-                WebTrafficRecord obj = new WebTrafficRecord();
+                WebTrafficRecord record = new WebTrafficRecord();
                 // Indexing Attributes directly throws KeyNotFoundException if createdon is absent
                 // from a row; the null check only covers a present but null value.
                 if (bookedObjectResult.Attributes["createdon"] != null)
@@ -96,39 +96,39 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                     GetLocalTime(localTime, timeZoneName);
                     // Example: 14:30 UTC in a zone five hours behind gives "MM/dd/yyyy hh:mm tt"
                     // as 09:30 AM.
-                    obj.CreatedOn = GetLocalTime(localTime, timeZoneName).ToString("MM/dd/yyyy hh:mm tt");
+                    record.CreatedOn = GetLocalTime(localTime, timeZoneName).ToString("MM/dd/yyyy hh:mm tt");
                 }
                 if (bookedObjectResult.Attributes.Contains("po_pagetitle"))
-                    obj.PageTitle = bookedObjectResult.Attributes["po_pagetitle"].ToString();
+                    record.PageTitle = bookedObjectResult.Attributes["po_pagetitle"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_page"))
-                    obj.Page = bookedObjectResult.Attributes["po_page"].ToString();
+                    record.Page = bookedObjectResult.Attributes["po_page"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_timeonpage"))
-                    obj.TimeonPage = bookedObjectResult.Attributes["po_timeonpage"].ToString();
+                    record.TimeonPage = bookedObjectResult.Attributes["po_timeonpage"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_referrer"))
-                    obj.Referrer = bookedObjectResult.Attributes["po_referrer"].ToString();
+                    record.Referrer = bookedObjectResult.Attributes["po_referrer"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_searchkeyword"))
-                    obj.SearchKeyword = bookedObjectResult.Attributes["po_searchkeyword"].ToString();
+                    record.SearchKeyword = bookedObjectResult.Attributes["po_searchkeyword"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_browser"))
-                    obj.Browser = bookedObjectResult.Attributes["po_browser"].ToString();
+                    record.Browser = bookedObjectResult.Attributes["po_browser"].ToString();
                 // Only the display name of the lookup is returned, not its id.
                 if (bookedObjectResult.Attributes.Contains("po_contactid"))
-                    obj.ContactId = (bookedObjectResult.Attributes["po_contactid"] as EntityReference).Name;
+                    record.ContactId = (bookedObjectResult.Attributes["po_contactid"] as EntityReference).Name;
                 if (bookedObjectResult.Attributes.Contains("po_leadid"))
-                    obj.LeadId = (bookedObjectResult.Attributes["po_leadid"] as EntityReference).Name;
+                    record.LeadId = (bookedObjectResult.Attributes["po_leadid"] as EntityReference).Name;
                 if (bookedObjectResult.Attributes.Contains("po_isp"))
-                    obj.ISP = bookedObjectResult.Attributes["po_isp"].ToString();
+                    record.ISP = bookedObjectResult.Attributes["po_isp"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_city"))
-                    obj.City = bookedObjectResult.Attributes["po_city"].ToString();
+                    record.City = bookedObjectResult.Attributes["po_city"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_state"))
-                    obj.State = bookedObjectResult.Attributes["po_state"].ToString();
+                    record.State = bookedObjectResult.Attributes["po_state"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_country"))
-                    obj.Country = bookedObjectResult.Attributes["po_country"].ToString();
+                    record.Country = bookedObjectResult.Attributes["po_country"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_bounced"))
-                    obj.Bounced = bookedObjectResult.Attributes["po_bounced"].ToString();
+                    record.Bounced = bookedObjectResult.Attributes["po_bounced"].ToString();
                 if (bookedObjectResult.Attributes.Contains("po_newuser"))
-                    obj.Newuser = bookedObjectResult.Attributes["po_newuser"].ToString();
+                    record.Newuser = bookedObjectResult.Attributes["po_newuser"].ToString();
                 
-                entityCollection.Add(obj);
+                entityCollection.Add(record);
             }
         }   
         
@@ -165,22 +165,22 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                 // skipped.
                 if (timeZoneCode >= 0)
                 {
-                    ConditionExpression ce1 = new ConditionExpression();
-                    ce1.Operator = ConditionOperator.Equal;
-                    ce1.AttributeName = "timezonecode";
-                    ce1.Values.Add(timeZoneCode);
+                    ConditionExpression definitionCondition = new ConditionExpression();
+                    definitionCondition.Operator = ConditionOperator.Equal;
+                    definitionCondition.AttributeName = "timezonecode";
+                    definitionCondition.Values.Add(timeZoneCode);
 
-                    var q1 = new QueryExpression("timezonedefinition");
-                    q1.Criteria.AddCondition(ce1);
+                    var definitionQuery = new QueryExpression("timezonedefinition");
+                    definitionQuery.Criteria.AddCondition(definitionCondition);
 
-                    q1.ColumnSet = new ColumnSet(new string[] { "standardname" });
+                    definitionQuery.ColumnSet = new ColumnSet(new string[] { "standardname" });
 
-                    EntityCollection entityCollection1 = service.RetrieveMultiple(q1);
-                    if (entityCollection1 != null && entityCollection1.Entities.Count > 0)
+                    EntityCollection definitions = service.RetrieveMultiple(definitionQuery);
+                    if (definitions != null && definitions.Entities.Count > 0)
                     {
-                        Entity entity1 = entityCollection1.Entities[0];
-                        if (entity1.Contains("standardname"))
-                            standardTimeName = entity1.Attributes["standardname"].ToString();
+                        Entity definition = definitions.Entities[0];
+                        if (definition.Contains("standardname"))
+                            standardTimeName = definition.Attributes["standardname"].ToString();
                     }
                 }
             }

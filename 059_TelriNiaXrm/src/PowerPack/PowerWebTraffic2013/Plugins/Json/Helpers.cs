@@ -28,8 +28,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins.Json
         public static T JsonDeserialize<T>(string jsonString)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
-            MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-            return (T)ser.ReadObject(stream1);
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
+            return (T)ser.ReadObject(stream);
         }
     }
 
