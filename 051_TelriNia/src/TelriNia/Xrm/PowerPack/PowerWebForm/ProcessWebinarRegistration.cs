@@ -120,15 +120,15 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     }
                     logger.Info(Generic + "Webinar Registration - ENTERED");
                     
-                    string[] val1 = { StringTable.GetString(1875), "poc_webinaregistrationid", "poc_value" };
-                    // This gathers the records whose first column in val1 equals the saved
+                    string[] registrationColumns = { StringTable.GetString(1875), "poc_webinaregistrationid", "poc_value" };
+                    // This gathers the records whose first column in registrationColumns equals the saved
                     // record's id. The result may be null when none exist.
-                    EntityCollection DataSet = GetEntityRecords(entity.Id, "poc_webinarregistration", val1, service);
+                    EntityCollection DataSet = GetEntityRecords(entity.Id, "poc_webinarregistration", registrationColumns, service);
                   
-                    string[] val2 = { "poc_activitydetailid", "poc_activitydetailid_poc_formfield_AssociatedActivit", StringTable.GetString(2029), StringTable.GetString(2072), "poc_name", StringTable.GetString(2091), "poc_hidden" };
+                    string[] activityDetailColumns = { "poc_activitydetailid", "poc_activitydetailid_poc_formfield_AssociatedActivit", StringTable.GetString(2029), StringTable.GetString(2072), "poc_name", StringTable.GetString(2091), "poc_hidden" };
                     // This gathers the records whose poc_activitydetailid equals the linked
                     // activity detail. It may also be null.
-                    EntityCollection Activitylist = GetEntityRecords(objActivityDetail.Id, "poc_activitydetail", val2, service);
+                    EntityCollection Activitylist = GetEntityRecords(objActivityDetail.Id, "poc_activitydetail", activityDetailColumns, service);
 
                     logger.Info(Generic + "Webinar Registration - Count" + (Activitylist != null ? Activitylist.Entities.Count : 0));
 
@@ -290,12 +290,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                         }
                     }
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
                     // Exceptions in the valid-token path, configuration errors from
                     // GetEncryptionConfigurationValues, and query failures all land here and are
                     // logged rather than rethrown.
-                    logger.Error(Generic + " - Exception:", e1);
+                    logger.Error(Generic + " - Exception:", ex);
                 }
 			}
 			catch (Exception)
