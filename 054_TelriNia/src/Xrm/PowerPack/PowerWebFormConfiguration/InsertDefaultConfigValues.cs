@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
                 return;
             }
 
-            JsonValue result2 = JsonObject.Parse(json);
+            JsonValue createdRecord = JsonObject.Parse(json);
         }
 
         /// <summary>
@@ -105,8 +105,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
                     jsonObject = (JsonObject)jsonObject["message"];
                     if (jsonObject != null)
                     {
-                        JsonValue value2 = jsonObject["value"];
-                        if (value2 != null) pstrMessage = pstrMessage + "\n\nDescription: " + (string)value2;
+                        JsonValue description = jsonObject["value"];
+                        if (description != null) pstrMessage = pstrMessage + "\n\nDescription: " + (string)description;
                     }
                 }
 

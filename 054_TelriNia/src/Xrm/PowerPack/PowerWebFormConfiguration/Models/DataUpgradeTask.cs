@@ -163,9 +163,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration.Models
                                 {
                                     foreach (var update in formFieldCollection.Entities)
                                     {
-                                        Entity update2 = new Entity { LogicalName = update.LogicalName, Id = update.Id };
-                                        update2[CRM_SYNC_ATTRIBUTE_NAME] = "*upgrade*";
-                                        var updateFormFieldResult = service.BeginUpdate(update2, null, null);
+                                        Entity fieldUpdate = new Entity { LogicalName = update.LogicalName, Id = update.Id };
+                                        fieldUpdate[CRM_SYNC_ATTRIBUTE_NAME] = "*upgrade*";
+                                        var updateFormFieldResult = service.BeginUpdate(fieldUpdate, null, null);
                                         updateFormFieldResult.AsyncWaitHandle.WaitOne();
                                         try
                                         {
