@@ -261,7 +261,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                        var data = service.EndRetrieve(c);
                                        // This reads _request, which the check above proved equal
                                        // to the request this reply belongs to.
-                                       var config2 = _configuration[_request.EntityName];
+                                       var currentConfig = _configuration[_request.EntityName];
                                        var record = new ReadingPaneRecord();
                                        record.ObjectId = _request.ObjectId;
                                        record.Labels = new System.Collections.Generic.List<LabelItem>();
@@ -273,27 +273,27 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                            _existingRecords.Add(record.ObjectId, record);
                                        }
 
-                                       if (!string.IsNullOrWhiteSpace(config2.RegardingAttribute) &&
-                                           data.Attributes.ContainsKey(config2.RegardingAttribute))
+                                       if (!string.IsNullOrWhiteSpace(currentConfig.RegardingAttribute) &&
+                                           data.Attributes.ContainsKey(currentConfig.RegardingAttribute))
                                        {
-                                           record.Regarding = GetRegardingValue(data[config2.RegardingAttribute], config2.RegardingAttribute, data);
+                                           record.Regarding = GetRegardingValue(data[currentConfig.RegardingAttribute], currentConfig.RegardingAttribute, data);
                                        }
 
-                                       if (!string.IsNullOrWhiteSpace(config2.SubjectAttribute) && data.Attributes.ContainsKey(config2.SubjectAttribute))
+                                       if (!string.IsNullOrWhiteSpace(currentConfig.SubjectAttribute) && data.Attributes.ContainsKey(currentConfig.SubjectAttribute))
                                        {
-                                           record.Subject = GetValue(data[config2.SubjectAttribute], config2.SubjectAttribute, data);
+                                           record.Subject = GetValue(data[currentConfig.SubjectAttribute], currentConfig.SubjectAttribute, data);
                                        }
 
-                                       if (!string.IsNullOrWhiteSpace(config2.BodyAttribute) && data.Attributes.ContainsKey(config2.BodyAttribute))
+                                       if (!string.IsNullOrWhiteSpace(currentConfig.BodyAttribute) && data.Attributes.ContainsKey(currentConfig.BodyAttribute))
                                        {
-                                           var body = GetValue(data[config2.BodyAttribute], config2.BodyAttribute, data);
+                                           var body = GetValue(data[currentConfig.BodyAttribute], currentConfig.BodyAttribute, data);
 
                                            if (body != null)
                                            {
                                                // Email bodies are passed through untouched as HTML.
                                                // Every other entity's text is escaped, given line
                                                // breaks and wrapped in a styled HTML document.
-                                               if (!config2.EntityName.Equals("email"))
+                                               if (!currentConfig.EntityName.Equals("email"))
                                                {
                                                    body = FormatString(body);
                                                    body = "<html><body style='font-size: 12px; font-family:Segoe UI'>" + body.Replace(Environment.NewLine, "<br />") + "</body></html>";
@@ -305,8 +305,8 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                            record.Body = body;
                                        }
 
-                                       if (config2.Attributes != null)
-                                           foreach (var attribute in config2.Attributes)
+                                       if (currentConfig.Attributes != null)
+                                           foreach (var attribute in currentConfig.Attributes)
                                            {
                                                if (!string.IsNullOrWhiteSpace(attribute.Name) && data.Attributes.ContainsKey(attribute.Name))
                                                {
@@ -321,7 +321,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                        // With notes included, RetrieveNotes publishes the record
                                        // once the notes arrive. Otherwise it is published here, on
                                        // the UI thread, because this callback may run elsewhere.
-                                       if (config2.IncludeNotes) RetrieveNotes(record, service);
+                                       if (currentConfig.IncludeNotes) RetrieveNotes(record, service);
                                        else Deployment.Current.Dispatcher.BeginInvoke(
                                            () =>
                                                {
@@ -674,8 +674,8 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
             if (o != null)
             {
-                var type1 = o.GetType();
-                if (type1 == typeof (EntityReference))
+                var valueType = o.GetType();
+                if (valueType == typeof (EntityReference))
                 {
                     var reference = (EntityReference) o;
                     id = reference.Id;

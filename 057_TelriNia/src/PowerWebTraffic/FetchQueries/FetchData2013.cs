@@ -454,23 +454,23 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
             try
             {
                 int counter = 0;
-                string result1 = "";
+                string entityLines = "";
                 string result = "\r\n\r\n*****FetchResults****\r\nCount:  " + ec.Entities.Count.ToString() + "\r\n";
 
                 foreach (Entity entity in ec.Entities)
                 {
                     if (field1 != null && field1 != "")
                     {
-                        result1 = result1 + "Entity[" + counter.ToString() + "]\r\n";
-                        result1 = result1 + field1.ToString() + ":  " + ec.Entities[counter][field1].ToString() + "\r\n";
+                        entityLines = entityLines + "Entity[" + counter.ToString() + "]\r\n";
+                        entityLines = entityLines + field1.ToString() + ":  " + ec.Entities[counter][field1].ToString() + "\r\n";
                     }
                     if (field2 != null && field2 != "")
-                        result1 = result1 + field2 + ":  " + ec.Entities[counter][field2].ToString() + "\r\n";
+                        entityLines = entityLines + field2 + ":  " + ec.Entities[counter][field2].ToString() + "\r\n";
                     if (field3 != null && field3 != "")
-                        result1 = result1 + field3 + ":  " + ec.Entities[counter][field3].ToString() + "\r\n";
+                        entityLines = entityLines + field3 + ":  " + ec.Entities[counter][field3].ToString() + "\r\n";
                     counter++;
                 }
-                result = result + result1;
+                result = result + entityLines;
                 throw new Exception(result);
             }
             catch (Exception ex)

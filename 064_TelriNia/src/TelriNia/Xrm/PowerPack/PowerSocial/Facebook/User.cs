@@ -98,9 +98,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
                     return FacebookMethods.GetFacebookDataResponse(strUrl, strOAuthToken, lstParams, "GET");
 
                 case RequestTypes.RetrievePostLikes:
-                    string strUrl2 = "https://graph.facebook.com/v2.0/" + lstParams["plr"] + "/likes?limit=50";
+                    string likesUrl = "https://graph.facebook.com/v2.0/" + lstParams["plr"] + "/likes?limit=50";
 
-                    return FacebookMethods.GetFacebookDataResponse(strUrl2, strOAuthToken, lstParams, "GET");
+                    return FacebookMethods.GetFacebookDataResponse(likesUrl, strOAuthToken, lstParams, "GET");
 
                 case RequestTypes.RetrieveUserInfo:
 
