@@ -462,7 +462,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
 			if (condition != null)
 			{
-				QueryExpression querye1xpression = new QueryExpression()
+				query = new QueryExpression()
 				{
 					EntityName = collection,
 					ColumnSet = columnset,
@@ -480,7 +480,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 						}
 					}
 				};
-				query = querye1xpression;
 			}
 			else
 			{
