@@ -40,7 +40,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       string mediaId = string.Empty;
       string mediaPrefix = string.Empty;
       string mediaFieldPrefix = "hss_";
-      int nReqType = 1;
+      int nReqType = (int)CrmRequestTypes.Retrieve;
       string mediaContactId = string.Empty;
       string strSocialHandler = string.Empty;
       Dictionary<string, string> dict;
@@ -83,7 +83,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
                 {
                     pcfMediaId = dict["contactid"];
                 }
-                if (nReqType == 2)
+                if (nReqType == (int)CrmRequestTypes.RetrieveMultiple)
                 {
                     // The lookup matches records whose "hss_<SocialId>" attribute equals the
                     // SocialType value. For example, SocialId "Twitter" searches the attribute
@@ -113,7 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
                     }
                     execReturnVal = GetActionRule(mediaPrefix, mediaContactId, mediaCaseId);
                 }
-                else if(nReqType == 3)
+                else if(nReqType == (int)CrmRequestTypes.Create)
                 {
                     if (dict.ContainsKey("EntityName") == false || string.IsNullOrWhiteSpace(dict["EntityName"]))
                     {
