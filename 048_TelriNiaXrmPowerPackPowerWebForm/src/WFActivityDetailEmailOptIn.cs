@@ -131,7 +131,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             a_det.Attributes["telrinia_activityaddress"] = EmailAddress1;
             a_det.Attributes["telrinia_optin"] = OptIn;
             a_det.Attributes["telrinia_method"] = new OptionSetValue(311060000);
-            Guid d = serviceProxy.Create(a_det);
+            serviceProxy.Create(a_det);
         }
 
     }

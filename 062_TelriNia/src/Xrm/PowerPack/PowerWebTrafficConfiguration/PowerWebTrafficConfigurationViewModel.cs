@@ -388,7 +388,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
                     // named Key.
                     if (this.selectedProperty.Name == "Key")
                     {
-                        MessageBoxResult a = MessageBox.Show("The Key field is required", "Web Traffic Configuration", MessageBoxButton.OK);
+                        MessageBox.Show("The Key field is required", "Web Traffic Configuration", MessageBoxButton.OK);
                     }
                     else
                     {
@@ -399,7 +399,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
                 }
                 else
                 {
-                    MessageBoxResult a = MessageBox.Show("Must select a line to delete", "Web Traffic Configuration", MessageBoxButton.OK);
+                    MessageBox.Show("Must select a line to delete", "Web Traffic Configuration", MessageBoxButton.OK);
                 }
 
                 IsBusy = false;
@@ -418,7 +418,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
                 Clipboard.SetText(this.webTrafficCode);
             else
             {
-                MessageBoxResult a = MessageBox.Show("Please update the configuration and try again");
+                MessageBox.Show("Please update the configuration and try again");
             }
         }
         #region "Private Methods"
@@ -558,7 +558,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
             Action errorMessage = delegate
             {
                 this.IsBusy = false;
-                MessageBoxResult a = MessageBox.Show(Message, "Web Traffic Configuration", MessageBoxButton.OK);
+                MessageBox.Show(Message, "Web Traffic Configuration", MessageBoxButton.OK);
             };
 
             Deployment.Current.Dispatcher.BeginInvoke(errorMessage);
