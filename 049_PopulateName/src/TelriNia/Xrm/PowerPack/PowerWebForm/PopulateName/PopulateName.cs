@@ -41,7 +41,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.PopulateName
                     IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                     // Calls run as the user who triggered the Create, so that user needs read
                     // access to setup records.
-                    IOrganizationService service = factory.CreateOrganizationService(new Guid?(context.UserId));
+                    IOrganizationService service = factory.CreateOrganizationService(context.UserId);
                     if (!entity.Contains("powerapp_setup"))
                         return;
 
