@@ -121,17 +121,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             }
         }
 
-        private void CreateNewActivityDetail(string EmailAddress1, EntityReference OptIn, IOrganizationService serviceProxy)
+        private void CreateNewActivityDetail(string emailAddress, EntityReference OptIn, IOrganizationService serviceProxy)
         {
             // Instantiate an Entity Object
 
-            Entity a_det = new Entity("telrinia_activity_detail");
-            a_det.Attributes["telrinia_address"] = EmailAddress1;
+            Entity activityDetail = new Entity("telrinia_activity_detail");
+            activityDetail.Attributes["telrinia_address"] = emailAddress;
             // The same submitted address fills both address fields.
-            a_det.Attributes["telrinia_activityaddress"] = EmailAddress1;
-            a_det.Attributes["telrinia_optin"] = OptIn;
-            a_det.Attributes["telrinia_method"] = new OptionSetValue(311060000);
-            serviceProxy.Create(a_det);
+            activityDetail.Attributes["telrinia_activityaddress"] = emailAddress;
+            activityDetail.Attributes["telrinia_optin"] = OptIn;
+            activityDetail.Attributes["telrinia_method"] = new OptionSetValue(311060000);
+            serviceProxy.Create(activityDetail);
         }
 
     }
