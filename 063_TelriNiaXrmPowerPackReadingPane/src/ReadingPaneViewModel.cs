@@ -460,12 +460,12 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                             {
                                 // isdocument marks a note that carries a file attachment, and only
                                 // those get a download link.
-                                var boolean = note.GetAttributeValue<bool>("isdocument");
+                                var isDocument = note.GetAttributeValue<bool>("isdocument");
                                 sb.AppendFormat("<div style='font-weight: bold'>Subject:&nbsp;<span style='font-weight: normal'>{0}</span></div>", FormatString(note.GetAttributeValue<string>("subject")));
                                 sb.AppendFormat("<div style='font-weight: bold'>Created on:&nbsp;<span style='font-weight: normal'>{0}</span></div><div style='font-weight: bold'>Created by:&nbsp;<span style='font-weight: normal'>{1}</span></div>", FormatString(note.FormattedValues.Where(f => f.Key == "createdon").FirstOrDefault().Value), FormatString(note.GetAttributeValue<EntityReference>("ownerid").Name));
                                 sb.AppendFormat("<div style='font-weight: bold'>Modified on:&nbsp;<span style='font-weight: normal'>{0}</span></div><div style='font-weight: bold'>Modified by:&nbsp;<span style='font-weight: normal'>{1}</span></div>", FormatString(note.FormattedValues.Where(f => f.Key == "modifiedon").FirstOrDefault().Value), FormatString(note.GetAttributeValue<EntityReference>("modifiedby").Name));
 
-                                if (boolean)
+                                if (isDocument)
                                 {
                                     var filename = note.GetAttributeValue<string>("filename");
                                     // The link path is the server base URL, then the icon name
