@@ -1474,20 +1474,20 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         {
             try
             {
-                string[] cs = new[] { "subject", "description", "content", "notetext" };
-                string en = "activitypointer";
-                var c1 = new ConditionExpression();
-                c1.AttributeName = "objectid";
-                c1.Operator = ConditionOperator.Equal;
-                c1.Values.Add(webFormActivityDetail);
+                string[] columns = new[] { "subject", "description", "content", "notetext" };
+                string entityName = "activitypointer";
+                var condition = new ConditionExpression();
+                condition.AttributeName = "objectid";
+                condition.Operator = ConditionOperator.Equal;
+                condition.Values.Add(webFormActivityDetail);
 
-                var filter1 = new FilterExpression();
-                filter1.Conditions.Add(c1);
+                var filter = new FilterExpression();
+                filter.Conditions.Add(condition);
 
-                var query = new QueryExpression(en);
-                query.ColumnSet = new ColumnSet(cs);
+                var query = new QueryExpression(entityName);
+                query.ColumnSet = new ColumnSet(columns);
                 query.ColumnSet.AllColumns = false;
-                query.Criteria.AddFilter(filter1);
+                query.Criteria.AddFilter(filter);
 
                 EntityCollection fndActivity = service.RetrieveMultiple(query);
                 if (fndActivity.Entities.Count > 0)
@@ -1735,8 +1735,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     }
                     else if (formField.FieldType == AttributeTypeCode.DateTime)
                     {
-                        DateTime test;
-                        if(DateTime.TryParse(formField.FieldValue, out test))
+                        DateTime parsedDate;
+                        if(DateTime.TryParse(formField.FieldValue, out parsedDate))
                         {
                             // Only the day is kept, and the time is forced to 10:00 AM. An input
                             // at 17:30 keeps its day and becomes 10:00 AM.

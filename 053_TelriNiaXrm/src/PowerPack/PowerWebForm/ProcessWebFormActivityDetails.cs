@@ -125,7 +125,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         /// </summary>
         private List<Entity> getListOfEntities(List<WebFormActivityDetail> objectList, EntityCollection collection, ITracingService tracer)
         {
-            List<Entity> retriveMe = new List<Entity>();
+            List<Entity> detailEntities = new List<Entity>();
             try
             {
                 foreach (var item in objectList)
@@ -140,7 +140,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                         newentity[PowerWebForm_Activity_Detail.Fields.Name] = item.Name;
                         newentity[PowerWebForm_Activity_Detail.Fields.Value] = item.Value;
                         newentity[PowerWebForm_Activity_Detail.Fields.CreatedOn] = item.OverriddenCreatedOn;
-                        retriveMe.Add(newentity);
+                        detailEntities.Add(newentity);
                     }
                     else
                     {
@@ -149,7 +149,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                         newentity[PowerWebForm_Activity_Detail.Fields.Name] = string.Format(Resource.newfieldadded);
                         newentity[PowerWebForm_Activity_Detail.Fields.Value] = item.Value;
                         newentity[PowerWebForm_Activity_Detail.Fields.CreatedOn] = item.OverriddenCreatedOn;
-                        retriveMe.Add(newentity);
+                        detailEntities.Add(newentity);
                     }
 
                 }
@@ -160,7 +160,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 tracer.Trace(string.Format(Resource.errorcheckinglist, ex.ToString()));
                 throw;
             }
-            return retriveMe;
+            return detailEntities;
 
         }
 
