@@ -43,9 +43,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration
         /// </summary>
         private void MainTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            TabControl tc = (TabControl)sender;
-            TabItem ti = (TabItem)tc.SelectedItem;
-            if (ti.Header.ToString() == "Reading Pane")
+            TabControl tabControl = (TabControl)sender;
+            TabItem tabItem = (TabItem)tabControl.SelectedItem;
+            if (tabItem.Header.ToString() == "Reading Pane")
             {
             }
         }

@@ -35,8 +35,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
         {
             // The selected tab is read but not yet used; the cast throws if the sender is not a
             // TabControl.
-            TabControl tb = (TabControl)sender;
-            TabItem tbh = (TabItem)tb.SelectedItem;
+            TabControl tabControl = (TabControl)sender;
+            TabItem tabItem = (TabItem)tabControl.SelectedItem;
         }
 
         private void buttonSaveProperties_Click(object sender, RoutedEventArgs e)
