@@ -139,12 +139,11 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             regBy = service.Retrieve("powf_webformpost", mainActivityDetailEC[0].GetAttributeValue<EntityReference>("regardingobjectid").Id,
                                                         new ColumnSet("powf_regardingobject")).GetAttributeValue<EntityReference>("powf_regardingobject");
 
-                            EntityReference er = regBy;
                             // A web form post without powf_regardingobject leaves no record to
                             // hang the note on, so processing stops here.
                             if (regBy == null) { throw new InvalidPluginExecutionException(string.Format("Theres no reference to the web form post.RegardingObjectId:{0}",
                                                        mainActivityDetailEC[0].GetAttributeValue<EntityReference>("regardingobjectid").Id)); }
-                            regardingEntity.EntityReference = er;
+                            regardingEntity.EntityReference = regBy;
                             regardingEntity.LogicalName = regBy.LogicalName;
 
                             tracer.Trace("Regarding entity Name : {0}", regardingEntity.LogicalName);
