@@ -89,12 +89,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                     // GetAttributeValue returns 0 when the attribute is absent, so a pre-image
                     // without an access state reads as 0.
-                    _entityTypeImage = _preImage.GetAttributeValue<int>(PluginConstants.AccessState);
+                    _entityTypeImage = _preImage.GetAttributeValue<int>(PluginConstants.OpenedCount);
                     _specificDocumentOrBundleNameNode = _preImage.Contains(PluginConstants.Name) ? _preImage.GetAttributeValue<string>(PluginConstants.Name) : string.Empty;
 
                     //Target resource
-                    _entityTypeTarget = entity.GetAttributeValue<int>(PluginConstants.AccessState);
-                    if (!entity.Contains(PluginConstants.AccessState) || _entityTypeTarget == _entityTypeImage)
+                    _entityTypeTarget = entity.GetAttributeValue<int>(PluginConstants.OpenedCount);
+                    if (!entity.Contains(PluginConstants.OpenedCount) || _entityTypeTarget == _entityTypeImage)
                         return;
                     // Scoring needs the bundle reference, and its Name is what the rules compare
                     // against.
@@ -128,15 +128,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private EntityReference GetParentClonedDocument(IOrganizationService service, Guid clonedBundleId)
         {
             EntityReference parentClonedDocument = null;
-            var clonedBundleColumnSet = new ColumnSet(PluginConstants.SourceBundle, PluginConstants.ParentContact);
+            var clonedBundleColumnSet = new ColumnSet(PluginConstants.ParentLead, PluginConstants.ParentContact);
             var cloneDocumentBundle = service.Retrieve(PluginConstants.PowerShareDocumentBundle, clonedBundleId, clonedBundleColumnSet);
 
             if (cloneDocumentBundle != null)
             {
                 var contact = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.ParentContact);
-                var lead = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.SourceBundle);
-                // When both references are set the contact wins over the value read from the
-                // source bundle column.
+                var lead = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.ParentLead);
+                // When both references are set the contact wins over the lead.
                 parentClonedDocument = contact ?? lead;
             }
             return parentClonedDocument;
@@ -156,26 +155,26 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                 // Nodes missing the access id, rule or entity type are skipped, so those three
                 // reads below always find their attribute.
-                if (childNode.Attributes[PluginConstants.ConfigurationAccessId] == null ||
+                if (childNode.Attributes[PluginConstants.RuleId] == null ||
                     childNode.Attributes[PluginConstants.RuleName] == null ||
-                    childNode.Attributes[PluginConstants.EntityType] == null) continue;
+                    childNode.Attributes[PluginConstants.Points] == null) continue;
 
-                if (childNode.Attributes[PluginConstants.EntityType] != null)
-                    _entityType = Convert.ToInt32(childNode.Attributes[PluginConstants.EntityType].Value);
+                if (childNode.Attributes[PluginConstants.Points] != null)
+                    _entityType = Convert.ToInt32(childNode.Attributes[PluginConstants.Points].Value);
 
-                if (childNode.Attributes[PluginConstants.ConfigurationAccessId] != null)
-                    _accessObjectId = new Guid(childNode.Attributes[PluginConstants.ConfigurationAccessId].Value);
+                if (childNode.Attributes[PluginConstants.RuleId] != null)
+                    _accessObjectId = new Guid(childNode.Attributes[PluginConstants.RuleId].Value);
 
-                if (childNode.Attributes[PluginConstants.AccessToAttribute] != null)
-                    _attributeToUser = childNode.Attributes[PluginConstants.AccessToAttribute].Value;
+                if (childNode.Attributes[PluginConstants.ScoreName] != null)
+                    _attributeToUser = childNode.Attributes[PluginConstants.ScoreName].Value;
 
                 if (childNode.Attributes[PluginConstants.RuleName] != null)
                     _uriMatchOption = Convert.ToInt32(childNode.Attributes[PluginConstants.RuleName].Value);
 
                 // These fields are not reset between nodes, so a node that leaves out an optional
                 // attribute keeps the value from an earlier node.
-                if (childNode.Attributes[PluginConstants.AttributestoUserMap] != null)
-                    _attributestoUserMap = Convert.ToInt32(childNode.Attributes[PluginConstants.AttributestoUserMap].Value);
+                if (childNode.Attributes[PluginConstants.ApplyRuleTo] != null)
+                    _attributestoUserMap = Convert.ToInt32(childNode.Attributes[PluginConstants.ApplyRuleTo].Value);
 
                 if (childNode.Attributes["OpenBundleName"] != null)
                     _specificDocumentOrBundleName = childNode.Attributes["OpenBundleName"].Value;
