@@ -17,20 +17,20 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
     public class PowerShare : IPlugin
     {
         private readonly XmlDocument _xmlConfig;
-        private EntityReference _parentClonedDocument;
+        private EntityReference _contactOrLead;
         private EntityReference _parentClonedBundle;
-        private int _entityType;
-        private int _attributestoUserMap;
-        private int _uriMatchOption;
-        private int _entityTypeImage;
-        private int _entityTypeTarget;
-        private Guid _accessObjectId;
-        private string _attributeToUser;
-        private string _specificDocumentOrBundleNameNode;
+        private int _points;
+        private int _applyRuleToOption;
+        private int _ruleOption;
+        private int _openedCountBefore;
+        private int _openedCountAfter;
+        private Guid _ruleId;
+        private string _scoreName;
+        private string _accessName;
         private Entity _preImage = new Entity();
 
         private string _specificDocumentName = string.Empty;
-        private string _specificDocumentOrBundleName = string.Empty;
+        private string _specificBundleName = string.Empty;
 
         public PowerShare(string unsecureConfig, string secureConfig)
         {
@@ -89,12 +89,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                     // GetAttributeValue returns 0 when the attribute is absent, so a pre-image
                     // without an access state reads as 0.
-                    _entityTypeImage = _preImage.GetAttributeValue<int>(PluginConstants.OpenedCount);
-                    _specificDocumentOrBundleNameNode = _preImage.Contains(PluginConstants.Name) ? _preImage.GetAttributeValue<string>(PluginConstants.Name) : string.Empty;
+                    _openedCountBefore = _preImage.GetAttributeValue<int>(PluginConstants.OpenedCount);
+                    _accessName = _preImage.Contains(PluginConstants.Name) ? _preImage.GetAttributeValue<string>(PluginConstants.Name) : string.Empty;
 
                     //Target resource
-                    _entityTypeTarget = entity.GetAttributeValue<int>(PluginConstants.OpenedCount);
-                    if (!entity.Contains(PluginConstants.OpenedCount) || _entityTypeTarget == _entityTypeImage)
+                    _openedCountAfter = entity.GetAttributeValue<int>(PluginConstants.OpenedCount);
+                    if (!entity.Contains(PluginConstants.OpenedCount) || _openedCountAfter == _openedCountBefore)
                         return;
                     // Scoring needs the bundle reference, and its Name is what the rules compare
                     // against.
@@ -103,13 +103,13 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     if (_parentClonedBundle == null) 
                         return;
 
-                    _parentClonedDocument = GetParentClonedDocument(service, _parentClonedBundle.Id);
+                    _contactOrLead = GetBundleContactOrLead(service, _parentClonedBundle.Id);
                     
-                    if(_parentClonedDocument == null)
+                    if(_contactOrLead == null)
                         return;
 
                     // Any other parent type ends the run without scores.
-                    if (_parentClonedDocument.LogicalName == EntityNames.Contact || _parentClonedDocument.LogicalName == EntityNames.Lead)
+                    if (_contactOrLead.LogicalName == EntityNames.Contact || _contactOrLead.LogicalName == EntityNames.Lead)
                     {
                         trace.Trace("The parent Bundle is assigned to either contact or lead and configuration settings is applied");
                         SetConfiguration(service, entity);
@@ -125,9 +125,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             }
         }
 
-        private EntityReference GetParentClonedDocument(IOrganizationService service, Guid clonedBundleId)
+        private EntityReference GetBundleContactOrLead(IOrganizationService service, Guid clonedBundleId)
         {
-            EntityReference parentClonedDocument = null;
+            EntityReference contactOrLead = null;
             var clonedBundleColumnSet = new ColumnSet(PluginConstants.ParentLead, PluginConstants.ParentContact);
             var cloneDocumentBundle = service.Retrieve(PluginConstants.PowerShareDocumentBundle, clonedBundleId, clonedBundleColumnSet);
 
@@ -136,9 +136,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 var contact = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.ParentContact);
                 var lead = cloneDocumentBundle.GetAttributeValue<EntityReference>(PluginConstants.ParentLead);
                 // When both references are set the contact wins over the lead.
-                parentClonedDocument = contact ?? lead;
+                contactOrLead = contact ?? lead;
             }
-            return parentClonedDocument;
+            return contactOrLead;
         }
 
         private void SetConfiguration(IOrganizationService service, Entity entity)
@@ -160,24 +160,24 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     childNode.Attributes[PluginConstants.Points] == null) continue;
 
                 if (childNode.Attributes[PluginConstants.Points] != null)
-                    _entityType = Convert.ToInt32(childNode.Attributes[PluginConstants.Points].Value);
+                    _points = Convert.ToInt32(childNode.Attributes[PluginConstants.Points].Value);
 
                 if (childNode.Attributes[PluginConstants.RuleId] != null)
-                    _accessObjectId = new Guid(childNode.Attributes[PluginConstants.RuleId].Value);
+                    _ruleId = new Guid(childNode.Attributes[PluginConstants.RuleId].Value);
 
                 if (childNode.Attributes[PluginConstants.ScoreName] != null)
-                    _attributeToUser = childNode.Attributes[PluginConstants.ScoreName].Value;
+                    _scoreName = childNode.Attributes[PluginConstants.ScoreName].Value;
 
                 if (childNode.Attributes[PluginConstants.RuleName] != null)
-                    _uriMatchOption = Convert.ToInt32(childNode.Attributes[PluginConstants.RuleName].Value);
+                    _ruleOption = Convert.ToInt32(childNode.Attributes[PluginConstants.RuleName].Value);
 
                 // These fields are not reset between nodes, so a node that leaves out an optional
                 // attribute keeps the value from an earlier node.
                 if (childNode.Attributes[PluginConstants.ApplyRuleTo] != null)
-                    _attributestoUserMap = Convert.ToInt32(childNode.Attributes[PluginConstants.ApplyRuleTo].Value);
+                    _applyRuleToOption = Convert.ToInt32(childNode.Attributes[PluginConstants.ApplyRuleTo].Value);
 
                 if (childNode.Attributes["OpenBundleName"] != null)
-                    _specificDocumentOrBundleName = childNode.Attributes["OpenBundleName"].Value;
+                    _specificBundleName = childNode.Attributes["OpenBundleName"].Value;
 
                 if (childNode.Attributes["OpenDocumentName"] != null)
                     _specificDocumentName = childNode.Attributes["OpenDocumentName"].Value;
@@ -185,18 +185,18 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 Rule rule;
                 // TryParse accepts any integer, including ones with no named member; such a rule
                 // matches no case below and creates no score.
-                if (!Enum.TryParse(_uriMatchOption.ToString(), true, out rule))
+                if (!Enum.TryParse(_ruleOption.ToString(), true, out rule))
                     throw new InvalidPluginExecutionException(PluginConstants.InvalidRule);
 
                 ApplyRuleTo applyRuleTo;
-                if (!Enum.TryParse(_attributestoUserMap.ToString(), true, out applyRuleTo))
+                if (!Enum.TryParse(_applyRuleToOption.ToString(), true, out applyRuleTo))
                     throw new InvalidPluginExecutionException(PluginConstants.InvalidAttributesToMap);
 
                 // A rule whose target type is the other record type is skipped for that parent.
-                if (_parentClonedDocument.LogicalName == EntityNames.Contact && applyRuleTo.Equals(ApplyRuleTo.Lead))
+                if (_contactOrLead.LogicalName == EntityNames.Contact && applyRuleTo.Equals(ApplyRuleTo.Lead))
                     continue;
 
-                if (_parentClonedDocument.LogicalName == EntityNames.Lead && applyRuleTo.Equals(ApplyRuleTo.Contact))
+                if (_contactOrLead.LogicalName == EntityNames.Lead && applyRuleTo.Equals(ApplyRuleTo.Contact))
                     continue;
                 
                 switch (rule)
@@ -207,40 +207,40 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     case Rule.OpenedBundle:
 
                         //if open bundle
-                        if (_parentClonedBundle.Name == _specificDocumentOrBundleNameNode)
+                        if (_parentClonedBundle.Name == _accessName)
                         {
                             //Trigger score if any bundle is opened 
-                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                            UtilFunctions.CreateScoreEntity(_contactOrLead, service, _scoreName, _points);
                         }
                         break;
                     // A name different from the bundle name means a document inside the bundle was
                     // opened.
                     case Rule.OpenedDocument:
-                        if (_parentClonedBundle.Name != _specificDocumentOrBundleNameNode)
+                        if (_parentClonedBundle.Name != _accessName)
                         {
                             //Trigger score if any document is opened 
-                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                            UtilFunctions.CreateScoreEntity(_contactOrLead, service, _scoreName, _points);
                         }
                         break;
 
                     case Rule.OpenedSpecificBundle:
                         // Both the configured bundle name and the access record name must equal
                         // the bundle name.
-                        if (_specificDocumentOrBundleName == _parentClonedBundle.Name && _parentClonedBundle.Name == _specificDocumentOrBundleNameNode)
+                        if (_specificBundleName == _parentClonedBundle.Name && _parentClonedBundle.Name == _accessName)
                         {
                             //Trigger score if the specific bundle is opened 
-                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                            UtilFunctions.CreateScoreEntity(_contactOrLead, service, _scoreName, _points);
                         }
                         break;
 
                     case Rule.OpenedSpecificDocument:
                         // Only the access record name is compared with the configured document
                         // name; the bundle name plays no part.
-                        if (_specificDocumentName == _specificDocumentOrBundleNameNode)
+                        if (_specificDocumentName == _accessName)
                         {
 
                             //Trigger score if the specific document is opened 
-                            UtilFunctions.CreateScoreEntity(_parentClonedDocument, service, _attributeToUser, _entityType);
+                            UtilFunctions.CreateScoreEntity(_contactOrLead, service, _scoreName, _points);
                         }
                         break;
                 }
