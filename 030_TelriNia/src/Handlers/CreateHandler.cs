@@ -18,10 +18,10 @@ namespace Handlers
         {
             Entity contextEntity = new Entity();
             // If the input parameter is missing or is not an Entity, nothing happens.
-            if (context.InputParameters.Contains(Resource.CDK) && (context.InputParameters[Resource.CDK] is Entity))
+            if (context.InputParameters.Contains(Resource.Target) && (context.InputParameters[Resource.Target] is Entity))
             {
 
-                contextEntity = (Entity)context.InputParameters[Resource.CDK];
+                contextEntity = (Entity)context.InputParameters[Resource.Target];
                 // Stage 40 is post-operation, so the record already exists when the rule update
                 // runs.
                 if (context.Stage == 40)

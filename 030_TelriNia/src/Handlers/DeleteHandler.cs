@@ -19,10 +19,10 @@ namespace Handlers
             // This default instance is replaced whenever the parameter is present, and it is never
             // read afterwards.
             EntityReference contextEntity = new EntityReference();
-            if (context.InputParameters.Contains(Resource.CDK) && (context.InputParameters[Resource.CDK] is EntityReference))
+            if (context.InputParameters.Contains(Resource.Target) && (context.InputParameters[Resource.Target] is EntityReference))
             {
 
-                contextEntity = (EntityReference)context.InputParameters[Resource.CDK];
+                contextEntity = (EntityReference)context.InputParameters[Resource.Target];
                 // Stage 40 is post-operation, so cleanup only runs after the delete has succeeded.
                 if (context.Stage == 40)
                 {

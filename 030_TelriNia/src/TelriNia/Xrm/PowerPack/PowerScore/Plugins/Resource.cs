@@ -6,7 +6,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
     /// </summary>
     internal static class Resource
     {
-        internal const string CDK = "Target";
+        internal const string Target = "Target";
         internal const string ExceptionTrace = "PowerScore RegisterStep: {0}";
         internal const string PluginExecutionException = "An error occurred in the PowerScore RegisterStep plug-in.";
         internal const string ServiceNotFound = "The ITracingService is unavailable.";
