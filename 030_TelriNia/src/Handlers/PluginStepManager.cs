@@ -48,8 +48,8 @@ namespace Handlers
         {
             // A missing option set becomes 0, so an absent attribute is rejected below only if 0
             // is not a defined member of the target enum.
-            ruleCode = entity.Contains("powerscore_rule") ? ((OptionSetValue)entity.GetAttributeValue<OptionSetValue>("powerscore_rule")).Value : 0;
-            applyRuleCode = entity.Contains("powerscore_applyruleto") ? ((OptionSetValue)entity.GetAttributeValue<OptionSetValue>("powerscore_applyruleto")).Value : 0;
+            ruleCode = entity.Contains("powerscore_rule") ? entity.GetAttributeValue<OptionSetValue>("powerscore_rule").Value : 0;
+            applyRuleCode = entity.Contains("powerscore_applyruleto") ? entity.GetAttributeValue<OptionSetValue>("powerscore_applyruleto").Value : 0;
 
             // TryParse on the numeric string accepts any integer, even one that names no enum
             // member, so only values the parse rejects throw here.

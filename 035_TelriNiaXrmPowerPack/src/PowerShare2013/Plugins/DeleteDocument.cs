@@ -25,7 +25,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                 return;
 
             IOrganizationServiceFactory   serviceFactory  = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService          service         = serviceFactory.CreateOrganizationService((Guid)context.UserId);
+            IOrganizationService          service         = serviceFactory.CreateOrganizationService(context.UserId);
 
             if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is EntityReference)
             {

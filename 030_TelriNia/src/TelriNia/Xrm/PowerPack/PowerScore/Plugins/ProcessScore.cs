@@ -266,10 +266,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 {
                     // contactid is read as an AliasedValue, the same as the summed score. A row
                     // without it gives Guid.Empty and is skipped below.
-                    Guid contactId = e.Contains("contactid") ? (Guid)((AliasedValue)e.GetAttributeValue<AliasedValue>("contactid")).Value : Guid.Empty;
+                    Guid contactId = e.Contains("contactid") ? (Guid)e.GetAttributeValue<AliasedValue>("contactid").Value : Guid.Empty;
                     // A missing or null sum counts as 0, so a contact whose results are all older
                     // than the period is saved with a score of 0.
-                    int score = e.Contains("scorecard") ? ((AliasedValue)e.GetAttributeValue<AliasedValue>("scorecard")).Value != null ? (int)((AliasedValue)e.GetAttributeValue<AliasedValue>("scorecard")).Value : 0 : 0;
+                    int score = e.Contains("scorecard") ? e.GetAttributeValue<AliasedValue>("scorecard").Value != null ? (int)e.GetAttributeValue<AliasedValue>("scorecard").Value : 0 : 0;
 
                     _tracing.Trace("ContactId: " + contactId.ToString());
                     _tracing.Trace("Score: " + score.ToString());
@@ -344,8 +344,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             {
                 foreach (var e in info.Entities)
                 {
-                    Guid accountId = e.Contains("accountid") ? (Guid)((AliasedValue)e.GetAttributeValue<AliasedValue>("accountid")).Value : Guid.Empty;
-                    int score = e.Contains("scorecard") ? ((AliasedValue)e.GetAttributeValue<AliasedValue>("scorecard")).Value != null ? (int)((AliasedValue)e.GetAttributeValue<AliasedValue>("scorecard")).Value : 0 : 0;
+                    Guid accountId = e.Contains("accountid") ? (Guid)e.GetAttributeValue<AliasedValue>("accountid").Value : Guid.Empty;
+                    int score = e.Contains("scorecard") ? e.GetAttributeValue<AliasedValue>("scorecard").Value != null ? (int)e.GetAttributeValue<AliasedValue>("scorecard").Value : 0 : 0;
 
                     _tracing.Trace("AccountId: " + accountId.ToString());
                     _tracing.Trace("Score: " + score.ToString());
