@@ -14,17 +14,17 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         internal const string Lead = "lead";
 
         internal const string WebTraffic = "po_webtraffic";
-        internal const string Attribute_ImageType = "PreImage";
+        internal const string PreImageName = "PreImage";
         internal const string Attribute_Contact = "po_contactid";
         internal const string Attribute_Lead = "po_leadid";
-        internal const string Attribute_Name = "po_sessionid";
+        internal const string Attribute_SessionId = "po_sessionid";
         internal const string Attribute_UrlAddress = "po_page";
-        internal const string Attribute_Visits = "po_timeonpage";
+        internal const string Attribute_TimeOnPage = "po_timeonpage";
 
-        internal const string Attribute_Activities = "dnc_scorecardresult";
-        internal const string Attribute_FromPartyContact = "dnc_regardingcontactid";
-        internal const string Attribute_FromPartyLead = "dnc_regardingleadid";
-        internal const string Attribute_CreatedOn = "dnc_regardingtype";
+        internal const string ScoreCardResult = "dnc_scorecardresult";
+        internal const string Attribute_RegardingContact = "dnc_regardingcontactid";
+        internal const string Attribute_RegardingLead = "dnc_regardingleadid";
+        internal const string Attribute_RegardingType = "dnc_regardingtype";
         internal const string Attribute_EffectiveDate = "dnc_reportson";
         internal const string Attribute_PointsAwarded = "dnc_score";
 

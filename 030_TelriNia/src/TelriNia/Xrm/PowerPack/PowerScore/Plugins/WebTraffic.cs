@@ -98,9 +98,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     DateTime effectiveDate = new DateTime();
                     if (contextHelper.MessageName == Constants.Update)
                     {
-                        if (contextHelper.PreEntityImages.Contains(Constants.Attribute_ImageType))
+                        if (contextHelper.PreEntityImages.Contains(Constants.PreImageName))
                         {
-                            postImage = contextHelper.PreEntityImages[Constants.Attribute_ImageType];
+                            postImage = contextHelper.PreEntityImages[Constants.PreImageName];
                         }
 
                         if (postImage == null)
@@ -108,7 +108,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                         // The earlier value is kept so HandleTimeOnPage can tell whether this save
                         // crossed the threshold.
-                        _oldTimeOnPage = (postImage.Contains(Constants.Attribute_Visits)) ? postImage.GetAttributeValue<int>(Constants.Attribute_Visits) : 0;
+                        _oldTimeOnPage = (postImage.Contains(Constants.Attribute_TimeOnPage)) ? postImage.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : 0;
                         // Keeps the visit's original effective date on updates. The current time
                         // is used only when the pre-image lacks it.
                         effectiveDate = (postImage.Contains(Constants.Attribute_EffectiveDate)) ? postImage.GetAttributeValue<DateTime>(Constants.Attribute_EffectiveDate) : DateTime.UtcNow;
@@ -119,10 +119,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         // known.
                         _contact = (entity.Contains(Constants.Attribute_Contact)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : _oldContact;
                         _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : _oldLead;
-                        _currentSessionId = (entity.Contains(Constants.Attribute_Name))
-                           ? entity.GetAttributeValue<string>(Constants.Attribute_Name)
-                           : ((postImage.Contains((Constants.Attribute_Name))) ? postImage.GetAttributeValue<string>(Constants.Attribute_Name) : string.Empty);
-                        _timeOnPage = (entity.Contains(Constants.Attribute_Visits)) ? entity.GetAttributeValue<int>(Constants.Attribute_Visits) : _oldTimeOnPage;
+                        _currentSessionId = (entity.Contains(Constants.Attribute_SessionId))
+                           ? entity.GetAttributeValue<string>(Constants.Attribute_SessionId)
+                           : ((postImage.Contains((Constants.Attribute_SessionId))) ? postImage.GetAttributeValue<string>(Constants.Attribute_SessionId) : string.Empty);
+                        _timeOnPage = (entity.Contains(Constants.Attribute_TimeOnPage)) ? entity.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : _oldTimeOnPage;
                         _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress))
                             ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
                             : ((postImage.Contains(Constants.Attribute_UrlAddress))
@@ -137,8 +137,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     {
                         _contact = (entity.Contains(Constants.Attribute_Contact)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
                         _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
-                        _currentSessionId = (entity.Contains(Constants.Attribute_Name)) ? entity.GetAttributeValue<string>(Constants.Attribute_Name) : string.Empty;
-                        _timeOnPage = (entity.Contains(Constants.Attribute_Visits)) ? entity.GetAttributeValue<int>(Constants.Attribute_Visits) : 0;
+                        _currentSessionId = (entity.Contains(Constants.Attribute_SessionId)) ? entity.GetAttributeValue<string>(Constants.Attribute_SessionId) : string.Empty;
+                        _timeOnPage = (entity.Contains(Constants.Attribute_TimeOnPage)) ? entity.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : 0;
                         _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress)) ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress) : string.Empty;
                         // On Create there is no earlier date, so points are dated now.
                         effectiveDate = DateTime.UtcNow;
@@ -253,9 +253,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             _visitRec = new EntityCollection();
             QueryExpression queryRecords = new QueryExpression(Constants.WebTraffic);
-            queryRecords.ColumnSet.AddColumns(Constants.Attribute_Name, Constants.Attribute_Contact, Constants.Attribute_Lead, Constants.Attribute_UrlAddress);
+            queryRecords.ColumnSet.AddColumns(Constants.Attribute_SessionId, Constants.Attribute_Contact, Constants.Attribute_Lead, Constants.Attribute_UrlAddress);
             queryRecords.Criteria = new FilterExpression();
-            queryRecords.Criteria.AddCondition(Constants.Attribute_Name, ConditionOperator.Equal, sessionHistory);
+            queryRecords.Criteria.AddCondition(Constants.Attribute_SessionId, ConditionOperator.Equal, sessionHistory);
             if (_contact != null)
             {
                 queryRecords.Criteria.AddCondition(Constants.Attribute_Contact, ConditionOperator.Equal, _contact.Id.ToString());
@@ -407,20 +407,20 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (contactRef != null)
             {
-                var lpAttribute = new Entity(Constants.Attribute_Activities);
+                var lpAttribute = new Entity(Constants.ScoreCardResult);
                 if (contactRef.LogicalName == Constants.Contact)
                 {
-                    lpAttribute[Constants.Attribute_FromPartyContact] = contactRef;
+                    lpAttribute[Constants.Attribute_RegardingContact] = contactRef;
                 }
                 else
                 {
-                    lpAttribute[Constants.Attribute_FromPartyLead] = contactRef;
+                    lpAttribute[Constants.Attribute_RegardingLead] = contactRef;
                 }
                 // The same logical-name test picks the Contact or Lead label stored with the
                 // points.
-                lpAttribute[Constants.Attribute_CreatedOn] = (contactRef.LogicalName == Constants.Contact) ? Constants.Contact : Constants.Lead;
+                lpAttribute[Constants.Attribute_RegardingType] = (contactRef.LogicalName == Constants.Contact) ? Constants.Contact : Constants.Lead;
                 lpAttribute[Constants.Attribute_EffectiveDate] = effectiveDate;
-                lpAttribute[Constants.Attribute_Name] = pageName;
+                lpAttribute[Constants.Attribute_SessionId] = pageName;
                 lpAttribute[Constants.Attribute_PointsAwarded] = count;
                 var activityId = (service.Create(lpAttribute));
 
