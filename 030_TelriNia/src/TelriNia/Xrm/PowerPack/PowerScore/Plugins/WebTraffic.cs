@@ -17,7 +17,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private EntityReference _lead = null;
         private EntityReference _oldContact = null;
         private EntityReference _oldLead = null;
-        private int _count;
+        private int _points;
         private int _applyToEntity;
         private int _durationInMilliseconds;
         private int _heatLevel;
@@ -25,14 +25,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private int _timeOnPage;
         private int _rule;
         private int _visits;
-        private Guid _pageId;
+        private Guid _ruleId;
         private Guid _contextId;
         private string _pageName;
         private string _urlSubValue;
-        private string _utlAddress;
+        private string _urlAddress;
         private string _currentSessionId;
         private EntityCollection _visitRec;
-        private Entity postImage = new Entity();
+        private Entity preImage = new Entity();
         private readonly object _syncRoot = new object();
 
         #endregion
@@ -62,16 +62,16 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
 
 
-            var contextHelper = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
             if (tracingService == null)
                 throw new InvalidPluginExecutionException("Tracing service not found.");
 
             lock (_syncRoot)
-            if (contextHelper.InputParameters.Contains(Constants.TargetEntity) && contextHelper.InputParameters[Constants.TargetEntity] is Entity)
+            if (context.InputParameters.Contains(Constants.TargetEntity) && context.InputParameters[Constants.TargetEntity] is Entity)
             {
-                var entity = (Entity)contextHelper.InputParameters[Constants.TargetEntity];
+                var entity = (Entity)context.InputParameters[Constants.TargetEntity];
                 // Registered steps may pass other entities. Only visit records are scored.
                 if (entity.LogicalName != Constants.WebTraffic)
                 {
@@ -80,7 +80,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 try
                 {
                     var factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-                    var serviceHelper = factory.CreateOrganizationService(null);
+                    var service = factory.CreateOrganizationService(null);
                     // The license is checked only when no recent positive result is recorded,
                     // which avoids a check on every call.
                     if (!UtilFunctions.HadRecentPositiveResult())
@@ -93,27 +93,27 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // and the pre-image are reset before every visit.
                     _visitRec = null;
                     _visits = 0;
-                    postImage = new Entity();
+                    preImage = new Entity();
 
                     DateTime effectiveDate = new DateTime();
-                    if (contextHelper.MessageName == Constants.Update)
+                    if (context.MessageName == Constants.Update)
                     {
-                        if (contextHelper.PreEntityImages.Contains(Constants.PreImageName))
+                        if (context.PreEntityImages.Contains(Constants.PreImageName))
                         {
-                            postImage = contextHelper.PreEntityImages[Constants.PreImageName];
+                            preImage = context.PreEntityImages[Constants.PreImageName];
                         }
 
-                        if (postImage == null)
+                        if (preImage == null)
                             return;
 
                         // The earlier value is kept so HandleTimeOnPage can tell whether this save
                         // crossed the threshold.
-                        _oldTimeOnPage = (postImage.Contains(Constants.Attribute_TimeOnPage)) ? postImage.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : 0;
+                        _oldTimeOnPage = (preImage.Contains(Constants.Attribute_TimeOnPage)) ? preImage.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : 0;
                         // Keeps the visit's original effective date on updates. The current time
                         // is used only when the pre-image lacks it.
-                        effectiveDate = (postImage.Contains(Constants.Attribute_EffectiveDate)) ? postImage.GetAttributeValue<DateTime>(Constants.Attribute_EffectiveDate) : DateTime.UtcNow;
-                        _oldContact = (postImage.Contains(Constants.Attribute_Contact)) ? postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
-                        _oldLead = (postImage.Contains(Constants.Attribute_Lead)) ? postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
+                        effectiveDate = (preImage.Contains(Constants.Attribute_EffectiveDate)) ? preImage.GetAttributeValue<DateTime>(Constants.Attribute_EffectiveDate) : DateTime.UtcNow;
+                        _oldContact = (preImage.Contains(Constants.Attribute_Contact)) ? preImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
+                        _oldLead = (preImage.Contains(Constants.Attribute_Lead)) ? preImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
                         // An Update target carries only changed attributes. Each value therefore
                         // falls back to the pre-image, so unchanged links and values are still
                         // known.
@@ -121,25 +121,25 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : _oldLead;
                         _currentSessionId = (entity.Contains(Constants.Attribute_SessionId))
                            ? entity.GetAttributeValue<string>(Constants.Attribute_SessionId)
-                           : ((postImage.Contains((Constants.Attribute_SessionId))) ? postImage.GetAttributeValue<string>(Constants.Attribute_SessionId) : string.Empty);
+                           : ((preImage.Contains((Constants.Attribute_SessionId))) ? preImage.GetAttributeValue<string>(Constants.Attribute_SessionId) : string.Empty);
                         _timeOnPage = (entity.Contains(Constants.Attribute_TimeOnPage)) ? entity.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : _oldTimeOnPage;
-                        _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress))
+                        _urlAddress = (entity.Contains(Constants.Attribute_UrlAddress))
                             ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
-                            : ((postImage.Contains(Constants.Attribute_UrlAddress))
-                                  ? postImage.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
+                            : ((preImage.Contains(Constants.Attribute_UrlAddress))
+                                  ? preImage.GetAttributeValue<string>(Constants.Attribute_UrlAddress)
                                   : string.Empty);
 
                         // Captured for the Update path. Rules use entity.Id directly.
                         _contextId = entity.Id;
 
                     }
-                    else if (contextHelper.MessageName == Constants.Create)
+                    else if (context.MessageName == Constants.Create)
                     {
                         _contact = (entity.Contains(Constants.Attribute_Contact)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) : null;
                         _lead = (entity.Contains(Constants.Attribute_Lead)) ? entity.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) : null;
                         _currentSessionId = (entity.Contains(Constants.Attribute_SessionId)) ? entity.GetAttributeValue<string>(Constants.Attribute_SessionId) : string.Empty;
                         _timeOnPage = (entity.Contains(Constants.Attribute_TimeOnPage)) ? entity.GetAttributeValue<int>(Constants.Attribute_TimeOnPage) : 0;
-                        _utlAddress = (entity.Contains(Constants.Attribute_UrlAddress)) ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress) : string.Empty;
+                        _urlAddress = (entity.Contains(Constants.Attribute_UrlAddress)) ? entity.GetAttributeValue<string>(Constants.Attribute_UrlAddress) : string.Empty;
                         // On Create there is no earlier date, so points are dated now.
                         effectiveDate = DateTime.UtcNow;
                     }
@@ -149,7 +149,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     if (_contact == null && _lead == null)
                         return;
 
-                    ProcessRules(serviceHelper, entity, contextHelper.MessageName, effectiveDate);
+                    ProcessRules(service, entity, context.MessageName, effectiveDate);
 
                 }
                 catch (Exception ex)
@@ -186,9 +186,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         continue;
 
                     if (element.Attributes[Constants.XmlAttribute_PointsAwarded] != null)
-                        _count = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_PointsAwarded].Value);
+                        _points = Convert.ToInt32(element.Attributes[Constants.XmlAttribute_PointsAwarded].Value);
                     if (element.Attributes[Constants.XmlAttribute_Id] != null)
-                        _pageId = new Guid(element.Attributes[Constants.XmlAttribute_Id].Value);
+                        _ruleId = new Guid(element.Attributes[Constants.XmlAttribute_Id].Value);
                     if (element.Attributes[Constants.XmlAttribute_Name] != null)
                         _pageName = element.Attributes[Constants.XmlAttribute_Name].Value;
                     if (element.Attributes[Constants.XmlAttribute_ApplyRuleto] != null)
@@ -289,23 +289,23 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case Constants.Create:
                     if (_contact != null)
                     {
-                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_contact, service, _pageName, _points, effectiveDate);
                     }
 
                     if (_lead != null)
                     {
-                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_lead, service, _pageName, _points, effectiveDate);
                     }
                     break;
                 case Constants.Update:
                     if (_contact != null && _oldContact == null)
                     {
-                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_contact, service, _pageName, _points, effectiveDate);
                     }
 
                     if (_lead != null && _oldLead == null)
                     {
-                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_lead, service, _pageName, _points, effectiveDate);
                     }
                     break;
             }
@@ -318,9 +318,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private void HandleSpecificPageVisit(IOrganizationService service, string messageName, Entity entity, DateTime effectiveDate)
         {
 
-            if (!String.IsNullOrEmpty(_utlAddress) && !String.IsNullOrEmpty(_urlSubValue))
+            if (!String.IsNullOrEmpty(_urlAddress) && !String.IsNullOrEmpty(_urlSubValue))
             {
-                if (_utlAddress.Contains(_urlSubValue))
+                if (_urlAddress.Contains(_urlSubValue))
                 {
                     HandlePageVisit(service, messageName, effectiveDate);
                 }
@@ -342,14 +342,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // A value that stays under the threshold never scores.
                 if (_timeOnPage >= _durationInMilliseconds)
                 {
-                    if (_contact != null && ((_oldTimeOnPage < _durationInMilliseconds || postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) == null)))
+                    if (_contact != null && ((_oldTimeOnPage < _durationInMilliseconds || preImage.GetAttributeValue<EntityReference>(Constants.Attribute_Contact) == null)))
                     {
-                        CreateLogRecord(_contact, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_contact, service, _pageName, _points, effectiveDate);
                     }
 
-                    if (_lead != null && (_oldTimeOnPage < _durationInMilliseconds || postImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) == null))
+                    if (_lead != null && (_oldTimeOnPage < _durationInMilliseconds || preImage.GetAttributeValue<EntityReference>(Constants.Attribute_Lead) == null))
                     {
-                        CreateLogRecord(_lead, service, _pageName, _count, effectiveDate);
+                        CreateLogRecord(_lead, service, _pageName, _points, effectiveDate);
                     }
                 }
             }
@@ -388,7 +388,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             continue;
                         // The current record is excluded by id because the history query can
                         // return it.
-                        if (name == _utlAddress && record.Id != guid)
+                        if (name == _urlAddress && record.Id != guid)
                         {
                             recordExist = true;
                             break;
@@ -403,26 +403,26 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
         }
 
-        private static void CreateLogRecord(EntityReference contactRef, IOrganizationService service, string pageName, int count, DateTime effectiveDate)
+        private static void CreateLogRecord(EntityReference contactRef, IOrganizationService service, string pageName, int points, DateTime effectiveDate)
         {
             if (contactRef != null)
             {
-                var lpAttribute = new Entity(Constants.ScoreCardResult);
+                var scoreRecord = new Entity(Constants.ScoreCardResult);
                 if (contactRef.LogicalName == Constants.Contact)
                 {
-                    lpAttribute[Constants.Attribute_RegardingContact] = contactRef;
+                    scoreRecord[Constants.Attribute_RegardingContact] = contactRef;
                 }
                 else
                 {
-                    lpAttribute[Constants.Attribute_RegardingLead] = contactRef;
+                    scoreRecord[Constants.Attribute_RegardingLead] = contactRef;
                 }
                 // The same logical-name test picks the Contact or Lead label stored with the
                 // points.
-                lpAttribute[Constants.Attribute_RegardingType] = (contactRef.LogicalName == Constants.Contact) ? Constants.Contact : Constants.Lead;
-                lpAttribute[Constants.Attribute_EffectiveDate] = effectiveDate;
-                lpAttribute[Constants.Attribute_SessionId] = pageName;
-                lpAttribute[Constants.Attribute_PointsAwarded] = count;
-                var activityId = (service.Create(lpAttribute));
+                scoreRecord[Constants.Attribute_RegardingType] = (contactRef.LogicalName == Constants.Contact) ? Constants.Contact : Constants.Lead;
+                scoreRecord[Constants.Attribute_EffectiveDate] = effectiveDate;
+                scoreRecord[Constants.Attribute_SessionId] = pageName;
+                scoreRecord[Constants.Attribute_PointsAwarded] = points;
+                var activityId = (service.Create(scoreRecord));
 
             }
         }
