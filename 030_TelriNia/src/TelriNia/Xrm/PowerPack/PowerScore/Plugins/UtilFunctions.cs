@@ -66,8 +66,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.ColumnSet.AddColumns(StringDecoder.ReadEncodedString(17257), StringDecoder.ReadEncodedString(17282));
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17282), ConditionOperator.Equal, new object[] { pluginTypeName });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -82,8 +81,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.ColumnSet.AddColumns(StringDecoder.ReadEncodedString(17320), StringDecoder.ReadEncodedString(2064));
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(2064), ConditionOperator.Equal, new object[] { message });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -100,8 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17320), ConditionOperator.Equal, new object[] { messageGuid.ToString() });
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17378), ConditionOperator.Equal, new object[] { objectTypeCode });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -121,8 +118,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17320), ConditionOperator.Equal, new object[] { messageGuid.ToString() });
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17257), ConditionOperator.Equal, new object[] { pluginId.ToString() });
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17421), ConditionOperator.Equal, new object[] { messagefilterid.ToString() });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -142,8 +138,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.ColumnSet.AddColumns(StringDecoder.ReadEncodedString(14905), StringDecoder.ReadEncodedString(17320), StringDecoder.ReadEncodedString(2064), StringDecoder.ReadEncodedString(17507));
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(2064), ConditionOperator.Equal, new object[] { StringDecoder.ReadEncodedString(17560) + pluginName + StringDecoder.ReadEncodedString(17653) + messageName + StringDecoder.ReadEncodedString(17658) + entityLogicalName });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -193,8 +188,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             {
                 entity[StringDecoder.ReadEncodedString(17887)] = filteringattributes;
             }
-            Guid returnId = service.Create(entity);
-            return returnId;
+            return service.Create(entity);
         }
 
         /// <summary>
@@ -224,8 +218,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             e[StringDecoder.ReadEncodedString(18027)] = StringDecoder.ReadEncodedString(45);
             // attributes is the comma-separated list of columns captured in the image.
             e[StringDecoder.ReadEncodedString(18066)] = attributes;
-            Guid returnId = service.Create(e);
-            return returnId;
+            return service.Create(e);
         }
 
         /// <summary>
@@ -242,8 +235,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.ColumnSet.AddColumns(StringDecoder.ReadEncodedString(18087), StringDecoder.ReadEncodedString(17507));
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(17507), ConditionOperator.Equal, new object[] { sdkmessageprocessingStepId.ToString() });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -1112,8 +1104,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(1188), ConditionOperator.Equal, new object[] { applyRuleToTypeCode });
             // Only records with this flag equal to 0 are returned.
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(13016), ConditionOperator.Equal, new object[] { 0 });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -1131,8 +1122,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             query.Criteria = new FilterExpression();
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(1085), ConditionOperator.In, rulevalues);
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(13016), ConditionOperator.Equal, new object[] { 0 });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -2880,8 +2870,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             // entityLogicalName also matches.
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(2064), ConditionOperator.BeginsWith, new object[] { StringDecoder.ReadEncodedString(17560) + pluginName });
             query.Criteria.AddCondition(StringDecoder.ReadEncodedString(2064), ConditionOperator.EndsWith, new object[] { entityLogicalName });
-            EntityCollection returnCollection = service.RetrieveMultiple(query);
-            return returnCollection;
+            return service.RetrieveMultiple(query);
         }
 
         public static bool HasAgingBeenProcessed(TimeSpan checkFreshness, IOrganizationService service, ITracingService tracingService, ref Guid agingLastProcessedOnId)
