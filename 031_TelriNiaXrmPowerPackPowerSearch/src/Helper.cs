@@ -127,8 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             {
                 // Falls back to "../.." whenever the host script call fails or returns a
                 // non-string.
-                var clientUrl = (string)HtmlPage.Window.Invoke("GetGlobalContext", new object[] { });
-                return clientUrl;
+                return (string)HtmlPage.Window.Invoke("GetGlobalContext", new object[] { });
             }
             catch
             {
@@ -166,8 +165,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     }
                 }
             }
-            string features = "status=1,width=" + width + ",height=" + height + ",resizable=1";
-            return features;
+            return "status=1,width=" + width + ",height=" + height + ",resizable=1";
         }
 
         public static bool UserHasPrivilege(string userId, string privilegeName)

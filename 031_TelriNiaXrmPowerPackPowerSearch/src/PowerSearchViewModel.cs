@@ -541,8 +541,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             }
             // The form helper is tried first. When it returns false, the older activity helper is
             // used with the same record.
-            bool result = Helper.OpenEntityFrom(etn, null, d);
-            if (!result)
+            if (!Helper.OpenEntityFrom(etn, null, d))
             {
                 Helper.CreateActivity(etn, etc, _selectedItem.ID, _selectedItem.Name, _selectedItem.TypeCode, regarding);
             }
@@ -560,8 +559,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
 
             // Tries to open a new note form bound to the record, and falls back to
             // Helper.CreateNote when that fails.
-            bool result = Helper.OpenEntityFrom("annotation", null, d);
-            if (!result)
+            if (!Helper.OpenEntityFrom("annotation", null, d))
             {
                 Helper.CreateNote(_selectedItem.ID, _selectedItem.TypeCode);
             }
@@ -700,8 +698,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             }
             // When OpenEntityFrom returns false, the record is opened through its type code and ID
             // instead.
-            bool result = Helper.OpenEntityFrom(_selectedItem.Type, _selectedItem.ID, null);
-            if (!result)
+            if (!Helper.OpenEntityFrom(_selectedItem.Type, _selectedItem.ID, null))
             {
                 Helper.OpenForm(_selectedItem.TypeCode, _selectedItem.ID);
             }
@@ -716,8 +713,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 {
                     if (!string.IsNullOrEmpty(regarding.TypeName))
                     {
-                        bool result = TelriNia.Xrm.PowerPack.PowerSearch.Helper.OpenEntityFrom(regarding.TypeName, regarding.ID, null);
-                        if (!result)
+                        if (!TelriNia.Xrm.PowerPack.PowerSearch.Helper.OpenEntityFrom(regarding.TypeName, regarding.ID, null))
                         {
                             var entityName = regarding.TypeName.ToLower();
                             var idValue = "?id=" + regarding.ID.ToString();
