@@ -168,8 +168,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
         private void GetNotesResponse(ConfigEntity entityConfig, ExecuteMultipleResponse executeResponse, RetrieveRecordResponse response)
         {
-            var doNotes = entityConfig.IncludeNotes;
-            if (doNotes)
+            if (entityConfig.IncludeNotes)
             {
                 // Index 1 exists only when IncludeNotes was true while the batch was built; this
                 // check must read the same flag that AddNotesRetrieveRequestIfConfigured used.
@@ -183,8 +182,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 var notes = ((RetrieveMultipleResponse)notesResponse.Response).EntityCollection;
                 // The null-conditional makes a null collection count as "no notes", leaving the
                 // total counts at their defaults.
-                var any = notes?.Entities.Count > 0;
-                if (any)
+                if (notes?.Entities.Count > 0)
                 {
                     foreach (var note in notes.Entities)
                     {

@@ -141,9 +141,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             // without this ReadToEnd returns an empty string.
             stream.Position = 0;
             var sr = new StreamReader(stream);
-            var resultJson = sr.ReadToEnd();
-
-            return resultJson;
+            return sr.ReadToEnd();
         }
     }
 
