@@ -273,8 +273,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
             var lineNumber = stackFrame.GetFileLineNumber();
             var columnNumber = stackFrame.GetFileColumnNumber();
             var currentMethodName = stackFrame.GetMethod().ToString();
-            string exceptionMessage = String.Format("Function Name: {0}\nLine number: {1}\nColumn Number: {2}\nMessage: {3}", stackFrame.GetMethod().ToString(), stackFrame.GetFileLineNumber(), stackFrame.GetFileColumnNumber(), exception.Message);
-            return exceptionMessage;
+            return String.Format("Function Name: {0}\nLine number: {1}\nColumn Number: {2}\nMessage: {3}", stackFrame.GetMethod().ToString(), stackFrame.GetFileLineNumber(), stackFrame.GetFileColumnNumber(), exception.Message);
         }
 
         /// <summary>
