@@ -1207,7 +1207,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 powerscore[StringDecoder.ReadEncodedString(17163)] = DateTime.UtcNow;
                 powerscore[StringDecoder.ReadEncodedString(1151)] = scoreRuleName;
                 powerscore[StringDecoder.ReadEncodedString(1130)] = score;
-                Guid returnId = service.Create(powerscore);
+                service.Create(powerscore);
             }
         }
 

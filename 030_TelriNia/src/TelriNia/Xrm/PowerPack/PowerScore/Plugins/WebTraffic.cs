@@ -422,7 +422,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 scoreRecord[Constants.Attribute_EffectiveDate] = effectiveDate;
                 scoreRecord[Constants.Attribute_SessionId] = pageName;
                 scoreRecord[Constants.Attribute_PointsAwarded] = points;
-                var activityId = (service.Create(scoreRecord));
+                service.Create(scoreRecord);
 
             }
         }
