@@ -176,12 +176,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 }
                 else if (strParams.StartsWith("save-search-or-pane|"))
                 {
-                    var snp = strParams.Substring(20);
+                    var searchOrPane = strParams.Substring(20);
                     var enableValue = "";
-                    if (string.Compare(snp, SearchEntityListParamName) == 0) enableValue = "Yes";
-                    else if (string.Compare(snp, PaneEntityListParamName) == 0) enableValue = PowerSearchConfigurationValueNo;
+                    if (string.Compare(searchOrPane, SearchEntityListParamName) == 0) enableValue = "Yes";
+                    else if (string.Compare(searchOrPane, PaneEntityListParamName) == 0) enableValue = PowerSearchConfigurationValueNo;
                     if (string.Compare(enableValue, "") != 0) SaveToolbarSetting(pvdr, enableValue);
-                    else errorMessage = "Invalid Param Name " + snp;
+                    else errorMessage = "Invalid Param Name " + searchOrPane;
                 }
                 else
                 {
@@ -228,15 +228,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                         },
                 NoLock = true
             };
-            var eC = osn.RetrieveMultiple(queryC);
-            if (eC != null)
+            var configurations = osn.RetrieveMultiple(queryC);
+            if (configurations != null)
             {
                 bool bConfigEmptyExists = false,
                     bConfigCreateExists = false,
                     bConfigEnableExists = false;
-                if (eC.Entities.Count > 0)
+                if (configurations.Entities.Count > 0)
                 {
-                    foreach (var item in eC.Entities)
+                    foreach (var item in configurations.Entities)
                     {
                         string lbl = item.GetAttributeValue<string>("po_name");
                         if (lbl == "Create")
@@ -301,12 +301,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 NoLock = true
             };
             string CreateValue = "", ConfigPaneValue = "";
-            var eC = osn.RetrieveMultiple(queryC);
-            if (eC != null)
+            var configurations = osn.RetrieveMultiple(queryC);
+            if (configurations != null)
             {
-                if (eC.Entities.Count > 0)
+                if (configurations.Entities.Count > 0)
                 {
-                    foreach (var item in eC.Entities)
+                    foreach (var item in configurations.Entities)
                     {
                         string lbl = item.GetAttributeValue<string>("po_name");
                         if (lbl == "Create")
@@ -394,7 +394,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 Query = entityQueryExpression,
             };
             var entityResponse = (RetrieveMetadataChangesResponse)osn.Execute(retrieveMetadataChangesRequest);
-            var saL = new List<AttributeMetadata>();
+            var attributeList = new List<AttributeMetadata>();
             if (entityResponse.EntityMetadata.Count > 0)
             {
                 foreach (var item in entityResponse.EntityMetadata[0].Attributes)
@@ -405,10 +405,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     am.LogicalName = item.LogicalName;
                     am.Type = (int)item.AttributeType.Value;
                     am.TypeName = item.AttributeType.ToString();
-                    saL.Add(am);
+                    attributeList.Add(am);
                 }
 
-                attributes = saL;
+                attributes = attributeList;
                 success = true;
             }
             else
@@ -426,8 +426,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 EntityName = "po_configuration",
                 ColumnSet = new ColumnSet("po_name"),
             };
-            var request = osn.RetrieveMultiple(qr).Entities;
-            foreach (var e in request)
+            var configurations = osn.RetrieveMultiple(qr).Entities;
+            foreach (var e in configurations)
             {
                 if (string.Compare(e["po_name"].ToString(), "Create") == 0 ||
                     string.Compare(e["po_name"].ToString(), "Empty") == 0)
@@ -439,11 +439,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             var entity = new Entity("po_configuration");
             entity["po_name"] = "Create";
             entity["po_value"] = ParseSearchNPaneConfig(config.Search);
-            var request2 = new Entity("po_configuration");
-            request2["po_name"] = "Empty";
-            request2["po_value"] = ParseSearchNPaneConfig(config.Pane);
+            var paneConfiguration = new Entity("po_configuration");
+            paneConfiguration["po_name"] = "Empty";
+            paneConfiguration["po_value"] = ParseSearchNPaneConfig(config.Pane);
             var m_id1 = osn.Create(entity);
-            osn.Create(request2);
+            osn.Create(paneConfiguration);
             success = true;
         }
         private void SaveToolbarSetting(IServiceProvider pvdr, string enableValue)
@@ -455,8 +455,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                 EntityName = "po_configuration",
                 ColumnSet = new ColumnSet("po_name"),
             };
-            var request = osn.RetrieveMultiple(qr).Entities;
-            foreach (var e in request)
+            var configurations = osn.RetrieveMultiple(qr).Entities;
+            foreach (var e in configurations)
             {
                 if (string.Compare(e["po_name"].ToString(), "Enable") == 0)
                 {
@@ -484,8 +484,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                             new OrderExpression(PowerSearchConfigurationName, OrderType.Descending)
                         }
             };
-            var request = osn.RetrieveMultiple(qr);
-            var entities = request.Entities;
+            var configurations = osn.RetrieveMultiple(qr);
+            var entities = configurations.Entities;
             foreach (var e in entities)
             {
                 if (string.Compare(e["po_name"].ToString(), "Enable") == 0)
@@ -603,7 +603,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
         }
         private List<SearchEntityMetadata> ParseSearchConfig(string str, IOrganizationService service, string strParams)
         {
-            List<SearchEntityMetadata> saL = new List<SearchEntityMetadata>();
+            List<SearchEntityMetadata> searchEntityList = new List<SearchEntityMetadata>();
             if (!string.IsNullOrWhiteSpace(str))
             {
                 List<string> lstEntities = new List<string>();
@@ -647,7 +647,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                             });
                         }
                     }
-                    saL.Add(new SearchEntityMetadata
+                    searchEntityList.Add(new SearchEntityMetadata
                     {
                         SearchEntity = new SearchEntity
                         {
@@ -673,12 +673,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                         filterReadingPaneEntities.Add(en);
                     }
                     // Keep only the requested entities
-                    saL.RemoveAll(delegate (SearchEntityMetadata item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item.SearchEntity.EntityName); });
+                    searchEntityList.RemoveAll(delegate (SearchEntityMetadata item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item.SearchEntity.EntityName); });
                     int countIndex = lstEntities.RemoveAll(delegate (string item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item); });
                 }
-                FillEntitiesData(lstEntities, saL, service);
+                FillEntitiesData(lstEntities, searchEntityList, service);
             }
-            return saL;
+            return searchEntityList;
         }
         private void FillEntitiesData(List<string> entityNames, List<SearchEntityMetadata> lstSearchEntityMetadata, IOrganizationService service)
         {
