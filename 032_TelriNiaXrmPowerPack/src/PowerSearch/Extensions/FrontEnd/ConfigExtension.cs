@@ -258,7 +258,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     var entity = new Entity("po_configuration");
                     entity["po_name"] = "Empty";
                     entity["po_value"] = GetConfigPaneEmptyValue();
-                    Guid _record1id = osn.Create(entity);
+                    osn.Create(entity);
 
                 }
                 if (!bConfigCreateExists)
@@ -266,14 +266,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     var entity = new Entity("po_configuration");
                     entity["po_name"] = "Create";
                     entity["po_value"] = GetConfigCreate();
-                    Guid _record2id = osn.Create(entity);
+                    osn.Create(entity);
                 }
                 if (!bConfigEnableExists)
                 {
                     var entity = new Entity("po_configuration");
                     entity["po_name"] = "Enable";
                     entity["po_value"] = "Yes";
-                    Guid _record3id = osn.Create(entity);
+                    osn.Create(entity);
                 }
                 success = true;
             }
@@ -442,7 +442,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             var paneConfiguration = new Entity("po_configuration");
             paneConfiguration["po_name"] = "Empty";
             paneConfiguration["po_value"] = ParseSearchNPaneConfig(config.Pane);
-            var m_id1 = osn.Create(entity);
+            osn.Create(entity);
             osn.Create(paneConfiguration);
             success = true;
         }
@@ -674,7 +674,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     }
                     // Keep only the requested entities
                     searchEntityList.RemoveAll(delegate (SearchEntityMetadata item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item.SearchEntity.EntityName); });
-                    int countIndex = lstEntities.RemoveAll(delegate (string item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item); });
+                    lstEntities.RemoveAll(delegate (string item) { return !filterReadingPaneEntities.Exists(c => c.EntityName == item); });
                 }
                 FillEntitiesData(lstEntities, searchEntityList, service);
             }
