@@ -69,8 +69,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             tracingService.Trace("PowerScoreEmail: BeginCodeLogic", new object[] { });
 
-            var logicalCollectionName = string.Empty;
-            var targetEnitity = new Entity();
+            var attachmentBody = string.Empty;
+            var preImage = new Entity();
             var regardingObject = new EntityReference();
             int messageType = 0;
 
@@ -82,8 +82,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             string scoreReason = string.Empty;
             string contentSource = string.Empty;
             string uniqueCharacteristic = string.Empty;
-            string memors = string.Empty;
-            bool from3 = false;
+            string subject = string.Empty;
+            bool fromWorkflow = false;
 
             // get the message type information
             string messageInfo = GetMessageInfo(organizationService);
@@ -91,11 +91,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
             // Run on workflow
             string[] messageTypeInfo = messageInfo.Split('.');
-            // messageInfo is split on '.', and only a fourth segment equal to "3" sets from3; an
-            // empty or short value leaves it false. When the first segment is "null", from3 stays
+            // messageInfo is split on '.', and only a fourth segment equal to "3" sets fromWorkflow; an
+            // empty or short value leaves it false. When the first segment is "null", fromWorkflow stays
             // false whatever follows.
-            if (messageTypeInfo[0] != "null" && messageTypeInfo.Length > 3 && messageTypeInfo[3] == "3") from3 = true;
-            if ((context.PrimaryEntityName == "email" || context.PrimaryEntityName == "appointment") && context.MessageName == "Create" && from3)
+            if (messageTypeInfo[0] != "null" && messageTypeInfo.Length > 3 && messageTypeInfo[3] == "3") fromWorkflow = true;
+            if ((context.PrimaryEntityName == "email" || context.PrimaryEntityName == "appointment") && context.MessageName == "Create" && fromWorkflow)
             {
                 tracingService.Trace("PowerScoreEmail: run from workflow", new object[] { });
                 if (context.PrimaryEntityName == "appointment")
@@ -109,24 +109,24 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // messageType here comes from the Target, while the subject comes from the
                     // retrieved record.
                     messageType = entity.Contains("messagetypecode") ? entity.GetAttributeValue<int>("messagetypecode") : 0;
-                    memors = result.Contains("subject") ? result.GetAttributeValue<string>("subject") : string.Empty;
+                    subject = result.Contains("subject") ? result.GetAttributeValue<string>("subject") : string.Empty;
                 }
                 else
                 {
                     tracingService.Trace("PowerScoreEmail: Outlook (Email)", new object[] { });
                     if (context.PreEntityImages.Contains("emailsync"))
                     {
-                        targetEnitity = context.PreEntityImages["emailsync"];
+                        preImage = context.PreEntityImages["emailsync"];
                     }
 
-                    // targetEnitity starts as a new Entity and is null only if the registered
+                    // preImage starts as a new Entity and is null only if the registered
                     // pre-image is null. Without an "emailsync" image the lookups below fall back
                     // to an empty entity.
-                    if (targetEnitity == null) return;
+                    if (preImage == null) return;
 
                     // The Target is preferred over the pre-image; if neither holds the attribute,
                     // the method returns.
-                    EntityReference regardingobjectid = entity.Contains("email_activity_parties") ? entity.GetAttributeValue<EntityReference>("email_activity_parties") : targetEnitity.Contains("email_activity_parties") ? targetEnitity.GetAttributeValue<EntityReference>("email_activity_parties") : null;
+                    EntityReference regardingobjectid = entity.Contains("email_activity_parties") ? entity.GetAttributeValue<EntityReference>("email_activity_parties") : preImage.Contains("email_activity_parties") ? preImage.GetAttributeValue<EntityReference>("email_activity_parties") : null;
                     if (regardingobjectid == null)
                     {
                         tracingService.Trace("PowerScoreEmail: return no regardingobjectid", new object[] { });
@@ -142,22 +142,22 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         return;
                     }
 
-                    regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : targetEnitity.Contains("regardingobjectid") ? targetEnitity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+                    regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : preImage.Contains("regardingobjectid") ? preImage.GetAttributeValue<EntityReference>("regardingobjectid") : null;
                     messageType = regardingobjectEntity.Contains("messagetypecode") ? regardingobjectEntity.GetAttributeValue<int>("messagetypecode") : 0;
-                    memors = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : string.Empty;
+                    subject = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : string.Empty;
                 }
             }
-            else if (context.PrimaryEntityName == "email" && context.MessageName == "Create" && !from3)
+            else if (context.PrimaryEntityName == "email" && context.MessageName == "Create" && !fromWorkflow)
             {
                 // email
                 if (context.PreEntityImages.Contains("emailsync"))
                 {
-                    targetEnitity = context.PreEntityImages["emailsync"];
+                    preImage = context.PreEntityImages["emailsync"];
                 }
-                if (targetEnitity == null) return;
-                regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : targetEnitity.Contains("regardingobjectid") ? targetEnitity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+                if (preImage == null) return;
+                regardingObject = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : preImage.Contains("regardingobjectid") ? preImage.GetAttributeValue<EntityReference>("regardingobjectid") : null;
                 messageType = entity.Contains("messagetypecode") ? entity.GetAttributeValue<int>("messagetypecode") : 0;
-                memors = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : targetEnitity.Contains("subject") ? targetEnitity.GetAttributeValue<string>("subject") : string.Empty;
+                subject = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : preImage.Contains("subject") ? preImage.GetAttributeValue<string>("subject") : string.Empty;
 
             }
             else if (context.PrimaryEntityName == "activitymimeattachment" && context.MessageName == "Create")
@@ -172,7 +172,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // The attachment's activity is retrieved as the entity its reference names.
                     regardingObject = this.GetRegardingObject(to_activityid, organizationService);
                     // attachmentbody is the text matched by SpecificClickThrough rules.
-                    logicalCollectionName = entity.Contains("attachmentbody") ? entity.GetAttributeValue<string>("attachmentbody") : string.Empty;
+                    attachmentBody = entity.Contains("attachmentbody") ? entity.GetAttributeValue<string>("attachmentbody") : string.Empty;
                 }
 
             }
@@ -231,29 +231,29 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     case Rule.EmailOpened:
                         // In this branch, messageType is 0 whenever the email carries no
                         // messagetypecode, and then no score is created.
-                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !from3)
+                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !fromWorkflow)
                         {
                             UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
                         }
-                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && from3)
+                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && fromWorkflow)
                         {
                             UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
                         }
                         break;
                     case Rule.SpecificEmailOpened:
-                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !from3)
+                        if (context.MessageName == "Create" && (context.PrimaryEntityName == "email") && messageType != 0 && !fromWorkflow)
                         {
                             // The match is a case-sensitive substring test of the subject against
                             // act_messagetype. An empty contentSource matches any non-empty
                             // subject.
-                            if (!string.IsNullOrEmpty(memors) && memors.Contains(contentSource))
+                            if (!string.IsNullOrEmpty(subject) && subject.Contains(contentSource))
                             {
                                 UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
                             }
                         }
-                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && from3)
+                        else if (((context.PrimaryEntityName == "email") || ((context.PrimaryEntityName == "appointment"))) && context.MessageName == "Create" && fromWorkflow)
                         {
-                            if (!string.IsNullOrEmpty(memors) && memors.Contains(contentSource))
+                            if (!string.IsNullOrEmpty(subject) && subject.Contains(contentSource))
                             {
                                 UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
                             }
@@ -271,7 +271,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             // The match is a case-sensitive substring test of the attachment body
                             // against act_subject, and an empty act_subject matches any non-empty
                             // body.
-                            if (!string.IsNullOrEmpty(logicalCollectionName) && logicalCollectionName.Contains(uniqueCharacteristic))
+                            if (!string.IsNullOrEmpty(attachmentBody) && attachmentBody.Contains(uniqueCharacteristic))
                             {
                                 UtilFunctions.CreateScoreEntity(regardingObject, organizationService, scoreReason, scoreValue);
                             }
