@@ -291,10 +291,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // the last value wins.
                     XmlNode node = xmlDoc.CreateNode(XmlNodeType.Attribute, item.Key, null);
                     node.Value = item.Value;
-                    XmlNode xn = e.Attributes.SetNamedItem(node);
+                    e.Attributes.SetNamedItem(node);
                     // Appending the same node again only moves it, so after the loop the root
                     // holds exactly one new element with all attributes.
-                    XmlNode xn1 = xmlDoc.DocumentElement.AppendChild(e);
+                    xmlDoc.DocumentElement.AppendChild(e);
                 }
 
                 // Only the root element is serialised, so any XML declaration in the stored string
@@ -1037,7 +1037,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         // match.
                         if (e.Attributes[entityIdAttributeName].Value == entityGuid.ToString())
                         {
-                            XmlNode xn = xmlDoc.DocumentElement.RemoveChild(e);
+                            xmlDoc.DocumentElement.RemoveChild(e);
                         }
                     }
                 }
@@ -2432,8 +2432,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 {
                     XmlNode node = xmlDoc.CreateNode(XmlNodeType.Attribute, item.Key, null);
                     node.Value = item.Value;
-                    XmlNode xn = e.Attributes.SetNamedItem(node);
-                    XmlNode xn1 = xmlDoc.DocumentElement.AppendChild(e);
+                    e.Attributes.SetNamedItem(node);
+                    xmlDoc.DocumentElement.AppendChild(e);
                 }
 
                 tempXMLString = xmlDoc.DocumentElement.OuterXml;
