@@ -51,13 +51,9 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                 // not an Entity throws before this filter is reached.
                 if (context.PrimaryEntityName.ToLower() != "pops_powershareattachment") return;
 
-                bool isParentNotify = false;
-
                 // No e-mail is sent unless the parent bundle's notify flag is true; an attachment
                 // with no parent bundle comes back false.
-                isParentNotify = isParentBundle_NotifyMe(service, entity.Id);
-
-                if (!isParentNotify) return;
+                if (!isParentBundle_NotifyMe(service, entity.Id)) return;
             }
             else
                 return;
