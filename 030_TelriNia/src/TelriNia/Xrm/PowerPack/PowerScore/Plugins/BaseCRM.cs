@@ -455,7 +455,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         fieldW4Pass = true;
                     }
                 }
-                else if (!targetedEntity.Contains(passToScore) && passTextTo == 3)
+                else if (!targetedEntity.Contains(passToScore) && passTextTo == (int)ConditionOperatorLocal.doesNotContainData)
                 {
                     UtilFunctions.CreateScoreEntity(regardingToRecord, service, customRuleName, applyRuleTo);
                     fieldW4Pass = true;
@@ -473,7 +473,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         fieldW4Pass = true;
                     }
                 }
-                else if ((!preEntity.Contains(passToScore) && !targetedEntity.Contains(passToScore)) && passTextTo == 3)
+                else if ((!preEntity.Contains(passToScore) && !targetedEntity.Contains(passToScore)) && passTextTo == (int)ConditionOperatorLocal.doesNotContainData)
                 {
                     UtilFunctions.CreateScoreEntity(regardingToRecord, service, customRuleName, applyRuleTo);
                     fieldW4Pass = true;
