@@ -1019,14 +1019,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 query.ColumnSet = new ColumnSet();
                 query.ColumnSet.Columns.Add("ppp_name");
                 query.ColumnSet.Columns.Add("ppp_value");
-                ConditionExpression condition1 = new ConditionExpression()
+                ConditionExpression nameCondition = new ConditionExpression()
                 {
                     AttributeName = "ppp_name",
                     Operator = ConditionOperator.BeginsWith,
                     Values = { SettingsId }
                 };
                 FilterExpression filter = new FilterExpression();
-                filter.Conditions.Add(condition1);
+                filter.Conditions.Add(nameCondition);
 
                 query.Criteria = new FilterExpression();
                 query.Criteria.Filters.Add(filter);

@@ -904,8 +904,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 }
                 ConfigEntity anEntity = this.ConfigSearchList[searchIndex].SearchEntity;
                 // WithStateCode records whether the entity has a "statecode" attribute.
-                ConfigAttribute tempResult2 = tempResultCollection.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
-                if (tempResult2 != null) {
+                ConfigAttribute stateCodeAttribute = tempResultCollection.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
+                if (stateCodeAttribute != null) {
                     anEntity.WithStateCode = true;
                 } else {
                     // The attribute lookup below runs back on the UI thread; it reads
@@ -998,8 +998,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                     attributes.Add(item);
                 }
 
-                ConfigAttribute tempResult2 = attributes.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
-                if (tempResult2 != null) {
+                ConfigAttribute stateCodeAttribute = attributes.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
+                if (stateCodeAttribute != null) {
                     selectedSearchFor.SearchEntity.WithStateCode = true;
                 } else {
                     selectedSearchFor.SearchEntity.WithStateCode = false;
