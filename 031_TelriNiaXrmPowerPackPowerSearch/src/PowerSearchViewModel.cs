@@ -878,7 +878,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 query.Values = new ObservableCollection<object>() { "PowerSearch_JumpBar" };
 
                 var soapService = ServiceUtility.GetSoapService();
-                var result = soapService.BeginRetrieveMultiple(query, new AsyncCallback(PowerSearchSetting_RetrieveComplete), soapService);
+                soapService.BeginRetrieveMultiple(query, new AsyncCallback(PowerSearchSetting_RetrieveComplete), soapService);
             }
             catch (Exception ex)
             {
@@ -1032,7 +1032,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 query.Criteria.Filters.Add(filter);
 
                 IOrganizationService soapService = ServiceUtility.GetSoapService();
-                var result = soapService.BeginRetrieveMultiple(query, new AsyncCallback(PowerSearchSetting_RetrieveMultipleComplete), soapService);
+                soapService.BeginRetrieveMultiple(query, new AsyncCallback(PowerSearchSetting_RetrieveMultipleComplete), soapService);
             }
             catch (Exception ex)
             {
