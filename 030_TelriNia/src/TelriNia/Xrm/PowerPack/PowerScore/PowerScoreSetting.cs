@@ -8,7 +8,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore
     {
         internal static class Schema
         {
-            internal const string LogicalName = "PreImage";
+            internal const string PreImageName = "PreImage";
             internal static class Attributes
             {
                 internal const string Regarding = "regardingobjectid";

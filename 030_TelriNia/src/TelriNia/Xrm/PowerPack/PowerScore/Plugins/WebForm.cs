@@ -29,7 +29,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         int weight;
         int operatorType;
         int ruleType;
-        string leadAttribute;
+        string scoreName;
         string campaignName;
 
         Entity preImage = new Entity();
@@ -111,12 +111,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             allFields.Clear();
                             preImage = new Entity();
 
-                            if (context.PreEntityImages.Contains(PowerScore.PowerScoreSetting.Schema.LogicalName))
+                            if (context.PreEntityImages.Contains(PowerScore.PowerScoreSetting.Schema.PreImageName))
                             {
-                                preImage = context.PreEntityImages[PowerScore.PowerScoreSetting.Schema.LogicalName];
+                                preImage = context.PreEntityImages[PowerScore.PowerScoreSetting.Schema.PreImageName];
                             }
 
-                            var existingLeadRef = preImage.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
+                            var existingRegardingRef = preImage.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
                                 ? preImage.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
 
                             // The campaign is read from the pre-image, not from the target, and is
@@ -126,7 +126,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                             // If the pre-image already has a regarding lead or contact, the submission
                             // is treated as already attributed and no rules run.
-                            if (existingLeadRef != null) return;
+                            if (existingRegardingRef != null) return;
                             ExecutePowerScoreWebFormRule(service, entityView);
                         }
                     }
@@ -146,7 +146,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// <param name="entityView"></param>
         private void ExecutePowerScoreWebFormRule(IOrganizationService service, Entity entityView)
         {
-            var leadRef = entityView.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
+            var regardingRef = entityView.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
                      ? entityView.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
 
             var title = string.Empty;
@@ -156,11 +156,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 title = campaignRef.Name;
             }
 
-            if (leadRef != null)
+            if (regardingRef != null)
             {
                 // Only leads and contacts can receive scores; any other regarding entity ends
                 // processing with no rules evaluated.
-                if (leadRef.LogicalName != Lead.EntityLogicalName && leadRef.LogicalName != Contact.EntityLogicalName) return;
+                if (regardingRef.LogicalName != Lead.EntityLogicalName && regardingRef.LogicalName != Contact.EntityLogicalName) return;
 
                 // Rule fields are class members that are only assigned when their attribute is
                 // present. A rule element that omits, for example, Value or CampaignName keeps the
@@ -178,7 +178,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         if (e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.Id] != null)
                             ruleId = new Guid(e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.Id].Value);
                         if (e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.ScoreName] != null)
-                            leadAttribute = e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.ScoreName].Value;
+                            scoreName = e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.ScoreName].Value;
                         if (e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.Rule] != null)
                             ruleType = Convert.ToInt32(e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.Rule].Value);
                         if (e.Attributes[PowerScore.PowerScoreSetting.Schema.Attributes.Field] != null)
@@ -202,13 +202,13 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         // A rule bound to Contact never scores a lead, and a rule bound to Lead
                         // never scores a contact. Rules bound to any other ApplyRuleTo value apply
                         // to both.
-                        if (leadRef.LogicalName == Lead.EntityLogicalName && rulePlace.Equals(ApplyRuleTo.Contact)) continue;
-                        if (leadRef.LogicalName == Contact.EntityLogicalName && rulePlace.Equals(ApplyRuleTo.Lead)) continue;
+                        if (regardingRef.LogicalName == Lead.EntityLogicalName && rulePlace.Equals(ApplyRuleTo.Contact)) continue;
+                        if (regardingRef.LogicalName == Contact.EntityLogicalName && rulePlace.Equals(ApplyRuleTo.Lead)) continue;
 
                         switch (type)
                         {
                             case Rule.WFFilledInSpecificField:
-                                ValidateAgainstSpecificField(leadRef, service, entityView.Id);
+                                ValidateAgainstSpecificField(regardingRef, service, entityView.Id);
                                 break;
 
                             // However many SubmittedWebForm rules are configured, at most one
@@ -218,7 +218,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             case Rule.SubmittedWebForm:
                                 if (!isSubmitRuleProcessed)
                                 {
-                                    UtilFunctions.CreateScoreEntity(leadRef, service, leadAttribute, weight);
+                                    UtilFunctions.CreateScoreEntity(regardingRef, service, scoreName, weight);
                                     isSubmitRuleProcessed = true;
                                 }
                                 break;
@@ -232,7 +232,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                                 {
                                     if (campaignName == title)
                                     {
-                                        UtilFunctions.CreateScoreEntity(leadRef, service, leadAttribute, weight);
+                                        UtilFunctions.CreateScoreEntity(regardingRef, service, scoreName, weight);
                                     }
                                 }
                                 break;
@@ -392,7 +392,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             }
             if (appliesCondition)
             {
-                UtilFunctions.CreateScoreEntity(contactRef, service, leadAttribute, weight);
+                UtilFunctions.CreateScoreEntity(contactRef, service, scoreName, weight);
                 // Setting this flag here also suppresses a later SubmittedWebForm rule in the same
                 // submission.
                 this.isSubmitRuleProcessed = true;
