@@ -93,39 +93,39 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
             var statusCode = 0;
             var activityTypeCode = 0;
-            var patientEntityId = 0;
+            var durationMinutes = 0;
             var extendedDataHtml = string.Empty;
             var subject = string.Empty;
 
-            EntityReference patientEntity = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
+            EntityReference regardingRecord = entity.Contains("regardingobjectid") ? entity.GetAttributeValue<EntityReference>("regardingobjectid") : null;
 
             // The update target holds only changed attributes. Without regardingobjectid in this
             // update there is no record to score.
-            if (patientEntity == null) return;
+            if (regardingRecord == null) return;
 
             activityTypeCode = entity.Contains("activitytypecode") ? entity.GetAttributeValue<OptionSetValue>("activitytypecode").Value : 0;
             statusCode = entity.Contains("statuscode") ? entity.GetAttributeValue<OptionSetValue>("statuscode").Value : 0;
-            patientEntityId = entity.Contains("actualdurationminutes") ? entity.GetAttributeValue<int>("actualdurationminutes") : 0;
+            durationMinutes = entity.Contains("actualdurationminutes") ? entity.GetAttributeValue<int>("actualdurationminutes") : 0;
             subject = entity.Contains("subject") ? entity.GetAttributeValue<string>("subject") : string.Empty;
             extendedDataHtml = entity.Contains("descriptionhtml") ? entity.GetAttributeValue<string>("descriptionhtml") : string.Empty;
 
             tracer.Trace("ActivityTypeCode: " + activityTypeCode);
             tracer.Trace("ActivityStatusCode: " + statusCode);
-            tracer.Trace("actualdurationminutes: " + patientEntityId);
+            tracer.Trace("actualdurationminutes: " + durationMinutes);
             tracer.Trace("description: " + subject);
             tracer.Trace("descriptionhtml: " + extendedDataHtml);
-            tracer.Trace("patientEntity.LogicalName: " + patientEntity.LogicalName);
+            tracer.Trace("patientEntity.LogicalName: " + regardingRecord.LogicalName);
 
             // Scores are only ever created for contacts and leads.
-            if (patientEntity.LogicalName != "contact" && patientEntity.LogicalName != "lead") return;
+            if (regardingRecord.LogicalName != "contact" && regardingRecord.LogicalName != "lead") return;
 
             // Each child element is one rule. Matching elements each add their own points, so two
             // rules that match the same open both score.
             foreach (XmlElement scoreElement in _secureConfiguration.DocumentElement.ChildNodes)
             {
                 // Per-rule values are kept local so rules and concurrent executions do not share them.
-                int _pointValue = 0, _activityOpenedClicked = 0, _rule = 0;
-                string _associateField = null, _emailNameAttribute = string.Empty, _linkNameHiddenAttribute = string.Empty;
+                int _pointValue = 0, _applyTo = 0, _rule = 0;
+                string _associateField = null, _emailName = string.Empty, _linkUrl = string.Empty;
                 Guid _mapping;
 
                 // Mapping, RuleEntityLookupFieldName and Points are required. An element missing
@@ -148,21 +148,21 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     _rule = Convert.ToInt32(scoreElement.Attributes["RuleEntityLookupFieldName"].Value);
 
                 if (scoreElement.Attributes["ApplyTo"] != null)
-                    _activityOpenedClicked = Convert.ToInt32(scoreElement.Attributes["ApplyTo"].Value);
+                    _applyTo = Convert.ToInt32(scoreElement.Attributes["ApplyTo"].Value);
 
                 if (scoreElement.Attributes["MCLink.subject"] != null)
-                    _emailNameAttribute = scoreElement.Attributes["MCLink.subject"].Value;
+                    _emailName = scoreElement.Attributes["MCLink.subject"].Value;
 
                 if (scoreElement.Attributes["MCLink.url"] != null)
-                    _linkNameHiddenAttribute = scoreElement.Attributes["MCLink.url"].Value;
+                    _linkUrl = scoreElement.Attributes["MCLink.url"].Value;
 
                 // The numeric attribute values are cast straight to the enums. An unknown number
                 // matches no case and awards nothing.
                 var rule = (Rule)_rule;
-                var applyRuleTo = (ApplyRuleTo)_activityOpenedClicked;
+                var applyRuleTo = (ApplyRuleTo)_applyTo;
 
-                if (patientEntity.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Lead)) continue;
-                if (patientEntity.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Contact)) continue;
+                if (regardingRecord.LogicalName == "contact" && applyRuleTo.Equals(ApplyRuleTo.Lead)) continue;
+                if (regardingRecord.LogicalName == "lead" && applyRuleTo.Equals(ApplyRuleTo.Contact)) continue;
 
                 switch (rule)
                 {
@@ -170,7 +170,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                         if (activityTypeCode == (int)ActivityTypeCode.Open)
                         {
-                            UtilFunctions.CreateScoreEntity(patientEntity, service, _associateField, _pointValue);
+                            UtilFunctions.CreateScoreEntity(regardingRecord, service, _associateField, _pointValue);
                         }
 
                         break;
@@ -181,9 +181,9 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         {
                             // This is a plain substring test on the HTML. For example, a
                             // configured name "News" also matches "Newsletter".
-                            if (!string.IsNullOrEmpty(extendedDataHtml) && extendedDataHtml.Contains(_emailNameAttribute))
+                            if (!string.IsNullOrEmpty(extendedDataHtml) && extendedDataHtml.Contains(_emailName))
                             {
-                                UtilFunctions.CreateScoreEntity(patientEntity, service, _associateField, _pointValue);
+                                UtilFunctions.CreateScoreEntity(regardingRecord, service, _associateField, _pointValue);
                             }
                         }
 
@@ -193,7 +193,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                         if (activityTypeCode == (int)ActivityTypeCode.Click)
                         {
-                            UtilFunctions.CreateScoreEntity(patientEntity, service, _associateField, _pointValue);
+                            UtilFunctions.CreateScoreEntity(regardingRecord, service, _associateField, _pointValue);
                         }
                         break;
 
@@ -202,11 +202,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         if (activityTypeCode == (int)ActivityTypeCode.Click)
                         {
                             tracer.Trace("extendedDataHtml: " + extendedDataHtml);
-                            tracer.Trace("_linkNameHiddenAttribute: " + _linkNameHiddenAttribute);
+                            tracer.Trace("_linkNameHiddenAttribute: " + _linkUrl);
                             // The link filter is matched against the HTML body.
-                            if (!string.IsNullOrEmpty(extendedDataHtml) && extendedDataHtml.Contains(_linkNameHiddenAttribute))
+                            if (!string.IsNullOrEmpty(extendedDataHtml) && extendedDataHtml.Contains(_linkUrl))
                             {
-                                UtilFunctions.CreateScoreEntity(patientEntity, service, _associateField, _pointValue);
+                                UtilFunctions.CreateScoreEntity(regardingRecord, service, _associateField, _pointValue);
                             }
 
                         }
