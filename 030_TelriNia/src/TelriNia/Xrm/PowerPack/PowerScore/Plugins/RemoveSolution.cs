@@ -79,8 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         private int DoesSolutionHasChildren (IOrganizationService organizationService, string nameOfSolution, Guid solutionId)
         {
             int sdkMessageProcessingStepCount = -1;
-           var stringOfQuery = nameOfSolution;
-            switch (stringOfQuery)
+            switch (nameOfSolution)
             {
                 case Resource.NetSuite:
                     // NetSuite
