@@ -45,14 +45,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     {
                         if (context.MessageName == "Create")
                         {
-                            CreateHandler createSol = new CreateHandler();
-                            createSol.ProcessCreate(context, organizationService, tracingService);
+                            CreateHandler createHandler = new CreateHandler();
+                            createHandler.ProcessCreate(context, organizationService, tracingService);
                         }
                         else if (context.MessageName == "Update")
                         {
 
-                            RuleStepUpdater assm = new RuleStepUpdater(context, organizationService);
-                            assm.ApplyRuleChange();
+                            RuleStepUpdater ruleStepUpdater = new RuleStepUpdater(context, organizationService);
+                            ruleStepUpdater.ApplyRuleChange();
 
                         }
                     }
@@ -69,8 +69,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     {
                         if (context.MessageName == "Delete")
                         {
-                            DeleteHandler createSol = new DeleteHandler();
-                            createSol.ProcessDelete(context, organizationService);
+                            DeleteHandler deleteHandler = new DeleteHandler();
+                            deleteHandler.ProcessDelete(context, organizationService);
                         }
                     }
                 } 
@@ -113,15 +113,15 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                                     // The pre-image is passed on, so the manager sees the values
                                     // from before the state change.
-                                    PluginStepManager createSolution = new PluginStepManager(context, organizationService, tracingService, preSolutionEntityImage);
-                                    createSolution.RemovePluginSteps();
+                                    PluginStepManager stepManager = new PluginStepManager(context, organizationService, tracingService, preSolutionEntityImage);
+                                    stepManager.RemovePluginSteps();
 
 
                                 }
                                 else if (stateCodeValue == 0 && preSolutionOptionSetValue == 1)
                                 {
-                                    PluginStepManager createSolution = new PluginStepManager(context, organizationService, tracingService, preSolutionEntityImage);
-                                    createSolution.SyncPluginStep();
+                                    PluginStepManager stepManager = new PluginStepManager(context, organizationService, tracingService, preSolutionEntityImage);
+                                    stepManager.SyncPluginStep();
                                 }
                             }
                         }
