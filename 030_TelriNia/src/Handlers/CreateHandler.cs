@@ -26,8 +26,8 @@ namespace Handlers
                 // runs.
                 if (context.Stage == 40)
                 {
-                    RuleUpdateHandler createSolution = new RuleUpdateHandler(context, organizationService, tracingService);
-                    createSolution.ProcessRuleUpdate();
+                    RuleUpdateHandler ruleUpdateHandler = new RuleUpdateHandler(context, organizationService, tracingService);
+                    ruleUpdateHandler.ProcessRuleUpdate();
 
                 }
 

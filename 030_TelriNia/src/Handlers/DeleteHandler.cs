@@ -26,8 +26,8 @@ namespace Handlers
                 // Stage 40 is post-operation, so cleanup only runs after the delete has succeeded.
                 if (context.Stage == 40)
                 {
-                    RemoveRulePlugin deleteChange = new RemoveRulePlugin(context, organizationService);
-                    deleteChange.RemoveStepsFromPreImage();
+                    RemoveRulePlugin removeRulePlugin = new RemoveRulePlugin(context, organizationService);
+                    removeRulePlugin.RemoveStepsFromPreImage();
 
                 }
 
