@@ -36,7 +36,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
             // For each message the shared logic runs first; the specific handler runs only when it
             // returns false.
-            AutoNumberPlugin3 logic = new AutoNumberPlugin3();
+            AutoNumberMetadataSync logic = new AutoNumberMetadataSync();
 
             if (context.MessageName == "Create")
             {
@@ -50,8 +50,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
             {
                 if (!logic.Execute(context, serviceWithCorrectUser))
                 {
-                    AutoNumberPlugin2 autoNumberPlugin = new AutoNumberPlugin2();
-                    autoNumberPlugin.ProcessAutoNumber(context, serviceWithCorrectUser);
+                    AutoNumberUpdateHandler updateHandler = new AutoNumberUpdateHandler();
+                    updateHandler.ProcessAutoNumber(context, serviceWithCorrectUser);
                 }
             }
             else if (context.MessageName == "Delete")

@@ -4,7 +4,7 @@ using Microsoft.Xrm.Sdk;
 
 namespace AutoNumbering
 {
-    internal class AutoNumberPlugin2
+    internal class AutoNumberUpdateHandler
     {
         public void ProcessAutoNumber(IPluginExecutionContext context, IOrganizationService service)
         {

@@ -17,7 +17,7 @@ namespace AutoNumbering
     using TelriNia.Xrm.PowerPack.PowerAutoNumber.Library;
     #endregion
 
-    internal class AutoNumberPlugin3
+    internal class AutoNumberMetadataSync
     {
         public bool Execute(IPluginExecutionContext plugin, IOrganizationService service)
         {
