@@ -23,8 +23,7 @@ namespace AutoNumbering
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x1c04), ConditionOperator.Equal, new object[] { key });
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x48a), ConditionOperator.NotEqual, new object[] { excludedId });
             expression.Criteria.AddCondition(StringResolver.ResolveString(0xd67), ConditionOperator.Equal, new object[] { 0 });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveByTwoKeys(IOrganizationService service, string firstKey, string secondKey)
@@ -34,8 +33,7 @@ namespace AutoNumbering
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x5f2), ConditionOperator.Equal, new object[] { firstKey });
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x670), ConditionOperator.Equal, new object[] { secondKey });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         /// <summary>
@@ -49,8 +47,7 @@ namespace AutoNumbering
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x5f2), ConditionOperator.Equal, new object[] { firstKey });
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x48a), ConditionOperator.NotEqual, new object[] { excludedId });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveByKey(IOrganizationService service, string firstKey)
@@ -59,8 +56,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x5f2), StringResolver.ResolveString(0x670), StringResolver.ResolveString(0x48a) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x5f2), ConditionOperator.Equal, new object[] { firstKey });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveDefaultEntries(IOrganizationService service)
@@ -69,8 +65,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x1283), StringResolver.ResolveString(0x20c1) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x20c1), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x20d2) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         /// <summary>
@@ -83,8 +78,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x12ba), StringResolver.ResolveString(0x184) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x184), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x3fb) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveSecondMatchingEntries(IOrganizationService service)
@@ -93,8 +87,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x12ba), StringResolver.ResolveString(0x184) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x184), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x1d2) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveByIdAndCount(IOrganizationService service, Guid id, int count)
@@ -106,8 +99,7 @@ namespace AutoNumbering
             // lookup; Guid.ToString gives the lower-case hyphenated form.
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x12ba), ConditionOperator.Equal, new object[] { id.ToString() });
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x216e), ConditionOperator.Equal, new object[] { count });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveByGuidId(IOrganizationService service, Guid id)
@@ -116,8 +108,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x2199), StringResolver.ResolveString(0x890) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x890), ConditionOperator.Equal, new object[] { id.ToString() });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveByCombinedValue(IOrganizationService service, string firstPart, string secondPart)
@@ -129,8 +120,7 @@ namespace AutoNumbering
             // separator, then firstPart, in that order; swapping the arguments matches a different
             // value.
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x184), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x21d8) + secondPart + StringResolver.ResolveString(0x2284) + firstPart });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static EntityCollection RetrieveConfigEntries(IOrganizationService service)
@@ -190,8 +180,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x1360), StringResolver.ResolveString(0x229e) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x229e), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x22b3) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         /// <summary>
@@ -252,7 +241,7 @@ namespace AutoNumbering
                     request.Status = new OptionSetValue(-1);
                     // The response is not inspected; a failing request surfaces as an exception
                     // from Execute.
-                    OrganizationResponse response = service.Execute(request);
+                    service.Execute(request);
                 }
             }
         }
