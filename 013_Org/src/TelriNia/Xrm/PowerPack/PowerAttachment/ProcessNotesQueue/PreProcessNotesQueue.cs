@@ -111,13 +111,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                             tracer.Trace(Message + " Notes Extension found: " + powerAttachmentConfigurationField);
                         }
                         //pull powerattachmentconfiguration record
-                        Tuple<int, string, int, string> t20 = getLookupAttrValues(service, tracer, powerAttachmentConfigurationField);
-                        catRetries = t20.Item1;
+                        Tuple<int, string, int, string> lookupValues = getLookupAttrValues(service, tracer, powerAttachmentConfigurationField);
+                        catRetries = lookupValues.Item1;
                         if (catRetries > 0)
                         {
-                            extensionValue = t20.Item2;
-                            attRetries = t20.Item3;
-                            powerAttachmentStatus = t20.Item4;
+                            extensionValue = lookupValues.Item2;
+                            attRetries = lookupValues.Item3;
+                            powerAttachmentStatus = lookupValues.Item4;
                         }
                     }
                     catch (Exception)
@@ -148,8 +148,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                             string newAttachmentExtension = System.IO.Path.GetExtension(po);
                             //pull extension whitelist from powerattachmentconfiguration record 
 
-                            string item3 = GetExtensionsWhiteList(service, tracer);
-                            if (!string.IsNullOrWhiteSpace(item3))
+                            string supportedExtensions = GetExtensionsWhiteList(service, tracer);
+                            if (!string.IsNullOrWhiteSpace(supportedExtensions))
                             {
                                 bool found = false;
                                 if (!string.IsNullOrEmpty(newAttachmentExtension))
@@ -160,11 +160,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                     newAttachmentExtension = newAttachmentExtension.Substring(1);
                                     // Each configured entry, without a leading dot, must match the
                                     // extension whole: with the list "docx,pdf", "doc" is not found.
-                                    found = item3.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Any(x => x.TrimStart('.').Equals(newAttachmentExtension, StringComparison.OrdinalIgnoreCase));
+                                    found = supportedExtensions.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Any(x => x.TrimStart('.').Equals(newAttachmentExtension, StringComparison.OrdinalIgnoreCase));
                                     if (!found) result = "Notes Extension not allowed";
                                 }
 
-                                if (Debug) tracer.Trace(Message + " AttachmentExtensionAllowed: " + item3 + ", (" + newAttachmentExtension + "), result=" + result);
+                                if (Debug) tracer.Trace(Message + " AttachmentExtensionAllowed: " + supportedExtensions + ", (" + newAttachmentExtension + "), result=" + result);
                                 // An extension missing from the configured value marks the record
                                 // New with a failure message and stops further checks. If the
                                 // configured value is empty or whitespace, this block is bypassed
@@ -256,7 +256,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                 if (!string.IsNullOrEmpty(powerAttachmentStatus) && powerAttachmentStatus.ToLower() == "reinitialize")
                                 {
                                     action = "Initiated";
-                                    bool r28 = UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonFailed, action);
+                                    bool failedUpdated = UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonFailed, action);
                                     if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
                                 }
                                 else
@@ -271,8 +271,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
 
                     if (!done)
                     {
-                        bool r28 = UpdatePowerAttachment(service, tracer, entity.Id, attRetries, _StatusReasonFailed, string.Empty);
-                        if (r28)
+                        bool updated = UpdatePowerAttachment(service, tracer, entity.Id, attRetries, _StatusReasonFailed, string.Empty);
+                        if (updated)
                         {
                             if (Debug) tracer.Trace(string.Format("Created {0}", entity.Id));
                             done = true;
@@ -393,7 +393,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
         private bool UpdatePowerAttachmentStatus(IOrganizationService service, ITracingService tracer, Guid powerAttachmentId, int powerAttachmentStatus, string powerAttachmentErrorMessage)
         {
             // update the record
-            bool flag = false;
+            bool updated = false;
             try
             {
                 // Updates are only sent when the incoming status reason was Processed or
@@ -409,21 +409,21 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
                     retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
                     service.Update(retrievedEmail);
-                    flag = true;
+                    updated = true;
                 }
             }
             catch (Exception eerr)
             {
                 tracer.Trace("Update Email rolled back" + eerr.Message);
             }
-            return flag;
+            return updated;
         }
 
         //update attachment status, error message and retrieval count
         private bool UpdatePowerAttachment(IOrganizationService service, ITracingService tracer, Guid powerAttachmentId, int powerAttachmentCount, int powerAttachmentStatus, string powerAttachmentErrorMessage)
         {
             // update the record
-            bool flag = false;
+            bool updated = false;
             try
             {
                 if (createState == _StatusReasonProcessed || createState == _StatusReasonReinitialized)
@@ -435,14 +435,14 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                     retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
                     retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
                     service.Update(retrievedEmail);
-                    flag = true;
+                    updated = true;
                 }
             }
             catch (Exception eerr)
             {
                 tracer.Trace("Update Email rolled back" + eerr.Message);
             }
-            return flag;
+            return updated;
         }
         //get attachment configuration settings and attachment extension whitelist
         private string GetExtensionsWhiteList(IOrganizationService service, ITracingService tracer)
@@ -528,8 +528,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
             }
             if (Debug) tracer.Trace(attRetries + " retrieved Extension " + value + " value " + count);
 
-            Tuple<int, string, int, string> t1 = new Tuple<int, string, int, string>(attRetries, value, count, state);
-            return t1;
+            Tuple<int, string, int, string> lookupValues = new Tuple<int, string, int, string>(attRetries, value, count, state);
+            return lookupValues;
         }
 
         /// <summary>
