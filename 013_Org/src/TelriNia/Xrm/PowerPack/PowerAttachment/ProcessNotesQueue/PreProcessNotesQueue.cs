@@ -256,7 +256,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                                 if (!string.IsNullOrEmpty(powerAttachmentStatus) && powerAttachmentStatus.ToLower() == "reinitialize")
                                 {
                                     action = "Initiated";
-                                    bool failedUpdated = UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonFailed, action);
+                                    UpdatePowerAttachment(service, tracer, entity.Id, 0, _StatusReasonFailed, action);
                                     if (Debug) tracer.Trace(string.Format("{0} {1}:{2}", Message, entity.Id, action));
                                 }
                                 else
@@ -528,8 +528,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
             }
             if (Debug) tracer.Trace(attRetries + " retrieved Extension " + value + " value " + count);
 
-            Tuple<int, string, int, string> lookupValues = new Tuple<int, string, int, string>(attRetries, value, count, state);
-            return lookupValues;
+            return new Tuple<int, string, int, string>(attRetries, value, count, state);
         }
 
         /// <summary>
