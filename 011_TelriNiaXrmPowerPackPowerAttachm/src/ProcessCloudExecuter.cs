@@ -136,10 +136,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessCloudData
                     client.Encoding = Encoding.UTF8;
                     string url = enviornmentUrl + "po_projectrequest/scriptevent";
 
-                    DataModel obj = new DataModel();
-                    obj.Data = newValue;
-                    obj.OrgId = context.OrganizationId.ToString();
-                    DataModel data = obj;
+                    DataModel data = new DataModel();
+                    data.Data = newValue;
+                    data.OrgId = context.OrganizationId.ToString();
                     string dataJSON = Serialize<DataModel>(data);
                     response = client.UploadString(url, "POST", dataJSON);
                     if (!String.IsNullOrWhiteSpace(response))
@@ -178,13 +177,12 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessCloudData
                     // update touched other columns. The comparison is ordinal and case-sensitive.
                     if (!newValue.Equals(oldValue))
                     {
-                        DataModel obj = null;
+                        DataModel data = null;
                         url = enviornmentUrl + "po_projectrequest/scriptevent";
                         logString = logString + "\nURL : " + url + "\n";
-                        obj = new DataModel();
-                        obj.Data = newValue;
-                        obj.OrgId = context.OrganizationId.ToString();
-                        DataModel data = obj;
+                        data = new DataModel();
+                        data.Data = newValue;
+                        data.OrgId = context.OrganizationId.ToString();
                         string dataJSON = Serialize<DataModel>(data);
 
                         response = client.UploadString(url, "POST", dataJSON);
