@@ -267,8 +267,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                        .LogicalName;
                 }
                 entity["popat_errorstatus"] = Message;
-                Guid guid = Guid.Empty;
-                guid = service.Create(entity);
+                Guid guid = service.Create(entity);
                 if (guid != Guid.Empty)
                 {
                     emailProcessQueueID = guid.ToString();
@@ -513,9 +512,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             if (_doTrace)
                 tracer.Trace(_minFileSizeInEmail + "-" + _maxFileSizeInEmail + "-" + _totalFileSizeInEmail);
 
-            Tuple<int, int, List<ActivityAttachment>> folderDetail;
-            folderDetail = new Tuple<int, int, List<ActivityAttachment>>(maxFileSize, totalFileSize, activityAttachment);                                    
-            return folderDetail;
+            return new Tuple<int, int, List<ActivityAttachment>>(maxFileSize, totalFileSize, activityAttachment);
         }
         #endregion Email Att and File Size
     }
