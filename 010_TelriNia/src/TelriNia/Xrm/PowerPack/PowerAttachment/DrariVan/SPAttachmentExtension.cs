@@ -208,17 +208,17 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     SPAttachment.AttachmentParent = ParentEntity.Notes;
                     if (mycontact.Contains(_IdField))
                     {
-                        SPAttachment.RecordId = (Guid)mycontact.GetAttributeValue<Guid>(_IdField);
+                        SPAttachment.RecordId = mycontact.GetAttributeValue<Guid>(_IdField);
                     }
                     if (mycontact.Contains(_SubjectField))
-                        SPAttachment.Subject = (string)mycontact.GetAttributeValue<string>(_SubjectField);
+                        SPAttachment.Subject = mycontact.GetAttributeValue<string>(_SubjectField);
                     if (mycontact.Contains(_DescriptionField))
-                        SPAttachment.Description = (string)mycontact.GetAttributeValue<string>(_DescriptionField);
+                        SPAttachment.Description = mycontact.GetAttributeValue<string>(_DescriptionField);
                     if (mycontact.Contains(_ModifiedByField))
-                        SPAttachment.ModifiedBy = (string)mycontact.GetAttributeValue<EntityReference>(_ModifiedByField).Name;
+                        SPAttachment.ModifiedBy = mycontact.GetAttributeValue<EntityReference>(_ModifiedByField).Name;
                     if (mycontact.Contains(_ModifiedOnField))
                     {
-                        DateTime utcModifiedOn = ((DateTime)mycontact.GetAttributeValue<DateTime>(_ModifiedOnField));
+                        DateTime utcModifiedOn = mycontact.GetAttributeValue<DateTime>(_ModifiedOnField);
                         //Display Annotation.ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
