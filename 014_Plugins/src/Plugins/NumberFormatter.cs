@@ -25,7 +25,7 @@ namespace Plugins
         public static string FormatTemplate(string format, Entity entity, Entity entityCRM, int incr)
         {
             int increment = incr;
-            string str;
+            string tokenPrefix;
             string dateStr;
             string rawData;
             string value = format;
@@ -34,18 +34,18 @@ namespace Plugins
             MatchCollection matches = rx.Matches(format);
             foreach (Match match in matches)
             {
-                str = "";
+                tokenPrefix = "";
 
                 rawData = StripBraces(match.Value);
-                // A token with fewer than two inner characters leaves str empty, matches no branch
+                // A token with fewer than two inner characters leaves tokenPrefix empty, matches no branch
                 // and stays in the output unchanged.
                 if (rawData.Length > 1)
-                    str = rawData.Substring(0, 2);
-                str = str.ToLower();
+                    tokenPrefix = rawData.Substring(0, 2);
+                tokenPrefix = tokenPrefix.ToLower();
 
                 // This check stands alone, so after it runs the chain starting with the UTC check
                 // is still evaluated for the same token.
-                if (str.Contains(StringPool.ReadString(7223)))               //DATE PARSER
+                if (tokenPrefix.Contains(StringPool.ReadString(7223)))               //DATE PARSER
                 {
                     try
                     {
@@ -85,7 +85,7 @@ namespace Plugins
                     }
                 }
 
-                if (str.Contains(StringPool.ReadString(7275)))               //DATE UTC PARSER
+                if (tokenPrefix.Contains(StringPool.ReadString(7275)))               //DATE UTC PARSER
                 {
                     try
                     {
@@ -116,7 +116,7 @@ namespace Plugins
                         value = value.Replace(match.Value, StringPool.ReadString(7246));   //mask error
                     }
                 }
-                else if (str.Contains(StringPool.ReadString(7292)))          //INCREMENT
+                else if (tokenPrefix.Contains(StringPool.ReadString(7292)))          //INCREMENT
                 {
                     // The part after the prefix is the digit count passed to ParseNumberString.
                     rawData = rawData.Substring(2, rawData.Length - 2);
@@ -126,7 +126,7 @@ namespace Plugins
                     if (i != -1)
                         value = value.Remove(i, match.Value.Length).Insert(i, ParseNumberString(rawData, increment));
                 }
-                else if (str.Contains(StringPool.ReadString(7297)))          //ALL CAPS
+                else if (tokenPrefix.Contains(StringPool.ReadString(7297)))          //ALL CAPS
                 {
                     rawData = rawData.Substring(2, rawData.Length - 2);
 
@@ -135,7 +135,7 @@ namespace Plugins
                     if (i != -1)
                         value = value.Remove(i, match.Value.Length).Insert(i, ParseAllCapsString(rawData));
                 }
-                else if (str.Contains(StringPool.ReadString(7302)))          //VALUE
+                else if (tokenPrefix.Contains(StringPool.ReadString(7302)))          //VALUE
                 {
                     rawData = rawData.Substring(2, rawData.Length - 2);
 
