@@ -19,8 +19,7 @@ namespace Plugins
         {
             EntityCollection entCol;
             Entity entity = (Entity)context.InputParameters[StringPool.ReadString(446)];
-            Guid guid = new Guid();
-            guid = Guid.NewGuid();
+            Guid guid = Guid.NewGuid();
             string updateAttr = "";
             string mask = "";
             int min = 0;
