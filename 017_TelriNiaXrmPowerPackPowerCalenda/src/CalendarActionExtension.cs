@@ -41,16 +41,16 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
 
                 if (readingQuery.CallOperation == "Teams")
                 {
-                    var result1 = operationService.RetrieveTeams(readingQuery);
+                    var teams = operationService.RetrieveTeams(readingQuery);
                     
                    // Teams and team members are serialized exactly as returned, not wrapped in an
                    // OperationResponse.
-                   return GetJson(result1);
+                   return GetJson(teams);
                 }
                 else if (readingQuery.CallOperation == "TeamMembers")
                 {
-                    var result2 = operationService.RetrieveTeamMemebers(readingQuery);
-                    return GetJson(result2);
+                    var teamMembers = operationService.RetrieveTeamMemebers(readingQuery);
+                    return GetJson(teamMembers);
                 }
                 else if (readingQuery.CallOperation == "RetrieveRegistration")
                 {
@@ -112,13 +112,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
 
         private static string GetJson(object obj)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(obj.GetType());
-            ser.WriteObject(stream1, obj);
+            ser.WriteObject(stream, obj);
 
             // The stream is rewound so that ReadToEnd reads from the start.
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream);
 
             return sr.ReadToEnd();
         }

@@ -102,35 +102,35 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 </fetch>";
             var data = service.RetrieveMultiple(new FetchExpression(fetchXml)).Entities;
 
-            List<ConfigEntity> l = new List<ConfigEntity>();
+            List<ConfigEntity> settings = new List<ConfigEntity>();
 
             // A missing or null pp_name or pp_value becomes an empty string, so every row still
             // yields an entry. No rows gives an empty list.
             foreach (Entity item in data)
             {
-                ConfigEntity c = new ConfigEntity()
+                ConfigEntity setting = new ConfigEntity()
                 {
                     Name = item.Contains("pp_name") ? (item.Attributes["pp_name"] != null ? item.Attributes["pp_name"].ToString() : string.Empty) : string.Empty,
                     Value = item.Contains("pp_value") ? (item.Attributes["pp_value"] != null ? item.Attributes["pp_value"].ToString() : string.Empty) : string.Empty
                 };
 
-                l.Add(c);
+                settings.Add(setting);
             }
 
             success = true;
 
-            return l;
+            return settings;
 
         }
         private static string GetJson(object obj)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(obj.GetType());
-            ser.WriteObject(stream1, obj);
+            ser.WriteObject(stream, obj);
 
             // The stream must be rewound after writing, or ReadToEnd returns an empty string.
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream);
 
             return sr.ReadToEnd();
         }
