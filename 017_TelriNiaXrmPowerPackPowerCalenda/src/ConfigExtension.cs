@@ -79,9 +79,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
 
             if (!result.Success)
                 result.ErrorMessage = this.errorMessage;
-            var serializedResult = GetJson(result);
 
-            return serializedResult;
+            return GetJson(result);
         }
 
 
