@@ -441,7 +441,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                     {
                         // Only the date part is compared, so a range is whole days regardless of
                         // time of day.
-                        var date2 = date.ToShortDateString();
+                        var day = date.ToShortDateString();
 
                         //Starts on or after the start date
 
@@ -449,14 +449,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = startDateColumnName,
                             Operator = ConditionOperator.OnOrAfter,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         startBetween.Conditions.Add(new ConditionExpression
                         {
                             AttributeName = startDateColumnName,
                             Operator = ConditionOperator.OnOrAfter,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         //Ends on or after the start date
@@ -465,7 +465,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = endDateColumnName,
                             Operator = ConditionOperator.OnOrAfter,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         //Starts on or before the start date
@@ -474,12 +474,12 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = startDateColumnName,
                             Operator = ConditionOperator.OnOrBefore,
-                            Values = { date2 }
+                            Values = { day }
                         });
                     }
                     if (DateTime.TryParse(this.parameters.EndDate, out date))
                     {
-                        var date2 = date.ToShortDateString();
+                        var day = date.ToShortDateString();
 
                         //Ends on or before the end date
 
@@ -487,7 +487,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = endDateColumnName,
                             Operator = ConditionOperator.OnOrBefore,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         //Starts on or before the end date
@@ -496,7 +496,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = startDateColumnName,
                             Operator = ConditionOperator.OnOrBefore,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         //Ends on or before the end date
@@ -505,7 +505,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = endDateColumnName,
                             Operator = ConditionOperator.OnOrBefore,
-                            Values = { date2 }
+                            Values = { day }
                         });
 
                         //Ends on or after the end date
@@ -514,7 +514,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         {
                             AttributeName = endDateColumnName,
                             Operator = ConditionOperator.OnOrAfter,
-                            Values = { date2 }
+                            Values = { day }
                         });
                     }
 
@@ -544,13 +544,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 // "three" limits results to records owned by the calling user.
                 if (this.parameters.Filter == "three")
                 {
-                    var condition7 = new ConditionExpression
+                    var ownedByUserCondition = new ConditionExpression
                     {
                         AttributeName = "ownerid",
                         Operator = ConditionOperator.EqualUserId
                     };
 
-                    entityFilter.Conditions.Add(condition7);
+                    entityFilter.Conditions.Add(ownedByUserCondition);
                 }
                 else if (this.parameters.Filter == "user" || this.parameters.Filter == "team")
                 {
@@ -581,13 +581,13 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 // combined with the other filters.
                 if (this.parameters.GetToday)
                 {
-                    var condition2 = new ConditionExpression
+                    var createdTodayCondition = new ConditionExpression
                     {
                         AttributeName = "createdon",
                         Operator = ConditionOperator.Today
                     };
 
-                    entityFilter.Conditions.Add(condition2);
+                    entityFilter.Conditions.Add(createdTodayCondition);
                 }
             }
 
