@@ -505,8 +505,8 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         foreach (Entity pl in pluginList.Entities)
                         {
                             //Parse Config here
-                            string configuration1 = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                            var configPair = !string.IsNullOrEmpty(configuration1) ? configuration1.Split(' ').Last() : "";
+                            string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
+                            var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
                             if (configPair == newActivity.LogicalName)
                             {
@@ -530,12 +530,12 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
 
                         bool stepFounded = false;
                         //Parse Config here
-                        string configuration1 = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                        var configPair = !string.IsNullOrEmpty(configuration1) ? configuration1.Split(' ').Last() : "";
+                        string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
+                        var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
                         // A step with no name is never matched. The empty check on configPair
                         // below then keeps it from being removed.
-                        if (!string.IsNullOrEmpty(configuration1))
+                        if (!string.IsNullOrEmpty(stepName))
                         {
                             foreach (EntityMetadata newActivity in newActivityList)
                             {
