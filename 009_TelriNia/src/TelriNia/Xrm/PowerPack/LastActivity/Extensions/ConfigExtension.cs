@@ -172,9 +172,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                          pluginName + ": " + messageName + " of " + entityLogicalName
             });
 
-            EntityCollection result1 = service.RetrieveMultiple(sdkMessageProcessingStepQuery);
-
-            return result1;
+            return service.RetrieveMultiple(sdkMessageProcessingStepQuery);
         }
 
 
@@ -275,10 +273,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             // Added on every call, even when the save succeeds.
             _errorMessage += "Solution query run.";
             //execute the query
-            EntityCollection result = service.RetrieveMultiple(query);
-            
-
-            return result;
+            return service.RetrieveMultiple(query);
         }
 
 
@@ -686,8 +681,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             // then convert result to string
             result.Position = 0;
             StreamReader reader = new StreamReader(result);
-            string outputString = reader.ReadToEnd();
-            return outputString;
+            return reader.ReadToEnd();
         }
 
         private bool IsEmptyString(string value)
