@@ -100,7 +100,7 @@ namespace AutoNumbering
                     if (organizationrecord.Contains(StringResolver.ResolveString(1799)))
                     {
                         EntityReference user = (EntityReference)organizationrecord.Attributes[StringResolver.ResolveString(1799)];
-                        string updateattributevalues = this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, entity.Id);
+                        this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, entity.Id);
                         this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, entity.Id, appendYearAndPeriod);
                     }
                     else
@@ -193,7 +193,7 @@ namespace AutoNumbering
                     {
                         EntityReference user = (EntityReference)organizationrecord.Attributes[StringResolver.ResolveString(1799)];
 
-                        string updateattributevalues = this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, member.Id, appendYearAndPeriod);
+                        this.Update_AttributeValues(service, user.Id, attribute, logical_name, index, member.Id, appendYearAndPeriod);
                     }
                 }
             }
@@ -233,7 +233,7 @@ namespace AutoNumbering
                         EntityReference ownerid = (EntityReference)existrecord.Attributes[StringResolver.ResolveString(1799)];
                         // The XML entry is removed before the remote counter is deleted, so if the
                         // remote call fails the plugin error rolls back the XML change.
-                        string delete = this.Delete_AttributeValues(service, ownerid.Id, autonumberId);
+                        this.Delete_AttributeValues(service, ownerid.Id, autonumberId);
                         OperationId operationid = QueryHelper.CreateOperationId(plugin.OrganizationId, plugin.OrganizationName, this.GetConfigValue(service));
                         Boolean exists = false;
                         AutoNumberClient client = QueryHelper.CreateAutoNumberClient(service, out exists);
@@ -278,30 +278,30 @@ namespace AutoNumbering
                 XmlElement attributevalue = doc.CreateElement(StringResolver.ResolveString(7633));
                 XmlNode name = doc.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(388), null);
                 name.Value = attribute;
-                XmlNode nameNode = attributevalue.Attributes.SetNamedItem(name);
-                XmlNode node = doc.DocumentElement.AppendChild(attributevalue);
+                attributevalue.Attributes.SetNamedItem(name);
+                doc.DocumentElement.AppendChild(attributevalue);
 
                 XmlNode appendyearandperiodxml = doc.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(534), null);
                 appendyearandperiodxml.Value = appendyearandperiod.ToString();
-                XmlNode appendyearandperiodNode = attributevalue.Attributes.SetNamedItem(appendyearandperiodxml);
+                attributevalue.Attributes.SetNamedItem(appendyearandperiodxml);
                 // Each SetNamedItem call adds an attribute to the same element, and appending a
                 // node that is already a child moves it rather than copying it, so the settings
                 // record ends up with one new element holding all five attributes.
-                XmlNode appendyearandperiodNode2 = doc.DocumentElement.AppendChild(attributevalue);
+                doc.DocumentElement.AppendChild(attributevalue);
 
                 XmlNode logicalname = doc.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(397), null);
                 logicalname.Value = logical_name;
-                XmlNode logicalnameNode = attributevalue.Attributes.SetNamedItem(logicalname);
-                XmlNode logicalnameNode2 = doc.DocumentElement.AppendChild(attributevalue);
+                attributevalue.Attributes.SetNamedItem(logicalname);
+                doc.DocumentElement.AppendChild(attributevalue);
 
                 XmlNode current = doc.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(420), null);
                 current.Value = index.ToString();
-                XmlNode currentNode = attributevalue.Attributes.SetNamedItem(current);
-                XmlNode currentNode2 = doc.DocumentElement.AppendChild(attributevalue);
+                attributevalue.Attributes.SetNamedItem(current);
+                doc.DocumentElement.AppendChild(attributevalue);
 
                 XmlNode autonumberid = doc.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(363), null);
                 autonumberid.Value = autonumberId.ToString();
-                XmlNode autonumberidNode = attributevalue.Attributes.SetNamedItem(autonumberid);
+                attributevalue.Attributes.SetNamedItem(autonumberid);
                 doc.DocumentElement.AppendChild(attributevalue);
 
                 attributevalues = doc.DocumentElement.OuterXml;
@@ -310,8 +310,7 @@ namespace AutoNumbering
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                throw new InvalidPluginExecutionException(message);
+                throw new InvalidPluginExecutionException(e.Message);
             }
 
             return StringResolver.ResolveString(1876);
@@ -373,8 +372,7 @@ namespace AutoNumbering
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                throw new InvalidPluginExecutionException(message);
+                throw new InvalidPluginExecutionException(e.Message);
             }
 
             return StringResolver.ResolveString(1876);
@@ -402,8 +400,7 @@ namespace AutoNumbering
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                throw new InvalidPluginExecutionException(message);
+                throw new InvalidPluginExecutionException(e.Message);
             }
 
             return StringResolver.ResolveString(1876);
