@@ -115,12 +115,12 @@ namespace AutoNumbering
                     OperationId operationid = QueryHelper.CreateOperationId(plugin.OrganizationId, plugin.OrganizationName, this.GetConfigValue(service));
                     Boolean exists = false;
                     AutoNumberClient client = QueryHelper.CreateAutoNumberClient(service, out exists);
-                    int anInt = 0;
+                    int startValue = 0;
                     if (entity.Contains(StringResolver.ResolveString(6633)))
                     {
-                        anInt = entity.GetAttributeValue<int>(StringResolver.ResolveString(6633));
+                        startValue = entity.GetAttributeValue<int>(StringResolver.ResolveString(6633));
                     }
-                    ResultOfint created = client.Create(operationid, entity.Id.ToString(), anInt);
+                    ResultOfint created = client.Create(operationid, entity.Id.ToString(), startValue);
                     if (!created.Success) throw new InvalidPluginExecutionException(created.Message);
                 }
             }
@@ -237,8 +237,8 @@ namespace AutoNumbering
                         OperationId operationid = QueryHelper.CreateOperationId(plugin.OrganizationId, plugin.OrganizationName, this.GetConfigValue(service));
                         Boolean exists = false;
                         AutoNumberClient client = QueryHelper.CreateAutoNumberClient(service, out exists);
-                        ResultOfint created = client.Delete(operationid, autonumberId.ToString());
-                        if (!created.Success) throw new InvalidPluginExecutionException(created.Message);
+                        ResultOfint deleted = client.Delete(operationid, autonumberId.ToString());
+                        if (!deleted.Success) throw new InvalidPluginExecutionException(deleted.Message);
                     }
                 }
             }
