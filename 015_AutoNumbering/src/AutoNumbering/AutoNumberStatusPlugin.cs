@@ -46,11 +46,11 @@ namespace AutoNumbering
 
                     if (countDuplicate.Entities.Count > 0)
                     {
-                        QueryExpression query1 = new QueryExpression("pa_autonumbersetting");
-                        query1.ColumnSet.AddColumns("pa_autonumbersettingid", "new_autonumbersetting", "pa_databaseserver");
-                        query1.Criteria = new FilterExpression();
-                        query1.Criteria.AddCondition("new_autonumbersetting", ConditionOperator.Equal, "Default");
-                        EntityCollection resultsColl = service.RetrieveMultiple(query1);
+                        QueryExpression settingQuery = new QueryExpression("pa_autonumbersetting");
+                        settingQuery.ColumnSet.AddColumns("pa_autonumbersettingid", "new_autonumbersetting", "pa_databaseserver");
+                        settingQuery.Criteria = new FilterExpression();
+                        settingQuery.Criteria.AddCondition("new_autonumbersetting", ConditionOperator.Equal, "Default");
+                        EntityCollection resultsColl = service.RetrieveMultiple(settingQuery);
                         if (resultsColl.Entities.Count == 1)
                         {
                             Entity retrievedTableFrom = resultsColl.Entities[0];

@@ -190,11 +190,11 @@ namespace AutoNumbering
         /// </summary>
         public static AutoNumberClient CreateAutoNumberClient(IOrganizationService service, out bool isCustomService)
         {
-            string str = null;
+            string serviceUrl = null;
             isCustomService = false;
             // The helper sets isCustomService and the URL; the false assignment above only stands
             // if the helper does not write the out parameter first.
-            TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber.Util.CustomServiceHelper.GetServiceUrl(service, out isCustomService, out str);
+            TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber.Util.CustomServiceHelper.GetServiceUrl(service, out isCustomService, out serviceUrl);
             // Both size limits are 2,147,483,647 bytes, the Int32 maximum, so large responses are
             // not rejected; calls time out after two minutes.
             System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding
@@ -203,7 +203,7 @@ namespace AutoNumbering
                 MaxBufferPoolSize = 0x7fffffffL,
                 SendTimeout = TimeSpan.FromMinutes(2.0)
             };
-            if (str.Trim().ToLower().StartsWith(StringResolver.ResolveString(0x22d2)))
+            if (serviceUrl.Trim().ToLower().StartsWith(StringResolver.ResolveString(0x22d2)))
             {
                 binding.Security.Mode = System.ServiceModel.BasicHttpSecurityMode.Transport;
             }
@@ -211,7 +211,7 @@ namespace AutoNumbering
             {
                 binding.Security.Mode = System.ServiceModel.BasicHttpSecurityMode.None;
             }
-            return new AutoNumberClient(binding, new System.ServiceModel.EndpointAddress(str));
+            return new AutoNumberClient(binding, new System.ServiceModel.EndpointAddress(serviceUrl));
         }
 
         /// <summary>
@@ -225,14 +225,14 @@ namespace AutoNumbering
             query.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x48a) });
             if (service.RetrieveMultiple(query).Entities.Count == 0)
             {
-                QueryExpression expression2 = new QueryExpression(StringResolver.ResolveString(0xc52));
-                expression2.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x166f), StringResolver.ResolveString(0x184), StringResolver.ResolveString(0x890) });
-                expression2.Criteria = new FilterExpression();
-                expression2.Criteria.AddCondition(StringResolver.ResolveString(0x184), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x1684) });
-                EntityCollection collection2 = service.RetrieveMultiple(expression2);
-                if (collection2.Entities.Count == 1)
+                QueryExpression fallbackQuery = new QueryExpression(StringResolver.ResolveString(0xc52));
+                fallbackQuery.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x166f), StringResolver.ResolveString(0x184), StringResolver.ResolveString(0x890) });
+                fallbackQuery.Criteria = new FilterExpression();
+                fallbackQuery.Criteria.AddCondition(StringResolver.ResolveString(0x184), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x1684) });
+                EntityCollection fallbackRecords = service.RetrieveMultiple(fallbackQuery);
+                if (fallbackRecords.Entities.Count == 1)
                 {
-                    Entity entity = collection2.Entities[0];
+                    Entity entity = fallbackRecords.Entities[0];
                     Microsoft.Crm.Sdk.Messages.SetStateRequest request = new Microsoft.Crm.Sdk.Messages.SetStateRequest();
                     request.EntityMoniker = new EntityReference(entity.LogicalName, entity.Id);
                     // State 1 with status -1 lets the platform pick the default status reason for
