@@ -25,7 +25,7 @@ namespace AutoNumbering {
         public static void ApplyRecordUpdate(IPluginExecutionContext context, IOrganizationService service, Entity entity, Entity existingEntity)
         {
             EntityCollection matches;
-            var target = (Entity)((IExecutionContext)context).InputParameters[StringResolver.ResolveString(126)];
+            var target = (Entity)context.InputParameters[StringResolver.ResolveString(126)];
             Guid configurationId, recordId;
             string entityName = "";
             int typeCode = 0;

@@ -17,7 +17,7 @@ public RelatedRecordSync()
 public static void Sync(IPluginExecutionContext context, IOrganizationService service)
 {
 // Reads the target entity from the input parameters and delegates to the entity overload.
-Sync(((Entity)(((DataCollection<string, object>)(((IExecutionContext)(context)).InputParameters))[StringResolver.ResolveString(126)])), service);
+Sync((Entity)context.InputParameters[StringResolver.ResolveString(126)], service);
 }
 
 public static void Sync(Entity target, IOrganizationService service)
@@ -193,7 +193,7 @@ if ((series == null)) {
 return StringResolver.ResolveString(3143);
 }
 // The XML attribute must be present in the retrieved columns, or the indexer throws.
-string xml = ((DataCollection<string, object>)(series.Attributes))[StringResolver.ResolveString(3118)].ToString();
+string xml = series.Attributes[StringResolver.ResolveString(3118)].ToString();
 XmlDocument document = new XmlDocument();
 document.LoadXml(xml);
 XmlElement element = document.CreateElement(StringResolver.ResolveString(5062));
