@@ -182,10 +182,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             _trace.Trace("Get Task Notes Start");
             try
             {
-                QueryExpression mycontacts = new QueryExpression();
-                mycontacts.EntityName = _AnnotationEntityName;
+                QueryExpression query = new QueryExpression();
+                query.EntityName = _AnnotationEntityName;
 
-                mycontacts.ColumnSet = new ColumnSet(_IdField, _RegardingObjectId, _SubjectField, _DescriptionField, _ModifiedByField, _ModifiedOnField);
+                query.ColumnSet = new ColumnSet(_IdField, _RegardingObjectId, _SubjectField, _DescriptionField, _ModifiedByField, _ModifiedOnField);
 
                 LinkEntity AttachmentLoopUp = new LinkEntity(_AnnotationEntityName, _AttachmentEntityName, _IdField, _ObjectIdField, JoinOperator.Inner);
                 AttachmentLoopUp.EntityAlias = _AttachmentAlias;
@@ -196,40 +196,40 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 
                 filter1.AddCondition(_RegardingObjectId, ConditionOperator.Equal, EntityId);
 
-                mycontacts.LinkEntities.Add(AttachmentLoopUp);
-                mycontacts.Criteria.AddFilter(filter1);
+                query.LinkEntities.Add(AttachmentLoopUp);
+                query.Criteria.AddFilter(filter1);
 
-                EntityCollection CRMresults = service.RetrieveMultiple(mycontacts);
+                EntityCollection CRMresults = service.RetrieveMultiple(query);
 
-                foreach (Entity mycontact in CRMresults.Entities)
+                foreach (Entity record in CRMresults.Entities)
                 {
                     SPAttachment SPAttachment = new SPAttachment();
                     SPAttachment.RegardingObjectId = EntityId;
                     SPAttachment.AttachmentParent = ParentEntity.Notes;
-                    if (mycontact.Contains(_IdField))
+                    if (record.Contains(_IdField))
                     {
-                        SPAttachment.RecordId = mycontact.GetAttributeValue<Guid>(_IdField);
+                        SPAttachment.RecordId = record.GetAttributeValue<Guid>(_IdField);
                     }
-                    if (mycontact.Contains(_SubjectField))
-                        SPAttachment.Subject = mycontact.GetAttributeValue<string>(_SubjectField);
-                    if (mycontact.Contains(_DescriptionField))
-                        SPAttachment.Description = mycontact.GetAttributeValue<string>(_DescriptionField);
-                    if (mycontact.Contains(_ModifiedByField))
-                        SPAttachment.ModifiedBy = mycontact.GetAttributeValue<EntityReference>(_ModifiedByField).Name;
-                    if (mycontact.Contains(_ModifiedOnField))
+                    if (record.Contains(_SubjectField))
+                        SPAttachment.Subject = record.GetAttributeValue<string>(_SubjectField);
+                    if (record.Contains(_DescriptionField))
+                        SPAttachment.Description = record.GetAttributeValue<string>(_DescriptionField);
+                    if (record.Contains(_ModifiedByField))
+                        SPAttachment.ModifiedBy = record.GetAttributeValue<EntityReference>(_ModifiedByField).Name;
+                    if (record.Contains(_ModifiedOnField))
                     {
-                        DateTime utcModifiedOn = mycontact.GetAttributeValue<DateTime>(_ModifiedOnField);
+                        DateTime utcModifiedOn = record.GetAttributeValue<DateTime>(_ModifiedOnField);
                         //Display Annotation.ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
                     }
 
-                    if (mycontact.Contains(_AttachmentAlias + "." + filename))
-                        SPAttachment.FileName = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename)).Value;
-                    if (mycontact.Contains(_AttachmentAlias + "." + attachmentbodyfieldname))
-                        SPAttachment.FileURL = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname)).Value;
-                    if (mycontact.Contains(_AttachmentAlias + "." + filesize))
-                        SPAttachment.FileSize = (int)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize)).Value;
+                    if (record.Contains(_AttachmentAlias + "." + filename))
+                        SPAttachment.FileName = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename)).Value;
+                    if (record.Contains(_AttachmentAlias + "." + attachmentbodyfieldname))
+                        SPAttachment.FileURL = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname)).Value;
+                    if (record.Contains(_AttachmentAlias + "." + filesize))
+                        SPAttachment.FileSize = (int)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize)).Value;
                     lstSPAttachments.Add(SPAttachment);
                 }
                 _trace.Trace("Get Task Notes End");
@@ -250,11 +250,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             _trace.Trace("Get Activity Attachment Start");
             try
             {
-                QueryExpression mycontacts = new QueryExpression();
-                mycontacts.Distinct = true;
-                mycontacts.EntityName = _AttachmentEntityName;
+                QueryExpression query = new QueryExpression();
+                query.Distinct = true;
+                query.EntityName = _AttachmentEntityName;
 
-                mycontacts.ColumnSet = new ColumnSet(filename, attachmentbodyfieldname, filesize);
+                query.ColumnSet = new ColumnSet(filename, attachmentbodyfieldname, filesize);
 
                 LinkEntity AttLinkEntity = new LinkEntity(_AttachmentEntityName, ActivityMimeAttachment.EntityName, _FileAttachmentField, ActivityMimeAttachment.Fields.Id, JoinOperator.Inner);
                 AttLinkEntity.EntityAlias = ActivityMimeAttachment.EntityName;
@@ -270,39 +270,39 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 
                 AttLinkEntity.LinkCriteria.AddFilter(filter1);
                 AttLinkEntity.LinkEntities.Add(ActLinkEntity);
-                mycontacts.LinkEntities.Add(AttLinkEntity);
+                query.LinkEntities.Add(AttLinkEntity);
 
-                EntityCollection CRMresults = service.RetrieveMultiple(mycontacts);
+                EntityCollection CRMresults = service.RetrieveMultiple(query);
 
-                foreach (Entity mycontact in CRMresults.Entities)
+                foreach (Entity record in CRMresults.Entities)
                 {
                     SPAttachment SPAttachment = new SPAttachment();
                     SPAttachment.RegardingObjectId = EntityId;
                     SPAttachment.AttachmentParent = ParentEntity.Appointment;
-                    if (mycontact.Contains(Activity.EntityAlias + "." + IdField))
+                    if (record.Contains(Activity.EntityAlias + "." + IdField))
                     {
-                        SPAttachment.RecordId = (Guid)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
                     }
-                    if (mycontact.Contains(ActivityMimeAttachment.EntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField)).Value;
-                    if (mycontact.Contains(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
-                    if (mycontact.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField)).Value).Name;
-                    if (mycontact.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField))
+                    if (record.Contains(ActivityMimeAttachment.EntityName + "." + _SubjectField))
+                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField)).Value;
+                    if (record.Contains(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body))
+                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                    if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedByField))
+                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField)).Value).Name;
+                    if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField)).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
                     }
 
-                    if (mycontact.Contains(filename))
-                        SPAttachment.FileName = mycontact.GetAttributeValue<string>(filename);
-                    if (mycontact.Contains(attachmentbodyfieldname))
-                        SPAttachment.FileURL = mycontact.GetAttributeValue<string>(attachmentbodyfieldname);
-                    if (mycontact.Contains(filesize))
-                        SPAttachment.FileSize = mycontact.GetAttributeValue<int>(filesize);
+                    if (record.Contains(filename))
+                        SPAttachment.FileName = record.GetAttributeValue<string>(filename);
+                    if (record.Contains(attachmentbodyfieldname))
+                        SPAttachment.FileURL = record.GetAttributeValue<string>(attachmentbodyfieldname);
+                    if (record.Contains(filesize))
+                        SPAttachment.FileSize = record.GetAttributeValue<int>(filesize);
                     lstSPAttachments.Add(SPAttachment);
                 }
                 _trace.Trace("Get Activity Attachment End");
@@ -323,11 +323,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             _trace.Trace("Get Email Attachments Start");
             try
             {
-                QueryExpression mycontacts = new QueryExpression();
-                mycontacts.Distinct = true;
-                mycontacts.EntityName = _AttachmentEntityName;
+                QueryExpression query = new QueryExpression();
+                query.Distinct = true;
+                query.EntityName = _AttachmentEntityName;
 
-                mycontacts.ColumnSet = new ColumnSet(filename, attachmentbodyfieldname, filesize);
+                query.ColumnSet = new ColumnSet(filename, attachmentbodyfieldname, filesize);
 
                 LinkEntity EmailLinkEntity = new LinkEntity(_AttachmentEntityName, EmailEntityName, _EmailAttachmentField, ActivityMimeAttachment.Fields.Id, JoinOperator.Inner);
                 EmailLinkEntity.EntityAlias = EmailEntityName;
@@ -343,38 +343,38 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 
                 EmailLinkEntity.LinkCriteria.AddFilter(filter1);
                 EmailLinkEntity.LinkEntities.Add(ActLinkEntity);
-                mycontacts.LinkEntities.Add(EmailLinkEntity);
+                query.LinkEntities.Add(EmailLinkEntity);
 
-                EntityCollection CRMresults = service.RetrieveMultiple(mycontacts);
+                EntityCollection CRMresults = service.RetrieveMultiple(query);
 
-                foreach (Entity mycontact in CRMresults.Entities)
+                foreach (Entity record in CRMresults.Entities)
                 {
                     SPAttachment SPAttachment = new SPAttachment();
 
                     SPAttachment.RegardingObjectId = EntityId;
                     SPAttachment.AttachmentParent = ParentEntity.Email;
-                    if (mycontact.Contains(Activity.EntityAlias + "." + IdField))
-                        SPAttachment.RecordId = (Guid)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
-                    if (mycontact.Contains(EmailEntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField)).Value;
-                    if (mycontact.Contains(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
-                    if (mycontact.Contains(EmailEntityName + "." + EmailModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField)).Value).Name;
-                    if (mycontact.Contains(EmailEntityName + "." + EmailModifiedOnField))
+                    if (record.Contains(Activity.EntityAlias + "." + IdField))
+                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                    if (record.Contains(EmailEntityName + "." + _SubjectField))
+                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField)).Value;
+                    if (record.Contains(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body))
+                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                    if (record.Contains(EmailEntityName + "." + EmailModifiedByField))
+                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField)).Value).Name;
+                    if (record.Contains(EmailEntityName + "." + EmailModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)mycontact.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField)).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
                     }
 
-                    if (mycontact.Contains(filename))
-                        SPAttachment.FileName = mycontact.GetAttributeValue<string>(filename);
-                    if (mycontact.Contains(attachmentbodyfieldname))
-                        SPAttachment.FileURL = mycontact.GetAttributeValue<string>(attachmentbodyfieldname);
-                    if (mycontact.Contains(filesize))
-                        SPAttachment.FileSize = mycontact.GetAttributeValue<int>(filesize);
+                    if (record.Contains(filename))
+                        SPAttachment.FileName = record.GetAttributeValue<string>(filename);
+                    if (record.Contains(attachmentbodyfieldname))
+                        SPAttachment.FileURL = record.GetAttributeValue<string>(attachmentbodyfieldname);
+                    if (record.Contains(filesize))
+                        SPAttachment.FileSize = record.GetAttributeValue<int>(filesize);
                     lstSPAttachments.Add(SPAttachment);
                 }
                 _trace.Trace("Get Email Attachments End");
@@ -417,10 +417,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
         /// <returns>void.</returns>  
         private void InitializeSharePointSiteUrl(IOrganizationService service)
         {
-            QueryExpression mycontacts = new QueryExpression();
-            mycontacts.Distinct = true;
-            mycontacts.EntityName = _xrmconfiguration;
-            mycontacts.ColumnSet = new ColumnSet(_Key, _SettingField);
+            QueryExpression query = new QueryExpression();
+            query.Distinct = true;
+            query.EntityName = _xrmconfiguration;
+            query.ColumnSet = new ColumnSet(_Key, _SettingField);
 
             FilterExpression filter1 = new FilterExpression(LogicalOperator.Or);
             filter1.AddCondition(_Key, ConditionOperator.Equal, SPAttachmentExtension.SharePointSiteUrl);
@@ -432,33 +432,33 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             filter1.AddCondition(_Key, ConditionOperator.Equal, SPAttachmentExtension.AuthenticationPolicyType);
             filter1.AddCondition(_Key, ConditionOperator.Equal, SPAttachmentExtension.SPDeployedOnPremise);
 
-            mycontacts.Criteria.AddFilter(filter1);
-            EntityCollection CRMresults = service.RetrieveMultiple(mycontacts);
+            query.Criteria.AddFilter(filter1);
+            EntityCollection CRMresults = service.RetrieveMultiple(query);
 
-            foreach (Entity mycontact in CRMresults.Entities)
+            foreach (Entity record in CRMresults.Entities)
             {
-                switch (mycontact.GetAttributeValue<string>(_Key))
+                switch (record.GetAttributeValue<string>(_Key))
                 {
                     case SPAttachmentExtension.SharePointSiteUrl:
-                        this.strSharePointSiteURL = mycontact.GetAttributeValue<string>(_SettingField).TrimEnd('/');
+                        this.strSharePointSiteURL = record.GetAttributeValue<string>(_SettingField).TrimEnd('/');
                         break;
                     case SPAttachmentExtension.SharePointDocumentLibraryName:
-                        this.strSharePointDocumentLibraryName = mycontact.GetAttributeValue<string>(_SettingField).TrimEnd('/');
+                        this.strSharePointDocumentLibraryName = record.GetAttributeValue<string>(_SettingField).TrimEnd('/');
                         break;
                     case SPAttachmentExtension.SharePointUser:
-                        this.strUserName = mycontact.GetAttributeValue<string>(_SettingField);
+                        this.strUserName = record.GetAttributeValue<string>(_SettingField);
                         break;
                     case SPAttachmentExtension.SharePointPassword:
-                        this.strPassword = mycontact.GetAttributeValue<string>(_SettingField);
+                        this.strPassword = record.GetAttributeValue<string>(_SettingField);
                         break;
                     case SPAttachmentExtension.SharePointDomain:
-                        this.strDomain = mycontact.GetAttributeValue<string>(_SettingField);
+                        this.strDomain = record.GetAttributeValue<string>(_SettingField);
                         break;
                     case SPAttachmentExtension.ProxyURL:
-                        this.strOutlookURL = mycontact.GetAttributeValue<string>(_SettingField);
+                        this.strOutlookURL = record.GetAttributeValue<string>(_SettingField);
                         break;
                     case SPAttachmentExtension.SPDeployedOnPremise:
-                        this.strHasSPDeployed = mycontact.GetAttributeValue<string>(_SettingField);
+                        this.strHasSPDeployed = record.GetAttributeValue<string>(_SettingField);
                         break;
                     default:
                         break;
