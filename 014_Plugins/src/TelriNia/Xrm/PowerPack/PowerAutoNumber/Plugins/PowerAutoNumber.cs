@@ -189,29 +189,29 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                         {
                             int id = result.Data;
 
-                            string text = string.Empty;
+                            string formattedNumber = string.Empty;
                             if (context.MessageName == "Update")
                             {
                                 Entity preEntity = context.PreEntityImages["preEntity"];
                                 // On Update the template can draw on both new and previous values.
-                                text = NumberFormatter.FormatTemplate(filter, entity, preEntity, id);
+                                formattedNumber = NumberFormatter.FormatTemplate(filter, entity, preEntity, id);
                             }
                             else
                             {
-                                text = NumberFormatter.FormatTemplate(filter, entity, null, id);
+                                formattedNumber = NumberFormatter.FormatTemplate(filter, entity, null, id);
                             }
 
                             // A null template result stops processing of all remaining fields, not
                             // just this one.
-                            if (text == null)
+                            if (formattedNumber == null)
                                 return;
 
                             // Check the length
-                            if (length > 0 && text.Length > length)
-                                text = text.Substring(0, length);
+                            if (length > 0 && formattedNumber.Length > length)
+                                formattedNumber = formattedNumber.Substring(0, length);
 
                             // After that set Attribute
-                            entity[children_field] = text;
+                            entity[children_field] = formattedNumber;
                         }
                         else
                         {
