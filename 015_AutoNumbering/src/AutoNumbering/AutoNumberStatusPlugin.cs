@@ -20,8 +20,7 @@ namespace AutoNumbering
                 }
                 else
                 {
-                    string throwValue = "This message is not supported for this entity.";
-                    throw new InvalidPluginExecutionException(throwValue);
+                    throw new InvalidPluginExecutionException("This message is not supported for this entity.");
                 }
 
                 if (entity.LogicalName != "new_autonumber") return;

@@ -18,8 +18,7 @@ namespace AutoNumbering
                 }
                 else
                 {
-                    string throwValue = "This message is not supported for this entity.";
-                    throw new Exception(throwValue);
+                    throw new Exception("This message is not supported for this entity.");
                 }
 
                 if (entity.LogicalName != "new_autonumber") return;

@@ -56,8 +56,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
             }
             else
             {
-                string text = "There is no [Target] in the actual InputParameters";
-                throw new Exception(text);
+                throw new Exception("There is no [Target] in the actual InputParameters");
             }
 
             // Retrieve necessary settings from config
