@@ -295,9 +295,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
         /// </summary>
         private int totalRecordsOnKeySet(int CalView)
         {
-            if (CalView == 1)
+            if (CalView == (int)CalendarView.Day)
                 return 500;
-            else if (CalView == 2)
+            else if (CalView == (int)CalendarView.Week)
                 return 1000;
             else
                 return 2500;
