@@ -26,11 +26,9 @@ namespace Plugins
             string format = "";
             string access = entity.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
 
-            string savedAccess = access;
-
             // Like the delete path, a value that does not split into exactly two parts skips
             // validation entirely.
-            string[] splitCode = savedAccess.Split('|');
+            string[] splitCode = access.Split('|');
             if (splitCode.Length != 2) return;
             attribute = splitCode[1];
 

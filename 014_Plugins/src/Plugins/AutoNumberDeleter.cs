@@ -30,9 +30,7 @@ namespace Plugins
                 // any other shape ends the delete quietly, and the second part is kept as the
                 // attribute.
                 string access = preEntity.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
-                string savedAccess = access;
-                        
-                string[] splitCode = savedAccess.Split('|');
+                string[] splitCode = access.Split('|');
                 if (splitCode.Length != 2) return;
                 
                 attribute = splitCode[1];

@@ -35,10 +35,9 @@ namespace Plugins
             // GetAttributeValue returns null for an absent string attribute, so calling ToString
             // here throws when the key is missing from the record.
             string sourceValue = target.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
-            string splitSource = sourceValue;
             // The key must split into exactly two parts on '|'; any other count, including a key
             // with no separator or with a second '|', skips all work without an error.
-            string[] parts = splitSource.Split(new char[] { '|' });
+            string[] parts = sourceValue.Split(new char[] { '|' });
             if (parts.Length == 2)
             {
                 string existingId;
