@@ -44,7 +44,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             return this.ToJSONString();
         }
 
-        bool upload(string u, string uid, string p, string l, string d, string c, string passwordIsEncrypted, string orgId, string orgName)
+        bool upload(string url, string userId, string password, string library, string domain, string cloudUrl, string passwordIsEncrypted, string orgId, string orgName)
         {
             bool success = false;
             WebClient client = new WebClient();
@@ -52,15 +52,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             client.Headers.Add("Content-Type", "application/json; charset=utf-8");
             client.Headers.Add("X-Requested-With", "application/json; charset=utf-8");
             client.Encoding = Encoding.UTF8;
-            if (!c.EndsWith("/")) c += "/";
-            if (passwordIsEncrypted == "YES") p = ServiceHelper.SendDataRequest(p, c);
-            string json_url = c + "_vti_bin/PowerAttachmentFiles.svc/UploadFile";
+            if (!cloudUrl.EndsWith("/")) cloudUrl += "/";
+            if (passwordIsEncrypted == "YES") password = ServiceHelper.SendDataRequest(password, cloudUrl);
+            string json_url = cloudUrl + "_vti_bin/PowerAttachmentFiles.svc/UploadFile";
             SharePoint sharePoint = new SharePoint();
-            sharePoint.Url = u;
-            sharePoint.UserId = uid;
-            sharePoint.Pwd = p;
-            sharePoint.Library = l;
-            sharePoint.Domain = d;
+            sharePoint.Url = url;
+            sharePoint.UserId = userId;
+            sharePoint.Pwd = password;
+            sharePoint.Library = library;
+            sharePoint.Domain = domain;
 
             string sendJson = ServiceHelper.SerializeJson<SharePoint>(sharePoint);
 
