@@ -32,8 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory)); IOrganizationService service = factory.CreateOrganizationService(null);
             IPluginExecutionContext context = (IPluginExecutionContext)pvdr.GetService(typeof(IPluginExecutionContext));
             try { 
-                PassedSharePointData shareData = new PassedSharePointData();
-                shareData = ServiceHelper.DeserializeJson<PassedSharePointData>(strParams);
+                PassedSharePointData shareData = ServiceHelper.DeserializeJson<PassedSharePointData>(strParams);
                 _success = upload(shareData.url, shareData.userId, shareData.pwd, shareData.library, shareData.domain, shareData.cloud, shareData.passwordEncrypted, context.OrganizationId.ToString(), context.OrganizationName);
             }
             catch(Exception exc)
