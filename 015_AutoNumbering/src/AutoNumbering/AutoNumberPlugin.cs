@@ -16,9 +16,7 @@ namespace AutoNumbering
 
        public static void ApplyAutoNumber(Entity entity, Guid organizationId, string organizationName, IOrganizationService organizationService)
         {
-            Guid processorId;
-            processorId = Guid.Empty;
-            processorId = Guid.NewGuid();
+            Guid processorId = Guid.NewGuid();
             string fieldFormat = "";
             string entityName = "";
             int seed = 0;
