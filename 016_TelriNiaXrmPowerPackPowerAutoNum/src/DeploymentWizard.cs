@@ -270,7 +270,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                         Guid cofigurationId = Guid.Empty;
                         // If the stored id does not parse, cofigurationId stays Guid.Empty and the
                         // update below targets that id.
-                        bool tryParse = Guid.TryParse(ParameterDetail.CofigurationId, out cofigurationId);
+                        Guid.TryParse(ParameterDetail.CofigurationId, out cofigurationId);
                         UpdateCloudInformation(svc, cofigurationId);
                         offlineTraceService.Trace("7.3.2 After Update Condition.");
                     }
