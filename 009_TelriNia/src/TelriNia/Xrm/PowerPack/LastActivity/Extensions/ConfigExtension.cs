@@ -172,9 +172,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                          pluginName + ": " + messageName + " of " + entityLogicalName
             });
 
-            EntityCollection result1 = service.RetrieveMultiple(sdkMessageProcessingStepQuery);
-
-            return result1;
+            return service.RetrieveMultiple(sdkMessageProcessingStepQuery);
         }
 
 
@@ -275,10 +273,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             // Added on every call, even when the save succeeds.
             _errorMessage += "Solution query run.";
             //execute the query
-            EntityCollection result = service.RetrieveMultiple(query);
-            
-
-            return result;
+            return service.RetrieveMultiple(query);
         }
 
 
@@ -505,8 +500,8 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         foreach (Entity pl in pluginList.Entities)
                         {
                             //Parse Config here
-                            string configuration1 = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                            var configPair = !string.IsNullOrEmpty(configuration1) ? configuration1.Split(' ').Last() : "";
+                            string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
+                            var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
                             if (configPair == newActivity.LogicalName)
                             {
@@ -530,12 +525,12 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
 
                         bool stepFounded = false;
                         //Parse Config here
-                        string configuration1 = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                        var configPair = !string.IsNullOrEmpty(configuration1) ? configuration1.Split(' ').Last() : "";
+                        string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
+                        var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
                         // A step with no name is never matched. The empty check on configPair
                         // below then keeps it from being removed.
-                        if (!string.IsNullOrEmpty(configuration1))
+                        if (!string.IsNullOrEmpty(stepName))
                         {
                             foreach (EntityMetadata newActivity in newActivityList)
                             {
@@ -686,8 +681,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
             // then convert result to string
             result.Position = 0;
             StreamReader reader = new StreamReader(result);
-            string outputString = reader.ReadToEnd();
-            return outputString;
+            return reader.ReadToEnd();
         }
 
         private bool IsEmptyString(string value)

@@ -32,8 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory)); IOrganizationService service = factory.CreateOrganizationService(null);
             IPluginExecutionContext context = (IPluginExecutionContext)pvdr.GetService(typeof(IPluginExecutionContext));
             try { 
-                PassedSharePointData shareData = new PassedSharePointData();
-                shareData = ServiceHelper.DeserializeJson<PassedSharePointData>(strParams);
+                PassedSharePointData shareData = ServiceHelper.DeserializeJson<PassedSharePointData>(strParams);
                 _success = upload(shareData.url, shareData.userId, shareData.pwd, shareData.library, shareData.domain, shareData.cloud, shareData.passwordEncrypted, context.OrganizationId.ToString(), context.OrganizationName);
             }
             catch(Exception exc)
@@ -44,7 +43,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             return this.ToJSONString();
         }
 
-        bool upload(string u, string uid, string p, string l, string d, string c, string passwordIsEncrypted, string orgId, string orgName)
+        bool upload(string url, string userId, string password, string library, string domain, string cloudUrl, string passwordIsEncrypted, string orgId, string orgName)
         {
             bool success = false;
             WebClient client = new WebClient();
@@ -52,15 +51,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             client.Headers.Add("Content-Type", "application/json; charset=utf-8");
             client.Headers.Add("X-Requested-With", "application/json; charset=utf-8");
             client.Encoding = Encoding.UTF8;
-            if (!c.EndsWith("/")) c += "/";
-            if (passwordIsEncrypted == "YES") p = ServiceHelper.SendDataRequest(p, c);
-            string json_url = c + "_vti_bin/PowerAttachmentFiles.svc/UploadFile";
+            if (!cloudUrl.EndsWith("/")) cloudUrl += "/";
+            if (passwordIsEncrypted == "YES") password = ServiceHelper.SendDataRequest(password, cloudUrl);
+            string json_url = cloudUrl + "_vti_bin/PowerAttachmentFiles.svc/UploadFile";
             SharePoint sharePoint = new SharePoint();
-            sharePoint.Url = u;
-            sharePoint.UserId = uid;
-            sharePoint.Pwd = p;
-            sharePoint.Library = l;
-            sharePoint.Domain = d;
+            sharePoint.Url = url;
+            sharePoint.UserId = userId;
+            sharePoint.Pwd = password;
+            sharePoint.Library = library;
+            sharePoint.Domain = domain;
 
             string sendJson = ServiceHelper.SerializeJson<SharePoint>(sharePoint);
 

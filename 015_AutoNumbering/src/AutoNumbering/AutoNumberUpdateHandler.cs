@@ -4,7 +4,7 @@ using Microsoft.Xrm.Sdk;
 
 namespace AutoNumbering
 {
-    internal class AutoNumberPlugin2
+    internal class AutoNumberUpdateHandler
     {
         public void ProcessAutoNumber(IPluginExecutionContext context, IOrganizationService service)
         {
@@ -18,8 +18,7 @@ namespace AutoNumbering
                 }
                 else
                 {
-                    string throwValue = "This message is not supported for this entity.";
-                    throw new Exception(throwValue);
+                    throw new Exception("This message is not supported for this entity.");
                 }
 
                 if (entity.LogicalName != "new_autonumber") return;
