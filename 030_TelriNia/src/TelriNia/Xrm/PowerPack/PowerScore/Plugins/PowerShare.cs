@@ -88,7 +88,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         return;
 
                     // GetAttributeValue returns 0 when the attribute is absent, so a pre-image
-                    // without an access state reads as 0.
+                    // without an opened count reads as 0.
                     _openedCountBefore = _preImage.GetAttributeValue<int>(PluginConstants.OpenedCount);
                     _accessName = _preImage.Contains(PluginConstants.Name) ? _preImage.GetAttributeValue<string>(PluginConstants.Name) : string.Empty;
 
@@ -153,7 +153,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // surfaces through the catch in Execute.
                 var childNode = (XmlElement)setting.Current;
 
-                // Nodes missing the access id, rule or entity type are skipped, so those three
+                // Nodes missing the rule id, rule or points are skipped, so those three
                 // reads below always find their attribute.
                 if (childNode.Attributes[PluginConstants.RuleId] == null ||
                     childNode.Attributes[PluginConstants.RuleName] == null ||
