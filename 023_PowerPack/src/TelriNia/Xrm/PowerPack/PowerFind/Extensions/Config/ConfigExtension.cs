@@ -89,8 +89,8 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Config
         {
             if (strParams.StartsWith(constAttributesParameterName))
             {
-                // Everything after the first five characters is taken as the key. This assumes the
-                // matched prefix is five characters long.
+                // Everything after the first five characters is taken as the entity name. This
+                // assumes the matched prefix is five characters long.
                 string entityName = strParams.Substring(5);
                 if (String.Compare(entityName, "") == 0)
                     throw new ArgumentNullException("License key cannot be empty.");
