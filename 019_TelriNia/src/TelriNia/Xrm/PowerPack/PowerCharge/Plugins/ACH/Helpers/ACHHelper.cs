@@ -54,7 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
         {
             Entity preImage = new Entity();
             if (context.PreEntityImages.Contains("ACH") && context.PreEntityImages["ACH"] != null)
-                preImage = (Entity)context.PreEntityImages["ACH"];
+                preImage = context.PreEntityImages["ACH"];
             else
             {
                 string err = "No Pre ACH Image data passed in.";
