@@ -76,7 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         logs.LogicalName = "pc_credit_card_logs";
                         logs["pc_name"] = logHeaderText;
                         logs["pc_object_direction"] = PreImage["pc_name"];
-                        logs["pc_credit_card_id"] = new EntityReference("pc_creditcard", (Guid)PreImage.Id);
+                        logs["pc_credit_card_id"] = new EntityReference("pc_creditcard", PreImage.Id);
 
                         // Only entries whose message is "forced", or all entries when the
                         // Log_Level type text reads "forced", become log records.
