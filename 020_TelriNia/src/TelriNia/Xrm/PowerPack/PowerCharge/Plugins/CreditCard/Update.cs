@@ -197,10 +197,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         encryptionResponse = aEncryption.UpdateTokenDetails(cardRecords, logging);
                         break;
                     default:
-                        // This option value has no enum member, so it is matched here as the raw
-                        // number; any other unmatched value leaves an empty response to be
-                        // written.
-                        if (gatewayInformation.gatewayValue == 936710002)
+                        // Stripe has no case of its own, so it is matched here; any other
+                        // unmatched value leaves an empty response to be written.
+                        if (gatewayInformation.gatewayValue == (int)Enums.CreditCardGatewaysEnum.Stripe)
                         {
                             // All required fields 
                             string merchantKey = Utility.getParameter(Resource.blMerchantkey, service, logging);
