@@ -156,8 +156,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
         string message = string.Empty;
         string logString = "Processing Transaction";
+        string originalOrderNumber = string.Empty;
         string originalTransactionId = string.Empty;
-        string originalTransactionOrder = string.Empty;
         bool isValid = true;
         bool isReturn = false;
         decimal transactionAmount;
@@ -279,10 +279,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           logger.Info("Returning to the Original Transaction an amount of " + transactionAmount + ".");
             
           //We need the original transactionId and the original Order Number
-          originalTransactionId = helper.getOrderNumber(globalConfig, transaction, service, logger);
-          originalTransactionOrder = helper.getTransactionId(globalConfig, transaction, service, logger);
+          originalOrderNumber = helper.getOrderNumber(globalConfig, transaction, service, logger);
+          originalTransactionId = helper.getTransactionId(globalConfig, transaction, service, logger);
 
-          if (string.IsNullOrWhiteSpace(originalTransactionOrder) || string.IsNullOrWhiteSpace(originalTransactionId))
+          if (string.IsNullOrWhiteSpace(originalTransactionId) || string.IsNullOrWhiteSpace(originalOrderNumber))
           {
             response.message = "The return record doesn't have the original transaction and order number.";
             response.isSuccessful = false;
@@ -305,7 +305,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             // The refund-or-sale choice depends on logString, which is set to this exact text only
             // in the return branch above.
             if (logString.ToLower() == "returning a transaction")
-              response = new AuthorizeNetAchHelper(appId, appKey, merchantResponseURL, globalConfig).Refund(ACHAccount, transactionAmount, originalTransactionId, originalTransactionOrder, logger);
+              response = new AuthorizeNetAchHelper(appId, appKey, merchantResponseURL, globalConfig).Refund(ACHAccount, transactionAmount, originalOrderNumber, originalTransactionId, logger);
             else
               response = new AuthorizeNetAchHelper(appId, appKey, merchantResponseURL, globalConfig).Sale(ACHAccount, transactionAmount, logger);
 
@@ -315,7 +315,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             string guid = Utility.getParameter("pa_ach_usaepayguid", service, logger);
 
             if (logString.ToLower() == "returning a transaction")
-              response = new StripeAchHelper(guid, globalConfig).Refund(ACHAccount, transactionAmount, originalTransactionId, originalTransactionOrder, logger);
+              response = new StripeAchHelper(guid, globalConfig).Refund(ACHAccount, transactionAmount, originalOrderNumber, originalTransactionId, logger);
             else
               response = new StripeAchHelper(guid, globalConfig).Sale(ACHAccount, transactionAmount, logger);
           }
