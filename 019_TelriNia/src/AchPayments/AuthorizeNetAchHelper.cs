@@ -284,8 +284,8 @@ namespace AchPayments
                 }
 
                 // This value becomes the invoice number sent to the gateway and the order number
-                // returned to the caller. It is not a mode.
-                string strMode = this.GetGUIDBasedOnCurrentTimeStamp();
+                // returned to the caller.
+                string invoiceNumber = this.GetGUIDBasedOnCurrentTimeStamp();
 
                 TextPair conf = new TextPair();
                 conf.First = this._accountNumber;
@@ -327,7 +327,7 @@ namespace AchPayments
                 {
                     try
                     {
-                        pResponse = this.ACHRefund(achAccount, total, strMode, previousTransactionId, _customerPaymentProfile, log);
+                        pResponse = this.ACHRefund(achAccount, total, invoiceNumber, previousTransactionId, _customerPaymentProfile, log);
                     }
                     catch (Exception ex)
                     {
@@ -339,7 +339,7 @@ namespace AchPayments
                 {
                     try
                     {
-                        pResponse = this.ACHSale(achAccount, strMode, total, _customerPaymentProfile, log);
+                        pResponse = this.ACHSale(achAccount, invoiceNumber, total, _customerPaymentProfile, log);
                         log.Trace("Ach request completed");
                     }
                     catch (Exception ex)
@@ -352,11 +352,11 @@ namespace AchPayments
                 // attached.
                 if (pResponse != null)
                 {
-                    tranResp = this.ReturnSaleResponse(achAccount, pResponse, strMode, previousOrderNumber, transactionType, log);
+                    tranResp = this.ReturnSaleResponse(achAccount, pResponse, invoiceNumber, previousOrderNumber, transactionType, log);
                 }
                 else
                 {
-                    tranResp = this.ReturnFailedResponse(achAccount, strMode, previousOrderNumber, transactionType, log);
+                    tranResp = this.ReturnFailedResponse(achAccount, invoiceNumber, previousOrderNumber, transactionType, log);
                 }
                 return tranResp;
             }
@@ -704,14 +704,14 @@ namespace AchPayments
             }
         }
 
-        private IGatewayResponse ACHRefund(ACHRecordItem achAccount, decimal total, string strMode, string previousTransactionId, TextTriple customerPaymentProfile, Logs log)
+        private IGatewayResponse ACHRefund(ACHRecordItem achAccount, decimal total, string invoiceNumber, string previousTransactionId, TextTriple customerPaymentProfile, Logs log)
         {
             log.Info("Calling Refund");
 
             // The third argument is the shipping address profile id. It is left empty, so no
             // shipping address is attached to the transaction.
             Order order = new Order(customerPaymentProfile.First, customerPaymentProfile.Second, string.Empty);
-            order.InvoiceNumber = strMode;
+            order.InvoiceNumber = invoiceNumber;
             order.Description = achAccount.Description;
             order.Amount = total;
 
@@ -749,12 +749,12 @@ namespace AchPayments
             return new GatewayResponse(createCustomerProfileTransactionResponse.directResponse.Split(','));
         }
 
-        private IGatewayResponse ACHSale(ACHRecordItem achAccount, string strMode, decimal total, TextTriple customerPaymentProfile, Logs log)
+        private IGatewayResponse ACHSale(ACHRecordItem achAccount, string invoiceNumber, decimal total, TextTriple customerPaymentProfile, Logs log)
         {
             log.Info("Calling Sale");
 
             Order order = new Order(customerPaymentProfile.First, customerPaymentProfile.Second, string.Empty);
-            order.InvoiceNumber = strMode;
+            order.InvoiceNumber = invoiceNumber;
             order.Description = achAccount.Description;
             order.Amount = total;
 
@@ -823,7 +823,7 @@ namespace AchPayments
             return new GatewayResponse(response.directResponse.Split(','));
         }
 
-        private TransactionResponse ReturnSaleResponse(ACHRecordItem achAccount, IGatewayResponse authorizeResponse, string strGuid, string previousOrderNumber, string transactionType, Logs log)
+        private TransactionResponse ReturnSaleResponse(ACHRecordItem achAccount, IGatewayResponse authorizeResponse, string invoiceNumber, string previousOrderNumber, string transactionType, Logs log)
         {
             TransactionResponse tResponse = new TransactionResponse();
 
@@ -844,7 +844,7 @@ namespace AchPayments
                     
                     // The order number and transaction id are set only on approval. A declined
                     // transaction returns neither.
-                    tResponse.orderNumber = strGuid;
+                    tResponse.orderNumber = invoiceNumber;
                     tResponse.transactionID = authorizeResponse.TransactionID;
                 }
                 else
@@ -884,7 +884,7 @@ namespace AchPayments
             }
         }
 
-        private TransactionResponse ReturnFailedResponse(ACHRecordItem achAccount, string strMode, string previousOrderNumber, string transactionType, Logs log)
+        private TransactionResponse ReturnFailedResponse(ACHRecordItem achAccount, string invoiceNumber, string previousOrderNumber, string transactionType, Logs log)
         {
             TransactionResponse tResponse = new TransactionResponse();
 
@@ -904,7 +904,7 @@ namespace AchPayments
                     tResponse.returnOrderNumber = previousOrderNumber;
                 }
 
-                tResponse.orderNumber = strMode;
+                tResponse.orderNumber = invoiceNumber;
                 tResponse.transactionDate = dtFailEnd;
                 tResponse.actualEnd = dtFailEnd;
 
