@@ -66,7 +66,7 @@ namespace AchPayments
                 string _secretKeyPublic = string.Empty;
                 string requestString = string.Empty;
                 string response = string.Empty;
-                string responseLog = string.Empty;
+                string responseCustomer = string.Empty;
                 string verify = string.Empty;
                 string responseVerify = string.Empty;
                 
@@ -124,18 +124,18 @@ namespace AchPayments
                     return Utility.failEncryption(Constants.ERROR_BUILDING_CUSTOMER_REQUEST, log);
 
                 string postUrlCustomer = Constants.STRIPE_CREATE_CUSTOMER_URL;
-                responseLog = SendRequest(requestString, postUrlCustomer, _secretKey, log);
-                if (responseLog.Contains(Constants.ERROR))
+                responseCustomer = SendRequest(requestString, postUrlCustomer, _secretKey, log);
+                if (responseCustomer.Contains(Constants.ERROR))
                 {
-                    return Utility.failEncryption(responseLog, log);
+                    return Utility.failEncryption(responseCustomer, log);
                 }
-                if (string.IsNullOrWhiteSpace(responseLog))
+                if (string.IsNullOrWhiteSpace(responseCustomer))
                 {
                     return Utility.failEncryption(Constants.ERROR_NULL_NO_MORE, log);
                 }
                 log.Info(Constants.CUSTOMER_CREATED);
                 log.Forced(Constants.PARSING_CUSTOMER_RESPONSE);
-                Stripe.StripeCustomer tempResponseCustomer = ParseResponse<Stripe.StripeCustomer>(responseLog);
+                Stripe.StripeCustomer tempResponseCustomer = ParseResponse<Stripe.StripeCustomer>(responseCustomer);
                 customerId = tempResponseCustomer.id;
                 if(customerId == null)
                 {
@@ -168,7 +168,7 @@ namespace AchPayments
                 string responseString = string.Empty;
                 string customerid = string.Empty;
                 string bankAccount = string.Empty;
-                string requestCustomerId = string.Empty;
+                string requestUrl = string.Empty;
                 string responseCustomerId = string.Empty;
                 string verify = string.Empty;
                 string responseVerify = string.Empty;
@@ -178,7 +178,7 @@ namespace AchPayments
                 string customerId = string.Empty;
                 string bankAccountToken = string.Empty;
                 string responseCustomer = string.Empty;
-                string bankAccountId = string.Empty;
+                string tokenId = string.Empty;
                 Stripe.StripeCustomer customer = new Stripe.StripeCustomer();
                 // The stored encrypted customer id is decrypted into Token. When it is absent,
                 // Token keeps whatever the record holds, and an empty Token leads to a new
@@ -235,18 +235,18 @@ namespace AchPayments
                         // Builds the verify URL for one source of one customer: the customer URL,
                         // the decrypted customer id, the sources segment, the decrypted
                         // bank-account id, then the verify suffix.
-                        requestCustomerId = Constants.CUSTOMER_URL + card.Token + Constants.FORWARD_SLASH + Constants.SOURCES + Constants.FORWARD_SLASH + id + Constants.VERIFY_ACH;
+                        requestUrl = Constants.CUSTOMER_URL + card.Token + Constants.FORWARD_SLASH + Constants.SOURCES + Constants.FORWARD_SLASH + id + Constants.VERIFY_ACH;
                        
 
                         requestString = string.Empty;
                         requestString = appendVerfication(requestString, card, log);
 
-                        responseVerify = SendRequest(requestString, requestCustomerId, _secretKey, log);
+                        responseVerify = SendRequest(requestString, requestUrl, _secretKey, log);
                         // This reply is parsed without the error-text check used elsewhere. A
                         // reply that does not parse throws, and the catch below reports it as a
                         // wrong-amount failure.
-                        Stripe.StripeBankAccount t = ParseResponse<Stripe.StripeBankAccount>(responseVerify);
-                        return doActionAfterVerify(t
+                        Stripe.StripeBankAccount bankAccountReply = ParseResponse<Stripe.StripeBankAccount>(responseVerify);
+                        return doActionAfterVerify(bankAccountReply
                                 , card, log);
                         
                     }
@@ -291,9 +291,8 @@ namespace AchPayments
                 
                 
                 log.Forced(Constants.TOKEN_RECEIVED );
-               // The token id is what gets posted as the customer's source below. The variable
-               // name says bank account, but it holds the token id here.
-               bankAccountId= tempResponse.id;
+               // The token id is what gets posted as the customer's source below.
+               tokenId= tempResponse.id;
 
                if (!string.IsNullOrEmpty(card.Token))
                {
@@ -303,8 +302,8 @@ namespace AchPayments
                     // instead of creating a duplicate.
                     customerId = card.Token;
                      requestString = string.Empty;
-                    requestCustomerId = Constants.CUSTOMER_URL + customerId;                                        
-                    responseCustomerId = SendRequest(requestString, requestCustomerId, _secretKey, log);
+                    requestUrl = Constants.CUSTOMER_URL + customerId;                                        
+                    responseCustomerId = SendRequest(requestString, requestUrl, _secretKey, log);
                     if (responseCustomerId.Contains(Constants.ERROR))
                     {
                         return Utility.failEncryption(responseCustomerId, log);
@@ -316,13 +315,13 @@ namespace AchPayments
                     customer = ParseResponse<Stripe.StripeCustomer>(responseCustomerId);
 
                     requestString = string.Empty;
-                    requestCustomerId = Constants.CUSTOMER_URL + customerId;
-                    requestString = appendCustomerPost(requestString, card, bankAccountId, log);
+                    requestUrl = Constants.CUSTOMER_URL + customerId;
+                    requestString = appendCustomerPost(requestString, card, tokenId, log);
 
                     // The masked copy of the request is produced for logging only. The unmasked
                     // string is what gets sent.
-                    maskedRequest = maskDataInRequest(requestString, bankAccountId, customerId, card, log);
-                    responseCustomer = SendRequest(requestString, requestCustomerId, _secretKey, log);
+                    maskedRequest = maskDataInRequest(requestString, tokenId, customerId, card, log);
+                    responseCustomer = SendRequest(requestString, requestUrl, _secretKey, log);
                     if (responseCustomer.Contains(Constants.ERROR))
                     {
                         return Utility.failEncryption(responseCustomer, log);
@@ -341,15 +340,15 @@ namespace AchPayments
                     // No stored customer id, so a new customer is created with the token as its
                     // source.
                     log.Forced(Constants.CUSTOMER_NOT_FOUND);
-                   requestCustomerId = Constants.STRIPE_CREATE_CUSTOMER_URL;
+                   requestUrl = Constants.STRIPE_CREATE_CUSTOMER_URL;
                    requestString = string.Empty;
-                   requestString = appendCustomerPost(requestString, card, bankAccountId, log);
+                   requestString = appendCustomerPost(requestString, card, tokenId, log);
 
 
 
-                   maskedRequest = maskDataInRequest(requestString, bankAccountId, customerId, card, log);
+                   maskedRequest = maskDataInRequest(requestString, tokenId, customerId, card, log);
                     log.Info(Constants.SENDING_CUSTOMER_REQUEST );
-                   responseCustomer = SendRequest(requestString, requestCustomerId, _secretKey, log);
+                   responseCustomer = SendRequest(requestString, requestUrl, _secretKey, log);
                    if (responseCustomer.Contains(Constants.ERROR))
                    {
                        return Utility.failEncryption(responseCustomer, log);
@@ -747,7 +746,7 @@ namespace AchPayments
         /// failure, the customer id is still returned encrypted, and verify is cleared with
         /// updateVerify set so the caller overwrites the stored source id.
         /// </summary>
-        private EncryptionResponse populateUpdateSuccess(Stripe.StripeCustomer customer, ACHRecordItem card, Logs log, string v)
+        private EncryptionResponse populateUpdateSuccess(Stripe.StripeCustomer customer, ACHRecordItem card, Logs log, string bankAccountId)
         {
             log.Trace(Constants.TOKEN_RECEIVED_POPULATE);
             EncryptionResponse tokenResponse = new EncryptionResponse();
@@ -767,7 +766,7 @@ namespace AchPayments
                     tokenResponse.isSuccessful = true;
                     tokenResponse.isValidToken = true;
 
-                    tokenResponse.verify = encryptString(v, _config.rgb, _config.key).Trim();
+                    tokenResponse.verify = encryptString(bankAccountId, _config.rgb, _config.key).Trim();
                     tokenResponse.updateVerify = true;
                     tokenResponse.isVerified = false;
                 }
