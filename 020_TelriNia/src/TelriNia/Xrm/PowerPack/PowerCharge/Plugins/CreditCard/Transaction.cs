@@ -207,10 +207,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 String origTransId = string.Empty;
                 String origOrderNum = string.Empty;
 
-                // Despite its name, true means the gateway call still happens. Every validation
-                // failure below sets it to false, which skips the gateway and writes the current
-                // response instead.
-                bool discardTransaction = true;
+                // True means the gateway call still happens. Every validation failure below sets
+                // it to false, which skips the gateway and writes the current response instead.
+                bool processTransaction = true;
                 bool isReturn = false;
                 Decimal tot;
                 String sTotal = string.Empty;
@@ -232,7 +231,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     // A historical record keeps the response from checkHistoricalRecord. Later
                     // checks still run, and any of them can overwrite the message and mark the
                     // response failed.
-                    discardTransaction = false;
+                    processTransaction = false;
                 }
 
                 //Assume sale or authorize use.
@@ -260,7 +259,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     // A zero total replaces any earlier response, including the historical one,
                     // with the close-out response.
                     transactionResponse = cCH.closeZeroTotal(Log);
-                    discardTransaction = false;
+                    processTransaction = false;
                 }
 
                 //Transatction Status is Required to create the Transaction Response Record.
@@ -272,7 +271,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                     transactionResponse.isSuccessful = false;
                     transactionResponse.message = errorMessage;
-                    discardTransaction = false;
+                    processTransaction = false;
                 }
 
                 //Notes isn't required.
@@ -299,7 +298,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 {
                     transactionResponse.isSuccessful = false;
                     transactionResponse.message = "Credit card specified was not found.";
-                    discardTransaction = false;
+                    processTransaction = false;
                 }
 
                 //Get Retrieved Credit Card Into container class.
@@ -309,7 +308,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                 {
                     transactionResponse.isSuccessful = false;
                     transactionResponse.message = "Credit card specified was not found.";
-                    discardTransaction = false;
+                    processTransaction = false;
                 }
 
                 //Define the Gateway
@@ -331,7 +330,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     {
                         transactionResponse.isSuccessful = false;
                         transactionResponse.message = "This gateway requires that a currency be selected. Currency is blank.";
-                        discardTransaction = false;
+                        processTransaction = false;
                     }
                 }
 
@@ -357,7 +356,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     {
                         transactionResponse.message = "Must include Original Transaction ID and Original Order Number to process a return. Either fields are blank.";
                         transactionResponse.isSuccessful = false;
-                        discardTransaction = false;
+                        processTransaction = false;
                     }
                 }
                 else //Return has not been called, do a Sale.
@@ -367,7 +366,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                 // The gateway is chosen by its numeric option value. A value that matches none of
                 // the branches makes no call, and the prepared response is written unchanged.
-                if (discardTransaction)
+                if (processTransaction)
                 {
                     if (Gateway.gatewayValue == (int)CreditCardGatewaysEnum.ePN) //ePN Gateway
                     {
