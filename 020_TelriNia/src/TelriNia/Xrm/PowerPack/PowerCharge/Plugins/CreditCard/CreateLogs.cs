@@ -58,7 +58,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         // Each key is expected to hold at least three parts separated by ']'. With
                         // fewer, indexing splitValue throws and no further entries are saved.
                         string[] splitValue = kvp.Key.Split(']');
-                        string logMessage = kvp.Value;
+                        string level = kvp.Value;
                         string logMethod = splitValue[1];
                         // Strips every '[' from the second part, leaving the bare method name.
                         while (logMethod.Contains('[')) {
@@ -78,9 +78,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                         logs["pc_object_direction"] = PreImage["pc_name"];
                         logs["pc_credit_card_id"] = new EntityReference("pc_creditcard", PreImage.Id);
 
-                        // Only entries whose message is "forced", or all entries when the
+                        // Only entries whose level is "forced", or all entries when the
                         // Log_Level type text reads "forced", become log records.
-                        if (logMessage.ToLower() == "forced" || cName.ToLower() == "forced")
+                        if (level.ToLower() == "forced" || cName.ToLower() == "forced")
                         {
                             Guid response = service.Create(logs);
                         }

@@ -120,14 +120,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     // row to the history record being processed.
                     Entity entHistory = (Entity)context.InputParameters[STR_Trace_Target];
 
-                    foreach (var tmp in Log.getLogs())
+                    foreach (var logEntry in Log.getLogs())
                     {
                         // Log keys are expected in a bracketed form whose second segment is the
                         // event time and whose third is the message. A key with fewer than three
                         // ']'-separated parts throws here, and the remaining logs are skipped by
                         // the catch below.
-                        String[] parsedKey = tmp.Key.Split(']');
-                        String Message = tmp.Value;
+                        String[] parsedKey = logEntry.Key.Split(']');
+                        String level = logEntry.Value;
 
                         String eventTime = parsedKey[1];
 
@@ -156,7 +156,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                         // A row is created only when the entry itself is forced or the state
                         // setting is forced, so non-forced entries are kept only in the trace.
-                        if (Message.ToLower() == MSG_FORCED || State.ToLower() == MSG_FORCED)
+                        if (level.ToLower() == MSG_FORCED || State.ToLower() == MSG_FORCED)
                         {
                             Guid createLogGuid = service.Create(entLog);
                         }
