@@ -40,14 +40,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
             Logs logs = new Logs();
             logs.setTracer(tracer);
 
-            Entity PreImage = new Entity();
+            Entity target = new Entity();
             if (pluginContext.InputParameters.Contains("Target") && pluginContext.InputParameters["Target"] is Entity)
             {
-                // Named PreImage, but this is the Target entity being created, so values written
-                // to it go into the record being saved.
-                PreImage = (Entity)pluginContext.InputParameters["Target"];
-                logs.Trace(String.Format("Triggering entity logical name is {0} and id is {1}", PreImage.LogicalName, PreImage.Id));
-                if (PreImage.LogicalName != "pc_creditcard")
+                // This is the Target entity being created, so values written to it go into the
+                // record being saved.
+                target = (Entity)pluginContext.InputParameters["Target"];
+                logs.Trace(String.Format("Triggering entity logical name is {0} and id is {1}", target.LogicalName, target.Id));
+                if (target.LogicalName != "pc_creditcard")
                 {
                     throw new InvalidPluginExecutionException("This plugin must be executed in the 'Credit Card' entity");
                 }
@@ -70,7 +70,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                 // The returned entity is assigned only to the local variable. Changes reach the
                 // saved record only because they were written into the same Target instance.
-                PreImage = writeActionToEntity(PreImage, pluginContext.MessageName.ToLower(), service, logs);
+                target = writeActionToEntity(target, pluginContext.MessageName.ToLower(), service, logs);
             }
             catch (Exception error)
             {

@@ -49,7 +49,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
                     // on that text.
                     cName = adEntities.Entities[0].Attributes["pc_processing_type"].ToString();
 
-                    Entity PreImage = (Entity)pluginContext.InputParameters["Target"];
+                    Entity target = (Entity)pluginContext.InputParameters["Target"];
                     // Reads the dictionary that Create placed in LogsOutput. The cast throws if
                     // that parameter was never set, and the catch below handles it.
                     Dictionary<string, string> LogsObject = (Dictionary<string, string>)pluginContext.OutputParameters["LogsOutput"];
@@ -75,8 +75,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard
 
                         logs.LogicalName = "pc_credit_card_logs";
                         logs["pc_name"] = logHeaderText;
-                        logs["pc_object_direction"] = PreImage["pc_name"];
-                        logs["pc_credit_card_id"] = new EntityReference("pc_creditcard", PreImage.Id);
+                        logs["pc_object_direction"] = target["pc_name"];
+                        logs["pc_credit_card_id"] = new EntityReference("pc_creditcard", target.Id);
 
                         // Only entries whose level is "forced", or all entries when the
                         // Log_Level type text reads "forced", become log records.
