@@ -413,7 +413,7 @@ namespace App.CreditCard
             {
                 string postURL = string.Empty;
                 string responseText = string.Empty;
-                string creditCardNumber = string.Empty;
+                string transactionOutput = string.Empty;
                 string transactionOrderNumber = string.Empty;
                 string gateway = @"https://web.na.bambora.com/scripts/directcc/bmoGateway.dll";
 
@@ -447,15 +447,15 @@ namespace App.CreditCard
                 // need to send the response to another string to retrieve the data
                 SelectedCreditCard.CardStatus = responseText;
                 // need to decode the response before reading it
-                creditCardNumber = buildTransactionPostOutput(SelectedCreditCard.CardStatus, Log);
+                transactionOutput = buildTransactionPostOutput(SelectedCreditCard.CardStatus, Log);
                 // An empty result here also covers a decode exception, which
                 // buildTransactionPostOutput swallows and logs.
-                if (String.IsNullOrWhiteSpace(creditCardNumber))
+                if (String.IsNullOrWhiteSpace(transactionOutput))
                 {
                     return Utility.failTransaction(@"CreditCardHelper.Bambora.transact failed: Problem masking credit card data", Log);
                 }
                 // return the results
-                Response = parseBamboraOutput(creditCardNumber, responseText, transactionType, transactionId, SelectedCreditCard, Log);
+                Response = parseBamboraOutput(transactionOutput, responseText, transactionType, transactionId, SelectedCreditCard, Log);
                 return Response;
             }
             // some other buggy situation occurred
