@@ -41,13 +41,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
       Logs logger = new Logs();
       logger.setTracer(tracingService);
             
-      Entity schGrpCollection = new Entity();
+      Entity transaction = new Entity();
 
       if (executionContext.InputParameters.Contains("Target") && executionContext.InputParameters["Target"] is Entity)
       {
-        schGrpCollection = (Entity)executionContext.InputParameters["Target"];
-        tracingService.Trace("Entity logical name = {0} and id {1}", schGrpCollection.LogicalName, schGrpCollection.Id);
-        if (schGrpCollection.LogicalName != "pa_ach_transaction")
+        transaction = (Entity)executionContext.InputParameters["Target"];
+        tracingService.Trace("Entity logical name = {0} and id {1}", transaction.LogicalName, transaction.Id);
+        if (transaction.LogicalName != "pa_ach_transaction")
         {
           throw new InvalidPluginExecutionException("This Plugin can only run against a pa_ach_transaction.");
         }
@@ -66,11 +66,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
         Utility.checkEncryptionKeys(service, logger);
 
         //Look for transaction (account) and gateway
-        schGrpCollection = Verify(schGrpCollection, service, logger);
+        transaction = Verify(transaction, service, logger);
 
         // This persists the status and response fields that Verify wrote onto the Target. If
         // Verify's own catch set an Error status, that is saved here too.
-        service.Update(schGrpCollection);
+        service.Update(transaction);
 
         logger.Info("Updated the current transaction");
       }
@@ -89,7 +89,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
           string PluginTracingLevel = Utility.getParameter("pa_plugintracinglevel", service, logger);
           // The Target read here is the same entity that was checked earlier. Without
           // pa_description the log records are created without a name.
-          Entity currentAccount = (Entity)executionContext.InputParameters["Target"];
+          Entity target = (Entity)executionContext.InputParameters["Target"];
 
           foreach (KeyValuePair<string, string> pair in logger.getLogs())
           {
@@ -114,8 +114,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
             newLogEnt.LogicalName = "paam_integrationlog";
             newLogEnt["paam_loginformation"] = dateTimeLog;
-            newLogEnt["paam_name"] = currentAccount.GetAttributeValue<string>("pa_description");
-            newLogEnt["paam_transaction"] = new EntityReference("pa_transactions", currentAccount.Id);
+            newLogEnt["paam_name"] = target.GetAttributeValue<string>("pa_description");
+            newLogEnt["paam_transaction"] = new EntityReference("pa_transactions", target.Id);
 
             //Save the log if either its type or the PluginTracingLevel is Verbose
             if (type.ToLower() == "verbose" || PluginTracingLevel.ToLower() == "verbose")
