@@ -284,19 +284,19 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
             strParameter = strParameter.ToLower();
 
             #region Query CRM for Defined Parameter in RenviNor System Parameter
-            QueryByAttribute qEncSettingPublic = new QueryByAttribute("renvinor_systemparameter");
-            qEncSettingPublic.ColumnSet = new ColumnSet(new string[] { "renvinor_name", "renvinor_value" });
-            qEncSettingPublic.Attributes.AddRange(new string[] { "renvinor_name" });
-            qEncSettingPublic.Values.AddRange(new object[] { strParameter.ToString() });
+            QueryByAttribute query = new QueryByAttribute("renvinor_systemparameter");
+            query.ColumnSet = new ColumnSet(new string[] { "renvinor_name", "renvinor_value" });
+            query.Attributes.AddRange(new string[] { "renvinor_name" });
+            query.Values.AddRange(new object[] { strParameter.ToString() });
 
-            EntityCollection ecEncSettingPublic = service.RetrieveMultiple(qEncSettingPublic);
+            EntityCollection ecResult = service.RetrieveMultiple(query);
 
-            if (ecEncSettingPublic.Entities.Count() == 0)
+            if (ecResult.Entities.Count() == 0)
             {
                 strReturn = "{NOTFOUND}";
                 log.Forced("No Entries found for parameter " + strParameter);
             }
-            else if (ecEncSettingPublic.Entities.Count() > 1)
+            else if (ecResult.Entities.Count() > 1)
             {
                 strReturn = "{MORETHANONE}";
                 log.Forced("More than one entry found for parameter " + strParameter);
@@ -304,7 +304,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Helpers
             else
             {
                 // A matching row with no renvinor_value reads as not found.
-                strReturn = ecEncSettingPublic.Entities[0].GetAttributeValue<string>("renvinor_value") ?? "{NOTFOUND}";
+                strReturn = ecResult.Entities[0].GetAttributeValue<string>("renvinor_value") ?? "{NOTFOUND}";
             }
             #endregion
 
