@@ -443,7 +443,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
                     
                     if (!isVoid)
                     {
-                        string log1 = "WARNING: " + powerpayment + "  VOIDED = ";
+                        string warning = "WARNING: " + powerpayment + "  VOIDED = ";
                         return null;
                     }
                     else
@@ -498,7 +498,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.CreditCard.Helpers
 
                     if (!isVoid)
                     {
-                        string log10 = "WARNING: " + powerpayment + "  VOIDED = ";
+                        string warning = "WARNING: " + powerpayment + "  VOIDED = ";
                         return null;
                     }
                     else
