@@ -188,12 +188,12 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     string constMode = Utility.getParameter("ACH-BluePay-Mode", _service, _tracing);
                     #endregion
 
-                    AuthorizeNetAchHelper _bp = new AuthorizeNetAchHelper(constAccountID, constSecretKey,
+                    AuthorizeNetAchHelper _authorizeNet = new AuthorizeNetAchHelper(constAccountID, constSecretKey,
                         constMode, _achConfig);
 
                     // The response is not inspected; a failed delete on the gateway side is not
                     // distinguished from success here.
-                    EncryptionResponse _bluepayResponse = _bp.DeleteTokenProfile( _achEntity, _tracing);
+                    EncryptionResponse _authorizeNetResponse = _authorizeNet.DeleteTokenProfile( _achEntity, _tracing);
 
                 }
 
@@ -204,9 +204,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     string fluidPayKey = Utility.getParameter("ACH-FluidPay-Key", _service, _tracing);
                     #endregion
 
-                    StripeAchHelper fpAPI = new StripeAchHelper(fluidPayKey, _achConfig);
+                    StripeAchHelper stripeAPI = new StripeAchHelper(fluidPayKey, _achConfig);
                     // The response is likewise ignored, so only an exception reaches the catch.
-                    EncryptionResponse _fluidPayResponse = fpAPI.DeleteTokenProfile( _achEntity, _tracing);
+                    EncryptionResponse _stripeResponse = stripeAPI.DeleteTokenProfile( _achEntity, _tracing);
 
                 }
                 else
