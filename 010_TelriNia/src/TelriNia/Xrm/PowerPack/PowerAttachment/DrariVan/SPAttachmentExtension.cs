@@ -225,11 +225,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     }
 
                     if (record.Contains(_AttachmentAlias + "." + filename))
-                        SPAttachment.FileName = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename)).Value;
+                        SPAttachment.FileName = (string)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename).Value;
                     if (record.Contains(_AttachmentAlias + "." + attachmentbodyfieldname))
-                        SPAttachment.FileURL = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname)).Value;
+                        SPAttachment.FileURL = (string)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname).Value;
                     if (record.Contains(_AttachmentAlias + "." + filesize))
-                        SPAttachment.FileSize = (int)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize)).Value;
+                        SPAttachment.FileSize = (int)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize).Value;
                     lstSPAttachments.Add(SPAttachment);
                 }
                 _trace.Trace("Get Task Notes End");
@@ -281,17 +281,17 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     SPAttachment.AttachmentParent = ParentEntity.Appointment;
                     if (record.Contains(Activity.EntityAlias + "." + IdField))
                     {
-                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                        SPAttachment.RecordId = (Guid)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField).Value;
                     }
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField)).Value;
+                        SPAttachment.Subject = (string)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField).Value;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                        SPAttachment.Description = (string)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body).Value;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField)).Value).Name;
+                        SPAttachment.ModifiedBy = ((EntityReference)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField).Value).Name;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
@@ -354,16 +354,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     SPAttachment.RegardingObjectId = EntityId;
                     SPAttachment.AttachmentParent = ParentEntity.Email;
                     if (record.Contains(Activity.EntityAlias + "." + IdField))
-                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                        SPAttachment.RecordId = (Guid)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField).Value;
                     if (record.Contains(EmailEntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField)).Value;
+                        SPAttachment.Subject = (string)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField).Value;
                     if (record.Contains(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                        SPAttachment.Description = (string)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body).Value;
                     if (record.Contains(EmailEntityName + "." + EmailModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField)).Value).Name;
+                        SPAttachment.ModifiedBy = ((EntityReference)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField).Value).Name;
                     if (record.Contains(EmailEntityName + "." + EmailModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
                         DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
                         SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
