@@ -44,7 +44,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // Everything below reads and writes through Settings.Entity, which is the Target
                 // itself. Changes to it are what the platform saves when the plugin runs before
                 // the core operation.
-                Settings.Entity = (Entity)context.InputParameters["Target"] as Entity;
+                Settings.Entity = (Entity)context.InputParameters["Target"];
                 //LOG HANDLING  
                 EntityCollection log = new EntityCollection();
                 // Each execution gets a fresh log collection. It is handed back through
