@@ -90,7 +90,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     tracermodule.Trace("Pre entity Image Not Found");
                     return;
                 }
-                var oldQueueRecord = (Entity)pluginContext.PreEntityImages["preEntityImageForUpdate"];
+                var oldQueueRecord = pluginContext.PreEntityImages["preEntityImageForUpdate"];
                 // Only poa_poitemqueue records are handled, even if the step is registered on
                 // another entity.
                 if (oldQueueRecord.LogicalName != "poa_poitemqueue")
