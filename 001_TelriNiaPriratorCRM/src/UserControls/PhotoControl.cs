@@ -229,7 +229,7 @@ namespace TelriNia.Prirator.CRM.UserControls
             using (FileStream fs = file.OpenRead())
             {
                 BitmapImage img = new BitmapImage();
-                img.SetSource((Stream)fs);
+                img.SetSource(fs);
                 Image returnedImage = new Image();
                 returnedImage.Source = img;
                 // Width comes from the border's current size, so _imgBorder must already be hooked
