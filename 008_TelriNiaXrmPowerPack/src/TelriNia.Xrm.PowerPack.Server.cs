@@ -52,7 +52,7 @@ namespace TelriNia.Xrm.PowerPack
             {
                 // A non-empty string in the window's SERVER_URL property is returned before the
                 // Xrm context is consulted; any other value falls through.
-                Object serverURL = ((ScriptObject)HtmlPage.Window).GetProperty("SERVER_URL");
+                Object serverURL = HtmlPage.Window.GetProperty("SERVER_URL");
 
                 if (serverURL is string && !string.IsNullOrEmpty((string)serverURL))
                     return serverURL as string;
