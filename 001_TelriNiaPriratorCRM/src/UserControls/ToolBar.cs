@@ -16,8 +16,7 @@ namespace TelriNia.Prirator.CRM.UserControls
 
         protected override DependencyObject GetContainerForItemOverride()
         {
-            ToolBarButton tddb = new ToolBarButton(this);
-            return (tddb);
+            return new ToolBarButton(this);
         }
     }
 }
