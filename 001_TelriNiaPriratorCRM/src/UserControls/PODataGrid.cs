@@ -82,28 +82,28 @@ namespace TelriNia.Prirator.CRM.UserControls{
 							// page may hold fewer than PageSize.
 							int counter = 0;
 							for (; counter < ((PagedCollectionView)ItemsSource).Count; counter++){
-								Style myColor = Application.Current.Resources["PODataGridCellStyle"] as Style;
+								Style cellStyle = Application.Current.Resources["PODataGridCellStyle"] as Style;
 								#region Highlights cells of sorted columns
 								for (int k = 0; k < ((PagedCollectionView)ItemsSource).SortDescriptions.Count; k++){
 									if (Columns[i].SortMemberPath == ((PagedCollectionView)ItemsSource).SortDescriptions[k].PropertyName){
-										myColor = Application.Current.Resources["PODataGridCellStyleSelected"] as Style;
+										cellStyle = Application.Current.Resources["PODataGridCellStyleSelected"] as Style;
 										// A selected row keeps the normal cell style even in a
 										// sorted column, so the selection highlight is not
 										// overridden.
 										for (int j = 0; j < SelectedItems.Count; j++){
 											if (SelectedItems[j] == ((PagedCollectionView)ItemsSource).GetItemAt(counter))
-												myColor = Application.Current.Resources["PODataGridCellStyle"] as Style;
+												cellStyle = Application.Current.Resources["PODataGridCellStyle"] as Style;
 										}
 									}
 								}
 								#endregion
-								FrameworkElement myFO = Columns[i].GetCellContent(((PagedCollectionView)ItemsSource).GetItemAt(counter));
+								FrameworkElement cellContent = Columns[i].GetCellContent(((PagedCollectionView)ItemsSource).GetItemAt(counter));
 								// Climbs three visual parents from the cell content to reach its
 								// DataGridCell; a template with a different nesting yields null
 								// and the cell is skipped.
-								DataGridCell myCell = VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(myFO))) as DataGridCell;
+								DataGridCell myCell = VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(cellContent))) as DataGridCell;
 								if (myCell != null){
-									myCell.Style = myColor;
+									myCell.Style = cellStyle;
 								}
 							}
 						}
