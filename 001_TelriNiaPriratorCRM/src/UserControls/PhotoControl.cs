@@ -59,22 +59,22 @@ namespace TelriNia.Prirator.CRM.UserControls
             });
             wclient.OpenWriteAsync(builder.Uri);
         }
-        private void StartUpload(Stream fileToUpload, Stream fileSteam)
+        private void StartUpload(Stream fileToUpload, Stream requestStream)
         {
 
             Byte[] buffer = new Byte[4096];
             int bytesRead;
-            long cntWeight = 0;
+            long totalBytesRead = 0;
             // Copies the whole file synchronously in 4096-byte chunks; Read returning 0 marks the
             // end of the file.
             while ((bytesRead = fileToUpload.Read(buffer, 0, buffer.Length)) != 0)
             {
-                cntWeight += bytesRead;
+                totalBytesRead += bytesRead;
                 // Percentage of the bytes read so far; e.g. a 5000-byte file shows 81 after the
                 // first chunk and 100 after the second.
-                UploadPercentageComplete = ((cntWeight * 100) / fileToUpload.Length);
+                UploadPercentageComplete = ((totalBytesRead * 100) / fileToUpload.Length);
                 UploadPercentageText = @"Traitement " + (UploadPercentageComplete).ToString() + "%";
-                fileSteam.Write(buffer, 0, bytesRead);
+                requestStream.Write(buffer, 0, bytesRead);
             }
 
             // We're done!
