@@ -536,14 +536,13 @@ namespace TelriNia.Prirator.CRM.UserControls
        double max = 0;
        if (attributes != null)
        {
-         var attr = attributes;
          // One TextBlock is reused for every label, and each measurement is read right after its
          // Text is set.
          TextBlock tb = new TextBlock();
-         for (int i = 0; i < attr.Count; i++)
+         for (int i = 0; i < attributes.Count; i++)
          {
            
-           tb.Text = attr[i].Label + ":   ";
+           tb.Text = attributes[i].Label + ":   ";
            if (max < tb.ActualWidth)
              max = tb.ActualWidth;
          }
