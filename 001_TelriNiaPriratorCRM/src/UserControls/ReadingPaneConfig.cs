@@ -181,14 +181,14 @@ namespace TelriNia.Prirator.CRM.UserControls
     #region LstAttribute Drag Drop
     void _lstddSubject_DragLeave(object sender, Microsoft.Windows.DragEventArgs e)
     {
-      ListBoxDragDropTarget lstddSubject = (ListBoxDragDropTarget)sender;
-      lstddSubject.Opacity = 1;
+      ListBoxDragDropTarget dropTarget = (ListBoxDragDropTarget)sender;
+      dropTarget.Opacity = 1;
     }
 
     void _lstddSubject_DragEnter(object sender, Microsoft.Windows.DragEventArgs e)
     {
-      ListBoxDragDropTarget lstddSubject = (ListBoxDragDropTarget)sender;
-      lstddSubject.Opacity = .35;
+      ListBoxDragDropTarget dropTarget = (ListBoxDragDropTarget)sender;
+      dropTarget.Opacity = .35;
     }
     #endregion
     #region PROPERTIES
