@@ -130,7 +130,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     }
                     else //IF THIS IS NOT AN UPDATE, ITS A CREATE SO WE CARRY LOGIC ON..
                     {
-                        if (Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name) == null) Settings.Entity[CreditCard.modal_gateway_schema_name] = new OptionSetValue(100000000);
+                        if (Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name) == null) Settings.Entity[CreditCard.modal_gateway_schema_name] = new OptionSetValue((int)Gateways_CC.Default);
                         //CHECK FORM FIELDS
                         bool validValues = objFunctions.fncGetCCFormValues(Card, Settings, objFunctions, Settings.service, tracingService); //NOTE: Log entries relative to MISSING FIELDS are set in this function..
 
@@ -138,15 +138,15 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         var default_gateway_value = Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name).Value;
                         tracingService.Trace("Gateway provided from form");
                         // Only a card set to the default gateway (100000000) takes it; a card naming its gateway keeps it.
-                        var creditCardGateway = default_gateway_value == 100000000 ? fncGetDefaultGateway(Settings, objFunctions, tracingService).gatewayValue : default_gateway_value;
+                        var creditCardGateway = default_gateway_value == (int)Gateways_CC.Default ? fncGetDefaultGateway(Settings, objFunctions, tracingService).gatewayValue : default_gateway_value;
                         if (string.IsNullOrEmpty(Card.address1))
                         {
                             // The address rule applies only when the card's own gateway is
                             // 100000000 and the resolved default gateway is not 936710001. Either
                             // condition alone does not make validValues false.
-                            if (default_gateway_value == 100000000) //If gateway is AGREE
+                            if (default_gateway_value == (int)Gateways_CC.Default) //If gateway is AGREE
                             {
-                                if (creditCardGateway != 936710001) //If Merchant will use Authorize.Net ... AGREE can use Address for AVS
+                                if (creditCardGateway != (int)Gateways_CC.AuthorizeNet) //If Merchant will use Authorize.Net ... AGREE can use Address for AVS
                                 {
                                     tracingService.Trace("need to check if address is provided");
                                     objFunctions.fncLog("Gateway for this credit card is set to AGREE - so address field must be provided - found to be empty - can not encrypt CC - too late - but fixable via MODAL AFTER TO DO", Settings, tracingService);
@@ -159,9 +159,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         {
                             // Same pairing as the address rule: zip is required only for gateway
                             // 100000000 when the resolved default gateway is not 936710001.
-                            if (default_gateway_value == 100000000)
+                            if (default_gateway_value == (int)Gateways_CC.Default)
                             {
-                                if (creditCardGateway != 936710001) //If Merchant will use Authorize.Net
+                                if (creditCardGateway != (int)Gateways_CC.AuthorizeNet) //If Merchant will use Authorize.Net
                                 {
                                     tracingService.Trace("need to check if zip is provided - AGREE APPROVED - CGI NOT APPROVED");
                                     objFunctions.fncLog("Gateway for this credit card is set to ePN or AGREE - zip field must be provided - zip/ field found to be empty - can not encrypt CC - too late - but fixable via MODAL AFTER TO DO", Settings, tracingService);
@@ -376,8 +376,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 gatewayValue = Settings.gatewayValue;
                 switch (gatewayValue)
                 {
-                    case 100000000: // agree..
-                    case 100000003:
+                    case (int)Gateways_CC.Default: // agree..
+                    case (int)Gateways_CC.SelectGateway:
                         // Gateways 100000000 and 100000003 are placeholders: the real gateway is
                         // resolved and the method calls itself with it. If the resolved value maps
                         // back to one of these two, the recursion never ends, but
@@ -398,28 +398,28 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         // the new value is seen by the nested call.
                         fncLoadGatewaySettings(Card, Settings, objFunctions, tracingService);
                         break;
-                    case 936710001: //authorize.net
+                    case (int)Gateways_CC.AuthorizeNet: //authorize.net
                         AuthorizeNetCardEncryptor objAuthorizeNetCardEncryptor = new AuthorizeNetCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - Create Authorize.net object from class Gateway_AuthorizeDotNet_CC..");
                         objAuthorizeNetCardEncryptor.Execute(Card, Settings, objFunctions, tracingService);
                         break;
 
-                    case 936710011:
+                    case (int)Gateways_CC.Helcim:
                         CardTokenizer objCardTokenizer = new CardTokenizer();
                         tracingService.Trace("fncLoadGatewaySettings  - Create HELCIM object from class Gateway_Helcim_CC..");
                         objCardTokenizer.Execute(Card, Settings, objFunctions, Settings.service, tracingService);
                         break;
-                    case 100000001:
+                    case (int)Gateways_CC.BeanStream:
                         tracingService.Trace("fncGetDefaultGateway - matched Chase using gatewayID in string sent from Modal..");
 
                         fncChaseTokenization(Card, Settings.Entity, Settings, Settings.service, objFunctions, tracingService);
                         break;
-                    case 100000002:
+                    case (int)Gateways_CC.BrainTree:
                         objFunctions.fncLog("This credit card's gateway is currently inactive for tokenization..", Settings, tracingService);
                         // An inactive gateway returns without setting isSuccessfulEncryption, so
                         // the caller then records an encryption abort.
                         return;
-                    case 936710000: //ePN
+                    case (int)Gateways_CC.ePN: //ePN
                         EpnCardEncryptor objEpnCardEncryptor = new EpnCardEncryptor();
                         tracingService.Trace("fncLoadGatewaySettings  - gatewayValue = ePN, moving on to run ePN tokenization");
                         objEpnCardEncryptor.EncryptCard(Card, Settings, objFunctions, Settings.service, tracingService);
