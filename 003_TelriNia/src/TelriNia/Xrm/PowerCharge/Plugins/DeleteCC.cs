@@ -73,13 +73,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // gateway call, and any other value returns before the logs are sent.
                 switch (locSettings.gatewayValue)
                 {
-                    case 936710001:
+                    case (int)Gateways.AuthorizeNet:
                         AuthorizeNetCardEncryptor objAn = new AuthorizeNetCardEncryptor();
                         objAn.DeleteCustomerProfile(locSettings, fncs, tracingService);
                         break;
-                    case 100000001:
+                    case (int)Gateways.BeanStream:
                         break;
-                    case 936710000:
+                    case (int)Gateways.ePN:
                         break;
                     default:
                         fncs.fncLog_Forced("We refuse to start processing because we have an unhandled Gateway Selected", locSettings);
@@ -113,8 +113,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             int iGateway = parameters.gatewayValue;
             switch (iGateway)
             {
-                case 100000000:
-                case 100000003:
+                case (int)Gateways.Default:
+                case (int)Gateways.SelectGateway:
                     po_EncryptCC objEncryptCC = new po_EncryptCC();
                     parameters = objEncryptCC.fncGetDefaultGateway(parameters, fncs, tracingService);
                     break;
