@@ -135,16 +135,16 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         bool validValues = objFunctions.fncGetCCFormValues(Card, Settings, objFunctions, Settings.service, tracingService); //NOTE: Log entries relative to MISSING FIELDS are set in this function..
 
                         //GET GATEWAY --- IF IT COMES IN EMPTY WE WILL LOAD THE DEFAULT MERCHANT GATEWAY FROM PARAMETERS DEFINITION
-                        var default_gateway_value = Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name).Value;
+                        var cardGatewayValue = Settings.Entity.GetAttributeValue<OptionSetValue>(CreditCard.modal_gateway_schema_name).Value;
                         tracingService.Trace("Gateway provided from form");
                         // Only a card set to the default gateway (100000000) takes it; a card naming its gateway keeps it.
-                        var creditCardGateway = default_gateway_value == (int)Gateways_CC.Default ? fncGetDefaultGateway(Settings, objFunctions, tracingService).gatewayValue : default_gateway_value;
+                        var creditCardGateway = cardGatewayValue == (int)Gateways_CC.Default ? fncGetDefaultGateway(Settings, objFunctions, tracingService).gatewayValue : cardGatewayValue;
                         if (string.IsNullOrEmpty(Card.address1))
                         {
                             // The address rule applies only when the card's own gateway is
                             // 100000000 and the resolved default gateway is not 936710001. Either
                             // condition alone does not make validValues false.
-                            if (default_gateway_value == (int)Gateways_CC.Default) //If gateway is AGREE
+                            if (cardGatewayValue == (int)Gateways_CC.Default) //If gateway is AGREE
                             {
                                 if (creditCardGateway != (int)Gateways_CC.AuthorizeNet) //If Merchant will use Authorize.Net ... AGREE can use Address for AVS
                                 {
@@ -159,7 +159,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         {
                             // Same pairing as the address rule: zip is required only for gateway
                             // 100000000 when the resolved default gateway is not 936710001.
-                            if (default_gateway_value == (int)Gateways_CC.Default)
+                            if (cardGatewayValue == (int)Gateways_CC.Default)
                             {
                                 if (creditCardGateway != (int)Gateways_CC.AuthorizeNet) //If Merchant will use Authorize.Net
                                 {
