@@ -336,7 +336,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // that by taking the newest.
                 gatewayParameterEntity["value"] = Settings.gatewayName.ToLower();
                 #region write default gateway into org
-                var record = Settings.service.Create(gatewayParameterEntity);
+                Settings.service.Create(gatewayParameterEntity);
                 objFunctions.fncLog_Forced("TO AVOID 2nd Plugin Execution, Default Gateway Inserted on Gateway Parameter Entity - " + Settings.gatewayName.ToLower(), Settings);
                 #endregion
                 tracingService.Trace("fncGetDefaultGateway.. made is past ... ");
