@@ -126,11 +126,11 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                       Card.expYear = intcardexpyearonset.ToString();
 
                       string strCurrentFullYear = DateTime.Now.Year.ToString();
-                      string strChkMonth = Card.expYear.ToString();
-                      if (strChkMonth.Length <= 2)
-                        strChkMonth = strCurrentFullYear.Substring(0, 2) + strChkMonth;
-                      if (Convert.ToInt32(strCurrentFullYear) > Convert.ToInt32(strChkMonth) ||
-                          Convert.ToInt32(strChkMonth) > DateTime.Now.AddYears(50).Year)
+                      string strChkYear = Card.expYear.ToString();
+                      if (strChkYear.Length <= 2)
+                        strChkYear = strCurrentFullYear.Substring(0, 2) + strChkYear;
+                      if (Convert.ToInt32(strCurrentFullYear) > Convert.ToInt32(strChkYear) ||
+                          Convert.ToInt32(strChkYear) > DateTime.Now.AddYears(50).Year)
                       {
                         string strValidExp = "Expiration Year must be ";
                         strValidExp += "greater than: ";
@@ -304,9 +304,9 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
             MemoryStream ms = new MemoryStream();
 
             SymmetricAlgorithm _alg = SymmetricAlgorithm.Create();
-            byte[] rgbKey = ASCIIEncoding.ASCII.GetBytes(strRGB);
-            byte[] rgbIV = ASCIIEncoding.ASCII.GetBytes(strKey);
-            CryptoStream cs = new CryptoStream(ms, _alg.CreateDecryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
+            byte[] ivBytes = ASCIIEncoding.ASCII.GetBytes(strRGB);
+            byte[] keyBytes = ASCIIEncoding.ASCII.GetBytes(strKey);
+            CryptoStream cs = new CryptoStream(ms, _alg.CreateDecryptor(keyBytes, ivBytes), CryptoStreamMode.Write);
 
             cs.Write(value, 0, value.Length);
 
@@ -413,9 +413,9 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
 
             MemoryStream ms = new MemoryStream();
 
-            byte[] rgbKey = ASCIIEncoding.ASCII.GetBytes(strRGB);
-            byte[] rgbIV = ASCIIEncoding.ASCII.GetBytes(strKey);
-            CryptoStream cs = new CryptoStream(ms, _alg.CreateEncryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
+            byte[] ivBytes = ASCIIEncoding.ASCII.GetBytes(strRGB);
+            byte[] keyBytes = ASCIIEncoding.ASCII.GetBytes(strKey);
+            CryptoStream cs = new CryptoStream(ms, _alg.CreateEncryptor(keyBytes, ivBytes), CryptoStreamMode.Write);
             cs.Write(value, 0, value.Length);
             cs.Close();
             //returns encrypted text in base 64 format
@@ -635,41 +635,41 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         {
           try
           {
-            string strBaseException = ex.Source.ToString();
-            string strStackTrace = ex.Message.ToString();
-            string strMethod = ex.GetType().ToString();
-            string strPlugin = string.Empty;
+            string strSource = ex.Source.ToString();
+            string strMessage = ex.Message.ToString();
+            string strExceptionType = ex.GetType().ToString();
+            string strLogEntry = string.Empty;
             string strReturn = string.Empty;
 
             strReturn = "An error has occurred, please check pt_Log table.";
             strReturn += "  This is the information about the page - with testgroup.";
             strReturn += "  Click On New Quote";
             strReturn += "<br/>";
-            strReturn += "<br/>Method Name: " + strMethod;
+            strReturn += "<br/>Method Name: " + strExceptionType;
 
             string strStackTraceMethod = string.Empty;
 
             if (test != null)
             {
-              strPlugin = "test" + test + "-";
+              strLogEntry = "test" + test + "-";
             }
-            else strPlugin = "home" + "-";
-            strPlugin += "<br/>";
-            strPlugin += "<br/>Method Name: " + strMethod + "<br/>";
-            strPlugin += "<br/>Base Exception: " + strBaseException + "<br/>";
-            strPlugin += "<br/>StackTrace Method: " + strStackTraceMethod + "<br/>";
-            strPlugin += "<br/>Stack Trace: " + strStackTrace;
-            Log_Forced(strPlugin, logReference, logList, service);
+            else strLogEntry = "home" + "-";
+            strLogEntry += "<br/>";
+            strLogEntry += "<br/>Method Name: " + strExceptionType + "<br/>";
+            strLogEntry += "<br/>Base Exception: " + strSource + "<br/>";
+            strLogEntry += "<br/>StackTrace Method: " + strStackTraceMethod + "<br/>";
+            strLogEntry += "<br/>Stack Trace: " + strMessage;
+            Log_Forced(strLogEntry, logReference, logList, service);
             return strReturn;
           }
           catch (Exception exc)
           {
             MethodBase method = exc.GetBaseException().TargetSite;
-            string strMethod = "<b>Error has occurred:</b>";
-            strMethod = strMethod + "<br/><b>Method Name:</b> " + exc.GetType().ToString();
-            strMethod = strMethod + "<br/><b>In Module:</b> " + exc.Source.ToString();
-            strMethod = strMethod + "<br/><b>Base Exception -</b> " + exc.Message.ToString();
-            Log_Forced(strMethod, logReference, logList, service);
+            string strErrorLog = "<b>Error has occurred:</b>";
+            strErrorLog = strErrorLog + "<br/><b>Method Name:</b> " + exc.GetType().ToString();
+            strErrorLog = strErrorLog + "<br/><b>In Module:</b> " + exc.Source.ToString();
+            strErrorLog = strErrorLog + "<br/><b>Base Exception -</b> " + exc.Message.ToString();
+            Log_Forced(strErrorLog, logReference, logList, service);
 
             return "Generic Divert";
           }
