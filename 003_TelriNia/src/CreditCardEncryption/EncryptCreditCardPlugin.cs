@@ -189,8 +189,8 @@ if (settings.Entity.Contains(MaskTokens.GetString(8552))) {
 		var reference = string.Empty;
 		if (settings.PreImage.Contains(MaskTokens.GetString(8356)))
 			reference = settings.PreImage[MaskTokens.GetString(8356)].ToString();
-		var StopScript = MaskTokens.GetString(45939) + reference + MaskTokens.GetString(46028);
-		functions.fncLog_Forced(StopScript,settings);
+		var stopMessage = MaskTokens.GetString(45939) + reference + MaskTokens.GetString(46028);
+		functions.fncLog_Forced(stopMessage,settings);
 		isValid = false;
 	}
 	tracer.Trace(MaskTokens.GetString(46170), new object[] { });
