@@ -256,11 +256,11 @@ during Create and also submit the transaction to the gateway.
             Dictionary<string, string> kv = new Dictionary<string, string>();
             try
             {
-                string xmlSt = responseString.Replace("\n", string.Empty).Replace("\"","");
-                if (!string.IsNullOrEmpty(xmlSt) && xmlSt.Length >= 1){
-                    xmlSt = xmlSt.Remove(xmlSt.Length - 1);
-                    string[] postSt = xmlSt.Split('&');
-                    foreach (string param in postSt)
+                string responseText = responseString.Replace("\n", string.Empty).Replace("\"","");
+                if (!string.IsNullOrEmpty(responseText) && responseText.Length >= 1){
+                    responseText = responseText.Remove(responseText.Length - 1);
+                    string[] responsePairs = responseText.Split('&');
+                    foreach (string param in responsePairs)
                     {
                         string[] keyValue = param.Split('=');
                         if (keyValue.Length > 1)
@@ -355,14 +355,14 @@ during Create and also submit the transaction to the gateway.
                 string result = string.Empty;
                 string actionPath = string.Empty;
                 string HTTP_METHOD = string.Empty;
-                string BASE_URL = functions.fncGetParameter("ApiSelection", locals, tracingService);
-                if(BASE_URL.ToLower() == "test")
+                string apiSelection = functions.fncGetParameter("ApiSelection", locals, tracingService);
+                if(apiSelection.ToLower() == "test")
                 {
                     // This is in sandbox
                     HTTP_METHOD = "POST";
                     postString = postString + "&TransType=" + HTTP_METHOD;
                     actionPath = "http://localhost:91/xmlrpc/transact.php";
-                }else if (BASE_URL.ToLower() == "live")
+                }else if (apiSelection.ToLower() == "live")
                 {
                     HTTP_METHOD = "GET";
                     postString = postString + "&TransType=" + HTTP_METHOD;
@@ -426,8 +426,8 @@ during Create and also submit the transaction to the gateway.
                 if (cardData.resultString.Length > 250)
                     cardData.resultString = cardData.resultString.Substring(0, 249);
 
-                string f4l4 = cardData.cardNum.Substring(cardData.cardNum.Length - 4).ToString();
-                locals.Entity["telrinia_fl_cardnumber"] = "XXXXXXXXXXXX" + f4l4;
+                string lastFour = cardData.cardNum.Substring(cardData.cardNum.Length - 4).ToString();
+                locals.Entity["telrinia_fl_cardnumber"] = "XXXXXXXXXXXX" + lastFour;
                 locals.Entity["telrinia_fl_cvv"] = string.Empty;//clearing cvv value
                 locals.Entity["telrinia_fl_cardresult"] = cardData.resultString;
                 cardData.isValidToken = false;
@@ -461,11 +461,11 @@ during Create and also submit the transaction to the gateway.
                 //Populate Dictionary to load the data from the string received in arguments
                 Dictionary<string, string> populateResponseDictionary = new Dictionary<string, string>();
                 {
-                    string xmlSt = cardData.resultString.Replace("\n", string.Empty).Replace("\"","");
-                    if (!(xmlSt.Length < 1)){
-                        xmlSt = xmlSt.Remove(xmlSt.Length - 1, 1);
-                        string[] postSt = xmlSt.Split('&');
-                        foreach (string param in postSt)
+                    string responseText = cardData.resultString.Replace("\n", string.Empty).Replace("\"","");
+                    if (!(responseText.Length < 1)){
+                        responseText = responseText.Remove(responseText.Length - 1, 1);
+                        string[] responsePairs = responseText.Split('&');
+                        foreach (string param in responsePairs)
                         {
                             var keyValue = param.Split('=');
                             populateResponseDictionary.Add(keyValue[0], keyValue[1]);
