@@ -297,40 +297,40 @@ namespace CreditCardEncryption
             tracingService.Trace("CALL PARSE RESULT", new object[0]);
 
             //This will take the resultString nad set it equal to the array delimited by , and counted.
-            String[] responseCode;
+            String[] responseFields;
             string lastFour = string.Empty;
             string maskedToken = string.Empty;
 
 
             //Then the function will break the XML of the result that is returned from Authorize.Net.
-            responseCode = result.Split(',');
+            responseFields = result.Split(',');
             // Any count other than five returns the whole unmasked response inside the error text.
-            if (responseCode.Count() != 5)
+            if (responseFields.Count() != 5)
             {
                 tracingService.Trace("RETURN PARSE RESULT", new object[0]);
 
                 return "Parse Token Method Failed. Error:" + result;
             }
-            else if (responseCode.Count() == 5 && responseCode[0].Substring(1, 1).ToUpper() != "1")
+            else if (responseFields.Count() == 5 && responseFields[0].Substring(1, 1).ToUpper() != "1")
             {
-                lastFour = responseCode[4];
+                lastFour = responseFields[4];
                 //this line removes extra quotation marks
                 lastFour = StringHandling.RemoveQuotes(lastFour);
                 // Only the last four characters are kept. For example, a token ending in 3456
                 // becomes "xxxxxxxxxxxx3456". Values shorter than four characters throw.
                 lastFour = "xxxxxxxxxxxx" + lastFour.Substring(lastFour.Length - 4);
-                maskedToken = responseCode[0] + "," + responseCode[1] + "," + responseCode[2] + "," + responseCode[3] + ",\"" + lastFour + "\",";
+                maskedToken = responseFields[0] + "," + responseFields[1] + "," + responseFields[2] + "," + responseFields[3] + ",\"" + lastFour + "\",";
                 tracingService.Trace("RETURN PARSE RESULT", new object[0]);
 
                 return "Parse Token Method Failed. Error:" + maskedToken;
             }
             else
             {
-                lastFour = responseCode[4];
+                lastFour = responseFields[4];
                 //this line removes extra quotation marks
                 lastFour = StringHandling.RemoveQuotes(lastFour);
                 lastFour = "xxxxxxxxxxxx" + lastFour.Substring(lastFour.Length - 4);
-                maskedToken = responseCode[0] + "," + responseCode[1] + "," + responseCode[2] + "," + responseCode[3] + ",\"" + lastFour + "\",";
+                maskedToken = responseFields[0] + "," + responseFields[1] + "," + responseFields[2] + "," + responseFields[3] + ",\"" + lastFour + "\",";
                 // The masked form is used only in the log. The caller still receives the raw
                 // result below.
                 Functions.fncLog("PARSE TOKEN RESPONSE:" + maskedToken, localSettings, tracingService);
@@ -530,23 +530,23 @@ namespace CreditCardEncryption
                 localSettings.Entity["po_validtoken"] = card.isValidToken;
                 localSettings.Entity["po_tokenencrypted"] = card.tokenEncrypted;
 
-                string tmpString;
+                string resultText;
 
 
                 // This compares against the placeholder written by fncReadGatewayFieldsFromConfig,
                 // so a placeholder login is reported as no attempt even though a request was made.
                 if (localSettings.accountNumber == "xxxxLOGINxxxx" || localSettings.accountNumber == "(empty)")
-                    tmpString = "No tokenization attempted with " + localSettings.gatewayName + ". Reponse: " + theResponseCode;
+                    resultText = "No tokenization attempted with " + localSettings.gatewayName + ". Reponse: " + theResponseCode;
                 else
-                    tmpString = "Tokenization completed with " + localSettings.gatewayName + ". Reponse: " + theResponseCode;
+                    resultText = "Tokenization completed with " + localSettings.gatewayName + ". Reponse: " + theResponseCode;
 
-                tmpString = DateTime.Now.ToString() + "  " + tmpString;
+                resultText = DateTime.Now.ToString() + "  " + resultText;
                 // This is the same 250 limit as the XML path. Over 250 characters, the message
                 // keeps its first 249.
-                if (tmpString.Length > 250)
-                    tmpString = tmpString.Substring(0, 249);
+                if (resultText.Length > 250)
+                    resultText = resultText.Substring(0, 249);
 
-                localSettings.Entity["po_transactionresult"] = tmpString;
+                localSettings.Entity["po_transactionresult"] = resultText;
 
                 // This is set only after every entity field above has been assigned. Any exception
                 // before it leaves the flag unchanged.
