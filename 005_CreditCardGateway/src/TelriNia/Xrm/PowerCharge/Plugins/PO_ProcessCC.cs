@@ -327,11 +327,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         Settings.abortPlugin = true;
                         return;
 
-                    case 100000000:
+                    case (int)Gateways.Default:
                         Settings = fnc_match_CREDENTIALS_to_GATEWAY_credentials(Settings, objFunctions, tracingService);
                         switch (Settings.gatewayValue)
                         {
-                            case 936710000:
+                            case (int)Gateways.ePN:
                                 if (!cc.cardStatus.ToLower().Contains("epn biller reference"))
                                 {
                                     tracingService.Trace("The card is not set up for ePN");
@@ -342,7 +342,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 }
                                 break;
 
-                            case 100000001:
+                            case (int)Gateways.BeanStream:
                                 if (!cc.cardStatus.ToLower().Contains("bp:reference"))
                                 {
                                     tracingService.Trace("The card is not set up for BeanStream");
@@ -353,7 +353,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 }
                                 break;
 
-                            case 936710011:
+                            case (int)Gateways.Helcim:
                                 if (!cc.cardStatus.ToLower().Contains("helcim"))
                                 {
                                     tracingService.Trace("The card is not set up for Helcim");
@@ -656,7 +656,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 OptionSetValue objStatecode = Cred.GetAttributeValue<OptionSetValue>("statuscode");
                 Settings.gatewayValue = objStatecode.Value;
 
-                if (Settings.gatewayValue == 936710000)
+                if (Settings.gatewayValue == (int)Gateways.ePN)
                 {
                     if (!cc.cardStatus.Contains("Active"))
                     {
@@ -666,7 +666,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         return cc;
                     }
                 }
-                if (Settings.gatewayValue == 100000001)
+                if (Settings.gatewayValue == (int)Gateways.BeanStream)
                 {
                     if (!cc.cardStatus.Contains("Tansact_Verification"))
                     {
@@ -737,20 +737,20 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 case "bp:reference":
                 case "beanstream":
                     Settings.gatewayName = Gateways.BeanStream.ToString();
-                    Settings.gatewayValue = 100000001;
+                    Settings.gatewayValue = (int)Gateways.BeanStream;
                     tracingService.Trace("We are using BeanStream");
                     break;
 
                 case "helcim":
                     Settings.gatewayName = Gateways.Helcim.ToString();
-                    Settings.gatewayValue = 936710011;
+                    Settings.gatewayValue = (int)Gateways.Helcim;
                     tracingService.Trace("We are using Helcim!");
                     break;
                 
                 case "epn biller reference":
                 case "epn":
                     Settings.gatewayName = Gateways.ePN.ToString();
-                    Settings.gatewayValue = 936710000;
+                    Settings.gatewayValue = (int)Gateways.ePN;
                     tracingService.Trace("We are using ePN");
                     break;
 
