@@ -234,13 +234,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             catch (Exception ex)
             {
                 Functions.fncLog_Exception(ex, Settings, Functions, tracingService);
-                EntityReference CreditCardToSetAsDefault = new EntityReference(Settings.Entity.LogicalName, Settings.Entity.Id);
+                EntityReference creditCardReference = new EntityReference(Settings.Entity.LogicalName, Settings.Entity.Id);
 
                 SetStateRequest stateRequests = new SetStateRequest();
 
                 stateRequests.State = new OptionSetValue(1);
                 stateRequests.Status = new OptionSetValue(936710001);
-                stateRequests.EntityMoniker = CreditCardToSetAsDefault;
+                stateRequests.EntityMoniker = creditCardReference;
 
                 Functions.fncLog("obtained credit state", Settings, tracingService);
                 SetStateResponse setStateResponse = (SetStateResponse)Settings.service.Execute(stateRequests);
@@ -392,7 +392,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             tracingService.Trace("Leaving function as intended.");
         }
 
-        private string GenerateRandomString(int characterCount, bool upperCase)
+        private string GenerateRandomString(int characterCount, bool lowerCase)
         {
             StringBuilder str_build = new StringBuilder();
             Random random = new Random();
@@ -403,7 +403,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 cNext = Convert.ToChar(Convert.ToInt32(Math.Floor((26 * random.NextDouble() + 65))));
                 str_build.Append(cNext);
             }
-            if (upperCase)
+            if (lowerCase)
             {
                 return str_build.ToString().ToLower();
             }
@@ -443,9 +443,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 if (credentials.Entities.Count == 1)
                 {
-                    string tempString = credentials.Entities[0]["po_name"].ToString();
-                    string[] tempArray = tempString.Split(' ');
-                    Settings = fncSetGateway(tempArray[0], Settings, objFunctions, tracingService);
+                    string credentialName = credentials.Entities[0]["po_name"].ToString();
+                    string[] nameWords = credentialName.Split(' ');
+                    Settings = fncSetGateway(nameWords[0], Settings, objFunctions, tracingService);
                 }
                 else if (credentials.Entities.Count == 0)
                 {
@@ -460,10 +460,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 else
                 {
                     Entity MirrorCredentialObject = fnc_retrieve_Earliest_CREDENTIALSentity(credentials, tracingService);
-                    string tempString = MirrorCredentialObject["po_name"].ToString();
-                    string[] TempArray = tempString.Split(' ');
+                    string credentialName = MirrorCredentialObject["po_name"].ToString();
+                    string[] nameWords = credentialName.Split(' ');
 
-                    Settings = fncSetGateway(TempArray[0], Settings, objFunctions, tracingService);
+                    Settings = fncSetGateway(nameWords[0], Settings, objFunctions, tracingService);
                 }
 
                 if (Settings.abortPlugin)
@@ -653,8 +653,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     return cc;
                 }
 
-                OptionSetValue objStatecode = Cred.GetAttributeValue<OptionSetValue>("statuscode");
-                Settings.gatewayValue = objStatecode.Value;
+                OptionSetValue objStatuscode = Cred.GetAttributeValue<OptionSetValue>("statuscode");
+                Settings.gatewayValue = objStatuscode.Value;
 
                 if (Settings.gatewayValue == (int)Gateways.ePN)
                 {
