@@ -20,7 +20,7 @@ namespace CreditCardGateway
 
     internal class ProcessCreditCardPlugin : po_ProcessCC
     {
-        private StringHandling str = new StringHandling();
+        private StringHandling stringHandling = new StringHandling();
 
         public void ProcessPayment(LocalSettings localSettings, CreditCard creditCard, Functions objF, ITracingService tracingService)
         {
@@ -45,7 +45,7 @@ namespace CreditCardGateway
                 string strResponse = "";
                 string strPostString = "";
 
-                string strTransactionID = "";
+                string strGatewayResponse = "";
 
                 string strReturnString = "";
 
@@ -92,9 +92,9 @@ namespace CreditCardGateway
                 objF.fncLog("Parsing Response", localSettings, tracingService);
 
                 string strMaskedPostString = "";
-                strTransactionID = fncSubmitPostString(strPostString, objF, localSettings, tracingService);
+                strGatewayResponse = fncSubmitPostString(strPostString, objF, localSettings, tracingService);
 
-                if (String.IsNullOrWhiteSpace(strTransactionID))
+                if (String.IsNullOrWhiteSpace(strGatewayResponse))
                 {
                     objF.fncLog_Forced("ProcessCreditCard() - TransactionID WAS returned " + strResponse, localSettings, tracingService);
                     tracingService.Trace("po_ProcessCC.ProcessCreditCard()");
@@ -106,7 +106,7 @@ namespace CreditCardGateway
                     tracingService.Trace("po_ProcessCC.ProcessCreditCard()");
 
 
-                    creditCard.cardStatus = strTransactionID; // Use the variable to hold the data for status (Approved/Declined)
+                    creditCard.cardStatus = strGatewayResponse; // Use the variable to hold the data for status (Approved/Declined)
                 }
 
                 strResponse = fncProgramError(creditCard.cardStatus, objF, localSettings, tracingService);
@@ -120,9 +120,9 @@ namespace CreditCardGateway
 
 
                 strMaskedPostString = strResponse;
-                strReturnString = fncCreditCardError(strResponse, strTransactionID, useReturn, creditCard, objF, localSettings, tracingService);
+                strReturnString = fncCreditCardError(strResponse, strGatewayResponse, useReturn, creditCard, objF, localSettings, tracingService);
                 strMaskedPostString = fncMaskFinal(strMaskedPostString, tracingService);
-                strMaskedPostString = str.MaskData(creditCard.transactionID, strMaskedPostString, true, false); // Mask the transaction id
+                strMaskedPostString = stringHandling.MaskData(creditCard.transactionID, strMaskedPostString, true, false); // Mask the transaction id
 
                 if (String.IsNullOrWhiteSpace(strReturnString))
                 {
@@ -213,27 +213,27 @@ namespace CreditCardGateway
 
                 if (strMasked.Contains(localSettings.accountNumber))
                 {
-                    strMasked = str.MaskData(localSettings.accountNumber, strMasked, true, true);
+                    strMasked = stringHandling.MaskData(localSettings.accountNumber, strMasked, true, true);
                 }
 
                 if (strMasked.Contains(creditCard.token))
                 {
-                    strMasked = str.MaskData(creditCard.token, strMasked, true, true);
+                    strMasked = stringHandling.MaskData(creditCard.token, strMasked, true, true);
                 }
 
                 if (strMasked.Contains(localSettings.transactionPassword))
                 {
-                    strMasked = str.MaskData(localSettings.transactionPassword, strMasked, true, true);
+                    strMasked = stringHandling.MaskData(localSettings.transactionPassword, strMasked, true, true);
                 }
 
                 if (strMasked.Contains(localSettings.transactionUserName))
                 {
-                    strMasked = str.MaskData(localSettings.transactionUserName, strMasked, true, true);
+                    strMasked = stringHandling.MaskData(localSettings.transactionUserName, strMasked, true, true);
                 }
 
                 if (strMasked.Contains(localSettings.apiPasskey))
                 {
-                    strMasked = str.MaskData(localSettings.apiPasskey, strMasked, true, true);
+                    strMasked = stringHandling.MaskData(localSettings.apiPasskey, strMasked, true, true);
                 }
 
                 tracingService.Trace("end po_ProcessCC.fncMaskPostString()");
@@ -401,7 +401,7 @@ namespace CreditCardGateway
             }
         }
 
-        private string fncCreditCardError(string strReturnString, string transactionID, bool useReturn, CreditCard creditCard, Functions objF, LocalSettings localSettings, ITracingService tracingService)
+        private string fncCreditCardError(string strReturnString, string gatewayResponse, bool useReturn, CreditCard creditCard, Functions objF, LocalSettings localSettings, ITracingService tracingService)
         {
             tracingService.Trace("po_ProcessCC.fncCreditCardError()");
 
@@ -412,12 +412,12 @@ namespace CreditCardGateway
                 // ! Do Not Edit ! Default Behavior
                 arrParseMe = strReturnString.Split('&');
 
-                if (transactionID.Contains("approved"))
+                if (gatewayResponse.Contains("approved"))
                 {
                     hasApproved = true;
                 }
 
-                if (transactionID.Contains("DECLINE"))
+                if (gatewayResponse.Contains("DECLINE"))
                 {
                     useReturn = true;
                 }
@@ -528,7 +528,7 @@ namespace CreditCardGateway
             try
             {
                 string strCleaned = strReturnVariable;
-                strCleaned = str.HexStrip_BeanStream(Messages2.GetString(31359), strCleaned);
+                strCleaned = stringHandling.HexStrip_BeanStream(Messages2.GetString(31359), strCleaned);
 
                 if (strCleaned.Contains('+'))
                 {
