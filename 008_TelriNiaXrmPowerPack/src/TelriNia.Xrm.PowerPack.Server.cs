@@ -26,19 +26,19 @@ namespace TelriNia.Xrm.PowerPack
         {
             try
             {
-                ScriptObject context = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
-                ScriptObject page = (ScriptObject)context.GetProperty("context");
+                ScriptObject page = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
+                ScriptObject context = (ScriptObject)page.GetProperty("context");
                 // The inner catch swallows a missing or failing getCurrentClientUrl so that
                 // getClientUrl still gets a chance; only a failure there reaches the outer catch.
                 try
                 {
-                    string clientUrl = (string)page.Invoke("getCurrentClientUrl");
+                    string clientUrl = (string)context.Invoke("getCurrentClientUrl");
                     if (!string.IsNullOrEmpty(clientUrl))
                         return clientUrl;
                 }
                 catch (Exception)
                 { }
-                return (string)page.Invoke("getClientUrl");
+                return (string)context.Invoke("getClientUrl");
             }
             catch
             {
@@ -57,19 +57,19 @@ namespace TelriNia.Xrm.PowerPack
                 if (serverURL is string && !string.IsNullOrEmpty((string)serverURL))
                     return serverURL as string;
 
-                ScriptObject context = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
-                ScriptObject page = (ScriptObject)context.GetProperty("context");
+                ScriptObject page = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
+                ScriptObject context = (ScriptObject)page.GetProperty("context");
                 // Here getClientUrl is tried first and getCurrentClientUrl second, the reverse of
                 // GetClientUrl, so the two methods can return different addresses.
                 try
                 {
-                    string clientUrl = (string)page.Invoke("getClientUrl");
+                    string clientUrl = (string)context.Invoke("getClientUrl");
                     if (!string.IsNullOrEmpty(clientUrl))
                         return clientUrl;
                 }
                 catch (Exception)
                 { }
-                return (string)page.Invoke("getCurrentClientUrl");
+                return (string)context.Invoke("getCurrentClientUrl");
             }
             catch
             {
@@ -210,9 +210,9 @@ namespace TelriNia.Xrm.PowerPack
         {
             try
             {
-                ScriptObject context = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
-                ScriptObject page = (ScriptObject)context.GetProperty("context");
-                return (string)page.Invoke("getUserId");
+                ScriptObject page = (ScriptObject)((ScriptObject)HtmlPage.Window.GetProperty("Xrm")).GetProperty("Page");
+                ScriptObject context = (ScriptObject)page.GetProperty("context");
+                return (string)context.Invoke("getUserId");
             }
             catch
             {
