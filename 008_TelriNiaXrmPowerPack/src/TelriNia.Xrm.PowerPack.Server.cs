@@ -17,9 +17,7 @@ namespace TelriNia.Xrm.PowerPack
         /// </summary>
         public static string GetClientUrl()
         {
-            string result = string.Empty;
-            result = getClientUrlNew();
-            return result;
+            return getClientUrlNew();
         }
 
         private static string getClientUrlNew()
