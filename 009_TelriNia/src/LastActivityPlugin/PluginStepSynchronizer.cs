@@ -24,7 +24,7 @@ namespace LastActivityPlugin
 		private IOrganizationService crmService;
 		private ITracingService tracingService;
 
-		private Guid sdkMessageProcessingStepId;
+		private Guid pluginTypeId;
 		private EntityCollection _Steps;
 
 		private string pluginTypeName;
@@ -59,16 +59,16 @@ namespace LastActivityPlugin
 			_Query.Orders.Add(new OrderExpression("friendlyname", OrderType.Descending));
 			_Query.ColumnSet.AddColumns("description", "friendlyname");
 
-			EntityCollection sdkMessageProcessingSteps = crmService.RetrieveMultiple(_Query);
+			EntityCollection pluginTypes = crmService.RetrieveMultiple(_Query);
 
 			// Existing steps are read once, before any are registered, so steps added during this
 			// run are not in this collection.
 			EntityCollection _entTypeSteps = UtilFunctions.GetSdkMessageProcessingStepsByPlugin(crmService, assemblyName);
 
-			if (sdkMessageProcessingSteps != null)
+			if (pluginTypes != null)
 			{
 				bool retrieveMultipleEntry = false;
-				foreach (Entity ent in sdkMessageProcessingSteps.Entities)
+				foreach (Entity ent in pluginTypes.Entities)
 				{
 					string _friendlyname = ent.GetAttributeValue<String>("friendlyname");
 					string _description = ent.GetAttributeValue<String>("description");
@@ -188,7 +188,7 @@ namespace LastActivityPlugin
 					// nothing.
 					if (_Steps.Entities.Count == 1)
 					{
-						sdkMessageProcessingStepId = _Steps.Entities[0].Id;
+						pluginTypeId = _Steps.Entities[0].Id;
 
 						tracingService.Trace("Registering Steps...");
 						// The config entity gets an extra read-replica retrieve step; the remover
@@ -198,7 +198,7 @@ namespace LastActivityPlugin
 							: new List<string>() { "RetrieveMultiple" };
 
 						UtilFunctions.CreateSteps(crmService,
-							sdkMessageProcessingStepId, _eventOps, true, false, false, tracingService, _PluginType, pluginTypeName, entityLogicalName);
+							pluginTypeId, _eventOps, true, false, false, tracingService, _PluginType, pluginTypeName, entityLogicalName);
 						tracingService.Trace("Steps applied successfully.");
 					}
 				}
