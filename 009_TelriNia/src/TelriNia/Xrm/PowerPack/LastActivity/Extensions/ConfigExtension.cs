@@ -386,11 +386,11 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                 {
                     bool plExist = false;
                     //Parse Config here
-                    string configuration = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
+                    string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
                     // The entity logical name is the last space-separated word of the step name.
                     // For example "P: Update of contact" gives "contact".
-                    var configPair = !string.IsNullOrEmpty(configuration) ? configuration.Split(' ').Last() : "";
-                    _errorMessage += configuration + "\r\n";
+                    var stepEntityName = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
+                    _errorMessage += stepName + "\r\n";
                     EntityMetadata lastAc = null;
                     foreach (EntityMetadata m in activities)
                     {
@@ -398,7 +398,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         // entry, so it is the one kept below.
                         lastAc = m;
                         
-                        if (configPair == m.LogicalName)
+                        if (stepEntityName == m.LogicalName)
                         {
                             plExist = true;
                             break;
@@ -409,7 +409,7 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         foreach (EntityMetadata m in _availableActivities)
                         {
 
-                            if (configPair == m.LogicalName)
+                            if (stepEntityName == m.LogicalName)
                             { 
                                 _errorMessage += "Aggiunto: " + m.LogicalName + "\r\n";
                                 newActivitySet.Add(m);
@@ -501,9 +501,9 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         {
                             //Parse Config here
                             string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                            var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
+                            var stepEntityName = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
-                            if (configPair == newActivity.LogicalName)
+                            if (stepEntityName == newActivity.LogicalName)
                             {
                                 enityFounded = true;
                                 break;
@@ -526,15 +526,15 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
                         bool stepFounded = false;
                         //Parse Config here
                         string stepName = pl.Contains("name") && pl["name"] != null ? pl["name"].ToString() : string.Empty;
-                        var configPair = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
+                        var stepEntityName = !string.IsNullOrEmpty(stepName) ? stepName.Split(' ').Last() : "";
 
-                        // A step with no name is never matched. The empty check on configPair
+                        // A step with no name is never matched. The empty check on stepEntityName
                         // below then keeps it from being removed.
                         if (!string.IsNullOrEmpty(stepName))
                         {
                             foreach (EntityMetadata newActivity in newActivityList)
                             {
-                                if (configPair == newActivity.LogicalName)
+                                if (stepEntityName == newActivity.LogicalName)
                                 {
                                     stepFounded = true;
                                     break;
@@ -544,13 +544,13 @@ namespace TelriNia.Xrm.PowerPack.LastActivity.Extensions
 
                         if (!stepFounded)
                         {
-                            if (!string.IsNullOrEmpty(configPair))
+                            if (!string.IsNullOrEmpty(stepEntityName))
                             {
                                 // Removes all steps for that entity, so an entity with several
                                 // steps is handled more than once. Each call relies on
                                 // RemoveStepsForEntity accepting steps that are already gone.
-                                deleteHelper.RemoveStepsForEntity(configPair);
-                                _message += "Deleted step: " + configPair + "\r\n";
+                                deleteHelper.RemoveStepsForEntity(stepEntityName);
+                                _message += "Deleted step: " + stepEntityName + "\r\n";
                             }
                         }
                     }
