@@ -136,9 +136,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 
                 if (parametersDictionary.ContainsKey("entityid"))
                 {
-                    string strEntitytype = parametersDictionary["entityid"];
+                    string strEntityId = parametersDictionary["entityid"];
                     _trace.Trace("Get Entity Id");
-                    Guid entityid = new Guid(strEntitytype);
+                    Guid entityid = new Guid(strEntityId);
                     lstSPAttachments = new List<SPAttachment>();
                     FindNotesAttachments(userService, entityid);
                     FindActivityAttachments(userService, entityid);
@@ -220,8 +220,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     {
                         DateTime utcModifiedOn = record.GetAttributeValue<DateTime>(_ModifiedOnField);
                         //Display Annotation.ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(_AttachmentAlias + "." + filename))
@@ -293,8 +293,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     {
                         DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(filename))
@@ -365,8 +365,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     {
                         DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(filename))
@@ -396,13 +396,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             {
                 this.fileName = Path.GetFileName(FileURL);
                 string orgURL = _SettingsFactory.SharePointSiteUrl(service);
-                bool useSSL = false;
-                bool.TryParse(strHasSPDeployed, out useSSL);
-                if (!useSSL)
+                bool onPremise = false;
+                bool.TryParse(strHasSPDeployed, out onPremise);
+                if (!onPremise)
                 {
                     this.strDomain = null;
                 }
-                this.fileContent = Util.DownLoadFileFromSharePoint(this.strSharePointSiteURL, FileURL, this.strUserName, this.strPassword, this.strDomain, this.strOutlookURL, _myContext.OrganizationId.ToString(), _myContext.OrganizationName, orgURL, !useSSL);
+                this.fileContent = Util.DownLoadFileFromSharePoint(this.strSharePointSiteURL, FileURL, this.strUserName, this.strPassword, this.strDomain, this.strOutlookURL, _myContext.OrganizationId.ToString(), _myContext.OrganizationName, orgURL, !onPremise);
             }
             catch (Exception ex)
             {
@@ -498,16 +498,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             if (timeZoneCode == null)
                 return DateTime.Now;
 
-            LocalTimeFromUtcTimeRequest utcTimeFromTimeZoneRequest =
+            LocalTimeFromUtcTimeRequest localTimeFromUtcTimeRequest =
                   new LocalTimeFromUtcTimeRequest
                   {
                       TimeZoneCode = timeZoneCode.Value,
                       UtcTime = utcTime.ToUniversalTime()
                   };
-            LocalTimeFromUtcTimeResponse utcTimeFromTimeZoneResponse =
-                   (LocalTimeFromUtcTimeResponse)service.Execute(utcTimeFromTimeZoneRequest);
+            LocalTimeFromUtcTimeResponse localTimeFromUtcTimeResponse =
+                   (LocalTimeFromUtcTimeResponse)service.Execute(localTimeFromUtcTimeRequest);
 
-            return utcTimeFromTimeZoneResponse.LocalTime;
+            return localTimeFromUtcTimeResponse.LocalTime;
         }
 
         /// <summary>
