@@ -8,10 +8,10 @@ namespace Helpers
 {
     class ServiceHelper
     {
-        public static T DeserializeJson<T>(string obj)
+        public static T DeserializeJson<T>(string json)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
-            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(obj));
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json));
             T items = (T)ser.ReadObject(stream);
             return items;
         }
@@ -63,16 +63,16 @@ namespace Helpers
 
         public static string BuildExceptionText(Exception ex)
         {
-            string ss = "";
+            string separator = "";
             System.Text.StringBuilder ErrorStack = new System.Text.StringBuilder();
             if (!string.IsNullOrWhiteSpace(ex.Message))
             {
                 ErrorStack.AppendLine(ex.Message);
                 ErrorStack.AppendLine(ex.StackTrace);
-                ss = " -> ";
+                separator = " -> ";
                 if (ex.InnerException != null)
                 {
-                    ErrorStack.Append(ss);
+                    ErrorStack.Append(separator);
                     ErrorStack.Append(ex.InnerException.Message);
 
                     if (ex.InnerException.InnerException != null)
