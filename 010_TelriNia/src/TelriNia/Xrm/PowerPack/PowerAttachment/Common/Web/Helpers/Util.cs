@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web.Helpers
 
         public static string GetExceptionMessage(Exception exception)
         {
-            var customExceptionMessage = string.Empty;
+            var innerExceptionSeparator = string.Empty;
             var exceptionBuilder = new StringBuilder();
             // A blank top-level message drops the whole report, inner exception included.
             if (!string.IsNullOrWhiteSpace(exception.Message))
@@ -76,10 +76,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web.Helpers
                 exceptionBuilder.AppendLine(exception.Message);
                 exceptionBuilder.AppendLine(exception.StackTrace);
                 // The inner exception is appended only with its message, not its stack trace.
-                customExceptionMessage = "\n//--Inner exception---//\n";
+                innerExceptionSeparator = "\n//--Inner exception---//\n";
                 if (exception.InnerException != null)
                 {
-                    exceptionBuilder.Append(customExceptionMessage);
+                    exceptionBuilder.Append(innerExceptionSeparator);
                     exceptionBuilder.Append(exception.InnerException.Message);
                 }
             }
