@@ -72,9 +72,9 @@ namespace Helpers
             BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             // The limits are set to the Int32 maximum so large attachment payloads are not
             // rejected by the default size caps.
-            binding.MaxReceivedMessageSize = 2147483647L;
-            binding.MaxBufferSize = 2147483647;
-            binding.MaxBufferPoolSize = 2147483647L;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
+            binding.MaxBufferPoolSize = int.MaxValue;
             binding.SendTimeout = TimeSpan.FromMinutes(2);
             var endpoint = new EndpointAddress(address);
 

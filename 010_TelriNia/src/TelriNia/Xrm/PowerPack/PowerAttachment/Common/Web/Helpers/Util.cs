@@ -56,8 +56,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.Common.Web.Helpers
             httpsTransportBindingElement.KeepAliveEnabled = false;
             // Int32.MaxValue so large file downloads in DownLoadFileFromSharePoint are not cut off
             // by the receive limit.
-            httpsTransportBindingElement.MaxReceivedMessageSize = 2147483647;
-            httpsTransportBindingElement.MaxBufferPoolSize = 2147483647;
+            httpsTransportBindingElement.MaxReceivedMessageSize = int.MaxValue;
+            httpsTransportBindingElement.MaxBufferPoolSize = int.MaxValue;
 
             // A 30-second send timeout covers the whole call, downloads included.
             var binding = new CustomBinding(httpsTransportBindingElement) { SendTimeout = TimeSpan.FromSeconds(30)};
