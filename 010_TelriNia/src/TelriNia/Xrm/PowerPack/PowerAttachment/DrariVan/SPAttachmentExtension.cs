@@ -472,7 +472,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
         /// <param name="service">CRM webservice</param>
         private int? getTimeZoneCodeOfCurrentUser(IOrganizationService service)
         {
-            IOrganizationService orgService = service;
             QueryExpression userQuery = new QueryExpression("usersettings");
             userQuery.ColumnSet = new ColumnSet("timezonecode");
             userQuery.Criteria = new FilterExpression
@@ -483,7 +482,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 }
             };
 
-            Entity usersettings = orgService.RetrieveMultiple(userQuery).Entities[0].ToEntity<Entity>();
+            Entity usersettings = service.RetrieveMultiple(userQuery).Entities[0].ToEntity<Entity>();
             return (int?)usersettings.Attributes["timezonecode"];
         }
 
