@@ -300,9 +300,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessCloudData
         {
             var ms = new MemoryStream(Encoding.UTF8.GetBytes(json));
             var serializer = new DataContractJsonSerializer(typeof(T));
-            var resultCast = (T)serializer.ReadObject(ms);           
-
-            return resultCast;
+            return (T)serializer.ReadObject(ms);
         }
         /// <summary>
         /// The serializer writes UTF-8 into the stream, and the bytes are decoded back as UTF-8
