@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 {
                     if (!string.IsNullOrWhiteSpace(_currentEmailRecord.ParentLogicalName))
                     {
-                        var paretnLogicalNamel = _currentEmailRecord.ParentLogicalName.Trim().ToLower();
+                        var parentLogicalName = _currentEmailRecord.ParentLogicalName.Trim().ToLower();
                         // Reload when the list is empty or the last load is more than five minutes
                         // old. For example, a load at 10:00 is reused until 10:05 and refreshed on
                         // the first call after that.
@@ -165,11 +165,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                         }
                         // The match ignores case, and the parent name has already been trimmed and
                         // lowered.
-                        if (_exclusionList.Contains(paretnLogicalNamel, StringComparer.OrdinalIgnoreCase))
+                        if (_exclusionList.Contains(parentLogicalName, StringComparer.OrdinalIgnoreCase))
                         {
                             string note =
                                 "Skipping queue processing  - Emails of parent entity'" +
-                                paretnLogicalNamel +
+                                parentLogicalName +
                                 "'are prohibited in Organization Properties";
                             // Sets the record back to the new queue type. Its result becomes
                             // isSucessfull, so a failed update lets the last route below still
@@ -183,7 +183,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                         {
                             if (_traceEnabled)
                                 tracermodule.Trace("Skipping queue processing  - Emails of parent entity '" +
-                                               paretnLogicalNamel +
+                                               parentLogicalName +
                                                "' are prohibited in  Organization Properties");
                         }
                     }
