@@ -439,12 +439,12 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             try
             {
                 string emailAttachmentFetch = "<fetch version=\"1.0\"  output-format=\"xml-platform\" mapping=\"logical\" distinct=\"false\"><entity name=\"activitymimeattachment\"><attribute name=\"activitymimeattachmentid\" /><attribute name=\"objectid\" /><attribute name=\"filename\" /><attribute name=\"filesize\" /><order attribute=\"attachmentnumber\" descending=\"false\" /><filter type=\"and\"><condition attribute=\"objectid\" operator=\"eq\" uitype=\"email\" value=\"" + System.Security.SecurityElement.Escape(EmailID) + "\" /></filter></entity></fetch>";
-                RetrieveMultipleRequest fetchRequest1 =
+                RetrieveMultipleRequest fetchRequest =
                 new RetrieveMultipleRequest
                 {
                     Query = new FetchExpression(emailAttachmentFetch)
                 };
-                EntityCollection emailAttachmentCollection = ((RetrieveMultipleResponse)service.Execute(fetchRequest1)).EntityCollection;
+                EntityCollection emailAttachmentCollection = ((RetrieveMultipleResponse)service.Execute(fetchRequest)).EntityCollection;
                 // A null collection would throw here, before the null check below, and end in the
                 // empty catch.
                 if (emailAttachmentCollection.Entities.Count == 0)
