@@ -194,7 +194,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 {                   
                     // The fallback record is created with RETRY status, and the return value stays
                     // empty even if the create succeeds.
-                    string tempID = EmailQueueHelper.AddEmailToQueue(TheEntity,
+                    EmailQueueHelper.AddEmailToQueue(TheEntity,
                            service, tracer, string.Empty, MaxFileSize,
                            TotalFileSize,
                            EmailQueueHelper.RETRY);
@@ -229,7 +229,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             }
             else // if not available already
             {                
-                string tempID = EmailQueueHelper.AddEmailToQueue(TheEntity,
+                EmailQueueHelper.AddEmailToQueue(TheEntity,
                        service, tracer, string.Empty, MaxFileSize,
                        TotalFileSize,
                        EmailQueueHelper.RETRY);
