@@ -402,13 +402,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
                 // status-only update that is gated by the same check.
                 if (createState == _StatusReasonProcessed || createState == _StatusReasonReinitialized)
                 {
-                    Entity retrievedEmail = new Entity(PowerAttachmentProcessNotesEntityName)
+                    Entity queueRecord = new Entity(PowerAttachmentProcessNotesEntityName)
                     {
                         Id = powerAttachmentId
                     };
-                    retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
-                    retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
-                    service.Update(retrievedEmail);
+                    queueRecord[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
+                    queueRecord["popat_errormessage"] = powerAttachmentErrorMessage;
+                    service.Update(queueRecord);
                     updated = true;
                 }
             }
@@ -428,13 +428,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
             {
                 if (createState == _StatusReasonProcessed || createState == _StatusReasonReinitialized)
                 {
-                    Entity retrievedEmail = new Entity(PowerAttachmentProcessNotesEntityName)
+                    Entity queueRecord = new Entity(PowerAttachmentProcessNotesEntityName)
                     {
                         Id = powerAttachmentId
                     };
-                    retrievedEmail[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
-                    retrievedEmail["popat_errormessage"] = powerAttachmentErrorMessage;
-                    service.Update(retrievedEmail);
+                    queueRecord[PowerAttachmentStatusReason] = new OptionSetValue(powerAttachmentStatus);
+                    queueRecord["popat_errormessage"] = powerAttachmentErrorMessage;
+                    service.Update(queueRecord);
                     updated = true;
                 }
             }
@@ -472,7 +472,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
             return retString;
         }
 
-        private Tuple<int, string, int, string> getLookupAttrValues(IOrganizationService service, ITracingService tracer, string cStr)
+        private Tuple<int, string, int, string> getLookupAttrValues(IOrganizationService service, ITracingService tracer, string extensionName)
         {
             string configurationEntityName = PowerAttachmentConfigurationEntityName;
 
@@ -490,10 +490,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
 								<condition attribute='" + PowerAttachmentExtensionField + @"' operator='eq' value='{0}' />
 								</filter>
 							  </entity>
-							</fetch>", System.Security.SecurityElement.Escape(cStr));
+							</fetch>", System.Security.SecurityElement.Escape(extensionName));
 
-            RetrieveMultipleRequest fetchRequest1 = new RetrieveMultipleRequest { Query = new FetchExpression(buildFetch) };
-            EntityCollection collCategory = ((RetrieveMultipleResponse)service.Execute(fetchRequest1)).EntityCollection;
+            RetrieveMultipleRequest fetchRequest = new RetrieveMultipleRequest { Query = new FetchExpression(buildFetch) };
+            EntityCollection collCategory = ((RetrieveMultipleResponse)service.Execute(fetchRequest)).EntityCollection;
 
             // collCategory is dereferenced here before the null check below, so a null collection
             // throws at this point.
@@ -537,34 +537,34 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
         /// </summary>
         private string getStatusReason(int createState)
         {
-            string tone = string.Empty;
+            string statusReason = string.Empty;
 
             switch (createState)
             {
                 case 253040000:
-                    tone = "Failed";
+                    statusReason = "Failed";
                     break;
                 case 253040001:
-                    tone = "New";
+                    statusReason = "New";
                     break;
                 case 253040002:
-                    tone = "Pending";
+                    statusReason = "Pending";
                     break;
                 case 253040003:
-                    tone = "Processing";
+                    statusReason = "Processing";
                     break;
                 case 253040004:
-                    tone = "Processed";
+                    statusReason = "Processed";
                     break;
                 case 253040005:
-                    tone = "Reinitialized";
+                    statusReason = "Reinitialized";
                     break;
                 case 253040006:
-                    tone = "Skipped";
+                    statusReason = "Skipped";
                     break;
             }
 
-            return tone;
+            return statusReason;
         }
         #endregion
     }
