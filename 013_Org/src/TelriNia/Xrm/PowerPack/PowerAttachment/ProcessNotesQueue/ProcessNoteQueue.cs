@@ -132,9 +132,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
 
                     // The licence row (PowerAttachment) is left out of the fetch; when several
                     // configuration rows exist, only the last row's description is kept.
-                    foreach (var obj in objConfigurationEntityCollection.Entities)
+                    foreach (var configurationRecord in objConfigurationEntityCollection.Entities)
                     {
-                        strConfigurationDescription = obj.Attributes.Contains("pa_configurationdescription") ? obj.Attributes["pa_configurationdescription"].ToString() : "";
+                        strConfigurationDescription = configurationRecord.Attributes.Contains("pa_configurationdescription") ? configurationRecord.Attributes["pa_configurationdescription"].ToString() : "";
                     }
 
                     if (!string.IsNullOrWhiteSpace(strConfigurationDescription))
