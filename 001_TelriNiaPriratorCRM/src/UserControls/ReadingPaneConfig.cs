@@ -181,14 +181,14 @@ namespace TelriNia.Prirator.CRM.UserControls
     #region LstAttribute Drag Drop
     void _lstddSubject_DragLeave(object sender, Microsoft.Windows.DragEventArgs e)
     {
-      ListBoxDragDropTarget lstddSubject = (ListBoxDragDropTarget)sender;
-      lstddSubject.Opacity = 1;
+      ListBoxDragDropTarget dropTarget = (ListBoxDragDropTarget)sender;
+      dropTarget.Opacity = 1;
     }
 
     void _lstddSubject_DragEnter(object sender, Microsoft.Windows.DragEventArgs e)
     {
-      ListBoxDragDropTarget lstddSubject = (ListBoxDragDropTarget)sender;
-      lstddSubject.Opacity = .35;
+      ListBoxDragDropTarget dropTarget = (ListBoxDragDropTarget)sender;
+      dropTarget.Opacity = .35;
     }
     #endregion
     #region PROPERTIES
@@ -536,14 +536,13 @@ namespace TelriNia.Prirator.CRM.UserControls
        double max = 0;
        if (attributes != null)
        {
-         var attr = attributes;
          // One TextBlock is reused for every label, and each measurement is read right after its
          // Text is set.
          TextBlock tb = new TextBlock();
-         for (int i = 0; i < attr.Count; i++)
+         for (int i = 0; i < attributes.Count; i++)
          {
            
-           tb.Text = attr[i].Label + ":   ";
+           tb.Text = attributes[i].Label + ":   ";
            if (max < tb.ActualWidth)
              max = tb.ActualWidth;
          }

@@ -234,13 +234,13 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             catch (Exception ex)
             {
                 Functions.fncLog_Exception(ex, Settings, Functions, tracingService);
-                EntityReference CreditCardToSetAsDefault = new EntityReference(Settings.Entity.LogicalName, Settings.Entity.Id);
+                EntityReference creditCardReference = new EntityReference(Settings.Entity.LogicalName, Settings.Entity.Id);
 
                 SetStateRequest stateRequests = new SetStateRequest();
 
                 stateRequests.State = new OptionSetValue(1);
                 stateRequests.Status = new OptionSetValue(936710001);
-                stateRequests.EntityMoniker = CreditCardToSetAsDefault;
+                stateRequests.EntityMoniker = creditCardReference;
 
                 Functions.fncLog("obtained credit state", Settings, tracingService);
                 SetStateResponse setStateResponse = (SetStateResponse)Settings.service.Execute(stateRequests);
@@ -327,11 +327,11 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         Settings.abortPlugin = true;
                         return;
 
-                    case 100000000:
+                    case (int)Gateways.Default:
                         Settings = fnc_match_CREDENTIALS_to_GATEWAY_credentials(Settings, objFunctions, tracingService);
                         switch (Settings.gatewayValue)
                         {
-                            case 936710000:
+                            case (int)Gateways.ePN:
                                 if (!cc.cardStatus.ToLower().Contains("epn biller reference"))
                                 {
                                     tracingService.Trace("The card is not set up for ePN");
@@ -342,7 +342,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 }
                                 break;
 
-                            case 100000001:
+                            case (int)Gateways.BeanStream:
                                 if (!cc.cardStatus.ToLower().Contains("bp:reference"))
                                 {
                                     tracingService.Trace("The card is not set up for BeanStream");
@@ -353,7 +353,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                                 }
                                 break;
 
-                            case 936710011:
+                            case (int)Gateways.Helcim:
                                 if (!cc.cardStatus.ToLower().Contains("helcim"))
                                 {
                                     tracingService.Trace("The card is not set up for Helcim");
@@ -392,7 +392,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
             tracingService.Trace("Leaving function as intended.");
         }
 
-        private string GenerateRandomString(int characterCount, bool upperCase)
+        private string GenerateRandomString(int characterCount, bool lowerCase)
         {
             StringBuilder str_build = new StringBuilder();
             Random random = new Random();
@@ -403,7 +403,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 cNext = Convert.ToChar(Convert.ToInt32(Math.Floor((26 * random.NextDouble() + 65))));
                 str_build.Append(cNext);
             }
-            if (upperCase)
+            if (lowerCase)
             {
                 return str_build.ToString().ToLower();
             }
@@ -443,9 +443,9 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
 
                 if (credentials.Entities.Count == 1)
                 {
-                    string tempString = credentials.Entities[0]["po_name"].ToString();
-                    string[] tempArray = tempString.Split(' ');
-                    Settings = fncSetGateway(tempArray[0], Settings, objFunctions, tracingService);
+                    string credentialName = credentials.Entities[0]["po_name"].ToString();
+                    string[] nameWords = credentialName.Split(' ');
+                    Settings = fncSetGateway(nameWords[0], Settings, objFunctions, tracingService);
                 }
                 else if (credentials.Entities.Count == 0)
                 {
@@ -460,10 +460,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 else
                 {
                     Entity MirrorCredentialObject = fnc_retrieve_Earliest_CREDENTIALSentity(credentials, tracingService);
-                    string tempString = MirrorCredentialObject["po_name"].ToString();
-                    string[] TempArray = tempString.Split(' ');
+                    string credentialName = MirrorCredentialObject["po_name"].ToString();
+                    string[] nameWords = credentialName.Split(' ');
 
-                    Settings = fncSetGateway(TempArray[0], Settings, objFunctions, tracingService);
+                    Settings = fncSetGateway(nameWords[0], Settings, objFunctions, tracingService);
                 }
 
                 if (Settings.abortPlugin)
@@ -653,10 +653,10 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                     return cc;
                 }
 
-                OptionSetValue objStatecode = Cred.GetAttributeValue<OptionSetValue>("statuscode");
-                Settings.gatewayValue = objStatecode.Value;
+                OptionSetValue objStatuscode = Cred.GetAttributeValue<OptionSetValue>("statuscode");
+                Settings.gatewayValue = objStatuscode.Value;
 
-                if (Settings.gatewayValue == 936710000)
+                if (Settings.gatewayValue == (int)Gateways.ePN)
                 {
                     if (!cc.cardStatus.Contains("Active"))
                     {
@@ -666,7 +666,7 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                         return cc;
                     }
                 }
-                if (Settings.gatewayValue == 100000001)
+                if (Settings.gatewayValue == (int)Gateways.BeanStream)
                 {
                     if (!cc.cardStatus.Contains("Tansact_Verification"))
                     {
@@ -737,20 +737,20 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 case "bp:reference":
                 case "beanstream":
                     Settings.gatewayName = Gateways.BeanStream.ToString();
-                    Settings.gatewayValue = 100000001;
+                    Settings.gatewayValue = (int)Gateways.BeanStream;
                     tracingService.Trace("We are using BeanStream");
                     break;
 
                 case "helcim":
                     Settings.gatewayName = Gateways.Helcim.ToString();
-                    Settings.gatewayValue = 936710011;
+                    Settings.gatewayValue = (int)Gateways.Helcim;
                     tracingService.Trace("We are using Helcim!");
                     break;
                 
                 case "epn biller reference":
                 case "epn":
                     Settings.gatewayName = Gateways.ePN.ToString();
-                    Settings.gatewayValue = 936710000;
+                    Settings.gatewayValue = (int)Gateways.ePN;
                     tracingService.Trace("We are using ePN");
                     break;
 

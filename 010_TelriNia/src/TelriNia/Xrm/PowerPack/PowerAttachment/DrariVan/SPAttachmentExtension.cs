@@ -136,9 +136,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 
                 if (parametersDictionary.ContainsKey("entityid"))
                 {
-                    string strEntitytype = parametersDictionary["entityid"];
+                    string strEntityId = parametersDictionary["entityid"];
                     _trace.Trace("Get Entity Id");
-                    Guid entityid = new Guid(strEntitytype);
+                    Guid entityid = new Guid(strEntityId);
                     lstSPAttachments = new List<SPAttachment>();
                     FindNotesAttachments(userService, entityid);
                     FindActivityAttachments(userService, entityid);
@@ -220,16 +220,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     {
                         DateTime utcModifiedOn = record.GetAttributeValue<DateTime>(_ModifiedOnField);
                         //Display Annotation.ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(_AttachmentAlias + "." + filename))
-                        SPAttachment.FileName = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename)).Value;
+                        SPAttachment.FileName = (string)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filename).Value;
                     if (record.Contains(_AttachmentAlias + "." + attachmentbodyfieldname))
-                        SPAttachment.FileURL = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname)).Value;
+                        SPAttachment.FileURL = (string)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + attachmentbodyfieldname).Value;
                     if (record.Contains(_AttachmentAlias + "." + filesize))
-                        SPAttachment.FileSize = (int)((AliasedValue)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize)).Value;
+                        SPAttachment.FileSize = (int)record.GetAttributeValue<AliasedValue>(_AttachmentAlias + "." + filesize).Value;
                     lstSPAttachments.Add(SPAttachment);
                 }
                 _trace.Trace("Get Task Notes End");
@@ -281,20 +281,20 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     SPAttachment.AttachmentParent = ParentEntity.Appointment;
                     if (record.Contains(Activity.EntityAlias + "." + IdField))
                     {
-                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                        SPAttachment.RecordId = (Guid)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField).Value;
                     }
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField)).Value;
+                        SPAttachment.Subject = (string)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _SubjectField).Value;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                        SPAttachment.Description = (string)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + ActivityMimeAttachment.Fields.Body).Value;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField)).Value).Name;
+                        SPAttachment.ModifiedBy = ((EntityReference)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedByField).Value).Name;
                     if (record.Contains(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(ActivityMimeAttachment.EntityName + "." + _ModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(filename))
@@ -354,19 +354,19 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     SPAttachment.RegardingObjectId = EntityId;
                     SPAttachment.AttachmentParent = ParentEntity.Email;
                     if (record.Contains(Activity.EntityAlias + "." + IdField))
-                        SPAttachment.RecordId = (Guid)((AliasedValue)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField)).Value;
+                        SPAttachment.RecordId = (Guid)record.GetAttributeValue<AliasedValue>(Activity.EntityAlias + "." + IdField).Value;
                     if (record.Contains(EmailEntityName + "." + _SubjectField))
-                        SPAttachment.Subject = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField)).Value;
+                        SPAttachment.Subject = (string)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + _SubjectField).Value;
                     if (record.Contains(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body))
-                        SPAttachment.Description = (string)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body)).Value;
+                        SPAttachment.Description = (string)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + ActivityMimeAttachment.Fields.Body).Value;
                     if (record.Contains(EmailEntityName + "." + EmailModifiedByField))
-                        SPAttachment.ModifiedBy = ((EntityReference)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField)).Value).Name;
+                        SPAttachment.ModifiedBy = ((EntityReference)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedByField).Value).Name;
                     if (record.Contains(EmailEntityName + "." + EmailModifiedOnField))
                     {
-                        DateTime utcModifiedOn = (DateTime)((AliasedValue)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField)).Value;
+                        DateTime utcModifiedOn = (DateTime)record.GetAttributeValue<AliasedValue>(EmailEntityName + "." + EmailModifiedOnField).Value;
                         //Display ModifiedOn value based on preferred timezone of current user
-                        DateTime modifiedByCurrentUser = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
-                        SPAttachment.ModifiedOn = modifiedByCurrentUser.ToString(DateTimeFormat);
+                        DateTime localModifiedOn = GetLocalTimeFromUtcTime(utcModifiedOn, this.timezonecode, service);
+                        SPAttachment.ModifiedOn = localModifiedOn.ToString(DateTimeFormat);
                     }
 
                     if (record.Contains(filename))
@@ -396,13 +396,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             {
                 this.fileName = Path.GetFileName(FileURL);
                 string orgURL = _SettingsFactory.SharePointSiteUrl(service);
-                bool useSSL = false;
-                bool.TryParse(strHasSPDeployed, out useSSL);
-                if (!useSSL)
+                bool onPremise = false;
+                bool.TryParse(strHasSPDeployed, out onPremise);
+                if (!onPremise)
                 {
                     this.strDomain = null;
                 }
-                this.fileContent = Util.DownLoadFileFromSharePoint(this.strSharePointSiteURL, FileURL, this.strUserName, this.strPassword, this.strDomain, this.strOutlookURL, _myContext.OrganizationId.ToString(), _myContext.OrganizationName, orgURL, !useSSL);
+                this.fileContent = Util.DownLoadFileFromSharePoint(this.strSharePointSiteURL, FileURL, this.strUserName, this.strPassword, this.strDomain, this.strOutlookURL, _myContext.OrganizationId.ToString(), _myContext.OrganizationName, orgURL, !onPremise);
             }
             catch (Exception ex)
             {
@@ -472,7 +472,6 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
         /// <param name="service">CRM webservice</param>
         private int? getTimeZoneCodeOfCurrentUser(IOrganizationService service)
         {
-            IOrganizationService orgService = service;
             QueryExpression userQuery = new QueryExpression("usersettings");
             userQuery.ColumnSet = new ColumnSet("timezonecode");
             userQuery.Criteria = new FilterExpression
@@ -483,7 +482,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 }
             };
 
-            Entity usersettings = orgService.RetrieveMultiple(userQuery).Entities[0].ToEntity<Entity>();
+            Entity usersettings = service.RetrieveMultiple(userQuery).Entities[0].ToEntity<Entity>();
             return (int?)usersettings.Attributes["timezonecode"];
         }
 
@@ -498,16 +497,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
             if (timeZoneCode == null)
                 return DateTime.Now;
 
-            LocalTimeFromUtcTimeRequest utcTimeFromTimeZoneRequest =
+            LocalTimeFromUtcTimeRequest localTimeFromUtcTimeRequest =
                   new LocalTimeFromUtcTimeRequest
                   {
                       TimeZoneCode = timeZoneCode.Value,
                       UtcTime = utcTime.ToUniversalTime()
                   };
-            LocalTimeFromUtcTimeResponse utcTimeFromTimeZoneResponse =
-                   (LocalTimeFromUtcTimeResponse)service.Execute(utcTimeFromTimeZoneRequest);
+            LocalTimeFromUtcTimeResponse localTimeFromUtcTimeResponse =
+                   (LocalTimeFromUtcTimeResponse)service.Execute(localTimeFromUtcTimeRequest);
 
-            return utcTimeFromTimeZoneResponse.LocalTime;
+            return localTimeFromUtcTimeResponse.LocalTime;
         }
 
         /// <summary>
