@@ -770,13 +770,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 // The option value is parsed from its numeric text. Enum.TryParse accepts any
                 // integer string, so for example "7" becomes (LabelPosition)7 even when no member
                 // has that value. The default is used only when parsing fails.
-                wf.LabelPosition = (Enum.TryParse<LabelPosition>(lp.Value.ToString(), true,out lablePos)) ? (LabelPosition)lablePos : default(LabelPosition);
+                wf.LabelPosition = (Enum.TryParse<LabelPosition>(lp.Value.ToString(), true,out lablePos)) ? lablePos : default(LabelPosition);
             }
             OptionSetValue rm = target.GetAttributeValue<OptionSetValue>("spf_redirectmode");
             if (rm != null)
             {
                 RedirectMode redirectMode;
-                wf.RedirectMode = (Enum.TryParse<RedirectMode>(rm.Value.ToString(), true, out redirectMode)) ? (RedirectMode)redirectMode : default(RedirectMode);
+                wf.RedirectMode = (Enum.TryParse<RedirectMode>(rm.Value.ToString(), true, out redirectMode)) ? redirectMode : default(RedirectMode);
             }
             
             if (target.Contains("spf_linkbuttontext"))
@@ -829,7 +829,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             if (lp != null)
             {
                 LabelPosition lablePos;
-                wf.LabelPosition = (Enum.TryParse<LabelPosition>(lp.Value.ToString(), true, out lablePos)) ? (LabelPosition)lablePos : default(LabelPosition);
+                wf.LabelPosition = (Enum.TryParse<LabelPosition>(lp.Value.ToString(), true, out lablePos)) ? lablePos : default(LabelPosition);
                
             }
             else
@@ -841,7 +841,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 if (preLp != null)
                 {
                     LabelPosition preLablePos;
-                    wf.LabelPosition = (Enum.TryParse<LabelPosition>(preLp.Value.ToString(), true, out preLablePos)) ? (LabelPosition)preLablePos : default(LabelPosition);
+                    wf.LabelPosition = (Enum.TryParse<LabelPosition>(preLp.Value.ToString(), true, out preLablePos)) ? preLablePos : default(LabelPosition);
                 }
             }
 
@@ -849,7 +849,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             if (rm != null)
             {
                 RedirectMode redirectMode;
-                wf.RedirectMode = (Enum.TryParse<RedirectMode>(rm.Value.ToString(), true, out redirectMode)) ? (RedirectMode)redirectMode : default(RedirectMode);
+                wf.RedirectMode = (Enum.TryParse<RedirectMode>(rm.Value.ToString(), true, out redirectMode)) ? redirectMode : default(RedirectMode);
             }
             else
             {
@@ -857,7 +857,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 if (preRm != null)
                 {
                     RedirectMode redirectMode;
-                    wf.RedirectMode = (Enum.TryParse<RedirectMode>(preRm.Value.ToString(), true, out redirectMode)) ? (RedirectMode)redirectMode : default(RedirectMode);
+                    wf.RedirectMode = (Enum.TryParse<RedirectMode>(preRm.Value.ToString(), true, out redirectMode)) ? redirectMode : default(RedirectMode);
                 }
             }
 
@@ -943,7 +943,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 FieldType fieldType;
                 // As with the other option sets, any numeric text parses, including values that
                 // are not defined in FieldType.
-                ff.Type = Enum.TryParse<FieldType>(ffType.Value.ToString(), true, out fieldType) ? (FieldType)fieldType : default(FieldType);
+                ff.Type = Enum.TryParse<FieldType>(ffType.Value.ToString(), true, out fieldType) ? fieldType : default(FieldType);
             }
 
             if (target.Contains("spf_defaultvalue"))
@@ -1046,7 +1046,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
             if (ffType != null)
             {
                 FieldType fieldType;
-                ff.Type = Enum.TryParse<FieldType>(ffType.Value.ToString(), true, out fieldType) ? (FieldType)fieldType : default(FieldType);
+                ff.Type = Enum.TryParse<FieldType>(ffType.Value.ToString(), true, out fieldType) ? fieldType : default(FieldType);
 
             }
             else
@@ -1055,7 +1055,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Plugins
                 if (preFfType != null)
                 {
                     FieldType fieldType;
-                    ff.Type = Enum.TryParse<FieldType>(preFfType.Value.ToString(), true, out fieldType) ? (FieldType)fieldType : default(FieldType);
+                    ff.Type = Enum.TryParse<FieldType>(preFfType.Value.ToString(), true, out fieldType) ? fieldType : default(FieldType);
                 }
             }
 
