@@ -110,7 +110,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                 // Keeps only entities valid for Advanced Find, leaves out activitypointer, and
                 // sorts by the user's localized display name; an entity with no localized label
                 // throws here and the whole list is lost.
-                _allEntities = metaList.Where(e => ((EntityMetadata)e).IsValidForAdvancedFind != null && ((EntityMetadata)e).IsValidForAdvancedFind.Value && ((EntityMetadata)e).LogicalName != "activitypointer").OrderBy(e => ((EntityMetadata)e).DisplayName.UserLocalizedLabel.Label).ToList();
+                _allEntities = metaList.Where(e => e.IsValidForAdvancedFind != null && e.IsValidForAdvancedFind.Value && e.LogicalName != "activitypointer").OrderBy(e => e.DisplayName.UserLocalizedLabel.Label).ToList();
             }
             catch (Exception ex)
             {
