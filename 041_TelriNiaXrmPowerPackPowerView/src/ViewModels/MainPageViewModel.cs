@@ -939,21 +939,21 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             bool matchesLetter = true;
             // The result set wraps the dictionary, so every item handed to the filter is a
             // KeyValuePair keyed by record id.
-            KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem> selectedEntry = (KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem>) item;
+            KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem> entry = (KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem>) item;
             if (!string.IsNullOrWhiteSpace(this.filterText))
             {
                 bool nameHasText = true;
                 bool detailHasText = true;
                 bool regardingHasText = true;
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || (selectedEntry.Value.Name.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Name) || (entry.Value.Name.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     nameHasText = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || (selectedEntry.Value.Detail.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Detail) || (entry.Value.Detail.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     detailHasText = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || (selectedEntry.Value.Regarding.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Regarding) || (entry.Value.Regarding.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     regardingHasText = false;
                 }
@@ -970,15 +970,15 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 bool nameStartsWithLetter = true;
                 bool detailStartsWithLetter = true;
                 bool regardingStartsWithLetter = true;
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || !selectedEntry.Value.Name.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Name) || !entry.Value.Name.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     nameStartsWithLetter = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || !selectedEntry.Value.Detail.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Detail) || !entry.Value.Detail.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     detailStartsWithLetter = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || !selectedEntry.Value.Regarding.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Regarding) || !entry.Value.Regarding.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     regardingStartsWithLetter = false;
                 }
@@ -986,8 +986,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             }
             // Type matching uses EntityMeta.Equals, so the filter list must hold the same
             // EntityMeta instances the view items carry, or equality that compares them by value.
-            typeSelected = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(selectedEntry.Value.EntityMeta)) > 0;
-            statusSelected = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(selectedEntry.Value.Status)) > 0;
+            typeSelected = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(entry.Value.EntityMeta)) > 0;
+            statusSelected = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(entry.Value.Status)) > 0;
             // An item shows only if its type and its status are both ticked in the filter lists
             // and it passes the text and jump bar tests. With nothing ticked in either list, no
             // item passes, so an empty type or status list hides every row.
