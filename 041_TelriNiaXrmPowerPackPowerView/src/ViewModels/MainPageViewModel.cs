@@ -66,19 +66,19 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             // Rows are sorted newest modified first. The path runs through Value because the items
             // are KeyValuePairs.
             this.resultSet.SortDescriptions.Add(new System.ComponentModel.SortDescription("Value.ModifiedOnDate", System.ComponentModel.ListSortDirection.Descending));
-            List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> list = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>>();
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 12 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last12Months));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 6 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 90 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last90Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 30 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last30Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 7 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last7Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Yesterday", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Yesterday));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Today", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Today));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("All", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.All));
-            this.createdOnList = list;
+            List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> dateRanges = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>>();
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 12 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last12Months));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 6 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 90 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last90Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 30 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last30Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 7 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last7Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Yesterday", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Yesterday));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Today", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Today));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("All", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.All));
+            this.createdOnList = dateRanges;
             this.selectedCreatedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             // Both date pickers share one list instance, so a change to one list shows in both.
-            this.modifiedOnList = list;
+            this.modifiedOnList = dateRanges;
             this.selectedModifiedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             this.includeList = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>> { new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("This Record Only", TelriNia.Xrm.PowerPack.PowerView.Models.Include.ThisRecordOnly), new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("Related (Child) Records", TelriNia.Xrm.PowerPack.PowerView.Models.Include.RelatedChildRecords) };
             this.selectedInclude = Include.RelatedChildRecords;
@@ -607,10 +607,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             ItemCollection items = sender as ItemCollection;
             if (items != null)
             {
-                IEnumerable<ISelectableItem> source = items.Cast<ISelectableItem>();
+                IEnumerable<ISelectableItem> selectableItems = items.Cast<ISelectableItem>();
                 // The view refilters only when a submenu closes with at least one selection
                 // changed since it opened.
-                if (source.FirstOrDefault<ISelectableItem>(item => item.PreviousSelection != item.IsSelected) != null)
+                if (selectableItems.FirstOrDefault<ISelectableItem>(item => item.PreviousSelection != item.IsSelected) != null)
                 {
                     this.Filter();
                 }
