@@ -98,8 +98,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
         {
             // The sender must be a OneToManyQuery; this handler is only attached through
             // AttachQueryHandlers.
-            OneToManyQuery ctm = (OneToManyQuery)sender;
-            RaiseViewModelMessage(ViewModelMessageLevel.Error, "An error occurred retrieving child " + ctm.EntityMeta.DisplayName + ": " + ServiceUtility.ConvertToString(e.Exception));
+            OneToManyQuery query = (OneToManyQuery)sender;
+            RaiseViewModelMessage(ViewModelMessageLevel.Error, "An error occurred retrieving child " + query.EntityMeta.DisplayName + ": " + ServiceUtility.ConvertToString(e.Exception));
         }
         void RetrieveUserPrivilegesCallback(IAsyncResult asyncResult)
         {

@@ -201,7 +201,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 						{
 							if (resultCollection.Entities.Count > 0)
 							{
-								var uiParams = new ObservableCollection<object>();
+								var newRecordIds = new ObservableCollection<object>();
 								// The lock is static because callbacks from every node in the tree
 								// can run at once. They all share _resultSet and the filter lists.
 								lock (_executeLocker)
@@ -253,12 +253,12 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 											// Only ids added for the first time go to the
 											// children. Records seen before are not expanded
 											// again, which also stops loops between relationships.
-											uiParams.Add(thisRecord.Id);
+											newRecordIds.Add(thisRecord.Id);
 											_resultSet.Add(viewItem.ID, viewItem);
 										}
 									}
 								}
-								if (uiParams.Count > 0)
+								if (newRecordIds.Count > 0)
 								{
 									// Children start on the UI thread, outside the lock.
 									Deployment.Current.Dispatcher.BeginInvoke(() => 
@@ -270,7 +270,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 											// always are.
 											if (newInclude == Include.RelatedChildRecords || !child.EntityMeta.IsActivity)
 											{
-												child.Execute(uiParams, newCreatedOnCondition, newModifiedOnCondition, newInclude, newFilterTypes, newFilterStatus);
+												child.Execute(newRecordIds, newCreatedOnCondition, newModifiedOnCondition, newInclude, newFilterTypes, newFilterStatus);
 											}
 									    }
                                     });

@@ -95,10 +95,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.UserControls
 
         private static void OnShowMoreRecordsChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
-            PODataGrid _od = (PODataGrid)o;
+            PODataGrid dataGrid = (PODataGrid)o;
             // Property-changed callbacks are static, so the instance is recovered from the sender
             // to update its own panel.
-            _od.UpdateMoreRecordsVisibility((bool)e.NewValue);
+            dataGrid.UpdateMoreRecordsVisibility((bool)e.NewValue);
         }
 
         private void UpdateMoreRecordsVisibility(bool _visible)
