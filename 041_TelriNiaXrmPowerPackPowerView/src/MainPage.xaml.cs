@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView
                 }
                 else
                 {
-                    MessageBoxResult result = MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
+                    MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
                 }
             });
         }
@@ -118,7 +118,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView
 
         private void _readingPaneViewModel_ViewModelMessage(object sender, ViewModelMessageEventArgs e)
         {
-            MessageBoxResult result = MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
+            MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
         }
 
         private void _readingPaneViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)

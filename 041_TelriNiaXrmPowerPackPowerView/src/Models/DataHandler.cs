@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 
                 IOrganizationService svc = ServiceUtility.GetSoapService();
 
-                IAsyncResult result = svc.BeginExecute(orgRq, new AsyncCallback(RetrieveUserPrivilegesCallback), svc);
+                svc.BeginExecute(orgRq, new AsyncCallback(RetrieveUserPrivilegesCallback), svc);
             }
             catch (Exception ex)
             {
@@ -148,7 +148,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 
                 IOrganizationService svc = ServiceUtility.GetSoapService();
 
-                IAsyncResult result = svc.BeginRetrieveMultiple(query, new AsyncCallback(RetrieveConfigurationCallback), new object[] { svc, privilegeIds });
+                svc.BeginRetrieveMultiple(query, new AsyncCallback(RetrieveConfigurationCallback), new object[] { svc, privilegeIds });
             }
             catch (Exception ex)
             {

@@ -23,7 +23,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             HtmlWindow window = HtmlPage.Window;
             // Calls the page's own script function openObj with the type code and record id. Its
             // return value is not used.
-            object result = window.Invoke("openObj", type, id);
+            window.Invoke("openObj", type, id);
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             HtmlWindow window = HtmlPage.Window;
             // The second argument, 1, is passed to the page's openWindow function as the window
             // type.
-            object result = window.Invoke("openWindow", uri, 1);
+            window.Invoke("openWindow", uri, 1);
         }
 
         /// <summary>
@@ -42,8 +42,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
         /// </summary>
         public static void OpenHelp()
         {
-            HtmlWindow thisWindow =
-              HtmlPage.Window.Navigate(new Uri("http://dynamix.codeplex.com/documentation", UriKind.Absolute), "_blank");
+            HtmlPage.Window.Navigate(new Uri("http://dynamix.codeplex.com/documentation", UriKind.Absolute), "_blank");
         }
 
         /// <summary>
@@ -72,7 +71,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             string actUrl = "/" + etn + "/edit.aspx" + "?extraqs=" + extraqs + "&userdefaultchart=0";
             HtmlWindow window = HtmlPage.Window;
             // etc is passed to openWindow as the window type.
-            object result = window.Invoke("openWindow", actUrl, etc);
+            window.Invoke("openWindow", actUrl, etc);
         }
 
         /// <summary>
@@ -87,7 +86,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             string formUrl = "/work/quickcreate.aspx?etc=5&" + idQuery + typeQuery;
 
             HtmlWindow window = HtmlPage.Window;
-            object result = window.Invoke("openWindow", formUrl, 5);
+            window.Invoke("openWindow", formUrl, 5);
         }
 
         /// <summary>
