@@ -106,16 +106,16 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     var key = e.GetAttributeValue<string>(ATTRIBUTE_KEY) ?? "";
                     // Starts as true for every key except the mapping key; a match in the
                     // submitted list clears it again.
-                    var found = key != CONFIG_MAPPING;
+                    var shouldDelete = key != CONFIG_MAPPING;
                     foreach (var config in configList)
                     {
                         if (key == CONFIG_PREFIX + config.EntityName)
                         {
-                            found = false;
+                            shouldDelete = false;
                             break;
                         }
                     }
-                    if (found)
+                    if (shouldDelete)
                     {
                         adminService.Delete(CONFIG_ENTITY_NAME, e.Id);
                     }
@@ -349,10 +349,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         public static void RetrieveRelationships(string entityName, IOrganizationService adminService, out List<RelationshipMetadata> relationshipList)
         {
             relationshipList = new List<RelationshipMetadata>();
-            var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
-            entityFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
+            var relationshipFilter = new MetadataFilterExpression(LogicalOperator.And);
+            relationshipFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
 
-            var entityProperties = new MetadataPropertiesExpression
+            var relationshipProperties = new MetadataPropertiesExpression
             {
                 AllProperties = false,
                 PropertyNames = { "SchemaName", "ReferencedEntity", "ReferencedAttribute", "ReferencingEntity", "ReferencingAttribute", "Entity1LogicalName", "Entity1IntersectAttribute", "Entity2LogicalName", "Entity2IntersectAttribute", "IntersectEntityName" }
@@ -360,14 +360,14 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 
             var relationshipQuery = new RelationshipQueryExpression
             {
-                Criteria = entityFilter,
-                Properties = entityProperties
+                Criteria = relationshipFilter,
+                Properties = relationshipProperties
             };
 
-            var entityFilter2 = new MetadataFilterExpression(LogicalOperator.And);
-            entityFilter2.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
+            var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
 
-            var entityProperties2 = new MetadataPropertiesExpression
+            var entityProperties = new MetadataPropertiesExpression
             {
                 AllProperties = false,
                 PropertyNames = { "ManyToOneRelationships", "ManyToManyRelationships", "OneToManyRelationships" }
@@ -376,8 +376,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var entityQuerySearch = new EntityQueryExpression
             {
                 RelationshipQuery = relationshipQuery,
-                Criteria = entityFilter2,
-                Properties = entityProperties2
+                Criteria = entityFilter,
+                Properties = entityProperties
             };
             var retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest
             {
@@ -786,22 +786,22 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             }
                     else
                     {
-                var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
-                entityFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
-                var entityProperties = new MetadataPropertiesExpression
+                var relationshipFilter = new MetadataFilterExpression(LogicalOperator.And);
+                relationshipFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
+                var relationshipProperties = new MetadataPropertiesExpression
                 {
                     AllProperties = false,
                     PropertyNames = { "SchemaName", "ReferencedEntity", "ReferencedAttribute", "ReferencingEntity", "ReferencingAttribute" }
                 };
 
-                var entityFilter2 = new MetadataFilterExpression(LogicalOperator.And);
-                entityFilter2.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
+                var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+                entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
                 var relationshipQuery = new RelationshipQueryExpression
                 {
-                    Criteria = entityFilter,
-                    Properties = entityProperties
+                    Criteria = relationshipFilter,
+                    Properties = relationshipProperties
                 };
-                var entityProperties2 = new MetadataPropertiesExpression
+                var entityProperties = new MetadataPropertiesExpression
                 {
                     AllProperties = false,
                     PropertyNames = { "OneToManyRelationships" }
@@ -810,8 +810,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var entityQuerySearch = new EntityQueryExpression
                 {
                     RelationshipQuery = relationshipQuery,
-                    Criteria = entityFilter2,
-                    Properties = entityProperties2
+                    Criteria = entityFilter,
+                    Properties = entityProperties
                 };
                 var retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest
                 {
