@@ -299,9 +299,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var metadataList = new Dictionary<string, RelationshipMetadata>();
             // Every configured node, nested ones included, is flattened into a dictionary keyed by
             // schema name and type, so each relationship is resolved only once.
-            foreach (var one in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList ?? new List<RelatedEntity>()))
+            foreach (var relatedEntity in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList ?? new List<RelatedEntity>()))
             {
-                RetrieveMetadata(one, metadataList);
+                RetrieveMetadata(relatedEntity, metadataList);
             }
             relationshipMetadataList = new List<RelationshipMetadata>();
             GetRelationshipMetadataList(metadataList.Values.ToList(), relationshipMetadataList, adminService);
@@ -564,10 +564,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var relationshipMetadataDictionary = new Dictionary<string, List<RelationshipMetadata>>();
                 var attributeMetadataDictionary = new Dictionary<string, List<AttributeMetadata>>();
                 var readingPaneConfig = "";
-                foreach (var d in oldConfigEntities)
+                foreach (var oldConfigEntity in oldConfigEntities)
                 {
-                    var key = d.GetAttributeValue<string>(ATTRIBUTE_KEY);
-                    var value = d.GetAttributeValue<string>(ATTRIBUTE_VALUE);
+                    var key = oldConfigEntity.GetAttributeValue<string>(ATTRIBUTE_KEY);
+                    var value = oldConfigEntity.GetAttributeValue<string>(ATTRIBUTE_VALUE);
                     if (!string.IsNullOrWhiteSpace(key))
                         {
                         if (key.StartsWith(CONFIG_OLD_PREFIX))
@@ -598,13 +598,13 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 // when an old ReadingPane record exists.
                 if (attributeDictionary.Count > 0)
                 {
-                    var list = ReadingPaneService.ParseConfig(readingPaneConfig);
+                    var readingPaneList = ReadingPaneService.ParseConfig(readingPaneConfig);
                     foreach (var attribute in attributeDictionary.Values.ToList())
                     {
                         configMappingList.Add(new ConfigMapping
                         {
                             Attribute = attribute,
-                            ReadingPane = list.Where(c => c.EntityName == attribute.EntityName).FirstOrDefault()
+                            ReadingPane = readingPaneList.Where(c => c.EntityName == attribute.EntityName).FirstOrDefault()
                         });
                     }
                     var memoryStream = new MemoryStream();
@@ -1161,9 +1161,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 }
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        RetrieveMetadata(one, metadataList);
+                        RetrieveMetadata(child, metadataList);
                     }
                 }
             }
@@ -1178,9 +1178,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 entityNames.Add(relatedEntity.Entity2);
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        AddEntity(one, entityNames);
+                        AddEntity(child, entityNames);
                     }
                 }
             }
@@ -1203,9 +1203,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 }
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        GetAttributes(one, attributeList, schemaNameList);
+                        GetAttributes(child, attributeList, schemaNameList);
                     }
                 }
             }
