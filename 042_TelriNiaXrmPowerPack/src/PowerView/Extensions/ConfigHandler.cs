@@ -84,7 +84,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                             [ATTRIBUTE_KEY] = CONFIG_PREFIX + config.EntityName,
                             [ATTRIBUTE_VALUE] = config.ToJsonString()
                         };
-                        var guid = adminService.Create(entity);
+                        adminService.Create(entity);
                     }
                     else
                     {
@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                         [ATTRIBUTE_VALUE] = jsonString
                     };
-                    var guid = adminService.Create(entity);
+                    adminService.Create(entity);
                 }
                 else
                 {
@@ -195,7 +195,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     {
                         entityList = response.EntityMetadata.Select((e) =>
                         {
-                            var returnEntity = new EntityMetadata
+                            return new EntityMetadata
                             {
                                 DisplayName = GetLocalizedLabel(e.DisplayName),
                                 IconUrl = GetIconUrl(e),
@@ -205,7 +205,6 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                 PrimaryIdAttribute = e.PrimaryIdAttribute,
                                 StateCodes = GetState(e)
                             };
-                            return returnEntity;
                         }).ToList();
                         // Distinct labels across all entities. For example, two entities that both
                         // have "Active" and "Inactive" give just those two labels.
@@ -583,7 +582,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                         [ATTRIBUTE_KEY] = CONFIG_PREFIX + oneViewConfig.EntityName,
                                         [ATTRIBUTE_VALUE] = oneViewConfig.ToJsonString()
                                     };
-                                    var guid = adminService.Create(entity);
+                                    adminService.Create(entity);
                                 }
                                 catch { }
                             }
@@ -620,7 +619,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                             [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                             [ATTRIBUTE_VALUE] = jsonString
                         };
-                        var guid = adminService.Create(entity);
+                        adminService.Create(entity);
                 }
                     catch { }
             }
@@ -925,7 +924,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                 [ATTRIBUTE_KEY] = kvp.Key,
                                 [ATTRIBUTE_VALUE] = kvp.Value
                             };
-                            var guid = adminService.Create(entity);
+                            adminService.Create(entity);
                         }
                         catch { }
                     }
@@ -953,7 +952,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                         [ATTRIBUTE_VALUE] = mappingString
                     };
-                    var guid = adminService.Create(entity);
+                    adminService.Create(entity);
                 }
                 catch { }
             }
