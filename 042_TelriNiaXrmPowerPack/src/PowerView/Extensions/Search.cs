@@ -148,7 +148,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     var modifiedOn = "";
                     var inRange = false;
 
-                    foreach (Entity k in collection.Entities)
+                    foreach (Entity record in collection.Entities)
                     {
                         // The activity entity carries no createdon or modifiedon in its column
                         // set, so those dates are fetched per row from activitypointer in the else
@@ -158,22 +158,22 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         {
                             inRange = true;
                             
-                            createdDT = k.GetAttributeValue<DateTime>("createdon");
-                            modifiedDT = k.GetAttributeValue<DateTime>("modifiedon");
+                            createdDT = record.GetAttributeValue<DateTime>("createdon");
+                            modifiedDT = record.GetAttributeValue<DateTime>("modifiedon");
 
-                            createdOn = GetFormattedValue(k.GetAttributeValue<DateTime>("createdon"), "createdon", k);
-                            modifiedOn = GetFormattedValue(k.GetAttributeValue<DateTime>("modifiedon"), "modifiedon", k);
+                            createdOn = GetFormattedValue(record.GetAttributeValue<DateTime>("createdon"), "createdon", record);
+                            modifiedOn = GetFormattedValue(record.GetAttributeValue<DateTime>("modifiedon"), "modifiedon", record);
                         }
                         else
                         {
-                            var nQuery = new QueryExpression("activitypointer");
-                            var myactivity = k.GetAttributeValue<EntityReference>("activityid");
+                            var activityQuery = new QueryExpression("activitypointer");
+                            var myactivity = record.GetAttributeValue<EntityReference>("activityid");
                             // This assumes activityid is present on every row and that the lookup
                             // returns at least one activitypointer. A null reference or an empty
                             // collection would throw here.
-                            nQuery.Criteria.AddCondition("activityid", ConditionOperator.Equal, myactivity.Id);
-                            nQuery.ColumnSet = new ColumnSet(new string[] { "createdon", "modifiedon" }); //query for dates
-                            EntityCollection activities = service.RetrieveMultiple(nQuery);
+                            activityQuery.Criteria.AddCondition("activityid", ConditionOperator.Equal, myactivity.Id);
+                            activityQuery.ColumnSet = new ColumnSet(new string[] { "createdon", "modifiedon" }); //query for dates
+                            EntityCollection activities = service.RetrieveMultiple(activityQuery);
 
                             modifiedOn = GetFormattedValue(activities.Entities[0].GetAttributeValue<DateTime>("modifiedon"), "modifiedon", activities.Entities[0]);
                             createdOn = GetFormattedValue(activities.Entities[0].GetAttributeValue<DateTime>("createdon"), "createdon", activities.Entities[0]);
@@ -188,7 +188,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                             else if (searchQuery.DateFilter == "modifiedon") //we're searching for modified on
                                 inRange = InRange(modifiedDT, searchQuery.DateRange);
                             else
-                                inRange = InRange(k.GetAttributeValue<DateTime>(searchQuery.DateFilter), searchQuery.DateRange);
+                                inRange = InRange(record.GetAttributeValue<DateTime>(searchQuery.DateFilter), searchQuery.DateRange);
                         }
 
                         if (!inRange)
@@ -197,13 +197,13 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         Results.Add(new ResultItem()
                         {
                             // Set the result values
-                            Id = k.Id,
+                            Id = record.Id,
 
-                            Name = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Name) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, k),
-                            Detail = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Detail) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, k),
-                            DateText = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? null : GetFormattedValue(k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, k),
-                            Date = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? (DateTime?)null : k.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date) as DateTime?,
-                            Status = GetFormattedValue(k.GetAttributeValue<object>("statuscode"), "statuscode", k),
+                            Name = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Name) ? null : GetFormattedValue(record.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Name), searchQuery.SearchEntity.AttributeMapping.Name, record),
+                            Detail = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Detail) ? null : GetFormattedValue(record.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Detail), searchQuery.SearchEntity.AttributeMapping.Detail, record),
+                            DateText = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? null : GetFormattedValue(record.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date), searchQuery.SearchEntity.AttributeMapping.Date, record),
+                            Date = string.IsNullOrWhiteSpace(searchQuery.SearchEntity.AttributeMapping?.Date) ? (DateTime?)null : record.GetAttributeValue<object>(searchQuery.SearchEntity.AttributeMapping.Date) as DateTime?,
+                            Status = GetFormattedValue(record.GetAttributeValue<object>("statuscode"), "statuscode", record),
                             ModifiedOn = modifiedOn,
                             ModifiedOnDate = modifiedDT,
                             CreatedOn = createdOn,
@@ -491,8 +491,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         /// <returns></returns>
         private LinkEntity GetRelatedEntityQuery(SearchQuery searchQuery)
         {
-            var guid = searchQuery.OneViewId;
-            var attr = searchQuery.OneViewIdName;
+            var oneViewId = searchQuery.OneViewId;
+            var oneViewIdName = searchQuery.OneViewIdName;
             var entityList = searchQuery.SearchEntity.RelatedEntityList;
 
             LinkEntity linkEntity = null;
@@ -550,7 +550,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 // condition is placed there.
                 var linkQuery = link;
                 linkQuery.LinkCriteria = new FilterExpression();
-                linkQuery.LinkCriteria.Conditions.Add(new ConditionExpression(attr, ConditionOperator.Equal, guid));
+                linkQuery.LinkCriteria.Conditions.Add(new ConditionExpression(oneViewIdName, ConditionOperator.Equal, oneViewId));
 
                 linkEntity = le.LinkEntities[0];
             }
