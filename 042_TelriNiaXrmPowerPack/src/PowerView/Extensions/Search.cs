@@ -548,9 +548,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 
                 // After the loop, link is the deepest join, which is the central entity, so the id
                 // condition is placed there.
-                var linkQuery = link;
-                linkQuery.LinkCriteria = new FilterExpression();
-                linkQuery.LinkCriteria.Conditions.Add(new ConditionExpression(oneViewIdName, ConditionOperator.Equal, oneViewId));
+                link.LinkCriteria = new FilterExpression();
+                link.LinkCriteria.Conditions.Add(new ConditionExpression(oneViewIdName, ConditionOperator.Equal, oneViewId));
 
                 linkEntity = le.LinkEntities[0];
             }
