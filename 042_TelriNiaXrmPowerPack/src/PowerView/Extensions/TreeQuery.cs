@@ -59,24 +59,24 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             // A list entry is taken as the group link only when its own Entity1 and its
             // intersect's Entity2 both name the group entity; any other entry is assigned to
             // Related, so with several such entries the last one is used.
-            foreach (var relatedEntity1 in searchQuery.SearchEntity.RelatedEntityList)
+            foreach (var relatedEntity in searchQuery.SearchEntity.RelatedEntityList)
             {
-                if (relatedEntity1.Entity1 == OutlookGroupEntityName &&
-                    relatedEntity1.IntersectEntity.Entity2 == OutlookGroupEntityName)
+                if (relatedEntity.Entity1 == OutlookGroupEntityName &&
+                    relatedEntity.IntersectEntity.Entity2 == OutlookGroupEntityName)
                 {
-                    relatedCriteria.Entity1 = relatedEntity1.Entity1;
-                    relatedCriteria.Entity2 = relatedEntity1.Entity2;
-                    relatedCriteria.Attribute1 = relatedEntity1.Attribute1;
-                    relatedCriteria.Attribute2 = relatedEntity1.Attribute2;
-                    relatedSelect.Entity1 = relatedEntity1.IntersectEntity.Entity1;
-                    relatedSelect.Entity2 = relatedEntity1.IntersectEntity.Entity2;
-                    relatedSelect.Attribute1 = relatedEntity1.IntersectEntity.Attribute1;
-                    relatedSelect.Attribute2 = relatedEntity1.IntersectEntity.Attribute2;
+                    relatedCriteria.Entity1 = relatedEntity.Entity1;
+                    relatedCriteria.Entity2 = relatedEntity.Entity2;
+                    relatedCriteria.Attribute1 = relatedEntity.Attribute1;
+                    relatedCriteria.Attribute2 = relatedEntity.Attribute2;
+                    relatedSelect.Entity1 = relatedEntity.IntersectEntity.Entity1;
+                    relatedSelect.Entity2 = relatedEntity.IntersectEntity.Entity2;
+                    relatedSelect.Attribute1 = relatedEntity.IntersectEntity.Attribute1;
+                    relatedSelect.Attribute2 = relatedEntity.IntersectEntity.Attribute2;
                     outlookGroupEntity = true;
                 }
                 else
                 {
-                    Related = relatedEntity1;
+                    Related = relatedEntity;
                 }
             }
             // The group path builds its own query on relatedCriteria.Entity2 and ignores the Type
