@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     relatedCriteria.Attribute2, relatedCriteria.Attribute1, JoinOperator.Inner));
                 // Second hop: from the first linked entity into the intersect's Entity1, joining
                 // Attribute2 to Attribute1, and the parent id filter goes on this innermost link.
-                var ole = outlookGroupQuery.LinkEntities[0].AddLink(relatedSelect.Entity1, relatedSelect.Attribute2,
+                outlookGroupQuery.LinkEntities[0].AddLink(relatedSelect.Entity1, relatedSelect.Attribute2,
                     relatedSelect.Attribute1, JoinOperator.Inner);
                 var filter = new FilterExpression(LogicalOperator.And);
                 filter.Conditions.Add(new ConditionExpression(relatedSelect.Attribute1, ConditionOperator.Equal,
