@@ -202,14 +202,14 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         }
         private ConfigSaveRequest FromEntityStringToConfig(string strConfigJson)
         {
-            ConfigSaveRequest objReturn = null;
+            ConfigSaveRequest saveRequest = null;
             using (MemoryStream ms = new MemoryStream(System.Text.UnicodeEncoding.Unicode.GetBytes(strConfigJson)))
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ConfigSaveRequest));
 
-                objReturn = serializer.ReadObject(ms) as ConfigSaveRequest;
+                saveRequest = serializer.ReadObject(ms) as ConfigSaveRequest;
             }
-            return objReturn;
+            return saveRequest;
         }
     }
 }

@@ -40,10 +40,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 
                 var queryItem = GetReadingPaneQuery(readingPaneQueryJsonString);
 
-                var svcProvider = new ReadingPaneService(svc);
+                var readingPaneService = new ReadingPaneService(svc);
                 // Replaces the default response; this is the only path that can produce a
                 // successful result.
-                result = svcProvider.RetrieveRecord(queryItem.EntityId, queryItem.ConfigEntity);
+                result = readingPaneService.RetrieveRecord(queryItem.EntityId, queryItem.ConfigEntity);
             }
             catch (NoCurrentRegistrationException exRegistration)
             {
@@ -74,7 +74,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 
         ReadingPaneQuery GetReadingPaneQuery(string jsonString)
         {
-            ReadingPaneQuery task;
+            ReadingPaneQuery query;
 
             // UTF-16 bytes are used, and the JSON reader detects that encoding from the byte
             // stream. A null string throws here and ends up in the general catch.
@@ -83,10 +83,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var serializer = new DataContractJsonSerializer(typeof(ReadingPaneQuery));
                 // Yields null if the payload deserializes to another type, and a later member
                 // access on it then fails.
-                task = serializer.ReadObject(stream) as ReadingPaneQuery;
+                query = serializer.ReadObject(stream) as ReadingPaneQuery;
             }
 
-            return task;
+            return query;
         }
 
         static string Serialize(object obj)
