@@ -76,7 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration
                 error = error.Replace('"', '\'').Replace("\r\n", @"\n");
                 // Throwing inside the page shows the error through the browser's script error
                 // reporting.
-                Object result = HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " + error + "\");");
+                HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " + error + "\");");
             }
             catch (System.Exception)
             {

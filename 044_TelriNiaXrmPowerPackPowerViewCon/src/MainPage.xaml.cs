@@ -54,7 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration
              // message box is shown through the dispatcher.
              Deployment.Current.Dispatcher.BeginInvoke(() =>
              {
-                 MessageBoxResult result = MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
+                 MessageBox.Show(e.Message, e.Level.ToString(), MessageBoxButton.OK);
              });
         }
 

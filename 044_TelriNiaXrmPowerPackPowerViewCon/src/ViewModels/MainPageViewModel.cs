@@ -904,7 +904,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
                 if (recordConfig.Id.Equals(Guid.Empty))
                 {
                     // Remove unless it originally came from the server
-                    var success = _recordConfig.Remove(recordConfig);
+                    _recordConfig.Remove(recordConfig);
                 }
                 else
                 {
@@ -1124,7 +1124,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.ViewModels
             {
                 IOrganizationService organizationService = (IOrganizationService)result.AsyncState;
                 // The new record's Id is not kept. A later load reads the record from the server.
-                Guid entityId = organizationService.EndCreate(result);
+                organizationService.EndCreate(result);
 
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
