@@ -98,12 +98,12 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration
 
          private void MainTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
          {
-             TabControl _sender = (TabControl)sender;
-             TabItem si = (TabItem)_sender.SelectedItem;
+             TabControl tabControl = (TabControl)sender;
+             TabItem selectedTab = (TabItem)tabControl.SelectedItem;
 
              // Both spellings of the header are accepted, with and without a leading space; any
              // other tab leaves the view model uninitialized.
-             if (si.Header.ToString() == "Sequence View" || si.Header.ToString() == " Sequence View")
+             if (selectedTab.Header.ToString() == "Sequence View" || selectedTab.Header.ToString() == " Sequence View")
              {
                  _mainPageViewModel.Initialize();
              }

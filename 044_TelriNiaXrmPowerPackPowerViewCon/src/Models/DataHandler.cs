@@ -653,22 +653,22 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                                                         // and the record is marked Delete.
                                                         var childEntity = c.Attribute("name").Value;
 
-                                                        var emC = _metadata.Entities.Where(ce => ce.LogicalName == childEntity).FirstOrDefault();
-                                                        if (emC != null)
+                                                        var childMeta = _metadata.Entities.Where(ce => ce.LogicalName == childEntity).FirstOrDefault();
+                                                        if (childMeta != null)
                                                         {
-                                                            var eConfigC = _entitiesConfig.Where(ce => ce.Entity.Equals(emC)).FirstOrDefault();
-                                                            if (eConfigC == null)
+                                                            var childConfig = _entitiesConfig.Where(ce => ce.Entity.Equals(childMeta)).FirstOrDefault();
+                                                            if (childConfig == null)
                                                             {
-                                                                eConfigC = new EntityConfig();
-                                                                _entitiesConfig.Add(eConfigC);
+                                                                childConfig = new EntityConfig();
+                                                                _entitiesConfig.Add(childConfig);
                                                             }
 
-                                                            eConfigC.Entity = emC;
+                                                            childConfig.Entity = childMeta;
                                                             // A child whose nameattribute or detailattribute
                                                             // names no known attribute gets null, which
                                                             // GenerateXml writes back as an empty string.
-                                                            eConfigC.NameAttribute = emC.Attributes.Where(ce => ce.LogicalName == c.Attribute("nameattribute").Value).FirstOrDefault();
-                                                            eConfigC.DetailAttribute = emC.Attributes.Where(ce => ce.LogicalName == c.Attribute("detailattribute").Value).FirstOrDefault();
+                                                            childConfig.NameAttribute = childMeta.Attributes.Where(ce => ce.LogicalName == c.Attribute("nameattribute").Value).FirstOrDefault();
+                                                            childConfig.DetailAttribute = childMeta.Attributes.Where(ce => ce.LogicalName == c.Attribute("detailattribute").Value).FirstOrDefault();
                                                         }
                                                     }
                                                 }
@@ -681,18 +681,18 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                                                     {
                                                         var activityEntity = a.Attribute("name").Value;
 
-                                                        var acC = _metadata.Activities.Where(ce => ce.LogicalName == activityEntity).FirstOrDefault();
-                                                        if (acC != null)
+                                                        var activityMeta = _metadata.Activities.Where(ce => ce.LogicalName == activityEntity).FirstOrDefault();
+                                                        if (activityMeta != null)
                                                         {
                                                             // Activity selection lives in one shared list and is
                                                             // not stored per parent. Any layout that lists an
                                                             // activity marks it selected for all layouts.
-                                                            var avalue = _activitiesConfig.Where(ac => ac.Activity.Entity.Equals(acC)).FirstOrDefault();
-                                                            if (avalue != null)
+                                                            var activityConfig = _activitiesConfig.Where(ac => ac.Activity.Entity.Equals(activityMeta)).FirstOrDefault();
+                                                            if (activityConfig != null)
                                                             {
-                                                                avalue.IsSelected = true;
-                                                                avalue.Activity.NameAttribute = acC.Attributes.Where(ce => ce.LogicalName == a.Attribute("nameattribute").Value).FirstOrDefault();
-                                                                avalue.Activity.DetailAttribute = acC.Attributes.Where(ce => ce.LogicalName == a.Attribute("detailattribute").Value).FirstOrDefault();
+                                                                activityConfig.IsSelected = true;
+                                                                activityConfig.Activity.NameAttribute = activityMeta.Attributes.Where(ce => ce.LogicalName == a.Attribute("nameattribute").Value).FirstOrDefault();
+                                                                activityConfig.Activity.DetailAttribute = activityMeta.Attributes.Where(ce => ce.LogicalName == a.Attribute("detailattribute").Value).FirstOrDefault();
                                                             }
                                                         }
                                                     }
