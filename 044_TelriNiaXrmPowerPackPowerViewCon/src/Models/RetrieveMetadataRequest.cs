@@ -174,7 +174,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
         {
             // Each next step is queued on the UI dispatcher, so steps run one after another on
             // that thread and the callbacks never advance the position themselves.
-            System.Windows.Threading.DispatcherOperation sync = Deployment.Current.Dispatcher.BeginInvoke(this.Next);
+            Deployment.Current.Dispatcher.BeginInvoke(this.Next);
         }
 
         private void Next()
