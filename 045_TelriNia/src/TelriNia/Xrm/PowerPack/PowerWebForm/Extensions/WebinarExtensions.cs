@@ -147,7 +147,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         // WebinarMap then stays false.
                         if (Int32.TryParse(WebinarKey, out intWebKey))
                         {
-                            bool isSuccess = GetSingleRegistrants(WebinarId, pvdr, intWebKey);
+                            GetSingleRegistrants(WebinarId, pvdr, intWebKey);
                         }
                     }
                     this._success = true;
@@ -198,7 +198,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                 Entity eReGKey = new Entity("mp_webinarconfiguration");
                 eReGKey["mp_name"] = "EncryptionRGB";
                 eReGKey["mp_value"] = EncryptionRGB;
-                Guid guidRGBKey = service.Create(eReGKey);
+                service.Create(eReGKey);
             }
             else if (entityCollectionRgb.Entities.Count == 1 && entityCollectionRgb.Entities[0].GetAttributeValue<string>("mp_name") == "EncryptionRGB")
             {
@@ -396,7 +396,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                             {
                                 tracer.Trace("Creating a new record as the keys are not available.");
                                 eAccessToken["mp_name"] = "AccessTokenKey";
-                                Guid accessTokenGuid = service.Create(eAccessToken);
+                                service.Create(eAccessToken);
                             }
                             AccessTokenKey = objTokenResponse.accessToken;
                             tracer.Trace("Successfully Updated the new Access token");
@@ -445,7 +445,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         {
                             eAccessToken["mp_name"] = "AccessTokenKey";
                             eAccessToken["mp_value"] = objTokenResponse.accessToken;
-                            Guid accessTokenGuid = service.Create(eAccessToken);
+                            service.Create(eAccessToken);
                             tracer.Trace("Successfully Created the Acces Token record.");
                         }
 
@@ -607,17 +607,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                 {
                     // Stage orders are 1, 2 and 3, and all use serial 500. The last argument
                     // selects the approval option: 311060000, 311060001 or 311060002.
-                    Entity objWebinarEntity = CreateWebinarApprovalStatus(webinarId, "Approved", 1, 311060000, 500,
+                    CreateWebinarApprovalStatus(webinarId, "Approved", 1, 311060000, 500,
                         "Webinar is Approved", service, 311060000);
                 }
                 if (!isWebinarRegistered)
                 {
-                    Entity objWebinarEntity = CreateWebinarApprovalStatus(webinarId, "Registered", 2, 311060000, 500,
+                    CreateWebinarApprovalStatus(webinarId, "Registered", 2, 311060000, 500,
                         "Webinar is Registered", service, 311060001);
                 }
                 if (!isWebinarContacted)
                 {
-                    Entity objWebinarEntity = CreateWebinarApprovalStatus(webinarId, "Contacted", 3, 311060000, 500,
+                    CreateWebinarApprovalStatus(webinarId, "Contacted", 3, 311060000, 500,
                         "Webinar is Contacted", service, 311060002);
                 }
             }
@@ -649,7 +649,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     objWebinarStatus["mp_webinarstatus"] = new OptionSetValue(mp_webinarstatus);
                     objWebinarStatus["mp_approvalstatus"] = "";
                     objWebinarStatus["mp_webinarapproval"] = new OptionSetValue(webinarApproval);
-                    Guid inviteeGuid = service.Create(objWebinarStatus);
+                    service.Create(objWebinarStatus);
                 }
             }
             catch (Exception)
