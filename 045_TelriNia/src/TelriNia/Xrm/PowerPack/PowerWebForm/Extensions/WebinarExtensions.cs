@@ -633,7 +633,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
         /// created with auto-approval on and an empty approval status.
         /// </summary>
         private Entity CreateWebinarApprovalStatus(Guid webinarGuid, string name, int webinarOrder,
-            int mp_webinarstatus, int mp_webinarorderofapproval, string name1, IOrganizationService service, int webinarApproval)
+            int mp_webinarstatus, int mp_webinarorderofapproval, string description, IOrganizationService service, int webinarApproval)
         {
             Entity objWebinarStatus = new Entity("mp_webinarapprovalstatus");
             try
@@ -645,7 +645,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     objWebinarStatus["mp_name"] = name;
                     objWebinarStatus["mp_autoapproval"] = true;
                     objWebinarStatus["mp_serialno"] = mp_webinarorderofapproval;
-                    objWebinarStatus["mp_description"] = name1;
+                    objWebinarStatus["mp_description"] = description;
                     objWebinarStatus["mp_webinarstatus"] = new OptionSetValue(mp_webinarstatus);
                     objWebinarStatus["mp_approvalstatus"] = "";
                     objWebinarStatus["mp_webinarapproval"] = new OptionSetValue(webinarApproval);
