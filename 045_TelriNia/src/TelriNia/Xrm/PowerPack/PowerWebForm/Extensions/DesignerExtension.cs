@@ -539,7 +539,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             //Retrieve WebForm Data
             var webform = item.GetAttributeValue<EntityReference>("pp_webformid");
 
-            var objApp = new LandingPage
+            return new LandingPage
             {
                 Id = item.Id,
                 Name = item.GetAttributeValue<string>("pp_name"),
@@ -557,8 +557,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                 LogoImage = item.GetAttributeValue<string>("pp_logoimage"),
                 WebFormId = webform?.Id ?? Guid.Empty
             };
-
-            return objApp;
         }
 
         private LandingPageBullet ConvertEntityToLandingPageBullet(Entity item)
@@ -566,14 +564,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             //Retrieve LandingPage Data
             var landingPage = item.GetAttributeValue<EntityReference>("pp_landingpageid");
 
-            var objApp = new LandingPageBullet
+            return new LandingPageBullet
             {
                 BulletId = item.Id,
                 Bullet = item.GetAttributeValue<string>("pp_name"),
                 BulletLandingPageId = landingPage.Id
             };
-
-            return objApp;
         }
 
         private LandingPageFooter ConvertEntityToLandingPageFooter(Entity item)
@@ -581,15 +577,13 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
             //Retrieve LandingPage Data
             var landingPage = item.GetAttributeValue<EntityReference>("pp_landingpageid");
 
-            var objFooter = new LandingPageFooter
+            return new LandingPageFooter
             {
                 FooterId = item.Id,
                 FooterLinkText = item.GetAttributeValue<string>("pp_name"),
                 FooterLinkUrl = item.GetAttributeValue<string>("pp_footerlinkurl"),
                 FooterLandingPageId = landingPage.Id
             };
-
-            return objFooter;
         }
 
         private Entity GetLandingPageObject(IOrganizationService svc, ref string strErrorMessage, string strAction,
