@@ -227,10 +227,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                     case "NEW":
                     {
                         var data = strInput.Substring(strAction.Length + 1);
-                        var objApp = Deserialize<LandingPage>(data);
+                        var landingPage = Deserialize<LandingPage>(data);
 
                         //Prepare the LandingPage Object
-                        var entLandingPage = GetLandingPageObject(svc, ref _errorMessage, strAction, objApp);
+                        var entLandingPage = GetLandingPageObject(svc, ref _errorMessage, strAction, landingPage);
 
                         if (strAction == "NEW")
                         {
@@ -254,7 +254,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                             {
                                 svc.Update(entLandingPage);
                                 _success = true;
-                                _pageId = objApp.Id;
+                                _pageId = landingPage.Id;
                             }
                             catch (Exception ex)
                             {
@@ -265,7 +265,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         }
 
                         //Check the total Bullets to be Updated/Created
-                        foreach (LandingPageBullet bullet in objApp.BulletList)
+                        foreach (LandingPageBullet bullet in landingPage.BulletList)
                         {
                             //Prepare the Landing Page Object
                             var entLandingPageBullet =
@@ -339,7 +339,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         }
 
                         //Check the total Footers to be Updated/Created
-                        foreach (LandingPageFooter footer in objApp.FooterList)
+                        foreach (LandingPageFooter footer in landingPage.FooterList)
                         {
                             //Prepare the Landing Page Footer Object
                             var entLandingPageFooter =
@@ -739,7 +739,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
         }
 
         private string UploadPhoto(string strDir, string strFilter, LandingPageExtension.PhotoRecord photo,
-            string strSubDir, LandingPageExtension.ConfigParams strConfig)
+            string strSubDir, LandingPageExtension.ConfigParams config)
         {
             //Authenticate Service with Web Resource's Web Service for Save/Delete
             var channelFactory = BuildImageServiceWcf(strSubDir);
