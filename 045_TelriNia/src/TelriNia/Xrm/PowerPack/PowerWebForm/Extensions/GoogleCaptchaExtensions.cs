@@ -112,11 +112,11 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
 			}
 			tracingService.Trace("Extension.googleCaptchaSiteKey.strParams value = " + googleCaptchaSiteKey);
 		}
-		private string GetErrorMessage(Exception e1)
+		private string GetErrorMessage(Exception ex)
 		{
 			string message = "";
-			if (e1.InnerException != null) message = e1.InnerException.Message;
-			else message = e1.Message;
+			if (ex.InnerException != null) message = ex.InnerException.Message;
+			else message = ex.Message;
 			return message;
 		}
 	}
