@@ -113,7 +113,7 @@ public class GoToWebinarApi
             // Blocks on the result, so a failure arrives wrapped in an AggregateException.
             HttpResponseMessage response = http.SendAsync(request).Result;//response with a 401 or 500 will not throw an exception
             // Throws HttpRequestException for any status outside 200 to 299.
-            var ensureSuccess = response.EnsureSuccessStatusCode();//will throw an exception unless 200
+            response.EnsureSuccessStatusCode();//will throw an exception unless 200
             string membersJson = response.Content.ReadAsStringAsync().Result;
 
             // If the body does not parse, the empty AuthResponse created above is returned and
@@ -148,7 +148,7 @@ public class GoToWebinarApi
             string response_url = string.Format(G2WAPI_REST_WEBINAR, organizerKey);
 
             HttpResponseMessage response = http.GetAsync(response_url).Result;//response with a 401 or 500 will not throw an exception
-            var ensureSuccess = response.EnsureSuccessStatusCode();//will throw an exception unless 200
+            response.EnsureSuccessStatusCode();//will throw an exception unless 200
             string responseJson = response.Content.ReadAsStringAsync().Result;
 
             var tryresult = TryParseJSON<List<Webinar>>(responseJson);
@@ -188,7 +188,7 @@ public class GoToWebinarApi
             string data = ToJSONString(registrant);
 
             HttpResponseMessage response = http.PostAsync(response_url, new StringContent(data, Encoding.UTF8, "application/json")).Result;//response with a 401 or 500 will not throw an exception
-            var ensureSuccess = response.EnsureSuccessStatusCode();//will throw an exception unless 200
+            response.EnsureSuccessStatusCode();//will throw an exception unless 200
             string membersJson = response.Content.ReadAsStringAsync().Result;
         }
         catch (Exception ex) { throw; }
