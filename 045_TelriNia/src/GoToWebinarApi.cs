@@ -114,11 +114,11 @@ public class GoToWebinarApi
             HttpResponseMessage response = http.SendAsync(request).Result;//response with a 401 or 500 will not throw an exception
             // Throws HttpRequestException for any status outside 200 to 299.
             response.EnsureSuccessStatusCode();//will throw an exception unless 200
-            string membersJson = response.Content.ReadAsStringAsync().Result;
+            string responseJson = response.Content.ReadAsStringAsync().Result;
 
             // If the body does not parse, the empty AuthResponse created above is returned and
             // nothing is thrown.
-            var authResult = TryParseJSON<AuthResponse>(membersJson);
+            var authResult = TryParseJSON<AuthResponse>(responseJson);
             if (authResult.Success)
             {
                 authResponse = authResult.Data;
@@ -189,7 +189,7 @@ public class GoToWebinarApi
 
             HttpResponseMessage response = http.PostAsync(response_url, new StringContent(data, Encoding.UTF8, "application/json")).Result;//response with a 401 or 500 will not throw an exception
             response.EnsureSuccessStatusCode();//will throw an exception unless 200
-            string membersJson = response.Content.ReadAsStringAsync().Result;
+            string responseJson = response.Content.ReadAsStringAsync().Result;
         }
         catch (Exception ex) { throw; }
     }
