@@ -8,7 +8,7 @@ namespace Payloads
 {
     internal static class WebFormServiceHelper
     {
-        private static volatile string _solutionUrl;
+        private static volatile string _serviceUrl;
         private static object locky = new object();
 
         /// <summary>
@@ -16,8 +16,8 @@ namespace Payloads
         /// </summary>
         public static string GetServiceUrl(IOrganizationService service)
         {
-            _solutionUrl = QueryServiceUrl(service);
-            return _solutionUrl;
+            _serviceUrl = QueryServiceUrl(service);
+            return _serviceUrl;
         }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Payloads
         /// </summary>
         public static string QueryServiceUrl(IOrganizationService service)
         {
-            string solutionUrl = null;
+            string serviceUrl = null;
 
             var query = "<fetch><entity name='powerpackwebformserviceurl' /></fetch>";
             
@@ -45,9 +45,9 @@ namespace Payloads
                 if (!value.EndsWith("/"))
                     value += "/";
 
-                solutionUrl = value;
+                serviceUrl = value;
             }
-            return solutionUrl;
+            return serviceUrl;
         }
 
         /// <summary>
