@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
             // Set to true only after a matching record is found and cleared again once the create
             // returns, so the catch block sees true only when the create step failed.
-            bool isRecordNew = false;
+            bool isCreatePending = false;
             // The InputParameters collection contains all the data passed in the message request.
             try
             {
@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     // Only the first match is used, even when several are returned.
                     if (optInCollection.Entities.Count >= 1)
                     {
-                        isRecordNew = true;
+                        isCreatePending = true;
                         Entity[] optInArray = optInCollection.Entities.ToArray();
                         if (optInArray[0] != null)
                         {
@@ -100,7 +100,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             if (entity.Contains("powerdx_email"))
                             {
                                 CreateNewActivityDetail(entity.GetAttributeValue<string>("powerdx_email"), optInArray[0].GetAttributeValue<EntityReference>("telrinia_optin"), serviceProxy);
-                                isRecordNew = false;
+                                isCreatePending = false;
                             }
                             else
                                 throw new InvalidPluginExecutionException("Could not find email address in Field");
@@ -113,7 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             {
                 // The full exception, stack included, goes only to the trace log.
                 tracer.Trace("Plugin exception: {0}", new object[] { ex.ToString() });
-                if (isRecordNew)
+                if (isCreatePending)
                     tracer.Trace("Removing transaction.", new object[0]);
 
                 // Rethrowing fails the message, and the caller receives just the message text.
