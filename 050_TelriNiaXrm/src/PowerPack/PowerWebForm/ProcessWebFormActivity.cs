@@ -56,11 +56,11 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     trace.Trace("POST Converted...");
                     // Assumes the Target carries ppfm_state; if it is absent, GetAttributeValue
                     // returns null and .Value throws, and the catch then marks the post denied.
-                    var raw = post.GetAttributeValue<OptionSetValue>("ppfm_state").Value;
+                    var postState = post.GetAttributeValue<OptionSetValue>("ppfm_state").Value;
 
                     // State 311060002 is handled on its own and returns, so it never reaches the
                     // attachment path below.
-                    if (raw == 311060002)
+                    if (postState == 311060002)
                     {
                         trace.Trace("Process Selected...creating post activity");
                         trace.Trace($"Retrieving post ID: {context.PrimaryEntityId}");
@@ -75,10 +75,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     }
                     // Only states 311060001 and 311060003 get past this check; every other state
                     // exits without changes.
-                    if (raw != 311060001)
+                    if (postState != 311060001)
                     {
                         trace.Trace("POST state is not pending...");
-                        if (raw != 311060003)
+                        if (postState != 311060003)
                         {
                             trace.Trace("POST state is not set for attachment processing...");
                             trace.Trace("No action required for POST state...exiting plugin...");
@@ -86,7 +86,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                         }
                     }
 
-                    trace.Trace($"POST state = {raw}");
+                    trace.Trace($"POST state = {postState}");
                     trace.Trace($"Retrieving post ID: {context.PrimaryEntityId}");
                     // ppfm_name is listed twice; the retrieved record is what
                     // PowerWebformExtension works on.
