@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 
                 IOrganizationService svc = ServiceUtility.GetSoapService();
 
-                IAsyncResult result = svc.BeginExecute(orgRq, new AsyncCallback(RetrieveUserPrivilegesCallback), svc);
+                svc.BeginExecute(orgRq, new AsyncCallback(RetrieveUserPrivilegesCallback), svc);
             }
             catch (Exception ex)
             {
@@ -98,8 +98,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
         {
             // The sender must be a OneToManyQuery; this handler is only attached through
             // AttachQueryHandlers.
-            OneToManyQuery ctm = (OneToManyQuery)sender;
-            RaiseViewModelMessage(ViewModelMessageLevel.Error, "An error occurred retrieving child " + ctm.EntityMeta.DisplayName + ": " + ServiceUtility.ConvertToString(e.Exception));
+            OneToManyQuery query = (OneToManyQuery)sender;
+            RaiseViewModelMessage(ViewModelMessageLevel.Error, "An error occurred retrieving child " + query.EntityMeta.DisplayName + ": " + ServiceUtility.ConvertToString(e.Exception));
         }
         void RetrieveUserPrivilegesCallback(IAsyncResult asyncResult)
         {
@@ -148,7 +148,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Models
 
                 IOrganizationService svc = ServiceUtility.GetSoapService();
 
-                IAsyncResult result = svc.BeginRetrieveMultiple(query, new AsyncCallback(RetrieveConfigurationCallback), new object[] { svc, privilegeIds });
+                svc.BeginRetrieveMultiple(query, new AsyncCallback(RetrieveConfigurationCallback), new object[] { svc, privilegeIds });
             }
             catch (Exception ex)
             {

@@ -66,19 +66,19 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             // Rows are sorted newest modified first. The path runs through Value because the items
             // are KeyValuePairs.
             this.resultSet.SortDescriptions.Add(new System.ComponentModel.SortDescription("Value.ModifiedOnDate", System.ComponentModel.ListSortDirection.Descending));
-            List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> list = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>>();
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 12 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last12Months));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 6 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 90 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last90Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 30 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last30Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 7 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last7Days));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Yesterday", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Yesterday));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Today", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Today));
-            list.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("All", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.All));
-            this.createdOnList = list;
+            List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>> dateRanges = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>>();
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 12 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last12Months));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 6 Months", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 90 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last90Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 30 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last30Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Last 7 Days", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last7Days));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Yesterday", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Yesterday));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("Today", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Today));
+            dateRanges.Add(new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.DateRange>("All", TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.All));
+            this.createdOnList = dateRanges;
             this.selectedCreatedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             // Both date pickers share one list instance, so a change to one list shows in both.
-            this.modifiedOnList = list;
+            this.modifiedOnList = dateRanges;
             this.selectedModifiedOn = TelriNia.Xrm.PowerPack.PowerView.Models.DateRange.Last6Months;
             this.includeList = new List<KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>> { new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("This Record Only", TelriNia.Xrm.PowerPack.PowerView.Models.Include.ThisRecordOnly), new KeyValuePair<string, TelriNia.Xrm.PowerPack.PowerView.Models.Include>("Related (Child) Records", TelriNia.Xrm.PowerPack.PowerView.Models.Include.RelatedChildRecords) };
             this.selectedInclude = Include.RelatedChildRecords;
@@ -607,10 +607,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             ItemCollection items = sender as ItemCollection;
             if (items != null)
             {
-                IEnumerable<ISelectableItem> source = items.Cast<ISelectableItem>();
+                IEnumerable<ISelectableItem> selectableItems = items.Cast<ISelectableItem>();
                 // The view refilters only when a submenu closes with at least one selection
                 // changed since it opened.
-                if (source.FirstOrDefault<ISelectableItem>(item => item.PreviousSelection != item.IsSelected) != null)
+                if (selectableItems.FirstOrDefault<ISelectableItem>(item => item.PreviousSelection != item.IsSelected) != null)
                 {
                     this.Filter();
                 }
@@ -939,21 +939,21 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             bool matchesLetter = true;
             // The result set wraps the dictionary, so every item handed to the filter is a
             // KeyValuePair keyed by record id.
-            KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem> selectedEntry = (KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem>) item;
+            KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem> entry = (KeyValuePair<Guid, TelriNia.Xrm.PowerPack.PowerView.Models.ViewItem>) item;
             if (!string.IsNullOrWhiteSpace(this.filterText))
             {
                 bool nameHasText = true;
                 bool detailHasText = true;
                 bool regardingHasText = true;
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || (selectedEntry.Value.Name.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Name) || (entry.Value.Name.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     nameHasText = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || (selectedEntry.Value.Detail.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Detail) || (entry.Value.Detail.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     detailHasText = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || (selectedEntry.Value.Regarding.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
+                if (string.IsNullOrWhiteSpace(entry.Value.Regarding) || (entry.Value.Regarding.IndexOf(this.filterText, StringComparison.InvariantCultureIgnoreCase) < 0))
                 {
                     regardingHasText = false;
                 }
@@ -970,15 +970,15 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
                 bool nameStartsWithLetter = true;
                 bool detailStartsWithLetter = true;
                 bool regardingStartsWithLetter = true;
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Name) || !selectedEntry.Value.Name.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Name) || !entry.Value.Name.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     nameStartsWithLetter = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Detail) || !selectedEntry.Value.Detail.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Detail) || !entry.Value.Detail.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     detailStartsWithLetter = false;
                 }
-                if (string.IsNullOrWhiteSpace(selectedEntry.Value.Regarding) || !selectedEntry.Value.Regarding.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
+                if (string.IsNullOrWhiteSpace(entry.Value.Regarding) || !entry.Value.Regarding.StartsWith(this.jumpBarLetter, StringComparison.InvariantCultureIgnoreCase))
                 {
                     regardingStartsWithLetter = false;
                 }
@@ -986,8 +986,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.ViewModels
             }
             // Type matching uses EntityMeta.Equals, so the filter list must hold the same
             // EntityMeta instances the view items carry, or equality that compares them by value.
-            typeSelected = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(selectedEntry.Value.EntityMeta)) > 0;
-            statusSelected = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(selectedEntry.Value.Status)) > 0;
+            typeSelected = this.filterTypeList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterTypeItem>(x => x.IsSelected && x.EntityMeta.Equals(entry.Value.EntityMeta)) > 0;
+            statusSelected = this.filterStatusList.Count<TelriNia.Xrm.PowerPack.PowerView.Models.FilterStatusItem>(x => x.IsSelected && x.Status.Equals(entry.Value.Status)) > 0;
             // An item shows only if its type and its status are both ticked in the filter lists
             // and it passes the text and jump bar tests. With nothing ticked in either list, no
             // item passes, so an empty type or status list hides every row.

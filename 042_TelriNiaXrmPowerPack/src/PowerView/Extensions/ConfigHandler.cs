@@ -84,7 +84,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                             [ATTRIBUTE_KEY] = CONFIG_PREFIX + config.EntityName,
                             [ATTRIBUTE_VALUE] = config.ToJsonString()
                         };
-                        var guid = adminService.Create(entity);
+                        adminService.Create(entity);
                     }
                     else
                     {
@@ -106,16 +106,16 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     var key = e.GetAttributeValue<string>(ATTRIBUTE_KEY) ?? "";
                     // Starts as true for every key except the mapping key; a match in the
                     // submitted list clears it again.
-                    var found = key != CONFIG_MAPPING;
+                    var shouldDelete = key != CONFIG_MAPPING;
                     foreach (var config in configList)
                     {
                         if (key == CONFIG_PREFIX + config.EntityName)
                         {
-                            found = false;
+                            shouldDelete = false;
                             break;
                         }
                     }
-                    if (found)
+                    if (shouldDelete)
                     {
                         adminService.Delete(CONFIG_ENTITY_NAME, e.Id);
                     }
@@ -151,7 +151,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                         [ATTRIBUTE_VALUE] = jsonString
                     };
-                    var guid = adminService.Create(entity);
+                    adminService.Create(entity);
                 }
                 else
                 {
@@ -195,7 +195,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                     {
                         entityList = response.EntityMetadata.Select((e) =>
                         {
-                            var returnEntity = new EntityMetadata
+                            return new EntityMetadata
                             {
                                 DisplayName = GetLocalizedLabel(e.DisplayName),
                                 IconUrl = GetIconUrl(e),
@@ -205,7 +205,6 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                 PrimaryIdAttribute = e.PrimaryIdAttribute,
                                 StateCodes = GetState(e)
                             };
-                            return returnEntity;
                         }).ToList();
                         // Distinct labels across all entities. For example, two entities that both
                         // have "Active" and "Inactive" give just those two labels.
@@ -299,9 +298,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var metadataList = new Dictionary<string, RelationshipMetadata>();
             // Every configured node, nested ones included, is flattened into a dictionary keyed by
             // schema name and type, so each relationship is resolved only once.
-            foreach (var one in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList ?? new List<RelatedEntity>()))
+            foreach (var relatedEntity in entityOneViewConfigList.SelectMany(m => m.RelatedEntityList ?? new List<RelatedEntity>()))
             {
-                RetrieveMetadata(one, metadataList);
+                RetrieveMetadata(relatedEntity, metadataList);
             }
             relationshipMetadataList = new List<RelationshipMetadata>();
             GetRelationshipMetadataList(metadataList.Values.ToList(), relationshipMetadataList, adminService);
@@ -349,10 +348,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
         public static void RetrieveRelationships(string entityName, IOrganizationService adminService, out List<RelationshipMetadata> relationshipList)
         {
             relationshipList = new List<RelationshipMetadata>();
-            var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
-            entityFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
+            var relationshipFilter = new MetadataFilterExpression(LogicalOperator.And);
+            relationshipFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
 
-            var entityProperties = new MetadataPropertiesExpression
+            var relationshipProperties = new MetadataPropertiesExpression
             {
                 AllProperties = false,
                 PropertyNames = { "SchemaName", "ReferencedEntity", "ReferencedAttribute", "ReferencingEntity", "ReferencingAttribute", "Entity1LogicalName", "Entity1IntersectAttribute", "Entity2LogicalName", "Entity2IntersectAttribute", "IntersectEntityName" }
@@ -360,14 +359,14 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
 
             var relationshipQuery = new RelationshipQueryExpression
             {
-                Criteria = entityFilter,
-                Properties = entityProperties
+                Criteria = relationshipFilter,
+                Properties = relationshipProperties
             };
 
-            var entityFilter2 = new MetadataFilterExpression(LogicalOperator.And);
-            entityFilter2.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
+            var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
 
-            var entityProperties2 = new MetadataPropertiesExpression
+            var entityProperties = new MetadataPropertiesExpression
             {
                 AllProperties = false,
                 PropertyNames = { "ManyToOneRelationships", "ManyToManyRelationships", "OneToManyRelationships" }
@@ -376,8 +375,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             var entityQuerySearch = new EntityQueryExpression
             {
                 RelationshipQuery = relationshipQuery,
-                Criteria = entityFilter2,
-                Properties = entityProperties2
+                Criteria = entityFilter,
+                Properties = entityProperties
             };
             var retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest
             {
@@ -564,10 +563,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var relationshipMetadataDictionary = new Dictionary<string, List<RelationshipMetadata>>();
                 var attributeMetadataDictionary = new Dictionary<string, List<AttributeMetadata>>();
                 var readingPaneConfig = "";
-                foreach (var d in oldConfigEntities)
+                foreach (var oldConfigEntity in oldConfigEntities)
                 {
-                    var key = d.GetAttributeValue<string>(ATTRIBUTE_KEY);
-                    var value = d.GetAttributeValue<string>(ATTRIBUTE_VALUE);
+                    var key = oldConfigEntity.GetAttributeValue<string>(ATTRIBUTE_KEY);
+                    var value = oldConfigEntity.GetAttributeValue<string>(ATTRIBUTE_VALUE);
                     if (!string.IsNullOrWhiteSpace(key))
                         {
                         if (key.StartsWith(CONFIG_OLD_PREFIX))
@@ -583,7 +582,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                         [ATTRIBUTE_KEY] = CONFIG_PREFIX + oneViewConfig.EntityName,
                                         [ATTRIBUTE_VALUE] = oneViewConfig.ToJsonString()
                                     };
-                                    var guid = adminService.Create(entity);
+                                    adminService.Create(entity);
                                 }
                                 catch { }
                             }
@@ -598,13 +597,13 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 // when an old ReadingPane record exists.
                 if (attributeDictionary.Count > 0)
                 {
-                    var list = ReadingPaneService.ParseConfig(readingPaneConfig);
+                    var readingPaneList = ReadingPaneService.ParseConfig(readingPaneConfig);
                     foreach (var attribute in attributeDictionary.Values.ToList())
                     {
                         configMappingList.Add(new ConfigMapping
                         {
                             Attribute = attribute,
-                            ReadingPane = list.Where(c => c.EntityName == attribute.EntityName).FirstOrDefault()
+                            ReadingPane = readingPaneList.Where(c => c.EntityName == attribute.EntityName).FirstOrDefault()
                         });
                     }
                     var memoryStream = new MemoryStream();
@@ -620,7 +619,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                             [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                             [ATTRIBUTE_VALUE] = jsonString
                         };
-                        var guid = adminService.Create(entity);
+                        adminService.Create(entity);
                 }
                     catch { }
             }
@@ -786,22 +785,22 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             }
                     else
                     {
-                var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
-                entityFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
-                var entityProperties = new MetadataPropertiesExpression
+                var relationshipFilter = new MetadataFilterExpression(LogicalOperator.And);
+                relationshipFilter.Conditions.Add(new MetadataConditionExpression("iscustomizable", MetadataConditionOperator.Equals, true));
+                var relationshipProperties = new MetadataPropertiesExpression
                 {
                     AllProperties = false,
                     PropertyNames = { "SchemaName", "ReferencedEntity", "ReferencedAttribute", "ReferencingEntity", "ReferencingAttribute" }
                 };
 
-                var entityFilter2 = new MetadataFilterExpression(LogicalOperator.And);
-                entityFilter2.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
+                var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+                entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, entityName));
                 var relationshipQuery = new RelationshipQueryExpression
                 {
-                    Criteria = entityFilter,
-                    Properties = entityProperties
+                    Criteria = relationshipFilter,
+                    Properties = relationshipProperties
                 };
-                var entityProperties2 = new MetadataPropertiesExpression
+                var entityProperties = new MetadataPropertiesExpression
                 {
                     AllProperties = false,
                     PropertyNames = { "OneToManyRelationships" }
@@ -810,8 +809,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var entityQuerySearch = new EntityQueryExpression
                 {
                     RelationshipQuery = relationshipQuery,
-                    Criteria = entityFilter2,
-                    Properties = entityProperties2
+                    Criteria = entityFilter,
+                    Properties = entityProperties
                 };
                 var retrieveMetadataChangesRequest = new RetrieveMetadataChangesRequest
                 {
@@ -925,7 +924,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                                 [ATTRIBUTE_KEY] = kvp.Key,
                                 [ATTRIBUTE_VALUE] = kvp.Value
                             };
-                            var guid = adminService.Create(entity);
+                            adminService.Create(entity);
                         }
                         catch { }
                     }
@@ -953,7 +952,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                         [ATTRIBUTE_KEY] = CONFIG_MAPPING,
                         [ATTRIBUTE_VALUE] = mappingString
                     };
-                    var guid = adminService.Create(entity);
+                    adminService.Create(entity);
                 }
                 catch { }
             }
@@ -1161,9 +1160,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 }
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        RetrieveMetadata(one, metadataList);
+                        RetrieveMetadata(child, metadataList);
                     }
                 }
             }
@@ -1178,9 +1177,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 entityNames.Add(relatedEntity.Entity2);
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        AddEntity(one, entityNames);
+                        AddEntity(child, entityNames);
                     }
                 }
             }
@@ -1203,9 +1202,9 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 }
                 if (relatedEntity.Related != null)
                 {
-                    foreach (var one in relatedEntity.Related)
+                    foreach (var child in relatedEntity.Related)
                     {
-                        GetAttributes(one, attributeList, schemaNameList);
+                        GetAttributes(child, attributeList, schemaNameList);
                     }
                 }
             }
