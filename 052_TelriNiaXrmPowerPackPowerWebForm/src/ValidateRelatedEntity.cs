@@ -68,7 +68,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ValidateRelatedEntity
 
                         //take the pre image of the record we are updating to check the regarding
                         var postImage = new Entity();
-                        postImage = (Entity)context.PreEntityImages["pre"];
+                        postImage = context.PreEntityImages["pre"];
 
                         if (postImage.Contains("new_entityname")) //pre regarding is = to updated regarding - no changes
                         {
