@@ -177,7 +177,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
             List<string> UTMDomains = new List<string>();
 
             // Reads every poc_utmdomain record, with only its name.
-            EntityCollection ec = service.RetrieveMultiple((Microsoft.Xrm.Sdk.Query.QueryBase)new FetchExpression(@"<fetch>
+            EntityCollection ec = service.RetrieveMultiple(new FetchExpression(@"<fetch>
                                                             <entity name='poc_utmdomain'>
                                                                 <attribute name='poc_name' />
                                                             </entity>

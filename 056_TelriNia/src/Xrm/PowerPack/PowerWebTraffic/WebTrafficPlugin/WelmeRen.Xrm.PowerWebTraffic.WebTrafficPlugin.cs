@@ -28,7 +28,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
 
             // Requires a post image registered under the name "image"; a missing image throws
             // KeyNotFoundException.
-            entity = (Entity)context.PostEntityImages["image"];
+            entity = context.PostEntityImages["image"];
 
             if (entity.LogicalName != "ppds_pwt_configuration") throw new InvalidPluginExecutionException("Content's Entity is not a Configuration record; update operation cancelled.");
 
