@@ -93,14 +93,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     // Only these columns are fetched. Any attribute that is read from
                     // relatedEntity later must appear in this list, or Contains will report it as
                     // absent.
-                    string[] val = new string[] { "poc_name", "poc_opt311060000", "poc_opt311060001", "poc_opt311060002", "poc_opt311060004", StringTable.GetString(1465), "poc_emailaddress", "poc_city" };
+                    string[] detailColumns = new string[] { "poc_name", "poc_opt311060000", "poc_opt311060001", "poc_opt311060002", "poc_opt311060004", StringTable.GetString(1465), "poc_emailaddress", "poc_city" };
 
 
 
                     if (logger.IsInfoEnabled)
                         logger.Info(Generic + "Getting Associated (1:N) Relationship Records with activity detail id = " + objActivityDetail.Id.ToString() + "....");
 
-                    Entity relatedEntity = service.Retrieve(objActivityDetail.LogicalName, objActivityDetail.Id, new ColumnSet(val));
+                    Entity relatedEntity = service.Retrieve(objActivityDetail.LogicalName, objActivityDetail.Id, new ColumnSet(detailColumns));
 
                     if (logger.IsInfoEnabled)
                         logger.Info(Generic + "Associated (1:N) Relationship Records were found related with account ID = " + objActivityDetail.Id);
@@ -146,7 +146,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // Both values stay empty strings when their columns are missing or
                             // null, and they are passed to CreateRegistrant as they are.
                             string strWebinarID = "";
-                            string activitytoken = "";
+                            string organizerKey = "";
                             if (relatedEntity.Contains("poc_emailaddress"))
                             {
                                 if (relatedEntity.Attributes["poc_emailaddress"] != null)
@@ -159,8 +159,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             {
                                 if (relatedEntity.Attributes["poc_city"] != null)
                                 {
-                                    activitytoken = (string)relatedEntity.Attributes["poc_city"];
-                                    tracingService.Trace("activitytoken == {0}", activitytoken);
+                                    organizerKey = (string)relatedEntity.Attributes["poc_city"];
+                                    tracingService.Trace("activitytoken == {0}", organizerKey);
                                 }
                             }
                             Registrant objRegistrant = GetRegistrantModel(DataSet, Activitylist);
@@ -172,21 +172,21 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                 && !string.IsNullOrWhiteSpace(objRegistrant.email))
                             {
                                 //Here we get GotoWebinar Credentias 
-                                string ConfigurationKeyConsumerKey = string.Empty;
-                                string strPwdEncryptionKey = string.Empty;
-                                string strRGB = string.Empty;
+                                string goToUserName = string.Empty;
+                                string goToPassword = string.Empty;
+                                string goToConsumerKey = string.Empty;
 
                                 tracingService.Trace("Retrieving GoTo Webinar API Configurations..........");
 
                                 EntityCollection GoToCredentials = RetrieveMultipleRecords(service, new ColumnSet("poc_name", "poc_value"), "poc_configuration", null);
                                 // The ref arguments line up by position with username, password
-                                // and strConsumerKey. After this call, ConfigurationKeyConsumerKey
-                                // holds the "Username" value, strPwdEncryptionKey holds the
-                                // decrypted "Password" value, and strRGB holds the "ConsumerKey"
+                                // and strConsumerKey. After this call, goToUserName
+                                // holds the "Username" value, goToPassword holds the
+                                // decrypted "Password" value, and goToConsumerKey holds the "ConsumerKey"
                                 // value. This throws if any of the five GoTo entries is missing or
                                 // null, and also if the configuration entity is empty. That ends
                                 // the run before the access token is read.
-                                GetEncryptionConfigurationValues(GoToCredentials, ref ConfigurationKeyConsumerKey, ref strPwdEncryptionKey, ref strRGB);
+                                GetEncryptionConfigurationValues(GoToCredentials, ref goToUserName, ref goToPassword, ref goToConsumerKey);
 
                                 tracingService.Trace("Retrieving AccessToken from ConfigurationRecord..........");
                                 Entity entAccessToken = GetConfigurationRecord(service, "GoTo Webinar Access Token");
@@ -214,28 +214,28 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                     tracingService.Trace(StringTable.GetString(2810));
                                     GoToWebinarApi goToWebinar = new GoToWebinarApi(ConfigurationAccessToken);
                                     tracingService.Trace("Checking if current Access token is valid");
-                                    bool ValidAccessToken = goToWebinar.IsAccessTokenValid(ConfigurationAccessToken, activitytoken);
+                                    bool ValidAccessToken = goToWebinar.IsAccessTokenValid(ConfigurationAccessToken, organizerKey);
                                     // The refresh path is taken only when all three credential
                                     // values are non-empty. If any one is empty, nothing is sent
                                     // and nothing is logged.
                                     if (ValidAccessToken == false)
                                     {
                                         tracingService.Trace("Current Access Token is expired and needs to be refreshed");
-                                        tracingService.Trace("ConfigurationKeyConsumerKey == " + ConfigurationKeyConsumerKey);
+                                        tracingService.Trace("ConfigurationKeyConsumerKey == " + goToUserName);
                                         // need a new access token here from the org's settings. We're handling all the authentication stuff for the plugin consumers.
                                         tracingService.Trace("Validating Access Token");
-                                        if (ConfigurationKeyConsumerKey != string.Empty)
+                                        if (goToUserName != string.Empty)
                                         {
-                                            if (strPwdEncryptionKey != string.Empty)
+                                            if (goToPassword != string.Empty)
                                             {
-                                                if (strRGB != string.Empty)
+                                                if (goToConsumerKey != string.Empty)
                                                 {
                                                     tracingService.Trace("Getting the NewAccessToken");
                                                     // Failures during the refresh or the send are logged
                                                     // through logger.Error, as in the valid-token branch.
                                                     try
                                                     {
-                                                        string newAccessToken = GoToWebinarApi.GetNewAccessToken(ConfigurationKeyConsumerKey,strPwdEncryptionKey, strRGB);
+                                                        string newAccessToken = GoToWebinarApi.GetNewAccessToken(goToUserName,goToPassword, goToConsumerKey);
                                                         //Set the new access token on the registrant object as well.
                                                         goToWebinar.SetAccessToken(newAccessToken);
                                                         //update the crm access token for future records before sending this registrant.       
@@ -252,7 +252,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                         tracingService.Trace("Registrant:" + objRegistrant.firstName);
                                                         tracingService.Trace("Registrant:" + objRegistrant.lastName);
                                                         tracingService.Trace("Registrant:" + objRegistrant.email);
-                                                        goToWebinar.CreateRegistrant(activitytoken, strWebinarID, objRegistrant);
+                                                        goToWebinar.CreateRegistrant(organizerKey, strWebinarID, objRegistrant);
                                                         tracingService.Trace("Registrant Sent");
                                                     }
                                                     catch (Exception ex)
@@ -268,7 +268,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                     {
                                         tracingService.Trace("Current Access Token is Valid");
                                         //Send the Registrant to GotoWebinar
-                                        goToWebinar.CreateRegistrant(activitytoken, strWebinarID, objRegistrant);
+                                        goToWebinar.CreateRegistrant(organizerKey, strWebinarID, objRegistrant);
                                         tracingService.Trace(StringTable.GetString(3749));
                                     }
                                 }
@@ -307,31 +307,31 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         /// Gets all the Associated data from the CRMEntity identified by ActivityDetailId 
         /// </summary>
         /// <param name="activityDetailId"></param>
-        /// <param name="relationShipName"></param>
+        /// <param name="entityName"></param>
         /// <param name="columnsetColumns"></param>
         /// <param name="service"></param>
         /// <returns></returns>
-		private EntityCollection GetEntityRecords(Guid activityDetailId, string relationShipName, string[] columnsetColumns, IOrganizationService service)
+		private EntityCollection GetEntityRecords(Guid activityDetailId, string entityName, string[] columnsetColumns, IOrganizationService service)
 		{
 			try
 			{
-				string activityDetailEntity = relationShipName;
+				string activityDetailEntity = entityName;
 
-				ConditionExpression condition1 = new ConditionExpression();
+				ConditionExpression condition = new ConditionExpression();
 				// The filter is always on the first column name, so every caller must put the
 				// lookup attribute first in columnsetColumns.
-				condition1.AttributeName = columnsetColumns[0];
-				condition1.Operator = ConditionOperator.Equal;
-				condition1.Values.Add(activityDetailId);
+				condition.AttributeName = columnsetColumns[0];
+				condition.Operator = ConditionOperator.Equal;
+				condition.Values.Add(activityDetailId);
 
-				FilterExpression filter1 = new FilterExpression();
-				filter1.Conditions.Add(condition1);
+				FilterExpression filter = new FilterExpression();
+				filter.Conditions.Add(condition);
 
 				QueryExpression query = new QueryExpression();
 				query.EntityName = activityDetailEntity;
 				query.ColumnSet = new ColumnSet(columnsetColumns);
 				query.ColumnSet.AllColumns = false;
-				query.Criteria.AddFilter(filter1);
+				query.Criteria.AddFilter(filter);
 				EntityCollection ec = service.RetrieveMultiple(query);
 				int count = ec.Entities.Count;
 				// An empty result becomes null rather than an empty collection, and
