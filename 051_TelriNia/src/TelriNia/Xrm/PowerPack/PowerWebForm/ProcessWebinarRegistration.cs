@@ -315,8 +315,6 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 		{
 			try
 			{
-				string activityDetailEntity = entityName;
-
 				ConditionExpression condition = new ConditionExpression();
 				// The filter is always on the first column name, so every caller must put the
 				// lookup attribute first in columnsetColumns.
@@ -328,7 +326,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 				filter.Conditions.Add(condition);
 
 				QueryExpression query = new QueryExpression();
-				query.EntityName = activityDetailEntity;
+				query.EntityName = entityName;
 				query.ColumnSet = new ColumnSet(columnsetColumns);
 				query.ColumnSet.AllColumns = false;
 				query.Criteria.AddFilter(filter);
