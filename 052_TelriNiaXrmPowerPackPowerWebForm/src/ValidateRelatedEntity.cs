@@ -67,12 +67,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.ValidateRelatedEntity
                         }
 
                         //take the pre image of the record we are updating to check the regarding
-                        var postImage = new Entity();
-                        postImage = context.PreEntityImages["pre"];
+                        var preImage = new Entity();
+                        preImage = context.PreEntityImages["pre"];
 
-                        if (postImage.Contains("new_entityname")) //pre regarding is = to updated regarding - no changes
+                        if (preImage.Contains("new_entityname")) //pre regarding is = to updated regarding - no changes
                         {
-                            if (Equals(primaryEntity["new_entityname"], postImage["new_entityname"]))
+                            if (Equals(primaryEntity["new_entityname"], preImage["new_entityname"]))
                             {
                                 return;
                             }
