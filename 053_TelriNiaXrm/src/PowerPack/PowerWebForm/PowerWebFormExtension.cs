@@ -34,7 +34,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 EntityReference updateRegarding = new EntityReference();
                 List<Guid> webFormActivityDetailIds = new List<Guid>();
                 bool foundMatch = false;
-                bool hasAttachment = false;
+                bool hasOwnerAttribute = false;
                 DateTime? submittedOn = null;
 
                 tracer.Trace("Starting Web Form Processor...");
@@ -271,7 +271,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                     // FieldType stays unset until the converter on the next line
                                     // matches them to metadata.
                                     var fieldValues = RetrieveMetadataFromEntity(forms, formFields, tracer);
-                                    FormFieldsMetadataConverter(targetValue, ref fieldValues, ref hasAttachment, service, tracer);
+                                    FormFieldsMetadataConverter(targetValue, ref fieldValues, ref hasOwnerAttribute, service, tracer);
                                     // This is null when no field yields a search condition, so the
                                     // null check below is needed.
                                     relatedEntityCollection = PullRelatedEntityRecord(fieldValues, targetValue, service, webform, tracer);
@@ -316,7 +316,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // opt-in take part in matching.
                             formFields = GetFormFieldValues(forms, webFormActivityDetails, tracer);
                             tracer.Trace("Form field value list complete!");
-                            FormFieldsMetadataConverter(webform.RelatedEntityName, ref formFields, ref hasAttachment, service, tracer);
+                            FormFieldsMetadataConverter(webform.RelatedEntityName, ref formFields, ref hasOwnerAttribute, service, tracer);
 
                             relatedEntityCollection = PullRelatedEntityRecord(formFields, webform.RelatedEntityName, service, webform, tracer);
 
@@ -343,15 +343,15 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // The list is rebuilt here because the branch above may not have run.
                             // When it did run, this rebuild gives the same result.
                             formFields = GetFormFieldValues(forms, webFormActivityDetails, tracer);
-                            FormFieldsMetadataConverter(webform.RelatedEntityName, ref formFields, ref hasAttachment, service, tracer);
+                            FormFieldsMetadataConverter(webform.RelatedEntityName, ref formFields, ref hasOwnerAttribute, service, tracer);
                             if (formFields.Count > 0)
                             {
                                 tracer.Trace("Creating field value list from custom web form fields, count is {0}", formFields.Count);
                             }
-                            // Arguments bind by position. The value of hasAttachment fills
+                            // Arguments bind by position. The value of hasOwnerAttribute fills
                             // submitOptIn, retrievedWebform fills webFormActivity, and
                             // lookupsValid fills hasAttachment.
-                            var RecordId = CreateRelatedEntityRecord(webform.RelatedEntityName, formFields, webform, hasAttachment, service, retrievedWebform, lookupsValid, ref webFormActivityDetailIds, tracer, submittedOn);
+                            var RecordId = CreateRelatedEntityRecord(webform.RelatedEntityName, formFields, webform, hasOwnerAttribute, service, retrievedWebform, lookupsValid, ref webFormActivityDetailIds, tracer, submittedOn);
 
                             // The result is null when a campaign response has no campaign. It is
                             // the all-zero Guid text when nothing was created. Both cases leave
@@ -1547,7 +1547,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         /// values. Errors are traced and swallowed, so the affected fields keep an unset type and
         /// are skipped when the record is built.
         /// </summary>
-        private void FormFieldsMetadataConverter(string entityname, ref List<FormField> fieldsToRemove, ref bool hasAttachments, IOrganizationService service, ITracingService tracer)
+        private void FormFieldsMetadataConverter(string entityname, ref List<FormField> formFields, ref bool hasOwnerAttribute, IOrganizationService service, ITracingService tracer)
         {
             try
             {
@@ -1569,17 +1569,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             if (attribute.AttributeType != AttributeTypeCode.Virtual && attribute.AttributeType != AttributeTypeCode.ManagedProperty && attribute.AttributeType != AttributeTypeCode.CalendarRules)
                                 if (attribute.AttributeType != null)
                                 {
-                                    for (int i = 0; i < fieldsToRemove.Count; i++)
+                                    for (int i = 0; i < formFields.Count; i++)
                                     {
-                                        if (attribute.LogicalName == fieldsToRemove[i].MapToField)
+                                        if (attribute.LogicalName == formFields[i].MapToField)
                                         {
-                                            fieldsToRemove[i].FieldType = attribute.AttributeType;
+                                            formFields[i].FieldType = attribute.AttributeType;
 
                                             if (attribute.AttributeType == AttributeTypeCode.String)
                                             {
 
                                                 //validate string length
-                                                if (string.IsNullOrWhiteSpace(fieldsToRemove[i].FieldValue))
+                                                if (string.IsNullOrWhiteSpace(formFields[i].FieldValue))
                                                 {
                                                     break;
                                                 }
@@ -1588,9 +1588,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                 // MaxLength 100, a 150-character value becomes 100
                                                 // characters.
                                                 var maxLength = ((StringAttributeMetadata)attribute).MaxLength.Value;
-                                                if (fieldsToRemove[i].FieldValue.Length > maxLength)
+                                                if (formFields[i].FieldValue.Length > maxLength)
                                                 {
-                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength);
+                                                    formFields[i].FieldValue = formFields[i].FieldValue.Substring(0, maxLength);
                                                 }
 
                                                 break;
@@ -1598,15 +1598,15 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                             else if (attribute.AttributeType == AttributeTypeCode.Memo)
                                             {
                                                 //validate string length
-                                                if (string.IsNullOrWhiteSpace(fieldsToRemove[i].FieldValue))
+                                                if (string.IsNullOrWhiteSpace(formFields[i].FieldValue))
                                                 {
                                                     break;
                                                 }
 
                                                 var maxLength = ((MemoAttributeMetadata)attribute).MaxLength.Value;
-                                                if (fieldsToRemove[i].FieldValue.Length > maxLength)
+                                                if (formFields[i].FieldValue.Length > maxLength)
                                                 {
-                                                    fieldsToRemove[i].FieldValue = fieldsToRemove[i].FieldValue.Substring(0, maxLength);
+                                                    formFields[i].FieldValue = formFields[i].FieldValue.Substring(0, maxLength);
                                                 }
 
                                                 break;
@@ -1619,8 +1619,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                 picklistMetadata.OptionSet = ((EnumAttributeMetadata)attribute).OptionSet;
 
                                                 //check the picklist option whose Label matches the incoming message content and assign it as option value..
-                                                fieldsToRemove[i].OptionValue = -99;
-                                                if (string.IsNullOrWhiteSpace(fieldsToRemove[i].FieldValue))
+                                                formFields[i].OptionValue = -99;
+                                                if (string.IsNullOrWhiteSpace(formFields[i].FieldValue))
                                                 {
                                                     break;
                                                 }
@@ -1630,9 +1630,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                     // Labels are compared after trimming and
                                                     // lowercasing, using the user's localized label. The
                                                     // first equal label wins.
-                                                    if (picklistMetadata.OptionSet.Options[j].Label.UserLocalizedLabel.Label.Trim().ToLower() == fieldsToRemove[i].FieldValue.Trim().ToLower())
+                                                    if (picklistMetadata.OptionSet.Options[j].Label.UserLocalizedLabel.Label.Trim().ToLower() == formFields[i].FieldValue.Trim().ToLower())
                                                     {
-                                                        fieldsToRemove[i].OptionValue = picklistMetadata.OptionSet.Options[j].Value.Value;
+                                                        formFields[i].OptionValue = picklistMetadata.OptionSet.Options[j].Value.Value;
                                                         break;
                                                     }
 
@@ -1642,7 +1642,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                             else if (attribute.AttributeType == AttributeTypeCode.Boolean)
                                             {
                                                 //validate bool..
-                                                if (string.IsNullOrWhiteSpace(fieldsToRemove[i].FieldValue))
+                                                if (string.IsNullOrWhiteSpace(formFields[i].FieldValue))
                                                 {
                                                     break;
                                                 }
@@ -1653,7 +1653,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                                                 // the false option gives 0. Any other non-blank text
                                                 // gives 1. With a false label "No", " no " maps to 0
                                                 // and "maybe" maps to 1.
-                                                fieldsToRemove[i].OptionValue = 0;
+                                                formFields[i].OptionValue = 0;
                                                 if (((BooleanAttributeMetadata)attribute).OptionSet == null)
                                                 {
                                                     break;
@@ -1663,14 +1663,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
                                                 if (booleanAttribute.OptionSet.FalseOption.Label.LocalizedLabels[0].Label != null)
                                                 {
-                                                    if (fieldsToRemove[i].FieldValue.Trim().ToLower() == booleanAttribute.OptionSet.FalseOption.Label.LocalizedLabels[0].Label.Trim().ToLower())
+                                                    if (formFields[i].FieldValue.Trim().ToLower() == booleanAttribute.OptionSet.FalseOption.Label.LocalizedLabels[0].Label.Trim().ToLower())
                                                     {
-                                                        fieldsToRemove[i].OptionValue = 0;
+                                                        formFields[i].OptionValue = 0;
                                                         break;
                                                     }
                                                 }
 
-                                                fieldsToRemove[i].OptionValue = 1;
+                                                formFields[i].OptionValue = 1;
                                                 break;
                                             }
 
@@ -1684,7 +1684,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // entity with an ownerid attribute sets it to true.
                             if (attribute.LogicalName == "ownerid")
                             {
-                                hasAttachments = true;
+                                hasOwnerAttribute = true;
                             }
                         }
 
