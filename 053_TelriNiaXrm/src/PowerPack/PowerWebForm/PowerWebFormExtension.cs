@@ -145,7 +145,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                 {
                     // The setting is read once, before the loop. When it is absent this is the
                     // empty string, so any placeholders below are replaced with nothing.
-                    var surveyId = ppcleaner(service, tracer);
+                    var surveyId = RetrieveSurveyId(service, tracer);
 
                     if (surveyId == string.Empty)
                     {
@@ -1306,29 +1306,29 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             {
                 if (secondary != null && !(primary.Entities.Count == 0 || secondary.Entities.Count == 0))
                 {
-                    foreach (var secondaryResult in primary.Entities)
+                    foreach (var submittedRow in primary.Entities)
                     {
-                        foreach (var formFields in secondary.Entities)
+                        foreach (var formField in secondary.Entities)
                         {
-                            if (secondaryResult.GetAttributeValue<EntityReference>("powr_fieldname").Id == formFields.GetAttributeValue<EntityReference>("powr_fieldname").Id)
+                            if (submittedRow.GetAttributeValue<EntityReference>("powr_fieldname").Id == formField.GetAttributeValue<EntityReference>("powr_fieldname").Id)
                             {
-                                if (!firstInstanceFormField.Contains(secondaryResult.GetAttributeValue<EntityReference>("powr_fieldname").Id))
+                                if (!firstInstanceFormField.Contains(submittedRow.GetAttributeValue<EntityReference>("powr_fieldname").Id))
                                 {
                                     var fieldDetails = new FormField();
                                     fieldDetails.search = 1;
 
-                                    if (formFields.Contains("powr_targetfield"))
+                                    if (formField.Contains("powr_targetfield"))
                                     {
-                                        fieldDetails.MapToField = formFields.GetAttributeValue<string>("powr_targetfield");
+                                        fieldDetails.MapToField = formField.GetAttributeValue<string>("powr_targetfield");
                                     }
 
-                                    if (secondaryResult.Contains("powr_value"))
+                                    if (submittedRow.Contains("powr_value"))
                                     {
-                                        fieldDetails.FieldValue = secondaryResult.GetAttributeValue<string>("powr_value");
+                                        fieldDetails.FieldValue = submittedRow.GetAttributeValue<string>("powr_value");
                                     }
 
                                     
-                                    firstInstanceFormField.Add(secondaryResult.GetAttributeValue<EntityReference>("powr_fieldname").Id);
+                                    firstInstanceFormField.Add(submittedRow.GetAttributeValue<EntityReference>("powr_fieldname").Id);
                                     fieldDetailsResults.Add(fieldDetails);
 
                                     break;
@@ -1508,7 +1508,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
         /// This returns the first SurveyID setting value, or the empty string when the setting is
         /// missing or null.
         /// </summary>
-        private string ppcleaner(IOrganizationService service, ITracingService tracer)
+        private string RetrieveSurveyId(IOrganizationService service, ITracingService tracer)
         {
             tracer.Trace("We are on Cleaner..");
             string retVal = string.Empty;
