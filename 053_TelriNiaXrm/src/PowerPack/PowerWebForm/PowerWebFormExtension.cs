@@ -777,7 +777,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                     // draft.
                     SendEmailRequest sendreq = new SendEmailRequest { EmailId = id, TrackingToken = "", IssueSend = true };
 
-                    OrganizationResponse SendEmail = service.Execute(sendreq);
+                    service.Execute(sendreq);
                     tracer.Trace("Email sent");
 
                 }
@@ -987,7 +987,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
                             // Each copied activity is pointed at the new record, and only subject,
                             // description, content and notetext are carried over.
                             newActivity["objectid"] = newEntityRef;
-                            var newAct = service.Create(newActivity);
+                            service.Create(newActivity);
                         }
                     }
                 }
