@@ -161,9 +161,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebFormConfiguration.Models
                                 EntityCollection formFieldCollection = service.EndRetrieveMultiple(formFieldResult);
                                 if (null != formFieldCollection && null != formFieldCollection.Entities)
                                 {
-                                    foreach (var update in formFieldCollection.Entities)
+                                    foreach (var formField in formFieldCollection.Entities)
                                     {
-                                        Entity fieldUpdate = new Entity { LogicalName = update.LogicalName, Id = update.Id };
+                                        Entity fieldUpdate = new Entity { LogicalName = formField.LogicalName, Id = formField.Id };
                                         fieldUpdate[CRM_SYNC_ATTRIBUTE_NAME] = "*upgrade*";
                                         var updateFormFieldResult = service.BeginUpdate(fieldUpdate, null, null);
                                         updateFormFieldResult.AsyncWaitHandle.WaitOne();
