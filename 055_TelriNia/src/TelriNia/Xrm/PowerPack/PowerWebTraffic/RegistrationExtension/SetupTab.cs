@@ -73,14 +73,14 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
                 strParams = tempStrParams.Replace("C^", "C").Replace('^', '"');
                 tracer.Trace("cleaned strParams = {0}", strParams);
 
-                // The input is expected as "type|id". It is split at the first "|" only, so the
+                // The input is expected as "action|data". It is split at the first "|" only, so the
                 // second part keeps any further "|".
-                if (ValidateParams(strParams, out var entityType, out var entityID, out var exception))
+                if (ValidateParams(strParams, out var action, out var requestData, out var exception))
                 {
                     //param validated, now invoke the extension
                     tracer.Trace("Executing!", "");
 
-                    List<DomainRow> lsRows = Util.Execute(entityType, entityID, svc, tracer);
+                    List<DomainRow> lsRows = Util.Execute(action, requestData, svc, tracer);
 
                     tracer.Trace("executed!", "");
 
@@ -116,12 +116,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
 
         #region Internal methods
 
-        private bool ValidateParams(string strParams, out string entityType, out string entityID, out Exception exception)
+        private bool ValidateParams(string strParams, out string action, out string requestData, out Exception exception)
         {
             bool success = false;
 
-            entityType = null;
-            entityID = null;
+            action = null;
+            requestData = null;
             exception = null;
 
             if (string.IsNullOrWhiteSpace(strParams))
@@ -135,10 +135,10 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.RegistrationExtension
             {
                 string[] pms = strParams.Split(new[] { '|' }, 2);
 
-                entityType = pms[0];
+                action = pms[0];
                 // If the input has no "|", this index is out of range, and the exception is
                 // returned through the out parameter with false.
-                entityID = pms[1];
+                requestData = pms[1];
 
                 success = true;
             }
