@@ -132,9 +132,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                 // Only quoted href values are handled; unquoted ones are skipped.
                 if (delimiter != "'" && delimiter != "\"") continue;
 
-                // start is the matching closing quote, so href is the text between the quotes.
-                int start = html.IndexOf(delimiter, index + 6);
-                string href = html.Substring(index + 6, start - index - 6);
+                // closingQuote is the index of the matching quote, so href is the text between the quotes.
+                int closingQuote = html.IndexOf(delimiter, index + 6);
+                string href = html.Substring(index + 6, closingQuote - index - 6);
 
                 // Links containing localhost are left as they are and do not trigger the domain
                 // lookup.
@@ -143,7 +143,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                     // Domains are fetched on the first link that needs them. An empty result is
                     // fetched again on the next link.
                     if (UTMDomains.Count == 0) UTMDomains = GetUTMDomainsFromXRM(service, tracing);
-                    string prefix = html.Remove(index + 6, start - index - 6);
+                    string prefix = html.Remove(index + 6, closingQuote - index - 6);
 
                     // Substring match against the lowercased, trimmed URL, so the domain may
                     // appear anywhere in it.

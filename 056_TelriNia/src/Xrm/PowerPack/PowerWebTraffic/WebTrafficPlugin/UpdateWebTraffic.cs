@@ -55,7 +55,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                     //exit function if token isn't contained
                     if (dataEntity.GetAttributeValue<string>("ppds_pwt_querystring") == null) return;
 
-                    var cs = dataEntity["ppds_pwt_querystring"].ToString();
+                    var queryString = dataEntity["ppds_pwt_querystring"].ToString();
 
                     // The query-string text is XML-escaped because it is placed straight into an
                     // attribute of the fetch XML.
@@ -70,16 +70,16 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic.WebTrafficPlugin
                                                                 {2}
                                                             </filter>
                                                         </entity>
-                                                    </fetch>", System.Security.SecurityElement.Escape(cs), attribPage, attribUser);
+                                                    </fetch>", System.Security.SecurityElement.Escape(queryString), attribPage, attribUser);
 
                     var querySet = service.RetrieveMultiple(new FetchExpression(fetchXML));
-                    foreach (var dat in querySet.Entities)
+                    foreach (var queryStringRecord in querySet.Entities)
                     {
                         // Only references actually present on the source are written, so an
                         // existing value on the target is never cleared.
-                        if (pageGuid != System.Guid.Empty) dat["ppds_pwt_pageviewid"] = dataEntity["ppds_pwt_pageviewid"];
-                        if (userGuid != System.Guid.Empty) dat["ppds_pwt_userid"] = dataEntity["ppds_pwt_userid"];
-                        service.Update(dat);
+                        if (pageGuid != System.Guid.Empty) queryStringRecord["ppds_pwt_pageviewid"] = dataEntity["ppds_pwt_pageviewid"];
+                        if (userGuid != System.Guid.Empty) queryStringRecord["ppds_pwt_userid"] = dataEntity["ppds_pwt_userid"];
+                        service.Update(queryStringRecord);
                     }
                 }
                 catch (FaultException<OrganizationServiceFault> ex)
