@@ -242,7 +242,7 @@ namespace TelriNia.PowerWebTraffic.WebTrafficPlugin.Debugger
                 entity[config.LogPrimaryAttributeName] = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                 entity[config.LogLevelAttributeName] = logLevel;
                 entity[config.LogMessageAttributeName] = String.Format(formatString, args);
-                Guid g = Service.Create(entity);
+                Service.Create(entity);
 
                 // The format has one placeholder, so only the level is traced and the message
                 // argument is ignored.
