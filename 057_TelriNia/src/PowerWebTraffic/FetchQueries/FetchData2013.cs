@@ -234,12 +234,12 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
             }
 
             //Fix Domain Setup.  Another may be Load Only.
-            IEnumerable<Entity> entityData_CHECK2 = result.Entities.Where(_currentRecord =>
+            IEnumerable<Entity> entityDataDomain = result.Entities.Where(_currentRecord =>
             _currentRecord.Attributes["po_name"].ToString() == ConfigDomain);
 
             // The list is appended to, not cleared, and a domain is added only once. Entries
             // without a po_value are skipped.
-            foreach (Entity _entity in entityData_CHECK2)
+            foreach (Entity _entity in entityDataDomain)
             {
                 if (_entity.Attributes.ContainsKey("po_value"))
                 {
@@ -249,13 +249,13 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
             }
 
             //Now fix Force Summary Field            
-            IEnumerable<Entity> entityData_CHECK3 = result.Entities.Where(_currentRecord =>
+            IEnumerable<Entity> entityDataForceSummary = result.Entities.Where(_currentRecord =>
             _currentRecord.Attributes["po_name"].ToString() == ForceSummary);
             Entity _forcePriorEntry = new Entity("po_powerwebtrafficconfiguration");
             // A missing or duplicated force-summaries setting is recreated with the value 10.
-            if ((entityData_CHECK3.Count() != 1))
+            if ((entityDataForceSummary.Count() != 1))
             {
-                foreach (Entity _entity in entityData_CHECK3)
+                foreach (Entity _entity in entityDataForceSummary)
                 {
                     adminService.Delete(_entity.LogicalName, _entity.Id);
                 }
@@ -266,7 +266,7 @@ namespace TelriNia.PowerWebTraffic.FetchQueries
             }
             else
             {
-                _forcePriorEntry = entityData_CHECK3.FirstOrDefault();
+                _forcePriorEntry = entityDataForceSummary.FirstOrDefault();
                 // An unparsable value is reset to 10. Only po_value is rewritten here.
                 if (!int.TryParse(_forcePriorEntry.GetAttributeValue<string>("po_value"), out ForceSummaries))
                 {

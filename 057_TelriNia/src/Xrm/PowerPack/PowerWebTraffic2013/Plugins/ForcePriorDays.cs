@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
         FetchData2013 fetchValues = new FetchData2013();
         public void Execute(IServiceProvider serviceProvider)
         {
-            Entity webTrafficSummary;
+            Entity configurationRecord;
             int newSummaryValue = 0;
 
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
@@ -28,20 +28,20 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             
             
             //Check for a Target Entity
-            webTrafficSummary = context.PostEntityImages["TargetPostImage"];
+            configurationRecord = context.PostEntityImages["TargetPostImage"];
             // Registered for the configuration entity; any other entity is rejected with an error.
-            if (webTrafficSummary.LogicalName != "po_powerwebtrafficconfiguration") throw new InvalidPluginExecutionException("PowerWebTraffic - not running on po_powerwebtrafficconfiguration entity.");
+            if (configurationRecord.LogicalName != "po_powerwebtrafficconfiguration") throw new InvalidPluginExecutionException("PowerWebTraffic - not running on po_powerwebtrafficconfiguration entity.");
 
             //Make sure the entity is the right one
-            if (webTrafficSummary.Attributes.ContainsKey("po_name"))
+            if (configurationRecord.Attributes.ContainsKey("po_name"))
             {
                 // Only the setup_Force_Summaries record triggers a rebuild. Other configuration
                 // records are ignored.
-                if (webTrafficSummary["po_name"].ToString() != "setup_Force_Summaries")
+                if (configurationRecord["po_name"].ToString() != "setup_Force_Summaries")
                 {
                     return;
                 }
-                if (!int.TryParse(webTrafficSummary.GetAttributeValue<string>("po_value"), out newSummaryValue))
+                if (!int.TryParse(configurationRecord.GetAttributeValue<string>("po_value"), out newSummaryValue))
                 {
                     return;
                 }
@@ -82,8 +82,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                          }
                         // Resetting to "0" stops the same request from being run again when the
                         // record is saved.
-                        webTrafficSummary.Attributes["po_value"] = "0";
-                        userService.Update(webTrafficSummary);
+                        configurationRecord.Attributes["po_value"] = "0";
+                        userService.Update(configurationRecord);
                     }
                     catch(Exception ex)
                     {
