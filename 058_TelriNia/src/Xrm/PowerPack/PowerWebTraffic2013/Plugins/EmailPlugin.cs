@@ -20,12 +20,12 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
         public void Execute(IServiceProvider serviceProvider)
         {
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-            Entity pluginContext = null;
+            Entity targetEntity = null;
             // The InputParameters collection contains all the data passed in the message request.
             if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
             {
                 // Obtain the target entity from the input parmameters.
-                pluginContext = (Entity)context.InputParameters["Target"];
+                targetEntity = (Entity)context.InputParameters["Target"];
                 // Only email records are handled; any other entity passes through unchanged.
                 if (context.PrimaryEntityName != "email")
                 {
@@ -50,7 +50,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             IOrganizationService adminService = serviceFactory.CreateOrganizationService(null);
             try
             {
-                CheckRegardingObject(pluginContext, adminService);
+                CheckRegardingObject(targetEntity, adminService);
             }
             catch (FaultException<OrganizationServiceFault> ex)
             {
