@@ -83,50 +83,50 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             pagingDetail.MoreRecords = resultCollection.MoreRecords;
             // TotalRecordCount is filled because returntotalrecordcount is true.
             pagingDetail.TotalRecords = resultCollection.TotalRecordCount;
-            foreach (Entity bookedObjectResult in resultCollection.Entities)
+            foreach (Entity webTrafficRow in resultCollection.Entities)
             {
                 WebTrafficRecord record = new WebTrafficRecord();
                 // Indexing Attributes directly throws KeyNotFoundException if createdon is absent
                 // from a row; the null check only covers a present but null value.
-                if (bookedObjectResult.Attributes["createdon"] != null)
+                if (webTrafficRow.Attributes["createdon"] != null)
                 {
                     // Converting through ToString and back parses with the server culture; the
                     // value is then treated as UTC.
-                    DateTime.TryParse(bookedObjectResult.Attributes["createdon"].ToString(), out localTime);
+                    DateTime.TryParse(webTrafficRow.Attributes["createdon"].ToString(), out localTime);
                     GetLocalTime(localTime, timeZoneName);
                     // Example: 14:30 UTC in a zone five hours behind gives "MM/dd/yyyy hh:mm tt"
                     // as 09:30 AM.
                     record.CreatedOn = GetLocalTime(localTime, timeZoneName).ToString("MM/dd/yyyy hh:mm tt");
                 }
-                if (bookedObjectResult.Attributes.Contains("po_pagetitle"))
-                    record.PageTitle = bookedObjectResult.Attributes["po_pagetitle"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_page"))
-                    record.Page = bookedObjectResult.Attributes["po_page"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_timeonpage"))
-                    record.TimeonPage = bookedObjectResult.Attributes["po_timeonpage"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_referrer"))
-                    record.Referrer = bookedObjectResult.Attributes["po_referrer"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_searchkeyword"))
-                    record.SearchKeyword = bookedObjectResult.Attributes["po_searchkeyword"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_browser"))
-                    record.Browser = bookedObjectResult.Attributes["po_browser"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_pagetitle"))
+                    record.PageTitle = webTrafficRow.Attributes["po_pagetitle"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_page"))
+                    record.Page = webTrafficRow.Attributes["po_page"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_timeonpage"))
+                    record.TimeonPage = webTrafficRow.Attributes["po_timeonpage"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_referrer"))
+                    record.Referrer = webTrafficRow.Attributes["po_referrer"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_searchkeyword"))
+                    record.SearchKeyword = webTrafficRow.Attributes["po_searchkeyword"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_browser"))
+                    record.Browser = webTrafficRow.Attributes["po_browser"].ToString();
                 // Only the display name of the lookup is returned, not its id.
-                if (bookedObjectResult.Attributes.Contains("po_contactid"))
-                    record.ContactId = (bookedObjectResult.Attributes["po_contactid"] as EntityReference).Name;
-                if (bookedObjectResult.Attributes.Contains("po_leadid"))
-                    record.LeadId = (bookedObjectResult.Attributes["po_leadid"] as EntityReference).Name;
-                if (bookedObjectResult.Attributes.Contains("po_isp"))
-                    record.ISP = bookedObjectResult.Attributes["po_isp"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_city"))
-                    record.City = bookedObjectResult.Attributes["po_city"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_state"))
-                    record.State = bookedObjectResult.Attributes["po_state"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_country"))
-                    record.Country = bookedObjectResult.Attributes["po_country"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_bounced"))
-                    record.Bounced = bookedObjectResult.Attributes["po_bounced"].ToString();
-                if (bookedObjectResult.Attributes.Contains("po_newuser"))
-                    record.Newuser = bookedObjectResult.Attributes["po_newuser"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_contactid"))
+                    record.ContactId = (webTrafficRow.Attributes["po_contactid"] as EntityReference).Name;
+                if (webTrafficRow.Attributes.Contains("po_leadid"))
+                    record.LeadId = (webTrafficRow.Attributes["po_leadid"] as EntityReference).Name;
+                if (webTrafficRow.Attributes.Contains("po_isp"))
+                    record.ISP = webTrafficRow.Attributes["po_isp"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_city"))
+                    record.City = webTrafficRow.Attributes["po_city"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_state"))
+                    record.State = webTrafficRow.Attributes["po_state"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_country"))
+                    record.Country = webTrafficRow.Attributes["po_country"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_bounced"))
+                    record.Bounced = webTrafficRow.Attributes["po_bounced"].ToString();
+                if (webTrafficRow.Attributes.Contains("po_newuser"))
+                    record.Newuser = webTrafficRow.Attributes["po_newuser"].ToString();
                 
                 entityCollection.Add(record);
             }
@@ -142,21 +142,21 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
             int timeZoneCode = -1;
             try
             {
-                 var q = new QueryExpression("usersettings");
+                 var settingsQuery = new QueryExpression("usersettings");
  
-                ConditionExpression ce = new ConditionExpression();
-                ce.Operator = ConditionOperator.Equal;
-                ce.AttributeName = "systemuserid";
-                ce.Values.Add(userId);
-                q.Criteria.AddCondition(ce);
+                ConditionExpression userCondition = new ConditionExpression();
+                userCondition.Operator = ConditionOperator.Equal;
+                userCondition.AttributeName = "systemuserid";
+                userCondition.Values.Add(userId);
+                settingsQuery.Criteria.AddCondition(userCondition);
 
-                q.ColumnSet = new ColumnSet(new string[] { "timezonecode" });
+                settingsQuery.ColumnSet = new ColumnSet(new string[] { "timezonecode" });
 
-                EntityCollection entityCollection = service.RetrieveMultiple(q);
-                // The type check on ce is always true; only the row count decides.
-                if (ce is ConditionExpression && entityCollection.Entities.Count > 0)
+                EntityCollection userSettings = service.RetrieveMultiple(settingsQuery);
+                // The type check on userCondition is always true; only the row count decides.
+                if (userCondition is ConditionExpression && userSettings.Entities.Count > 0)
                 {
-                    Entity entity = entityCollection[0];
+                    Entity entity = userSettings[0];
                     if (entity.Contains("timezonecode"))
                         timeZoneCode = (int)entity.Attributes["timezonecode"];
                 }
