@@ -134,9 +134,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
 
             // The walk assumes the query returns records newest first; the first record not later
             // than the current one is taken as the previous view.
-            foreach (Entity ex in externalidMessages.Entities)
+            foreach (Entity externalidMessage in externalidMessages.Entities)
             {
-                DateTime lastExternalIdPageTimeStamp = (DateTime)ex[StringTable.GetString(66)];
+                DateTime lastExternalIdPageTimeStamp = (DateTime)externalidMessage[StringTable.GetString(66)];
                 tsCurrentTimeSpan = new TimeSpan();
                 tsSinceLast = new TimeSpan();
 
@@ -160,7 +160,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                     trace.Trace(StringTable.GetString(1848) + sinceLastCurrentTimeSpan.ToString());
                     // The gap from that earlier record to this one is stored on the earlier
                     // record, for example 90 for views at 10:00:00 and 10:01:30.
-                    if(sinceLastCurrentTimeSpan > 0) ex[StringTable.GetString(1859)] = sinceLastCurrentTimeSpan;
+                    if(sinceLastCurrentTimeSpan > 0) externalidMessage[StringTable.GetString(1859)] = sinceLastCurrentTimeSpan;
                     
 
                     // Calc the time between currentmessage and last message
@@ -174,8 +174,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
 
                     // Resetting the flag here means the earlier record is also refreshed by the
                     // Update that follows.
-                    ex[StringTable.GetString(85)] = false; // Ensure we update the additional dates lastrefreshed.
-                    service.Update(ex);
+                    externalidMessage[StringTable.GetString(85)] = false; // Ensure we update the additional dates lastrefreshed.
+                    service.Update(externalidMessage);
 
                     foundSession = true;
                     last = true;
