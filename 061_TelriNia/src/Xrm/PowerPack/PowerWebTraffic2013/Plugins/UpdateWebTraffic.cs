@@ -83,17 +83,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTraffic2013.Plugins
                                                   </entity>
                                                 </fetch>", System.Security.SecurityElement.Escape(webId), leadCondition, contactCondition);
 
-                    var eqc = service.RetrieveMultiple(new FetchExpression(fetch));
+                    var matchingVisits = service.RetrieveMultiple(new FetchExpression(fetch));
 
                     // The saved record itself matches only if it lacks a set reference, which
                     // cannot happen here, so it is not updated again.
-                    foreach (var r in eqc.Entities)
+                    foreach (var visit in matchingVisits.Entities)
                     {
                         if (leadId != Guid.Empty)
-                            r["po_leadid"] = webTraffic["po_leadid"];
+                            visit["po_leadid"] = webTraffic["po_leadid"];
                         if (contactId != Guid.Empty)
-                            r["po_contactid"] = webTraffic["po_contactid"];
-                        service.Update(r);
+                            visit["po_contactid"] = webTraffic["po_contactid"];
+                        service.Update(visit);
                     }
                 }
                 catch (System.ServiceModel.FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> e)
