@@ -162,9 +162,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebTrafficConfiguration
                 // The new record's key comes back under "d" in the response; the item only joins
                 // SetupProperties after the create succeeded, so every listed item has a server
                 // Id.
-                Guid leadId = new Guid((string)jsonresult["d"]["POId"]);
+                Guid propertyId = new Guid((string)jsonresult["d"]["POId"]);
 
-                SetupProperties.Add(new PropertyItem { Id = leadId, Name = propertyname, Value = propertyValue });
+                SetupProperties.Add(new PropertyItem { Id = propertyId, Name = propertyname, Value = propertyValue });
             }
         }
 
