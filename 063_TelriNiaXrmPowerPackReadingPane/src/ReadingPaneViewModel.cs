@@ -587,8 +587,8 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 // comparison is case-sensitive, so "scan.PDF" also gets unknown.gif.
                 if (index != -1 && index + 1 < filename.Length)
                 {
-                    var ex = filename.Substring(index + 1);
-                    switch (ex)
+                    var extension = filename.Substring(index + 1);
+                    switch (extension)
                     {
                         case "zip":
                         case "cab":
