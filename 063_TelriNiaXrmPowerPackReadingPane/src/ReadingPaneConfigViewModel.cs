@@ -531,7 +531,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
         {
             try
             {
-                var id = ((IOrganizationService)result.AsyncState).EndCreate(result);
+                ((IOrganizationService)result.AsyncState).EndCreate(result);
                 Deployment.Current.Dispatcher.BeginInvoke(() => { Processing = false; });
             }
             catch (Exception ex)

@@ -441,8 +441,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                        {AttributeName = "createdon", OrderType = OrderType.Descending}
                                };
 
-            var retrieveMultipleRequest = query;
-            service.BeginRetrieveMultiple(retrieveMultipleRequest, ar =>
+            service.BeginRetrieveMultiple(query, ar =>
                 {
                     var args = (object[]) ar.AsyncState;
                     var svc = (IOrganizationService) args[0];
