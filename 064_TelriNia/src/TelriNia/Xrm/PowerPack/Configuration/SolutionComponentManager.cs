@@ -180,15 +180,15 @@ namespace TelriNia.Xrm.PowerPack.Configuration
 
             // Inner joins give one row per step; an assembly with no types or no steps returns no
             // rows, and only the final assembly delete runs.
-            LinkEntity le = new LinkEntity("pluginassembly", "plugintype", "pluginassemblyid", "pluginassemblyid", JoinOperator.Inner);
-            qe.LinkEntities.Add(le);
+            LinkEntity typeLink = new LinkEntity("pluginassembly", "plugintype", "pluginassemblyid", "pluginassemblyid", JoinOperator.Inner);
+            qe.LinkEntities.Add(typeLink);
 
-            LinkEntity le2 = new LinkEntity("plugintype", "sdkmessageprocessingstep", "plugintypeid", "plugintypeid", JoinOperator.Inner);
-            le2.Columns = new ColumnSet("sdkmessageprocessingstepid");
+            LinkEntity stepLink = new LinkEntity("plugintype", "sdkmessageprocessingstep", "plugintypeid", "plugintypeid", JoinOperator.Inner);
+            stepLink.Columns = new ColumnSet("sdkmessageprocessingstepid");
             // The alias becomes the prefix of the returned key read below, so the two must stay
             // identical.
-            le2.EntityAlias = "MyStep";
-            le.LinkEntities.Add(le2);
+            stepLink.EntityAlias = "MyStep";
+            typeLink.LinkEntities.Add(stepLink);
 
             EntityCollection ec = this.m_svc.RetrieveMultiple(qe);
 
