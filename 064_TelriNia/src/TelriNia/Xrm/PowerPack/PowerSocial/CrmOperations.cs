@@ -229,14 +229,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       string retVal = string.Empty;
       try
       {
-        foreach (var entity in entityNames)
+        foreach (var entityName in entityNames)
         {
-          entColl = RetrieveSocialEntity(entity, socialHandler, handlerValue, service);
+          entColl = RetrieveSocialEntity(entityName, socialHandler, handlerValue, service);
           if (entColl != null && entColl.Entities != null && entColl.Entities.Count > 0)
           {
             // The result has the form "<entity>_<guid>". Execute splits it on '_' to recover the
             // entity and the id.
-            retVal = entity + "_" + entColl.Entities[0].Id.ToString();
+            retVal = entityName + "_" + entColl.Entities[0].Id.ToString();
             break;
           }
         }
@@ -256,9 +256,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       string retVal = string.Empty;
       try
       {
-        foreach (var entity in entityNames)
+        foreach (var entityName in entityNames)
         {
-          entColl = RetrieveSocialEntity(entity, socialHandler, handlerValue, service);
+          entColl = RetrieveSocialEntity(entityName, socialHandler, handlerValue, service);
           if (entColl != null && entColl.Entities != null && entColl.Entities.Count > 0)
           {
             retVal =  entColl.Entities[0].Id.ToString();
@@ -307,11 +307,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
           var optSetVal = entity.GetAttributeValue<OptionSetValue>("attributetypename").Value;
           // The option set value is turned back into a MediaFields name, so the option values
           // stored on hss_scmapping must match this enum.
-          var val = Enum.GetName(typeof(MediaFields), optSetVal);
+          var mediaFieldName = Enum.GetName(typeof(MediaFields), optSetVal);
           // The enum name minus the media prefix gives the request key to look up. For example,
           // "twitter_name" with prefix "twitter_" becomes "name", which is read from dctParams.
-          var lvl1Att = val.Replace(mediaPrefix, "");
-          if (dctParams.ContainsKey(lvl1Att))
+          var requestKey = mediaFieldName.Replace(mediaPrefix, "");
+          if (dctParams.ContainsKey(requestKey))
           {
             // The mapping record keeps the target attribute name in a column named after the
             // target entity. For example, when creating a contact, the column "hss_contact" holds
@@ -321,7 +321,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
               lstReturn.Add(new MappingData()
               {
                 attributeName = entity.Attributes[strEntityName].ToString(),
-                value = dctParams[lvl1Att]
+                value = dctParams[requestKey]
               });
             }
           }
@@ -330,34 +330,34 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
       }
       return lstReturn;
     }
-    private EntityCollection RetrieveAttributes (string strVal, IOrganizationService service)
+    private EntityCollection RetrieveAttributes (string mediaPrefix, IOrganizationService service)
     {
       try
       {
         string[] strFieldNames = new string[0];
         // An unrecognised prefix leaves the list empty. The In condition then has no values to
         // match.
-        switch (strVal)
+        switch (mediaPrefix)
         {
           case "linkedin_":
-            strFieldNames = new string[] { strVal + "firstname", strVal + "lastname", strVal + "location", strVal + "handler", strVal + "jobtitle", strVal + "country", strVal + "title" };
+            strFieldNames = new string[] { mediaPrefix + "firstname", mediaPrefix + "lastname", mediaPrefix + "location", mediaPrefix + "handler", mediaPrefix + "jobtitle", mediaPrefix + "country", mediaPrefix + "title" };
             break;
           case "twitter_":
-            strFieldNames = new string[] { strVal + "name", strVal + "description", strVal + "handler", strVal + "location", strVal + "url" };
+            strFieldNames = new string[] { mediaPrefix + "name", mediaPrefix + "description", mediaPrefix + "handler", mediaPrefix + "location", mediaPrefix + "url" };
             break;
           case "facebook_":
-            strFieldNames = new string[] { strVal + "handler", strVal + "name", strVal + "link", strVal + "about", strVal + "profilepicture"};
+            strFieldNames = new string[] { mediaPrefix + "handler", mediaPrefix + "name", mediaPrefix + "link", mediaPrefix + "about", mediaPrefix + "profilepicture"};
             break;
           default:
             break;
         }
-        QueryExpression queryScMonitoringRule = new QueryExpression("hss_scmapping");
+        QueryExpression mappingQuery = new QueryExpression("hss_scmapping");
         // All columns are needed because the target attribute name sits in a column chosen at run
         // time.
-        queryScMonitoringRule.ColumnSet = new ColumnSet(true);
-        queryScMonitoringRule.Criteria = new FilterExpression();
-        queryScMonitoringRule.Criteria.AddCondition("attributetypename", ConditionOperator.In, strFieldNames.Select(name => (object)(int)Enum.Parse(typeof(MediaFields), name)).ToArray());
-        EntityCollection entityCollectionScMonitoringRules = service.RetrieveMultiple(queryScMonitoringRule);
+        mappingQuery.ColumnSet = new ColumnSet(true);
+        mappingQuery.Criteria = new FilterExpression();
+        mappingQuery.Criteria.AddCondition("attributetypename", ConditionOperator.In, strFieldNames.Select(name => (object)(int)Enum.Parse(typeof(MediaFields), name)).ToArray());
+        EntityCollection entityCollectionScMonitoringRules = service.RetrieveMultiple(mappingQuery);
         return entityCollectionScMonitoringRules;
       }
       catch (Exception ex)
