@@ -46,8 +46,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             deleteExistingColumns(svc);
             UpdateAttrForMediaMapping(svc);
             deleteExistingCategories(svc);
-            var publisher = createPublisher(svc);
-            return publisher;
+            return createPublisher(svc);
         }
 
 
@@ -146,7 +145,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
                             metadata["msdyn_name"] = labelName;
                             metadata["msdyn_schemaname"] = labelName;
                             metadata["msdyn_socialprofiletype"] = new OptionSetValue(mediaCode);
-                            Guid attrId = service.Create(metadata);
+                            service.Create(metadata);
                         }
                     }
                 }

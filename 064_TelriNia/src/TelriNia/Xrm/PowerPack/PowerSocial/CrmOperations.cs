@@ -357,8 +357,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         mappingQuery.ColumnSet = new ColumnSet(true);
         mappingQuery.Criteria = new FilterExpression();
         mappingQuery.Criteria.AddCondition("attributetypename", ConditionOperator.In, strFieldNames.Select(name => (object)(int)Enum.Parse(typeof(MediaFields), name)).ToArray());
-        EntityCollection entityCollectionScMonitoringRules = service.RetrieveMultiple(mappingQuery);
-        return entityCollectionScMonitoringRules;
+        return service.RetrieveMultiple(mappingQuery);
       }
       catch (Exception ex)
       {

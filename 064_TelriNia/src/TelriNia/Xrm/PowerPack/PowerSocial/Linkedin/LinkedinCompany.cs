@@ -45,9 +45,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Linkedin
         
         public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
         {
-            string strResult = string.Empty;
-
-			return strResult;
+			return string.Empty;
 		}
 
         private string BuildRetrieveCompanyUpdatesUrl(Dictionary<string, string> lstParams)
