@@ -80,19 +80,19 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         private void deleteExistingCategories(IOrganizationService service)
         {
             //Delete Social Profile Type
-            QueryExpression qryCheckMetadata = new QueryExpression("msdyn_socialprofiletype");
-            qryCheckMetadata.ColumnSet.AddColumns(new string[] { "msdyn_name" });
-            qryCheckMetadata.Criteria = new FilterExpression();
-            qryCheckMetadata.Criteria.FilterOperator = LogicalOperator.And;
+            QueryExpression qryProfileTypes = new QueryExpression("msdyn_socialprofiletype");
+            qryProfileTypes.ColumnSet.AddColumns(new string[] { "msdyn_name" });
+            qryProfileTypes.Criteria = new FilterExpression();
+            qryProfileTypes.Criteria.FilterOperator = LogicalOperator.And;
             // BeginsWith adds a trailing wildcard, and the percent sign in the value is a
             // wildcard too, as in the database's LIKE.
-            qryCheckMetadata.Criteria.AddCondition("msdyn_name", ConditionOperator.BeginsWith, new object[] { "PPS%" });
-            EntityCollection retrievedMetadata = service.RetrieveMultiple(qryCheckMetadata);
-            if (retrievedMetadata != null && retrievedMetadata.Entities != null && retrievedMetadata.Entities.Count > 0)
+            qryProfileTypes.Criteria.AddCondition("msdyn_name", ConditionOperator.BeginsWith, new object[] { "PPS%" });
+            EntityCollection retrievedProfileTypes = service.RetrieveMultiple(qryProfileTypes);
+            if (retrievedProfileTypes != null && retrievedProfileTypes.Entities != null && retrievedProfileTypes.Entities.Count > 0)
             {
-                foreach (Entity retMetadata in retrievedMetadata.Entities)
+                foreach (Entity retProfileType in retrievedProfileTypes.Entities)
                 {
-                    service.Delete("msdyn_socialprofiletype", retMetadata.Id);
+                    service.Delete("msdyn_socialprofiletype", retProfileType.Id);
                 }
             }
         }
@@ -163,8 +163,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         private void DeactivateMetadata(Dictionary<int, string> InMetadataDictionary)
         {
             // Here are the Supported Media code 
-            List<int> MediaCode = new List<int> { 363980005, 363980006, 363980007, 363980008, 363980009, 363980010, 363980011 };
-            foreach (int code in MediaCode)
+            List<int> supportedMediaCodes = new List<int> { 363980005, 363980006, 363980007, 363980008, 363980009, 363980010, 363980011 };
+            foreach (int code in supportedMediaCodes)
             {
                 // remove the existing supported media codes from existing metadata in CRM
                 if (InMetadataDictionary.ContainsKey(code))
@@ -215,10 +215,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         }
 
         /// <summary>
-        /// Builds an unsaved msdyn_metadata entity despite the name; it is used for Facebook codes
-        /// too. description goes into msdyn_schemaname.
+        /// Builds an unsaved msdyn_metadata entity, for Twitter and Facebook codes alike.
+        /// description goes into msdyn_schemaname.
         /// </summary>
-        Entity makeConfigForTwitterName(int code, string label, string description)
+        Entity makeMetadataEntity(int code, string label, string description)
 
         {
 
@@ -238,17 +238,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             EntityCollection retMetadataCollections = new EntityCollection();
 
 
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.TWITTER_DESCRIPTION, "Description", "Description"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.TWITTER_HANDLER, "Twitter Handle", "Twitter Handle"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.TWITTER_LOCATION, "Twitter Location", "Twitter Location"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.TWITTER_NAME, "Name", "Name"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.TWITTER_URL, "URL", "URL"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.TWITTER_DESCRIPTION, "Description", "Description"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.TWITTER_HANDLER, "Twitter Handle", "Twitter Handle"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.TWITTER_LOCATION, "Twitter Location", "Twitter Location"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.TWITTER_NAME, "Name", "Name"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.TWITTER_URL, "URL", "URL"));
 
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.FACEBOOK_NAME, "Name", "Name"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.FACEBOOK_HANDLER, "Facebook Handle", "Facebook Handle"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.FACEBOOK_LINK, "URL", "URL"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.FACEBOOK_ABOUT, "Description", "Description"));
-            retMetadataCollections.Entities.Add(makeConfigForTwitterName((int)MediaCode.FACEBOOK_PROFILEPICTURE, "URL", "URL"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.FACEBOOK_NAME, "Name", "Name"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.FACEBOOK_HANDLER, "Facebook Handle", "Facebook Handle"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.FACEBOOK_LINK, "URL", "URL"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.FACEBOOK_ABOUT, "Description", "Description"));
+            retMetadataCollections.Entities.Add(makeMetadataEntity((int)MediaCode.FACEBOOK_PROFILEPICTURE, "URL", "URL"));
 
             return retMetadataCollections;
         }
