@@ -153,9 +153,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
         {
             // Substring throws ArgumentOutOfRangeException when the input is shorter than the
             // positions read, so null, empty or truncated strings fail here.
-            string day = date.Substring(0, 3).Trim();
+            string dayOfWeek = date.Substring(0, 3).Trim();
             string month = date.Substring(4, 3).Trim();
-            string dateofweek = date.Substring(8, 2).Trim();
+            string dayOfMonth = date.Substring(8, 2).Trim();
             string time = date.Substring(11, 9).Trim();
             // Sliced out but never used; the result is always treated as UTC.
             string timezone = date.Substring(20, 5).Trim();
@@ -164,7 +164,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial
             string year = date.Substring(25, 5).Trim();
 
             // For the example above this builds "27 Aug, 2008 13:08:45.0000 UTC".
-            string strDate = String.Format("{0} {1}, {2} {3}.0000 UTC", dateofweek, month, year, time);
+            string strDate = String.Format("{0} {1}, {2} {3}.0000 UTC", dayOfMonth, month, year, time);
             // Because of the "UTC" suffix, DateTime.Parse returns the moment converted to local
             // time with Kind Local, not the UTC clock value.
             return DateTime.Parse(strDate);
