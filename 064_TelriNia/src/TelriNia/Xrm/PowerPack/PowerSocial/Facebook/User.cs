@@ -77,18 +77,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
             #endregion
 
             string strJsonRequest = string.Empty;
-			List<Request> frq = new List<Request>();
+			List<Request> batchRequests = new List<Request>();
             switch ((RequestTypes)intRequestType)
             {
                 case RequestTypes.RetrieveFeed:
 
-                    frq.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString("me?fields=feed.limit(25){link,to,from,message,story,comments{message,from,like_count,comment_count,created_time},type,object_id,picture,link,source,icon,created_time,likes}") });
+                    batchRequests.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString("me?fields=feed.limit(25){link,to,from,message,story,comments{message,from,like_count,comment_count,created_time},type,object_id,picture,link,source,icon,created_time,likes}") });
 
-                    frq.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString(A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(11425)) });
+                    batchRequests.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString(A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(11425)) });
 
-                    frq.Add(new Request() { method = "GET", relative_url = "me?fields=id,first_name,middle_name,last_name,name,picture"});
+                    batchRequests.Add(new Request() { method = "GET", relative_url = "me?fields=id,first_name,middle_name,last_name,name,picture"});
 
-                    strJsonRequest = UtilFunctions.GetBatchJsonString(frq);
+                    strJsonRequest = UtilFunctions.GetBatchJsonString(batchRequests);
 
                     return FacebookMethods.GetFacebookDataResponse("requests=" + strJsonRequest + "&access_token=", strOAuthToken, lstParams, "POST");
 
@@ -104,15 +104,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSocial.Facebook
 
                 case RequestTypes.RetrieveUserInfo:
 
-                    frq.Add(new Request() { method = "GET", relative_url = "me?fields=permissions" });
+                    batchRequests.Add(new Request() { method = "GET", relative_url = "me?fields=permissions" });
 
-                    frq.Add(new Request() { method = "GET", relative_url = "me?fields=picture.type(large){url}" });
+                    batchRequests.Add(new Request() { method = "GET", relative_url = "me?fields=picture.type(large){url}" });
 
-                    frq.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString(A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(11425)) });
+                    batchRequests.Add(new Request() { method = "GET", relative_url = Uri.EscapeDataString(A.cb7bdfb4752dbf8559024c113dfb6644b.cea2f111e57cb6c8dda6066f50495c2c7(11425)) });
 
-                    frq.Add(new Request() { method = "GET", relative_url = "me?fields=id,first_name,middle_name,last_name,name,picture"});
+                    batchRequests.Add(new Request() { method = "GET", relative_url = "me?fields=id,first_name,middle_name,last_name,name,picture"});
 
-                    strJsonRequest = UtilFunctions.GetBatchJsonString(frq);
+                    strJsonRequest = UtilFunctions.GetBatchJsonString(batchRequests);
 
                     return FacebookMethods.GetFacebookDataResponse("requests=" + strJsonRequest + "&access_token=", strOAuthToken, lstParams, "POST");
             }
