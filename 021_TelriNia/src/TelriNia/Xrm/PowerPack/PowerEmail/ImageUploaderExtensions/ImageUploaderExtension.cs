@@ -179,9 +179,9 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
                 {
                     // Skips "delete" plus one separator. Field 0 is the id and field 1 is the
                     // image name.
-                    var photoName = strParams.Substring(7);
+                    var deleteParams = strParams.Substring(7);
 
-                    var arrPhotoNames = photoName.Split('|');
+                    var arrPhotoNames = deleteParams.Split('|');
 
                     var id = "";
                     if (arrPhotoNames[0].Length > 62)
@@ -201,10 +201,10 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail.ImageUploaderExtensions
                 {
                     // Skips "move" plus one separator. Fields 0, 1 and 2 are the old path, the new
                     // path and the folder.
-                    string folderOldPath = strParams.Substring(5);
+                    string moveParams = strParams.Substring(5);
 
 
-                    var arrPhotoNames = folderOldPath.Split('|');
+                    var arrPhotoNames = moveParams.Split('|');
 
                     var oldPath = arrPhotoNames[0];
 
