@@ -68,18 +68,18 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
                     tracingService.Trace("PostImage");
                     OptionSetValue postImageIsEmailSent = null;
 
-                    Entity objPost = executionContext.PostEntityImages["PostImage"];
+                    Entity postImage = executionContext.PostEntityImages["PostImage"];
 
                     // If the attribute is absent or null, postImageIsEmailSent stays null and the
                     // sync branch is skipped.
-                    if (objPost.Contains("pe_sendemail") && objPost.Attributes["pe_sendemail"] != null)
-                        postImageIsEmailSent = (OptionSetValue) objPost.Attributes["pe_sendemail"];
+                    if (postImage.Contains("pe_sendemail") && postImage.Attributes["pe_sendemail"] != null)
+                        postImageIsEmailSent = (OptionSetValue) postImage.Attributes["pe_sendemail"];
 
 
                     if (postImageIsEmailSent != null && postImageIsEmailSent.Value == 1)
                     {
                         tracingService.Trace(postImageIsEmailSent.Value.ToString());
-                        UpdateEmailTrackingDetails(objPost, service, tracingService);
+                        UpdateEmailTrackingDetails(postImage, service, tracingService);
                         return;
                     }
                     else
@@ -869,7 +869,7 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
         {
             string shortName = "ShortName";
             string subjectPrefix = "CRMTRID:";
-            string name = "";
+            string serverUrl = "";
             string cloudDomain = @"crm.dynamics.com";
 
             CloudUrlCheck cloudUrlCheck = new CloudUrlCheck();
@@ -881,13 +881,13 @@ namespace TelriNia.Xrm.PowerPack.PowerEmail2013
             {
                 if ((ent.Attributes["pe_name"].ToString().ToLower() == shortName + "Url".ToLower()))
                 {
-                    name = ent.Attributes["pe_value"].ToString();
+                    serverUrl = ent.Attributes["pe_value"].ToString();
                 }
 
             }
 
-            if (name.Equals(cloudDomain, StringComparison.InvariantCultureIgnoreCase) ||
-                (name.IndexOf(cloudDomain, StringComparison.OrdinalIgnoreCase) >= 0))
+            if (serverUrl.Equals(cloudDomain, StringComparison.InvariantCultureIgnoreCase) ||
+                (serverUrl.IndexOf(cloudDomain, StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 cloudUrlCheck.Message = "Checking done: Cloud URL Found!" + System.Environment.NewLine +
                                         "Allowing execution for emails and operational plugins.";
