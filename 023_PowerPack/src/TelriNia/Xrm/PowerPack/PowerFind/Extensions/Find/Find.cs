@@ -133,12 +133,12 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
             // Makes a LIKE pattern from the raw text: literal '%' characters are removed and each
             // space becomes a '%' wildcard, so "john smith" becomes "%john%smith%" and the words
             // must appear in that order with anything between them.
-            var phoneSearch = Search.Replace("%", "").Replace(" ", "%");
+            var searchPattern = Search.Replace("%", "").Replace(" ", "%");
 
             // Pads both ends so the pattern matches anywhere in a column. An empty Search becomes
             // "%", which matches every non-null value of every searched column.
-            if (!phoneSearch.StartsWith("%")) phoneSearch = "%" + phoneSearch;
-            if (!phoneSearch.EndsWith("%")) phoneSearch += "%";
+            if (!searchPattern.StartsWith("%")) searchPattern = "%" + searchPattern;
+            if (!searchPattern.EndsWith("%")) searchPattern += "%";
 
             // Keeps only digits, so "(555) 123-4567" becomes "5551234567" (10 characters).
             var formattedPhoneSearch = Regex.Replace(Search, @"\D", "");
@@ -165,16 +165,16 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
             switch (entity)
             {
                 case "account":
-                    SearchAccount(service, entity, query, phoneSearch, formattedPhoneSearch);
+                    SearchAccount(service, entity, query, searchPattern, formattedPhoneSearch);
                     break;
                 case "contact":
-                    SearchContact(service, entity, query, phoneSearch, formattedPhoneSearch);
+                    SearchContact(service, entity, query, searchPattern, formattedPhoneSearch);
                     break;
                 case "lead":
-                    SearchLead(service, entity, query, phoneSearch, formattedPhoneSearch);
+                    SearchLead(service, entity, query, searchPattern, formattedPhoneSearch);
                     break;
                 case "opportunity":
-                    SearchOpportunity(service, entity, query, phoneSearch, formattedPhoneSearch);
+                    SearchOpportunity(service, entity, query, searchPattern, formattedPhoneSearch);
                     break;
             }
 
@@ -187,7 +187,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
         private void SearchAccount(IOrganizationService service, string entity, QueryExpression query, string q,
             string qPhone)
         {
-            // phoneSearch should already be padded with % on either size
+            // searchPattern should already be padded with % on either size
             query.ColumnSet.AddColumns("name", "primarycontactid", "emailaddress1", "telephone1");
 
             #region Search Conditions
@@ -273,7 +273,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
         private void SearchLead(IOrganizationService service, string entity, QueryExpression query, string q,
             string qPhone)
         {
-            // phoneSearch should already be padded with % on either size
+            // searchPattern should already be padded with % on either size
             query.ColumnSet.AddColumns("firstname", "lastname", "companyname", "emailaddress1", "telephone1");
 
             #region Search Conditions
@@ -351,7 +351,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
         private void SearchContact(IOrganizationService service, string entity, QueryExpression query, string q,
             string qPhone)
         {
-            // phoneSearch should already be padded with % on either size
+            // searchPattern should already be padded with % on either size
             query.ColumnSet.AddColumns("fullname", "parentcustomerid", "emailaddress1", "telephone1");
 
             #region Search Conditions
@@ -430,7 +430,7 @@ namespace TelriNia.Xrm.PowerPack.PowerFind.Extensions.Find
         private void SearchOpportunity(IOrganizationService service, string entity, QueryExpression query, string q,
             string qPhone)
         {
-            // phoneSearch should already be padded with % on either size
+            // searchPattern should already be padded with % on either size
             query.ColumnSet.AddColumns("fullname", "companyname", "emailaddress1", "telephone1");
 
             #region Search Conditions
