@@ -710,19 +710,19 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
         /// Saves config to stored entity.
         /// </summary>
         /// <param name="pvdr">Service provider.</param>
-        /// <param name="s">Configuration to save.</param>
-        private void SaveConfig(IServiceProvider pvdr, string s)
+        /// <param name="configJson">Configuration to save.</param>
+        private void SaveConfig(IServiceProvider pvdr, string configJson)
         {
             //Deserialize json to entities
             CombinedConfig combined = new CombinedConfig();
-            using (MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(s)))
+            using (MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(configJson)))
             {
                 DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(CombinedConfig));
                 combined = ser.ReadObject(stream) as CombinedConfig;
             }
             //Serialize entity back to json for sdk usage.
-            string lstDeserial = JsonSerializer(combined.EntitySetup);
-            string lstActivityDeserial = JsonSerializer(combined.ActivitySetup);
+            string entitySetupJson = JsonSerializer(combined.EntitySetup);
+            string activitySetupJson = JsonSerializer(combined.ActivitySetup);
 
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)
                 pvdr.GetService(typeof(IOrganizationServiceFactory));
@@ -762,13 +762,13 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
                 //Create Entity for main config
                 Entity configEntity = new Entity("popg_powergridconfiguration");
                 configEntity["popg_name"] = "Configuration";
-                configEntity["popg_value"] = lstDeserial;
+                configEntity["popg_value"] = entitySetupJson;
                 service.Create(configEntity);
 
                 //Create entity for activity configuration
                 Entity activityEntity = new Entity("popg_powergridconfiguration");
                 activityEntity["popg_name"] = "ActivityConfiguration";
-                activityEntity["popg_value"] = lstActivityDeserial;
+                activityEntity["popg_value"] = activitySetupJson;
                 service.Create(activityEntity);
             }
             else throw new Exception("Failed to save ActivityConfig. res is null.");
