@@ -281,12 +281,12 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
             XElement fetchXml = XElement.Parse(fetch);
 
             //Replace the current user condition with the user id
-            foreach (XElement attribute in fetchXml.Descendants("condition"))
+            foreach (XElement condition in fetchXml.Descendants("condition"))
             {
-                if ((string)attribute.Attribute("operator") == "eq-userid")
+                if ((string)condition.Attribute("operator") == "eq-userid")
                 {
-                    attribute.Add(new XAttribute("value", search.UserId));
-                    attribute.Attribute("operator").Value = "eq";
+                    condition.Add(new XAttribute("value", search.UserId));
+                    condition.Attribute("operator").Value = "eq";
                 }
             }
 
@@ -687,15 +687,15 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
 
         private Search DeserializeSearch(string jsonString)
         {
-            Search searches = null;
+            Search search = null;
 
             using (var ms = new System.IO.MemoryStream(System.Text.Encoding.Unicode.GetBytes(jsonString)))
             {
                 var ser = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(Search));
-                searches = ser.ReadObject(ms) as Search;
+                search = ser.ReadObject(ms) as Search;
             }
 
-            return searches;
+            return search;
         }
 
         private ViewEntity DeserializeView(string jsonString)
@@ -1102,9 +1102,9 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
             return false;
         }
 
-        private bool StateCodeEditable(string attribute, int statecode)
+        private bool StateCodeEditable(string entity, int statecode)
         {
-            switch (attribute)
+            switch (entity)
             {
                 case "activitypointer":
                     if (statecode == 0 || statecode == 3)
