@@ -852,7 +852,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Config
                 {
                     AttributeName = "querytype",
                     Operator = ConditionOperator.Equal,
-                    Values = { 0 }
+                    Values = { Microsoft.Crm.Sdk.SavedQueryQueryType.MainApplicationView }
                 });
 
                 EntityCollection systemViews = service.RetrieveMultiple(systemViewQuery);

@@ -454,7 +454,7 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
             {
                 AttributeName = "querytype",
                 Operator = ConditionOperator.Equal,
-                Values = { 4 }
+                Values = { Microsoft.Crm.Sdk.SavedQueryQueryType.QuickFindSearch }
             });
             
             //See if there are any relevant views
@@ -671,8 +671,8 @@ namespace TelriNia.Xrm.PowerPack.PowerGrid.Extensions.Search
                 {
                     if (permission.GetAttributeValue<string>("attributelogicalname") == attribute)
                     {
-                        if (permission.GetAttributeValue<OptionSetValue>("canupdate").Value == 4 &&
-                            permission.GetAttributeValue<OptionSetValue>("cancreate").Value == 4)
+                        if (permission.GetAttributeValue<OptionSetValue>("canupdate").Value == FieldPermissionType.Allowed &&
+                            permission.GetAttributeValue<OptionSetValue>("cancreate").Value == FieldPermissionType.Allowed)
                             return true;
 
                         return false;
