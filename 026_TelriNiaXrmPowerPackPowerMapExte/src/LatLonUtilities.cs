@@ -73,9 +73,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 double dlat1 = match.Latitude - lat1;
                 double dlong1 = (match.Longitude - long1) * cosLat1;
 
-                double lDistance = MilesPerDegree * Math.Sqrt(dlat1 * dlat1 + dlong1 * dlong1);
+                double dDistance = MilesPerDegree * Math.Sqrt(dlat1 * dlat1 + dlong1 * dlong1);
 
-                match.DistanceToCenter = lDistance;
+                match.DistanceToCenter = dDistance;
             }
         }
 

@@ -196,23 +196,23 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
         protected void GetPoints(double dLatitude, double dLongitude, double dRadius, Guid idView, IOrganizationService svc)
         {
             // find the bounding box
-            double lLatBM = 0;
-            // These hold degrees, not whole numbers; the "l" prefix does not mean long.
-            double lLatTM = 0;
+            double dLatBottom = 0;
+            // These hold degrees.
+            double dLatTop = 0;
             // Longitude bounds; a box near a pole comes back as the full range of -180 to 180.
-            double lLonLM = 0;
+            double dLonLeft = 0;
             // After this step the corners are passed, in the order bottom, top, left, right, into
             // the view's fetch XML.
-            double lLonRM = 0;
+            double dLonRight = 0;
 
             // calc the bounding box
-            LatLonUtilities.GetBoundingBox(dLatitude, dLongitude, dRadius, ref lLatBM, ref lLatTM, ref lLonLM, ref lLonRM);
+            LatLonUtilities.GetBoundingBox(dLatitude, dLongitude, dRadius, ref dLatBottom, ref dLatTop, ref dLonLeft, ref dLonRight);
 
             // get the view information
             ViewInfo vinInfo = ViewInfo.GetViewInfo(idView, svc);
 
             // get the fetch xml
-            string strFetchXml = vinInfo.GetFetchXml(lLatBM, lLatTM, lLonLM, lLonRM, svc);
+            string strFetchXml = vinInfo.GetFetchXml(dLatBottom, dLatTop, dLonLeft, dLonRight, svc);
 
             // the columns information
             List<ColumnInfo> lstColumns = vinInfo.GetColumns();
