@@ -67,14 +67,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 if (ent.Contains(cInfo.LogicalName))
                 {
                     string strValue = null;
-                    string strAttributeType = null;
+                    string strLookupEntityName = null;
                     Guid idLookup = Guid.Empty;
 
                     // Any column whose value cannot be read or converted is skipped. The remaining
                     // columns are still processed.
                     try
                     {
-                        // Formatted values take precedence. For these, strAttributeType stays null
+                        // Formatted values take precedence. For these, strLookupEntityName stays null
                         // and idLookup stays Guid.Empty, so the entry carries no lookup data.
                         if (ent.FormattedValues.ContainsKey(cInfo.LogicalName))
                         {
@@ -82,7 +82,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                         }
                         else
                         {
-                            strValue = CrmFieldInfo.GetCrmValueAsString(ent[cInfo.LogicalName], out strAttributeType, out idLookup);
+                            strValue = CrmFieldInfo.GetCrmValueAsString(ent[cInfo.LogicalName], out strLookupEntityName, out idLookup);
 
                             if (cInfo.IsPrimaryAttribute)
                             {
@@ -98,7 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 
 
                         m_lstAdditionalValues.Add(new AdditionalValue(cInfo.LogicalName, cInfo.DisplayName, strValue
-                            , strAttributeType, idLookup
+                            , strLookupEntityName, idLookup
                             , cInfo.StringFormatType));
                     }
                     catch (Exception)
@@ -289,7 +289,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 
         #region Additional classes
         /// <summary>
-        /// One extra column value as shown on the map. LookupEntityName holds the attribute type
+        /// One extra column value as shown on the map. LookupEntityName holds the lookup's entity name
         /// returned by the CRM value conversion, and LookupId is Guid.Empty unless that conversion
         /// supplies one.
         /// </summary>

@@ -347,8 +347,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                 {
                     continue;
                 }
-                string str = nodeAttrib.Attributes["name"].Value;
-                lstAttribNames.Add(str);
+                string strAttribName = nodeAttrib.Attributes["name"].Value;
+                lstAttribNames.Add(strAttribName);
             }
             if (!lstAttribNames.Contains(LatitudeField))
             {
@@ -405,7 +405,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 
                 string strColumnDisplayName = null;
                 string strLookupEntityName = null;
-                string strAttributeType = null;
+                string strStringFormatType = null;
 
                 // Check if we are displaying an attribute from a linked entity.
                 // They will be named something like "child_entity_name.attribute_name"
@@ -442,12 +442,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
                     var crmAttributeInfo = CrmEntityInfo.GetAttributeInfo(strEntityName, strColumnName, svcMeta);
                     strColumnDisplayName = crmAttributeInfo.DisplayName;
                     strLookupEntityName = crmAttributeInfo.LookupEntityName;
-                    strAttributeType = crmAttributeInfo.StringFormatType;
+                    strStringFormatType = crmAttributeInfo.StringFormatType;
                 }
 
                 // The primary-attribute flag is set only for a column whose name exactly matches
                 // the primary attribute. A linked column never matches.
-                lstColumnInfos.Add(new ColumnInfo(strColumnName, strColumnDisplayName, strLookupEntityName, (strColumnName == strPrimaryAttributeName), strAttributeType));
+                lstColumnInfos.Add(new ColumnInfo(strColumnName, strColumnDisplayName, strLookupEntityName, (strColumnName == strPrimaryAttributeName), strStringFormatType));
             }
 
             return lstColumnInfos;
