@@ -37,7 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private string _strBingKey = null;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-		private List<EntityInfo> _lineinfoEntities = null;
+		private List<EntityInfo> _lstEntities = null;
 		#endregion
 		#endregion
 
@@ -174,8 +174,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
 		[DataMember]
 		public List<EntityInfo> Entities
 		{
-			get { return _lineinfoEntities; }
-			set { _lineinfoEntities = value; }
+			get { return _lstEntities; }
+			set { _lstEntities = value; }
 		}
         #endregion
 
