@@ -150,8 +150,8 @@ namespace Hashing
                             // "type:", so "type:" must come after "field:". For
                             // "...field:<'x'>type:..." this yields "x" once the angle brackets and
                             // quotes are stripped.
-                            string stype = line.Substring(nFieldIndex + 6, nTypeIndex - nFieldIndex - 6);
-                            stype = stype.Replace("<", "").Replace(">", "").Replace("'", "").Trim();
+                            string svalue = line.Substring(nFieldIndex + 6, nTypeIndex - nFieldIndex - 6);
+                            svalue = svalue.Replace("<", "").Replace(">", "").Replace("'", "").Trim();
 
                             // Only the exact, case-sensitive field names "objectid" and "ownerid"
                             // have their name mapped through MapActivityField; every other field
@@ -171,7 +171,7 @@ namespace Hashing
                             {
                                 AttributeName = sfield,
                                 Operator = ParseOperator(soperator),
-                                Values = { stype }
+                                Values = { svalue }
                             });
                         }
                     }
