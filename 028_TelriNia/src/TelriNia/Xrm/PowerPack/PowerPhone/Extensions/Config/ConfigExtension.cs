@@ -351,15 +351,15 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
             if (results != null)
             {
-                bool recordPageNull = false;
-                bool searchPageNull = false;
-                bool stripPrefixNull = false;
-                bool openNewPhoneNull = false;
-                bool useWildcardNull = false;
-                bool LogItemNull = false;
-                bool LogItemOpenCallNull = false;
-                bool searchResultParamNull = false;
-                bool queriesNull = false;
+                bool recordPageFound = false;
+                bool searchPageFound = false;
+                bool stripPrefixFound = false;
+                bool openNewPhoneFound = false;
+                bool useWildcardFound = false;
+                bool logIncomingPhoneCallFound = false;
+                bool openIncomingPhoneCallLogFound = false;
+                bool searchResultParamFound = false;
+                bool queriesFound = false;
 
                 foreach (Entity e in results.Entities)
                 {
@@ -369,72 +369,72 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     switch (key)
                     {
                         case "RecordPage":
-                            if (!recordPageNull)
+                            if (!recordPageFound)
                             {
-                                recordPageNull = true;
+                                recordPageFound = true;
                                 this.Settings.RecordPage = val;
                             }
                             break;
                         case "SearchPage":
-                            if (!searchPageNull)
+                            if (!searchPageFound)
                             {
-                                searchPageNull = true;
+                                searchPageFound = true;
                                 this.Settings.SearchPage = val;
                             }
                             break;
                         case "StripPrefix":
-                            if (!stripPrefixNull)
+                            if (!stripPrefixFound)
                             {
-                                stripPrefixNull = true;
+                                stripPrefixFound = true;
                                 this.Settings.StripPrefix = val;
                             }
                             break;
                         case "OpenNewPhone":
-                            if (!openNewPhoneNull)
+                            if (!openNewPhoneFound)
                             {
-                                openNewPhoneNull = true;
+                                openNewPhoneFound = true;
                                 this.Settings.OpenNewPhone = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "UseWildcard":
-                            if (!useWildcardNull)
+                            if (!useWildcardFound)
                             {
-                                useWildcardNull = true;
+                                useWildcardFound = true;
                                 this.Settings.UseWildcard = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "LogIncomingPhoneCall":
-                            if (!LogItemNull)
+                            if (!logIncomingPhoneCallFound)
                             {
-                                LogItemNull = true;
+                                logIncomingPhoneCallFound = true;
                                 this.Settings.LogIncomingPhoneCall = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "OpenIncomingPhoneCallLog":
-                            if (!LogItemOpenCallNull)
+                            if (!openIncomingPhoneCallLogFound)
                             {
-                                LogItemOpenCallNull = true;
+                                openIncomingPhoneCallLogFound = true;
                                 this.Settings.OpenIncomingPhoneCallLog = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "SearchResultParameters":
-                            if (!searchResultParamNull)
+                            if (!searchResultParamFound)
                             {
-                                searchResultParamNull = true;
+                                searchResultParamFound = true;
                                 this.Settings.SearchResultParameters = val;
                             }
                             break;
                         case "Queries":
-                            if (!queriesNull && val != null && val != "")
+                            if (!queriesFound && val != null && val != "")
                             {
-                                queriesNull = true;
+                                queriesFound = true;
                                 this.setupList = FromJSON(val);
                             }
                             break;
                     }
                 }
 
-                if (!recordPageNull)
+                if (!recordPageFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "RecordPage";
@@ -442,7 +442,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.RecordPage = "RecordPage.cshtml";
                     Guid recordPage = pvdOrgSvc.Create(setup);
                 }
-                if (!searchPageNull)
+                if (!searchPageFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "SearchPage";
@@ -450,7 +450,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.SearchPage = "RecordPage.cshtml";
                     Guid searchPage = pvdOrgSvc.Create(setup);
                 }
-                if (!stripPrefixNull)
+                if (!stripPrefixFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "StripPrefix";
@@ -458,7 +458,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.StripPrefix = "";
                     Guid stripPrefix = pvdOrgSvc.Create(setup);
                 }
-                if (!openNewPhoneNull)
+                if (!openNewPhoneFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "OpenNewPhone";
@@ -466,7 +466,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.OpenNewPhone = true;
                     Guid openNewphone = pvdOrgSvc.Create(setup);
                 }
-                if (!useWildcardNull)
+                if (!useWildcardFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "UseWildcard";
@@ -474,7 +474,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.UseWildcard = true;
                     Guid userWildcard = pvdOrgSvc.Create(setup);
                 }
-                if (!searchResultParamNull)
+                if (!searchResultParamFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "SearchResultParameters";
@@ -482,7 +482,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     this.Settings.SearchResultParameters = "";
                     Guid useWildcard = pvdOrgSvc.Create(setup);
                 }
-                if (!queriesNull)
+                if (!queriesFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "Queries";
