@@ -156,7 +156,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
             IOrganizationServiceFactory orgsvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService orgSvc = orgsvcFact.CreateOrganizationService(null);
 
-            string org = "555-0100";
+            string sampleSearch = "555-0100";
             settings = new Settings();
             setupList = new List<ConfigEntity>();
             GetSetup(pvdr);
@@ -168,28 +168,28 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
                 foreach (string prefix in prefixs)
                 {
-                    if (org.StartsWith(prefix))
+                    if (sampleSearch.StartsWith(prefix))
                     {
-                        org = org.Substring(prefix.Length);
+                        sampleSearch = sampleSearch.Substring(prefix.Length);
                         break;
                     }
                 }
             }
 
-            org = Regex.Replace(org, "[^a-zA-Z0-9]", string.Empty);
+            sampleSearch = Regex.Replace(sampleSearch, "[^a-zA-Z0-9]", string.Empty);
 
             validatedEntities = new List<ValidatedEntityQuery>();
             foreach(ConfigEntity ce in configEntityList)
             {
-                validatedEntities.Add(ValidateEntityQuery(ce, orgSvc, org));
+                validatedEntities.Add(ValidateEntityQuery(ce, orgSvc, sampleSearch));
             }
         }
 
-        private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string prefix)
+        private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string search)
         {
 
             ConditionBuilder conditionBuilder = new ConditionBuilder();
-            string paddedSearch = conditionBuilder.PadText(prefix, settings.UseWildcard);
+            string paddedSearch = conditionBuilder.PadText(search, settings.UseWildcard);
             ValidatedEntityQuery returnEntity = new ValidatedEntityQuery();
 
             returnEntity.LogicalName = config.EntityDisplay;
