@@ -440,7 +440,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "RecordPage";
                     setup["po_value"] = "RecordPage.cshtml";
                     this.Settings.RecordPage = "RecordPage.cshtml";
-                    Guid recordPage = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!searchPageFound)
                 {
@@ -448,7 +448,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "SearchPage";
                     setup["po_value"] = "RecordPage.cshtml";
                     this.Settings.SearchPage = "RecordPage.cshtml";
-                    Guid searchPage = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!stripPrefixFound)
                 {
@@ -456,7 +456,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "StripPrefix";
                     setup["po_value"] = "";
                     this.Settings.StripPrefix = "";
-                    Guid stripPrefix = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!openNewPhoneFound)
                 {
@@ -464,7 +464,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "OpenNewPhone";
                     setup["po_value"] = "true";
                     this.Settings.OpenNewPhone = true;
-                    Guid openNewphone = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!useWildcardFound)
                 {
@@ -472,7 +472,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "UseWildcard";
                     setup["po_value"] = "true";
                     this.Settings.UseWildcard = true;
-                    Guid userWildcard = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!searchResultParamFound)
                 {
@@ -480,7 +480,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "SearchResultParameters";
                     setup["po_value"] = "";
                     this.Settings.SearchResultParameters = "";
-                    Guid useWildcard = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
                 if (!queriesFound)
                 {
@@ -488,7 +488,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     setup["po_key"] = "Queries";
                     setup["po_value"] = GetDefaultSetup();
                     this.setupList = FromJSON(GetDefaultSetup());
-                    Guid setups = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
             }
             else
@@ -578,27 +578,27 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity recordPageSetup = new Entity("po_setup");
                 recordPageSetup["po_key"] = "RecordPage";
                 recordPageSetup["po_value"] = setting.RecordPage;
-                Guid recordPage = pvdOrgSvc.Create(recordPageSetup);
+                pvdOrgSvc.Create(recordPageSetup);
 
                 Entity searchPageSetup = new Entity("po_setup");
                 searchPageSetup["po_key"] = "SearchPage";
                 searchPageSetup["po_value"] = setting.SearchPage;
-                Guid searchPage = pvdOrgSvc.Create(searchPageSetup);
+                pvdOrgSvc.Create(searchPageSetup);
 
                 Entity stripPrefixSetup = new Entity("po_setup");
                 stripPrefixSetup["po_key"] = "StripPrefix";
                 stripPrefixSetup["po_value"] = setting.StripPrefix;
-                Guid stripPrefix = pvdOrgSvc.Create(stripPrefixSetup);
+                pvdOrgSvc.Create(stripPrefixSetup);
 
                 Entity openNewPhoneSetup = new Entity("po_setup");
                 openNewPhoneSetup["po_key"] = "OpenNewPhone";
                 openNewPhoneSetup["po_value"] = setting.OpenNewPhone ? "true" : "false";
-                Guid openNewphone = pvdOrgSvc.Create(openNewPhoneSetup);
+                pvdOrgSvc.Create(openNewPhoneSetup);
 
                 Entity useWildcardSetup = new Entity("po_setup");
                 useWildcardSetup["po_key"] = "UseWildcard";
                 useWildcardSetup["po_value"] = setting.UseWildcard ? "true" : "false";
-                Guid useWildcard = pvdOrgSvc.Create(useWildcardSetup);
+                pvdOrgSvc.Create(useWildcardSetup);
 
                 Entity logIncomingPhoneCallSetup = new Entity("po_setup");
                 logIncomingPhoneCallSetup["po_key"] = "LogIncomingPhoneCall";
@@ -613,7 +613,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity searchResultParametersSetup = new Entity("po_setup");
                 searchResultParametersSetup["po_key"] = "SearchResultParameters";
                 searchResultParametersSetup["po_value"] = setting.SearchResultParameters;
-                Guid searchResult = pvdOrgSvc.Create(searchResultParametersSetup);
+                pvdOrgSvc.Create(searchResultParametersSetup);
             }
             else
                 throw new Exception("No return results from po_setup command / settings");
@@ -658,7 +658,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity setup = new Entity("po_setup");
                 setup["po_key"] = "Queries";
                 setup["po_value"] = json;
-                Guid configEntitys = pvdOrgSvc.Create(setup);
+                pvdOrgSvc.Create(setup);
 
 
             }
