@@ -305,12 +305,12 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Search
             value = Convert.ToString(attribute);
           else
           {
-            Type attTypeName = attribute.GetType();
-            if (attTypeName == typeof(EntityReference))
+            Type attType = attribute.GetType();
+            if (attType == typeof(EntityReference))
               value = ((EntityReference)attribute).Name;
-            else if (attTypeName == typeof(Money))
+            else if (attType == typeof(Money))
               value = Convert.ToString(((Money)attribute).Value);
-            else if (attTypeName == typeof(OptionSetValue))
+            else if (attType == typeof(OptionSetValue))
               value = Convert.ToString(((OptionSetValue)attribute).Value);
             else
               value = attribute.ToString();
