@@ -152,13 +152,13 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
                     // and all twelve settings are written anew below.
                     if (existingConfig != null || forced)
                     {
-                        string[] arr = new string[]
+                        string[] settingNames = new string[]
                         {
                                 "add_text", "display_originalfile", "remove_text", "resize_height", "resize_photo", "resize_width",
                                 "saveoriginalfile", "thumbnail_text", "view_text", "setdefault_text", "setrecordimage_text", "savelocalfile"
                         };
 
-                        if (arr.Contains(e.GetAttributeValue<string>("pw_name")))
+                        if (settingNames.Contains(e.GetAttributeValue<string>("pw_name")))
                         {
                             lstGuids.Add(e.Id);
                         }
@@ -354,12 +354,12 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
         #endregion
 
         #region Private: Helpers
-        private ConfigParams extractConfig(string c)
+        private ConfigParams extractConfig(string json)
         {
             ConfigParams cp = null;
             // Encoding.Unicode matches what DataContractJsonSerializer detects from the bytes, so
             // UTF-16 input is read without an explicit encoding.
-            var mStream = new MemoryStream(Encoding.Unicode.GetBytes(c));
+            var mStream = new MemoryStream(Encoding.Unicode.GetBytes(json));
             try
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ConfigParams));
@@ -382,11 +382,11 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
             }
         }
 
-        private void commitCfg(IOrganizationService svc, string txt1, string txt2)
+        private void commitCfg(IOrganizationService svc, string name, string value)
         {
             Entity e = new Entity("pw_poapplicationconfiguration");
-            e["pw_name"] = txt1;
-            e["pw_value"] = txt2;
+            e["pw_name"] = name;
+            e["pw_value"] = value;
             Guid myid = svc.Create(e);
         }
 
