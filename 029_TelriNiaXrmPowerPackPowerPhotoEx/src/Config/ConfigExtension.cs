@@ -387,7 +387,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Config
             Entity e = new Entity("pw_poapplicationconfiguration");
             e["pw_name"] = name;
             e["pw_value"] = value;
-            Guid myid = svc.Create(e);
+            svc.Create(e);
         }
 
         /// <summary>
