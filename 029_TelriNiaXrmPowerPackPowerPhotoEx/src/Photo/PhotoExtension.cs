@@ -392,8 +392,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhoto.Extensions.Photo
 			}
 
 			byte[] byteImage = target.ToArray();
-			string convert = Convert.ToBase64String(byteImage);
-			return convert;
+			return Convert.ToBase64String(byteImage);
 			
 		}
 		
