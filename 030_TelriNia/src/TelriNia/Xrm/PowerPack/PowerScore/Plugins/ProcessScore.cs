@@ -147,7 +147,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 // The sum is cast to Int32, so dnc_score values are expected to be whole numbers.
                 // A missing or null total gives 0.
                 total = info.Entities[0].Contains("total") && info.Entities[0].GetAttributeValue<AliasedValue>("total").Value != null ?
-                    (Int32)((AliasedValue)info.Entities[0].GetAttributeValue<AliasedValue>("total")).Value : 0;
+                    (Int32)info.Entities[0].GetAttributeValue<AliasedValue>("total").Value : 0;
                 _tracing.Trace("Total: " + total);
             }
             return total;
@@ -176,7 +176,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             {
 
                 total = info.Entities[0].Contains("total") && info.Entities[0].GetAttributeValue<AliasedValue>("total").Value != null ?
-                (Int32)((AliasedValue)info.Entities[0].GetAttributeValue<AliasedValue>("total")).Value : 0;
+                (Int32)info.Entities[0].GetAttributeValue<AliasedValue>("total").Value : 0;
             }
             _tracing.Trace("Total: " + total);
             return total;
