@@ -1298,30 +1298,30 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// <returns></returns>
         public static string GetExceptionMessage(Exception exception)
         {
-            string ex = "";
+            string message = "";
             // The type match is exact, so subclasses of these exception types fall through to the
             // generic branch.
             if (exception.GetType().Equals(typeof(FaultException<OrganizationServiceFault>)))
             {
-                FaultException<OrganizationServiceFault> ex2 = (FaultException<OrganizationServiceFault>)exception;
-                ex += StringDecoder.ReadEncodedString(23091) + ex2.Detail.Message;
+                FaultException<OrganizationServiceFault> fault = (FaultException<OrganizationServiceFault>)exception;
+                message += StringDecoder.ReadEncodedString(23091) + fault.Detail.Message;
                 // An inner fault adds one more level of message. Deeper levels are not included.
-                if (ex2.Detail.InnerFault != null)
-                    ex += StringDecoder.ReadEncodedString(23114) + ex2.Detail.InnerFault.Message;
+                if (fault.Detail.InnerFault != null)
+                    message += StringDecoder.ReadEncodedString(23114) + fault.Detail.InnerFault.Message;
             }
             else if (exception.GetType().Equals(typeof(TimeoutException)))
             {
-                TimeoutException ex2 = (TimeoutException)exception;
-                ex += StringDecoder.ReadEncodedString(23091) + ex2.Message;
-                if (ex2.InnerException != null)
-                    ex += StringDecoder.ReadEncodedString(23114) + ex2.InnerException.Message;
+                TimeoutException timeout = (TimeoutException)exception;
+                message += StringDecoder.ReadEncodedString(23091) + timeout.Message;
+                if (timeout.InnerException != null)
+                    message += StringDecoder.ReadEncodedString(23114) + timeout.InnerException.Message;
             }
             else
             {
                 Exception ex2 = exception;
-                ex += ex2.Message;
+                message += ex2.Message;
             }
-            return ex;
+            return message;
         }
 
         /// <summary>
