@@ -1318,8 +1318,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             }
             else
             {
-                Exception ex2 = exception;
-                message += ex2.Message;
+                message += exception.Message;
             }
             return message;
         }
