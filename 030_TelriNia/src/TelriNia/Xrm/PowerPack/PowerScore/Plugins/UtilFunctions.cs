@@ -656,8 +656,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     stepfilteringattributes = StringDecoder.ReadEncodedString(20721);
                     break;
                 case Plugin.Email:
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     // Split must yield at least four dot-separated parts for values[3]. An empty
                     // version string yields a single part, and the version check fails.
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -709,8 +709,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     imageattributes = StringDecoder.ReadEncodedString(21168);
                     break;
                 case Plugin.Email:
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         imageattributes = StringDecoder.ReadEncodedString(21304);
                     else
@@ -990,8 +990,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case Rule.EmailOpened:
                 case Rule.SpecificEmailOpened:
                     // The entity for opened-email rules depends on the platform version check.
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         entityname = StringDecoder.ReadEncodedString(2234);
                     else
@@ -1570,8 +1570,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -1747,8 +1747,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2004,8 +2004,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     CheckForEmailEntityExistenceAndCreateSteps(service, pluginId, pluginEntity, applyRuleTo,
                                rule, secureConfigurationString, tracingService
                                    , objectTypeCode, pluginTypeName);
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     // For Email rules a second set of steps may be registered under
                     // PowerEmailDetail. objectTypeCode is replaced for that second registration
                     // only.
@@ -2322,8 +2322,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first add depends on the version check. The add below it always runs for
                 // opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2702,8 +2702,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first update depends on the version check. The update below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2764,8 +2764,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         stepfilteringattributes = StringDecoder.ReadEncodedString(20721);
                         break;
                     case Plugin.Email:
-                        string returnVal = GetBaseCrmVersion(service);
-                        string[] values = returnVal.Split('.');
+                        string version = GetBaseCrmVersion(service);
+                        string[] values = version.Split('.');
                         if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                             stepfilteringattributes = StringDecoder.ReadEncodedString(2506);
                         else
