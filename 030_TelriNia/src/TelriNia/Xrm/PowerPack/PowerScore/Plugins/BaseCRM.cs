@@ -504,44 +504,44 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 bool? booleanValue = targetEntity.GetAttributeValue<bool?>(attributeName);
                 if (booleanValue == null) return passColumnsValue;
                 string booleanColumnValue = booleanValue.ToString();
-                BooleanAttributeMetadata publisherAddress1StateCodeAttributeMetadata = (BooleanAttributeMetadata)
+                BooleanAttributeMetadata booleanAttributeMetadata = (BooleanAttributeMetadata)
                 retrieveAttributeResponse.AttributeMetadata;
                 if (booleanColumnValue == "False")
                 {
                     // This takes the first localized label, which may be in a different language
                     // from the user's label used for picklists below.
-                    passColumnsValue = publisherAddress1StateCodeAttributeMetadata.OptionSet.FalseOption.Label.LocalizedLabels[0].Label.ToString();
+                    passColumnsValue = booleanAttributeMetadata.OptionSet.FalseOption.Label.LocalizedLabels[0].Label.ToString();
                 }
                 else
                 {
-                    passColumnsValue = publisherAddress1StateCodeAttributeMetadata.OptionSet.TrueOption.Label.LocalizedLabels[0].Label.ToString();
+                    passColumnsValue = booleanAttributeMetadata.OptionSet.TrueOption.Label.LocalizedLabels[0].Label.ToString();
                 }
             }
             else if (retrieveAttributeResponse.AttributeMetadata.AttributeType.Value.ToString() == "Picklist")
             {
-                EnumAttributeMetadata publisherAddress1CityAttributeMetadata = new PicklistAttributeMetadata();
+                EnumAttributeMetadata picklistAttributeMetadata = new PicklistAttributeMetadata();
                 // The first response result is the attribute metadata, and it is cast to
                 // EnumAttributeMetadata to reach its options.
                 ICollection<object> AttributeMetaObj = retrieveAttributeResponse.Results.Values;
                 // Clearing a picklist sends null, and a cleared value finds no label.
-                OptionSetValue state = targetEntity.GetAttributeValue<OptionSetValue>(attributeName);
-                if (state == null) return passColumnsValue;
+                OptionSetValue selectedOption = targetEntity.GetAttributeValue<OptionSetValue>(attributeName);
+                if (selectedOption == null) return passColumnsValue;
 
                 if (AttributeMetaObj != null)
                 {
                     if (AttributeMetaObj.Count > 0)
                     {
-                        publisherAddress1CityAttributeMetadata.OptionSet =
+                        picklistAttributeMetadata.OptionSet =
                        ((EnumAttributeMetadata)AttributeMetaObj.ElementAt(0)).OptionSet;
-                        for (int i = 0; i < publisherAddress1CityAttributeMetadata.OptionSet.Options.Count; i++)
+                        for (int i = 0; i < picklistAttributeMetadata.OptionSet.Options.Count; i++)
                         {
 
-                            if (publisherAddress1CityAttributeMetadata.OptionSet.Options[i].Value == state.Value)
+                            if (picklistAttributeMetadata.OptionSet.Options[i].Value == selectedOption.Value)
                             {
                                 // This uses the calling user's localized label. The comparison
                                 // text in the rule must match it exactly, since string Equals is
                                 // case- and culture-sensitive.
-                                passColumnsValue = publisherAddress1CityAttributeMetadata.OptionSet.Options[i].Label.UserLocalizedLabel.Label;
+                                passColumnsValue = picklistAttributeMetadata.OptionSet.Options[i].Label.UserLocalizedLabel.Label;
                                 break;
                             }
 
