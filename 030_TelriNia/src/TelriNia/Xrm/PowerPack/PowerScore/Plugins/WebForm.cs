@@ -80,11 +80,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             if (context.InputParameters.Contains("Target")
                && context.InputParameters["Target"] is Entity)
             {
-                Entity entityView = (Entity)context.InputParameters["Target"];
+                Entity quickFormAction = (Entity)context.InputParameters["Target"];
 
                 // Only quick form action records are scored, so every other target ends the plugin
                 // here before any service is created.
-                if (entityView.LogicalName != Msdyn_quickformaction.EntityLogicalName) return;
+                if (quickFormAction.LogicalName != Msdyn_quickformaction.EntityLogicalName) return;
                 try
                 {
                     var serviceFactory = (IOrganizationServiceFactory)
@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             // If the pre-image already has a regarding lead or contact, the submission
                             // is treated as already attributed and no rules run.
                             if (existingRegardingRef != null) return;
-                            ExecutePowerScoreWebFormRule(service, entityView);
+                            ExecutePowerScoreWebFormRule(service, quickFormAction);
                         }
                     }
                 }
@@ -143,11 +143,11 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// This method executes rule and validates the same against webform types and its corresponding conditions.
         /// </summary>
         /// <param name="service"></param>
-        /// <param name="entityView"></param>
-        private void ExecutePowerScoreWebFormRule(IOrganizationService service, Entity entityView)
+        /// <param name="quickFormAction"></param>
+        private void ExecutePowerScoreWebFormRule(IOrganizationService service, Entity quickFormAction)
         {
-            var regardingRef = entityView.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
-                     ? entityView.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
+            var regardingRef = quickFormAction.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
+                     ? quickFormAction.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
 
             var title = string.Empty;
 
@@ -208,7 +208,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         switch (type)
                         {
                             case Rule.WFFilledInSpecificField:
-                                ValidateAgainstSpecificField(regardingRef, service, entityView.Id);
+                                ValidateAgainstSpecificField(regardingRef, service, quickFormAction.Id);
                                 break;
 
                             // However many SubmittedWebForm rules are configured, at most one
@@ -317,8 +317,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// Retrieves the key value pairs for all applicable attributes.
         /// </summary>
         /// <param name="service"></param>
-        /// <param name="emailId"></param>
-        private void RetrieveKeyValuesForAllFileds(IOrganizationService service, Guid emailId)
+        /// <param name="quickFormActionId"></param>
+        private void RetrieveKeyValuesForAllFileds(IOrganizationService service, Guid quickFormActionId)
         {
             // The form items are fetched once per execution and cached in allFields. Every
             // specific-field rule in the same submission reuses the first result, with no repeat
@@ -334,7 +334,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                                             </filter>
                                           </entity>
                                          </fetch>";
-                string fetch = string.Format(fetchXml, emailId.ToString());
+                string fetch = string.Format(fetchXml, quickFormActionId.ToString());
                 var result = service.RetrieveMultiple(new FetchExpression(fetch));
 
                 if (result != null && result.Entities.Count != 0)
@@ -364,14 +364,14 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// </summary>
         /// <param name="contactRef"></param>
         /// <param name="service"></param>
-        /// <param name="emailId"></param>
-        private void ValidateAgainstSpecificField(EntityReference contactRef, IOrganizationService service, Guid emailId)
+        /// <param name="quickFormActionId"></param>
+        private void ValidateAgainstSpecificField(EntityReference contactRef, IOrganizationService service, Guid quickFormActionId)
         {
             bool appliesCondition = false;
             string contactAttributeSchemaValue = contactAttribute;
             string contactValue = this.contactValue;
             int operatorType = this.operatorType;
-            RetrieveKeyValuesForAllFileds(service, emailId);
+            RetrieveKeyValuesForAllFileds(service, quickFormActionId);
             if (allFields.Count == 0) return;
 
             foreach (var item in allFields)
