@@ -78,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
             int scoreValue = 0;
             int validationRule = 0;
             int rulesApplyTo = 0;
-            Guid publisherId;
+            Guid parameterDataId;
             string scoreReason = string.Empty;
             string contentSource = string.Empty;
             string uniqueCharacteristic = string.Empty;
@@ -183,7 +183,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
             if (regardingObject.LogicalName != "contact" && regardingObject.LogicalName != "lead") return;
 
-            // scoreValue, publisherId, scoreReason and the other options are written once per
+            // scoreValue, parameterDataId, scoreReason and the other options are written once per
             // rule, and an optional attribute missing from a rule keeps the value left by the
             // previous rule.
             foreach (XmlElement childnode in _secureConfig.DocumentElement.ChildNodes)
@@ -199,7 +199,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                 // new Guid throws FormatException on a malformed id, with the same effect as a bad
                 // number.
-                if (childnode.Attributes["act_parameterdataid"] != null) publisherId = new Guid(childnode.Attributes["act_parameterdataid"].Value);
+                if (childnode.Attributes["act_parameterdataid"] != null) parameterDataId = new Guid(childnode.Attributes["act_parameterdataid"].Value);
                 if (childnode.Attributes["act_characteristic"] != null) scoreReason = childnode.Attributes["act_characteristic"].Value;
                 if (childnode.Attributes["appliestocode"] != null) rulesApplyTo = Convert.ToInt32(childnode.Attributes["appliestocode"].Value);
                 if (childnode.Attributes["act_rule"] != null) validationRule = Convert.ToInt32(childnode.Attributes["act_rule"].Value);
