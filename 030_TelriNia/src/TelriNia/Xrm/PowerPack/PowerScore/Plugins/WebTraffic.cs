@@ -360,7 +360,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// Awards points once the session reaches exactly _heatLevel distinct pages. With a level
         /// of 3, the visit that brings the third distinct URL scores, and a fourth page does not.
         /// </summary>
-        private void HandleMultiplePagesInASession(IOrganizationService service, string messageName, Guid guid, DateTime effectiveDate)
+        private void HandleMultiplePagesInASession(IOrganizationService service, string messageName, Guid currentRecordId, DateTime effectiveDate)
         {
             if (!String.IsNullOrEmpty(_currentSessionId))
             {
@@ -383,12 +383,12 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     // scoring twice at the same level.
                     foreach (Entity record in _visitRec.Entities)
                     {
-                        string name = record.GetAttributeValue<string>(Constants.Attribute_UrlAddress);
-                        if (String.IsNullOrEmpty(name))
+                        string pageUrl = record.GetAttributeValue<string>(Constants.Attribute_UrlAddress);
+                        if (String.IsNullOrEmpty(pageUrl))
                             continue;
                         // The current record is excluded by id because the history query can
                         // return it.
-                        if (name == _urlAddress && record.Id != guid)
+                        if (pageUrl == _urlAddress && record.Id != currentRecordId)
                         {
                             recordExist = true;
                             break;
