@@ -656,8 +656,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     stepfilteringattributes = StringDecoder.ReadEncodedString(20721);
                     break;
                 case Plugin.Email:
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     // Split must yield at least four dot-separated parts for values[3]. An empty
                     // version string yields a single part, and the version check fails.
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -709,8 +709,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     imageattributes = StringDecoder.ReadEncodedString(21168);
                     break;
                 case Plugin.Email:
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         imageattributes = StringDecoder.ReadEncodedString(21304);
                     else
@@ -990,8 +990,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                 case Rule.EmailOpened:
                 case Rule.SpecificEmailOpened:
                     // The entity for opened-email rules depends on the platform version check.
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                         entityname = StringDecoder.ReadEncodedString(2234);
                     else
@@ -1298,30 +1298,29 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         /// <returns></returns>
         public static string GetExceptionMessage(Exception exception)
         {
-            string ex = "";
+            string message = "";
             // The type match is exact, so subclasses of these exception types fall through to the
             // generic branch.
             if (exception.GetType().Equals(typeof(FaultException<OrganizationServiceFault>)))
             {
-                FaultException<OrganizationServiceFault> ex2 = (FaultException<OrganizationServiceFault>)exception;
-                ex += StringDecoder.ReadEncodedString(23091) + ex2.Detail.Message;
+                FaultException<OrganizationServiceFault> fault = (FaultException<OrganizationServiceFault>)exception;
+                message += StringDecoder.ReadEncodedString(23091) + fault.Detail.Message;
                 // An inner fault adds one more level of message. Deeper levels are not included.
-                if (ex2.Detail.InnerFault != null)
-                    ex += StringDecoder.ReadEncodedString(23114) + ex2.Detail.InnerFault.Message;
+                if (fault.Detail.InnerFault != null)
+                    message += StringDecoder.ReadEncodedString(23114) + fault.Detail.InnerFault.Message;
             }
             else if (exception.GetType().Equals(typeof(TimeoutException)))
             {
-                TimeoutException ex2 = (TimeoutException)exception;
-                ex += StringDecoder.ReadEncodedString(23091) + ex2.Message;
-                if (ex2.InnerException != null)
-                    ex += StringDecoder.ReadEncodedString(23114) + ex2.InnerException.Message;
+                TimeoutException timeout = (TimeoutException)exception;
+                message += StringDecoder.ReadEncodedString(23091) + timeout.Message;
+                if (timeout.InnerException != null)
+                    message += StringDecoder.ReadEncodedString(23114) + timeout.InnerException.Message;
             }
             else
             {
-                Exception ex2 = exception;
-                ex += ex2.Message;
+                message += exception.Message;
             }
-            return ex;
+            return message;
         }
 
         /// <summary>
@@ -1571,8 +1570,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -1748,8 +1747,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first removal depends on the version check. The removal below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2005,8 +2004,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                     CheckForEmailEntityExistenceAndCreateSteps(service, pluginId, pluginEntity, applyRuleTo,
                                rule, secureConfigurationString, tracingService
                                    , objectTypeCode, pluginTypeName);
-                    string returnVal = GetBaseCrmVersion(service);
-                    string[] values = returnVal.Split('.');
+                    string version = GetBaseCrmVersion(service);
+                    string[] values = version.Split('.');
                     // For Email rules a second set of steps may be registered under
                     // PowerEmailDetail. objectTypeCode is replaced for that second registration
                     // only.
@@ -2323,8 +2322,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first add depends on the version check. The add below it always runs for
                 // opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2703,8 +2702,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
         {
             if (rule == Rule.EmailOpened || rule == Rule.SpecificEmailOpened)
             {
-                string returnVal = GetBaseCrmVersion(service);
-                string[] values = returnVal.Split('.');
+                string version = GetBaseCrmVersion(service);
+                string[] values = version.Split('.');
                 // The first update depends on the version check. The update below it always runs
                 // for opened-email rules.
                 if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
@@ -2765,8 +2764,8 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                         stepfilteringattributes = StringDecoder.ReadEncodedString(20721);
                         break;
                     case Plugin.Email:
-                        string returnVal = GetBaseCrmVersion(service);
-                        string[] values = returnVal.Split('.');
+                        string version = GetBaseCrmVersion(service);
+                        string[] values = version.Split('.');
                         if (values[0] != StringDecoder.ReadEncodedString(2211) && values.Length > 3 && values[3] == StringDecoder.ReadEncodedString(2214))
                             stepfilteringattributes = StringDecoder.ReadEncodedString(2506);
                         else

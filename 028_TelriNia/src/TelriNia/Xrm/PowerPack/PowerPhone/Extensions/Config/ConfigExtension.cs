@@ -156,7 +156,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
             IOrganizationServiceFactory orgsvcFact = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService orgSvc = orgsvcFact.CreateOrganizationService(null);
 
-            string org = "555-0100";
+            string sampleSearch = "555-0100";
             settings = new Settings();
             setupList = new List<ConfigEntity>();
             GetSetup(pvdr);
@@ -168,28 +168,28 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
                 foreach (string prefix in prefixs)
                 {
-                    if (org.StartsWith(prefix))
+                    if (sampleSearch.StartsWith(prefix))
                     {
-                        org = org.Substring(prefix.Length);
+                        sampleSearch = sampleSearch.Substring(prefix.Length);
                         break;
                     }
                 }
             }
 
-            org = Regex.Replace(org, "[^a-zA-Z0-9]", string.Empty);
+            sampleSearch = Regex.Replace(sampleSearch, "[^a-zA-Z0-9]", string.Empty);
 
             validatedEntities = new List<ValidatedEntityQuery>();
             foreach(ConfigEntity ce in configEntityList)
             {
-                validatedEntities.Add(ValidateEntityQuery(ce, orgSvc, org));
+                validatedEntities.Add(ValidateEntityQuery(ce, orgSvc, sampleSearch));
             }
         }
 
-        private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string prefix)
+        private ValidatedEntityQuery ValidateEntityQuery(ConfigEntity config, IOrganizationService orgsvc, string search)
         {
 
             ConditionBuilder conditionBuilder = new ConditionBuilder();
-            string paddedSearch = conditionBuilder.PadText(prefix, settings.UseWildcard);
+            string paddedSearch = conditionBuilder.PadText(search, settings.UseWildcard);
             ValidatedEntityQuery returnEntity = new ValidatedEntityQuery();
 
             returnEntity.LogicalName = config.EntityDisplay;
@@ -351,15 +351,15 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
             if (results != null)
             {
-                bool recordPageNull = false;
-                bool searchPageNull = false;
-                bool stripPrefixNull = false;
-                bool openNewPhoneNull = false;
-                bool useWildcardNull = false;
-                bool LogItemNull = false;
-                bool LogItemOpenCallNull = false;
-                bool searchResultParamNull = false;
-                bool queriesNull = false;
+                bool recordPageFound = false;
+                bool searchPageFound = false;
+                bool stripPrefixFound = false;
+                bool openNewPhoneFound = false;
+                bool useWildcardFound = false;
+                bool logIncomingPhoneCallFound = false;
+                bool openIncomingPhoneCallLogFound = false;
+                bool searchResultParamFound = false;
+                bool queriesFound = false;
 
                 foreach (Entity e in results.Entities)
                 {
@@ -369,126 +369,126 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                     switch (key)
                     {
                         case "RecordPage":
-                            if (!recordPageNull)
+                            if (!recordPageFound)
                             {
-                                recordPageNull = true;
+                                recordPageFound = true;
                                 this.Settings.RecordPage = val;
                             }
                             break;
                         case "SearchPage":
-                            if (!searchPageNull)
+                            if (!searchPageFound)
                             {
-                                searchPageNull = true;
+                                searchPageFound = true;
                                 this.Settings.SearchPage = val;
                             }
                             break;
                         case "StripPrefix":
-                            if (!stripPrefixNull)
+                            if (!stripPrefixFound)
                             {
-                                stripPrefixNull = true;
+                                stripPrefixFound = true;
                                 this.Settings.StripPrefix = val;
                             }
                             break;
                         case "OpenNewPhone":
-                            if (!openNewPhoneNull)
+                            if (!openNewPhoneFound)
                             {
-                                openNewPhoneNull = true;
+                                openNewPhoneFound = true;
                                 this.Settings.OpenNewPhone = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "UseWildcard":
-                            if (!useWildcardNull)
+                            if (!useWildcardFound)
                             {
-                                useWildcardNull = true;
+                                useWildcardFound = true;
                                 this.Settings.UseWildcard = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "LogIncomingPhoneCall":
-                            if (!LogItemNull)
+                            if (!logIncomingPhoneCallFound)
                             {
-                                LogItemNull = true;
+                                logIncomingPhoneCallFound = true;
                                 this.Settings.LogIncomingPhoneCall = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "OpenIncomingPhoneCallLog":
-                            if (!LogItemOpenCallNull)
+                            if (!openIncomingPhoneCallLogFound)
                             {
-                                LogItemOpenCallNull = true;
+                                openIncomingPhoneCallLogFound = true;
                                 this.Settings.OpenIncomingPhoneCallLog = string.IsNullOrWhiteSpace(val) ? false : val.Equals("true", StringComparison.OrdinalIgnoreCase);
                             }
                             break;
                         case "SearchResultParameters":
-                            if (!searchResultParamNull)
+                            if (!searchResultParamFound)
                             {
-                                searchResultParamNull = true;
+                                searchResultParamFound = true;
                                 this.Settings.SearchResultParameters = val;
                             }
                             break;
                         case "Queries":
-                            if (!queriesNull && val != null && val != "")
+                            if (!queriesFound && val != null && val != "")
                             {
-                                queriesNull = true;
+                                queriesFound = true;
                                 this.setupList = FromJSON(val);
                             }
                             break;
                     }
                 }
 
-                if (!recordPageNull)
+                if (!recordPageFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "RecordPage";
                     setup["po_value"] = "RecordPage.cshtml";
                     this.Settings.RecordPage = "RecordPage.cshtml";
-                    Guid recordPage = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!searchPageNull)
+                if (!searchPageFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "SearchPage";
                     setup["po_value"] = "RecordPage.cshtml";
                     this.Settings.SearchPage = "RecordPage.cshtml";
-                    Guid searchPage = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!stripPrefixNull)
+                if (!stripPrefixFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "StripPrefix";
                     setup["po_value"] = "";
                     this.Settings.StripPrefix = "";
-                    Guid stripPrefix = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!openNewPhoneNull)
+                if (!openNewPhoneFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "OpenNewPhone";
                     setup["po_value"] = "true";
                     this.Settings.OpenNewPhone = true;
-                    Guid openNewphone = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!useWildcardNull)
+                if (!useWildcardFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "UseWildcard";
                     setup["po_value"] = "true";
                     this.Settings.UseWildcard = true;
-                    Guid userWildcard = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!searchResultParamNull)
+                if (!searchResultParamFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "SearchResultParameters";
                     setup["po_value"] = "";
                     this.Settings.SearchResultParameters = "";
-                    Guid useWildcard = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
-                if (!queriesNull)
+                if (!queriesFound)
                 {
                     Entity setup = new Entity("po_setup");
                     setup["po_key"] = "Queries";
                     setup["po_value"] = GetDefaultSetup();
                     this.setupList = FromJSON(GetDefaultSetup());
-                    Guid setups = pvdOrgSvc.Create(setup);
+                    pvdOrgSvc.Create(setup);
                 }
             }
             else
@@ -578,27 +578,27 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity recordPageSetup = new Entity("po_setup");
                 recordPageSetup["po_key"] = "RecordPage";
                 recordPageSetup["po_value"] = setting.RecordPage;
-                Guid recordPage = pvdOrgSvc.Create(recordPageSetup);
+                pvdOrgSvc.Create(recordPageSetup);
 
                 Entity searchPageSetup = new Entity("po_setup");
                 searchPageSetup["po_key"] = "SearchPage";
                 searchPageSetup["po_value"] = setting.SearchPage;
-                Guid searchPage = pvdOrgSvc.Create(searchPageSetup);
+                pvdOrgSvc.Create(searchPageSetup);
 
                 Entity stripPrefixSetup = new Entity("po_setup");
                 stripPrefixSetup["po_key"] = "StripPrefix";
                 stripPrefixSetup["po_value"] = setting.StripPrefix;
-                Guid stripPrefix = pvdOrgSvc.Create(stripPrefixSetup);
+                pvdOrgSvc.Create(stripPrefixSetup);
 
                 Entity openNewPhoneSetup = new Entity("po_setup");
                 openNewPhoneSetup["po_key"] = "OpenNewPhone";
                 openNewPhoneSetup["po_value"] = setting.OpenNewPhone ? "true" : "false";
-                Guid openNewphone = pvdOrgSvc.Create(openNewPhoneSetup);
+                pvdOrgSvc.Create(openNewPhoneSetup);
 
                 Entity useWildcardSetup = new Entity("po_setup");
                 useWildcardSetup["po_key"] = "UseWildcard";
                 useWildcardSetup["po_value"] = setting.UseWildcard ? "true" : "false";
-                Guid useWildcard = pvdOrgSvc.Create(useWildcardSetup);
+                pvdOrgSvc.Create(useWildcardSetup);
 
                 Entity logIncomingPhoneCallSetup = new Entity("po_setup");
                 logIncomingPhoneCallSetup["po_key"] = "LogIncomingPhoneCall";
@@ -613,7 +613,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity searchResultParametersSetup = new Entity("po_setup");
                 searchResultParametersSetup["po_key"] = "SearchResultParameters";
                 searchResultParametersSetup["po_value"] = setting.SearchResultParameters;
-                Guid searchResult = pvdOrgSvc.Create(searchResultParametersSetup);
+                pvdOrgSvc.Create(searchResultParametersSetup);
             }
             else
                 throw new Exception("No return results from po_setup command / settings");
@@ -658,7 +658,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
                 Entity setup = new Entity("po_setup");
                 setup["po_key"] = "Queries";
                 setup["po_value"] = json;
-                Guid configEntitys = pvdOrgSvc.Create(setup);
+                pvdOrgSvc.Create(setup);
 
 
             }
@@ -776,8 +776,7 @@ namespace TelriNia.Xrm.PowerPack.PowerPhone.Extensions.Config
 
         private string GetDefaultSetup()
         {
-           string org = "[{\"EntityName\":\"account\",\"EntityDisplay\":\"Account\",\"LookupType\":\"Account\",\"EntityIcon\":\"../../_imgs/ico_16_1.gif\",\"NameField\":\"name\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"telephone3, telephone1, telephone2, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"contact\",\"EntityDisplay\":\"Contact\",\"LookupType\":\"Contact\",\"EntityIcon\":\"../../_imgs/ico_16_2.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"lead\",\"EntityDisplay\":\"Lead\",\"LookupType\":\"Lead\",\"EntityIcon\":\"../../_imgs/ico_16_4.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"po_setup\",\"EntityDisplay\":\"PowerPhone Setup\",\"LookupType\":\"PowerPhone Setup\",\"EntityIcon\":\"../../_Grid/cmds/img/16/po_setup.gif\",\"NameField\":\"po_key\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"},{\"EntityName\":\"incident\",\"EntityDisplay\":\"Case\",\"LookupType\":\"Case\",\"EntityIcon\":\"../../_imgs/ico_16_112.gif\",\"NameField\":\"ticketnumber\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"}]";
-            return org;
+           return "[{\"EntityName\":\"account\",\"EntityDisplay\":\"Account\",\"LookupType\":\"Account\",\"EntityIcon\":\"../../_imgs/ico_16_1.gif\",\"NameField\":\"name\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"telephone3, telephone1, telephone2, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"contact\",\"EntityDisplay\":\"Contact\",\"LookupType\":\"Contact\",\"EntityIcon\":\"../../_imgs/ico_16_2.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3, address1_telephone1, address1_telephone2, address1_telephone3, address2_telephone1, address2_telephone2, address2_telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"lead\",\"EntityDisplay\":\"Lead\",\"LookupType\":\"Lead\",\"EntityIcon\":\"../../_imgs/ico_16_4.gif\",\"NameField\":\"fullname\",\"MobilePhoneField\":\"mobilephone\",\"PhoneNumberFields\":\"telephone1, telephone2, telephone3\",\"InstalledField\":\"\"},{\"EntityName\":\"po_setup\",\"EntityDisplay\":\"PowerPhone Setup\",\"LookupType\":\"PowerPhone Setup\",\"EntityIcon\":\"../../_Grid/cmds/img/16/po_setup.gif\",\"NameField\":\"po_key\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"},{\"EntityName\":\"incident\",\"EntityDisplay\":\"Case\",\"LookupType\":\"Case\",\"EntityIcon\":\"../../_imgs/ico_16_112.gif\",\"NameField\":\"ticketnumber\",\"MobilePhoneField\":\"\",\"PhoneNumberFields\":\"\",\"InstalledField\":\"\"}]";
         }
     }
 }
