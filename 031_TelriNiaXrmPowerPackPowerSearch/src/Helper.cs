@@ -86,7 +86,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                         {
                             if (parameters.Count > 0)
                             {
-                                parameterObject = HtmlPage.Window.CreateInstance("Object") as ScriptObject;
+                                parameterObject = HtmlPage.Window.CreateInstance("Object");
                                 ScriptObject openWindow = HtmlPage.Window.Invoke("eval", "new Object()") as ScriptObject;
                                 foreach (var p in parameters)
                                 {
