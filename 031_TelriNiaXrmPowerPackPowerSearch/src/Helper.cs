@@ -24,7 +24,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         {
             // Opens the help page in a window named "Yaykithelp", so repeated calls reuse that
             // same window.
-            HtmlWindow x = HtmlPage.Window.Navigate(new Uri("_controlImagesBR/PowerSearch/Help.htm", UriKind.Relative), "Yaykithelp");
+            HtmlWindow helpWindow = HtmlPage.Window.Navigate(new Uri("_controlImagesBR/PowerSearch/Help.htm", UriKind.Relative), "Yaykithelp");
         }
 
         public static void CreateActivity(string etn, int etc, Guid id, string name, int type, string extraqs)
@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                             if (parameters.Count > 0)
                             {
                                 parameterObject = HtmlPage.Window.CreateInstance("Object");
-                                ScriptObject openWindow = HtmlPage.Window.Invoke("eval", "new Object()") as ScriptObject;
+                                ScriptObject evalObject = HtmlPage.Window.Invoke("eval", "new Object()") as ScriptObject;
                                 foreach (var p in parameters)
                                 {
                                     parameterObject.SetProperty(p.Key, p.Value);
