@@ -1046,8 +1046,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         /// </summary>
         void PowerSearchSetting_RetrieveMultipleComplete(IAsyncResult result)
         {
-            var entityName = string.Empty;
-            var name = string.Empty;
+            var settingName = string.Empty;
+            var settingValue = string.Empty;
             try
             {
                 IOrganizationService soapService = (IOrganizationService)result.AsyncState;
@@ -1058,17 +1058,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     {
                         foreach (var entity in collection.Entities)
                         {
-                            entityName = entity.GetAttributeValue<string>("ppp_name");
-                            name = entity.GetAttributeValue<string>("ppp_value");
+                            settingName = entity.GetAttributeValue<string>("ppp_name");
+                            settingValue = entity.GetAttributeValue<string>("ppp_value");
                             // The query only returns names starting with SettingsId, so the prefix
                             // is cut off. For example, "setup_Account " becomes "account".
-                            var primaryEntityView = entityName.Substring(SettingsId.Length).ToLower().Trim();
+                            var primaryEntityView = settingName.Substring(SettingsId.Length).ToLower().Trim();
                             // Only the first "account" setting counts, and the loop breaks on it.
                             // A value of exactly "new" shows the toolbar; any other value hides
                             // it.
                             if (primaryEntityView == "account")
                             {
-                                if (name == "new")
+                                if (settingValue == "new")
                                 {
                                     IsToolBarVisible = true;
                                     break;
