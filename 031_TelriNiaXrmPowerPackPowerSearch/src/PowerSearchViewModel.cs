@@ -524,24 +524,24 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     }
                     break;
             }
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            d["ID"] = _selectedItem.ID;
-            d["Name"] = _selectedItem.Name;
-            d["TypeCode"] = _selectedItem.TypeCode;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["ID"] = _selectedItem.ID;
+            parameters["Name"] = _selectedItem.Name;
+            parameters["TypeCode"] = _selectedItem.TypeCode;
             if (isActivityType)
             {
                 // The format is "id,encoded name,type code". For example, a record named "A&B"
                 // gives "…,A%26B,1". Encoding keeps commas or ampersands in the name from breaking
                 // the string.
                 regarding = _selectedItem.ID.ToString() + "," + HttpUtility.UrlEncode(_selectedItem.Name) + "," + _selectedItem.TypeCode;
-                d["DefaultFormValues"] = "";
-                d["entityID"] = _selectedItem.ID;
-                d["entityName"] = _selectedItem.Name;
-                d["entityTypeCode"] = _selectedItem.TypeCode;
+                parameters["DefaultFormValues"] = "";
+                parameters["entityID"] = _selectedItem.ID;
+                parameters["entityName"] = _selectedItem.Name;
+                parameters["entityTypeCode"] = _selectedItem.TypeCode;
             }
             // The form helper is tried first. When it returns false, the older activity helper is
             // used with the same record.
-            if (!Helper.OpenEntityFrom(etn, null, d))
+            if (!Helper.OpenEntityFrom(etn, null, parameters))
             {
                 Helper.CreateActivity(etn, etc, _selectedItem.ID, _selectedItem.Name, _selectedItem.TypeCode, regarding);
             }
@@ -553,13 +553,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 MessageBox.Show("Please choose a record.");
                 return;
             }
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            d["ID"] = _selectedItem.ID;
-            d["TypeCode"] = _selectedItem.TypeCode;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["ID"] = _selectedItem.ID;
+            parameters["TypeCode"] = _selectedItem.TypeCode;
 
             // Tries to open a new note form bound to the record, and falls back to
             // Helper.CreateNote when that fails.
-            if (!Helper.OpenEntityFrom("annotation", null, d))
+            if (!Helper.OpenEntityFrom("annotation", null, parameters))
             {
                 Helper.CreateNote(_selectedItem.ID, _selectedItem.TypeCode);
             }
