@@ -572,7 +572,6 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         }
         public Dictionary<string, ConfigEntity> GetDefaultReadingPaneConfig()
         {
-            Dictionary<string, ReadingPane.ConfigEntity> result;
             Dictionary<string, ReadingPane.ConfigEntity> dictionary = new Dictionary<string, ReadingPane.ConfigEntity>();
             // Account
             dictionary.Add("account", new ReadingPane.ConfigEntity
@@ -644,8 +643,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 BodyAttribute = "description"
             });
 
-            result = dictionary;
-            return result;
+            return dictionary;
         }
         public void InsertSearch()
         {
