@@ -371,7 +371,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     // query before each call; Clear() resets them to page 1 with no cookie.
                     _query.PageInfo.PageNumber = _pageNumber;
                     _query.PageInfo.PagingCookie = _pagingCookie;
-                    IAsyncResult xx = this._service.BeginRetrieveMultiple(_query, SearchCompleted, this._service);
+                    this._service.BeginRetrieveMultiple(_query, SearchCompleted, this._service);
                     result = true;
                 }
                 catch (Exception ex)
