@@ -161,7 +161,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
 
     public class ConfigAttribute : INotifyPropertyChanged
     {
-        private string _value;
+        private string _name;
         private string _displayName;
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -184,10 +184,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
 
         public string Name
         {
-            get { return _value; }
+            get { return _name; }
             set
             {
-                _value = value;
+                _name = value;
                 RaisePropertyChanged("Name");
             }
         }
