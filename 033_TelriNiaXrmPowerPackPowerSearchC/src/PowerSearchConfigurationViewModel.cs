@@ -453,16 +453,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             // returns and LoadConfigFromXml parses.
             settings.ConformanceLevel = ConformanceLevel.Fragment;
             settings.OmitXmlDeclaration = true;
-            using (XmlWriter stringWriter = XmlWriter.Create(sb, settings)) {
-                stringWriter.WriteStartElement("configuration");
+            using (XmlWriter writer = XmlWriter.Create(sb, settings)) {
+                writer.WriteStartElement("configuration");
                 // Placeholder rows with an empty entity name are left out; each entry writes its
                 // own XML raw into the root, so that XML must already be well formed.
                 System.Collections.Generic.IEnumerable<ConfigSearch> configured = configSearchList.Where(cs => cs.SearchEntity.Name != "");
-                foreach (ConfigSearch anentity in configured) {
-                    stringWriter.WriteRaw(anentity.ToXml());
+                foreach (ConfigSearch configSearch in configured) {
+                    writer.WriteRaw(configSearch.ToXml());
                 }
-                stringWriter.WriteEndElement();
-                stringWriter.Flush();
+                writer.WriteEndElement();
+                writer.Flush();
             }
             return sb.ToString();
         }
@@ -684,15 +684,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                         } else {
                             imageLink = DynamixCRM.ViewModelPackage.PackageLoader.ImagesPath + "icon_custom.png";
                         }
-                        ConfigEntity anObject = new ConfigEntity() {
+                        ConfigEntity configEntity = new ConfigEntity() {
                             DisplayName = anEntity.DisplayName.UserLocalizedLabel.Label,
                             Name = anEntity.LogicalName,
                             SchemaName = anEntity.SchemaName,
                             TypeCode = codeNumber
                         };
-                        this.availableEntities.Add(anObject);
+                        this.availableEntities.Add(configEntity);
                         ExtendedImage imageControl = new ExtendedImage();
-                        anObject.Image = imageControl;
+                        configEntity.Image = imageControl;
                         // Fallback chain for a failed icon: a .png falls back to the .gif with the
                         // same type code, anything else falls back to the generic custom icon. If
                         // that generic icon also fails, its name ends in .png, so the chain starts
@@ -702,7 +702,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                                 ExtendedImage img = (ExtendedImage)s;
                                 string uri = img.UriSource.ToString();
                                 if (uri.EndsWith(".png")) {
-                                    uri = DynamixCRM.ViewModelPackage.PackageLoader.IconsPath + "/" + anObject.TypeCode + ".gif";
+                                    uri = DynamixCRM.ViewModelPackage.PackageLoader.IconsPath + "/" + configEntity.TypeCode + ".gif";
                                 } else {
                                     uri = DynamixCRM.ViewModelPackage.PackageLoader.ImagesPath + "icon_custom.png";
                                 }
@@ -888,7 +888,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 TelriNia.Xrm.OrganizationService.OrganizationResponse response = xrmService.EndExecute(result);
                 TelriNia.Xrm.OrganizationService.EntityMetadata entityMetadata = (TelriNia.Xrm.OrganizationService.EntityMetadata)response["EntityMetadata"];
                 string entityName = entityMetadata.LogicalName;
-                System.Collections.Generic.IEnumerable<ConfigAttribute> tempResult = from a in entityMetadata.Attributes
+                System.Collections.Generic.IEnumerable<ConfigAttribute> attributeQuery = from a in entityMetadata.Attributes
                                                                                      where a.IsValidForAdvancedFind != null ? a.IsValidForAdvancedFind.Value : false
                                                                                      orderby a.DisplayName != null ? (a.DisplayName.UserLocalizedLabel != null ? a.DisplayName.UserLocalizedLabel.Label : "") : ""
                                                                                      select new ConfigAttribute() {
@@ -898,13 +898,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                                                                                          TypeName = this.GetTypeName(a.AttributeType.Value),
                                                                                          SchemaName = a.SchemaName
                                                                                      };
-                ObservableCollection<ConfigAttribute> tempResultCollection = new ObservableCollection<ConfigAttribute>();
-                foreach (ConfigAttribute item in tempResult) {
-                    tempResultCollection.Add(item);
+                ObservableCollection<ConfigAttribute> attributes = new ObservableCollection<ConfigAttribute>();
+                foreach (ConfigAttribute item in attributeQuery) {
+                    attributes.Add(item);
                 }
                 ConfigEntity anEntity = this.ConfigSearchList[searchIndex].SearchEntity;
                 // WithStateCode records whether the entity has a "statecode" attribute.
-                ConfigAttribute stateCodeAttribute = tempResultCollection.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
+                ConfigAttribute stateCodeAttribute = attributes.Where(a => a.Name.Equals("statecode")).FirstOrDefault();
                 if (stateCodeAttribute != null) {
                     anEntity.WithStateCode = true;
                 } else {
@@ -913,7 +913,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                     // hand-off, so the entry for entityName is always present by then.
                     anEntity.WithStateCode = false;
                 }
-                entityAttributes.Add(entityName, tempResultCollection);
+                entityAttributes.Add(entityName, attributes);
                 Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                     try {
                         ConfigAttribute mName = this.ConfigSearchList[searchIndex].MappingName;
@@ -949,13 +949,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             if (selectedSearchFor == null) {
                 return;
             }
-            string config = selectedSearchFor.SearchEntity.Name;
-            if (config != "") {
+            string entityName = selectedSearchFor.SearchEntity.Name;
+            if (entityName != "") {
                 // Cached metadata is reused; entityAttributes is filled once per entity name, and
                 // a second Add for the same name would throw.
-                if (entityAttributes.ContainsKey(config)) {
+                if (entityAttributes.ContainsKey(entityName)) {
                     this.AddEmptySearchField();
-                    this.SelectedSearchForAttributes = entityAttributes[config];
+                    this.SelectedSearchForAttributes = entityAttributes[entityName];
                     return;
                 }
                 try {
@@ -965,7 +965,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                         RequestName = "RetrieveEntity"
                     };
                     request["EntityFilters"] = TelriNia.Xrm.OrganizationService.EntityFilters.Attributes;
-                    request["LogicalName"] = config;
+                    request["LogicalName"] = entityName;
                     request["MetadataId"] = default(System.Guid);
                     request["RetrieveAsIfPublished"] = false;
                     TelriNia.Xrm.OrganizationService.IOrganizationService xrmService = ServiceUtility.GetSoapService();
@@ -983,7 +983,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 var xrmService = ((TelriNia.Xrm.OrganizationService.IOrganizationService)result.AsyncState);
                 TelriNia.Xrm.OrganizationService.OrganizationResponse response = xrmService.EndExecute(result);
                 TelriNia.Xrm.OrganizationService.EntityMetadata entityMetadata = (TelriNia.Xrm.OrganizationService.EntityMetadata)response["EntityMetadata"];
-                System.Collections.Generic.IEnumerable<ConfigAttribute> tempResult = from a in entityMetadata.Attributes
+                System.Collections.Generic.IEnumerable<ConfigAttribute> attributeQuery = from a in entityMetadata.Attributes
                                                                                      where a.IsValidForAdvancedFind != null ? a.IsValidForAdvancedFind.Value : false
                                                                                      orderby a.DisplayName != null ? (a.DisplayName.UserLocalizedLabel != null ? a.DisplayName.UserLocalizedLabel.Label : "") : ""
                                                                                      select new ConfigAttribute() {
@@ -994,7 +994,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                                                                                          SchemaName = a.SchemaName
                                                                                      };
                 System.Collections.ObjectModel.ObservableCollection<ConfigAttribute> attributes = new System.Collections.ObjectModel.ObservableCollection<ConfigAttribute>();
-                foreach (ConfigAttribute item in tempResult) {
+                foreach (ConfigAttribute item in attributeQuery) {
                     attributes.Add(item);
                 }
 
@@ -1204,16 +1204,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 TelriNia.Xrm.OrganizationService.EntityCollection results = xrmService.EndRetrieveMultiple(aResult);
                 // Both flags start true and are cleared only when a record of the matching type is
                 // found, so an empty or null result means both records get created.
-                bool needsCreateRecord = true;
-                bool needsCustomRecord = true;
+                bool needsSearchConfigRecord = true;
+                bool needsReadingPaneRecord = true;
                 if (results != null) {
                     for (int i = 0; i < results.Entities.Count; i++) {
                         string type = results.Entities[i].GetAttributeValue<string>("cps_type") ?? "";
                         if (type.Equals("PowerSearchConfiguration")) {
-                            needsCreateRecord = false;
+                            needsSearchConfigRecord = false;
                         }
                         if (type.Equals("ReadingPane")) {
-                            needsCustomRecord = false;
+                            needsReadingPaneRecord = false;
                         }
                     }
                 }
@@ -1221,10 +1221,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                 // pane record if it is also missing, with the busy state cleared only after the
                 // last creation finishes.
                 System.Action installCallback = delegate() {
-                    if (needsCreateRecord) {
-                        this.CreateSearchConfigRecord(needsCustomRecord);
+                    if (needsSearchConfigRecord) {
+                        this.CreateSearchConfigRecord(needsReadingPaneRecord);
                     } else {
-                        if (needsCustomRecord) {
+                        if (needsReadingPaneRecord) {
                             this.CreateReadingPaneRecord();
                         } else {
                             this.IsBusy = false;
@@ -1238,7 +1238,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
             }
         }
 
-        private void CreateSearchConfigRecord(bool needsCustomRecord)
+        private void CreateSearchConfigRecord(bool needsReadingPaneRecord)
         {
             try {
                 this.Progress = "Installing Dynamix PowerSearchConfiuration solution";
@@ -1256,11 +1256,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSearchConfiguration
                     }
                 };
                 TelriNia.Xrm.OrganizationService.IOrganizationService xrmService = ServiceUtility.GetSoapService();
-                // needsCustomRecord travels with the async state so the callback knows whether the
-                // reading pane record still has to be created.
+                // needsReadingPaneRecord travels with the async state so the callback knows whether
+                // the reading pane record still has to be created.
                 xrmService.BeginCreate(configRecord, new AsyncCallback(OnSearchConfigRecordCreated), new object[] {
                     xrmService,
-                    needsCustomRecord
+                    needsReadingPaneRecord
                 });
             } catch (System.Exception ex) {
                 HandleError(ex);
