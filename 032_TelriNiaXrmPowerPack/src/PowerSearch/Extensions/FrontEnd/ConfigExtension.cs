@@ -188,16 +188,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     throw new ArgumentException("Wrong Params");
                 }
             }
-            catch (NoCurrentRegistrationException ex1)
+            catch (NoCurrentRegistrationException ncrex)
             {
-                errorMessage = ex1.Message;
+                errorMessage = ncrex.Message;
             }
-            catch (FaultException<OrganizationServiceFault> ex2)
+            catch (FaultException<OrganizationServiceFault> fex)
             {
-                errorMessage = ex2.Message;
-                if (ex2.Detail != null && !string.IsNullOrWhiteSpace(ex2.Detail.Message))
+                errorMessage = fex.Message;
+                if (fex.Detail != null && !string.IsNullOrWhiteSpace(fex.Detail.Message))
                 {
-                    errorMessage = errorMessage + " Details: " + ex2.Detail.Message;
+                    errorMessage = errorMessage + " Details: " + fex.Detail.Message;
                 }
             }
             catch (Exception ex)
@@ -601,27 +601,27 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
         {
             return System.Security.SecurityElement.Escape(value);
         }
-        private List<SearchEntityMetadata> ParseSearchConfig(string str, IOrganizationService service, string strParams)
+        private List<SearchEntityMetadata> ParseSearchConfig(string searchConfigXml, IOrganizationService service, string strParams)
         {
             List<SearchEntityMetadata> searchEntityList = new List<SearchEntityMetadata>();
-            if (!string.IsNullOrWhiteSpace(str))
+            if (!string.IsNullOrWhiteSpace(searchConfigXml))
             {
                 List<string> lstEntities = new List<string>();
-                var x = XDocument.Parse(str);
-                foreach (var e in x.Root.Elements())
+                var document = XDocument.Parse(searchConfigXml);
+                foreach (var e in document.Root.Elements())
                 {
-                    bool isSuspended = false;
+                    bool withStateCode = false;
                     var attribIsSuspended = e.Attribute("isSuspended");
                     if (attribIsSuspended != null)
                     {
-                        isSuspended = (attribIsSuspended.Value == "true");
+                        withStateCode = (attribIsSuspended.Value == "true");
                     }
                     var entityName = e.Name.LocalName;
                     string sMapName = null;
                     AttributeTypeCode sMapNameType = AttributeTypeCode.String;
                     string sMapDetail = null;
                     AttributeTypeCode sMapDetailType = AttributeTypeCode.String;
-                    var nameAttr = new List<SearchAttribute>();
+                    var searchAttributes = new List<SearchAttribute>();
                     var mapNames = e.Element(PowerSearchConfigurationMapNameName);
                     if (mapNames != null)
                     {
@@ -638,12 +638,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                     if (searchAttrs != null)
                     {
 
-                        foreach (var nameAttribute in searchAttrs.Descendants(PowerSearchConfigurationAttributesName))
+                        foreach (var attributeElement in searchAttrs.Descendants(PowerSearchConfigurationAttributesName))
                         {
-                            nameAttr.Add(new SearchAttribute
+                            searchAttributes.Add(new SearchAttribute
                             {
-                                Name = nameAttribute.Attribute(PowerSearchConfigurationFieldNameName).Value,
-                                Type = ((AttributeTypeCode)System.Convert.ToInt32(nameAttribute.Attribute(PowerSearchConfigurationFieldTypeName).Value))
+                                Name = attributeElement.Attribute(PowerSearchConfigurationFieldNameName).Value,
+                                Type = ((AttributeTypeCode)System.Convert.ToInt32(attributeElement.Attribute(PowerSearchConfigurationFieldTypeName).Value))
                             });
                         }
                     }
@@ -656,8 +656,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
                             MappingDetailType = sMapDetailType,
                             MappingName = sMapName,
                             MappingNameType = sMapNameType,
-                            SearchAttributes = nameAttr,
-                            WithStateCode = isSuspended
+                            SearchAttributes = searchAttributes,
+                            WithStateCode = withStateCode
                         },
                     });
                     lstEntities.Add(entityName);
