@@ -358,13 +358,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch.Extensions.FrontEnd
             var response = (RetrieveMetadataChangesResponse)osn.Execute(retrieveMetadataChangesRequest);
             foreach (var entityMetadata in response.EntityMetadata)
             {
-                var item = entityMetadata;
                 var entity = new EntityMetadata();
-                if (item.DisplayName.UserLocalizedLabel != null)
+                if (entityMetadata.DisplayName.UserLocalizedLabel != null)
                 {
-                    entity.DisplayName = item.DisplayName.UserLocalizedLabel.Label;
+                    entity.DisplayName = entityMetadata.DisplayName.UserLocalizedLabel.Label;
                 }
-                entity.LogicalName = item.LogicalName;
+                entity.LogicalName = entityMetadata.LogicalName;
                 Entities.Add(entity);
             }
             entities = Entities;
