@@ -136,8 +136,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
             if (!string.IsNullOrWhiteSpace(entityConfig.BodyAttribute) && entity.Contains(entityConfig.BodyAttribute))
             {
-                var body = GetValue(entity[entityConfig.BodyAttribute], entityConfig.BodyAttribute, entity);
-                record.Body = body;
+                record.Body = GetValue(entity[entityConfig.BodyAttribute], entityConfig.BodyAttribute, entity);
             }
 
 
