@@ -269,10 +269,10 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 var configXDoc = XDocument.Parse(configXml);
                 foreach (var entityEl in configXDoc.Root.Elements())
                 {
-                    var enteryName = entityEl.Name.LocalName;
+                    var entityName = entityEl.Name.LocalName;
 
                     var configItem = new ConfigEntity();
-                    configItem.EntityName = enteryName;
+                    configItem.EntityName = entityName;
 
                     configItem.Attributes = new List<ConfigAttribute>();
 
