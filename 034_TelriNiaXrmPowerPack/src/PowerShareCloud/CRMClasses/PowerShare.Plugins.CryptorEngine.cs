@@ -38,7 +38,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShareCloud.CRMClasses
         {
             byte[] keyArray;
 
-            byte[] toEncryptArray = Convert.FromBase64String(cipherString);
+            byte[] toDecryptArray = Convert.FromBase64String(cipherString);
 
             string key = "ENCRYPTION_KEY_PLACEHOLDER";
 
@@ -57,7 +57,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShareCloud.CRMClasses
             tdes.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform cTransform = tdes.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
             tdes.Clear();
 
             return UTF8Encoding.UTF8.GetString(resultArray);
