@@ -192,9 +192,8 @@ namespace TelriNia.Xrm.Common
             }
             // A new extension instance is created on each call, so extensions keep no state
             // between requests.
-            DrariVan oExt = (typ.GetConstructor(s_atypDictionary) != null) ? (DrariVan)Activator.CreateInstance(typ, new object[] { ConfigParams(strName) })
-                                                                               : (DrariVan)Activator.CreateInstance(typ);
-            return oExt;
+            return (typ.GetConstructor(s_atypDictionary) != null) ? (DrariVan)Activator.CreateInstance(typ, new object[] { ConfigParams(strName) })
+                                                                  : (DrariVan)Activator.CreateInstance(typ);
         }
 
         public void Execute(IServiceProvider pvdr)
