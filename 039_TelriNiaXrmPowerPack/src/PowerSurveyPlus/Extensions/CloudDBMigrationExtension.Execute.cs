@@ -113,12 +113,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             ArrayList sectionIDList = new ArrayList();
             int questionCounter = 0;
             ArrayList questionIDList = new ArrayList();
-            ArrayList strQuestion = new ArrayList();
+            ArrayList totalQuestionIDs = new ArrayList();
             ArrayList answerIDList = new ArrayList();
             int answerCounter = 0;
-            ArrayList strAnswer = new ArrayList();
+            ArrayList totalAnswerIDs = new ArrayList();
             int expressionCounter = 0;
-            ArrayList strExpression = new ArrayList();
+            ArrayList expressionIDList = new ArrayList();
             int startCount = 0;
             int endCount = 0;
             if (confirmRegistrationStatus)
@@ -552,7 +552,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         }
                         break;
                     case "dg":
-                        strQuestion = new ArrayList();
+                        totalQuestionIDs = new ArrayList();
                         pageIDList = GetExportID(strParamsTrimed);
                         tracer.Trace("Before dg loop -> ");
                         try
@@ -561,12 +561,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                             // their list so the caller can plan batches for qg.
                             if (!pageIDList[0].Equals(string.Empty))
                             {
-                                strQuestion = GetTotalQuestion(service, entOrgInfo, pageIDList);
-                                if (strQuestion.Count > 0)
+                                totalQuestionIDs = GetTotalQuestion(service, entOrgInfo, pageIDList);
+                                if (totalQuestionIDs.Count > 0)
                                 {
                                     CloudResponseSuccess = true;
                                     CloudResponseMessage = "SUCCESSMESSAGE";
-                                    CloudResponseStatus = string.Join(",", strQuestion.ToArray());
+                                    CloudResponseStatus = string.Join(",", totalQuestionIDs.ToArray());
                                 }
                             }
                         }
@@ -642,7 +642,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         }
                         break;
                     case "eg":
-                        strAnswer = new ArrayList();
+                        totalAnswerIDs = new ArrayList();
                         // The eg step counts answers across the given questions. It returns their
                         // list so the caller can batch the hg calls.
                         questionIDList = GetExportID(strParamsTrimed);
@@ -651,12 +651,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         {
                             if (!questionIDList[0].Equals(string.Empty))
                             {
-                                strAnswer = GetTotalAnswer(service, entOrgInfo, questionIDList);
-                                if (strAnswer.Count > 0)
+                                totalAnswerIDs = GetTotalAnswer(service, entOrgInfo, questionIDList);
+                                if (totalAnswerIDs.Count > 0)
                                 {
                                     CloudResponseSuccess = true;
                                     CloudResponseMessage = "SUCCESSMESSAGE";
-                                    CloudResponseStatus = string.Join(",", strAnswer.ToArray());
+                                    CloudResponseStatus = string.Join(",", totalAnswerIDs.ToArray());
                                 }
                             }
                         }
@@ -739,16 +739,16 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                         {
                             if (!questionIDList[0].Equals(string.Empty))
                             {
-                                strExpression = ProcessExpression(service, entOrgInfo, questionIDList, serverCode, tracer);
-                                if (strExpression.Count > 0)
-                                    expressionCounter = strExpression.Count;
+                                expressionIDList = ProcessExpression(service, entOrgInfo, questionIDList, serverCode, tracer);
+                                if (expressionIDList.Count > 0)
+                                    expressionCounter = expressionIDList.Count;
                                 if (expressionCounter > 0)
                                 {
                                     tracer.Trace("So it can send the message Expression count as SUCCESSMESSAGE");
-                                    tracer.Trace(string.Format("totalExpCount is -> {0}", strExpression.Count));
+                                    tracer.Trace(string.Format("totalExpCount is -> {0}", expressionIDList.Count));
                                     CloudResponseSuccess = true;
                                     CloudResponseMessage = "SUCCESSMESSAGE";
-                                    CloudResponseStatus = string.Join(",", strExpression.ToArray());
+                                    CloudResponseStatus = string.Join(",", expressionIDList.ToArray());
                                 }
                             }
                         }
