@@ -191,14 +191,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             {
                 EntityReference erSurvey = page.GetAttributeValue<EntityReference>("ccs_survey");
                 if (erSurvey == null) continue;
-                string SurveyId = erSurvey.Id.ToString();
+                string pageSurveyId = erSurvey.Id.ToString();
                 // Ordinal match against Guid.ToString(), which gives the lowercase hyphenated
                 // form, so SurveyID must be passed in that exact form to match anything.
-                if (SurveyID.Equals(SurveyId))
+                if (SurveyID.Equals(pageSurveyId))
                 {
                     if (erSurvey.Id != Guid.Empty)
                     {
-                        MyPage p = new MyPage(page.GetAttributeValue<Guid>("ccs_pageid").ToString(), SurveyId);
+                        MyPage p = new MyPage(page.GetAttributeValue<Guid>("ccs_pageid").ToString(), pageSurveyId);
                         pages.Add(p);
                     }
                 }
