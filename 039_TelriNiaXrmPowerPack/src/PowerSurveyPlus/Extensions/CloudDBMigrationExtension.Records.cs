@@ -58,29 +58,29 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         {
             // Any status other than "1" to "4", including null, falls through the switch and
             // returns this empty string, so callers must treat empty as unknown.
-            var serverCode = string.Empty;
+            var statusColor = string.Empty;
 
             // The match is on exact strings, so " 1" or "01" does not match and yields the empty
             // result.
             switch (mcsserverstatus)
             {
                 case "1":
-                    serverCode = "GREEN";
+                    statusColor = "GREEN";
                     break;
                 case "2":
 
-                    serverCode = "YELLOW";
+                    statusColor = "YELLOW";
                     break;
                 case "3":
 
-                    serverCode = "RED";
+                    statusColor = "RED";
                     break;
                 case "4":
-                    serverCode = "BLUE";
+                    statusColor = "BLUE";
                     break;
             }
 
-            return serverCode;
+            return statusColor;
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
         /// </summary>
         public static int ProcessSurvey(IOrganizationService _service, OrgInfo orgInfo, string surveyID, string serverCode, ITracingService tracer)
         {
-            string response = string.Empty;
+            string serviceUrl = string.Empty;
             int numeroSurveys = 0;
 
             QueryExpression query = new QueryExpression
@@ -146,15 +146,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     {
                         //--------------------------------
                         // PushData
-                        response = GetCorrectURL(serverCode);
+                        serviceUrl = GetCorrectURL(serverCode);
                         // The URL is kept encrypted and only decrypted for the trace; the
                         // encrypted value is what PushData receives.
-                        tracer.Trace("URL: " + EncryptDecrypt(response, "desencriptar"));
+                        tracer.Trace("URL: " + EncryptDecrypt(serviceUrl, "desencriptar"));
                         // With REAL_PUSH off nothing is sent, yet the survey is still reported
                         // "OK" and counted, which gives a dry run of the report.
                         if (CloudDBMigrationExtension.REAL_PUSH == true)
                         {
-                            CommonMethods.PushData<Survey>(response, "Create", survey, orgInfo);
+                            CommonMethods.PushData<Survey>(serviceUrl, "Create", survey, orgInfo);
                         }
                         //--------------------------------
                         resultado = @"OK";
