@@ -1369,8 +1369,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             List<DeletionRequest> drQ = new List<DeletionRequest>();
             foreach (string id in ids)
             {
-                string key = id;
-               DeletionRequest drItems = new DeletionRequest() { EntityName = entityName, Id = key };
+               DeletionRequest drItems = new DeletionRequest() { EntityName = entityName, Id = id };
                 drQ.Add(drItems);
             }
             return drQ;
@@ -1442,28 +1441,23 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
 
         public string GetObjectType(string entstring)
         {
-            string entityname = string.Empty;
             // The checks run in a fixed order and use Contains, so the first entity name found
             // anywhere in the segment wins. Anything unrecognised becomes "not found", which no
             // switch case below handles.
             if (entstring.Contains("pps_dt"))
             {
-                entityname = "pps_dt";
-                return entityname;
+                return "pps_dt";
             }
             else if (entstring.Contains("pps_section"))
             {
-                entityname = "pps_section";
-                return entityname;
+                return "pps_section";
             }
             else if (entstring.Contains("powersurvey_page"))
             {
-                entityname = "powersurvey_page";
-                return entityname;
+                return "powersurvey_page";
             }
             else {
-                entityname = "not found";
-                return entityname; }
+                return "not found"; }
         }
 
 
