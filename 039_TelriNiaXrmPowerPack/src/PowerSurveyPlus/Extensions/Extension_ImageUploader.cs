@@ -182,12 +182,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
 
                 string strFolderName = strArrParams[0];
                 string strRecordType = strArrParams[1];
-                string strExact = string.Empty;
-                string strDomain = string.Empty;
+                string strUser = string.Empty;
+                string strPassword = string.Empty;
                 if (!(strArrParams.Length < 4))
                 {
-                    strExact = strArrParams[2];
-                    strDomain = strArrParams[3];
+                    strUser = strArrParams[2];
+                    strPassword = strArrParams[3];
                 }
 
                 WhoAmIRequest whoReq = new WhoAmIRequest();
@@ -195,7 +195,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                 string OrgId = whoResp.OrganizationId.ToString();
                 string sParameters = "OrgId=" + OrgId + "&Context=" + strFolderName + "&Web=" + strRecordType;
                 if (!(strArrParams.Length < 4))
-                    sParameters += "&Usr=" + Uri.EscapeDataString(strExact) + "&Pwd=" + Uri.EscapeDataString(strDomain);
+                    sParameters += "&Usr=" + Uri.EscapeDataString(strUser) + "&Pwd=" + Uri.EscapeDataString(strPassword);
 
                 byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(sParameters);
 
