@@ -75,8 +75,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             {
                 if (strParams.StartsWith("ps_ImageFileUploadControlFn"))
                 {
-                    var argsArray = strParams.Substring(27);
-                    var args = argsArray.Split('|');
+                    var argsText = strParams.Substring(27);
+                    var args = argsText.Split('|');
                     var entityId = args[0];
                     var entityLogicalName = args[1];
                     GetRecordDetails(entityLogicalName, entityId, svc);
