@@ -31,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                 #region Set & Check organization info
 
-                TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section answer = new TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section();
+                TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section section = new TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section();
                 TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.OrgInfo orgInfo = new TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.OrgInfo();
 
                 // Both organization values go into OrgInfo with every push, so an empty ID or name
@@ -79,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 // On create, absent columns come back as defaults: null strings,
                                 // DisplayOrder 0 and false flags. For example, a section sent with
                                 // only a name is pushed with Visible set to false.
-                                answer = new Models.Section()
+                                section = new Models.Section()
                                 {
                                     Id = Entity.GetAttributeValue<Guid>("pp_sectionid"),
                                     Page = page.Id,
@@ -115,7 +115,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                 // Each field takes the target value when the column was sent, and
                                 // the pre-image value otherwise. A column explicitly set to null
                                 // counts as sent, so it stays null and does not fall back.
-                                answer = new Models.Section()
+                                section = new Models.Section()
                                 {
                                     Id = Entity.GetAttributeValue<Guid>("pp_sectionid"),
                                     Page = page.Id,
@@ -136,7 +136,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                             // service-URL lookup runs as the system user rather than the caller.
                             // The message name is passed on, so the external service can tell a
                             // create from an update.
-                            CommonMethods.PushData<TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section>(CommonMethods.RetrieveServiceUrl(((IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory))).CreateOrganizationService(null)), context.MessageName, answer, orgInfo);
+                            CommonMethods.PushData<TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models.Section>(CommonMethods.RetrieveServiceUrl(((IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory))).CreateOrganizationService(null)), context.MessageName, section, orgInfo);
                             tracingService.Trace("Success!");
                         }
                     }
