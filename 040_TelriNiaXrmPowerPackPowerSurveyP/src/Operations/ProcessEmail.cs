@@ -234,7 +234,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 // calling this method.
                 EntityReference regarding = (EntityReference)entity.Attributes["regardingobjectid"];
                 string email = "";
-                string AddressId = "";
+                string strLinkText = "";
 
                 if (strRegID == "" || email == "")
                     strSecureToken = "";
@@ -286,8 +286,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     return;
 
                 string strFormId = "";
-                string DeviceNumber = "";
-                DeviceNumber = er.Id.ToString();
+                string strSurveyRecordId = "";
+                strSurveyRecordId = er.Id.ToString();
 
                 if (string.IsNullOrEmpty(strFormId))
                 {
@@ -295,20 +295,20 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     rt.AllColumns = true;
                     // Every column is loaded. When reportid is absent, the form id is used as the
                     // link text.
-                    Entity formRecord = serviceUser.Retrieve("powersurveyplus_contact_email", new Guid(DeviceNumber), rt);
+                    Entity formRecord = serviceUser.Retrieve("powersurveyplus_contact_email", new Guid(strSurveyRecordId), rt);
                     if (formRecord != null && formRecord.Contains(strPrefix + "formid"))
                         strFormId = formRecord.Attributes[strPrefix + "formid"].ToString();
 
                     if (formRecord != null && formRecord.Contains(strPrefix + "reportid"))
-                        AddressId = formRecord.Attributes[strPrefix + "reportid"].ToString();
+                        strLinkText = formRecord.Attributes[strPrefix + "reportid"].ToString();
                     else
-                        AddressId = strFormId;
+                        strLinkText = strFormId;
 
                 }
 
                 // The returned description holds the survey link. strToken is extended in place
                 // with the encoded record hash and stored on the letter below.
-                strOrigDescription = AppendSurveyScripttoMessage(strOrigDescription, ref strToken, EntityId, true, ParmValue, strSecureToken, AddressId, strFormId, strOrgID, strOrgName, er, serviceUser, context, tracingService);
+                strOrigDescription = AppendSurveyScripttoMessage(strOrigDescription, ref strToken, EntityId, true, ParmValue, strSecureToken, strLinkText, strFormId, strOrgID, strOrgName, er, serviceUser, context, tracingService);
 
                 tracingService.Trace("strUrl=" + strOrigDescription);
 
@@ -605,12 +605,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
             {
                 string strPrefix = "powersurveyplus_";
                 string strToken = "";
-                string name = "";
-                string email = "";
+                string strPartyNames = "";
+                string strPartyTypes = "";
                 string ParmValue = "";
                 string strSubject = "";
                 string strOPerations = "";
-                string id = "";
+                string strPartyIds = "";
                 string LetterId = "";
                 EntityReference regarding = new EntityReference();
                 EntityReference party = new EntityReference();
@@ -664,9 +664,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                             // These strings build semicolon-separated lists of party types, names
                             // and ids, for example "contact;". They are passed on to
                             // CreateSurveyLetter.
-                            email = email + ((EntityReference)item.Attributes["partyid"]).LogicalName + ";";
-                            name = name + ((EntityReference)item.Attributes["partyid"]).Name + ";";
-                            id = id + ((EntityReference)item.Attributes["partyid"]).Id.ToString() + ";";
+                            strPartyTypes = strPartyTypes + ((EntityReference)item.Attributes["partyid"]).LogicalName + ";";
+                            strPartyNames = strPartyNames + ((EntityReference)item.Attributes["partyid"]).Name + ";";
+                            strPartyIds = strPartyIds + ((EntityReference)item.Attributes["partyid"]).Id.ToString() + ";";
                         }
                     }
                 }
@@ -679,7 +679,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 tracingService.Trace("strMsg=" + System.Environment.NewLine + strMsg);
 
                 EntityReference er = null;
-                Entity s = null;
+                Entity surveyRecord = null;
 
                 // An explicit survey reference takes priority over parsing the body.
                 if (entity.Contains("powersurveyplus_contact_email"))
@@ -687,7 +687,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     er = (EntityReference)entity.Attributes["powersurveyplus_contact_email"];
                     ColumnSet rt = new ColumnSet();
                     rt.AllColumns = true;
-                    s = serviceUser.Retrieve("powersurveyplus_contact_email", er.Id, rt);
+                    surveyRecord = serviceUser.Retrieve("powersurveyplus_contact_email", er.Id, rt);
                 }
                 else
                 {
@@ -712,7 +712,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                         {
                             if (form.Attributes[strPrefix + "formid"].ToString().ToLower() == ParmValue.ToLower())
                             {
-                                s = form;
+                                surveyRecord = form;
                                 er = new EntityReference(strPrefix + "contact_email", form.Id);
                                 break;
                             }
@@ -725,27 +725,27 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                 tracingService.Trace("Getting Subject Name " + er.Name);
                 string strName = er.Name;
-                string RegsObjId = "";
-                RegsObjId = er.Id.ToString();
-                string AddressId = strName;
+                string strSurveyRecordId = "";
+                strSurveyRecordId = er.Id.ToString();
+                string strLinkText = strName;
 
-                if (s != null)
+                if (surveyRecord != null)
                 {
-                    if (s.Contains(strPrefix + "reportid"))
+                    if (surveyRecord.Contains(strPrefix + "reportid"))
                     {
                         // An empty reportid falls back to the survey reference's name.
-                        AddressId = s.Attributes[strPrefix + "reportid"].ToString() == "" ? strName : s.Attributes[strPrefix + "reportid"].ToString();
+                        strLinkText = surveyRecord.Attributes[strPrefix + "reportid"].ToString() == "" ? strName : surveyRecord.Attributes[strPrefix + "reportid"].ToString();
                     }
                 }
 
-                tracingService.Trace("Done getting SantaFormId ...=" + AddressId);
+                tracingService.Trace("Done getting SantaFormId ...=" + strLinkText);
                 tracingService.Trace("Description:" + strMsg);
 
                 string strError = string.Empty;
                 tracingService.Trace("Creating survey letter...");
                 // The letter is created before the link is built, because the link contains the
                 // letter's id.
-                LetterId = CreateSurveyLetter(entity, id, RegsObjId, email, strPrefix, serviceUser, ParmValue, regarding, strMsg, strSubject, er, party, ref strError, userId, tracingService);
+                LetterId = CreateSurveyLetter(entity, strPartyIds, strSurveyRecordId, strPartyTypes, strPrefix, serviceUser, ParmValue, regarding, strMsg, strSubject, er, party, ref strError, userId, tracingService);
                 tracingService.Trace("Survey letter created.");
 
                 if (!string.IsNullOrEmpty(LetterId))
@@ -753,7 +753,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     tracingService.Trace("Appending survey link.");
                     tracingService.Trace("Letter Id present:" + (!string.IsNullOrEmpty(LetterId)).ToString());
 
-                    strMsg = AppendSurveyScripttoMessage(strMsg, ref strToken, LetterId, true, ParmValue, strOPerations, AddressId, strName, strOrgID, strOrgName, er, serviceUser, context, tracingService);
+                    strMsg = AppendSurveyScripttoMessage(strMsg, ref strToken, LetterId, true, ParmValue, strOPerations, strLinkText, strName, strOrgID, strOrgName, er, serviceUser, context, tracingService);
 
                     tracingService.Trace("Letter Id=" + LetterId);
                     tracingService.Trace("strUrl=" + strMsg);
@@ -1033,11 +1033,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
         /// <summary>
         /// Returns every survey record with no filter. Callers scan the whole list for a form id.
         /// </summary>
-        private EntityCollection GetPowerSurveySantaForm(string QUERYSTRING_PARM, IOrganizationService service, ITracingService tracingService)
+        private EntityCollection GetPowerSurveySantaForm(string strPrefix, IOrganizationService service, ITracingService tracingService)
         {
             try
             {
-                string strFetchId = "<fetch version=\"1.0\" output-format=\"xml-platform\" mapping=\"logical\"><entity name=\"" + QUERYSTRING_PARM + "contact_email\"><attribute name=\"" + QUERYSTRING_PARM + "contact_emailid\" /><attribute name=\"" + QUERYSTRING_PARM + "formid\" /><attribute name=\"" + QUERYSTRING_PARM + "reportid\" /><attribute name=\"" + QUERYSTRING_PARM + "contact_email\" /><order attribute=\"" + QUERYSTRING_PARM + "contact_email\" descending=\"false\" /></entity></fetch>";
+                string strFetchId = "<fetch version=\"1.0\" output-format=\"xml-platform\" mapping=\"logical\"><entity name=\"" + strPrefix + "contact_email\"><attribute name=\"" + strPrefix + "contact_emailid\" /><attribute name=\"" + strPrefix + "formid\" /><attribute name=\"" + strPrefix + "reportid\" /><attribute name=\"" + strPrefix + "contact_email\" /><order attribute=\"" + strPrefix + "contact_email\" descending=\"false\" /></entity></fetch>";
 
                 return service.RetrieveMultiple(new FetchExpression(strFetchId));
             }
