@@ -30,10 +30,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 // This sets TLS 1.2 for the whole process through ServicePointManager, not just
                 // for this call.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var IOrganizationServiceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+                var serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 // The service acts as context.UserId, so every read and update below runs under
                 // that user's privileges.
-                var service = IOrganizationServiceFactory.CreateOrganizationService(context.UserId);
+                var service = serviceFactory.CreateOrganizationService(context.UserId);
                 var tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
                 // Without this image nothing runs, and the exception at line 909 is raised
