@@ -180,7 +180,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
         /// Creates an e-mail from the given owner to every address in sendtos, then sends it. Any
         /// failure is rethrown to the plugin pipeline.
         /// </summary>
-        private void SendEmailTo(IOrganizationService _service, string sendtos, EntityReference emailRegarding, string emailBody, string emailMessage, Guid emailOwner)
+        private void SendEmailTo(IOrganizationService _service, string sendtos, EntityReference campaign, string emailBody, string emailMessage, Guid emailOwner)
         {
             try
             {
@@ -193,11 +193,11 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 // user when the response has no owner.
                 EntityReference sendersparty = new EntityReference("systemuser", emailOwner);
 
-                Entity fromPartyListTo = new Entity("activityparty");
-                fromPartyListTo.Attributes["partyid"] = sendersparty;
-                var ToPartyListTo = new EntityCollection();
-                ToPartyListTo.Entities.Add(fromPartyListTo);
-                email.Attributes["from"] = ToPartyListTo;
+                Entity fromParty = new Entity("activityparty");
+                fromParty.Attributes["partyid"] = sendersparty;
+                var fromCollection = new EntityCollection();
+                fromCollection.Entities.Add(fromParty);
+                email.Attributes["from"] = fromCollection;
 
                 List<string> tos = new List<string>();
 
@@ -239,18 +239,18 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                 EntityCollection mailboxTo = new EntityCollection();
                 foreach (string to in tos)
                 {
-                    Entity toPartyListTo = new Entity("activityparty");
+                    Entity toParty = new Entity("activityparty");
                     // Recipients are set by raw address through addressused instead of a party
                     // reference, so they need not exist as CRM records.
-                    toPartyListTo.Attributes["addressused"] = to;
-                    mailboxTo.Entities.Add(toPartyListTo);
+                    toParty.Attributes["addressused"] = to;
+                    mailboxTo.Entities.Add(toParty);
                 }
 
                 email.Attributes["to"] = mailboxTo;
                 email.Attributes["description"] = emailBody;
                 // Stores the campaign reference passed in from Execute on the e-mail's
                 // pps_campaignid.
-                email.Attributes["pps_campaignid"] = emailRegarding;
+                email.Attributes["pps_campaignid"] = campaign;
                 if (!string.IsNullOrEmpty(emailMessage))
                     email.Attributes["pps_message"] = emailMessage;
 
@@ -588,9 +588,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                     campaignResponse.Attributes["channelcode"] = new OptionSetValue(6);
                     campaignResponse.Attributes["ownerid"] = Owner;
 
-                    Guid regardingobjectid = service.Create(campaignResponse);
+                    Guid campaignResponseId = service.Create(campaignResponse);
 
-                    _log.Info("New campaign response created " + regardingobjectid.ToString());
+                    _log.Info("New campaign response created " + campaignResponseId.ToString());
                 }
                 catch (SoapException ex)
                 {
