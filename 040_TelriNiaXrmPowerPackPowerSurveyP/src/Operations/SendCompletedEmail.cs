@@ -478,9 +478,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
             sb.AppendLine("   ---------------------------------------------------");
             sb.Append("");
 
-            string logtext = sb.ToString();
-
-            return logtext;
+            return sb.ToString();
         }
 
         /// <summary>
