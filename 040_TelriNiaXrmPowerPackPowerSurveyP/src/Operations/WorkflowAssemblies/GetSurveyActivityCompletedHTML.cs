@@ -177,14 +177,14 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
 
         private string BuildSurveyCompletedHTML(Entity entAnswerCompleted, Entity entRecipientCompleted, EntityReference erRegardingID, string surveyDescription, string surveyTitle, int displayField, IOrganizationService service)
         {
-            string strRegarding = string.Empty;
+            string html = string.Empty;
 
             string regardingName = string.Empty;
             
             
             // A null recipient gives an empty string rather than partial HTML.
             if(entRecipientCompleted == null) // If there is no recipient then return.
-                return strRegarding;
+                return html;
 
             if (erRegardingID != null)
             {
@@ -247,7 +247,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                     EntityCollection surveySectionCollection = this.RetrieveSurveySectionsByCompleted(entRecipientCompleted.Id.ToString(), service);
 
                     var guidCurrentSurveySectionCompleted = Guid.Empty;
-                    var guidCurrentSurveySection = Guid.Empty;
+                    var guidCurrentSurveyQuestion = Guid.Empty;
                     // Each row is projected from aliased link-entity columns. A missing alias or a
                     // null value throws here (KeyNotFoundException, NullReferenceException or
                     // InvalidCastException), because no Contains check is made. The Select is
@@ -302,13 +302,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
                     // Consecutive rows with the same question id share one question div. A new div
                     // opens only when the id changes, and the previous one is closed only if the
                     // section branch has not just closed it.
-                    if (guidCurrentSurveySection != question.SurveyQuestionID) // Change question
+                    if (guidCurrentSurveyQuestion != question.SurveyQuestionID) // Change question
                     {
-                        if (guidCurrentSurveySection != Guid.Empty && !isNewSection)
+                        if (guidCurrentSurveyQuestion != Guid.Empty && !isNewSection)
                         {
                             htmlBuilder.AppendLine(" </div>"); // end div of the last question
                         }
-                        guidCurrentSurveySection = question.SurveyQuestionID;
+                        guidCurrentSurveyQuestion = question.SurveyQuestionID;
                         htmlBuilder.AppendLine(" <div class=\"survey-container-child\"><label><b>" + WebUtility.HtmlEncode(question.SurveyQuestionText) + "</b></label>");
                         htmlBuilder.AppendLine("  <br/>");
                     }
@@ -371,8 +371,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations.WorkflowAssemblies
             // Close off the answers from last Section
             htmlBuilder.Append(" </div></div>");
 
-            strRegarding = htmlBuilder.ToString();
-            return strRegarding;
+            html = htmlBuilder.ToString();
+            return html;
         }
 
         private EntityCollection GetAnsweredQuestions(Guid answerCompletedId, IOrganizationService service)
