@@ -344,8 +344,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
             // Default when no case matches; it must stay a valid option code because it is
             // returned as-is.
             int CRMType = 524080012;
-            string Question = Type;
-            switch (Question)
+            switch (Type)
             {
                 case "oneChoiceDropdown":
                     CRMType = 524080000;
