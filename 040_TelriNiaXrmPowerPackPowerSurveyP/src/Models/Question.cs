@@ -398,55 +398,55 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Models
         public string setType(int CRMType)
         {
             // Every branch of the switch assigns, so the initial empty string is never returned.
-            string Question = string.Empty;
+            string typeName = string.Empty;
             switch (CRMType)
             {
                 case 524080000:
-                    Question = "oneChoiceDropdown";
+                    typeName = "oneChoiceDropdown";
                     break;
                 case 524080001:
-                    Question = "oneChoiceRadio";
+                    typeName = "oneChoiceRadio";
                     break;
                 case 524080002:
-                    Question = "oneChoiceSlider";
+                    typeName = "oneChoiceSlider";
                     break;
                 case 524080003:
-                    Question = "oneChoiceSmileys";
+                    typeName = "oneChoiceSmileys";
                     break;
                 case 524080004:
-                    Question = "multipleChoice";
+                    typeName = "multipleChoice";
                     break;
                 case 524080005:
-                    Question = "image";
+                    typeName = "image";
                     break;
                 case 524080006:
-                    Question = "picture";
+                    typeName = "picture";
                     break;
                 case 524080007:
-                    Question = "page";
+                    typeName = "page";
                     break;
                 case 524080008:
-                    Question = "mltlRadio";
+                    typeName = "mltlRadio";
                     break;
                 case 524080009:
-                    Question = "mltlTextArea";
+                    typeName = "mltlTextArea";
                     break;
                 case 524080010:
-                    Question = "mltlTextBox";
+                    typeName = "mltlTextBox";
                     break;
                 case 524080011:
-                    Question = "text";
+                    typeName = "text";
                     break;
                 case 524080012:
-                    Question = "mltlCheckbox";
+                    typeName = "mltlCheckbox";
                     break;
                 // Unknown codes map to the dropdown type rather than failing, so bad stored data
                 // still renders as a question.
                 default:
-                    Question = "oneChoiceDropdown";
+                    typeName = "oneChoiceDropdown";
                     break;
             }
-            return Question;
+            return typeName;
         }
     }
 }
