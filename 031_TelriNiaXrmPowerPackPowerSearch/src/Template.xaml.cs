@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             extendedImage.UriSource = new Uri("", UriKind.RelativeOrAbsolute);
 
             // add new data row to the collection
-            ObservableCollection<ResultItem> blindList = _templateViewModel.Results;
+            ObservableCollection<ResultItem> results = _templateViewModel.Results;
             ResultItem resultItem = new ResultItem()
             {
                 Image = extendedImage,
@@ -97,7 +97,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 CreatedOn = "29.10.2010",
                 ModifiedOn = "29.10.2010"
             };
-            blindList.Add(resultItem);
+            results.Add(resultItem);
           
         }
 
