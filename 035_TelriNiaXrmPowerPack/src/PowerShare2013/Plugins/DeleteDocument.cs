@@ -132,11 +132,11 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                 else
                 {
                     // there has been content opend by someone, we can't delete it, so instead we'll set the DocGUID to blank
-                    Entity tempRecord = new Entity();
-                    tempRecord.LogicalName = psAttachment.LogicalName;
-                    tempRecord.Id = psAttachment.Id;
-                    tempRecord["pops_documentguid"] = string.Empty;
-                    service.Update(tempRecord);
+                    Entity attachmentUpdate = new Entity();
+                    attachmentUpdate.LogicalName = psAttachment.LogicalName;
+                    attachmentUpdate.Id = psAttachment.Id;
+                    attachmentUpdate["pops_documentguid"] = string.Empty;
+                    service.Update(attachmentUpdate);
                 }
             }
         }
