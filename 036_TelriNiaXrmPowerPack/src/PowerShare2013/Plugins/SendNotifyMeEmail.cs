@@ -249,7 +249,7 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                 // Name is filled only if the reference carried it in the query result; if not, the
                 // sentence starts with an empty name.
                 viewedText = string.Format("{0} has viewed your PowerShare documents!<br /><br />", regardingobjectId.Name);
-                string tempURLBase = string.Empty;
+                string bundleUrl = string.Empty;
                 if (!string.IsNullOrEmpty(serverUrl))
                 {
                     // Adding the slash keeps "main.aspx" from being glued onto the last path
@@ -258,16 +258,16 @@ namespace TelriNia.Xrm.PowerPack.PowerShare2013.Plugins
                     // Below major version 6 the record id goes inside double-encoded extraqs;
                     // %257b decodes to %7b and then to "{".
                     if (crmVersion < 6)
-                        tempURLBase = serverUrl + "main.aspx?etn=pops_powersharebundle&extraqs=id%3d%257b" + activityId.ToString() + "%257d%26pagemode%3diframe&pagetype=entityrecord";
+                        bundleUrl = serverUrl + "main.aspx?etn=pops_powersharebundle&extraqs=id%3d%257b" + activityId.ToString() + "%257d%26pagemode%3diframe&pagetype=entityrecord";
                     else
-                        tempURLBase = serverUrl + "main.aspx?etn=pops_powersharebundle&extraqs=&histKey=540189452&id=%7b" + activityId.ToString() + "%7d&newWindow=true&pagetype=entityrecord";
+                        bundleUrl = serverUrl + "main.aspx?etn=pops_powersharebundle&extraqs=&histKey=540189452&id=%7b" + activityId.ToString() + "%7d&newWindow=true&pagetype=entityrecord";
                 }
 
                 // If no org URL is configured, the body has only the "viewed" sentence and no
                 // link.
-                if (tempURLBase != string.Empty)
+                if (bundleUrl != string.Empty)
                 {
-                    url = "Click <a href='" + tempURLBase + "' target='_blank'>here </a> to view Power Share record.";
+                    url = "Click <a href='" + bundleUrl + "' target='_blank'>here </a> to view Power Share record.";
                 }
 
                 emailBody = emailBody + viewedText + url;
