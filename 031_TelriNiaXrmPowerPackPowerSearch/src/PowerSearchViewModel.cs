@@ -524,24 +524,24 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     }
                     break;
             }
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            d["ID"] = _selectedItem.ID;
-            d["Name"] = _selectedItem.Name;
-            d["TypeCode"] = _selectedItem.TypeCode;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["ID"] = _selectedItem.ID;
+            parameters["Name"] = _selectedItem.Name;
+            parameters["TypeCode"] = _selectedItem.TypeCode;
             if (isActivityType)
             {
                 // The format is "id,encoded name,type code". For example, a record named "A&B"
                 // gives "…,A%26B,1". Encoding keeps commas or ampersands in the name from breaking
                 // the string.
                 regarding = _selectedItem.ID.ToString() + "," + HttpUtility.UrlEncode(_selectedItem.Name) + "," + _selectedItem.TypeCode;
-                d["DefaultFormValues"] = "";
-                d["entityID"] = _selectedItem.ID;
-                d["entityName"] = _selectedItem.Name;
-                d["entityTypeCode"] = _selectedItem.TypeCode;
+                parameters["DefaultFormValues"] = "";
+                parameters["entityID"] = _selectedItem.ID;
+                parameters["entityName"] = _selectedItem.Name;
+                parameters["entityTypeCode"] = _selectedItem.TypeCode;
             }
             // The form helper is tried first. When it returns false, the older activity helper is
             // used with the same record.
-            if (!Helper.OpenEntityFrom(etn, null, d))
+            if (!Helper.OpenEntityFrom(etn, null, parameters))
             {
                 Helper.CreateActivity(etn, etc, _selectedItem.ID, _selectedItem.Name, _selectedItem.TypeCode, regarding);
             }
@@ -553,13 +553,13 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 MessageBox.Show("Please choose a record.");
                 return;
             }
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            d["ID"] = _selectedItem.ID;
-            d["TypeCode"] = _selectedItem.TypeCode;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["ID"] = _selectedItem.ID;
+            parameters["TypeCode"] = _selectedItem.TypeCode;
 
             // Tries to open a new note form bound to the record, and falls back to
             // Helper.CreateNote when that fails.
-            if (!Helper.OpenEntityFrom("annotation", null, d))
+            if (!Helper.OpenEntityFrom("annotation", null, parameters))
             {
                 Helper.CreateNote(_selectedItem.ID, _selectedItem.TypeCode);
             }
@@ -572,7 +572,6 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         }
         public Dictionary<string, ConfigEntity> GetDefaultReadingPaneConfig()
         {
-            Dictionary<string, ReadingPane.ConfigEntity> result;
             Dictionary<string, ReadingPane.ConfigEntity> dictionary = new Dictionary<string, ReadingPane.ConfigEntity>();
             // Account
             dictionary.Add("account", new ReadingPane.ConfigEntity
@@ -644,8 +643,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                 BodyAttribute = "description"
             });
 
-            result = dictionary;
-            return result;
+            return dictionary;
         }
         public void InsertSearch()
         {
@@ -1046,8 +1044,8 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         /// </summary>
         void PowerSearchSetting_RetrieveMultipleComplete(IAsyncResult result)
         {
-            var entityName = string.Empty;
-            var name = string.Empty;
+            var settingName = string.Empty;
+            var settingValue = string.Empty;
             try
             {
                 IOrganizationService soapService = (IOrganizationService)result.AsyncState;
@@ -1058,17 +1056,17 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
                     {
                         foreach (var entity in collection.Entities)
                         {
-                            entityName = entity.GetAttributeValue<string>("ppp_name");
-                            name = entity.GetAttributeValue<string>("ppp_value");
+                            settingName = entity.GetAttributeValue<string>("ppp_name");
+                            settingValue = entity.GetAttributeValue<string>("ppp_value");
                             // The query only returns names starting with SettingsId, so the prefix
                             // is cut off. For example, "setup_Account " becomes "account".
-                            var primaryEntityView = entityName.Substring(SettingsId.Length).ToLower().Trim();
+                            var primaryEntityView = settingName.Substring(SettingsId.Length).ToLower().Trim();
                             // Only the first "account" setting counts, and the loop breaks on it.
                             // A value of exactly "new" shows the toolbar; any other value hides
                             // it.
                             if (primaryEntityView == "account")
                             {
-                                if (name == "new")
+                                if (settingValue == "new")
                                 {
                                     IsToolBarVisible = true;
                                     break;
