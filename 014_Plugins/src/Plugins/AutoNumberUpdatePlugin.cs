@@ -79,7 +79,7 @@ namespace Plugins
                 {
                     if (context.PostEntityImages.Contains("PostImage") && context.PostEntityImages["PostImage"] != null)
                     {
-                        RecordLinkPlugin.Execute(context, service, preImageEntity, context.PostEntityImages["PostImage"] as Entity);
+                        RecordLinkPlugin.Execute(context, service, preImageEntity, context.PostEntityImages["PostImage"]);
                     }
 
                 }
