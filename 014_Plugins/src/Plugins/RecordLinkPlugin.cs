@@ -10,9 +10,9 @@ namespace Plugins {
         /// </summary>
         /// <param name="context">IPluginExecutionContext du contexte.</param>
         /// <param name="service">IOrganizationService du service.</param>
-        /// <param name="target">Entity</param>
+        /// <param name="preImage">Entity</param>
         /// <param name="postImage">Entity</param>
-        public static void Execute(IPluginExecutionContext context, IOrganizationService service, Entity target, Entity postImage) {
+        public static void Execute(IPluginExecutionContext context, IOrganizationService service, Entity preImage, Entity postImage) {
             EntityCollection results;
             Entity parameters = ((Entity)(context.InputParameters[StringPool.ReadString(446)]));
             System.Guid autonumberid;
@@ -35,12 +35,12 @@ namespace Plugins {
             // The stored value must be "length|field", for example "10|abc", which gives length 10
             // and field "abc". Any other number of '|' pieces ends the plug-in quietly with
             // nothing written.
-            string[] cs = postImage.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString().Split(new char[] {'|'});
-            if((cs.Length != 2)) return;
+            string[] parts = postImage.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString().Split(new char[] {'|'});
+            if((parts.Length != 2)) return;
             // Int32.Parse throws on a non-numeric first piece, so a malformed length stops the
             // plug-in before any record is touched.
-            length = Int32.Parse(cs[0]);
-            field = cs[1];
+            length = Int32.Parse(parts[0]);
+            field = parts[1];
             // Each setting below takes the value from the incoming change when present, else the
             // saved value from the post-image. A partial update therefore keeps the untouched
             // settings.
@@ -156,7 +156,7 @@ namespace Plugins {
         /// creates the record. A bool is written as "True" or "False" and step in its decimal form.
         /// Requires exactly one match for the fixed lookup, else throws.
         /// </summary>
-        private static Guid CreateXmlRecord(Entity context, IOrganizationService organizationService, string recordname, bool forceWorkflowCompatibility, string format, string prefix, int step, string suffix, Guid autonumberid) {
+        private static Guid CreateXmlRecord(Entity parameters, IOrganizationService organizationService, string recordname, bool forceWorkflowCompatibility, string format, string prefix, int step, string suffix, Guid autonumberid) {
             EntityCollection results = EntityQueries.RetrieveByFixedPair(organizationService);
             if((results.Entities.Count != 1)) throw new InvalidPluginExecutionException(StringPool.ReadString(4595));
             string xmlvar = results.Entities[0].Attributes[StringPool.ReadString(1203)].ToString();
@@ -177,7 +177,7 @@ namespace Plugins {
         /// Creates the relationship record and then its link record. If any of the three lookups
         /// does not return exactly one record, it returns without creating anything.
         /// </summary>
-        private static void CreateRelationshipRecords(Entity context, IOrganizationService organizationService, string recordname, string format, bool forceWorkflowCompatibility, string prefix, int step, string suffix, Guid autonumberid, Guid fieldid, int fieldlength) {
+        private static void CreateRelationshipRecords(Entity parameters, IOrganizationService organizationService, string recordname, string format, bool forceWorkflowCompatibility, string prefix, int step, string suffix, Guid autonumberid, Guid fieldid, int fieldlength) {
             EntityCollection customEntityRelationshipResults = EntityQueries.RetrieveByFixedNameAndStatus(organizationService);
             if((customEntityRelationshipResults.Entities.Count != 1)) {
                 return;
@@ -195,7 +195,7 @@ namespace Plugins {
             Guid entityFieldRelationshipid = entityFieldRelationshipResults.Entities[0].Id;
             // The XML record is created first because its id is referenced by the relationship
             // record below.
-            Guid fieldRecordId = CreateXmlRecord(context, organizationService, recordname, forceWorkflowCompatibility, format, prefix, step, suffix, autonumberid);
+            Guid fieldRecordId = CreateXmlRecord(parameters, organizationService, recordname, forceWorkflowCompatibility, format, prefix, step, suffix, autonumberid);
             Entity relationshipRecord = new Entity(StringPool.ReadString(3855));
             relationshipRecord[StringPool.ReadString(4955)] = false;
             relationshipRecord[StringPool.ReadString(4986)] = new OptionSetValue(1);
