@@ -218,11 +218,11 @@ namespace Plugins
         /// <summary>
         /// Returns the success marker, or the delete error's message in place of throwing.
         /// </summary>
-        private static string DeleteLinkedRecord(IOrganizationService crmService, Guid targetGUID)
+        private static string DeleteLinkedRecord(IOrganizationService crmService, Guid linkId)
         {
             try
             {
-                crmService.Delete(StringPool.ReadString(3746), targetGUID);
+                crmService.Delete(StringPool.ReadString(3746), linkId);
 
                 return StringPool.ReadString(2577);
             }
@@ -235,11 +235,11 @@ namespace Plugins
         /// <summary>
         /// Same contract as DeleteLinkedRecord, applied to the other record type.
         /// </summary>
-        private static string DeleteRelatedRecord(IOrganizationService crmService, Guid targetGUID)
+        private static string DeleteRelatedRecord(IOrganizationService crmService, Guid recordId)
         {
             try
             {
-                crmService.Delete(StringPool.ReadString(3855), targetGUID);
+                crmService.Delete(StringPool.ReadString(3855), recordId);
 
                 return StringPool.ReadString(2577);
             }
