@@ -224,7 +224,7 @@ namespace Plugins {
             linkRecord[StringPool.ReadString(5019)] = new BooleanManagedProperty(true);
             linkRecord[StringPool.ReadString(5509)] = new OptionSetValue(0);
             linkRecord[StringPool.ReadString(5528)] = StringPool.ReadString(446);
-            Guid fieldRelationshipResults = organizationService.Create(linkRecord);
+            organizationService.Create(linkRecord);
         }
         /// <summary>
         /// Appends a new settings element carrying every value plus the autonumber id, then saves
