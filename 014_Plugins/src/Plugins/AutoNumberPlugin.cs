@@ -27,7 +27,7 @@ namespace Plugins
             string[] words;
             int interval;
             Guid configID;
-            string crmConfig;
+            string prefixedMask;
             OperationId operationId;
             AutoNumberClient client;
             ResultOfint result;
@@ -36,9 +36,9 @@ namespace Plugins
             // Missing optional settings keep their defaults: min stays 0 and autoType stays empty.
             if (entity.Contains(StringPool.ReadString(6920))) { min = entity.GetAttributeValue<int>(StringPool.ReadString(6920)); }
             if (entity.Contains(StringPool.ReadString(3969))) { autoType = entity.GetAttributeValue<string>(StringPool.ReadString(3969)); }
-            var nString = entity.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
+            var access = entity.GetAttributeValue<string>(StringPool.ReadString(2223)).ToString();
 
-            words = nString.Split('|');
+            words = access.Split('|');
             // The setting must split into exactly two parts on '|', the interval then the target
             // attribute. Any other shape skips numbering silently instead of failing the create.
             if (words.Length != 2) return;
@@ -66,14 +66,14 @@ namespace Plugins
             if (entCol.Entities.Count != 1)
                 throw new InvalidPluginExecutionException(StringPool.ReadString(7016));
 
-            crmConfig = StringPool.ReadString(5639) + mask;
+            prefixedMask = StringPool.ReadString(5639) + mask;
 
             // Reject autoType values that already contain the prefixed mask followed by either
             // suffix.
-            if (autoType.Contains(crmConfig + StringPool.ReadString(5646)) || autoType.Contains(crmConfig + StringPool.ReadString(5649)))
+            if (autoType.Contains(prefixedMask + StringPool.ReadString(5646)) || autoType.Contains(prefixedMask + StringPool.ReadString(5649)))
                 throw new InvalidPluginExecutionException(StringPool.ReadString(7087));
 
-            entCol = EntityQueries.RetrieveByTwoStrings(service, nString, mask);
+            entCol = EntityQueries.RetrieveByTwoStrings(service, access, mask);
             // Any existing record with the same setting and mask counts as a duplicate and blocks
             // the create.
             if (entCol.Entities.Count > 0)
