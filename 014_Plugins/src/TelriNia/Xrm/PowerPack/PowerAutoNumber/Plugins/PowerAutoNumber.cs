@@ -61,10 +61,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
             // Retrieve necessary settings from config
             string  filter  = "";
-            // filter, length and padding are reset for each field, so a field without these
+            // filter, length and defaultValue are reset for each field, so a field without these
             // attributes uses the default value.
             int     length  = 0;
-            string  padding = "";
+            string  defaultValue = "";
 
             // Every failure below, including bad config, is swallowed so the record save is never
             // blocked.
@@ -112,13 +112,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
                     filter  = "";
                     length  = 0;
-                    padding = "";
+                    defaultValue = "";
 
                     if (field.Attributes["filter"] != null)
                         filter = field.Attributes["filter"].Value;
 
                     if (field.Attributes["default"] != null)
-                        padding = field.Attributes["default"].Value;
+                        defaultValue = field.Attributes["default"].Value;
 
                     if (field.Attributes["length"] != null)
                     {
@@ -131,8 +131,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
 
                     // The default is cut to the configured length, e.g. default "PENDING" with
                     // length 4 becomes "PEND".
-                    if (length > 0 && padding.Length > length)
-                        padding = padding.Substring(0, length);
+                    if (length > 0 && defaultValue.Length > length)
+                        defaultValue = defaultValue.Substring(0, length);
 
 
                     // On Update a number is assigned only to a field that still holds the default
@@ -157,8 +157,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                             continue;                 
                         
                         // GetAttributeValue returns null for a missing attribute, which never
-                        // equals a non-null padding.
-                        if ((entity.GetAttributeValue<string>(children_field) != padding) && (preEntity.GetAttributeValue<string>(children_field) != padding))
+                        // equals a non-null defaultValue.
+                        if ((entity.GetAttributeValue<string>(children_field) != defaultValue) && (preEntity.GetAttributeValue<string>(children_field) != defaultValue))
                             continue;                               // Only reseed a field that still holds the Default value
                     }
                     else
@@ -215,13 +215,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                         else
                         {
                             // Returned Default by retrieval failure
-                            entity[children_field] = padding;
+                            entity[children_field] = defaultValue;
                         }
                     }
                     catch
                     {
                         // Returned default for any exceptions
-                        entity[children_field] = padding;
+                        entity[children_field] = defaultValue;
                     }
                     
                 }
