@@ -271,8 +271,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
         {
             BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             // Both limits are set to Int32.MaxValue, removing the default 64 KB message cap.
-            binding.MaxReceivedMessageSize = 2147483647;
-            binding.MaxBufferPoolSize = 2147483647;
+            binding.MaxReceivedMessageSize = Int32.MaxValue;
+            binding.MaxBufferPoolSize = Int32.MaxValue;
             // Two-minute send timeout; a slow service delays the record save up to this long per
             // field.
             binding.SendTimeout = new TimeSpan(0, 2, 0);
