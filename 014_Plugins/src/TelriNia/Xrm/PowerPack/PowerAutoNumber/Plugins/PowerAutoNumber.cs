@@ -277,8 +277,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
             // field.
             binding.SendTimeout = new TimeSpan(0, 2, 0);
 
-            AutoNumberClient AutoNumber = new AutoNumberClient(binding, new System.ServiceModel.EndpointAddress("https://numbering.example/Services/AutoNumber/AutoNumber.svc"));
-            return AutoNumber;
+            return new AutoNumberClient(binding, new System.ServiceModel.EndpointAddress("https://numbering.example/Services/AutoNumber/AutoNumber.svc"));
         }
 
     }
