@@ -65,11 +65,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins
                 if (!entity.Contains("poa_powerautonumberid"))
                     return;
 
-                Guid liceneId = (Guid)entity["poa_powerautonumberid"];
+                Guid autoNumberId = (Guid)entity["poa_powerautonumberid"];
                 try
                 {
                     // The configuration record id serves as the counter key on the service.
-                    ResultOfint result = AutoNumber.RetrieveCurrent(Id, liceneId.ToString());
+                    ResultOfint result = AutoNumber.RetrieveCurrent(Id, autoNumberId.ToString());
 
                     // Validate Success
                     string currentCount;
