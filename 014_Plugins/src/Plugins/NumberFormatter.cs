@@ -22,9 +22,8 @@ namespace Plugins
         /// occurrence. A repeated token is still filled every time, because earlier copies are
         /// already gone when later matches are looked up.
         /// </summary>
-        public static string FormatTemplate(string format, Entity entity, Entity entityCRM, int incr)
+        public static string FormatTemplate(string format, Entity entity, Entity entityCRM, int increment)
         {
-            int increment = incr;
             string tokenPrefix;
             string dateStr;
             string rawData;
@@ -155,11 +154,10 @@ namespace Plugins
         /// </summary>
         static string ParseNumberString(string fieldData, int increment)
         {
-            string autonumber = fieldData;
             try
             {
                 int numberOfDigits;
-                if (!Int32.TryParse(autonumber, out numberOfDigits))
+                if (!Int32.TryParse(fieldData, out numberOfDigits))
                     return StringPool.ReadString(7246);
 
                 if (numberOfDigits > 0)
@@ -181,11 +179,10 @@ namespace Plugins
         /// </summary>
         static string ParseAllCapsString(string fieldData)
         {
-            string autonumber = fieldData;
             try
             {
                 int numberOfDigits;
-                if (!Int32.TryParse(autonumber, out numberOfDigits))
+                if (!Int32.TryParse(fieldData, out numberOfDigits))
                     return StringPool.ReadString(7246);
 
                 if (numberOfDigits <= 0) return "";
