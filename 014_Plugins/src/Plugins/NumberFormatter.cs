@@ -162,8 +162,8 @@ namespace Plugins
 
                 if (numberOfDigits > 0)
                 {
-                    string pValue = StringPool.ReadString(7228) + numberOfDigits.ToString();
-                    return increment.ToString(pValue);
+                    string numberFormat = StringPool.ReadString(7228) + numberOfDigits.ToString();
+                    return increment.ToString(numberFormat);
                 }
                 return increment.ToString();
             }
