@@ -41,9 +41,9 @@ namespace AutoNumbering
 
                     QueryExpression query = new QueryExpression("new_autonumber");
                     query.ColumnSet.AddColumns("new_autonumberid");
-                    EntityCollection countDuplicate = service.RetrieveMultiple(query);
+                    EntityCollection autoNumbers = service.RetrieveMultiple(query);
 
-                    if (countDuplicate.Entities.Count > 0)
+                    if (autoNumbers.Entities.Count > 0)
                     {
                         QueryExpression settingQuery = new QueryExpression("pa_autonumbersetting");
                         settingQuery.ColumnSet.AddColumns("pa_autonumbersettingid", "new_autonumbersetting", "pa_databaseserver");
@@ -52,12 +52,12 @@ namespace AutoNumbering
                         EntityCollection resultsColl = service.RetrieveMultiple(settingQuery);
                         if (resultsColl.Entities.Count == 1)
                         {
-                            Entity retrievedTableFrom = resultsColl.Entities[0];
+                            Entity setting = resultsColl.Entities[0];
                             SetStateRequest stateRequest = new SetStateRequest();
                             stateRequest.EntityMoniker = new EntityReference()
                             {
-                                LogicalName = retrievedTableFrom.LogicalName,
-                                Id = retrievedTableFrom.Id
+                                LogicalName = setting.LogicalName,
+                                Id = setting.Id
                             };
                             stateRequest.State = new OptionSetValue(0);
                             stateRequest.Status = new OptionSetValue(-1);
