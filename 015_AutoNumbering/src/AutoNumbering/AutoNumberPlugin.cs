@@ -33,17 +33,17 @@ namespace AutoNumbering
             // The format must be "counter|format". For example, "5|INV-{0}" gives counter 5 and
             // field format "INV-{0}". Any other number of parts, such as "5|A|B", leaves the
             // method without a tag or registration.
-            string[] entAr = currentFormat.Split('|');
-            if (entAr.Length != 2)
+            string[] formatParts = currentFormat.Split('|');
+            if (formatParts.Length != 2)
             {
                 return;
 
             }
             else
-                fieldFormat = entAr[1];
+                fieldFormat = formatParts[1];
 
             int autoNumberColId;
-            if (!Int32.TryParse(entAr[0], out autoNumberColId))
+            if (!Int32.TryParse(formatParts[0], out autoNumberColId))
                 throw new InvalidPluginExecutionException("Unable to determine the autonumber counter. Format must be in 0|Format.");
 
             entityName = entity.GetAttributeValue<string>("new_entity").ToString();
@@ -60,11 +60,11 @@ namespace AutoNumbering
 
             if(enAutoNumberCol.Entities.Count != 1)
                 throw new InvalidPluginExecutionException("Too many or few auto number collections returned. TOO Few.");
-            var png = StringResolver.ResolveString(5300) + entityName;
+            var prefixedName = StringResolver.ResolveString(5300) + entityName;
 
             // The name counts as taken when the existing format holds the resolved prefix plus the
             // name, followed directly by "C|" or "T|".
-            if (existingFormat.Contains(png + "C|") || existingFormat.Contains(png + "T|" ))
+            if (existingFormat.Contains(prefixedName + "C|") || existingFormat.Contains(prefixedName + "T|" ))
                 throw new InvalidPluginExecutionException("Record with Same name found.");
 
             enAutoNumberCol = QueryHelper.RetrieveByTwoKeys(organizationService, currentFormat, entityName);
