@@ -44,8 +44,8 @@ namespace AutoNumbering
         {
             EntityCollection ResultCollection = QueryHelper.RetrieveConfigEntries(service);
             if (ResultCollection.Entities.Count != 1) throw new Exception("Autonumber Service setting are not correct");
-            string ConnectionString = ResultCollection.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
-            return ConnectionString;
+            string configValue = ResultCollection.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
+            return configValue;
         }
     }
 }

@@ -318,15 +318,15 @@ namespace AutoNumbering
 
         private Guid Create_User(IOrganizationService service, string attribute, string logical_name, string index, Guid autonumberId, bool appendyearandperiod)
         {
-            EntityCollection users = QueryHelper.RetrieveConfigEntries(service);
+            EntityCollection configEntries = QueryHelper.RetrieveConfigEntries(service);
             // Exactly one configuration entry is required. Zero or several entries are treated as
             // a misconfiguration, and nothing is created.
-            if (users.Entities.Count != 1) throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
+            if (configEntries.Entities.Count != 1) throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
 
-            string domainname = users.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
+            string configValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
             Entity entityuser = new Entity(StringResolver.ResolveString(3045));
             // The XML is built by concatenation, with the text values escaped.
-            entityuser[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(7648) + SecurityElement.Escape(domainname) + StringResolver.ResolveString(7707) + SecurityElement.Escape(attribute)
+            entityuser[StringResolver.ResolveString(3118)] = StringResolver.ResolveString(7648) + SecurityElement.Escape(configValue) + StringResolver.ResolveString(7707) + SecurityElement.Escape(attribute)
                 + StringResolver.ResolveString(4236) + appendyearandperiod.ToString()
                 + StringResolver.ResolveString(4265) + SecurityElement.Escape(logical_name)
                 + StringResolver.ResolveString(4327) + SecurityElement.Escape(index)
@@ -408,13 +408,13 @@ namespace AutoNumbering
 
         public string GetConfigValue(IOrganizationService service)
         {
-            EntityCollection organization = QueryHelper.RetrieveConfigEntries(service);
+            EntityCollection configEntries = QueryHelper.RetrieveConfigEntries(service);
             // The same one-entry rule applies as for creation, but this throws a plain Exception
             // rather than a plugin exception.
-            if (organization.Entities.Count != 1) throw new Exception(StringResolver.ResolveString(4068));
+            if (configEntries.Entities.Count != 1) throw new Exception(StringResolver.ResolveString(4068));
 
-            string dbname = organization.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
-            return dbname;
+            string configValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
+            return configValue;
         }
         #endregion
     }

@@ -113,9 +113,9 @@ namespace AutoNumbering
 
            if (col.Entities.Count != 1) { throw new InvalidPluginExecutionException("Too many or too few settings counters returned. TOO Few."); }
 
-           String crmUrl = col.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
+           String settingValue = col.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
 
-           return crmUrl;
+           return settingValue;
        }
 
         #endregion
