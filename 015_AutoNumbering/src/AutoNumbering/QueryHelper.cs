@@ -129,8 +129,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x54b), StringResolver.ResolveString(0x1ec2) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x1ec2), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x1fa2) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus GetLicenseKeyStatus(Microsoft.Xrm.Sdk.IPluginExecutionContext context, IOrganizationService service)
