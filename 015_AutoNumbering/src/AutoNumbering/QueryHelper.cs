@@ -198,8 +198,8 @@ namespace AutoNumbering
             // not rejected; calls time out after two minutes.
             System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding
             {
-                MaxReceivedMessageSize = 0x7fffffffL,
-                MaxBufferPoolSize = 0x7fffffffL,
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferPoolSize = int.MaxValue,
                 SendTimeout = TimeSpan.FromMinutes(2.0)
             };
             if (serviceUrl.Trim().ToLower().StartsWith(StringResolver.ResolveString(0x22d2)))
