@@ -248,7 +248,7 @@ EntityCollection configEntries = QueryHelper.RetrieveConfigEntries(service);
 if (((configEntries.Entities.Count == 1) == false)) {
 throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
 }
-string nextValue = ((DataCollection<string, object>)(configEntries.Entities[0].Attributes))[StringResolver.ResolveString(1355)].ToString();
+string nextValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
 Entity series = new Entity(StringResolver.ResolveString(3045));
 // bool.ToString writes "True" or "False", and counterLength is written in decimal. The text
 // values are escaped for XML.
