@@ -236,7 +236,7 @@ throw new InvalidPluginExecutionException(ex.Message);
 }
 
 /// <summary>
-/// Builds the series XML by string concatenation and creates the series record. The next value is
+/// Builds the series XML by string concatenation and creates the series record. The configuration value is
 /// copied from the single configuration entry, and isStatic is always written as false.
 /// </summary>
 private static Guid CreateSeries(Entity target, IOrganizationService service, string seriesName, string fieldName, bool rollover, string seed, int counterLength, string counterFill, Guid ownerId)
@@ -248,12 +248,12 @@ EntityCollection configEntries = QueryHelper.RetrieveConfigEntries(service);
 if (((configEntries.Entities.Count == 1) == false)) {
 throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
 }
-string nextValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
+string configValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
 Entity series = new Entity(StringResolver.ResolveString(3045));
 // bool.ToString writes "True" or "False", and counterLength is written in decimal. The text
 // values are escaped for XML.
 series[StringResolver.ResolveString(3118)] = (StringResolver.ResolveString(4127) + SecurityElement.Escape(seriesName)
-            + StringResolver.ResolveString(4172) + SecurityElement.Escape(nextValue)
+            + StringResolver.ResolveString(4172) + SecurityElement.Escape(configValue)
             + StringResolver.ResolveString(4191) + SecurityElement.Escape(fieldName)
             + StringResolver.ResolveString(4236) + isStatic.ToString()
             + StringResolver.ResolveString(6584) + rollover.ToString()
