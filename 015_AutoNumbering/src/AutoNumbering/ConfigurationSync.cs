@@ -268,7 +268,7 @@ namespace AutoNumbering {
                             // New attributes are placed after the name attribute to keep a stable
                             // attribute order in the saved XML. This relies on the name attribute
                             // being present.
-                            XmlAttribute newAttr = element.Attributes.InsertAfter(insertAttr, nameAttr);
+                            element.Attributes.InsertAfter(insertAttr, nameAttr);
                         }
 
                         if (!element.HasAttribute(StringResolver.ResolveString(555)))
@@ -276,7 +276,7 @@ namespace AutoNumbering {
                             XmlAttribute nameAttr = element.Attributes[StringResolver.ResolveString(388)];
                             XmlAttribute insertAttr = document.CreateAttribute(StringResolver.ResolveString(555));
 
-                            XmlAttribute newAttr = element.Attributes.InsertAfter(insertAttr, nameAttr);
+                            element.Attributes.InsertAfter(insertAttr, nameAttr);
                         }
 
                         element.Attributes[StringResolver.ResolveString(388)].Value = settingName;

@@ -161,7 +161,7 @@ step[StringResolver.ResolveString(4960)] = seriesId;
 // The same step entity is reused for the second step, and only its name, filter, message and
 // series reference are overwritten. Every other field, including the one holding seriesId from the
 // first series, carries over unchanged.
-Guid firstStepId = service.Create(step);
+service.Create(step);
 step[StringResolver.ResolveString(388)] = (StringResolver.ResolveString(4547) + entityName);
 step[StringResolver.ResolveString(4890)] = (new EntityReference(StringResolver.ResolveString(4927), secondFilterId));
 step[StringResolver.ResolveString(4794)] = (new EntityReference(StringResolver.ResolveString(4819), secondMessageId));
@@ -176,7 +176,7 @@ image[StringResolver.ResolveString(4981)] = (StringResolver.ResolveString(479));
 image[StringResolver.ResolveString(4492)] = (new BooleanManagedProperty(true));
 image[StringResolver.ResolveString(5004)] = (new OptionSetValue(0));
 image[StringResolver.ResolveString(5023)] = (StringResolver.ResolveString(126));
-Guid imageId = service.Create(image);
+service.Create(image);
 }
 }
 
@@ -203,27 +203,27 @@ element.Attributes.SetNamedItem(attribute);
 // An XmlNode has a single parent, so the repeated AppendChild calls below only re-place the same
 // element. The document ends up with one new child carrying all six attributes. SetNamedItem
 // replaces any attribute of the same name.
-XmlNode appendedName = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(397), null);
 attribute.Value = seed;
- XmlNode seedAttribute = element.Attributes.SetNamedItem(attribute);
+ element.Attributes.SetNamedItem(attribute);
 document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(555), null);
 // The flag is stored as "True" or "False", the same form CreateSeries writes.
 attribute.Value = rollover.ToString();
-XmlNode rolloverAttribute = element.Attributes.SetNamedItem(attribute);
-XmlNode appendedRollover = document.DocumentElement.AppendChild(element);
+element.Attributes.SetNamedItem(attribute);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(443), null);
 attribute.Value = counterLength.ToString();
 element.Attributes.SetNamedItem(attribute);
-XmlNode appendedLength = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(420), null);
 attribute.Value = counterFill.ToString();
 element.Attributes.SetNamedItem(attribute);
-XmlNode appendedFill = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(363), null);
 attribute.Value = ownerId.ToString();
-XmlNode ownerAttribute = element.Attributes.SetNamedItem(attribute);
+element.Attributes.SetNamedItem(attribute);
 document.DocumentElement.AppendChild(element);
 // Taking OuterXml of the root element drops any XML declaration from the stored text.
 xml = document.DocumentElement.OuterXml;
@@ -297,7 +297,7 @@ image[StringResolver.ResolveString(4981)] = (StringResolver.ResolveString(479));
 image[StringResolver.ResolveString(4492)] = (new BooleanManagedProperty(true));
 image[StringResolver.ResolveString(5004)] = (new OptionSetValue(0));
 image[StringResolver.ResolveString(5023)] = (StringResolver.ResolveString(126));
-Guid imageId = service.Create(image);
+service.Create(image);
 }
 }
 }
