@@ -32,12 +32,12 @@ namespace AutoNumbering
             foreach (Match t in m)
             {
                 string prefix = "";
-                string tokenLocation = StripTokenDelimiters(StripTokenDelimiters(t.Value));
+                string tokenBody = StripTokenDelimiters(StripTokenDelimiters(t.Value));
                 // A body shorter than two characters leaves the prefix empty, and the token stays
                 // in the output unchanged.
-                if(tokenLocation.Length > 1)
+                if(tokenBody.Length > 1)
                 {
-                    prefix = tokenLocation.Substring(0,2);
+                    prefix = tokenBody.Substring(0,2);
                     prefix = prefix.ToLower();
                 }
 
@@ -45,15 +45,15 @@ namespace AutoNumbering
                 {
                     try
                     {
-                        tokenLocation = tokenLocation.Substring(2, tokenLocation.Length - 2);
+                        tokenBody = tokenBody.Substring(2, tokenBody.Length - 2);
                         // An empty format leaves the token text in place rather than failing.
-                        if (tokenLocation.Length == 0)
+                        if (tokenBody.Length == 0)
                             continue;
                         // Escapes let a pattern carry characters that are awkward inside a token:
                         // !pct! becomes %, !ddt! becomes .., and !s! becomes a space.
-                        tokenLocation = tokenLocation.Replace("!pct!", "%");
-                        tokenLocation = tokenLocation.Replace("!ddt!", "..");
-                        tokenLocation = tokenLocation.Replace("!s!", " ");
+                        tokenBody = tokenBody.Replace("!pct!", "%");
+                        tokenBody = tokenBody.Replace("!ddt!", "..");
+                        tokenBody = tokenBody.Replace("!s!", " ");
 
                         string valueString = "";
                         int tokenIndex = -1;
@@ -61,14 +61,14 @@ namespace AutoNumbering
                         // A one-character string would be read by DateTime.ToString as a standard
                         // format specifier, so a space is appended to make it a custom one, and the
                         // trim removes it.
-                        if (tokenLocation.Length == 1)
+                        if (tokenBody.Length == 1)
                         {
-                            tokenLocation = tokenLocation.Insert(1, " ");
-                            valueString = DateTime.Now.ToString(tokenLocation);
+                            tokenBody = tokenBody.Insert(1, " ");
+                            valueString = DateTime.Now.ToString(tokenBody);
                             valueString = valueString.Trim();
                         }
                         else
-                            valueString = DateTime.Now.ToString(tokenLocation);
+                            valueString = DateTime.Now.ToString(tokenBody);
                         if(tokenIndex != -1)
                         {
                             numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, valueString);
@@ -85,24 +85,24 @@ namespace AutoNumbering
                 {
                     try
                     {
-                        tokenLocation = tokenLocation.Substring(2, tokenLocation.Length - 2);
-                        if (tokenLocation.Length == 0)
+                        tokenBody = tokenBody.Substring(2, tokenBody.Length - 2);
+                        if (tokenBody.Length == 0)
                             continue;
-                        tokenLocation = tokenLocation.Replace("..", "!ddt!");
-                        tokenLocation = tokenLocation.Replace(StringResolver.ResolveString(8334), StringResolver.ResolveString(8337));
-                        tokenLocation = tokenLocation.Replace(StringResolver.ResolveString(8340), StringResolver.ResolveString(8343));
+                        tokenBody = tokenBody.Replace("..", "!ddt!");
+                        tokenBody = tokenBody.Replace(StringResolver.ResolveString(8334), StringResolver.ResolveString(8337));
+                        tokenBody = tokenBody.Replace(StringResolver.ResolveString(8340), StringResolver.ResolveString(8343));
 
                         string valueString = "";
                         int tokenIndex = -1;
                         tokenIndex = numberingPattern.IndexOf(t.Value);
-                        if (tokenLocation.Length == 1)
+                        if (tokenBody.Length == 1)
                         {
-                            tokenLocation = tokenLocation.Insert(1, " ");
-                            valueString = DateTime.UtcNow.ToString(tokenLocation);
+                            tokenBody = tokenBody.Insert(1, " ");
+                            valueString = DateTime.UtcNow.ToString(tokenBody);
                             valueString = valueString.Trim();
                         }
                         else
-                            valueString = DateTime.UtcNow.ToString(tokenLocation);
+                            valueString = DateTime.UtcNow.ToString(tokenBody);
                         if (tokenIndex != -1)
                         {
                             numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, valueString);
@@ -115,32 +115,32 @@ namespace AutoNumbering
                 }
                 else if (prefix.Contains("e#"))
                 {
-                    tokenLocation = tokenLocation.Substring(2, tokenLocation.Length - 2);
+                    tokenBody = tokenBody.Substring(2, tokenBody.Length - 2);
                     int tokenIndex = -1;
                     tokenIndex = numberingPattern.IndexOf(t.Value);
 
                     // With count 5 and counter 42 the result is "00042". The counter is never
                     // truncated, so 123456 with count 3 stays "123456".
                     if (tokenIndex != -1)
-                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, Replace(tokenLocation, numToUse));
+                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, Replace(tokenBody, numToUse));
                 }
                 else if (prefix.Contains("a#"))
                 {
-                    tokenLocation = tokenLocation.Substring(2, tokenLocation.Length - 2);
+                    tokenBody = tokenBody.Substring(2, tokenBody.Length - 2);
                     int tokenIndex = -1;
                     tokenIndex = numberingPattern.IndexOf(t.Value);
 
                     if (tokenIndex != -1)
-                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, GenerateRandString(tokenLocation));
+                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, GenerateRandString(tokenBody));
                 }
                 else if (prefix.Contains("df"))
                 {
-                    tokenLocation = tokenLocation.Substring(2, tokenLocation.Length - 2);
+                    tokenBody = tokenBody.Substring(2, tokenBody.Length - 2);
                     int tokenIndex = -1;
                     tokenIndex = numberingPattern.IndexOf(t.Value);
 
                     if (tokenIndex != -1)
-                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, ConvertTokenWithEntity(tokenLocation, curEntity, refEntity));
+                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, ConvertTokenWithEntity(tokenBody, curEntity, refEntity));
                 }
             }
 
@@ -164,8 +164,8 @@ namespace AutoNumbering
 
                 if (count > 0)
                 {
-                    string replaceStr = "D" + count.ToString();
-                    return numToUse.ToString(replaceStr);
+                    string numberFormat = "D" + count.ToString();
+                    return numToUse.ToString(numberFormat);
                 }
                 else
                 {
@@ -236,15 +236,15 @@ namespace AutoNumbering
         /// Removes only the first '{' and the last '}'. If either is missing, IndexOf returns -1
         /// and Remove throws.
         /// </summary>
-        public static string StripTokenDelimiters(string strHTML)
+        public static string StripTokenDelimiters(string token)
         {
-            int delPos = strHTML.IndexOf("{");
-            strHTML = strHTML.Remove(delPos, 1);
+            int delPos = token.IndexOf("{");
+            token = token.Remove(delPos, 1);
 
-            int delPos2 = strHTML.LastIndexOf("}");
-            strHTML = strHTML.Remove(delPos2, 1);
+            int delPos2 = token.LastIndexOf("}");
+            token = token.Remove(delPos2, 1);
 
-            return strHTML;
+            return token;
         }
 
         /// <summary>
@@ -258,11 +258,11 @@ namespace AutoNumbering
             {
                 // The default KeyValuePair has a null Value, so a missing formatted value falls
                 // through to the raw value.
-                var formatString = entity.FormattedValues.Where(x => x.Key == attributeName).FirstOrDefault();
+                var formattedValue = entity.FormattedValues.Where(x => x.Key == attributeName).FirstOrDefault();
 
-                if (formatString.Value != null)
+                if (formattedValue.Value != null)
                 {
-                    attStrValue = formatString.Value;
+                    attStrValue = formattedValue.Value;
                 }
                 if (attStrValue == null)
                 {
