@@ -23,8 +23,6 @@ namespace AutoNumbering
         /// value.
         /// </summary>
         public static string ExpandTokens(string numberingPattern, Entity curEntity, Entity refEntity, int currentNum){
-            int numToUse = currentNum;
-
             Regex r = new Regex(@"{{[^}}]*}}", RegexOptions.IgnoreCase);
             MatchCollection m = r.Matches(numberingPattern);
             // Each match rewrites the first remaining occurrence of its text by IndexOf. Duplicate
@@ -122,7 +120,7 @@ namespace AutoNumbering
                     // With count 5 and counter 42 the result is "00042". The counter is never
                     // truncated, so 123456 with count 3 stays "123456".
                     if (tokenIndex != -1)
-                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, Replace(tokenBody, numToUse));
+                        numberingPattern = numberingPattern.Remove(tokenIndex, t.Value.Length).Insert(tokenIndex, Replace(tokenBody, currentNum));
                 }
                 else if (prefix.Contains("a#"))
                 {
@@ -151,10 +149,8 @@ namespace AutoNumbering
         /// Non-numeric width gives the not-available marker; zero or negative width gives the
         /// unpadded counter.
         /// </summary>
-        private static string Replace(string tokenValue, int numToUse)
+        private static string Replace(string token, int numToUse)
         {
-            string token = tokenValue;
-            
             try
             {
                 int count;
@@ -204,9 +200,8 @@ namespace AutoNumbering
         /// example, 3 could give "QFK". A negative count gives an empty string, and non-numeric
         /// input gives the not-available marker.
         /// </summary>
-        private static string GenerateRandString(string tokenValue)
+        private static string GenerateRandString(string token)
         {
-            string token = tokenValue;
             string retValue = "";
             try
             {
