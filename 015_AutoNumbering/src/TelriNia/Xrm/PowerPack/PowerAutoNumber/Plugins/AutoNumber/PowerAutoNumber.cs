@@ -103,7 +103,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
                 if (entity.LogicalName != entityName)
                     return;
 
-                var orgId = QueryHelper.CreateOperationId(context.OrganizationId, context.OrganizationName, _secureXmlNode.DocumentElement.Attributes["primary_key"].Value);
+                var operationId = QueryHelper.CreateOperationId(context.OrganizationId, context.OrganizationName, _secureXmlNode.DocumentElement.Attributes["primary_key"].Value);
 
                 var useRest = false;
                 var client = QueryHelper.CreateAutoNumberClient(crmService, out useRest);
@@ -221,7 +221,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
                             // Each call consumes a number on the service, so a later failure in
                             // formatting or saving leaves a gap in the sequence.
-                            var returnValue = client.RetrieveNext(orgId, autoNumberId);
+                            var returnValue = client.RetrieveNext(operationId, autoNumberId);
                             if (!returnValue.Success)
                             {
                                 entity[autoNumberColumn] = suffix;
