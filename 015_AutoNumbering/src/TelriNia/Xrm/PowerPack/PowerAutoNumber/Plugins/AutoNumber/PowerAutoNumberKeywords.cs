@@ -17,7 +17,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
     public class PowerAutoNumberKeywords : IPlugin
     {
 
-        private XmlDocument unsecureConfigDoc;
+        private XmlDocument secureConfigDoc;
 
         /// <summary>
         /// Only the second configuration string is parsed; the first is ignored, so all counter
@@ -27,11 +27,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
         {
             if (secureConfig != null && secureConfig != string.Empty)
             {
-                this.unsecureConfigDoc = new XmlDocument();
+                this.secureConfigDoc = new XmlDocument();
                 // Null resolver keeps LoadXml from fetching external DTDs or entities named in the
                 // configuration.
-                this.unsecureConfigDoc.XmlResolver = null;
-                this.unsecureConfigDoc.LoadXml(secureConfig);
+                this.secureConfigDoc.XmlResolver = null;
+                this.secureConfigDoc.LoadXml(secureConfig);
             }
         }
 
@@ -39,8 +39,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
         {
             // Without parsed configuration no counter can be matched, so the request fails before
             // any service is created.
-            if (this.unsecureConfigDoc == null || this.unsecureConfigDoc.DocumentElement == null
-                || this.unsecureConfigDoc.DocumentElement.ChildNodes == null)
+            if (this.secureConfigDoc == null || this.secureConfigDoc.DocumentElement == null
+                || this.secureConfigDoc.DocumentElement.ChildNodes == null)
             {
                 throw new InvalidPluginExecutionException("Secure config not found");
             }
@@ -65,7 +65,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
             {
                 // No key attribute on the root element means the plugin returns without setting
                 // any output parameter.
-                if (!this.unsecureConfigDoc.DocumentElement.HasAttribute(StringResolver.ResolveString(352)))
+                if (!this.secureConfigDoc.DocumentElement.HasAttribute(StringResolver.ResolveString(352)))
                 {
                     return;
                 }
@@ -74,7 +74,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
                     QueryHelper.CreateOperationId(
                             context.OrganizationId,
                             context.OrganizationName,
-                            this.unsecureConfigDoc.DocumentElement.Attributes[StringResolver.ResolveString(352)].Value);
+                            this.secureConfigDoc.DocumentElement.Attributes[StringResolver.ResolveString(352)].Value);
                 bool isNrm1Enabled = false;
 
                 var clientProxy = QueryHelper.CreateAutoNumberClient(serviceWithPlugin, out isNrm1Enabled);
@@ -96,7 +96,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
 
                 // Every child is checked, so when several definitions match, the last successful
                 // one decides the outputs and each match draws its own number.
-                foreach (XmlElement childNode in this.unsecureConfigDoc.DocumentElement.SelectNodes("*"))
+                foreach (XmlElement childNode in this.secureConfigDoc.DocumentElement.SelectNodes("*"))
                 {
                     // Definitions lacking either of the two required attributes are skipped
                     // silently.
@@ -238,16 +238,16 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.AutoNumber
         /// </summary>
         private bool CheckifNotDisabled(XmlElement node)
         {
-            bool not = true;
+            bool enabled = true;
             if (node.HasAttribute(StringResolver.ResolveString(534)) && node.Attributes[StringResolver.ResolveString(534)].Value != null)
             {
                 if (Convert.ToBoolean(node.Attributes[StringResolver.ResolveString(534)].Value))
                 {
-                    not = false;
+                    enabled = false;
                 }
             }
 
-            return not;
+            return enabled;
         }
 
         #endregion
