@@ -184,7 +184,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                     }
 
                     //Call Auto Number Web Method for Getting Last Values
-                    RetrieveCloudLastNumbers(((IExecutionContext)objPluginContext).OrganizationId, ((IExecutionContext)objPluginContext).OrganizationName, token);
+                    RetrieveCloudLastNumbers(objPluginContext.OrganizationId, objPluginContext.OrganizationName, token);
 
                     offlineTraceService.Trace("7.4.2 After Update Condition.");
                     #endregion Registration Stage
@@ -240,7 +240,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                     }
 
                     //Call Auto Number Web Method for Getting Last Values
-                    RetrieveCloudLastNumbers(((IExecutionContext)objPluginContext).OrganizationId, ((IExecutionContext)objPluginContext).OrganizationName, token);
+                    RetrieveCloudLastNumbers(objPluginContext.OrganizationId, objPluginContext.OrganizationName, token);
 
                     // This must run after RetrieveCloudLastNumbers, because each recreated
                     // definition copies the LastNumber that call stored on it.
