@@ -443,7 +443,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
         /// replies update the definition and CloudLastNumbers; a failed reply leaves that
         /// definition's LastNumber as it was.
         /// </summary>
-        private void RetrieveCloudLastNumbers(Guid rejoinGuid, string rejoinName, string token)
+        private void RetrieveCloudLastNumbers(Guid organizationId, string organizationName, string token)
         {
 
             // Returning here leaves CloudLastNumbers unassigned for this call and every
@@ -454,8 +454,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
             OperationId autoNumberInfo = new OperationId
             {
                 Code = "500",
-                OrgId = rejoinGuid.ToString(),
-                OrgName = rejoinName,
+                OrgId = organizationId.ToString(),
+                OrgName = organizationName,
                 TokenVersion = 201301
             };
 
@@ -516,10 +516,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
         private void UpdateCloudInformation(IOrganizationService _service, Guid configurationId)
         {
             offlineTraceService.Trace("CreateAutoNumberFieldDefinition start.");
-            Entity lastNumber = new Entity("jp_configuration");
-            lastNumber.Id = configurationId;
-            lastNumber["jp_value"] = ParameterDetail.NewCloudURL;
-            _service.Update(lastNumber);
+            Entity configuration = new Entity("jp_configuration");
+            configuration.Id = configurationId;
+            configuration["jp_value"] = ParameterDetail.NewCloudURL;
+            _service.Update(configuration);
             offlineTraceService.Trace("CreateAutoNumberFieldDefinition End.");
         }
 
@@ -791,12 +791,12 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
             foreach (var item in autoNumberStepsCollection.Entities)
             {
-                Microsoft.Xrm.Sdk.Messages.DeleteRequest createRequest = new Microsoft.Xrm.Sdk.Messages.DeleteRequest
+                Microsoft.Xrm.Sdk.Messages.DeleteRequest deleteRequest = new Microsoft.Xrm.Sdk.Messages.DeleteRequest
                 {
                     Target = new EntityReference(item.LogicalName, item.Id)
                 };
 
-                requestWithResults.Requests.Add(createRequest);
+                requestWithResults.Requests.Add(deleteRequest);
 
                 // The batch is sent at more than 900 requests or at the last step.
                 if ((requestWithResults.Requests.Count > 900) || (item == autoNumberStepsCollection.Entities.Last()))
@@ -908,12 +908,12 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
             offlineTraceService.Trace("CreateMultiple Request Build Start.");
             foreach (var item in entityCollection.Entities)
             {
-                Microsoft.Xrm.Sdk.Messages.DeleteRequest createRequest = new Microsoft.Xrm.Sdk.Messages.DeleteRequest
+                Microsoft.Xrm.Sdk.Messages.DeleteRequest deleteRequest = new Microsoft.Xrm.Sdk.Messages.DeleteRequest
                 {
                     Target = new EntityReference{ Id = item.Id, LogicalName = item.LogicalName }
                 };
 
-                requestWithResults.Requests.Add(createRequest);
+                requestWithResults.Requests.Add(deleteRequest);
 
                 // The batch is sent at more than 900 requests or at the last row.
                 if ((requestWithResults.Requests.Count > 900) || (item == entityCollection.Entities.Last()))
