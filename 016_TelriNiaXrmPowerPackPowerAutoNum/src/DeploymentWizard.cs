@@ -453,7 +453,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
             //Invoke Auto Number Web Method
             OperationId autoNumberInfo = new OperationId
             {
-                Code = "500",
+                Code = CRMID.FRM_ID,
                 OrgId = organizationId.ToString(),
                 OrgName = organizationName,
                 TokenVersion = 201301
