@@ -164,15 +164,15 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
             //Checks if the collection is null, if not, then we have teams related to the user
             if (resultSet != null)
             {
-                foreach (Entity me in resultSet.Entities)
+                foreach (Entity team in resultSet.Entities)
                 {
                     UserTeams userTeams = new UserTeams();
                     // Teams without a name are skipped, so the list can be shorter than the query
                     // result.
-                    if (me.Attributes.Contains(Team.NAME_ATTRIBUTE) && me.Attributes[Team.NAME_ATTRIBUTE] != null)
+                    if (team.Attributes.Contains(Team.NAME_ATTRIBUTE) && team.Attributes[Team.NAME_ATTRIBUTE] != null)
                     {
-                        userTeams.TeamName = me.Attributes[Team.NAME_ATTRIBUTE].ToString();
-                        userTeams.TeamId = me.Id;
+                        userTeams.TeamName = team.Attributes[Team.NAME_ATTRIBUTE].ToString();
+                        userTeams.TeamId = team.Id;
 
                         userTeamslist.Add(userTeams);
                     }
@@ -203,19 +203,19 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
             // Returns true only if one of the user's teams has the default name, compared
             // case-insensitively.
             bool isMember = false;
-            string businessUnit = Team.DEFAULT_NAME;
+            string defaultTeamName = Team.DEFAULT_NAME;
 
 
             string fetch = Team.FETCH_USER_MEMBER_TEAM;
             fetch = string.Format(fetch, _userId.ToString());
 
             EntityCollection resultSet = _service.RetrieveMultiple(new FetchExpression(fetch));
-            foreach (Entity me in resultSet.Entities)
+            foreach (Entity team in resultSet.Entities)
             {
                 // Reads the name without checking it exists, so a row without a name throws here
                 // and GetTeams returns null.
-                if (me.Attributes[Team.NAME_ATTRIBUTE].ToString().ToLower() ==
-                    businessUnit.ToLower())
+                if (team.Attributes[Team.NAME_ATTRIBUTE].ToString().ToLower() ==
+                    defaultTeamName.ToLower())
                 {
                     isMember = true;
                     break;
@@ -270,14 +270,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
             // GetTeamMembers returns null on error, which is reported as a failure.
             EntityCollection resultSet = GetTeamMembers(readingQuery.EntityId);
 
-            var userTeamslist = new List<TeamMember>();
+            var teamMembers = new List<TeamMember>();
 
             if (resultSet == null)
                 return new OperationResponse<List<TeamMember>>()
                 {
                     Success = false,
                     ErrorMessage = string.Empty,
-                    Data = userTeamslist
+                    Data = teamMembers
                 };
 
             foreach (Entity teamMember in resultSet.Entities)
@@ -295,14 +295,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                     if (teamMember.Attributes.Contains(User.IS_DISABLED))
                         user.IsDisabled = (bool)teamMember.Attributes[User.IS_DISABLED];
 
-                    userTeamslist.Add(user);
+                    teamMembers.Add(user);
                 }
             }
             return new OperationResponse<List<TeamMember>>()
             {
                 Success = true,
                 ErrorMessage = "",
-                Data = userTeamslist
+                Data = teamMembers
             };
         }
 
