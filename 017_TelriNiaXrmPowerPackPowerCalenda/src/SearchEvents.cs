@@ -635,8 +635,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                         }
                         else if (type == typeof(DateTime))
                         {
-                            DateTime localTimeFromUTCTime = (DateTime)attributeValue;
-                            val = localTimeFromUTCTime.ToString("o");
+                            DateTime dateValue = (DateTime)attributeValue;
+                            val = dateValue.ToString("o");
                         }
                         else
                         {
