@@ -27,7 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
         public int TotalRecordCount { get; private set; }
         public bool TotalRecordCountLimitExceeded { get; private set; }
 
-        int? businessUnitTimeZoneCode;
+        int? userWindowsTimeZoneCode;
         int? userTimeZoneCode;
         Guid userId;
         private string TimeTypeString = string.Empty;
@@ -302,9 +302,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
             else
                 return 2500;
         }
-        private void GetOrganizationTimeZoneCodes()
+        private void GetUserTimeZoneCodes()
         {
-            #region GetOrganizationTimeZoneCodes
+            #region GetUserTimeZoneCodes
 
             var userQuery = new QueryExpression("systemuser");
 
@@ -320,7 +320,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCalendar.Extensions.FrontEnd
                 userTimeZoneCode = (int)user.Attributes["timezonecode"];
 
             if (user.Contains("windowstimezonecode"))
-                businessUnitTimeZoneCode = (int)user.Attributes["windowstimezonecode"];
+                userWindowsTimeZoneCode = (int)user.Attributes["windowstimezonecode"];
             #endregion
         }
 
