@@ -132,32 +132,32 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
             var strDefaultProccess = GetParameter("DefaultProccess", debug, logList, service);
             if (strDefaultProccess == "Duplicates")
             {
-                var newest = GetOldestConfigurationRecord("DefaultProccess", service);
-                strDefaultProccess = (string)newest["po_value"];
+                var oldest = GetOldestConfigurationRecord("DefaultProccess", service);
+                strDefaultProccess = (string)oldest["po_value"];
             }
             else if (strDefaultProccess == "Error")
             {
                 var ecCred = new EntityCollection();
-                var newest1 = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
-                var newest2 = GetOldestConfigurationRecord("AuthorizeNet_TransactionKey", service);
-                var newest3 = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
+                var oldestApiLogin = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
+                var oldestTransactionKey = GetOldestConfigurationRecord("AuthorizeNet_TransactionKey", service);
+                var oldestApiLoginAgain = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
 
-                if (newest1 != null)
-                    ecCred.Entities.Add(newest1);
-                if (newest2 != null)
-                    ecCred.Entities.Add(newest2);
-                if (newest3 != null)
-                    ecCred.Entities.Add(newest3);
+                if (oldestApiLogin != null)
+                    ecCred.Entities.Add(oldestApiLogin);
+                if (oldestTransactionKey != null)
+                    ecCred.Entities.Add(oldestTransactionKey);
+                if (oldestApiLoginAgain != null)
+                    ecCred.Entities.Add(oldestApiLoginAgain);
 
-                Entity netestCred;
+                Entity oldestCred;
                 if (ecCred.Entities.Count > 1)
-                    netestCred = GetOldestConfigurationRecord(ecCred);
+                    oldestCred = GetOldestConfigurationRecord(ecCred);
                 else
-                    netestCred = ecCred.Entities[0];
+                    oldestCred = ecCred.Entities[0];
 
-                var dtSplit = ((string)netestCred["po_key"]).Split('_');
+                var keyParts = ((string)oldestCred["po_key"]).Split('_');
 
-                strDefaultProccess = dtSplit[0].ToLower();
+                strDefaultProccess = keyParts[0].ToLower();
 
 
                 var newParam = new Entity("po_parameter");
