@@ -308,7 +308,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
         public string DecryptString(string EncryptedText, string strRGB, string strKey)
         {
 
-            var decryptedBytes = Convert.FromBase64String(EncryptedText);
+            var encryptedBytes = Convert.FromBase64String(EncryptedText);
             var ms = new System.IO.MemoryStream();
             var cryptography = System.Security.Cryptography.SymmetricAlgorithm.Create();
 
@@ -319,7 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
 
             var cryptoStream = new System.Security.Cryptography.CryptoStream(ms,
                 cryptography.CreateDecryptor(rgbKey, rgbIV), System.Security.Cryptography.CryptoStreamMode.Write);
-            cryptoStream.Write(decryptedBytes, 0, decryptedBytes.Length);
+            cryptoStream.Write(encryptedBytes, 0, encryptedBytes.Length);
             cryptoStream.Close();
 
             return Encoding.UTF8.GetString(ms.ToArray());
