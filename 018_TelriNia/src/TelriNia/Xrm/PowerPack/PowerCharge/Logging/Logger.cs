@@ -167,8 +167,8 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Logging
                         process = string.Empty;
                 }
 
-                var makMethod = ex.Source.ToString();
-                var mesgMethod = ex.Message.ToString();
+                var exSource = ex.Source.ToString();
+                var exMessage = ex.Message.ToString();
                 var exType = ex.GetType().ToString();
                 string mesgError = string.Empty, retError = string.Empty;
 
@@ -186,9 +186,9 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Logging
                     mesgError += " Line: " + test + " - " + mesgError;
                 mesgError += " - ";
                 mesgError += "Exception Type: " + exType + " - ";
-                mesgError += ("Method: " + makMethod + " - ");
+                mesgError += ("Method: " + exSource + " - ");
                 mesgError += "Log: " + mesgLog + " - ";
-                mesgError += "Message: " + mesgMethod;
+                mesgError += "Message: " + exMessage;
 
                 // Manage the log string length.
                 if (mesgError.Length > 450)
