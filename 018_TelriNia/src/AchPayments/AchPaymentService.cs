@@ -22,11 +22,11 @@ namespace AchPayments
 
         #region constructors
 
-        public AchPaymentService(string FirstName, string LastName)
+        public AchPaymentService(string logReference, string process)
         {
             // Every logging and decryption call in this class goes through this single
             // GlobalFunctions instance.
-            Globals = new GlobalFunctions(FirstName, LastName);
+            Globals = new GlobalFunctions(logReference, process);
         }
 
         #endregion
