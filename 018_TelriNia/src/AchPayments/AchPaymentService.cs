@@ -44,7 +44,7 @@ namespace AchPayments
             return false;
         }
 
-        public AchTransactionRequest BuildTransaction(Entity liveEntity, EntityCollection perimeterCollection, IOrganizationService service)
+        public AchTransactionRequest BuildTransaction(Entity liveEntity, EntityCollection logList, IOrganizationService service)
         {
             AchTransactionRequest formParameters = new AchTransactionRequest();
 
@@ -98,12 +98,12 @@ namespace AchPayments
             {
                 // Every failure is logged and turned into an empty request marked invalid. Callers
                 // must test IsValidForm, because this method does not throw for bad input.
-                string exceptionGUID = Globals.Logger.Log_Exception(ex, null, perimeterCollection, service);
+                string exceptionGUID = Globals.Logger.Log_Exception(ex, null, logList, service);
                 return new AchTransactionRequest() { IsValidForm = false };
             }
         }
 
-        public Entity RetrieveTransaction(Entity liveEntity, bool doLock, EntityCollection perimeterCollection, IOrganizationService service)
+        public Entity RetrieveTransaction(Entity liveEntity, bool debug, EntityCollection logList, IOrganizationService service)
         {
             // The credentials record is found through the lookup on the payment record. A missing
             // lookup throws KeyNotFoundException, which is not caught here.
@@ -114,14 +114,14 @@ namespace AchPayments
             // information that the payment processor reads. Any other field will be absent.
             Entity acctEntity = service.Retrieve("zusam_acceptcredentials", accountER.Id, cs);
 
-            Globals.Logger.Log("Attempting to Change the Zuora Live Lock...", doLock, perimeterCollection, service);
+            Globals.Logger.Log("Attempting to Change the Zuora Live Lock...", debug, logList, service);
             
             return acctEntity;
         }
 
-        public IGatewayResponse ChargeProfile(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool useSandbox, HttpXmlUtility httpsUtility, EntityCollection perimeterCollection, IOrganizationService service)
+        public IGatewayResponse ChargeProfile(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
-            Globals.Logger.Log("Initiating Authorize.Net POST Request?¿?...", useSandbox, perimeterCollection, service);
+            Globals.Logger.Log("Initiating Authorize.Net POST Request?¿?...", debug, logList, service);
 
             // Each call builds a new Order from the supplied login and transaction key, so no
             // gateway state carries over between calls.
@@ -137,9 +137,9 @@ namespace AchPayments
             return CreateChargeTransaction(o, httpsUtility);
         }
 
-        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool useSandbox, string decryptKey, string initVector, HttpXmlUtility httpsUtility, EntityCollection perimeterCollection, IOrganizationService service)
+        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, string decryptKey, string initVector, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
-            Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", useSandbox, perimeterCollection, service);
+            Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", debug, logList, service);
 
             // Refunds need the reference to the originally received order. The original record is
             // then reloaded, so its type and transaction ID are read from the stored data rather
@@ -266,7 +266,7 @@ namespace AchPayments
             return new GatewayResponse(response.directResponse.Split(new char[] { ',' }));
         }
 
-        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string UserLogin, string UserPassword, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection perimeterCollection, TransactionType_ACH order_Code, IOrganizationService service)
+        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string UserLogin, string UserPassword, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection logList, TransactionType_ACH order_Code, IOrganizationService service)
         {
             string transactionID = String.Empty;
             if (!String.IsNullOrWhiteSpace(response.TransactionID))
@@ -301,7 +301,7 @@ namespace AchPayments
             string AccountLogUpdate = "The payment transaction was recevied with the returning code for the payment being, '" + transactionStatusDescription;
             AccountLogUpdate += "'.";
 
-            Globals.Logger.Log_Forced(AccountLogUpdate, perimeterCollection, service);
+            Globals.Logger.Log_Forced(AccountLogUpdate, logList, service);
 
             // The fields are set on the passed entity only. The caller must still save it for the
             // changes to reach the record.
