@@ -137,7 +137,7 @@ namespace AchPayments
             return CreateChargeTransaction(o, httpsUtility);
         }
 
-        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, string decryptKey, string initVector, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
+        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, string encryptionRGB, string encryptionKey, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
             Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", debug, logList, service);
 
@@ -173,7 +173,7 @@ namespace AchPayments
                 // Refund IDs may be stored encrypted or as plain text. A Base-64 failure from
                 // decryption is read as "stored in plain text" and the raw value is used as is.
                 // Any other decryption error still propagates to the caller.
-                transactionID = Globals.DecryptString((string)originalOrderEntity["zusam_authorizetransactionid"], decryptKey, initVector);
+                transactionID = Globals.DecryptString((string)originalOrderEntity["zusam_authorizetransactionid"], encryptionRGB, encryptionKey);
             }
             catch (Exception ex)
             {
@@ -266,7 +266,7 @@ namespace AchPayments
             return new GatewayResponse(response.directResponse.Split(new char[] { ',' }));
         }
 
-        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string UserLogin, string UserPassword, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection logList, TransactionType_ACH order_Code, IOrganizationService service)
+        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string encryptionRGB, string encryptionKey, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection logList, TransactionType_ACH order_Code, IOrganizationService service)
         {
             string transactionID = String.Empty;
             if (!String.IsNullOrWhiteSpace(response.TransactionID))
