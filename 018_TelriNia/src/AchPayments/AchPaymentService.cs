@@ -323,11 +323,11 @@ namespace AchPayments
             return orderEntity;
         }       
         
-        public void SetRecordState(Entity orderEntity, OptionSetValue StateCode, IOrganizationService service, int StatusCode, string entityName)
+        public void SetRecordState(Entity orderEntity, OptionSetValue StatusCode, IOrganizationService service, int StateCode, string entityName)
         {
             SetStateRequest state = new SetStateRequest();
-            state.State = new OptionSetValue(StatusCode);
-            state.Status = StateCode;
+            state.State = new OptionSetValue(StateCode);
+            state.Status = StatusCode;
             // The record to update is identified only by entity name and ID. The name must match
             // the logical name of orderEntity's type.
             state.EntityMoniker = new EntityReference(entityName, orderEntity.Id);
