@@ -119,7 +119,7 @@ namespace AchPayments
             return acctEntity;
         }
 
-        public IGatewayResponse ChargeProfile(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
+        public IGatewayResponse ChargeProfile(Entity orderEntity, string loginID, string transactionKey, string amount, string orderKey, bool debug, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
             Globals.Logger.Log("Initiating Authorize.Net POST Request?¿?...", debug, logList, service);
 
@@ -128,7 +128,7 @@ namespace AchPayments
             Order o = new Order(loginID, transactionKey, String.Empty);
 
             o.InvoiceNumber = orderKey;
-            o.Description = (string)orderRef["zusam_name"];
+            o.Description = (string)orderEntity["zusam_name"];
             // Convert.ToDecimal uses the current culture and throws FormatException for text that
             // is not a number. For example, "12.50" parses as 12.50 under an invariant or en-US
             // culture.
@@ -137,14 +137,14 @@ namespace AchPayments
             return CreateChargeTransaction(o, httpsUtility);
         }
 
-        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool debug, string encryptionRGB, string encryptionKey, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
+        public IGatewayResponse RefundOrder(Entity orderEntity, string loginID, string transactionKey, string amount, string orderKey, bool debug, string encryptionRGB, string encryptionKey, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
             Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", debug, logList, service);
 
             // Refunds need the reference to the originally received order. The original record is
             // then reloaded, so its type and transaction ID are read from the stored data rather
             // than from this record.
-            EntityReference originalOrderRef = (EntityReference)orderRef["zusam_orderreceivedreference"];
+            EntityReference originalOrderRef = (EntityReference)orderEntity["zusam_orderreceivedreference"];
 
             ColumnSet cs = new ColumnSet("zusam_achtype", "zusam_amount", "zusam_ordernumber", "zusam_authorizetransactionid", "zusam_name");
 
@@ -162,7 +162,7 @@ namespace AchPayments
             Order o = new Order(loginID, transactionKey, String.Empty);
 
             o.InvoiceNumber = orderKey;
-            o.Description = orderRef["zusam_name"].ToString();
+            o.Description = orderEntity["zusam_name"].ToString();
             // The amount charged back is this record's amount, not the original charge amount. A
             // partial refund of 40 against a 100 charge sends 40.
             o.Amount = Convert.ToDecimal(amount);
