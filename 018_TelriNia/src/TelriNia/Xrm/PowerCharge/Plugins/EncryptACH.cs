@@ -74,24 +74,24 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 //Create a new Globals class, and set the target entity to the Input Parameters, and ProcessName
                 //We make the process name based on whether or not the message is an update or create so that the
                 //Logging can better interpret what is going on in plugins and workflows.
-                string Mess = string.Empty;
+                string process = string.Empty;
                 // The process name separates Create from Update for the logger and for gateway
                 // resolution. Any message other than "create" reaching this point is treated as
                 // Update.
                 if (MessageName.ToLower()=="create")
                 {
-                    Mess = ProcessName.EncryptACH.ToString();
+                    process = ProcessName.EncryptACH.ToString();
                     newProcessname = ProcessName.EncryptACH;
                 }
                 else
                 {
-                    Mess = ProcessName.UpdateACH.ToString();
+                    process = ProcessName.UpdateACH.ToString();
                     newProcessname = ProcessName.UpdateACH;
                 }
                 entity = (Entity)context.InputParameters["Target"];
                 // gbl is created only in this branch, and every later step uses it. Any path that
                 // skips this line must return before the try block.
-                gbl = new GlobalFunctions(entity.Id.ToString(), Mess);
+                gbl = new GlobalFunctions(entity.Id.ToString(), process);
 
 
                 //Only allow the ACH Form to call this plugin
