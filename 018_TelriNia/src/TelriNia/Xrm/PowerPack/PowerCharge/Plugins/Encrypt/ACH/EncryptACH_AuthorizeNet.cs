@@ -472,14 +472,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
             return ach;
         }
 
-        private string Get_Account(Entity test, IOrganizationService service) 
+        private string Get_Account(Entity entity, IOrganizationService service) 
         {
             string accountName = string.Empty;
 
             //retrieve account name
-            if (test.Contains("account") && test["account"] != null)
+            if (entity.Contains("account") && entity["account"] != null)
             {
-                EntityReference accRef = (EntityReference)test["account"];
+                EntityReference accRef = (EntityReference)entity["account"];
                 ColumnSet cLS = new ColumnSet("name");
                 Entity acc = service.Retrieve("account", accRef.Id, cLS);
 
@@ -493,14 +493,14 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
             return accountName;
         }
 
-        private string Get_Contact(Entity test, IOrganizationService service) 
+        private string Get_Contact(Entity entity, IOrganizationService service) 
         {
             string contactName = string.Empty;
             
             //retrieve contact name
-            if (test.Contains("contact") && test["contact"] != null)
+            if (entity.Contains("contact") && entity["contact"] != null)
             {
-                EntityReference conRef = (EntityReference)test["contact"];
+                EntityReference conRef = (EntityReference)entity["contact"];
                 ColumnSet cLS = new ColumnSet("fullname");
                 Entity con = service.Retrieve("contact", conRef.Id, cLS);
 
@@ -539,11 +539,11 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
                 return null;
         }
         
-        private CustomerGateway GetGateway(string apiName, string apiKey, ServiceMode test)
+        private CustomerGateway GetGateway(string apiName, string apiKey, ServiceMode serviceMode)
         {
             // The HttpXmlUtility used for Send and the returned CustomerGateway are built with the
             // same credentials and mode, so both reach the same environment.
-            if(test == ServiceMode.Live)
+            if(serviceMode == ServiceMode.Live)
             {
                 httpUtility = new HttpXmlUtility(ServiceMode.Live, apiName, apiKey);
             }
@@ -553,7 +553,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Encrypt.ACH
             }
 
             //returns eventual customer profile ID to use in the future
-            return new CustomerGateway(apiName, apiKey, test);
+            return new CustomerGateway(apiName, apiKey, serviceMode);
         }
 
         /// <summary>
