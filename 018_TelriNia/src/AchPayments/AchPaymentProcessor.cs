@@ -183,7 +183,7 @@ namespace AchPayments
         /// </summary>
         private static string RandomString(int length)
         {
-            string achar = string.Empty;
+            string randomString = string.Empty;
             List<char> chars = new List<char>();
             // Strips hyphens and every other non-word character, leaving only the GUID's hex
             // digits.
@@ -197,13 +197,13 @@ namespace AchPayments
             }
 
             var i = 0;
-            while (achar.Length < length)
+            while (randomString.Length < length)
             {
-                achar += chars[i].ToString();
+                randomString += chars[i].ToString();
                 i++;
             }
 
-            return achar;
+            return randomString;
 
         }
 
