@@ -397,24 +397,24 @@ namespace AchPayments
             functions.fncLog(this.GetType() + ".AuthorizeNet_ChargeCustomerProfileWithProfile_Return Attempting Transaction BELOW.", settings, tracingService);
 
             createCustomerProfileTransactionRequest req = new createCustomerProfileTransactionRequest();
-            profileTransRefundType CreditCardCharge = new profileTransRefundType();
+            profileTransRefundType CreditCardRefund = new profileTransRefundType();
 
             //  process order request.
-            CreditCardCharge.amount = order.Total;
-            CreditCardCharge.customerProfileId = order.CustomerProfileID;
-            CreditCardCharge.customerPaymentProfileId = order.PaymentProfileID;
+            CreditCardRefund.amount = order.Total;
+            CreditCardRefund.customerProfileId = order.CustomerProfileID;
+            CreditCardRefund.customerPaymentProfileId = order.PaymentProfileID;
             // A refund references the original transaction through settings.returnTransID,
             // alongside the same customer and payment profile ids.
-            CreditCardCharge.transId = settings.returnTransID;
+            CreditCardRefund.transId = settings.returnTransID;
 
-            CreditCardCharge.order = new orderExType();
-            CreditCardCharge.order.invoiceNumber = order.InvoiceNumber;
-            CreditCardCharge.order.purchaseOrderNumber = order.PONumber;
-            CreditCardCharge.order.description = order.Description;
+            CreditCardRefund.order = new orderExType();
+            CreditCardRefund.order.invoiceNumber = order.InvoiceNumber;
+            CreditCardRefund.order.purchaseOrderNumber = order.PONumber;
+            CreditCardRefund.order.description = order.Description;
 
             //  assign to transaction.
             req.transaction = new profileTransactionType();
-            req.transaction.Item = CreditCardCharge;
+            req.transaction.Item = CreditCardRefund;
 
             //  execute request.
             createCustomerProfileTransactionResponse wsResponse = (createCustomerProfileTransactionResponse)_gateway.Send(req);
