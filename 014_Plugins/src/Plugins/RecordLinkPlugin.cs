@@ -159,11 +159,11 @@ namespace Plugins {
         private static Guid CreateXmlRecord(Entity parameters, IOrganizationService organizationService, string recordname, bool forceWorkflowCompatibility, string format, string prefix, int step, string suffix, Guid autonumberid) {
             EntityCollection results = EntityQueries.RetrieveByFixedPair(organizationService);
             if((results.Entities.Count != 1)) throw new InvalidPluginExecutionException(StringPool.ReadString(4595));
-            string xmlvar = results.Entities[0].Attributes[StringPool.ReadString(1203)].ToString();
+            string fixedValue = results.Entities[0].Attributes[StringPool.ReadString(1203)].ToString();
             Entity xmlRecord = new Entity(StringPool.ReadString(3746));
             xmlRecord[StringPool.ReadString(3819)] = string.Concat(new object[] {
                 StringPool.ReadString(4654), recordname,
-                StringPool.ReadString(4699), xmlvar,
+                StringPool.ReadString(4699), fixedValue,
                 StringPool.ReadString(4718), SecurityElement.Escape(format),
                 StringPool.ReadString(4763), forceWorkflowCompatibility,
                 StringPool.ReadString(4792), SecurityElement.Escape(prefix),
