@@ -129,8 +129,7 @@ namespace AutoNumbering
             expression.ColumnSet.AddColumns(new string[] { StringResolver.ResolveString(0x54b), StringResolver.ResolveString(0x1ec2) });
             expression.Criteria = new FilterExpression();
             expression.Criteria.AddCondition(StringResolver.ResolveString(0x1ec2), ConditionOperator.Equal, new object[] { StringResolver.ResolveString(0x1fa2) });
-            EntityCollection collection = service.RetrieveMultiple(expression);
-            return collection;
+            return service.RetrieveMultiple(expression);
         }
 
         public static TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus GetLicenseKeyStatus(Microsoft.Xrm.Sdk.IPluginExecutionContext context, IOrganizationService service)
@@ -199,8 +198,8 @@ namespace AutoNumbering
             // not rejected; calls time out after two minutes.
             System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding
             {
-                MaxReceivedMessageSize = 0x7fffffffL,
-                MaxBufferPoolSize = 0x7fffffffL,
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferPoolSize = int.MaxValue,
                 SendTimeout = TimeSpan.FromMinutes(2.0)
             };
             if (serviceUrl.Trim().ToLower().StartsWith(StringResolver.ResolveString(0x22d2)))

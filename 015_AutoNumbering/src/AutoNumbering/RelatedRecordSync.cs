@@ -161,7 +161,7 @@ step[StringResolver.ResolveString(4960)] = seriesId;
 // The same step entity is reused for the second step, and only its name, filter, message and
 // series reference are overwritten. Every other field, including the one holding seriesId from the
 // first series, carries over unchanged.
-Guid firstStepId = service.Create(step);
+service.Create(step);
 step[StringResolver.ResolveString(388)] = (StringResolver.ResolveString(4547) + entityName);
 step[StringResolver.ResolveString(4890)] = (new EntityReference(StringResolver.ResolveString(4927), secondFilterId));
 step[StringResolver.ResolveString(4794)] = (new EntityReference(StringResolver.ResolveString(4819), secondMessageId));
@@ -176,7 +176,7 @@ image[StringResolver.ResolveString(4981)] = (StringResolver.ResolveString(479));
 image[StringResolver.ResolveString(4492)] = (new BooleanManagedProperty(true));
 image[StringResolver.ResolveString(5004)] = (new OptionSetValue(0));
 image[StringResolver.ResolveString(5023)] = (StringResolver.ResolveString(126));
-Guid imageId = service.Create(image);
+service.Create(image);
 }
 }
 
@@ -203,27 +203,27 @@ element.Attributes.SetNamedItem(attribute);
 // An XmlNode has a single parent, so the repeated AppendChild calls below only re-place the same
 // element. The document ends up with one new child carrying all six attributes. SetNamedItem
 // replaces any attribute of the same name.
-XmlNode appendedName = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(397), null);
 attribute.Value = seed;
- XmlNode seedAttribute = element.Attributes.SetNamedItem(attribute);
+ element.Attributes.SetNamedItem(attribute);
 document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(555), null);
 // The flag is stored as "True" or "False", the same form CreateSeries writes.
 attribute.Value = rollover.ToString();
-XmlNode rolloverAttribute = element.Attributes.SetNamedItem(attribute);
-XmlNode appendedRollover = document.DocumentElement.AppendChild(element);
+element.Attributes.SetNamedItem(attribute);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(443), null);
 attribute.Value = counterLength.ToString();
 element.Attributes.SetNamedItem(attribute);
-XmlNode appendedLength = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(420), null);
 attribute.Value = counterFill.ToString();
 element.Attributes.SetNamedItem(attribute);
-XmlNode appendedFill = document.DocumentElement.AppendChild(element);
+document.DocumentElement.AppendChild(element);
 attribute = document.CreateNode(XmlNodeType.Attribute, StringResolver.ResolveString(363), null);
 attribute.Value = ownerId.ToString();
-XmlNode ownerAttribute = element.Attributes.SetNamedItem(attribute);
+element.Attributes.SetNamedItem(attribute);
 document.DocumentElement.AppendChild(element);
 // Taking OuterXml of the root element drops any XML declaration from the stored text.
 xml = document.DocumentElement.OuterXml;
@@ -236,7 +236,7 @@ throw new InvalidPluginExecutionException(ex.Message);
 }
 
 /// <summary>
-/// Builds the series XML by string concatenation and creates the series record. The next value is
+/// Builds the series XML by string concatenation and creates the series record. The configuration value is
 /// copied from the single configuration entry, and isStatic is always written as false.
 /// </summary>
 private static Guid CreateSeries(Entity target, IOrganizationService service, string seriesName, string fieldName, bool rollover, string seed, int counterLength, string counterFill, Guid ownerId)
@@ -248,12 +248,12 @@ EntityCollection configEntries = QueryHelper.RetrieveConfigEntries(service);
 if (((configEntries.Entities.Count == 1) == false)) {
 throw new InvalidPluginExecutionException(StringResolver.ResolveString(4068));
 }
-string nextValue = ((DataCollection<string, object>)(configEntries.Entities[0].Attributes))[StringResolver.ResolveString(1355)].ToString();
+string configValue = configEntries.Entities[0].Attributes[StringResolver.ResolveString(1355)].ToString();
 Entity series = new Entity(StringResolver.ResolveString(3045));
 // bool.ToString writes "True" or "False", and counterLength is written in decimal. The text
 // values are escaped for XML.
 series[StringResolver.ResolveString(3118)] = (StringResolver.ResolveString(4127) + SecurityElement.Escape(seriesName)
-            + StringResolver.ResolveString(4172) + SecurityElement.Escape(nextValue)
+            + StringResolver.ResolveString(4172) + SecurityElement.Escape(configValue)
             + StringResolver.ResolveString(4191) + SecurityElement.Escape(fieldName)
             + StringResolver.ResolveString(4236) + isStatic.ToString()
             + StringResolver.ResolveString(6584) + rollover.ToString()
@@ -297,7 +297,7 @@ image[StringResolver.ResolveString(4981)] = (StringResolver.ResolveString(479));
 image[StringResolver.ResolveString(4492)] = (new BooleanManagedProperty(true));
 image[StringResolver.ResolveString(5004)] = (new OptionSetValue(0));
 image[StringResolver.ResolveString(5023)] = (StringResolver.ResolveString(126));
-Guid imageId = service.Create(image);
+service.Create(image);
 }
 }
 }

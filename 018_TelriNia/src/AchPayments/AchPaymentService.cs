@@ -22,11 +22,11 @@ namespace AchPayments
 
         #region constructors
 
-        public AchPaymentService(string FirstName, string LastName)
+        public AchPaymentService(string logReference, string process)
         {
             // Every logging and decryption call in this class goes through this single
             // GlobalFunctions instance.
-            Globals = new GlobalFunctions(FirstName, LastName);
+            Globals = new GlobalFunctions(logReference, process);
         }
 
         #endregion
@@ -44,7 +44,7 @@ namespace AchPayments
             return false;
         }
 
-        public AchTransactionRequest BuildTransaction(Entity liveEntity, EntityCollection perimeterCollection, IOrganizationService service)
+        public AchTransactionRequest BuildTransaction(Entity liveEntity, EntityCollection logList, IOrganizationService service)
         {
             AchTransactionRequest formParameters = new AchTransactionRequest();
 
@@ -98,12 +98,12 @@ namespace AchPayments
             {
                 // Every failure is logged and turned into an empty request marked invalid. Callers
                 // must test IsValidForm, because this method does not throw for bad input.
-                string exceptionGUID = Globals.Logger.Log_Exception(ex, null, perimeterCollection, service);
+                string exceptionGUID = Globals.Logger.Log_Exception(ex, null, logList, service);
                 return new AchTransactionRequest() { IsValidForm = false };
             }
         }
 
-        public Entity RetrieveTransaction(Entity liveEntity, bool doLock, EntityCollection perimeterCollection, IOrganizationService service)
+        public Entity RetrieveTransaction(Entity liveEntity, bool debug, EntityCollection logList, IOrganizationService service)
         {
             // The credentials record is found through the lookup on the payment record. A missing
             // lookup throws KeyNotFoundException, which is not caught here.
@@ -114,21 +114,21 @@ namespace AchPayments
             // information that the payment processor reads. Any other field will be absent.
             Entity acctEntity = service.Retrieve("zusam_acceptcredentials", accountER.Id, cs);
 
-            Globals.Logger.Log("Attempting to Change the Zuora Live Lock...", doLock, perimeterCollection, service);
+            Globals.Logger.Log("Attempting to Change the Zuora Live Lock...", debug, logList, service);
             
             return acctEntity;
         }
 
-        public IGatewayResponse ChargeProfile(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool useSandbox, HttpXmlUtility httpsUtility, EntityCollection perimeterCollection, IOrganizationService service)
+        public IGatewayResponse ChargeProfile(Entity orderEntity, string loginID, string transactionKey, string amount, string orderKey, bool debug, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
-            Globals.Logger.Log("Initiating Authorize.Net POST Request?¿?...", useSandbox, perimeterCollection, service);
+            Globals.Logger.Log("Initiating Authorize.Net POST Request?¿?...", debug, logList, service);
 
             // Each call builds a new Order from the supplied login and transaction key, so no
             // gateway state carries over between calls.
             Order o = new Order(loginID, transactionKey, String.Empty);
 
             o.InvoiceNumber = orderKey;
-            o.Description = (string)orderRef["zusam_name"];
+            o.Description = (string)orderEntity["zusam_name"];
             // Convert.ToDecimal uses the current culture and throws FormatException for text that
             // is not a number. For example, "12.50" parses as 12.50 under an invariant or en-US
             // culture.
@@ -137,14 +137,14 @@ namespace AchPayments
             return CreateChargeTransaction(o, httpsUtility);
         }
 
-        public IGatewayResponse RefundOrder(Entity orderRef, string loginID, string transactionKey, string amount, string orderKey, bool useSandbox, string decryptKey, string initVector, HttpXmlUtility httpsUtility, EntityCollection perimeterCollection, IOrganizationService service)
+        public IGatewayResponse RefundOrder(Entity orderEntity, string loginID, string transactionKey, string amount, string orderKey, bool debug, string encryptionRGB, string encryptionKey, HttpXmlUtility httpsUtility, EntityCollection logList, IOrganizationService service)
         {
-            Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", useSandbox, perimeterCollection, service);
+            Globals.Logger.Log("Initiating Authorize.Net Refund POST Request...", debug, logList, service);
 
             // Refunds need the reference to the originally received order. The original record is
             // then reloaded, so its type and transaction ID are read from the stored data rather
             // than from this record.
-            EntityReference originalOrderRef = (EntityReference)orderRef["zusam_orderreceivedreference"];
+            EntityReference originalOrderRef = (EntityReference)orderEntity["zusam_orderreceivedreference"];
 
             ColumnSet cs = new ColumnSet("zusam_achtype", "zusam_amount", "zusam_ordernumber", "zusam_authorizetransactionid", "zusam_name");
 
@@ -162,7 +162,7 @@ namespace AchPayments
             Order o = new Order(loginID, transactionKey, String.Empty);
 
             o.InvoiceNumber = orderKey;
-            o.Description = orderRef["zusam_name"].ToString();
+            o.Description = orderEntity["zusam_name"].ToString();
             // The amount charged back is this record's amount, not the original charge amount. A
             // partial refund of 40 against a 100 charge sends 40.
             o.Amount = Convert.ToDecimal(amount);
@@ -173,7 +173,7 @@ namespace AchPayments
                 // Refund IDs may be stored encrypted or as plain text. A Base-64 failure from
                 // decryption is read as "stored in plain text" and the raw value is used as is.
                 // Any other decryption error still propagates to the caller.
-                transactionID = Globals.DecryptString((string)originalOrderEntity["zusam_authorizetransactionid"], decryptKey, initVector);
+                transactionID = Globals.DecryptString((string)originalOrderEntity["zusam_authorizetransactionid"], encryptionRGB, encryptionKey);
             }
             catch (Exception ex)
             {
@@ -266,7 +266,7 @@ namespace AchPayments
             return new GatewayResponse(response.directResponse.Split(new char[] { ',' }));
         }
 
-        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string UserLogin, string UserPassword, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection perimeterCollection, TransactionType_ACH order_Code, IOrganizationService service)
+        public Entity ApplyResponse(IGatewayResponse response, Entity orderEntity, string encryptionRGB, string encryptionKey, string uniqueOrderKey, string originalTransactionID, OptionSetValue StatusCode, OptionSetValue StateCode, EntityCollection logList, TransactionType_ACH order_Code, IOrganizationService service)
         {
             string transactionID = String.Empty;
             if (!String.IsNullOrWhiteSpace(response.TransactionID))
@@ -301,7 +301,7 @@ namespace AchPayments
             string AccountLogUpdate = "The payment transaction was recevied with the returning code for the payment being, '" + transactionStatusDescription;
             AccountLogUpdate += "'.";
 
-            Globals.Logger.Log_Forced(AccountLogUpdate, perimeterCollection, service);
+            Globals.Logger.Log_Forced(AccountLogUpdate, logList, service);
 
             // The fields are set on the passed entity only. The caller must still save it for the
             // changes to reach the record.
@@ -323,11 +323,11 @@ namespace AchPayments
             return orderEntity;
         }       
         
-        public void SetRecordState(Entity orderEntity, OptionSetValue StateCode, IOrganizationService service, int StatusCode, string entityName)
+        public void SetRecordState(Entity orderEntity, OptionSetValue StatusCode, IOrganizationService service, int StateCode, string entityName)
         {
             SetStateRequest state = new SetStateRequest();
-            state.State = new OptionSetValue(StatusCode);
-            state.Status = StateCode;
+            state.State = new OptionSetValue(StateCode);
+            state.Status = StatusCode;
             // The record to update is identified only by entity name and ID. The name must match
             // the logical name of orderEntity's type.
             state.EntityMoniker = new EntityReference(entityName, orderEntity.Id);

@@ -132,32 +132,32 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
             var strDefaultProccess = GetParameter("DefaultProccess", debug, logList, service);
             if (strDefaultProccess == "Duplicates")
             {
-                var newest = GetOldestConfigurationRecord("DefaultProccess", service);
-                strDefaultProccess = (string)newest["po_value"];
+                var oldest = GetOldestConfigurationRecord("DefaultProccess", service);
+                strDefaultProccess = (string)oldest["po_value"];
             }
             else if (strDefaultProccess == "Error")
             {
                 var ecCred = new EntityCollection();
-                var newest1 = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
-                var newest2 = GetOldestConfigurationRecord("AuthorizeNet_TransactionKey", service);
-                var newest3 = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
+                var oldestApiLogin = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
+                var oldestTransactionKey = GetOldestConfigurationRecord("AuthorizeNet_TransactionKey", service);
+                var oldestApiLoginAgain = GetOldestConfigurationRecord("AuthorizeNet_ApiLogin", service);
 
-                if (newest1 != null)
-                    ecCred.Entities.Add(newest1);
-                if (newest2 != null)
-                    ecCred.Entities.Add(newest2);
-                if (newest3 != null)
-                    ecCred.Entities.Add(newest3);
+                if (oldestApiLogin != null)
+                    ecCred.Entities.Add(oldestApiLogin);
+                if (oldestTransactionKey != null)
+                    ecCred.Entities.Add(oldestTransactionKey);
+                if (oldestApiLoginAgain != null)
+                    ecCred.Entities.Add(oldestApiLoginAgain);
 
-                Entity netestCred;
+                Entity oldestCred;
                 if (ecCred.Entities.Count > 1)
-                    netestCred = GetOldestConfigurationRecord(ecCred);
+                    oldestCred = GetOldestConfigurationRecord(ecCred);
                 else
-                    netestCred = ecCred.Entities[0];
+                    oldestCred = ecCred.Entities[0];
 
-                var dtSplit = ((string)netestCred["po_key"]).Split('_');
+                var keyParts = ((string)oldestCred["po_key"]).Split('_');
 
-                strDefaultProccess = dtSplit[0].ToLower();
+                strDefaultProccess = keyParts[0].ToLower();
 
 
                 var newParam = new Entity("po_parameter");
@@ -308,7 +308,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
         public string DecryptString(string EncryptedText, string strRGB, string strKey)
         {
 
-            var decryptedBytes = Convert.FromBase64String(EncryptedText);
+            var encryptedBytes = Convert.FromBase64String(EncryptedText);
             var ms = new System.IO.MemoryStream();
             var cryptography = System.Security.Cryptography.SymmetricAlgorithm.Create();
 
@@ -319,7 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Globals.Models
 
             var cryptoStream = new System.Security.Cryptography.CryptoStream(ms,
                 cryptography.CreateDecryptor(rgbKey, rgbIV), System.Security.Cryptography.CryptoStreamMode.Write);
-            cryptoStream.Write(decryptedBytes, 0, decryptedBytes.Length);
+            cryptoStream.Write(encryptedBytes, 0, encryptedBytes.Length);
             cryptoStream.Close();
 
             return Encoding.UTF8.GetString(ms.ToArray());
