@@ -278,8 +278,8 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             //get the payload
             HttpsTransportBindingElement binding = new HttpsTransportBindingElement()
             {
-                MaxBufferPoolSize = 2147483647,
-                MaxReceivedMessageSize = 2147483647,
+                MaxBufferPoolSize = int.MaxValue,
+                MaxReceivedMessageSize = int.MaxValue,
                 KeepAliveEnabled = false
             };
             // The send timeout is 30 seconds, which bounds how long the plugin waits for the

@@ -798,9 +798,9 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
 
             var basicHttpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
             {
-                MaxBufferPoolSize = 2147483647L,
+                MaxBufferPoolSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,
-                MaxReceivedMessageSize = 2147483647L,
+                MaxReceivedMessageSize = int.MaxValue,
                 OpenTimeout = new TimeSpan(6, 0, 0),
                 CloseTimeout = new TimeSpan(6, 0, 0),
                 ReceiveTimeout = new TimeSpan(6, 0, 0),
