@@ -175,11 +175,11 @@ namespace Handlers
 					UpdateStepConfigurations( ruleId, "powerobs::POWER_Channel::POWER_Channel_PostUpdateEmail::Channel_EmailEmailOpen", new List< string > { "powerobs::powercapture::PowerCapturePlugin::POWER_CAPTURE_POST_STEP_3" } );
 					// The second step is updated only when the publisher's unique name has at
 					// least four dot-separated parts, the first is not "Server" and the fourth
-					// matches the given value. A name of fewer than four parts, including the
-					// empty result when no publisher is found, skips it.
+					// matches the fourth part of version 2.0.3558.45100. A name of fewer than four
+					// parts, including the empty result when no publisher is found, skips it.
 					string publisherName = GetPublisherUniqueName( service );
 					string[ ] nameParts = publisherName.Split( new char[] { '.' } );
-					if( nameParts[ 0 ] != "Server" && nameParts.Length > 3 && nameParts[ 3 ] == "2.0.3558.45100" )
+					if( nameParts[ 0 ] != "Server" && nameParts.Length > 3 && nameParts[ 3 ] == "45100" )
 						UpdateStepConfigurations( ruleId, "powerobs::POWER_Channel::POWER_Channel_PostUpdateEmail::SpecificEmail(Found)", new List< string > { "powerobs::powercapture::PowerCapturePlugin::POWER_CAPTURE_POST_STEP_3" } );
 				}
 				else if( rule.Equals( Rule.ClickThrough ) || rule.Equals( Rule.SpecificClickThrough ) )
