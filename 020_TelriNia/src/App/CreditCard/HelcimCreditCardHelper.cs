@@ -459,6 +459,7 @@ namespace App.CreditCard
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_CardExpiration, exp);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_CardHolderAddress, address);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_CardHolderZip, card.ZipCode);
+                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Post_Rules, tempKey);
                 return post;
             }
             catch (Exception ex)
@@ -946,6 +947,7 @@ namespace App.CreditCard
                 // by the caller. The encrypted form is not decrypted here.
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_CardRefId, card.Token);
                 post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Card_F4L4, card.MaskedCardDigits);
+                post = Utility.appendPostURL(post, TelriNiaXrmHelperCreditCardResx.Param_Post_Rules, _mode.ToLower() == TelriNiaXrmHelperCreditCardResx.XRM_TESTMODE ? TelriNiaXrmHelperCreditCardResx.VALUE_TRUE : TelriNiaXrmHelperCreditCardResx.VALUE_FALSE);
                 log.Trace(TelriNiaXrmHelperCreditCardResx.TRAC_AppendPostString);
                 return post;
             }
@@ -957,8 +959,8 @@ namespace App.CreditCard
         }
 
         /// <summary>
-        /// Legacy charge post. The rules match BuildChargeURL, and it also sends a blank payment
-        /// method, an empty CVV and the test flag derived from XRM_TESTMODE.
+        /// Legacy charge post. The rules and the test flag derived from XRM_TESTMODE match
+        /// BuildChargeURL, and it also sends a blank payment method and an empty CVV.
         /// </summary>
         private string BuildSaleURL(CreditCardRecordItem card, decimal total, string post, string action, string orderNumber, string previousTransactionId, Logs log)
         {
