@@ -21,9 +21,8 @@ public class Logs
     }
 
     /// <summary>
-    /// Creates a separate Logs on first read and returns that same one afterwards; it does not
-    /// return this object, so messages written through it are numbered and stored apart from this
-    /// instance's own.
+    /// Returns this object, so messages written through it use the tracer set here and are
+    /// numbered and stored with this instance's own.
     /// </summary>
     public Logs Instance
     {
@@ -31,7 +30,7 @@ public class Logs
         {
             if (this.instance == null)
             {
-                this.instance = new Logs();
+                this.instance = this;
             }
 
             return this.instance;
