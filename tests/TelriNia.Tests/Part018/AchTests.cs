@@ -105,6 +105,19 @@ namespace TelriNia.Tests.Part018
         }
 
         [Fact]
+        public void AShortRoutingNumberOnAFormMissingAFieldLeavesNeitherNumberInClear()
+        {
+            var host = Start();
+            var form = Form();
+            form["po_aba_routingnumber"] = "021";
+            form.Attributes.Remove("po_aba_lastname");
+
+            var saved = host.Organization.Find("ach_ach", host.Service.Create(form));
+            Assert.Equal("X6789", saved["po_aba_accountnumber"]);
+            Assert.StartsWith("X", (string)saved["po_aba_routingnumber"]);
+        }
+
+        [Fact]
         public void TheDefaultGatewayIsResolvedFromTheDefaultProccessParameter()
         {
             var host = Start(("DefaultProccess", "AuthorizeNet"));

@@ -455,8 +455,8 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
                 // The masking reads the Target's own numbers. For example, "021000021" becomes "X0021".
                 string routingNumber = (string)entity[Metadata.AchAttributes.routing_masked];
                 string accountNumber = (string)entity[Metadata.AchAttributes.acct_masked];
-                entity[Metadata.AchAttributes.routing_masked] = "X" + routingNumber.Substring(routingNumber.Length - 4);
-                entity[Metadata.AchAttributes.acct_masked] = "X" + accountNumber.Substring(accountNumber.Length - 4);
+                entity[Metadata.AchAttributes.routing_masked] = "X" + routingNumber.Substring(Math.Max(0, routingNumber.Length - 4));
+                entity[Metadata.AchAttributes.acct_masked] = "X" + accountNumber.Substring(Math.Max(0, accountNumber.Length - 4));
                 // DateTime.Now gives the server's local time, prefixed to the failure message
                 // stored on the record.
                 entity[Metadata.AchAttributes.encryptTransaction_log] = DateTime.Now.ToString() + " - " + exLog;
