@@ -33,6 +33,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
         [IgnoreDataMember]
         private ITracingService offlineTraceService;
 
+        [IgnoreDataMember]
+        private List<Guid> replacedAttributeIds;
+
         #region Constructor
 
         #endregion Constructor
@@ -282,8 +285,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                     offlineTraceService.Trace("7.1.2 RetrieveMultiple PluginAssembly.");
 
                     // This recreates attribute records from the current rows before
-                    // UpdateStringAttributes deletes every row of the same entity. The order
-                    // decides which set survives.
+                    // UpdateStringAttributes deletes those rows, so only the new copies survive.
                     ReCreateandPopulatePicklistOptions(svc);
 
                     if (string.IsNullOrEmpty(ParameterDetail.NewCloudURL))
@@ -295,8 +297,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                         offlineTraceService.Trace("7.3.1 After Update Condition.");
                     }
 
-                    // This deletes every jp_attribute row, including any created a few lines
-                    // above.
+                    // This deletes the jp_attribute rows that were recreated a few lines above,
+                    // and not their new copies.
                     UpdateStringAttributes(svc);
 
                     ParameterDetail.ActionName = "ÁÆåÏ";
@@ -816,7 +818,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
         /// <summary>
         /// This re-creates each jp_attribute row as a new record. Clearing the Id makes Create
-        /// insert rather than reuse the existing key.
+        /// insert rather than reuse the existing key; the old ids are kept for UpdateStringAttributes.
         /// </summary>
         private void ReCreateandPopulatePicklistOptions(IOrganizationService _service)
         {
@@ -838,11 +840,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
             offlineTraceService.Trace("RetrieveMultiple.");
             var entityCollection = _service.RetrieveMultiple(new FetchExpression(fetchXml));
             offlineTraceService.Trace("RetrieveMultipleEnd.");
+            replacedAttributeIds = new List<Guid>();
 
             offlineTraceService.Trace("CreateMultiple Picklist options Request Build Start.");
             foreach (var item in entityCollection.Entities)
             {
                 //Preparing the Entity
+                replacedAttributeIds.Add(item.Id);
                 item.LogicalName = "jp_attribute"; ;
                 item.Id = Guid.Empty;
                 item.Attributes.Remove("jp_attributeid");
@@ -879,8 +883,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
         }
 
         /// <summary>
-        /// Despite the name, this deletes every jp_attribute row in batches. No attributes are
-        /// selected, because only the ids are needed.
+        /// Despite the name, this deletes in batches the jp_attribute rows that
+        /// ReCreateandPopulatePicklistOptions recreated. No attributes are selected, because only
+        /// the ids are needed.
         /// </summary>
         private void UpdateStringAttributes(IOrganizationService _service)
         {
@@ -902,11 +907,11 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                                               </fetch>");
 
             offlineTraceService.Trace("RetrieveMultiple.");
-            var entityCollection = _service.RetrieveMultiple(new FetchExpression(fetchXml));
+            var entityCollection = _service.RetrieveMultiple(new FetchExpression(fetchXml)).Entities.Where(e => replacedAttributeIds.Contains(e.Id)).ToList();
             offlineTraceService.Trace("RetrieveMultipleEnd.");
 
             offlineTraceService.Trace("CreateMultiple Request Build Start.");
-            foreach (var item in entityCollection.Entities)
+            foreach (var item in entityCollection)
             {
                 Microsoft.Xrm.Sdk.Messages.DeleteRequest deleteRequest = new Microsoft.Xrm.Sdk.Messages.DeleteRequest
                 {
@@ -916,7 +921,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
                 requestWithResults.Requests.Add(deleteRequest);
 
                 // The batch is sent at more than 900 requests or at the last row.
-                if ((requestWithResults.Requests.Count > 900) || (item == entityCollection.Entities.Last()))
+                if ((requestWithResults.Requests.Count > 900) || (item == entityCollection.Last()))
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)_service.Execute(requestWithResults);
 

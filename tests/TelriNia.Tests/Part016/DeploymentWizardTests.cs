@@ -201,18 +201,21 @@ namespace TelriNia.Tests.Part016
         }
 
         [Fact]
-        public void AttributesRecreatesTheAttributeRowsThenDeletesThemAll()
+        public void AttributesRecreatesTheAttributeRowsThenDeletesTheOldOnes()
         {
             var host = Host.Start();
             host.Register(XElement.Parse("<register><step plugin='" + typeof(AttributeCreated).FullName + "' message='Create' entity='jp_attribute' stage='40' /></register>"), "test");
-            host.Organization.Insert(new Entity("jp_attribute") { ["jp_attributetype"] = 13 });
-            host.Organization.Insert(new Entity("jp_attribute") { ["jp_attributetype"] = 14 });
+            var first = host.Organization.Insert(new Entity("jp_attribute") { ["jp_attributetype"] = 13 });
+            var second = host.Organization.Insert(new Entity("jp_attribute") { ["jp_attributetype"] = 14 });
 
             var reply = Wizard(host, Attributes);
 
             Assert.Equal("ÁÆåÏ", Detail(reply)["ActionName"]);
             Assert.Equal(new[] { "created 13", "created 14" }, host.Trace.Where(t => t.StartsWith("created")).OrderBy(t => t));
-            Assert.Empty(host.Organization.Rows("jp_attribute"));
+            // The copies stay, with the type as an option; the rows they were made from are gone.
+            var rows = host.Organization.Rows("jp_attribute").ToList();
+            Assert.Equal(new[] { 13, 14 }, rows.Select(r => r.GetAttributeValue<OptionSetValue>("jp_attributetype").Value).OrderBy(v => v));
+            Assert.DoesNotContain(rows, r => r.Id == first || r.Id == second);
         }
     }
 }
