@@ -19,9 +19,9 @@ namespace AutoNumbering
             int mode = 0;
             string combinedValue = target.GetAttributeValue<string>(StringResolver.ResolveString(1522)).ToString();
             string[] parts = combinedValue.Split('|');
-            // Every exception below, including the ones thrown deliberately, ends in the empty
-            // catch. A throw only stops the remaining steps; updates and deletes already made are
-            // not undone.
+            // Every exception below, including the ones thrown deliberately, stops the remaining
+            // steps and reaches the caller, so the failed cleanup is reported and not taken for
+            // success.
             try
             {
                 // The value must hold exactly one '|'. For example, "3|abc" gives mode 3 and key
@@ -115,7 +115,7 @@ namespace AutoNumbering
                     throw new Exception(StringResolver.ResolveString(2842) + combinedValue + StringResolver.ResolveString(3030) + targetId);
             }
             catch
-            { }
+            { throw; }
         }
         /// <summary>
         /// Removes the entry for entryId from the XML of one settings record. Returns the success
