@@ -74,6 +74,19 @@ namespace TelriNia.Tests.Part042
         }
 
         [Fact]
+        public void OnAnOrganizationWithoutSettingsTheSetupLoadsWithTheBuiltInFieldMappingsSavedOnce()
+        {
+            var host = Host.Start();
+
+            var first = Run(host, "ConfigExtension", "all");
+            var second = Run(host, "ConfigExtension", "all");
+
+            Assert.Equal(new object[] { true, true }, new[] { first["Success"], second["Success"] });
+            Assert.Equal(new[] { 8, 8 }, new[] { ((object[])first["MappingList"]).Length, ((object[])second["MappingList"]).Length });
+            Assert.Equal("FieldMapping", host.Organization.Rows("poov_config").Single()["poov_key"]);
+        }
+
+        [Fact]
         public void TheAttributesOfAnEntityAreListed()
         {
             var host = Host.Start();

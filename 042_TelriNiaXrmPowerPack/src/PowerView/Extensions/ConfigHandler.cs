@@ -894,8 +894,8 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             }
         }
         /// <summary>
-        /// Last fallback: built-in setups and a built-in mapping list are added to the caller's
-        /// lists and saved. Failed creates are ignored.
+        /// Last fallback: built-in setups and, when no mapping is loaded, a built-in mapping list
+        /// are added to the caller's lists and saved. Failed creates are ignored.
         /// </summary>
         private static void CreateDefaultConfigFromOldSettings(List<EntityOneViewConfig> entityOneViewConfigList, List<ConfigMapping> configMappingList, IOrganizationService adminService)
         {
@@ -908,26 +908,22 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
             };
             foreach (var kvp in keyValueList)
             {
-                // Each value goes through the same JSON reader as stored setups, and only the
-                // entries that yield an object are added and saved.
-                using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(kvp.Value)))
+                // Each value is an old XML setup and goes through the same reader as old "conf-"
+                // records, and only the entries that yield an object are added and saved.
+                var oneViewConfig = GetOneOldViewConfig(kvp.Value, new Dictionary<string, AttributeMapping>(), new Dictionary<string, List<RelationshipMetadata>>(), new Dictionary<string, List<AttributeMetadata>>(), adminService);
+                if (oneViewConfig != null)
                 {
-                    var serializer = new DataContractJsonSerializer(typeof(EntityOneViewConfig));
-                    var oneViewConfig = serializer.ReadObject(stream) as EntityOneViewConfig;
-                    if (oneViewConfig != null)
+                    entityOneViewConfigList.Add(oneViewConfig);
+                    try
                     {
-                        entityOneViewConfigList.Add(oneViewConfig);
-                        try
+                        var entity = new Entity(CONFIG_ENTITY_NAME)
                         {
-                            var entity = new Entity(CONFIG_ENTITY_NAME)
-                            {
-                                [ATTRIBUTE_KEY] = kvp.Key,
-                                [ATTRIBUTE_VALUE] = kvp.Value
-                            };
-                            adminService.Create(entity);
-                        }
-                        catch { }
+                            [ATTRIBUTE_KEY] = kvp.Key,
+                            [ATTRIBUTE_VALUE] = kvp.Value
+                        };
+                        adminService.Create(entity);
                     }
+                    catch { }
                 }
             }
             var mappingString =
@@ -940,7 +936,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 var serializer = new DataContractJsonSerializer(typeof(List<ConfigMapping>));
                 defaultMappingList = serializer.ReadObject(stream) as List<ConfigMapping>;
             }
-            if (defaultMappingList != null)
+            if (defaultMappingList != null && configMappingList.Count == 0)
             {
                 // The stored value is the raw default string, so it reads back the same as this
                 // in-memory list.
