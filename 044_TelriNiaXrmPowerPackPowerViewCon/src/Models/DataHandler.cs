@@ -619,7 +619,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                                                 _parentList.Add(parentItem);
                                                 // The parent is added to the list before its
                                                 // children are parsed. If parsing throws, the parent
-                                                // stays in the list even though its record is
+                                                // is taken out of the list again as its record is
                                                 // flagged Delete.
                                                 AddChildItems(parentItem,doc.Root.Element("Items"));
 
@@ -703,6 +703,7 @@ namespace TelriNia.Xrm.PowerPack.PowerViewConfiguration.Models
                                             {
                                                 //Bad XML Deletem
                                                 config.Flag = RecordConfigFlag.Delete;                                            
+                                                _parentList.Remove(config.ParentItem);
                                             }
                                         }
                                     }
