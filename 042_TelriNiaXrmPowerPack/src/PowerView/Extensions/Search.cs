@@ -131,8 +131,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Extensions
                 };
                 // The join chain ends in a condition on OneViewIdName equal to OneViewId, so only
                 // records related to that central record come back. If RelatedEntityList is empty,
-                // GetRelatedEntityQuery returns null, and that null is what gets added here.
-                query.LinkEntities.Add(GetRelatedEntityQuery(searchQuery)); // Search for records to display in related entity
+                // GetRelatedEntityQuery returns null, and no link is added.
+                var relatedEntityQuery = GetRelatedEntityQuery(searchQuery);
+                if (relatedEntityQuery != null)
+                    query.LinkEntities.Add(relatedEntityQuery); // Search for records to display in related entity
                 query.Orders.AddRange(GetOrderQuery(searchQuery));
 
                 this.Query = query;
