@@ -15,15 +15,15 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.ACH.Models
         {}
 
         /// <summary>
-        /// Builds a nested Logs on first read and hands that same one back after, so this object
-        /// and its Instance keep separate counters and entries.
+        /// Hands back this object, so messages written through it use the tracer set here and are
+        /// counted and kept with this object's own entries.
         /// </summary>
         public Logs Instance
         {
             get {
                 if (instance == null)
                 {
-                    instance = new Logs();
+                    instance = this;
                 }
                 return instance;
             }
