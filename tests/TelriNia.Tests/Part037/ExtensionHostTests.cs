@@ -40,6 +40,19 @@ namespace TelriNia.Tests.Part037
         }
 
         [Fact]
+        public void AConfigurationWithoutItsIdFieldAnswersWithAnError()
+        {
+            var host = Host.Start();
+            var step = host.Organization.Rows("sdkmessageprocessingstep").Single(s => ((string)s["name"]).StartsWith(typeof(TelriNia.Xrm.Common.DrariVanPlugin).FullName) && ((string)s["name"]).EndsWith(Config));
+            step["configuration"] = ((string)step["configuration"]).Replace("<EntityIdField>pops_powershareconfigurationid</EntityIdField>", "");
+
+            var reply = Json.Parse(Validate(host, "{}"));
+
+            Assert.Equal(false, reply["Success"]);
+            Assert.Equal("Missing or invalid configuration values.", reply["ErrorMessage"]);
+        }
+
+        [Fact]
         public void TheExtensionRunsOnlyWhenTheQueryAsksForTheValueField()
         {
             var host = Host.Start();

@@ -328,11 +328,14 @@ namespace TelriNia.Xrm.Common
             else
             {
                 // With no rows, a synthetic row with an empty id carries the extension name and
-                // its output.
+                // its output. An id or name field the configuration leaves unnamed is left out, so
+                // its error still reaches the value field.
                 Entity ent = new Entity(m_strEntityName);
                 ent.Id = Guid.Empty;
-                ent[m_strEntityIdFieldName] = ent.Id;
-                ent[m_strNameFieldName] = strName;
+                if (m_strEntityIdFieldName != null)
+                    ent[m_strEntityIdFieldName] = ent.Id;
+                if (m_strNameFieldName != null)
+                    ent[m_strNameFieldName] = strName;
                 ent[m_strValueFieldName] = strValue;
                 colRet.Entities.Add(ent);
             }
