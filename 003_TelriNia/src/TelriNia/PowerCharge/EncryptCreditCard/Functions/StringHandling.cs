@@ -115,9 +115,9 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                     string maskComplete = "";
                     nameValue = originalString.Split('=');
                     // Only the text between the first and second '=' is kept and masked; anything
-                    // after a second '=' is dropped. The value must hold at least 4 characters,
-                    // e.g. "card=4111111111111111" becomes "card=" + MASKED + "1111".
-                    nameValue[1] = CommonStrings.MASKED + nameValue[1].Substring(nameValue[1].Length - 4, 4);
+                    // after a second '=' is dropped. A value of under 4 characters is masked whole,
+                    // a longer one keeps its last 4, e.g. "card=4111111111111111" becomes "card=" + MASKED + "1111".
+                    nameValue[1] = CommonStrings.MASKED + (nameValue[1].Length < 4 ? "" : nameValue[1].Substring(nameValue[1].Length - 4, 4));
                     maskComplete = nameValue[0] + "=" + nameValue[1];
 
                     originalString = maskComplete;
@@ -125,7 +125,7 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
                 else
                 {
                     if (!maskAll)
-                        originalString = CommonStrings.MASKED + originalString.Substring(originalString.Length - 4, 4);
+                        originalString = CommonStrings.MASKED + (originalString.Length < 4 ? "" : originalString.Substring(originalString.Length - 4, 4));
                     else
                         originalString = CommonStrings.MASKED;
                 }
