@@ -189,7 +189,7 @@ namespace CreditCardGateway
                 }
                 else
                 {
-                    strPostString = objF.fncAppendPostURL(strPostString, "trnOrderNumber", creditCard.token);
+                    strPostString = objF.fncAppendPostURL(strPostString, "customerCode", creditCard.token);
                 }
 
                 tracingService.Trace("end po_ProcessCC.fncCreatePostString(4)");
