@@ -41,14 +41,15 @@ namespace Telrinia.Xrm.PowerLastActivity.Plugins
             //get the entity based on what message is captured
             try
             {
-                // Assign carries no post image here, so the entity comes from Target. It may hold
-                // only the attributes sent with the request.
+                // Assign carries no post image here, and its Target is only a reference, so the
+                // record is read back whole.
                 if (context.MessageName.ToLower() == "assign")
                 {
                     //Build Entity from inputParameters
-                    if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
+                    if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is EntityReference)
                     {
-                        postImage = (Entity)context.InputParameters["Target"];
+                        EntityReference assignTarget = (EntityReference)context.InputParameters["Target"];
+                        postImage = service.Retrieve(assignTarget.LogicalName, assignTarget.Id, new ColumnSet(true));
                     }
                 }
                 else if (context.PostEntityImages.Contains("PostImage") && context.PostEntityImages["PostImage"] != null)
