@@ -66,6 +66,11 @@ namespace TelriNia.Tests.Part010
 
             Assert.Equal("", related["ErrorMessage"]);
             Assert.Equal("a.pdf", ((System.Collections.Generic.Dictionary<string, object>)((object[])related["EmailAttachments"]).Single())["Name"]);
+
+            // CloudRegistration with the attachment's own id lists it from its note-linked record.
+            var own = Run(host, "DrariVanEntities", "RetriveUseCloud=1&CloudRegistration=" + file);
+            attachment = (System.Collections.Generic.Dictionary<string, object>)((object[])own["EmailAttachments"]).Single();
+            Assert.Equal(new object[] { "a.pdf", "https://files/a.pdf", 12, "2024-01-31" }, new[] { attachment["Name"], attachment["URL"], attachment["Filesize"], attachment["CreatedOn"] });
         }
 
         [Fact]

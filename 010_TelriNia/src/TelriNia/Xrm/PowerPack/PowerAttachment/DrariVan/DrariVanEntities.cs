@@ -450,10 +450,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                     else if (string.IsNullOrEmpty(useCloud))
                     {
 
-                        emailAttachment.Name = e.Attributes.Contains("filename") ? ((AliasedValue)e.Attributes["filename"]).Value.ToString() : "";
-                        emailAttachment.URL = e.Attributes.Contains("cwp_url") ? ((AliasedValue)e.Attributes["cwp_url"]).Value.ToString() : "";
-                        if (e.Attributes.Contains("cwp_filesize")) { int.TryParse(((AliasedValue)e.Attributes["cwp_filesize"]).Value.ToString(), out filesize); }
-                        emailAttachment.CreatedOn = e.Attributes.Contains("createdon") && e["createdon"] != null ? ((System.DateTime)((AliasedValue)e["createdon"]).Value).ToString("yyyy-MM-dd") : string.Empty;
+                        emailAttachment.Name = e.Attributes.Contains("cwp_name") ? e.Attributes["cwp_name"].ToString() : "";
+                        emailAttachment.URL = e.Attributes.Contains("cwp_url") ? e.Attributes["cwp_url"].ToString() : "";
+                        if (e.Attributes.Contains("cwp_filesize")) { int.TryParse(e.Attributes["cwp_filesize"].ToString(), out filesize); }
+                        emailAttachment.CreatedOn = e.Attributes.Contains("createdon") && e["createdon"] != null ? ((System.DateTime)e["createdon"]).ToString("yyyy-MM-dd") : string.Empty;
                     }
                     emailAttachment.Filesize = filesize;
                     _emailAttachments.Add(emailAttachment);
