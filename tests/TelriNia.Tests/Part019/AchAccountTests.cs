@@ -3,6 +3,8 @@ using System.Linq;
 using CrmHost;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Enums;
+using TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Helpers;
 using Xunit;
 
 namespace TelriNia.Tests.Part019
@@ -97,6 +99,18 @@ namespace TelriNia.Tests.Part019
 
             Assert.Contains(host.Trace, t => t.StartsWith("Exception caught while logging ACHEntity: The given key") && t.Contains("not present"));
             Assert.Empty(host.Organization.Rows("new_logs"));
+        }
+
+        // The Common library reads the gateway from its stored setting, or the first time from the gateway record.
+        [Theory]
+        [InlineData("cr5c7_payment_gateway", "braintree")]
+        [InlineData("cr5c7_payment_gateway_braintreegateway", "on")]
+        public void TheBrainTreeGatewayIsASupportedSetting(string name, string value)
+        {
+            var host = Start();
+            host.Organization.Insert(new Entity("cr5c7_configuration") { ["cr5c7_name"] = name, ["cr5c7_value"] = value });
+
+            Assert.Equal(SupportedGatewaysEnum.BrainTree, Util.Instance.RetrieveDefaultGatewayValue(host.Service));
         }
     }
 }

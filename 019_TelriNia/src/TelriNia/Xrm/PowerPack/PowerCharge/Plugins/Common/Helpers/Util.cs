@@ -154,6 +154,10 @@ namespace TelriNia.Xrm.PowerPack.PowerCharge.Plugins.Common.Helpers
                 case "bambora":
                     gateway = SupportedGatewaysEnum.BeanStream;
                     break;
+                case "braintree":
+                case "braintreegateway":
+                    gateway = SupportedGatewaysEnum.BrainTree;
+                    break;
                 case "eprocessingnetwork":
                 case "epn":
                     gateway = SupportedGatewaysEnum.ePN;
