@@ -119,10 +119,10 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
                             var existingRegardingRef = preImage.Contains(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding)
                                 ? preImage.GetAttributeValue<EntityReference>(PowerScore.PowerScoreSetting.Schema.Attributes.Regarding) : null;
 
-                            // The campaign is read from the pre-image, not from the target, and is
-                            // kept in a member field for ExecutePowerScoreWebFormRule.
-                            campaignRef = preImage.Contains(Campaign.Schema.Attributes.name)
-                                ? preImage.GetAttributeValue<EntityReference>(Campaign.Schema.Attributes.name) : null;
+                            // The campaign is read from the target, as a Create has no pre-image, and
+                            // is kept in a member field for ExecutePowerScoreWebFormRule.
+                            campaignRef = quickFormAction.Contains(Campaign.Schema.Attributes.name)
+                                ? quickFormAction.GetAttributeValue<EntityReference>(Campaign.Schema.Attributes.name) : null;
 
                             // If the pre-image already has a regarding lead or contact, the submission
                             // is treated as already attributed and no rules run.
@@ -225,7 +225,7 @@ namespace TelriNia.Xrm.PowerPack.PowerScore.Plugins
 
                             // The campaign name in the rule is compared exactly and
                             // case-sensitively against the campaign reference name from the
-                            // pre-image. With no campaign, the title is empty, so this rule never
+                            // target. With no campaign, the title is empty, so this rule never
                             // scores.
                             case Rule.SubmittedSpecificWebForm:
                                 if (!string.IsNullOrEmpty(title))
