@@ -42,6 +42,10 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             _templateViewModel = new TemplateViewModel();
             RootBorder.DataContext = _templateViewModel;
 
+            _readingPaneViewModel = new ReadingPaneViewModel(new ConfigurationEntity { EntityName = "ppp_configuration", PrimaryKey = "ppp_configurationid", POName = "ppp_name", PONameValue = "ReadingPane", POValue = "ppp_value" });
+            _readingPaneViewModel.ViewModelMessage += readingPaneViewModel_ViewModelMessage;
+            _rowMouseClickManager = new MouseClickManager(ResultsGrid, 300);
+
         }
 
         private void Template_Loaded(object sender, RoutedEventArgs e)
