@@ -192,7 +192,8 @@ namespace TelriNia.Xrm.Common
             string strName = null;
             try
             {
-                // All four field names are required, since AddOutputValue writes to them.
+                // All four field names are required. AddOutputValue leaves out an unnamed id or name
+                // field, so this error still comes back in the value field if the configuration names it.
                 if (m_strEntityName == null || m_strEntityIdFieldName == null || m_strNameFieldName == null || m_strValueFieldName == null)
                     throw new DrariVanException("Missing or invalid configuration values.");
 
@@ -288,8 +289,10 @@ namespace TelriNia.Xrm.Common
             {
                 Entity ent = new Entity(m_strEntityName);
                 ent.Id = Guid.Empty;
-                ent[m_strEntityIdFieldName] = ent.Id;
-                ent[m_strNameFieldName] = strName;
+                if (m_strEntityIdFieldName != null)
+                    ent[m_strEntityIdFieldName] = ent.Id;
+                if (m_strNameFieldName != null)
+                    ent[m_strNameFieldName] = strName;
                 ent[m_strValueFieldName] = strValue;
                 entities.Entities.Add(ent);
             } // else
