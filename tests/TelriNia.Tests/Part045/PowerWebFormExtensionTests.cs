@@ -154,6 +154,19 @@ namespace TelriNia.Tests.Part045
         }
 
         [Fact]
+        public void DispatcherReportsAConfigurationWithoutItsIdField()
+        {
+            var host = Start();
+            var step = host.Organization.Rows("sdkmessageprocessingstep").Single(s => ((string)s["name"]).StartsWith(typeof(DrariVanAction).FullName));
+            step["configuration"] = ((string)step["configuration"]).Replace("<entityIdField>pp_portalsettingid</entityIdField>", "");
+
+            var reply = Json.Parse(Run(host, "WFToken", ""));
+
+            Assert.Equal(false, reply["Success"]);
+            Assert.Equal("Failed to provide entity name, ID field name, or name / value field name", reply["ErrorMessage"]);
+        }
+
+        [Fact]
         public void DispatcherPassesOtherQueriesThrough()
         {
             var host = Start();

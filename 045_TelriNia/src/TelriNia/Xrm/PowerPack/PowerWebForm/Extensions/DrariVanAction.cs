@@ -249,10 +249,15 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions {
 				collLabels = new EntityCollection();
 				Entity enLabel = new Entity(m_strEntityName);
 				// Guid.Empty marks the record as synthetic, and the id field repeats it so callers
-				// reading that column get the same value.
+				// reading that column get the same value. An id or name field the configuration
+				// leaves unnamed is left out, so its error still reaches the value field.
 				enLabel.Id = Guid.Empty;
-				enLabel[m_strEntityIdFieldName] = enLabel.Id;
-				enLabel[m_strNameFieldName] = strName;
+				if (m_strEntityIdFieldName != null) {
+					enLabel[m_strEntityIdFieldName] = enLabel.Id;
+				}
+				if (m_strNameFieldName != null) {
+					enLabel[m_strNameFieldName] = strName;
+				}
 				enLabel[m_strValueFieldName] = strValue;
 				collLabels.Entities.Add(enLabel);
 				ctx.OutputParameters["BusinessEntityCollection"] = collLabels;
