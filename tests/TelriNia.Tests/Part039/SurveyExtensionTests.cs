@@ -53,6 +53,15 @@ namespace TelriNia.Tests.Part039
             Assert.Empty(host.Organization.Rows("pps_actionexpression"));
             Assert.Equal(true, delete["Success"]);
             Assert.Empty(host.Organization.Rows("pps_answer"));
+
+            // A question saved with an answer to delete keeps its own id for the reply and its expressions.
+            var saved = host.Organization.Insert(new Entity("pps_question"));
+            var dropped = host.Organization.Insert(new Entity("pps_answer"));
+            var reply = Json.Parse(Run(host, "DesignerExtension", "delete2/pps_dt/%%set clause{\"Id\":\"" + saved + "\",\"DeleteAnswers\":[\"" + dropped + "\"],\"ActionExpressions\":[{\"Operator\":\"equals\"}]}"));
+
+            Assert.Equal(saved.ToString(), reply["ItemId"]);
+            Assert.Empty(host.Organization.Rows("pps_answer"));
+            Assert.Equal(saved, ((EntityReference)host.Organization.Rows("pps_actionexpression").Single()["powersurvey_surveyquestion"]).Id);
         }
 
         [Fact]

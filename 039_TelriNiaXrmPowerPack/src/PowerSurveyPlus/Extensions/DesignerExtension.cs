@@ -827,12 +827,15 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
             if (question.DeleteAnswers != null && question.DeleteAnswers.Count > 0)
             {
                 // Deletions run after saves, so errorMessage and success end up reflecting the
-                // last delete.
+                // last delete. DeleteEntity sets itemId to the deleted answer, so the question's id
+                // is put back for the reply and the expressions below.
+                Guid questionId = itemId;
                 List<DeletionRequest> deletions = GetBatchDelete("pps_answer", question.DeleteAnswers);
                 foreach (DeletionRequest deletion in deletions)
                 {
-                    itemId = DeleteEntity(deletion, ref success, ref errorMessage, svc);
+                    DeleteEntity(deletion, ref success, ref errorMessage, svc);
                 }
+                itemId = questionId;
             }
             // Expressions are saved last; errors there overwrite the result of the question save.
             if (question.ActionExpressions != null && question.ActionExpressions.Count > 0)
