@@ -219,10 +219,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Extensions
                     IsSentToPush = true;
                 }
 
-                // An expression is sent only if it has at least one reference and its Question id
-                // string is in validQuestionIDs. The check always uses Question, even when the
-                // reference copied was a Page or a Section.
-                if (IsSentToPush == true && validQuestionIDs.Contains(push_exp.Question.ToString()))
+                // An expression is sent only if it has at least one reference and the id string of
+                // the reference copied (Question, Page or Section) is in validQuestionIDs.
+                if (IsSentToPush == true && (validQuestionIDs.Contains(push_exp.Question.ToString()) || validQuestionIDs.Contains(push_exp.Page.ToString()) || validQuestionIDs.Contains(push_exp.Section.ToString())))
                 {
                     // As with answers, the id is recorded before the push, so the returned list
                     // also includes expressions whose push failed.
