@@ -394,13 +394,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                                         string response = userResponse.UserResponseText;
                                                         string scorevalue = scoredResponse.ScoreValue;
 
-                                                        // "Text Box" and "Date" answers are parsed as
-                                                        // decimals too. Text that is not numeric throws.
-                                                        decimal response_decimal = Convert.ToDecimal(response);
+                                                        // "Text Box" and "Date" answers are compared as
+                                                        // decimals when both sides are numbers, else as
+                                                        // trimmed text, as for "Choice".
+                                                        decimal response_decimal, scorevalue_decimal;
 
-                                                        var scorevalue_decimal = Convert.ToDecimal(scorevalue);
-
-                                                        if (response_decimal == scorevalue_decimal)
+                                                        if (decimal.TryParse(response, out response_decimal) && decimal.TryParse(scorevalue, out scorevalue_decimal) ? response_decimal == scorevalue_decimal : string.Compare(scorevalue.Trim(), response.Trim(), false) == 0)
                                                         {
                                                             userResponse.Score = scoredResponse.ConfiguredScore;
                                                         }
@@ -449,10 +448,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
                                                         string response = userResponse.UserResponseText;
                                                         string scorevalue = scoredResponse.ScoreValue;
 
-                                                        decimal response_decimal = Convert.ToDecimal(response);
-                                                        var scorevalue_decimal = Convert.ToDecimal(scorevalue);
+                                                        decimal response_decimal, scorevalue_decimal;
 
-                                                        if (response_decimal != scorevalue_decimal)
+                                                        if (decimal.TryParse(response, out response_decimal) && decimal.TryParse(scorevalue, out scorevalue_decimal) ? response_decimal != scorevalue_decimal : string.Compare(scorevalue.Trim(), response.Trim(), false) != 0)
                                                         {
                                                             userResponse.Score = scoredResponse.ConfiguredScore;
                                                         }
@@ -526,7 +524,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSurveyPlus.Operations
 
                                                 // This case and the three ordered cases after it
                                                 // cover the same three type groups as "does not
-                                                // equal", with the same parsing.
+                                                // equal", but parse every answer as a decimal.
                                                 case "is greater than":
 
                                                     if (userResponse.Type == "Text Box" || userResponse.Type == "Date" || userResponse.Type == "Number")

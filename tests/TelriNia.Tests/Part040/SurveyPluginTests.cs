@@ -68,19 +68,19 @@ namespace TelriNia.Tests.Part040
         public void ScoreGradesTheAnswersOfAResponse()
         {
             var host = Host.Start();
-            Guid response = Guid.NewGuid(), profile = Guid.NewGuid(), colour = Guid.NewGuid(), size = Guid.NewGuid(), comment = Guid.NewGuid(), photo = Guid.NewGuid();
+            Guid response = Guid.NewGuid(), profile = Guid.NewGuid(), colour = Guid.NewGuid(), size = Guid.NewGuid(), comment = Guid.NewGuid(), photo = Guid.NewGuid(), city = Guid.NewGuid(), town = Guid.NewGuid();
             Guid Answer(Guid question, string text, string type = "Choice") => host.Organization.Insert(new Entity("pps_userresponse")
             {
                 ["pps_autonumberid"] = new EntityReference("pps_publishedquestionnaire", response), ["pps_questionid"] = new EntityReference("pps_question", question),
                 ["pps_questionname"] = "Q", ["pps_questiontype"] = type, ["pps_sectionindex"] = 0, ["pps_responsespacetext"] = text,
             });
-            void Rule(Guid question, string value, int score, int type = 1)
+            void Rule(Guid question, string value, int score, int type = 1, string op = "equals")
             {
                 var rule = new Entity("pps_surveyquestionpair")
                 {
                     ["pps_compositesurveycompositepublishedquestionnaire"] = new EntityReference("pps_surveycompositepublishedquestionnaire", profile),
                     ["pps_questionid"] = new EntityReference("pps_question", question), ["pps_variablename"] = "v", ["pps_questionscore"] = score, ["pps_questiontype"] = new OptionSetValue(type),
-                    ["pps_requiredcorrect"] = 0, ["pps_scoreoperator"] = "equals", ["pps_scorevalue"] = value,
+                    ["pps_requiredcorrect"] = 0, ["pps_scoreoperator"] = op, ["pps_scorevalue"] = value,
                 };
                 host.Organization.Insert(rule);
             }
@@ -89,6 +89,11 @@ namespace TelriNia.Tests.Part040
             var unscored = Answer(comment, "Nice");
             Rule(colour, "Blue", 5);
             Rule(size, "Large", 3);
+            // Text-box answers that are not numbers are compared as text.
+            var named = Answer(city, "Paris", "Text Box");
+            var other = Answer(town, "Rome", "Text Box");
+            Rule(city, "Paris", 2, 6);
+            Rule(town, "Paris", 1, 6, "does not equal");
             // An image question scores by its correct options.
             var picked = Answer(photo, "cat.png", "Image");
             Rule(photo, null, 4, 10);
@@ -102,7 +107,9 @@ namespace TelriNia.Tests.Part040
 
             var scored = host.Organization.Find("pps_publishedquestionnaire", response);
             Assert.Equal(true, scored["pps_scored"]);
-            Assert.Equal(9, scored["pps_questionscore"]);
+            Assert.Equal(12, scored["pps_questionscore"]);
+            Assert.Equal(2, host.Organization.Find("pps_userresponse", named)["pps_questionscore"]);
+            Assert.Equal(1, host.Organization.Find("pps_userresponse", other)["pps_questionscore"]);
             Assert.Equal(5, host.Organization.Find("pps_userresponse", right)["pps_questionscore"]);
             Assert.Equal(4, host.Organization.Find("pps_userresponse", picked)["pps_questionscore"]);
             Assert.Equal(0, host.Organization.Find("pps_userresponse", wrong)["pps_questionscore"]);
