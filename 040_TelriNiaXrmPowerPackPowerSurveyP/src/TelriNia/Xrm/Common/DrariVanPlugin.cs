@@ -340,10 +340,13 @@ namespace TelriNia.Xrm.Common
 
             Entity ent = new Entity(m_strEntityName);
             // new Guid() is the all-zero Guid, not a random one, so every built record shares that
-            // id.
+            // id. An id or name field the configuration leaves unnamed is left out, so its error
+            // still reaches the value field.
             ent.Id = new Guid();
-            ent[m_strEntityIdFieldName] = ent.Id;
-            ent[m_strNameFieldName] = strName;
+            if (m_strEntityIdFieldName != null)
+                ent[m_strEntityIdFieldName] = ent.Id;
+            if (m_strNameFieldName != null)
+                ent[m_strNameFieldName] = strName;
             ent[m_strValueFieldName] = strValue;
             ec.Entities.Add(ent);
             }
