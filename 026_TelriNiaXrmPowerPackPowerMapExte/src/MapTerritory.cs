@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
@@ -90,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             QueryExpression qryTerr = new QueryExpression("poc_mapterritory");
             qryTerr.ColumnSet = new ColumnSet(territory_cols);
             FilterExpression fltAllUsers = new FilterExpression(LogicalOperator.And);
-            fltAllUsers.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, "dfc9710f-4b8d-e311-97bc-6c3be5a8b200"));
+            fltAllUsers.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, ((WhoAmIResponse)svc.Execute(new WhoAmIRequest())).OrganizationId));
             // Keeps only the territories created by the calling user. The creator can always
             // delete, so CanDelete is forced to true.
             fltAllUsers.AddCondition(new ConditionExpression("createdby", ConditionOperator.EqualUserId));
@@ -113,7 +114,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             QueryExpression qryTerr = new QueryExpression("poc_mapterritory");
             qryTerr.ColumnSet = new ColumnSet(territory_cols);
             FilterExpression fltAllTeams = new FilterExpression(LogicalOperator.And);
-            fltAllTeams.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, "dfc9710f-4b8d-e311-97bc-6c3be5a8b200"));
+            fltAllTeams.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, ((WhoAmIResponse)svc.Execute(new WhoAmIRequest())).OrganizationId));
             qryTerr.Criteria = fltAllTeams;
 
             // add link-entity systemuserprincipals
@@ -154,7 +155,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMap.Extensions
             QueryExpression qryTerr = new QueryExpression("poc_mapterritory");
             qryTerr.ColumnSet = new ColumnSet(territory_cols);
             FilterExpression fltAllTeams = new FilterExpression(LogicalOperator.And);
-            fltAllTeams.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, "dfc9710f-4b8d-e311-97bc-6c3be5a8b200"));
+            fltAllTeams.AddCondition(new ConditionExpression("poc_organization", ConditionOperator.Equal, ((WhoAmIResponse)svc.Execute(new WhoAmIRequest())).OrganizationId));
             qryTerr.Criteria = fltAllTeams;
 
             // add link-entity systemuserprincipals
