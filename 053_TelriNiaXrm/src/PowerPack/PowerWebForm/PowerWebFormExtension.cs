@@ -1544,8 +1544,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
 
         /// <summary>
         /// This sets FieldType on fields whose target matches an attribute, and normalises their
-        /// values. Errors are traced and swallowed, so the affected fields keep an unset type and
-        /// are skipped when the record is built.
+        /// values. Errors are traced and rethrown.
         /// </summary>
         private void FormFieldsMetadataConverter(string entityname, ref List<FormField> formFields, ref bool hasOwnerAttribute, IOrganizationService service, ITracingService tracer)
         {
@@ -1695,6 +1694,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm
             catch (Exception e)
             {
                 tracer.Trace("Error converting metadata!", new object[] { e.ToString() });
+                throw;
             }
 
 
