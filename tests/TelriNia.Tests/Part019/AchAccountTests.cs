@@ -71,7 +71,11 @@ namespace TelriNia.Tests.Part019
             Assert.All(rows, r => Assert.Equal(description, r["paam_name"]));
             Assert.Equal(logs > 0, rows.Any(r => ((string)r["paam_loginformation"]).StartsWith("Fatal error during the plugin execution: ") && Refused((string)r["paam_loginformation"])));
             Assert.DoesNotContain(host.Trace, t => t.StartsWith("Unable to get the Plugin Logs"));
-            Assert.False(host.Organization.Find("pa_ach_transaction", id).Contains("renvinor_status"));
+            var saved = host.Organization.Find("pa_ach_transaction", id);
+            Assert.False(saved.Contains("renvinor_status"));
+            // The refusal is saved on the transaction as an Error, not left Open as if pending.
+            Assert.Equal(936710002, saved.GetAttributeValue<OptionSetValue>("statuscode").Value);
+            Assert.True(Refused(saved.GetAttributeValue<string>("paam_exceptionmessagefromgateway")));
             NoKeyRows(host);
         }
 

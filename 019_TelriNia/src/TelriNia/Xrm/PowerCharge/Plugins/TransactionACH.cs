@@ -76,9 +76,14 @@ namespace TelriNia.Xrm.PowerCharge.Plugins
       }
       catch (Exception thrown)
       {
-        // The exception is logged, not rethrown, so the CRM create still succeeds and the finally
-        // block can still write the log records.
+        // The exception is logged and saved on the record as an Error status, not rethrown, so the
+        // CRM create still succeeds and the finally block can still write the log records.
         logger.Forced("Fatal error during the plugin execution: " + thrown.ToString());
+        Entity failed = new Entity(transaction.LogicalName, transaction.Id);
+        failed["paam_exceptionmessagefromgateway"] = "Fatal error during the plugin execution: " + thrown.Message;
+        failed["paam_verifiedstatus"] = new OptionSetValue(1);
+        failed["statuscode"] = new OptionSetValue((int)TransactionStatusCode.CompletedOtherFailure);
+        service.Update(failed);
       }
       finally
       {
