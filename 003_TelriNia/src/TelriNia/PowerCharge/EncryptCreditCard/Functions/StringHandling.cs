@@ -181,13 +181,11 @@ namespace TelriNia.PowerCharge.EncryptCreditCard.Functions
         /// </returns>
         public string RemoveQuotes(string withQuotes)
         {
-            // Substring(0, 1) throws on an empty string, and a null input throws too; a lone quote
-            // is stripped by this first check and leaves an empty string, so the ending check then
-            // throws as well.
-            if (withQuotes.Substring(0, 1) == ((char)34).ToString()) //remove preceding quotation
+            // A null input throws; an empty string, or a lone quote once stripped, is returned empty.
+            if (withQuotes.Length > 0 && withQuotes.Substring(0, 1) == ((char)34).ToString()) //remove preceding quotation
                 withQuotes = withQuotes.Remove(0, 1);
 
-            if (withQuotes.Substring(withQuotes.Length - 1, 1) == ((char)34).ToString()) //remove ending quotation
+            if (withQuotes.Length > 0 && withQuotes.Substring(withQuotes.Length - 1, 1) == ((char)34).ToString()) //remove ending quotation
                 withQuotes = withQuotes.Remove(withQuotes.Length - 1, 1);
 
             return withQuotes;
