@@ -59,10 +59,10 @@ namespace TelriNia.PowerCharge.ProcessCreditCard.Functions
 
         public string RemoveQuotes(string withQuotes)
         {
-            if (withQuotes.Substring(0, 1) == '"'.ToString())
+            if (withQuotes.Length > 0 && withQuotes.Substring(0, 1) == '"'.ToString())
                 withQuotes = withQuotes.Remove(0, 1);
 
-            if (withQuotes.Substring(withQuotes.Length - 1, 1) == '"'.ToString())
+            if (withQuotes.Length > 0 && withQuotes.Substring(withQuotes.Length - 1, 1) == '"'.ToString())
                 withQuotes = withQuotes.Remove(withQuotes.Length - 1, 1);
 
             return withQuotes;
