@@ -574,7 +574,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
                     foreach (ExecuteMultipleResponseItem responseItem in responseWithResults.Responses)
                     {
-                        if (responseItem.Fault != null) { }
+                        if (responseItem.Fault != null) throw new InvalidPluginExecutionException(responseItem.Fault.Message);
                     }
                     // The collection is cleared and reused for the next batch.
                     requestWithResults.Requests.Clear();
@@ -872,7 +872,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAutoNumber.Plugins.DeploymentWizard
 
                     foreach (ExecuteMultipleResponseItem responseItem in responseWithResults.Responses)
                     {
-                        if (responseItem.Fault != null) { }
+                        if (responseItem.Fault != null) throw new InvalidPluginExecutionException(responseItem.Fault.Message);
                     }
                     requestWithResults.Requests.Clear();
                 }

@@ -150,6 +150,14 @@ namespace TelriNia.Tests.Part016
             var second = Setting(host, Second, Cloud(41, new List<string>()));
             Definition(host);
             Assert.Equal(second.ToString(), Detail(Wizard(host, Recreate))["CofigurationId"]);
+
+            // The server refuses a copy: the run says so and does not pass on to the next stage.
+            host = Host.Start();
+            host.Register(XElement.Parse("<register><step plugin='" + typeof(Refused).FullName + "' message='Create' entity='jp_autonumber' stage='20' /></register>"), "test");
+            Definition(host);
+            reply = Wizard(host, Recreate);
+            Assert.Equal(Recreate, Detail(reply)["ActionName"]);
+            Assert.StartsWith(" Please check ", (string)reply["Message"]);
         }
 
         [Fact]
@@ -200,6 +208,12 @@ namespace TelriNia.Tests.Part016
             }
         }
 
+        /// <summary>Stands for a plug-in of the organization that refuses the record.</summary>
+        public class Refused : IPlugin
+        {
+            public void Execute(IServiceProvider provider) => throw new InvalidPluginExecutionException("Refused.");
+        }
+
         [Fact]
         public void AttributesRecreatesTheAttributeRowsThenDeletesTheOldOnes()
         {
@@ -216,6 +230,14 @@ namespace TelriNia.Tests.Part016
             var rows = host.Organization.Rows("jp_attribute").ToList();
             Assert.Equal(new[] { 13, 14 }, rows.Select(r => r.GetAttributeValue<OptionSetValue>("jp_attributetype").Value).OrderBy(v => v));
             Assert.DoesNotContain(rows, r => r.Id == first || r.Id == second);
+
+            // The server refuses a copy: the row it was to replace stays, and the run says so.
+            host = Host.Start();
+            host.Register(XElement.Parse("<register><step plugin='" + typeof(Refused).FullName + "' message='Create' entity='jp_attribute' stage='20' /></register>"), "test");
+            first = host.Organization.Insert(new Entity("jp_attribute") { ["jp_attributetype"] = 13 });
+            reply = Wizard(host, Attributes);
+            Assert.Equal(first, Assert.Single(host.Organization.Rows("jp_attribute")).Id);
+            Assert.StartsWith(" Please check ", (string)reply["Message"]);
         }
     }
 }
