@@ -60,12 +60,16 @@ namespace TelriNia.Tests.Part010
 
             // A quote with an activity: the attachments that carry a note are listed from the related-attachments fetch.
             var quote = host.Organization.Insert(new Entity("quote"));
-            host.Organization.Insert(new Entity("activitypointer") { ["regardingobjectid"] = new EntityReference("quote", quote) });
+            var activity = Guid.NewGuid();
+            host.Organization.Insert(new Entity("activitypointer", activity) { ["activityid"] = activity, ["regardingobjectid"] = new EntityReference("quote", quote) });
             host.Organization.Insert(new Entity("annotation") { ["objectid"] = new EntityReference("cwp_attachment", file), ["mimetype"] = "application/pdf" });
+            // An attachment created by the quote's activity is listed too.
+            var fromActivity = host.Organization.Insert(new Entity("cwp_attachment") { ["cwp_name"] = "b.pdf", ["cwp_createdbyemail"] = activity.ToString() });
+            host.Organization.Insert(new Entity("annotation") { ["objectid"] = new EntityReference("cwp_attachment", fromActivity), ["mimetype"] = "application/pdf" });
             var related = Run(host, "DrariVanEntities", "RetriveUseCloud=1&CloudRegistration=" + quote);
 
             Assert.Equal("", related["ErrorMessage"]);
-            Assert.Equal("a.pdf", ((System.Collections.Generic.Dictionary<string, object>)((object[])related["EmailAttachments"]).Single())["Name"]);
+            Assert.Equal(new[] { "a.pdf", "b.pdf" }, ((object[])related["EmailAttachments"]).Select(a => (string)((System.Collections.Generic.Dictionary<string, object>)a)["Name"]).OrderBy(n => n));
 
             // CloudRegistration with the attachment's own id lists it from its note-linked record.
             var own = Run(host, "DrariVanEntities", "RetriveUseCloud=1&CloudRegistration=" + file);

@@ -475,7 +475,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
 									<filter>
 											<condition attribute='quoteid' operator='eq' value='" + SecurityElement.Escape(recordId) + @"'/>
 									</filter>
-									<link-entity name='activitypointer' from='regardingobjectid' to='quoteid' link-type='inner'>
+									<link-entity name='activitypointer' from='regardingobjectid' to='quoteid' link-type='inner' alias='ap'>
 										<all-attributes/>
 									</link-entity>
 									</entity>
@@ -489,7 +489,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.DrariVan
                 _UserMailIds = _UserMailIds + "<condition attribute='cwp_createdbyemail' operator='null' />";
                 foreach (Entity u in _UserCollection.Entities)
                 {
-                    _UserMailIds = _UserMailIds + "<condition attribute='cwp_createdbyemail' operator='eq' value='" + u.Id.ToString() + "' />";
+                    _UserMailIds = _UserMailIds + "<condition attribute='cwp_createdbyemail' operator='eq' value='" + u.GetAttributeValue<AliasedValue>("ap.activityid").Value.ToString() + "' />";
                 }
                 _UserMailIds = _UserMailIds + "</filter >";
             }
