@@ -454,11 +454,14 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessNotesQueue
 				  <entity name='" + PowerAttachmentConfigurationEntityName + @"'>
 					<attribute name='popat_name' />
 					<attribute name='popat_supportedextensions' />
+					<filter>
+					<condition attribute='popat_supportedextensions' operator='not-null' />
+					</filter>
 				  </entity>
 				</fetch>";
                 EntityCollection result = service.RetrieveMultiple(new FetchExpression(fetch));
-                // Only the first returned configuration row is used; a missing
-                // popat_supportedextensions gives an empty string, while a query error gives null.
+                // The first configuration row that holds popat_supportedextensions is used; none
+                // gives an empty string, while a query error gives null.
                 if (result != null && result.Entities.Count > 0 && result.Entities[0].Attributes.Contains("popat_supportedextensions"))
                 {
                     retString = result.Entities[0].Attributes["popat_supportedextensions"].ToString();
