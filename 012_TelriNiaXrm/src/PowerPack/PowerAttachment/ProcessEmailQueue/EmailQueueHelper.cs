@@ -282,8 +282,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         }
 
         /// <summary>
-        /// Reads popat_supportedextensions from the first configuration record returned. Returns
-        /// empty when the attribute is absent and null when the query throws.
+        /// Reads popat_supportedextensions from the first configuration record that holds it.
+        /// Returns empty when no record holds it and null when the query throws.
         /// </summary>
         public static string GetSupportedExtensions(IOrganizationService service)
         {
@@ -291,7 +291,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             string supportedExtensions = string.Empty;
             try
             {
-                string fetchXml = "<fetch version=\"1.0\"  output-format=\"xml-platform\"  mapping=\"logical\" distinct=\"false\"><entity name=\"" + entityName + @"""><all-attributes /></entity></fetch>";				
+                string fetchXml = "<fetch version=\"1.0\"  output-format=\"xml-platform\"  mapping=\"logical\" distinct=\"false\"><entity name=\"" + entityName + @"""><all-attributes /><filter><condition attribute=""popat_supportedextensions"" operator=""not-null"" /></filter></entity></fetch>";				
                 EntityCollection configCollection = service.RetrieveMultiple(new FetchExpression(fetchXml));
                 if (configCollection != null && configCollection.Entities.Count > 0 && configCollection.Entities[0].Attributes.Contains("popat_supportedextensions"))
                 {
@@ -426,8 +426,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         #region Email Attachment and File Size
         /// <summary>
         /// Returns (max size, total size, attachments) in attachmentnumber order. Any error is
-        /// swallowed and yields whatever was gathered so far. The static size fields are always
-        /// overwritten with these results.
+        /// thrown to the caller. The static size fields are overwritten with these results.
         /// </summary>
         public static Tuple<int, int, List<ActivityAttachment>> GetAttachmentsDetailforEmail(IOrganizationService service, ITracingService tracer,
             string EmailID)
@@ -445,8 +444,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     Query = new FetchExpression(emailAttachmentFetch)
                 };
                 EntityCollection emailAttachmentCollection = ((RetrieveMultipleResponse)service.Execute(fetchRequest)).EntityCollection;
-                // A null collection would throw here, before the null check below, and end in the
-                // empty catch.
+                // A null collection would throw here, before the null check below, and is thrown
+                // to the caller.
                 if (emailAttachmentCollection.Entities.Count == 0)
                 {
                     if (_doTrace)
@@ -461,18 +460,18 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                         ActivityAttachment act = new ActivityAttachment();
                         act.ActivityAttachmentId = attachment.Id;
                         act.ObjectId = attachment.GetAttributeValue<EntityReference>("objectid");
-                        act.FileName = attachment.GetAttributeValue<string>("filename");
+                        act.FileName = attachment.GetAttributeValue<string>("filename") ?? string.Empty;
                         act.FileSize = attachment.GetAttributeValue<int>("filesize");
                         activityAttachment.Add(act);
 
                         string extension = string.Empty;
-                        // For "report.pdf", GetExtension gives ".pdf" and Substring(1) gives
-                        // "pdf". A name ending in "." gives an empty extension. A null filename
-                        // throws, and the attachment already added stays in the list.
+                        // For "report.pdf", GetExtension gives ".pdf" and TrimStart('.') gives
+                        // "pdf". A name ending in "." gives an empty extension, and so does a null
+                        // filename, which is taken as empty.
                         if (act.FileName.Contains('.') && act.FileName.Length > 2)
                         {
                             extension = System.IO.Path.GetExtension(act.FileName);
-                            act.Extension = extension.Substring(1);
+                            act.Extension = extension.TrimStart('.');
                         }
                         else if (!act.FileName.Contains('.'))                        
                             act.Extension = string.Empty;                        
@@ -505,6 +504,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             }
             catch (Exception)
             {
+                throw;
             }
             _minFileSizeInEmail = minFileSize;
             _maxFileSizeInEmail = maxFileSize;
