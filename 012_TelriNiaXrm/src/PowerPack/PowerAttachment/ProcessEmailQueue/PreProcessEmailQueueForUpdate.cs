@@ -120,6 +120,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 catch (Exception)
                 {
                     tracermodule.Trace("CAN'T GET ATTACHMENT FOR EMAIL WHERE NAME= " + _currentEmailRecord.RowID);
+                    throw;
                 }
                
                 
