@@ -119,7 +119,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
                                 feature.SetProperty(param.Key, param.Value);
                             }
                         }
-                        openEntity.Invoke("apply", entityName, entityId, feature);
+                        openEntity.Invoke("call", xrm, entityName, entityId, feature);
                         return true;
                     }
                     catch { }
@@ -191,7 +191,7 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             // escaped before they are embedded.
             var funBody = "function HasPrivilege(userId) {var retVal = false;var srviceUrl = window.location.protocol + \"//\" + window.location.host + \"/" +
                 "MSCRMServices/2007/CrmService.asmx\",soap = \"<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/' xmlns:xsi='http://www.w3.org/2001/XMLSchema-inst" +
-                "ance'xmlns:xsd='http://www.w3.org/2001/XMLSchema'><soap:Body><RetrieveUserPrivileges xmlns='http://schemas.microsoft.com/crm/2007/WebServices'><userId>\"+userId+\"</u" +
+                "ance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><soap:Body><RetrieveUserPrivileges xmlns='http://schemas.microsoft.com/crm/2007/WebServices'><userId>\"+userId+\"</u" +
                 "serId></RetrieveUserPrivileges></soap:Body></soap:Envelope>\",xmlHttp = new XMLHttpRequest;if(xmlHttp.open(\"POST\", srviceUrl, !1),xmlHttp.setRequestHeader(\"SOAPAct" +
                 "ion\", \"http://schemas.microsoft.com/crm/2007/WebServices/RetrieveUserPrivileges\"),xmlHttp.setRequestHeader(\"Content-Type\", \"text/xml; charset=utf-8\"),xmlHttp.s" +
                 "end(soap),null!=(xmlDoc=xmlHttp.responseXML).selectSingleNode(\"//Privilege/PrivilegeName[text()='"+EscapeScript(privilegeName)+"']\"))var retVal=!0;return retVal}";
@@ -216,10 +216,10 @@ namespace TelriNia.Xrm.PowerPack.PowerView.Utils
             bool retVal = false;
             // A timestamp is appended with '?' or '&' so the GET is not served from cache. Any
             // status other than 404 counts as reachable.
-            string req = @"var request = new XMLHttpRequest();var url = '" + EscapeScript(url) + "';if (url.indexOf('?') > 0)"
+            string req = @"(function () {var request = new XMLHttpRequest();var url = '" + EscapeScript(url) + "';if (url.indexOf('?') > 0)"
             +"url += '&' + new Date().getTime();else url += '?' + new Date().getTime();if (request != null) {"
             + "request.open('GET', url, false);request.send();"
-            + "if (request.status != 404) return true;}return false;";
+            + "if (request.status != 404) return true;}return false;})()";
             try
             {
                 // An exception during evaluation leaves the result false.

@@ -167,7 +167,10 @@ namespace TelriNia.Tests.Part041
         {
             var calls = new List<object[]>();
             var openEntity = new ScriptObject();
-            openEntity.SetProperty("apply", new Func<object[], object>(args => { calls.Add(args); return null; }));
+            Func<object[], object> open = args => { calls.Add(args); return null; };
+            // As a script function: apply takes this and an array of the arguments, call takes this and the arguments.
+            openEntity.SetProperty("apply", new Func<object[], object>(args => open((object[])args[1] ?? new object[0])));
+            openEntity.SetProperty("call", new Func<object[], object>(args => open(args.Skip(1).ToArray())));
             var resourcePath = new ScriptObject();
             resourcePath.SetProperty("openEntity", openEntity);
             HtmlPage.Window.SetProperty("openWindow", new Func<object[], object>(args => { calls.Add(args); return null; }));
