@@ -12,12 +12,12 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
         {
             // Passes the type code and id straight to the host page script; any script error
             // surfaces as an exception from Invoke.
-            var openFormResult = HtmlPage.Window.Invoke("Xrm.Utilities.openEntityForm", type, id);
+            var openFormResult = HtmlPage.Window.Invoke("openObj", type, id);
         }
 
         public static void OpenWindow(string uri)
         {
-            var result = HtmlPage.Window.Invoke("Xrm.Utilities.openWindow", uri, 1);
+            var result = HtmlPage.Window.Invoke("openWindow", uri, 1);
         }
 
         public static void OpenHelp()
@@ -45,9 +45,9 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             // The whole joined list is encoded as one value, so its "&" becomes %26 and it travels
             // inside the single extraqs parameter.
             extraqs = HttpUtility.UrlEncode(parameters + extraqs);
-            string winHref = "userdefined/edit.aspx?etn=" + etn + ".aspx&extraqs=" + extraqs + "&panelmode=" + "create";
+            string winHref = "userdefined/edit.aspx?etn=" + etn + "&extraqs=" + extraqs + "&panelmode=" + "create";
 
-            var result = HtmlPage.Window.Invoke("Xrm.Utilities.openWindow", winHref, etc);
+            var result = HtmlPage.Window.Invoke("openWindow", winHref, etc);
         }
 
         public static void CreateNote(Guid id, int type)
@@ -58,7 +58,7 @@ namespace TelriNia.Xrm.PowerPack.PowerSearch
             string typeParameter = "%26regardingobjidtypecode=" + type;
             string winHref = "userdefined/edit.aspx?etn=annotation&extraqs=" + parameters + typeParameter;
 
-            var result = HtmlPage.Window.Invoke("Xrm.Utilities.openWindow", winHref, 5);
+            var result = HtmlPage.Window.Invoke("openWindow", winHref, 5);
         }
 
         /// <summary>

@@ -108,7 +108,8 @@ namespace TelriNia.Tests.Part031
             xrm.SetProperty("Utility", utility);
             HtmlPage.Window.SetProperty("Xrm", xrm);
             HtmlPage.Window.SetProperty("eval", new Func<object[], object>(args => new ScriptObject()));
-            HtmlPage.Window.SetProperty("Xrm.Utilities.openWindow", new Func<object[], object>(args => { opened.Add(args); return null; }));
+            HtmlPage.Window.SetProperty("openWindow", new Func<object[], object>(args => { opened.Add(args); return null; }));
+            HtmlPage.Window.SetProperty("openObj", new Func<object[], object>(args => { opened.Add(args); return null; }));
             try
             {
                 var id = Guid.NewGuid();
@@ -119,13 +120,16 @@ namespace TelriNia.Tests.Part031
                 HtmlPage.Window.SetProperty("Xrm", null);
                 Assert.False(Helper.OpenEntityFrom("phonecall", null, null));
                 Helper.CreateActivity("phonecall", 4210, id, "A&B", 1, "subject=Hi");
-                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall.aspx&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A%26B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
+                Assert.Equal(new object[] { "userdefined/edit.aspx?etn=phonecall&extraqs=" + Uri.EscapeDataString("&customer=" + id + "&customeridname=A%26B&customeridtype=1&subject=Hi") + "&panelmode=create", 4210 }, opened[1]);
+                Helper.OpenForm(4210, id);
+                Assert.Equal(new object[] { 4210, id }, opened[2]);
             }
             finally
             {
                 HtmlPage.Window.SetProperty("Xrm", null);
                 HtmlPage.Window.SetProperty("eval", null);
-                HtmlPage.Window.SetProperty("Xrm.Utilities.openWindow", null);
+                HtmlPage.Window.SetProperty("openWindow", null);
+                HtmlPage.Window.SetProperty("openObj", null);
             }
         }
     }
