@@ -467,10 +467,10 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                                 if (isDocument)
                                 {
                                     var filename = note.GetAttributeValue<string>("filename");
-                                    // The link path is the server base URL, then the icon name
-                                    // from GetFileType, then the note id filling placeholder {2}.
+                                    // The link is the server's download address of a note's
+                                    // attachment (type 5), with the note id filling placeholder {2}.
                                     // The file size in {1} is inserted without escaping.
-                                    sb.AppendFormat("<div style='white-space: pre-wrap; padding-top: 6px; padding-bottom: 6px;'><a href='" + _serverBaseUrl + "/" + GetFileType(filename) + "/{2}' target='_blank'>{0}</a> {1}</div>", FormatString(filename), note.FormattedValues.Where(f => f.Key == "filesize").FirstOrDefault().Value, note.GetAttributeValue<Guid>("annotationid"));
+                                    sb.AppendFormat("<div style='white-space: pre-wrap; padding-top: 6px; padding-bottom: 6px;'><a href='" + _serverBaseUrl + "/Activities/Attachment/download.aspx?AttachmentType=5&AttachmentId={2}' target='_blank'>{0}</a> {1}</div>", FormatString(filename), note.FormattedValues.Where(f => f.Key == "filesize").FirstOrDefault().Value, note.GetAttributeValue<Guid>("annotationid"));
 
                                 }
 

@@ -95,7 +95,7 @@ namespace TelriNia.Tests.Part063
                 Assert.StartsWith("<html><body style='font-size: 12px; font-family:Segoe UI'>Line 1<br />A &amp; B</body></html>Notes:<br /><br />", record.Body);
                 Assert.Contains("Subject:&nbsp;<span style='font-weight: normal'>Scan</span>", record.Body);
                 Assert.Contains("Created on:&nbsp;<span style='font-weight: normal'>1/31/2024 9:00 AM</span></div><div style='font-weight: bold'>Created by:&nbsp;<span style='font-weight: normal'>Host User</span>", record.Body);
-                Assert.Contains("/pdf.gif/" + note + "' target='_blank'>scan.pdf</a> 1 KB</div>", record.Body);
+                Assert.Contains("/Activities/Attachment/download.aspx?AttachmentType=5&AttachmentId=" + note + "' target='_blank'>scan.pdf</a> 1 KB</div>", record.Body);
                 Assert.Contains(">See &apos;file&apos;</div>", record.Body);
 
                 pane.RetrieveRecord(new Request { EntityName = "task", ObjectId = task });
